@@ -1,0 +1,18 @@
+using Jalvivik.ManagementConsole.VM.Controls;
+using Jalvivik.ObjectModule;
+using Jalvivik.ObjectModule.CloudEvents.Events;
+using Jalvivik.ObjectModule.Protocol.ControlCenter;
+using Jalvivik.ObjectModule.UIPolicy;
+
+namespace Jalvivik.ManagementConsole.VM
+{
+    /// <summary>
+    /// Common base for models that need property change notification.
+    /// </summary>
+    public class BaseModel : NotifyPropertyChangedImp
+    {
+        public BaseModel()
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Jalvivik.ManagementConsole.VM.Home
+{
+    /// <summary>
+    /// Overall Secure Now result.
+    /// </summary>
+    public enum SecureNowStatus {  Secured, Alerted, SecuredExt,NotSecured};
+}

@@ -1,0 +1,59 @@
+using System.ComponentModel.DataAnnotations;
+using Jalvivik.ManagementConsole.VM.Controls;
+
+namespace Jalvivik.ManagementConsole.VM
+{
+    /// <summary>
+    /// Holds the new-device form fields; each setter raises a change notice so bound controls
+    /// refresh.
+    /// </summary>
+    public class NewDeviceModel : NotifyPropertyChangedImp
+    {
+        private string _txtName_Text;
+        public string txtName_Text
+        {
+            get { return _txtName_Text; }
+            set
+            {
+                // Assigning the same text again raises no notice, so bindings are not refreshed
+                // for no change.
+                if (value != _txtName_Text)
+                {
+                    _txtName_Text = value;
+                    NotifyPropertyChanged("txtName_Text");
+                }
+            }
+        }
+
+        private string _txtEmail_Text;
+        [Required, EmailAddress]
+        public string txtEmail_Text
+        {
+            get { return _txtEmail_Text; }
+            set
+            {
+                if (value != _txtEmail_Text)
+                {
+                    _txtEmail_Text = value;
+                    // Validation runs before the change notice, so any error is recorded by the
+                    // time the bound control re-reads the value.
+                    ValidateProperty(value, "Email", "txtEmail_Text");
+                    NotifyPropertyChanged("txtEmail_Text");
+                }
+            }
+        }
+
+        private string _lstDeviceType_Value;
+        public string lstDeviceType_Value
+        {
+            get { return _lstDeviceType_Value; }
+            set
+            {
+                // Unlike the other fields, this one raises a notice even when the same value is
+                // set again.
+                _lstDeviceType_Value = value;
+                NotifyPropertyChanged("lstDeviceType_Value");
+            }
+        }
+    }
+}

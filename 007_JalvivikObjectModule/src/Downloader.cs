@@ -1,0 +1,9 @@
+namespace Jalvivik.ObjectModule
+{
+    public class Downloader : Jalvivik.Common.Downloader
+    {
+        public Downloader() : base()
+        {
+        }
+    }
+}
