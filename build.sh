@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Builds the solution (and the native Win32 stand-in); `build.sh test` also runs the tests under Mono.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build Jalvivik.sln -nologo -v:q
+if [ "${1:-}" = "test" ]; then
+  mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/Jalvivik.Tests/bin/Jalvivik.Tests.dll -parallel none -xml tests/Jalvivik.Tests/bin/results.xml
+  python3 -c "import xml.etree.ElementTree as E; a=E.parse('tests/Jalvivik.Tests/bin/results.xml').getroot().find('assembly'); print('tests: %s passed, %s failed' % (a.get('passed'), int(a.get('failed'))+int(a.get('errors'))))"
+fi
