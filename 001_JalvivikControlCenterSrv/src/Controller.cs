@@ -1640,8 +1640,8 @@ namespace Jalvivik.ControlCenterSrv
                             // 500 ms pause after each of the first two.
                             for (var dbItem = 0; dbItem < 3; dbItem++)
                             {
-                                var undeliveredMalwareEvents = AntiVirusDAL.GetPacketsByNotAttributeLimitCount(DBAttribute.eventDelivered
-                                    , 50, true, dbFilePath: db);
+                                var undeliveredMalwareEvents = AntiVirusDAL.GetPacketsByNotAttributeLimitCount(DBAttribute.MalwareReported
+                                    , 50, true, dbPath: db);
                                 // An empty query ends the loop for that database early.
                                 if (undeliveredMalwareEvents.Count <= 0)
                                 {
@@ -1656,10 +1656,10 @@ namespace Jalvivik.ControlCenterSrv
                                 var MalwareDetectionIDs = Jalvivik.Gateway.Events2.EventsMgr2.SubmitMalwareEvents(undeliveredMalwareEvents.Select(x => x.Key).ToList());
 
                                 var dbMalwareDetectionIDs = new List<KeyValuePair<string, DBAttribute>>();
-                                MalwareDetectionIDs.ForEach(x => dbMalwareDetectionIDs.Add(new KeyValuePair<string, DBAttribute>(x, DBAttribute.eventDelivered)));
+                                MalwareDetectionIDs.ForEach(x => dbMalwareDetectionIDs.Add(new KeyValuePair<string, DBAttribute>(x, DBAttribute.MalwareReported)));
                                 // Only the ids returned by the submit are marked as delivered. The
                                 // rest stay queued for the next run.
-                                var res = AntiVirusDAL.UpdateAttribute(dbMalwareDetectionIDs, false, dbFilePath: db);
+                                var res = AntiVirusDAL.UpdateAttribute(dbMalwareDetectionIDs, false, databasePath: db);
                                 Logger.Instance.Trace(String.Format("{0} malware attributes were modified, chunk:{1} out of:{2}", res, dbItem, 3));
                                 if (dbItem + 1 != 3)
                                 {

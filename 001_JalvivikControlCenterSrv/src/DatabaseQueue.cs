@@ -70,8 +70,8 @@ namespace Jalvivik.ControlCenterSrv
                         AVMalwareDetectPacket detectPacket = AVMalwareDetectPacket.GetPacketEx(avPacket);
                         // Plugin-scan detections live in the separate malware plugin database; an
                         // empty path selects the default antivirus database. The user-action flag
-                        // picks Deleted or NotDeleted.
-                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.RTPluginScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.Deleted : DBAttribute.NotDeleted, detectPacket.ScanMode);
+                        // picks UserAppliedActions or ScannerAppliedActions.
+                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.RTPluginScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.UserAppliedActions : DBAttribute.ScannerAppliedActions, detectPacket.ScanMode);
                     }
                     else if (packet.IsSubTypeOf(Protocol.Database.SubTypeUpdatePacketsWithUserAction))
                     {
@@ -108,9 +108,9 @@ namespace Jalvivik.ControlCenterSrv
                 {
                      string detectionID = packet.GetValue(Protocol.GenericNotification.MalwareDetectIDReported, "");
                     if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.RTPluginScan)
-                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, CommonDAL.MalwarePluginDataBaseFilePath);
+                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, CommonDAL.MalwarePluginDataBaseFilePath);
                     else
-                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, null);
+                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, null);
                     // These returns still pass through the finally block, so subscribers are
                     // notified of reported-ID packets too.
                     return;
@@ -121,7 +121,7 @@ namespace Jalvivik.ControlCenterSrv
                     string eventIDsStr = packet.GetValue(Protocol.GenericNotification.WebFltEventIDsReported, "");
                     List<string> eventIDs = NewtonsoftHelper.DeserializeObject<List<string>>(eventIDsStr);
                     // A failed update is not logged; only a successful one reports the count.
-                    if (MyKidsDAL.UpdateAttributeValue(eventIDs, (int)DBAttribute.Reported, null))
+                    if (MyKidsDAL.UpdateAttributeValue(eventIDs, (int)DBAttribute.MalwareReported, null))
                     {
                         Logger.Instance.Trace(string.Format("DatabaseQueue - {0} EventIDsReported records updated.", eventIDs.Count));
                     }
@@ -234,6 +234,12 @@ namespace Jalvivik.ControlCenterSrv
                     packet.IsEventOf(Protocol.VPN.Type, Protocol.VPN.SubTypeRemovedFromTrustedNetworks))
                 {
                     ProductDAL.StorePacket(packet, CommonDAL.VPNDataBaseFilePath);
+                }
+                else if (packet.IsSubTypesOf(new List<string>() { Protocol.Scam.SubTypeSafeScanResponse, Protocol.Scam.SubTypePotentialScamScanResponse, Protocol.Scam.SubTypeScamScanResponse, Protocol.Scam.SubTypeUnknownScanResponse }))
+                {
+                    // Scam check results that ScamConsumer pushes here go to the scam database
+                    // that ScamDAL reports from.
+                    ProductDAL.StorePacket(packet, CommonDAL.ScamDataBaseFilePath);
                 }
 
                 return;

@@ -59,7 +59,7 @@ namespace Jalvivik.DAL
 
 
 		/// <summary>
-		/// Returns rules for one group with one UI value. When the file is missing or any step
+		/// Returns rules for one group with one UI value. When the file is missing and cannot be created, or any step
 		/// throws, the error is logged and an empty or partly filled list comes back, so callers
 		/// cannot tell a failure from no rules.
 		/// </summary>
@@ -72,7 +72,7 @@ namespace Jalvivik.DAL
 
 				string dbFilePath = Path.Combine(Common.Directories.GetAntiVirusFolder(), @"Databases\pgm_access.db");
 
-				if (!File.Exists(dbFilePath))
+				if (!SQLiteDatabase.CreateIfMissing(dbFilePath))
 				{
 					Logger.Instance.Error("DB is missing: " + dbFilePath, false);
 
@@ -146,7 +146,7 @@ namespace Jalvivik.DAL
 
 				string dbFilePath = GetDataBaseFilePath();
 
-				if (!File.Exists(dbFilePath))
+				if (!SQLiteDatabase.CreateIfMissing(dbFilePath))
 				{
 					Logger.Instance.Error("DB is missing: " + dbFilePath, false);
 

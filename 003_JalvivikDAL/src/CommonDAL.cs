@@ -106,6 +106,19 @@ namespace Jalvivik.DAL
                     "Databases\\JalvivikEvents.db");
             }
         }
+        /// <summary>
+        /// Scam check results (ScamDAL): its own file beside the suite's JalvivikEvents.db, with
+        /// the same Events table, so the scam reports see no other events.
+        /// </summary>
+        public static string ScamDataBaseFilePath
+        {
+            get
+            {
+                return Path.Combine(
+                    Directories.GetSuiteInstallFolder(),
+                    "Databases\\ScamEvents.db");
+            }
+        }
 
         /// <summary>
         /// A process-wide flag that is only stored here. It is static and has no locking, so every
@@ -144,9 +157,9 @@ namespace Jalvivik.DAL
             value = string.Empty;
             try
             {
-                // A missing file is logged and returns false without an exception, so a database
-                // that was never created is not treated as a crash.
-                if (!File.Exists(dbPath))
+                // A missing file is created with its schema. One that cannot be created is logged and
+                // returns false without an exception, so it is not treated as a crash.
+                if (!SQLiteDatabase.CreateIfMissing(dbPath))
                 {
                     Logger.Instance.Error("DB is missing: " + dbPath);
                     return false;
@@ -212,10 +225,10 @@ namespace Jalvivik.DAL
                 {
                     throw new ArgumentException("Input is null");
                 }
-                if (!File.Exists(dbPath))
+                if (!SQLiteDatabase.CreateIfMissing(dbPath))
                 {
                     Logger.Instance.Error("GetDataBaseTable - DB is missing: " + dbPath);
-                    // A missing file returns null, the same as every other failure here. A null
+                    // A missing file that cannot be created returns null, like every other failure. A null
                     // result therefore does not tell the caller why it failed.
                     return null;
                 }
@@ -257,10 +270,10 @@ namespace Jalvivik.DAL
                 {
                     throw new ArgumentException("Input is null");
                 }
-                if (!File.Exists(dbPath))
+                if (!SQLiteDatabase.CreateIfMissing(dbPath))
                 {
                     Logger.Instance.Error("GetDataBaseTables - DB is missing: " + dbPath);
-                    // A missing file returns the list unchanged, with no exception.
+                    // A missing file that cannot be created returns the list unchanged, with no exception.
                     return data;
                 }
 
@@ -318,7 +331,7 @@ namespace Jalvivik.DAL
                 {
                     throw new ArgumentException("Input is null");
                 }
-                if (!File.Exists(dbPath))
+                if (!SQLiteDatabase.CreateIfMissing(dbPath))
                 {
                     Logger.Instance.Error("GetHistoryEvents - DB is missing: " + dbPath);
                     return data;
@@ -395,9 +408,9 @@ namespace Jalvivik.DAL
         {
             try
             {
-                // A missing file returns null, the same result as a failed execution. Zero means
+                // A missing file is created; one that cannot be created returns null, as a failed execution does. Zero means
                 // the statement ran and changed no rows.
-                if (!File.Exists(dbPath))
+                if (!SQLiteDatabase.CreateIfMissing(dbPath))
                 {
                     Logger.Instance.Error("ExecuteNonQueryWithParams - DB is missing: " + dbPath);
                     return null;
@@ -417,14 +430,14 @@ namespace Jalvivik.DAL
             return null;
         }
         /// <summary>
-        /// defaultVar is returned when the file is missing, after an exception, and in whatever
+        /// defaultVar is returned when the file is missing and cannot be created, after an exception, and in whatever
         /// cases the wrapper itself falls back to it.
         /// </summary>
         public static string ExecuteScalar(string dbPath, string sqlQuery, List<KeyValuePair<string, string>> kvArgs, string defaultVar)
         {
             try
             {
-                if (!File.Exists(dbPath))
+                if (!SQLiteDatabase.CreateIfMissing(dbPath))
                 {
                     Logger.Instance.Error("ExecuteScalar - DB is missing: " + dbPath);
                     return defaultVar;
@@ -491,7 +504,7 @@ namespace Jalvivik.DAL
                 {
                     new KeyValuePair<string, string>("@time", nDaysEarlier.ToString())
                 };
-                // "0" is the fallback, so a missing database gives 0. A scalar that is not a
+                // "0" is the fallback, so an empty or missing database gives 0. A scalar that is not a
                 // number makes Convert throw, which is caught below and also gives 0.
                 return Convert.ToInt64(ExecuteScalar(databasePath, sqlQuery, args, "0"));
             }
