@@ -18,7 +18,7 @@ namespace Jalvivik.DAL
     {
         #region Member variables
         private static readonly object _initLock = new object();
-        private static bool _providerReady = false;
+        private static volatile bool _providerReady = false;
 
         private readonly string _dbFilePath;
         private readonly string _connectionString;
@@ -28,7 +28,9 @@ namespace Jalvivik.DAL
         {
             InitProvider();
             _dbFilePath = dbFilePath;
-            _connectionString = new SqliteConnectionStringBuilder { DataSource = dbFilePath }.ToString();
+            // No pooling: a pooled connection would keep a deleted file open and go on writing
+            // into it, while CreateIfMissing makes a new one.
+            _connectionString = new SqliteConnectionStringBuilder { DataSource = dbFilePath, Pooling = false }.ToString();
         }
 
         #region Public functions
