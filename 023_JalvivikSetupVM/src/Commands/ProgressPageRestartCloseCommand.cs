@@ -1,0 +1,35 @@
+using System;
+using System.Windows.Input;
+
+namespace Jalvivik.Setup.VM
+{
+    /// <summary>
+    /// Progress page: closes after the restart was cancelled.
+    /// </summary>
+    public class ProgressPageRestartCloseCommand : ICommand
+    {
+        private readonly ProgressPageVM vm;
+
+        public ProgressPageRestartCloseCommand(ProgressPageVM _obj)
+        {
+            this.vm = _obj;
+        }
+
+        event EventHandler ICommand.CanExecuteChanged
+        {
+            // Always executable, so no change is ever raised.
+            add { }
+            remove { }
+        }
+
+        bool ICommand.CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        void ICommand.Execute(object parameter)
+        {
+            this.vm.RestartClose();
+        }
+    }
+}

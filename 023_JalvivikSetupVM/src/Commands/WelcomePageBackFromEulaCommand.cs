@@ -1,0 +1,35 @@
+using System;
+using System.Windows.Input;
+
+namespace Jalvivik.Setup.VM
+{
+    /// <summary>
+    /// Welcome page: back from the licence panel.
+    /// </summary>
+    public class WelcomePageBackFromEulaCommand : ICommand
+    {
+        private readonly WelcomePageVM vm;
+
+        public WelcomePageBackFromEulaCommand(WelcomePageVM _obj)
+        {
+            this.vm = _obj;
+        }
+
+        event EventHandler ICommand.CanExecuteChanged
+        {
+            // Always executable, so no change is ever raised.
+            add { }
+            remove { }
+        }
+
+        bool ICommand.CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        void ICommand.Execute(object parameter)
+        {
+            this.vm.BackFromEula();
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using System.Windows.Input;
+
+namespace Jalvivik.Setup.VM
+{
+    /// <summary>
+    /// Welcome page: opens the proxy panel.
+    /// </summary>
+    public class WelcomePageProxySettingsCommand : ICommand
+    {
+        private readonly WelcomePageVM vm;
+
+        public WelcomePageProxySettingsCommand(WelcomePageVM _obj)
+        {
+            this.vm = _obj;
+        }
+
+        event EventHandler ICommand.CanExecuteChanged
+        {
+            // Always executable, so no change is ever raised.
+            add { }
+            remove { }
+        }
+
+        bool ICommand.CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        void ICommand.Execute(object parameter)
+        {
+            this.vm.ProxySettings();
+        }
+    }
+}
