@@ -151,8 +151,8 @@ namespace Jalvivik.ObjectModule.Setup
         }
 
         /// <summary>
-        /// A new setup object is built for the new language (SetupMgr.Get), so only the stored
-        /// install language is kept here for the next runs.
+        /// SetupMgr.Get has already stored the new language and built this object for it; the
+        /// engine's own texts (error titles, progress messages) are loaded in that language here.
         /// </summary>
         public void onLangugeChange(string langCode)
         {
@@ -162,7 +162,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (!string.IsNullOrEmpty(langCode))
                 {
                     _setupProperties.Lang = langCode;
-                    SetupProperties.StoreInstallLang(langCode);
+                    ResourceMgr.Instance.AddSetupResource(langCode);
                 }
             }
             catch (Exception ex)
