@@ -98,12 +98,20 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (item.Key == SetupHelper.CreateDesktopShurtcut)
                     {
-                        bool.TryParse(item.Value, out _createDesktopShurtcut);
+                        bool shortcut;
+                        if (bool.TryParse(item.Value, out shortcut))
+                        {
+                            _createDesktopShurtcut = shortcut;
+                        }
                         _storeSettings(SetupHelper.CreateDesktopShurtcut, _createDesktopShurtcut.ToString());
                     }
                     else if (item.Key == SetupHelper.RestoreProductData)
                     {
-                        bool.TryParse(item.Value, out _restoreProductData);
+                        bool restore;
+                        if (bool.TryParse(item.Value, out restore))
+                        {
+                            _restoreProductData = restore;
+                        }
                         _storeSettings(SetupHelper.RestoreProductData, _restoreProductData.ToString());
                     }
                     else if (item.Key == SetupHelper.BackupProductData)
@@ -397,6 +405,11 @@ namespace Jalvivik.ObjectModule.Setup
 
                 if (_setupProperties.Brand == Jalvivik.Common.Brands.Brands.Belnetia && !SetupArgs.CDLP.SkipWSASetup(_args))
                 {
+                    // Without the welcome page (quiet runs) the code comes from the arguments.
+                    if (string.IsNullOrEmpty(_activationCode))
+                    {
+                        _activationCode = SetupArgs.GetArgValue(_args, SetupArgs.ActivationCode) ?? string.Empty;
+                    }
                     Dictionary<string, string> wsaOut;
                     CDLPSetup.WSASetupRetCode wsaRet = InstallWSA(_activationCode, _wsaProxy, out wsaOut);
                     Logger.Instance.Trace("_onPerformInstallAction - InstallWSA returned:" + wsaRet);
