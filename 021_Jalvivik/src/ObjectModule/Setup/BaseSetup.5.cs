@@ -284,7 +284,7 @@ namespace Jalvivik.ObjectModule.Setup
                 {
                     if (item.Installtype.HasFlag(InstalledType.NewerVersion))
                     {
-                        installedType |= InstalledType.Downgrade;
+                        installedType |= InstalledType.NewerVersion;
                     }
                     else if (item.Installtype.HasFlag(InstalledType.OlderVersion))
                     {
@@ -302,7 +302,7 @@ namespace Jalvivik.ObjectModule.Setup
                     names.Add(string.IsNullOrEmpty(item.ProductName) ? item.PkgName.ToString() : item.ProductName);
                 }
 
-                if (installedType.HasFlag(InstalledType.Downgrade))
+                if (installedType.HasFlag(InstalledType.NewerVersion))
                 {
                     res.ErrorTitle = ResourceMgr.Instance.GetValue("JID_NewerVersionInstalled");
                     res.AddBullets(names);
@@ -567,9 +567,10 @@ namespace Jalvivik.ObjectModule.Setup
         #region Continued setup
 
         /// <summary>
-        /// install true: this setup runs again after the next logon (Run value), with its
-        /// arguments, _extraArgs and executedByRunRegistry, through an args file. install false:
-        /// that planted run is removed.
+        /// install true: the continued install (SetupHelper.ContinuesInstall) runs this setup
+        /// again after the reboot, with its arguments, _extraArgs and executedByRunRegistry handed
+        /// over in an args file. install false: the continued install is removed. _onStart removes
+        /// it on every start as well.
         /// </summary>
         protected SetupResult _onRequestContinuesSetup(bool install)
         {
@@ -585,14 +586,14 @@ namespace Jalvivik.ObjectModule.Setup
                         args += " " + _extraArgs;
                     }
                     string argsFile = SetupHelper.ContinuesInstall.SaveArgsFile(args + " " + SetupArgs.executedByRunRegistry);
-                    string command = GlobalVar._slash + CommonHelper.GetSelfName() + GlobalVar._slash + " " + SetupArgs.argsFilePath + " " + GlobalVar._slash + argsFile + GlobalVar._slash;
-                    res.ResultOk = RegHelper.SetValue(GlobalVar.RunRootKey, GlobalVar.RunCoverupRegVal, command);
+                    res.ResultOk = !string.IsNullOrEmpty(argsFile) &&
+                        SetupHelper.ContinuesInstall.Create(CommonHelper.GetSelfName(), SetupArgs.argsFilePath + " " + GlobalVar._slash + argsFile + GlobalVar._slash);
                     _continuesSetupDone = res.ResultOk;
-                    Logger.Instance.Trace("_onRequestContinuesSetup - Planted:" + command + ", result:" + res.ResultOk);
+                    Logger.Instance.Trace("_onRequestContinuesSetup - args file:" + argsFile + ", result:" + res.ResultOk);
                 }
                 else
                 {
-                    RegHelper.DeleteRegistryValue(GlobalVar.RunRootKey, GlobalVar.RunCoverupRegVal, true);
+                    SetupHelper.ContinuesInstall.Delete();
                     _continuesSetupDone = false;
                 }
             }
