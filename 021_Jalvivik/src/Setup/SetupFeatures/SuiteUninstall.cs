@@ -484,7 +484,7 @@ namespace Jalvivik.Setup.SetupFeatures
             catch (Exception ex)
             {
                 Logger.Instance.Error("OnPerformAction Error - " + ex.Message);
-                setupResult = SetupResult.GetUnknownError(_setupType, rebootRequired: false, exp: ex);
+                setupResult = SetupResult.GetUnknownError(_setupType, false, ex);
             }
 
             try
