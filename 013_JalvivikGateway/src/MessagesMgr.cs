@@ -1,4 +1,4 @@
-using CheckProductUpdate;
+using static Jalvivik.Gateway.CheckProductUpdate;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
@@ -1037,9 +1037,9 @@ namespace Jalvivik.Gateway
                                 {
                                     Logger.Instance.Warn("MessageMgrV2 DeleteWTPRenewMessageV2 - Requesting shutdown of Message:" + item.ID + " since it's a WTP renewal message...");
 
-                                    if (Events.IsActive(item.ShutdownNamedEvent))
+                                    if (Common.Events.IsActive(item.ShutdownNamedEvent))
                                     {
-                                        if (Events.SignalNamedEvent(item.ShutdownNamedEvent))
+                                        if (Common.Events.SignalNamedEvent(item.ShutdownNamedEvent))
                                         {
                                             Logger.Instance.Trace("MessageMgrV2 DeleteWTPRenewMessageV2 - Successfully signaled shutdown event:" + item.ShutdownNamedEvent + " for Message:" + item.ID);
                                             //lets wait a little

@@ -5,7 +5,6 @@ using Jalvivik.Common.Installer;
 using Jalvivik.Common.Marshaling;
 using Jalvivik.Common.ServicesManagement;
 using Jalvivik.Gateway;
-using Jalvivik.Gateway.Services;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.SetupHelper;

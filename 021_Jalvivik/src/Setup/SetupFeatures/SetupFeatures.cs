@@ -6,7 +6,6 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.Gateway.Services.Setup;
 using System.IO;
 using Jalvivik.ObjectModule.CloudEvents.Events;
 
