@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Jalvivik.Common;
-using Jalvivik.Gateway.BackupRestoreMgr;
+using Jalvivik.Gateway;
+using static Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Protocol;

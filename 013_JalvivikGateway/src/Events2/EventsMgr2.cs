@@ -659,6 +659,27 @@ namespace Jalvivik.Gateway.Events2
       return false;
     }
 
+    /// <summary>
+    /// Queues one count-1 activity per id through PushProductEvent; flush submits once after all
+    /// are queued. Returns false if any id was not queued.
+    /// </summary>
+    public static bool PushProductEvents( ProductType productType, EventComponentID eventComponentID, EventFeatureID featureID, List<string> activityIDs, bool flush = false )
+    {
+      bool ret = true;
+      foreach( var activityID in activityIDs ?? new List<string>() )
+      {
+        ret &= PushProductEvent( productType, eventComponentID, featureID, activityID, false );
+      }
+      if( flush )
+      {
+        new Task( () =>
+        {
+          SubmitProductEvents();
+        } ).Start();
+      }
+      return ret;
+    }
+
     /////////////////////////////////////////////////////////////////////////
     public static bool SubmitProductEvents()
     {
