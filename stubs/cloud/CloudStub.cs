@@ -44,6 +44,8 @@ namespace Jalvivik.Stubs.Cloud
         // userName -> account (Auth, smb2FactorAuthUrl, NodeByIDUrl)
         private static readonly Dictionary<string, JObject> _accounts = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, string> _nodeAccounts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // software name -> "1" when supported (VulnerabilityAppList)
+        private static JObject _vulnerabilityApps = new JObject();
 
         // What the stand-in received, read back through GET /_stub/<name>
         private static readonly Dictionary<string, JArray> _received = new Dictionary<string, JArray>(StringComparer.OrdinalIgnoreCase)
@@ -124,7 +126,7 @@ namespace Jalvivik.Stubs.Cloud
 
         private static Reply Fail(int status, string error)
         {
-            return Json(status, new JObject { { "IsSuccess", false }, { "Error", error } });
+            return Json(status, new JObject { { "IsSuccess", false }, { "Error", error }, { "ErrorMsg", error } });
         }
 
         private static JToken ParseBody(string body)
@@ -245,7 +247,7 @@ namespace Jalvivik.Stubs.Cloud
                     return _messagesRoute(seg, query);
 
                 case "commands":                                    // getCommandsURL
-                    return _commandsRoute(query);
+                    return _commandsRoute(req, query);
 
                 case "config":                                      // RequestConfigURL
                     return _configRoute(seg, query);
@@ -348,7 +350,13 @@ namespace Jalvivik.Stubs.Cloud
                         });
                     }
 
-                case "backup":                                      // Backup/<id>[/OneTimeToken|/AuthToken|/Validate]
+                case "vulnerability":                               // VulnerabilityAppList
+                    lock (_locker)
+                    {
+                        return Json(200, new JObject { { "error", false }, { "Software", _vulnerabilityApps.DeepClone() } });
+                    }
+
+                case "backup":                                      // Backup/<id>[/OneTimeToken|/AuthToken|/Validate], backup services
                     return Fail(404, "No backup account for " + At(seg, 1));
 
                 case "entitlement":                                 // licence server: refuses
@@ -591,10 +599,13 @@ namespace Jalvivik.Stubs.Cloud
             return Ok(results, "Results");
         }
 
-        private static Reply _commandsRoute(Dictionary<string, string> query)
+        private static Reply _commandsRoute(HttpListenerRequest req, Dictionary<string, string> query)
         {
             string deviceId;
-            query.TryGetValue("deviceId", out deviceId);
+            if (!query.TryGetValue("deviceId", out deviceId))
+            {
+                deviceId = req.Headers["DeviceId"];
+            }
             bool peek = query.ContainsKey("peek") && query["peek"].Equals("true", StringComparison.OrdinalIgnoreCase);
 
             JArray results = new JArray();
@@ -744,6 +755,10 @@ namespace Jalvivik.Stubs.Cloud
 
                     case "updates":         // PUT /_stub/updates/<suite|satuneup|sabackup>  update attributes
                         _updates[key] = (JObject)data;
+                        return Ok();
+
+                    case "vulnerability":   // PUT /_stub/vulnerability  { "<software name>": "1", ... }
+                        _vulnerabilityApps = (JObject)data;
                         return Ok();
 
                     case "accounts":        // POST /_stub/accounts  {userName, password, AccountId, VerificationCode, FirstName, LastName, EmailAddress, MyAccountUrl}
