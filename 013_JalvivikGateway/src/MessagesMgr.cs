@@ -23,6 +23,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using static Jalvivik.ObjectModule.Protocol;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse.EntitlementAction;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 
 namespace Jalvivik.Gateway
 {
