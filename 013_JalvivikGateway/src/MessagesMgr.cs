@@ -24,6 +24,7 @@ using System.Windows;
 using static Jalvivik.ObjectModule.Protocol;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse.EntitlementAction;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
+using AppsMgr = Jalvivik.ObjectModule.AppsMgr;
 
 namespace Jalvivik.Gateway
 {
@@ -128,7 +129,7 @@ namespace Jalvivik.Gateway
             {
                 MessageId = Guid.NewGuid().ToString(),
                 ContentType = MessageContentType.Link,
-                Content = RouteTable.Router.Get(url),
+                Content = ObjectModule.RouteTable.Router.Get(url),
                 DialogHeight = -1,
                 DialogWidth = -1,
                 ShowErrorIfNoInternet = true,
