@@ -7,9 +7,12 @@
 // Entitlement, activation and deactivation are a licence server: this stand-in always refuses them.
 // Backup accounts come with a paid licence: it holds none, so backup token calls are refused too.
 //
-// Run: mono CloudStub.exe <port>     (listens on http://127.0.0.1:<port>/ only)
-// Paths below are relative to the base that Jalvivik.Common.URLs takes from its setting.
-// Test-side paths under /_stub/ seed data and read back what the stand-in received.
+// Run: mono CloudStub.exe <port>     (listens on http://127.0.0.1:<port>/ only; prints one
+// "CloudStub listening on ..." line when ready; GET /_stub/shutdown stops it).
+// Paths below are relative to the base that Jalvivik.Common.URLs takes from the setting
+// CloudBaseUrl (appSettings, or the environment variable JALVIVIK_CloudBaseUrl); each case names
+// the URLs member it serves. Test-side paths under /_stub/ seed data and read back what the
+// stand-in received.
 using System;
 using System.Collections.Generic;
 using System.IO;
