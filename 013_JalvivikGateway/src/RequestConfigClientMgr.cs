@@ -2,9 +2,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.SMB.Policies;
+using Jalvivik.ObjectModule.SMBPolicies;
 using Jalvivik.ObjectModule.Web;
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace Jalvivik.Gateway
@@ -19,12 +19,6 @@ namespace Jalvivik.Gateway
     {
         public delegate void onConfigUpdate(string type, string content);
         public static event onConfigUpdate _onConfigUpdate = null;
-
-        // Type names the service's config handler compares against.
-        public const string PrivatePolicyType = "PrivatePolicy";
-        public const string ProviderPolicyType = "ProviderPolicy";
-        public const string SecurityPolicyType = "SecurityPolicy";
-        public const string WebFilteringPolicyType = "WebFilteringPolicy";
 
         private static object _locker = new object();
 
@@ -152,22 +146,22 @@ namespace Jalvivik.Gateway
 
         public static bool SyncPrivatePolicies(out string debugMsg)
         {
-            return _syncPolicy(PrivatePolicyType, PrivatePolicy.GetVersionID, out debugMsg);
+            return _syncPolicy(effectivePolicyType.PrivatePolicy.ToString(), PrivatePolicy.GetVersionID, out debugMsg);
         }
 
         public static bool SyncCommonPolicies(out string debugMsg)
         {
-            return _syncPolicy(ProviderPolicyType, ProviderPolicy.GetVersionID, out debugMsg);
+            return _syncPolicy(effectivePolicyType.ProviderPolicy.ToString(), ProviderPolicy.GetVersionID, out debugMsg);
         }
 
         public static bool SyncMalwarePolicies(out string debugMsg)
         {
-            return _syncPolicy(SecurityPolicyType, SecurityPolicy.GetVersionID, out debugMsg);
+            return _syncPolicy(effectivePolicyType.SecurityPolicy.ToString(), SecurityPolicy.GetVersionID, out debugMsg);
         }
 
         public static bool SyncWebFilteringPolicies(out string debugMsg)
         {
-            return _syncPolicy(WebFilteringPolicyType, WebFilteringPolicy.GetVersionID, out debugMsg);
+            return _syncPolicy(effectivePolicyType.WebFilteringPolicy.ToString(), WebFilteringPolicy.GetVersionID, out debugMsg);
         }
     }
 }
