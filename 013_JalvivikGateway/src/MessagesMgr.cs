@@ -1,4 +1,4 @@
-using CheckProductUpdate;
+using static Jalvivik.Gateway.CheckProductUpdate;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
@@ -23,6 +23,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using static Jalvivik.ObjectModule.Protocol;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse.EntitlementAction;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
+using AppsMgr = Jalvivik.ObjectModule.AppsMgr;
 
 namespace Jalvivik.Gateway
 {
@@ -127,7 +129,7 @@ namespace Jalvivik.Gateway
             {
                 MessageId = Guid.NewGuid().ToString(),
                 ContentType = MessageContentType.Link,
-                Content = RouteTable.Router.Get(url),
+                Content = ObjectModule.RouteTable.Router.Get(url),
                 DialogHeight = -1,
                 DialogWidth = -1,
                 ShowErrorIfNoInternet = true,
@@ -1037,9 +1039,9 @@ namespace Jalvivik.Gateway
                                 {
                                     Logger.Instance.Warn("MessageMgrV2 DeleteWTPRenewMessageV2 - Requesting shutdown of Message:" + item.ID + " since it's a WTP renewal message...");
 
-                                    if (Events.IsActive(item.ShutdownNamedEvent))
+                                    if (Common.Events.IsActive(item.ShutdownNamedEvent))
                                     {
-                                        if (Events.SignalNamedEvent(item.ShutdownNamedEvent))
+                                        if (Common.Events.SignalNamedEvent(item.ShutdownNamedEvent))
                                         {
                                             Logger.Instance.Trace("MessageMgrV2 DeleteWTPRenewMessageV2 - Successfully signaled shutdown event:" + item.ShutdownNamedEvent + " for Message:" + item.ID);
                                             //lets wait a little
