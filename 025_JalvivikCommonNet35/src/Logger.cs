@@ -8,7 +8,9 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 
-namespace Jalvivik.Common.Net35
+// LogLevel and LogTag stand in namespace Jalvivik.Common so that the Jalvivik.Common callers and
+// this logger share one enum each; code in Jalvivik.Common.Net35 still sees them unqualified.
+namespace Jalvivik.Common
 {
     public enum LogLevel
     {
@@ -22,9 +24,26 @@ namespace Jalvivik.Common.Net35
         Trace,
         Warning,
         Error,
-        Fatal
+        Fatal,
+        // Tags the suite's callers write; logged like Trace unless noted in LogTagLevel.
+        Info,
+        ImportantInfo,
+        Success,
+        Cached,
+        UI,
+        OperationSucceeded,
+        OperationFailed,
+        BillingRenewal,
+        Subscription_Expired_AutoRenewal_Notification,
+        Subscription_NearExpiration_AutoRenewalOff_Notification,
+        Subscription_Entitled__YES,
+        Subscription_Entitled__NO,
+        _NULL   // writes nothing
     }
+}
 
+namespace Jalvivik.Common.Net35
+{
     public class Logger
     {
         #region Constants
@@ -171,6 +190,31 @@ namespace Jalvivik.Common.Net35
         public string Write(object message, LogLevel logLevel, LogTag logTag)
         {
             return WriteLog(message, null, logLevel, logTag);
+        }
+
+        public string Write(LogTag logTag, object message, bool assert = false)
+        {
+            if (logTag == LogTag._NULL)
+            {
+                return String.Empty;
+            }
+
+            return WriteLog(message, null, LogTagLevel(logTag), logTag, assert);
+        }
+
+        private static LogLevel LogTagLevel(LogTag logTag)
+        {
+            switch (logTag)
+            {
+                case LogTag.Warning:
+                case LogTag.Error:
+                case LogTag.Fatal:
+                case LogTag.ImportantInfo:
+                case LogTag.OperationFailed:
+                    return LogLevel.High;
+                default:
+                    return LogLevel.Verbose;
+            }
         }
 
 
@@ -569,7 +613,8 @@ namespace Jalvivik.Common.Net35
 
                 // The widest tag name sets the padding in FormatHeader so messages line up; for
                 // the current tags, "Warning" at 7 characters is the widest.
-                foreach (LogTag tag in Enum.GetValues(typeof (LogTag)))
+                // Only the five level tags set the padding; the longer caller tags are not padded.
+                foreach (LogTag tag in Enum.GetValues(typeof (LogTag)).Cast<LogTag>().Where(t => t <= LogTag.Fatal))
                 {
                     maxTagLength = Math.Max(maxTagLength, tag.ToString().Length);
                 }

@@ -1,0 +1,201 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading;
+using Jalvivik.Common.Net35;
+
+namespace Jalvivik.Common
+{
+    /// <summary>
+    /// Starting processes and finding them by name and session, over System.Diagnostics.Process.
+    /// Where no separate user session can be entered (Mono off Windows), "as the logged user" and
+    /// "privileged" start the process in the caller's own session.
+    /// A wait of 0 returns right after the start, -1 waits for the exit; the exit code is given
+    /// only when the process was waited for.
+    /// </summary>
+    public class ProcessHelper
+    {
+        public static bool ExecuteProcess(string path, string args, int timeout = 0, ProcessWindowStyle windowStyle = ProcessWindowStyle.Hidden)
+        {
+            return Exports.ExecuteProcess(path, args, timeout, windowStyle);
+        }
+
+        public static bool ExecuteProcess(string path, string args, out int exitCode, int timeout = 0, ProcessWindowStyle windowStyle = ProcessWindowStyle.Hidden)
+        {
+            return Exports.ExecuteProcess(path, args, out exitCode, timeout, windowStyle);
+        }
+
+        /// <summary>Runs the process to its end (or timeout) and gives its exit code and console output.</summary>
+        public static bool ExecuteProcess(string path, string args, out int exitCode, out string output, int timeout = -1)
+        {
+            exitCode = -1;
+            output = string.Empty;
+            try
+            {
+                using (var process = new Process())
+                {
+                    process.StartInfo = new ProcessStartInfo(path, args ?? string.Empty)
+                    {
+                        UseShellExecute = false,
+                        CreateNoWindow = true,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true
+                    };
+                    var text = new System.Text.StringBuilder();
+                    process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (text) text.AppendLine(e.Data); };
+                    process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (text) text.AppendLine(e.Data); };
+                    process.Start();
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                    bool exited = process.WaitForExit(timeout < 0 ? int.MaxValue : timeout);
+                    if (exited)
+                    {
+                        process.WaitForExit();
+                        exitCode = process.ExitCode;
+                    }
+
+                    lock (text)
+                    {
+                        output = text.ToString();
+                    }
+
+                    return exited;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error($"ExecuteProcess Error - App: '{path ?? "Null"}', Args: '{args ?? "Null"}', Error: {ex.Message}");
+                return false;
+            }
+        }
+
+        public static bool ExecuteAsLoggedUser(string path, string args, int timeout, out int exitCode, bool withWindow = false,
+            int waitForUserLogonSec = 0, CancellationToken cancellationToken = default(CancellationToken), int explorerPid = -1)
+        {
+            return Start(path, args, timeout, out exitCode, withWindow);
+        }
+
+        public static bool ExecuteAsLoggedUserEx(string path, string args, int timeout, out int exitCode, bool withWindow = false,
+            int waitForUserLogonSec = 0, int explorerPid = -1, bool fireAndForget = false)
+        {
+            return Start(path, args, fireAndForget ? 0 : timeout, out exitCode, withWindow);
+        }
+
+        /// <summary>Runs a command line (the program, quoted when it has spaces, then its arguments).</summary>
+        public static bool ExecutePrivilegedProcess(string commandLine, int timeout, out int exitCode, bool withWindow = false, int timeoutSec = 0)
+        {
+            string path, args;
+            SplitCommandLine(commandLine, out path, out args);
+            return Start(path, args, timeout, out exitCode, withWindow);
+        }
+
+        public static bool ExecutePrivilegedProcessEx(string path, string args, int timeout, out int exitCode, bool withWindow = false, int timeoutSec = 0)
+        {
+            return Start(path, args, timeout, out exitCode, withWindow);
+        }
+
+        public static bool ShellExecute(string path, string args, string verb)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(path, args ?? string.Empty) { UseShellExecute = true, Verb = verb ?? string.Empty });
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error($"ShellExecute Error - App: '{path ?? "Null"}', Args: '{args ?? "Null"}', Error: {ex.Message}");
+                return false;
+            }
+        }
+
+        private static bool Start(string path, string args, int timeout, out int exitCode, bool withWindow)
+        {
+            return Exports.ExecuteProcess(path, args, out exitCode, timeout, withWindow ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden);
+        }
+
+        private static void SplitCommandLine(string commandLine, out string path, out string args)
+        {
+            string line = (commandLine ?? string.Empty).Trim();
+            int end;
+            if (line.StartsWith("\""))
+            {
+                end = line.IndexOf('"', 1);
+                path = end < 0 ? line.Trim('"') : line.Substring(1, end - 1);
+                args = end < 0 ? string.Empty : line.Substring(end + 1).Trim();
+                return;
+            }
+
+            // An unquoted path may hold spaces: it ends after ".exe" when there is one.
+            end = line.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            end = end >= 0 ? end + 4 : line.IndexOf(' ');
+            path = end < 0 || end >= line.Length ? line : line.Substring(0, end);
+            args = end < 0 || end >= line.Length ? string.Empty : line.Substring(end).Trim();
+        }
+
+        private static Process[] ByName(string appName)
+        {
+            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(appName ?? string.Empty));
+        }
+
+        public static int GetNumberOfRunningInstances(string appName)
+        {
+            try
+            {
+                return ByName(appName).Length;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("Error - " + ex.Message);
+                return 0;
+            }
+        }
+
+        /// <summary>The session ids of the processes named appName.</summary>
+        public static int[] GetAppSessionsIDs(string appName, bool distinct)
+        {
+            try
+            {
+                var ids = ByName(appName).Select(p => p.SessionId);
+                return (distinct ? ids.Distinct() : ids).ToArray();
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("Error - " + ex.Message);
+                return new int[0];
+            }
+        }
+
+        public static void LogActiveSessions(string server = "localhost")
+        {
+            Logger.Instance.Trace($"ProcessHelper LogActiveSessions - {server}: sessions with explorer:{string.Join(",", GetAppSessionsIDs("explorer.exe", true))}, own session:{Process.GetCurrentProcess().SessionId}");
+        }
+
+        /// <summary>The user (SID) of the given session: the caller's own when it is the caller's session, else empty.</summary>
+        public static string SessionIDToSID(int sessionId)
+        {
+            try
+            {
+                return Process.GetCurrentProcess().SessionId == sessionId ? WindowsIdentity.GetCurrent().User?.Value ?? string.Empty : string.Empty;
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("Error - " + ex.Message);
+                return string.Empty;
+            }
+        }
+
+        /// <summary>The id of the shell (explorer) process of the session; -1 when none runs.</summary>
+        public static int SessionIDToExplorerPID(int sessionId)
+        {
+            var explorer = ByName("explorer").FirstOrDefault(p => p.SessionId == sessionId);
+            return explorer?.Id ?? -1;
+        }
+
+        public static int SIDToExplorerPID(string sid)
+        {
+            return sid == SessionIDToSID(Process.GetCurrentProcess().SessionId) ? SessionIDToExplorerPID(Process.GetCurrentProcess().SessionId) : -1;
+        }
+    }
+}
