@@ -765,7 +765,7 @@ namespace Jalvivik.ControlCenterSrv
 
                         if (result == Result.Succeeded)
                         {
-                            Logger.Instance.Write($"Scanner Response Packet : ChannelID = {_genericPacket.channelid} , result = {result} , ErrMsg = {errMsg}", LogLevel.Trace, result == Result.Succeeded ? LogTag.Success : LogTag.Error);
+                            Logger.Instance.Write($"Scanner Response Packet : ChannelID = {_genericPacket.channelid} , result = {result} , ErrMsg = {errMsg}", LogLevel.Verbose, result == Result.Succeeded ? LogTag.Success : LogTag.Error);
 
                             if (!isIndirectRequest)
                             {

@@ -305,12 +305,12 @@ namespace Jalvivik.DAL
                 // rather than an error.
                 if (dTable == null)
                 {
-                    Logger.Instance.Error("ScamDAL GetScanReport - No data found for channelid: " + channelid, showLog: true);
+                    Logger.Instance.Error("ScamDAL GetScanReport - No data found for channelid: " + channelid, true);
                     return new List<string> { NewtonsoftHelper.SerializesObject(scanReportLines) };
                 }
                 else if (dTable.Rows.Count == 0)
                 {
-                    Logger.Instance.Error("ScamDAL GetScanReport - No rows found for channelid: " + channelid, showLog: false);
+                    Logger.Instance.Error("ScamDAL GetScanReport - No rows found for channelid: " + channelid, false);
                     return new List<string> { NewtonsoftHelper.SerializesObject(scanReportLines) };
                 }
                 ObjectModule.ScamScanResponsePacket scanResponse = new ObjectModule.ScamScanResponsePacket();
@@ -353,7 +353,7 @@ namespace Jalvivik.DAL
                 }
                 else
                 {
-                    Logger.Instance.Error("ScamDAL GetScanReport - Unknown Scan Result: " + scanResponse.GetScamLevelDescription, showLog: true);
+                    Logger.Instance.Error("ScamDAL GetScanReport - Unknown Scan Result: " + scanResponse.GetScamLevelDescription, true);
                     scanReportLines.PrimaryReportLine = new ReportLine(scanResponse.GetScamLevelDescription, "", ReportSeverity.Low, true);
                 }
                 // The order of the Lines entries is their display order: verdict, view-details

@@ -104,7 +104,7 @@ namespace Jalvivik.Features
                     kickImportQuarantinePacket.SetImportQuarantineScan();
                     kickImportQuarantinePacket.ScanName = ResourceMgr.Instance.GetValue("JID_CC_ImportQurantineScanName");
                     bool b = kickImportQuarantinePacket.WriteOnceW(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, kickImportQuarantinePacket.channelid);
-                    Logger.Instance.Write(b ? LogTag.TRACE : LogTag.WARN, $"{_featureType} OnSchedulerNotify {args.CBType} - [ImportQuarantineScan] WriteOnceW send res:{b}");
+                    Logger.Instance.Write(b ? LogTag.Trace : LogTag.Warning, $"{_featureType} OnSchedulerNotify {args.CBType} - [ImportQuarantineScan] WriteOnceW send res:{b}");
                     
                     if (b)
                     {

@@ -214,7 +214,7 @@ namespace Jalvivik.Features
             {
                 // Errors are ignored while parsing, so partly valid input can still yield a
                 // filter; only a null result is rejected.
-                ReportFilterData2 filter_data = NewtonsoftHelper.DeserializeObject<ReportFilterData2>(data, ignore_errors: true);
+                ReportFilterData2 filter_data = NewtonsoftHelper.DeserializeObject<ReportFilterData2>(data, skipException: true);
 
                 if (filter_data == null)
                 {

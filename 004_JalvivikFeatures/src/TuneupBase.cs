@@ -1,7 +1,7 @@
 using Jalvivik.BackupRestore;
 using Jalvivik.BackupRestore.Provider;
 using Jalvivik.Common;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using Jalvivik.DAL;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;

@@ -260,7 +260,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error($"{_featureType} OnNewConnectionRefreshRecommendedLocation Error:{ex.Message}", notify: true);
+			Logger.Instance.Error($"{_featureType} OnNewConnectionRefreshRecommendedLocation Error:{ex.Message}", true);
 			return false;
 		}
 		return true;
@@ -352,7 +352,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error("_getTrustedNetworks Error:" + ex.Message, notify: true);
+			Logger.Instance.Error("_getTrustedNetworks Error:" + ex.Message, true);
 		}
 		return genericPacket.ToJson();
 	}
@@ -366,7 +366,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error("_setTrustedNetworks Error:" + ex.Message, notify: true);
+			Logger.Instance.Error("_setTrustedNetworks Error:" + ex.Message, true);
 		}
 		return false;
 	}
@@ -384,7 +384,7 @@ public class VPNFeature : BaseFeature
 		}
 		// flag3 is always true, so the result depends only on flag2.
 		bool flag3 = true;
-		LogTag tag = (LogResult ? ((flag2 & flag3) ? LogTag._TRACE : LogTag._WARNING) : LogTag._NULL);
+		LogTag tag = (LogResult ? ((flag2 & flag3) ? LogTag.Trace : LogTag.Warning) : LogTag._NULL);
 		Logger.Instance.Write(tag, $"VPNFeature WifiDetectorFeatureConditionsMet {by} , Final Result: {((flag2 & flag3) ? "Yes" : "No")}, Conditions: isEntitled:{flag}, VPNManager.Installed:{VPNManager.Installed}, VPNManager.VpnStatus:{VPNManager.VpnStatus}, _vpnSettingsPolicyPacket.WIFIDetectorEnabled:{_vpnSettingsPolicyPacket.WIFIDetectorEnabled}, _WlanSvcInstalled:{_WlanSvcInstalled}, c1:{flag2}, c2:{flag3}");
 		return flag2 & flag3;
 	}
@@ -521,7 +521,7 @@ public class VPNFeature : BaseFeature
 									}
 									catch (Exception ex2)
 									{
-										Logger.Instance.Error($"{_featureType} GetStatistics - VPNManager.Start Error:{ex2.Message}", ex2, notify: true);
+										Logger.Instance.Error($"{_featureType} GetStatistics - VPNManager.Start Error:{ex2.Message}", ex2, true);
 									}
 								}).Start();
 								Thread.Sleep(100);
@@ -665,7 +665,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error("Error - " + ex.Message, ex, notify: true);
+			Logger.Instance.Error("Error - " + ex.Message, ex, true);
 		}
 		return featureStatistics;
 	}
@@ -830,7 +830,7 @@ public class VPNFeature : BaseFeature
 			}
 			else if (args.CBType == CBType.LanConditionChange && VPNManager.IsRunning && !VPNManager.LocationModelsReady && VPNManager.VpnStatus == VPNStatus.Initializing)
 			{
-				Logger.Instance.Fatal($"{_featureType} OnSchedulerNotify - {args.CBType} and Locations are not ready and VPN Status is Initializing, setting VPN Status to NotReady", notify: true);
+				Logger.Instance.Fatal($"{_featureType} OnSchedulerNotify - {args.CBType} and Locations are not ready and VPN Status is Initializing, setting VPN Status to NotReady", true);
 				VPNManager.VpnStatus = VPNStatus.NotReady;
 			}
 			if (!_stopped && flag)
@@ -958,12 +958,12 @@ public class VPNFeature : BaseFeature
 				catch (FileNotFoundException ex)
 				{
 					flag = true;
-					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start File Not Found Error:" + ex.Message, ex, notify: true);
+					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start File Not Found Error:" + ex.Message, ex, true);
 				}
 				catch (DllNotFoundException ex2)
 				{
 					flag = true;
-					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start Dll Not Found Error:" + ex2.Message, ex2, notify: true);
+					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start Dll Not Found Error:" + ex2.Message, ex2, true);
 				}
 				// Retries once after 5 s when assemblies or DLLs are missing. A second failure
 				// throws into the outer catch, which marks the status NotReady and returns false.
@@ -998,7 +998,7 @@ public class VPNFeature : BaseFeature
 		catch (Exception ex3)
 		{
 			VPNManager.VpnStatus = VPNStatus.NotReady;
-			Logger.Instance.Fatal("VPNFeature OnStart - Error:" + ex3.Message, ex3, notify: true);
+			Logger.Instance.Fatal("VPNFeature OnStart - Error:" + ex3.Message, ex3, true);
 			VPNHelper.VPNPipeTracker.ShowNow("VPNFeature OnStart - Error:" + ex3.Message);
 		}
 		return false;
@@ -1071,7 +1071,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error($"{_featureType} SDKTypes__LocationModelsRetrieved - Error:{ex.Message}", notify: true);
+			Logger.Instance.Error($"{_featureType} SDKTypes__LocationModelsRetrieved - Error:{ex.Message}", true);
 		}
 	}
 
@@ -1226,7 +1226,7 @@ public class VPNFeature : BaseFeature
 								// still proceeds.
 								if (!VPNManager.IsIPCVPNStatus(VPNStatus.Disconnected, out var criticalReason))
 								{
-									Logger.Instance.Warn($"{_featureType} ScanNowSync - VPN status is:{criticalReason}, expected to be Disconnected, assuming the VPN is connecting/connected now, IsUserLogged:{VPNManager.IsUserLogged}", notify: true);
+									Logger.Instance.Warn($"{_featureType} ScanNowSync - VPN status is:{criticalReason}, expected to be Disconnected, assuming the VPN is connecting/connected now, IsUserLogged:{VPNManager.IsUserLogged}", true);
 								}
 								if (!VPNManager.IsUserLogged && !VPNManager.Login(out reason))
 								{
@@ -1252,7 +1252,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error($"{_featureType} ScanNowSync - Exception, Error:{ex.Message}", notify: true);
+			Logger.Instance.Error($"{_featureType} ScanNowSync - Exception, Error:{ex.Message}", true);
 			vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
 		}
 		// The outcome is judged from the status after the attempt, not from the response packet. A

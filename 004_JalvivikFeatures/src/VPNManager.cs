@@ -9,7 +9,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalvivik.Common;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using Jalvivik.Gateway.Events2;
 using static Jalvivik.Common.NewtonsoftHelper;
 using IPC.Client.Lib;
@@ -532,7 +532,7 @@ namespace Jalvivik.Features
                             VPNHelper.VPNPipeTracker.ShowNow($"ClientPipe_DisConnected invoked, please alert the developer.");
                         }
 
-                        Logger.Instance.Write(VPNManager._supressPipeDisconnectError ? LogTag.Warn : LogTag.Fatal, $"VPNManager IPC Callback - Pipe Disconnected");
+                        Logger.Instance.Write(VPNManager._supressPipeDisconnectError ? LogTag.Warning : LogTag.Fatal, $"VPNManager IPC Callback - Pipe Disconnected");
                     });
 
 
@@ -1322,7 +1322,7 @@ namespace Jalvivik.Features
                             }
                         }
                     }
-                    Logger.Instance.Write( (ids.Count > 0) ? LogTag.Warn : LogTag.Debug, $"VPNManager Dispose - By Cleanhouse, Session ids:" + NewtonsoftHelper.SerializesObject(ids) + " disposed.");
+                    Logger.Instance.Write( (ids.Count > 0) ? LogTag.Warning : LogTag.Debug, $"VPNManager Dispose - By Cleanhouse, Session ids:" + NewtonsoftHelper.SerializesObject(ids) + " disposed.");
 
                     return (numberOfItemsDisposed > 0);
                 }
@@ -2924,7 +2924,7 @@ namespace Jalvivik.Features
             // incremented is decremented again.
             Interlocked.Decrement(ref SDKTypes._cuncurrentGetStatusCallsInProgress);
 
-            Logger.Instance.Write(forceLogErrors ? LogTag.Warn : (ret ? logErrorsOnly ? LogTag.Debug : LogTag.Trace : LogTag.Error), $"VPNManager GetCurrentStatus - Completed, ret:{ret}");
+            Logger.Instance.Write(forceLogErrors ? LogTag.Warning : (ret ? logErrorsOnly ? LogTag.Debug : LogTag.Trace : LogTag.Error), $"VPNManager GetCurrentStatus - Completed, ret:{ret}");
             return ret;
         }
 

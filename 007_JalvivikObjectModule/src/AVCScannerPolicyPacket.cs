@@ -106,7 +106,7 @@ namespace Jalvivik.ObjectModule
             }
             catch (Exception _error)
             {
-                Common.Logger.Instance.Error("GetDefault Error - " + _error.Message, false);
+                Jalvivik.Common.Logger.Instance.Error("GetDefault Error - " + _error.Message, false);
             }
         }
 

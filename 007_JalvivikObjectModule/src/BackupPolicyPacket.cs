@@ -49,13 +49,13 @@ namespace Jalvivik.ObjectModule
                 // GetTempFileName creates an empty file on disk, so a failure after this line can
                 // leave a stray temporary file.
                 string tempfilepath = Path.GetTempFileName();
-                File.WriteAllBytes(tempfilepath, Encoding.UTF8.GetBytes(Common.NewtonsoftHelper.SerializesObject(backupPolicy)));
+                File.WriteAllBytes(tempfilepath, Encoding.UTF8.GetBytes(Jalvivik.Common.NewtonsoftHelper.SerializesObject(backupPolicy)));
 
                 return tempfilepath;
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return string.Empty;
         }
@@ -80,11 +80,11 @@ namespace Jalvivik.ObjectModule
         {
             try
             {
-                BackupPolicy = Common.NewtonsoftHelper.DeserializeObject<Backup.BackupPolicy>(data);
+                BackupPolicy = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Backup.BackupPolicy>(data);
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
 
             return BackupPolicy;
@@ -98,11 +98,11 @@ namespace Jalvivik.ObjectModule
         {
             try
             {
-                return Common.NewtonsoftHelper.DeserializeObject<Backup.BackupPolicy>(GenericPacket.GetStored(Protocol.Backup.SubTypeBackupPolicy, policies.First(x => IsSubType(x, Protocol.Backup.SubTypeBackupPolicy))));
+                return Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Backup.BackupPolicy>(GenericPacket.GetStored(Protocol.Backup.SubTypeBackupPolicy, policies.First(x => IsSubType(x, Protocol.Backup.SubTypeBackupPolicy))));
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return new Backup.BackupPolicy();
         }
@@ -117,7 +117,7 @@ namespace Jalvivik.ObjectModule
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return string.Empty;
         }
@@ -133,7 +133,7 @@ namespace Jalvivik.ObjectModule
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return false;
         }
@@ -153,7 +153,7 @@ namespace Jalvivik.ObjectModule
         /// </summary>
         public string ToJson()
         {
-            return Common.NewtonsoftHelper.SerializesObject(this);
+            return Jalvivik.Common.NewtonsoftHelper.SerializesObject(this);
         }
     } // end of class BackupPolicyPacket
 

@@ -49,13 +49,13 @@ namespace Jalvivik.ObjectModule
         {
             try
             {
-                string data = Common.NewtonsoftHelper.SerializesObject(properties);
+                string data = Jalvivik.Common.NewtonsoftHelper.SerializesObject(properties);
                 if (!string.IsNullOrEmpty(data))
                     return AddValue("BackupPolicy", data);
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return false;
         }
@@ -63,7 +63,7 @@ namespace Jalvivik.ObjectModule
         {
             // Reads back what SetBackupPolicies stored; with nothing stored the empty string goes
             // to the deserializer.
-            return Common.NewtonsoftHelper.DeserializeObject<Backup.BackupPolicy>(GetValue("BackupPolicy", ""));
+            return Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Backup.BackupPolicy>(GetValue("BackupPolicy", ""));
         }
 
 

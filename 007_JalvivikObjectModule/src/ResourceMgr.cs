@@ -262,7 +262,7 @@ namespace Jalvivik.ObjectModule
                         IsCaseSensitive = caseSensative;
                         Dictionary<string, string> dicValuesToLoad = new Dictionary<string, string>();
 
-                        dicValuesToLoad = Common.NewtonsoftHelper.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(tempFile, System.Text.Encoding.UTF8), true);
+                        dicValuesToLoad = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(tempFile, System.Text.Encoding.UTF8), true);
                         if (null == dicValuesToLoad)
                             throw new InvalidOperationException("Failed to deserialize:" + loadPath + ".");
 
@@ -386,7 +386,7 @@ namespace Jalvivik.ObjectModule
                     
                     // An empty json string from a failed read is expected to deserialize to null,
                     // which throws below and makes Load return false.
-                    dicValuesToLoad = Common.NewtonsoftHelper.DeserializeObject<Dictionary<string, string>>(json, true);
+                    dicValuesToLoad = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Dictionary<string, string>>(json, true);
                     if (null == dicValuesToLoad)
                         throw new InvalidOperationException("Failed to deserialize:" + resourcePath + ".");
 

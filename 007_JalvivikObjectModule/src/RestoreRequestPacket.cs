@@ -38,13 +38,13 @@ namespace Jalvivik.ObjectModule
         {
             try
             {
-                string data = Common.NewtonsoftHelper.SerializesObject(policies);
+                string data = Jalvivik.Common.NewtonsoftHelper.SerializesObject(policies);
                 if (!string.IsNullOrEmpty(data))
                     return AddValue("RestorePolicy", data);
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return false;
         }
@@ -63,14 +63,14 @@ namespace Jalvivik.ObjectModule
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error("Error - " + ex.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return new Restore.RestorePolicy();
         }
         public Restore.RestorePolicy GetRestorePolicies()
         {
             // With nothing stored, the empty string goes to the deserializer.
-            return Common.NewtonsoftHelper.DeserializeObject<Restore.RestorePolicy>(GetValue("RestorePolicy", ""));
+            return Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Restore.RestorePolicy>(GetValue("RestorePolicy", ""));
         }
 
         public Net.FeatureType ScanFeatureType

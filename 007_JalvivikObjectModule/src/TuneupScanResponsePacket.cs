@@ -31,7 +31,7 @@ namespace Jalvivik.ObjectModule
         /// <summary>
         /// Deserialised from JSON on every read, so each read returns a new object.
         /// </summary>
-        public Tuneup.ScanStatus ScanStatus { get { return Common.NewtonsoftHelper.DeserializeObject<Tuneup.ScanStatus>(GetValue("ScanStatus", "")); } }
+        public Tuneup.ScanStatus ScanStatus { get { return Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Tuneup.ScanStatus>(GetValue("ScanStatus", "")); } }
         public Tuneup.ScanCategory ScanCategory { get { return (Tuneup.ScanCategory)GetIntValue("ScanCategory", (int)(Tuneup.ScanCategory.UnknownCategories)); } set { AddIntValue("ScanCategory", (int)value); } }
         public string OverAllProgress { get { return GetValue("OverAllProgress", ""); } set { AddValue("OverAllProgress", value); } }
         public Tuneup.TuneupScanMode ScanMode { get { return (Tuneup.TuneupScanMode)GetIntValue("ScanMode", (int)Tuneup.TuneupScanMode.Quick); } set { AddIntValue("ScanMode", (int)value); } }
@@ -41,7 +41,7 @@ namespace Jalvivik.ObjectModule
         /// </summary>
         public Int32 TotalIssues { get { try { return Convert.ToInt32(Val); } catch (Exception) { } return 0; } set { try { Val = value.ToString(); } catch (Exception) { } } }
         public Int32 TotalUpToDate { get { try { return Convert.ToInt32(GetIntValue("TotalUpToDate", 0)); } catch (Exception) { } return 0; } set { try { AddIntValue("TotalUpToDate", value); } catch (Exception) { } } }
-        public Tuneup.ScanStatistics ScanStatistics { get { return Common.NewtonsoftHelper.DeserializeObject<Tuneup.ScanStatistics>(GetValue("ScanStats", "")); } }
+        public Tuneup.ScanStatistics ScanStatistics { get { return Jalvivik.Common.NewtonsoftHelper.DeserializeObject<Tuneup.ScanStatistics>(GetValue("ScanStats", "")); } }
         public string ScanID { get { return GetValue("ScanID", ""); } }
         public string Val { get { return GetValue(Protocol.Val, ""); } set { AddValue(Protocol.Val, value); } }
 

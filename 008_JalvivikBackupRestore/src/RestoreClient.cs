@@ -60,7 +60,7 @@ namespace Jalvivik.BackupRestore
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error($"Error - {ex.Message}", noCloud: false);
+                Logger.Instance.Error($"Error - {ex.Message}", false);
             }
 
             return false;
@@ -150,7 +150,7 @@ namespace Jalvivik.BackupRestore
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error($"_refreshRecoveryItems Error - {ex.Message}", noCloud: false);
+                Logger.Instance.Error($"_refreshRecoveryItems Error - {ex.Message}", false);
             }
         }
 
@@ -221,7 +221,7 @@ namespace Jalvivik.BackupRestore
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error($"_getRecoveryItems Error - {ex.Message}", noCloud: false);
+                Logger.Instance.Error($"_getRecoveryItems Error - {ex.Message}", false);
             }
             return NewtonsoftHelper.SerializesObject(items);
         }
@@ -312,7 +312,7 @@ namespace Jalvivik.BackupRestore
             }
             catch (Exception ex)
             {
-                Logger.Instance.Error($"Restore CancelRestore Error - {ex.Message}", noCloud: false);
+                Logger.Instance.Error($"Restore CancelRestore Error - {ex.Message}", false);
             }
         }
 
@@ -674,7 +674,7 @@ namespace Jalvivik.BackupRestore
             {
                 if (string.IsNullOrEmpty(jidErr))
                     jidErr = "JID_InternalError";
-                Logger.Instance.Error($"RunRestore Error - {ex.Message}", noCloud: false);
+                Logger.Instance.Error($"RunRestore Error - {ex.Message}", false);
             }
             finally
             {

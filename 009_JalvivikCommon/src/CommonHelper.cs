@@ -14,7 +14,7 @@ using Jalvivik.Common.Net35;
 namespace Jalvivik.Common
 {
     /// <summary>The suite's general helpers: times, files, versions, users, brands' apps, links.</summary>
-    public class CommonHelper
+    public static class CommonHelper
     {
         public static readonly object _globalPoliciesLocker = new object();
 
@@ -29,7 +29,7 @@ namespace Jalvivik.Common
 
         #region Times
         /// <summary>Seconds since 1970-01-01 UTC.</summary>
-        public static int DateTimeToTimeT(DateTime time)
+        public static int DateTimeToTimeT(this DateTime time)
         {
             return (int)(time.ToUniversalTime() - UnixEpoch).TotalSeconds;
         }
@@ -83,12 +83,12 @@ namespace Jalvivik.Common
             return HasNeverHappened(time) ? DateTime.MinValue : time.ToUniversalTime();
         }
 
-        public static bool HasNeverHappened(DateTime time)
+        public static bool HasNeverHappened(this DateTime time)
         {
             return time <= UnixEpoch;
         }
 
-        public static bool HasNeverHappened(DateTime? time)
+        public static bool HasNeverHappened(this DateTime? time)
         {
             return !time.HasValue || HasNeverHappened(time.Value);
         }
@@ -107,7 +107,7 @@ namespace Jalvivik.Common
         #endregion
 
         #region Strings and collections
-        public static string ReplaceFirst(string text, string search, string replace)
+        public static string ReplaceFirst(this string text, string search, string replace)
         {
             int at = text?.IndexOf(search, StringComparison.Ordinal) ?? -1;
             return at < 0 ? text : text.Substring(0, at) + replace + text.Substring(at + search.Length);
@@ -341,7 +341,7 @@ namespace Jalvivik.Common
 
         public static bool ProductBackupExists(string suiteText)
         {
-            return Directory.Exists(Path.Combine(Directories.GetProductDataRootFolder(), "ProductBackup", suiteText ?? string.Empty));
+            return File.Exists(Path.Combine(Directories.GetProductDataFolder(suiteText), "info.json"));
         }
 
         private static readonly List<string> AtcExtensions = new List<string> { ".exe", ".com", ".scr", ".bat", ".cmd", ".msi", ".ps1", ".vbs", ".js" };
@@ -387,22 +387,43 @@ namespace Jalvivik.Common
             caption = Environment.OSVersion.VersionString;
         }
 
-        public static bool IsAdministrator()
+        public static bool IsAdministrator(bool logIt = false)
         {
+            bool admin;
             try
             {
-                return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+                admin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
             }
             catch (Exception)
             {
-                return false;
+                admin = false;
             }
+
+            if (logIt)
+            {
+                Logger.Instance.Trace($"IsAdministrator - {Environment.UserName}: {admin}");
+            }
+
+            return admin;
         }
 
-        /// <summary>True when a user session with a desktop shell runs (off Windows: the caller's own session).</summary>
-        public static bool IsAnyUserLogged()
+        /// <summary>
+        /// True when a user session with a desktop shell runs (off Windows: the caller's own session),
+        /// in the given session when one is given (not -1), waiting up to waitMilliSeconds for it.
+        /// </summary>
+        public static bool IsAnyUserLogged(int sessionId = -1, int waitMilliSeconds = 0)
         {
-            return !IsWindows || ProcessHelper.GetAppSessionsIDs("explorer.exe", true).Any(id => id != 0);
+            DateTime until = DateTime.Now.AddMilliseconds(waitMilliSeconds);
+            while (true)
+            {
+                bool logged = !IsWindows || ProcessHelper.GetAppSessionsIDs("explorer.exe", true).Any(id => id != 0 && (sessionId == -1 || id == sessionId));
+                if (logged || DateTime.Now >= until || Stop)
+                {
+                    return logged;
+                }
+
+                System.Threading.Thread.Sleep(500);
+            }
         }
 
         public static bool IsFastStartupMode()

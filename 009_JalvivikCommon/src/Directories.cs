@@ -45,6 +45,12 @@ namespace Jalvivik.Common
         public static string GetEventViewerQueueFolder() => Path.Combine(GetProductDataRootFolder(), "Queues", "EventViewer");
         public static string GetServerWatcherQueueFolder() => Path.Combine(GetProductDataRootFolder(), "Queues", "ServerWatcher");
 
+        /// <summary>The folder of a suite's product data (e.g. the info.json of its kept data).</summary>
+        public static string GetProductDataFolder(string suiteText)
+        {
+            return Path.Combine(GetProductDataRootFolder(), "ProductData", suiteText ?? string.Empty);
+        }
+
         public static string GetProductTemptFolder(bool create = false)
         {
             string folder = Path.Combine(GetProductDataRootFolder(), "Temp");

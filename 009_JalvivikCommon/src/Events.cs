@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -45,7 +46,7 @@ namespace Jalvivik.Common
             bool result = false;
             try
             {
-                List<int> sessionsIDs = ProcessHelper.GetAppSessionsIDs(app, true);
+                List<int> sessionsIDs = ProcessHelper.GetAppSessionsIDs(app, true).ToList();
 
                 foreach (int sessionID in sessionsIDs)
                     result |= SignalNamedEvent($"{name}{sessionID}");
@@ -59,12 +60,12 @@ namespace Jalvivik.Common
             return result;
         }
 
-        public static int AppSessionsNamedEventActiveCount(string app, string name, bool distinct)
+        public static int AppSessionsNamedEventActiveCount(string app, string name, bool distinct = true)
         {
             int result = 0;
             try
             {
-                List<int> sessionsIDs = ProcessHelper.GetAppSessionsIDs(app, distinct);
+                List<int> sessionsIDs = ProcessHelper.GetAppSessionsIDs(app, distinct).ToList();
 
                 foreach (int sessionID in sessionsIDs)
                 {
@@ -88,7 +89,7 @@ namespace Jalvivik.Common
             Dictionary<int, bool> results = new Dictionary<int, bool>();
             try
             {
-                List<int> sessionsIDs = ProcessHelper.GetAppSessionsIDs(app,distinct);
+                List<int> sessionsIDs = ProcessHelper.GetAppSessionsIDs(app,distinct).ToList();
 
                 foreach (int sessionID in sessionsIDs)
                 {

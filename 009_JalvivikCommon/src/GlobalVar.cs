@@ -224,6 +224,8 @@ namespace Jalvivik.Common
             public static class Security
             {
                 public const string threatsHandledSoFar = "threatsHandledSoFar";
+                public const string pendingRebootCount = "pendingRebootCount";
+                public const string detectionAction = "detectionAction";
             }
 
             public static class Performance
@@ -235,11 +237,19 @@ namespace Jalvivik.Common
             public static class Scam
             {
                 public const string safeDetected = "safeDetected";
+                public const string scamsDetected = "scamsDetected";
+                public const string potentialScamsDetected = "potentialScamsDetected";
             }
 
             public static class VPN
             {
                 public const string vpnStatus = "vpnStatus";
+                public const string connectedLocation = "connectedLocation";
+                public const string connectingToLocation = "connectingToLocation";
+                public const string connectionStartTimeTicks = "connectionStartTimeTicks";
+                public const string messageToShow = "messageToShow";
+                public const string netFrameworkMeet = "netFrameworkMeet";
+                public const string showCancelConnectionButton = "showCancelConnectionButton";
             }
         }
 

@@ -224,6 +224,11 @@ namespace Jalvivik.Common
             {
                 return RuntimeInformation.OSArchitecture;
             }
+
+            public static string GetProcessorArchitectureDescEx()
+            {
+                return $"OS:{RuntimeInformation.OSArchitecture}, process:{RuntimeInformation.ProcessArchitecture}";
+            }
         }
 
         public static class ARM

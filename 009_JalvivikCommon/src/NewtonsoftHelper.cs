@@ -8,18 +8,18 @@ using Newtonsoft.Json.Linq;
 namespace Jalvivik.Common
 {
     /// <summary>JSON helpers over Newtonsoft.Json.</summary>
-    public class NewtonsoftHelper
+    public static class NewtonsoftHelper
     {
-        public static string SerializesObject(object value)
+        public static string SerializesObject(this object value)
         {
             return JsonConvert.SerializeObject(value);
         }
 
         /// <summary>
-        /// Reads json as T. A failure is logged when logErrors is set, and gives default(T) when
-        /// suppressErrors is set; otherwise it is thrown.
+        /// Reads json as T. A failure is logged when showLog is set, and gives default(T) when
+        /// skipException is set; otherwise it is thrown.
         /// </summary>
-        public static T DeserializeObject<T>(string json, bool suppressErrors = false, bool logErrors = true)
+        public static T DeserializeObject<T>(this string json, bool showLog = false, bool skipException = true)
         {
             try
             {
@@ -27,18 +27,23 @@ namespace Jalvivik.Common
             }
             catch (Exception ex)
             {
-                if (logErrors)
+                if (showLog)
                 {
                     Logger.Instance.Error("NewtonsoftHelper DeserializeObject<" + typeof(T).Name + "> - Error - " + ex.Message);
                 }
 
-                if (suppressErrors)
+                if (skipException)
                 {
                     return default(T);
                 }
 
                 throw;
             }
+        }
+
+        public static T DeserializeObject<T>(this byte[] json, bool showLog = false, bool skipException = true)
+        {
+            return DeserializeObject<T>(System.Text.Encoding.UTF8.GetString(json), showLog, skipException);
         }
 
         public static bool IsJson(string text)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -30,8 +31,18 @@ namespace Jalvivik.Common
         /// <summary>Runs the process to its end (or timeout) and gives its exit code and console output.</summary>
         public static bool ExecuteProcess(string path, string args, out int exitCode, out string output, int timeout = -1)
         {
+            List<string> lines;
+            bool exited = ExecuteProcess(path, args, out exitCode, out lines, timeout);
+            output = string.Join(Environment.NewLine, lines);
+            return exited;
+        }
+
+        /// <summary>Runs the process to its end (or timeout) and gives its exit code and console output lines.</summary>
+        public static bool ExecuteProcess(string path, string args, out int exitCode, out List<string> output, int timeout = -1)
+        {
             exitCode = -1;
-            output = string.Empty;
+            var lines = new List<string>();
+            output = lines;
             try
             {
                 using (var process = new Process())
@@ -43,9 +54,8 @@ namespace Jalvivik.Common
                         RedirectStandardOutput = true,
                         RedirectStandardError = true
                     };
-                    var text = new System.Text.StringBuilder();
-                    process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (text) text.AppendLine(e.Data); };
-                    process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (text) text.AppendLine(e.Data); };
+                    process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+                    process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
                     process.Start();
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
@@ -54,11 +64,6 @@ namespace Jalvivik.Common
                     {
                         process.WaitForExit();
                         exitCode = process.ExitCode;
-                    }
-
-                    lock (text)
-                    {
-                        output = text.ToString();
                     }
 
                     return exited;
@@ -78,7 +83,7 @@ namespace Jalvivik.Common
         }
 
         public static bool ExecuteAsLoggedUserEx(string path, string args, int timeout, out int exitCode, bool withWindow = false,
-            int waitForUserLogonSec = 0, int explorerPid = -1, bool fireAndForget = false)
+            int waitForUserLogonSec = 0, int explorerPid = -1, bool fireAndForget = false, bool inheritExecutionLevel = false)
         {
             return Start(path, args, fireAndForget ? 0 : timeout, out exitCode, withWindow);
         }

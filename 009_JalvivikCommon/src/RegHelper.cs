@@ -78,11 +78,11 @@ namespace Jalvivik.Common
             return Write(keyPath, valueName, value ?? string.Empty, RegistryValueKind.String);
         }
 
-        public static uint GetDwordValue(string keyPath, string valueName, uint defaultValue = 0)
+        public static uint GetDwordValue(string hKey, string valueName, uint defaultValue = 0)
         {
             try
             {
-                object value = Read(keyPath, valueName);
+                object value = Read(hKey, valueName);
                 return value == null ? defaultValue : unchecked((uint)Convert.ToInt64(value));
             }
             catch (Exception)

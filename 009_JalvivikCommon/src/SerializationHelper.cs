@@ -6,9 +6,9 @@ using Newtonsoft.Json;
 namespace Jalvivik.Common
 {
     /// <summary>Conversions between objects, JSON documents and XML files, over Newtonsoft.Json.</summary>
-    public class SerializationHelper
+    public static class SerializationHelper
     {
-        public static string ToJsonDocument<T>(T value)
+        public static string ToJsonDocument<T>(this T value)
         {
             return JsonConvert.SerializeObject(value, Newtonsoft.Json.Formatting.Indented);
         }

@@ -11,7 +11,7 @@ using System.Threading;
 using Jalvivik.ObjectModule.WSAIPMs;
 using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.Common;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using Jalvivik.Gateway.Entitlement;
 
 namespace Jalvivik.Gateway

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 using Jalvivik.Common;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -233,6 +233,11 @@ namespace Jalvivik.Common.Net35
             return WriteLog(message, null, LogLevel.High, LogTag.Fatal, assert);
         }
 
+        public string Fatal(object message, Exception rootException, bool assert = false)
+        {
+            return WriteLog(message, rootException, LogLevel.High, LogTag.Fatal, assert);
+        }
+
         public string Warn(object message, bool assert = false)
         {
             return WriteLog(message, null, LogLevel.High, LogTag.Warning, assert);

@@ -1,6 +1,6 @@
 using Jalvivik.Common;
 using Jalvivik.Common.Controls;
-using Jalvivik.Common.GlobalVar;
+using static Jalvivik.Common.GlobalVar;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule.Tuneup;
 using System.Collections.Generic;

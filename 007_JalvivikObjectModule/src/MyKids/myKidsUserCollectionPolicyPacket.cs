@@ -101,7 +101,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
             }
         }
 
@@ -160,7 +160,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
             }
             return jsonType;
         }
@@ -235,7 +235,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("SyncWithWindowsAccounts Collection Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("SyncWithWindowsAccounts Collection Error - " + e.Message);
             }
             return returnValue;
 
@@ -251,7 +251,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
             }
             return false;
         }
@@ -271,7 +271,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
             }
             return false;
         }
@@ -292,7 +292,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
             }
             return false;
         }
@@ -305,7 +305,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
             }
             return false;
         }

@@ -24,7 +24,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception e)
             {
-                Common.Logger.Instance.Error("Error - " + e.Message);
+                Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
             }
             // A parse failure gives an empty list, but a stored value that deserializes to null is
             // returned as null.

@@ -8,7 +8,7 @@ using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using Jalvivik.ObjectModule.CloudEvents;
 
 namespace Jalvivik.ObjectModule.NotificationCenter

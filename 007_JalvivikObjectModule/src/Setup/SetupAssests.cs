@@ -21,7 +21,7 @@ namespace Jalvivik.ObjectModule.Setup
         {
             if (_disposed == false)
             {
-                Common.Logger.Instance.Warn("SetupAssests Dispose invoked.", false);
+                Jalvivik.Common.Logger.Instance.Warn("SetupAssests Dispose invoked.", false);
                 if (disposing)
                 {
                     // The getters hand out this same list instance, so clearing it also empties

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Jalvivik.Common;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 
 namespace Jalvivik.ObjectModule.WSA
 {
@@ -216,7 +216,7 @@ namespace Jalvivik.ObjectModule.WSA
             return false;
         }
 
-        public static string GetDownloadURL(string key, string Default, Common.LogTag logTag = Common.LogTag.UI)
+        public static string GetDownloadURL(string key, string Default, Jalvivik.Common.LogTag logTag = Jalvivik.Common.LogTag.UI)
         {
             try
             {

@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using Jalvivik.Common;
 using Jalvivik.Common.Brands;
 using Jalvivik.Common.Installer;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using Jalvivik.Common.ServicesManagement;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Services;
@@ -309,7 +309,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
 
                 Logger.Instance.Trace("_onSuiteCheckPreRequisites - Checking if ARM Processor Architecture...");
-                var isARMMachine = Common.Marshaling.ARM.IsARMProcessorArchitectureEx();
+                var isARMMachine = Jalvivik.Common.Marshaling.ARM.IsARMProcessorArchitectureEx();
                 Logger.Instance.Trace(string.Format("_onSuiteCheckPreRequisites - ARM Processor Architecture:{0}", isARMMachine));
                 // Any ARM machine counts as emulated unless ARM64 tweaks are enabled and the
                 // binary itself was built for ARM64.
@@ -318,7 +318,7 @@ namespace Jalvivik.ObjectModule.Setup
                 // result is the same as &&.
                 if (Jalvivik.ObjectModule.TODO.TODO.ARM64TweaksEnabled & isARMMachine)
                 {
-                    bool compiledAsARM64 = Common.Marshaling.ARM.IsCompiledAsARM64Ex();
+                    bool compiledAsARM64 = Jalvivik.Common.Marshaling.ARM.IsCompiledAsARM64Ex();
                     Logger.Instance.Trace(string.Format("_onSuiteCheckPreRequisites - compiledAsARM64:{0}", compiledAsARM64));
                     IsEmulatedOS = !compiledAsARM64;
                 }

@@ -236,7 +236,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                 }
 
-                Logger.Instance.Write(bCCIsReady ? LogTag.INFO : LogTag.ERROR, string.Format("{0} - bCheckCCReady:{1}, Control Center is ready:{2}", by, bCheckCCReady, bCCIsReady));
+                Logger.Instance.Write(bCCIsReady ? LogTag.Info : LogTag.Error, string.Format("{0} - bCheckCCReady:{1}, Control Center is ready:{2}", by, bCheckCCReady, bCCIsReady));
                 if (bCheckCCReady && !bCCIsReady)
                 {
                     Logger.Instance.Error(string.Format("{0} - Starting console:Will not launch console, bCheckCCReady:{1}, bCCIsReady:{2}", by, bCheckCCReady, bCCIsReady));
