@@ -55,6 +55,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class AVScannerConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         //shutdown right after scan completed
         private readonly static int _shutdownIntervalSec = 120;
         private static bool disableShellScheduledScanEvents = true;

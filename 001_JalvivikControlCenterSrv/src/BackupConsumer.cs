@@ -18,6 +18,9 @@ namespace Jalvivik.ControlCenterSrv
     /// </summary>
     public class BackupConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         #region Fields
         bool _deliverToConsumers = true;
         BackupResponsePacket backupResponsePacket = new BackupResponsePacket();

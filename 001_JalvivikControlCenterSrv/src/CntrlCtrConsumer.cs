@@ -13,6 +13,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class CntrlCtrConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         public override void OnNewEvent(EventItem eventItem)
         {
             try

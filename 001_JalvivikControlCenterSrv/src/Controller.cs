@@ -66,6 +66,7 @@ namespace Jalvivik.ControlCenterSrv
         readonly BackupConsumer _backupConsumer = new BackupConsumer();
         readonly RestoreConsumer _restoreConsumer = new RestoreConsumer();
         readonly VPNConsumer _vpnConsumer = new VPNConsumer();
+        readonly ScamConsumer _scamConsumer = new ScamConsumer();
         public FeaturesService _featureWcfService = new FeaturesService();
         public DevicesService _devicesWcfService = new DevicesService();
         public AccountService _accountWcfService = new AccountService();
@@ -1201,7 +1202,7 @@ namespace Jalvivik.ControlCenterSrv
                 // Every consumer gets a back reference to this Controller before any event stream
                 // is registered, so an early event never reaches a consumer that has not been set.
                 _consumersList = new List<EventConsumerBase>{_updaterConsumer,_avScannerConsumer,_netFltConsumer,
-                _contlCntrConsumer,_tuneupConsumer,_backupConsumer,_restoreConsumer, _vpnConsumer };
+                _contlCntrConsumer,_tuneupConsumer,_backupConsumer,_restoreConsumer, _vpnConsumer, _scamConsumer };
                 foreach (var consumer in _consumersList)
                 {
                     consumer.Set(this);
@@ -1228,6 +1229,7 @@ namespace Jalvivik.ControlCenterSrv
 
                         _eventManager.RegisterEventStreamByType(Protocol.AVScanner.PGAType, _avScannerConsumer.OnNewEvent);
                         _eventManager.RegisterEventStreamByType(Protocol.AVScanner.PrivacyType, _avScannerConsumer.OnNewEvent);
+                        _eventManager.RegisterEventStreamByType(Protocol.Scam.Type, _scamConsumer.OnNewEvent);
                     }
                     // Partial and full web filtering both register ServiceType and MalPlgType. A
                     // suite that has both flags registers those streams twice.
@@ -1277,6 +1279,7 @@ namespace Jalvivik.ControlCenterSrv
                     _eventManager.RegisterEventStreamByType(Protocol.Backup.Type, _backupConsumer.OnNewEvent);
                     _eventManager.RegisterEventStreamByType(Protocol.Restore.Type, _restoreConsumer.OnNewEvent);
                     _eventManager.RegisterEventStreamByType(Protocol.VPN.Type, _vpnConsumer.OnNewEvent);
+                    _eventManager.RegisterEventStreamByType(Protocol.Scam.Type, _scamConsumer.OnNewEvent);
                     ResourceMgr.Instance.AddWebFilterResource();
                     ResourceMgr.Instance.AddBackupResource();
                     ResourceMgr.Instance.AddRestoreResource();

@@ -17,6 +17,9 @@ namespace Jalvivik.ControlCenterSrv
     /// </summary>
     public class RestoreConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         #region Fields
         bool _deliverToConsumers = true;
         RestoreResponsePacket restoreResponsePacket = new RestoreResponsePacket();

@@ -24,6 +24,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class TuneupConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _shouldRefreshSecureStatus;
         private bool _secureNowWaiting;
         private bool _deliverToConsumers = true;

@@ -18,6 +18,9 @@ namespace Jalvivik.ControlCenterSrv
     /// </summary>
     public class UpdaterConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _initialQuickScanKicked;
         private bool _secureNowWaiting;
 

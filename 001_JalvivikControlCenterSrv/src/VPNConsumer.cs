@@ -28,6 +28,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class VPNConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _firstDetection = true;
         private List<TrustedNetworkItem> _trustedNetworks = new List<TrustedNetworkItem>();
         private string _ipmMessengerShutdownEventID = CommonHelper.GetMessengerSingleInstanceEventName(Guid.NewGuid().ToString());

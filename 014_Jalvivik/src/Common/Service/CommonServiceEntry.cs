@@ -128,7 +128,8 @@ namespace Jalvivik.Common.Service
             while (true)
             {
                 Console.Write("Enter a Command: ");
-                string strCommandToExec = Console.ReadLine();
+                // ReadLine gives null once input has ended (no terminal): keep running as with no command.
+                string strCommandToExec = Console.ReadLine() ?? string.Empty;
 
                 if (strCommandToExec.ToLower() == "stop" || strCommandToExec.ToLower() == "q")
                 {
