@@ -37,6 +37,10 @@ namespace Jalvivik.TaskScheduler
         private static ObjectModule.SMB.Policies.PrivatePolicy _privatePolicy = null;
         private static long _serverCommandsGetInterval = _fiveMinutesTicksSec;
 
+        /// <summary>
+        /// Raised with the CBType names that the Controller, queues, gateway and features check in
+        /// OnSchedulerNotify; a stored task that is due is raised as KICK with its task id.
+        /// </summary>
         public event RunTaskHandler runTaskEvent;
 
         public TaskScheduler()
@@ -161,17 +165,18 @@ namespace Jalvivik.TaskScheduler
                         if (index == 0) // It is security refresh status
                         {
                             Logger.Instance.Trace($"TaskScheduler - It is 'Update Security Status' Time.");
-                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.UPDATE_SECURITY_STATUS, null));
+                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.UPDATE_SECURESTATUS_TIME, null));
+                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.OnAllTrayStatusRefreshed, null));
                         }
                         if (index == 3)// Request to send Disable Protection task event
                         {
                             Logger.Instance.Trace($"TaskScheduler - Request to send Disable Protection task event");
-                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.DISABLE_PROTECTION_TASK_EVENT, null));
+                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.DISABLE_PROTECION, null));
                         }
                         if (index == 4)// Request to send Enable Protection task event
                         {
                             Logger.Instance.Trace($"TaskScheduler - Request to send Enable Protection task event");
-                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ENABLE_PROTECTION_TASK_EVENT, null));
+                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ENABLE_PROTECION, null));
                         }
                         if (index == WaitHandle.WaitTimeout)
                         {
@@ -180,18 +185,18 @@ namespace Jalvivik.TaskScheduler
                                 if (_controllerReady && (_onStartUpCBInvoked == false))
                                 {
                                     _onStartUpCBInvoked = true;
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ON_START_UP, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.RELAUNCH, null));
                                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature) // Antivirus
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SECUIRITY_STATUS_REFRESH, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onUpdateNow, null));
                                     }
                                     else if (!SuiteTypeMgr.Instance.HasAntiVirusFeature && SuiteTypeMgr.Instance.HasStandAloneTuneup) // Tuneup
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SECUIRITY_STATUS_REFRESH, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onUpdateNow, null));
                                     }
                                     if (PrivatePolicy?.SubmitGeoLocation == true)
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_GEO_LOCATION, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GeoLocationMinute, null));
                                     }
                                 }
 
@@ -202,20 +207,22 @@ namespace Jalvivik.TaskScheduler
 
                                 if (_ticksElapsedSec % _oneMinuteTicksSec == 0) // every min
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ONE_MIN_TIMER, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.EveryMinute, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.StartTickCapi, null));
                                     if (IsUpdateNowScheduledTime())
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SECUIRITY_STATUS_REFRESH, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onUpdateNow, null));
                                     }
                                 }
 
                                 if (_ticksElapsedSec % _fiveMinutesTicksSec == 0) // every 5 minutes
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.FIVE_MINS_TIMER, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.PERIODIC, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.fOnMultipleMethods_Notify_TaskArgs, null));
                                     if (_onStartTasksDone == false)
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.RAW_SUBMIT_TELEMETRY, null));
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ON_START_UP_5_MIN, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onDeliverQueuedEvents, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.HourlyEntitlementsOnTheFive, null));
                                     }
                                     _onStartTasksDone = true;
                                 }
@@ -225,12 +232,12 @@ namespace Jalvivik.TaskScheduler
                                     list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ONE_HOUR_TIMER, null));
                                     if (PrivatePolicy?.SubmitGeoLocation == true)
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_GEO_LOCATION, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GeoLocationMinute, null));
                                     }
                                 }
                                 if (_ticksElapsedSec % (_oneHourTicksSec * 6) == 0) // every 6 hours
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SIX_HOURS_TIMER, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.OnDeviceStatusDue, null));
                                 }
 
                                 if (_ticksElapsedSec % (_oneHourTicksSec * 12) == 0) // every 12 hours
@@ -240,7 +247,7 @@ namespace Jalvivik.TaskScheduler
 
                                 if (_ticksElapsedSec % (_oneHourTicksSec * 24) == 0) // every 24 hours
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.TWENTY_FOUR_HOURS_TIMER, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.Daily, null));
                                 }
                                 lock (this)
                                 {
@@ -250,9 +257,9 @@ namespace Jalvivik.TaskScheduler
                                         {
                                             if (_privatePolicy.TelemetryEnabled == true && _privatePolicy.TelemetrySubmitIntervalMin != 0)
                                             {
-                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || _ticksElapsedSec % (_oneHourTicksSec * 24) == 0)//24Hours
+                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || _ticksElapsedSec % (_oneHourTicksSec * 24) == 0)//24Hours
                                                 {
-                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GET_POLICIES, null)); //In case this item is missing network extended config status might not to be propogated correctly
+                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onNodeInfoChangeSyncOnce, null)); //In case this item is missing network extended config status might not to be propogated correctly
                                                 }
                                             }
 
@@ -260,44 +267,44 @@ namespace Jalvivik.TaskScheduler
                                             {
                                                 if (_ticksElapsedSec % (_privatePolicy.WebFltEventsSubmitIntervalMin * _oneMinuteTicksSec) == 0)
                                                 {
-                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_WEB_FLT_EVENTS, null));
+                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onWebFltEventsReplication, null));
                                                 }
                                             }
 
                                             if (_privatePolicy.PoliciesEnabled == true && _privatePolicy.PoliciesRequestIntervalMin != 0)
                                             {
-                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || _ticksElapsedSec % (_privatePolicy.PoliciesRequestIntervalMin * _oneMinuteTicksSec) == 0)
+                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || _ticksElapsedSec % (_privatePolicy.PoliciesRequestIntervalMin * _oneMinuteTicksSec) == 0)
                                                 {
-                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GET_POLICIES_RTW_ONLY, null));
+                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.OnConfigSyncOnce, null));
                                                 }
                                             }
                                         }
 
                                         if (SuiteTypeMgr.Instance.HasAntiVirusFeature && _privatePolicy.MalwareEnabled == true && _privatePolicy.MalwaresResubmitIntervalMin != 0)
                                         {
-                                            if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || _ticksElapsedSec % (_privatePolicy.MalwaresResubmitIntervalMin * _oneMinuteTicksSec) == 0)
+                                            if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || _ticksElapsedSec % (_privatePolicy.MalwaresResubmitIntervalMin * _oneMinuteTicksSec) == 0)
                                             {
-                                                list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_MALWARES, null));
+                                                list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onRedeliverQueuedEvents, null));
                                             }
                                         }
-                                        if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || (_privatePolicy.TelemetrySubmitIntervalMin != 0 && _ticksElapsedSec % (_privatePolicy.TelemetrySubmitIntervalMin * _oneMinuteTicksSec) == 0))
+                                        if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || (_privatePolicy.TelemetrySubmitIntervalMin != 0 && _ticksElapsedSec % (_privatePolicy.TelemetrySubmitIntervalMin * _oneMinuteTicksSec) == 0))
                                         {
-                                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.RAW_SUBMIT_TELEMETRY, null));
+                                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onDeliverQueuedEvents, null));
                                         }
                                     }
                                 }
 
                                 if (_privatePolicy != null && _privatePolicy.CommandsEnabled)
                                 {
-                                    if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || (ServerCommandsGetInterval != 0 && (_ticksElapsedSec % ServerCommandsGetInterval == 0)))
+                                    if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || (ServerCommandsGetInterval != 0 && (_ticksElapsedSec % ServerCommandsGetInterval == 0)))
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GET_COMMANDS, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.HourlyEntitlements, null));
                                     }
                                 }
 
                                 if (_notifyWsc)
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.NOTIFY_WSC, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onWindowsSecurityCenterUpdateRequest, null));
                                 }
                             }
                             catch (Exception e)
@@ -322,14 +329,14 @@ namespace Jalvivik.TaskScheduler
                                             {
                                                 return;
                                             }
-                                            if (par.CBType > TaskSchedular.CBType.FIVE_MINS_TIMER)
+                                            if (par.CBType > TaskSchedular.CBType.PERIODIC)
                                             {
                                                 Logger.Instance.Trace($"TaskSchedular Before Executing '{par.CBType}', taskID:{par.Id}");
                                             }
 
                                             runTaskEvent.Invoke(this, par);
 
-                                            if (par.CBType > TaskSchedular.CBType.FIVE_MINS_TIMER)
+                                            if (par.CBType > TaskSchedular.CBType.PERIODIC)
                                             {
                                                 Logger.Instance.Trace($"TaskSchedular After Executing '{par.CBType}', taskID:{par.Id}");
                                             }
@@ -417,7 +424,7 @@ namespace Jalvivik.TaskScheduler
                 }
 
                 _securityStatusRefreshInterval = RegHelper.GetValue(GlobalVar.SchedulerRootKey, GlobalVar.SecurityStatRefreshInterval,TaskSchedular
-                    .CBType.SIX_HOURS_TIMER.ToString());
+                    .CBType.OnDeviceStatusDue.ToString());
 
                 ObjectModule.Common.Commands.Commands cmds = ObjectModule.Common.Commands.Commands.Load();
                 ServerCommandsGetInterval = cmds.currentInterval;

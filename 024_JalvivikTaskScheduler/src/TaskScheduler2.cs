@@ -240,7 +240,7 @@ namespace Jalvivik.TaskScheduler
                                     listTasksTypesForExecution = new List<RunTaskArgs>();
 
                                 listTasksTypesForExecution.Add(new RunTaskArgs(task.id
-                                                                              , CBType.SendTaskScheduler
+                                                                              , CBType.KICK
                                                                               , (object)task.scheduler));
                             }
                         }
