@@ -142,7 +142,7 @@ namespace Jalvivik.ControlCenterSrv
                         new Task(() =>
                         {
                             WTPIPMNotificationMgr.Show(json);
-                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeShowWTPIPM", refreshIfNotification: true);
+                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeShowWTPIPM", force: true);
                         }).Start();
                         return;
                     }
@@ -155,7 +155,7 @@ namespace Jalvivik.ControlCenterSrv
                         new Task(() =>
                         {
                             WTPIPMNotificationMgr.Delete(campaign_id);
-                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeDeleteWTPIPM", refreshIfNotification: true);
+                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeDeleteWTPIPM", force: true);
                         }).Start();
                         return;
                     }
@@ -172,7 +172,7 @@ namespace Jalvivik.ControlCenterSrv
                         // adds no extra exclusion.
                         lock (this)
                         {
-                            scanTaskSetting = avFeature.GetStoredTaskByTaskID(_genericPacket.GetValue("TaskID", ""));
+                            scanTaskSetting = avFeature.GetStoredTaskByTaskID(_genericPacket.GetValue("TaskID", ""), false);
                             if (scanTaskSetting != null)
                             {
                                 Logger.Instance.Trace("AVScannerConsumer - Removing RunningChannelID:" + scanTaskSetting.RunningChannelID + " from TaskID:" + scanTaskSetting.TaskID);
@@ -361,7 +361,7 @@ namespace Jalvivik.ControlCenterSrv
                                             {
                                                 NotificationCenter.Instance.Update(reportLineNotificationCenter);
                                                 Logger.Instance.Trace("MalwareDetectPacket: Malware detected, Will refresh security status now, Scan mode:" + detectPacket.ScanMode + "...");  
-                                                avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", refreshIfNotification: true);
+                                                avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", force: true);
                                             }
                                         }).Start();
                                     }
@@ -501,7 +501,7 @@ namespace Jalvivik.ControlCenterSrv
                                         {
                                             NotificationCenter.Instance.Update(reportLineNotificationCenter);
                                             Logger.Instance.Trace("MalwareDetectPacket: Malware detected, Will refresh security status now, Scan mode:" + detectPacket.ScanMode + "...");
-                                            avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", refreshIfNotification: true);
+                                            avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", force: true);
                                         }
                                     }).Start();
                                 }
@@ -750,7 +750,7 @@ namespace Jalvivik.ControlCenterSrv
                             if (finalizeScan)
                             {
                                 Logger.Instance.Trace("ConcludeScanPacket: Will refresh security status now, Scan mode:" + concludeScanPacket.ScanMode + "...");
-                                avFeature?._onSecureStatusChange("AVScannerConsumer:ConcludeScanPacket", refreshIfNotification: true);
+                                avFeature?._onSecureStatusChange("AVScannerConsumer:ConcludeScanPacket", force: true);
                             }
                         }
                     }
@@ -802,7 +802,7 @@ namespace Jalvivik.ControlCenterSrv
                                 // Every successful direct scanner response refreshes status. It is
                                 // tagged with the current SecureNow message, and it bypasses the
                                 // notification refresh unless the learning-scan toast was shown.
-                                avFeature._onSecureStatusChange("AVScannerConsumer::" + avFeature.SecureNowProperties.Msg, refreshIfNotification: refreshIfNotification);
+                                avFeature._onSecureStatusChange("AVScannerConsumer::" + avFeature.SecureNowProperties.Msg, force: refreshIfNotification);
                             }
                         }
                         if (!disableShellScheduledScanEvents)

@@ -62,7 +62,7 @@ namespace Jalvivik.ControlCenterSrv
                     if (backupResponsePacket.IsSavedPacket)
                     {
                         Logger.Instance.Trace("BackupConsumer - This is saved packet:" + backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath));
-                        GenericPacket packet = GenericPacket.Load(backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath), backupResponsePacket.GetBooleanValue(Protocol.ReservedContentEncrypted), true);
+                        GenericPacket packet = GenericPacket.Load(backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath), backupResponsePacket.GetBooleanValue(Protocol.ReservedContentEncrypted, false), true);
                         if (packet != null)
                         {
                             eventItem._data = packet.ToJson();
@@ -134,7 +134,7 @@ namespace Jalvivik.ControlCenterSrv
                                     var closeTaskManagerPacket = GenericNotification.BuildControlCenterRequest(
                                         filesMerged | foldersMerged ?
                                         ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicy", "") :
-                                        ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicyExists", ""));
+                                        ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicyExists", ""), EventViewerIconType.Ok);
                                     // A new GUID per write gives each notification its own id.
                                     closeTaskManagerPacket.WriteOnceW(Protocol.SMQueues.ControlCenterHighQueueName,
                                         Protocol.SMQueues.ControlCenterHighQueueSizeBytes

@@ -55,7 +55,7 @@ namespace Jalvivik.ControlCenterSrv
                             "TuneupConsumer - Received SubTypeGetWelsaRelToken packet, ChannelID:" +
                             eventItem._data);
                         var type = _object._featureWcfService?.FeatureToType(_scanResponsePacket.GetFeatureType());
-                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data);
+                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data, true);
                         return;
                     }
 

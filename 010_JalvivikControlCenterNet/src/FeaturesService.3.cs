@@ -551,9 +551,9 @@ namespace Jalvivik.ControlCenter.Net
         #endregion
 
         #region IBaseProdcut Methods
-        public IBaseFeature GetFeature(Type type)
+        public BaseFeature GetFeature(Type type)
         {
-            IBaseFeature f = null;
+            BaseFeature f = null;
             try
             {
                 // TryGetValue leaves f null for a type that is not registered. The miss is logged

@@ -558,20 +558,20 @@ namespace Jalvivik.ControlCenter.Net
                             // The antivirus update runs before the suite update.
                             // ProductUpdateCompleted is set afterwards whether or not the updates
                             // succeeded.
-                            _avFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID);
-                            _productSuiteFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID);
+                            _avFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID, false);
+                            _productSuiteFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID, false);
                             if (_avFeature != null)
                                 _avFeature.ProductUpdateCompleted = true;
                         }
 
                         if (SuiteTypeMgr.Instance.HasStandAloneBackup)
                         {
-                            _productBackupSAFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID);
+                            _productBackupSAFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID, false);
                         }
 
                         if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
                         {
-                            _productTuneupSAFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID);
+                            _productTuneupSAFeature?.UpdateNow(Protocol.Schedular.SchedularChannelID, false);
                         }
 
                         _productUpdatesRunning = false;

@@ -358,10 +358,10 @@ namespace Jalvivik.ControlCenter.Net
             _secureAllTask = Task.Factory.StartNew(() =>
             {
                 var result = true;
-                var packet = new SecureNowPacket(protocalType: ControlCenter.Type, 
-                                                    subType: ControlCenter.SubTypeFixNowResponse, 
-                                                    receiver: channelID.ToString(), 
-                                                    feature: FeatureType.Unknown);
+                var packet = new SecureNowPacket(Type: ControlCenter.Type, 
+                                                    Subtype: ControlCenter.SubTypeFixNowResponse, 
+                                                    ChannelID: channelID.ToString(), 
+                                                    featureType: FeatureType.Unknown);
 
                 var unSecured = this._getUnsecuredFeatures(productType);
                 packet.NotifySecureNowStarted(unSecured.Features);
@@ -545,7 +545,7 @@ namespace Jalvivik.ControlCenter.Net
                         {
                             try
                             {
-                                ((BaseFeature)this.GetFeature(FeatureToType(feature)))._onSecureStatusChange("GetPolicies-SubTypeNotificationsSnapshot", false, forceUpdateUI: true);
+                                ((BaseFeature)this.GetFeature(FeatureToType(feature)))._onSecureStatusChange("GetPolicies-SubTypeNotificationsSnapshot", false, force: true);
                             }
                             catch { }
                         }

@@ -26,7 +26,8 @@ namespace Jalvivik.ControlCenter.Net
 
         private readonly double _scanFixIntervalDays = 7;
         private CancellationToken _tokenUserLogon = CancellationToken.None;
-        private Dictionary<Type, IBaseFeature> _featureDic = new Dictionary<Type, IBaseFeature>();
+        // Every feature here is a BaseFeature; callers use its members (SecureNowProperties, _featureType...).
+        private Dictionary<Type, BaseFeature> _featureDic = new Dictionary<Type, BaseFeature>();
         private static PrivatePolicy _privatePolicy = null;
 
         public static AsyncDataManager _asyncManager = new AsyncDataManager();

@@ -253,7 +253,7 @@ namespace Jalvivik.TaskScheduler
                                 {
                                     if (_privatePolicy != null)
                                     {
-                                        if (LocalConfig.Instance.IsSMBProduct())
+                                        if (LocalConfig.Instance.IsSMBProduct(ObjectModule.Net.ProductType.NA))
                                         {
                                             if (_privatePolicy.TelemetryEnabled == true && _privatePolicy.TelemetrySubmitIntervalMin != 0)
                                             {
