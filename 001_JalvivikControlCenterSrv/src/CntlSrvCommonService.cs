@@ -702,7 +702,7 @@ namespace Jalvivik.ControlCenterSrv
                 if (args.Any(x => x.ToLower().Contains("onccuninstall")))
                 {
                     Logger.Instance.Trace("Performing the Control Center uninstall tasks now...");
-                    RouteTable.Router.DeleteRouteFile();
+                    ObjectModule.RouteTable.Router.DeleteRouteFile();
                 }
                 // Handle disabling the the AV update manually from CC
                 else if (args.Any(x => x.ToLower().Contains("disablesigupdate")))

@@ -19,7 +19,6 @@ using Jalvivik.Features;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ControlCenterSrv.Net;
 using Jalvivik.ObjectModule.SecurityTask;
 using System.Configuration;
 using Jalvivik.ObjectModule.VPN;
@@ -91,7 +90,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.ShowTime = true;
                 inProductMessage.ShowCloseButton = true;
 
-                Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new Messages.Types.VPNNetDetectIPM(eventItem._data);
+                ObjectModule.Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new ObjectModule.Messages.Types.VPNNetDetectIPM(eventItem._data);
                 List<string> tokens = new List<string>() { ssid };
 
                 // The message text depends on two flags, existing connection and password, which
@@ -292,7 +291,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.ShowTime = true;
                 inProductMessage.ShowCloseButton = true;
 
-                Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new Messages.Types.VPNNetDetectIPM(eventItem._data);
+                ObjectModule.Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new ObjectModule.Messages.Types.VPNNetDetectIPM(eventItem._data);
                 
                 //message content
                 if (!_genericPacket.GetBooleanValue("existingConnection", false))
