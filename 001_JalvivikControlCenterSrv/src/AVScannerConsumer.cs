@@ -2,7 +2,6 @@ using Jalvivik.Common;
 using Jalvivik.DAL;
 using Jalvivik.DAL.Model;
 using Jalvivik.EventManager;
-using Jalvivik.EventManager.Quarantine;
 using Jalvivik.Features;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
@@ -434,7 +433,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     else if (_genericPacket.IsSubTypeOf(AVScanner.SubTypeQuarantineResponse))
                     {
-                        if (_genericPacket.GetIntValue("RequestType", 0) == (int)AVQuarantineRequestType.DeleteExpired)
+                        if (_genericPacket.GetIntValue("RequestType", 0) == (int)AVQuarantineRequestPacket.QMRequestType.DeleteExpired)
                         {
                             // This task reads _genericPacket after the lock is released. By then
                             // the shared packet may already hold a later event.

@@ -34,7 +34,6 @@ using Jalvivik.Common.Threads;
 using Jalvivik.Gateway.EventServices;
 using System.Runtime.Serialization.Json;
 using Jalvivik.ObjectModule.Packets.LiveSafePackets;
-using Jalvivik.EventManager.EventProviders;
 
 namespace Jalvivik.ControlCenterSrv
 {

@@ -376,12 +376,12 @@ namespace Jalvivik.ControlCenterSrv
                                                                 _scanResponsePacket.Priority);
                         }
 
-                        if (!standAlone && _scanResponsePacket.channelid != ControlCenter.SecureNowChannelID
+                        if (!standAlone && _scanResponsePacket.channelid != Protocol.ControlCenter.SecureNowChannelID
                                         && _object._clientCallbacksWcfService.IsSubscribed(
                                                 GlobalVar.TD_SECURITY_TOKEN,
-                                                    ControlCenter.SecureNowChannelID))
+                                                    Protocol.ControlCenter.SecureNowChannelID))
                         {
-                            _scanResponsePacket.channelid = ControlCenter.SecureNowChannelID;
+                            _scanResponsePacket.channelid = Protocol.ControlCenter.SecureNowChannelID;
                             _object._clientCallbacksWcfService.Push(_scanResponsePacket.ToJson(), _scanResponsePacket.Priority);
                         }
                     }

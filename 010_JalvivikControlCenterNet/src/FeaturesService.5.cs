@@ -232,11 +232,11 @@ namespace Jalvivik.ControlCenter.Net
 
                 if (IsScanViewer)
                 {
-                    packet.AddBooleanValue(ControlCenter.IsActivated, true);
+                    packet.AddBooleanValue(Protocol.ControlCenter.IsActivated, true);
                 }
                 else
                 {
-                    packet.AddBooleanValue(ControlCenter.IsActivated, EntitlementMgr.IsActivated(productType, EntitlementMgr.ProductToKeyFeature(productType)));
+                    packet.AddBooleanValue(Protocol.ControlCenter.IsActivated, EntitlementMgr.IsActivated(productType, EntitlementMgr.ProductToKeyFeature(productType)));
                 }
 
                 if (current.IsSmb)
@@ -246,11 +246,11 @@ namespace Jalvivik.ControlCenter.Net
                     {
                         policiesEnabled = _privatePolicy?.PoliciesEnabled;
                     }
-                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)RoleTypes.FullControl : (int)RoleTypes.NoAccessRights);
+                    packet.AddIntValue(Protocol.ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)RoleTypes.FullControl : (int)RoleTypes.NoAccessRights);
                 }
                 else
                 {
-                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, (int)RoleTypes.Administrator);
+                    packet.AddIntValue(Protocol.ControlCenter.RoleBasedAccessRights, (int)RoleTypes.Administrator);
                 }
 
                 var result = packet.ToJson();
@@ -358,8 +358,8 @@ namespace Jalvivik.ControlCenter.Net
             _secureAllTask = Task.Factory.StartNew(() =>
             {
                 var result = true;
-                var packet = new SecureNowPacket(Type: ControlCenter.Type, 
-                                                    Subtype: ControlCenter.SubTypeFixNowResponse, 
+                var packet = new SecureNowPacket(Type: Protocol.ControlCenter.Type, 
+                                                    Subtype: Protocol.ControlCenter.SubTypeFixNowResponse, 
                                                     ChannelID: channelID.ToString(), 
                                                     featureType: FeatureType.Unknown);
 
@@ -412,8 +412,8 @@ namespace Jalvivik.ControlCenter.Net
 
             var policies = this.GetFeature(FeatureToType(feature)).GetPolicies(requestedPolicies);
 
-            if (requestedPolicies.Contains(ControlCenter.SubTypeNotificationsSnapshot) ||
-                requestedPolicies.Contains(ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole))
+            if (requestedPolicies.Contains(Protocol.ControlCenter.SubTypeNotificationsSnapshot) ||
+                requestedPolicies.Contains(Protocol.ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole))
             {
                 var startTime = DateTime.Now;
                 Logger.Instance.Trace("FeatureService GetPolicies[SubTypeNotificationsSnapshot]: Request for SubTypeNotificationsSnapshot...");
@@ -491,7 +491,7 @@ namespace Jalvivik.ControlCenter.Net
                             notificationCenterSnapshot.reportLinesNotifications.InsertRange(0, transactionals);
                         }
 
-                        notificationsLevelOff = userNotificationLevel != "off" && requestedPolicies.Contains(ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole);
+                        notificationsLevelOff = userNotificationLevel != "off" && requestedPolicies.Contains(Protocol.ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole);
                         NotificationCenter.Instance.Save(productType, notificationCenterSnapshot, notificationsLevelOff);
 
                         if (notificationCenterSnapshot.reportLinesNotifications.Count == 0)
