@@ -92,6 +92,9 @@ namespace Jalvivik.ControlCenter.Net
                 else if (feature == FeatureType.IdentityManager)
                     return typeof(IdentityManagerFeature);
 
+                else if (feature == FeatureType.Scam)
+                    return typeof(ScamFeature);
+
                 else
                     Logger.Instance.Error($"Invalid feature - {feature}");
 
@@ -133,6 +136,8 @@ namespace Jalvivik.ControlCenter.Net
                         _featureDic.Add(_productSuiteFeature.GetType(), _productSuiteFeature);
                         _featureDic.Add(_avFeature.GetType(), _avFeature);
                         _featureDic.Add(_avcFeature.GetType(), _avcFeature);
+                        // Scam checks run in the AV engine (AMRT); ScamConsumer hands their results to this feature.
+                        _featureDic.Add(typeof(ScamFeature), new ScamFeature());
                     }
 
                     if (SuiteTypeMgr.Instance.HasPartialWebFilteringFeature)
@@ -277,6 +282,7 @@ namespace Jalvivik.ControlCenter.Net
                     _featureDic.Add(_vpnFeature.GetType(), _vpnFeature);
                     _featureDic.Add(_passwordManagerFeature.GetType(), _passwordManagerFeature);
                     _featureDic.Add(_identityManagerFeature.GetType(), _identityManagerFeature);
+                    _featureDic.Add(typeof(ScamFeature), new ScamFeature());
 
                     _enableDisableFeatures();
                 }
