@@ -209,6 +209,7 @@ namespace Jalvivik.TaskScheduler
                                 {
                                     list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.EveryMinute, null));
                                     list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.StartTickCapi, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.NextLinkMinute, null));
                                     if (IsUpdateNowScheduledTime())
                                     {
                                         list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onUpdateNow, null));
