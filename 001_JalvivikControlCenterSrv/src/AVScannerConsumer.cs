@@ -447,7 +447,7 @@ namespace Jalvivik.ControlCenterSrv
                                     // Expired quarantine ids are mapped to detection ids, so the
                                     // stored detection records get a "deleted" history entry
                                     // stamped with UTC time.
-                                    var detectionIDs = Jalvivik.DAL.AntiVirusDAL.QurantineIDsToDetectionIDs(expiredQuarantineIDs, user: "", customerId: "");
+                                    var detectionIDs = Jalvivik.DAL.AntiVirusDAL.QurantineIDsToDetectionIDs(expiredQuarantineIDs);
                                     if (detectionIDs.Count > 0)
                                     {
                                         var packetForDB = new GenericPacket(Protocol.Database.Type, Protocol.Database.SubTypeUpdatePacketsWithScannerAction, Guid.NewGuid().ToString());

@@ -200,7 +200,7 @@ namespace Jalvivik.ControlCenterSrv
         bool _eventViewersRunning()
         {
             int[] activeSessions = ProcessHelper.GetAppSessionsIDs("explorer.exe", true);
-            int runningInstances = Jalvivik.Common.Events.AppSessionsNamedEventActiveCount(GlobalVar.EventViewerName, GlobalVar.EVENT_VIEWER_READY_EVENT);
+            int runningInstances = Jalvivik.Common.Events.AppSessionsNamedEventActiveCount(GlobalVar.EventViewerName, GlobalVar.EVENT_VIEWER_READY_EVENT, true);
 
             if(activeSessions.Count() != runningInstances)
             {
