@@ -16,6 +16,7 @@ using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Protocol;
 using Jalvivik.Features;
+using Jalvivik.Gateway;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.CloudEvents.Events;
