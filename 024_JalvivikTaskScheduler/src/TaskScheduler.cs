@@ -37,10 +37,6 @@ namespace Jalvivik.TaskScheduler
         private static ObjectModule.SMB.Policies.PrivatePolicy _privatePolicy = null;
         private static long _serverCommandsGetInterval = _fiveMinutesTicksSec;
 
-        /// <summary>
-        /// Raised with the CBType names that the Controller, queues, gateway and features check in
-        /// OnSchedulerNotify; a stored task that is due is raised as KICK with its task id.
-        /// </summary>
         public event RunTaskHandler runTaskEvent;
 
         public TaskScheduler()
@@ -165,18 +161,17 @@ namespace Jalvivik.TaskScheduler
                         if (index == 0) // It is security refresh status
                         {
                             Logger.Instance.Trace($"TaskScheduler - It is 'Update Security Status' Time.");
-                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.UPDATE_SECURESTATUS_TIME, null));
-                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.OnAllTrayStatusRefreshed, null));
+                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.UPDATE_SECURITY_STATUS, null));
                         }
                         if (index == 3)// Request to send Disable Protection task event
                         {
                             Logger.Instance.Trace($"TaskScheduler - Request to send Disable Protection task event");
-                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.DISABLE_PROTECION, null));
+                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.DISABLE_PROTECTION_TASK_EVENT, null));
                         }
                         if (index == 4)// Request to send Enable Protection task event
                         {
                             Logger.Instance.Trace($"TaskScheduler - Request to send Enable Protection task event");
-                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ENABLE_PROTECION, null));
+                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ENABLE_PROTECTION_TASK_EVENT, null));
                         }
                         if (index == WaitHandle.WaitTimeout)
                         {
@@ -185,18 +180,18 @@ namespace Jalvivik.TaskScheduler
                                 if (_controllerReady && (_onStartUpCBInvoked == false))
                                 {
                                     _onStartUpCBInvoked = true;
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.RELAUNCH, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ON_START_UP, null));
                                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature) // Antivirus
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onUpdateNow, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SECUIRITY_STATUS_REFRESH, null));
                                     }
                                     else if (!SuiteTypeMgr.Instance.HasAntiVirusFeature && SuiteTypeMgr.Instance.HasStandAloneTuneup) // Tuneup
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onUpdateNow, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SECUIRITY_STATUS_REFRESH, null));
                                     }
                                     if (PrivatePolicy?.SubmitGeoLocation == true)
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GeoLocationMinute, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_GEO_LOCATION, null));
                                     }
                                 }
 
@@ -207,23 +202,20 @@ namespace Jalvivik.TaskScheduler
 
                                 if (_ticksElapsedSec % _oneMinuteTicksSec == 0) // every min
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.EveryMinute, null));
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.StartTickCapi, null));
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.NextLinkMinute, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ONE_MIN_TIMER, null));
                                     if (IsUpdateNowScheduledTime())
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onUpdateNow, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SECUIRITY_STATUS_REFRESH, null));
                                     }
                                 }
 
                                 if (_ticksElapsedSec % _fiveMinutesTicksSec == 0) // every 5 minutes
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.PERIODIC, null));
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.fOnMultipleMethods_Notify_TaskArgs, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.FIVE_MINS_TIMER, null));
                                     if (_onStartTasksDone == false)
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onDeliverQueuedEvents, null));
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.HourlyEntitlementsOnTheFive, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.RAW_SUBMIT_TELEMETRY, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ON_START_UP_5_MIN, null));
                                     }
                                     _onStartTasksDone = true;
                                 }
@@ -233,12 +225,12 @@ namespace Jalvivik.TaskScheduler
                                     list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.ONE_HOUR_TIMER, null));
                                     if (PrivatePolicy?.SubmitGeoLocation == true)
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GeoLocationMinute, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_GEO_LOCATION, null));
                                     }
                                 }
                                 if (_ticksElapsedSec % (_oneHourTicksSec * 6) == 0) // every 6 hours
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.OnDeviceStatusDue, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SIX_HOURS_TIMER, null));
                                 }
 
                                 if (_ticksElapsedSec % (_oneHourTicksSec * 12) == 0) // every 12 hours
@@ -248,7 +240,7 @@ namespace Jalvivik.TaskScheduler
 
                                 if (_ticksElapsedSec % (_oneHourTicksSec * 24) == 0) // every 24 hours
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.Daily, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.TWENTY_FOUR_HOURS_TIMER, null));
                                 }
                                 lock (this)
                                 {
@@ -258,9 +250,9 @@ namespace Jalvivik.TaskScheduler
                                         {
                                             if (_privatePolicy.TelemetryEnabled == true && _privatePolicy.TelemetrySubmitIntervalMin != 0)
                                             {
-                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || _ticksElapsedSec % (_oneHourTicksSec * 24) == 0)//24Hours
+                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || _ticksElapsedSec % (_oneHourTicksSec * 24) == 0)//24Hours
                                                 {
-                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onNodeInfoChangeSyncOnce, null)); //In case this item is missing network extended config status might not to be propogated correctly
+                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GET_POLICIES, null)); //In case this item is missing network extended config status might not to be propogated correctly
                                                 }
                                             }
 
@@ -268,44 +260,44 @@ namespace Jalvivik.TaskScheduler
                                             {
                                                 if (_ticksElapsedSec % (_privatePolicy.WebFltEventsSubmitIntervalMin * _oneMinuteTicksSec) == 0)
                                                 {
-                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onWebFltEventsReplication, null));
+                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_WEB_FLT_EVENTS, null));
                                                 }
                                             }
 
                                             if (_privatePolicy.PoliciesEnabled == true && _privatePolicy.PoliciesRequestIntervalMin != 0)
                                             {
-                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || _ticksElapsedSec % (_privatePolicy.PoliciesRequestIntervalMin * _oneMinuteTicksSec) == 0)
+                                                if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || _ticksElapsedSec % (_privatePolicy.PoliciesRequestIntervalMin * _oneMinuteTicksSec) == 0)
                                                 {
-                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.OnConfigSyncOnce, null));
+                                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GET_POLICIES_RTW_ONLY, null));
                                                 }
                                             }
                                         }
 
                                         if (SuiteTypeMgr.Instance.HasAntiVirusFeature && _privatePolicy.MalwareEnabled == true && _privatePolicy.MalwaresResubmitIntervalMin != 0)
                                         {
-                                            if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || _ticksElapsedSec % (_privatePolicy.MalwaresResubmitIntervalMin * _oneMinuteTicksSec) == 0)
+                                            if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || _ticksElapsedSec % (_privatePolicy.MalwaresResubmitIntervalMin * _oneMinuteTicksSec) == 0)
                                             {
-                                                list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onRedeliverQueuedEvents, null));
+                                                list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.SUBMIT_MALWARES, null));
                                             }
                                         }
-                                        if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || (_privatePolicy.TelemetrySubmitIntervalMin != 0 && _ticksElapsedSec % (_privatePolicy.TelemetrySubmitIntervalMin * _oneMinuteTicksSec) == 0))
+                                        if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || (_privatePolicy.TelemetrySubmitIntervalMin != 0 && _ticksElapsedSec % (_privatePolicy.TelemetrySubmitIntervalMin * _oneMinuteTicksSec) == 0))
                                         {
-                                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onDeliverQueuedEvents, null));
+                                            list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.RAW_SUBMIT_TELEMETRY, null));
                                         }
                                     }
                                 }
 
                                 if (_privatePolicy != null && _privatePolicy.CommandsEnabled)
                                 {
-                                    if (list.Where(x => x.CBType == TaskSchedular.CBType.RELAUNCH).Any() || (ServerCommandsGetInterval != 0 && (_ticksElapsedSec % ServerCommandsGetInterval == 0)))
+                                    if (list.Where(x => x.CBType == TaskSchedular.CBType.ON_START_UP).Any() || (ServerCommandsGetInterval != 0 && (_ticksElapsedSec % ServerCommandsGetInterval == 0)))
                                     {
-                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.HourlyEntitlements, null));
+                                        list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.GET_COMMANDS, null));
                                     }
                                 }
 
                                 if (_notifyWsc)
                                 {
-                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.onWindowsSecurityCenterUpdateRequest, null));
+                                    list.Add(new RunTaskArgs(ObjectModule.Protocol.Schedular.SchedularChannelID, TaskSchedular.CBType.NOTIFY_WSC, null));
                                 }
                             }
                             catch (Exception e)
@@ -330,14 +322,14 @@ namespace Jalvivik.TaskScheduler
                                             {
                                                 return;
                                             }
-                                            if (par.CBType > TaskSchedular.CBType.PERIODIC)
+                                            if (par.CBType > TaskSchedular.CBType.FIVE_MINS_TIMER)
                                             {
                                                 Logger.Instance.Trace($"TaskSchedular Before Executing '{par.CBType}', taskID:{par.Id}");
                                             }
 
                                             runTaskEvent.Invoke(this, par);
 
-                                            if (par.CBType > TaskSchedular.CBType.PERIODIC)
+                                            if (par.CBType > TaskSchedular.CBType.FIVE_MINS_TIMER)
                                             {
                                                 Logger.Instance.Trace($"TaskSchedular After Executing '{par.CBType}', taskID:{par.Id}");
                                             }
@@ -425,7 +417,7 @@ namespace Jalvivik.TaskScheduler
                 }
 
                 _securityStatusRefreshInterval = RegHelper.GetValue(GlobalVar.SchedulerRootKey, GlobalVar.SecurityStatRefreshInterval,TaskSchedular
-                    .CBType.OnDeviceStatusDue.ToString());
+                    .CBType.SIX_HOURS_TIMER.ToString());
 
                 ObjectModule.Common.Commands.Commands cmds = ObjectModule.Common.Commands.Commands.Load();
                 ServerCommandsGetInterval = cmds.currentInterval;

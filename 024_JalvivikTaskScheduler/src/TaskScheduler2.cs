@@ -240,7 +240,7 @@ namespace Jalvivik.TaskScheduler
                                     listTasksTypesForExecution = new List<RunTaskArgs>();
 
                                 listTasksTypesForExecution.Add(new RunTaskArgs(task.id
-                                                                              , CBType.KICK
+                                                                              , CBType.SendTaskScheduler
                                                                               , (object)task.scheduler));
                             }
                         }
