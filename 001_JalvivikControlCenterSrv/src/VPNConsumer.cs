@@ -20,6 +20,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.CloudEvents.Events;
+using Jalvivik.ControlCenterSrv.Net;
 using Jalvivik.ObjectModule.SecurityTask;
 using System.Configuration;
 using Jalvivik.ObjectModule.VPN;

@@ -358,10 +358,10 @@ namespace Jalvivik.ControlCenter.Net
             _secureAllTask = Task.Factory.StartNew(() =>
             {
                 var result = true;
-                var packet = new SecureNowPacket(Type: Protocol.ControlCenter.Type, 
-                                                    Subtype: Protocol.ControlCenter.SubTypeFixNowResponse, 
-                                                    ChannelID: channelID.ToString(), 
-                                                    featureType: FeatureType.Unknown);
+                var packet = new SecureNowPacket(protocalType: ControlCenter.Type, 
+                                                    subType: ControlCenter.SubTypeFixNowResponse, 
+                                                    receiver: channelID.ToString(), 
+                                                    feature: FeatureType.Unknown);
 
                 var unSecured = this._getUnsecuredFeatures(productType);
                 packet.NotifySecureNowStarted(unSecured.Features);
