@@ -1644,7 +1644,7 @@ namespace Jalvivik.ControlCenterSrv
                             for (var dbItem = 0; dbItem < 3; dbItem++)
                             {
                                 var undeliveredMalwareEvents = AntiVirusDAL.GetPacketsByNotAttributeLimitCount(DBAttribute.eventDelivered
-                                    , 50, true, db);
+                                    , 50, true, dbFilePath: db);
                                 // An empty query ends the loop for that database early.
                                 if (undeliveredMalwareEvents.Count <= 0)
                                 {
@@ -1662,7 +1662,7 @@ namespace Jalvivik.ControlCenterSrv
                                 MalwareDetectionIDs.ForEach(x => dbMalwareDetectionIDs.Add(new KeyValuePair<string, DBAttribute>(x, DBAttribute.eventDelivered)));
                                 // Only the ids returned by the submit are marked as delivered. The
                                 // rest stay queued for the next run.
-                                var res = AntiVirusDAL.UpdateAttribute(dbMalwareDetectionIDs, false, db);
+                                var res = AntiVirusDAL.UpdateAttribute(dbMalwareDetectionIDs, false, dbFilePath: db);
                                 Logger.Instance.Trace(String.Format("{0} malware attributes were modified, chunk:{1} out of:{2}", res, dbItem, 3));
                                 if (dbItem + 1 != 3)
                                 {
