@@ -35,7 +35,7 @@ namespace Jalvivik.ControlCenter.Net
                     // Dynamic path: applicable features are fetched without the cache, skipping
                     // hidden ones and MacUninstall. Disabled features are still returned, then
                     // filtered by IsDisabled below.
-                    features = _getApplicableBaseFeatures(productType, includeDisaled: true, includeHiddenFeatures: false, useCachedValue: false, new List<FeatureType>() {FeatureType.MacUninstall});
+                    features = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() {FeatureType.MacUninstall});
                     if (features != null)
                     {
                         foreach (var item in features)
@@ -246,7 +246,7 @@ namespace Jalvivik.ControlCenter.Net
 
                     // Same feature selection as the warnings path. Tips are not reduced by ID,
                     // only stripped of nulls.
-                    features = _getApplicableBaseFeatures(productType, includeDisaled: true, includeHiddenFeatures: false, useCachedValue: false, new List<FeatureType>() { FeatureType.MacUninstall});
+                    features = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() { FeatureType.MacUninstall});
                     if (features != null)
                     {
                         foreach (var item in features)

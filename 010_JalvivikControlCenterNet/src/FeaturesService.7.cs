@@ -15,7 +15,7 @@ using Jalvivik.Features;
 using Jalvivik.ObjectModule.NotificationCenter;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule.Packets.Common.AV;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 
 namespace Jalvivik.ControlCenter.Net {
     public partial class FeaturesService : IFeaturesService, IBaseProduct {

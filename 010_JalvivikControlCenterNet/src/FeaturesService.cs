@@ -385,7 +385,7 @@ namespace Jalvivik.ControlCenter.Net
             var ret = new List<IBaseFeature>();
             try
             {
-                var product = Gateway.Entitlement.EntitlementMgr.GetProduct(productType, activatedFeaturesOnly: filterActivatedFeaturesOnly, sortActivatedFeatures: shouldSortFeatures);
+                var product = Gateway.Entitlement.EntitlementMgr.GetProduct(productType, filterActivatedFeaturesOnly, shouldSortFeatures);
                 // With a null EntitledFeatures this comparison is false and the Contains calls
                 // below throw; the catch then returns whatever was added, and the list may be
                 // empty.

@@ -246,7 +246,7 @@ namespace Jalvivik.TaskScheduler
                                 {
                                     if (_privatePolicy != null)
                                     {
-                                        if (LocalConfig.Instance.IsSMBProduct(ObjectModule.Net.ProductType.NA))
+                                        if (LocalConfig.Instance.IsSMBProduct(ObjectModule.Net.ProductType.SuiteProduct))
                                         {
                                             if (_privatePolicy.TelemetryEnabled == true && _privatePolicy.TelemetrySubmitIntervalMin != 0)
                                             {
