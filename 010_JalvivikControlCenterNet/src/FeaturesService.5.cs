@@ -246,11 +246,11 @@ namespace Jalvivik.ControlCenter.Net
                     {
                         policiesEnabled = _privatePolicy?.PoliciesEnabled;
                     }
-                    packet.AddIntValue(Protocol.ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)RoleTypes.FullControl : (int)RoleTypes.NoAccessRights);
+                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)RoleTypes.FullControl : (int)RoleTypes.NoAccessRights);
                 }
                 else
                 {
-                    packet.AddIntValue(Protocol.ControlCenter.RoleBasedAccessRights, (int)RoleTypes.Administrator);
+                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, (int)RoleTypes.Administrator);
                 }
 
                 var result = packet.ToJson();
