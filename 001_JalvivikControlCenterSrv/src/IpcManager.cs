@@ -11,7 +11,8 @@ namespace Jalvivik.ControlCenterSrv
     /// <summary>
     /// Reads the control center's shared-memory queues (high and low priority), which the engines
     /// and the backup/restore clients write into, and hands each packet to the event manager with
-    /// the priority of the queue it came from. Packets that arrive before Set are dropped.
+    /// the priority of the queue it came from. Packets that arrive before Set are kept and handed
+    /// over by Set, since the controller starts the event manager after this reader.
     /// </summary>
     public class IpcManager : IBaseProduct
     {
@@ -19,6 +20,7 @@ namespace Jalvivik.ControlCenterSrv
         private SMIPC _ipcHighQueue;
         private SMIPC _ipcLowQueue;
         private IEventManager _eventManager;
+        private readonly List<EventItem> _pendingEvents = new List<EventItem>();
         private bool _suspended;
         #endregion
 
@@ -28,6 +30,12 @@ namespace Jalvivik.ControlCenterSrv
             lock (this)
             {
                 _eventManager = eventManager;
+                // Handed over under the lock, so they reach the event manager before later packets.
+                foreach (var eventItem in _pendingEvents)
+                {
+                    eventManager?.AddEvent(eventItem);
+                }
+                _pendingEvents.Clear();
             }
         }
         #endregion
@@ -110,12 +118,7 @@ namespace Jalvivik.ControlCenterSrv
         {
             try
             {
-                IEventManager eventManager;
-                lock (this)
-                {
-                    eventManager = _eventManager;
-                }
-                if (eventManager == null || _suspended || string.IsNullOrEmpty(data))
+                if (_suspended || string.IsNullOrEmpty(data))
                 {
                     return;
                 }
@@ -124,7 +127,18 @@ namespace Jalvivik.ControlCenterSrv
                 // over the one it was written with.
                 var packet = new GenericPacket(data);
                 var eventChannelId = string.IsNullOrEmpty(packet.channelid) ? channelid : packet.channelid;
-                if (!eventManager.AddEvent(new EventItem(packet.type, eventChannelId, priority, data)))
+                var eventItem = new EventItem(packet.type, eventChannelId, priority, data);
+                IEventManager eventManager;
+                lock (this)
+                {
+                    eventManager = _eventManager;
+                    if (eventManager == null)
+                    {
+                        _pendingEvents.Add(eventItem);
+                        return;
+                    }
+                }
+                if (!eventManager.AddEvent(eventItem))
                 {
                     Logger.Instance.Warn(string.Format("IpcManager - event type:{0}, channelID:{1} was not accepted.", packet.type, eventChannelId));
                 }
