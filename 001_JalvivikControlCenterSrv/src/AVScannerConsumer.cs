@@ -2,7 +2,6 @@ using Jalvivik.Common;
 using Jalvivik.DAL;
 using Jalvivik.DAL.Model;
 using Jalvivik.EventManager;
-using Jalvivik.EventManager.Quarantine;
 using Jalvivik.Features;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
@@ -55,6 +54,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class AVScannerConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         //shutdown right after scan completed
         private readonly static int _shutdownIntervalSec = 120;
         private static bool disableShellScheduledScanEvents = true;
@@ -139,7 +141,7 @@ namespace Jalvivik.ControlCenterSrv
                         new Task(() =>
                         {
                             WTPIPMNotificationMgr.Show(json);
-                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeShowWTPIPM", refreshIfNotification: true);
+                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeShowWTPIPM", force: true);
                         }).Start();
                         return;
                     }
@@ -152,7 +154,7 @@ namespace Jalvivik.ControlCenterSrv
                         new Task(() =>
                         {
                             WTPIPMNotificationMgr.Delete(campaign_id);
-                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeDeleteWTPIPM", refreshIfNotification: true);
+                            avFeature?._onSecureStatusChange("AVScannerConsumer:SubTypeDeleteWTPIPM", force: true);
                         }).Start();
                         return;
                     }
@@ -169,7 +171,7 @@ namespace Jalvivik.ControlCenterSrv
                         // adds no extra exclusion.
                         lock (this)
                         {
-                            scanTaskSetting = avFeature.GetStoredTaskByTaskID(_genericPacket.GetValue("TaskID", ""));
+                            scanTaskSetting = avFeature.GetStoredTaskByTaskID(_genericPacket.GetValue("TaskID", ""), false);
                             if (scanTaskSetting != null)
                             {
                                 Logger.Instance.Trace("AVScannerConsumer - Removing RunningChannelID:" + scanTaskSetting.RunningChannelID + " from TaskID:" + scanTaskSetting.TaskID);
@@ -358,7 +360,7 @@ namespace Jalvivik.ControlCenterSrv
                                             {
                                                 NotificationCenter.Instance.Update(reportLineNotificationCenter);
                                                 Logger.Instance.Trace("MalwareDetectPacket: Malware detected, Will refresh security status now, Scan mode:" + detectPacket.ScanMode + "...");  
-                                                avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", refreshIfNotification: true);
+                                                avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", force: true);
                                             }
                                         }).Start();
                                     }
@@ -431,7 +433,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     else if (_genericPacket.IsSubTypeOf(AVScanner.SubTypeQuarantineResponse))
                     {
-                        if (_genericPacket.GetIntValue("RequestType", 0) == (int)AVQuarantineRequestType.DeleteExpired)
+                        if (_genericPacket.GetIntValue("RequestType", 0) == (int)AVQuarantineRequestPacket.QMRequestType.DeleteExpired)
                         {
                             // This task reads _genericPacket after the lock is released. By then
                             // the shared packet may already hold a later event.
@@ -498,7 +500,7 @@ namespace Jalvivik.ControlCenterSrv
                                         {
                                             NotificationCenter.Instance.Update(reportLineNotificationCenter);
                                             Logger.Instance.Trace("MalwareDetectPacket: Malware detected, Will refresh security status now, Scan mode:" + detectPacket.ScanMode + "...");
-                                            avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", refreshIfNotification: true);
+                                            avFeature?._onSecureStatusChange("AVScannerConsumer:MalwareDetectPacket", force: true);
                                         }
                                     }).Start();
                                 }
@@ -747,7 +749,7 @@ namespace Jalvivik.ControlCenterSrv
                             if (finalizeScan)
                             {
                                 Logger.Instance.Trace("ConcludeScanPacket: Will refresh security status now, Scan mode:" + concludeScanPacket.ScanMode + "...");
-                                avFeature?._onSecureStatusChange("AVScannerConsumer:ConcludeScanPacket", refreshIfNotification: true);
+                                avFeature?._onSecureStatusChange("AVScannerConsumer:ConcludeScanPacket", force: true);
                             }
                         }
                     }
@@ -799,7 +801,7 @@ namespace Jalvivik.ControlCenterSrv
                                 // Every successful direct scanner response refreshes status. It is
                                 // tagged with the current SecureNow message, and it bypasses the
                                 // notification refresh unless the learning-scan toast was shown.
-                                avFeature._onSecureStatusChange("AVScannerConsumer::" + avFeature.SecureNowProperties.Msg, refreshIfNotification: refreshIfNotification);
+                                avFeature._onSecureStatusChange("AVScannerConsumer::" + avFeature.SecureNowProperties.Msg, force: refreshIfNotification);
                             }
                         }
                         if (!disableShellScheduledScanEvents)

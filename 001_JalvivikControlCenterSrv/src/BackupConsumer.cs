@@ -18,6 +18,9 @@ namespace Jalvivik.ControlCenterSrv
     /// </summary>
     public class BackupConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         #region Fields
         bool _deliverToConsumers = true;
         BackupResponsePacket backupResponsePacket = new BackupResponsePacket();
@@ -59,7 +62,7 @@ namespace Jalvivik.ControlCenterSrv
                     if (backupResponsePacket.IsSavedPacket)
                     {
                         Logger.Instance.Trace("BackupConsumer - This is saved packet:" + backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath));
-                        GenericPacket packet = GenericPacket.Load(backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath), backupResponsePacket.GetBooleanValue(Protocol.ReservedContentEncrypted), true);
+                        GenericPacket packet = GenericPacket.Load(backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath), backupResponsePacket.GetBooleanValue(Protocol.ReservedContentEncrypted, false), true);
                         if (packet != null)
                         {
                             eventItem._data = packet.ToJson();
@@ -128,10 +131,10 @@ namespace Jalvivik.ControlCenterSrv
                                 {
                                     // The notification text depends on whether any file or folder
                                     // was actually added.
-                                    var closeTaskManagerPacket = GenericNotification.BuildControlCenterRequest(
+                                    var closeTaskManagerPacket = ObjectModule.GenericNotification.BuildControlCenterRequest(
                                         filesMerged | foldersMerged ?
                                         ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicy", "") :
-                                        ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicyExists", ""));
+                                        ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicyExists", ""), EventViewerIconType.Ok);
                                     // A new GUID per write gives each notification its own id.
                                     closeTaskManagerPacket.WriteOnceW(Protocol.SMQueues.ControlCenterHighQueueName,
                                         Protocol.SMQueues.ControlCenterHighQueueSizeBytes

@@ -24,6 +24,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class TuneupConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _shouldRefreshSecureStatus;
         private bool _secureNowWaiting;
         private bool _deliverToConsumers = true;
@@ -52,7 +55,7 @@ namespace Jalvivik.ControlCenterSrv
                             "TuneupConsumer - Received SubTypeGetWelsaRelToken packet, ChannelID:" +
                             eventItem._data);
                         var type = _object._featureWcfService?.FeatureToType(_scanResponsePacket.GetFeatureType());
-                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data);
+                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data, true);
                         return;
                     }
 
@@ -373,12 +376,12 @@ namespace Jalvivik.ControlCenterSrv
                                                                 _scanResponsePacket.Priority);
                         }
 
-                        if (!standAlone && _scanResponsePacket.channelid != ControlCenter.SecureNowChannelID
+                        if (!standAlone && _scanResponsePacket.channelid != Protocol.ControlCenter.SecureNowChannelID
                                         && _object._clientCallbacksWcfService.IsSubscribed(
                                                 GlobalVar.TD_SECURITY_TOKEN,
-                                                    ControlCenter.SecureNowChannelID))
+                                                    Protocol.ControlCenter.SecureNowChannelID))
                         {
-                            _scanResponsePacket.channelid = ControlCenter.SecureNowChannelID;
+                            _scanResponsePacket.channelid = Protocol.ControlCenter.SecureNowChannelID;
                             _object._clientCallbacksWcfService.Push(_scanResponsePacket.ToJson(), _scanResponsePacket.Priority);
                         }
                     }

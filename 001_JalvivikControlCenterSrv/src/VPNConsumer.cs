@@ -16,6 +16,7 @@ using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Protocol;
 using Jalvivik.Features;
+using Jalvivik.Gateway;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.CloudEvents.Events;
@@ -28,6 +29,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class VPNConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _firstDetection = true;
         private List<TrustedNetworkItem> _trustedNetworks = new List<TrustedNetworkItem>();
         private string _ipmMessengerShutdownEventID = CommonHelper.GetMessengerSingleInstanceEventName(Guid.NewGuid().ToString());
@@ -88,7 +92,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.ShowTime = true;
                 inProductMessage.ShowCloseButton = true;
 
-                Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new Messages.Types.VPNNetDetectIPM(eventItem._data);
+                ObjectModule.Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new ObjectModule.Messages.Types.VPNNetDetectIPM(eventItem._data);
                 List<string> tokens = new List<string>() { ssid };
 
                 // The message text depends on two flags, existing connection and password, which
@@ -289,7 +293,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.ShowTime = true;
                 inProductMessage.ShowCloseButton = true;
 
-                Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new Messages.Types.VPNNetDetectIPM(eventItem._data);
+                ObjectModule.Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new ObjectModule.Messages.Types.VPNNetDetectIPM(eventItem._data);
                 
                 //message content
                 if (!_genericPacket.GetBooleanValue("existingConnection", false))
