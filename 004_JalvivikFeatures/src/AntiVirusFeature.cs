@@ -115,7 +115,7 @@ namespace Jalvivik.Features
 
             }).Start();
         }
-        public AVRebootRequiredMgr AVRebootRequiredMgr = new AVRebootRequiredMgr();
+        public AVRebootRequiredMgr AVRebootRequiredMgr;
 
         // the instance of the report (it collects the data)
         private ROIReport _roiReport = null;

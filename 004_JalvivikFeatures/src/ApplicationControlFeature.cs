@@ -114,12 +114,12 @@ namespace Jalvivik.Features
         {
             // Resume and suspend are only requested through global named events; the return value
             // says whether the event was signalled, not whether the hosting side acted on it.
-            return Common.Events.SignalNamedEvent("Global\\PGA_REQ_RESUME");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PGA_REQ_RESUME");
         }
 
         public override bool OnSuspend()
         {
-            return Common.Events.SignalNamedEvent("Global\\PGA_REQ_SUSPEND");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PGA_REQ_SUSPEND");
         }
 
         public override void OnSchedulerNotify(RunTaskArgs args)
@@ -154,7 +154,7 @@ namespace Jalvivik.Features
 
         public override bool OnSettingsChange()
         {
-            return Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
         }
 
         public override string GetDescription()
@@ -214,7 +214,7 @@ namespace Jalvivik.Features
                 // Listeners are told of the new status first; the change event is signalled only
                 // after the store accepted the value.
                 _onSecureStatusChange(ToString(), false, false, false);
-                return Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
+                return Jalvivik.Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
             }
 
             return false;

@@ -77,7 +77,7 @@ namespace Jalvivik.Features
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Fatal("ScamFeature OnStart - Error:" + ex.Message, ex, true);
+                Jalvivik.Common.Logger.Instance.Fatal("ScamFeature OnStart - Error:" + ex.Message, ex, true);
             }
             return false;
         }
@@ -212,7 +212,7 @@ namespace Jalvivik.Features
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Error(string.Format("{0} IsInstalled - Error:{1}", _featureType, ex.Message), ex, true);
+                Jalvivik.Common.Logger.Instance.Error(string.Format("{0} IsInstalled - Error:{1}", _featureType, ex.Message), ex, true);
             }
             return false;
         }
@@ -253,7 +253,7 @@ namespace Jalvivik.Features
             string filePath = "";
             try
             {
-                Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - channelid:{1}, data:{2}", _featureType, channelid, data));
+                Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - channelid:{1}, data:{2}", _featureType, channelid, data));
                 if (string.IsNullOrEmpty(data))
                     throw new ArgumentException("IsNullOrEmpty data, channelid:" + channelid);
 
@@ -272,7 +272,7 @@ namespace Jalvivik.Features
 
                 if (!IsEntitled(string.Format("{0}:{1}_ScanNow", _productType, _featureType), out reason))
                 {
-                    Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Not Entitled:{1}, channelid:{2}", _featureType, reason, channelid), false);
+                    Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Not Entitled:{1}, channelid:{2}", _featureType, reason, channelid), false);
                     responsePacket = new ScamScanResponsePacket(requestPacket, ResourceMgr.Instance.GetStringValue("JID_SCAM_NotEntitledTitle"), reason);
                     responsePacket.NotEntitled = true;
                 }
@@ -280,14 +280,14 @@ namespace Jalvivik.Features
                 {
                     if (!ServiceHelper.AreRunning(_hostingServices))
                     {
-                        Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Feature service not running, channelid:{1}, trying to start services {2}...", _featureType, channelid, _hostingServices), false);
+                        Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Feature service not running, channelid:{1}, trying to start services {2}...", _featureType, channelid, _hostingServices), false);
 
                         bool serviceStarted = true;
 
                         foreach (string serviceName in _hostingServices)
                         {
                             serviceStarted &= ServiceHelper.StartServices(_hostingServices);
-                            Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - channelid:{1}, StartServices:{2} result:{3}", _featureType, channelid, _hostingServices, serviceStarted), false);
+                            Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - channelid:{1}, StartServices:{2} result:{3}", _featureType, channelid, _hostingServices, serviceStarted), false);
                         }
 
                         if (serviceStarted)
@@ -296,7 +296,7 @@ namespace Jalvivik.Features
                             Thread.Sleep(1200);
 
                             serviceStarted = ServiceHelper.AreRunning(_hostingServices);
-                            Common.Logger.Instance.Warn(string.Format("{0} ScanNow - channelid:{1}, AreRunning:{2} result:{3}", _featureType, channelid, _hostingServices, serviceStarted), false);
+                            Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNow - channelid:{1}, AreRunning:{2} result:{3}", _featureType, channelid, _hostingServices, serviceStarted), false);
                         }
                         else
                         {
@@ -304,9 +304,9 @@ namespace Jalvivik.Features
                         }
                     }
 
-                    if (responsePacket == null && Common.Events.IsActive("Global\\AMRT_INITILIAZING_EVENT"))
+                    if (responsePacket == null && Jalvivik.Common.Events.IsActive("Global\\AMRT_INITILIAZING_EVENT"))
                     {
-                        Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Engine is still initializing, channelid:{1}", _featureType, channelid), false);
+                        Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Engine is still initializing, channelid:{1}", _featureType, channelid), false);
                         responsePacket = new ScamScanResponsePacket(requestPacket, ResourceMgr.Instance.GetStringValue("JID_SCAM_EngineinitializingTitle"), ResourceMgr.Instance.GetStringValue("JID_SCAM_EngineinitializingMsg"));
                     }
 
@@ -315,11 +315,11 @@ namespace Jalvivik.Features
                         bool zeroSizeFile = false;
                         try
                         {
-                            Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Getting file size for file:{1}, IsNetwork:{2}, channelid:{3}", _featureType, filePath, DirectoryHelper.IsNetworkPath2(filePath), channelid));
+                            Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Getting file size for file:{1}, IsNetwork:{2}, channelid:{3}", _featureType, filePath, DirectoryHelper.IsNetworkPath2(filePath), channelid));
                             var fileSize = new FileInfo(filePath).Length;
                             if (fileSize == 0)
                             {
-                                Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - File size is 0 bytes, file:{1}, channelid:{2}", _featureType, filePath, channelid), false);
+                                Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - File size is 0 bytes, file:{1}, channelid:{2}", _featureType, filePath, channelid), false);
                                 result.Time = DateTime.Now;
                                 result.ScanID = channelid;
                                 result.ItemPath = filePath;
@@ -335,11 +335,11 @@ namespace Jalvivik.Features
                         }
                         catch (FileNotFoundException ex)
                         {
-                            Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - File not found:{1}, Error:{2}, channelid:{3}, probablly network or mapped file path..", _featureType, filePath, ex.Message, channelid), false);
+                            Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - File not found:{1}, Error:{2}, channelid:{3}, probablly network or mapped file path..", _featureType, filePath, ex.Message, channelid), false);
                         }
                         catch (Exception ex)
                         {
-                            Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to get file size for file:{1}, Error:{2}, channelid:{3}", _featureType, filePath, ex.Message, channelid), false);
+                            Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to get file size for file:{1}, Error:{2}, channelid:{3}", _featureType, filePath, ex.Message, channelid), false);
                         }
 
                         if (!zeroSizeFile)
@@ -351,7 +351,7 @@ namespace Jalvivik.Features
                             var sw = Stopwatch.StartNew();
                             if (!requestPacket.WriteOnceW(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, channelid))
                             {
-                                Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Failed to send scan command packet to the malware scanner, channelid:{1}", _featureType, channelid), false);
+                                Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Failed to send scan command packet to the malware scanner, channelid:{1}", _featureType, channelid), false);
                                 responsePacket = new ScamScanResponsePacket(requestPacket, ResourceMgr.Instance.GetStringValue("JID_SCAM_ScannerCommunicationErrorTitle"), ResourceMgr.Instance.GetStringValue("JID_SCAM_ScannerCommunicationErrorMsg"));
                             }
                             else
@@ -364,12 +364,12 @@ namespace Jalvivik.Features
 
                                 Logger.Instance.Trace(string.Format("{0} ScanNowSync - scanTimeoutSecReg:{1}, scanTimeoutSecModified:{2}, Number of attempts would be:{3}, channelid:{4}", _featureType, scanTimeoutSecReg, scanTimeoutSecModified, ScanTimeWaitAttempts, channelid));
 
-                                Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Waiting for AsyncData scan data result...., channelid:{1}", _featureType, channelid));
+                                Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Waiting for AsyncData scan data result...., channelid:{1}", _featureType, channelid));
                                 for (int i = 0; i < ScanTimeWaitAttempts; i++)
                                 {
                                     if (_stopped)
                                     {
-                                        Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Scanner is stopping, aborting..., channelid:{1}", _featureType, channelid), false);
+                                        Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Scanner is stopping, aborting..., channelid:{1}", _featureType, channelid), false);
                                         responsePacket = new ScamScanResponsePacket(requestPacket, ResourceMgr.Instance.GetStringValue("JID_SCAM_ScannerIsStoppingScanAbortedTitle"), ResourceMgr.Instance.GetStringValue("JID_SCAM_ScannerIsStoppingScanAbortedMsg"));
                                         break;
                                     }
@@ -378,28 +378,28 @@ namespace Jalvivik.Features
 
                                     if (completedInTime)
                                     {
-                                        Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Async was responded with scan data, channelid:{1}", _featureType, channelid));
+                                        Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Async was responded with scan data, channelid:{1}", _featureType, channelid));
                                         break;
                                     }
                                 }
 
                                 sw.Stop();
                                 LogTag logTagToUse = (completedInTime && responsePacket == null) ? LogTag.TRACE : LogTag.WARNING;
-                                Common.Logger.Instance.Write(logTagToUse, string.Format("{0} ScanNowSync - Scan completed in {1} ms, {2} sec, channelid:{3}", _featureType, sw.ElapsedMilliseconds, sw.Elapsed.TotalSeconds, channelid), false);
+                                Jalvivik.Common.Logger.Instance.Write(logTagToUse, string.Format("{0} ScanNowSync - Scan completed in {1} ms, {2} sec, channelid:{3}", _featureType, sw.ElapsedMilliseconds, sw.Elapsed.TotalSeconds, channelid), false);
 
 
                                 if (responsePacket != null)
                                 {
-                                    Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Scan failed, responsePacket is not null, Error msg:{1}, channelid:{2}", _featureType, responsePacket.ErrorMessage, channelid), false);
+                                    Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Scan failed, responsePacket is not null, Error msg:{1}, channelid:{2}", _featureType, responsePacket.ErrorMessage, channelid), false);
                                 }
                                 else if (!completedInTime)
                                 {
-                                    Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Waiting for AsyncData scan data timed out, channelid:{1}", _featureType, channelid), false);
+                                    Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Waiting for AsyncData scan data timed out, channelid:{1}", _featureType, channelid), false);
                                     responsePacket = new ScamScanResponsePacket(requestPacket, ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanTimeOutTitle"), ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanTimeOutMsg"));
                                 }
                                 else
                                 {
-                                    Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - AsyncData was responded in time with the scan data.", _featureType));
+                                    Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - AsyncData was responded in time with the scan data.", _featureType));
 
                                     asyncData = _asyncManager.TryGetValue(requestPacket.channelid);
                                     if (asyncData != null && asyncData.ListData?.Count == 0)
@@ -408,7 +408,7 @@ namespace Jalvivik.Features
                                     var scanResponse = new ScamScanResponsePacket();
                                     scanResponse.GetPacket(asyncData.ListData[0]);
 
-                                    Common.Logger.Instance.Write(scanResponse.ScamScanRetCode == ScamRetCode.eOK ? LogTag.TRACE : LogTag.WARNING, string.Format("{0} ScanNowSync - Scan response data:{1}," +
+                                    Jalvivik.Common.Logger.Instance.Write(scanResponse.ScamScanRetCode == ScamRetCode.eOK ? LogTag.TRACE : LogTag.WARNING, string.Format("{0} ScanNowSync - Scan response data:{1}," +
                                                "\r\nScan output json:{2}", _featureType, asyncData.ListData[0], scanResponse.ScanOutputJson), false);
 
                                     // result json packet text
@@ -484,7 +484,7 @@ namespace Jalvivik.Features
 
                                     if (scanResponse.ScamScanRetCode == ScamRetCode.eOK && scanResponse.Result == Protocol.Result.Succeeded)
                                     {
-                                        Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Scan was successful, channelid:{1}", _featureType, channelid));
+                                        Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Scan was successful, channelid:{1}", _featureType, channelid));
 
                                         result.Success = true;
                                         result.Score = scanResponse.Score;
@@ -519,7 +519,7 @@ namespace Jalvivik.Features
                                         }
                                         else
                                         {
-                                            Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Unknown state", _featureType), true);
+                                            Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Unknown state", _featureType), true);
                                             result.Severity = ReportSeverity.Medium;
                                             result.scamStatus = ScamStatus.Unknown;
                                             result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
@@ -528,7 +528,7 @@ namespace Jalvivik.Features
                                     }
                                     else
                                     {
-                                        Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Scan failed, ScamScanRetCode:{1}, Result:{2}, channelid:{3}", _featureType, scanResponse.ScamScanRetCode, scanResponse.Result, channelid), false);
+                                        Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Scan failed, ScamScanRetCode:{1}, Result:{2}, channelid:{3}", _featureType, scanResponse.ScamScanRetCode, scanResponse.Result, channelid), false);
                                         result.Success = false;
 
                                         switch (scanResponse.ScamScanRetCode)
@@ -570,12 +570,12 @@ namespace Jalvivik.Features
                                                         }
                                                         else
                                                         {
-                                                            Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - MaxFileSizeConfig is null or MaxAllowedSizeMB is not set, channelid:{1}", _featureType, channelid), false);
+                                                            Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - MaxFileSizeConfig is null or MaxAllowedSizeMB is not set, channelid:{1}", _featureType, channelid), false);
                                                         }
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to deserialize MaxFileSizeConfig from ScanOutputJson:{1}, Error:{2}, channelid:{3}", _featureType, json, ex.Message, channelid), false);
+                                                        Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to deserialize MaxFileSizeConfig from ScanOutputJson:{1}, Error:{2}, channelid:{3}", _featureType, json, ex.Message, channelid), false);
                                                     }
                                                 }
                                                 break;
@@ -613,12 +613,12 @@ namespace Jalvivik.Features
                                                             }
                                                             else
                                                             {
-                                                                Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - MaxTextSizeConfig is null or MaxTextSizeConfig is not set, channelid:{1}", _featureType, channelid), false);
+                                                                Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - MaxTextSizeConfig is null or MaxTextSizeConfig is not set, channelid:{1}", _featureType, channelid), false);
                                                             }
                                                         }
                                                         catch (Exception ex)
                                                         {
-                                                            Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to deserialize MaxTextSizeConfig from ScanOutputJson:{1}, Error:{2}, channelid:{3}", _featureType, json, ex.Message, channelid), false);
+                                                            Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to deserialize MaxTextSizeConfig from ScanOutputJson:{1}, Error:{2}, channelid:{3}", _featureType, json, ex.Message, channelid), false);
                                                         }
                                                     }
                                                 }
@@ -652,17 +652,17 @@ namespace Jalvivik.Features
                                                             }
                                                             else
                                                             {
-                                                                Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - SupportedFileTypes is null or empty, channelid:{1}", _featureType, channelid), false);
+                                                                Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - SupportedFileTypes is null or empty, channelid:{1}", _featureType, channelid), false);
                                                             }
                                                         }
                                                         else
                                                         {
-                                                            Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - SupportedFileTypes is null or empty, channelid:{1}", _featureType, channelid), false);
+                                                            Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - SupportedFileTypes is null or empty, channelid:{1}", _featureType, channelid), false);
                                                         }
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to deserialize SupportedFileTypes from ScanOutputJson:{1}, Error:{2}, channelid:{3}", _featureType, json, ex.Message, channelid), false);
+                                                        Jalvivik.Common.Logger.Instance.Warn(string.Format("{0} ScanNowSync - Failed to deserialize SupportedFileTypes from ScanOutputJson:{1}, Error:{2}, channelid:{3}", _featureType, json, ex.Message, channelid), false);
                                                     }
                                                 }
                                                 break;
@@ -691,7 +691,7 @@ namespace Jalvivik.Features
             }
             catch (Exception ex)
             {
-                Common.Logger.Instance.Fatal(string.Format("{0} ScanNowSync - Error:{1}, channelid:{2}", _featureType, ex.Message, channelid), ex, true);
+                Jalvivik.Common.Logger.Instance.Fatal(string.Format("{0} ScanNowSync - Error:{1}, channelid:{2}", _featureType, ex.Message, channelid), ex, true);
                 responsePacket = new ScamScanResponsePacket(requestPacket, ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle"), ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg"));
             }
 
@@ -714,11 +714,11 @@ namespace Jalvivik.Features
                 try
                 {
                     File.Delete(filePath);
-                    Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Scanned file was deleted:{1}, channelid:{2}", _featureType, filePath, channelid));
+                    Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Scanned file was deleted:{1}, channelid:{2}", _featureType, filePath, channelid));
                 }
                 catch(Exception ex)
                 {
-                    Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Failed to delete scanned file:{1}, Error:{2}, channelid:{3}", _featureType, filePath, ex.Message, channelid), ex, true);
+                    Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Failed to delete scanned file:{1}, Error:{2}, channelid:{3}", _featureType, filePath, ex.Message, channelid), ex, true);
                 }
             }
 
@@ -731,7 +731,7 @@ namespace Jalvivik.Features
                 false); // to not push the cloud event at this time
             // telemetry end
             string resultJson = NewtonsoftHelper.SerializesObject(result);
-            Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Final Scan result json:{1}, channelid:{2}", _featureType, resultJson, channelid));
+            Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Final Scan result json:{1}, channelid:{2}", _featureType, resultJson, channelid));
 
             return resultJson;
         }

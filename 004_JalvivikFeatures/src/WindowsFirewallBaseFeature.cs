@@ -99,6 +99,18 @@ namespace Jalvivik.Features
             return false;
         }
 
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            // The firewall is part of Windows: it is never installed by the product.
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override string GetProperties(bool refresh)
+        {
+            return string.Empty;
+        }
+
         /// <summary>
         /// Returns Protection.On or Off for the profile matching _featureType, and an empty string
         /// for any other feature type.
@@ -444,6 +456,16 @@ namespace Jalvivik.Features
             throw new NotSupportedException();
         }
 
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
         public override bool CancelScanNow(string channelid)
         {
             throw new NotSupportedException();
@@ -470,6 +492,16 @@ namespace Jalvivik.Features
         }
 
         public override List<string> GetHistoryRecords(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
         {
             throw new NotSupportedException();
         }
