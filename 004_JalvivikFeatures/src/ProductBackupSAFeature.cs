@@ -342,6 +342,184 @@ namespace Jalvivik.Features
         {
         }
 
+        /// <summary>
+        /// Stores the product-wide settings the console sends: the proxy (kept encrypted, then
+        /// handed to the backup client) and the console settings file. Other subtypes are ignored.
+        /// </summary>
+        public override bool SetPolicies(List<string> policies)
+        {
+            if (policies == null)
+            {
+                Logger.Instance.Error("Null policies.");
+                return false;
+            }
+
+            bool ret = true;
+
+            lock (this)
+            {
+                try
+                {
+                    foreach (var policy in policies)
+                    {
+                        if (GenericPacket.IsSubType(policy, ControlCenter.SubTypeProxySetting))
+                        {
+                            WSAProxySettingsPacket pPacket = new WSAProxySettingsPacket(policy);
+                            ret &= ProxyHelper.Save(pPacket.GetStored("proxySettings"));
+                            ProxyHelper.OnSettingsChange();
+                            _setProxySettings();
+                        }
+                        else if (GenericPacket.IsSubType(policy, ControlCenter.SubTypMCSettings))
+                        {
+                            MCSettingsPacket p = new MCSettingsPacket(policy);
+                            lock (CommonHelper._globalPoliciesLocker)
+                                File.WriteAllText(
+                                    MCSettingsPacket.MCSettingsFilePath(_productType),
+                                    NewtonsoftHelper.SerializesObject(p));
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.Error(string.Format("{0} SetPolicies Error - {1}", _featureType, ex.Message));
+                    ret = false;
+                }
+            }
+
+            return ret;
+        }
+
+        /// <summary>
+        /// The product feature has no engine of its own, so it is always installed and up to date;
+        /// scans, reports and quarantine belong to the protection features.
+        /// </summary>
+        public override bool IsInstalled()
+        {
+            return true;
+        }
+
+        public override bool IsUpToDate()
+        {
+            return true;
+        }
+
+        public override string GetDescription()
+        {
+            return GlobalVar.BRAND_NAME_NO_SPACES + _featureType.ToString();
+        }
+
+        public override string GetProtectionStatus()
+        {
+            return Protection.Off;
+        }
+
+        public override bool SetProtectionStatus(string status)
+        {
+            return false;
+        }
+
+        public override bool Snooze(int millsecondsTimeout)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// Nothing to repair: IsSecured never reports an item for the product feature.
+        /// </summary>
+        public override bool SecureNow()
+        {
+            return true;
+        }
+
+        public override bool Configure(string data)
+        {
+            return false;
+        }
+
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override bool ExecuteRemediationCommand(string channelid, RemediationCommand command)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ScanNow(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CancelScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SuspendScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ResumeScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Cancels the product update that UpdateNow started.
+        /// </summary>
+        public override bool CancelUpdateNow(string channelid)
+        {
+            return BaseFeatureCancelDownload(_productType, _featureType);
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetQuickReport(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetFullReport(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetInSecuredItems(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool DeleteInSecuredItems(List<string> ids, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool RestoreInSecuredItems(List<string> ids, string data)
+        {
+            throw new NotSupportedException();
+        }
+
         private void _setProxySettings()
         {
             // Exactly one backup SDK client applies its proxy settings. The MileroCloud type
