@@ -636,6 +636,31 @@ namespace Jalvivik.Features
             return null;
         }
 
+        /// <summary>
+        /// The ATC engine comes with the antivirus engine: it has no install, synchronous scan or
+        /// detection report of its own; as for ScanNow, scan actions are accepted and do nothing.
+        /// </summary>
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            return true;
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            return new List<string>();
+        }
+
         public override void OnSessionChange(SessionChangeDescription changeDescription)
         {
         }

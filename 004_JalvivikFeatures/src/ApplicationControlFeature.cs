@@ -453,6 +453,46 @@ namespace Jalvivik.Features
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// Application control is part of the engine (installed with it) and reports only through
+        /// GetQuickReport; its scan is the quick scan that ScanNow starts.
+        /// </summary>
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetHistoryRecords(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetFullReport(string data)
+        {
+            throw new NotSupportedException();
+        }
+
         public override bool ExecuteRemediationCommand(string channelid, Jalvivik.ObjectModule.Net.RemediationCommand command)
         {
             throw new NotSupportedException();

@@ -932,6 +932,103 @@ namespace Jalvivik.Features
             return false;
         }
 
+        /// <summary>
+        /// The restore feature has no protection switch, update, reports or schedule of its own:
+        /// those are the backup feature's, so as there these requests are not served here.
+        /// </summary>
+        public override string GetProperties(bool refresh)
+        {
+            return string.Empty;
+        }
+
+        public override string GetProtectionStatus()
+        {
+            return Protection.Off;
+        }
+
+        public override bool SetProtectionStatus(string status)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool Snooze(int millsecondsTimeout)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool IsUpToDate()
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// IsSecured never lists an item for restore, so there is nothing to fix.
+        /// </summary>
+        public override bool SecureNow()
+        {
+            return true;
+        }
+
+        public override bool Configure(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool UnInstall()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool UpdateNow(string channelid, bool manualUpdate)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CancelUpdateNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SuspendScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ResumeScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetHistoryRecords(string data)
+        {
+            return new List<string>();
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetQuickReport(string data)
+        {
+            return new List<string>();
+        }
+
+        public override List<string> GetFullReport(string data)
+        {
+            return new List<string>();
+        }
+
         public override bool ExecuteRemediationCommand(string channelid, RemediationCommand command)
         {
             throw new NotSupportedException();
