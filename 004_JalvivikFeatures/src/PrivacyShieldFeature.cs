@@ -206,6 +206,165 @@ namespace Jalvivik.Features
         }
 
         /// <summary>
+        /// The privacy setting lives in the antivirus scanner policy: it is switched through
+        /// SetProtectionStatus(AntiVirusFeature, status), not through this feature alone. The shield
+        /// has no engine, scan, update, report or quarantine of its own.
+        /// </summary>
+        public override string GetProtectionStatus()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetProtectionStatus(string status)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override string GetSecuredProtectionStatus()
+        {
+            return Protection.Off;
+        }
+
+        public override string GetProperties(bool refresh)
+        {
+            return string.Empty;
+        }
+
+        public override DateTime GetLastSecureTime()
+        {
+            return DateTime.MinValue;
+        }
+
+        public override DateTime GetLastUpdateTime()
+        {
+            return DateTime.MinValue;
+        }
+
+        public override List<string> GetPolicies(List<string> requestedPolicies)
+        {
+            return new List<string>();
+        }
+
+        public override bool SetPolicies(List<string> policies)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// IsSecured always reports secured, so there is nothing to fix.
+        /// </summary>
+        public override bool SecureNow()
+        {
+            return true;
+        }
+
+        public override bool Snooze(int millsecondsTimeout)
+        {
+            return false;
+        }
+
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override bool UnInstall()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool Configure(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ExecuteRemediationCommand(string channelid, RemediationCommand command)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ScanNow(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CancelScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SuspendScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ResumeScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool UpdateNow(string channelid, bool manualUpdate)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CancelUpdateNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetHistoryRecords(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetQuickReport(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetFullReport(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetInSecuredItems(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool DeleteInSecuredItems(List<string> ids, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool RestoreInSecuredItems(List<string> ids, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
         /// Service name checked by IsInstalled.
         /// </summary>
         protected static string _primaryHostingService = "AMRT";

@@ -71,7 +71,7 @@ namespace Jalvivik.Features
             {
                 _hostingServices = new List<string>() { "AMRT", "WRSVC" };
                 _featureType = FeatureType.Scam;
-                _productType = Common.GlobalVar.ProductType;
+                _productType = Jalvivik.Common.GlobalVar.ProductType;
                 _entitlementComp = EntitlementComp.Scam;
                 return true;
             }
@@ -202,7 +202,7 @@ namespace Jalvivik.Features
                 }
 
                 // Check if the required library file (AMSDK.dll) exists in the anti-virus folder
-                string librariesPath = Path.Combine(Common.Directories.GetAntiVirusFolder(), "AMSDK.dll");
+                string librariesPath = Path.Combine(Jalvivik.Common.Directories.GetAntiVirusFolder(), "AMSDK.dll");
                 if (!File.Exists(librariesPath))
                 {
                     return false;
@@ -241,7 +241,7 @@ namespace Jalvivik.Features
             return;
         }
 
-        public override string ScanNowSync(string channelid, string data)
+        public override ReportLineEx ScanNowSync(string channelid, string data)
         {
             List<string> eventTags = new List<string>();
             bool asyncAdded = false;
@@ -733,7 +733,156 @@ namespace Jalvivik.Features
             string resultJson = NewtonsoftHelper.SerializesObject(result);
             Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Final Scan result json:{1}, channelid:{2}", _featureType, resultJson, channelid));
 
-            return resultJson;
+            // The scan result travels as its json in the report line's text.
+            return new ReportLineEx { ResultOk = result.Success, Text = resultJson };
+        }
+
+        /// <summary>
+        /// Scam checks are on demand only (ScanNowSync, one item at a time, answered by the engine):
+        /// there is no protection switch, schedule, policy, update or quarantine for this feature.
+        /// </summary>
+        public override bool OnSettingsChange()
+        {
+            return true;
+        }
+
+        public override string GetProperties(bool refresh)
+        {
+            return string.Empty;
+        }
+
+        public override string GetProtectionStatus()
+        {
+            return Protection.On;
+        }
+
+        public override string GetSecuredProtectionStatus()
+        {
+            return Protection.Off;
+        }
+
+        public override DateTime GetLastSecureTime()
+        {
+            return DateTime.MinValue;
+        }
+
+        public override DateTime GetLastUpdateTime()
+        {
+            return DateTime.MinValue;
+        }
+
+        public override List<string> GetPolicies(List<string> requestedPolicies)
+        {
+            return new List<string>();
+        }
+
+        public override bool SetPolicies(List<string> policies)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// IsSecured never lists an item, so there is nothing to fix.
+        /// </summary>
+        public override bool SecureNow()
+        {
+            return true;
+        }
+
+        public override bool Snooze(int millsecondsTimeout)
+        {
+            return false;
+        }
+
+        public override object GetTelemetryStatistics(string type, string data)
+        {
+            return null;
+        }
+
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override bool UnInstall()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool Configure(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetProtectionStatus(string status)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ExecuteRemediationCommand(string channelid, RemediationCommand command)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ScanNow(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CancelScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SuspendScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ResumeScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool UpdateNow(string channelid, bool manualUpdate)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CancelUpdateNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetHistoryRecords(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetInSecuredItems(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool DeleteInSecuredItems(List<string> ids, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool RestoreInSecuredItems(List<string> ids, string data)
+        {
+            throw new NotSupportedException();
         }
         #endregion
     }

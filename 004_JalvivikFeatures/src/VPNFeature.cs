@@ -1468,6 +1468,132 @@ public class VPNFeature : BaseFeature
 		return false;
 	}
 
+	/// <summary>
+	/// The VPN is the brand's VPN app, installed and updated on its own: the feature connects,
+	/// disconnects and reports through VPNManager and has no install, update, quarantine or
+	/// per-detection report here; its only report is the connections' full report.
+	/// </summary>
+	public override string GetDescription()
+	{
+		return GlobalVar.BRAND_NAME_NO_SPACES + "-VPNFeature";
+	}
+
+	public override string GetProperties(bool refresh)
+	{
+		return string.Empty;
+	}
+
+	public override string GetSecuredProtectionStatus()
+	{
+		return global::Jalvivik.ObjectModule.Protection.Off;
+	}
+
+	public override DateTime GetLastSecureTime()
+	{
+		return DateTime.MinValue;
+	}
+
+	public override DateTime GetLastUpdateTime()
+	{
+		return DateTime.MinValue;
+	}
+
+	public override bool IsUpToDate()
+	{
+		return true;
+	}
+
+	public override object GetTelemetryStatistics(string type, string data)
+	{
+		return null;
+	}
+
+	public override bool Snooze(int millsecondsTimeout)
+	{
+		return false;
+	}
+
+	public override bool Install(string channelid, out string errorMsg)
+	{
+		errorMsg = string.Empty;
+		throw new NotSupportedException();
+	}
+
+	public override bool UnInstall()
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool Configure(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool ExecuteRemediationCommand(string channelid, RemediationCommand command)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool SetScanActions(string channelid, string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool SuspendScanNow(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool ResumeScanNow(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool UpdateNow(string channelid, bool manualUpdate)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool CancelUpdateNow(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetHistoryRecords(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetScanReport(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetScanDetectionReport(string detectionID, string caller)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetQuickReport(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetInSecuredItems(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool DeleteInSecuredItems(List<string> ids, string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool RestoreInSecuredItems(List<string> ids, string data)
+	{
+		throw new NotSupportedException();
+	}
+
 	public override void OnSessionChange(SessionChangeDescription changeDescription)
 	{
 		try
