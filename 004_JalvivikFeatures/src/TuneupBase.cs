@@ -28,6 +28,7 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
+using Net = Jalvivik.ObjectModule.Net;
 
 namespace Jalvivik.Features
 {
