@@ -11,7 +11,7 @@ namespace Jalvivik.Features
     {
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.DefaultProduct;
+            _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.BackupFeature;
             _entitlementComp = EntitlementComp.Backup;
             return base.OnStart(privateData);

@@ -14,7 +14,7 @@ namespace Jalvivik.Features
         {
             // The hosting-service list names the system firewall service that backs this feature.
             _hostingServices = new List<string> { "MpsSvc" };
-            _productType = ProductType.AV;
+            _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.PrivateWindowsFirewallFeature;
             _entitlementComp = EntitlementComp.None;
 

@@ -10,7 +10,7 @@ namespace Jalvivik.Features
         {
             // Identifiers must be set before calling the base start, because the base relies on them.
             _featureType = ObjectModule.Net.FeatureType.RestoreFeature;
-            _productType = ObjectModule.Net.ProductType.CSBackup;
+            _productType = ObjectModule.Net.ProductType.SuiteProduct;
             _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
 
             return base.OnStart(privateData);

@@ -10,7 +10,7 @@ namespace Jalvivik.Features
         {
             // Identifiers must be set before calling the base start, because the base creates the
             // product's default policy and scheduled task from them.
-            _productType = ObjectModule.Net.ProductType.Suite;
+            _productType = ObjectModule.Net.ProductType.SuiteProduct;
             _featureType = ObjectModule.Net.FeatureType.TuneupFeature;
 
             return base.OnStart(privateData);

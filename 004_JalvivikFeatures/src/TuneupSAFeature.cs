@@ -10,7 +10,7 @@ namespace Jalvivik.Features
         {
             // Identifiers must be set before calling the base start, because the base creates the
             // product's default policy and scheduled task from them.
-            _productType = ObjectModule.Net.ProductType.StandAlone;
+            _productType = ObjectModule.Net.ProductType.TuneupStandAloneProduct;
             _featureType = ObjectModule.Net.FeatureType.TuneupSAFeature;
 
             return base.OnStart(privateData);
