@@ -243,7 +243,7 @@ namespace Jalvivik.Features
                         string resourceIDForEntitlement = string.Empty;
                         // Entitlement is checked only for ActivateAVComponent. A plain Activate
                         // always goes on to turn protection on.
-                        if ( (activateAVComp && !IsEntitled(resourceIDForEntitlement: $"{_productType}:{_featureType}_SecureNow", resourceId: out resourceIDForEntitlement)))
+                        if ( (activateAVComp && !IsEntitled($"{_productType}:{_featureType}_SecureNow", out resourceIDForEntitlement)))
                         {
                             snp.NotifyRemediationFailed(resourceID: resourceIDForEntitlement,command: activateAVComp ? RemediationCommand.ActivateAVComponent : RemediationCommand.Activate, isRollback: false);
                         }
@@ -298,7 +298,7 @@ namespace Jalvivik.Features
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Updating signatures now...");
                         _secureNowEvent.Reset();
-                        this.UpdateNow(channelID.ToString(), isDefinationUpdate: false);
+                        this.UpdateNow(channelID.ToString(), manualUpdate: false);
                         // Blocks until something else sets _secureNowEvent. The Reset just before
                         // UpdateNow drops any earlier signal, so only completion of this update
                         // releases the wait.

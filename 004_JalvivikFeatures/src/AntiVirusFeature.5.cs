@@ -260,7 +260,7 @@ namespace Jalvivik.Features
                     // Command-line scanner requests are kept by channel id as a copy, so later
                     // changes to the request, such as the custom-scan reset below, do not change
                     // the stored packet.
-                    if (request.GetBooleanValue(Protocol.CommandScanner.IsCommandScanner))
+                    if (request.GetBooleanValue(Protocol.CommandScanner.IsCommandScanner, false))
                     {
                         lock (this)
                             _commandLineScanner?.Add(request.channelid, (GenericPacket)request.Clone());

@@ -610,7 +610,7 @@ namespace Jalvivik.Features
                                 ActionTaken = RequestedAction.Delete
                             }));
                             database_packet.AddBooleanValue(Database.QuarantinedKey, false);
-                            NetHelper.DatabaseStore(_featureType, "DeleteInSecuredItems", database_packet.ToJson());
+                            NetHelper.DatabaseStore(_featureType, "DeleteInSecuredItems", database_packet.ToJson(), 10000);
 
                         }
                     }

@@ -151,7 +151,7 @@ namespace Jalvivik.Features
                 if (data != null)
                 {
                     var packet = new GenericPacket(data);
-                    onRestoreExcludeTemporary = packet.GetBooleanValue(Protocol.AVScanner.OnRestoreExcludeTemporary);
+                    onRestoreExcludeTemporary = packet.GetBooleanValue(Protocol.AVScanner.OnRestoreExcludeTemporary, false);
                     waitMinutes = packet.GetIntValue("WaitMinutes", 15);
                 }
 

@@ -1178,7 +1178,7 @@ namespace Jalvivik.ObjectModule.Features
                         DateTime userPickHour = response2.GetUpdatePickedTime();
                         if (userPickHour != DateTime.MinValue)
                         {
-                            string sFutureTimeDesc = OMCommon.FutureTimeDesc(userPickHour);
+                            string sFutureTimeDesc = OMCommon.FutureTimeDesc(userPickHour, false);
                             if (!string.IsNullOrEmpty(sFutureTimeDesc))
                             {
                                 returnMessage = ResourceMgr.Instance.GetTokendStringValue("JID_UpdateIsScheduledInHours", new List<string>() { response2.DisplayName, sFutureTimeDesc });
