@@ -1535,7 +1535,7 @@ namespace Jalvivik.Features
                                 );
                     }
 
-                    VPNHelper.VPNPipeTracker.ShowResults(vpnWasOk: vpnPipeReady);
+                    VPNHelper.VPNPipeTracker.ShowResults(vpnPipeReady);
 
                     if (_stop)
                     { 
