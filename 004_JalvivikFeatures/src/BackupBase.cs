@@ -1020,7 +1020,7 @@ namespace Jalvivik.Features
                     }
                 }
 
-                _onSecureStatusChange();
+                _onSecureStatusChange("BackupFeature SecureNow");
 
                 Logger.Instance.Warn("Backup SecureNow - FixNow task completed.", false);
 
@@ -1586,7 +1586,7 @@ namespace Jalvivik.Features
                 }
 
                 EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fBackup,
-                    request.GetBooleanValue("IsShellScan") ?
+                    request.GetBooleanValue("IsShellScan", false) ?
                     Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.BackupShellScanStarted.ToString()
                     : (request.BackupType == BackupType.scheduled ? Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledBackupStarted : Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ManualBackupStarted).ToString());
 
