@@ -114,12 +114,12 @@ namespace Jalvivik.Features
         {
             // Resume and suspend are only requested through global named events; the return value
             // says whether the event was signalled, not whether the hosting side acted on it.
-            return Common.Events.SignalNamedEvent("Global\\PGA_REQ_RESUME");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PGA_REQ_RESUME");
         }
 
         public override bool OnSuspend()
         {
-            return Common.Events.SignalNamedEvent("Global\\PGA_REQ_SUSPEND");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PGA_REQ_SUSPEND");
         }
 
         public override void OnSchedulerNotify(RunTaskArgs args)
@@ -154,7 +154,7 @@ namespace Jalvivik.Features
 
         public override bool OnSettingsChange()
         {
-            return Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
         }
 
         public override string GetDescription()
@@ -214,7 +214,7 @@ namespace Jalvivik.Features
                 // Listeners are told of the new status first; the change event is signalled only
                 // after the store accepted the value.
                 _onSecureStatusChange(ToString(), false, false, false);
-                return Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
+                return Jalvivik.Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
             }
 
             return false;
@@ -449,6 +449,46 @@ namespace Jalvivik.Features
         }
 
         public override bool RestoreInSecuredItems(List<string> IDs, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Application control is part of the engine (installed with it) and reports only through
+        /// GetQuickReport; its scan is the quick scan that ScanNow starts.
+        /// </summary>
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetHistoryRecords(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetFullReport(string data)
         {
             throw new NotSupportedException();
         }
