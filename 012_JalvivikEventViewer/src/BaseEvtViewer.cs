@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Jalvivik.Common;
-using Jalvivik.DAL.BL;
-using Jalvivik.DAL.Kernel;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.Protocol;
 
@@ -175,12 +173,12 @@ namespace Jalvivik.EventViewer
                 {
                     return AntiVirusHandler.BuildShellExcludeNotification(packet, out notification, toastType);
                 }
-                else if (packet.IsTypeOf(GenericNotification.Type))
+                else if (packet.IsTypeOf(Protocol.GenericNotification.Type))
                 {
-                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(GenericNotification.IconType, (int)EventViewerIconType.NONE);
+                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(Protocol.GenericNotification.IconType, (int)EventViewerIconType.NONE);
                     return HandlersCommon.BuildGenericNotification(packet, GlobalVar.BRAND_NAME, packet.DisplayMessage, iconType, out notification, toastType);
                 }
-                else if (packet.IsSubTypeOf(Updater.SubTypeAVSigUpdate) || packet.IsSubTypeOf(Updater.SubTypeProductUpdate))
+                else if (packet.IsSubTypeOf(Protocol.Updater.SubTypeAVSigUpdate) || packet.IsSubTypeOf(Protocol.Updater.SubTypeProductUpdate))
                 {
                     return HandlersCommon.BuildGenericNotification(packet, ResourceMgr.Instance.GetStringValue("JID_UpdateCompleted", ""), packet.DisplayMessage, EventViewerIconType.Informative, out notification, toastType);
                 }

@@ -59,7 +59,7 @@ namespace Jalvivik.EventViewer
                 }
                 else if (content.GetType() == typeof(GenericNotificationModel))
                 {
-                    GridCtrl.Children.Add(new GenericNotification(content));
+                    GridCtrl.Children.Add(new wpf.view.GenericNotification(content));
                 }
                 else if (content.GetType() == typeof(GenericScanNotificationModel))
                 {

@@ -59,7 +59,7 @@ namespace Jalvivik.EventViewer
                             CompanyName = GlobalVar.PRODUCT_NAME,
                             AllowButtonText = allowOverride,
                             ViewListsButtonText = avmds.RebootRequired ? ResourceMgr.Instance.GetStringValue("JID_RebootNowButton", "") : action1_text,
-                            action = action1,
+                            action = avmds.RebootRequired ? "reboot-now" : action1,
                             Packet = avmds.ToJson(),
                         };
 

@@ -5,10 +5,8 @@ using System;
 using System.Configuration;
 using Jalvivik.ObjectModule;
 using System.Windows;
-using Jalvivik.EventViewer.PRDEVENTVIEWERDALService;
 using Jalvivik.EventViewer.wpf.viewmodel;
-using CommonHelper = Jalvivik.ObjectModule.CommonHelper;
-using Jalvivik.EventViewer.wpf.viewmodel.Common;
+using CommonHelper = Jalvivik.Common.CommonHelper;
 
 namespace Jalvivik.EventViewer
 {
@@ -100,7 +98,7 @@ namespace Jalvivik.EventViewer
                     {
                         // A failed scanner response in mode 6 uses the plain generic model instead
                         // of the scan model.
-                        if (packet.GetIntValue("ScanMode") == 6 && packet.Result == Protocol.Result.Failed)
+                        if (packet.GetIntValue("ScanMode", 0) == 6 && packet.Result == Protocol.Result.Failed)
                         {
                             model = (GenericNotificationModel)content;
                         }
@@ -110,7 +108,7 @@ namespace Jalvivik.EventViewer
                         }
                     }                        
                     else if (packet.IsSubTypeOf(Protocol.AVScanner.SubTypeConcludeScanPacket))
-                        model = (packet.GetIntValue("MalwaresDetected") > 0) ? (ConcludeScanNotificationModel)content : (GenericNotificationModel)content;
+                        model = (packet.GetIntValue("MalwaresDetected", 0) > 0) ? (ConcludeScanNotificationModel)content : (GenericNotificationModel)content;
                     else
                         model = (MalwareNotificationModel)content;
                 }
@@ -141,7 +139,7 @@ namespace Jalvivik.EventViewer
                 // This only queues display on the UI thread, so true is returned before the
                 // notification is actually shown.
                 HandleNotification(_currentToastNotification);
-                if (AutoTestsMgr.Enabled && packet.GetBooleanValue(Protocol.DevBuildToastMsg))
+                if (AutoTestsMgr.Enabled && packet.GetBooleanValue(Protocol.DevBuildToastMsg, false))
                 {
                     RegHelper.SetDwordValue(GlobalVar.ProductRootKey, packet.GetValue(Protocol.DevBuildToastID, ""), 1);
                 }

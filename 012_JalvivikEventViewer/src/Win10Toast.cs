@@ -1,6 +1,5 @@
 using Jalvivik.Common;
 using Jalvivik.EventViewer.Handlers;
-using Jalvivik.EventViewer.PRDEVENTVIEWERDALService;
 using Jalvivik.EventViewer.wpf.viewmodel;
 using Jalvivik.ObjectModule;
 using System;
@@ -108,7 +107,7 @@ namespace Jalvivik.EventViewer
                 _toastNotifier.Show(_currentToastNotification);
                 // Automated tests detect that a toast was shown through this registry flag. The
                 // value name comes from the packet.
-                if (AutoTestsMgr.Enabled && packet.GetBooleanValue(Protocol.DevBuildToastMsg))
+                if (AutoTestsMgr.Enabled && packet.GetBooleanValue(Protocol.DevBuildToastMsg, false))
                 {
                     RegHelper.SetDwordValue(GlobalVar.ProductRootKey, packet.GetValue(Protocol.DevBuildToastID, ""), 1);
                 }
