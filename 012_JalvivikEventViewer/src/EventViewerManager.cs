@@ -148,14 +148,12 @@ namespace Jalvivik.EventViewer
                     else
                     {
                         Jalvivik.Common.Logger.Instance.Trace("EventViewerManager OnStart - Using WPF Toasts for notifications.");
-                        _eventViewer = new WPFToast();
-                        (_eventViewer as WPFToast)._onNotificationCompleteEvent += EventViewerManager__onWPPFToastNotificationCompleteEvent;
+                        UseWPFToast();
                     }
                 }
                 else
                 {
-                    _eventViewer = new WPFToast();
-                    (_eventViewer as WPFToast)._onNotificationCompleteEvent += EventViewerManager__onWPPFToastNotificationCompleteEvent;
+                    UseWPFToast();
                 }
 
                 _waitForCurrentNotification = new AutoResetEvent(false);
@@ -308,10 +306,7 @@ namespace Jalvivik.EventViewer
                             Logger.Instance.Warn("TerminateRequest has been received: shutting down the application");
                             // Shutdown must run on the UI thread. This thread carries on and
                             // drains the queues until _run is cleared.
-                            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
-                            {
-                                Application.Current.Shutdown();
-                            }));
+                            ShutdownApplication();
                         }
                     }
 
@@ -430,6 +425,41 @@ namespace Jalvivik.EventViewer
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// WPF is touched only in this method and the two below, so the manager's other methods
+        /// compile where WPF is missing (Mono). There the WPF viewer cannot be made, and the
+        /// notifications go through the Windows 10 toast API, which the WinRT stand-in serves.
+        /// </summary>
+        private void UseWPFToast()
+        {
+            try
+            {
+                UseWPFToastCore();
+            }
+            catch (Exception ex) when (ex is TypeLoadException || ex is System.IO.FileNotFoundException)
+            {
+                Logger.Instance.Warn("EventViewerManager OnStart - WPF is missing, using Windows Toasts for notifications: " + ex.Message);
+                _eventViewer = new Win10Toast();
+                (_eventViewer as Win10Toast)._onNotificationCompleteEvent += EventViewerManager__onWin10ToastNotificationCompleteEvent;
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void UseWPFToastCore()
+        {
+            _eventViewer = new WPFToast();
+            (_eventViewer as WPFToast)._onNotificationCompleteEvent += EventViewerManager__onWPPFToastNotificationCompleteEvent;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void ShutdownApplication()
+        {
+            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                Application.Current.Shutdown();
+            }));
         }
 
         private void onNotificationCompete(object sender, GenericPacket packet)
