@@ -7,6 +7,7 @@ using Jalvivik.ObjectModule;
 using System.Windows;
 using Jalvivik.EventViewer.wpf.viewmodel;
 using CommonHelper = Jalvivik.Common.CommonHelper;
+using Jalvivik.EventViewer.wpf.viewmodel.Common;
 
 namespace Jalvivik.EventViewer
 {

@@ -1,5 +1,5 @@
 using Jalvivik.EventViewer.wpf.model;
-using Jalvivik.EventViewer.wpf.viewmodel;
+using Jalvivik.EventViewer.wpf.viewmodel.Common;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -5,7 +5,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 
-namespace Jalvivik.EventViewer.wpf.viewmodel
+namespace Jalvivik.EventViewer.wpf.viewmodel.Common
 {
     /// <summary>
     /// Runs a button of a WPF notice. The actions are named by the toast action arguments
