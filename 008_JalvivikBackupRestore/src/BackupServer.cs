@@ -21,6 +21,12 @@ using System.Security;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
+// The account and monitoring services both define these names; the agent SDK and the monitoring service are the ones used here.
+using EventBackupType = Jalvivik.BackupRestore.EntityMonitoringService.EventBackupType;
+using EventFilter = Jalvivik.BackupRestore.EntityMonitoringService.EventFilter;
+using GetAccountInfoRequest = SOS.SDK.Contracts.DataContracts.Requests.GetAccountInfoRequest;
+using GetAccountInfoResponse = SOS.SDK.Contracts.DataContracts.Responses.GetAccountInfoResponse;
+using GetHistoryEventsRequest = Jalvivik.BackupRestore.EntityMonitoringService.GetHistoryEventsRequest;
 
 namespace Jalvivik.BackupRestore;
 public class BackupServer : IBaseProduct

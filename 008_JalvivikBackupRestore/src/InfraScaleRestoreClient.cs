@@ -441,7 +441,7 @@ namespace Jalvivik.BackupRestore
                                         // One low-priority packet goes out per file state, each
                                         // with the same counters and that file's name. An empty
                                         // FileStates list sends no packet for this update.
-                                        foreach (FileStateContract fileState in progress?.Progress?.FileStates)
+                                        foreach (var fileState in progress?.Progress?.FileStates)
                                         {
                                             response.SetRunning(Protocol.Restore.SubTypeRestoreResponse, request.ScanFeatureType, FileCount, TotalCount, TotalSize, CompletedSize, progress.State.ToString(), (int)progress.ProgressPercentage, fileState.Name ?? "", FailedFileCount, request.channelid, (int)stopwatch.Elapsed.TotalSeconds, false);
                                             lastRestorePacket = response.ToJson(); _ipcLowClient.WriteW(request.channelid, lastRestorePacket);

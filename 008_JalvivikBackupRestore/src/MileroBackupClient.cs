@@ -510,7 +510,7 @@ namespace Jalvivik.BackupRestore
                             response.SetCompleted(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
                                 request.channelid,
                                 request.ScanFeatureType,
-                                request.BackupType, false, false, "Account Out of quota.", accountOutOfQuota);
+                                request.BackupType, false, false, "Account Out of quota.", accountOutOfQuota, string.Empty);
 
                             this._ipcHighClient.WriteW(request.channelid, response.ToJson());
                             bRes = false;
@@ -631,6 +631,24 @@ namespace Jalvivik.BackupRestore
         }
 
         public delegate void onBeforeBackup(object sender, out bool cancel);
+
+        /// <summary>
+        /// The agent backs the marked items up on its own schedule and its COM object offers no way to
+        /// stop a running backup, so a cancel cannot be passed on.
+        /// </summary>
+        public bool CancelScanNow(string channelid)
+        {
+            Logger.Instance.Warn("Milero CancelScanNow - the agent offers no cancel; its backup goes on. channel: " + channelid);
+            return false;
+        }
+
+        /// <summary>
+        /// The agent takes the machine's proxy settings itself; its COM object has none to set.
+        /// </summary>
+        public void SetProxySettings()
+        {
+            Logger.Instance.Trace("Milero SetProxySettings - the agent uses the system proxy settings, nothing to set.");
+        }
 
 
         /// <summary>

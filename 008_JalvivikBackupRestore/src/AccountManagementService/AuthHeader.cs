@@ -1,0 +1,13 @@
+namespace Jalvivik.BackupRestore.AccountManagementService {
+    
+    
+    /// <remarks/>
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.9032.0")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="sosonlinebackup.com")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="sosonlinebackup.com", IsNullable=false)]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class AuthHeader {
+    }
+}

@@ -1,0 +1,17 @@
+namespace Jalvivik.BackupRestore.AccountManagementService {
+    
+    
+    /// <remarks/>
+    [System.Diagnostics.DebuggerStepThrough()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="CancelAccountResponse", WrapperNamespace="sosonlinebackup.com", IsWrapped=true)]
+    public partial class CancelAccountResponse {
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=0)]
+        public MethodResult CancelAccountResult;
+        
+        public CancelAccountResponse() {
+        }
+    }
+}

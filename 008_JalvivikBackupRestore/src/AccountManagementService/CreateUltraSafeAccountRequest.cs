@@ -1,0 +1,41 @@
+namespace Jalvivik.BackupRestore.AccountManagementService {
+    
+    
+    /// <remarks/>
+    [System.Diagnostics.DebuggerStepThrough()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="CreateUltraSafeAccount", WrapperNamespace="sosonlinebackup.com", IsWrapped=true)]
+    public partial class CreateUltraSafeAccountRequest {
+        
+        [System.ServiceModel.MessageHeaderAttribute(Namespace="sosonlinebackup.com")]
+        public AuthHeader AuthHeader;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=0)]
+        public string firstName;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=1)]
+        public string userName;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=2)]
+        public string password;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=3)]
+        public string email;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=4)]
+        public string customerTypeCode;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=5)]
+        public int paymentPlanID;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=6)]
+        public string licenseKey;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=7)]
+        public string localeCode;
+        
+        public CreateUltraSafeAccountRequest() {
+        }
+    }
+}

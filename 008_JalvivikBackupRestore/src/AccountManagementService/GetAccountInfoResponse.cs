@@ -1,0 +1,20 @@
+namespace Jalvivik.BackupRestore.AccountManagementService {
+    
+    
+    /// <remarks/>
+    [System.Diagnostics.DebuggerStepThrough()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="GetAccountInfoResponse", WrapperNamespace="sosonlinebackup.com", IsWrapped=true)]
+    public partial class GetAccountInfoResponse {
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=0)]
+        public MethodResult GetAccountInfoResult;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=1)]
+        public NameValuePair[] accountInfo;
+        
+        public GetAccountInfoResponse() {
+        }
+    }
+}

@@ -1,0 +1,20 @@
+namespace Jalvivik.BackupRestore.AccountManagementService {
+    
+    
+    /// <remarks/>
+    [System.Diagnostics.DebuggerStepThrough()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="GetAccountPaymentsResponse", WrapperNamespace="sosonlinebackup.com", IsWrapped=true)]
+    public partial class GetAccountPaymentsResponse {
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=0)]
+        public MethodResult GetAccountPaymentsResult;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=1)]
+        public NameValuePair[][] payments;
+        
+        public GetAccountPaymentsResponse() {
+        }
+    }
+}

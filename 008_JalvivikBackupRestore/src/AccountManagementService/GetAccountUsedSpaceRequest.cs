@@ -1,0 +1,20 @@
+namespace Jalvivik.BackupRestore.AccountManagementService {
+    
+    
+    /// <remarks/>
+    [System.Diagnostics.DebuggerStepThrough()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.ServiceModel.MessageContractAttribute(WrapperName="GetAccountUsedSpace", WrapperNamespace="sosonlinebackup.com", IsWrapped=true)]
+    public partial class GetAccountUsedSpaceRequest {
+        
+        [System.ServiceModel.MessageHeaderAttribute(Namespace="sosonlinebackup.com")]
+        public AuthHeader AuthHeader;
+        
+        [System.ServiceModel.MessageBodyMemberAttribute(Namespace="sosonlinebackup.com", Order=0)]
+        public string userName;
+        
+        public GetAccountUsedSpaceRequest() {
+        }
+    }
+}
