@@ -47,7 +47,7 @@ namespace Jalvivik.BackupRestore
         private bool _isPaused;
         private SMIPC _ipcLowClient;
         private SMIPC _ipcHighClient;
-        public AccountStatus _accountStatus;
+        public BackupRestoreMgr.AccountStatus _accountStatus;
         private bool accountOutOfQuota;
         private ProductType _productType;
 
@@ -421,7 +421,8 @@ namespace Jalvivik.BackupRestore
                                             started.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         _ipcLowClient.WriteW(request.channelid, progressResponse.ToJson());
                                     }
@@ -597,7 +598,8 @@ namespace Jalvivik.BackupRestore
                                             progress.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         // lastProgressPacket is also written from the completed
                                         // callback and read by the state packets. The lock keeps
@@ -766,7 +768,8 @@ namespace Jalvivik.BackupRestore
                                             completed.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         lock (this)
                                         {

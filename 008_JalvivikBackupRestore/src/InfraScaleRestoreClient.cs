@@ -5,7 +5,6 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Restore;
-using RemotingConversions.BLL;
 using SOS.SDK;
 using SOS.SDK.Contracts.DataContracts;
 using SOS.SDK.Contracts.DataContracts.Enums;

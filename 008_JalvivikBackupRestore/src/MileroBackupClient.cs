@@ -440,7 +440,7 @@ namespace Jalvivik.BackupRestore
                             0,
                             request.channelid,
                             request.BackupType,
-                            (int)stopwatch.Elapsed.TotalSeconds);
+                            (int)stopwatch.Elapsed.TotalSeconds, false);
 
                         // The start packet reports all counts as zero, with the "checking for
                         // modified files" message.
@@ -466,7 +466,7 @@ namespace Jalvivik.BackupRestore
                             OnProgress.Failed.Count,
                             request.channelid,
                             request.BackupType,
-                            (int)stopwatch.Elapsed.TotalSeconds);
+                            (int)stopwatch.Elapsed.TotalSeconds, false);
 
                         // lastProgressPacket is written from the feed task and read on this thread
                         // after _backupNow returns. Writes to it take this lock.
@@ -547,7 +547,7 @@ namespace Jalvivik.BackupRestore
                                     OnComplete.Uploaded.Count), OnComplete.Failed.Count,
                                 request.channelid,
                                 request.BackupType,
-                                (int)stopwatch.Elapsed.TotalSeconds);
+                                (int)stopwatch.Elapsed.TotalSeconds, false);
 
                             lock (this)
                             {
