@@ -30,6 +30,8 @@ using SOS.SDK.Contracts.DataContracts.Responses;
 using SOS.SDK.Contracts.Exceptions;
 using SOS.SDK.Tools.Creators;
 using SOS.SDK.Tools.Runners;
+// Protocol (imported static above) also has a ProductType (its key name); the enum is meant here.
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 
 #endregion
 
