@@ -347,7 +347,7 @@ namespace SOS.SDK.Classes
         {
             public string Path;
             public StoredVersion Version;
-            public SortedDictionary<string, Node> Children = new SortedDictionary<string, Node>(StringComparer.OrdinalIgnoreCase);
+            public SortedDictionary<string, Node> Children = new SortedDictionary<string, Node>(StringComparer.Ordinal);
 
             public RecoveryItemContract ToContract(bool loadVersions)
             {

@@ -62,7 +62,7 @@ namespace SOS.SDK.Tools.Runners
                 }
                 JobCallbacks.Raise(_started, session);
 
-                var files = Collect(settings, events);
+                var files = Collect(settings, events, progress.Failed);
                 progress.BackupSet.Count = files.Count;
                 progress.BackupSet.SizeBytes = files.Sum(x => x.Length);
                 var latest = LocalBackupStore.Latest(login).ToDictionary(x => x.OriginalPath, StringComparer.Ordinal);
@@ -159,9 +159,10 @@ namespace SOS.SDK.Tools.Runners
         }
 
         /// <summary>
-        /// The files of the chosen folders (with subfolders) and the chosen files, each once.
+        /// The files of the chosen folders (with subfolders) and the chosen files, each once; what cannot be
+        /// read counts as failed.
         /// </summary>
-        private static List<FileInfo> Collect(OnlineBackupSettingsContractCreator settings, List<JobEventContract> events)
+        private static List<FileInfo> Collect(OnlineBackupSettingsContractCreator settings, List<JobEventContract> events, CountAndSizeContract failed)
         {
             var result = new Dictionary<string, FileInfo>(StringComparer.Ordinal);
             foreach (var dir in settings.Dirs)
@@ -176,6 +177,7 @@ namespace SOS.SDK.Tools.Runners
                 }
                 catch (Exception ex)
                 {
+                    failed.Count++;
                     events.Add(JobCallbacks.Event(JobEventMessageTypeContract.Error, "Cannot read folder " + dir + ": " + ex.Message));
                 }
             }
@@ -188,6 +190,7 @@ namespace SOS.SDK.Tools.Runners
                 }
                 else
                 {
+                    failed.Count++;
                     events.Add(JobCallbacks.Event(JobEventMessageTypeContract.Error, "File not found: " + path));
                 }
             }

@@ -149,8 +149,8 @@ namespace SOS.SDK.Tools.Runners
                 else
                 {
                     chosen.AddRange(latest.Where(x => itemPath.Length == 0
-                        || string.Equals(x.RecoveryPath, itemPath, StringComparison.OrdinalIgnoreCase)
-                        || x.RecoveryPath.StartsWith(itemPath + "\\", StringComparison.OrdinalIgnoreCase)));
+                        || x.RecoveryPath == itemPath
+                        || x.RecoveryPath.StartsWith(itemPath + "\\", StringComparison.Ordinal)));
                 }
                 if (chosen.Count == 0)
                 {
