@@ -31,6 +31,8 @@ using SOS.SDK.Contracts.DataContracts.Responses;
 using SOS.SDK.Contracts.Exceptions;
 using SOS.SDK.Tools.Creators;
 using SOS.SDK.Tools.Runners;
+// Protocol (imported static above) also has a ProductType (its key name); the enum is meant here.
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 
 #endregion
 
@@ -48,7 +50,7 @@ namespace Jalvivik.BackupRestore
         private bool _isPaused;
         private SMIPC _ipcLowClient;
         private SMIPC _ipcHighClient;
-        public AccountStatus _accountStatus;
+        public BackupRestoreMgr.AccountStatus _accountStatus;
         private bool accountOutOfQuota;
         private ProductType _productType;
 
@@ -422,7 +424,8 @@ namespace Jalvivik.BackupRestore
                                             started.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         _ipcLowClient.WriteW(request.channelid, progressResponse.ToJson());
                                     }
@@ -598,7 +601,8 @@ namespace Jalvivik.BackupRestore
                                             progress.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         // lastProgressPacket is also written from the completed
                                         // callback and read by the state packets. The lock keeps
@@ -767,7 +771,8 @@ namespace Jalvivik.BackupRestore
                                             completed.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         lock (this)
                                         {
