@@ -353,7 +353,7 @@ namespace Jalvivik.ControlCenterSrv
                                         new Task(() =>
                                         {
                                             var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetRealTimeDetectionWarnNotification(
-                                                ProductType.Installation, FeatureType.Av, detectPacket);
+                                                ProductType.SuiteProduct, FeatureType.Av, detectPacket);
                                             if (reportLineNotificationCenter != null)
                                             {
                                                 NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -493,7 +493,7 @@ namespace Jalvivik.ControlCenterSrv
                                     new Task(() =>
                                     {
                                         var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetRealTimeDetectionWarnNotification(
-                                            ProductType.Installation, FeatureType.Av, detectPacket);
+                                            ProductType.SuiteProduct, FeatureType.Av, detectPacket);
                                         if (reportLineNotificationCenter != null)
                                         {
                                             NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -566,8 +566,8 @@ namespace Jalvivik.ControlCenterSrv
                         if (_genericPacket.GetValue("Service", "") == "start")
                         {
                             var avmFeature = _object._featureWcfService.GetFeature(typeof(AntiVirusAVCFeature)) as AntiVirusAVCFeature;
-                            new EntitlmentStatusPacket()?.NotifyAMScanner(!EntitlementMgr.IsExpired(ProductType.Installation, EntitlementComp.Core));
-                            new EntitlmentStatusPacket()?.NotifyProgramAccessScanner(!EntitlementMgr.IsExpired(ProductType.Installation, EntitlementComp.Core));
+                            new EntitlmentStatusPacket()?.NotifyAMScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Core));
+                            new EntitlmentStatusPacket()?.NotifyProgramAccessScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Core));
                             avFeature?.SecureNowProperties.Clear();
                         }
                         else if (_genericPacket.GetValue("Service", "") == "stop")
@@ -606,7 +606,7 @@ namespace Jalvivik.ControlCenterSrv
                                 if (notificationsLevel != NotificationsLevel.off)
                                 {
                                     var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetOnDemandScanCompletedWarnNormalNotification(
-                                        ProductType.Installation, FeatureType.Av, concludeScanPacket);
+                                        ProductType.SuiteProduct, FeatureType.Av, concludeScanPacket);
                                     if (reportLineNotificationCenter != null)
                                     {
                                         NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -788,7 +788,7 @@ namespace Jalvivik.ControlCenterSrv
                                     if (notificationsLevel != NotificationsLevel.off)
                                     {
                                         var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetOnDemandScanStarted(
-                                                ProductType.Installation, FeatureType.Av, ScanMode.LearnExe);
+                                                ProductType.SuiteProduct, FeatureType.Av, ScanMode.LearnExe);
                                         if (reportLineNotificationCenter != null)
                                         {
                                             refreshIfNotification = NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -935,7 +935,7 @@ namespace Jalvivik.ControlCenterSrv
                 }
 
                 ipm.FeatureType = FeatureType.Av;
-                ipm.ProductType = ProductType.Installation;
+                ipm.ProductType = ProductType.SuiteProduct;
                 ipm.Severity = ReportSeverity.Threat;
                 if (!string.IsNullOrEmpty(app.DisplayName))
                 {

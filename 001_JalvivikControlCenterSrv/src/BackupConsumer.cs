@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.Features;
 using Jalvivik.ObjectModule.Features;
 

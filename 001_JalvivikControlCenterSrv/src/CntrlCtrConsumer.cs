@@ -80,7 +80,7 @@ namespace Jalvivik.ControlCenterSrv
                                 if (!string.IsNullOrEmpty(entitlementResponse))
                                 {
                                     Task tsk = new Task(() => {
-                                        Jalvivik.Gateway.Entitlement.EntitlementMgr.ParseCDLPEntitlementResponse(ProductType.WSA, entitlementResponse, true, false);
+                                        Jalvivik.Gateway.Entitlement.EntitlementMgr.ParseCDLPEntitlementResponse(ProductType.SuiteProduct, entitlementResponse, true, false);
                                         entitlementResponse = null;
                                     });
 

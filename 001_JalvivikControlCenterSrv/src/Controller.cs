@@ -140,7 +140,7 @@ namespace Jalvivik.ControlCenterSrv
                 // accepted, it falls through to the chain below and matches no branch there.
                 if (type.ToLower() == "avfeatureconfig")
                 {
-                    if (!LocalConfig.Instance.IsSMBProduct(ProductType.NA))
+                    if (!LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                     {
                         return;
                     }
@@ -201,17 +201,17 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 else if (type.ToLower() == effectivePolicyType.SuiteSupportPage.ToString().ToLower()) 
                 {
-                    SupportPagePolicy.Save(ProductType.NA, content);
+                    SupportPagePolicy.Save(ProductType.SuiteProduct, content);
                     Logger.Instance.Trace("SupportPage - Suite Policy imported.");
                 }
                 else if (type.ToLower() == effectivePolicyType.SATuneupSupportPage.ToString().ToLower())   
                 {
-                    SupportPagePolicy.Save(ProductType.SATuneup, content);
+                    SupportPagePolicy.Save(ProductType.TuneupStandAloneProduct, content);
                     Logger.Instance.Trace("SupportPage - SA Tuneup Policy imported.");
                 }
                 else if (type.ToLower() == effectivePolicyType.SABKPSupportPage.ToString().ToLower())   
                 {
-                    SupportPagePolicy.Save(ProductType.SABackup, content);
+                    SupportPagePolicy.Save(ProductType.BackupStandAloneProduct, content);
                     Logger.Instance.Trace("SupportPage - SA Backup Policy imported.");
                 }
                 else if (type.ToLower() == effectivePolicyType.SecurityPolicy.ToString().ToLower())    //security params
@@ -428,7 +428,7 @@ namespace Jalvivik.ControlCenterSrv
                         GroupID = Protocol.Schedular.AVSFullScanScheduledID,
                         EventType = EventType.Notification,
                         Category = "ScheduledScanDetection",
-                        ProductType = ProductType.NA,
+                        ProductType = ProductType.SuiteProduct,
                         FeatureType = FeatureType.AV,
                         DialogTitle = GlobalVar.PRODUCT_NAME,
                         DialogSubtitle = subTitle,
@@ -520,14 +520,14 @@ namespace Jalvivik.ControlCenterSrv
                         subType = Protocol.Tuneup.SubTypeVulnerabilityScheduler;
                         featType = tuneupScanResponsePacket.StandAlone ? FeatureType.VulnerabilitySA : FeatureType.Vulnerability;
                         // Standalone scans are filed under the SA tuneup product. Suite scans use
-                        // ProductType.NA.
-                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.SATuneup : ProductType.NA;
+                        // ProductType.SuiteProduct.
+                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     }
                     else
                     {
                         subType = Protocol.Tuneup.SubTypeTuneupScheduler;
                         featType = tuneupScanResponsePacket.StandAlone? FeatureType.TuneupSA : FeatureType.Tuneup;
-                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.SATuneup : ProductType.NA;
+                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     }
                 
                     var task = _featureWcfService.GetPolicies(featType, new List<string> { subType });
@@ -867,9 +867,9 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 else
                 {
-                    bool secured = _featureWcfService.IsProductTypeSecured(true, out warnningsCount, out errorsCount, ProductType.NA);
+                    bool secured = _featureWcfService.IsProductTypeSecured(true, out warnningsCount, out errorsCount, ProductType.SuiteProduct);
                     bool isEntmntCritical, isEntmntWarnning;
-                    isEntmntCritical = !_featureWcfService.IsProductTypeAlertedByEntitlement(out isEntmntWarnning, ProductType.NA);
+                    isEntmntCritical = !_featureWcfService.IsProductTypeAlertedByEntitlement(out isEntmntWarnning, ProductType.SuiteProduct);
 
                     if (!isEntmntCritical && !isEntmntWarnning)
                     {
@@ -1083,16 +1083,16 @@ namespace Jalvivik.ControlCenterSrv
             {
                 // Renewal notices are removed only when the days to expiry exceed the configured
                 // threshold.
-                bool ret = EntitlementMgr.GetDaysToExpiration(ProductType.NA, EntitlementMgr.ProductToKeyFeature(ProductType.NA), out int daysToExpiration, out bool alerted);
+                bool ret = EntitlementMgr.GetDaysToExpiration(ProductType.SuiteProduct, EntitlementMgr.ProductToKeyFeature(ProductType.SuiteProduct), out int daysToExpiration, out bool alerted);
                 bool notificationsChanged = false;
                 bool deleteUIRefresh = false;
                 if (ret && daysToExpiration > LocalConfig.EntitlementDaysToExpirationMatchWtpConditionForRenewalIPM)
                 {
                     if (LocalConfig.SupportRefreshSubscriptionWTPIPM)
                     {
-                        deleteUIRefresh = NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.NA, NotificationBuilder.NotificationID.RefreshSubscription);
+                        deleteUIRefresh = NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.SuiteProduct, NotificationBuilder.NotificationID.RefreshSubscription);
                     }
-                    bool deleteUIRenew = NotificationCenter.Instance.DeleteRenewWTPNotificationsFromCache(ProductType.NA);
+                    bool deleteUIRenew = NotificationCenter.Instance.DeleteRenewWTPNotificationsFromCache(ProductType.SuiteProduct);
                     bool deleteTrayModal = MessagesMgr.DeleteWTPRenewMessageV2(true);
                     // A non-short-circuit OR is used, but each delete has already run above. The
                     // flag only records whether anything changed.
@@ -1709,12 +1709,12 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.NA, FeatureType.AV, EntitlementComp.None);
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.NA, FeatureType.MalwarePlg, EntitlementComp.None);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AV, EntitlementComp.None);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePlg, EntitlementComp.None);
                     }
                     if(SuiteTypeMgr.Instance.HasVPNFeature && LocalConfig.Instance.SupportWifiDetectorEnableProtectionIPM)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.NA, FeatureType.VPN, EntitlementComp.WiFiProt);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.VPN, EntitlementComp.WiFiProt);
                     }
                 }
             }
@@ -1724,7 +1724,7 @@ namespace Jalvivik.ControlCenterSrv
             }
             // SMB products route delivery and sync tasks through syncPolicies. Other products
             // deliver the malware and product queues directly.
-            if (LocalConfig.Instance.IsSMBProduct(ProductType.NA))
+            if (LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
             {
                 if (args.CBType == CBType.onNodeInfoChangeSyncOnce || args.CBType == CBType.onDeliverQueuedEvents ||
                     args.CBType == CBType.onRedeliverQueuedEvents || args.CBType == CBType.onWebFltEventsReplication ||
@@ -1928,7 +1928,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         // Redelivery is skipped while the subscription is expired, or while an
                         // earlier redelivery is still running.
-                        if (!EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.None) && !EventsMgr.RedeliverQueuedEventsInProgress)
+                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.None) && !EventsMgr.RedeliverQueuedEventsInProgress)
                         {
                             var ret = AntiVirusDAL.GetUndeliveredMalwareEvents();
                             ret.AddRange(AntiVirusDAL.GetUndeliveredMalwareEvents(CommonDAL.MalwarePluginDataBaseFilePath));
@@ -1944,7 +1944,7 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     try
                     {
-                        if (!EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.ContentWeb)
+                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.ContentWeb)
                             && !EventsMgr.WebFltEventsSubmissionInProgress)
                         {
                             var privatPol = EventsMgr.PrivatePolicy;
@@ -1954,7 +1954,7 @@ namespace Jalvivik.ControlCenterSrv
                             var history = MyKidsDAL.GetHistoryRecords("*", privatPol.WebFltEventsMaxItems,
                                 CommonHelper.DateTimeToTimeT(DateTime.Now.AddDays(-privatPol.WebFltEventsReportDurationDays)),
                                 4, "0");
-                            EventsMgr.SubmitWebFltBlockedEvents(ProductType.NA, history);
+                            EventsMgr.SubmitWebFltBlockedEvents(ProductType.SuiteProduct, history);
                         }
                     }
                     catch (System.Exception ex)
@@ -1972,7 +1972,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         // Each later warning replaces the one before. Only the last matching
                         // warning reaches the details text.
-                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.None))
+                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.None))
                         {
                             details = "\r\nWarnning: Subscription Expired.\r\n";
                         }
@@ -2005,7 +2005,7 @@ namespace Jalvivik.ControlCenterSrv
                                 changedPolicies.Add("CommonPolicy");
                             }
                         }
-                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.None))
+                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.None))
                         {
                             isSyncd = _gateway.SyncMalwarePolicies(out context);
                             details += context;
@@ -2015,7 +2015,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
                         }
 
-                        if (policies && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && !EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.ContentWeb))
+                        if (policies && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.ContentWeb))
                         {
                             isSyncd = _gateway.SyncWebFilteringPolicies(out context);
                             details += context;
@@ -2031,7 +2031,7 @@ namespace Jalvivik.ControlCenterSrv
                         if (changedPolicies.Count() > 0)
                         {
                             Logger.Instance.Trace("syncPolicies - Some policies have changed:" + Jalvivik.Common.NewtonsoftHelper.SerializesObject(changedPolicies) + ", Refreshing MC security status.");
-                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.NA }, new string[] { ManagementConsoleServices.secureStatusChanged}, null);
+                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SuiteProduct }, new string[] { ManagementConsoleServices.secureStatusChanged}, null);
                         }
                         if (LocalConfig.Instance.PoliciesTrackerDialog)
                         {

@@ -7,7 +7,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using System.IO;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using System.ServiceProcess;
 using System.Threading;
@@ -151,11 +151,11 @@ namespace Jalvivik.ControlCenterSrv
                         //send cloud events:
                         if(packet.GetBooleanValue("HiddenFile", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.AntiVirus, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenFileDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenFileDetected.ToString());
                         }
                         else if (packet.GetBooleanValue("HiddenProcess", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.AntiVirus, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenProcessDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenProcessDetected.ToString());
                         }
                     }
                     else
@@ -163,13 +163,13 @@ namespace Jalvivik.ControlCenterSrv
                         AntiVirusDAL.StorePacket(packet);
                     }
 
-                    if(LocalConfig.Instance.IsSMBProduct(ProductType.AntiVirus))
+                    if(LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                     {
                         bool enabled, postObjectData, onMalwareDetect, onMalwareRemoved;
-                        EventsMgr.GetPolicyProperties(out enabled, out postObjectData, out onMalwareDetect, out onMalwareRemoved, ProductType.AntiVirus);
+                        EventsMgr.GetPolicyProperties(out enabled, out postObjectData, out onMalwareDetect, out onMalwareRemoved, ProductType.SuiteProduct);
                         // The SMB detection event is sent only when the policy asks for it and the
                         // antivirus entitlement has not expired.
-                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.AntiVirus, EntitlementComp.AV))
+                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AV))
                         {
                             // The task runs after this method returns, so it works on a clone
                             // rather than on the packet the queue may reuse.

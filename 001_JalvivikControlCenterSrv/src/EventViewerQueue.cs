@@ -14,7 +14,7 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Packets.NetFilterPackets;
 using System.Threading;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Net;
 using Jalvivik.Gateway.APIs2;
 using Jalvivik.ObjectModule.Packets;

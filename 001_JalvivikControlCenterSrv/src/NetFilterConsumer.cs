@@ -85,7 +85,7 @@ namespace Jalvivik.ControlCenterSrv
                                 Logger.Instance.Trace("MyKids ResponseEmailAlertGenerated at folder " + folder);
                                 ObjectModule.MyKids.Reports.myKidsReportsGenerator.GetAlerts(folder).ForEach(x =>
                                 {
-                                    Gateway.Mailer.Send(x.From, x.FromDisplay, x.Subject, x.Body, ProductType.WSA);
+                                    Gateway.Mailer.Send(x.From, x.FromDisplay, x.Subject, x.Body, ProductType.SuiteProduct);
                                 });
 
                                 Common.DirectoryHelper.DeleteAll(folder, true);
@@ -133,11 +133,11 @@ namespace Jalvivik.ControlCenterSrv
                             EntitlmentStatusPacket statusPacket = new EntitlmentStatusPacket();
 
                             statusPacket.NotifyNetFilterAMPlugin(
-                                EntitlementMgr.IsExpired(ProductType.WSA, EntitlementComp.AM) == false
+                                EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM) == false
                                 );
 
                             new EntitlmentStatusPacket().NotifyNetFilterMyKidsPlugin(
-                                EntitlementMgr.IsExpired(ProductType.WSA, EntitlementComp.MyKids) == false
+                                EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.MyKids) == false
                                 );
                         }
                     }

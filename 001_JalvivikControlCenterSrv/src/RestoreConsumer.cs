@@ -3,7 +3,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using System.Threading;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using System.ServiceProcess;
 using System.Management;
 using System.Windows.Forms;

@@ -93,7 +93,7 @@ namespace Jalvivik.ControlCenterSrv
                                     ((Controller)_object)?.SetTrayStatus("onSecureStatusChangeEvent");
                                 }
 
-                                if (LocalConfig.Instance.IsSMBProduct(ProductType.DATALOCKER_SYSTEM_WIDE))
+                                if (LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                                 {
                                     bool bUpdateSyncConfig = true;
                                     bool bUpdateLoginConfig = true;

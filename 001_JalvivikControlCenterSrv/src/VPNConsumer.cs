@@ -14,11 +14,11 @@ using Jalvivik.DAL.Repository;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Messages;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.Features;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ControlCenterSrv.Net;
 using Jalvivik.ObjectModule.SecurityTask;
 using System.Configuration;
@@ -72,7 +72,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.Category = EventCategoryEnum.WIFIConnectionDetection.ToString();
 
                 inProductMessage.FeatureType = FeatureType.VirtualPrivateNetwork;
-                inProductMessage.ProductType = ProductType.Client;
+                inProductMessage.ProductType = ProductType.SuiteProduct;
 
                 
                 // Severity is Critical only when the network has no password; any other strength
@@ -275,7 +275,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.Category = EventCategoryEnum.LocationServicesRequired.ToString();
 
                 inProductMessage.FeatureType = FeatureType.VirtualPrivateNetwork;
-                inProductMessage.ProductType = ProductType.Client;
+                inProductMessage.ProductType = ProductType.SuiteProduct;
 
                 PasswordStrength passwordStrength = (PasswordStrength)_genericPacket.GetIntValue("passwordStrength", 0);
                 if (passwordStrength == PasswordStrength.None)
@@ -580,10 +580,10 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             else
                             {
-                                EventsMgr2.PushProductEvent(ProductType.Client, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Location_services_required_off.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Location_services_required_off.ToString(), saveEvent: false);
                             }
 
-                            EventsMgr2.PushProductEvent(ProductType.Client, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_event_received.ToString(), saveEvent: false);
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_event_received.ToString(), saveEvent: false);
 
                             VPNFeature vpnFeature = (VPNFeature)((Controller)_object)._featureWcfService.GetFeature(typeof(VPNFeature));
                             if (vpnFeature == null)
@@ -632,7 +632,7 @@ namespace Jalvivik.ControlCenterSrv
                                 Logger.Instance.Trace(String.Format("VPNConsumer : ssid:{0}, bssid:{1}, netFilterType:{2} is a trusted network, detection event is ignored.", ssid, bssid, netFilterType));
 
 
-                                EventsMgr2.PushProductEvent(ProductType.Client, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Trusted_network.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Trusted_network.ToString(), saveEvent: false);
 
                                 if (vpnFeature != null)
                                 {

@@ -8,7 +8,7 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.Reports;
-using Jalvivik.ObjectModule.Reports.Reporter;
+using static Jalvivik.ObjectModule.Reports.Reporter;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -1254,11 +1254,11 @@ namespace Jalvivik.DAL
                 object report = _generateScanReportV2(data, forQuarantine, CheckQuarantineItemsExistsFunc);
 
                 var mcSettings = new MCSettingsPacket();
-                if (File.Exists(MCSettingsPacket.MCSettingsFilePath(ProductType.Suite)))
+                if (File.Exists(MCSettingsPacket.MCSettingsFilePath(ProductType.SuiteProduct)))
                 {
                     lock (CommonHelper._globalPoliciesLocker)
                     {
-                        mcSettings = Common.NewtonsoftHelper.DeserializeObject<MCSettingsPacket>(File.ReadAllText(MCSettingsPacket.MCSettingsFilePath(ProductType.Suite)));
+                        mcSettings = Common.NewtonsoftHelper.DeserializeObject<MCSettingsPacket>(File.ReadAllText(MCSettingsPacket.MCSettingsFilePath(ProductType.SuiteProduct)));
                     }
                 }
 

@@ -6,7 +6,7 @@ using System.IO;
 
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ObjectModule.Packets;

@@ -12,7 +12,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.ApplicationControl;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.IpcClient;
@@ -20,7 +20,7 @@ using Jalvivik.ObjectModule.IpcService;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Task = System.Threading.Tasks.Task;
 
@@ -485,7 +485,7 @@ namespace Jalvivik.Features
             
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.AntiVirusJALVIVIK;
+            _productType = ProductType.SuiteProduct;
             _entitlementComp = EntitlementComp.Engine;
             _featureType = FeatureType.AntiVirusAVCFeature;
             

@@ -9,7 +9,7 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.AppsMgr;
 using Jalvivik.ObjectModule.Packets.Common;
 using Jalvivik.ObjectModule.Privacy;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.TODO;
 using System;
@@ -392,7 +392,7 @@ namespace Jalvivik.Features
             //New class default constructor, internally sets up the environment as well.
             AVRebootRequiredMgr = new Common.AVFeature.AVRebootRequiredMgr(this);
 
-            _productType = ProductType.ProductTypeEndpoint;
+            _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.AntiVirus;
             _entitlementComp = EntitlementComp.APP;
 

@@ -11,7 +11,7 @@ using IPC.Core.Queues;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Repository;
 using Jalvivik.ObjectModule.AVUtils.ProcessWhiteListReader;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.DAL;
 using System.Linq;
 using System.Security.Principal;

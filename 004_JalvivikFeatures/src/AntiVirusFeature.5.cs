@@ -6,7 +6,7 @@ using System.Threading;
 using Jalvivik.Common;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Packets.Common;
 using Jalvivik.ObjectModule.Net;

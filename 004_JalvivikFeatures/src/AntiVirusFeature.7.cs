@@ -20,7 +20,7 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Packets.AVPackets.History;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using Jalvivik.ObjectModule.Packets.MPTK;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.NotificationCenter.Events;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.Threats;
@@ -31,7 +31,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using Jalvivik.ObjectModule.Marshaling;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.ObjectModule.ChannelMgmt;
 using static Jalvivik.ObjectModule.AVUtils;
@@ -333,7 +333,7 @@ namespace Jalvivik.Features
                         // Since the tray cannot make sure it is running in the main (admin) session and as a result
                         // the admin only option of updating would not be available (we might have had a customer
                         // refusing using the UAC shield IPC to the EP to do the update.. .Run for all users.
-                        bRet = ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SMB }, new[] { ManagementConsoleServices.updateAvSigNow });
+                        bRet = ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SuiteProduct }, new[] { ManagementConsoleServices.updateAvSigNow });
                         if(!bRet)
                         { 
                             bRet = UpdateNow(channelid, false);
@@ -374,7 +374,7 @@ namespace Jalvivik.Features
 
                              return true;
                         }
-                        else if (LocalConfig.Instance.IsSMBProduct(ProductType.SMB))
+                        else if (LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                         {
                             var r = new ObjectModule.ReportLine(
                                             ResourceMgr.Instance.GetStringValue("JID_BuisnessSecurityCenterRenew"),
@@ -382,7 +382,7 @@ namespace Jalvivik.Features
                                             ReportSeverity.Information,
                                             false);
                             var list = new List<ReportLine>{r};
-                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SMB }, new[] { ManagementConsoleServices.showReportMessages }, NewtonsoftHelper.SerializesObject(list));
+                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SuiteProduct }, new[] { ManagementConsoleServices.showReportMessages }, NewtonsoftHelper.SerializesObject(list));
                         }
                         else
                         {

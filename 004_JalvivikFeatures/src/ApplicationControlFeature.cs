@@ -2,7 +2,7 @@ using Jalvivik.Common;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,7 +90,7 @@ namespace Jalvivik.Features
         /// </summary>
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.Solutions;
+            _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.ApplicationControl;
             _entitlementComp = EntitlementComp.None;
             return true;

@@ -837,8 +837,8 @@ namespace Jalvivik.Features
             {
                 // check suite supports backup
 
-                if ((_productType == ProductType.DefaultProduct && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
-                    (_productType == ProductType.StandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup)
+                if ((_productType == ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
+                    (_productType == ProductType.BackupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup)
                     )
                 {
                     Logger.Instance.Error("Backup Not Entitled : Suite type not supported.", false);
@@ -1915,7 +1915,7 @@ namespace Jalvivik.Features
             _restoreFeature = (BaseFeature)privateData;
 
 
-            _schedularTaskID = _productType == ProductType.DefaultProduct ? Protocol.Schedular.BackupScheduledID : Protocol.Schedular.BackupSAScheduledID;
+            _schedularTaskID = _productType == ProductType.SuiteProduct ? Protocol.Schedular.BackupScheduledID : Protocol.Schedular.BackupSAScheduledID;
             LastBackTimeRegKeyName = _featureType == FeatureType.Backup ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
 
 

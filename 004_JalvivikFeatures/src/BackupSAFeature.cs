@@ -13,7 +13,7 @@ namespace Jalvivik.Features
     {
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.BackupSA;
+            _productType = ProductType.BackupStandAloneProduct;
             _featureType = FeatureType.Backup;
             _entitlementComp = EntitlementComp.Backup;
             return base.OnStart(privateData);

@@ -244,7 +244,7 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             _featureType = FeatureType.PASSWORD_MANAGER;
-            _productType = ProductType.CLIENT;
+            _productType = ProductType.SuiteProduct;
             _entitlementComp = EntitlementComp.PRODUCT_ENFORCED_PASSWORD_MANAGER;
             return true;
         }

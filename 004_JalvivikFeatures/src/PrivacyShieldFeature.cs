@@ -4,7 +4,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Protection;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -22,7 +22,7 @@ namespace Jalvivik.Features
         public PrivacyShieldFeature() : base()
         {
             _featureType = FeatureType.PrivacyShield;
-            _productType = ProductType.Monitor;
+            _productType = ProductType.SuiteProduct;
             _entitlementComp = EntitlementComp.Any;
         }
 
@@ -130,7 +130,7 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             _featureType = FeatureType.PrivacyShield;
-            _productType = ProductType.Monitor;
+            _productType = ProductType.SuiteProduct;
             _entitlementComp = EntitlementComp.Any;
 
             return true;

@@ -18,7 +18,7 @@ using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events;
 
 using Jalvivik.Common;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Jalvivik.ObjectModule.Packets.Notifications;
@@ -288,7 +288,7 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             // SMB 
-            _productType = ProductType.SAFE_BACKUP;
+            _productType = ProductType.BackupStandAloneProduct;
             _featureType = FeatureType.BACKUP;
             _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
 

@@ -7,7 +7,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Restore;
 using System;
 using System.Collections.Generic;
@@ -59,7 +59,7 @@ namespace Jalvivik.Features
         /// </summary>
         public static string GetRestorePolicyFilePath(Jalvivik.ObjectModule.Net.ProductType productType)
         {
-            return productType == Jalvivik.ObjectModule.Net.ProductType.CSBackup ? _restorePolicyFilePath : _saRestorePolicyFilePath;
+            return productType == Jalvivik.ObjectModule.Net.ProductType.SuiteProduct ? _restorePolicyFilePath : _saRestorePolicyFilePath;
         }
 
         private void _demo()
@@ -298,8 +298,8 @@ namespace Jalvivik.Features
             {
                 // The suite check comes first. Entitlement and then activation are checked only
                 // after it passes. Each failure sets a localized reason and returns false.
-                if ((_productType == ProductType.CSBackup && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
-                    (_productType == ProductType.BaaS && !SuiteTypeMgr.Instance.HasStandAloneBackup))
+                if ((_productType == ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
+                    (_productType == ProductType.BackupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup))
                 {
                     Logger.Instance.Error("Restore Not Entitled : Suite type not supported.");
                     reason = ResourceMgr.Instance.GetStringValue("JID_NotEntitled");

@@ -15,7 +15,7 @@ namespace Jalvivik.Features
             // Identifiers must be set before calling the base start, because the base may rely on
             // them.
             _featureType = ObjectModule.Net.FeatureType.RESTORE;
-            _productType = ObjectModule.Net.ProductType.SAFE_BACKUP;
+            _productType = ObjectModule.Net.ProductType.BackupStandAloneProduct;
             _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
 
             return base.OnStart(privateData);

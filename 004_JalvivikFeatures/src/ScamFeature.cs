@@ -10,7 +10,7 @@ using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.ScamDetector;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.DAL;
 using System.Threading;
 using Jalvivik.Gateway.Events2;

@@ -6,7 +6,7 @@ using Jalvivik.DAL;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
@@ -14,7 +14,7 @@ using Jalvivik.ObjectModule.NotificationCenter;
 using Jalvivik.ObjectModule.Packets.Notification;
 using Jalvivik.ObjectModule.Packets.NotificationCenter;
 using Jalvivik.ObjectModule.Packets.Tuneup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.ObjectModule.TaskSchedular;
@@ -105,7 +105,7 @@ namespace Jalvivik.Features
         {
             try
             {
-                string id = _productType == Net.ProductType.Suite ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
+                string id = _productType == Net.ProductType.SuiteProduct ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
                 
                 // tuneup scheduled task exists already
                 if (TaskSchedularSetting.IsTaskExists(id))
@@ -773,13 +773,13 @@ namespace Jalvivik.Features
                 // tuneup scheduler
                 if (requestedPolicies == null || requestedPolicies.Contains(Tuneup.SubTypeTuneupScheduler))
                 {
-                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.Suite ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID));
+                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.SuiteProduct ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID));
                 }
 
                 // vulnerability scheduler
                 if (requestedPolicies == null || requestedPolicies.Contains(Tuneup.SubTypeVulnerabilityScheduler))
                 {
-                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.Suite ? Schedular.VulnerabilityScheduledID : Schedular.VulnerabilitySAScheduledID));
+                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.SuiteProduct ? Schedular.VulnerabilityScheduledID : Schedular.VulnerabilitySAScheduledID));
                 }
 
                 return ret;
@@ -834,8 +834,8 @@ namespace Jalvivik.Features
             try
             {
                 // only standalone and full-suite support tuneup feature
-                if ((_productType == Net.ProductType.Suite && !SuiteTypeMgr.Instance.HasSuiteTuneupFeature) ||
-                    (_productType == Net.ProductType.StandAlone && !SuiteTypeMgr.Instance.HasStandAloneTuneup))
+                if ((_productType == Net.ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuiteTuneupFeature) ||
+                    (_productType == Net.ProductType.TuneupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneTuneup))
                 {
                     Logger.Instance.Error("Tuneup Not Entitled : Suite type not supported.");
                     reason = ResourceMgr.Instance.GetStringValue("JID_NotEntitled");
@@ -862,7 +862,7 @@ namespace Jalvivik.Features
                     Logger.Instance.Error("Tuneup Not Entitled : IsActivated = false.");
                     if (packet != null)
                     {
-                        if (_productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasPremium)
+                        if (_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPremium)
                             reason = ResourceMgr.Instance.GetStringValue("JID_EntActivateToTuneupScan");
                         else if(packet.ScanMode == TuneupScanMode.Clean)
                             reason = ResourceMgr.Instance.GetStringValue("JID_EntActivateToTuneup");
@@ -876,7 +876,7 @@ namespace Jalvivik.Features
                 }
 
                 // Clean must be entitled for suite premium
-                if (packet != null && _productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasPremium &&
+                if (packet != null && _productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPremium &&
                     packet.ScanMode == TuneupScanMode.Clean && !EntitlementMgr.IsActivated(_productType, _entitlementComp))
                 {
                     Logger.Instance.Error("Tuneup Clean Not Entitled : Premium suite type is not allowed for Clean.");
@@ -1018,7 +1018,7 @@ namespace Jalvivik.Features
         /// </summary>
         public override void OnSchedulerNotify(RunTaskArgs args)
         {
-            string id = _productType == Net.ProductType.Suite ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
+            string id = _productType == Net.ProductType.SuiteProduct ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
 
             if (args.CBType == CBType.StartProcess && args.Id == id)
             {
@@ -1594,7 +1594,7 @@ namespace Jalvivik.Features
 
             if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
             {
-                if (((_productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.StandAlone) &&
+                if (((_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.TuneupStandAloneProduct) &&
                     !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings") &&
                     !_isScanSecured(GlobalVar.TuneupRootKey))
                 {
@@ -1606,7 +1606,7 @@ namespace Jalvivik.Features
             }
             else
             {
-                if (((_productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.StandAlone) &&
+                if (((_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.TuneupStandAloneProduct) &&
                     !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings") &&
                     !_isScanSecured(GlobalVar.VulnerabilityRootKey))
                 {

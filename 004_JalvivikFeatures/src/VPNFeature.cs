@@ -10,7 +10,7 @@ using Jalvivik.Common;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
@@ -802,7 +802,7 @@ public class VPNFeature : BaseFeature
 				}
 				// The expiry handling runs once per service lifetime: log out, then cancel a
 				// connect in progress or disconnect an active connection.
-				if (Jalvivik.Gateway.Entitlement.EntitlementMgr.IsExpired(ProductType.PROTECTREMOTE, _entitlementComp) && !_onExpiredDisconnctedDone)
+				if (Jalvivik.Gateway.Entitlement.EntitlementMgr.IsExpired(ProductType.SuiteProduct, _entitlementComp) && !_onExpiredDisconnctedDone)
 				{
 					_onExpiredDisconnctedDone = true;
 					Task task = new Task(delegate
@@ -911,7 +911,7 @@ public class VPNFeature : BaseFeature
 		try
 		{
 			_featureType = FeatureType.VPN;
-			_productType = ProductType.PROTECTREMOTE;
+			_productType = ProductType.SuiteProduct;
 			_entitlementComp = EntitlementComp.VPN;
 			_win24H2OrAbove = OperatingSystemBuilds.Is24H2OrHigher();
 			if (_win24H2OrAbove)

@@ -1,6 +1,6 @@
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.VPN;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -1519,7 +1519,7 @@ namespace Jalvivik.Features
                     if (vpnPipeReady == false)
                     {
                         EventsMgr2.PushProductEvent(
-                                    Jalvivik.ObjectModule.Net.ProductType.PelvaTec,
+                                    Jalvivik.ObjectModule.Net.ProductType.SuiteProduct,
                                     EventComponentID.VPN,
                                     EventFeatureID.VPNCommunication,
                                     VPNEvent.AbnormalVPNPipe.ToString()
@@ -1528,7 +1528,7 @@ namespace Jalvivik.Features
                     else
                     {
                         EventsMgr2.PushProductEvent(
-                                    Jalvivik.ObjectModule.Net.ProductType.PelvaTec,
+                                    Jalvivik.ObjectModule.Net.ProductType.SuiteProduct,
                                     EventComponentID.VPN,
                                     EventFeatureID.VPNCommunication,
                                     VPNEvent.NormalVPNPipe.ToString()

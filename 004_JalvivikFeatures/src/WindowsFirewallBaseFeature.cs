@@ -1,6 +1,6 @@
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.CloudEvents;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.NotificationCenter;

@@ -5,7 +5,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -86,7 +86,7 @@ namespace Jalvivik.Features
             {
                 // Protection counts as Off unless every service in this list is running.
                 _hostingServices = new List<string> { "WRSVC" };
-                _productType = ProductType.Solutions;
+                _productType = ProductType.SuiteProduct;
                 _featureType = FeatureType.WscIntegrationSubFeature;
                 _entitlementComp = EntitlementComp.None;
                 _isWin10 = CommonHelper.IsWindows10OrHigher();

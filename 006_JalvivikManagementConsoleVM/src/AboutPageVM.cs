@@ -1,11 +1,11 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.UIPolicy;
-using Jalvivik.ObjectModule.Protocol.ControlCenter;
+using static Jalvivik.ObjectModule.Protocol.ControlCenter;
 using System;
 
 namespace Jalvivik.ManagementConsole.VM
@@ -91,18 +91,18 @@ namespace Jalvivik.ManagementConsole.VM
 
             switch (ExManagementConsoleServices.ProductType)
             {
-                case ProductType.Crypto:
+                case ProductType.BackupStandAloneProduct:
                     pnlStandAloneEula_Visible = true;
                     break;
-                case ProductType.EndPointProtection:
+                case ProductType.SuiteProduct:
                     // Only the endpoint protection product shows the suite agreement; every other
                     // product type, including unlisted ones, shows the stand-alone agreement.
                     pnlSuiteEula_Visible = true;
                     break;
-                case ProductType.Boot:
+                case ProductType.TuneupStandAloneProduct:
                     pnlStandAloneEula_Visible = true;
                     break;
-                case ProductType.SmartCard:
+                case ProductType.AntivirusStandAloneProduct:
                     pnlStandAloneEula_Visible = true;
                     break;
                 default:

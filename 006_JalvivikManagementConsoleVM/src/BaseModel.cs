@@ -1,7 +1,7 @@
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.Protocol.ControlCenter;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.Protocol.ControlCenter;
 using Jalvivik.ObjectModule.UIPolicy;
 
 namespace Jalvivik.ManagementConsole.VM

@@ -378,9 +378,9 @@ namespace Jalvivik.ManagementConsole.VM
 
             lblSubtitle_Text = Resx("JID_MC_SUBTITLE_ERROR_RESTART");
 
-            // Builds the support page with ProductType.SEP and a null second argument; its
+            // Builds the support page with ProductType.SuiteProduct and a null second argument; its
             // GeneralHelp entry supplies the text and target of the contact button.
-            SupportPageCDLP supportPage = ProductSupportHelper.BuildTheSupportPage(ProductType.SEP, null, true);
+            SupportPageCDLP supportPage = ProductSupportHelper.BuildTheSupportPage(ProductType.SuiteProduct, null, true);
 
             btnContact_Text = supportPage.GeneralHelp.Name;
             btnContact_Param = supportPage.GeneralHelp.URL;

@@ -3,7 +3,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Dashboards;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ManagementConsole.Net;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ManagementConsole.VM.Security;
 using Jalvivik.ManagementConsole.VM.Performance;
 using Jalvivik.ManagementConsole.VM.Vulnerability;

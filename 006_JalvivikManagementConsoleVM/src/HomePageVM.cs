@@ -7,7 +7,7 @@ using Jalvivik.ObjectModule.Dashboards;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ManagementConsole.Net;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ManagementConsole.VM.Security;
 using Jalvivik.ManagementConsole.VM.Performance;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
@@ -162,9 +162,9 @@ namespace Jalvivik.ManagementConsole.VM
                 // the feature checks, and the first matching check decides the layout. A product
                 // matching none gets Invalid.
                 Product p = InteractivityVM.Instance.Products.CurrentProduct;
-                if (p.ProductType == ProductType.BackupService)
+                if (p.ProductType == ProductType.BackupStandAloneProduct)
                     CurrentSuiteType = SuiteTypeEnum.BackupSA;
-                else if (p.ProductType == ProductType.TuneupService)
+                else if (p.ProductType == ProductType.TuneupStandAloneProduct)
                     CurrentSuiteType = SuiteTypeEnum.TuneupSA;
                 else if (FeaturesMgr.IsAMProduct(p))
                     CurrentSuiteType = SuiteTypeEnum.AntiVirus;

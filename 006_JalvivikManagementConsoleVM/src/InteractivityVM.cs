@@ -34,7 +34,7 @@ using Jalvivik.ObjectModule.UIPolicy;
 using Jalvivik.ObjectModule.Packets.Common;
 using System.Collections.ObjectModel;
 using Jalvivik.ManagementConsole.VM.Shared;
-using Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
+using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
 
 namespace Jalvivik.ManagementConsole.VM
 {
@@ -2705,8 +2705,8 @@ namespace Jalvivik.ManagementConsole.VM
                     this.StartLoggedInTimer();
                 }
 
-                HasStandAloneBackup = Products.IsInstalled(ProductType.BackupNew);
-                HasStandAloneTuneup = Products.IsInstalled(ProductType.Tuneup);
+                HasStandAloneBackup = Products.IsInstalled(ProductType.BackupStandAloneProduct);
+                HasStandAloneTuneup = Products.IsInstalled(ProductType.TuneupStandAloneProduct);
                 HasSuiteBackupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.Backup);
                 HasSuiteTuneupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.Performance);
 

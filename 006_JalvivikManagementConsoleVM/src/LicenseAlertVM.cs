@@ -1,8 +1,8 @@
 using Jalvivik.CommonUtils;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
 using Jalvivik.ObjectModule.Logging;
 using Jalvivik.ObjectModule.Net;
 using System;

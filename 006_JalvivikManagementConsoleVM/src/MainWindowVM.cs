@@ -21,7 +21,7 @@ using Jalvivik.ManagementConsole.VM.Performance;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
 using Jalvivik.ManagementConsole.VM.Backup;
 using Jalvivik.ManagementConsole.VM.WebSecurity;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 
 namespace Jalvivik.ManagementConsole.VM
 {

@@ -1,6 +1,6 @@
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using System;
 
 namespace Jalvivik.ManagementConsole.VM

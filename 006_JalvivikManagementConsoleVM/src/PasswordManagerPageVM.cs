@@ -2,8 +2,8 @@ using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.SupportPageCDLP;
 using System.Windows.Input;
 

@@ -3,7 +3,7 @@ using Jalvivik.ManagementConsole.Net.Scanners;
 using Jalvivik.ManagementConsole.VM;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,7 @@
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@ using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Threading;

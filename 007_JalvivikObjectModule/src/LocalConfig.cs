@@ -354,9 +354,9 @@ namespace Jalvivik.ObjectModule
 						// The suite counts as SMB if any of the three uninstall keys carries the
 						// flag.
 						_smbProducts[(int)ProductType.SuiteProduct] = v1 || v2 || v3;
-						_smbProducts[(int)ProductType.BackupStandAloneProduct] = v1;
+						_smbProducts[(int)ProductType.BackupStandAloneProduct] = v3;
 						_smbProducts[(int)ProductType.TuneupStandAloneProduct] = v2;
-						_smbProducts[(int)ProductType.AntivirusStandAloneProduct] = v3;
+						_smbProducts[(int)ProductType.AntivirusStandAloneProduct] = v1;
 
 						for (Int32 ctr = 0; ctr < Enum.GetNames(typeof(ProductType)).Length; ++ctr)
 						{

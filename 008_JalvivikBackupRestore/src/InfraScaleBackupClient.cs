@@ -16,9 +16,9 @@ using Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using SOS.SDK;
 using SOS.SDK.Contracts;
 using SOS.SDK.Contracts.DataContracts;
@@ -404,7 +404,7 @@ namespace Jalvivik.BackupRestore
                                     {
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
+                                            _productType == ProductType.SuiteProduct
                                                 ? FeatureType.IT_BAK
                                                 : FeatureType.CLOUD_BAK,
                                             0,
@@ -583,7 +583,7 @@ namespace Jalvivik.BackupRestore
                                                                 f.TotalSizeBytes * 100);
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
+                                            _productType == ProductType.SuiteProduct
                                                 ? FeatureType.IT_BAK
                                                 : FeatureType.CLOUD_BAK,
                                             progress.Progress.Uploaded.Count,
@@ -637,7 +637,7 @@ namespace Jalvivik.BackupRestore
 
                                         eventsResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
+                                            _productType == ProductType.SuiteProduct
                                                 ? FeatureType.IT_BAK
                                                 : FeatureType.CLOUD_BAK,
                                             0,
@@ -746,7 +746,7 @@ namespace Jalvivik.BackupRestore
                                         );
                                         response.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
+                                            _productType == ProductType.SuiteProduct
                                                 ? FeatureType.IT_BAK
                                                 : FeatureType.CLOUD_BAK,
                                             completed.Progress.Uploaded.Count,

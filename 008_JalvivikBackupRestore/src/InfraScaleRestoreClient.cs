@@ -3,7 +3,7 @@ using Jalvivik.Common;
 using Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Restore;
 using RemotingConversions.BLL;
 using SOS.SDK;

@@ -6,7 +6,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Database.Tables;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Net;

@@ -5,7 +5,7 @@ using Jalvivik.Gateway.Events;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.Gateway.Presences;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Devices;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Net;

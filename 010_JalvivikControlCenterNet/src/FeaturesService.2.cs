@@ -23,7 +23,7 @@ using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.Packets.Scan;
 using Jalvivik.ObjectModule.Packets.Service;
 using Jalvivik.ObjectModule.Packets.UserManagement;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ObjectModule.Scan;
 using Jalvivik.ObjectModule.Status;
@@ -79,15 +79,15 @@ namespace Jalvivik.ControlCenter.Net
 
                 List<string> productSettings = null;
 
-                if (product.ProductType == ProductType.ProductSuite)
+                if (product.ProductType == ProductType.SuiteProduct)
                 {
                     productSettings = _productSuiteFeature.GetPolicies(new List<string> { Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypMCSettings });
                 }
-                else if (product.ProductType == ProductType.ProductTuneupSA)
+                else if (product.ProductType == ProductType.TuneupStandAloneProduct)
                 {
                     productSettings = _productTuneupSAFeature.GetPolicies(new List<string> { Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypMCSettings });
                 }
-                else if (product.ProductType == ProductType.ProductBackupSA)
+                else if (product.ProductType == ProductType.BackupStandAloneProduct)
                 {
                     productSettings = _productBackupSAFeature.GetPolicies(new List<string> { Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypMCSettings });
                 }
@@ -115,7 +115,7 @@ namespace Jalvivik.ControlCenter.Net
                     uiElementPolicy.Add(RestrictionElementName.Settings.ConsoleSettingsSupportUserDashboardCheckBox, VisibilityType.NotVisible);
                 }
 
-                if (product.ProductType == ProductType.ProductSuite)
+                if (product.ProductType == ProductType.SuiteProduct)
                 {
                     if (LocalConfig.wsaMode && !ObjectModule.TODO.TODO.EnableCamMicDetector)
                     {
@@ -240,7 +240,7 @@ namespace Jalvivik.ControlCenter.Net
                         uiElementPolicy.Add(RestrictionElementName.AntiMalware.WebProtectionFireWallSettingsPanel, VisibilityType.NotVisible);
                     }
                 }
-                else if (product.ProductType == ProductType.ProductBackupSA || product.ProductType == ProductType.ProductTuneupSA)
+                else if (product.ProductType == ProductType.BackupStandAloneProduct || product.ProductType == ProductType.TuneupStandAloneProduct)
                 {
                     uiElementPolicy.Add(RestrictionElementName.Settings.ConsoleSettingsRestrictAccessToAMCheckBox, VisibilityType.NotVisible);
 
@@ -251,7 +251,7 @@ namespace Jalvivik.ControlCenter.Net
 
                     if (_backupSDKType == BackupSDKType.BackupSDKType_UoW)
                     {
-                        if (product.ProductType == ProductType.ProductBackupSA)
+                        if (product.ProductType == ProductType.BackupStandAloneProduct)
                         {
                             uiElementPolicy.Add(RestrictionElementName.Backup.BackupPageSettings, VisibilityType.NotVisible);
                             uiElementPolicy.Add(RestrictionElementName.Backup.BackupPageReports, VisibilityType.NotVisible);
@@ -415,7 +415,7 @@ namespace Jalvivik.ControlCenter.Net
                     }
 
                     // Product types other than these three leave Title unset in the dynamic path.
-                    if (productType == ProductType.ProductSuite || productType == ProductType.ProductBackupSA)
+                    if (productType == ProductType.SuiteProduct || productType == ProductType.BackupStandAloneProduct)
                     {
                         if (unSecuredFeatures.Features.Count > 0)
                         {
@@ -426,7 +426,7 @@ namespace Jalvivik.ControlCenter.Net
                             unSecuredFeatures.Title = ResourceMgr.Instance.GetValue("JID_YouAre_Protected");
                         }
                     }
-                    else if (productType == ProductType.ProductTuneupSA)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         if (unSecuredFeatures.Features.Count > 0)
                         {
@@ -443,7 +443,7 @@ namespace Jalvivik.ControlCenter.Net
 
                 // Static path. Each feature field is checked only when it is non-null; a null
                 // field counts as secured because the comparison with false fails.
-                if (productType == ProductType.ProductSuite)
+                if (productType == ProductType.SuiteProduct)
                 {
                     switch (OMCommon.ProductTypeToSuiteTag(productType))
                     {
@@ -535,7 +535,7 @@ namespace Jalvivik.ControlCenter.Net
                             throw new Exception(string.Format("Unsupported SuiteTag: {0}", OMCommon.ProductTypeToSuiteTag(productType)));
                     }
                 }
-                else if (productType == ProductType.ProductTuneupSA)
+                else if (productType == ProductType.TuneupStandAloneProduct)
                 {
                     if (_tuneupSAFeature?.IsSecured().IsSecured == false)
                     {
@@ -555,7 +555,7 @@ namespace Jalvivik.ControlCenter.Net
                         unSecuredFeatures.Title = ResourceMgr.Instance.GetValue("JID_YouAre_Optimized");
                     }
                 }
-                else if (productType == ProductType.ProductBackupSA)
+                else if (productType == ProductType.BackupStandAloneProduct)
                 {
                     if (_backupSAFeature?.IsSecured().IsSecured == false)
                     {

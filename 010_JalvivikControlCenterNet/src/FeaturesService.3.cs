@@ -365,7 +365,7 @@ namespace Jalvivik.ControlCenter.Net
                             // alert message adds one to the warning count, on top of the count
                             // from IsSecured below. An exception here is swallowed so the
                             // IsSecured check still runs.
-                            if ((product == ProductType.Mac) && SuiteTypeMgr.Instance.HasAntiVirusFeature && (item.Key == typeof(AntiVirusFeature)))
+                            if ((product == ProductType.SuiteProduct) && SuiteTypeMgr.Instance.HasAntiVirusFeature && (item.Key == typeof(AntiVirusFeature)))
                             {
                                 var avAlerts = ((AntiVirusFeature)item.Value).IsAlerted();
                                 warnningsCount += avAlerts.Count;

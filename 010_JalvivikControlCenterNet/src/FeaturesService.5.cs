@@ -24,7 +24,7 @@ using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.PCTuneup;
 using Jalvivik.ObjectModule.PCTuneup.PCHealth;
 using Jalvivik.ObjectModule.PCTuneup.SpeedBooster;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Jalvivik.ObjectModule.Uninstaller;
 using Jalvivik.ObjectModule.Utils;
@@ -56,17 +56,17 @@ namespace Jalvivik.ControlCenter.Net
 
                 Logger.Instance.Trace($"GetProperties - FeatureService.GetProperties Invoked, product{productType}, refresh:{refresh}, callerPID:{callerPID}, scanViewerInstance:{IsScanViewer}");
 
-                if (productType == ProductType.Unknown)
+                if (productType == ProductType.UnknownProduct)
                 {
                     throw new ArgumentException("GetProperties - Product cannot be Unknown");
                 }
 
                 FeatureType feature = FeatureType.Unknown;
-                if (productType == ProductType.Endpoint)
+                if (productType == ProductType.SuiteProduct)
                     feature = FeatureType.AntiVirus;
-                else if (productType == ProductType.PCTuneUp)
+                else if (productType == ProductType.TuneupStandAloneProduct)
                     feature = FeatureType.AVCSpeedBooster;
-                else if (productType == ProductType.AttackScope)
+                else if (productType == ProductType.BackupStandAloneProduct)
                     feature = FeatureType.AttackScope;
                 else
                 {
@@ -176,7 +176,7 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     path = "logo-install-secureanywhere.png";
                 }
-                else if (productType == ProductType.Endpoint)
+                else if (productType == ProductType.SuiteProduct)
                 {
                     if (FeaturesMgr.IsAMProduct(current))
                     {
@@ -204,11 +204,11 @@ namespace Jalvivik.ControlCenter.Net
                         path = "logo-install-ultimate.png";
                     }
                 }
-                else if (productType == ProductType.AttackScope)
+                else if (productType == ProductType.BackupStandAloneProduct)
                 {
                     path = "logo-install-backup.png";
                 }
-                else if (productType == ProductType.PCTuneUp)
+                else if (productType == ProductType.TuneupStandAloneProduct)
                 {
                     path = "logo-install-pctuneup.png";
                 }
@@ -421,21 +421,21 @@ namespace Jalvivik.ControlCenter.Net
                     feature == FeatureType.AttackScope ||
                     feature == FeatureType.AVCSpeedBooster)
                 {
-                    var productType = ProductType.Unknown;
+                    var productType = ProductType.UnknownProduct;
                     if (feature == FeatureType.AntiVirus)
                     {
-                        productType = ProductType.Endpoint;
+                        productType = ProductType.SuiteProduct;
                     }
                     else if (feature == FeatureType.AttackScope)
                     {
-                        productType = ProductType.AttackScope;
+                        productType = ProductType.BackupStandAloneProduct;
                     }
                     else if (feature == FeatureType.AVCSpeedBooster)
                     {
-                        productType = ProductType.PCTuneUp;
+                        productType = ProductType.TuneupStandAloneProduct;
                     }
 
-                    if (productType != ProductType.Unknown)
+                    if (productType != ProductType.UnknownProduct)
                     {
                         var packet = new NotificationCenterPacket();
                         var notificationCenterSnapshot = new NotificationCenterSnapshot();

@@ -295,10 +295,10 @@ namespace Jalvivik.ControlCenter.Net
                             pInfo.Add("removed", false);
                             // "Unknown" is the fallback passed to GetProductBuildNumber for this
                             // product type.
-                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.AntiVirusOrSuite, "Unknown"));
+                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.SuiteProduct, "Unknown"));
                             // The out values issue and total are overwritten by each product
                             // block; only the returned secured flag is stored.
-                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.AntiVirusOrSuite));
+                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.SuiteProduct));
                             pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescription());
                             // fixesCount is a null boxed value, not 0, when no feature supplied
                             // history records.
@@ -308,8 +308,8 @@ namespace Jalvivik.ControlCenter.Net
                             // cleared and refilled for the next product. Passing pInfo itself
                             // would leave every ProductInfo sharing one dictionary holding the
                             // last product's values.
-                            var ss = new ProductInfo(ProductType.AntiVirusOrSuite, new Dictionary<string, object>(pInfo));
-                            epis.Add(ProductType.AntiVirusOrSuite, ss);
+                            var ss = new ProductInfo(ProductType.SuiteProduct, new Dictionary<string, object>(pInfo));
+                            epis.Add(ProductType.SuiteProduct, ss);
                         }
 
                         if (SuiteTypeMgr.Instance.HasStandAloneBackup)
@@ -317,13 +317,13 @@ namespace Jalvivik.ControlCenter.Net
                             pRef.Clear();
                             pInfo.Clear();
                             pInfo.Add("removed", false);
-                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.Backup, "Unknown"));
-                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.Backup));
+                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.BackupStandAloneProduct, "Unknown"));
+                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.BackupStandAloneProduct));
                             pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.eProduct_Backup_SA));
                             pInfo.Add("fixesCount", fixes?.Count);
                             pInfo.Add("fixes", fixes);
-                            var backup = new ProductInfo(ProductType.Backup, new Dictionary<string, object>(pInfo));
-                            epis.Add(ProductType.Backup, backup);
+                            var backup = new ProductInfo(ProductType.BackupStandAloneProduct, new Dictionary<string, object>(pInfo));
+                            epis.Add(ProductType.BackupStandAloneProduct, backup);
                         }
 
                         if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
@@ -331,13 +331,13 @@ namespace Jalvivik.ControlCenter.Net
                             pRef.Clear();
                             pInfo.Clear();
                             pInfo.Add("removed", false);
-                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.Tuneup, "Unknown"));
-                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.Tuneup));
+                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.TuneupStandAloneProduct, "Unknown"));
+                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.TuneupStandAloneProduct));
                             pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.eProduct_Tuneup_SA));
                             pInfo.Add("fixesCount", fixes?.Count);
                             pInfo.Add("fixes", fixes);
-                            var tuneup = new ProductInfo(ProductType.Tuneup, new Dictionary<string, object>(pInfo));
-                            epis.Add(ProductType.Tuneup, tuneup);
+                            var tuneup = new ProductInfo(ProductType.TuneupStandAloneProduct, new Dictionary<string, object>(pInfo));
+                            epis.Add(ProductType.TuneupStandAloneProduct, tuneup);
                         }
                     }
 
@@ -372,9 +372,9 @@ namespace Jalvivik.ControlCenter.Net
                         // while the MyKids event below is raised for any non-null dictionary, even
                         // an empty one.
                         if (feature_av?.Count > 0)
-                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.AntiVirusOrSuite, FeatureType.AntiVirus, feature_av);//update to avm directly
+                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.AntiVirus, feature_av);//update to avm directly
                         if (feature_mykids != null)
-                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.AntiVirusOrSuite, FeatureType.MyKids, feature_mykids);//update to avm directly
+                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.MyKids, feature_mykids);//update to avm directly
                     }
                 }
                 catch (Exception e)

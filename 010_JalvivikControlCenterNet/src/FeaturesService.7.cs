@@ -6,7 +6,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using Jalvivik.ObjectModule.AppsMgr;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.ObjectModule.WSA;
 using Jalvivik.Common.ServiceHeper;
@@ -386,14 +386,14 @@ namespace Jalvivik.ControlCenter.Net {
                                             Common.NewtonsoftHelper.SerializesObject(wsaEventData) +
                                             ", adding the refresh subscription notification to the notification center.");
 
-                                        var notification = ObjectModule.NotificationCenter.NotificationCenter.Instance.GetNotification(ProductType.WTP, wsaEventData.campaign_id);
+                                        var notification = ObjectModule.NotificationCenter.NotificationCenter.Instance.GetNotification(ProductType.SuiteProduct, wsaEventData.campaign_id);
                                         var refreshSubscriptionReportLine = Jalvivik.ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(
-                                            ObjectModule.Net.ProductType.WTP,
+                                            ObjectModule.Net.ProductType.SuiteProduct,
                                             ObjectModule.Net.FeatureType.Suite,
                                             false,
                                             notification != null ? notification.Severity : ReportSeverity.Warning,
                                             EntitlementMgr.GetFeature(
-                                                ObjectModule.Net.ProductType.WTP,
+                                                ObjectModule.Net.ProductType.SuiteProduct,
                                                 ObjectModule.Entitlement.EntitlementComp.No_Component,
                                                 "OperationPacketWTPIPMRenewButtonClicked",
                                                 false));

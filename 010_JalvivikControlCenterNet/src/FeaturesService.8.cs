@@ -21,8 +21,8 @@ namespace Jalvivik.ControlCenter.Net
 {
     public partial class FeaturesService : Jalvivik.ObjectModule.Net.IFeaturesService, Jalvivik.ObjectModule.IBaseProduct
     {
-        private Dictionary<Jalvivik.ObjectModule.Net.ProductType, int> _dicFeaturesCount = new Dictionary<Jalvivik.ObjectModule.Net.ProductType, int>() { { ProductType.StandardSA, 0 },
-            { ProductType.PublicSA, 0 }, { ProductType.EnterpriseSA, 0 } };
+        private Dictionary<Jalvivik.ObjectModule.Net.ProductType, int> _dicFeaturesCount = new Dictionary<Jalvivik.ObjectModule.Net.ProductType, int>() { { ProductType.SuiteProduct, 0 },
+            { ProductType.BackupStandAloneProduct, 0 }, { ProductType.TuneupStandAloneProduct, 0 } };
 
         private readonly double _scanFixIntervalDays = 7;
         private CancellationToken _tokenUserLogon = CancellationToken.None;
@@ -91,7 +91,7 @@ namespace Jalvivik.ControlCenter.Net
 
                 // The product type is fixed to StandardSA here, so the dynamic lookup and the
                 // suite-tag switch both work from that value alone.
-                Jalvivik.ObjectModule.Net.ProductType productType = ProductType.StandardSA;
+                Jalvivik.ObjectModule.Net.ProductType productType = ProductType.SuiteProduct;
                   
                 //Call Dynanmic Object or porudct type-specific objects
                 List<IBaseFeature> featureList = null;

@@ -10,7 +10,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Type = Jalvivik.ObjectModule.Utilities.Type;
 
 namespace Jalvivik.ControlCenter.Net
@@ -139,13 +139,13 @@ namespace Jalvivik.ControlCenter.Net
                 if (featureType == FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE)
                 {
                     line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureError.GetErrorNotification(
-                            productType: ProductType.PRODUCT_TYPE_BAV
+                            productType: ProductType.SuiteProduct
                             , featureType: featureType
                             , command: RemediationCommand.WEBSHIELD_NEEDS_ENABLING);
                 }
                 else if (featureType == FeatureType.FEATURE_TYPE_MALWARE_PLUGIN || featureType == FeatureType.FEATURE_TYPE_VPN)
                 {
-                    line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(ProductType.PRODUCT_TYPE_BAV, featureType);
+                    line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(ProductType.SuiteProduct, featureType);
                     // Only the warning-type notifications are checked for dismissal; the antivirus
                     // error notification is pushed even if dismissed.
                     if (ObjectModule.NotificationCenter.NotificationCenter.Instance.IsDismissed(productType, line.ID, true))
@@ -320,17 +320,17 @@ namespace Jalvivik.ControlCenter.Net
                     // The antivirus-suite product contributes features only when a suite or an
                     // antivirus is present; otherwise its features fall out of the expected list
                     // and get disabled below.
-                    if (prodType == ProductType.PRODUCT_TYPE_BAV && !SuiteTypeMgr.Instance.HasSuite && !SuiteTypeMgr.Instance.HasAntivirus)
+                    if (prodType == ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuite && !SuiteTypeMgr.Instance.HasAntivirus)
                     {
                         continue;
                     }
 
-                    if (prodType == ProductType.PRODUCT_TYPE_SAB && !SuiteTypeMgr.Instance.HasStandAloneBackup)
+                    if (prodType == ProductType.BackupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup)
                     {
                         continue;
                     }
 
-                    if (prodType == ProductType.PRODUCT_TYPE_STUNEUP && !SuiteTypeMgr.Instance.HasStandAloneTuneup)
+                    if (prodType == ProductType.TuneupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneTuneup)
                     {
                         continue;
                     }
@@ -401,7 +401,7 @@ namespace Jalvivik.ControlCenter.Net
                 var pwdManagerExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_PASSWORD_MANAGER) ?? false;
                 var idManagerExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_IDENTITY_MANAGER) ?? false;
 
-                if (productType == ProductType.PRODUCT_TYPE_BAV)
+                if (productType == ProductType.SuiteProduct)
                 {
                     // For the antivirus-suite product the malware plugin and three firewall
                     // features join only when the product is not AM; the plugin can be added
@@ -435,12 +435,12 @@ namespace Jalvivik.ControlCenter.Net
                 }
                 if (!bkpExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_BACKUP))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_backupFeature);
                         ret.Add(_restoreFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_SAB)
+                    else if (productType == ProductType.BackupStandAloneProduct)
                     {
                         ret.Add(_backupSAFeature);
                         ret.Add(_restoreSAFeature);
@@ -448,22 +448,22 @@ namespace Jalvivik.ControlCenter.Net
                 }
                 if (!tnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_TUNEUP))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_tuneupFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_STUNEUP)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         ret.Add(_tuneupSAFeature);
                     }
                 }
                 if (!vnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_VULNERABILITY_SCAN))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_vulnerabilityFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_STUNEUP)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         ret.Add(_vulnerabilitySAFeature);
                     }
@@ -474,21 +474,21 @@ namespace Jalvivik.ControlCenter.Net
                     // VPN not a stand alone product for now.
                     // VPN is hidden for "Backup", "Antivirus" and "Tuneup" (DEHEALER-96 / BIGFIX-47124 / BIGFIX-142253)
                     //
-                    if (productType == ProductType.PRODUCT_TYPE_BAV && SuiteTypeMgr.Instance.HasVPNFeature)
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasVPNFeature)
                     {
                         ret.Add(_vpnFeature);
                     }
                 }
                 if (!pwdManagerExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_PASSWORD_MANAGER))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV && SuiteTypeMgr.Instance.HasPasswordManagerFeature)
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature)
                     {
                         ret.Add(_passwordManagerFeature);
                     }
                 }
                 if (!idManagerExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_IDENTITY_MANAGER))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV && SuiteTypeMgr.Instance.HasIdentityManagerFeature)
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature)
                     {
                         ret.Add(_identityManagerFeature);
                     }
@@ -496,15 +496,15 @@ namespace Jalvivik.ControlCenter.Net
 
                 if (!keyFeaturesOnly)
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_productSuiteFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_SAB)
+                    else if (productType == ProductType.BackupStandAloneProduct)
                     {
                         ret.Add(_productBackupSAFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_STUNEUP)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         ret.Add(_productTuneupSAFeature);
                     }

@@ -286,9 +286,9 @@ namespace Jalvivik.Gateway
         // Issue print debug log/response for specific product or all of them.
         private static Dictionary<ProductType, bool> _logRequestResponse = new Dictionary<ProductType, bool>()
         {
-            {ProductType.SUITE, true },
-            {ProductType.TUNEUP, true },
-            {ProductType.BACKUP, true }
+            {ProductType.SuiteProduct, true },
+            {ProductType.TuneupStandAloneProduct, true },
+            {ProductType.BackupStandAloneProduct, true }
         };
 
         /// <summary>
@@ -401,11 +401,11 @@ namespace Jalvivik.Gateway
             files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), GlobalVar.EventViewerName));
             files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), GlobalVar.ToolUtilityName));
             files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), GlobalVar.TrayBinName));
-            // The product enum's ToString() forms the name, e.g. ProductType.AV gives
+            // The product enum's ToString() forms the name, e.g. ProductType.SuiteProduct gives
             // "Jalvivik.AV.exe".
             files.Add(Path.Combine(Common.Directories.GetStoredDataFolder(), String.Format("Jalvivik.{0}.exe", product)));
 
-            if (product == ProductType.AV)
+            if (product == ProductType.SuiteProduct)
             {
                 // Add AV sdk/dlls/binaries.
                 files.Add(Path.Combine(Common.Directories.GetAntiVirusFolder(), "AMSDK.dll"));
@@ -417,7 +417,7 @@ namespace Jalvivik.Gateway
                 files.Add(CommonHelper.GetWebrootServicePath());
             }
 
-            if (product == ProductType.AV)
+            if (product == ProductType.SuiteProduct)
             {
                 // Add privacy binaries.
                 files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), "Privacy", "Jalvivik.Privacy.dll"));
@@ -436,18 +436,18 @@ namespace Jalvivik.Gateway
             }
 
             // Add PitStop files.
-            if (((product == ProductType.AV &&
+            if (((product == ProductType.SuiteProduct &&
                 SuiteTypeMgr.Instance.HasSuiteTuneupFeature) ||
-                product == ProductType.TUNEUP))
+                product == ProductType.TuneupStandAloneProduct))
             {
                 files.Add(Path.Combine(Common.Directories.GetTuneupFolder(), "tuneup.dll"));
                 files.Add(Path.Combine(Common.Directories.GetPitStopSDKFolder(), "pcmatic_api.dll"));
             }
 
             // If current product == AV && has suite backup || current product = backup.
-            if (((product == ProductType.AV &&
+            if (((product == ProductType.SuiteProduct &&
                 SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
-                product == ProductType.BACKUP))
+                product == ProductType.BackupStandAloneProduct))
             {
                 files.Add(Path.Combine(Common.Directories.GetBackupFolder(), "Uninstall.exe"));
                 files.Add(Path.Combine(Common.Directories.GetSOSBackupFolder(), "SOS.SDK.dll"));
@@ -612,7 +612,7 @@ namespace Jalvivik.Gateway
                 {
                     // BACKUP is always treated as SMB. Other products are treated as SMB only when
                     // entitled to SuiteBackup.
-                    bool csSMB = productType == ProductType.BACKUP;
+                    bool csSMB = productType == ProductType.BackupStandAloneProduct;
 
                     // try advanced checking,
                     try
@@ -785,8 +785,8 @@ namespace Jalvivik.Gateway
                 return null;
             }
 
-            var dic = GetKeyFilesMap(ProductType.BACKUP);
-            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.BACKUP), GlobalVar.LangRegVal);
+            var dic = GetKeyFilesMap(ProductType.BackupStandAloneProduct);
+            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.BackupStandAloneProduct), GlobalVar.LangRegVal);
             // QAAA Debug Fix. Use Backup Tag always explicilty
             var suiteTag = SuiteTypeTag.SABkup;
             return IsUpdateAvailable(Component.PrimaryProduct, false, suiteTag, loc, dic);
@@ -801,8 +801,8 @@ namespace Jalvivik.Gateway
                 return null;
             }
 
-            var dic = GetKeyFilesMap(ProductType.TUNEUP);
-            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.TUNEUP), GlobalVar.LangRegVal);
+            var dic = GetKeyFilesMap(ProductType.TuneupStandAloneProduct);
+            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.TuneupStandAloneProduct), GlobalVar.LangRegVal);
 
             // QAAA Debug Fix. Use TUNO Tag always explicilty
             var suiteTag = SuiteTypeTag.SATuno;
@@ -811,8 +811,8 @@ namespace Jalvivik.Gateway
 
         public static UpdateCheckResponse2 GetProductUpdateResponse2()
         {
-            var dic = GetKeyFilesMap(ProductType.AV);
-            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.AV), GlobalVar.LangRegVal);
+            var dic = GetKeyFilesMap(ProductType.SuiteProduct);
+            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.SuiteProduct), GlobalVar.LangRegVal);
             // The main product check uses whatever suite tag is installed, so it goes to the suite
             // URL unless that tag is SATuno or SABkup.
             var suiteTag = SuiteTypeMgr.Instance.GetSuiteTag;

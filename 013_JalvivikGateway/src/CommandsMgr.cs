@@ -11,8 +11,8 @@ using Newtonsoft.Json.Linq;
 using System.Threading;
 using Jalvivik.ObjectModule.Common.Commands;
 
-using Jalvivik.ObjectModule.Protocol;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Notifications;
 using Newtonsoft.Json;

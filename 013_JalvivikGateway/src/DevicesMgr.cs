@@ -263,11 +263,11 @@ namespace Jalvivik.Gateway
                 }
                 else if (deviceType == DeviceType.WinOptimize)
                 {
-                    productId = EntitlementHelper.GetProductIdentifier(ProductType.WinOptimizeCloud);
+                    productId = EntitlementHelper.GetProductIdentifier(ProductType.TuneupStandAloneProduct);
                 }
                 else if (deviceType == DeviceType.SuperProtect)
                 {
-                    productId = EntitlementHelper.GetProductIdentifier(ProductType.SuperProtectCloud);
+                    productId = EntitlementHelper.GetProductIdentifier(ProductType.BackupStandAloneProduct);
                 }
                 else
                 {
@@ -306,15 +306,15 @@ namespace Jalvivik.Gateway
                     {
                         if (SuiteTypeMgr.Instance.HasAntiVirusFeature)
                         {
-                            _buildNumber = OMCommon.GetProductBuildNumber(ProductType.PCSecure);
+                            _buildNumber = OMCommon.GetProductBuildNumber(ProductType.SuiteProduct);
                         }
                         else if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
                         {
-                            _buildNumber = OMCommon.GetProductBuildNumber(ProductType.WinOptimize);
+                            _buildNumber = OMCommon.GetProductBuildNumber(ProductType.TuneupStandAloneProduct);
                         }
                         else if (SuiteTypeMgr.Instance.HasStandAloneBackup)
                         {
-                            _buildNumber = OMCommon.GetProductBuildNumber(ProductType.SuperProtect);
+                            _buildNumber = OMCommon.GetProductBuildNumber(ProductType.BackupStandAloneProduct);
                         }
                         // If no suite flag matches, or the product reports no build, the file
                         // version of the control center executable is used instead.

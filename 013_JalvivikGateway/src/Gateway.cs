@@ -43,19 +43,19 @@ namespace Jalvivik.Gateway
             // match the product still runs as Agent.
             if (SuiteTypeMgr.Instance.HasAntivirusOrSuite)
             {
-                _productType = ProductType.Agent;
+                _productType = ProductType.SuiteProduct;
             }
             else if (SuiteTypeMgr.Instance.HasStandAloneBackup)
             {
-                _productType = ProductType.CloudBackup;
+                _productType = ProductType.BackupStandAloneProduct;
             }
             else if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
             {
-                _productType = ProductType.Tuneup;
+                _productType = ProductType.TuneupStandAloneProduct;
             }
             else
             {
-                _productType = ProductType.Agent;
+                _productType = ProductType.SuiteProduct;
             }
 
             // The handler is attached on every start and never detached in OnStop, so each extra

@@ -5,9 +5,9 @@ using Jalvivik.Common;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.CloudEvents;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
+using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Messages.Types;
 using Jalvivik.ObjectModule.Net;
@@ -207,15 +207,15 @@ namespace Jalvivik.Gateway
 
                 // Each product type maps to one suiteType value. Any other type sends no suiteType
                 // parameter.
-                if (productType == ProductType.SmartBackup)
+                if (productType == ProductType.TuneupStandAloneProduct)
                 {
                     urlParams += "&suiteType=PCT";
                 }
-                else if (productType == ProductType.OLB)
+                else if (productType == ProductType.BackupStandAloneProduct)
                 {
                     urlParams += "&suiteType=OLB";
                 }
-                else if (productType == ProductType.Security)
+                else if (productType == ProductType.SuiteProduct)
                 {
                     urlParams += "&suiteType=ISS";
                 }
@@ -463,17 +463,17 @@ namespace Jalvivik.Gateway
                 // fetch for one type does not stop the next.
                 if (SuiteTypeMgr.Instance.HasAntivirusOrSuite)
                 {
-                    productTypes.Add(ProductType.Security);
+                    productTypes.Add(ProductType.SuiteProduct);
                 }
 
                 if (SuiteTypeMgr.Instance.HasStandAloneBackup)
                 {
-                    productTypes.Add(ProductType.OLB);
+                    productTypes.Add(ProductType.BackupStandAloneProduct);
                 }
 
                 if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
                 {
-                    productTypes.Add(ProductType.SmartBackup);
+                    productTypes.Add(ProductType.TuneupStandAloneProduct);
                 }
 
                 foreach (ProductType productType in productTypes)
@@ -549,16 +549,16 @@ namespace Jalvivik.Gateway
                         //skip system messages
                         if (_queueLinkMessages?.Count() > 0)
                         {
-                            // ProductType.Undefined acts as a wildcard that matches any product.
+                            // ProductType.UnknownProduct acts as a wildcard that matches any product.
                             // System messages are never returned here.
-                            message = _queueLinkMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.Undefined ? x.productType == productType : true))?.Clone();
+                            message = _queueLinkMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.UnknownProduct ? x.productType == productType : true))?.Clone();
                         }
                     }
                     else if (type == MessageContentType.Text)
                     {
                         if (_queueTextMessages?.Count() > 0)
                         {
-                            message = _queueTextMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.Undefined ? x.productType == productType : true))?.Clone();
+                            message = _queueTextMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.UnknownProduct ? x.productType == productType : true))?.Clone();
                         }
                     }
                 }
@@ -680,7 +680,7 @@ namespace Jalvivik.Gateway
             try
             {
                 message = null;
-                message = string.IsNullOrEmpty(messageID) ? Peek(MessageContentType.Link, ProductType.Undefined) : Get(messageID);
+                message = string.IsNullOrEmpty(messageID) ? Peek(MessageContentType.Link, ProductType.UnknownProduct) : Get(messageID);
 
                 if (message != null)
                 {
@@ -1870,7 +1870,7 @@ namespace Jalvivik.Gateway
                         {
                             Logger.Instance.Warn("MessagesMgr OnShowTrayModalNotificationHandler - Yes, This WTP Renew IPM, adding the refresh subscription notification to the notification center.");
 
-                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.Security, EntitlementComp.Primary, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
+                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.Primary, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
                             if (notification != null)
                             {
                                 ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(notification, true);

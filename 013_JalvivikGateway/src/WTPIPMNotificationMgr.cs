@@ -129,7 +129,7 @@ namespace Jalvivik.Gateway
                     // When the entitlement lookup fails, daysToExpiration is set to int.MaxValue,
                     // so the message cannot qualify as a renew message and the cached-renew check
                     // below always drops it.
-                    bool entRet = EntitlementMgr.GetDaysToExpiration(ProductType.WTP, EntitlementMgr.ProductToKeyFeature(ProductType.WTP), out int daysToExpiration, out bool alerted);
+                    bool entRet = EntitlementMgr.GetDaysToExpiration(ProductType.SuiteProduct, EntitlementMgr.ProductToKeyFeature(ProductType.SuiteProduct), out int daysToExpiration, out bool alerted);
                     if (!entRet)
                     {
                         Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - entRet:{entRet}, alerted:{alerted} -> Setting dayToExpiration from {daysToExpiration} to int.MaxValue to ensure message is not configured as renew IPM");
@@ -148,7 +148,7 @@ namespace Jalvivik.Gateway
                     {
                         Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Found {uiWsaIpms.Count} UI IPMs to show immediately, will show only the last one");
                         var wsaIpm = uiWsaIpms.Last();
-                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.WTP, FeatureType.WTP, wsaIpm, daysToExpiration);
+                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.SuiteProduct, FeatureType.WTP, wsaIpm, daysToExpiration);
                         if (messageCenterNotification != null)
                         {
                             string campaign_id = ReportLineNotificationCenter.GetIDFromNotificationID(messageCenterNotification.ID);
@@ -194,7 +194,7 @@ namespace Jalvivik.Gateway
                                 WSABridgeAPIs.SendIPMInteractionEvent(wsaIpm_.campaign_id, wsaLocation, CommonHelper.DateTimeToTimeT(arrivedTime), wsaIpm_.transactional != "0" ? true : false, EventAction.Received.ToString(), true);
                             }
                         }
-                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.WTP, FeatureType.WTP, wsaIpm, daysToExpiration);
+                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.SuiteProduct, FeatureType.WTP, wsaIpm, daysToExpiration);
                         string messageCategoryType = wsaIpm.message_platform_name == "modal" ? Common.GlobalVar.ShowModalIPM : Common.GlobalVar.ShowTrayIPM;
                         // With no session, only the last message is stored. It overwrites any
                         // earlier stored message, so at most one is kept. The renew flag is copied
@@ -244,7 +244,7 @@ namespace Jalvivik.Gateway
                             GroupID = messageCategoryType,
                             EventType = wsaIpm.message_platform_name == "modal" ? EventType.IPMModal : EventType.IPMTrayIcon,
                             Category = messageCategoryType,
-                            ProductType = ProductType.WTP,
+                            ProductType = ProductType.SuiteProduct,
                             FeatureType = FeatureType.WTP,
                             DialogTitle = Common.GlobalVar.PRODUCT_NAME,
                             DialogSubtitle = messageCenterNotification.Title,
@@ -308,7 +308,7 @@ namespace Jalvivik.Gateway
                 // The local cache entry is removed by the same notification ID that was built from
                 // the campaign ID when it was shown.
                 Common.Logger.Instance.Trace("WTPIPMNotificationMgr Show - Request to delete notification with campaign_id:" + campaign_id);
-                ObjectModule.NotificationCenter.NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.WTP, ReportLineNotificationCenter.GetNotificationID(FeatureType.WTP, campaign_id));
+                ObjectModule.NotificationCenter.NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.SuiteProduct, ReportLineNotificationCenter.GetNotificationID(FeatureType.WTP, campaign_id));
             }
             catch (Exception err)
             {

@@ -2,7 +2,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Restore;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System;

@@ -4,7 +4,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.MyKids;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.WindowsAccounts;
 
 namespace Jalvivik.ManagementConsole.Net

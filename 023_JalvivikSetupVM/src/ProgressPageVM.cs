@@ -7,7 +7,7 @@ using Jalvivik.ObjectModule.Setup;
 using System.Timers;
 using System.ComponentModel;
 using System.Windows.Input;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 
 namespace Jalvivik.Setup.VM
 {

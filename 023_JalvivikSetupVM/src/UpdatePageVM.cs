@@ -1,5 +1,5 @@
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.Setup.VM.Controls;
 

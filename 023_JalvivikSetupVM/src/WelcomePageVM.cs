@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Jalvivik.Setup.VM.Controls;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using System.Collections.ObjectModel;
 using Jalvivik.ObjectModule.Setup;
 using System.IO;

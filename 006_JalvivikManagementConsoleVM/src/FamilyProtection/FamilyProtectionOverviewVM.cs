@@ -11,7 +11,7 @@ using System.IO;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.WindowsAccounts;
 using Jalvivik.ManagementConsole.Net.DataModels;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule;
 using System.Collections.Generic;
 

@@ -8,7 +8,7 @@ using Jalvivik.ManagementConsole.VM.VPN;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Packets.Common;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.NotificationCenter;
 using System;

@@ -6,7 +6,7 @@ using Jalvivik.ManagementConsole.VM.Security;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Devices;
 using Jalvivik.ObjectModule.Net;
 using System;

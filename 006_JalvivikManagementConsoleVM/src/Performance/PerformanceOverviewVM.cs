@@ -3,7 +3,7 @@ using Jalvivik.Common.Controls;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Tuneup;
 using System.Collections.Generic;

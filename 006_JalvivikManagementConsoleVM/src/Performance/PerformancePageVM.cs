@@ -4,7 +4,7 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Tuneup;
 using System;

@@ -5,7 +5,7 @@ using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using System;

@@ -5,7 +5,7 @@ using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System.Windows.Input;
 using Jalvivik.ObjectModule.Local.Tuneup;

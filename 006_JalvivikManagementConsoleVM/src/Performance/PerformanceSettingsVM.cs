@@ -5,7 +5,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Tuneup;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.AntiVirus;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.ProfilesMgr;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ManagementConsole.Net;
 using AppType = Jalvivik.ObjectModule.ProfilesMgr.AppType;
 using ActionType = Jalvivik.ObjectModule.ProfilesMgr.ActionType;

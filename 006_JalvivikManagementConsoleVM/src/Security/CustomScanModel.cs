@@ -4,7 +4,7 @@ using System.Linq;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Common;
 using System.Globalization;
 

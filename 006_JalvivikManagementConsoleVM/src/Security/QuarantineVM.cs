@@ -9,8 +9,8 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.AVUtils;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 
 namespace Jalvivik.ManagementConsole.VM.Security

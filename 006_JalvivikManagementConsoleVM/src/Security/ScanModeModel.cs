@@ -1,5 +1,5 @@
 using System;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 
 namespace Jalvivik.ManagementConsole.VM.Security
 {

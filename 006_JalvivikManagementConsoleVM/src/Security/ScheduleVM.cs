@@ -6,7 +6,7 @@ using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ManagementConsole.Net;
 
 namespace Jalvivik.ManagementConsole.VM.Security

@@ -1,5 +1,5 @@
 using System;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using System.Collections.Generic;
 using Jalvivik.Common;
 

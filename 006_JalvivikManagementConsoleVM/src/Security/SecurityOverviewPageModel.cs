@@ -3,7 +3,7 @@ using Jalvivik.Common.Notifications;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.GenericNotification;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.TaskSchedular;

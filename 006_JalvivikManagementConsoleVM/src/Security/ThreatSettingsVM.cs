@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Windows.Input;
 using Jalvivik.Common;
 using System.ComponentModel;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Office365;
 using Jalvivik.ObjectModule.MalwarePlugin;

@@ -11,7 +11,7 @@ using Jalvivik.ManagementConsole.VM;
 using Jalvivik.ManagementConsole.VM.Adapters;
 using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ManagementConsole.Net;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule.Packets.Policies;

@@ -8,7 +8,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ManagementConsole.VM;
 using Jalvivik.ManagementConsole.VM.Adapters;
 using Jalvivik.ObjectModule.Reports;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule.Net;

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Windows.Input;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ManagementConsole.Net;
 using System.Windows;
 using Jalvivik.ObjectModule.Common;

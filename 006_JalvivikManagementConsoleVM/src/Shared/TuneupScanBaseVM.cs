@@ -4,7 +4,7 @@ using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Tuneup;
 using System;
 using System.Collections.Generic;

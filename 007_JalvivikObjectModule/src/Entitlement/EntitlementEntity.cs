@@ -11,7 +11,7 @@ namespace Jalvivik.ObjectModule.Entitlement
     /// </summary>
     public class EntitlementEntity
     {
-        public ProductType      ProductType     = ProductType.Unknown;
+        public ProductType      ProductType     = ProductType.UnknownProduct;
         public BuildType        BuildType       = BuildType.Unknown;
         public EntitlementResponse EntResponse  = new EntitlementResponse();
         public string CachedFilePath            = string.Empty;

@@ -8,7 +8,7 @@ namespace Jalvivik.ObjectModule.Entitlement
     /// </summary>
     public class EntitlementSyncCallbackData
     {
-        public ProductType ProductType = ProductType.Unknown;
+        public ProductType ProductType = ProductType.UnknownProduct;
         public bool Success = false;
     }
 }

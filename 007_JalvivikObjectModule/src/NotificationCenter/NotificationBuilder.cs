@@ -686,7 +686,7 @@ namespace Jalvivik.ObjectModule.NotificationCenter
             {
                 try
                 {
-                    var productType = scanResponsePacket.StandAlone ? ProductType.TuneUpUtilities : ProductType.ESET;
+                    var productType = scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     var featureType = FeatureType.UnknownFeature;
                     if (scanResponsePacket.VulnerabilityScan)
                     {

@@ -4,7 +4,7 @@ using Jalvivik.ObjectModule.ObjectModel.Logging;
 using Jalvivik.ObjectModule.Utils.Statistics;
 using Jalvivik.ObjectModule.Common;
 
-using AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 
 
 namespace Jalvivik.ObjectModule.Reports

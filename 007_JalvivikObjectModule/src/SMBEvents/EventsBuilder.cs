@@ -137,7 +137,7 @@ namespace Jalvivik.ObjectModule.SMBEvents
                 attributes.Add("nodeId", GlobalVar.ProductID);
 
                 // For eMost, productType and suiteTag are left out.
-                if (productType != ProductType.eMost)
+                if (productType != ProductType.UnknownProduct)
                 {
                     attributes.Add("productType", productType);
                     attributes.Add("suiteTag", Jalvivik.ObjectModule.Common.OMCommon.ProductTypeToSuiteTag(productType));

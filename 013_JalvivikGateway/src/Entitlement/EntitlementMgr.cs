@@ -115,9 +115,9 @@ namespace Jalvivik.Gateway.Entitlement {
         /// is empty.
         /// </summary>
         public EntitlementMgr() {
-            _products.Add(ProductType.Antivirus, new EntitlementEntity(ProductType.Antivirus));
-            _products.Add(ProductType.OnlineBackup, new EntitlementEntity(ProductType.OnlineBackup));
-            _products.Add(ProductType.Tuneup, new EntitlementEntity(ProductType.Tuneup));
+            _products.Add(ProductType.SuiteProduct, new EntitlementEntity(ProductType.SuiteProduct));
+            _products.Add(ProductType.BackupStandAloneProduct, new EntitlementEntity(ProductType.BackupStandAloneProduct));
+            _products.Add(ProductType.TuneupStandAloneProduct, new EntitlementEntity(ProductType.TuneupStandAloneProduct));
         }
         /// <summary>
         /// Any step that throws leaves the rest of the product unset, and it is still returned.
@@ -176,13 +176,13 @@ namespace Jalvivik.Gateway.Entitlement {
 
                     // These suite flags add antivirus features even when filterActivatedOnly is
                     // set and the product is not activated.
-                    if (productType == ProductType.Antivirus && SuiteTypeMgr.Instance.HasVPNFeature && !feature_types.Contains(FeatureType.VPN)) {
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasVPNFeature && !feature_types.Contains(FeatureType.VPN)) {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.VPN));
                     }
-                    if (productType == ProductType.Antivirus && SuiteTypeMgr.Instance.HasPasswordManagerFeature && !feature_types.Contains(FeatureType.PasswordManager)) {
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature && !feature_types.Contains(FeatureType.PasswordManager)) {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.PasswordManager));
                     }
-                    if (productType == ProductType.Antivirus && SuiteTypeMgr.Instance.HasIdentityManagerFeature && !feature_types.Contains(FeatureType.IdentityManager)) {
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature && !feature_types.Contains(FeatureType.IdentityManager)) {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.IdentityManager));
                     }
 
@@ -602,9 +602,9 @@ namespace Jalvivik.Gateway.Entitlement {
                         return true;
                     }
 
-                    _products.Add(ProductType.Antivirus, new EntitlementEntity(ProductType.Antivirus));
-                    _products.Add(ProductType.OnlineBackup, new EntitlementEntity(ProductType.OnlineBackup));
-                    _products.Add(ProductType.Tuneup, new EntitlementEntity(ProductType.Tuneup));
+                    _products.Add(ProductType.SuiteProduct, new EntitlementEntity(ProductType.SuiteProduct));
+                    _products.Add(ProductType.BackupStandAloneProduct, new EntitlementEntity(ProductType.BackupStandAloneProduct));
+                    _products.Add(ProductType.TuneupStandAloneProduct, new EntitlementEntity(ProductType.TuneupStandAloneProduct));
 
                     // Defaults are written before the read loop so that a product with no cached
                     // file is parsed from the new trial file in the same call. If the default is
@@ -680,19 +680,19 @@ namespace Jalvivik.Gateway.Entitlement {
             bool isTuneupFeatureExpired = false;
 
             if (SuiteTypeMgr.Instance.HasAntivirusOrSuite) {
-                isAVFeatureExpired = IsExpired(ProductType.Antivirus, EntitlementComp.AV_CDLP);
+                isAVFeatureExpired = IsExpired(ProductType.SuiteProduct, EntitlementComp.AV_CDLP);
                 if (!isAVFeatureExpired) {
                     return false;
                 }
             }
             if (SuiteTypeMgr.Instance.HasStandAloneBackup) {
-                isBackupFeatureExpired = IsExpired(ProductType.OnlineBackup, EntitlementComp.OnlineBackup_and_FileSync);
+                isBackupFeatureExpired = IsExpired(ProductType.BackupStandAloneProduct, EntitlementComp.OnlineBackup_and_FileSync);
                 if (!isBackupFeatureExpired) {
                     return false;
                 }
             }
             if (SuiteTypeMgr.Instance.HasStandAloneTuneup) {
-                isTuneupFeatureExpired = IsExpired(ProductType.Tuneup, EntitlementComp.Tuneup);
+                isTuneupFeatureExpired = IsExpired(ProductType.TuneupStandAloneProduct, EntitlementComp.Tuneup);
                 if (!isTuneupFeatureExpired) {
                     return false;
                 }
@@ -901,11 +901,11 @@ namespace Jalvivik.Gateway.Entitlement {
         /// </summary>
         public static EntitlementComp ProductToKeyFeature(ProductType productType) {
             EntitlementComp keyFeature = EntitlementComp.Unknown;
-            if (productType == ProductType.Antivirus) {
+            if (productType == ProductType.SuiteProduct) {
                 keyFeature = EntitlementComp.AV_CDLP;
-            } else if (productType == ProductType.OnlineBackup) {
+            } else if (productType == ProductType.BackupStandAloneProduct) {
                 keyFeature = EntitlementComp.OnlineBackup_and_FileSync;
-            } else if (productType == ProductType.Tuneup) {
+            } else if (productType == ProductType.TuneupStandAloneProduct) {
                 keyFeature = EntitlementComp.Tuneup;
             } else {
                 Logger.Instance.Error("Invalid product feature.");

@@ -227,7 +227,7 @@ namespace Jalvivik.Gateway.Events
         /// example because no policy is set yet, telemetry, events and malwares become false.
         /// policies stays true in that case. productType is not used.
         /// </summary>
-        public static void GetPolicyProperties(out bool telemetry, out bool events, out bool malwares, out bool policies, Net.ProductType productType = Net.ProductType.ProductNA)
+        public static void GetPolicyProperties(out bool telemetry, out bool events, out bool malwares, out bool policies, Net.ProductType productType = Net.ProductType.UnknownProduct)
         {
             policies = malwares = events = telemetry = true;
 

@@ -13,9 +13,9 @@ namespace Jalvivik.Gateway.Events2
   using Jalvivik.Common;
   using Jalvivik.ObjectModule;
   using Jalvivik.ObjectModule.AVPacketDefinitions;
-  using Jalvivik.ObjectModule.AVUtils;
+  using static Jalvivik.ObjectModule.AVUtils;
   using Jalvivik.ObjectModule.CloudEvents;
-  using Jalvivik.ObjectModule.CloudEvents.Events;
+  using static Jalvivik.ObjectModule.CloudEvents.Events;
   using Jalvivik.ObjectModule.Comm.LSPService.InteractionDataLib;
   using Jalvivik.ObjectModule.Common;
   using Jalvivik.ObjectModule.Net;
@@ -231,7 +231,7 @@ namespace Jalvivik.Gateway.Events2
       var evs = new List<AVMalwareDetectPacket>();
       var skipped_events = new List<string>();
 
-      var prodName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" );
+      var prodName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" );
 
       AVMalwareDetectPacket e = null;
       try
@@ -295,7 +295,7 @@ namespace Jalvivik.Gateway.Events2
                              lang = !string.IsNullOrEmpty( _lang ) ? _lang : "Unknown",
                              country = GeoLocationMgr.Country,
                              state = GeoLocationMgr.State,
-                             productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                             productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                              devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                              category = grpReq.Key.Category,
                              scanMode = grpReq.Key.ScanMode.ToString(),
@@ -317,7 +317,7 @@ namespace Jalvivik.Gateway.Events2
                            lang = !string.IsNullOrEmpty( _lang ) ? _lang : "Unknown",
                            country = GeoLocationMgr.Country,
                            state = GeoLocationMgr.State,
-                           productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                           productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                            devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                            name = grpReq.Key.Name,
                            count = grpReq.Sum( x => x.MalwaresDetected )
@@ -429,7 +429,7 @@ namespace Jalvivik.Gateway.Events2
                          lang = !string.IsNullOrEmpty( _lang ) ? _lang : "Unknown",
                          country = GeoLocationMgr.Country,
                          state = GeoLocationMgr.State,
-                         productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                         productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                          devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                          name = grpReq.Key.name,
                          count = grpReq.Sum( x => x.count )
@@ -541,7 +541,7 @@ namespace Jalvivik.Gateway.Events2
                            version = _version,
                            country = GeoLocationMgr.Country,
                            state = GeoLocationMgr.State,
-                           productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                           productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                            devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                            name = grpReq.Key.name,
                            count = grpReq.Sum( x => x.count )

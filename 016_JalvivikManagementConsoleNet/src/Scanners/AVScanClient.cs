@@ -4,7 +4,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 
 namespace Jalvivik.ManagementConsole.Net.Scanners
 {

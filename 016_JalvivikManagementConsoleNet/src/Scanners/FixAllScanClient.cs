@@ -5,7 +5,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Feature = Jalvivik.ObjectModule.Net.FeatureType;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 
 namespace Jalvivik.ManagementConsole.Net.Scanners
 {

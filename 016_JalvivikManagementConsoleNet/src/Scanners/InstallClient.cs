@@ -7,7 +7,7 @@ using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 
 namespace Jalvivik.ManagementConsole.Net.Scanners
 {

@@ -6,7 +6,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Restore;
 using Feature = Jalvivik.ObjectModule.Net.FeatureType;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 
 namespace Jalvivik.ManagementConsole.Net.Scanners
 {

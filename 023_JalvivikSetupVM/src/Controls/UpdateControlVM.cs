@@ -1,7 +1,7 @@
 using System;
 
 using Jalvivik.ObjectModule.Setup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 
 namespace Jalvivik.Setup.VM.Controls
 {

@@ -2,7 +2,7 @@ using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.ReportLines;
 using Jalvivik.Common;
 using System;

@@ -5,7 +5,7 @@ using System.ServiceModel;
 using Jalvivik.ObjectModule.Utils.Statistics;
 using System.Net.Mail;
 using Jalvivik.ObjectModule.ObjectModel;
-using AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.TuneUp.Statistics;
 using Jalvivik.Common;
 

@@ -5,7 +5,7 @@ using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Messages.Types;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.VPN;
 using System;
 using System.Collections.Generic;

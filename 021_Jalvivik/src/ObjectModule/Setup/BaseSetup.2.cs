@@ -6,7 +6,7 @@ using Jalvivik.Common;
 using System.Management;
 using System.Threading;
 using System.Reflection;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.SMB;
 using Microsoft.Win32;
@@ -358,7 +358,7 @@ namespace Jalvivik.ObjectModule.Setup
                     // unknown tag only logs, which leaves _productType as it was.
                     if (_setupProperties.SuiteTag == SuiteTypeTag.Antivirus)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -374,7 +374,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -390,7 +390,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Premium || _setupProperties.SuiteTag == SuiteTypeTag.Premium_SA)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -406,7 +406,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Unlimited)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -422,7 +422,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Ultimate)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -438,7 +438,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneTuneup)
                     {
-                        _productType = ProductType.Tuneup;
+                        _productType = ProductType.TuneupStandAloneProduct;
                         _targetInstallFolder = string.Empty;
                         setupAssests.ProductLogoHeaderPath = Path.Combine(_currLocation, "Assets", "logo-install-pctuneup.png");
                         setupAssests.ProductLogoFooterPath = Path.Combine(_currLocation, "Assets", "logo-install-footer-pctuneup.png");
@@ -446,7 +446,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneBackup)
                     {
-                        _productType = ProductType.Backup;
+                        _productType = ProductType.BackupStandAloneProduct;
                         _targetInstallFolder = string.Empty;
                         setupAssests.ProductLogoHeaderPath = Path.Combine(_currLocation, "Assets", "logo-install-backup.png");
                         setupAssests.ProductLogoFooterPath = Path.Combine(_currLocation, "Assets", "logo-install-footer-backup.png");
@@ -542,7 +542,7 @@ namespace Jalvivik.ObjectModule.Setup
 
                     if (_setupProperties.SuiteTag == SuiteTypeTag.Antivirus)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         // Install is the only setup type that resolves a real default install
                         // directory. Update and uninstall leave it empty.
                         _targetInstallFolder = _getDefaultInstallDirectory();
@@ -567,7 +567,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = _getDefaultInstallDirectory();
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -588,7 +588,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Premium || _setupProperties.SuiteTag == SuiteTypeTag.Premium_SA)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = _getDefaultInstallDirectory();
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -613,7 +613,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Unlimited)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = _getDefaultInstallDirectory();
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -641,7 +641,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Ultimate)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = _getDefaultInstallDirectory();
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -721,7 +721,7 @@ namespace Jalvivik.ObjectModule.Setup
                         // The stand-alone products pre-select launching the app, even when it was
                         // not made visible above.
                         setupAssests.SetLaunchAppProperties.selected = true;
-                        _productType = ProductType.Tuneup;
+                        _productType = ProductType.TuneupStandAloneProduct;
                         _targetInstallFolder = _getDefaultInstallDirectory();
                         setupAssests.ProductLogoHeaderPath = Path.Combine(_currLocation, "Assets", "logo-install-pctuneup.png");
                         setupAssests.ProductLogoFooterPath = Path.Combine(_currLocation, "Assets", "logo-install-footer-pctuneup.png");
@@ -735,7 +735,7 @@ namespace Jalvivik.ObjectModule.Setup
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneBackup)
                     {
                         setupAssests.SetLaunchAppProperties.selected = true;
-                        _productType = ProductType.Backup;
+                        _productType = ProductType.BackupStandAloneProduct;
                         _targetInstallFolder = _getDefaultInstallDirectory();
                         setupAssests.ProductLogoHeaderPath = Path.Combine(_currLocation, "Assets", "logo-install-backup.png");
                         setupAssests.ProductLogoFooterPath = Path.Combine(_currLocation, "Assets", "logo-install-footer-backup.png");
@@ -851,7 +851,7 @@ namespace Jalvivik.ObjectModule.Setup
                     // target folder stays empty because nothing is installed.
                     if (_setupProperties.SuiteTag == SuiteTypeTag.Antivirus)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -871,7 +871,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -889,7 +889,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Premium || _setupProperties.SuiteTag == SuiteTypeTag.Premium_SA)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -907,7 +907,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Unlimited)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -926,7 +926,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.Ultimate)
                     {
-                        _productType = ProductType.Antivirus;
+                        _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
                         if (_setupProperties.Brand == Brands.Belnetia)
                         {
@@ -946,7 +946,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneTuneup)
                     {
-                        _productType = ProductType.Tuneup;
+                        _productType = ProductType.TuneupStandAloneProduct;
                         _targetInstallFolder = string.Empty;
                         setupAssests.ProductLogoHeaderPath = Path.Combine(_currLocation, "Assets", "logo-install-pctuneup.png");
                         setupAssests.ProductLogoFooterPath = Path.Combine(_currLocation, "Assets", "logo-install-footer-pctuneup.png");
@@ -956,7 +956,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneBackup)
                     {
-                        _productType = ProductType.Backup;
+                        _productType = ProductType.BackupStandAloneProduct;
                         _targetInstallFolder = string.Empty;
                         setupAssests.ProductLogoHeaderPath = Path.Combine(_currLocation, "Assets", "logo-install-backup.png");
                         setupAssests.ProductLogoFooterPath = Path.Combine(_currLocation, "Assets", "logo-install-footer-backup.png");
@@ -993,7 +993,7 @@ namespace Jalvivik.ObjectModule.Setup
                 {
                     // This call is wrapped so that a failure to build the fallback page cannot
                     // replace the result already chosen above.
-                    setupAssests.SupportPageCDLP = ProductSupportHelper.BuildTheSupportPage(_productType != Net.ProductType.NONE ? _productType : Net.ProductType.Antivirus, null, true);
+                    setupAssests.SupportPageCDLP = ProductSupportHelper.BuildTheSupportPage(_productType != Net.ProductType.UnknownProduct ? _productType : Net.ProductType.SuiteProduct, null, true);
                 }
                 catch { }
             }

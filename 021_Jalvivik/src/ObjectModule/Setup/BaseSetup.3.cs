@@ -7,7 +7,7 @@ using Jalvivik.Common.ServicesManagement;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Services;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.ObjectModule.TODO;
 using Jalvivik.Service.Registry.WorkItems;

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 using Jalvivik.Common;
 using Jalvivik.Common.Entities;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.CloudEvents.Events.APP;
 using Jalvivik.ObjectModule.Fingerprint;
 using Jalvivik.ObjectModule.ModuleControllers;

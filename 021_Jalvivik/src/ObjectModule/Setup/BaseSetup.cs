@@ -10,13 +10,13 @@ using System.Management;
 using System.ServiceModel;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Enums.NodeCredentials;
 using Jalvivik.ObjectModule.Logging;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.SaaS;
 using System.Text;
 using System.Threading;
@@ -32,7 +32,7 @@ namespace Jalvivik.ObjectModule.Setup
         protected bool _rebootRequired = false;
         protected bool _continuesSetupDone = false;
 
-        protected ProductType _productType = ProductType.Unknown;
+        protected ProductType _productType = ProductType.UnknownProduct;
         protected SetupProperties _setupProperties;
 
         protected bool _isContinuesUpgradeSetup = false;

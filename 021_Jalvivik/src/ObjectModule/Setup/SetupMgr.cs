@@ -107,17 +107,17 @@ namespace Jalvivik.ObjectModule.Setup
                     if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.TuneupSignature.ToString(), args))
                     {
                         suiteTag = SuiteTypeMgr.Instance.GetSuiteTag;
-                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.ST);
+                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.SuiteProduct);
                     }
                     else if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.BackupSignature.ToString(), args))
                     {
                         suiteTag = SuiteTypeTag.FileRestore;
-                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.FreeBackup);
+                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.BackupStandAloneProduct);
                     }
                     else if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.BackupAppSignature.ToString(), args))
                     {
                         suiteTag = SuiteTypeTag.GoBack;
-                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.GoBack);
+                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.TuneupStandAloneProduct);
                     }
                     else
                     {

@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Gateway;

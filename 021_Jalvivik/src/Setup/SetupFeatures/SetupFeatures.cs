@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Threading;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.Gateway.Services.Setup;
 using System.IO;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 
 namespace Jalvivik.Setup.SetupFeatures
 {

@@ -10,7 +10,7 @@ using System.ServiceProcess;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Ipc;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Setup.SetupHelper;

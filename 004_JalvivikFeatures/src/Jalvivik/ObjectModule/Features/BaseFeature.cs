@@ -988,7 +988,7 @@ namespace Jalvivik.ObjectModule.Features
                     lResult = Math.Max(RegHelper.GetLongValue(featureRegKey, GlobalVar.LastScanTimeRegVal, 0),
                                    RegHelper.GetLongValue(featureRegKey, GlobalVar.LastCleanTimeRegVal, 0));
                 }
-                else if (_productType == ProductType.BACKUP)
+                else if (_productType == ProductType.BackupStandAloneProduct)
                 {
                     lResult = RegHelper.GetLongValue(featureRegKey, GlobalVar.LastSAScanTimeRegVal, 0);
                 }
@@ -1120,11 +1120,11 @@ namespace Jalvivik.ObjectModule.Features
 
                 System.Threading.Thread.Sleep(1500);
 
-                if (_productType == ProductType.AV)
+                if (_productType == ProductType.SuiteProduct)
                     response2 = CheckProductUpdate.GetProductUpdateResponse2();
-                else if (_productType == ProductType.TUNEUP)
+                else if (_productType == ProductType.TuneupStandAloneProduct)
                     response2 = CheckProductUpdate.GetSATuneProductUpdateResponse2();
-                else if (_productType == ProductType.BACKUP)
+                else if (_productType == ProductType.BackupStandAloneProduct)
                     response2 = CheckProductUpdate.GetSABackupProductUpdateResponse2();
                 else
                 {
