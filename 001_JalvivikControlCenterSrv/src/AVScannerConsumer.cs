@@ -353,7 +353,7 @@ namespace Jalvivik.ControlCenterSrv
                                         new Task(() =>
                                         {
                                             var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetRealTimeDetectionWarnNotification(
-                                                ProductType.SuiteProduct, FeatureType.Av, detectPacket);
+                                                ProductType.SuiteProduct, FeatureType.AntiVirusFeature, detectPacket);
                                             if (reportLineNotificationCenter != null)
                                             {
                                                 NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -399,7 +399,7 @@ namespace Jalvivik.ControlCenterSrv
                             var newChannelId = Guid.NewGuid().ToString();
                             _genericPacket.type = Protocol.ControlCenter.Type;
                             _genericPacket.channelid = newChannelId;
-                            _object._featureWcfService.ScanNow(FeatureType.Av, newChannelId, _genericPacket.ToJson());
+                            _object._featureWcfService.ScanNow(FeatureType.AntiVirusFeature, newChannelId, _genericPacket.ToJson());
                         }
                         else if (_genericPacket.IsSubTypeOf(AVScanner.SubTypeExcludedDirectories))
                         {
@@ -421,7 +421,7 @@ namespace Jalvivik.ControlCenterSrv
                                     // existing exclusion list is decided by SetPolicies, not shown
                                     // here.
                                     excludePacket.AddBooleanValue(AddOnPolicyPacketFlag, true);
-                                    _object._featureWcfService.SetPolicies(FeatureType.Av, new List<string>(new string[] { excludePacket.ToJson() }));
+                                    _object._featureWcfService.SetPolicies(FeatureType.AntiVirusFeature, new List<string>(new string[] { excludePacket.ToJson() }));
                                     (_object._featureWcfService.GetFeature(typeof(AntiVirusAVCFeature)) as AntiVirusAVCFeature)?.ExcludeFromScan(excludePacket.Items, AVExcludeMask.att_EXCLUDE_ATC_MONITORING);
                                     _object._eventViewer.Push(packetClone);
                                     packetClone.Reset();
@@ -452,7 +452,7 @@ namespace Jalvivik.ControlCenterSrv
                                         packetForDB.AddValue(Protocol.Database.DetectionIDsKey, NewtonsoftHelper.SerializesObject(detectionIDs));
                                         packetForDB.AddValue(Protocol.Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(
                                             new ActionHistoryItem() { Text = ResourceMgr.Instance.GetValue("JID_ExpiredQuarantneFileDeleted"), ActionTaken = RequestedAction.Delete, Time = DateTime.Now.ToUniversalTime() }));
-                                        NetHelper.DatabaseStore(FeatureType.Av, nameof(AVScannerConsumer), packetForDB.ToJson());
+                                        NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, nameof(AVScannerConsumer), packetForDB.ToJson());
                                     }
                                 }
                             }).Start();
@@ -493,7 +493,7 @@ namespace Jalvivik.ControlCenterSrv
                                     new Task(() =>
                                     {
                                         var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetRealTimeDetectionWarnNotification(
-                                            ProductType.SuiteProduct, FeatureType.Av, detectPacket);
+                                            ProductType.SuiteProduct, FeatureType.AntiVirusFeature, detectPacket);
                                         if (reportLineNotificationCenter != null)
                                         {
                                             NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -606,7 +606,7 @@ namespace Jalvivik.ControlCenterSrv
                                 if (notificationsLevel != NotificationsLevel.off)
                                 {
                                     var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetOnDemandScanCompletedWarnNormalNotification(
-                                        ProductType.SuiteProduct, FeatureType.Av, concludeScanPacket);
+                                        ProductType.SuiteProduct, FeatureType.AntiVirusFeature, concludeScanPacket);
                                     if (reportLineNotificationCenter != null)
                                     {
                                         NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -788,7 +788,7 @@ namespace Jalvivik.ControlCenterSrv
                                     if (notificationsLevel != NotificationsLevel.off)
                                     {
                                         var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetOnDemandScanStarted(
-                                                ProductType.SuiteProduct, FeatureType.Av, ScanMode.LearnExe);
+                                                ProductType.SuiteProduct, FeatureType.AntiVirusFeature, ScanMode.LearnExe);
                                         if (reportLineNotificationCenter != null)
                                         {
                                             refreshIfNotification = NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -839,9 +839,9 @@ namespace Jalvivik.ControlCenterSrv
                     // before it is pushed.
                     if (srvcPacket)
                     {
-                        _genericPacket.FeatureType = FeatureType.Av;
+                        _genericPacket.FeatureType = FeatureType.AntiVirusFeature;
                         _genericPacket.RemediationCommand = RemediationCommand.GoToAV;
-                        _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.GoToAV, FeatureType.Av);
+                        _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.GoToAV, FeatureType.AntiVirusFeature);
                         // The false argument keeps the shutdown entry, so the conclude handling
                         // can still find it.
                         _genericPacket.IsShutdownWhenComplete = ScanActionMgr.IsShutdownWhenComplete(toChannelID, false);//set with false because we dont want to remove the otherChannelID keypair
@@ -934,7 +934,7 @@ namespace Jalvivik.ControlCenterSrv
                     ipm.Category = "MicrophoneDetection";
                 }
 
-                ipm.FeatureType = FeatureType.Av;
+                ipm.FeatureType = FeatureType.AntiVirusFeature;
                 ipm.ProductType = ProductType.SuiteProduct;
                 ipm.Severity = ReportSeverity.Threat;
                 if (!string.IsNullOrEmpty(app.DisplayName))

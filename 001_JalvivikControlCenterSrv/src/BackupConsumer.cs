@@ -93,8 +93,8 @@ namespace Jalvivik.ControlCenterSrv
                         Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
                         // A missing feature type defaults to Backup, so untyped requests go to the
                         // standard backup feature.
-                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.None) ? FeatureType.Backup : backupResponsePacket.ScanFeatureType;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.UnknownFeature) ? FeatureType.BackupFeature : backupResponsePacket.ScanFeatureType;
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }
@@ -145,8 +145,8 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         Logger.Instance.Trace("BackupConsumer - Request for backup: " + eventItem._data);
                         feature = null;
-                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.None) ? FeatureType.Backup : backupResponsePacket.ScanFeatureType;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.UnknownFeature) ? FeatureType.BackupFeature : backupResponsePacket.ScanFeatureType;
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             feature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }
@@ -169,7 +169,7 @@ namespace Jalvivik.ControlCenterSrv
                         {
                             BaseFeature backupFeature = null;
                             string lastTimeRegKeyName = "";
-                            if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                            if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                             {
                                 backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                                 lastTimeRegKeyName = ((BackupBase)backupFeature).LastBackTimeRegKeyName;
@@ -205,13 +205,13 @@ namespace Jalvivik.ControlCenterSrv
 
                             if ((!isOtherChannelID) && AutoTestsMgr.Enabled)
                             {
-                                AutoTestsMgr.RecrodScanResult(FeatureType.Backup, NewtonsoftHelper.SerializesObject(backupResponsePacket));
+                                AutoTestsMgr.RecrodScanResult(FeatureType.BackupFeature, NewtonsoftHelper.SerializesObject(backupResponsePacket));
                             }
                         }
                         else if (backupResponsePacket.Status == Protocol.Status.Running)
                         {
                             Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
-                            if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                            if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                             {
                                 backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                             }
@@ -262,7 +262,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         backupResponsePacket.FeatureType = backupResponsePacket.ScanFeatureType;
                         backupResponsePacket.RemediationCommand = RemediationCommand.MakeProtection;
-                        backupResponsePacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.MakeProtection, FeatureType.Backup);
+                        backupResponsePacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.MakeProtection, FeatureType.BackupFeature);
 
                         if (_object._clientCallbacksWcfService.IsSubscribed(GlobalVar.TD_SECURITY_TOKEN, backupResponsePacket.channelid))
                         {
@@ -285,7 +285,7 @@ namespace Jalvivik.ControlCenterSrv
                     if (_shouldRefreshSecureStatus)
                     {
                         Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }

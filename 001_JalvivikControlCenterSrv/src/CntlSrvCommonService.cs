@@ -548,7 +548,7 @@ namespace Jalvivik.ControlCenterSrv
                     packet.SetScanPaths(unique_items.ToList());
                     // A false return and a pipe failure both surface as the same "service not
                     // running" message.
-                    if (!featuresService.ScanNow(FeatureType.Antivirus, channelID, packet.ToJson()))
+                    if (!featuresService.ScanNow(FeatureType.AntiVirusFeature, channelID, packet.ToJson()))
                     {
                         throw new InvalidOperationException($"Failed, Check if {GlobalVar.BRAND_NAME} Security Center service is running.");
                     }
@@ -641,12 +641,12 @@ namespace Jalvivik.ControlCenterSrv
 
                     // Firewall and Prevention have their own deactivate features. Any other
                     // product type deactivates the whole product.
-                    FeatureType featureType = FeatureType.Off;
+                    FeatureType featureType = FeatureType.UnknownFeature;
                     if (productType == ProductType.Firewall)
                         featureType = FeatureType.DeactivateFireWall;
                     else if (productType == ProductType.Prevention)
                         featureType = FeatureType.DeactivatePrevention;
-                    else featureType = FeatureType.Product;
+                    else featureType = FeatureType.ProductSuiteFeature;
 
                     Console.WriteLine($"Requesting Deactivate {productType}, featureType:{featureType}...");
                     if (!featuresService.UnInstall(featureType))
@@ -684,7 +684,7 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     // If both update switches are given, signatures win. The call waits for the
                     // updater unless an argument contains "nowait".
-                    var type = args.Any(x => x.ToLower().Contains("updatesigs")) ? FeatureType.Antivirus : FeatureType.Product;
+                    var type = args.Any(x => x.ToLower().Contains("updatesigs")) ? FeatureType.AntiVirusFeature : FeatureType.ProductSuiteFeature;
                     UpdateNow(type, !args.Any(x => x.ToLower().Contains("nowait")));
                     return;
                 }

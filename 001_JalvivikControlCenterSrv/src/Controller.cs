@@ -227,17 +227,17 @@ namespace Jalvivik.ControlCenterSrv
 
                         // Each result is a nullable bool. It is null when _featureWcfService is
                         // null, and the log shows it as blank.
-                        bool? hasAV = _featureWcfService?.SetPolicies(FeatureType.AV, request);
-                        bool? hasAtc = _featureWcfService?.SetPolicies(FeatureType.ATC, request);
-                        bool? hasMalPlg = _featureWcfService?.SetPolicies(FeatureType.MalwarePlg, request);
+                        bool? hasAV = _featureWcfService?.SetPolicies(FeatureType.AntiVirusFeature, request);
+                        bool? hasAtc = _featureWcfService?.SetPolicies(FeatureType.AVCFeature, request);
+                        bool? hasMalPlg = _featureWcfService?.SetPolicies(FeatureType.MalwarePluginFeature, request);
                         bool? hasPrivFireWall = true;
                         bool? hasPubFireWall = true;
                         bool? hasDomFireWall = true;
                         if (SuiteTypeMgr.Instance.HasFullWebFilteringFeature)
                         {
-                            hasPrivFireWall = _featureWcfService?.SetPolicies(FeatureType.FireWallPrv, request);
-                            hasPubFireWall = _featureWcfService?.SetPolicies(FeatureType.FireWallPub, request);
-                            hasDomFireWall = _featureWcfService?.SetPolicies(FeatureType.FireWallDom, request);
+                            hasPrivFireWall = _featureWcfService?.SetPolicies(FeatureType.PrivateWindowsFirewallFeature, request);
+                            hasPubFireWall = _featureWcfService?.SetPolicies(FeatureType.PublicWindowsFirewallFeature, request);
+                            hasDomFireWall = _featureWcfService?.SetPolicies(FeatureType.DomainWindowsFirewallFeature, request);
                         }
                         Logger.Instance.Trace(string.Format("__onConfigUpdate Security Policy: av:{0}, atc:{1}, malplg:{2}, prvFW:{3}, pubFW:{4}, domFW:{5}", hasAV, hasAtc, hasMalPlg, hasPrivFireWall, hasPubFireWall, hasDomFireWall));
 
@@ -247,11 +247,11 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 else if (type.ToLower() == effectivePolicyType.WebFilteringPolicy.ToString().ToLower() )    //web-filtering params
                 { 
-                    var webFilteringPolicyPackets = _featureWcfService?.GetPolicies(FeatureType.WebFiltering, new List<string> { Protocol.MyKids.SubTypeGlobalSett });
+                    var webFilteringPolicyPackets = _featureWcfService?.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett });
                     // Only the first returned global-settings packet is merged with the cloud
                     // content. The result of that merge replaces the web-filtering policies.
                     var response = WebFilteringPolicy.Import(new myKidsGlobalSettingsPolicyPacket(webFilteringPolicyPackets?.ElementAt(0)), content);
-                    var hasWebFiltering = _featureWcfService?.SetPolicies(FeatureType.WebFiltering, response);
+                    var hasWebFiltering = _featureWcfService?.SetPolicies(FeatureType.myKidsFeature, response);
                     Logger.Instance.Trace(string.Format("__onConfigUpdate WebFiltering Policy: res:{0}", hasWebFiltering));
 
                     WebFilteringPolicy.Save(content);
@@ -370,12 +370,12 @@ namespace Jalvivik.ControlCenterSrv
                     throw new Exception("_featureWcfService == null");
                 }
 
-                var task = _featureWcfService.GetPolicies(FeatureType.AV, new List<string> { Protocol.AVScanner.SubTypeFullScanScheduledTask });
+                var task = _featureWcfService.GetPolicies(FeatureType.AntiVirusFeature, new List<string> { Protocol.AVScanner.SubTypeFullScanScheduledTask });
                 // The null-conditional is redundant after the null test. An empty list is treated
                 // as a failure to load the task policy.
                 if (task == null || task?.Count == 0)
                 {
-                    throw new Exception(String.Format("Failed to get task policy, feature:{0}, subTYpe:{1}", FeatureType.AV, Protocol.AVScanner.SubTypeFullScanScheduledTask));
+                    throw new Exception(String.Format("Failed to get task policy, feature:{0}, subTYpe:{1}", FeatureType.AntiVirusFeature, Protocol.AVScanner.SubTypeFullScanScheduledTask));
                 }
                 var taskppacket = TaskSchedularSetting.GetTaskFromPolicies(task, Protocol.AVScanner.SubTypeFullScanScheduledTask);
 
@@ -429,7 +429,7 @@ namespace Jalvivik.ControlCenterSrv
                         EventType = EventType.Notification,
                         Category = "ScheduledScanDetection",
                         ProductType = ProductType.SuiteProduct,
-                        FeatureType = FeatureType.AV,
+                        FeatureType = FeatureType.AntiVirusFeature,
                         DialogTitle = GlobalVar.PRODUCT_NAME,
                         DialogSubtitle = subTitle,
                         ShowTime = true,
@@ -439,7 +439,7 @@ namespace Jalvivik.ControlCenterSrv
                         HighLightedText = new List<string>(),
                         Severity = aVConcludeScanPacket.TotalStillInfected == 0 ? ReportSeverity.Informational : ReportSeverity.MediumRisk,
                         SingleInstanceNamedEvent = CommonHelper.GetMessengerSingleInstanceEventName(
-                            string.Format("{0}_SCHEDULED_SCAN_REPORT", FeatureType.AV)),
+                            string.Format("{0}_SCHEDULED_SCAN_REPORT", FeatureType.AntiVirusFeature)),
                         PrivateData = new ShowScanReportIPM
                         {
                             UIItems = new List<UIItem>
@@ -511,14 +511,14 @@ namespace Jalvivik.ControlCenterSrv
                         throw new Exception("_featureWcfService == null");
                     }
 
-                    FeatureType featType = FeatureType.NA;
+                    FeatureType featType = FeatureType.UnknownFeature;
                     ProductType productType = default(ProductType);
                     string subType = "";
 
                     if (tuneupScanResponsePacket.VulnerabilityScan)
                     {
                         subType = Protocol.Tuneup.SubTypeVulnerabilityScheduler;
-                        featType = tuneupScanResponsePacket.StandAlone ? FeatureType.VulnerabilitySA : FeatureType.Vulnerability;
+                        featType = tuneupScanResponsePacket.StandAlone ? FeatureType.VulnerabilitySAFeature : FeatureType.VulnerabilityFeature;
                         // Standalone scans are filed under the SA tuneup product. Suite scans use
                         // ProductType.SuiteProduct.
                         productType = tuneupScanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
@@ -526,7 +526,7 @@ namespace Jalvivik.ControlCenterSrv
                     else
                     {
                         subType = Protocol.Tuneup.SubTypeTuneupScheduler;
-                        featType = tuneupScanResponsePacket.StandAlone? FeatureType.TuneupSA : FeatureType.Tuneup;
+                        featType = tuneupScanResponsePacket.StandAlone? FeatureType.TuneupSAFeature : FeatureType.TuneupFeature;
                         productType = tuneupScanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     }
                 
@@ -807,7 +807,7 @@ namespace Jalvivik.ControlCenterSrv
                 aVScanRequestPacket.AddValue(Protocol.AVScanner.ScannedFolderLable, driveLabel);
                 aVScanRequestPacket.ScanRequestedBy = Protocol.RequestedByRemovableDriveScanner;
                 aVScanRequestPacket.ScanName = ResourceMgr.Instance.GetValue("JID_RemovableDriveScanDesc") + " " + driveLabel;
-                var result = _featureWcfService?.ScanNow(FeatureType.AV, aVScanRequestPacket.channelid, aVScanRequestPacket.ToJson());
+                var result = _featureWcfService?.ScanNow(FeatureType.AntiVirusFeature, aVScanRequestPacket.channelid, aVScanRequestPacket.ToJson());
                 Logger.Instance.Trace(String.Format("Scan USB request invoked, drive:{0}, channelID:{1},  result:{2}", drive, requestID, result));
                 return;
             }
@@ -852,7 +852,7 @@ namespace Jalvivik.ControlCenterSrv
                 string context = "";
                 if(notificationCenter)
                 {
-                    var lastNotifyResponse = _featureWcfService.GetPolicies(FeatureType.ControlCenter, new List<string> { Protocol.ControlCenter.SubTypeNotificationsSnapshot });
+                    var lastNotifyResponse = _featureWcfService.GetPolicies(FeatureType.ProductSuiteFeature, new List<string> { Protocol.ControlCenter.SubTypeNotificationsSnapshot });
                     if (lastNotifyResponse != null && lastNotifyResponse.Count > 0)
                     {
                         var notificationCenterPacket = new NotificationCenterPacket();
@@ -904,7 +904,7 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     if(SuiteTypeMgr.Instance.HasAntiVirusFeature)
                     {
-                        var protectionStatus = _featureWcfService.GetProtectionStatus(FeatureType.AV);
+                        var protectionStatus = _featureWcfService.GetProtectionStatus(FeatureType.AntiVirusFeature);
                         // Protection states other than On or Off leave the tray's protection
                         // indicator unchanged.
                         if (protectionStatus == Protection.On)
@@ -1709,12 +1709,12 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AV, EntitlementComp.None);
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePlg, EntitlementComp.None);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, EntitlementComp.None);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.None);
                     }
                     if(SuiteTypeMgr.Instance.HasVPNFeature && LocalConfig.Instance.SupportWifiDetectorEnableProtectionIPM)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.VPN, EntitlementComp.WiFiProt);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.VPNFeature, EntitlementComp.WiFiProt);
                     }
                 }
             }

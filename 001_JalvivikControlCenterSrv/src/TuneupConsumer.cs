@@ -318,7 +318,7 @@ namespace Jalvivik.ControlCenterSrv
                                                             var report = baseFeature.GetScanReport(_scanResponsePacket.ScanID);
                                                             _generateScanReport(
                                                                 _scanResponsePacket.GetFeatureType() ==
-                                                                FeatureType.TuneUp
+                                                                FeatureType.TuneupFeature
                                                                     ? SuiteTypeMgr.Instance.GetSuiteTag
                                                                     : SuiteTypeTag.Tuneup, report,
                                                                 CommonHelper.TimeTToDateTime(_scanStats.stLastScanTime, false),
@@ -354,7 +354,7 @@ namespace Jalvivik.ControlCenterSrv
 
                             if (!standAlone && AutoTestsMgr.Enabled)
                             {
-                                AutoTestsMgr.RecrodScanResult(_scanResponsePacket.VulnerabilityScan ? FeatureType.VulnerabilityScan : FeatureType.TuneUp, eventItem._data);
+                                AutoTestsMgr.RecrodScanResult(_scanResponsePacket.VulnerabilityScan ? FeatureType.VulnerabilityFeature : FeatureType.TuneupFeature, eventItem._data);
                             }
                         }
                     }
@@ -365,7 +365,7 @@ namespace Jalvivik.ControlCenterSrv
                         _scanResponsePacket.RemediationCommand = RemediationCommand.TuneupNow;
                         _scanResponsePacket.RemediationTitle =
                             RemediationUtils.GetRemediationTitle(RemediationCommand.TuneupNow,
-                                                                 FeatureType.TuneUp);  // both of them are the same
+                                                                 FeatureType.TuneupFeature);  // both of them are the same
                         if (_object._clientCallbacksWcfService.IsSubscribed(
                             GlobalVar.TD_SECURITY_TOKEN, _scanResponsePacket.channelid))
                         {

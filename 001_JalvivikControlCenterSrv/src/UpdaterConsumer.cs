@@ -62,9 +62,9 @@ namespace Jalvivik.ControlCenterSrv
 
                 if (_genericPacket.subtype == Protocol.Updater.SubTypeKeepAlive)
                 {
-                    _genericPacket.FeatureType = FeatureType.AntiMalware;
+                    _genericPacket.FeatureType = FeatureType.AntiVirusFeature;
                     _genericPacket.RemediationCommand = RemediationCommand.Scan;
-                    _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.Scan, FeatureType.AntiMalware);
+                    _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.Scan, FeatureType.AntiVirusFeature);
 
                     // Keep-alives go to the packet's own channel only if a console subscribed to
                     // it, and a SecureNow channel is skipped when the packet carries another

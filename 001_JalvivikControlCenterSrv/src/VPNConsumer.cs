@@ -71,7 +71,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.EventType = EventType.Action;
                 inProductMessage.Category = EventCategoryEnum.WIFIConnectionDetection.ToString();
 
-                inProductMessage.FeatureType = FeatureType.VirtualPrivateNetwork;
+                inProductMessage.FeatureType = FeatureType.VPNFeature;
                 inProductMessage.ProductType = ProductType.SuiteProduct;
 
                 
@@ -274,7 +274,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.EventType = EventType.Action;
                 inProductMessage.Category = EventCategoryEnum.LocationServicesRequired.ToString();
 
-                inProductMessage.FeatureType = FeatureType.VirtualPrivateNetwork;
+                inProductMessage.FeatureType = FeatureType.VPNFeature;
                 inProductMessage.ProductType = ProductType.SuiteProduct;
 
                 PasswordStrength passwordStrength = (PasswordStrength)_genericPacket.GetIntValue("passwordStrength", 0);

@@ -487,7 +487,7 @@ namespace Jalvivik.Features
         {
             _productType = ProductType.SuiteProduct;
             _entitlementComp = EntitlementComp.Engine;
-            _featureType = FeatureType.AntiVirusAVCFeature;
+            _featureType = FeatureType.AVCFeature;
             
             return true;
         }

@@ -232,7 +232,7 @@ namespace Jalvivik.Features
                         if (!activateAVComp)
                         {
                             AntiVirusAVCFeature avcFeature = new AntiVirusAVCFeature();
-                            avcFeature._featureType = FeatureType.AVC;
+                            avcFeature._featureType = FeatureType.AVCFeature;
                             if (Protection.IsSnooze(avcFeature.GetProtectionStatus()))
                             {
                                 Logger.Instance.Trace("AntiVirus SecureNow - Will Turn AVC since its only under snooze.");
@@ -393,7 +393,7 @@ namespace Jalvivik.Features
             AVRebootRequiredMgr = new Common.AVFeature.AVRebootRequiredMgr(this);
 
             _productType = ProductType.SuiteProduct;
-            _featureType = FeatureType.AntiVirus;
+            _featureType = FeatureType.AntiVirusFeature;
             _entitlementComp = EntitlementComp.APP;
 
             _isWin10 = CommonHelper.IsWindows10OrHigher();

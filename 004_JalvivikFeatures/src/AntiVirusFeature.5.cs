@@ -456,7 +456,7 @@ namespace Jalvivik.Features
             // only when it exists.
             if (requestResponse != null)
             {
-                requestResponse.FeatureType = FeatureType.AntiVirus;
+                requestResponse.FeatureType = FeatureType.AntiVirusFeature;
                 requestResponse.IsSavedPacket = false;
 
                 if (request != null)

@@ -243,16 +243,16 @@ namespace Jalvivik.Features
             {
                 if (type == GlobalVar.Device)
                 {
-                    featureStatistics.Type = FeatureType.Av;
+                    featureStatistics.Type = FeatureType.AntiVirusFeature;
                     featureStatistics.LastUpdateTime = CommonHelper.GetFeatureActionTimeInUTC(GetLastUpdateTime());
                     featureStatistics.LastSecureTime = CommonHelper.GetFeatureActionTimeInUTC(GetLastSecureTime());
                     featureStatistics.Status = IsSecured();
 
-                    // A disabled feature reports a fixed status with FeatureType.None and skips
+                    // A disabled feature reports a fixed status with FeatureType.UnknownFeature and skips
                     // the overview data entirely.
                     if (IsDisabled())
                     {
-                        featureStatistics.Status = new FeatureStatus(true, FeatureType.None);
+                        featureStatistics.Status = new FeatureStatus(true, FeatureType.UnknownFeature);
                         return featureStatistics;
                     }
 

@@ -91,7 +91,7 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             _productType = ProductType.SuiteProduct;
-            _featureType = FeatureType.ApplicationControl;
+            _featureType = FeatureType.ApplicationControlFeature;
             _entitlementComp = EntitlementComp.None;
             return true;
         }

@@ -737,7 +737,7 @@ namespace Jalvivik.Features
 
                     if (IsDisabled())
                     {
-                        result.Status = new FeatureStatus(true, FeatureType.Unknown);
+                        result.Status = new FeatureStatus(true, FeatureType.UnknownFeature);
                         return result;
                     }
 
@@ -1823,8 +1823,8 @@ namespace Jalvivik.Features
             else if (args.CBType == CBType.Notify_TaskArgs)
             {
                 // Each feature reacts only to its own scheduled task ID.
-                if ((args.Id == Protocol.Schedular.BackupScheduledID && _featureType == FeatureType.Backup) ||
-                    (args.Id == Protocol.Schedular.BackupSAScheduledID && _featureType == FeatureType.SABackup))
+                if ((args.Id == Protocol.Schedular.BackupScheduledID && _featureType == FeatureType.BackupFeature) ||
+                    (args.Id == Protocol.Schedular.BackupSAScheduledID && _featureType == FeatureType.BackupSAFeature))
                 {
                     try
                     {
@@ -1916,7 +1916,7 @@ namespace Jalvivik.Features
 
 
             _schedularTaskID = _productType == ProductType.SuiteProduct ? Protocol.Schedular.BackupScheduledID : Protocol.Schedular.BackupSAScheduledID;
-            LastBackTimeRegKeyName = _featureType == FeatureType.Backup ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
+            LastBackTimeRegKeyName = _featureType == FeatureType.BackupFeature ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
 
 
             _scanFixIntervalDays = Protocol.Backup.ScanFixIntervalDays;

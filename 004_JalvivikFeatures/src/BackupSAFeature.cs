@@ -14,7 +14,7 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             _productType = ProductType.BackupStandAloneProduct;
-            _featureType = FeatureType.Backup;
+            _featureType = FeatureType.BackupFeature;
             _entitlementComp = EntitlementComp.Backup;
             return base.OnStart(privateData);
         }

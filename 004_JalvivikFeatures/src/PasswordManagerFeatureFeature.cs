@@ -129,7 +129,7 @@ namespace Jalvivik.Features
                 // FeatureStatistics with default field values.
                 if (type == GlobalVar.Device)
                 {
-                    fsstatistics.Type = FeatureType.PASSWORD_MANAGER;
+                    fsstatistics.Type = FeatureType.PasswordManagerFeature;
                     // DateTime.MinValue marks that no update or secure time exists yet for this
                     // feature.
                     fsstatistics.LastUpdateTime = DateTime.MinValue;
@@ -243,7 +243,7 @@ namespace Jalvivik.Features
         /// </summary>
         public override bool OnStart(object privateData = null)
         {
-            _featureType = FeatureType.PASSWORD_MANAGER;
+            _featureType = FeatureType.PasswordManagerFeature;
             _productType = ProductType.SuiteProduct;
             _entitlementComp = EntitlementComp.PRODUCT_ENFORCED_PASSWORD_MANAGER;
             return true;

@@ -139,7 +139,7 @@ namespace Jalvivik.Features
                                 tmp.Add(new Jalvivik.ObjectModule.Dashboards.DashboardItem
                                 {
                                     Action = -1,
-                                    FeatureType = FeatureType.UNKNOWN,
+                                    FeatureType = FeatureType.UnknownFeature,
                                     Name = ResourceMgr.Instance.GetValue("JID_UserDashboardSelectYourAction"),
                                     Description = ResourceMgr.Instance.GetValue("JID_UserDashboardDesc"),
                                 });
@@ -289,7 +289,7 @@ namespace Jalvivik.Features
         {
             // SMB 
             _productType = ProductType.BackupStandAloneProduct;
-            _featureType = FeatureType.BACKUP;
+            _featureType = FeatureType.ProductBackupFeature;
             _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
 
             // Default support-page policy is generated at start, so later support-page requests

@@ -404,9 +404,9 @@ namespace Jalvivik.Features
             //start the restore client
             _restoreClient.OnStart(_productType);
 
-            // FeatureType.Restore uses the regular last-scan value. Every other feature type uses
+            // FeatureType.RestoreFeature uses the regular last-scan value. Every other feature type uses
             // the SA value.
-            this.LastRestoreTimeRegKeyName = _featureType == FeatureType.Restore ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
+            this.LastRestoreTimeRegKeyName = _featureType == FeatureType.RestoreFeature ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
 
             //generate the default policy file.
             _generateDefaultRestorePolicy();

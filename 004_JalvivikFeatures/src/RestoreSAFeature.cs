@@ -14,7 +14,7 @@ namespace Jalvivik.Features
         {
             // Identifiers must be set before calling the base start, because the base may rely on
             // them.
-            _featureType = ObjectModule.Net.FeatureType.RESTORE;
+            _featureType = ObjectModule.Net.FeatureType.RestoreSAFeature;
             _productType = ObjectModule.Net.ProductType.BackupStandAloneProduct;
             _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
 

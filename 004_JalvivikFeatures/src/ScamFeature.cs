@@ -119,7 +119,7 @@ namespace Jalvivik.Features
 
                     if (IsDisabled())
                     {
-                        stats.Status = new FeatureStatus(true, FeatureType.Unknown);
+                        stats.Status = new FeatureStatus(true, FeatureType.UnknownFeature);
                         return stats;
                     }
                     if (GlobalVar.ScamOverviewPageEnabled)

@@ -318,7 +318,7 @@ namespace Jalvivik.Features
                 t.Start();
 
                 // Notify CC that we are about to begin the scan/clean now 
-                bool standAlone = (_featureType == Net.FeatureType.TuneupSA || _featureType == Net.FeatureType.VulnerabilityScannerSA);
+                bool standAlone = (_featureType == Net.FeatureType.TuneupSAFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature);
                 new TuneupScanResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_ValidatingAccount"))
                 {
                     Status = Status.Running,
@@ -514,7 +514,7 @@ namespace Jalvivik.Features
                 // send an error packet
                 new TuneupScanResponsePacket(request, string.IsNullOrEmpty(jidErrMessage) ? ResourceMgr.Instance.GetStringValue("JID_InternalError") : ResourceMgr.Instance.GetStringValue(jidErrMessage, jidErrMsgParam))
                 {
-                    StandAlone = (_featureType == Net.FeatureType.TuneupSA || _featureType == Net.FeatureType.VulnerabilityScannerSA),
+                    StandAlone = (_featureType == Net.FeatureType.TuneupSAFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature),
                     VulnerabilityScan = request.VulnerabilityScan,
                     Aborted = SecureNowProperties.Cancled
                 }.WriteOnceW(SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, request.channelid);
@@ -595,11 +595,11 @@ namespace Jalvivik.Features
                 {
                     Logger.Instance.Trace("Tuneup SecureNow - Attempting to run Scan ...");
                     List<string> policies = null;
-                    if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+                    if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                     {
                         policies = GetPolicies(new List<string> { Tuneup.SubTypeVulnerabilityPolicy });
                     }
-                    else if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+                    else if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
                     {
                         policies = GetPolicies(new List<string> { Tuneup.SubTypeTuneupPolicy });
                     }
@@ -615,12 +615,12 @@ namespace Jalvivik.Features
                     {
                         TuneupProperties properties = null;
                         TuneupScanRequestPacket op = new TuneupScanRequestPacket(channelid);
-                        if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+                        if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
                         {
                             properties = TuneupPolicyPacket.GetTuneupScanProperties(policies);
                             op.SetScanProperties(properties);
                         }
-                        else if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+                        else if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                         {
                             properties = TuneupPolicyPacket.GetVulnerabilityScanProperties(policies);
                             op.SetScanProperties(properties);
@@ -633,7 +633,7 @@ namespace Jalvivik.Features
                         op.ScanType = TuneupScanType.Full;    // always full scomn for securenow comands
 
                         // SecureNow always performs clean in a free suite (zero size options)
-                        if (_featureType == Net.FeatureType.TuneupSecuredA)
+                        if (_featureType == Net.FeatureType.TuneupFeature)
                             op.ScanMode = SuiteTypeMgr.Instance.HasPremium ? TuneupScanMode.Scan : TuneupScanMode.Clean;
                         else
                             op.ScanMode = TuneupScanMode.Clean;
@@ -798,14 +798,14 @@ namespace Jalvivik.Features
 
         public override List<string> GetFullReport(string data)
         {
-            if(_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+            if(_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                 return TuneupDAL.GetVulnerabilityFullReport(data);
             return TuneupDAL.GetFullReport(data);
         }
 
         public override List<string> GetQuickReport(string data)
         {
-            if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+            if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
             {
                 VulnerabilityReportFilter vReportFilter = NewtonsoftHelper.DeserializeObject<VulnerabilityReportFilter>(data);
                 if (vReportFilter.DesiredReport == VulnerabilityQuickReportType.SupportedApps)
@@ -958,7 +958,7 @@ namespace Jalvivik.Features
                     featureStatistics.Status = IsSecured();
                     if (IsDisabled())
                     {
-                        featureStatistics.Status = new FeatureStatus(true, Net.FeatureType.Unknown);
+                        featureStatistics.Status = new FeatureStatus(true, Net.FeatureType.UnknownFeature);
                     }
                     else
                     {
@@ -1049,7 +1049,7 @@ namespace Jalvivik.Features
                             op.FeatureType = _featureType;
                             // A premium secured suite always scans. Other feature types follow the
                             // policy mode.
-                            if (_featureType == Net.FeatureType.TuneupSecuredA)
+                            if (_featureType == Net.FeatureType.TuneupFeature)
                                 op.ScanMode = SuiteTypeMgr.Instance.HasPremium ? TuneupScanMode.Scan : policy.ScanMode;
                             else
                                 op.ScanMode = policy.ScanMode;
@@ -1409,7 +1409,7 @@ namespace Jalvivik.Features
 
             Logger.Instance.Error("Tuneup Scan Now Error - " + response.ErrorMessage);
             response.VulnerabilityScan = request?.VulnerabilityScan ?? false;
-            response.StandAlone = (_featureType == Net.FeatureType.TuneupSA || _featureType == Net.FeatureType.VulnerabilityScannerSA);
+            response.StandAlone = (_featureType == Net.FeatureType.TuneupSAFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature);
             bool ret = response.WriteOnceW(SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, channelid);
 
             // notify securenow thread of the outcome
@@ -1592,7 +1592,7 @@ namespace Jalvivik.Features
         {
             List<ReportLineNotificationCenter> ret = null;
 
-            if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+            if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
             {
                 if (((_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.TuneupStandAloneProduct) &&
                     !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings") &&
@@ -1659,7 +1659,7 @@ namespace Jalvivik.Features
                         string reason;
                         if (IsEntitled(null, out reason))
                         {
-                            if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+                            if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
                             {
                                 DateTime installTime = _getInstallTime(GlobalVar.TuneupRootKey);
                                 if ((DateTime.Now.ToLocalTime() - installTime).TotalDays >= NotificationBuilder.TuneupTipDaysAfterInstall)
@@ -1667,7 +1667,7 @@ namespace Jalvivik.Features
                                     notificationsCenter = new List<ReportLineNotificationCenter>() { NotificationBuilder.FeatureTipsMessages.GetScanTip(_productType, _featureType, ReportLineNotificationCenter.GetNotificationID(_featureType,NotificationBuilder.NotificationID.TuneupScanTip), ResourceMgr.Instance.GetStringValue("JID_PerformanceScan"), ResourceMgr.Instance.GetStringValue("JID_PerformanceScanTip")) };
                                 }
                             }
-                            else if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+                            else if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                             {
                                 DateTime installTime = _getInstallTime(GlobalVar.VulnerabilityRootKey);
                                 if ((DateTime.Now.ToLocalTime() - installTime).TotalDays >= NotificationBuilder.VulnerabilityTipDaysAfterInstall)

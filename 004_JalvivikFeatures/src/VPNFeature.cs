@@ -463,14 +463,14 @@ public class VPNFeature : BaseFeature
 		{
 			if (type == GlobalVar.Device)
 			{
-				featureStatistics.Type = FeatureType.VPN;
+				featureStatistics.Type = FeatureType.VPNFeature;
 				featureStatistics.LastUpdateTime = DateTime.MinValue;
 				featureStatistics.LastSecureTime = DateTime.MinValue;
 				featureStatistics.Status = IsSecured();
 				featureStatistics.OverviewData = new List<string>();
 				if (IsDisabled())
 				{
-					featureStatistics.Status = new FeatureStatus(isSecure: true, FeatureType.FTUndefined);
+					featureStatistics.Status = new FeatureStatus(isSecure: true, FeatureType.UnknownFeature);
 					return featureStatistics;
 				}
 				bool showCancelButton = false;
@@ -910,7 +910,7 @@ public class VPNFeature : BaseFeature
 	{
 		try
 		{
-			_featureType = FeatureType.VPN;
+			_featureType = FeatureType.VPNFeature;
 			_productType = ProductType.SuiteProduct;
 			_entitlementComp = EntitlementComp.VPN;
 			_win24H2OrAbove = OperatingSystemBuilds.Is24H2OrHigher();

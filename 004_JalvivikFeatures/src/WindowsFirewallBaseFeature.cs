@@ -105,7 +105,7 @@ namespace Jalvivik.Features
         /// </summary>
         public override string GetProtectionStatus()
         {
-            if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+            if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
             {
                 if (!WindowsFirewall.IsPrivateNetworkEnabled())
                 {
@@ -114,7 +114,7 @@ namespace Jalvivik.Features
 
                 return Jalvivik.ObjectModule.Protection.On;
             }
-            else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+            else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
             {
                 if (!WindowsFirewall.IsPublicNetworkEnabled())
                 {
@@ -123,7 +123,7 @@ namespace Jalvivik.Features
 
                 return Jalvivik.ObjectModule.Protection.On;
             }
-            else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+            else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
             {
                 if (!WindowsFirewall.IsDomainNetworkEnabled())
                 {
@@ -167,15 +167,15 @@ namespace Jalvivik.Features
                     }
                     
                     var statusName = "Unknown";
-                    if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+                    if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
                     {
                         statusName = "Private";
                     }
-                    else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+                    else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
                     {
                         statusName = "Domain";
                     }
-                    else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+                    else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
                     {
                         statusName = "Public";
                     }
@@ -208,15 +208,15 @@ namespace Jalvivik.Features
             {
             }
 
-            if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+            if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
             {
                 ret &= WindowsFirewall.SetPrivateNetworkStatus((status == Protection.On) ? true : false);
             }
-            else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+            else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
             {
                 ret &= WindowsFirewall.SetPublicNetworkStatus((status == Protection.On) ? true : false);
             }
-            else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+            else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
             {
                 ret &= WindowsFirewall.SetDomainNetworkStatus((status == Protection.On) ? true : false);
             }
@@ -407,15 +407,15 @@ namespace Jalvivik.Features
                     if(firewallSettingExists)
                     {
                         bool enabled = true;
-                        if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+                        if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
                         {
                             enabled = adminPrivateNw;
                         }
-                        else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+                        else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
                         {
                             enabled = adminPublicNw;
                         }
-                        else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+                        else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
                         {
                             enabled = adminDomainNw;
                         }

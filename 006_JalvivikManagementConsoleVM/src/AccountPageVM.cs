@@ -235,7 +235,7 @@ namespace Jalvivik.ManagementConsole.VM
             ShowProgress(() =>
             {
                 string operResultMessage;
-                bool success = da.SwitchKeyCode(FeatureType.ManagementConsole, NewKeyCode, out operResultMessage);
+                bool success = da.SwitchKeyCode(FeatureType.ProductSuiteFeature, NewKeyCode, out operResultMessage);
                 // The service message is shown as info on success and as an error on failure; an
                 // empty message hides the panel.
                 ShowKeySwitchMessage(operResultMessage, !success);

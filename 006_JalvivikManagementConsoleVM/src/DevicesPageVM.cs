@@ -872,35 +872,35 @@ namespace Jalvivik.ManagementConsole.VM
                     return new FeatureTypeUnknown();
                 case FeatureType.Protect:
                     return new FeatureTypeUnknown();
-                case FeatureType.AntiVirus:
+                case FeatureType.AntiVirusFeature:
                     return new AntiVirusFeatureType();
-                case FeatureType.Privacy:
+                case FeatureType.PrivacyShield:
                 case FeatureType.WebSafety:
                 case FeatureType.MobileSecurity:
-                case FeatureType.ParentalControl:
+                case FeatureType.myKidsFeature:
                 case FeatureType.AdvancedFirewall:
                 case FeatureType.AntiSpam:
                 case FeatureType.AntiPhishing:
                 case FeatureType.Services:
                     return new FeatureTypeUnknown();
-                case FeatureType.Tuneup:
+                case FeatureType.TuneupFeature:
                     return new TuneupFeatureType();
-                case FeatureType.Vulnerability:
+                case FeatureType.VulnerabilityFeature:
                     return new VulnerabilityFeatureType();
-                case FeatureType.Backup:
+                case FeatureType.BackupFeature:
                     return new BackupFeatureType();
                 case FeatureType.DevicesList:
-                case FeatureType.Devices:
+                case FeatureType.DeviceFeature:
                 case FeatureType.DetectionResponse:
                 case FeatureType.License:
                 case FeatureType.Account:
                 case FeatureType.Researcher:
                     return new FeatureTypeUnknown();
-                case FeatureType.VulnerabilitySA:
+                case FeatureType.VulnerabilitySAFeature:
                     return new VulnerabilitySAFeatureType();
-                case FeatureType.TuneupSA:
+                case FeatureType.TuneupSAFeature:
                     return new TuneupSAFeatureType();
-                case FeatureType.BackupSA:
+                case FeatureType.BackupSAFeature:
                     return new BackupSAFeatureType();
                 default:
                     return new FeatureTypeUnknown();

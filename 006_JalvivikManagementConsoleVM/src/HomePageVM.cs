@@ -302,7 +302,7 @@ namespace Jalvivik.ManagementConsole.VM
             if (action != null)
             {
                 // An empty slot (FeatureType None) opens the picker instead of running anything.
-                if (action.Item.FeatureType == FeatureType.None)
+                if (action.Item.FeatureType == FeatureType.UnknownFeature)
                 {
                     AddQuickAction(action);
                 }
@@ -323,9 +323,9 @@ namespace Jalvivik.ManagementConsole.VM
             DashboardItem item = action.Item;
             Product p = InteractivityVM.Instance.Products.CurrentProduct;
 
-            if (item.FeatureType == FeatureType.Storm_Security)
+            if (item.FeatureType == FeatureType.AntiVirusFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Security))
+                if (!p.EntitledFeatures.Contains(FeatureType.AntiVirusFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -358,9 +358,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_Performance)
+            if (item.FeatureType == FeatureType.TuneupFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Performance))
+                if (!p.EntitledFeatures.Contains(FeatureType.TuneupFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -382,9 +382,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_Vulnerability)
+            if (item.FeatureType == FeatureType.VulnerabilityFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Vulnerability))
+                if (!p.EntitledFeatures.Contains(FeatureType.VulnerabilityFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -404,9 +404,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_Backup)
+            if (item.FeatureType == FeatureType.BackupFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Backup))
+                if (!p.EntitledFeatures.Contains(FeatureType.BackupFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -441,9 +441,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_FamilyProtection)
+            if (item.FeatureType == FeatureType.myKidsFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_FamilyProtection))
+                if (!p.EntitledFeatures.Contains(FeatureType.myKidsFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -530,7 +530,7 @@ namespace Jalvivik.ManagementConsole.VM
             {
                 if (item == currentAction.Item)
                 {
-                    item.FeatureType = FeatureType.None;
+                    item.FeatureType = FeatureType.UnknownFeature;
                     item.Action = -1;
                     item.Name = null;
                 }

@@ -684,7 +684,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             #region Home Page
 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.AV))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.AntiVirusFeature))
             {
                 return;
             }
@@ -1181,7 +1181,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
 
             #region Performance
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Performance))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.TuneupFeature))
             {
                 return;
             }
@@ -1309,7 +1309,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
 
             #region Vulnerability 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Vulnerability))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.VulnerabilityFeature))
             {
                 return;
             }
@@ -1418,7 +1418,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
 
             #region Identity Protection 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.IdentityProtection))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.IdentityManagerFeature))
             {
                 return;
             }
@@ -1437,7 +1437,7 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_PasswordManager_Run()
         {
             #region Password Manager 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.PasswordManager))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.PasswordManagerFeature))
             {
                 return;
             }
@@ -1456,7 +1456,7 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_Backup_Run()
         {
             #region Backup 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Backup))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.BackupFeature))
             {
                 return;
             }
@@ -1476,8 +1476,8 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_Vpn_Run()
         {
             #region Vpn
-            // The VPN scenario is gated on FeatureType.Network.
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Network))
+            // The VPN scenario is gated on FeatureType.VPNFeature.
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.VPNFeature))
             {
                 return;
             }
@@ -1501,7 +1501,7 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_MyKids_Run()
         {
             #region MyKids
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.FamilyProtection))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.myKidsFeature))
             {
                 return;
             }
@@ -2707,8 +2707,8 @@ namespace Jalvivik.ManagementConsole.VM
 
                 HasStandAloneBackup = Products.IsInstalled(ProductType.BackupStandAloneProduct);
                 HasStandAloneTuneup = Products.IsInstalled(ProductType.TuneupStandAloneProduct);
-                HasSuiteBackupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.Backup);
-                HasSuiteTuneupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.Performance);
+                HasSuiteBackupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.BackupFeature);
+                HasSuiteTuneupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.TuneupFeature);
 
                 DashboardItems = settingsPacket?.SupportUserDashboards == true ? settingsPacket.DashboardItems : null;
 

@@ -754,14 +754,14 @@ namespace Jalvivik.ManagementConsole.VM
                 case FeatureType.Infrastructure:
                     returnValue = vmBackupPage;
                     break;
-                case FeatureType.Devices:
+                case FeatureType.DeviceFeature:
                     returnValue = vmDevicesPage;
                     break;
-                case FeatureType.Subscription:
+                case FeatureType.MySubscription:
                     returnValue = vmSubscriptionPage;
                     break;
 
-                case FeatureType.VPN:
+                case FeatureType.VPNFeature:
                     returnValue = vmVpnPage;
                     break;
             }

@@ -205,9 +205,9 @@ namespace Jalvivik.ManagementConsole.VM
                 var product = InteractivityVM.Instance.Products.CurrentProduct;
                 // Backup needs the feature (as part of the suite or as a standalone product) and a
                 // dashboard URL. Without the URL the button would open nothing.
-                btnBackupAccount_Visibile = (FeaturesMgr.IsSuiteFeature(product, FeatureType.Backup) ||
+                btnBackupAccount_Visibile = (FeaturesMgr.IsSuiteFeature(product, FeatureType.BackupFeature) ||
                                                FeaturesMgr.IsStandAloneBackupProduct(product)) && !string.IsNullOrEmpty(InteractivityVM.Instance.SOSDashboardURL);
-                btnPasswordManager_Visibile = FeaturesMgr.IsSuiteFeature(product, FeatureType.PasswordManager);
+                btnPasswordManager_Visibile = FeaturesMgr.IsSuiteFeature(product, FeatureType.PasswordManagerFeature);
             }
         }
     }

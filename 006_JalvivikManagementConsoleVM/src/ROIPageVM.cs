@@ -197,21 +197,21 @@ namespace Jalvivik.ManagementConsole.VM
                     if (_chkTurnSchedOff_Checked)
                     {
                         FeaturesDataAccess proxy = new FeaturesDataAccess();
-                        TaskSchedularSetting roiScheduledSetting = proxy.GetPolicies<TaskSchedularSetting>(FeatureType.AntiVirus, Protocol.AVScanner.SubTypeROIScheduledTask);
+                        TaskSchedularSetting roiScheduledSetting = proxy.GetPolicies<TaskSchedularSetting>(FeatureType.AntiVirusFeature, Protocol.AVScanner.SubTypeROIScheduledTask);
                         if (roiScheduledSetting.Enabled == "1")
                         {
                             roiScheduledSetting.Enabled = "0";
-                            proxy.SetPolicies(FeatureType.AntiVirus, new GenericPacket[] { roiScheduledSetting });
+                            proxy.SetPolicies(FeatureType.AntiVirusFeature, new GenericPacket[] { roiScheduledSetting });
                         }
                     }
                     else
                     {
                         FeaturesDataAccess proxy = new FeaturesDataAccess();
-                        TaskSchedularSetting roiScheduledSetting = proxy.GetPolicies<TaskSchedularSetting>(FeatureType.AntiVirus, Protocol.AVScanner.SubTypeROIScheduledTask);
+                        TaskSchedularSetting roiScheduledSetting = proxy.GetPolicies<TaskSchedularSetting>(FeatureType.AntiVirusFeature, Protocol.AVScanner.SubTypeROIScheduledTask);
                         if (roiScheduledSetting.Enabled == "0")
                         {
                             roiScheduledSetting.Enabled = "1";
-                            proxy.SetPolicies(FeatureType.AntiVirus, new GenericPacket[] { roiScheduledSetting });
+                            proxy.SetPolicies(FeatureType.AntiVirusFeature, new GenericPacket[] { roiScheduledSetting });
                         }
                     }
 
@@ -447,7 +447,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                 // Takes only the first returned record, so an empty result throws
                 // InvalidOperationException here.
-                List<String> records = new FeaturesDataAccess().GetHistoryRecords(FeatureType.WebFilter, NewtonsoftHelper.SerializesObject(filter));
+                List<String> records = new FeaturesDataAccess().GetHistoryRecords(FeatureType.myKidsFeature, NewtonsoftHelper.SerializesObject(filter));
                 OverAllURLCategoryBreakDown webFltSummary = NewtonsoftHelper.DeserializeObject<OverAllURLCategoryBreakDown>(records.First());
 
                 Int64 total1 = webFltSummary.TotalScanned;
@@ -490,7 +490,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         private void ShowMalwareData(String days)
         {
-            List<ReportEntry> report = new FeaturesDataAccess().GenerateAVQuickReport(FeatureType.AntiVirus, Int32.Parse(days), Protocol.RequestedByROIReporter);
+            List<ReportEntry> report = new FeaturesDataAccess().GenerateAVQuickReport(FeatureType.AntiVirusFeature, Int32.Parse(days), Protocol.RequestedByROIReporter);
 
             if (report == null)
             {

@@ -422,11 +422,11 @@ namespace Jalvivik.ManagementConsole.VM
     {
       switch (feature)
       {
-        case FeatureType.FT_NONE:
+        case FeatureType.UnknownFeature:
           break;
         case FeatureType.FT_TOOLTIP_SETTING:
           break;
-        case FeatureType.FT_ANTIVIRUS:
+        case FeatureType.AntiVirusFeature:
           return vmSecurityPage;
         case FeatureType.FT_FIREWALL:
           break;
@@ -436,7 +436,7 @@ namespace Jalvivik.ManagementConsole.VM
           break;
         case FeatureType.FT_ANTIPHISHING:
           break;
-        case FeatureType.FT_PARENTAL_CONTROL:
+        case FeatureType.myKidsFeature:
           return vmFamilyProtectionPage;
         case FeatureType.FT_PATCH:
           break;
@@ -444,35 +444,35 @@ namespace Jalvivik.ManagementConsole.VM
           break;
         case FeatureType.FT_REGISTRY_FILTER:
           break;
-        case FeatureType.FT_PERFORMANCE:
+        case FeatureType.TuneupFeature:
           return vmPerformancePage;
-        case FeatureType.FT_VULNERABILITY_SCAN:
+        case FeatureType.VulnerabilityFeature:
           return vmVulnerabilityPage;
-        case FeatureType.FT_BACKUP:
+        case FeatureType.BackupFeature:
           return vmBackupPage;
-        case FeatureType.FT_VULNERABILITY_SCAN_AV:
+        case FeatureType.VulnerabilitySAFeature:
           return vmVulnerabilityPage;
-        case FeatureType.FT_PERFORMANCE_ADVANCEOPT:
+        case FeatureType.TuneupSAFeature:
           return vmPerformancePage;
-        case FeatureType.FT_BACKUP_ADVANCEOPT:
+        case FeatureType.BackupSAFeature:
           return vmBackupPage;
         case FeatureType.FT_DEVICE_SCAN:
           break;
         case FeatureType.FT_USERWATCH:
           break;
-        case FeatureType.FT_STORAGE_BOOSTER:
+        case FeatureType.ProductTuneupFeature:
           return vmPerformancePage;
-        case FeatureType.FT_ONLINE_BACKUP:
+        case FeatureType.ProductBackupFeature:
           return vmBackupPage;
-        case FeatureType.FT_DEVICES:
+        case FeatureType.DeviceFeature:
           return vmDevicesPage;
-        case FeatureType.FT_BUY:
+        case FeatureType.MySubscription:
           return vmSubscriptionPage;
-        case FeatureType.FT_VPN:
+        case FeatureType.VPNFeature:
           return vmVpnPage;
-        case FeatureType.FT_PASSWORD_MANAGER:
+        case FeatureType.PasswordManagerFeature:
           return vmPasswordManagerPage;
-        case FeatureType.FT_IDENTITY_PROTECTION:
+        case FeatureType.IdentityManagerFeature:
           return vmIdentityProtectionPage;
         default:
           break;
@@ -545,7 +545,7 @@ namespace Jalvivik.ManagementConsole.VM
           }
           else
           {
-            sections.Add(new Jalvivik.ObjectModule.Dashboards.DashboardItem() { FeatureType = FeatureType.FT_NONE }); //Create empty placeholders
+            sections.Add(new Jalvivik.ObjectModule.Dashboards.DashboardItem() { FeatureType = FeatureType.UnknownFeature }); //Create empty placeholders
           }
         }
 
@@ -555,7 +555,7 @@ namespace Jalvivik.ManagementConsole.VM
                        Name = i.Name,
                        Description = i.Description,
                        Item = i,
-                       IsEmpty = i.FeatureType == FeatureType.FT_NONE                      
+                       IsEmpty = i.FeatureType == FeatureType.UnknownFeature                      
                        }));
         vmHomePage.BuildHomePageMenu(list.Select(v => v as object).ToList());
       }

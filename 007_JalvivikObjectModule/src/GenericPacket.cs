@@ -798,7 +798,7 @@ namespace Jalvivik.ObjectModule
         {
             get
             {
-                return (Net.FeatureType)this.GetIntValue("FeatureType", (int)Net.FeatureType.UNDETERMINED);
+                return (Net.FeatureType)this.GetIntValue("FeatureType", (int)Net.FeatureType.UnknownFeature);
             }
             set
             {

@@ -405,8 +405,8 @@ namespace Jalvivik.BackupRestore
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
                                             _productType == ProductType.SuiteProduct
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             0,
                                             0,
                                             0,
@@ -584,8 +584,8 @@ namespace Jalvivik.BackupRestore
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
                                             _productType == ProductType.SuiteProduct
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             progress.Progress.Uploaded.Count,
                                             progress.Progress.BackupSet.Count,
                                             progress.Progress.BackupSet.SizeBytes,
@@ -638,8 +638,8 @@ namespace Jalvivik.BackupRestore
                                         eventsResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
                                             _productType == ProductType.SuiteProduct
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             0,
                                             0,
                                             0,
@@ -747,8 +747,8 @@ namespace Jalvivik.BackupRestore
                                         response.SetRunning(
                                             Backup.SubTypeBackupResponse,
                                             _productType == ProductType.SuiteProduct
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             completed.Progress.Uploaded.Count,
                                             completed.Progress.BackupSet.Count,
                                             completed.Progress.BackupSet.SizeBytes,

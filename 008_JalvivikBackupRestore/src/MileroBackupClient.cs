@@ -428,7 +428,7 @@ namespace Jalvivik.BackupRestore
                             progressResponse = new BackupResponsePacket();
 
                         progressResponse.SetRunning(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
-                            (_productType == ProductType.SuiteProduct ? FeatureType.BackupPC : FeatureType.BackupRestoreServer),
+                            (_productType == ProductType.SuiteProduct ? FeatureType.BackupFeature : FeatureType.BackupSAFeature),
                             0,
                             0,
                             0,
@@ -454,7 +454,7 @@ namespace Jalvivik.BackupRestore
                         Logger.Instance.Debug("Backup ScanNow: BackupState: " + OnProgress.BackupState.ToString());
 
                         progressResponse.SetRunning(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
-                            (_productType == ProductType.SuiteProduct ? FeatureType.BackupPC : FeatureType.BackupRestoreServer),
+                            (_productType == ProductType.SuiteProduct ? FeatureType.BackupFeature : FeatureType.BackupSAFeature),
                             OnProgress.Uploaded.Count,
                             OnProgress.BackupSet.Count,
                             OnProgress.BackupSet.SizeBytes,
@@ -535,7 +535,7 @@ namespace Jalvivik.BackupRestore
                             // then embedded in the completed packet as lastProgressPacket, so the
                             // receiver gets both.
                             response.SetRunning(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
-                                (_productType == ProductType.SuiteProduct ? FeatureType.BackupPC : FeatureType.BackupRestoreServer),
+                                (_productType == ProductType.SuiteProduct ? FeatureType.BackupFeature : FeatureType.BackupSAFeature),
                                 OnComplete.Uploaded.Count,
                                 OnComplete.BackupSet.Count,
                                 OnComplete.BackupSet.SizeBytes,

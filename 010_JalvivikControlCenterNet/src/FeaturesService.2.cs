@@ -473,15 +473,15 @@ namespace Jalvivik.ControlCenter.Net
                             }
                             if (_privateFireWall?.IsSecured().IsSecured == false)
                             {
-                                unSecuredFeatures.Features.Add(FeatureType.PrivateFireWallFeature);
+                                unSecuredFeatures.Features.Add(FeatureType.PrivateWindowsFirewallFeature);
                             }
                             if (_publicFireWall?.IsSecured().IsSecured == false)
                             {
-                                unSecuredFeatures.Features.Add(FeatureType.PublicFireWallFeature);
+                                unSecuredFeatures.Features.Add(FeatureType.PublicWindowsFirewallFeature);
                             }
                             if (_domainFireWall?.IsSecured().IsSecured == false)
                             {
-                                unSecuredFeatures.Features.Add(FeatureType.DomainFireWallFeature);
+                                unSecuredFeatures.Features.Add(FeatureType.DomainWindowsFirewallFeature);
                             }
                             if (_tuneupFeature?.IsSecured().IsSecured == false)
                             {
@@ -671,15 +671,15 @@ namespace Jalvivik.ControlCenter.Net
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_malwarePlgFeature._hostingServices);
                                     }
-                                    else if (feature.FeatureType == FeatureType.PrivateFireWallFeature)
+                                    else if (feature.FeatureType == FeatureType.PrivateWindowsFirewallFeature)
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_privateFireWall._hostingServices);
                                     }
-                                    else if (feature.FeatureType == FeatureType.PublicFireWallFeature)
+                                    else if (feature.FeatureType == FeatureType.PublicWindowsFirewallFeature)
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_publicFireWall._hostingServices);
                                     }
-                                    else if (feature.FeatureType == FeatureType.DomainFireWallFeature)
+                                    else if (feature.FeatureType == FeatureType.DomainWindowsFirewallFeature)
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_domainFireWall._hostingServices);
                                     }

@@ -20,76 +20,76 @@ namespace Jalvivik.ControlCenter.Net
         {
             try
             {
-                if (feature == FeatureType.None)
+                if (feature == FeatureType.UnknownFeature)
                     return null;
 
-                else if (feature == FeatureType.ProductSuite)
+                else if (feature == FeatureType.ProductSuiteFeature)
                     return typeof(ProductSuiteFeature);
 
-                else if (feature == FeatureType.Antivirus)
+                else if (feature == FeatureType.AntiVirusFeature)
                     return typeof(AntiVirusFeature);
 
-                else if (feature == FeatureType.AntivirusAVC)
+                else if (feature == FeatureType.AVCFeature)
                     return typeof(AntiVirusAVCFeature);
 
-                else if (feature == FeatureType.ApplicationControl)
+                else if (feature == FeatureType.ApplicationControlFeature)
                     return typeof(ApplicationControlFeature);
 
-                else if (feature == FeatureType.Backup)
+                else if (feature == FeatureType.BackupFeature)
                     return typeof(BackupFeature);
 
-                else if (feature == FeatureType.IDTheft)
+                else if (feature == FeatureType.IDTheftFeature)
                     return typeof(IDTheftFeature);
 
-                else if (feature == FeatureType.Malware)
+                else if (feature == FeatureType.MalwarePluginFeature)
                     return typeof(MalwarePluginFeature);
 
-                else if (feature == FeatureType.MyKids)
+                else if (feature == FeatureType.myKidsFeature)
                     return typeof(MyKidsFeature);
 
-                else if (feature == FeatureType.Autotuneup)
+                else if (feature == FeatureType.TuneupFeature)
                     return typeof(TuneupFeature);
 
-                else if (feature == FeatureType.Autovulnerability)
+                else if (feature == FeatureType.VulnerabilityFeature)
                     return typeof(VulnerabilityFeature);
 
-                else if (feature == FeatureType.PrivateWindowsFirewall)
+                else if (feature == FeatureType.PrivateWindowsFirewallFeature)
                     return typeof(PrivateWindowsFirewallFeature);
 
-                else if (feature == FeatureType.PublicWindowsFirewall)
+                else if (feature == FeatureType.PublicWindowsFirewallFeature)
                     return typeof(PublicWindowsFirewallFeature);
 
-                else if (feature == FeatureType.DomainWindowsFirewall)
+                else if (feature == FeatureType.DomainWindowsFirewallFeature)
                     return typeof(DomainWindowsFirewallFeature);
 
-                else if (feature == FeatureType.Restore)
+                else if (feature == FeatureType.RestoreFeature)
                     return typeof(RestoreFeature);
 
-                else if (feature == FeatureType.TuneupSA)
+                else if (feature == FeatureType.TuneupSAFeature)
                     return typeof(TuneupSAFeature);
 
-                else if (feature == FeatureType.BackupSA)
+                else if (feature == FeatureType.BackupSAFeature)
                     return typeof(BackupSAFeature);
 
-                else if (feature == FeatureType.RestoreSA)
+                else if (feature == FeatureType.RestoreSAFeature)
                     return typeof(RestoreSAFeature);
 
-                else if (feature == FeatureType.VulnerabilitySA)
+                else if (feature == FeatureType.VulnerabilitySAFeature)
                     return typeof(VulnerabilitySAFeature);
 
-                else if (feature == FeatureType.ProductBackupSA)
+                else if (feature == FeatureType.ProductBackupFeature)
                     return typeof(ProductBackupSAFeature);
 
-                else if (feature == FeatureType.ProductTuneupSA)
+                else if (feature == FeatureType.ProductTuneupFeature)
                     return typeof(ProductTuneupSAFeature);
 
-                else if (feature == FeatureType.VPN)
+                else if (feature == FeatureType.VPNFeature)
                     return typeof(VPNFeature);
 
-                else if (feature == FeatureType.PasswordManager)
+                else if (feature == FeatureType.PasswordManagerFeature)
                     return typeof(PasswordManagerFeatureFeature);
 
-                else if (feature == FeatureType.IdentityManager)
+                else if (feature == FeatureType.IdentityManagerFeature)
                     return typeof(IdentityManagerFeature);
 
                 else
@@ -342,10 +342,10 @@ namespace Jalvivik.ControlCenter.Net
                     }
                 }
 
-                // FeatureType.None marks this as a service-wide change rather than one tied to a
+                // FeatureType.UnknownFeature marks this as a service-wide change rather than one tied to a
                 // particular feature.
                 if (anyStatusChanged && _onSecureStatusChangeEvent != null)
-                    Feature__onSecureStatusChange("FeatureService.OnStart", new FeatureStatus(false, FeatureType.None));
+                    Feature__onSecureStatusChange("FeatureService.OnStart", new FeatureStatus(false, FeatureType.UnknownFeature));
 
                 // _ready is set only after every feature's OnStart has been attempted. A failure
                 // in an individual feature is logged and does not block readiness.
@@ -603,7 +603,7 @@ namespace Jalvivik.ControlCenter.Net
         {
             // None is rejected up front. Other types that do not map, or are not registered under
             // the current edition, reach GetFeature with a null or unknown type.
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             var f = GetFeature(FeatureToType(feature));
             if (f == null)
             {
@@ -617,7 +617,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>True if feature is installed</returns>
         public bool IsInstalled(FeatureType feature)
         {
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             var f = GetFeature(FeatureToType(feature));
             // Unlike Ping, a missing feature here, and in the methods below, fails on the null
             // dereference instead of returning false.
@@ -629,18 +629,18 @@ namespace Jalvivik.ControlCenter.Net
             // The out value is assigned before the None check, because C# requires it to be set on
             // every normal return path.
             reason = string.Empty;
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             return GetFeature(FeatureToType(feature)).IsEntitled(data, out reason);
         }
         public bool OnEntitlementStatusChange(FeatureType feature)
         {
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             return GetFeature(FeatureToType(feature)).OnEntitlementStatusChange();
         }
 
         public string GetDescription(FeatureType feature)
         {
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             return GetFeature(FeatureToType(feature)).GetDescription();
         }
 
@@ -649,18 +649,18 @@ namespace Jalvivik.ControlCenter.Net
         {
             // Same ordering as in IsEntitled: the out value is set first.
             error = "";
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             return GetFeature(FeatureToType(feature)).Install(channelid, out error);
         }
         public bool UnInstall(FeatureType feature)
         {
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             return GetFeature(FeatureToType(feature)).UnInstall();
         }
 
         public bool Configure(FeatureType feature, string data)
         {
-            if (feature == FeatureType.None) throw new ArgumentException("Feature cannot be Unknown");
+            if (feature == FeatureType.UnknownFeature) throw new ArgumentException("Feature cannot be Unknown");
             return GetFeature(FeatureToType(feature)).Configure(data);
         }
     }

@@ -61,13 +61,13 @@ namespace Jalvivik.ControlCenter.Net
                     throw new ArgumentException("GetProperties - Product cannot be Unknown");
                 }
 
-                FeatureType feature = FeatureType.Unknown;
+                FeatureType feature = FeatureType.UnknownFeature;
                 if (productType == ProductType.SuiteProduct)
-                    feature = FeatureType.AntiVirus;
+                    feature = FeatureType.AntiVirusFeature;
                 else if (productType == ProductType.TuneupStandAloneProduct)
-                    feature = FeatureType.AVCSpeedBooster;
+                    feature = FeatureType.ProductTuneupFeature;
                 else if (productType == ProductType.BackupStandAloneProduct)
-                    feature = FeatureType.AttackScope;
+                    feature = FeatureType.ProductBackupFeature;
                 else
                 {
                     Logger.Instance.Error($"GetProperties - Unsupported product: {productType}");
@@ -89,9 +89,9 @@ namespace Jalvivik.ControlCenter.Net
                     throw new ArgumentException(String.Format("feature '{0}' is not supported", feature));
                 }
 
-                if (feature != FeatureType.AntiVirus 
-                    && feature != FeatureType.AVCSpeedBooster
-                    && feature != FeatureType.AttackScope)
+                if (feature != FeatureType.AntiVirusFeature 
+                    && feature != FeatureType.ProductTuneupFeature
+                    && feature != FeatureType.ProductBackupFeature)
                 {
                     return report;
                 }
@@ -134,7 +134,7 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     if (LocalConfig.Connectivity.DevicesOn)
                     {
-                        packet.LeftMenuBarDisplayFeatures = new List<FeatureType>(current.EntitledFeatures) { FeatureType.Devices };
+                        packet.LeftMenuBarDisplayFeatures = new List<FeatureType>(current.EntitledFeatures) { FeatureType.DeviceFeature };
                     }
                     else
                     {
@@ -284,7 +284,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public string GetProtectionStatus(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -294,7 +294,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool ExecuteRemediationCommand(FeatureType feature, string channelid, RemediationCommand command)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -304,7 +304,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool Snooze(FeatureType feature, int millsecondsTimeout)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -314,7 +314,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool SetProtectionStatus(FeatureType feature, string status)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -329,7 +329,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool IsUpToDate(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -339,7 +339,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public FeatureStatus IsSecured(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -361,7 +361,7 @@ namespace Jalvivik.ControlCenter.Net
                 var packet = new SecureNowPacket(protocalType: ControlCenter.Type, 
                                                     subType: ControlCenter.SubTypeFixNowResponse, 
                                                     receiver: channelID.ToString(), 
-                                                    feature: FeatureType.Unknown);
+                                                    feature: FeatureType.UnknownFeature);
 
                 var unSecured = this._getUnsecuredFeatures(productType);
                 packet.NotifySecureNowStarted(unSecured.Features);
@@ -385,7 +385,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public DateTime GetLastSecureTime(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -395,7 +395,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public DateTime GetLastUpdateTime(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -405,7 +405,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public List<string> GetPolicies(FeatureType feature, List<string> requestedPolicies)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -417,20 +417,20 @@ namespace Jalvivik.ControlCenter.Net
             {
                 var startTime = DateTime.Now;
                 Logger.Instance.Trace("FeatureService GetPolicies[SubTypeNotificationsSnapshot]: Request for SubTypeNotificationsSnapshot...");
-                if (feature == FeatureType.AntiVirus ||
-                    feature == FeatureType.AttackScope ||
-                    feature == FeatureType.AVCSpeedBooster)
+                if (feature == FeatureType.AntiVirusFeature ||
+                    feature == FeatureType.ProductBackupFeature ||
+                    feature == FeatureType.ProductTuneupFeature)
                 {
                     var productType = ProductType.UnknownProduct;
-                    if (feature == FeatureType.AntiVirus)
+                    if (feature == FeatureType.AntiVirusFeature)
                     {
                         productType = ProductType.SuiteProduct;
                     }
-                    else if (feature == FeatureType.AttackScope)
+                    else if (feature == FeatureType.ProductBackupFeature)
                     {
                         productType = ProductType.BackupStandAloneProduct;
                     }
-                    else if (feature == FeatureType.AVCSpeedBooster)
+                    else if (feature == FeatureType.ProductTuneupFeature)
                     {
                         productType = ProductType.TuneupStandAloneProduct;
                     }
@@ -572,13 +572,13 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool SetPolicies(FeatureType feature, List<string> policies)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Invalid Unknown feature.");
             }
 
             var result = this.GetFeature(FeatureToType(feature)).SetPolicies(policies);
-            if (feature == FeatureType.AntiVirus)
+            if (feature == FeatureType.AntiVirusFeature)
             {
                 ProxyHelper.OnSettingsChange();
             }
@@ -588,7 +588,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool ScanNow(FeatureType feature, string channelid, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -598,7 +598,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public ReportLineEx ScanNowSync(FeatureType feature, string channelid, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -608,7 +608,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool SetScanActions(FeatureType feature, string channelid, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -618,7 +618,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public SecureNowProperties GetSecureNowProperties(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("GetSecureNowProperties - Feature cannot be Unknown");
             }
@@ -628,7 +628,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool CancelScanNow(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }

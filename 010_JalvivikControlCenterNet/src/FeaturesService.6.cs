@@ -25,7 +25,7 @@ namespace Jalvivik.ControlCenter.Net
         {
             // Unknown is rejected before lookup so no feature is resolved for it. The same guard
             // opens each command below except ExecuteActions.
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -42,7 +42,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool ResumeScanNow(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -60,7 +60,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool UpdateNow(FeatureType feature, string channelid, bool manualUpdate)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -79,7 +79,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool CancelUpdateNow(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -98,7 +98,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>history records</returns>
         public List<string> GetHistoryRecords(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -115,7 +115,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>records</returns>
         public List<string> GetScanReport(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -133,7 +133,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>detection records</returns>
         public List<string> GetScanDetectionReport(FeatureType feature, string detectionID, string caller)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -150,7 +150,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>quick report records</returns>
         public List<string> GetQuickReport(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -167,7 +167,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>full report records</returns>
         public List<string> GetFullReport(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -185,7 +185,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>statistics records</returns>
         public FeatureStatistics GetStatistics(FeatureType feature, string type, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -202,7 +202,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>insecured items</returns>
         public List<string> GetInSecuredItems(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -220,7 +220,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool DeleteInSecuredItems(FeatureType feature, List<string> ids, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -238,7 +238,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool RestoreInSecuredItems(FeatureType feature, List<string> ids, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -347,14 +347,14 @@ namespace Jalvivik.ControlCenter.Net
                     if (avFeature && SuiteTypeMgr.Instance.HasAntivirusOrSuite)
                     {
                         //sav
-                        feature_av = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.AntiVirus)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
+                        feature_av = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.AntiVirusFeature)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
                     }
                     // MyKids telemetry needs the full web filtering feature, not just the caller's
                     // flag.
                     if (myKidsFeature && SuiteTypeMgr.Instance.HasFullWebFilteringFeature)
                     {
                         //mykids
-                        feature_mykids = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.MyKids)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
+                        feature_mykids = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.myKidsFeature)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
                     }
 
 
@@ -372,9 +372,9 @@ namespace Jalvivik.ControlCenter.Net
                         // while the MyKids event below is raised for any non-null dictionary, even
                         // an empty one.
                         if (feature_av?.Count > 0)
-                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.AntiVirus, feature_av);//update to avm directly
+                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, feature_av);//update to avm directly
                         if (feature_mykids != null)
-                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.MyKids, feature_mykids);//update to avm directly
+                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.myKidsFeature, feature_mykids);//update to avm directly
                     }
                 }
                 catch (Exception e)

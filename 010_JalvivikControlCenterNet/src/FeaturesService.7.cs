@@ -389,7 +389,7 @@ namespace Jalvivik.ControlCenter.Net {
                                         var notification = ObjectModule.NotificationCenter.NotificationCenter.Instance.GetNotification(ProductType.SuiteProduct, wsaEventData.campaign_id);
                                         var refreshSubscriptionReportLine = Jalvivik.ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(
                                             ObjectModule.Net.ProductType.SuiteProduct,
-                                            ObjectModule.Net.FeatureType.Suite,
+                                            ObjectModule.Net.FeatureType.ProductSuiteFeature,
                                             false,
                                             notification != null ? notification.Severity : ReportSeverity.Warning,
                                             EntitlementMgr.GetFeature(

@@ -41,14 +41,14 @@ namespace Jalvivik.ControlCenter.Net
             Dictionary<string, string> retVal = null;
             try
             {
-                if (feature == FeatureType.Unknown)
+                if (feature == FeatureType.UnknownFeature)
                 {
                     // This ArgumentException is caught by the general handler below, so callers
                     // get an empty map, not the exception.
                     throw new ArgumentException("Feature cannot be Unknown");
                 }
-                else if (feature == FeatureType.Backup || feature == FeatureType.Restore ||
-                    feature == FeatureType.Tuneup || feature == FeatureType.Vulnerability)
+                else if (feature == FeatureType.BackupFeature || feature == FeatureType.RestoreFeature ||
+                    feature == FeatureType.TuneupFeature || feature == FeatureType.VulnerabilityFeature)
                 {
                     var fs = GetFeature(FeatureToType(feature));
                     // ElementAt(0) throws when OverviewData is empty. That exception is logged and
@@ -100,7 +100,7 @@ namespace Jalvivik.ControlCenter.Net
                     // In dynamic mode the feature list comes from the applicable-features helper
                     // with Tuneup passed as an argument. Disabled features are left out both in
                     // the count and in the notify loop.
-                    featureList = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() { FeatureType.Tuneup });
+                    featureList = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() { FeatureType.TuneupFeature });
                     if (featureList != null)
                     {
                         var featureAvailCnt = featureList.Where(x => (x != null && !x.IsDisabled())).Count();

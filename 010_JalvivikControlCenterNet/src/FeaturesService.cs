@@ -61,7 +61,7 @@ namespace Jalvivik.ControlCenter.Net
         {
             try
             {
-                if( featureType == FeatureType.FEATURE_TYPE_UNKNOWN)
+                if( featureType == FeatureType.UnknownFeature)
                 {
                     throw new ArgumentNullException("Invalid Feature type.");
                 }
@@ -69,7 +69,7 @@ namespace Jalvivik.ControlCenter.Net
                 //
                 //By VPN feature logic, if this is an enable login level VPN we do NOT want to show enable protection IPM but if Feature level is full VPN it should be displayed
                 //(BIGFIX-61663).
-                if (featureType == FeatureType.FEATURE_TYPE_VPN)
+                if (featureType == FeatureType.VPNFeature)
                 {                    
                    // The comparison is to false, not a negation, so a null _vpnFeature (null
                    // result) does not return early and the IPM check goes on.
@@ -106,15 +106,15 @@ namespace Jalvivik.ControlCenter.Net
                 string id = "";
                 var cat = "";
 
-                if (featureType == FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE)
+                if (featureType == FeatureType.MalwarePluginFeature)
                 {
                     id = ObjectModule.Protocol.Schedular.AVEnableProtectionIPMScheduledID;
                 }
-                else if (featureType == FeatureType.FEATURE_TYPE_MALWARE_PLUGIN)
+                else if (featureType == FeatureType.MalwarePluginFeature)
                 {
                     id = ObjectModule.Protocol.Schedular.MalPlgEnableProtectionIPMScheduledID;
                 }
-                else if (featureType == FeatureType.FEATURE_TYPE_VPN)
+                else if (featureType == FeatureType.VPNFeature)
                 {
                     id = ObjectModule.Protocol.Schedular.VPNEnableProtectionIPMScheduledID;
                 }
@@ -136,14 +136,14 @@ namespace Jalvivik.ControlCenter.Net
                 }
 
                 ObjectModule.ReportLineNotificationCenter line = null;
-                if (featureType == FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE)
+                if (featureType == FeatureType.MalwarePluginFeature)
                 {
                     line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureError.GetErrorNotification(
                             productType: ProductType.SuiteProduct
                             , featureType: featureType
                             , command: RemediationCommand.WEBSHIELD_NEEDS_ENABLING);
                 }
-                else if (featureType == FeatureType.FEATURE_TYPE_MALWARE_PLUGIN || featureType == FeatureType.FEATURE_TYPE_VPN)
+                else if (featureType == FeatureType.MalwarePluginFeature || featureType == FeatureType.VPNFeature)
                 {
                     line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(ProductType.SuiteProduct, featureType);
                     // Only the warning-type notifications are checked for dismissal; the antivirus
@@ -392,14 +392,14 @@ namespace Jalvivik.ControlCenter.Net
                 if (product.EntitledFeatures?.Count == 0)
                     return ret;
 
-                var avExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE) ?? false;
-                var mkExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_MY_KIDS) ?? false;
-                var bkpExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_BACKUP) ?? false;
-                var tnExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_TUNEUP) ?? false;
-                var vnExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_VULNERABILITY_SCAN) ?? false;
-                var vpnExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_VPN) ?? false;
-                var pwdManagerExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_PASSWORD_MANAGER) ?? false;
-                var idManagerExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_IDENTITY_MANAGER) ?? false;
+                var avExcluded = excludedFeatures?.Contains(FeatureType.MalwarePluginFeature) ?? false;
+                var mkExcluded = excludedFeatures?.Contains(FeatureType.myKidsFeature) ?? false;
+                var bkpExcluded = excludedFeatures?.Contains(FeatureType.BackupFeature) ?? false;
+                var tnExcluded = excludedFeatures?.Contains(FeatureType.TuneupFeature) ?? false;
+                var vnExcluded = excludedFeatures?.Contains(FeatureType.VulnerabilityFeature) ?? false;
+                var vpnExcluded = excludedFeatures?.Contains(FeatureType.VPNFeature) ?? false;
+                var pwdManagerExcluded = excludedFeatures?.Contains(FeatureType.PasswordManagerFeature) ?? false;
+                var idManagerExcluded = excludedFeatures?.Contains(FeatureType.IdentityManagerFeature) ?? false;
 
                 if (productType == ProductType.SuiteProduct)
                 {
@@ -407,7 +407,7 @@ namespace Jalvivik.ControlCenter.Net
                     // features join only when the product is not AM; the plugin can be added
                     // twice, since the non-key branch below adds it again.
                     if (!avExcluded &&
-                        product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE) &&
+                        product.EntitledFeatures.Contains(FeatureType.MalwarePluginFeature) &&
                         !FeaturesMgr.IsAMProduct(product))
                     {
                         ret.Add(_malwarePlgFeature);
@@ -417,7 +417,7 @@ namespace Jalvivik.ControlCenter.Net
                     }
                 }
                 if (!avExcluded &&
-                    product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE))
+                    product.EntitledFeatures.Contains(FeatureType.MalwarePluginFeature))
                 {
                     ret.Add(_avFeature);
                     // With keyFeaturesOnly the AVC and plugin features are left out, and so is the
@@ -429,11 +429,11 @@ namespace Jalvivik.ControlCenter.Net
                     }
                 }
                 if (!mkExcluded &&
-                    product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_MY_KIDS))
+                    product.EntitledFeatures.Contains(FeatureType.myKidsFeature))
                 {
                     ret.Add(_myKidsFeature);
                 }
-                if (!bkpExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_BACKUP))
+                if (!bkpExcluded && product.EntitledFeatures.Contains(FeatureType.BackupFeature))
                 {
                     if (productType == ProductType.SuiteProduct)
                     {
@@ -446,7 +446,7 @@ namespace Jalvivik.ControlCenter.Net
                         ret.Add(_restoreSAFeature);
                     }
                 }
-                if (!tnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_TUNEUP))
+                if (!tnExcluded && product.EntitledFeatures.Contains(FeatureType.TuneupFeature))
                 {
                     if (productType == ProductType.SuiteProduct)
                     {
@@ -457,7 +457,7 @@ namespace Jalvivik.ControlCenter.Net
                         ret.Add(_tuneupSAFeature);
                     }
                 }
-                if (!vnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_VULNERABILITY_SCAN))
+                if (!vnExcluded && product.EntitledFeatures.Contains(FeatureType.VulnerabilityFeature))
                 {
                     if (productType == ProductType.SuiteProduct)
                     {
@@ -468,7 +468,7 @@ namespace Jalvivik.ControlCenter.Net
                         ret.Add(_vulnerabilitySAFeature);
                     }
                 }
-                if (!vpnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_VPN))
+                if (!vpnExcluded && product.EntitledFeatures.Contains(FeatureType.VPNFeature))
                 {
                     //
                     // VPN not a stand alone product for now.
@@ -479,14 +479,14 @@ namespace Jalvivik.ControlCenter.Net
                         ret.Add(_vpnFeature);
                     }
                 }
-                if (!pwdManagerExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_PASSWORD_MANAGER))
+                if (!pwdManagerExcluded && product.EntitledFeatures.Contains(FeatureType.PasswordManagerFeature))
                 {
                     if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature)
                     {
                         ret.Add(_passwordManagerFeature);
                     }
                 }
-                if (!idManagerExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_IDENTITY_MANAGER))
+                if (!idManagerExcluded && product.EntitledFeatures.Contains(FeatureType.IdentityManagerFeature))
                 {
                     if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature)
                     {
@@ -626,13 +626,13 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     if (SuiteTypeMgr.Instance.HasSuiteBackupFeature)
                     {
-                        var feature = GetFeature(FeatureToType(FeatureType.FEATURE_TYPE_BACKUP));
+                        var feature = GetFeature(FeatureToType(FeatureType.BackupFeature));
                         feature?.OnSettingsChange();
                     }
 
                     if (SuiteTypeMgr.Instance.HasStandAloneBackup)
                     {
-                        var feature = GetFeature(FeatureToType(FeatureType.FEATURE_TYPE_SAB));
+                        var feature = GetFeature(FeatureToType(FeatureType.BackupSAFeature));
                         feature?.OnSettingsChange();
                     }
                 }

@@ -620,7 +620,7 @@ namespace Jalvivik.Gateway
                         ObjectModule.Net.Product product = EntitlementMgr.GetProduct(productType, false, true);
                         if (product != null && product.EntitledFeatures != null)
                         {
-                            csSMB |= product.EntitledFeatures.Contains(FeatureType.SuiteBackup);
+                            csSMB |= product.EntitledFeatures.Contains(FeatureType.BackupFeature);
 
                             string entitleFeatures = String.Join<FeatureType>(",", product.EntitledFeatures);
                             req.attributes.Add("entitledFeatures", entitleFeatures);

@@ -133,7 +133,7 @@ namespace Jalvivik.Gateway
                                             throw new Exception("Failed creating Features scan channel.");
                                         }
 
-                                        if (!channel.ScanNow(FeatureType.AV, id, pkt.ToJson()))
+                                        if (!channel.ScanNow(FeatureType.AntiVirusFeature, id, pkt.ToJson()))
                                         {
                                             throw new Exception("Failed invoking the 'ScanNow' command.");
                                         }
@@ -150,7 +150,7 @@ namespace Jalvivik.Gateway
                                             throw new Exception("Failed creating Features scan channel.");
                                         }
 
-                                        if (!channel.UpdateNow(FeatureType.AV, id, true))
+                                        if (!channel.UpdateNow(FeatureType.AntiVirusFeature, id, true))
                                         {
                                             throw new Exception("Failed invoking the 'UpdateNow' command.");
                                         }

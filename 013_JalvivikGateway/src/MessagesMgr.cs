@@ -1252,7 +1252,7 @@ namespace Jalvivik.Gateway
                             packet2.AddValue(Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(new Jalvivik.ObjectModule.Packets.AVPackets.Reports.ActionHistoryItem() { Text = timeSelectionDesc, ActionTaken = RequestedAction.Excluded_User, Time = DateTime.Now.ToUniversalTime() }));
 
                             //Send it
-                            ObjectModule.Common.NetHelper.DatabaseStore(FeatureType.AVScanner, "AVScannerConsumer", packet2.ToJson(), 0);
+                            ObjectModule.Common.NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, "AVScannerConsumer", packet2.ToJson(), 0);
 
                             MessagesEvent evt = MessagesEvent.Msg_Security_AlertCamMic_Dismiss;
                             string evtName = CommonHelper.ReplaceFirst(evt.ToString(), "_", desc);
@@ -1385,7 +1385,7 @@ namespace Jalvivik.Gateway
 
                         // The scheduler subtype follows the feature type. Features not listed here
                         // leave it empty.
-                        if (message.FeatureType == FeatureType.VulnerabilityScanner
+                        if (message.FeatureType == FeatureType.VulnerabilityFeature
                             || message.FeatureType == FeatureType.SoftwareUpdater)
                         {
                             subType = Tuneup.SubTypeVulnerabilityScheduler;
@@ -1395,7 +1395,7 @@ namespace Jalvivik.Gateway
                         {
                             subType = Tuneup.SubTypeTuneupScheduler;
                         }
-                        else if (message.FeatureType == FeatureType.AVScanner)
+                        else if (message.FeatureType == FeatureType.AntiVirusFeature)
                         {
                             subType = AVScanner.SubTypeFullScanScheduledTask;
                         }
@@ -1442,14 +1442,14 @@ namespace Jalvivik.Gateway
                             // reports.
                             ManagementConsoleServices.ShowPerformanceReport(message.ID, message.FeatureType == FeatureType.OptimizerPro);
                         }
-                        else if (message.FeatureType == FeatureType.VulnerabilityScanner
+                        else if (message.FeatureType == FeatureType.VulnerabilityFeature
                             || message.FeatureType == FeatureType.SoftwareUpdater)
                         {
                             ManagementConsoleServices.ShowVulnerabilityReport(message.ID, message.FeatureType == FeatureType.SoftwareUpdater);
                         }
-                        else if (message.FeatureType == FeatureType.AVScanner)
+                        else if (message.FeatureType == FeatureType.AntiVirusFeature)
                         {
-                            ManagementConsoleServices.ShowAVScanReport(message.ID, FeatureType.AVScanner.ToString());
+                            ManagementConsoleServices.ShowAVScanReport(message.ID, FeatureType.AntiVirusFeature.ToString());
                         }
                         else
                         {
@@ -1631,7 +1631,7 @@ namespace Jalvivik.Gateway
                                 Logger.Instance.Trace("OnNetDetectorActionHandler: Invoking ScanNowSync...");
                                 // The scan is issued on the channel from the VPN settings policy,
                                 // not on the IPM's channel.
-                                return proxy.ScanNowSync(FeatureType.VPNProtection, counsumerData.channelid, scanRequest.ToJson()).ResultOk;
+                                return proxy.ScanNowSync(FeatureType.VPNFeature, counsumerData.channelid, scanRequest.ToJson()).ResultOk;
                             }
                         }
                         catch (Exception ex)

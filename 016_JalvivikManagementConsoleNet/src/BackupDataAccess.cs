@@ -25,7 +25,7 @@ namespace Jalvivik.ManagementConsole.Net
                 FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
                 // The status comes back as a list of JSON strings, and only the first one is
                 // deserialized.
-                var jsonStatus = featuresDataAccess.GetQuickReport(FeatureType.FEATURE_BACKUP, QuickReportFilter.QUICK_REPORT_ACCOUNT_STATUS.ToString());
+                var jsonStatus = featuresDataAccess.GetQuickReport(FeatureType.BackupFeature, QuickReportFilter.QUICK_REPORT_ACCOUNT_STATUS.ToString());
 
                 // If the list is empty, First throws, and the catch turns that into a null result.
                 return NewtonsoftHelper.DeserializeObject<AccountStatus>(jsonStatus.First(), true);
@@ -43,7 +43,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                 FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
                 var policies = featuresDataAccess.GetPolicies(
-                        FeatureType.FEATURE_BACKUP,
+                        FeatureType.BackupFeature,
                         new List<string> { Backup.SubTypeBackupPolicy }
                 );
                 return BackupPolicyPacket.GetBackupProperties(policies);
@@ -61,7 +61,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                 FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
                 var policies = featuresDataAccess.GetPolicies(
-                        FeatureType.FEATURE_BACKUP,
+                        FeatureType.BackupFeature,
                         new List<string> { Backup.SubTypeBackupDashboardUrl }
                 );
                 // The dashboard URL is taken as the raw first string, with no deserialization.
@@ -87,7 +87,7 @@ namespace Jalvivik.ManagementConsole.Net
                 // list holding only that string.
                 var policyStr = BackupPolicyPacket.ToJson(policy);
                 return featuresDataAccess.SetPolicies(
-                    FeatureType.FEATURE_BACKUP,
+                    FeatureType.BackupFeature,
                     new List<string> { policyStr }
                 );
             }
@@ -105,7 +105,7 @@ namespace Jalvivik.ManagementConsole.Net
         public bool CancelBackup()
         {
             FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
-            return featuresDataAccess.CancelScanNow(FeatureType.FEATURE_BACKUP, Backup.BackupRequestChannelID);
+            return featuresDataAccess.CancelScanNow(FeatureType.BackupFeature, Backup.BackupRequestChannelID);
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Jalvivik.ManagementConsole.Net
         {
             FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
             // Like CancelBackup, this method lets exceptions reach the caller.
-            return featuresDataAccess.CancelScanNow(FeatureType.FEATURE_SECURE, Restore.RestoreRequestChannelID);
+            return featuresDataAccess.CancelScanNow(FeatureType.RestoreFeature, Restore.RestoreRequestChannelID);
         }
 
         public TaskSchedularSetting GetSchedularSettings()
@@ -124,7 +124,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 var dataAccess = new FeaturesDataAccess();
-                var schedule = dataAccess.GetPolicies(FeatureType.FEATURE_BACKUP, new List<string>
+                var schedule = dataAccess.GetPolicies(FeatureType.BackupFeature, new List<string>
                 {
                     Backup.SubTypeBackupScheduler
                 });
@@ -150,7 +150,7 @@ namespace Jalvivik.ManagementConsole.Net
                 // files it as the backup schedule.
                 packet.subtype = Backup.SubTypeBackupScheduler;
                 return dataAccess.SetPolicies(
-                    FeatureType.FEATURE_BACKUP,
+                    FeatureType.BackupFeature,
                     new[] { packet }
                 );
             }
@@ -176,7 +176,7 @@ namespace Jalvivik.ManagementConsole.Net
 
                 var service = new FeaturesDataAccess();
                 var recordsJson = service.GetHistoryRecords(
-                    FeatureType.FEATURE_BACKUP,
+                    FeatureType.BackupFeature,
                     NewtonsoftHelper.SerializesObject(filter)
                 );
                 // Null and an empty list both give null, so callers cannot tell "no service reply"
@@ -207,7 +207,7 @@ namespace Jalvivik.ManagementConsole.Net
 
                 var service = new FeaturesDataAccess();
                 var recordsJson = service.GetHistoryRecords(
-                    FeatureType.FEATURE_BACKUP,
+                    FeatureType.BackupFeature,
                     NewtonsoftHelper.SerializesObject(filter)
                 );
                 if (recordsJson == null)
@@ -230,7 +230,7 @@ namespace Jalvivik.ManagementConsole.Net
                 var service = new FeaturesDataAccess();
                 // Items are listed under the secure feature for the given path; an empty reply
                 // throws at First and yields null.
-                var restore = service.GetInSecuredItems(FeatureType.FEATURE_SECURE, path);
+                var restore = service.GetInSecuredItems(FeatureType.RestoreFeature, path);
                 return NewtonsoftHelper.DeserializeObject<List<RestoreItem>>(restore.First(), true);
             }
             catch (Exception ex)
@@ -248,7 +248,7 @@ namespace Jalvivik.ManagementConsole.Net
                 // A null subtype list fetches the secure feature's policies, and the first entry
                 // is taken as the restore policy.
                 var result = service.GetPolicies(
-                    FeatureType.FEATURE_SECURE,
+                    FeatureType.RestoreFeature,
                     null
                 );
 
@@ -275,7 +275,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                 var service = new FeaturesDataAccess();
                 var result = service.GetPolicies(
-                    FeatureType.FEATURE_SECURE,
+                    FeatureType.RestoreFeature,
                     null
                 );
 
@@ -284,7 +284,7 @@ namespace Jalvivik.ManagementConsole.Net
                 );
                 policy.RestoreDestination = destinationFolder;
                 return service.SetPolicies(
-                    FeatureType.FEATURE_SECURE,
+                    FeatureType.RestoreFeature,
                     new List<string> { NewtonsoftHelper.SerializesObject(policy) }
                 );
             }
@@ -301,7 +301,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                 var service = new FeaturesDataAccess();
                 // Here the subtype is an empty string, not null.
-                return service.IsEntitled(FeatureType.FEATURE_SECURE, string.Empty, out reason);
+                return service.IsEntitled(FeatureType.RestoreFeature, string.Empty, out reason);
             }
             catch (Exception ex)
             {
@@ -319,7 +319,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                 var access = new FeaturesDataAccess();
                 var properties = access.GetSecureNowProperties(
-                    FeatureType.FEATURE_SECURE);
+                    FeatureType.RestoreFeature);
                 // A failure reads as "not running", so callers may start a restore even when the
                 // service could not be queried.
                 return properties.Running;

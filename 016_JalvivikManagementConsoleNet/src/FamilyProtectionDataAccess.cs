@@ -19,7 +19,7 @@ namespace Jalvivik.ManagementConsole.Net
         public bool DeleteInSecuredItems()
         {
             FeaturesDataAccess f = new FeaturesDataAccess();
-            return f.DeleteInSecuredItems(FeatureType.FP, new List<string> {MyKids.CleanLogsID}, null);
+            return f.DeleteInSecuredItems(FeatureType.myKidsFeature, new List<string> {MyKids.CleanLogsID}, null);
         }
 
         public List<WindowsMember> GetWindowsAccounts()
@@ -27,7 +27,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetPolicies(FeatureType.FP,
+                List<string> result = featuresService.GetPolicies(FeatureType.myKidsFeature,
                     new List<string> {MyKids.SubTypeWindowsAccounts});
                 // Only the first packet whose subtype matches is used. If nothing matches, the
                 // method falls through to return null.
@@ -55,7 +55,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> tmp =
-                    featuresService.GetPolicies(FeatureType.FP, new List<string> {MyKids.SubTypeCategoriesMap});
+                    featuresService.GetPolicies(FeatureType.myKidsFeature, new List<string> {MyKids.SubTypeCategoriesMap});
                 string package =
                     tmp.FirstOrDefault(x => GenericPacket.IsSubType(x, MyKids.SubTypeCategoriesMap));
                 return package == null ? null : new myKidsCategoriesMapPacket(package);
@@ -73,7 +73,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> tmp = featuresService.GetPolicies(FeatureType.FP,
+                List<string> tmp = featuresService.GetPolicies(FeatureType.myKidsFeature,
                     new List<string> {MyKids.SubTypeGlobalSett});
                 string packet = tmp.FirstOrDefault(x => GenericPacket.IsSubType(x, MyKids.SubTypeGlobalSett));
                 return packet == null ? null : new myKidsGlobalSettingsPolicyPacket(packet);
@@ -90,7 +90,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> tmp = featuresService.GetPolicies(FeatureType.FP,
+                List<string> tmp = featuresService.GetPolicies(FeatureType.myKidsFeature,
                     new List<string> {MyKids.SubTypeUsers});
                 string packet = tmp.FirstOrDefault(x => GenericPacket.IsSubType(x, MyKids.SubTypeUsers));
                 return packet == null ? null : new myKidsUserCollectionPolicyPacket(packet);
@@ -111,7 +111,7 @@ namespace Jalvivik.ManagementConsole.Net
                
                 // The "180" string is passed straight to GetStatistics. If OverviewData is null,
                 // ConvertAll throws, and the caller gets null instead of an empty list.
-                return featuresService.GetStatistics(FeatureType.FP, GlobalVar.Device, "180").OverviewData.ConvertAll(x => x.DeserializeObject<MyKidsDashboardReport>());
+                return featuresService.GetStatistics(FeatureType.myKidsFeature, GlobalVar.Device, "180").OverviewData.ConvertAll(x => x.DeserializeObject<MyKidsDashboardReport>());
             }
             catch (System.Exception ex)
             {
@@ -125,7 +125,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> tmp = featuresService.GetPolicies(FeatureType.FP,
+                List<string> tmp = featuresService.GetPolicies(FeatureType.myKidsFeature,
                     new List<string> {MyKids.SubTypeUserRules});
                 string packet = tmp.FirstOrDefault(x => GenericPacket.IsSubType(x, MyKids.SubTypeUserRules));
                 return packet == null ? null : new myKidsRulesCollectionPolicyPacket(packet);
@@ -142,7 +142,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> tmp = featuresService.GetPolicies(FeatureType.FP,
+                List<string> tmp = featuresService.GetPolicies(FeatureType.myKidsFeature,
                     new List<string> {MyKids.SubTypeScheduledTask});
                 string packet = tmp.FirstOrDefault(x => GenericPacket.IsSubType(x, MyKids.SubTypeScheduledTask));
                 return packet == null ? null : new MyKidsTaskSchedularSetting(packet);
@@ -159,7 +159,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                return featuresService.SetPolicies(FeatureType.FP, packet);
+                return featuresService.SetPolicies(FeatureType.myKidsFeature, packet);
             }
             catch (System.Exception ex)
             {
@@ -175,7 +175,7 @@ namespace Jalvivik.ManagementConsole.Net
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 // Users and rules are sent together in one SetPolicies call, in this order. A null
                 // packetUsers or packetRules throws inside ToJson and the method returns false.
-                return featuresService.SetPolicies(FeatureType.FP, new List<string>
+                return featuresService.SetPolicies(FeatureType.myKidsFeature, new List<string>
                     {packetUsers.ToJson(), packetRules.ToJson()});
             }
             catch (System.Exception ex)
@@ -190,7 +190,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                return featuresService.SetPolicies(FeatureType.FP, new List<string>
+                return featuresService.SetPolicies(FeatureType.myKidsFeature, new List<string>
                     {packet.ToJson()});
             }
             catch (System.Exception ex)
@@ -206,7 +206,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 // The settings packet is passed as an object, not as a JSON list like SetRules.
-                return featuresService.SetPolicies(FeatureType.FP, packet);
+                return featuresService.SetPolicies(FeatureType.myKidsFeature, packet);
             }
             catch (System.Exception ex)
             {
@@ -225,7 +225,7 @@ namespace Jalvivik.ManagementConsole.Net
                 myKidsReportFilter topXFilter = new myKidsReportFilter
                     {TopX = 10, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.WEBStatistics};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetHistoryRecords(FeatureType.FP,topXFilter.SerializesObject());
+                List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 // `?.` only guards a null list. An empty list still makes First() throw, which the
                 // catch turns into null. The other history methods check Count() explicitly and
                 // reach the same null.
@@ -246,7 +246,7 @@ namespace Jalvivik.ManagementConsole.Net
                 myKidsReportFilter topXFilter = new myKidsReportFilter
                     {TopX = 0, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.UserDomainStatistics};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetHistoryRecords(FeatureType.FP,topXFilter.SerializesObject());
+                List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 // Null and empty results both return null, so callers cannot tell "no data" from a
                 // failed request.
                 if (result == null)
@@ -279,7 +279,7 @@ namespace Jalvivik.ManagementConsole.Net
                 myKidsReportFilter topXFilter = new myKidsReportFilter
                     {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.RecentHistory};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetHistoryRecords(FeatureType.FP,topXFilter.SerializesObject());
+                List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
                 {
                     return null;
@@ -311,7 +311,7 @@ namespace Jalvivik.ManagementConsole.Net
                 myKidsReportFilter topXFilter = new myKidsReportFilter
                     {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopAllowedSitesHistory};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetHistoryRecords(FeatureType.FP,topXFilter.SerializesObject());
+                List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
                 {
                     return null;
@@ -343,7 +343,7 @@ namespace Jalvivik.ManagementConsole.Net
                 myKidsReportFilter topXFilter = new myKidsReportFilter
                     {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopBlockedSitesHistory};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetHistoryRecords(FeatureType.FP,topXFilter.SerializesObject());
+                List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
                 {
                     return null;
@@ -374,7 +374,7 @@ namespace Jalvivik.ManagementConsole.Net
                 myKidsReportFilter topXFilter = new myKidsReportFilter
                     {TopX = 15, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopAllowedSites};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetHistoryRecords(FeatureType.FP,topXFilter.SerializesObject());
+                List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
                 {
                     return null;
@@ -405,7 +405,7 @@ namespace Jalvivik.ManagementConsole.Net
                 myKidsReportFilter topXFilter = new myKidsReportFilter
                     {TopX = 15, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopBlockedSites};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
-                List<string> result = featuresService.GetHistoryRecords(FeatureType.FP,topXFilter.SerializesObject());
+                List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
                 {
                     return null;

@@ -78,7 +78,7 @@ public class SeatCountExceededPageVM : BaseVM
       SeatCountProperties seatCountInfo;
       // Retries with the key code received in PrepareToShowExt. Runs under a progress indicator,
       // and the page closes only on success.
-      if (new FeaturesDataAccess().SwitchKeyCode(FeatureType.None, this._newCode, out str, out seatCountInfo))
+      if (new FeaturesDataAccess().SwitchKeyCode(FeatureType.UnknownFeature, this._newCode, out str, out seatCountInfo))
       {
         EventHandler<string> seatCountExceededClosed = this.SeatCountExceededClosed;
         if (seatCountExceededClosed != null)

@@ -577,7 +577,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 req.BackupType = BackupType.Manual;
                 req.SetBackupPolicies(policy);
 
-                req.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.Backup);
+                req.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature);
 
                 RequestPacket = req;
             }

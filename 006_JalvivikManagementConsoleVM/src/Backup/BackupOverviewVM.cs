@@ -115,7 +115,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
 
             DevicesDataAccess da = new DevicesDataAccess();
             DeviceReport localdevice = da.GetLocalDevicePacket(false, false);
-            DeviceReport bodr = localdevice.GetBackupOverviewData(ExManagementConsoleServices.GetFeatureType(FeatureType.BackupRestore), false);
+            DeviceReport bodr = localdevice.GetBackupOverviewData(ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature), false);
 
             // Defaults to not installed when the report has no additional actions, no "installed"
             // key, or an empty value.

@@ -196,7 +196,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
             foreach (var folder in policies.Folders)
             {
                 // Item1 is shown as the item count and Item2 as the size in bytes.
-                var stats = new FeaturesDataAccess().GetPathStats(FeatureType.BackupAndSync, folder.Path);
+                var stats = new FeaturesDataAccess().GetPathStats(FeatureType.BackupFeature, folder.Path);
                 var size = stats.Item1;
                 var size2 = stats.Item2;
                 var containsHidden = stats.Item3;
@@ -213,7 +213,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
             }
             foreach (var file in policies.Files)
             {
-                var stats = new FeaturesDataAccess().GetPathStats(FeatureType.BackupAndSync, file.Path);
+                var stats = new FeaturesDataAccess().GetPathStats(FeatureType.BackupFeature, file.Path);
                 var size = stats.Item1;
                 var size2 = stats.Item2;
                 var containsHidden = stats.Item3;
@@ -385,7 +385,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                         bool containsHidden;
                         // Stats are looked up for each new path inside the progress callback, so
                         // large folders are sized while the progress message shows.
-                        var stats = new FeaturesDataAccess().GetPathStats(FeatureType.BackupAndSync, path);
+                        var stats = new FeaturesDataAccess().GetPathStats(FeatureType.BackupFeature, path);
                         size = stats.Item1;
                         size2 = stats.Item2;
                         containsHidden = stats.Item3;

@@ -85,24 +85,24 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                     {
                         // The scan is started through the ShowExt callback rather than directly,
                         // so it runs after the scan page has been shown.
-                        case FeatureType.Anti_Malware:
+                        case FeatureType.AntiVirusFeature:
                             {
                                 ((SecurityPageVM)ViewNavigation.MainWindow.vmSecurityPage.NVM).vmScanPage.ShowExt(null, () => ((SecurityPageVM)ViewNavigation.MainWindow.vmSecurityPage.NVM).vmScanPage.StartScan("Full"));
                             }
                             break;
-                        case FeatureType.PerfOpt:
+                        case FeatureType.TuneupFeature:
                             {
                                 ((PerformancePageVM)ViewNavigation.MainWindow.vmPerformancePage.NVM).vmScan.Show(true);
                                 ((PerformancePageVM)ViewNavigation.MainWindow.vmPerformancePage.NVM).vmScan.Scan();
                             }
                             break;
-                        case FeatureType.Vuln_Scanner:
+                        case FeatureType.VulnerabilityFeature:
                             {
                                 ((VulnerabilityPageVM)ViewNavigation.MainWindow.vmVulnerabilityPage.NVM).vmScan.Show(true);
                                 ((VulnerabilityPageVM)ViewNavigation.MainWindow.vmVulnerabilityPage.NVM).vmScan.Scan();
                             }
                             break;
-                        case FeatureType.Backup_360:
+                        case FeatureType.BackupFeature:
                             {
                                 ((BackupPageVM)ViewNavigation.MainWindow.vmBackupPage.NVM).vmBackupNow.Show(true);
                                 ((BackupPageVM)ViewNavigation.MainWindow.vmBackupPage.NVM).vmBackupNow.StartBackup();
@@ -134,7 +134,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                 case RemediationCommand.OpenStandaloneUI:
                     switch (notification.Feature)
                     {
-                        case FeatureType.Anti_Malware:
+                        case FeatureType.AntiVirusFeature:
                         case FeatureType.Anti_Ransomware:
                             {
                                 // Only the security history page gets the feature name as a third
@@ -143,14 +143,14 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                                 ((SecurityPageVM)ViewNavigation.MainWindow.vmSecurityPage.NVM).vmHistoryPage.ShowExt(parameter);
                             }
                             break;
-                        case FeatureType.PerfOpt:
+                        case FeatureType.TuneupFeature:
                         case FeatureType.DataMngmt360:
                             {
                                 var parameter = new string[] { "viewReport dummy", notification.PrivateData }.SerializesObject();
                                 ((PerformancePageVM)ViewNavigation.MainWindow.vmPerformancePage.NVM).vmReports.ShowExt(parameter);
                             }
                             break;
-                        case FeatureType.Vuln_Scanner:
+                        case FeatureType.VulnerabilityFeature:
                         case FeatureType.Patch_Management:
                             {
                                 var parameter = new string[] { "viewReport dummy", notification.PrivateData }.SerializesObject();
@@ -167,8 +167,8 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                     break;
                 case RemediationCommand.FixToggleNotificationCenter:
                     // Setting the slider to "all" re-enables every notification level;
-                    // FeatureType.None sends the policy without tying it to one feature.
-                    new FeaturesDataAccess().SetPolicies(FeatureType.None, new GenericPacket[] { new NotificationsLevelPacket() { SliderMode = "all" } });
+                    // FeatureType.UnknownFeature sends the policy without tying it to one feature.
+                    new FeaturesDataAccess().SetPolicies(FeatureType.UnknownFeature, new GenericPacket[] { new NotificationsLevelPacket() { SliderMode = "all" } });
                     break;
                 case RemediationCommand.FixToggleFeature:
                     // Only atp_inspections has a handler; other features with this command do

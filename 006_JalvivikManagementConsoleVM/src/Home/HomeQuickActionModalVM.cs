@@ -122,73 +122,73 @@ namespace Jalvivik.ManagementConsole.VM.Home
             var QuickActionFeatures = new List<QuickActionFeature>();
             Products products = InteractivityVM.Instance.Products;
 
-            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Security))
+            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.AntiVirusFeature))
             {
                 QuickActionFeatures.Add(new QuickActionFeature
                 {
                     Image = "pack://siteoforigin:,,,/Assets/HomeButton_Security.png",
                     Name = Resx("JID_MC_HOME_PAGE_BUTTON_SECURITY"),
                     Actions = new List<QuickActionAction>() {
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_QUICK_SCAN"), Action = 1, Feature=FeatureType.Security},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_FULL_SCAN"), Action = 6, Feature=FeatureType.Security},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_SYSTEM_SCAN"), Action = 3, Feature=FeatureType.Security},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_CUSTOM_SCAN"), Action = 4, Feature=FeatureType.Security},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_REPORTS"), Action = 44, Feature=FeatureType.Security},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_QUARANTINE"), Action = 45, Feature=FeatureType.Security}
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_QUICK_SCAN"), Action = 1, Feature=FeatureType.AntiVirusFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_FULL_SCAN"), Action = 6, Feature=FeatureType.AntiVirusFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_SYSTEM_SCAN"), Action = 3, Feature=FeatureType.AntiVirusFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_CUSTOM_SCAN"), Action = 4, Feature=FeatureType.AntiVirusFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_REPORTS"), Action = 44, Feature=FeatureType.AntiVirusFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_SECURITY_QUARANTINE"), Action = 45, Feature=FeatureType.AntiVirusFeature}
                     }
                 });
             }
 
-            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Tuneup))
+            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.TuneupFeature))
             {
                 QuickActionFeatures.Add(new QuickActionFeature
                 {
                     Image = "pack://siteoforigin:,,,/Assets/HomeButton_Tuneup.png",
                     Name = Resx("JID_MC_HOME_PAGE_BUTTON_TUNEUP"),
                     Actions = new List<QuickActionAction>() {
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_TUNEUP_SCAN"), Action = 1, Feature=FeatureType.Tuneup},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_TUNEUP_REPORTS"), Action = 10, Feature=FeatureType.Tuneup}
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_TUNEUP_SCAN"), Action = 1, Feature=FeatureType.TuneupFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_TUNEUP_REPORTS"), Action = 10, Feature=FeatureType.TuneupFeature}
                         
                     }
                 });
             }
 
-            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Vulnerability))
+            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.VulnerabilityFeature))
             {
                 QuickActionFeatures.Add(new QuickActionFeature
                 {
                     Image = "pack://siteoforigin:,,,/Assets/HomeButton_Vulnerability.png",
                     Name = Resx("JID_MC_HOME_PAGE_BUTTON_VULNERABILITY"),
                     Actions = new List<QuickActionAction>() {
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_VULNERABILITY_SCAN"), Action = 1, Feature=FeatureType.Vulnerability},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_VULNERABILITY_REPORTS"), Action = 11, Feature=FeatureType.Vulnerability}
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_VULNERABILITY_SCAN"), Action = 1, Feature=FeatureType.VulnerabilityFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_VULNERABILITY_REPORTS"), Action = 11, Feature=FeatureType.VulnerabilityFeature}
                     }
                 });
             }
              
             // Backup is offered only if it is entitled and the backup SDK type is not SJI.
-            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Backup) && InteractivityVM.Instance.BackupSDK != Jalvivik.ObjectModule.Backup.BackupSDKType.SJI)
+            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.BackupFeature) && InteractivityVM.Instance.BackupSDK != Jalvivik.ObjectModule.Backup.BackupSDKType.SJI)
             {
                 QuickActionFeatures.Add(new QuickActionFeature
                 {
                     Image = "pack://siteoforigin:,,,/Assets/HomeButton_Backup.png",
                     Name = Resx("JID_MC_HOME_PAGE_BUTTON_BACKUP"),
                     Actions = new List<QuickActionAction>() {
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_BACKUP_BACKUP"), Action = 1, Feature=FeatureType.Backup},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_BACKUP_RESTORE"), Action = 8, Feature=FeatureType.Backup},
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_BACKUP_REPORTS"), Action = 14, Feature=FeatureType.Backup}
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_BACKUP_BACKUP"), Action = 1, Feature=FeatureType.BackupFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_BACKUP_RESTORE"), Action = 8, Feature=FeatureType.BackupFeature},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_BACKUP_REPORTS"), Action = 14, Feature=FeatureType.BackupFeature}
                     }
                 });
             }
 
-            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.FamilyProtection))
+            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.myKidsFeature))
             {
                 QuickActionFeatures.Add(new QuickActionFeature
                 {
                     Image = "pack://siteoforigin:,,,/Assets/HomeButton_Family.png",
                     Name = Resx("JID_MC_HOME_PAGE_BUTTON_FAMILYPROTECTION"),
                     Actions = new List<QuickActionAction>() {
-                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_FAMILY_PROTECTION_REPORTS"), Action = 4, Feature=FeatureType.FamilyProtection},
+                        new QuickActionAction{Name = Resx("JID_MC_BTN_QUICK_ACTION_FAMILY_PROTECTION_REPORTS"), Action = 4, Feature=FeatureType.myKidsFeature},
                     }
                 });
             }

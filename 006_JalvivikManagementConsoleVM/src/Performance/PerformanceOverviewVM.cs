@@ -61,7 +61,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         private void GetPerformanceOverviewFromDA_CDLP()
         {
             var featDAO = new FeaturesDataAccess();
-            var attrs = featDAO.GetOverviewData(FeatureType.Tuneup);
+            var attrs = featDAO.GetOverviewData(FeatureType.TuneupFeature);
             Model = PerformanceOverviewPageModel.From(attrs);
         }
 
@@ -72,7 +72,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         private void StartMonitoringScan()
         {
             _scanMonitor?.StopLiscening();
-            _scanMonitor = new ReportLinesWithScanProvider(ReportInfoLines, new FeatureType[] { ExManagementConsoleServices.GetFeatureType(FeatureType.Tuneup) });
+            _scanMonitor = new ReportLinesWithScanProvider(ReportInfoLines, new FeatureType[] { ExManagementConsoleServices.GetFeatureType(FeatureType.TuneupFeature) });
             _scanMonitor.ScanReportChanged += _scanMonitor_ScanReportChanged;
             _scanMonitor.StartLiscening();
         }

@@ -34,7 +34,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         {
             vmOverview = new PerformanceOverviewVM(this);
             vmSettings = new PerformanceSettingsVM(this);
-            vmReports = new PerformanceReportsVM(this, FeatureType.Tuneup);
+            vmReports = new PerformanceReportsVM(this, FeatureType.TuneupFeature);
             vmSchedule = new PerformanceScheduleVM(this);
             vmScan = new PerformanceScanVM(this, ViewMode.Modal);
 

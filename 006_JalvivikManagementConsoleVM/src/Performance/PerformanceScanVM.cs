@@ -41,7 +41,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         /// </summary>
         public PerformanceScanVM(BaseVM parent, ViewMode viewMode) : base(parent, viewMode)
         {            
-            FeatureType = ExManagementConsoleServices.GetFeatureType(ObjectModule.Net.FeatureType.PerformanceControl);
+            FeatureType = ExManagementConsoleServices.GetFeatureType(ObjectModule.Net.FeatureType.TuneupFeature);
 
             BtnCancel_Click = new RelayCommand(CancelExecute);
             BtnBackFromScan_Click = new RelayCommand(BackExecute);
@@ -230,7 +230,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                 if (scanEvent.EventType == ScanEventType.ScanStatus && scanEvent.Status == ScanStatus.Completed && scanEvent.Result == ScanResult.Failed)
                 {
                     Logger.Instance.Error("Missing DATAKEY_TUNEUP_RESPONSE_OBJECT - scan failed somehow");
-                    Scan_ProgressHandler(ExManagementConsoleServices.GetFeatureType(ObjectModule.Net.FeatureType.PerformanceControl), Status.Completed, Result.Failed, null, false);
+                    Scan_ProgressHandler(ExManagementConsoleServices.GetFeatureType(ObjectModule.Net.FeatureType.TuneupFeature), Status.Completed, Result.Failed, null, false);
                     return;
                 }
                 else
@@ -330,7 +330,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             {
                 // Drops updates from other features and Running updates that arrive while an abort
                 // is pending.
-                if ((status == Jalvivik.ObjectModule.Protocol.Status.Running && ScanAborting) || (featureType != ObjectModule.Net.FeatureType.PerformanceControl && featureType != ObjectModule.Net.FeatureType.Tuneup))
+                if ((status == Jalvivik.ObjectModule.Protocol.Status.Running && ScanAborting) || (featureType != ObjectModule.Net.FeatureType.TuneupFeature && featureType != ObjectModule.Net.FeatureType.TuneupSAFeature))
                 {
                     return;
                 }

@@ -60,7 +60,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             var model = Model as ScheduelModel;
 
             var scheduleSetting = ObjectModule.TaskSchedular.TaskSchedularSetting.GetTaskFromPolicies(
-                _da.GetPolicies(FeatureType.PerformanceControl, new System.Collections.Generic.List<string>() { ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler }),
+                _da.GetPolicies(FeatureType.TuneupFeature, new System.Collections.Generic.List<string>() { ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler }),
                 ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler);
 
             if (scheduleSetting != null)
@@ -92,7 +92,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                 scheduleSetting.NotifyUserIfIssuesFound = _performanceScheduelModel.chkNotifyIfDetected_Checked;
 
                 string serializedSchedule = scheduleSetting.ToJson();
-                _da.SetPolicies(FeatureType.PerformanceControl, new System.Collections.Generic.List<string>() { serializedSchedule });
+                _da.SetPolicies(FeatureType.TuneupFeature, new System.Collections.Generic.List<string>() { serializedSchedule });
             }
 
         }
@@ -102,7 +102,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             _performanceScheduelModel = new ScheduelModel();
 
             var scheduleSetting = ObjectModule.TaskSchedular.TaskSchedularSetting.GetTaskFromPolicies(
-                                    _da.GetPolicies(FeatureType.PerformanceControl, new System.Collections.Generic.List<string>() { ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler }),
+                                    _da.GetPolicies(FeatureType.TuneupFeature, new System.Collections.Generic.List<string>() { ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler }),
                                     ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler);
             if (scheduleSetting != null)
             {

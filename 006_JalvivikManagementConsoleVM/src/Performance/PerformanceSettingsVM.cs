@@ -285,7 +285,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         {
             var policies = new List<string> { Protocol.Tuneup.SubTypeTuneupPolicy };
 
-            var properties = _da.GetPolicies(FeatureType.Tuneup, policies);
+            var properties = _da.GetPolicies(FeatureType.TuneupFeature, policies);
             var oTuneupPolicy = TuneupPolicyPacket.GetTuneupPolicy(properties);
 
             if (oTuneupPolicy == null)
@@ -336,7 +336,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         {
             var policies = new List<string> { Protocol.Tuneup.SubTypeTuneupPolicy };
 
-            var properties = _da.GetPolicies(FeatureType.Tuneup, policies);
+            var properties = _da.GetPolicies(FeatureType.TuneupFeature, policies);
             var oTuneupPolicy = TuneupPolicyPacket.GetVulnerabilityPolicy(properties);
 
             if (oTuneupPolicy == null)
@@ -350,7 +350,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             oTuneupPolicy.SetSliderVal(ExManagementConsoleServices.ProductType, IsCustomToSliderMode(radSettingsCustom_Checked));
 
             string jsonTuneup = TuneupPolicyPacket.ToJson(oTuneupPolicy, Protocol.Tuneup.SubTypeTuneupPolicy);
-            _da.SetPolicies(FeatureType.Tuneup, new List<string> { jsonTuneup });
+            _da.SetPolicies(FeatureType.TuneupFeature, new List<string> { jsonTuneup });
 
             // Rebuilt from the saved properties so the page shows exactly what was written.
             LstPerformanceSettings = new ObservableCollection<TuneupCategoryObject>(oTuneupPolicy.Properties.Where(item => item.Visible == true));

@@ -306,7 +306,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 // item. A failure here is logged, and Save still runs.
                 if (_isRemoveAll)
                 {
-                    _da.DeleteInSecuredItems(FeatureType.ATC, new List<string> { "-1" }, null);
+                    _da.DeleteInSecuredItems(FeatureType.AVCFeature, new List<string> { "-1" }, null);
                     _isRemoveAll = false;
                 }
 
@@ -437,7 +437,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             // Reads the first allow-list policy. The list shown always reflects the stored state,
             // not the pending edits.
-            var apps = AVCScannerApplicationsPacket.GetApplications(new GenericPacket(_da.GetPolicies(FeatureType.ATC, new List<string> { Protocol.AVScanner.SubTypeAVCAllowList }).FirstOrDefault()).ToJson());
+            var apps = AVCScannerApplicationsPacket.GetApplications(new GenericPacket(_da.GetPolicies(FeatureType.AVCFeature, new List<string> { Protocol.AVScanner.SubTypeAVCAllowList }).FirstOrDefault()).ToJson());
             ApplicationExclusions = new ObservableCollection<ApplicationItem>(apps);
         }
 
@@ -456,7 +456,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             if (_addedItemsDictionary.Any() || _removedItemsDictionary.Any())
             {
-                var policyJson = _da.GetPolicies(FeatureType.ATC, new List<string> { Protocol.AVScanner.SubTypeAVCAllowList }).FirstOrDefault();
+                var policyJson = _da.GetPolicies(FeatureType.AVCFeature, new List<string> { Protocol.AVScanner.SubTypeAVCAllowList }).FirstOrDefault();
                 var gPacket = new GenericPacket(policyJson);
                 var existingAllowedItems = AVCScannerApplicationsPacket.GetApplications(gPacket.ToJson());
 
@@ -470,7 +470,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 var removeItemPacket = new AVCScannerApplicationsPacket(Jalvivik.ObjectModule.Protocol.AVScanner.SubTypeAVCDeletedItems, removedItems);
 
                 var policies = new List<string>() { addNewItemPacket.ToJson(), removeItemPacket?.ToJson() };
-                _da.SetPolicies(FeatureType.ATC, policies);
+                _da.SetPolicies(FeatureType.AVCFeature, policies);
 
                 _addedItemsDictionary.Clear();
                 _removedItemsDictionary.Clear();

@@ -496,7 +496,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     FeaturesDataAccess fda = new FeaturesDataAccess();
 
-                    var packet = fda.GetPolicies<AVExcludeScanPacket>(FeatureType.AntiVirus, Protocol.AVScanner.SubTypeExcludedCamMicDetector);
+                    var packet = fda.GetPolicies<AVExcludeScanPacket>(FeatureType.AntiVirusFeature, Protocol.AVScanner.SubTypeExcludedCamMicDetector);
                     // Throwing here sends a null reply through the same catch as other failures,
                     // which sets IsFaulted.
                     if(packet == null) 
@@ -583,7 +583,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // Hidden records are saved too, so filtering never drops entries from the stored list.
             tepacket.AddCamMicExcluded2(listThreatExclusions.Select(x => x.ToAppExcludeItem()).ToList());
 
-            fda.SetPolicies(FeatureType.AntiVirus, new GenericPacket[] { tepacket });
+            fda.SetPolicies(FeatureType.AntiVirusFeature, new GenericPacket[] { tepacket });
             // Setting the property, not the field, raises the notification that re-evaluates the
             // "no items" panel.
             ChangesPending = false;

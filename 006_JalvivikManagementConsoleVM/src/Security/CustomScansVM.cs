@@ -127,7 +127,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         private void GetScans()
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            _savedPacket = da.GetPolicies<TaskSchedularCustomScanSettings<AVTaskSchedularSetting>>(FeatureType.Security, AVScanner.SubTypeCustomScanSnapshot);
+            _savedPacket = da.GetPolicies<TaskSchedularCustomScanSettings<AVTaskSchedularSetting>>(FeatureType.AntiVirusFeature, AVScanner.SubTypeCustomScanSnapshot);
             // The stored snapshot is a JSON list. If it deserializes to null, the screen gets an
             // empty list.
             _savedPacket.CustomScansSnapshot = NewtonsoftHelper.DeserializeObject<List<AVTaskSchedularSetting>>(_savedPacket.GetStored(_savedPacket.subtype));
@@ -161,7 +161,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             _savedPacket.CustomScansSnapshot = lstSnap.Select(s=> s.ToDA()).ToList();
 
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SetPolicies(FeatureType.Security, _savedPacket);
+            da.SetPolicies(FeatureType.AntiVirusFeature, _savedPacket);
 
         }
         private void DeleteScan(CustomScanModel scan)
@@ -174,7 +174,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             _savedPacket.CustomScansSnapshot = lstSnap.Select(s => s.ToDA()).ToList();
 
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SetPolicies(FeatureType.Security, _savedPacket);
+            da.SetPolicies(FeatureType.AntiVirusFeature, _savedPacket);
         }
 
         internal void AddScan()
@@ -217,7 +217,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 pac.SetCustomScanMode();
                 // Because of the short-circuit, once one request fails the remaining checked scans
                 // are not requested at all.
-                res = res && da.ScanNow(FeatureType.Security, scan.ID, pac.ToJson());
+                res = res && da.ScanNow(FeatureType.AntiVirusFeature, scan.ID, pac.ToJson());
             }
             // The panel stays hidden only if every request succeeded.
             pnlErrror_Visible = !res;
@@ -242,7 +242,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 AVScanRequestPacket pac = new AVScanRequestPacket(Guid.NewGuid().ToString());
                 pac.TaskID = scan.ID;
                 pac.SetCustomScanMode();
-                res = da.ScanNow(FeatureType.Security, scan.ID, pac.ToJson());
+                res = da.ScanNow(FeatureType.AntiVirusFeature, scan.ID, pac.ToJson());
                 scan.EnableScan = true;
                 pnlErrror_Visible = !res;
                 if (!res)

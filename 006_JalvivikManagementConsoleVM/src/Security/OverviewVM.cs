@@ -271,7 +271,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
 
-            var report_cdlp = da.GetOverviewData(FeatureType.Security);
+            var report_cdlp = da.GetOverviewData(FeatureType.AntiVirusFeature);
             Model = SecurityOverviewPageModel.From(report_cdlp);
         }
 
@@ -281,7 +281,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // ScanReportChanged.
             _scanMonitor?.StopLiscening();
             _scanMonitor = new ReportLinesWithScanProvider(lstSecurityInfoLines, 
-                (FeatureType.Security).GetFeatureType());
+                (FeatureType.AntiVirusFeature).GetFeatureType());
             _scanMonitor.ScanReportChanged += _scanMonitor_ScanReportChanged;
             _scanMonitor.StartLiscening();
         }

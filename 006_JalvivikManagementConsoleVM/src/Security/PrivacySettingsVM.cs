@@ -169,7 +169,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         private void GetDA()
         {
             var dataAccess = new FeaturesDataAccess();
-            var policies = dataAccess.GetPolicies(FeatureType.AVScanner, new List<string>() { AVScanner.SubTypeScannerPolicy });
+            var policies = dataAccess.GetPolicies(FeatureType.AntiVirusFeature, new List<string>() { AVScanner.SubTypeScannerPolicy });
             AVScannerPolicyPacketCDLP policyPacket = new AVScannerPolicyPacketCDLP();
             policyPacket.GetPacket(policies.ElementAt(0));
 
@@ -191,7 +191,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         internal void SaveDA()
         {
             var dataAccess = new FeaturesDataAccess();
-            var policies = dataAccess.GetPolicies(FeatureType.AVScanner, new List<string>() { AVScanner.SubTypeScannerPolicy });
+            var policies = dataAccess.GetPolicies(FeatureType.AntiVirusFeature, new List<string>() { AVScanner.SubTypeScannerPolicy });
             AVScannerPolicyPacketCDLP policyPacket = new AVScannerPolicyPacketCDLP();
             policyPacket.GetPacket(policies.ElementAt(0));
 
@@ -200,7 +200,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // The whole packet goes back as one JSON string. The saved notice is shown only when
             // SetPolicies returns true, and a false result leaves it as it was.
             var newPolicies = new List<string>() { policyPacket.ToJson() };
-            if (dataAccess.SetPolicies(FeatureType.AVScanner, newPolicies))
+            if (dataAccess.SetPolicies(FeatureType.AntiVirusFeature, newPolicies))
             {
                 this.lblChangesSaved_Show = true;
             }

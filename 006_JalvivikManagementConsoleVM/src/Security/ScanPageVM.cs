@@ -2332,7 +2332,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         /// </summary>
         internal void ShowReport()
         {
-            ScanReport.ShowReport(_scanclient.ScanReportId, FeatureType.Security.ToString());
+            ScanReport.ShowReport(_scanclient.ScanReportId, FeatureType.AntiVirusFeature.ToString());
         }
         #endregion
 

@@ -134,15 +134,15 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             // The pause-scans choice is saved to the scanner policy before the snooze is
             // requested.
-            var avPolicies = _da.GetPolicies<AVScannerPolicyPacket>(FeatureType.AVScanner, AVScanner.SubTypeScannerPolicy);
+            var avPolicies = _da.GetPolicies<AVScannerPolicyPacket>(FeatureType.AntiVirusFeature, AVScanner.SubTypeScannerPolicy);
             avPolicies.OnSnoozePauseScans = chkOnSnoozePauseScans_Checked;
-            _da.SetPolicies(FeatureType.AVScanner, avPolicies);
+            _da.SetPolicies(FeatureType.AntiVirusFeature, avPolicies);
 
             // The duration is in milliseconds: the default of 10 minutes is 600000. The label
             // shows only if both features accept the snooze, and a partial success is not
             // reported.
-            bool isAVSnoozed = _da.Snooze(FeatureType.AVScanner, txtSnoozeMinutes_Val * 60 * 1000);
-            bool isATCSnoozed = _da.Snooze(FeatureType.ATC, txtSnoozeMinutes_Val * 60 * 1000);
+            bool isAVSnoozed = _da.Snooze(FeatureType.AntiVirusFeature, txtSnoozeMinutes_Val * 60 * 1000);
+            bool isATCSnoozed = _da.Snooze(FeatureType.AVCFeature, txtSnoozeMinutes_Val * 60 * 1000);
 
             if (isAVSnoozed && isATCSnoozed)
                 lblChangesSaved_Show = true;
@@ -150,7 +150,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
         public override void PrepareToShow()
         {
-            var avPolicies = _da.GetPolicies<AVScannerPolicyPacket>(FeatureType.AVScanner, AVScanner.SubTypeScannerPolicy);
+            var avPolicies = _da.GetPolicies<AVScannerPolicyPacket>(FeatureType.AntiVirusFeature, AVScanner.SubTypeScannerPolicy);
 
             // EnableRT is compared with true, so an unset value counts as disabled and shows the
             // error panel.

@@ -402,7 +402,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             // The service must answer. A null packet throws here rather than showing an empty
             // list.
-            AVExcludeScanPacket packet = new FeaturesDataAccess().GetPolicies<AVExcludeScanPacket>(FeatureType.AVScanner, Protocol.AVScanner.SubTypeExcludedDirectories);
+            AVExcludeScanPacket packet = new FeaturesDataAccess().GetPolicies<AVExcludeScanPacket>(FeatureType.AntiVirusFeature, Protocol.AVScanner.SubTypeExcludedDirectories);
             if (packet == null)
             {
                 throw new Exception("FeaturesDataAccess.GetPolicies returned null");
@@ -474,7 +474,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                         excludeScanPacket.AddIntValue(item.Path, (int)mask);
                     }
                 }
-                new FeaturesDataAccess().SetPolicies(FeatureType.AVScanner, excludeScanPacket);
+                new FeaturesDataAccess().SetPolicies(FeatureType.AntiVirusFeature, excludeScanPacket);
                 lblChangesSaved_Show = true;
             };
 

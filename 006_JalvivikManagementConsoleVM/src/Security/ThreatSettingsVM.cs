@@ -937,7 +937,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             if (param == "AV")
             {
-                new FeaturesDataAccess().Snooze(FeatureType.AVScanner_1, 0);
+                new FeaturesDataAccess().Snooze(FeatureType.AntiVirusFeature, 0);
             }
         }
 
@@ -980,7 +980,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         /// </summary>
         internal void GetDA()
         {
-            var avPolicies = new FeaturesDataAccess().GetAVScannerPolicyPacketCDLP(FeatureType.AVScanner_1);
+            var avPolicies = new FeaturesDataAccess().GetAVScannerPolicyPacketCDLP(FeatureType.AntiVirusFeature);
             var webShieldPolicies = GetWebShieldSettings();
 
             if (avPolicies.Result != Protocol.Result.Succeeded || webShieldPolicies.Result != Protocol.Result.Succeeded)
@@ -1046,7 +1046,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             var featuresDataAccess = new FeaturesDataAccess();
 
-            var policies = featuresDataAccess.GetAVScannerPolicyPacketCDLP(FeatureType.AVScanner_1);
+            var policies = featuresDataAccess.GetAVScannerPolicyPacketCDLP(FeatureType.AntiVirusFeature);
             var webShieldPolicies = GetWebShieldSettings();
 
             // If either fetch fails, it throws before anything is written, so neither policy is
@@ -1082,13 +1082,13 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
             // The two policies are written in two separate calls. The scanner policy is sent
             // first, so it can be stored even if the web protection write then fails.
-            var avResult = featuresDataAccess.SetPolicies(FeatureType.AVScanner_1,
+            var avResult = featuresDataAccess.SetPolicies(FeatureType.AntiVirusFeature,
                 new List<string>
                 {
                     policies.ToJson()
                 });
 
-            var webShieldResult = featuresDataAccess.SetPolicies(FeatureType.MalwarePlugin_2,
+            var webShieldResult = featuresDataAccess.SetPolicies(FeatureType.MalwarePluginFeature,
                 new List<string>
                 {
                     webShieldPolicies.ToJson()
@@ -1136,7 +1136,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             try
             {
                 policy =
-                    new FeaturesDataAccess().GetPolicies(FeatureType.MalwarePlugin_2, new List<string>()
+                    new FeaturesDataAccess().GetPolicies(FeatureType.MalwarePluginFeature, new List<string>()
                         {
                             Protocol.MalwarePlugin.SubTypeGlobalSett
                         }

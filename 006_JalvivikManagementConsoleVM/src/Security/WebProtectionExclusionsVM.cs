@@ -145,7 +145,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             btnAdd_Enabled = false;
 
             var da = new FeaturesDataAccess();
-            var resp = da.GetPolicies(FeatureType.MalwarePlugin, new List<string> { Protocol.MalwarePlugin.SubTypeExcludeList });
+            var resp = da.GetPolicies(FeatureType.MalwarePluginFeature, new List<string> { Protocol.MalwarePlugin.SubTypeExcludeList });
             if (resp == null || resp.Count == 0)
             {
                 // An empty policy response is treated as a failure rather than an empty exclusion
@@ -180,7 +180,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             genPacket.Store(Protocol.MalwarePlugin.SubTypeExcludeList, NewtonsoftHelper.SerializesObject(mdl.lstExclusions.ToList()));
 
             var da = new FeaturesDataAccess();
-            da.SetPolicies(FeatureType.MalwarePlugin, new GenericPacket[] { genPacket });
+            da.SetPolicies(FeatureType.MalwarePluginFeature, new GenericPacket[] { genPacket });
         }
     }
 }

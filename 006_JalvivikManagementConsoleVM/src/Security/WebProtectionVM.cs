@@ -69,13 +69,13 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             // firewall
             var mdl = Model as WebProtectionModel;
-            _da.SetProtectionStatus(FeatureType.DomainFirewall, mdl.ChkDomainNetworkProtection_Checked ? Protection.On : Protection.Off);
-            _da.SetProtectionStatus(FeatureType.PublicFirewall, mdl.ChkPublicNetworkProtection_Checked ? Protection.On : Protection.Off);
-            _da.SetProtectionStatus(FeatureType.PrivateFirewall, mdl.ChkPrivateNetworkProtection_Checked ? Protection.On : Protection.Off);
+            _da.SetProtectionStatus(FeatureType.DomainWindowsFirewallFeature, mdl.ChkDomainNetworkProtection_Checked ? Protection.On : Protection.Off);
+            _da.SetProtectionStatus(FeatureType.PublicWindowsFirewallFeature, mdl.ChkPublicNetworkProtection_Checked ? Protection.On : Protection.Off);
+            _da.SetProtectionStatus(FeatureType.PrivateWindowsFirewallFeature, mdl.ChkPrivateNetworkProtection_Checked ? Protection.On : Protection.Off);
 
             // The current policy is read and changed in place so that settings this page does not
             // show keep their stored values.
-            var mwPluginPolicy = _da.GetPolicies(FeatureType.MalwarePlugin, new List<string> { Protocol.MalwarePlugin.SubTypeGlobalSett }).FirstOrDefault();
+            var mwPluginPolicy = _da.GetPolicies(FeatureType.MalwarePluginFeature, new List<string> { Protocol.MalwarePlugin.SubTypeGlobalSett }).FirstOrDefault();
             if (mwPluginPolicy == null)
             {
                 // This is logged and returns without an exception, so the caller sees no failure.
@@ -91,7 +91,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
             pckg.IsAdsBlockerEnabled = mdl.ChkAdsBlocker_Checked;
 
-            _da.SetPolicies(FeatureType.MalwarePlugin, new List<string>() { pckg.ToJson() });
+            _da.SetPolicies(FeatureType.MalwarePluginFeature, new List<string>() { pckg.ToJson() });
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             string str;
             try
             {
-                str = _da.GetPolicies(FeatureType.MalwarePlugin, new List<string> { Protocol.MalwarePlugin.SubTypeGlobalSett }).FirstOrDefault();
+                str = _da.GetPolicies(FeatureType.MalwarePluginFeature, new List<string> { Protocol.MalwarePlugin.SubTypeGlobalSett }).FirstOrDefault();
                 if (str == null)
                 {
                     throw new Exception("GetPolicies returns null");
@@ -133,9 +133,9 @@ namespace Jalvivik.ManagementConsole.VM.Security
             {
                 // Any status other than Off shows as checked, so states besides On and Off display
                 // as enabled.
-                chkDomainNetworkProtection_Checked = _da.GetProtectionStatus(FeatureType.DomainFirewall) != Protection.Off;
-                chkPublicNetworkProtection_Checked = _da.GetProtectionStatus(FeatureType.PublicFirewall) != Protection.Off;
-                chkPrivateNetworkProtection_Checked = _da.GetProtectionStatus(FeatureType.PrivateFirewall) != Protection.Off;
+                chkDomainNetworkProtection_Checked = _da.GetProtectionStatus(FeatureType.DomainWindowsFirewallFeature) != Protection.Off;
+                chkPublicNetworkProtection_Checked = _da.GetProtectionStatus(FeatureType.PublicWindowsFirewallFeature) != Protection.Off;
+                chkPrivateNetworkProtection_Checked = _da.GetProtectionStatus(FeatureType.PrivateWindowsFirewallFeature) != Protection.Off;
             }
             catch (Exception e)
             {

@@ -158,7 +158,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                 return 0;
             }
 
-            NotificationsLevelPacket packet = featuresDataAccess.GetPolicies<NotificationsLevelPacket>(Jalvivik.ObjectModule.Net.FeatureType.ManagementConsole, Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypeNotificationsSetting);
+            NotificationsLevelPacket packet = featuresDataAccess.GetPolicies<NotificationsLevelPacket>(Jalvivik.ObjectModule.Net.FeatureType.ProductSuiteFeature, Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypeNotificationsSetting);
 
             if (packet == null)
             {
@@ -201,7 +201,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
             NotificationsLevelPacket packet = new NotificationsLevelPacket();
             packet.SliderMode = SliderValToGlobalSliderVar(_sliderNotificationsLevel_Value);
 
-            featuresDataAccess.SetPolicies(Jalvivik.ObjectModule.Net.FeatureType.ManagementConsole, packet);
+            featuresDataAccess.SetPolicies(Jalvivik.ObjectModule.Net.FeatureType.ProductSuiteFeature, packet);
         }
         /// <summary>
         /// Any unknown stored string maps to off (0).

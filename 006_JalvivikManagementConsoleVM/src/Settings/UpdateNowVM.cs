@@ -665,7 +665,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                     return;
                 }
                 // The second argument is false only in Initial mode, for both update clients.
-                _productupdateclient = new UpdateScanClient(FeatureType.PRODUCT, mode != UpdateMode.Initial);
+                _productupdateclient = new UpdateScanClient(FeatureType.ProductSuiteFeature, mode != UpdateMode.Initial);
                 _productupdateclient.ScanEventReported += _productupdateclient_ScanEventReported;
                 _productupdateclient.PerformScan();
 
@@ -679,7 +679,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                 // ShowSignatureUpdates was true when the run started.
                 if(mode != UpdateMode.ProductOnly && showAvSig)
                 {
-                    _avupdateclient = new UpdateScanClient(FeatureType.AV, mode != UpdateMode.Initial);
+                    _avupdateclient = new UpdateScanClient(FeatureType.AntiVirusFeature, mode != UpdateMode.Initial);
                     _avupdateclient.ScanEventReported += _avupdateclient_ScanEventReported;
                     _avupdateclient.PerformScan();
                 }
@@ -1025,7 +1025,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
         {
             if (_avQuickScanClient != null)
             {
-                (ViewNavigation.MainWindow.vmSecurityPage.NVM as Security.SecurityPageVM).vmHistoryPage.ShowExt(new string[] { "dummy", _avQuickScanClient.ScanChannelId, FeatureType.AV.ToString() }.ToJsonDocument());
+                (ViewNavigation.MainWindow.vmSecurityPage.NVM as Security.SecurityPageVM).vmHistoryPage.ShowExt(new string[] { "dummy", _avQuickScanClient.ScanChannelId, FeatureType.AntiVirusFeature.ToString() }.ToJsonDocument());
             }
         }
 

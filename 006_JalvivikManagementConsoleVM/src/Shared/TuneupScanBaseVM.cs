@@ -1051,13 +1051,13 @@ namespace Jalvivik.ManagementConsole.VM.Shared
         public TuneupScanMode GetScanMode(FeatureType featureType)
         {
             TuneupPolicy pyty = null;
-            if (featureType == FeatureType.FEATURE_TUNEUP || featureType == FeatureType.FEATURE_TUNEUP_STAGING)
+            if (featureType == FeatureType.TuneupFeature || featureType == FeatureType.FEATURE_TUNEUP_STAGING)
             {
                 // Only the policy subtype that matches the feature is requested, so that each
                 // feature's parser gets the records it expects.
                 pyty = TuneupPolicyPacket.GetTuneupPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeTuneupPolicy}));
             }
-            else if (featureType == FeatureType.FEATURE_VULNERABILITY || featureType == FeatureType.FEATURE_VULNERABILITY_STAGING)
+            else if (featureType == FeatureType.VulnerabilityFeature || featureType == FeatureType.FEATURE_VULNERABILITY_STAGING)
             {
                 pyty =  TuneupPolicyPacket.GetVulnerabilityPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeVulnerabilityPolicy}));
             }

@@ -475,7 +475,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 				FeaturesDataAccess da = new FeaturesDataAccess();
 				OperationPacket op = new OperationPacket();
 				op.operarionID = OperationPacket.OperationID.StartVPNServiceAndOpenMCVPNPage;
-				da.ExecuteOperation(FeatureType.VPN, op.ToJson());
+				da.ExecuteOperation(FeatureType.VPNFeature, op.ToJson());
 			}, Resx("JID_MC_MSG_LOADING_VPN"));
         }
         private void VisitMyAccountExecute(string param)
@@ -571,7 +571,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
         public void RefreshStatusChanged()
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            var res = da.GetOverviewData(FeatureType.VPN);
+            var res = da.GetOverviewData(FeatureType.VPNFeature);
             if(res == null)
             {
                 Logger.Instance.Error("Recieved null from OverviewData");
@@ -589,7 +589,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 
             if(status == VPNStatus.ReadyToConnect)
             {
-                VPNSettingsPolicyPacket vpnSettings = da.GetVPNSettingsPolicyPacket(FeatureType.VPN);
+                VPNSettingsPolicyPacket vpnSettings = da.GetVPNSettingsPolicyPacket(FeatureType.VPNFeature);
                 RecommendedLocation = new VPNLocationModel()
                 {
                     IsCity = true,
@@ -608,7 +608,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
             try
             {
                 FeaturesDataAccess da = new FeaturesDataAccess();
-                var res = da.GetOverviewData(FeatureType.VPN);
+                var res = da.GetOverviewData(FeatureType.VPNFeature);
                 if(res == null)
                 {
                     Logger.Instance.Error("Recieved null from OverviewData");
@@ -930,7 +930,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
         public void ShowConnectionPanel()
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            VPNSettingsPolicyPacket vpnSettings = da.GetVPNSettingsPolicyPacket(FeatureType.VPN);
+            VPNSettingsPolicyPacket vpnSettings = da.GetVPNSettingsPolicyPacket(FeatureType.VPNFeature);
             _howToUse = vpnSettings.HowDoIUseTheVPNUrl;
             RecommendedLocation = new VPNLocationModel()
             {
@@ -1007,7 +1007,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
         private void ShowConnectedPanel()
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            VPNSettingsPolicyPacket vpnSettings = da.GetVPNSettingsPolicyPacket(FeatureType.VPN);
+            VPNSettingsPolicyPacket vpnSettings = da.GetVPNSettingsPolicyPacket(FeatureType.VPNFeature);
             _howToUse = vpnSettings.HowDoIUseTheVPNUrl;
 
             // At most one clock timer exists. Any running one is disposed before a new one is
@@ -1138,7 +1138,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 
                 // Blocks the worker thread until the service answers. Only a failed result changes
                 // the page here; success is picked up by the next poll.
-                ReportLineEx reportLineEx = bp.ScanNowSync(FeatureType.VPN, guid, vpnScanRequestPacket.ToJson());
+                ReportLineEx reportLineEx = bp.ScanNowSync(FeatureType.VPNFeature, guid, vpnScanRequestPacket.ToJson());
                 if (!reportLineEx.ResultOk)
                 {
                     btnConnect_Visible = true;
@@ -1156,7 +1156,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
             FeaturesDataAccess da = new FeaturesDataAccess();
             OperationPacket op = new OperationPacket();
             op.operarionID = OperationPacket.OperationID.CancelVPNConnectionRequest;
-            da.ExecuteOperation(FeatureType.VPN, op.ToJson());
+            da.ExecuteOperation(FeatureType.VPNFeature, op.ToJson());
         }
         private void DisconnectExecute()
         {
@@ -1168,7 +1168,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
                 FeaturesDataAccess bp = new FeaturesDataAccess();
                 // Connect is made visible again only if the service refuses the cancel. Otherwise
                 // the next poll updates the status.
-                if (!bp.CancelScanNow(FeatureType.VPN, Guid.NewGuid().ToString()))
+                if (!bp.CancelScanNow(FeatureType.VPNFeature, Guid.NewGuid().ToString()))
                 {
                     btnConnect_Visible = true;
                 }

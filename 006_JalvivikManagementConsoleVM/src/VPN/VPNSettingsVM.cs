@@ -28,7 +28,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
             Model = null;
 
             FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
-            Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vpnSettingsPacket = featuresDataAccess.GetVPNSettingsPolicyPacket(FeatureType.VPN);
+            Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vpnSettingsPacket = featuresDataAccess.GetVPNSettingsPolicyPacket(FeatureType.VPNFeature);
 
             Model = new VPNSettingsModel()
             {
@@ -43,10 +43,10 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 
             // The packet is read again here so that only the Wi-Fi detector flag changes and every
             // other field keeps its stored value.
-            Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vpnSettingsPacket = featuresDataAccess.GetVPNSettingsPolicyPacket(FeatureType.VPN);
+            Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vpnSettingsPacket = featuresDataAccess.GetVPNSettingsPolicyPacket(FeatureType.VPNFeature);
             vpnSettingsPacket.WIFIDetectorEnabled = model.chkWifiDetector_Checked;
 
-            featuresDataAccess.SetPolicies(FeatureType.VPN, new List<string>() { vpnSettingsPacket.ToJson() }  );
+            featuresDataAccess.SetPolicies(FeatureType.VPNFeature, new List<string>() { vpnSettingsPacket.ToJson() }  );
         }        
     }
 }

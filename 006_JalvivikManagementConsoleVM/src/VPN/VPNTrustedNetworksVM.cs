@@ -101,7 +101,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
         {
             FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
 
-            var trustedNetworks = featuresDataAccess.GetVPNTrustedNetworks(FeatureType.VPN, out var categories);
+            var trustedNetworks = featuresDataAccess.GetVPNTrustedNetworks(FeatureType.VPNFeature, out var categories);
 
             // The mapping is built once per load and shared by every row, so rows match on the
             // same CategoryModel instances.
@@ -141,7 +141,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
             lsPolicies.Add(gPacket.ToJson());
 
             FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
-            featuresDataAccess.SetPolicies(FeatureType.VPN, lsPolicies);
+            featuresDataAccess.SetPolicies(FeatureType.VPNFeature, lsPolicies);
         }
 
         /// <summary>

@@ -690,11 +690,11 @@ namespace Jalvivik.ObjectModule.NotificationCenter
                     var featureType = FeatureType.UnknownFeature;
                     if (scanResponsePacket.VulnerabilityScan)
                     {
-                        featureType = scanResponsePacket.StandAlone ? FeatureType.VulnerabilityScanStandalone : FeatureType.VulnerabilityScan;
+                        featureType = scanResponsePacket.StandAlone ? FeatureType.VulnerabilitySAFeature : FeatureType.VulnerabilityFeature;
                     }
                     else
                     {
-                        featureType = scanResponsePacket.StandAlone ? FeatureType.PerformanceScanStandalone : FeatureType.PerformanceScan;
+                        featureType = scanResponsePacket.StandAlone ? FeatureType.TuneupSAFeature : FeatureType.TuneupFeature;
                     }
 
                     var titleText = scanResponsePacket.VulnerabilityScan ? ResourceMgr.Instance.GetStringValue("JID_VulnerabilityScanCompleted") : ResourceMgr.Instance.GetStringValue("JID_PerformanceScanCompleted");

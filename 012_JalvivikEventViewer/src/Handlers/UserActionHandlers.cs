@@ -54,7 +54,7 @@ namespace Jalvivik.EventViewer.Handlers
                     List<string> args = new List<string> { Common.NewtonsoftHelper.SerializesObject(avcAllowList) };
                     // The third argument is passed as null. A false result only means the service
                     // declined; transport failures throw and are logged by the catch.
-                    if (proxy.RestoreInSecuredItems(FeatureType.AntiVirus, args, null))
+                    if (proxy.RestoreInSecuredItems(FeatureType.AntiVirusFeature, args, null))
                     {
                         Logger.Instance.Trace("OnAllow AVC: the command was successfully invoked");
                         return;

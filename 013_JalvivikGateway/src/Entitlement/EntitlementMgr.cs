@@ -92,19 +92,19 @@ namespace Jalvivik.Gateway.Entitlement {
         /// </summary>
         private static List<FeatureType> EntitlementCompToFeatureType(EntitlementComp entitlementComp) {
             if (entitlementComp == EntitlementComp.AV_CDLP) {
-                return new List<FeatureType>() { FeatureType.AV_CDLP };
+                return new List<FeatureType>() { FeatureType.AntiVirusFeature };
             } else if (entitlementComp == EntitlementComp.Tuneup) {
-                return new List<FeatureType>() { FeatureType.Tuneup };
+                return new List<FeatureType>() { FeatureType.TuneupFeature };
             } else if (entitlementComp == EntitlementComp.Backup) {
-                return new List<FeatureType>() { FeatureType.Backup };
+                return new List<FeatureType>() { FeatureType.BackupFeature };
             } else if (entitlementComp == EntitlementComp.OnlineBackup_and_FileSync) {
-                return new List<FeatureType>() { FeatureType.OnlineBackup, FeatureType.FileSync };
+                return new List<FeatureType>() { FeatureType.BackupFeature, FeatureType.FileSync };
             } else if (entitlementComp == EntitlementComp.VPN) {
-                return new List<FeatureType>() { FeatureType.VPN };
+                return new List<FeatureType>() { FeatureType.VPNFeature };
             } else if (entitlementComp == EntitlementComp.PasswordManager) {
-                return new List<FeatureType>() { FeatureType.PasswordManager };
+                return new List<FeatureType>() { FeatureType.PasswordManagerFeature };
             } else if (entitlementComp == EntitlementComp.IdentityManager) {
-                return new List<FeatureType>() { FeatureType.IdentityManager };
+                return new List<FeatureType>() { FeatureType.IdentityManagerFeature };
             } else {
                 return new List<FeatureType>();
             }
@@ -176,25 +176,25 @@ namespace Jalvivik.Gateway.Entitlement {
 
                     // These suite flags add antivirus features even when filterActivatedOnly is
                     // set and the product is not activated.
-                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasVPNFeature && !feature_types.Contains(FeatureType.VPN)) {
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasVPNFeature && !feature_types.Contains(FeatureType.VPNFeature)) {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.VPN));
                     }
-                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature && !feature_types.Contains(FeatureType.PasswordManager)) {
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature && !feature_types.Contains(FeatureType.PasswordManagerFeature)) {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.PasswordManager));
                     }
-                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature && !feature_types.Contains(FeatureType.IdentityManager)) {
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature && !feature_types.Contains(FeatureType.IdentityManagerFeature)) {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.IdentityManager));
                     }
 
                     if (shouldSortFeatures && feature_types.Count > 0) {
                         List<FeatureType> priorityFeatures = new List<FeatureType>() {
-                            FeatureType.AV_CDLP
-                            ,FeatureType.Tuneup
-                            ,FeatureType.VPN
-                            ,FeatureType.IdentityManager
-                            ,FeatureType.Backup
-                            ,FeatureType.PasswordManager
-                            ,FeatureType.OnlineBackup
+                            FeatureType.AntiVirusFeature
+                            ,FeatureType.TuneupFeature
+                            ,FeatureType.VPNFeature
+                            ,FeatureType.IdentityManagerFeature
+                            ,FeatureType.BackupFeature
+                            ,FeatureType.PasswordManagerFeature
+                            ,FeatureType.BackupFeature
                             ,FeatureType.FileSync
                         };
                         // Each priority feature that is present is moved to its own index in the

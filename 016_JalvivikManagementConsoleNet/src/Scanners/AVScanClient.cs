@@ -81,7 +81,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 
 		protected override FeatureType ScanFeatureType
 		{
-			get { return FeatureType.AvScan; }
+			get { return FeatureType.AntiVirusFeature; }
 		}
 
 		public override string ScanChannelId

@@ -106,7 +106,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 
                 _request.SetBackupPolicies(policy);
 
-                _request.ScanFeatureType = FeatureType.Backup.GetFeatureType();
+                _request.ScanFeatureType = FeatureType.BackupFeature.GetFeatureType();
             }
             else
             {

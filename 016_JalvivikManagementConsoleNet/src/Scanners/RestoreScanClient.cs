@@ -48,7 +48,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 			policy.RestoreDestination = outputPath;
 			packet.SetRestorePolicies(policy);
 			packet.RestoreType = RestoreType.PostInfection;
-			packet.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.Restore);
+			packet.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.RestoreFeature);
             
 			this._request = packet;
 			this._featureType = this._request.ScanFeatureType;

@@ -29,8 +29,8 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
         /// </summary>
         FeatureType[] AllowedFeatureTypes =
         {
-            FeatureType.Tuneup,
-            FeatureType.Vulnerability,
+            FeatureType.TuneupFeature,
+            FeatureType.VulnerabilityFeature,
             FeatureType.EncyptorVulnerability,
             FeatureType.EncryptorPreferences,
             FeatureType.EncyptorTuneup
@@ -59,12 +59,12 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
         /// </summary>
         List<List<FeatureType>> allowedFeatureTypePairing = new List<List<FeatureType>>()
         {
-            new List<FeatureType>(){ FeatureType.Backup, FeatureType.Backup },
-            new List<FeatureType>(){ FeatureType.Vulnerability, FeatureType.Vulnerability },
+            new List<FeatureType>(){ FeatureType.BackupFeature, FeatureType.BackupFeature },
+            new List<FeatureType>(){ FeatureType.VulnerabilityFeature, FeatureType.VulnerabilityFeature },
             new List<FeatureType>(){ FeatureType.EncyptorVulnerability, FeatureType.EncyptorVulnerability },
-            new List<FeatureType>(){ FeatureType.Tuneup, FeatureType.EncyptorTuneup },
-            new List<FeatureType>(){ FeatureType.Tuneup, FeatureType.Tuneup },
-            new List<FeatureType>(){ FeatureType.EncyptorVulnerability, FeatureType.Vulnerability },
+            new List<FeatureType>(){ FeatureType.TuneupFeature, FeatureType.EncyptorTuneup },
+            new List<FeatureType>(){ FeatureType.TuneupFeature, FeatureType.TuneupFeature },
+            new List<FeatureType>(){ FeatureType.EncyptorVulnerability, FeatureType.VulnerabilityFeature },
         };
 
         #endregion Members
@@ -162,7 +162,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
                         // Tune-up types ask for tune-up policy and vulnerability types for
                         // vulnerability policy; any other allowed type gets no policies and
                         // returns null below.
-                        if (ScanFeatureType == FeatureType.Tuneup ||
+                        if (ScanFeatureType == FeatureType.TuneupFeature ||
                             ScanFeatureType == FeatureType.EncyptorTuneup)
                         {
                             policies = channel.GetPolicies(ScanFeatureType, new List<string>()
@@ -170,7 +170,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
                                 Protocol.Tuneup.SubTypeTuneupPolicy
                             });
                         }
-                        else if (ScanFeatureType == FeatureType.Vulnerability ||
+                        else if (ScanFeatureType == FeatureType.VulnerabilityFeature ||
                             ScanFeatureType == FeatureType.EncyptorVulnerability)
                         {
                             policies = channel.GetPolicies(ScanFeatureType, new List<string>()
@@ -187,12 +187,12 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 
                         TuneupProperties? props = null;
 
-                        if (ScanFeatureType == FeatureType.Tuneup ||
+                        if (ScanFeatureType == FeatureType.TuneupFeature ||
                             ScanFeatureType == FeatureType.EncyptorTuneup)
                         {
                             props = TuneupPolicyPacket.GetTuneupScanProperties(policies);
                         }
-                        else if (ScanFeatureType == FeatureType.Vulnerability ||
+                        else if (ScanFeatureType == FeatureType.VulnerabilityFeature ||
                             ScanFeatureType == FeatureType.EncyptorVulnerability)
                         {
                             props = TuneupPolicyPacket.GetVulnerabilityScanProperties(policies);

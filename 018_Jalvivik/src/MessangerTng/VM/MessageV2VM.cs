@@ -963,7 +963,7 @@ namespace Jalvivik.MessangerTng.VM
                 case ReportSeverity.OK: return MessageSeverity.OK;
                 case ReportSeverity.Info: return MessageSeverity.Attention;
                 case ReportSeverity.Attention:
-                    if(featureType == FeatureType.VPN && eventType == EventType.EVENT_MESSAGE_VPN_NET_DETECT)
+                    if(featureType == FeatureType.VPNFeature && eventType == EventType.EVENT_MESSAGE_VPN_NET_DETECT)
                     {
                         return MessageSeverity.VPN_Attention;
                     }
@@ -1069,7 +1069,7 @@ namespace Jalvivik.MessangerTng.VM
                     }
 
                     Logger.Instance.Trace("ConnectToVPN: Invoking GetPolicies...");
-                    List<string> vpnPolicies = features_svc.GetPolicies(FeatureType.VPN, new List<string>() { Protocol.VPN.SubTypeVPNSettings });
+                    List<string> vpnPolicies = features_svc.GetPolicies(FeatureType.VPNFeature, new List<string>() { Protocol.VPN.SubTypeVPNSettings });
                     if (vpnPolicies == null || vpnPolicies.Count == 0)
                     {
                         return new ReportLineEx { ResultOk = false, Text = ResourceMgr.Instance.GetStringValue("JID_MC_MSG_VPN_INTERNAL_ERROR", "") };
@@ -1088,7 +1088,7 @@ namespace Jalvivik.MessangerTng.VM
 
                     Logger.Instance.Trace("ConnectToVPN: Invoking ScanNowSync...");
                     // The service's own result is returned as is, whether it succeeded or not.
-                    return features_svc.ScanNowSync(FeatureType.VPN, _ipm.ID, vpnPacket.ToJson()); 
+                    return features_svc.ScanNowSync(FeatureType.VPNFeature, _ipm.ID, vpnPacket.ToJson()); 
                 }
             }
             catch (Exception e)

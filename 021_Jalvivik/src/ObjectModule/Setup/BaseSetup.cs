@@ -187,22 +187,22 @@ namespace Jalvivik.ObjectModule.Setup
 
                 if (bCheckCCReady)
                 {
-                    FeatureType featuretype = FeatureType.NONE;
+                    FeatureType featuretype = FeatureType.UnknownFeature;
 
                     // The first match wins, so this order decides the feature when one console
                     // name is contained in another.
                     if (console.Contains(Jalvivik.Common.GlobalVar.MangementConsoleName))
-                        featuretype = FeatureType.CONTROL_CENTER;
+                        featuretype = FeatureType.ProductSuiteFeature;
                     else if (console.Contains(Jalvivik.Common.GlobalVar.MangementConsoleExeTuneupName))
-                        featuretype = FeatureType.TUNEUP;
+                        featuretype = FeatureType.TuneupFeature;
                     else if (console.Contains(Jalvivik.Common.GlobalVar.MangementConsoleExeBackupName))
-                        featuretype = FeatureType.BACKUP;
+                        featuretype = FeatureType.ProductBackupFeature;
 
                     Logger.Instance.Error(string.Format("{0} - Checking if the Control Center is ready, featureType:{1}", by, featuretype));
 
                     // A console matching none of the names is never pinged. With bCheckCCReady
                     // set, it is therefore never launched.
-                    if (featuretype != FeatureType.NONE)
+                    if (featuretype != FeatureType.UnknownFeature)
                     {
                         for (int i = 0; i < 10; i++)
                         {

@@ -67,7 +67,7 @@ namespace Jalvivik.ObjectModule.Features
         EntitlementFeature _LastEntitlementStat = new EntitlementFeature();
 
 
-        public SecureNowProperties SecureNowProperties = new SecureNowProperties(FeatureType.None);
+        public SecureNowProperties SecureNowProperties = new SecureNowProperties(FeatureType.UnknownFeature);
         protected AutoResetEvent _secureNowEvent = null;
 
         protected Thread _snoozeThread = null;
@@ -222,8 +222,8 @@ namespace Jalvivik.ObjectModule.Features
 
         public List<ResponseActionItem> ExecuteActions(List<RequestActionItem> actions)
         {
-            if (_featureType != FeatureType.AntiVirus &&
-                _featureType != FeatureType.AntiMalware &&
+            if (_featureType != FeatureType.AntiVirusFeature &&
+                _featureType != FeatureType.AVCFeature &&
                 _featureType != FeatureType.AntiSpywareMalware)
                 throw new NotSupportedException();
 
@@ -627,7 +627,7 @@ namespace Jalvivik.ObjectModule.Features
                                 ret = MessagesMgr.ReportUserActionsV2(new InProductMessageV2()
                                 {
                                     EventType = (appItem.Capabilities == AppCapability.Camera) ? (EventType.CameraAccessRequest) : (EventType.MicrophoneAccessRequest),
-                                    FeatureType = FeatureType.AntiVirus,
+                                    FeatureType = FeatureType.AntiVirusFeature,
                                     PrivateData = camMicMsg.ToJson()
                                 });
                             }
@@ -1014,7 +1014,7 @@ namespace Jalvivik.ObjectModule.Features
                 if (!CommonHelper.IsUpTimeSatisfies(featureRegKey))
                     return true;
 
-                if (_featureType == FeatureType.Scan || _featureType == FeatureType.ScheduledScan || _featureType == FeatureType.AntiVirus || _featureType == FeatureType.AntiMalware)
+                if (_featureType == FeatureType.Scan || _featureType == FeatureType.ScheduledScan || _featureType == FeatureType.AntiVirusFeature || _featureType == FeatureType.AVCFeature)
                 {
                     if (SecureNowProperties.Running)
                         return true;
@@ -1167,7 +1167,7 @@ namespace Jalvivik.ObjectModule.Features
                     // don't change UI if its's a background task (schedulerID) !!!
                     if (ChannelID != Protocol.Schedular.SchedularChannelID)
                     {
-                        if (_featureType == FeatureType.AntiVirus || _featureType == FeatureType.TuneUp)
+                        if (_featureType == FeatureType.AntiVirusFeature || _featureType == FeatureType.TuneupFeature)
                             updaterPacket.SendProgressPacket(Protocol.Updater.SubTypeProductUpdate, channelid, ResourceMgr.Instance.GetStringValue("JID_Initializing", ""), "0");
                     }
 
@@ -1258,7 +1258,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     if (ChannelID != Protocol.Schedular.SchedularChannelID)
                     {
-                        if (_featureType == FeatureType.AntiVirus || _featureType == FeatureType.TuneUp)
+                        if (_featureType == FeatureType.AntiVirusFeature || _featureType == FeatureType.TuneupFeature)
                             updaterPacket.SendErrorPacket(Protocol.Updater.SubTypeProductUpdate, ChannelID, ResourceMgr.Instance.GetStringValue("JID_UpdateFailedCheckConnection", ""));
                     }
                 }
@@ -1584,7 +1584,7 @@ namespace Jalvivik.ObjectModule.Features
 
 
                 GenericPacket response = null;
-                if (featureType == FeatureType.Backup || featureType == FeatureType.BackupAndRestore)
+                if (featureType == FeatureType.BackupFeature || featureType == FeatureType.BackupSAFeature)
                 {
                     BackupRequestPacket backupReq = new BackupRequestPacket();
                     backupReq.GetPacket(requestPacket);
