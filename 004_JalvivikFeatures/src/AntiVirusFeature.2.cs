@@ -150,10 +150,10 @@ namespace Jalvivik.Features
 
                 // RenewSubscription excludes every other remediation. Only a failure notice is
                 // sent, and no local repair is attempted.
-                if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.RenewSubscription).Any())
+                if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Renew).Any())
                 {
                     Logger.Instance.Warn($"{_featureType} SecureNow - Renew Remediation Command");
-                    snp.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.RenewSubscription, false);
+                    snp.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.Renew, false);
                 }
                 else
                 {
@@ -200,17 +200,17 @@ namespace Jalvivik.Features
                         return true;
                     }
 
-                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Restart).Any())
+                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.RebootNow).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Starting the service...");
-                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowStartScanner", percentage: "0", command: RemediationCommand.Restart);
+                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowStartScanner", percentage: "0", command: RemediationCommand.RebootNow);
                         if (ServiceHelper.StartServices(_hostingServices) && ServiceHelper.AreRunning(_hostingServices))
                         {
-                            snp.NotifyRemediationCompleted(resourceID: "JID_FixNowAvSrvRunningNow", command: RemediationCommand.Restart);
+                            snp.NotifyRemediationCompleted(resourceID: "JID_FixNowAvSrvRunningNow", command: RemediationCommand.RebootNow);
                         }
                         else
                         {
-                            snp.NotifyRemediationFailed(resourceID: "JID_FixNowFaildStartAvSrv", RemediationCommand.Restart);
+                            snp.NotifyRemediationFailed(resourceID: "JID_FixNowFaildStartAvSrv", RemediationCommand.RebootNow);
                         }
                     }
 
@@ -294,7 +294,7 @@ namespace Jalvivik.Features
                         return true;
                     }
 
-                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.UpdateNow).Any())
+                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Update).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Updating signatures now...");
                         _secureNowEvent.Reset();
@@ -313,7 +313,7 @@ namespace Jalvivik.Features
                         return true;
                     }
 
-                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.ScanNow).Any())
+                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Scan).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Attempting to run Full Scan ...");
                         // Polls once a second while the named initializing event is active,
@@ -324,7 +324,7 @@ namespace Jalvivik.Features
                             if (!Events.IsActive("Global\\AMRT_INITILIAZING_EVENT"))
                                 break;
                             Thread.Sleep(1000);
-                            snp.NotifyRemediationRunning(resourceID: "JID_Engineinitializing", percentage: "1", command: RemediationCommand.ScanNow);
+                            snp.NotifyRemediationRunning(resourceID: "JID_Engineinitializing", percentage: "1", command: RemediationCommand.Scan);
                         }
                         Logger.Instance.Trace("AntiVirus SecureNow - Full Scan : Waiting for AMRT_INITILIAZING_EVENT completd.");
                         var avScanRequestPacket = new AVScanRequestPacket(channelID);

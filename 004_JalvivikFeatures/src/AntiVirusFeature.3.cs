@@ -452,14 +452,14 @@ namespace Jalvivik.Features
                     if (daysToExp == true && alerted == true && daysToExpiration <= LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity)
                     {
                         Logger.Instance.Warn(string.Format("{0}.IsSecured - Will set remediation with 'renew' since license has expired or near expiration, days to expiration:{1}, alerted:{2}", _featureType, daysToExpiration, alerted));
-                        status.Add(RemediationCommand.RenewLicense);
+                        status.Add(RemediationCommand.Renew);
                         status.DaysToExpiration = daysToExpiration;
                     }
 
                     string pro_st = GetProtectionStatus();
                     if (Protection.IsOff(pro_st))
                     {
-                        status.Add(RemediationCommand.TurnProtectionOn);
+                        status.Add(RemediationCommand.Enable);
                     }
                     else if (Protection.IsSnooze(pro_st))
                     {
@@ -474,7 +474,7 @@ namespace Jalvivik.Features
                     status.RemediationList = status.RemediationList.Distinct().ToList<KeyValuePair<RemediationCommand, ReportLine>>();
                     if (status.RemediationList.Count() == 1)
                     {
-                        if (status.RemediationList.ElementAt(0).Key == RemediationCommand.TurnProtectionOn && GetProtectionStatus() == Protection.Snooze)
+                        if (status.RemediationList.ElementAt(0).Key == RemediationCommand.Enable && GetProtectionStatus() == Protection.Snooze)
                         {
                             status.IsWarnedOnly = true;
                         }
@@ -495,7 +495,7 @@ namespace Jalvivik.Features
                         status.RemediationList.Where(x => x.Key == RemediationCommand.Install).Any()
                     )
                 {
-                    status.RemediationList.RemoveAll(x => x.Key != RemediationCommand.Install && x.Key != RemediationCommand.RenewLicense);
+                    status.RemediationList.RemoveAll(x => x.Key != RemediationCommand.Install && x.Key != RemediationCommand.Renew);
                 }
             }
             catch
@@ -508,7 +508,7 @@ namespace Jalvivik.Features
 
             if (AVRebootRequiredMgr.IsPendingReboot() || status.IsSecured == false)
             {
-                _wscSubFeature.NotifySettingsSubstatus("AntiVirusFeature.IsSecured", status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.TurnProtectionOn) || status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.DisableSnooze) ? Protocol.WSCSubStatus.SubStatusActionNeeded : Protocol.WSCSubStatus.SubStatusNoAction);
+                _wscSubFeature.NotifySettingsSubstatus("AntiVirusFeature.IsSecured", status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.Enable) || status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.DisableSnooze) ? Protocol.WSCSubStatus.SubStatusActionNeeded : Protocol.WSCSubStatus.SubStatusNoAction);
                 _wscSubFeature.NotifyUpdateSubstatus("AntiVirusFeature.IsSecured", status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.Upgrade) ? Protocol.WSCSubStatus.SubStatusActionNeeded : Protocol.WSCSubStatus.SubStatusNoAction);
 
                 if (AVRebootRequiredMgr.IsPendingReboot() || status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.AvScanOutdated))

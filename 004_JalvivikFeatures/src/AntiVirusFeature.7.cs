@@ -309,13 +309,13 @@ namespace Jalvivik.Features
             {
                 switch (command)
                 {
-                    case RemediationCommand.TurnAVOff:
+                    case RemediationCommand.Disable:
                         SetProtectionStatus(Protection.Off);
                         // The registry value follows the protection state, 1 when off and 0 when
                         // on. Both are set on every off or on command.
                         RegHelper.SetDwordValue(GlobalVar.AntiVirusRootKey, GlobalVar.WSC_REM_DISABLE_VAL, 1);
                         return true;
-                    case RemediationCommand.TurnAVOn:
+                    case RemediationCommand.Enable:
                         SetProtectionStatus(Protection.On);
                         RegHelper.SetDwordValue(GlobalVar.AntiVirusRootKey, GlobalVar.WSC_REM_DISABLE_VAL, 0);
 
@@ -329,7 +329,7 @@ namespace Jalvivik.Features
                         }
 
                         return true;
-                    case RemediationCommand.UpdateNow:
+                    case RemediationCommand.Update:
                         // Since the tray cannot make sure it is running in the main (admin) session and as a result
                         // the admin only option of updating would not be available (we might have had a customer
                         // refusing using the UAC shield IPC to the EP to do the update.. .Run for all users.

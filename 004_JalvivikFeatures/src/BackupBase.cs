@@ -908,7 +908,7 @@ namespace Jalvivik.Features
                     alerted && daysToExpiration <= LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity)
                 {
                     Logger.Instance.Warn($"{_featureType}.IsSecured - Will set remediation with 'renew' since license has expired or near expiration, days to expiration:{daysToExpiration}, alerted:{alerted}", false);
-                    status.Add(RemediationCommand.renew);
+                    status.Add(RemediationCommand.Renew);
                     status.DaysToExpiration = daysToExpiration;
                 }
 
@@ -981,10 +981,10 @@ namespace Jalvivik.Features
 
                 // A renew remediation takes priority over needbackup. If the licence needs
                 // renewal, no backup is started.
-                if (secureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.renew).Any())
+                if (secureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Renew).Any())
                 {
                     Logger.Instance.Warn($"{_featureType} SecureNow - Renew Remediation Command", false);
-                    response.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.renew, false);
+                    response.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.Renew, false);
                 }
                 else if (secureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.needbackup).Any())
                 {

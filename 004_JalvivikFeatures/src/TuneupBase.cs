@@ -586,10 +586,10 @@ namespace Jalvivik.Features
 
                 // Renewal takes priority: when a renew remediation is pending, no scan is started
                 // and a failure is reported instead.
-                if (status.RemediationList.Where(kvp => kvp.Key == Net.RemediationCommand.RenewSubscription).Any())
+                if (status.RemediationList.Where(kvp => kvp.Key == Net.RemediationCommand.Renew).Any())
                 {
                     Logger.Instance.Warn($"{_featureType} SecureNow - Renew Remediation Command");
-                    secureNowPacket.NotifyRemediationFailed("JID_FixNowRenewSubscription", Net.RemediationCommand.RenewSubscription, false);
+                    secureNowPacket.NotifyRemediationFailed("JID_FixNowRenewSubscription", Net.RemediationCommand.Renew, false);
                 }
                 else if (status.RemediationList.Where(kvp => kvp.Key == Net.RemediationCommand.FullScan).Any())
                 {
@@ -928,7 +928,7 @@ namespace Jalvivik.Features
                 if (EntitlementMgr.GetDaysToExpiration(_productType, _entitlementComp, out numDays, out alerted) && alerted && numDays <= LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity)
                 {
                     Logger.Instance.Warn($"{_featureType}.IsSecured - Will set remediation with 'renew' since license has expired or near expiration, days to expiration:{numDays}, alerted:{alerted}");
-                    retVal.Add(Net.RemediationCommand.RenewSubscription);
+                    retVal.Add(Net.RemediationCommand.Renew);
                     retVal.DaysToExpiration = numDays;
                 }
             }

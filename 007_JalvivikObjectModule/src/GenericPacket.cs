@@ -694,7 +694,7 @@ namespace Jalvivik.ObjectModule
         {
             get
             {
-                return (Net.RemediationCommand)this.GetIntValue(Protocol.RemediationCommand, (int)Net.RemediationCommand.TRANSMIT_RESULT_ONLY);
+                return (Net.RemediationCommand)this.GetIntValue(Protocol.RemediationCommand, (int)Net.RemediationCommand.Invalid);
             }
             set
             {

@@ -640,7 +640,7 @@ namespace Jalvivik.ControlCenter.Net
                     {
                         switch (item.Key)
                         {
-                            case RemediationCommand.OpenMyAccount:
+                            case RemediationCommand.Renew:
                                 // Zero or negative days means the subscription has already
                                 // expired; any positive count gives a near-expiration warning
                                 // instead.
@@ -713,7 +713,7 @@ namespace Jalvivik.ControlCenter.Net
                 }
 
                 // Remove duplicated notification as AV and MalPlug are having the same
-                List<ReportLineNotificationCenter> renewCount = retVal.Where(x => x.RemediationCommand == RemediationCommand.OpenMyAccount).ToList();
+                List<ReportLineNotificationCenter> renewCount = retVal.Where(x => x.RemediationCommand == RemediationCommand.Renew).ToList();
 
                 if (renewCount != null && renewCount.Count > 1)
                 {

@@ -1249,7 +1249,7 @@ namespace Jalvivik.Gateway
                             // marked as a user exclusion with a UTC timestamp.
                             GenericPacket packet2 = new GenericPacket(Database.Type, Database.SubTypeUpdatePacketsWithUserAction, Guid.NewGuid().ToString());
                             packet2.AddValue(Database.DetectionIDsKey, NewtonsoftHelper.SerializesObject(new List<string> { message.DetectionID }));
-                            packet2.AddValue(Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(new Jalvivik.ObjectModule.Packets.AVPackets.Reports.ActionHistoryItem() { Text = timeSelectionDesc, ActionTaken = RequestedAction.Excluded_User, Time = DateTime.Now.ToUniversalTime() }));
+                            packet2.AddValue(Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(new Jalvivik.ObjectModule.Packets.AVPackets.Reports.ActionHistoryItem() { Text = timeSelectionDesc, ActionTaken = RequestedAction.Exclude, Time = DateTime.Now.ToUniversalTime() }));
 
                             //Send it
                             ObjectModule.Common.NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, "AVScannerConsumer", packet2.ToJson(), 0);

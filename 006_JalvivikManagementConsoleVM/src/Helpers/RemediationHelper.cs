@@ -80,7 +80,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                         }
                     }
                     break;
-                case RemediationCommand.RescanFeature:
+                case RemediationCommand.Scan:
                     switch (notification.Feature)
                     {
                         // The scan is started through the ShowExt callback rather than directly,
@@ -159,13 +159,13 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                             break;
                     }
                     break;
-                case RemediationCommand.FixError:
+                case RemediationCommand.StartService:
                     // Starting services can block, so it runs on a pool task; any error is caught
                     // and logged inside StartServie and never reaches the caller.
                     Task task = new Task(() => { StartServie(notification); });
                     task.Start();
                     break;
-                case RemediationCommand.FixToggleNotificationCenter:
+                case RemediationCommand.EnableNotifications:
                     // Setting the slider to "all" re-enables every notification level;
                     // FeatureType.UnknownFeature sends the policy without tying it to one feature.
                     new FeaturesDataAccess().SetPolicies(FeatureType.UnknownFeature, new GenericPacket[] { new NotificationsLevelPacket() { SliderMode = "all" } });
@@ -178,7 +178,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                         ((VPNPageVM)ViewNavigation.MainWindow.vmVpnPage.NVM).vmOverviewPage.Show(true);
                     }
                     break;
-                case RemediationCommand.FixReboot:
+                case RemediationCommand.RebootNow:
                     // The reboot is requested with 60 as its delay argument and a localized
                     // message.
                     CommonHelper.Restart(60, BaseVM.Resx("JID_MC_MSG_REBOOT"));

@@ -378,7 +378,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
             {
                 // The renew button shows only when at least one remediation of any unsecured
                 // feature is a subscription renewal.
-                btnRenewSub_Visible = unsecured.Values.Any(s => s.RemediationList.Any(r => r.Key == RemediationCommand.RenewSubscription));
+                btnRenewSub_Visible = unsecured.Values.Any(s => s.RemediationList.Any(r => r.Key == RemediationCommand.Renew));
                 Status = SecureNowStatus.NotSecured;
                 // Each unsecured feature can hold several remediations. Every remediation becomes
                 // one issue line, so the line count can be larger than the feature count.

@@ -470,12 +470,12 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 if (parameter is ReportLineActionInfo info)
                 {
                     // Navigation actions open a child screen and send nothing to the data layer.
-                    if (info.item.Action == RequestedAction.ShowQuarantine)
+                    if (info.item.Action == RequestedAction.QuarantineManager)
                     {
                         vmQuarantine.Show();
                         return;
                     }
-                    if (info.item.Action == RequestedAction.ShowThreatExclusions)
+                    if (info.item.Action == RequestedAction.ExclusionManager)
                     {
                         vmExclusions.Show();
                         return;

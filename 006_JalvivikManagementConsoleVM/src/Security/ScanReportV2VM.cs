@@ -307,19 +307,19 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     // Quarantine and both exclusion kinds open their dialogs and return, so they
                     // never reach ExecuteActions.
-                    if (val.item.Action == RequestedAction.QuarantineSafetyCopy)
+                    if (val.item.Action == RequestedAction.QuarantineManager)
                     {                        
                         this.vmQuarantine.Show(true);
                         return;
                     }
 
-                    if (val.item.Action == RequestedAction.ExcludeFromPrivacyScans)
+                    if (val.item.Action == RequestedAction.PrivacyExclusionManager)
                     {
                         this.vmPrivacyExclusions.Show(true);
                         return;
                     }
 
-                    if (val.item.Action == RequestedAction.ExcludeFromScans)
+                    if (val.item.Action == RequestedAction.ExclusionManager)
                     {
                         this.vmExclusions.Show(true);
                         return;
@@ -335,7 +335,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                         return;
                     }
 
-                    if (val.item.Action == RequestedAction.Terminate && !AcceptDeleteWarning(Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT", new object[] { })))
+                    if (val.item.Action == RequestedAction.DeleteFromQuarantine && !AcceptDeleteWarning(Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT", new object[] { })))
                     {
                         return;
                     }
@@ -345,7 +345,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                         return;
                     }
 
-                    if (val.item.Action == RequestedAction.Restore_cam0 && !AcceptDeleteWarning(Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT", new object[] { })))
+                    if (val.item.Action == RequestedAction.RestoreAndExclude && !AcceptDeleteWarning(Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT", new object[] { })))
                     {
                         return;
                     }

@@ -35,8 +35,8 @@ namespace Jalvivik.ObjectModule.Net
         /// </summary>
         public static bool IsManagementAction(Net.RequestedAction action)
         {
-            if (action == Net.RequestedAction.OpenPrivacyExclusion || action == RequestedAction.OpenThreatExclusion || action == RequestedAction.OpenPrivacyExclusion ||
-                action == Net.RequestedAction.OpenQuarantinePage || action == RequestedAction.OpenAVHistoryReportPage)
+            if (action == Net.RequestedAction.PrivacyExclusionManager || action == RequestedAction.ExclusionManager || action == RequestedAction.PrivacyExclusionManager ||
+                action == Net.RequestedAction.QuarantineManager || action == RequestedAction.HistoryReports)
             {
                 return true;
             }
@@ -50,7 +50,7 @@ namespace Jalvivik.ObjectModule.Net
         /// </summary>
         public static bool ShouldCheckIfItemExists(Net.RequestedAction action)
         {
-            if (action != Net.RequestedAction.DeleteFromQuarantine && action != Net.RequestedAction.RestoreFromQuarantine && action != Net.RequestedAction.ExcludeAndRestoreFromQuarantine)
+            if (action != Net.RequestedAction.DeleteFromQuarantine && action != Net.RequestedAction.Restore && action != Net.RequestedAction.RestoreAndExclude)
             {
                 return true;
             }

@@ -147,7 +147,7 @@ namespace Jalvivik.ObjectModule.Features
             {
                 if (fast)
                 {
-                    dbPackets = AntiVirusDAL.GetDetectionPacketsByDetectionIDs<AVMalwareDetectPacket>(actions.Where(x => x.Action != RequestedAction.OpenReports)
+                    dbPackets = AntiVirusDAL.GetDetectionPacketsByDetectionIDs<AVMalwareDetectPacket>(actions.Where(x => x.Action != RequestedAction.HistoryReports)
                         .Select(x => x.DetectionID).ToList());
                     var selectedPacketsActions = actions.Where(x => x.Selected).ToList();
                     var SelectedPacketsNoActions = actions.Where(x => !x.Selected)?.ToList();
@@ -169,7 +169,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     foreach (var action in actions)
                     {
-                        if (action.Action == RequestedAction.OpenReports)
+                        if (action.Action == RequestedAction.HistoryReports)
                             continue;
 
                         var packet = AntiVirusDAL.GetDetectionPacketByDetectionID(action.ScanID, action.DetectionID, "");
@@ -247,7 +247,7 @@ namespace Jalvivik.ObjectModule.Features
             try
             {
                 #region OpenQuarantine
-                if (action.Action == RequestedAction.OpenQuarantine)
+                if (action.Action == RequestedAction.QuarantineManager)
                 {
                     ManagementConsoleServices.ShowQuarantinePage();
                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OpeningTheQuarantine"), Severity = ReportSeverity.Normal } });
@@ -263,7 +263,7 @@ namespace Jalvivik.ObjectModule.Features
                 #endregion Quarantine
 
                 #region DeleteQuarantineItem
-                else if (action.Action == RequestedAction.DeleteQuarantineItem)
+                else if (action.Action == RequestedAction.DeleteFromQuarantine)
                 {
                     if (packets.Count == 0)
                         response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Warning } });
@@ -298,14 +298,14 @@ namespace Jalvivik.ObjectModule.Features
                         if (succeeded.Count > 0)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Delete file from Quarantine operations succeeded", succeeded.Count));
-                            _addUserHistoryDBRecords(succeeded, dtNow, "JID_DeleteFromQuarantine", RequestedAction.DeleteQuarantineItem);
+                            _addUserHistoryDBRecords(succeeded, dtNow, "JID_DeleteFromQuarantine", RequestedAction.DeleteFromQuarantine);
                         }
                     }
                 }
                 #endregion DeleteQuarantineItem
 
                 #region RestoreQuarantineItem
-                else if (action.Action == RequestedAction.RestoreQuarantineItem)
+                else if (action.Action == RequestedAction.Restore)
                 {
                     List<string> notRestoredItems = new List<string>();
                     List<AVMalwareDetectPacket> succeeded = new List<AVMalwareDetectPacket>();
@@ -336,13 +336,13 @@ namespace Jalvivik.ObjectModule.Features
                     if (succeeded.Count > 0)
                     {
                         Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Restore From Quarantine operations succeeded", succeeded.Count));
-                        _addUserHistoryDBRecords(succeeded, dtNow, "JID_RestoreFromQuarantine", RequestedAction.RestoreQuarantineItem);
+                        _addUserHistoryDBRecords(succeeded, dtNow, "JID_RestoreFromQuarantine", RequestedAction.Restore);
                     }
                 }
                 #endregion RestoreQuarantineItem
 
                 #region RestoreAndExcludeQuarantineItem
-                else if (action.Action == RequestedAction.RestoreAndExcludeQuarantineItem)
+                else if (action.Action == RequestedAction.RestoreAndExclude)
                 {
                     if (packets.Count == 0)
                         response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Warning } });
@@ -418,14 +418,14 @@ namespace Jalvivik.ObjectModule.Features
                         if (restoredSuccPackets.Count > 0)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Restore from Quarantine operations succeeded", excludedAndRestoredSuccPackets.Count));
-                            _addUserHistoryDBRecords(restoredSuccPackets, dtNow, "JID_RestoreFromQuarantine", RequestedAction.RestoreQuarantineItem);
+                            _addUserHistoryDBRecords(restoredSuccPackets, dtNow, "JID_RestoreFromQuarantine", RequestedAction.Restore);
                         }
                     }
                 }
                 #endregion RestoreAndExcludeQuarantineItem
 
                 #region DeleteFile
-                else if (action.Action == RequestedAction.DeleteFile)
+                else if (action.Action == RequestedAction.Delete)
                 {
                     if (packets.Count == 0)
                         response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Warning } });
@@ -498,14 +498,14 @@ namespace Jalvivik.ObjectModule.Features
                         if (deletedSucceeded.Count > 0)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Delete file operations succeeded", deletedSucceeded.Count));
-                            _addUserHistoryDBRecords(deletedSucceeded, dtNow, "JID_DeleteTheFile", RequestedAction.DeleteFile);
+                            _addUserHistoryDBRecords(deletedSucceeded, dtNow, "JID_DeleteTheFile", RequestedAction.Delete);
                         }
                     }
                 }
                 #endregion DeleteFile
 
                 #region Rescan
-                else if (action.Action == RequestedAction.Rescan)
+                else if (action.Action == RequestedAction.ReScan)
                 {
                     bool fastReSan = true;
                     if (packets.Count == 0)
@@ -530,7 +530,7 @@ namespace Jalvivik.ObjectModule.Features
                         if (fastReSan)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with Rescan action requested to be executed by the console", packets.Count));
-                            _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.Rescan);
+                            _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.ReScan);
                             response.Add(new ResponseActionItem() { RequestExecutePacket = scanjobPacket.ToJson() });
                         }
                         else
@@ -538,7 +538,7 @@ namespace Jalvivik.ObjectModule.Features
                             if (ScanNow(scanjobPacket.channelid, scanjobPacket.ToJson()))
                             {
                                 Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with ScanNow request succeeded", packets.Count));
-                                _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.Rescan);
+                                _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.ReScan);
                                 response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RescanIsRunning"), Severity = ReportSeverity.Normal } });
                             }
                             else
@@ -553,7 +553,7 @@ namespace Jalvivik.ObjectModule.Features
                 #endregion Rescan
 
                 #region OpenExcludeList
-                else if (action.Action == RequestedAction.OpenExcludeList)
+                else if (action.Action == RequestedAction.ExclusionManager)
                 {
                     ManagementConsoleServices.ShowThreatExclusion();
                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OpenningExclusion"), Severity = ReportSeverity.Normal } });
@@ -561,7 +561,7 @@ namespace Jalvivik.ObjectModule.Features
                 #endregion OpenExclusions
 
                 #region CleanInfection
-                else if (action.Action == RequestedAction.CleanInfection)
+                else if (action.Action == RequestedAction.Remediate)
                 {
                     bool fastReSan = true;
                     if (packets.Count == 0)
@@ -586,7 +586,7 @@ namespace Jalvivik.ObjectModule.Features
                         if (fastReSan)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with REMEDIATE action requested to be executed by the console", packets.Count));
-                            _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.CleanInfection);
+                            _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.Remediate);
                             response.Add(new ResponseActionItem() { RequestExecutePacket = scanjobPacket.ToJson() });
                         }
                         else
@@ -594,7 +594,7 @@ namespace Jalvivik.ObjectModule.Features
                             if (ScanNow(scanjobPacket.channelid, scanjobPacket.ToJson()))
                             {
                                 Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with REMEDIATE ScanNow request succeeded", packets.Count));
-                                _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.CleanInfection);
+                                _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.Remediate);
                                 response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RemediationScanIsRunning"), Severity = ReportSeverity.Normal } });
                             }
                             else
@@ -677,7 +677,7 @@ namespace Jalvivik.ObjectModule.Features
                 #endregion Reboot
 
                 #region OpenReports
-                else if (action.Action == RequestedAction.OpenReports)
+                else if (action.Action == RequestedAction.HistoryReports)
                 {
                     ManagementConsoleServices.ShowAVHistoryReportPage();
                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OpeningReports"), Severity = ReportSeverity.Normal } });
@@ -1308,7 +1308,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     foreach (var item1111 in featureStat.Status.RemediationList)
                     {
-                        if (item1111.Key == RemediationCommand.ShowSubscriptionPage)
+                        if (item1111.Key == RemediationCommand.Renew)
                         {
                             if(featureStat.Status.DaysToExpiration <= 0)
                                 results.Add(NotificationBuilder.Subscription.GetExpiredNotification(_productType,_featureType, featureStat.Status.DaysToExpiration));
