@@ -50,6 +50,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using static Jalvivik.ObjectModule.AVUtils;
 using static Jalvivik.ObjectModule.Protocol;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.ControlCenterSrv
 {

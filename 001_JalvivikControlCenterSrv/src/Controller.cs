@@ -1695,15 +1695,15 @@ namespace Jalvivik.ControlCenterSrv
 
         public void OnSchedulerNotify(RunTaskArgs args)
         {
-            if (args.CBType == CBType.AuthTokenExpired)
+            if (args.CBType == CBType.ON_START_UP)
             {
                 NotificationCenter.Instance.DeletePendingReboot();
             }
-            if (args.CBType == CBType.OnAllTrayStatusRefreshed)
+            if (args.CBType == CBType.UPDATE_SECURITY_STATUS)
             {
                 SetTrayStatus(ToString());
             }
-            if ((args.CBType == CBType.NotAllProtectionServicesAreOn) || (LocalConfig.EnabelProtctionIPMSchedular && args.CBType == CBType.OnDetectionUpdateFailure))
+            if ((args.CBType == CBType.SIX_HOURS_TIMER) || (LocalConfig.EnabelProtctionIPMSchedular && args.CBType == CBType.TWELVE_HOURS_TIMER))
             {
                 if (_featureWcfService != null)
                 {
@@ -1718,7 +1718,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                 }
             }
-            if (args.CBType == CBType.OnDeviceStatusDue)
+            if (args.CBType == CBType.ONE_HOUR_TIMER)
             {
                 refreshDeviceStatus(true);
             }
@@ -1726,9 +1726,9 @@ namespace Jalvivik.ControlCenterSrv
             // deliver the malware and product queues directly.
             if (LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
             {
-                if (args.CBType == CBType.onNodeInfoChangeSyncOnce || args.CBType == CBType.onDeliverQueuedEvents ||
-                    args.CBType == CBType.onRedeliverQueuedEvents || args.CBType == CBType.onWebFltEventsReplication ||
-                    args.CBType == CBType.OnConfigSyncOnce)
+                if (args.CBType == CBType.GET_POLICIES || args.CBType == CBType.RAW_SUBMIT_TELEMETRY ||
+                    args.CBType == CBType.SUBMIT_MALWARES || args.CBType == CBType.SUBMIT_WEB_FLT_EVENTS ||
+                    args.CBType == CBType.GET_POLICIES_RTW_ONLY)
                 {
                     EventsMgr.GetPolicyProperties(out bool sendTelemEvents, out bool sendWebFltEvents, out bool sendMalwareInfoEvents, out bool CloudBlockListEnabled);
                     syncPolicies("Controller.OnSchedulerNotify", new List<CBType>() { args.CBType }, sendTelemEvents, sendWebFltEvents, CloudBlockListEnabled, sendMalwareInfoEvents);
@@ -1736,17 +1736,17 @@ namespace Jalvivik.ControlCenterSrv
             }
             else
             {
-                if (args.CBType == CBType.onRedeliverQueuedEvents)
+                if (args.CBType == CBType.SUBMIT_MALWARES)
                 {
                     DeliverMalwareQueuedEvents();
                 }
-                if (args.CBType == CBType.onDeliverQueuedEvents)
+                if (args.CBType == CBType.RAW_SUBMIT_TELEMETRY)
                 {
                     DeliverProductQueuedEvents();
                 }
             }
 
-            if (args.CBType == CBType.onOneDayElapsed)
+            if (args.CBType == CBType.TWENTY_FOUR_HOURS_TIMER)
             {
                 // Old files are removed on a background task, so the scheduler callback returns at
                 // once. Each pattern is handled on its own, and a file that fails to delete is
@@ -1792,7 +1792,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             catch (System.Exception ex)
                             {
-                                Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                                Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                             }
                         }
 
@@ -1826,7 +1826,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                        Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                     }
                     try
                     {
@@ -1863,13 +1863,13 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             catch (System.Exception ex)
                             {
-                                Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                                Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                             }
                         }
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                        Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                     }
                 }).Start();
             }
@@ -1913,16 +1913,16 @@ namespace Jalvivik.ControlCenterSrv
                     return false;
                 }
 
-                if (telemetry && cbTypes.Contains(CBType.onDeliverQueuedEvents) && !EntitlementMgr.HasAnyComponentNotExpired())
+                if (telemetry && cbTypes.Contains(CBType.RAW_SUBMIT_TELEMETRY) && !EntitlementMgr.HasAnyComponentNotExpired())
                 {
                     EventsMgr.SubmitTelemetryData();
                 }
-                if (telemetry && cbTypes.Contains(CBType.onNodeInfoChangeSyncOnce) && !EntitlementMgr.HasAnyComponentNotExpired())
+                if (telemetry && cbTypes.Contains(CBType.GET_POLICIES) && !EntitlementMgr.HasAnyComponentNotExpired())
                 {
                     EventsMgr.SyncNodeInfoChange();
                 }
 
-                if (malwares && SuiteTypeMgr.Instance.HasAntivirusOrSuite && cbTypes.Contains(CBType.onRedeliverQueuedEvents))
+                if (malwares && SuiteTypeMgr.Instance.HasAntivirusOrSuite && cbTypes.Contains(CBType.SUBMIT_MALWARES))
                 {
                     try
                     {
@@ -1937,10 +1937,10 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("syncPolicies - Controller CBType.onRedeliverQueuedEvents Error - " + ex.Message);
+                        Logger.Instance.Error("syncPolicies - Controller CBType.SUBMIT_MALWARES Error - " + ex.Message);
                     }
                 }
-                if (events && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && cbTypes.Contains(CBType.onWebFltEventsReplication))
+                if (events && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && cbTypes.Contains(CBType.SUBMIT_WEB_FLT_EVENTS))
                 {
                     try
                     {
@@ -1959,10 +1959,10 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("syncPolicies - Controller CBType.onWebFltEventsReplication Error - " + ex.Message);
+                        Logger.Instance.Error("syncPolicies - Controller CBType.SUBMIT_WEB_FLT_EVENTS Error - " + ex.Message);
                     }
                 }
-                if (cbTypes.Contains(CBType.OnConfigSyncOnce))
+                if (cbTypes.Contains(CBType.GET_POLICIES_RTW_ONLY))
                 {
                     string context = string.Empty;
                     string details = string.Empty;
@@ -2053,7 +2053,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("syncPolicies - Controller CBType.onWebFltEventsReplication Error - " + ex.Message);
+                        Logger.Instance.Error("syncPolicies - Controller CBType.SUBMIT_WEB_FLT_EVENTS Error - " + ex.Message);
                     }
                 }
 

@@ -18,6 +18,7 @@ using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Net;
 using Jalvivik.Gateway.APIs2;
 using Jalvivik.ObjectModule.Packets;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.ControlCenterSrv
 {
@@ -77,7 +78,7 @@ namespace Jalvivik.ControlCenterSrv
         #region Scheduler
         public void OnSchedulerNotify(RunTaskArgs args)
         {
-            if (args.CBType == TaskSchedular.CBType.EveryMinute)
+            if (args.CBType == TaskSchedular.CBType.ONE_MIN_TIMER)
             {
                 bool noEvents = false;
                 // _lastEventDateTime is also written by the queue thread, so it is read under the

@@ -37,7 +37,7 @@ namespace Jalvivik.Features
                     var name = "ROI" + ResourceMgr.Instance.GetValue("JID_ScheduledScan");
                     // IgnoreOnEmptyData is passed as the string "True", because the extra settings
                     // dictionary holds only strings.
-                    _aVTaskSchedularSetting.CreateTask(true, name, Schedular.AVROIReportScheduledID, Protection.On, TaskScheduleType.Daily, TaskVisibilityType.Locked, 1, 9, 0,false,false,false, new Dictionary<string, string>() { { "IgnoreOnEmptyData",true.ToString()} });
+                    _aVTaskSchedularSetting.CreateTask(true, name, Schedular.AVROIReportScheduledID, Protection.On, TaskScheduleType.Daily, TaskVisibilityType.LaunchedMinimized, 1, 9, 0,false,false,false, new Dictionary<string, string>() { { "IgnoreOnEmptyData",true.ToString()} });
                 }
 
                 return TaskSchedularSetting.GetTaskJsonByID(Schedular.AVROIReportScheduledID);

@@ -25,6 +25,7 @@ using System.ServiceProcess;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.FeatureAPI;
 using Jalvivik.Features.Common.AVFeature;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.Features
 {
@@ -32,7 +33,7 @@ namespace Jalvivik.Features
     {
         public override void OnSchedulerNotify(RunTaskArgs args)
         {
-            if (args.CBType == TaskSchedular.CBType.RELAUNCH)
+            if (args.CBType == TaskSchedular.CBType.ON_START_UP)
             {
                 if (AVRebootRequiredMgr != null)
                 {
@@ -51,32 +52,32 @@ namespace Jalvivik.Features
                     AVScanRequestPacket kickLearnningScanPacket = new AVScanRequestPacket(Guid.NewGuid().ToString());
                     kickLearnningScanPacket.SetLearningScanMode();
                     kickLearnningScanPacket.ScanRequestedBy = Protocol.RequestedByAutoQuickScan;
-                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY;
+                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized;
 
                     _b5MinInitialLearnningScanKicked = ScanNow(kickLearnningScanPacket.channelid, kickLearnningScanPacket.ToJson());
                     Logger.Instance.Trace(string.Format("{0} OnSchedulerNotify {1} - [Learnning scan] ScanNow retured:{2}", _featureType, args.CBType, _b5MinInitialLearnningScanKicked));
                 }
             }
-            if (args.CBType == TaskSchedular.CBType.DISABLE_PROTECION)
+            if (args.CBType == TaskSchedular.CBType.DISABLE_PROTECTION_TASK_EVENT)
             {
                 Logger.Instance.Warn(string.Format("{0} OnSchedulerNotify - Request to disable protection.", _featureType));
                 SetProtectionStatus(Protection.Off);
                 _wscSubFeature.NotifyStatusChange("AntiVirusFeature.OnDisableProtection");
                 _onSecureStatusChange(ToString(), false, true, true);
             }
-            else if (args.CBType == TaskSchedular.CBType.ENABLE_PROTECION)
+            else if (args.CBType == TaskSchedular.CBType.ENABLE_PROTECTION_TASK_EVENT)
             {
                 Logger.Instance.Warn(string.Format("{0} OnSchedulerNotify - Request to enable protection.", _featureType));
                 SetProtectionStatus(Protection.On);
                 _wscSubFeature.NotifyStatusChange("AntiVirusFeature.OnEnableProtection");
                 _onSecureStatusChange(ToString(), false, true, true);
             }
-            if (args.CBType == TaskSchedular.CBType.UPDATE_SECURESTATUS_TIME)
+            if (args.CBType == TaskSchedular.CBType.UPDATE_SECURITY_STATUS)
             {
                 // This notification is just to update secure status time, nothing else to do.
                 _wscSubFeature.NotifyStatusChange("AntiVirusFeature.OnUpdateSecStatusTime");
             }
-            if (args.CBType == TaskSchedular.CBType.PERIODIC)
+            if (args.CBType == TaskSchedular.CBType.ON_START_UP_5_MIN)
             {
                 AVRebootRequiredMgr.SupressPendingRebootDBEvents();
 
@@ -89,7 +90,7 @@ namespace Jalvivik.Features
                     AVScanRequestPacket kickLearnningScanPacket = new AVScanRequestPacket(Guid.NewGuid().ToString());
                     kickLearnningScanPacket.SetLearningScanMode();
                     kickLearnningScanPacket.ScanRequestedBy = Protocol.RequestedByAutoQuickScan;
-                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY;
+                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized;
 
                     bool b = ScanNow(kickLearnningScanPacket.channelid, kickLearnningScanPacket.ToJson());
                     Logger.Instance.Trace(string.Format("{0} OnSchedulerNotify {1} - [Learnning scan] ScanNow retured:{2}", _featureType, args.CBType, b));
@@ -112,7 +113,7 @@ namespace Jalvivik.Features
                     }
                 }
             }
-            if (args.CBType == TaskSchedular.CBType.KICK && args.Id == Protocol.Schedular.AVROIReportScheduledID)
+            if (args.CBType == TaskSchedular.CBType.SendTaskScheduler && args.Id == Protocol.Schedular.AVROIReportScheduledID)
             {
                 if (_roiReport != null)
                 {
@@ -120,7 +121,7 @@ namespace Jalvivik.Features
                 }
             }
 
-            if (args.CBType == CBType.QT_COA_CHANGE || (args.CBType == CBType.DAILY && !_oneHourDeletedExpiredQuarnatineDone))
+            if (args.CBType == CBType.TWENTY_FOUR_HOURS_TIMER || (args.CBType == CBType.ONE_HOUR_TIMER && !_oneHourDeletedExpiredQuarnatineDone))
             {
                 _oneHourDeletedExpiredQuarnatineDone = true;
 
@@ -150,7 +151,7 @@ namespace Jalvivik.Features
                 return;
             }
 
-            if (args.CBType == TaskSchedular.CBType.KICK)
+            if (args.CBType == TaskSchedular.CBType.SendTaskScheduler)
             {
                 if (args.Id == Protocol.Schedular.AVSFullScanScheduledID ||
                     (args.PrivateData != null && ((TaskSchedular.TaskSchedularSetting)args.PrivateData).subtype == Protocol.AVScanner.SubTypeCustomScanScheduledTask))
@@ -176,7 +177,7 @@ namespace Jalvivik.Features
                             packet.TaskID = task.TaskID;
                             packet.AddBooleanValue("IsShellSchedular", true);
                             packet.VisibilityType = task.VisibilityType;
-                            if (task.VisibilityType != Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY || task.IsCustomScanTask)
+                            if (task.VisibilityType != Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized || task.IsCustomScanTask)
                             {
                                 if (task.IsCustomScanTask)
                                 {
@@ -191,7 +192,7 @@ namespace Jalvivik.Features
                                     packet.SetScheduledScanMode();
                                 }
                             }
-                            else if (task.VisibilityType == Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY)
+                            else if (task.VisibilityType == Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized)
                             {
                                 packet.SetScheduledScanMode();
                             }

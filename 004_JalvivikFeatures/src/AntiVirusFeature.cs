@@ -84,7 +84,7 @@ namespace Jalvivik.Features
                     // The first run is set one recommended interval from now, and only its day and
                     // hour are passed, with minutes at 0.
                     DateTime fulLScanTriggered = DateTime.Now.ToLocalTime().AddDays(_recommendedscheduledScanIntervalDays);
-                    task.CreateTask(true, ResourceMgr.Instance.GetValue("JID_ScheduledScan"), Jalvivik.ObjectModule.Protocol.Schedular.AVSFullScanScheduledID, Jalvivik.ObjectModule.Protection.On, TaskScheduleType.WEEKLY, TaskVisibilityType.visible, fulLScanTriggered.Day, fulLScanTriggered.Hour, 0, true, true, true);
+                    task.CreateTask(true, ResourceMgr.Instance.GetValue("JID_ScheduledScan"), Jalvivik.ObjectModule.Protocol.Schedular.AVSFullScanScheduledID, Jalvivik.ObjectModule.Protection.On, TaskScheduleType.Weekly, TaskVisibilityType.LaunchedMaximized, fulLScanTriggered.Day, fulLScanTriggered.Hour, 0, true, true, true);
                 }
                 return true;
             }

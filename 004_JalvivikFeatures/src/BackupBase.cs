@@ -1056,7 +1056,7 @@ namespace Jalvivik.Features
                         _schedularTaskID,
                         Protection.Off,
                         TaskScheduleType.Weekly,
-                        TaskVisibilityType.Normal,
+                        TaskVisibilityType.LaunchedMaximized,
                         2, 6,
                         0, true, true
                         );
@@ -1762,7 +1762,7 @@ namespace Jalvivik.Features
         public override void OnSchedulerNotify(RunTaskArgs args)
         {
 
-            if (args.CBType == CBType.fOnMultipleMethods_Notify_TaskArgs)
+            if (args.CBType == CBType.FIVE_MINS_TIMER)
             {
                 // The service description is changed once per run, the first time this callback
                 // fires.
@@ -1775,7 +1775,7 @@ namespace Jalvivik.Features
                 // ANCHOR - ON SCHEDULER NOTIFY - ON MULTIPLE METHODS
 
 
-                if (args.CBType == CBType.fOnMultipleMethods_Notify_TaskArgs)
+                if (args.CBType == CBType.FIVE_MINS_TIMER)
                 {
                     if (_backupSDKType == BackupSDKType.sdk_INFRASCALE)
                     {
@@ -1791,7 +1791,7 @@ namespace Jalvivik.Features
                     {
 
                         // save a job 'milero installed' to cloud status, cloud only connects to backup policy on start. this will refresh that
-                        _updateCache($"{CBType.fOnMultipleMethods_Notify_TaskArgs}", 0);
+                        _updateCache($"{CBType.FIVE_MINS_TIMER}", 0);
 
                         if (LocalConfig.SimplifiedSAMileroIntegrarion)
                         {
@@ -1820,7 +1820,7 @@ namespace Jalvivik.Features
 
                 }
             }
-            else if (args.CBType == CBType.Notify_TaskArgs)
+            else if (args.CBType == CBType.SendTaskScheduler)
             {
                 // Each feature reacts only to its own scheduled task ID.
                 if ((args.Id == Protocol.Schedular.BackupScheduledID && _featureType == FeatureType.BackupFeature) ||
@@ -1858,7 +1858,7 @@ namespace Jalvivik.Features
 
                             // Tasks that are not Normal visibility go through the shell path in
                             // ScanNow, which launches the viewer process.
-                            if(sched.VisibilityType!=TaskVisibilityType.Normal)
+                            if(sched.VisibilityType!=TaskVisibilityType.LaunchedMaximized)
                             {
                                 request.ScanRequestedBy = Protocol.RequestedByShellSchedular;
                                 request.AddBooleanValue("IsShellSchedular", true);

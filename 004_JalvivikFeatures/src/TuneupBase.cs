@@ -119,8 +119,8 @@ namespace Jalvivik.Features
                         ResourceMgr.Instance.GetValue("JID_ScheduledScan"),
                         id,
                         Protection.On,
-                        TaskScheduleType.DAILY, 
-                        TaskVisibilityType.NeverVisible,      // always hidden since this is the default tuneup scan schedule
+                        TaskScheduleType.Daily, 
+                        TaskVisibilityType.Background,      // always hidden since this is the default tuneup scan schedule
                         1,  // duration
                         6,  // 6AM
                         0   // 0 minute
@@ -411,7 +411,7 @@ namespace Jalvivik.Features
                         ScanMode = request.ScanMode,
                         ScanType = request.ScanType,
                         IsVulnerabilityScan = request.VulnerabilityScan,
-                        VisibilityType =  TaskVisibilityType.NeverVisible,
+                        VisibilityType =  TaskVisibilityType.Background,
                         ScanProgress = 0,
                         ScanStartTime = CommonHelper.DateTimeToTimeT(DateTime.Now.ToLocalTime())
                     }
@@ -1020,7 +1020,7 @@ namespace Jalvivik.Features
         {
             string id = _productType == Net.ProductType.SuiteProduct ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
 
-            if (args.CBType == CBType.StartProcess && args.Id == id)
+            if (args.CBType == CBType.SendTaskScheduler && args.Id == id)
             {
                 try
                 {

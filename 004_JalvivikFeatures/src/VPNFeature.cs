@@ -787,7 +787,7 @@ public class VPNFeature : BaseFeature
 				return;
 			}
 			bool flag = false;
-			if (args.CBType == CBType.StartTickCapi && VPNManager.IsRunning)
+			if (args.CBType == CBType.ONE_MIN_TIMER && VPNManager.IsRunning)
 			{
 				// Retries the location fetch on at most 5 ticks (count 0 to 4) while the models
 				// have not been refreshed. After that, ticks stop requesting locations.
@@ -828,7 +828,7 @@ public class VPNFeature : BaseFeature
 					VPNManager.AddIPCTask(task);
 				}
 			}
-			else if (args.CBType == CBType.LanConditionChange && VPNManager.IsRunning && !VPNManager.LocationModelsReady && VPNManager.VpnStatus == VPNStatus.Initializing)
+			else if (args.CBType == CBType.FIVE_MINS_TIMER && VPNManager.IsRunning && !VPNManager.LocationModelsReady && VPNManager.VpnStatus == VPNStatus.Initializing)
 			{
 				Logger.Instance.Fatal($"{_featureType} OnSchedulerNotify - {args.CBType} and Locations are not ready and VPN Status is Initializing, setting VPN Status to NotReady", notify: true);
 				VPNManager.VpnStatus = VPNStatus.NotReady;
@@ -881,7 +881,7 @@ public class VPNFeature : BaseFeature
 					VPNManager.AddIPCTask(task2);
 				}
 			}
-			if (!_stopped && args.CBType == CBType.StartTickCapi)
+			if (!_stopped && args.CBType == CBType.ONE_MIN_TIMER)
 			{
 				VPNManager.CleanHouse();
 			}

@@ -1841,7 +1841,7 @@ namespace Jalvivik.ManagementConsole.VM
                     Logger.Instance.Warn("AVScanReqPacket.VisibilityType = Background. Reverting to Minimized");
                 }
 
-                if (scanRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.Maximized)
+                if (scanRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.LaunchedMaximized)
                 {
                     needToMinimize = true;
                 }
@@ -1908,7 +1908,7 @@ namespace Jalvivik.ManagementConsole.VM
                     Logger.Instance.Warn("BackupRequestPacket.VisibilityType = Background. Reverting to Minimized");
                 }
 
-                if (backupRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.Maximized)
+                if (backupRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.LaunchedMaximized)
                 {
                     needToMinimize = true;
                 }

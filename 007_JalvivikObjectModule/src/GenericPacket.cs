@@ -920,7 +920,7 @@ namespace Jalvivik.ObjectModule
         {
             get
             {
-                return (Common.TaskVisibilityType)this.GetIntValue("VisibilityType", (int)Common.TaskVisibilityType.System);
+                return (Common.TaskVisibilityType)this.GetIntValue("VisibilityType", (int)Common.TaskVisibilityType.Unknow);
             }
             set
             {

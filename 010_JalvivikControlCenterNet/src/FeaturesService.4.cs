@@ -7,6 +7,7 @@ using Jalvivik.ObjectModule.Net;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.ControlCenter.Net
 {
@@ -544,7 +545,7 @@ namespace Jalvivik.ControlCenter.Net
                 // The flag keeps a second onUpdateNow from starting an overlapping update while
                 // one is in progress. The check and the set are not atomic, so two calls at the
                 // same moment could both pass.
-                if (!_productUpdatesRunning && args.CBType == TaskSchedular.CBType.onUpdateNow)
+                if (!_productUpdatesRunning && args.CBType == TaskSchedular.CBType.SECUIRITY_STATUS_REFRESH)
                 {
                     _productUpdatesRunning = true;
 
@@ -578,11 +579,11 @@ namespace Jalvivik.ControlCenter.Net
                     }).Start();
                 }
 
-                if(args.CBType == TaskSchedular.CBType.onWindowsSecurityCenterUpdateRequest)
+                if(args.CBType == TaskSchedular.CBType.NOTIFY_WSC)
                 {
                     Logger.Instance.Trace("FeatureService OnSchedulerNotif - Request to update Windows Security Center.");
                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature)
-                        _avFeature?._wscSubFeature.NotifyStatusChange("CBType.onWindowsSecurityCenterUpdateRequest");
+                        _avFeature?._wscSubFeature.NotifyStatusChange("CBType.NOTIFY_WSC");
                 }
             }
             catch (Exception ex)

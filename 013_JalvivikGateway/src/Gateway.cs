@@ -136,14 +136,14 @@ namespace Jalvivik.Gateway
 
         public void OnSchedulerNotify(RunTaskArgs args)
         {
-            if (args.CBType == CBType.NextLinkMinute)
+            if (args.CBType == CBType.ONE_MIN_TIMER)
             {
                 MessagesMgr.ShowNextLinkMessage("");
             }
 
             // The daily tick does its work inline on the scheduler thread, in this order: updater
             // exports, entitlements, devices, then messages.
-            if (args.CBType == CBType.Daily)
+            if (args.CBType == CBType.TWENTY_FOUR_HOURS_TIMER)
             {
                 UpdaterMgr.Instance.ImportUpdaterExports();
 
@@ -155,7 +155,7 @@ namespace Jalvivik.Gateway
                 SyncMessages("Gateway OnSchedulerNotify");
             }
 
-            if (LocalConfig.Connectivity.RequestConfigUpdateOn && args.CBType == CBType.RequestConfigMinute)
+            if (LocalConfig.Connectivity.RequestConfigUpdateOn && args.CBType == CBType.ONE_HOUR_TIMER)
             {
                 RequestConfigClientMgr.Sync();
             }
@@ -163,7 +163,7 @@ namespace Jalvivik.Gateway
             // Geo location, commands and device sync run on their own tasks so a slow network call
             // does not hold up the scheduler callback; exceptions in these tasks are not observed
             // here.
-            if (args.CBType == CBType.GeoLocationMinute && _privatePolicy.SubmitGeoLocation)
+            if (args.CBType == CBType.SUBMIT_GEO_LOCATION && _privatePolicy.SubmitGeoLocation)
             {
                 new Task(() => { GeoLocationMgr.Refresh(_productType); }).Start();
             }
@@ -172,13 +172,13 @@ namespace Jalvivik.Gateway
             {
                 // Commands are fetched hourly, or sooner when a request-interval update is queued,
                 // but only while the private policy enables commands.
-                if (args.CBType == CBType.HourlyEntitlements || CommandsMgr.IsRequestIntervalUpdateQueued())
+                if (args.CBType == CBType.GET_COMMANDS || CommandsMgr.IsRequestIntervalUpdateQueued())
                 {
                     new Task(() => { CommandsMgr.GetCommands(_productType); }).Start();
                 }
             }
 
-            if (args.CBType == CBType.DeviceSyncMinute)
+            if (args.CBType == CBType.SIX_HOURS_TIMER)
             {
                 new Task(() =>
                 {
@@ -189,7 +189,7 @@ namespace Jalvivik.Gateway
 
             // Entitlement sync runs inline before the config request is queued, so the config
             // request starts after the entitlement state has been refreshed.
-            if (args.CBType == CBType.HourlyEntitlementsOnTheFive)
+            if (args.CBType == CBType.ON_START_UP_5_MIN)
             {
                 string debugMsg;
                 EntitlementMgr.Sync(false, out debugMsg);

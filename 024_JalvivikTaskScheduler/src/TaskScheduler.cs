@@ -7,6 +7,7 @@ using Jalvivik.Common;
 using System.Threading.Tasks;
 using System.Linq;
 using Jalvivik.ObjectModule.SMB.Policies;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.TaskScheduler
 {

@@ -58,7 +58,7 @@ namespace Jalvivik.TaskScheduler
 
                             // An unknown visibility is replaced with a default, and the change is
                             // saved so this happens only once per job.
-                            if (scheduler.VisibilityType == ObjectModule.Common.TaskVisibilityType.Unknown)
+                            if (scheduler.VisibilityType == ObjectModule.Common.TaskVisibilityType.Unknow)
                             {
                                 if (scheduler.TaskID == Schedular.AVSFullScanScheduledID
                                     || scheduler.TaskID == Schedular.AVROIReportScheduledID

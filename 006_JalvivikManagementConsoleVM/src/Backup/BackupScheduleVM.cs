@@ -114,7 +114,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         {
             switch (daType)
             {
-                case TaskScheduleType.None:
+                case TaskScheduleType.SystemStartup:
                     return ("Startup");
                 case TaskScheduleType.Daily:
                     return ("Daily");
@@ -133,7 +133,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
             switch (uiType)
             {
                 case "Startup":
-                    return (TaskScheduleType.None);
+                    return (TaskScheduleType.SystemStartup);
                 case "Daily":
                     return (TaskScheduleType.Daily);
                 case "Weekly":
@@ -141,20 +141,20 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                 case "Monthly":
                     return (TaskScheduleType.Monthly);
             }
-            return (TaskScheduleType.None);     //default
+            return (TaskScheduleType.SystemStartup);     //default
         }
 
         private string ScanVisibilityTypeFromDA(TaskVisibilityType vType)
         {
             switch (vType)
             {
-                case TaskVisibilityType.None:
+                case TaskVisibilityType.Unknow:
                     return "Background";
                 case TaskVisibilityType.Background:
                     return "Background";
-                case TaskVisibilityType.Maximized:
+                case TaskVisibilityType.LaunchedMaximized:
                     return "Maximized";
-                case TaskVisibilityType.Minimized:
+                case TaskVisibilityType.LaunchedMinimized:
                     return "Minimized";
             }
             return ("Background");  //default
@@ -171,9 +171,9 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                 case "Background":
                     return TaskVisibilityType.Background;
                 case "Maximized":
-                    return TaskVisibilityType.Maximized;
+                    return TaskVisibilityType.LaunchedMaximized;
                 case "Minimized":
-                    return TaskVisibilityType.Minimized;
+                    return TaskVisibilityType.LaunchedMinimized;
             }
             return (TaskVisibilityType.Background); //default
         }

@@ -163,12 +163,12 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
 		{
 			switch (daType)
 			{
-				case TaskScheduleType.OnSystemStartup:		return "Startup";
+				case TaskScheduleType.SystemStartup:		return "Startup";
 				case TaskScheduleType.Daily:				        return "Daily";
 				case TaskScheduleType.Weekly:				      return "Weekly";
 				case TaskScheduleType.Monthly:				      return "Monthly";
                         // Not shown to user, but map it any way
-				case TaskScheduleType.OnLogon:				      return "Startup";
+				case TaskScheduleType.Logon:				      return "Startup";
 			}
 			return "Startup";
 		}
@@ -179,12 +179,12 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
 		{
 			switch (uiType)
 			{
-				case "Startup":		return TaskScheduleType.OnSystemStartup;
+				case "Startup":		return TaskScheduleType.SystemStartup;
 				case "Daily":		  return TaskScheduleType.Daily;
 				case "Weekly":		return TaskScheduleType.Weekly;
 				case "Monthly":		return TaskScheduleType.Monthly;
 			}
-			return TaskScheduleType.OnSystemStartup;
+			return TaskScheduleType.SystemStartup;
 		}
 	}
 

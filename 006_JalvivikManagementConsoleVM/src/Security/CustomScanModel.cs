@@ -79,7 +79,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
                 switch (this.ScheduleType)
                 {
-                    case TaskScheduleType.OnSystemStartup:
+                    case TaskScheduleType.SystemStartup:
                         return BaseVM.Resx("JID_MC_TOOLTIP_CUSTOM_SCANS_SCHEDULED_SYSTEM_STARTUP");
                     case TaskScheduleType.Daily:
                         return BaseVM.Resx("JID_MC_TOOLTIP_CUSTOM_SCANS_DAILY_F", strTime);

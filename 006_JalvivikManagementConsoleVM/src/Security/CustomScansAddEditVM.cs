@@ -280,7 +280,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     IsScheduled = false,
                     ScheduleType = TaskScheduleType.Weekly,
-                    VisibilityType = TaskVisibilityType.DefaultDaemon,
+                    VisibilityType = TaskVisibilityType.LaunchedMaximized,
                     Day = (int)now.DayOfWeek,
                     Hour = now.Hour,
                     Minute = now.Minute,
@@ -395,7 +395,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             switch(daType)
             {
-                case TaskScheduleType.Startup:
+                case TaskScheduleType.SystemStartup:
                     return "Startup";
                 case TaskScheduleType.Daily:
                     return "Daily";
@@ -405,7 +405,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     return "Monthly";
                 // A Login schedule has no matching UI choice and is shown as Startup. Saving
                 // without changing it therefore stores Startup.
-                case TaskScheduleType.Login:
+                case TaskScheduleType.Logon:
                     return "Startup";
                 default:
                     return "Startup";
@@ -417,7 +417,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             switch(uiType)
             {
                 case "Startup":
-                    return TaskScheduleType.Startup;
+                    return TaskScheduleType.SystemStartup;
                 case "Daily":
                     return TaskScheduleType.Daily;
                 case "Weekly":
@@ -426,7 +426,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     return TaskScheduleType.Monthly;
                 // Any unrecognised UI value falls back to Startup rather than failing the save.
                 default:
-                    return TaskScheduleType.Startup;
+                    return TaskScheduleType.SystemStartup;
             }
         }
 
@@ -436,15 +436,15 @@ namespace Jalvivik.ManagementConsole.VM.Security
             {
                 // Hidden and Background both display as "Background", and "Background" maps back
                 // only to Background. A Hidden scan becomes Background once saved.
-                case TaskVisibilityType.Hidden:
+                case TaskVisibilityType.Unknow:
                     return "Background";
                 case TaskVisibilityType.Background:
                     return "Background";
                 // DefaultDaemon is shown as "Maximized" and TerminalServiceDaemon as "Minimized".
                 // ScanVisibilityTypeToDA uses the same string pairs in reverse.
-                case TaskVisibilityType.DefaultDaemon:
+                case TaskVisibilityType.LaunchedMaximized:
                     return "Maximized";
-                case TaskVisibilityType.TerminalServiceDaemon:
+                case TaskVisibilityType.LaunchedMinimized:
                     return "Minimized";
                 default:
                     return "Background";
@@ -458,9 +458,9 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 case "Background":
                     return TaskVisibilityType.Background;
                 case "Maximized":
-                    return TaskVisibilityType.DefaultDaemon;
+                    return TaskVisibilityType.LaunchedMaximized;
                 case "Minimized":
-                    return TaskVisibilityType.TerminalServiceDaemon;
+                    return TaskVisibilityType.LaunchedMinimized;
                 default:
                     return TaskVisibilityType.Background;
             }

@@ -155,7 +155,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             return model.ScanMode == (int)ScanMode.Shell ||
                 model.ScanMode == (int)ScanMode.CustomScan ||
-                (model.ScanMode == (int)ScanMode.Scheduled && (model.Visibility == TaskVisibilityType.Visible || model.Visibility == TaskVisibilityType.TakeOver));
+                (model.ScanMode == (int)ScanMode.Scheduled && (model.Visibility == TaskVisibilityType.LaunchedMaximized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
         }
 
         private void ViewScanExecute(RunningScanModel model)

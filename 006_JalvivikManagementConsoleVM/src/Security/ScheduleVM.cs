@@ -443,10 +443,10 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             switch (vType)
             {
-                case Jalvivik.ObjectModule.Common.TaskVisibilityType.NoUi: return "Background";
+                case Jalvivik.ObjectModule.Common.TaskVisibilityType.Unknow: return "Background";
                 case Jalvivik.ObjectModule.Common.TaskVisibilityType.Background: return "Background";
-                case Jalvivik.ObjectModule.Common.TaskVisibilityType.Maximized: return "Maximized";
-                case Jalvivik.ObjectModule.Common.TaskVisibilityType.Minimized: return "Minimized";
+                case Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMaximized: return "Maximized";
+                case Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized: return "Minimized";
             }
             return "Background";
 
@@ -456,8 +456,8 @@ namespace Jalvivik.ManagementConsole.VM.Security
             switch (vType)
             {
                 case "Background": return Jalvivik.ObjectModule.Common.TaskVisibilityType.Background;
-                case "Maximized": return Jalvivik.ObjectModule.Common.TaskVisibilityType.Maximized;
-                case "Minimized": return Jalvivik.ObjectModule.Common.TaskVisibilityType.Minimized;
+                case "Maximized": return Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMaximized;
+                case "Minimized": return Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized;
             }
             return Jalvivik.ObjectModule.Common.TaskVisibilityType.Background;
 
@@ -470,11 +470,11 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             switch (daType)
             {
-                case TaskScheduleType.RunOnSystemStartup: return "Startup";
+                case TaskScheduleType.SystemStartup: return "Startup";
                 case TaskScheduleType.Daily: return "Daily";
                 case TaskScheduleType.Weekly: return "Weekly";
                 case TaskScheduleType.Monthly: return "Monthly";
-                case TaskScheduleType.Manual: return "Startup";
+                case TaskScheduleType.OnDemand: return "Startup";
             }
             return "Startup";
 
@@ -486,12 +486,12 @@ namespace Jalvivik.ManagementConsole.VM.Security
 		{
             switch (uiType)
             {
-                case "Startup": return TaskScheduleType.RunOnSystemStartup;
+                case "Startup": return TaskScheduleType.SystemStartup;
                 case "Daily": return TaskScheduleType.Daily;
                 case "Weekly": return TaskScheduleType.Weekly;
                 case "Monthly": return TaskScheduleType.Monthly;
             }
-            return TaskScheduleType.RunOnSystemStartup;
+            return TaskScheduleType.SystemStartup;
 
 		}
 

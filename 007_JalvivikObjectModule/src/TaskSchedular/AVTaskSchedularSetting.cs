@@ -1,0 +1,6 @@
+namespace Jalvivik.ObjectModule.TaskSchedular
+{
+    public class AVTaskSchedularSetting : TaskSchedularSetting
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Jalvivik.ObjectModule.TaskSchedular
+{
+    public static class TaskSchedularUtils
+    {
+    }
+}
