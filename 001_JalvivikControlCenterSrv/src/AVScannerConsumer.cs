@@ -937,7 +937,7 @@ namespace Jalvivik.ControlCenterSrv
 
                 ipm.FeatureType = FeatureType.AntiVirusFeature;
                 ipm.ProductType = ProductType.SuiteProduct;
-                ipm.Severity = ReportSeverity.Threat;
+                ipm.Severity = ReportSeverity.High;
                 if (!string.IsNullOrEmpty(app.DisplayName))
                 {
                     ipm.HighLightedText.Add(app.DisplayName);

@@ -437,7 +437,7 @@ namespace Jalvivik.ControlCenterSrv
                         ShowCloseButton = true,
                         Message = ResourceMgr.Instance.GetTokendStringValue(digitsResKey, new List<string>() { aVConcludeScanPacket.MalwaresDetected.ToString() }),
                         HighLightedText = new List<string>(),
-                        Severity = aVConcludeScanPacket.TotalStillInfected == 0 ? ReportSeverity.Informational : ReportSeverity.MediumRisk,
+                        Severity = aVConcludeScanPacket.TotalStillInfected == 0 ? ReportSeverity.Normal : ReportSeverity.Medium,
                         SingleInstanceNamedEvent = CommonHelper.GetMessengerSingleInstanceEventName(
                             string.Format("{0}_SCHEDULED_SCAN_REPORT", FeatureType.AntiVirusFeature)),
                         PrivateData = new ShowScanReportIPM
@@ -563,7 +563,7 @@ namespace Jalvivik.ControlCenterSrv
                             Message = tuneupScanResponsePacket.VulnerabilityScan ? ResourceMgr.Instance.GetTokendStringValue("JID_VulnerabilityScanIssuesIPM", new List<string>() { tuneupScanResponsePacket.TotalIssues.ToString() }) :
                                     ResourceMgr.Instance.GetTokendStringValue("JID_TuneupScanIssuesIPM", new List<string>() { tuneupScanResponsePacket.TotalIssues.ToString() }),
                             HighLightedText = new List<string>(),
-                            Severity = ReportSeverity.MediumRisk,
+                            Severity = ReportSeverity.Medium,
                             SingleInstanceNamedEvent = CommonHelper.GetMessengerSingleInstanceEventName(
                             string.Format("{0}_SCHEDULED_SCAN_REPORT", featType)),
                             PrivateData = new ShowScanReportIPM
@@ -860,8 +860,8 @@ namespace Jalvivik.ControlCenterSrv
                         var lstSnapShot = notificationCenterPacket.NotificationCenterSnapshot;
                         // CriticalRisk lines count as errors and MediumRisk lines count as
                         // warnings. Other severities do not affect the tray.
-                        errorsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.CriticalRisk)).Count();
-                        warnningsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.MediumRisk)).Count();
+                        errorsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.High)).Count();
+                        warnningsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.Medium)).Count();
                         context = string.Format(", errorsCount:{0}, warnningsCount:{1}, by:'{2}'", errorsCount, warnningsCount, sender);
                     }
                 }

@@ -79,7 +79,7 @@ namespace Jalvivik.ControlCenterSrv
                 // gives High.
                 if (passwordStrength == PasswordStrength.None) 
                 {
-                    inProductMessage.Severity = ReportSeverity.Critical;
+                    inProductMessage.Severity = ReportSeverity.High;
                 }
                 else
                 {
@@ -280,7 +280,7 @@ namespace Jalvivik.ControlCenterSrv
                 PasswordStrength passwordStrength = (PasswordStrength)_genericPacket.GetIntValue("passwordStrength", 0);
                 if (passwordStrength == PasswordStrength.None)
                 {
-                    inProductMessage.Severity = ReportSeverity.Critical;
+                    inProductMessage.Severity = ReportSeverity.High;
                 }
                 else
                 {

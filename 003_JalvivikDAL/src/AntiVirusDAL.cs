@@ -209,7 +209,7 @@ namespace Jalvivik.DAL
                                 else 
                                 {
                                     if (packet.ItemStillInfected == false)
-                                        lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_FileDisinfected") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_FileDisinfected") + ":", ReportSeverity.Info, true);
+                                        lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_FileDisinfected") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_FileDisinfected") + ":", ReportSeverity.Low, true);
                                     else
                                         lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_InfectedFile") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_InfectedFile") + ":", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 }
@@ -229,17 +229,17 @@ namespace Jalvivik.DAL
                                 break;
                             case AVUtils.ScanMode.MalPlugin:
                                 if (packet.ItemStillInfected == false)
-                                    lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_MaliciousWebsiteBlocked") + ":" + packet.ItemPath, ResourceMgr.Instance.GetValue("JID_MaliciousWebsiteBlocked") + ":", ReportSeverity.Info, true);
+                                    lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_MaliciousWebsiteBlocked") + ":" + packet.ItemPath, ResourceMgr.Instance.GetValue("JID_MaliciousWebsiteBlocked") + ":", ReportSeverity.Low, true);
                                 else
                                     lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_MaliciousWebsite") + ":" + packet.ItemPath, ResourceMgr.Instance.GetValue("JID_MaliciousWebsite") + ":", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 break;
                             case AVUtils.ScanMode.DownloadScan:
                                 if (forQuarantinePage)
-                                    lineItem.PrimaryReportLine = new ReportLine((packet.ItemPath ?? ""), "", ReportSeverity.Info, true);
+                                    lineItem.PrimaryReportLine = new ReportLine((packet.ItemPath ?? ""), "", ReportSeverity.Low, true);
                                 else 
                                 {
                                     if (packet.ItemStillInfected == false)
-                                        lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadDisinfected") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_DownloadDisinfected") + ":", ReportSeverity.Info, true);
+                                        lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadDisinfected") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_DownloadDisinfected") + ":", ReportSeverity.Low, true);
                                     else
                                         lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_InfectedDownload") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_InfectedDownload") + ":", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 }
@@ -267,89 +267,89 @@ namespace Jalvivik.DAL
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue(bBlockActionApplied == false? "JID_SomeScanBlockedInfectedFile" : "JID_SomeScanBlockedInfectedFileStillInfected", new List<string> { packet.ScanName }) + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.SystemScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_SystemScanBlockedInfectedFile" : "JID_SystemScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false ? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.QuickScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_QuickScanBlockedInfectedFile" : "JID_QuickScanBlockedInfectedFileStillInfected") + ":", bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false ? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.LearningScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_LearningScanBlockedInfectedFile" : "JID_LearningScanBlockedInfectedFileStillInfected") + ":", bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false ? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.FullScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_FullScanBlockedInfectedFile" : "JID_FullScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.Scheduled)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_ScheduledScanBlockedInfectedFile" : "JID_ScheduledScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.Custom)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_CustomScanBlockedInfectedFile" : "JID_CustomScanBlockedInfectedFileStillInfected") + ":", 
                                     bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false ? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.ShellScan)
                             {
                                 if (packet.IsImportQurantineScan)
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_ImportQurantinedItemFromWSA" : "JID_ImportQurantinedItemFromWSAStillInfected") + ":",
                                         bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                        bBlockActionApplied == false? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                        bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                                 else
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_ShellScanBlockedInfectedFile" : "JID_ShellScanBlockedInfectedFileStillInfected") + ":",
                                         bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                        bBlockActionApplied == false? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                        bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.AutoScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_AutoScanScanBlockedInfectedFile" : "JID_AutoScanScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
-                                    bBlockActionApplied == false? ReportSeverity.Info : ReportSeverity.Emphasized, true));
+                                    bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.PrivacyScanner)
                             {
                                 if(availableApps != null)
                                 {
                                     if(availableApps.Capabilities == AppsMgr.AppCapability.Camera)
-                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_CameraDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Info, true));
+                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_CameraDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Low, true));
                                     else
-                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_MicrophoneDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Info, true));
+                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_MicrophoneDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Low, true));
                                 }                                
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.AppControl)
                             {
                                 if (packet.CategoryID == AVUtils.MalwareCategory.Malware_Helper_App)
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMalHelperApp") + ":", "", ReportSeverity.Info, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMalHelperApp") + ":", "", ReportSeverity.Low, true));
                                 else
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMaliciousApp") + ":", "", ReportSeverity.Info, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMaliciousApp") + ":", "", ReportSeverity.Low, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.MalPlugin)
                             {
-                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WebFltBlockedInfectedWebsite") + ":", "", ReportSeverity.Info, true));
+                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WebFltBlockedInfectedWebsite") + ":", "", ReportSeverity.Low, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.DownloadScan)
                             {
                                 if(!string.IsNullOrEmpty(strProducer))
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_DownloadScannerBlockedInfectedWebsiteBy", new List<string> { strProducer }) + ":", strProducer, ReportSeverity.Info, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_DownloadScannerBlockedInfectedWebsiteBy", new List<string> { strProducer }) + ":", strProducer, ReportSeverity.Low, true));
                                 else
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadScannerBlockedInfectedWebsite") + ":", "", ReportSeverity.Info, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadScannerBlockedInfectedWebsite") + ":", "", ReportSeverity.Low, true));
                             }
                             else
-                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WeBlockedInfectedItem") + ":", "", ReportSeverity.Info, true));
+                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WeBlockedInfectedItem") + ":", "", ReportSeverity.Low, true));
                         }
                         else if (packet.ItemStillInfected)
                         {
@@ -394,31 +394,31 @@ namespace Jalvivik.DAL
                                 if (availableApps != null)
                                 {
                                     if (availableApps.Capabilities == AppsMgr.AppCapability.Camera)
-                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_CameraDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Info, true));
+                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_CameraDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Low, true));
                                     else
-                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_MicrophoneDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Info, true));
+                                        lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_MicrophoneDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Low, true));
                                 }                             
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.AppControl)
                             {
                                 if (packet.CategoryID != AVUtils.MalwareCategory.Malware_Helper_App)
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), ReportSeverity.Emphasized, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), ReportSeverity.Medium, true));
                                 else
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppControlMalwareHelperProcess") + ":", ResourceMgr.Instance.GetValue("JID_MalwareHelperProcess"), ReportSeverity.Emphasized, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppControlMalwareHelperProcess") + ":", ResourceMgr.Instance.GetValue("JID_MalwareHelperProcess"), ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.MalPlugin)
                             {
-                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WebFltStillInfectedWebsite") + ":", "", ReportSeverity.Emphasized, true));
+                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WebFltStillInfectedWebsite") + ":", "", ReportSeverity.Medium, true));
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.DownloadScan)
                             {
                                 if (!string.IsNullOrEmpty(strProducer))
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_DownloadScannerStillInfectedWebsiteBy", new List<string> { strProducer }) + ":", strProducer, ReportSeverity.Emphasized, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_DownloadScannerStillInfectedWebsiteBy", new List<string> { strProducer }) + ":", strProducer, ReportSeverity.Medium, true));
                                 else
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadScannerStillInfectedWebsite") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), ReportSeverity.Emphasized, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadScannerStillInfectedWebsite") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), ReportSeverity.Medium, true));
                             }
                             else
-                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WeDetectedInfectedItem") + ":", "", ReportSeverity.Emphasized, true));
+                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WeDetectedInfectedItem") + ":", "", ReportSeverity.Medium, true));
                         }
 
 
@@ -486,16 +486,16 @@ namespace Jalvivik.DAL
                              && packet.CategoryID != AVUtils.MalwareCategory.Vendor_Blacklist)
                         {
                             strShowDetailsText = AVUtils.ObjectActionsAsText(packet.OrigMalwareStatus);
-                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ScannerAction") + ": " + strShowDetailsText + ", " + strDetectionTimeAgo, ResourceMgr.Instance.GetValue("JID_ScannerAction") + ":", ReportSeverity.Protected, true));
+                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ScannerAction") + ": " + strShowDetailsText + ", " + strDetectionTimeAgo, ResourceMgr.Instance.GetValue("JID_ScannerAction") + ":", ReportSeverity.Normal, true));
                         }
                         else if(packet.GetBooleanValue("UserWasNotNotified", false) == false)
                         {
-                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ActionTaken") + ": " + ResourceMgr.Instance.GetValue("JID_YouHaveBeenAlerted") + ", " + strDetectionTimeAgo, ResourceMgr.Instance.GetValue("JID_ActionTaken") + ":", ReportSeverity.Protected, true));
+                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ActionTaken") + ": " + ResourceMgr.Instance.GetValue("JID_YouHaveBeenAlerted") + ", " + strDetectionTimeAgo, ResourceMgr.Instance.GetValue("JID_ActionTaken") + ":", ReportSeverity.Normal, true));
                         }
                         else
                         {
                             strShowDetailsText = AVUtils.ObjectActionsAsText(packet.OrigMalwareStatus);
-                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ActionTaken") + ": " + strShowDetailsText + ", " + strDetectionTimeAgo, ResourceMgr.Instance.GetValue("JID_ActionTaken") + ":", ReportSeverity.Protected, true));
+                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ActionTaken") + ": " + strShowDetailsText + ", " + strDetectionTimeAgo, ResourceMgr.Instance.GetValue("JID_ActionTaken") + ":", ReportSeverity.Normal, true));
                         }
 
 
@@ -510,11 +510,11 @@ namespace Jalvivik.DAL
                             strShowDetailsText = action.Text + ", " + OMCommon.TimeAgoEx(action.Time.ToLocalTime());
                             if (packet.UserActionsHistory.Where(x => x.Time == action.Time).Any())
                             {
-                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_YourAction") + ": " + strShowDetailsText, ResourceMgr.Instance.GetValue("JID_YourAction") + ":", ReportSeverity.Protected, true));
+                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_YourAction") + ": " + strShowDetailsText, ResourceMgr.Instance.GetValue("JID_YourAction") + ":", ReportSeverity.Normal, true));
                             }
                             else
                             {
-                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ScannerAction") + ": " + strShowDetailsText, ResourceMgr.Instance.GetValue("JID_ScannerAction") + ":", ReportSeverity.Protected, true));
+                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ScannerAction") + ": " + strShowDetailsText, ResourceMgr.Instance.GetValue("JID_ScannerAction") + ":", ReportSeverity.Normal, true));
                             }
                         }
 
@@ -525,7 +525,7 @@ namespace Jalvivik.DAL
                             {
                                 if(!string.IsNullOrEmpty(packet.AdditionalInfo))
                                 {
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_StillInfectedMailDataFileWithDetailes"), "", ReportSeverity.Protected, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_StillInfectedMailDataFileWithDetailes"), "", ReportSeverity.Normal, true));
                                     string info = packet.AdditionalInfo;
                                     try
                                     {
@@ -539,21 +539,21 @@ namespace Jalvivik.DAL
                                         fileName = Path.GetFileName(packet.ItemPath);
                                     }
                                     catch {}
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_EmailCleanInstructions", new List<string> { fileName }), ResourceMgr.Instance.GetValue("JID_Reminder") +":", ReportSeverity.Protected, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_EmailCleanInstructions", new List<string> { fileName }), ResourceMgr.Instance.GetValue("JID_Reminder") +":", ReportSeverity.Normal, true));
                                 }
                                 else
-                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_StillInfectedMailDataFile", ""), "", ReportSeverity.Protected, true));
+                                    lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_StillInfectedMailDataFile", ""), "", ReportSeverity.Normal, true));
                             }
                             else
                             {
-                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_EmailInformation") +":", "", ReportSeverity.Protected, true));
+                                lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_EmailInformation") +":", "", ReportSeverity.Normal, true));
                                 lineItem.Lines.Add(new ReportLine(packet.AdditionalInfo, "", ReportSeverity.Normal, true));
                             }
                         }
 
                         if (packet.RebootRequired)
                         {
-                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DisinfectRequiresReboot"), "", ReportSeverity.Emphasized, true));
+                            lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DisinfectRequiresReboot"), "", ReportSeverity.Medium, true));
                         }
 
 
@@ -789,12 +789,12 @@ namespace Jalvivik.DAL
                                 strShowDetailsText = packet.ItemPath;
                             }
 
-                            _detailedReport.Insert(nInsertIndex, new ReportLine { Text = strShowDetailsText, HighlightedText = strShowDetailsText, Severity = packet.WasDetected ? ReportSeverity.Critical : ReportSeverity.Normal });
-                            _detailedReport.Insert(++nInsertIndex, new ReportLine { Text = packet.ItemPath, Severity = ReportSeverity.Protected });
+                            _detailedReport.Insert(nInsertIndex, new ReportLine { Text = strShowDetailsText, HighlightedText = strShowDetailsText, Severity = packet.WasDetected ? ReportSeverity.High : ReportSeverity.Normal });
+                            _detailedReport.Insert(++nInsertIndex, new ReportLine { Text = packet.ItemPath, Severity = ReportSeverity.Normal });
 
                             if (!string.IsNullOrEmpty(packet.CommandLine))
                             {
-                                _detailedReport.Insert(++nInsertIndex, new ReportLine { Text = ResourceMgr.Instance.GetValue("JID_AppParameters") + ":" + packet.CommandLine, Severity = ReportSeverity.Protected });
+                                _detailedReport.Insert(++nInsertIndex, new ReportLine { Text = ResourceMgr.Instance.GetValue("JID_AppParameters") + ":" + packet.CommandLine, Severity = ReportSeverity.Normal });
                             }
                         }
 

@@ -140,7 +140,7 @@ namespace Jalvivik.DAL
 
 						// Any result other than Succeeded is shown as Suspicious, and its hover
 						// text uses the packet's error message.
-						scanStatistis.Severity = resultPacket.Result == Result.Succeeded ? ReportSeverity.Benign : ReportSeverity.Suspicious;
+						scanStatistis.Severity = resultPacket.Result == Result.Succeeded ? ReportSeverity.Normal : ReportSeverity.Medium;
 
 						scanStatistis.lastNumberOfItems = resultPacket.GetLongValue("CompletedFiles", 0L);
 
@@ -148,7 +148,7 @@ namespace Jalvivik.DAL
 
 						scanStatistis.lastOverallSize = resultPacket.GetLongValue("CompletedSize", 0L);
 
-						if (scanStatistis.Severity != ReportSeverity.Benign)
+						if (scanStatistis.Severity != ReportSeverity.Normal)
 						{
 							scanStatistis.HoverDescription = resultPacket.ErrorMessage;
 						}

@@ -228,7 +228,7 @@ namespace Jalvivik.DAL
 
                             tmpItem.Text = scanResponse.GetScamLevelDescription;
                             tmpItem.HighlightedText = "";
-                            tmpItem.Severity = ReportSeverity.Clean;
+                            tmpItem.Severity = ReportSeverity.Normal;
                         }
                         else if (subType == Jalvivik.ObjectModule.Protocol.Scam.SubTypePotentialScamScanResponse)
                         {
@@ -252,7 +252,7 @@ namespace Jalvivik.DAL
 
                             tmpItem.Text = scanResponse.GetScamLevelDescription;
                             tmpItem.HighlightedText = "";
-                            tmpItem.Severity = ReportSeverity.Critical;
+                            tmpItem.Severity = ReportSeverity.High;
                         }
                         else
                         {
@@ -336,7 +336,7 @@ namespace Jalvivik.DAL
                 // fallback, sets PrimaryReportLine, so the Add below always has a value.
                 if (scanResponse.IsSafe)
                 {
-                    scanReportLines.PrimaryReportLine = new ReportLine(scanResponse.GetScamLevelDescription, "", ReportSeverity.Clean, true);
+                    scanReportLines.PrimaryReportLine = new ReportLine(scanResponse.GetScamLevelDescription, "", ReportSeverity.Normal, true);
 
                 }
                 else if (scanResponse.IsPotentialScam)
@@ -345,7 +345,7 @@ namespace Jalvivik.DAL
                 }
                 else if (scanResponse.IsScam)
                 {
-                    scanReportLines.PrimaryReportLine = new ReportLine(scanResponse.GetScamLevelDescription, "", ReportSeverity.Critical, true);
+                    scanReportLines.PrimaryReportLine = new ReportLine(scanResponse.GetScamLevelDescription, "", ReportSeverity.High, true);
                 }
                 else if (scanResponse.IsUndetermined)
                 {
@@ -359,32 +359,32 @@ namespace Jalvivik.DAL
                 // The order of the Lines entries is their display order: verdict, view-details
                 // header, source, recommendations, then contributing factors.
                 scanReportLines.Lines.Add(scanReportLines.PrimaryReportLine);
-                scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ViewDetailsWithColons"), ResourceMgr.Instance.GetValue("JID_ViewDetailsWithColons"), ReportSeverity.View, true));
+                scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ViewDetailsWithColons"), ResourceMgr.Instance.GetValue("JID_ViewDetailsWithColons"), ReportSeverity.Low, true));
 
 
                 // Copied text and copied images have no file path, so a fixed description replaces
                 // the path line.
                 if (scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.Text)
                 {
-                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedTextWithDesc", ""), "", ReportSeverity.Information, true));
+                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedTextWithDesc", ""), "", ReportSeverity.Low, true));
                 }
                 else if(scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.Image)
                 {
-                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedImageWithDesc", ""), "", ReportSeverity.Information, true));
+                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedImageWithDesc", ""), "", ReportSeverity.Low, true));
                 }
                 else
                 {
-                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_FilePath", "") + ": " + scanResponse.ObjectPathDescription, "", ReportSeverity.Information, true));
+                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_FilePath", "") + ": " + scanResponse.ObjectPathDescription, "", ReportSeverity.Low, true));
                 }
 
                 // The header and its detail lines are added only when there is at least one
                 // recommendation; a null list is treated as empty.
                 if (scanResponse.Recommendations?.Count > 0)
                 {
-                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_Recommendations", "") + ":", ResourceMgr.Instance.GetStringValue("JID_SCAM_Recommendations", "") + ":", ReportSeverity.Recommendation, true));
+                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_Recommendations", "") + ":", ResourceMgr.Instance.GetStringValue("JID_SCAM_Recommendations", "") + ":", ReportSeverity.Low, true));
                     foreach (var item in scanResponse.Recommendations)
                     {
-                        scanReportLines.Lines.Add(new ReportLine(item, "", ReportSeverity.Detail, true));
+                        scanReportLines.Lines.Add(new ReportLine(item, "", ReportSeverity.Low, true));
                     }
                 }
 
@@ -392,10 +392,10 @@ namespace Jalvivik.DAL
                 // empty list.
                 if (scanResponse.Factors?.Count > 0)
                 {
-                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_ContributingFactors", "") + ":", ResourceMgr.Instance.GetStringValue("JID_SCAM_ContributingFactors", "") + ":", ReportSeverity.Warning, true));
+                    scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_ContributingFactors", "") + ":", ResourceMgr.Instance.GetStringValue("JID_SCAM_ContributingFactors", "") + ":", ReportSeverity.Medium, true));
                     foreach (var item in scanResponse.Factors)
                     {
-                        scanReportLines.Lines.Add(new ReportLine(item, "", ReportSeverity.Detail, true));
+                        scanReportLines.Lines.Add(new ReportLine(item, "", ReportSeverity.Low, true));
                     }
                 }
             }

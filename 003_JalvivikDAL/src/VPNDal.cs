@@ -86,7 +86,7 @@ namespace Jalvivik.DAL
                             {
                                 line.Text = ResourceMgr.Instance.GetTokendStringValue("JID_CC_WIFI_NOPWD_NET_DETECTED", new List<string> { AdapaterName });
                                 line.HighlightedText = AdapaterName;
-                                line.Severity = ReportSeverity.Critical;
+                                line.Severity = ReportSeverity.High;
                             }
                             else
                             {
@@ -99,25 +99,25 @@ namespace Jalvivik.DAL
                         {
                             line.Text = ResourceMgr.Instance.GetTokendStringValue("JID_CC_WIFI_NET_TRUSTED", new List<string> { AdapaterName });
                             line.HighlightedText = AdapaterName;
-                            line.Severity = ReportSeverity.Safe;
+                            line.Severity = ReportSeverity.Normal;
                         }
                         else if (type == Protocol.VPN.SubTypeDetectionIgnoredVPNAlreadyConnected)
                         {
                             line.Text = ResourceMgr.Instance.GetTokendStringValue("JID_CC_WIFI_NET_DETECTED_VPN_ALREADY_ENABLED", new List<string> { AdapaterName });
                             line.HighlightedText = AdapaterName;
-                            line.Severity = ReportSeverity.Safe;
+                            line.Severity = ReportSeverity.Normal;
                         }
                         else if (type == Protocol.VPN.SubTypeVPNAddedToTrustedFromIPM)
                         {
                             line.Text = ResourceMgr.Instance.GetTokendStringValue("JID_CC_WIFI_NOPWD_NET_DETECTED_ADDED_TO_TRUSTED", new List<string> { AdapaterName });
                             line.HighlightedText = AdapaterName;
-                            line.Severity = (passwordStrength == PasswordStrength.OpenPassword) ? ReportSeverity.Critical : ReportSeverity.Safe;
+                            line.Severity = (passwordStrength == PasswordStrength.OpenPassword) ? ReportSeverity.High : ReportSeverity.Normal;
                         }
                         else if (type == Protocol.VPN.SubTypeRemovedFromTrustedNetworks)
                         {
                             line.Text = ResourceMgr.Instance.GetTokendStringValue("JID_CC_WIFI_REMOVED_FROM_TRUSTED", new List<string> { AdapaterName });
                             line.HighlightedText = AdapaterName;
-                            line.Severity = (passwordStrength == PasswordStrength.OpenPassword) ? ReportSeverity.Critical : ReportSeverity.Safe;
+                            line.Severity = (passwordStrength == PasswordStrength.OpenPassword) ? ReportSeverity.High : ReportSeverity.Normal;
                         }
                         else if (type == Protocol.VPN.SubTypeVPNConnectedFromIPM)
                         {
@@ -131,7 +131,7 @@ namespace Jalvivik.DAL
                             // This line has no highlighted network name; its settings link is
                             // supplied through a token instead.
                             line.Text = ResourceMgr.Instance.GetStringValue("JID_CC_LOCATION_SERVICES_REQUIRED");
-                            line.Severity = ReportSeverity.Critical;
+                            line.Severity = ReportSeverity.High;
                             line.TokensProperties.Add(new Tuple<string, string, string>("{MICROSOFT_LOCATION_SERVICES}", ResourceMgr.Instance.GetStringValue("JID_IPM_Token_MSFT_Location_Services"), "ms-settings:privacy-location"));
                         }
                         else
@@ -172,7 +172,7 @@ namespace Jalvivik.DAL
                                 // HighlightedText holds the adapter name, so the network name is
                                 // kept when the text is replaced.
                                 reportLine.Text = ResourceMgr.Instance.GetTokendStringValue("JID_CC_WIFI_NET_DETECTED_VPN_ENABLED", new List<string> { reportLine.HighlightedText });
-                                reportLine.Severity = ReportSeverity.Safe;
+                                reportLine.Severity = ReportSeverity.Normal;
                             }
                         }
                     }

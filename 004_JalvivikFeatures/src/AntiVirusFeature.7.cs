@@ -379,7 +379,7 @@ namespace Jalvivik.Features
                             var r = new ObjectModule.ReportLine(
                                             ResourceMgr.Instance.GetStringValue("JID_BuisnessSecurityCenterRenew"),
                                             string.Empty, 
-                                            ReportSeverity.Information,
+                                            ReportSeverity.Low,
                                             false);
                             var list = new List<ReportLine>{r};
                             ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SuiteProduct }, new[] { ManagementConsoleServices.showReportMessages }, NewtonsoftHelper.SerializesObject(list));

@@ -1645,7 +1645,7 @@ namespace Jalvivik.Features
                 if (!IsEntitled($"{_featureType}:ScanNowSync", out reason))
                 {
                     result.Text = reason;
-                    result.Severity = ReportSeverity.Critical;
+                    result.Severity = ReportSeverity.High;
                 }
                 else
                 {
@@ -1653,7 +1653,7 @@ namespace Jalvivik.Features
                     if (!result.ResultOk)
                     {
                         result.Text = ResourceMgr.Instance.GetStringValue("JID_FailedLaunchMilero");
-                        result.Severity = ReportSeverity.Error;
+                        result.Severity = ReportSeverity.High;
                     }
 
                 }
@@ -1661,7 +1661,7 @@ namespace Jalvivik.Features
             else
             {
                 result.Text = ResourceMgr.Instance.GetStringValue("JID_OperationNotSuiteTypeSupported");
-                result.Severity = ReportSeverity.Critical;
+                result.Severity = ReportSeverity.High;
             }
 
             return result;

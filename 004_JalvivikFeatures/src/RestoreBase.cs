@@ -880,7 +880,7 @@ namespace Jalvivik.Features
                 if (!IsEntitled($"{this._featureType}:ScanNowSync", out entitlementErrorMsg))
                 {
                     result.Text = entitlementErrorMsg;
-                    result.Severity = ReportSeverity.Critical;
+                    result.Severity = ReportSeverity.High;
                     return result;
                 }
 
@@ -888,12 +888,12 @@ namespace Jalvivik.Features
                 if (!result.ResultOk)
                 {
                     result.Text = ResourceMgr.Instance.GetStringValue("JID_FailedLaunchMilero");
-                    result.Severity = ReportSeverity.Error;
+                    result.Severity = ReportSeverity.High;
                 }
                 return result;
             }
             result.Text = ResourceMgr.Instance.GetStringValue("JID_OperationNotSuiteTypeSupported");
-            result.Severity = ReportSeverity.Critical;
+            result.Severity = ReportSeverity.High;
             return result;
         }
 

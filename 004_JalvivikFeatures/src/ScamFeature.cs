@@ -539,7 +539,7 @@ namespace Jalvivik.Features
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
                                             case ScamRetCode.eNotImplemented:
-                                                result.Severity = ReportSeverity.Critical;
+                                                result.Severity = ReportSeverity.High;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_NotImplementedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_NotImplementedMsg");
                                                 break;
@@ -549,7 +549,7 @@ namespace Jalvivik.Features
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
                                             case ScamRetCode.eInternalDllNoDef:
-                                                result.Severity = ReportSeverity.Critical;
+                                                result.Severity = ReportSeverity.High;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
@@ -667,7 +667,7 @@ namespace Jalvivik.Features
                                                 }
                                                 break;
                                             case ScamRetCode.eEngineNotReady:
-                                                result.Severity = ReportSeverity.Critical;
+                                                result.Severity = ReportSeverity.High;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
@@ -677,7 +677,7 @@ namespace Jalvivik.Features
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanCancledMsg");
                                                 break;
                                             default:
-                                                result.Severity = ReportSeverity.Critical;
+                                                result.Severity = ReportSeverity.High;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
@@ -698,7 +698,7 @@ namespace Jalvivik.Features
             if (responsePacket != null)
             {
                 result.Success = false;
-                result.Severity = ReportSeverity.Critical;
+                result.Severity = ReportSeverity.High;
                 result.Message.Title = !string.IsNullOrEmpty(responsePacket.ErrorTitle) ? responsePacket.ErrorTitle : ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
                 result.Message.Text = !string.IsNullOrEmpty(responsePacket.ErrorMessage) ? responsePacket.ErrorMessage : ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
             }

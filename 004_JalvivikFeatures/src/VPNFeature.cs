@@ -565,7 +565,7 @@ public class VPNFeature : BaseFeature
 						ReportLineNotificationCenter reportLineNotificationCenter = null;
 						if (days <= 0)
 						{
-							reportLineEx.Severity = ReportSeverity.Critical;
+							reportLineEx.Severity = ReportSeverity.High;
 							reportLineNotificationCenter = NotificationBuilder.Subscription.GetExpiredNotification(_productType, _featureType, days);
 						}
 						else
@@ -1264,7 +1264,7 @@ public class VPNFeature : BaseFeature
 			ShowCancelConnectionButton = false;
 			VPNManager.ConnectingToLocation = null;
 			reportLineEx.ResultOk = true;
-			reportLineEx.Severity = ReportSeverity.CleanWithNoAction;
+			reportLineEx.Severity = ReportSeverity.Normal;
 			try
 			{
 				// vPNScanRequestPacket is null when validation failed before it was parsed. The
@@ -1298,7 +1298,7 @@ public class VPNFeature : BaseFeature
 				VPNManager.ConnectingToLocation = null;
 			}
 			reportLineEx.ResultOk = false;
-			reportLineEx.Severity = ReportSeverity.Critical;
+			reportLineEx.Severity = ReportSeverity.High;
 			if (vPNScanResponsePacket != null && !string.IsNullOrEmpty(((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage))
 			{
 				reportLineEx.Text = ((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage;

@@ -412,7 +412,7 @@ namespace Jalvivik.ManagementConsole.VM
             else
             {
                 TxtEntitlementMessage_Visible = true;
-                TxtEntitlementMessage_Status = ReportSeverity.Error.ToString();
+                TxtEntitlementMessage_Status = ReportSeverity.High.ToString();
                 TxtEntitlementMessage_Text = message;
             }
         }
@@ -426,7 +426,7 @@ namespace Jalvivik.ManagementConsole.VM
             else
             {
                 TxtKeySwitchMessage_Visible = true;
-                TxtKeySwitchMessage_Status = isError ? ReportSeverity.Error.ToString() : ReportSeverity.Info.ToString();
+                TxtKeySwitchMessage_Status = isError ? ReportSeverity.High.ToString() : ReportSeverity.Low.ToString();
                 TxtKeySwitchMessage_Text = message;
             }
         }

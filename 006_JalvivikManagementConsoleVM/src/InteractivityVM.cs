@@ -2471,7 +2471,7 @@ namespace Jalvivik.ManagementConsole.VM
 
             List<ReportLine> lines = new List<ReportLine>
                 {
-                     new ReportLine(BaseVM.Resx("JID_MC_MSG_SIGNED_OUT_INACTIVITY"), "", ReportSeverity.ReportInfo, false, "", "", false, false, true, "")
+                     new ReportLine(BaseVM.Resx("JID_MC_MSG_SIGNED_OUT_INACTIVITY"), "", ReportSeverity.Low, false, "", "", false, false, true, "")
                 };
             (ViewNavigation.MainWindow.NVM as MainWindowVM).ShowModal(lines);
         }
@@ -2810,7 +2810,7 @@ namespace Jalvivik.ManagementConsole.VM
                 this.Login(null, null);
                 List<ReportLine> lines = new List<ReportLine>
                     {
-                         new ReportLine(BaseVM.Resx("JID_MC_MSG_LOGOUT_REMOTE"), "", ReportSeverity.ReportInfo, false, "", "", false, false, true, "")
+                         new ReportLine(BaseVM.Resx("JID_MC_MSG_LOGOUT_REMOTE"), "", ReportSeverity.Low, false, "", "", false, false, true, "")
                     };
                 (ViewNavigation.MainWindow.NVM as MainWindowVM).ShowModal(lines);
             }

@@ -390,7 +390,7 @@ public class BackupServer : IBaseProduct
                 // Warning, "Error" gives Error, and any other value gives None. Indicator and
                 // EventBackupType are produced by Convert.ToString, so a null source value becomes
                 // an empty string and compares as "other" rather than throwing.
-                birdDetails.Severity = birdLog.Indicator.Equals("Ok") ? ReportSeverity.Good : (birdLog.Indicator.Equals("Warning") ? ReportSeverity.Warning : (birdLog.Indicator.Equals("Error") ? ReportSeverity.Error : ReportSeverity.None));
+                birdDetails.Severity = birdLog.Indicator.Equals("Ok") ? ReportSeverity.Normal : (birdLog.Indicator.Equals("Warning") ? ReportSeverity.Medium : (birdLog.Indicator.Equals("Error") ? ReportSeverity.High : ReportSeverity.None));
                 birdDetails.EventDescription = (birdLog.EventBackupType.Equals("Online") ? "Online Backup" : "Other");
                 birdDetails.Time = birdLog.ClientDate.Value;
                 birdDetails.lastNumberOfItems = birdLog.UploadedFilesCount ?? 0;

@@ -160,7 +160,7 @@ namespace Jalvivik.ControlCenter.Net
                                         // The cast assumes every feature derives from BaseFeature.
                                         // Any other implementation throws, and the outer catch
                                         // then returns only the entries collected so far.
-                                        reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.Critical });
+                                        reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.High });
                                     }                                    
                                 }
                                 // Features returning null or no messages are left out entirely, so
@@ -215,7 +215,7 @@ namespace Jalvivik.ControlCenter.Net
                                 reportLines = new List<ReportLine>();
                                 foreach (var msg in alertedMsgs)
                                 {
-                                    reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.Critical });
+                                    reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.High });
                                 }
                             }
                             if (alertedMsgs?.Count > 0)

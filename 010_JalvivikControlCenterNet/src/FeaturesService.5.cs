@@ -444,41 +444,41 @@ namespace Jalvivik.ControlCenter.Net
                         var notificationsLevelOff = false;
 
                         var current = _getFeaturesErrors(productType);
-                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Error] = NotificationCenter.Instance.GetErrorsSnapshot(productType, current);//errors
+                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.High] = NotificationCenter.Instance.GetErrorsSnapshot(productType, current);//errors
                         
-                        if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Error].reportLinesNotifications.Count > 0)
+                        if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.High].reportLinesNotifications.Count > 0)
                         {
-                            notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Error];
+                            notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.High];
                         }
                         else
                         {
                             var warnings = _getFeaturesWarnings(productType);
-                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning] = NotificationCenter.Instance.GetWarnningsSnapshot(productType, warnings);//warnings
-                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning].reportLinesNotifications.Count > 0)
+                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium] = NotificationCenter.Instance.GetWarnningsSnapshot(productType, warnings);//warnings
+                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium].reportLinesNotifications.Count > 0)
                             {
-                                notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning];
+                                notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium];
                             }
 
                             var tips = _getFeaturesTips(productType);
-                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips] = NotificationCenter.Instance.GetTipsSnapshot(productType, tips);//tips
-                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips].reportLinesNotifications.Count > 0)
+                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip] = NotificationCenter.Instance.GetTipsSnapshot(productType, tips);//tips
+                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip].reportLinesNotifications.Count > 0)
                             {
-                                if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning].reportLinesNotifications.Count > 0)
+                                if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium].reportLinesNotifications.Count > 0)
                                 {
                                     notificationCenterSnapshot.reportLinesNotifications.AddRange(
-                                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips].reportLinesNotifications);
+                                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip].reportLinesNotifications);
                                 }
                                 else
                                 {
-                                    notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips];
+                                    notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip];
                                 }
                             }
                         }
 
                         if (userNotificationLevel == "high")
                         {
-                            notificationCenterSnapshot.reportLinesNotifications.RemoveAll(x => x.Severity != ReportSeverity.Error &&
-                                                                                               x.Severity != ReportSeverity.Warning);
+                            notificationCenterSnapshot.reportLinesNotifications.RemoveAll(x => x.Severity != ReportSeverity.High &&
+                                                                                               x.Severity != ReportSeverity.Medium);
                         }
 
                         NotificationCenter.Instance.AssignNotificationsTime(notificationCenterSnapshot);
@@ -498,7 +498,7 @@ namespace Jalvivik.ControlCenter.Net
                         {
                             notificationCenterSnapshot = NotificationCenter.Instance.GetYouAreSecuredSnapshot(productType);
                         }
-                        else if (notificationCenterSnapshot.reportLinesNotifications.Where(x=>x.Severity == ReportSeverity.Error || x.Severity == ReportSeverity.Warning).Any() == false)
+                        else if (notificationCenterSnapshot.reportLinesNotifications.Where(x=>x.Severity == ReportSeverity.High || x.Severity == ReportSeverity.Medium).Any() == false)
                         {
                             var youAreSecured = NotificationCenter.Instance.GetYouAreSecuredSnapshot(productType);
                             notificationCenterSnapshot.title = youAreSecured.title;
@@ -507,7 +507,7 @@ namespace Jalvivik.ControlCenter.Net
                         
                         if (userNotificationLevel == "off")
                         {
-                            var nonNotify = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Warning || x.Severity == ReportSeverity.Error).Count();
+                            var nonNotify = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Medium || x.Severity == ReportSeverity.High).Count();
                             notificationCenterSnapshot.reportLinesNotifications.Clear();
                             //the following will add tip: Notifications are disabled
                             var notiDisabledTipID = ReportLineNotificationCenter.GetNotificationID(feature, NotificationBuilder.NotificationID.NotificationsDisabledTip);
@@ -530,8 +530,8 @@ namespace Jalvivik.ControlCenter.Net
                             }
                         }
 
-                        var totalNotificationErrros = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Error).Count();
-                        var toalNotificationWarnings = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Warning).Count();
+                        var totalNotificationErrros = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.High).Count();
+                        var toalNotificationWarnings = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Medium).Count();
 
                         var _iscoreInterface = false;
                         lock (this)

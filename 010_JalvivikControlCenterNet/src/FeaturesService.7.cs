@@ -391,7 +391,7 @@ namespace Jalvivik.ControlCenter.Net {
                                             ObjectModule.Net.ProductType.SuiteProduct,
                                             ObjectModule.Net.FeatureType.ProductSuiteFeature,
                                             false,
-                                            notification != null ? notification.Severity : ReportSeverity.Warning,
+                                            notification != null ? notification.Severity : ReportSeverity.Medium,
                                             EntitlementMgr.GetFeature(
                                                 ObjectModule.Net.ProductType.SuiteProduct,
                                                 ObjectModule.Entitlement.EntitlementComp.No_Component,

@@ -322,7 +322,7 @@ namespace Jalvivik.Gateway
                     ipm2.FeatureType = featureType;
                     ipm2.ProductType = productType;
 
-                    ipm2.Severity = ObjectModule.ReportSeverity.Critical;
+                    ipm2.Severity = ObjectModule.ReportSeverity.High;
                     ipm2.Message = ResourceMgr.Instance.GetValue("JID_NewUpdateIsAvialableInstrcutions");
 
                     // Set Highlight text.

@@ -1306,14 +1306,14 @@ namespace Jalvivik.ManagementConsole.Net
                     if (channel == null)
                     {
                         Logger.Instance.Error("Failed creating Features channel.");
-                        return new ReportLineEx { Severity = ReportSeverity.Error, Text = "Internal Error" };
+                        return new ReportLineEx { Severity = ReportSeverity.High, Text = "Internal Error" };
                     }
 
                     // An empty request is rejected locally, before the scan call.
                     if (string.IsNullOrEmpty(data))
                     {
                         Logger.Instance.Error("Request Data is null");
-                        return new ReportLineEx { Severity = ReportSeverity.Error, Text = "Internal Error" }; 
+                        return new ReportLineEx { Severity = ReportSeverity.High, Text = "Internal Error" }; 
                     }
                     Logger.Instance.Trace("Calling 'ScanNowSync' to start the scan");
                     // The service's reply is returned as is and not checked here.
@@ -1323,7 +1323,7 @@ namespace Jalvivik.ManagementConsole.Net
             catch (Exception e)
             {
                 Logger.Instance.Error($"Exception: ScanFeatureType:{feature}, ScanChannelId:{channelid}, requestData:{data}", e);
-                return new ReportLineEx { Severity = ReportSeverity.Error, Text = "Internal Error" };
+                return new ReportLineEx { Severity = ReportSeverity.High, Text = "Internal Error" };
             }
         }
 

@@ -99,11 +99,11 @@ namespace Jalvivik.ManagementConsole.VM.Home
         {
             switch (severity)
             {
-                case ReportSeverity.Success:
+                case ReportSeverity.Normal:
                     return HomePageMessageStatus.Safe;
-                case ReportSeverity.Alert:
+                case ReportSeverity.Medium:
                     return HomePageMessageStatus.Alerted;
-                case ReportSeverity.Error:
+                case ReportSeverity.High:
                     return HomePageMessageStatus.Unsafe;
                 default:
                     return HomePageMessageStatus.Neutral;

@@ -267,23 +267,23 @@ namespace Jalvivik.ManagementConsole.VM.Home
         {
             switch (data)
             {
-                case ReportSeverity.Undefined:
+                case ReportSeverity.None:
                     return HomePageNotificationStatus.Circle;
-                case ReportSeverity.Success:
+                case ReportSeverity.Normal:
                     return HomePageNotificationStatus.Check;
-                case ReportSeverity.Ok:
+                case ReportSeverity.Low:
                     return HomePageNotificationStatus.Check;
-                case ReportSeverity.Alert:
+                case ReportSeverity.Medium:
                     return HomePageNotificationStatus.Warning;
-                case ReportSeverity.Error:
+                case ReportSeverity.High:
                     return HomePageNotificationStatus.Error;
-                case ReportSeverity.InProgress:
+                case ReportSeverity.Bullet:
                     return HomePageNotificationStatus.Circle;
-                case ReportSeverity.Disabled:
+                case ReportSeverity.BulletIdented:
                     return HomePageNotificationStatus.Circle;
-                case ReportSeverity.Pending:
+                case ReportSeverity.Tooltip:
                     return HomePageNotificationStatus.Lightbulb;
-                case ReportSeverity.Refresh:
+                case ReportSeverity.MediumPaused:
                     return HomePageNotificationStatus.Warning;
                 default:
                     return HomePageNotificationStatus.Circle;

@@ -419,7 +419,7 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                 Logger.Instance.Warn($"ScamProtectionOverviewVM: HandleInputErrors: TextTooLong, length: {input?.Text?.Length ?? 0}, max: {INPUT_TEXT_MAX_LENGTH}");
                 CurrentState = ScanState.Results;
                 SetResult(false, ScamStatus.Unknown);
-                CurrentScanResult_Severity = ReportSeverity.Error.ToString();
+                CurrentScanResult_Severity = ReportSeverity.High.ToString();
                 // The message is formatted with the limit, so the user sees the configured
                 // maximum.
                 CurrentScanResult_Message = Resx("JID_MC_ERROR_SCAM_PASTE_DESC_F", INPUT_TEXT_MAX_LENGTH);
@@ -430,7 +430,7 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                 Logger.Instance.Warn("ScamProtectionOverviewVM: HandleInputErrors: MemoryError");
                 CurrentState = ScanState.Results;
                 SetResult(false, ScamStatus.Unknown);
-                CurrentScanResult_Severity = ReportSeverity.Error.ToString();
+                CurrentScanResult_Severity = ReportSeverity.High.ToString();
                 CurrentScanResult_Message = Resx("JID_MC_ERROR_SCAM_INPUT_ERROR_MEMORY_DESC");
                 CurrentScanResult_Title = Resx("JID_MC_ERROR_SCAM_INPUT_ERROR_MEMORY_TITLE");
             }
@@ -439,7 +439,7 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                 Logger.Instance.Warn($"ScamProtectionOverviewVM: HandleInputErrors: {input.FailedReason}");
                 CurrentState = ScanState.Results;
                 SetResult(false, ScamStatus.Unknown);
-                CurrentScanResult_Severity = ReportSeverity.Error.ToString();
+                CurrentScanResult_Severity = ReportSeverity.High.ToString();
                 CurrentScanResult_Message = Resx("JID_MC_ERROR_SCAM_INPUT_ERROR_FOLDER_DESC");
                 CurrentScanResult_Title = Resx("JID_MC_ERROR_SCAM_INPUT_INVALID_TITLE");
             }
@@ -448,7 +448,7 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                 Logger.Instance.Warn($"ScamProtectionOverviewVM: HandleInputErrors: {input.FailedReason}");
                 CurrentState = ScanState.Results;
                 SetResult(false, ScamStatus.Unknown);
-                CurrentScanResult_Severity = ReportSeverity.Error.ToString();
+                CurrentScanResult_Severity = ReportSeverity.High.ToString();
                 CurrentScanResult_Message = Resx("JID_MC_ERROR_SCAM_INPUT_ERROR_MULTIPLE_FILES_DESC");
                 CurrentScanResult_Title = Resx("JID_MC_ERROR_SCAM_INPUT_INVALID_TITLE");
             }
@@ -457,7 +457,7 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                 Logger.Instance.Warn($"ScamProtectionOverviewVM: HandleInputErrors: {input.FailedReason}");
                 CurrentState = ScanState.Results;
                 SetResult(false, ScamStatus.Unknown);
-                CurrentScanResult_Severity = ReportSeverity.Error.ToString();
+                CurrentScanResult_Severity = ReportSeverity.High.ToString();
                 CurrentScanResult_Message = Resx("JID_MC_ERROR_SCAM_INPUT_DESC");
                 CurrentScanResult_Title = Resx("JID_MC_ERROR_SCAM_INPUT_TITLE");
             }

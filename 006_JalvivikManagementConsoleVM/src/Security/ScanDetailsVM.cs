@@ -411,7 +411,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 // A synthetic report line carries the serialized action list so ReportInfoFrom can
                 // build the action buttons the same way it does for real report lines, bound to
                 // btnReportAction.
-                var dummyTemplateItem = new ReportLine("", "", ReportSeverity.Milestone, true, Resx("JID_MC_LABEL_SCAN_REPORT_TAKE_ACTION"), NewtonsoftHelper.SerializesObject(report.Actions), false);
+                var dummyTemplateItem = new ReportLine("", "", ReportSeverity.Low, true, Resx("JID_MC_LABEL_SCAN_REPORT_TAKE_ACTION"), NewtonsoftHelper.SerializesObject(report.Actions), false);
                 var actions = ReportInfoLine.ReportInfoFrom(dummyTemplateItem, btnReportAction);
 
                 Actions = actions;

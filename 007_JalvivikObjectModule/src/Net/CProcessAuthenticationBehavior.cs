@@ -2,11 +2,42 @@ using Jalvivik.Common;
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Security;
 
 namespace Jalvivik.ObjectModule.Net
 {
+    /// <summary>
+    /// Endpoint behavior for the service's pipes: on a client endpoint it stamps every call with
+    /// the shared token, on a service endpoint it refuses calls that lack it.
+    /// </summary>
+    public class CProcessAuthenticationBehavior : IEndpointBehavior
+    {
+        /// <summary>
+        /// The token the suite's own processes share; both sides are built from this file.
+        /// </summary>
+        internal static readonly Guid _authToken = new Guid("5E0C2A4D-8F3B-4C71-9A26-D41B7E93F0A8");
+
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+        {
+        }
+
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+        {
+            clientRuntime.MessageInspectors.Add(new CProcessAuthenticationClientInspector());
+        }
+
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            endpointDispatcher.DispatchRuntime.MessageInspectors.Add(new CProcessAuthenticationDispatchInspector());
+        }
+
+        public void Validate(ServiceEndpoint endpoint)
+        {
+        }
+    }
+
     /// <summary>
     /// Client side: stamps every outgoing call with the shared token in the ChannelAuth header.
     /// </summary>

@@ -103,13 +103,13 @@ namespace Jalvivik.ObjectModule.Net
         /// The synchronous variant returns the report line directly instead of a bool.
         /// </summary>
         [OperationContract]
-        Jalvivik.ObjectModule.Net.ReportLineEx ScanNowSync(FeatureType feature, string channelid, string data);
+        Jalvivik.ObjectModule.ReportLineEx ScanNowSync(FeatureType feature, string channelid, string data);
 
         [OperationContract]
         bool SetScanActions(FeatureType feature, string channelid, string data);
 
         [OperationContract]
-        Jalvivik.ObjectModule.Net.SecureNowProperties GetSecureNowProperties(FeatureType feature);
+        Jalvivik.ObjectModule.SecureNowProperties GetSecureNowProperties(FeatureType feature);
 
         [OperationContract]
         bool CancelScanNow(FeatureType feature, string channelid);
@@ -142,7 +142,7 @@ namespace Jalvivik.ObjectModule.Net
         List<string> GetFullReport(FeatureType feature, string data);
 
         [OperationContract]
-        Jalvivik.ObjectModule.Net.FeatureStatistics GetStatistics(FeatureType feature, string type, string data);
+        Jalvivik.ObjectModule.FeatureStatistics GetStatistics(FeatureType feature, string type, string data);
 
         [OperationContract]
         List<string> GetInSecuredItems(FeatureType feature, string data);

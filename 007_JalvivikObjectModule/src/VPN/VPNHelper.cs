@@ -271,7 +271,7 @@ namespace Jalvivik.ObjectModule.VPN
                     {
                         lock(_lock)
                         {
-                            ReportSeverity rs = ok ? ReportSeverity.Normal : ReportSeverity.Critical;
+                            ReportSeverity rs = ok ? ReportSeverity.Normal : ReportSeverity.High;
 
                             {
                                 string messengerPath = Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.MessengerName);
@@ -313,7 +313,7 @@ namespace Jalvivik.ObjectModule.VPN
                             // Join List into string
                             string res = string.Join("\\r\\n", _events);
 
-                            ReportSeverity rs = ok ? ReportSeverity.Normal : ReportSeverity.Critical;
+                            ReportSeverity rs = ok ? ReportSeverity.Normal : ReportSeverity.High;
 
                             {
                                 string messengerPath = Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.MessengerName);

@@ -888,7 +888,7 @@ namespace Jalvivik.Gateway.Entitlement {
                 string msg = string.IsNullOrEmpty(externalError) ?
                     ResourceMgr.Instance.GetStringValue("JID_EntSyncFailed") :
                     string.Format(ResourceMgr.Instance.GetStringValue("JID_EntSyncFailedWithSrvError"), externalError);
-                lst.Add(new ReportLine(msg, "", ReportSeverity.Error, false, "", "", false, false, true));
+                lst.Add(new ReportLine(msg, "", ReportSeverity.High, false, "", "", false, false, true));
             } catch (Exception ex) {
                 Logger.Instance.Error("GetSyncErrorReport Error - " + ex.Message + ", externalError:" + externalError);
             }
@@ -964,7 +964,7 @@ namespace Jalvivik.Gateway.Entitlement {
                     Logger.Instance.Error("GetLicenseInfoReport - EntitlementComp.Unknown");
                     return GetSyncErrorReport();
                 }
-                ReportSeverity lcRS = ReportSeverity.Information;
+                ReportSeverity lcRS = ReportSeverity.Low;
                 string strLC;
                 // Each type code gets its own pass, and only the product's key feature is
                 // considered. The Full pass takes every non-Trial feature and the Trial pass only
@@ -1000,7 +1000,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                             feature.daysToExpiration == 0 ?
                                             ResourceMgr.Instance.GetStringValue("JID_SubscriptionExpiresInZeroDay")
                                             : ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatusExpired"),
-                                            ReportSeverity.Error,
+                                            ReportSeverity.High,
                                             true,
                                             ResourceMgr.Instance.GetStringValue("JID_Renew"), fsp.URL));
                                     // Valid-through is ServerTime plus the rounded-up days, not
@@ -1015,9 +1015,9 @@ namespace Jalvivik.Gateway.Entitlement {
                                     // More days than the configured threshold gives a Warning, and
                                     // the threshold or fewer gives an Error.
                                     if (feature.daysToExpiration > LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity) {
-                                        lcRS = ReportSeverity.Warning;
+                                        lcRS = ReportSeverity.Medium;
                                     } else {
-                                        lcRS = ReportSeverity.Error;
+                                        lcRS = ReportSeverity.High;
                                     }
                                     var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                                     strLC = (feature.daysToExpiration == 1)
@@ -1037,9 +1037,9 @@ namespace Jalvivik.Gateway.Entitlement {
                                 }
                             } else {
                                 if (feature.TypeCode == EntitlementTypeCodes.Trial) {
-                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_Trial"), ReportSeverity.Warning));
+                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_Trial"), ReportSeverity.Medium));
                                 } else {
-                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Default));
+                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Normal));
                                 }
                                 ret.Add(new ReportLine(
                                         ReportLineFormat.TwoColumns,
@@ -1054,7 +1054,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                                 feature.daysToExpiration == 0 ?
                                                 ResourceMgr.Instance.GetStringValue("JID_SubscriptionExpiresInZeroDay")
                                                 : ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatusExpired"),
-                                                ReportSeverity.Error,
+                                                ReportSeverity.High,
                                                 true,
                                                 ResourceMgr.Instance.GetStringValue("JID_Renew"), fsp.URL));
                             ret.Add(new ReportLine(
@@ -1064,9 +1064,9 @@ namespace Jalvivik.Gateway.Entitlement {
                         } else if (feature.isNearExpiration) {
                             if (!feature.WillAutoRenew) {
                                 if (feature.daysToExpiration > LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity) {
-                                    lcRS = ReportSeverity.Warning;
+                                    lcRS = ReportSeverity.Medium;
                                 } else {
-                                    lcRS = ReportSeverity.Error;
+                                    lcRS = ReportSeverity.High;
                                 }
                                 var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                                 strLC = (feature.daysToExpiration == 1)
@@ -1085,7 +1085,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                         CommonHelper.DateTimeToDateOnlyDisplayFormat(_products_deep[productType].EntResponse.ServerTime.AddDays(feature.daysToExpiration))));
                             }
                         } else {
-                            ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Default));
+                            ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Normal));
                             ret.Add(new ReportLine(
                                     ReportLineFormat.TwoColumns,
                                     ResourceMgr.Instance.GetStringValue("JID_SubscriptionValidThrough"),
@@ -1098,12 +1098,12 @@ namespace Jalvivik.Gateway.Entitlement {
                         }
                     }
                 }
-                ReportSeverity lastSyncRS = ReportSeverity.Information;
+                ReportSeverity lastSyncRS = ReportSeverity.Low;
                 // Days since the last sync are truncated, so 6.9 days counts as 6. ServerTime was
                 // converted to local time when parsed, which is why it is compared with
                 // DateTime.Now.
                 if ((int)(DateTime.Now - _products_deep[productType].EntResponse.ServerTime).TotalDays >= EntitlementDef.LastSyncAlertIntervalDays) {
-                    lastSyncRS = ReportSeverity.Error;
+                    lastSyncRS = ReportSeverity.High;
                 }
                 string lastSync = OMCommon.TimeAgoEx(_products_deep[productType].EntResponse.ServerTime);
                 string.Format(ResourceMgr.Instance.GetValue("JID_LastSynchronization"),

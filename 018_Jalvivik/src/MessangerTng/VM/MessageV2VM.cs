@@ -960,16 +960,16 @@ namespace Jalvivik.MessangerTng.VM
            switch (severity)
             {       
                 case ReportSeverity.None: return MessageSeverity.None;
-                case ReportSeverity.OK: return MessageSeverity.OK;
-                case ReportSeverity.Info: return MessageSeverity.Attention;
-                case ReportSeverity.Attention:
+                case ReportSeverity.Normal: return MessageSeverity.OK;
+                case ReportSeverity.Low: return MessageSeverity.Attention;
+                case ReportSeverity.Medium:
                     if(featureType == FeatureType.VPNFeature && eventType == EventType.EVENT_MESSAGE_VPN_NET_DETECT)
                     {
                         return MessageSeverity.VPN_Attention;
                     }
                     return MessageSeverity.Attention;
-                case ReportSeverity.Problem: return MessageSeverity.Problem;
-                case ReportSeverity.Error:  return MessageSeverity.None;
+                case ReportSeverity.High: return MessageSeverity.Problem;
+                case ReportSeverity.Bullet:  return MessageSeverity.None;
                 default: return MessageSeverity.None;
             }
         }
@@ -1098,7 +1098,7 @@ namespace Jalvivik.MessangerTng.VM
 
             // This is reached only after an exception. Its text is the generic connect failure,
             // not the exception message, which goes only to the log.
-            return new ReportLineEx {  ResultOk = false, Severity = ReportSeverity.Problem, Text = ResourceMgr.Instance.GetStringValue("JID_MSG_VPN_CONNECT_FAILED_MESSAGE", "") };
+            return new ReportLineEx {  ResultOk = false, Severity = ReportSeverity.High, Text = ResourceMgr.Instance.GetStringValue("JID_MSG_VPN_CONNECT_FAILED_MESSAGE", "") };
         }
 
         internal void VpnNetDetectApply()

@@ -252,7 +252,7 @@ namespace Jalvivik.ObjectModule.Setup
                     string progPath = "";
                     bool bToolTipAdded = false;
                     string titleExtra = "";
-                    ReportSeverity severity = ReportSeverity.Info;
+                    ReportSeverity severity = ReportSeverity.Low;
                     bool isError = false;
 
                     // Outcome table: success without a reboot gives the success text, a title and
@@ -267,7 +267,7 @@ namespace Jalvivik.ObjectModule.Setup
                             // Null switches fall back to "", so the interpolated command line
                             // never contains the word "null".
                             progPath = SetupArgs.showUpdateRebootDialog ?? "";
-                            severity = ReportSeverity.Standby;                      // to show RR action
+                            severity = ReportSeverity.Low;                      // to show RR action
                         }
                         else
                         {
@@ -289,7 +289,7 @@ namespace Jalvivik.ObjectModule.Setup
                         progPath = SetupArgs.showMessageDialog ?? "";
 
 
-                        severity = ReportSeverity.Error;
+                        severity = ReportSeverity.High;
                         isError = true;
                     }
 

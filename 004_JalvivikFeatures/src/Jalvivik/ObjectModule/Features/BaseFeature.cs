@@ -232,7 +232,7 @@ namespace Jalvivik.ObjectModule.Features
             if (actions == null || actions.Count == 0)
             {
                 Logger.Instance.Error("AntivirusFeature ExecuteActions - actions is null or empty");
-                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_InternalError"), Severity = ReportSeverity.Error } });
+                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_InternalError"), Severity = ReportSeverity.High } });
                 return response;
             }
 
@@ -258,7 +258,7 @@ namespace Jalvivik.ObjectModule.Features
                 #region Quarantine
                 else if (action.Action == RequestedAction.Quarantine)
                 {
-                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OperationNotSuiteTypeSupported"), Severity = ReportSeverity.Critical } });
+                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OperationNotSuiteTypeSupported"), Severity = ReportSeverity.High } });
                 }
                 #endregion Quarantine
 
@@ -266,7 +266,7 @@ namespace Jalvivik.ObjectModule.Features
                 else if (action.Action == RequestedAction.DeleteFromQuarantine)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         List<string> notDeletedItems = new List<string>();
@@ -288,7 +288,7 @@ namespace Jalvivik.ObjectModule.Features
                         if (notDeletedItems.Count > 0)
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Delete file from Quarantine operations failed", notDeletedItems.Count));
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notDeletedItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedDeleteFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedDeleteSomwFilesFromQuarantine"), ToolTip = string.Join("\r\n", notDeletedItems), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notDeletedItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedDeleteFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedDeleteSomwFilesFromQuarantine"), ToolTip = string.Join("\r\n", notDeletedItems), Severity = ReportSeverity.High } });
                         }
                         else
                         {
@@ -326,7 +326,7 @@ namespace Jalvivik.ObjectModule.Features
                     if (notRestoredItems.Count > 0)
                     {
                         Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Restore From Quarantine operations failed", notRestoredItems.Count));
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notRestoredItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedRestoreSomeFilesFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.Error } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notRestoredItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedRestoreSomeFilesFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.High } });
                     }
                     else
                     {
@@ -345,7 +345,7 @@ namespace Jalvivik.ObjectModule.Features
                 else if (action.Action == RequestedAction.RestoreAndExclude)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         List<string> notExcludedItems = new List<string>();
@@ -392,17 +392,17 @@ namespace Jalvivik.ObjectModule.Features
                             var item = new List<string>();
                             item.AddRange(notExcludedItems);
                             item.AddRange(notRestoredItems);
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToExcludeAndRestoreFromQuarantine"), ToolTip = string.Join("\r\n", item), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToExcludeAndRestoreFromQuarantine"), ToolTip = string.Join("\r\n", item), Severity = ReportSeverity.High } });
                         }
                         else if (notExcludedItems.Count > 0)
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Exclude operations failed", excludedAndRestoredSuccPackets.Count));
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed") + ":" + string.Join("\r\n", notExcludedItems), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed") + ":" + string.Join("\r\n", notExcludedItems), Severity = ReportSeverity.High } });
                         }
                         else if (notRestoredItems.Count > 0)
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Restore from Quarantine operations failed", excludedAndRestoredSuccPackets.Count));
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.High } });
                         }
                         else
                         {
@@ -428,7 +428,7 @@ namespace Jalvivik.ObjectModule.Features
                 else if (action.Action == RequestedAction.Delete)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         List<KeyValuePair<string, string>> notDeletedItems = new List<KeyValuePair<string, string>>();
@@ -453,7 +453,7 @@ namespace Jalvivik.ObjectModule.Features
                                     packet.Quarantined = false; // was deleted
                                     packet.ObjectActions = AVUtils.ObjectActionFlags.Deleted;
                                     deletedSucceeded.Add(packet);
-                                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RebootToDeleteFile"), Severity = ReportSeverity.Error } });
+                                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RebootToDeleteFile"), Severity = ReportSeverity.High } });
                                 }
                                 else if (retVal == ErrorCodes._generalError)
                                 {
@@ -490,7 +490,7 @@ namespace Jalvivik.ObjectModule.Features
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Delete file operations failed", notDeletedItems.Count));
                             foreach (var item in notDeletedItems)
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = item.Key + "-" + item.Value, Severity = ReportSeverity.Error } }); // already provides info here
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = item.Key + "-" + item.Value, Severity = ReportSeverity.High } }); // already provides info here
                         }
                         else
                             response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = packets.Count == 1 ? ResourceMgr.Instance.GetValue("JID_ActionPerformedSuccessfully") : ResourceMgr.Instance.GetValue("JID_ActionsPerformedSuccessfully"), Severity = ReportSeverity.Normal } });
@@ -509,7 +509,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     bool fastReSan = true;
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToScan"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToScan"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         Guid guidScanReq = Guid.NewGuid();
@@ -544,7 +544,7 @@ namespace Jalvivik.ObjectModule.Features
                             else
                             {
                                 Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} with ScanNow request failed", packets.Count));
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToRescan"), Severity = ReportSeverity.Critical } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToRescan"), Severity = ReportSeverity.High } });
                             }
 
                         }
@@ -565,7 +565,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     bool fastReSan = true;
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreThreatsToRemediate"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreThreatsToRemediate"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         Guid guidScanReq = Guid.NewGuid();
@@ -600,7 +600,7 @@ namespace Jalvivik.ObjectModule.Features
                             else
                             {
                                 Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} with REMEDIATE ScanNow request failed", packets.Count));
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RemediationScanFailed"), Severity = ReportSeverity.Critical } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RemediationScanFailed"), Severity = ReportSeverity.High } });
                             }
                         }
                     }
@@ -611,7 +611,7 @@ namespace Jalvivik.ObjectModule.Features
                 else if (action.Action == RequestedAction.Exclude)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         bool ret = false;
@@ -652,11 +652,11 @@ namespace Jalvivik.ObjectModule.Features
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Exclude operations failed, exclusionsFailedCount:{1}", packets.Count, exclusionsFailedCount));
                             if (packets.Count == 1)
                             {
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed"), Severity = ReportSeverity.Error } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed"), Severity = ReportSeverity.High } });
                             }
                             else
                             {
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedExcludeSelectedItems"), Severity = ReportSeverity.Error } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedExcludeSelectedItems"), Severity = ReportSeverity.High } });
                             }
                             _addUserHistoryDBRecords(packets, dtNow, "JID_FileExcludedFailed", RequestedAction.Exclude);
                         }

@@ -32,17 +32,17 @@ namespace Jalvivik.CustomControls.WPF.Converters
                     // FindResource throws if the key is missing from the application resources, so
                     // each key below must be defined.
                     return Application.Current.FindResource("Color_PrimaryText");
-                case ReportSeverity.Loss:
+                case ReportSeverity.Normal:
                     return Application.Current.FindResource("Color_OK");
-                case ReportSeverity.Info:
+                case ReportSeverity.Low:
                     return Application.Current.FindResource("Color_OK");
-                case ReportSeverity.Bullet:
+                case ReportSeverity.Medium:
                     return Application.Current.FindResource("Color_Warning");
-                case ReportSeverity.Critical:
-                    return Application.Current.FindResource("Color_Critical");
                 case ReportSeverity.High:
+                    return Application.Current.FindResource("Color_Critical");
+                case ReportSeverity.Bullet:
                     return Application.Current.FindResource("Color_PrimaryText");
-                case ReportSeverity.BulletIndented:
+                case ReportSeverity.BulletIdented:
                     return Application.Current.FindResource("Color_PrimaryText");
                 case ReportSeverity.Tooltip:
                     return Application.Current.FindResource("Color_Info");

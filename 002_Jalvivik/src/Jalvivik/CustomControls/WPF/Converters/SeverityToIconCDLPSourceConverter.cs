@@ -18,34 +18,34 @@ namespace Jalvivik.CustomControls.WPF.Converters
             Enum.TryParse(value.ToString(), out ReportSeverity mySeverity);
             switch (mySeverity)
             {
-                case ReportSeverity.Undefined:
+                case ReportSeverity.None:
                     return null;
 
-                case ReportSeverity.Informational:
+                case ReportSeverity.Normal:
                     // siteoforigin paths resolve against the application's launch folder, so these
                     // images must be deployed beside the executable rather than embedded. A string
                     // is returned and WPF converts it when bound to an image source.
                     return "pack://siteoforigin:,,,/Assets/CDLP/HomePageStatus_Secured.png";
 
-                case ReportSeverity.Success:
+                case ReportSeverity.Low:
                     return "pack://siteoforigin:,,,/Assets/CDLP/HomePageStatus_Secured.png";
 
-                case ReportSeverity.Caution:
+                case ReportSeverity.Medium:
                     return "pack://siteoforigin:,,,/Assets/CDLP/HomePageStatus_Alerted.png";
 
-                case ReportSeverity.Failure:
+                case ReportSeverity.High:
                     return "pack://siteoforigin:,,,/Assets/CDLP/HomePageStatus_NotSecured.png";
 
-                case ReportSeverity.Warning:
+                case ReportSeverity.Bullet:
                        return "pack://siteoforigin:,,,/Assets/CDLP/HomePageStatus_Alerted.png";
 
-                case ReportSeverity.Tip:
+                case ReportSeverity.BulletIdented:
                         return "pack://siteoforigin:,,,/Assets/CDLP/Icon_Lightbulb.png";
 
-                case ReportSeverity.Hint:
+                case ReportSeverity.Tooltip:
                         return "pack://siteoforigin:,,,/Assets/CDLP/Icon_Tooltip.png";
 
-                case ReportSeverity.Guidance:
+                case ReportSeverity.MediumPaused:
                         return "pack://siteoforigin:,,,/Assets/CDLP/Icon_Puzzle.png";
 
                 default: return null;

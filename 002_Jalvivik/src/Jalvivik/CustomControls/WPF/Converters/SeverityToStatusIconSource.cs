@@ -27,33 +27,33 @@ namespace Jalvivik.CustomControls.WPF.Converters {
             // and Warning and WarningDiscovery the yellow warning. Null means no icon is shown.
             switch (enumValue) {
 
-                case ReportSeverity.NotWorkedYet:
+                case ReportSeverity.None:
                     return null;
 
-                case ReportSeverity.Success:
+                case ReportSeverity.Normal:
                     // siteoforigin URIs resolve against the application's launch location, so
                     // these files must be deployed beside the executable rather than embedded.
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Icon_Checkmark_Green.png";
 
-                case ReportSeverity.OptionalSuccess:
+                case ReportSeverity.Low:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Icon_Checkmark_Green.png";
 
-                case ReportSeverity.Warning:
+                case ReportSeverity.Medium:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Icon_Warning_Yellow.png";
 
-                case ReportSeverity.Critical:
+                case ReportSeverity.High:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Icon_Critical_Red.png";
 
-                case ReportSeverity.CriticalInCompliance:
+                case ReportSeverity.Bullet:
                     return null;
 
-                case ReportSeverity.NotApplicable:
+                case ReportSeverity.BulletIdented:
                     return null;
 
-                case ReportSeverity.Discovery:
+                case ReportSeverity.Tooltip:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Icon_Discovery.png";
 
-                case ReportSeverity.WarningDiscovery:
+                case ReportSeverity.MediumPaused:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Icon_Warning_Yellow.png";
 
                 default:
@@ -90,31 +90,31 @@ namespace Jalvivik.CustomControls.WPF.Converters {
 
             switch (enumValue) {
 
-                case ReportSeverity.NotWorkedYet:
+                case ReportSeverity.None:
                     return null;
 
-                case ReportSeverity.Success:
+                case ReportSeverity.Normal:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Bullet_Checkmark_Green.png";
 
-                case ReportSeverity.OptionalSuccess:
+                case ReportSeverity.Low:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Bullet_Checkmark_Green.png";
 
-                case ReportSeverity.Warning:
+                case ReportSeverity.Medium:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Bullet_Warning_Yellow.png";
 
-                case ReportSeverity.Critical:
+                case ReportSeverity.High:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Bullet_Critical_Red.png";
 
-                case ReportSeverity.CriticalInCompliance:
+                case ReportSeverity.Bullet:
                     return null;
 
-                case ReportSeverity.NotApplicable:
+                case ReportSeverity.BulletIdented:
                     return null;
 
-                case ReportSeverity.Discovery:
+                case ReportSeverity.Tooltip:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Bullet_Discovery.png";
             
-                case ReportSeverity.WarningDiscovery:
+                case ReportSeverity.MediumPaused:
                     return "pack://siteoforigin:,,,/Assets/CDLP/Status_Bullet_Warning_Yellow.png";
 
                 default:
