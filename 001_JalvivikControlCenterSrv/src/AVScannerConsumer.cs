@@ -181,7 +181,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Hidden scans end here, so they do not reach the console, database or
                         // notifications. The one exception is unit-test mode, which still runs the
                         // full conclude handling so its results can be checked.
-                        if (_genericPacket.GetBooleanValue("HiddenScan", false) && _genericPacket.GetIntValue("ScanMode", 0) != (int)ScanMode.UnitTest)
+                        if (_genericPacket.GetBooleanValue("HiddenScan", false) && _genericPacket.GetIntValue("ScanMode", 0) != (int)ScanMode.scanModeUnitTest)
                         {
                             return;
                         }
@@ -338,7 +338,7 @@ namespace Jalvivik.ControlCenterSrv
                             var detectPacket = new AVMalwareDetectPacket(_genericPacket.ToJson());
                             // Only the ransomware store watcher and storage watcher raise a
                             // real-time toast. Other modes are only stored and logged.
-                            if (detectPacket.ScanMode == ScanMode.RansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.StorageWatcher)
+                            if (detectPacket.ScanMode == ScanMode.scanModeRansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.scanModeStorageWatcher)
                             {
                                 string notificationsLevel = CommonHelper.GetNotificationsLevel();
                                 if (notificationsLevel != NotificationsLevel.off)
@@ -484,7 +484,7 @@ namespace Jalvivik.ControlCenterSrv
                         Logger.Instance.Warn($"AVScanner Consumer: Malware Detect: " + filePath + ", " + malwareName + ", " + objectActionFlags.ObjectActionsAsText(), false);
 
                         var detectPacket = new AVMalwareDetectPacket(_genericPacket.ToJson());
-                        if (detectPacket.ScanMode == ScanMode.RansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.StorageWatcher)
+                        if (detectPacket.ScanMode == ScanMode.scanModeRansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.scanModeStorageWatcher)
                         {
                             string notificationsLevel = CommonHelper.GetNotificationsLevel();
                             if (notificationsLevel != NotificationsLevel.off)
@@ -508,7 +508,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Firewall-mode detections are camera or microphone use events. They leave
                         // this branch early and never reach the event viewer or the console push
                         // below.
-                        if (_genericPacket.GetIntValue("ScanMode", 0) == (int)ScanMode.Firewall)
+                        if (_genericPacket.GetIntValue("ScanMode", 0) == (int)ScanMode.scanModeFirewall)
                         {
                             // When the user's notification level filters this event, it is still
                             // stored, flagged as not notified. Otherwise the database write
@@ -567,8 +567,8 @@ namespace Jalvivik.ControlCenterSrv
                         if (_genericPacket.GetValue("Service", "") == "start")
                         {
                             var avmFeature = _object._featureWcfService.GetFeature(typeof(AntiVirusAVCFeature)) as AntiVirusAVCFeature;
-                            new EntitlmentStatusPacket()?.NotifyAMScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Core));
-                            new EntitlmentStatusPacket()?.NotifyProgramAccessScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Core));
+                            new EntitlmentStatusPacket()?.NotifyAMScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM));
+                            new EntitlmentStatusPacket()?.NotifyProgramAccessScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM));
                             avFeature?.SecureNowProperties.Clear();
                         }
                         else if (_genericPacket.GetValue("Service", "") == "stop")
@@ -599,7 +599,7 @@ namespace Jalvivik.ControlCenterSrv
                             // with zero detections or a failed result. Other scans need success
                             // and at least one detection.
                             if ((_genericPacket.Result == Result.Succeeded && concludeScanPacket.MalwaresDetected > 0) ||
-                                concludeScanPacket._ScanMode == ScanMode.LearnExe)
+                                concludeScanPacket._ScanMode == ScanMode.scanModeLearningScan)
                             {
                                 string notificationsLevel = CommonHelper.GetNotificationsLevel();
                                 Logger.Instance.Trace($"AVScanner consumer - [Learnning scan] Learnning scan completed, MalwaresDetected:{concludeScanPacket.MalwaresDetected}, notificationLevel:{notificationsLevel}");
@@ -617,7 +617,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
                         }
                         bool ignoreNoMalwaresPrompt = false;
-                        if (concludeScanPacket._ScanMode == ScanMode.LearnExe)
+                        if (concludeScanPacket._ScanMode == ScanMode.scanModeLearningScan)
                         {
                             Logger.Instance.Trace("ConcludeScanPacket: This is Learning scan Conclude scan response");
                             if (_genericPacket.Result == Result.Succeeded)
@@ -640,7 +640,7 @@ namespace Jalvivik.ControlCenterSrv
 
                         if (!ignoreNoMalwaresPrompt)
                         {
-                            if (concludeScanPacket._ScanMode == ScanMode.Quick || concludeScanPacket._ScanMode == ScanMode.Full)
+                            if (concludeScanPacket._ScanMode == ScanMode.scanModeQuickScan || concludeScanPacket._ScanMode == ScanMode.scanModeFullScan)
                             {
                                 if (_genericPacket.Result == Result.Succeeded)
                                 {
@@ -660,7 +660,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
 
                             //SecureNow special treatment
-                            if (concludeScanPacket._ScanMode == ScanMode.Optimization || concludeScanPacket._ScanMode == ScanMode.Full || concludeScanPacket._ScanMode == ScanMode.Quick)
+                            if (concludeScanPacket._ScanMode == ScanMode.scanModeOptimization || concludeScanPacket._ScanMode == ScanMode.scanModeFullScan || concludeScanPacket._ScanMode == ScanMode.scanModeQuickScan)
                             {
                                 if (!isIndirectRequest)
                                 {
@@ -689,7 +689,7 @@ namespace Jalvivik.ControlCenterSrv
                             #region SecureNow special treatment
                             // Only a completed direct Full scan ends the SecureNow wait. Other
                             // scan modes leave the session flag set.
-                            if (concludeScanPacket._ScanMode == ScanMode.Full && _genericPacket.Status == Status.Completed)
+                            if (concludeScanPacket._ScanMode == ScanMode.scanModeFullScan && _genericPacket.Status == Status.Completed)
                             {
                                 if (!isIndirectRequest)
                                 {
@@ -781,15 +781,15 @@ namespace Jalvivik.ControlCenterSrv
                                 {
                                     var descSuspended = ResourceMgr.Instance.GetStringValue("JID_ScanIsSuspended", "");
                                 }
-                                if (LocalConfig.ConsoleToRunOptimizationScan == false && scanMode == (int)ScanMode.LearnExe &&
-                                    _genericPacket.Result == Result.Succeeded && scanStatus == ScanStatus.Scanning)
+                                if (LocalConfig.ConsoleToRunOptimizationScan == false && scanMode == (int)ScanMode.scanModeLearningScan &&
+                                    _genericPacket.Result == Result.Succeeded && scanStatus == ScanStatus.scanStatusRunning)
                                 {
                                     string notificationsLevel = CommonHelper.GetNotificationsLevel();
                                     Logger.Instance.Trace($"AVScanner consumer - [Learnning scan] Learnning scan started, notificationLevel:{notificationsLevel}");
                                     if (notificationsLevel != NotificationsLevel.off)
                                     {
                                         var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetOnDemandScanStarted(
-                                                ProductType.SuiteProduct, FeatureType.AntiVirusFeature, ScanMode.LearnExe);
+                                                ProductType.SuiteProduct, FeatureType.AntiVirusFeature, ScanMode.scanModeLearningScan);
                                         if (reportLineNotificationCenter != null)
                                         {
                                             refreshIfNotification = NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -806,7 +806,7 @@ namespace Jalvivik.ControlCenterSrv
                         if (!disableShellScheduledScanEvents)
                         {
                             Deubg_LogShellScanEvents(_genericPacket, scanMode);
-                            if (scanMode == (int)ScanMode.CommandLine)
+                            if (scanMode == (int)ScanMode.scanModeCommandLine)
                             {
                                 GenericPacket cmdLinePacket = avFeature?.IsCommandLinePacket(_genericPacket.channelid);
                                 if (cmdLinePacket != null)
@@ -826,7 +826,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Command-line scans never update the SecureNow progress. Setting
                         // DisableAVScanProgress in the local config turns progress off for all
                         // scans.
-                        if (LocalConfig.DisableAVScanProgress == false && scanMode != (int)ScanMode.CommandLine)
+                        if (LocalConfig.DisableAVScanProgress == false && scanMode != (int)ScanMode.scanModeCommandLine)
                         {
                             avFeature.SecureNowProperties.Progress = _genericPacket.GetIntValue("Progress", 0);
                         }
@@ -1074,22 +1074,22 @@ namespace Jalvivik.ControlCenterSrv
         {
             if (Packet.Status == Status.Running)
             {
-                if (scanMode == (int)ScanMode.CommandLine)
+                if (scanMode == (int)ScanMode.scanModeCommandLine)
                 {
                     Logger.Instance.Trace("Scanning now...Buttons : 'PAUSE | CANCEL'");
                 }
-                else if (scanMode == (int)ScanMode.Quick)
+                else if (scanMode == (int)ScanMode.scanModeQuickScan)
                 {
                     Logger.Instance.Trace("Scheduled scan is running now...Buttons : 'PAUSE | CENCEL'");
                 }
             }
             else if (Packet.Status == Status.Pending)
             {
-                if (scanMode == (int)ScanMode.CommandLine)
+                if (scanMode == (int)ScanMode.scanModeCommandLine)
                 {
                     Logger.Instance.Trace("Scan is paused. Buttons : 'RESUME' | 'CANCEL'");
                 }
-                else if (scanMode == (int)ScanMode.Quick)
+                else if (scanMode == (int)ScanMode.scanModeQuickScan)
                 {
                     Logger.Instance.Trace("Scheduled scan is paused : Buttons : 'RESUME' | 'CANCEL'");
                 }

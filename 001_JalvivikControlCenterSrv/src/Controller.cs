@@ -288,7 +288,7 @@ namespace Jalvivik.ControlCenterSrv
                     var aVConcludeScanPacket = AVConcludeScanPacket.GetPacketEx(packet.ToJson());
                     // Only full and scheduled scans refresh status. A quick or custom scan that
                     // completes leaves the console as it is.
-                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.FullScan || aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.ScheduledScan)
+                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeFullScan || aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeScheduledScan)
                     {
                         _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.AvScanner
                             , "onDatabaseStore.ConcludeScanPacket-" + aVConcludeScanPacket.ScanMode);
@@ -296,7 +296,7 @@ namespace Jalvivik.ControlCenterSrv
 
                     // A scheduled scan notice is raised only when at least one malware was
                     // detected. The callee checks this rule again.
-                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.ScheduledScan && aVConcludeScanPacket.MalwaresDetected > 0)
+                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeScheduledScan && aVConcludeScanPacket.MalwaresDetected > 0)
                     {
                         _generateAVScheduledScanIPM(aVConcludeScanPacket);
                     }
@@ -346,7 +346,7 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     throw new ArgumentNullException("aVConcludeScanPacket is null.");
                 }
-                if (aVConcludeScanPacket.MalwaresDetected == 0 || aVConcludeScanPacket._ScanMode != AVUtils.ScanMode.ScheduledScan)
+                if (aVConcludeScanPacket.MalwaresDetected == 0 || aVConcludeScanPacket._ScanMode != AVUtils.ScanMode.scanModeScheduledScan)
                 {
                     throw new ArgumentException(string.Format("Invalid arguments, MalwaresDetected:{0}, _ScanMode:{1}, "
                         , aVConcludeScanPacket.MalwaresDetected, aVConcludeScanPacket._ScanMode));
@@ -1709,12 +1709,12 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, EntitlementComp.None);
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.None);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, EntitlementComp.Unknown);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.Unknown);
                     }
                     if(SuiteTypeMgr.Instance.HasVPNFeature && LocalConfig.Instance.SupportWifiDetectorEnableProtectionIPM)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.VPNFeature, EntitlementComp.WiFiProt);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.VPNFeature, EntitlementComp.VPN);
                     }
                 }
             }
@@ -1928,7 +1928,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         // Redelivery is skipped while the subscription is expired, or while an
                         // earlier redelivery is still running.
-                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.None) && !EventsMgr.RedeliverQueuedEventsInProgress)
+                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown) && !EventsMgr.RedeliverQueuedEventsInProgress)
                         {
                             var ret = AntiVirusDAL.GetUndeliveredMalwareEvents();
                             ret.AddRange(AntiVirusDAL.GetUndeliveredMalwareEvents(CommonDAL.MalwarePluginDataBaseFilePath));
@@ -1944,7 +1944,7 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     try
                     {
-                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.ContentWeb)
+                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.PR)
                             && !EventsMgr.WebFltEventsSubmissionInProgress)
                         {
                             var privatPol = EventsMgr.PrivatePolicy;
@@ -1972,7 +1972,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         // Each later warning replaces the one before. Only the last matching
                         // warning reaches the details text.
-                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.None))
+                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown))
                         {
                             details = "\r\nWarnning: Subscription Expired.\r\n";
                         }
@@ -2005,7 +2005,7 @@ namespace Jalvivik.ControlCenterSrv
                                 changedPolicies.Add("CommonPolicy");
                             }
                         }
-                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.None))
+                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown))
                         {
                             isSyncd = _gateway.SyncMalwarePolicies(out context);
                             details += context;
@@ -2015,7 +2015,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
                         }
 
-                        if (policies && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.ContentWeb))
+                        if (policies && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.PR))
                         {
                             isSyncd = _gateway.SyncWebFilteringPolicies(out context);
                             details += context;

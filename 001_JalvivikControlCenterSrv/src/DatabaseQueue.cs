@@ -71,7 +71,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Plugin-scan detections live in the separate malware plugin database; an
                         // empty path selects the default antivirus database. The user-action flag
                         // picks Deleted or NotDeleted.
-                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.RTPluginScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.Deleted : DBAttribute.NotDeleted, detectPacket.ScanMode);
+                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.scanModeURLScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.Deleted : DBAttribute.NotDeleted, detectPacket.ScanMode);
                     }
                     else if (packet.IsSubTypeOf(Protocol.Database.SubTypeUpdatePacketsWithUserAction))
                     {
@@ -107,7 +107,7 @@ namespace Jalvivik.ControlCenterSrv
                 else if (packet.IsSubTypeOf(Protocol.GenericNotification.MalwareDetectIDReported))
                 {
                      string detectionID = packet.GetValue(Protocol.GenericNotification.MalwareDetectIDReported, "");
-                    if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.RTPluginScan)
+                    if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.scanModeURLScan)
                         AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, CommonDAL.MalwarePluginDataBaseFilePath);
                     else
                         AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, null);
@@ -169,7 +169,7 @@ namespace Jalvivik.ControlCenterSrv
                         EventsMgr.GetPolicyProperties(out enabled, out postObjectData, out onMalwareDetect, out onMalwareRemoved, ProductType.SuiteProduct);
                         // The SMB detection event is sent only when the policy asks for it and the
                         // antivirus entitlement has not expired.
-                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AV))
+                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM))
                         {
                             // The task runs after this method returns, so it works on a clone
                             // rather than on the packet the queue may reuse.

@@ -124,7 +124,7 @@ namespace Jalvivik.ControlCenterSrv
             
             if (packet.IsTypeOf(Protocol.AVScanner.ODType))
             {
-                if(packet.GetIntValue("ScanMode",0) == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.CloudAssistedScan)
+                if(packet.GetIntValue("ScanMode",0) == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeCloudAssistedScan)
                 {
                     return false;
                 }
@@ -157,7 +157,7 @@ namespace Jalvivik.ControlCenterSrv
                     return false;
                 }
             }
-            else if (packet.GetIntValue("ScanMode", 0) == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.ScheduledScan &&
+            else if (packet.GetIntValue("ScanMode", 0) == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeScheduledScan &&
                 packet.NotEntitled)
             {
                 Logger.Instance.Warn($"Scheduled scan packet with such an error is currently ignored: {packet.ToJson()}");
@@ -166,11 +166,11 @@ namespace Jalvivik.ControlCenterSrv
             else if (packet.IsSubTypeOf(Protocol.AVScanner.SubTypeConcludeScanPacket))
             {
                 int scanMode = packet.GetIntValue("ScanMode", 0);
-                if (scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.SmartFullScan ||
-                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.SmartQuickScan ||
-                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.FastOneScan ||
-                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.CleanScan || 
-                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.LowDisk)
+                if (scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeSmartFullScan ||
+                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeSmartQuickScan ||
+                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeFastOneScan ||
+                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeCleanScan || 
+                    scanMode == (int)Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeLowDisk)
                 {
                     return false;
                 }

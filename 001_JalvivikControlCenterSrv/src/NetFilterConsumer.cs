@@ -137,7 +137,7 @@ namespace Jalvivik.ControlCenterSrv
                                 );
 
                             new EntitlmentStatusPacket().NotifyNetFilterMyKidsPlugin(
-                                EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.MyKids) == false
+                                EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.PR) == false
                                 );
                         }
                     }

@@ -231,7 +231,7 @@ namespace Jalvivik.ControlCenterSrv
                     // The response always goes back on the requester's channel. "1" means updating
                     // is allowed. On "0", the error text is looked up as a resource key built from
                     // the entitlement message.
-                    if (!EntitlementMgr.IsEntitled(ProductType.SuiteProduct, EntitlementComp.Scan, "UpdaterConsumer.UpdateSignatures", false, out erroMsg))
+                    if (!EntitlementMgr.IsEntitled(ProductType.SuiteProduct, EntitlementComp.AM, "UpdaterConsumer.UpdateSignatures", false, out erroMsg))
                     {
                         isEntitledResponse.AddValue(Protocol.ControlCenter.IsEntitledValue, "0");
                         isEntitledResponse.AddValue(Protocol.Result.ErrorMsg, ResourceMgr.Instance.GetStringValue(erroMsg, ""));  

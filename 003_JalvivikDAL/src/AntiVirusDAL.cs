@@ -93,7 +93,7 @@ namespace Jalvivik.DAL
             List<ReportLine> _detailedReport = new List<ReportLine>();
             String strShowDetailsText = "";
             String strDetectionTimeAgo = "";
-            AVUtils.ScanMode _scanMode = AVUtils.ScanMode.None;
+            AVUtils.ScanMode _scanMode = AVUtils.ScanMode.scanModeUnknown;
             String strChannelIdForGetOurRules = String.Empty;
             AVUtils.ScanDetectionAction detection_action = AVUtils.ScanDetectionAction.undefined;
             List<RequestActionItem> _globalActions = new List<RequestActionItem>();
@@ -131,7 +131,7 @@ namespace Jalvivik.DAL
                            if(!string.IsNullOrEmpty(packet.DetectionID))
                             {
                                 //Get latest remediation scan result if it was a remediation scan
-                                packet = GetDetectionPacketByDetectionID(packet.channelid, packet.DetectionID, packet.ScanMode == AVUtils.ScanMode.MalPlugin ? CommonDAL.MalwarePluginDataBaseFilePath : "");
+                                packet = GetDetectionPacketByDetectionID(packet.channelid, packet.DetectionID, packet.ScanMode == AVUtils.ScanMode.scanModeURLScan ? CommonDAL.MalwarePluginDataBaseFilePath : "");
                                 if(packet != null)
                                     data_.Add(new KeyValuePair<Packets.AVPackets.AVMalwareDetectPacket,bool>(packet, true));
                             }
@@ -154,13 +154,13 @@ namespace Jalvivik.DAL
                         // Counts items that were reported but not acted on. A count above zero
                         // enables the global Remediate action further down.
                         if(AVUtils.IsMalwareReportedOnly(packet.ObjectActions)
-                            &&packet.ScanMode != AVUtils.ScanMode.PrivacyScanner
-                            && packet.ScanMode != AVUtils.ScanMode.MalPlugin)
+                            &&packet.ScanMode != AVUtils.ScanMode.scanModeCamMicScan
+                            && packet.ScanMode != AVUtils.ScanMode.scanModeURLScan)
                         {
                             nMalwareOnlyCount++;
                         }
 
-                        if (packet.ScanMode == AVUtils.ScanMode.PrivacyScanner)
+                        if (packet.ScanMode == AVUtils.ScanMode.scanModeCamMicScan)
                         {
                             // availableApps is never reset, so a later non-privacy packet still
                             // sees the previous app.
@@ -196,14 +196,14 @@ namespace Jalvivik.DAL
 
                         switch (packet.ScanMode)
                         {
-                            case AVUtils.ScanMode.QuickScan:
-                            case AVUtils.ScanMode.FullScan:
-                            case AVUtils.ScanMode.Custom:
-                            case AVUtils.ScanMode.Scheduled:
-                            case AVUtils.ScanMode.ShellScan:
-                            case AVUtils.ScanMode.SystemScan:
-                            case AVUtils.ScanMode.AutoScan:
-                            case AVUtils.ScanMode.LearningScan:
+                            case AVUtils.ScanMode.scanModeQuickScan:
+                            case AVUtils.ScanMode.scanModeFullScan:
+                            case AVUtils.ScanMode.scanModeCustomScan:
+                            case AVUtils.ScanMode.scanModeScheduledScan:
+                            case AVUtils.ScanMode.scanModeShellScan:
+                            case AVUtils.ScanMode.scanModeSystemScan:
+                            case AVUtils.ScanMode.scanModeOnAccess:
+                            case AVUtils.ScanMode.scanModeLearningScan:
                                 if(forQuarantinePage)
                                     lineItem.PrimaryReportLine = new ReportLine((packet.ItemPath ?? ""), "", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 else 
@@ -215,7 +215,7 @@ namespace Jalvivik.DAL
                                 }
                                     
                                 break;
-                            case AVUtils.ScanMode.AppControl:
+                            case AVUtils.ScanMode.scanModeApplicationControl:
                                 if (forQuarantinePage)
                                     lineItem.PrimaryReportLine = new ReportLine((packet.ItemPath ?? ""), "", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 else 
@@ -227,13 +227,13 @@ namespace Jalvivik.DAL
                                 }
                                     
                                 break;
-                            case AVUtils.ScanMode.MalPlugin:
+                            case AVUtils.ScanMode.scanModeURLScan:
                                 if (packet.ItemStillInfected == false)
                                     lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_MaliciousWebsiteBlocked") + ":" + packet.ItemPath, ResourceMgr.Instance.GetValue("JID_MaliciousWebsiteBlocked") + ":", ReportSeverity.Low, true);
                                 else
                                     lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_MaliciousWebsite") + ":" + packet.ItemPath, ResourceMgr.Instance.GetValue("JID_MaliciousWebsite") + ":", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 break;
-                            case AVUtils.ScanMode.DownloadScan:
+                            case AVUtils.ScanMode.scanModeDownloadScan:
                                 if (forQuarantinePage)
                                     lineItem.PrimaryReportLine = new ReportLine((packet.ItemPath ?? ""), "", ReportSeverity.Low, true);
                                 else 
@@ -245,14 +245,14 @@ namespace Jalvivik.DAL
                                 }
                                     
                                 break;
-                            case AVUtils.ScanMode.None:
+                            case AVUtils.ScanMode.scanModeUnknown:
                             default:
                                 if (forQuarantinePage)
                                     lineItem.PrimaryReportLine = new ReportLine((packet.ItemPath ?? ""), "", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 else
                                     lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_InfectedItem") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_InfectedItem") + ":", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 break;
-                            case AVUtils.ScanMode.PrivacyScanner:
+                            case AVUtils.ScanMode.scanModeCamMicScan:
                                 break;
                         }
 
@@ -263,47 +263,47 @@ namespace Jalvivik.DAL
                         {
                             // A custom scan with a name is matched here first, so the plain Custom
                             // branch below only handles unnamed custom scans.
-                            if (!string.IsNullOrEmpty(packet.ScanName) && packet.ScanMode == AVUtils.ScanMode.Custom)
+                            if (!string.IsNullOrEmpty(packet.ScanName) && packet.ScanMode == AVUtils.ScanMode.scanModeCustomScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue(bBlockActionApplied == false? "JID_SomeScanBlockedInfectedFile" : "JID_SomeScanBlockedInfectedFileStillInfected", new List<string> { packet.ScanName }) + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.SystemScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeSystemScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_SystemScanBlockedInfectedFile" : "JID_SystemScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.QuickScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeQuickScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_QuickScanBlockedInfectedFile" : "JID_QuickScanBlockedInfectedFileStillInfected") + ":", bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.LearningScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeLearningScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_LearningScanBlockedInfectedFile" : "JID_LearningScanBlockedInfectedFileStillInfected") + ":", bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.FullScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeFullScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_FullScanBlockedInfectedFile" : "JID_FullScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.Scheduled)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeScheduledScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_ScheduledScanBlockedInfectedFile" : "JID_ScheduledScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.Custom)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeCustomScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false ? "JID_CustomScanBlockedInfectedFile" : "JID_CustomScanBlockedInfectedFileStillInfected") + ":", 
                                     bBlockActionApplied == false ? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false ? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.ShellScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeShellScan)
                             {
                                 if (packet.IsImportQurantineScan)
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_ImportQurantinedItemFromWSA" : "JID_ImportQurantinedItemFromWSAStillInfected") + ":",
@@ -314,13 +314,13 @@ namespace Jalvivik.DAL
                                         bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                         bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.AutoScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeOnAccess)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue(bBlockActionApplied == false? "JID_AutoScanScanBlockedInfectedFile" : "JID_AutoScanScanBlockedInfectedFileStillInfected") + ":",
                                     bBlockActionApplied == false? "" : ResourceMgr.Instance.GetValue("JID_StillInfected"),
                                     bBlockActionApplied == false? ReportSeverity.Low : ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.PrivacyScanner)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeCamMicScan)
                             {
                                 if(availableApps != null)
                                 {
@@ -330,18 +330,18 @@ namespace Jalvivik.DAL
                                         lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_MicrophoneDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Low, true));
                                 }                                
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.AppControl)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl)
                             {
                                 if (packet.CategoryID == AVUtils.MalwareCategory.Malware_Helper_App)
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMalHelperApp") + ":", "", ReportSeverity.Low, true));
                                 else
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMaliciousApp") + ":", "", ReportSeverity.Low, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.MalPlugin)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeURLScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WebFltBlockedInfectedWebsite") + ":", "", ReportSeverity.Low, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.DownloadScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeDownloadScan)
                             {
                                 if(!string.IsNullOrEmpty(strProducer))
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_DownloadScannerBlockedInfectedWebsiteBy", new List<string> { strProducer }) + ":", strProducer, ReportSeverity.Low, true));
@@ -353,43 +353,43 @@ namespace Jalvivik.DAL
                         }
                         else if (packet.ItemStillInfected)
                         {
-                            if (!string.IsNullOrEmpty(packet.ScanName) && packet.ScanMode == AVUtils.ScanMode.Custom)
+                            if (!string.IsNullOrEmpty(packet.ScanName) && packet.ScanMode == AVUtils.ScanMode.scanModeCustomScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_SomeScanStillInfectedFile", new List<string> { packet.ScanName }) + ":", "", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.SystemScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeSystemScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_SystemScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.QuickScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeQuickScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_QuickScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.LearningScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeLearningScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_LearningScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.FullScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeFullScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_FullScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.Scheduled)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeScheduledScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ScheduledScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.Custom)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeCustomScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_CustomScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.ShellScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeShellScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ShellScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.AutoScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeOnAccess)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.PrivacyScanner)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeCamMicScan)
                             {
                                 if (availableApps != null)
                                 {
@@ -399,18 +399,18 @@ namespace Jalvivik.DAL
                                         lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_MicrophoneDetectDesc") + availableApps.DisplayName, availableApps.DisplayName, ReportSeverity.Low, true));
                                 }                             
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.AppControl)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl)
                             {
                                 if (packet.CategoryID != AVUtils.MalwareCategory.Malware_Helper_App)
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), ReportSeverity.Medium, true));
                                 else
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppControlMalwareHelperProcess") + ":", ResourceMgr.Instance.GetValue("JID_MalwareHelperProcess"), ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.MalPlugin)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeURLScan)
                             {
                                 lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_WebFltStillInfectedWebsite") + ":", "", ReportSeverity.Medium, true));
                             }
-                            else if (packet.ScanMode == AVUtils.ScanMode.DownloadScan)
+                            else if (packet.ScanMode == AVUtils.ScanMode.scanModeDownloadScan)
                             {
                                 if (!string.IsNullOrEmpty(strProducer))
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetTokendStringValue("JID_DownloadScannerStillInfectedWebsiteBy", new List<string> { strProducer }) + ":", strProducer, ReportSeverity.Medium, true));
@@ -426,11 +426,11 @@ namespace Jalvivik.DAL
                                                                     ResourceMgr.Instance.GetValue("JID_ViewDetailsWithColons"), ReportSeverity.Normal, true));
 
 
-                        if (packet.ScanMode == AVUtils.ScanMode.AppControl)
+                        if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl)
                             strShowDetailsText = ResourceMgr.Instance.GetValue("JID_AppPath") + ":";
-                        else if (packet.ScanMode == AVUtils.ScanMode.MalPlugin)
+                        else if (packet.ScanMode == AVUtils.ScanMode.scanModeURLScan)
                             strShowDetailsText = ResourceMgr.Instance.GetValue("JID_URL") + ":";
-                        else if (packet.ScanMode == AVUtils.ScanMode.PrivacyScanner)
+                        else if (packet.ScanMode == AVUtils.ScanMode.scanModeCamMicScan)
                         {
                             if (availableApps != null)
                             {
@@ -444,7 +444,7 @@ namespace Jalvivik.DAL
                             strShowDetailsText = ResourceMgr.Instance.GetValue("JID_FilePath") + ":";
 
 
-                        if(packet.ScanMode != AVUtils.ScanMode.PrivacyScanner)
+                        if(packet.ScanMode != AVUtils.ScanMode.scanModeCamMicScan)
                             lineItem.Lines.Add(new ReportLine(strShowDetailsText + " " + packet.ItemPath, strShowDetailsText, ReportSeverity.Normal, true));
                         else
                         {
@@ -455,7 +455,7 @@ namespace Jalvivik.DAL
                         if (!string.IsNullOrEmpty(packet.InnerObjectPath))
                             lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_InnerObject") + ":" + packet.InnerObjectPath, ResourceMgr.Instance.GetValue("JID_InnerObject"), ReportSeverity.Normal, true));
 
-                        if (packet.ScanMode == AVUtils.ScanMode.DownloadScan && !string.IsNullOrEmpty(packet.AccessingAssest))
+                        if (packet.ScanMode == AVUtils.ScanMode.scanModeDownloadScan && !string.IsNullOrEmpty(packet.AccessingAssest))
                         {
                             lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadedBy") + ": " + packet.AccessingAssest, ResourceMgr.Instance.GetValue("JID_DownloadedBy") + ":", ReportSeverity.Normal, true));
                         }                            
@@ -558,7 +558,7 @@ namespace Jalvivik.DAL
 
 
                         List<RequestActionItem> _actions = new List<RequestActionItem>();
-                        if (packet.ScanMode == AVUtils.ScanMode.PrivacyScanner)
+                        if (packet.ScanMode == AVUtils.ScanMode.scanModeCamMicScan)
                         {
                             _actions.Add(new RequestActionItem(lineItem.ScanMode, lineItem.ScanID, lineItem.DetectionID, ResourceMgr.Instance.GetValue("JID_ExcludeFromScanning"), Net.RequestedAction.Exclude));
                             _actions.Add(new RequestActionItem(lineItem.ScanMode, lineItem.ScanID, lineItem.DetectionID, ResourceMgr.Instance.GetValue("JID_ManageExclusions"), Net.RequestedAction.PrivacyExclusionManager));
@@ -574,8 +574,8 @@ namespace Jalvivik.DAL
                                     || packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.RestoreAndExclude)?.Count > 0
                                     || packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.Delete)?.Count > 0)
                                 {
-                                    if (packet.ScanMode != AVUtils.ScanMode.DownloadScan 
-                                        && packet.ScanMode != AVUtils.ScanMode.MalPlugin
+                                    if (packet.ScanMode != AVUtils.ScanMode.scanModeDownloadScan 
+                                        && packet.ScanMode != AVUtils.ScanMode.scanModeURLScan
                                         && !forQuarantinePage)
                                         _actions.Add(new RequestActionItem(lineItem.ScanMode, lineItem.ScanID, lineItem.DetectionID, ResourceMgr.Instance.GetValue("JID_ManageQuarantine"), Net.RequestedAction.QuarantineManager));
                                 }
@@ -600,7 +600,7 @@ namespace Jalvivik.DAL
 
                                         if (packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.Delete)?.Count == 0)
                                         {
-                                            if (packet.ScanMode != AVUtils.ScanMode.AppControl)
+                                            if (packet.ScanMode != AVUtils.ScanMode.scanModeApplicationControl)
                                             {
                                                 _actions.Add(new RequestActionItem(lineItem.ScanMode, lineItem.ScanID, lineItem.DetectionID, ResourceMgr.Instance.GetValue("JID_ReScan"), Net.RequestedAction.ReScan));
                                                 if (AVUtils.IsMalwareReportedOnly(packet.ObjectActions))
@@ -619,7 +619,7 @@ namespace Jalvivik.DAL
                                     {
                                         if (packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.Delete)?.Count == 0)
                                         {
-                                            if (packet.ScanMode != AVUtils.ScanMode.AppControl)
+                                            if (packet.ScanMode != AVUtils.ScanMode.scanModeApplicationControl)
                                             {
                                                 _actions.Add(new RequestActionItem(lineItem.ScanMode, lineItem.ScanID, lineItem.DetectionID, ResourceMgr.Instance.GetValue("JID_ReScan"), Net.RequestedAction.ReScan));
                                                 if (AVUtils.IsMalwareReportedOnly(packet.ObjectActions))
@@ -633,7 +633,7 @@ namespace Jalvivik.DAL
                                         }
                                     }
 
-                                    if (packet.ScanMode != AVUtils.ScanMode.DownloadScan && packet.ScanMode != AVUtils.ScanMode.MalPlugin)
+                                    if (packet.ScanMode != AVUtils.ScanMode.scanModeDownloadScan && packet.ScanMode != AVUtils.ScanMode.scanModeURLScan)
                                     {
                                         if (!packet.Quarantined)
                                         {
@@ -654,7 +654,7 @@ namespace Jalvivik.DAL
                                                         if (packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.RestoreAndExclude)?.Count == 0)
                                                             if (packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.DeleteFromQuarantine)?.Count == 0)
                                                                 if (packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.Delete)?.Count == 0)
-                                                                    if(packet.ScanMode != AVUtils.ScanMode.AppControl)
+                                                                    if(packet.ScanMode != AVUtils.ScanMode.scanModeApplicationControl)
                                                                         _actions.Add(new RequestActionItem(lineItem.ScanMode, lineItem.ScanID, lineItem.DetectionID, ResourceMgr.Instance.GetValue("JID_ReScan"), Net.RequestedAction.ReScan));
                                         }
 
@@ -696,7 +696,7 @@ namespace Jalvivik.DAL
                                 _actions.Insert(0, obj);
                             }
 
-                        if (packet.ScanMode == AVUtils.ScanMode.AppControl && packet.CategoryID == AVUtils.MalwareCategory.Malware_Helper_App)
+                        if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl && packet.CategoryID == AVUtils.MalwareCategory.Malware_Helper_App)
                         {
                             _actions.RemoveAll(x => x.Action == Net.RequestedAction.Delete
                                                     || x.Action == Net.RequestedAction.Quarantine);
@@ -713,7 +713,7 @@ namespace Jalvivik.DAL
                             }
                         }
 
-                        if (packet.ScanMode != AVUtils.ScanMode.MalPlugin)
+                        if (packet.ScanMode != AVUtils.ScanMode.scanModeURLScan)
                             _actions.Add(new RequestActionItem(lineItem.ScanMode, lineItem.ScanID, lineItem.DetectionID, ResourceMgr.Instance.GetValue("JID_ManageExclusions"), Net.RequestedAction.ExclusionManager));
 
                         // File-based actions are dropped when the file no longer exists on disk.
@@ -799,7 +799,7 @@ namespace Jalvivik.DAL
                         }
 
                         // Detected AppControl items are listed first.
-                        if(packet.ScanMode == AVUtils.ScanMode.AppControl && packet.WasDetected)
+                        if(packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl && packet.WasDetected)
                         {
                             lineItemsV2.Insert(0, lineItem);
                         }
@@ -940,7 +940,7 @@ namespace Jalvivik.DAL
                     q = "#00A7DC";
                 }
 
-                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.FullScan, AVUtils.ScanMode.QuickScan, AVUtils.ScanMode.LearningScan, AVUtils.ScanMode.SystemScan, AVUtils.ScanMode.ShellScan, AVUtils.ScanMode.Custom, AVUtils.ScanMode.Scheduled } });
+                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.scanModeFullScan, AVUtils.ScanMode.scanModeQuickScan, AVUtils.ScanMode.scanModeLearningScan, AVUtils.ScanMode.scanModeSystemScan, AVUtils.ScanMode.scanModeShellScan, AVUtils.ScanMode.scanModeCustomScan, AVUtils.ScanMode.scanModeScheduledScan } });
                 totalItems = 0;
 
 
@@ -967,7 +967,7 @@ namespace Jalvivik.DAL
                     q = "#E11B22";
                 }
 
-                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.AutoScan } });
+                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.scanModeOnAccess } });
 
                 if (Brands.IsBrand(Brands.NordeVik))
                 {
@@ -995,7 +995,7 @@ namespace Jalvivik.DAL
                         q = "#575866";
                     }
 
-                    entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.DownloadScan } });
+                    entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.scanModeDownloadScan } });
                 }
 
                 
@@ -1028,7 +1028,7 @@ namespace Jalvivik.DAL
                     q = "#E4C912";
                 }
 
-                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.AppControl } });
+                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.scanModeApplicationControl } });
 
                 totalItems = 0;
 
@@ -1058,7 +1058,7 @@ namespace Jalvivik.DAL
 
 
              
-                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.MalPlugin } });
+                entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.scanModeURLScan } });
 
                 
 
@@ -1090,7 +1090,7 @@ namespace Jalvivik.DAL
                             q = "#96538c";
                         }
 
-                        entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.PrivacyScanner } });
+                        entries.Add(new ReportEntry() { Count = totalItems, Description = des, Data = q, ScanModes = new List<AVUtils.ScanMode>() { AVUtils.ScanMode.scanModeCamMicScan } });
                     }
                 }
                 
@@ -1278,8 +1278,8 @@ namespace Jalvivik.DAL
                                             ScanID = x.ElementAt(0).ScanID,
                                             header = new ReportLine()
                                             {
-                                                Text = (x.ElementAt(0).ScanMode != ((int)AVUtils.ScanMode.Custom).ToString() ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode, x.ElementAt(0).IsImportScanItem) : string.IsNullOrEmpty(x.ElementAt(0).ScanName) ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode) : x.ElementAt(0).ScanName.TrimEndWithDots(40)) + (x.Count() == 1 ? ", " + ResourceMgr.Instance.GetValue("JID_OneItem") : ", " + ResourceMgr.Instance.GetTokendStringValue("JID_FewItems", new List<string> { x.Count().ToString() })) + " " + CommonHelper.DateTimeToDisplayFormat(x.Max(a => a.Time)),
-                                                HighlightedText = x.ElementAt(0).ScanMode != ((int)AVUtils.ScanMode.Custom).ToString() ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode, x.ElementAt(0).IsImportScanItem) : string.IsNullOrEmpty(x.ElementAt(0).ScanName) ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode) : x.ElementAt(0).ScanName.TrimEndWithDots(40)
+                                                Text = (x.ElementAt(0).ScanMode != ((int)AVUtils.ScanMode.scanModeCustomScan).ToString() ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode, x.ElementAt(0).IsImportScanItem) : string.IsNullOrEmpty(x.ElementAt(0).ScanName) ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode) : x.ElementAt(0).ScanName.TrimEndWithDots(40)) + (x.Count() == 1 ? ", " + ResourceMgr.Instance.GetValue("JID_OneItem") : ", " + ResourceMgr.Instance.GetTokendStringValue("JID_FewItems", new List<string> { x.Count().ToString() })) + " " + CommonHelper.DateTimeToDisplayFormat(x.Max(a => a.Time)),
+                                                HighlightedText = x.ElementAt(0).ScanMode != ((int)AVUtils.ScanMode.scanModeCustomScan).ToString() ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode, x.ElementAt(0).IsImportScanItem) : string.IsNullOrEmpty(x.ElementAt(0).ScanName) ? AVUtils.ScanModeAsText(x.ElementAt(0).ScanMode) : x.ElementAt(0).ScanName.TrimEndWithDots(40)
                                             },
                                             lines = x.ToList().OrderByDescending(t => t.Time).ToList()
                                         };
@@ -1289,7 +1289,7 @@ namespace Jalvivik.DAL
                         // If more ScanMode should be excluded from grouping, include here.
                         if (mcSettings.QurantineViewMode == QurantineViewMode.IndividualItems || data_ == null ||
                             (data_ != null && data_.Count() == 1 &&
-                             report_.lines.ElementAt(0).ScanMode == ((int)AVUtils.ScanMode.None).ToString()))
+                             report_.lines.ElementAt(0).ScanMode == ((int)AVUtils.ScanMode.scanModeUnknown).ToString()))
                         {
                             return report_.lines
                                 .OrderByDescending(x => x.Time)
@@ -1324,7 +1324,7 @@ namespace Jalvivik.DAL
                         // If more ScanMode should be excluded from grouping, include here.
                         if (data_ == null ||
                             (data_ != null && data_.Count() == 1 &&
-                             report_.lines.ElementAt(0).ScanMode == ((int)AVUtils.ScanMode.None).ToString()))
+                             report_.lines.ElementAt(0).ScanMode == ((int)AVUtils.ScanMode.scanModeUnknown).ToString()))
                         {
                             return report_.lines
                                 .OrderByDescending(x => x.Time)
@@ -1827,7 +1827,7 @@ namespace Jalvivik.DAL
         /// <param name="packet"></param>
         /// <param name="databasePath"></param>
         /// <returns></returns>
-        public static bool UpdatePacket(string id, string detectionid, string qurantineid, string packet, string databasePath = "", DBAttribute attributes = DBAttribute.None, AVUtils.ScanMode scanMode = AVUtils.ScanMode.None)
+        public static bool UpdatePacket(string id, string detectionid, string qurantineid, string packet, string databasePath = "", DBAttribute attributes = DBAttribute.None, AVUtils.ScanMode scanMode = AVUtils.ScanMode.scanModeUnknown)
         {
             string dbPath = "";
             List<KeyValuePair<string, string>> parameters = null;
@@ -1869,7 +1869,7 @@ namespace Jalvivik.DAL
 
                     // For these scan modes the conclude-scan row is left untouched, and the call
                     // returns success after updating only the detection row.
-                    if (scanMode == AVUtils.ScanMode.PrivacyScanner || scanMode == AVUtils.ScanMode.AppControl || scanMode == AVUtils.ScanMode.AutoScan)
+                    if (scanMode == AVUtils.ScanMode.scanModeCamMicScan || scanMode == AVUtils.ScanMode.scanModeApplicationControl || scanMode == AVUtils.ScanMode.scanModeOnAccess)
                     {
                         // this is a quarantine operation which wont impact conclude scan
                         return true;

@@ -519,19 +519,19 @@ namespace Jalvivik.DAL
                 }
                 // One GenericPacket is reused and Reset for every entry, so no field is carried
                 // over from the previous packet.
-                AVUtils.ScanMode scanMode = AVUtils.ScanMode.ScanUnset;
+                AVUtils.ScanMode scanMode = AVUtils.ScanMode.scanModeUnknown;
                 GenericPacket tempPacket = new GenericPacket();
                 foreach (var kvp in data)
                 {
                     tempPacket.Reset();
                     tempPacket.GetPacket(kvp.Key);
-                    scanMode = (AVUtils.ScanMode)tempPacket.GetIntValue("ScanMode", (int)AVUtils.ScanMode.ScanUnset);
+                    scanMode = (AVUtils.ScanMode)tempPacket.GetIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeUnknown);
                     // A null filter, a filter holding only ScanUnset, or a packet with no ScanMode
                     // lets the packet through. Otherwise the packet's mode must be in the filter.
                     if (null == filterData
-                        || (filterData.scanModes.Count == 1 && filterData.scanModes.Contains(AVUtils.ScanMode.ScanUnset))
+                        || (filterData.scanModes.Count == 1 && filterData.scanModes.Contains(AVUtils.ScanMode.scanModeUnknown))
                         // if incoming stream data scanmode is unset or
-                        || (scanMode == AVUtils.ScanMode.ScanUnset)
+                        || (scanMode == AVUtils.ScanMode.scanModeUnknown)
                         // if incoming list contains the scan mode
                         || filterData.scanModes.Contains(scanMode))
                     {

@@ -486,7 +486,7 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             _productType = ProductType.SuiteProduct;
-            _entitlementComp = EntitlementComp.Engine;
+            _entitlementComp = EntitlementComp.AM;
             _featureType = FeatureType.AVCFeature;
             
             return true;

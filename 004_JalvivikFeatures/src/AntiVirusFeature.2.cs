@@ -394,7 +394,7 @@ namespace Jalvivik.Features
 
             _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.AntiVirusFeature;
-            _entitlementComp = EntitlementComp.APP;
+            _entitlementComp = EntitlementComp.AM;
 
             _isWin10 = CommonHelper.IsWindows10OrHigher();
             _roiReport = new ROIReport(_productType, _featureType);

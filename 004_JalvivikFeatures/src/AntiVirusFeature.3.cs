@@ -159,9 +159,9 @@ namespace Jalvivik.Features
                     TaskSchedular.AVTaskSchedularSetting task = TaskSchedular.AVTaskSchedularSetting.GetTaskByID(args.Id);
                     if (SecureNowProperties.Running && !task.IsCustomScanTask)
                     {
-                        if (SecureNowProperties.ScanMode == AVUtils.ScanMode.CUSTOM_SCAN ||
-                            SecureNowProperties.ScanMode == AVUtils.ScanMode.QUICK_SCAN ||
-                            SecureNowProperties.ScanMode == AVUtils.ScanMode.FULL_SCAN)
+                        if (SecureNowProperties.ScanMode == AVUtils.ScanMode.scanModeCustomScan ||
+                            SecureNowProperties.ScanMode == AVUtils.ScanMode.scanModeQuickScan ||
+                            SecureNowProperties.ScanMode == AVUtils.ScanMode.scanModeFullScan)
                         {
                             Logger.Instance.Warn(string.Format("AntiVirusFeature.OnSchedulerNotify - Other scan already running:{0}", SecureNowProperties.ScanMode));
                             return;

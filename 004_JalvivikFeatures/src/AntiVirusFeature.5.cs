@@ -92,14 +92,14 @@ namespace Jalvivik.Features
                     requestResponse =
                         new AVScanReqResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
                 }
-                else if (request.ScanMode == AVUtils.ScanMode.Unknown)
+                else if (request.ScanMode == AVUtils.ScanMode.scanModeUnknown)
                 {
                     Logger.Instance.Error(
                         $"AntiVirusFeature ScanNow - Invalid scan mode, packet:{data}, channelid:{channelid}", true);
                     requestResponse = new AVScanReqResponsePacket(request,
                         ResourceMgr.Instance.GetStringValue("JID_InternalErrorTryLater"));
                 }
-                else if (request.ScanMode == AVUtils.ScanMode.Custom && string.IsNullOrEmpty(request.ScanRequestedBy) &&
+                else if (request.ScanMode == AVUtils.ScanMode.scanModeCustomScan && string.IsNullOrEmpty(request.ScanRequestedBy) &&
                          !AddCustomScanValues(request))
                 {
                     Logger.Instance.Error(
@@ -107,12 +107,12 @@ namespace Jalvivik.Features
                     requestResponse =
                         new AVScanReqResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
                 }
-                else if ((request.ScanMode == AVUtils.ScanMode.ContextMenu &&
+                else if ((request.ScanMode == AVUtils.ScanMode.scanModeShellScan &&
                           request.ScanRequestedBy == Protocol.RequestedByShellSchedular) ||
-                         (request.ScanMode == AVUtils.ScanMode.Custom &&
+                         (request.ScanMode == AVUtils.ScanMode.scanModeCustomScan &&
                           request.ScanRequestedBy == Protocol.RequestedByCustomScan) ||
                          //[RND-4693]
-                         (request.ScanMode == AVUtils.ScanMode.UserDefined &&
+                         (request.ScanMode == AVUtils.ScanMode.scanModeUserDefined &&
                           (request.ScanRequestedBy == Protocol.RequestedByShellExtension ||
                            request.ScanRequestedBy == Protocol.RequestedByRemovableDriveScanner ||
                            request.ScanRequestedBy == Protocol.RequestedByUserActionReScan ||
@@ -120,7 +120,7 @@ namespace Jalvivik.Features
                 {
                     Logger.Instance.Trace($"AntivirusFeature.ScanNow - channelid:{channelid}, This is {request.ScanRequestedBy} scan request, launching console...");
 
-                    if (request.ScanMode == AVUtils.ScanMode.Custom)
+                    if (request.ScanMode == AVUtils.ScanMode.scanModeCustomScan)
                     {
                         // Before starting a second viewer, ask any running viewer for this TaskID
                         // to show itself; a Succeeded reply means the scan is already on screen
@@ -323,7 +323,7 @@ namespace Jalvivik.Features
                         // the caller can tell engine start-up apart from missing signatures; quick
                         // scan V2 gets its own message.
                         requestResponse = new AVScanReqResponsePacket(request,
-                            request.ScanMode == AVUtils.ScanMode.QuickScanV2
+                            request.ScanMode == AVUtils.ScanMode.scanModeQuickV2
                                 ? ResourceMgr.Instance.GetStringValue("JID_EngineinitializingQuickScanV2")
                                 : ResourceMgr.Instance.GetStringValue("JID_Engineinitializing")) // RND-10065: support quick scan
                         {
@@ -360,13 +360,13 @@ namespace Jalvivik.Features
                         }
 
                         // [RND-3799] Custom scan data is large to fit in a queue ==> saving it to file and adding only the path to the task packet
-                        if (request.ScanMode != AVUtils.ScanMode.Inline && request.ScanMode == AVUtils.ScanMode.Custom)
+                        if (request.ScanMode != AVUtils.ScanMode.scanModeInline && request.ScanMode == AVUtils.ScanMode.scanModeCustomScan)
                         {
                             // The full custom request is saved to an encrypted temp file and only
                             // its path goes through the queue. The Inline check adds nothing,
                             // because the mode must already be Custom.
                             string customScanContentFilePath = Path.Combine(Directories.GetStoredDataTempFolder(),
-                                $"{AVUtils.ScanMode.Custom}_{Guid.NewGuid()}.json");
+                                $"{AVUtils.ScanMode.scanModeCustomScan}_{Guid.NewGuid()}.json");
                             (request).Save(customScanContentFilePath, true);
 
                             // TaskID and ScanName are copied out because ResetVals clears the
@@ -392,25 +392,25 @@ namespace Jalvivik.Features
 
                             switch (request.ScanMode)
                             {
-                                case AVUtils.ScanMode.CommandLine:
+                                case AVUtils.ScanMode.scanModeCommandLine:
                                     details = SecurityEvent.CommandLineScanRequested.ToString();
                                     break;
-                                case AVUtils.ScanMode.FullScan:
+                                case AVUtils.ScanMode.scanModeFullScan:
                                     details = SecurityEvent.FullScanRequested.ToString();
                                     break;
-                                case AVUtils.ScanMode.Custom:
+                                case AVUtils.ScanMode.scanModeCustomScan:
                                     details = SecurityEvent.CustomScanRequested.ToString();
                                     break;
-                                case AVUtils.ScanMode.UserDefined:
+                                case AVUtils.ScanMode.scanModeUserDefined:
                                     details = SecurityEvent.SelectedTargetsScanRequested.ToString();
                                     break;
-                                case AVUtils.ScanMode.ContextMenu:
+                                case AVUtils.ScanMode.scanModeShellScan:
                                     details = SecurityEvent.ContextMenuScanRequested.ToString();
                                     break;
-                                case AVUtils.ScanMode.Inline:
+                                case AVUtils.ScanMode.scanModeInline:
                                     details = SecurityEvent.InlineScanRequested.ToString();
                                     break;
-                                case AVUtils.ScanMode.QuickScanV2:
+                                case AVUtils.ScanMode.scanModeQuickV2:
                                     details = SecurityEvent.InstantScanRequested.ToString();
                                     break;
                                 // An unlisted mode is logged, leaves details empty, and no event
@@ -482,7 +482,7 @@ namespace Jalvivik.Features
                 }
 
                 // [RND-5416]
-                if (request != null && request.ScanMode == AVUtils.ScanMode.Custom)
+                if (request != null && request.ScanMode == AVUtils.ScanMode.scanModeCustomScan)
                 {
                     // A failed custom scan clears the task's RunningChannelID, so the next request
                     // for the task is not dropped as a duplicate run.

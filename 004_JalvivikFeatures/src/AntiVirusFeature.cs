@@ -39,7 +39,7 @@ namespace Jalvivik.Features
             {
                 // The check runs on a background task so the caller is not blocked. Both scanners
                 // get the same not-expired flag.
-                bool isExpired = EntitlementMgr.IsExpired(_productType, EntitlementComp.Scan);
+                bool isExpired = EntitlementMgr.IsExpired(_productType, EntitlementComp.AM);
                 new EntitlmentStatusPacket().NotifyAMScanner(!isExpired);
                 new EntitlmentStatusPacket().NotifyProgramAccessScanner(!isExpired);
             }).Start();

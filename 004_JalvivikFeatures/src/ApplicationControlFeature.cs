@@ -92,7 +92,7 @@ namespace Jalvivik.Features
         {
             _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.ApplicationControlFeature;
-            _entitlementComp = EntitlementComp.None;
+            _entitlementComp = EntitlementComp.Unknown;
             return true;
         }
 

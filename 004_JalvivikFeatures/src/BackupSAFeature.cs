@@ -15,7 +15,7 @@ namespace Jalvivik.Features
         {
             _productType = ProductType.BackupStandAloneProduct;
             _featureType = FeatureType.BackupFeature;
-            _entitlementComp = EntitlementComp.Backup;
+            _entitlementComp = EntitlementComp.CO;
             return base.OnStart(privateData);
         }
     }

@@ -245,7 +245,7 @@ namespace Jalvivik.Features
         {
             _featureType = FeatureType.PasswordManagerFeature;
             _productType = ProductType.SuiteProduct;
-            _entitlementComp = EntitlementComp.PRODUCT_ENFORCED_PASSWORD_MANAGER;
+            _entitlementComp = EntitlementComp.PWDMGR;
             return true;
         }
 

@@ -23,7 +23,7 @@ namespace Jalvivik.Features
         {
             _featureType = FeatureType.PrivacyShield;
             _productType = ProductType.SuiteProduct;
-            _entitlementComp = EntitlementComp.Any;
+            _entitlementComp = EntitlementComp.Unknown;
         }
 
         public override string GetDescription()
@@ -131,7 +131,7 @@ namespace Jalvivik.Features
         {
             _featureType = FeatureType.PrivacyShield;
             _productType = ProductType.SuiteProduct;
-            _entitlementComp = EntitlementComp.Any;
+            _entitlementComp = EntitlementComp.Unknown;
 
             return true;
         }

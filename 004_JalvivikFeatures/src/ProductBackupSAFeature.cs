@@ -290,7 +290,7 @@ namespace Jalvivik.Features
             // SMB 
             _productType = ProductType.BackupStandAloneProduct;
             _featureType = FeatureType.ProductBackupFeature;
-            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
+            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.CO;
 
             // Default support-page policy is generated at start, so later support-page requests
             // have data to build from.

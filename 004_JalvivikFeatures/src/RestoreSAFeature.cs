@@ -16,7 +16,7 @@ namespace Jalvivik.Features
             // them.
             _featureType = ObjectModule.Net.FeatureType.RestoreSAFeature;
             _productType = ObjectModule.Net.ProductType.BackupStandAloneProduct;
-            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
+            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.CO;
 
             return base.OnStart(privateData);
         }

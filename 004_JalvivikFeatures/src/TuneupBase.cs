@@ -1096,7 +1096,7 @@ namespace Jalvivik.Features
 
         public override bool OnStart(object privateData = null)
         {
-            _entitlementComp = EntitlementComp.Tuneup;
+            _entitlementComp = EntitlementComp.PT;
             _tuneupSharedSessionData = (TuneupSharedSessionData)privateData;
 
             TuneupPolicyPacket.CreateDefaultTuneupPolicy(_productType);

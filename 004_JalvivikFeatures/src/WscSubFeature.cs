@@ -88,7 +88,7 @@ namespace Jalvivik.Features
                 _hostingServices = new List<string> { "WRSVC" };
                 _productType = ProductType.SuiteProduct;
                 _featureType = FeatureType.WscIntegrationSubFeature;
-                _entitlementComp = EntitlementComp.None;
+                _entitlementComp = EntitlementComp.Unknown;
                 _isWin10 = CommonHelper.IsWindows10OrHigher();
                 _toolPath = Path.Combine(Directories.GetAntiVirusFolder(), "cawsc2.exe");
 
@@ -394,7 +394,7 @@ namespace Jalvivik.Features
                     // commands are never in progress together.
                     lock (this)
                     {
-                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.None, "WscSubFeature.NotifyLicenseChange");
+                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.Unknown, "WscSubFeature.NotifyLicenseChange");
                         if (entitlementFeature == null)
                         {
                             Logger.Instance.Error("NotifyWindowsSecurityCenter - NULL feature.");

@@ -1832,7 +1832,7 @@ namespace Jalvivik.ManagementConsole.VM
             AVScanRequestPacket scanRequestPacket = AVScanRequestPacket.GetRequestPacket(commandData, Protocol.RequestedByManagementConsole);
 
             bool needToMinimize = false;
-            if (scanRequestPacket.ScanMode == AVUtils.ScanMode.QuickV2 || scanRequestPacket.ScanMode == AVUtils.ScanMode.QuickV2Plus)
+            if (scanRequestPacket.ScanMode == AVUtils.ScanMode.scanModeQuickV2 || scanRequestPacket.ScanMode == AVUtils.ScanMode.scanModeQuickV2Plus)
             {
                 // Background cannot be honoured here, so the request is treated as minimized,
                 // which the check below does.

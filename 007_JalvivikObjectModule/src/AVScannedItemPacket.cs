@@ -174,7 +174,7 @@ namespace Jalvivik.ObjectModule
         }
 		public AVUtils.ScanStatus GetScanStatus
 		{
-			get { return (AVUtils.ScanStatus)GetIntValue("ScanStatus", (int)AVUtils.ScanStatus.NotRunning); }
+			get { return (AVUtils.ScanStatus)GetIntValue("ScanStatus", (int)AVUtils.ScanStatus.scanStatusUnknown); }
 		}
 
 		public Boolean ScannerInitializing
@@ -263,13 +263,13 @@ namespace Jalvivik.ObjectModule
 		////this function lets the AV SPE know that the Full Scan is to be performed.
 		public bool SetFullScanMode()
         {
-            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeFull);
+            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeFullScan);
         }
 
         ////this function lets the AV SPE know that the System Scan is to be performed.      
         public bool SetSystemScanMode()
         {           
-            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeSystem);
+            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeSystemScan);
         }
 
         ////this function lets the AV SPE know that the Quick Scan is to be performed.
@@ -281,25 +281,25 @@ namespace Jalvivik.ObjectModule
         ////this function lets the AV SPE know that the Learning Scan is to be performed.
         public bool SetLearningScanMode()
         {
-            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeLearn);
+            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeLearningScan);
         }
 
         ////this function lets the AV SPE know that the Custom Scan is to be performed.
         public bool SetCustomScanMode()
         {
-            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeCustom);
+            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeCustomScan);
         }
 
         ////this function lets the AV SPE know that the Shell Scan is to be performed.
         public bool SetShellScanMode()
         {
-            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeShell);
+            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeShellScan);
         }
 
         ////this function lets the AV SPE know that a Scheduled Scan is to be performed.
         public bool SetScheduledScanMode()
         {            
-            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeScheduled);
+            return AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeScheduledScan);
         }
         #endregion
 
@@ -315,7 +315,7 @@ namespace Jalvivik.ObjectModule
 		
 		public AVUtils.ScanStatus ScanStatus
 		{
-			get { return (AVUtils.ScanStatus)GetIntValue("ScanStatus", (int)AVUtils.ScanStatus.NotRunning); }
+			get { return (AVUtils.ScanStatus)GetIntValue("ScanStatus", (int)AVUtils.ScanStatus.scanStatusUnknown); }
 		}
         
         public bool RequestVeryLowScanCPULoad(bool val)

@@ -429,7 +429,7 @@ namespace Jalvivik.ControlCenter.Net
                     if (!item.Value.IsDisabled())
                     {
                         EntitlementComp ec = ((BaseFeature)item.Value)._entitlementComp;
-                        if (ec != EntitlementComp.NONE)
+                        if (ec != EntitlementComp.Unknown)
                         {
                             // Components not included in this product are skipped, so features
                             // without an entitlement component never alert here.

@@ -394,7 +394,7 @@ namespace Jalvivik.ControlCenter.Net {
                                             notification != null ? notification.Severity : ReportSeverity.Medium,
                                             EntitlementMgr.GetFeature(
                                                 ObjectModule.Net.ProductType.SuiteProduct,
-                                                ObjectModule.Entitlement.EntitlementComp.No_Component,
+                                                ObjectModule.Entitlement.EntitlementComp.Unknown,
                                                 "OperationPacketWTPIPMRenewButtonClicked",
                                                 false));
 

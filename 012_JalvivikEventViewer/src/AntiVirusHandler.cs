@@ -39,7 +39,7 @@ namespace Jalvivik.EventViewer
                     // The heading depends on the scan mode and then on whether anything is still
                     // infected. A count above one puts the number first, so three detections read
                     // as "3 " followed by the plural text and a colon.
-                    if (avmds.ScanMode == AVUtils.ScanMode.GARDENWALL)
+                    if (avmds.ScanMode == AVUtils.ScanMode.scanModeGardenWall)
                     {
                         heading = avmds.MalwaresDetected > 1 ? String.Format("{0} {1}:", avmds.MalwaresDetected, ResourceMgr.Instance.GetStringValue("JID_DownloadScannerMalwareDetected_Pluralize", "")) : String.Format("{0}:", ResourceMgr.Instance.GetStringValue("JID_DownloadScannerMalwareDetected", ""));
                     }
@@ -115,14 +115,14 @@ namespace Jalvivik.EventViewer
                     Logger.Instance.Trace("Packet is subtype of Protocol.AVScanner.SubTypeScannerResponse");
 
                     // ScanMode should exist here
-                    int scanMode = packet.GetIntValue("ScanMode", (int)AVUtils.ScanMode.NONE);
+                    int scanMode = packet.GetIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeUnknown);
                     // Scanner responses for any other scan mode still return true with no
                     // notification, so callers must allow a true result with a null notice.
-                    if ((scanMode == (int)AVUtils.ScanMode.SHELL) || (scanMode == (int)AVUtils.ScanMode.QUICK))
+                    if ((scanMode == (int)AVUtils.ScanMode.scanModeShellScan) || (scanMode == (int)AVUtils.ScanMode.scanModeQuickScan))
                     {
                         // A failed shell scan shows the packet's error text instead of a progress
                         // notice; a failed quick scan does not take this path.
-                        if ((scanMode == (int)AVUtils.ScanMode.SHELL) && (packet.Result == Protocol.Result.Failed))
+                        if ((scanMode == (int)AVUtils.ScanMode.scanModeShellScan) && (packet.Result == Protocol.Result.Failed))
                         {
                             return HandlersCommon.BuildGenericNotification(packet, GlobalVar.BRAND_NAME, packet.ErrorMessage, EventViewerIconType.Error, out notification, toastType);
                         }
@@ -138,7 +138,7 @@ namespace Jalvivik.EventViewer
                             // empty and the scan notice is still built.
                             if (packet.Status == Protocol.Status.Running)
                             {
-                                if (scanMode == (int)AVUtils.ScanMode.SHELL)
+                                if (scanMode == (int)AVUtils.ScanMode.scanModeShellScan)
                                 {
                                     string scannedFolderLabel = packet.GetValue(Protocol.AVScanner.ScannedFolderLable, "");
                                     Logger.Instance.Trace(string.Format("scannedFolderLabel = {0}", scannedFolderLabel));
@@ -152,7 +152,7 @@ namespace Jalvivik.EventViewer
                                     }
                                     message = ResourceMgr.Instance.GetStringValue("JID_ScanningNowMessage", "");
                                 }
-                                else if (scanMode == (int)AVUtils.ScanMode.QUICK)
+                                else if (scanMode == (int)AVUtils.ScanMode.scanModeQuickScan)
                                 {
                                     header = ResourceMgr.Instance.GetStringValue("JID_ScheduledScanRunHeader", "");
                                     message = ResourceMgr.Instance.GetStringValue("JID_ScanningNowMessage", "");
@@ -162,12 +162,12 @@ namespace Jalvivik.EventViewer
                             {
                                 pause = false;
 
-                                if (scanMode == (int)AVUtils.ScanMode.SHELL)
+                                if (scanMode == (int)AVUtils.ScanMode.scanModeShellScan)
                                 {
                                     header = ResourceMgr.Instance.GetStringValue("JID_ScanPausedHeader", "");
                                     message = ResourceMgr.Instance.GetStringValue("JID_ScanPausedMessage", "");
                                 }
-                                else if (scanMode == (int)AVUtils.ScanMode.QUICK)
+                                else if (scanMode == (int)AVUtils.ScanMode.scanModeQuickScan)
                                 {
                                     header = ResourceMgr.Instance.GetStringValue("JID_ScheduledScanPausedHeader", "");
                                     message = ResourceMgr.Instance.GetStringValue("JID_ScanPausedMessage", "");
@@ -190,7 +190,7 @@ namespace Jalvivik.EventViewer
 
                     Logger.Instance.Trace(string.Format("Packet is subtype of Protocol.AVScanner.SubTypeConcludeScanPacket, scanMode={0}", avconcl._ScanMode));
 
-                    if ((avconcl._ScanMode == AVUtils.ScanMode.SHELL) || (avconcl._ScanMode == AVUtils.ScanMode.QUICK))
+                    if ((avconcl._ScanMode == AVUtils.ScanMode.scanModeShellScan) || (avconcl._ScanMode == AVUtils.ScanMode.scanModeQuickScan))
                     {
                         string header = string.Empty;
                         // A non-success result puts the error message in the header, and an empty

@@ -1870,7 +1870,7 @@ namespace Jalvivik.Gateway
                         {
                             Logger.Instance.Warn("MessagesMgr OnShowTrayModalNotificationHandler - Yes, This WTP Renew IPM, adding the refresh subscription notification to the notification center.");
 
-                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.Primary, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
+                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.AM, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
                             if (notification != null)
                             {
                                 ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(notification, true);

@@ -323,7 +323,7 @@ namespace Jalvivik.ManagementConsole.Net
                     // The header's ScanMode decides how the second reply is read. Anti-ransomware
                     // scans carry an ATC report, and every other mode carries a malware report, so
                     // exactly one of the two is filled.
-                    if (header.ScanMode == AVUtils.ScanMode.AntiRansomware)
+                    if (header.ScanMode == AVUtils.ScanMode.scanModeAntiRansomware)
                     {
                         // With only one reply, replies[1] throws inside this try, is logged, and
                         // leaves both reports null. The check below then returns null.

@@ -715,7 +715,7 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
         FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
         // Reports from scam scans run against feature value 6; all other scan modes use 2.
         // ScanMode must parse as a ScanMode name, or Enum.Parse throws.
-        int productFeature = !Enum.Parse(typeof (ScanMode), this.modelReport._report.ScanMode).Equals((object) ScanMode.Scam) ? 2 : 6;
+        int productFeature = !Enum.Parse(typeof (ScanMode), this.modelReport._report.ScanMode).Equals((object) ScanMode.scanModeScam) ? 2 : 6;
         RequestActionItem[] actionItemArray = new RequestActionItem[1]
         {
           info.item

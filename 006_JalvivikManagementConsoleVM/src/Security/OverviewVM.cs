@@ -153,9 +153,9 @@ namespace Jalvivik.ManagementConsole.VM.Security
         /// </summary>
         bool ScanIsExternal(RunningScanModel model)
         {
-            return model.ScanMode == (int)ScanMode.Shell ||
-                model.ScanMode == (int)ScanMode.CustomScan ||
-                (model.ScanMode == (int)ScanMode.Scheduled && (model.Visibility == TaskVisibilityType.LaunchedMaximized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
+            return model.ScanMode == (int)ScanMode.scanModeShellScan ||
+                model.ScanMode == (int)ScanMode.scanModeCustomScan ||
+                (model.ScanMode == (int)ScanMode.scanModeScheduledScan && (model.Visibility == TaskVisibilityType.LaunchedMaximized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
         }
 
         private void ViewScanExecute(RunningScanModel model)

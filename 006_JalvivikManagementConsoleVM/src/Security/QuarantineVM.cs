@@ -461,7 +461,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             {
                 var featurePM = new FeaturesDataAccess();
                 // Determine which DA to use
-                    var scanFeature = (ScanMode)Enum.Parse(typeof(ScanMode), report.ScanMode) == ScanMode.VMOnAccess
+                    var scanFeature = (ScanMode)Enum.Parse(typeof(ScanMode), report.ScanMode) == ScanMode.scanModeVMOnAccess
                         ? FeatureType.VM
                         : FeatureType.AFD;
                 

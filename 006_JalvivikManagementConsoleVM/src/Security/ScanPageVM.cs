@@ -1384,19 +1384,19 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             switch (mode)
             {
-                case AVUtils.ScanMode.Quick:
+                case AVUtils.ScanMode.scanModeQuickScan:
                     return "Quick";
-                case AVUtils.ScanMode.Full:
+                case AVUtils.ScanMode.scanModeFullScan:
                     return "Full";
-                case AVUtils.ScanMode.Custom:
+                case AVUtils.ScanMode.scanModeCustomScan:
                     return "Custom";
-                case AVUtils.ScanMode.Shell:
+                case AVUtils.ScanMode.scanModeShellScan:
                     return "Shell";
-                case AVUtils.ScanMode.Scheduled:
+                case AVUtils.ScanMode.scanModeScheduledScan:
                     return "Scheduled";
-                case AVUtils.ScanMode.QuickV2:
+                case AVUtils.ScanMode.scanModeQuickV2:
                     return "QuickV2";
-                case Jalvivik.ObjectModule.AVUtils.ScanMode.ScanOptimization:
+                case Jalvivik.ObjectModule.AVUtils.ScanMode.scanModeOptimization:
                     return "OptimizationScan";
                 default:
                     return "Unknown";
@@ -2007,7 +2007,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 lblResultThreatsDetectedZeroCount_Visible = true;
                 lblResultThreatsDetected_Visible = false;
                 lblResult_Text = Resx("JID_MCD_LABEL_SCAN_RESULT_NOT_DETECTED");
-                if (concludeScanPacket.ScanStatus == AVUtils.ScanStatus.Aborted)
+                if (concludeScanPacket.ScanStatus == AVUtils.ScanStatus.scanStatusAborted)
                 {
                     progress_status = "Warning";
                 }
@@ -2048,7 +2048,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 lblThreatsDetecteRemediated_Visible = true;
                 lblThreatsDetectedCount_Visible = false;
                 lblResult_Text = Resx("JID_MC_LABEL_SECURITY_SCAN_THREATS_RESOLVED");
-                if (concludeScanPacket.ScanStatus == AVUtils.ScanStatus.Aborted)
+                if (concludeScanPacket.ScanStatus == AVUtils.ScanStatus.scanStatusAborted)
                 {
                     progress_status = "Warning";
                 }
@@ -2092,7 +2092,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     pnlRemediationFooterMessageRed_Visible = true;
                 }
 
-                if (concludeScanPacket.ScanStatus == AVUtils.ScanStatus.Aborted)
+                if (concludeScanPacket.ScanStatus == AVUtils.ScanStatus.scanStatusAborted)
                 {
                     progress_status = "Failure";
                 }
@@ -2117,7 +2117,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         /// </summary>
         private void SetShutdownWhenCompleteOption(AVUtils.ScanMode currentScanMode)
         {
-            if (currentScanMode == AVUtils.ScanMode.Quick || currentScanMode == AVUtils.ScanMode.Full || currentScanMode == AVUtils.ScanMode.Custom || currentScanMode == AVUtils.ScanMode.Shell)
+            if (currentScanMode == AVUtils.ScanMode.scanModeQuickScan || currentScanMode == AVUtils.ScanMode.scanModeFullScan || currentScanMode == AVUtils.ScanMode.scanModeCustomScan || currentScanMode == AVUtils.ScanMode.scanModeShellScan)
             {
                 pnlShutdownWhenCompleteOption = true;
             }

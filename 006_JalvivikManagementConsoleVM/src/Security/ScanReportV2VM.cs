@@ -355,7 +355,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                         FeaturesDataAccess service = new FeaturesDataAccess();
 
                         //In design of quarantine, the scanstate cant allow to exclude context, so we simply use FT_QUARANTINE as feature
-                        FeatureType f = (AVUtils.ScanMode)Enum.Parse(typeof(AVUtils.ScanMode), modelReport._report.ScanMode) == AVUtils.ScanMode.REQUESTQUARANTINE ? FeatureType.FT_QUARANTINE : FeatureType.AntiVirusFeature;
+                        FeatureType f = (AVUtils.ScanMode)Enum.Parse(typeof(AVUtils.ScanMode), modelReport._report.ScanMode) == AVUtils.ScanMode.scanModeRequestQuarantine ? FeatureType.FT_QUARANTINE : FeatureType.AntiVirusFeature;
 
                         res = service.ExecuteActions(f, new List<RequestActionItem>() { val.item });
 

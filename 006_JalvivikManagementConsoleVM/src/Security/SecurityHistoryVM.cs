@@ -522,7 +522,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         public SecurityHistoryVM(BaseVM parent) : base(parent, ViewMode.View)
         {
             // The program-update scan mode is left out of the history filter choices.
-            lstHistoryScanModeFilter_Items = typeof(ScanMode).GetEnumValues().Cast<ScanMode>().Where(x => x != ScanMode.ScanProgramUpdate).Select(x => new ScanModeModel { ScanMode = x, Description = AVUtils.ScanModeAsText(((int)x).ToString(), false) }).ToList();
+            lstHistoryScanModeFilter_Items = typeof(ScanMode).GetEnumValues().Cast<ScanMode>().Where(x => x != ScanMode.scanModeProgramUpdate).Select(x => new ScanModeModel { ScanMode = x, Description = AVUtils.ScanModeAsText(((int)x).ToString(), false) }).ToList();
             InitializeComponents();
         }
         #endregion
@@ -637,7 +637,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             pnlSummaryDetails_Show = false;
             // The history filter starts at real-time protection. UpdateHistoryFromDA reads
             // .ScanMode from this value, so it must not be null when the history view loads.
-            lstHistoryScanModeFilter_Value = lstHistoryScanModeFilter_Items.FirstOrDefault(i => i.ScanMode == ScanMode.RealtimeProtection);
+            lstHistoryScanModeFilter_Value = lstHistoryScanModeFilter_Items.FirstOrDefault(i => i.ScanMode == ScanMode.scanModeOnAccess);
             _lstDays_PieSummary = "0";
             _lstDays_Summary = "0";
             _lstDays_History = "0";
@@ -1179,7 +1179,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             {
                 FeatureType t = FeatureType.USG;
                 if (feature == null)
-                    t = showingList.First(r => r.RecordID == id).ScanMode == ScanMode.AppActivity ? FeatureType.WPL : FeatureType.USG;
+                    t = showingList.First(r => r.RecordID == id).ScanMode == ScanMode.scanModeAppActivity ? FeatureType.WPL : FeatureType.USG;
                 else
                     t = (FeatureType)Enum.Parse(typeof(FeatureType), feature);
 

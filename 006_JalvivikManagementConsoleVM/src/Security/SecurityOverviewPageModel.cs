@@ -106,19 +106,19 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             switch (mode)
             {
-                case ScanMode.System:
+                case ScanMode.scanModeSystemScan:
                     return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_SYSTEM_SCAN");
-                case ScanMode.Full:
+                case ScanMode.scanModeFullScan:
                     return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_FULL_SCAN");
-                case ScanMode.CustomScan:
+                case ScanMode.scanModeCustomScan:
                     return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_CUSTOM_SCAN", name);
-                case ScanMode.Shell:
+                case ScanMode.scanModeShellScan:
                     return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_SHELL_SCAN");
-                case ScanMode.Scheduled:
+                case ScanMode.scanModeScheduledScan:
                     return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_SCHEDULED_SCAN");
-                case ScanMode.Quick:
+                case ScanMode.scanModeQuickScan:
                     return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_QUICK_SCAN");
-                case ScanMode.Learn:
+                case ScanMode.scanModeLearningScan:
                     return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_LEARNING_SCAN");
             }
             return BaseVM.Resx("JID_MC_LABEL_RUNNING_SCAN_DEFAULT");

@@ -36,6 +36,7 @@ namespace Jalvivik.ObjectModule.Entitlement
         PWDMGR,
         IDNMGR,
         Unknown,
+        Scam,
     }
 
     public enum EntitlementTypeCodes

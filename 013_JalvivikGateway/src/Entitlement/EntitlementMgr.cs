@@ -91,19 +91,19 @@ namespace Jalvivik.Gateway.Entitlement {
         /// Components with no feature type give an empty list, which callers skip.
         /// </summary>
         private static List<FeatureType> EntitlementCompToFeatureType(EntitlementComp entitlementComp) {
-            if (entitlementComp == EntitlementComp.AV_CDLP) {
+            if (entitlementComp == EntitlementComp.AM) {
                 return new List<FeatureType>() { FeatureType.AntiVirusFeature };
-            } else if (entitlementComp == EntitlementComp.Tuneup) {
+            } else if (entitlementComp == EntitlementComp.PT) {
                 return new List<FeatureType>() { FeatureType.TuneupFeature };
-            } else if (entitlementComp == EntitlementComp.Backup) {
+            } else if (entitlementComp == EntitlementComp.CO) {
                 return new List<FeatureType>() { FeatureType.BackupFeature };
-            } else if (entitlementComp == EntitlementComp.OnlineBackup_and_FileSync) {
+            } else if (entitlementComp == EntitlementComp.CO) {
                 return new List<FeatureType>() { FeatureType.BackupFeature, FeatureType.FileSync };
             } else if (entitlementComp == EntitlementComp.VPN) {
                 return new List<FeatureType>() { FeatureType.VPNFeature };
-            } else if (entitlementComp == EntitlementComp.PasswordManager) {
+            } else if (entitlementComp == EntitlementComp.PWDMGR) {
                 return new List<FeatureType>() { FeatureType.PasswordManagerFeature };
-            } else if (entitlementComp == EntitlementComp.IdentityManager) {
+            } else if (entitlementComp == EntitlementComp.IDNMGR) {
                 return new List<FeatureType>() { FeatureType.IdentityManagerFeature };
             } else {
                 return new List<FeatureType>();
@@ -180,10 +180,10 @@ namespace Jalvivik.Gateway.Entitlement {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.VPN));
                     }
                     if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature && !feature_types.Contains(FeatureType.PasswordManagerFeature)) {
-                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.PasswordManager));
+                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.PWDMGR));
                     }
                     if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature && !feature_types.Contains(FeatureType.IdentityManagerFeature)) {
-                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.IdentityManager));
+                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.IDNMGR));
                     }
 
                     if (shouldSortFeatures && feature_types.Count > 0) {
@@ -255,7 +255,7 @@ namespace Jalvivik.Gateway.Entitlement {
                     (
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.AV_CDLP.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.AM.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtV)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -266,7 +266,7 @@ namespace Jalvivik.Gateway.Entitlement {
 
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.Tuneup.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.PT.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtB)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -277,7 +277,7 @@ namespace Jalvivik.Gateway.Entitlement {
 
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.Backup.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.CO.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtS)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -287,7 +287,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         ),
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.OnlineBackup_and_FileSync.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.CO.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtBvFS)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -307,7 +307,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         ),
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.PasswordManager.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.PWDMGR.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtPwdMngr)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -317,7 +317,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         ),
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.IdentityManager.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.IDNMGR.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtIdentityMngr)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -422,19 +422,19 @@ namespace Jalvivik.Gateway.Entitlement {
                     try {
                         String featureName = ((string)j[EntitlementDef.CDLP_NameVal]).ToLower();
                         if (featureName == FeatureNames.Antivirus.ToString().ToLower()) {
-                            feature_code = EntitlementComp.AV_CDLP;
+                            feature_code = EntitlementComp.AM;
                         } else if (featureName == FeatureNames.Backup.ToString().ToLower()) {
-                            feature_code = EntitlementComp.Backup;
+                            feature_code = EntitlementComp.CO;
                         } else if (featureName == FeatureNames.Tuneup.ToString().ToLower()) {
-                            feature_code = EntitlementComp.Tuneup;
+                            feature_code = EntitlementComp.PT;
                         } else if (featureName == FeatureNames.OnlineBackup.ToString().ToLower()) {
-                            feature_code = EntitlementComp.OnlineBackup_and_FileSync;
+                            feature_code = EntitlementComp.CO;
                         } else if (featureName == FeatureNames.VPN.ToString().ToLower()) {
                             feature_code = EntitlementComp.VPN;
                         } else if (featureName == FeatureNames.PasswordManager.ToString().ToLower()) {
-                            feature_code = EntitlementComp.PasswordManager;
+                            feature_code = EntitlementComp.PWDMGR;
                         } else if (featureName == FeatureNames.IdentityManager.ToString().ToLower()) {
-                            feature_code = EntitlementComp.IdentityManager;
+                            feature_code = EntitlementComp.IDNMGR;
                         } else {
                             Logger.Instance.Fatal("EntitlementMgr ParseCDLPEntitlementResponse : Unsupported feature name:" + featureName, true);
                             continue;
@@ -680,19 +680,19 @@ namespace Jalvivik.Gateway.Entitlement {
             bool isTuneupFeatureExpired = false;
 
             if (SuiteTypeMgr.Instance.HasAntivirusOrSuite) {
-                isAVFeatureExpired = IsExpired(ProductType.SuiteProduct, EntitlementComp.AV_CDLP);
+                isAVFeatureExpired = IsExpired(ProductType.SuiteProduct, EntitlementComp.AM);
                 if (!isAVFeatureExpired) {
                     return false;
                 }
             }
             if (SuiteTypeMgr.Instance.HasStandAloneBackup) {
-                isBackupFeatureExpired = IsExpired(ProductType.BackupStandAloneProduct, EntitlementComp.OnlineBackup_and_FileSync);
+                isBackupFeatureExpired = IsExpired(ProductType.BackupStandAloneProduct, EntitlementComp.CO);
                 if (!isBackupFeatureExpired) {
                     return false;
                 }
             }
             if (SuiteTypeMgr.Instance.HasStandAloneTuneup) {
-                isTuneupFeatureExpired = IsExpired(ProductType.TuneupStandAloneProduct, EntitlementComp.Tuneup);
+                isTuneupFeatureExpired = IsExpired(ProductType.TuneupStandAloneProduct, EntitlementComp.PT);
                 if (!isTuneupFeatureExpired) {
                     return false;
                 }
@@ -819,7 +819,7 @@ namespace Jalvivik.Gateway.Entitlement {
             try {
                 // AV test builds report antivirus as entitled without consulting the cached
                 // response. The finally block still logs "Yes".
-                if (LocalConfig.Instance.IsAVTestsBuild() && component == EntitlementComp.AV_CDLP) {
+                if (LocalConfig.Instance.IsAVTestsBuild() && component == EntitlementComp.AM) {
                     return true;
                 }
                 // A missing feature means entitlement cannot be determined. An expired feature
@@ -902,11 +902,11 @@ namespace Jalvivik.Gateway.Entitlement {
         public static EntitlementComp ProductToKeyFeature(ProductType productType) {
             EntitlementComp keyFeature = EntitlementComp.Unknown;
             if (productType == ProductType.SuiteProduct) {
-                keyFeature = EntitlementComp.AV_CDLP;
+                keyFeature = EntitlementComp.AM;
             } else if (productType == ProductType.BackupStandAloneProduct) {
-                keyFeature = EntitlementComp.OnlineBackup_and_FileSync;
+                keyFeature = EntitlementComp.CO;
             } else if (productType == ProductType.TuneupStandAloneProduct) {
-                keyFeature = EntitlementComp.Tuneup;
+                keyFeature = EntitlementComp.PT;
             } else {
                 Logger.Instance.Error("Invalid product feature.");
             }

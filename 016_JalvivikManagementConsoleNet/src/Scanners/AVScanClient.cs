@@ -178,19 +178,19 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 						else if (!string.IsNullOrEmpty(avScanRequestResponsePacket.OtherChannelID))
 						{
 							Logger.Instance.Warn("Should hook to other running scan on channel: " + avScanRequestResponsePacket.OtherChannelID);
-							if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Paused)
+							if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusPaused)
 							{
 								Logger.Instance.Warn("Hooked Scan is paused.");
 							}
-							if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Suspended)
+							if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusSnoozed)
 							{
 								Logger.Instance.Warn("Hooked Scan is suspended.");
 							}
 							this.AnotherScanRunning = true;
 							// Both paused and suspended report as paused; the separate suspended
 							// flag tells the two apart.
-							this.AnotherScanRunningPaused = avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Paused || avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Suspended;
-							this.AnotherScanRunningPaused_Suspended = avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Suspended;
+							this.AnotherScanRunningPaused = avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusPaused || avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusSnoozed;
+							this.AnotherScanRunningPaused_Suspended = avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusSnoozed;
 							// From here on ScanChannelId returns the other scan's channel, so
 							// later requests and messages follow that scan.
 							this.AnotherScanChannelID = avScanRequestResponsePacket.OtherChannelID;
@@ -202,8 +202,8 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 								Data = new Dictionary<string, object> {
 									{ DATAKEY_ANOTHER_SCAN_MODE, avScanRequestResponsePacket.RunningScanMode },
 									{ DATAKEY_ANOTHER_SCAN_MODE_ENUM, avScanRequestResponsePacket.RunningScanModeEnum },
-									{ DATAKEY_ANOTHER_SCAN_PAUSED, avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Paused || avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Suspended },
-									{ BaseScanClient.DATAKEY_ANOTHER_SCAN_PAUSED_SUSPENDED, avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Suspended },
+									{ DATAKEY_ANOTHER_SCAN_PAUSED, avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusPaused || avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusSnoozed },
+									{ BaseScanClient.DATAKEY_ANOTHER_SCAN_PAUSED_SUSPENDED, avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusSnoozed },
 									{ DATAKEY_SHUTOWN_WHEN_COMPLETE, avScanRequestResponsePacket.IsShutdownWhenComplete },
 									{ DATAKEY_ANOTHER_SCAN_PATHS, avScanRequestResponsePacket.GetScanPaths() }
 								}
@@ -237,13 +237,13 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 					{
 						// A successful response maps only Running, Paused and Suspended to events;
 						// any other status produces none.
-						if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Running)
+						if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusRunning)
 						{
 							scanEventArray.Add(new ScanEvent { EventType = ScanEventType.Status, Status = ScanStatus.Running });
-						}else if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Paused)
+						}else if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusPaused)
 						{
 							scanEventArray.Add(new ScanEvent { EventType = ScanEventType.Status, Status = ScanStatus.Paused });
-						}else if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.Suspended)
+						}else if (avScanRequestResponsePacket.GetScanStatus == AVUtils.ScanStatus.scanStatusSnoozed)
                         {
 							scanEventArray.Add(new ScanEvent { EventType = ScanEventType.Status, Status = ScanStatus.Paused ,Data = new Dictionary<string, object> {
 									{ BaseScanClient.DATAKEY_ANOTHER_SCAN_PAUSED_SUSPENDED, true }
@@ -316,7 +316,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
                         Logger.Instance.Error("Scan Failed: " + avscanComplete.ErrorMessage);
 						// A terminated scan is reported as ScanTerminated, which lets the user
 						// interface tell it apart from other failures.
-						scanEventArray.Add(new ScanEvent {EventType=ScanEventType.Status, Status=ScanStatus.Completed, Result =  avscanComplete.ScanStatus == AVUtils.ScanStatus.Terminated? ScanResult.ScanTerminated: ScanResult.Failure, Message=avscanComplete.ErrorMessage, ItemsDetected = avscanComplete.MalwaresDetected, TimeElapsedInSeconds = avscanComplete.TimeElapsedSeconds, Data = new Dictionary<string, object> { { DATAKEY_REBOOTREQUIRED, avscanComplete.RebootRequired }, { DATAKEY_MANUAL_CLEANUP, avscanComplete.ManualCleanupRequiredCount }, { DATAKEY_REPORT_ONLY_COUNT, avscanComplete.DetectionActionReportOnlyCount }, { DATAKEY_TOTAL_STILL_INFECTED_COUNT, avscanComplete.TotalStillInfected }, { DATAKEY_REMEDIATESCAN, avscanComplete.RemediateScan }, { DATAKEY_CONCLUDESCAN_PACKET, avscanComplete.RemediateScan ? avscanComplete : null } } });
+						scanEventArray.Add(new ScanEvent {EventType=ScanEventType.Status, Status=ScanStatus.Completed, Result =  avscanComplete.ScanStatus == AVUtils.ScanStatus.scanStatusAborted? ScanResult.ScanTerminated: ScanResult.Failure, Message=avscanComplete.ErrorMessage, ItemsDetected = avscanComplete.MalwaresDetected, TimeElapsedInSeconds = avscanComplete.TimeElapsedSeconds, Data = new Dictionary<string, object> { { DATAKEY_REBOOTREQUIRED, avscanComplete.RebootRequired }, { DATAKEY_MANUAL_CLEANUP, avscanComplete.ManualCleanupRequiredCount }, { DATAKEY_REPORT_ONLY_COUNT, avscanComplete.DetectionActionReportOnlyCount }, { DATAKEY_TOTAL_STILL_INFECTED_COUNT, avscanComplete.TotalStillInfected }, { DATAKEY_REMEDIATESCAN, avscanComplete.RemediateScan }, { DATAKEY_CONCLUDESCAN_PACKET, avscanComplete.RemediateScan ? avscanComplete : null } } });
 					}
 				}
 			}

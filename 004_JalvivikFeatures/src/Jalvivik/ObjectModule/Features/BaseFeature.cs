@@ -45,7 +45,7 @@ namespace Jalvivik.ObjectModule.Features
         protected BackupSDKType _backupSDKType = (BackupSDKType)RegHelper.GetDwordValue(GlobalVar.BackupRootKey,
                                                     GlobalVar.SDKTypeRegKey,
                                                     0u);
-        public EntitlementComp _entitlementComp = EntitlementComp.Anonymous;
+        public EntitlementComp _entitlementComp = EntitlementComp.Unknown;
         protected bool _stopped;
         public bool _disabled;
         protected bool _pendingReboot;
@@ -616,7 +616,7 @@ namespace Jalvivik.ObjectModule.Features
                     {
                         bool ret = false;
                         uint exclusionsFailedCount = 0;
-                        if (packets.ElementAt(0).ScanMode == AVUtils.ScanMode.AppScanMode)
+                        if (packets.ElementAt(0).ScanMode == AVUtils.ScanMode.scanModeApplicationControl)
                         {
                             var appItem = NewtonsoftHelper.DeserializeObject<AppItem>(packets.ElementAt(0).GetValue("AppItem", ""), true, false);
                             if (appItem != null)
@@ -784,7 +784,7 @@ namespace Jalvivik.ObjectModule.Features
             try
             {
                 //MSP tenant
-                if (comp == EntitlementComp.Anonymous)
+                if (comp == EntitlementComp.Unknown)
                     return false;
 
                 var entitlementStat = EntitlementMgr.GetFeature(_productType, comp, "_onEntitlementStatusChange");
@@ -1281,7 +1281,7 @@ namespace Jalvivik.ObjectModule.Features
         {
             reason = string.Empty;
             string EntitlementMgrReason = string.Empty;
-            if (_entitlementComp == EntitlementComp.Anonymous) // true for trial && Tuneup , others with no Subscription Dependency
+            if (_entitlementComp == EntitlementComp.Unknown) // true for trial && Tuneup , others with no Subscription Dependency
                 return true;
 
             var ret = EntitlementMgr.IsEntitled(_productType, _entitlementComp, data ?? "Anonymous", false, out EntitlementMgrReason);
