@@ -925,13 +925,13 @@ namespace Jalvivik.ControlCenterSrv
                 if (app.Capabilities == AppCapability.Camera)
                 {
                     ipm.DialogTitle = ResourceMgr.Instance.GetStringValue("JID_CAM_DETECT_EVENT", "");
-                    ipm.EventType = EventType.Camera;
+                    ipm.EventType = EventType.CameraDetection;
                     ipm.Category = "CameraDetection";
                 }
                 else
                 {
                     ipm.DialogTitle = ResourceMgr.Instance.GetStringValue("JID_MIC_DETECT_EVENT", "");
-                    ipm.EventType = EventType.Microphone;
+                    ipm.EventType = EventType.MicrophoneDetection;
                     ipm.Category = "MicrophoneDetection";
                 }
 
@@ -959,14 +959,14 @@ namespace Jalvivik.ControlCenterSrv
                 if (app.Capabilities == AppCapability.Camera)
                 {
                     ipm.Message = ResourceMgr.Instance.GetTokendStringValue("JID_CAM_USED_BY", highlightedText, "");
-                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.DontAlertMe, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_CAM_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
+                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.Exclude, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_CAM_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
                     msg.VisitMessageAction = "ms-settings:privacy-webcam";
                     msg.VisitMessageText = ResourceMgr.Instance.GetStringValue("JID_VISIT_CAM_MSFT_PRIVACY_POLICY", "");
                 }
                 else
                 {
                     ipm.Message = ResourceMgr.Instance.GetTokendStringValue("JID_MIC_USED_BY", highlightedText, "");
-                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.DontAlertMe, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_MIC_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
+                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.Exclude, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_MIC_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
                     msg.VisitMessageAction = "ms-settings:privacy-microphone";
                     msg.VisitMessageText = ResourceMgr.Instance.GetStringValue("JID_VISIT_MIC_MSFT_PRIVACY_POLICY", "");
                 }
@@ -1015,17 +1015,17 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             if (aggregatedItems != null && aggregatedItems.Count() > 1)
                             {
-                                var camMicItems = aggregatedItems.FindAll(x => x.IPM.EventType == EventType.Camera || x.IPM.EventType == EventType.Microphone);
+                                var camMicItems = aggregatedItems.FindAll(x => x.IPM.EventType == EventType.CameraDetection || x.IPM.EventType == EventType.MicrophoneDetection);
                                 if (camMicItems != null && camMicItems.Count() > 0)
                                 {
                                     Logger.Instance.Warn($"AVScannerConsumer ConstructCamMicDetectObject - Aggregated {camMicItems.Count()} camera/microphone detections events for App Path:{ipm.GroupID}", false);
-                                    if (camMicItems.Where(x => x.IPM.EventType == EventType.Camera).Count() > 0)
+                                    if (camMicItems.Where(x => x.IPM.EventType == EventType.CameraDetection).Count() > 0)
                                     {
-                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.Camera).IPM);
+                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.CameraDetection).IPM);
                                     }
                                     else
                                     {
-                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.Microphone).IPM);
+                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.MicrophoneDetection).IPM);
                                     }
                                     // Each flushing task stores the detection from its own
                                     // eventItem, so only one database record is written per group.

@@ -426,7 +426,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         ID = aVConcludeScanPacket.channelid,
                         GroupID = Protocol.Schedular.AVSFullScanScheduledID,
-                        EventType = EventType.Notification,
+                        EventType = EventType.ShowScanReport,
                         Category = "ScheduledScanDetection",
                         ProductType = ProductType.SuiteProduct,
                         FeatureType = FeatureType.AntiVirusFeature,
@@ -444,9 +444,9 @@ namespace Jalvivik.ControlCenterSrv
                         {
                             UIItems = new List<UIItem>
                                 {
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_IMP_SCHEDULER_VIEW, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_SCAN_REPORT, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
-                                    new UIItem { ID = ActionID.NA, Text = ResourceMgr.Instance.GetValue("JID_OK")}
+                                    new UIItem { ID = ActionID.DontShowNextTime, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
+                                    new UIItem { ID = ActionID.ViewScanReport, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
+                                    new UIItem { ID = ActionID.Dismiss, Text = ResourceMgr.Instance.GetValue("JID_OK")}
                                 }
                         }.ToJson()
                     });
@@ -551,7 +551,7 @@ namespace Jalvivik.ControlCenterSrv
                         {
                             ID = packet.channelid,
                             GroupID = groupID,
-                            EventType = EventType.Notification,
+                            EventType = EventType.ShowScanReport,
                             Category = "ScheduledScanDetection",
                             FeatureType = featType,
                             ProductType = productType,
@@ -570,9 +570,9 @@ namespace Jalvivik.ControlCenterSrv
                             {
                                 UIItems = new List<UIItem>
                                 {
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_IMP_SCHEDULER_VIEW, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_SCAN_REPORT, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
-                                    new UIItem { ID = ActionID.NA, Text = ResourceMgr.Instance.GetValue("JID_OK")}
+                                    new UIItem { ID = ActionID.DontShowNextTime, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
+                                    new UIItem { ID = ActionID.ViewScanReport, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
+                                    new UIItem { ID = ActionID.Dismiss, Text = ResourceMgr.Instance.GetValue("JID_OK")}
                                 }
                             }.ToJson()
                         });

@@ -68,7 +68,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.GroupID = vpnStatus;
 
                 inProductMessage.DialogTitle = ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_EVENT", "");
-                inProductMessage.EventType = EventType.Action;
+                inProductMessage.EventType = EventType.NetDetector;
                 inProductMessage.Category = EventCategoryEnum.WIFIConnectionDetection.ToString();
 
                 inProductMessage.FeatureType = FeatureType.VPNFeature;
@@ -125,10 +125,10 @@ namespace Jalvivik.ControlCenterSrv
 
                 vpnNetDetectIPM.UIItems = new List<UIItem>()
 				{
-					new UIItem { ID = ActionID.ActionEnable, Selected = true, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ENABLE", "")},
-					new UIItem { ID = ActionID.ActionExclude, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_EXCLUDE", "")},
-					new UIItem { ID = ActionID.ActionDismiss, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_DISMISS", "")},
-					new UIItem { ID = ActionID.ActionDontAskAgain, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ALWAYS_DISMISS", "")},
+					new UIItem { ID = ActionID.EnableProtection, Selected = true, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ENABLE", "")},
+					new UIItem { ID = ActionID.Exclude, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_EXCLUDE", "")},
+					new UIItem { ID = ActionID.Dismiss, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_DISMISS", "")},
+					new UIItem { ID = ActionID.DontShowNextTime, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ALWAYS_DISMISS", "")},
 				};
 
                 vpnNetDetectIPM.LeftButtonName = ResourceMgr.Instance.GetStringValue("JID_OK", "");
@@ -201,7 +201,7 @@ namespace Jalvivik.ControlCenterSrv
                                 // Only Action items are eligible; if none are found the loop
                                 // breaks and the code after the loop pushes this task's own prompt
                                 // instead.
-                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.Action);
+                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.NetDetector);
 
                                 if (detectIPMs != null && detectIPMs.Count > 0)
                                 {
@@ -271,7 +271,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.GroupID = vpnStatus;
 
                 inProductMessage.DialogTitle = GlobalVar.PRODUCT_NAME;
-                inProductMessage.EventType = EventType.Action;
+                inProductMessage.EventType = EventType.NetDetector;
                 inProductMessage.Category = EventCategoryEnum.LocationServicesRequired.ToString();
 
                 inProductMessage.FeatureType = FeatureType.VPNFeature;
@@ -371,7 +371,7 @@ namespace Jalvivik.ControlCenterSrv
                             {
                                 Logger.Instance.Warn(string.Format("AVScannerConsumer ConstructNetDetectObject: there are already {0} IPMs in queue, will use the latest one...", newIPMs?.Count()));
 
-                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.Action);
+                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.NetDetector);
 
                                 if (detectIPMs != null && detectIPMs.Count > 0)
                                 {

@@ -183,9 +183,9 @@ namespace Jalvivik.ControlCenter.Net
                     PrivateData = new ObjectModule.Messages.Types.ShowEnableProtectionIPM()
                     {
                         UIItems = new List<ObjectModule.Messages.UIItem>() {
-                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.ACTION_ID_INVOKE_DONT_SHOW_MESSAGE_BOX, Text = result},
-                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.ACTION_ID_ACTIVATE, Text = line.ButtonName },
-                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.ACTION_ID_OK, Text = ResourceMgr.Instance.GetValue("JID_OK") }
+                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.DontShowNextTime, Text = result},
+                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.InstallNow, Text = line.ButtonName },
+                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.Dismiss, Text = ResourceMgr.Instance.GetValue("JID_OK") }
                             }
                     }.ToJson()
                 });

@@ -316,7 +316,7 @@ namespace Jalvivik.Gateway
                     ipm2.GroupID = respone.DisplayName;
                     ipm2.DialogTitle = ResourceMgr.Instance.GetValue("JID_NewUpdateIsAvialableBrand");
 
-                    ipm2.EventType = ObjectModule.Messages.EventType.ProductUpdateOKCancel;
+                    ipm2.EventType = ObjectModule.Messages.EventType.AskUpdateTime;
                     ipm2.Category = "ProductUpdate";
 
                     ipm2.FeatureType = featureType;
@@ -347,14 +347,14 @@ namespace Jalvivik.Gateway
                     {
                         new UIItem()
                         {
-                            ID = ActionID.UpdateNow,
+                            ID = ActionID.InstallNow,
                             Selected = true,
                             Text = ResourceMgr.Instance.GetValue("JID_UpdateNow"),
                             Data = null
                         },
                         new UIItem()
                         {
-                            ID = ActionID.PickUpTime,
+                            ID = ActionID.PickATime,
                             Selected = false,
                             Text = ResourceMgr.Instance.GetValue("JID_PickTime"),
                             Data = respone.PickUpdateTimeHours.ToString()

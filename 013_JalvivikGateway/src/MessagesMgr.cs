@@ -1086,8 +1086,8 @@ namespace Jalvivik.Gateway
 
                 switch (message.EventType)
                 {
-                    case EventType.ExcludeCamAlert:
-                    case EventType.ExcludeMicAlert:
+                    case EventType.CameraDetection:
+                    case EventType.MicrophoneDetection:
                         return OnExcludeCamMicHandler(message);
 
                     case EventType.AskUpdateTime:
@@ -1096,18 +1096,18 @@ namespace Jalvivik.Gateway
                     case EventType.ShowScanReport:
                         return OnShowScanReportHandler(message);
 
-                    case EventType.NetDetectorNotification:
+                    case EventType.NetDetector:
                         return OnNetDetectorActionHandler(message);
 
                     case EventType.ShowEnableProtection:
                         return OnShowEnableProtectionHandler(message);
 
-                    case EventType.ShowModalNotification:
+                    case EventType.ShowModalIPM:
                         return OnShowTrayModalNotificationHandler(message);
 
                     // Background and modal notifications share one handler. It tells them apart by
                     // EventType.
-                    case EventType.ShowBackgroundNotification:
+                    case EventType.ShowTrayIPM:
                         return OnShowTrayModalNotificationHandler(message);
                     default:
                         {
@@ -1291,7 +1291,7 @@ namespace Jalvivik.Gateway
 
                 // ActionID_3 installs now and records -1 as the pick time. ActionID_4 delays by
                 // Data hours. ActionID_5 opens the readme. Any other id is an error.
-                if (item.ID == ActionID.ActionID_3)
+                if (item.ID == ActionID.InstallNow)
                 {
                     Logger.Instance.Trace("OnAskUpdateTimeHandler - User to selected to install now update '" + updateResponse.DisplayName + "'");
 
@@ -1312,12 +1312,12 @@ namespace Jalvivik.Gateway
                         throw new Exception(string.Format("Feature {0} is not supported", message.FeatureType));
                     }
                 }
-                else if (item.ID == ActionID.ActionID_4)
+                else if (item.ID == ActionID.PickATime)
                 {
                     Logger.Instance.Trace("OnAskUpdateTimeHandler - User to selected to install in " + item.Data + " hours the update '" + updateResponse.DisplayName + "'");
                     updateResponse.SetUserUpdatePickTime(Convert.ToDouble(item.Data));
                 }
-                else if (item.ID == ActionID.ActionID_5)
+                else if (item.ID == ActionID.LearnMore)
                 {
                     Logger.Instance.Trace("OnAskUpdateTimeHandler - User to selected to view the readme of update '" + updateResponse.DisplayName + "'");
 
@@ -1361,7 +1361,7 @@ namespace Jalvivik.Gateway
                 foreach (UIItem item in selectedItems)
                 {
                     evtName = "";
-                    if (item.ID == ActionID.ActionID_0)
+                    if (item.ID == ActionID.Dismiss)
                     {
                         Logger.Instance.Trace(string.Format("OnShowScanReportHandler: FeatureType:{0}, User clicked 'Dismiss'", packet.FeatureType));
 
@@ -1375,7 +1375,7 @@ namespace Jalvivik.Gateway
                             Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_6)
+                    else if (item.ID == ActionID.DontShowNextTime)
                     {
                         Logger.Instance.Trace(string.Format("OnShowScanReportHandler: FeatureType:{0}, User clicked 'Don't show next time'", packet.FeatureType));
 
@@ -1427,7 +1427,7 @@ namespace Jalvivik.Gateway
 
                         Policies.SetPolicies(message.FeatureType, new List<string> { scanSchedulerPackage.ToJson() });
                     }
-                    else if (item.ID == ActionID.ActionID_7)
+                    else if (item.ID == ActionID.ViewScanReport)
                     {
                         Logger.Instance.Trace(string.Format("OnShowScanReport: FeatureType:{0}, User clicked 'View Scan report'", packet.FeatureType));
 
@@ -1495,7 +1495,7 @@ namespace Jalvivik.Gateway
                 foreach (UIItem item in selectedItems)
                 {
                     evtName = "";
-                    if (item.ID == ActionID.ActionID_0)
+                    if (item.ID == ActionID.Dismiss)
                     {
                         Logger.Instance.Trace(string.Format("OnShowEnableProtectionHandler: FeatureType:{0}, User clicked 'Dismiss'", packet.FeatureType));
 
@@ -1507,7 +1507,7 @@ namespace Jalvivik.Gateway
                             Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_6)
+                    else if (item.ID == ActionID.DontShowNextTime)
                     {
                         Logger.Instance.Trace(string.Format("OnShowEnableProtectionHandler: FeatureType:{0}, User clicked 'Don't show next time'", packet.FeatureType));
 
@@ -1522,7 +1522,7 @@ namespace Jalvivik.Gateway
                         // alerter.
                         ProtectionStatusAlerter.SetDontShowNextTime(message.FeatureType, true);
                     }
-                    else if (item.ID == ActionID.ActionID_8)
+                    else if (item.ID == ActionID.EnableProtection)
                     {
                         Logger.Instance.Trace(string.Format("OnShowEnableProtectionHandler: FeatureType:{0}, User clicked 'Enable Protection'", packet.FeatureType));
 
@@ -1583,7 +1583,7 @@ namespace Jalvivik.Gateway
                 // item. Dismiss alone falls through to false.
                 foreach (UIItem item in selectedItems)
                 {
-                    if (item.ID == ActionID.ActionID_0)
+                    if (item.ID == ActionID.Dismiss)
                     {
                         Logger.Instance.Trace(string.Format("OnNetDetectorActionHandler: FeatureType:{0}, User clicked 'Dismiss'", message.FeatureType));
 
@@ -1591,7 +1591,7 @@ namespace Jalvivik.Gateway
                         evtName = CommonHelper.ReplaceFirst(evtName, "_", "Dismiss");
                         Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
                     }
-                    else if (item.ID == ActionID.ActionID_8)
+                    else if (item.ID == ActionID.EnableProtection)
                     {
                         try
                         {
@@ -1640,7 +1640,7 @@ namespace Jalvivik.Gateway
                             continue;
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_2)
+                    else if (item.ID == ActionID.Exclude)
                     {
                         try
                         {
@@ -1751,7 +1751,7 @@ namespace Jalvivik.Gateway
                             continue;
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_6)
+                    else if (item.ID == ActionID.DontShowNextTime)
                     {
                         try
                         {
@@ -1810,14 +1810,14 @@ namespace Jalvivik.Gateway
                 EventType type = message.EventType;
 
                 bool urlItemSelected = false;
-                UIItem urlItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.ActionID_10);//{ "ID":10,"text":"Open Page"}
+                UIItem urlItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.UrlButtonAction);//{ "ID":10,"text":"Open Page"}
                 if (urlItem != null)
                 {
                     urlItemSelected = urlItem.Selected;
                 }
 
                 bool dismissItemSelected = false;
-                UIItem dismissItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.ActionID_0);//"ID":0,"text":"Dismiss"}
+                UIItem dismissItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.Dismiss);//"ID":0,"text":"Dismiss"}
                 if (dismissItem != null)
                 {
                     dismissItemSelected = dismissItem.Selected;
@@ -1826,7 +1826,7 @@ namespace Jalvivik.Gateway
 
                 // Background notifications are reported with the Notification location. Everything
                 // else is reported as Modal.
-                WSAEventLocation location = message.EventType == EventType.ShowBackgroundNotification ? WSAEventLocation.Notification : WSAEventLocation.Modal;
+                WSAEventLocation location = message.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Notification : WSAEventLocation.Modal;
                 EventAction action = EventAction.OpenUrlThenAutoDismiss;
                 // Open Page takes precedence over Dismiss. When neither is selected, the action
                 // sent is OpenUrlThenAutoDismiss.
@@ -1849,14 +1849,14 @@ namespace Jalvivik.Gateway
                 //Report
                 if (dismissItemSelected)
                 {
-                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalNotification ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
+                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
                     evtName = CommonHelper.ReplaceFirst(evtName, "_", "Dismiss");
 
                     Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
                 }
                 else if (urlItemSelected)
                 {
-                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalNotification ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
+                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
                     evtName = CommonHelper.ReplaceFirst(evtName, "_", "OpenURL");
                     Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
 

@@ -242,7 +242,7 @@ namespace Jalvivik.Gateway
                         {
                             ID = wsaIpm.campaign_id,
                             GroupID = messageCategoryType,
-                            EventType = wsaIpm.message_platform_name == "modal" ? EventType.IPMModal : EventType.IPMTrayIcon,
+                            EventType = wsaIpm.message_platform_name == "modal" ? EventType.ShowModalIPM : EventType.ShowTrayIPM,
                             Category = messageCategoryType,
                             ProductType = ProductType.SuiteProduct,
                             FeatureType = FeatureType.WTP,
@@ -261,7 +261,7 @@ namespace Jalvivik.Gateway
                         // A button is added only when both its name and its action are present. An
                         // exit item is always included, so the dialog can close itself.
                         if (!string.IsNullOrEmpty(messageCenterNotification.ButtonName) && !string.IsNullOrEmpty(messageCenterNotification.ButtonAction))
-                            inProducgMessage.PrivateData = new Jalvivik.ObjectModule.Messages.Types.NotificationIPM { UIItems = new List<Jalvivik.ObjectModule.Messages.UIItem> { new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ChangePassword, Text = messageCenterNotification.ButtonName, Data = messageCenterNotification.ButtonAction }, new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ExitSamePID, Text = "" } } }.ToJson();
+                            inProducgMessage.PrivateData = new Jalvivik.ObjectModule.Messages.Types.NotificationIPM { UIItems = new List<Jalvivik.ObjectModule.Messages.UIItem> { new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.UrlButtonAction, Text = messageCenterNotification.ButtonName, Data = messageCenterNotification.ButtonAction }, new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ExitSamePID, Text = "" } } }.ToJson();
                         else
                             inProducgMessage.PrivateData = new NotificationIPM { UIItems = new List<Jalvivik.ObjectModule.Messages.UIItem> { new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ExitSamePID, Text = "" } } }.ToJson();
 
@@ -269,7 +269,7 @@ namespace Jalvivik.Gateway
 
                         // Entered is reported right after the push, before the message is
                         // confirmed as shown.
-                        string wsaLocation_ = inProducgMessage.EventType == EventType.IPMTrayIcon ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
+                        string wsaLocation_ = inProducgMessage.EventType == EventType.ShowTrayIPM ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
                         Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {wsaLocation_} Event:{EventAction.Entered}, Campaign_id:{inProducgMessage.ID}");
                         WSABridgeAPIs.SendIPMInteractionEvent(inProducgMessage.ID, wsaLocation_, CommonHelper.DateTimeToTimeT(inProducgMessage.Time), inProducgMessage.Transactional, EventAction.Entered.ToString(), true);
 

@@ -19,7 +19,8 @@ namespace Jalvivik.ObjectModule.Messages
         ViewScanReport,
         EnableProtection,
         AlwaysEnableProtection,	
-        UrlButtonAction
+        UrlButtonAction,
+        ExitSamePID
     }
 
     [Serializable]
@@ -33,7 +34,10 @@ namespace Jalvivik.ObjectModule.Messages
         NetDetector,	
         ShowEnableProtection,
         ShowTrayIPM,
-        ShowModalIPM
+        ShowModalIPM,
+        IPMFullList,
+        IPMProductDetails,
+        IPM_FEATURE_MESSAGES
     }
 
     /// <summary>

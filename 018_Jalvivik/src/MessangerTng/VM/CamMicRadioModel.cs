@@ -21,7 +21,7 @@ namespace Jalvivik.MessangerTng.VM
             get
             {
                 // Only the postpone-and-shutdown option shows a duration.
-                return this.ID == ActionID.postpone_action_and_shutdown;
+                return this.ID == ActionID.PickATime;
             }
         }
 

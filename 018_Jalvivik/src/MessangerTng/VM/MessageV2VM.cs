@@ -470,7 +470,7 @@ namespace Jalvivik.MessangerTng.VM
                     // stored. A connect option relabels Apply with the connect text. Any other
                     // option restores the packet's left button name, but only once
                     // _vpnNetDetectIPM exists.
-                    if (lstVPNNetDetectRadios_Selected.ID == ActionID.JID_ACTION_VPN_CONNECT_BEST_LOCATION || lstVPNNetDetectRadios_Selected.ID == ActionID.JID_ACTION_VPN_CONNECT)
+                    if (lstVPNNetDetectRadios_Selected.ID == ActionID.EnableProtection || lstVPNNetDetectRadios_Selected.ID == ActionID.AlwaysEnableProtection)
                     {
                         btnApply_Text = ResourceMgr.Instance.GetStringValue("JID_MC_BTN_VPN_CONNECT", "");
                     }
@@ -738,7 +738,7 @@ namespace Jalvivik.MessangerTng.VM
             DisableAnimation = disableAnimation;
             _ipm = message;
 
-            if (_ipm.EventType == EventType.EVENT_MESSAGE_CAM_MIC_X_IS_ON || _ipm.EventType == EventType.EVENT_INFO_CAM_MIC_X_IS_ON)
+            if (_ipm.EventType == EventType.CameraDetection || _ipm.EventType == EventType.MicrophoneDetection)
             {
                 pnlMessageCamera_Visible = true;
                 _camMicIPM = new CamMicIPM(_ipm.PrivateData);
@@ -750,7 +750,7 @@ namespace Jalvivik.MessangerTng.VM
                 btnVisit_Param = _camMicIPM.VisitMessageAction;
             }
 
-            else if (_ipm.EventType == EventType.EVENT_MESSAGE_REQUEST_X_UPDATE_TIME)
+            else if (_ipm.EventType == EventType.AskUpdateTime)
             {
                 pnlAskUpdateTime_Visible = true;
                 _ipmAskUpdateTime = new AskUpdateTimeIPM();
@@ -758,28 +758,28 @@ namespace Jalvivik.MessangerTng.VM
                 lstAskUpdateTimeButtons = _ipmAskUpdateTime.UIItems.Select(ui => AskUpdateTimeButtonModel.From(ui, btnAskUpdateTime_Click)).ToList();
                 // First throws if the packet has no "update in X times" item. That item's Data
                 // must hold a whole number of hours, which BuildTimesCombo parses.
-                lstPickTime = BuildTimesCombo(_ipmAskUpdateTime.UIItems.First(ui => ui.ID == ActionID.JID_ACTION_ASK_UPDATE_TIME_4_UPDATE_IN_X_TIMES).Data);
+                lstPickTime = BuildTimesCombo(_ipmAskUpdateTime.UIItems.First(ui => ui.ID == ActionID.PickATime).Data);
                 // "1" matches the Hours value of the first combo entry, so the picker opens on one
                 // hour.
                 lstHours_Value = "1";
             }
 
-            else if (_ipm.EventType == EventType.EVENT_NOTIFY_SCAN_REPORT_URL)
+            else if (_ipm.EventType == EventType.ShowScanReport)
             {
                 usesLinks = true;
                 pnlShowScanReport_Visible = true;
                 _ipmShowScanReport = new ShowScanReportIPM();
                 _ipmShowScanReport.GetPacket(_ipm.PrivateData);
                 List<UIItem> itemsIPM = _ipmShowScanReport.UIItems;
-                chkDontShowAgain_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_DONT_SHOW_THIS_MESSAGE_AGAIN)?.Text;
+                chkDontShowAgain_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.DontShowNextTime)?.Text;
                 // When the packet has no checkbox item, the text is null and the box starts
                 // unchecked.
-                chkDontShowAgain_Checked = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_DONT_SHOW_THIS_MESSAGE_AGAIN)?.Selected ?? false;
-                btnViewReport_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_VIEW_REPORT)?.Text;
-                btnDismiss_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_DISMISS)?.Text;
+                chkDontShowAgain_Checked = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.DontShowNextTime)?.Selected ?? false;
+                btnViewReport_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.ViewScanReport)?.Text;
+                btnDismiss_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.Dismiss)?.Text;
             }
 
-            else if (_ipm.EventType == EventType.EVENT_MESSAGE_VPN_NET_DETECT)
+            else if (_ipm.EventType == EventType.NetDetector)
             {
                 pnlMessageVPNNetDetect_Visible = true;
                 _vpnNetDetectIPM = new VPNNetDetectIPM(_ipm.PrivateData);
@@ -794,22 +794,22 @@ namespace Jalvivik.MessangerTng.VM
             }
 
 
-            else if (_ipm.EventType == EventType.EVENT_NOTIFY_CAM_MIC_PROTECT_ENABLED)
+            else if (_ipm.EventType == EventType.ShowEnableProtection)
             {
                 usesLinks = true;
                 pnlEnableProtection_Visible = true;
                 _ipmShowEnabledProtection = new ShowEnableProtectionIPM();
                 _ipmShowEnabledProtection.GetPacket(_ipm.PrivateData);
                 List<UIItem> itemsIPM = _ipmShowEnabledProtection.UIItems;
-                chkDontShowAgain_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_DONT_SHOW_THIS_MESSAGE_AGAIN)?.Text;
-                chkDontShowAgain_Checked = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_DONT_SHOW_THIS_MESSAGE_AGAIN)?.Selected ?? false;
-                btnEnableProtection_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_ENABLE_PROTECTION)?.Text;
-                btnDismiss_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.JID_ACTION_DISMISS)?.Text;
+                chkDontShowAgain_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.DontShowNextTime)?.Text;
+                chkDontShowAgain_Checked = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.DontShowNextTime)?.Selected ?? false;
+                btnEnableProtection_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.EnableProtection)?.Text;
+                btnDismiss_Text = itemsIPM.FirstOrDefault(ui => ui.ID == ActionID.Dismiss)?.Text;
             }
 
-            else if (_ipm.EventType == EventType.EVENT_INFO_SEND_NOTIFICATION || _ipm.EventType == EventType.EVENT_INFO_SEND_NOTIFICATION_CENTER_WINDOW)
+            else if (_ipm.EventType == EventType.ShowTrayIPM || _ipm.EventType == EventType.ShowModalIPM)
             {
-                CenterOnScreen = _ipm.EventType == EventType.EVENT_INFO_SEND_NOTIFICATION_CENTER_WINDOW;
+                CenterOnScreen = _ipm.EventType == EventType.ShowModalIPM;
                 pnlNotification_Visible = true;
                 _ipmNotification = new NotificationIPM();
 
@@ -839,7 +839,7 @@ namespace Jalvivik.MessangerTng.VM
 
                 // The link button is shown only when the packet carries a URL item. Its Data
                 // becomes the address opened on click.
-                UIItem? l = items.FirstOrDefault(x => x.ID == ActionID.JID_ACTION_URL);
+                UIItem? l = items.FirstOrDefault(x => x.ID == ActionID.UrlButtonAction);
                 if (l != null)
                 {
                     btnNotificationLink_Visible = true;
@@ -890,11 +890,11 @@ namespace Jalvivik.MessangerTng.VM
                 // notification. A failure here is logged and does not stop the shown event below.
                 if (AutoTestsMgr.Enabled)
                 {
-                    if (_ipm.EventType == EventType.EVENT_INFO_SEND_NOTIFICATION_CENTER_WINDOW)
+                    if (_ipm.EventType == EventType.ShowModalIPM)
                     {
                         RegHelper.SetValue(GlobalVar.AntiVirusRootKey, GlobalVar.AutoTestIPMModalRegKeyName, _ipm.ID);
                     }
-                    else if (_ipm.EventType == EventType.EVENT_INFO_SEND_NOTIFICATION)
+                    else if (_ipm.EventType == EventType.ShowTrayIPM)
                     {
                         RegHelper.SetValue(GlobalVar.AntiVirusRootKey, GlobalVar.AutoTestIPMTrayRegKeyName, _ipm.ID);
                     }
@@ -907,7 +907,7 @@ namespace Jalvivik.MessangerTng.VM
 
             try
             {
-                if (_ipm.EventType == EventType.EVENT_INFO_SEND_NOTIFICATION || _ipm.EventType == EventType.EVENT_INFO_SEND_NOTIFICATION_CENTER_WINDOW)
+                if (_ipm.EventType == EventType.ShowTrayIPM || _ipm.EventType == EventType.ShowModalIPM)
                 {
                     // Only the two notification types send the UI_SHOWN event. MessageIsShown
                     // becomes true only if that send does not throw. Other types set it with no
@@ -963,7 +963,7 @@ namespace Jalvivik.MessangerTng.VM
                 case ReportSeverity.Normal: return MessageSeverity.OK;
                 case ReportSeverity.Low: return MessageSeverity.Attention;
                 case ReportSeverity.Medium:
-                    if(featureType == FeatureType.VPNFeature && eventType == EventType.EVENT_MESSAGE_VPN_NET_DETECT)
+                    if(featureType == FeatureType.VPNFeature && eventType == EventType.NetDetector)
                     {
                         return MessageSeverity.VPN_Attention;
                     }
@@ -1112,7 +1112,7 @@ namespace Jalvivik.MessangerTng.VM
             // to the status panels and starts connecting. Later presses find
             // pnlVPNEnableProtection_Visible already true and fall to the else branch, which only
             // closes the window. By then the button text has become the close label.
-            if (pnlVPNEnableProtection_Visible == false && lstVPNNetDetectRadios.Count > 0 && (lstVPNNetDetectRadios_Selected.ID == ActionID.JID_ACTION_VPN_CONNECT_BEST_LOCATION || lstVPNNetDetectRadios_Selected.ID == ActionID.JID_ACTION_VPN_CONNECT))
+            if (pnlVPNEnableProtection_Visible == false && lstVPNNetDetectRadios.Count > 0 && (lstVPNNetDetectRadios_Selected.ID == ActionID.EnableProtection || lstVPNNetDetectRadios_Selected.ID == ActionID.AlwaysEnableProtection))
             {
                 pnlMessageVPNNetDetect_Visible = false;
                 pnlVPNEnableProtection_Visible = true;
@@ -1163,7 +1163,7 @@ namespace Jalvivik.MessangerTng.VM
                 // A connect choice is never reported through ReportUserActionsV2. Only a
                 // non-connect choice is written back to the packet and sent. With a connect
                 // choice, or with an empty list, this branch just closes the window.
-                if (lstVPNNetDetectRadios.Count > 0 && lstVPNNetDetectRadios_Selected.ID != ActionID.JID_ACTION_VPN_CONNECT_BEST_LOCATION && lstVPNNetDetectRadios_Selected.ID != ActionID.JID_ACTION_VPN_CONNECT)
+                if (lstVPNNetDetectRadios.Count > 0 && lstVPNNetDetectRadios_Selected.ID != ActionID.EnableProtection && lstVPNNetDetectRadios_Selected.ID != ActionID.AlwaysEnableProtection)
                 {
                     // Items are compared by reference, so only the selected instance is marked.
                     this.lstVPNNetDetectRadios.ForEach(i => { i.Selected = (i == lstVPNNetDetectRadios_Selected); });
@@ -1194,7 +1194,7 @@ namespace Jalvivik.MessangerTng.VM
             // The "update in X" button reports nothing here. It only opens the time picker. If
             // that button is already selected, the press is ignored. The report is sent from
             // AskUpdateTimePickTimeExecute.
-            if (id == ActionID.JID_ACTION_ASK_UPDATE_TIME_4_UPDATE_IN_X_TIMES)
+            if (id == ActionID.PickATime)
             {
                 if (lstAskUpdateTimeButtons.First(btn => btn.ID == id).Selected == true)
                     return;
@@ -1222,7 +1222,7 @@ namespace Jalvivik.MessangerTng.VM
 
             // PICK_TIME_OK is reported like the others, but the window stays open. Every other id
             // closes it.
-            if(id != ActionID.JID_ACTION_ASK_UPDATE_TIME_5_PICK_TIME_OK)
+            if(id != ActionID.LearnMore)
                 this.CloseWindowRequest?.Invoke(null, null);
         }
 
@@ -1237,7 +1237,7 @@ namespace Jalvivik.MessangerTng.VM
             {
                 btn.Selected = false;
             }
-            var btnSelected = lstAskUpdateTimeButtons.First(btn => btn.ID == ActionID.JID_ACTION_ASK_UPDATE_TIME_4_UPDATE_IN_X_TIMES);
+            var btnSelected = lstAskUpdateTimeButtons.First(btn => btn.ID == ActionID.PickATime);
             btnSelected.Selected = true;
             // This is the Hours string of the chosen PickTimeItem, for example "48" for two days.
             btnSelected.TimeInhours = lstHours_Value;
@@ -1264,9 +1264,9 @@ namespace Jalvivik.MessangerTng.VM
             {
                 itemIPM.Selected = false;
             }
-            itemsIPM.First(i => i.ID == ActionID.JID_ACTION_DONT_SHOW_THIS_MESSAGE_AGAIN).Selected = _chkDontShowAgain_Checked;
-            itemsIPM.First(i => i.ID == ActionID.JID_ACTION_VIEW_REPORT).Selected = action == "ViewReport";
-            itemsIPM.First(i => i.ID == ActionID.JID_ACTION_DISMISS).Selected = action == "Dismiss";
+            itemsIPM.First(i => i.ID == ActionID.DontShowNextTime).Selected = _chkDontShowAgain_Checked;
+            itemsIPM.First(i => i.ID == ActionID.ViewScanReport).Selected = action == "ViewReport";
+            itemsIPM.First(i => i.ID == ActionID.Dismiss).Selected = action == "Dismiss";
             _ipmShowScanReport.UIItems = itemsIPM;
 
             _ipm.PrivateData = _ipmShowScanReport.ToJson();
@@ -1288,9 +1288,9 @@ namespace Jalvivik.MessangerTng.VM
             {
                 itemIPM.Selected = false;
             }
-            itemsIPM.First(i => i.ID == ActionID.JID_ACTION_DONT_SHOW_THIS_MESSAGE_AGAIN).Selected = _chkDontShowAgain_Checked;
-            itemsIPM.First(i => i.ID == ActionID.JID_ACTION_ENABLE_PROTECTION).Selected = action == "EnableProtection";
-            itemsIPM.First(i => i.ID == ActionID.JID_ACTION_DISMISS).Selected = action == "Dismiss";
+            itemsIPM.First(i => i.ID == ActionID.DontShowNextTime).Selected = _chkDontShowAgain_Checked;
+            itemsIPM.First(i => i.ID == ActionID.EnableProtection).Selected = action == "EnableProtection";
+            itemsIPM.First(i => i.ID == ActionID.Dismiss).Selected = action == "Dismiss";
 
             _ipmShowEnabledProtection.UIItems = itemsIPM;
 
@@ -1318,7 +1318,7 @@ namespace Jalvivik.MessangerTng.VM
             {
                 MessagesDataAccess messageDal = new MessagesDataAccess();
                 var itemsIPM = _ipmNotification.UIItems;
-                itemsIPM.First(x => x.ID == ActionID.JID_ACTION_URL).Selected = true;
+                itemsIPM.First(x => x.ID == ActionID.UrlButtonAction).Selected = true;
                 _ipmNotification.UIItems = itemsIPM;
                 _ipm.PrivateData = _ipmNotification.ToJson();
                 messageDal.ReportUserActionsV2(_ipm);
@@ -1344,7 +1344,7 @@ namespace Jalvivik.MessangerTng.VM
             {
                 MessagesDataAccess messageDal = new MessagesDataAccess();
                 var itemsIPM = _ipmNotification.UIItems;
-                itemsIPM.First(x => x.ID == ActionID.JID_ACTION_DISMISS).Selected = true;
+                itemsIPM.First(x => x.ID == ActionID.Dismiss).Selected = true;
                 _ipmNotification.UIItems = itemsIPM;
                 _ipm.PrivateData = _ipmNotification.ToJson();
                 messageDal.ReportUserActionsV2(_ipm);

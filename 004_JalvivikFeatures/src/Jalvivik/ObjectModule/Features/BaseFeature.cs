@@ -621,12 +621,12 @@ namespace Jalvivik.ObjectModule.Features
                             var appItem = NewtonsoftHelper.DeserializeObject<AppItem>(packets.ElementAt(0).GetValue("AppItem", ""), true, false);
                             if (appItem != null)
                             {
-                                var item = new UIItem() { Text = "", Data = "-1", Selected = true, ID = ActionID.ExcludeCam };
+                                var item = new UIItem() { Text = "", Data = "-1", Selected = true, ID = ActionID.Exclude };
                                 var camMicMsg = new Messages.Types.CamMicIPM(packets.ElementAt(0).ToJson());
                                 camMicMsg.UIItems = new List<UIItem>() { item };
                                 ret = MessagesMgr.ReportUserActionsV2(new InProductMessageV2()
                                 {
-                                    EventType = (appItem.Capabilities == AppCapability.Camera) ? (EventType.CameraAccessRequest) : (EventType.MicrophoneAccessRequest),
+                                    EventType = (appItem.Capabilities == AppCapability.Camera) ? (EventType.CameraDetection) : (EventType.MicrophoneDetection),
                                     FeatureType = FeatureType.AntiVirusFeature,
                                     PrivateData = camMicMsg.ToJson()
                                 });
@@ -1221,7 +1221,7 @@ namespace Jalvivik.ObjectModule.Features
                     {
                         if (bIgnoreHistory)
                         {
-                            var list = MessagesMgr.GetMessagesByEventTypeV2(EventType.ProductUpdate);
+                            var list = MessagesMgr.GetMessagesByEventTypeV2(EventType.AskUpdateTime);
                             foreach (var item in list) // close date pick messages if exist...
                             {
                                 try
