@@ -279,7 +279,7 @@ namespace Jalvivik.ControlCenterSrv
                 // branches are exclusive, so a packet takes only the first one it matches.
                 if (packet.subtype == Protocol.AVScanner.SubTypeMalwareDetectPacket)
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.UIConsole
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.MalwareDetect
                            , "onDatabaseStore.MalwareDetectBy-" + packet.type);
                 }
                 else if (packet.IsSubTypeOf(Protocol.AVScanner.SubTypeConcludeScanPacket) && packet.Result == Protocol.Result.Succeeded)
@@ -290,7 +290,7 @@ namespace Jalvivik.ControlCenterSrv
                     // completes leaves the console as it is.
                     if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeFullScan || aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeScheduledScan)
                     {
-                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.AvScanner
+                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ScanCompleted
                             , "onDatabaseStore.ConcludeScanPacket-" + aVConcludeScanPacket.ScanMode);
                     }
 
@@ -303,20 +303,20 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 else if (packet.IsSubTypeOf(Protocol.Updater.SubTypeAVSigUpdate) && packet.Status == Protocol.Status.Completed && Protocol.Updater.IsVisiblePacket(packet))
                 {
-                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.AvSigProUpdate
+                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.SigUpdateCompleted
                           , "onDatabaseStore.AVSigUpdate");
                 }
                 else if (packet.IsTypeOf(Protocol.Tuneup.Type) && packet.Status == Protocol.Status.Completed)
                 {
                     //context created by the caller which requested the tuneup scan
-                     _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.AvScanner
+                     _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ScanCompleted
                            , "onDatabaseStore.TuneupComplete");
                      _shouldGenerateTuneupVulnerabilityIPM(packet);
 
                 }
                 else if (packet.IsEventOf(Protocol.Updater.Type, Protocol.Updater.SubTypeProductUpdate) && packet.Status == Protocol.Status.Completed && Protocol.Updater.IsVisiblePacket(packet))
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ProUpdate
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ProductUpdateCompleted
                             , "onDatabaseStore.ProductUpdate");
                 }
             }
@@ -477,7 +477,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         NotificationCenter.Instance.Update(notificationCenterPacket);
 
-                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Notifications
+                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.SecureStatusChange
                           , "onDatabaseStore.TuneupVulnerabilityScanCompleted");
                     }   
                 }
@@ -606,7 +606,7 @@ namespace Jalvivik.ControlCenterSrv
         #region FeaturesService event handlers
         private void featureWcfService__onEntitlementChangeEvent(object sender, object data)
         {
-            _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Entitlement, "onEntitlementChangeEvent");
+            _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.EntitlementStatusChanged, "onEntitlementChangeEvent");
         }
         private void MessagesMgr__onMessagesComplete(object sender, InProductMessage message)
         {
@@ -718,11 +718,11 @@ namespace Jalvivik.ControlCenterSrv
                 // changes use the normal refresh request.
                 if (secureArgs.RequestConsoleRefreshNow)
                 {
-                    _statusChangeManager?.onRequestRefreshAssetsNow(SecStatusChangedCallReason.Notifications,string.Format("onSecureStatusChangeEvent(Now)-Sender:{0}", sender));
+                    _statusChangeManager?.onRequestRefreshAssetsNow(SecStatusChangedCallReason.SecureStatusChange,string.Format("onSecureStatusChangeEvent(Now)-Sender:{0}", sender));
                 }
                 else
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Notifications, string.Format("onSecureStatusChangeEvent-Sender:{0}", sender));
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.SecureStatusChange, string.Format("onSecureStatusChangeEvent-Sender:{0}", sender));
                 }
             }
             catch (Exception ex)
@@ -1110,7 +1110,7 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 if (notificationsChanged)
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Entitlement, "EntitlementMgr__onEntitlementSync Notification Center changed");
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.EntitlementStatusChanged, "EntitlementMgr__onEntitlementSync Notification Center changed");
                 }
             }
             catch (Exception ex)

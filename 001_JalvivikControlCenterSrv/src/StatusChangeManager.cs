@@ -62,7 +62,7 @@ namespace Jalvivik.ControlCenterSrv
                                     // MalwareStatusChanged. An empty list, as on a forced tick
                                     // with no new reports, gives false, so the held refresh goes
                                     // ahead.
-                                    _malwareOnly = _callReasons.Count() > 0 && _callReasons.Where(x => x == SecStatusChangedCallReason.MalwareStatusChanged).Count() == _callReasons.Count();
+                                    _malwareOnly = _callReasons.Count() > 0 && _callReasons.Where(x => x == SecStatusChangedCallReason.MalwareDetect).Count() == _callReasons.Count();
                                     _reasons = string.Join(",", _callReasons.Distinct());
                                     _callReasons.Clear();
                                 }

@@ -337,7 +337,7 @@ namespace Jalvivik.ControlCenterSrv
                                 }
                                 else
                                 {
-                                    _object._statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Events, "TuneupConsumer.OnNewEvent");
+                                    _object._statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ScanCompleted, "TuneupConsumer.OnNewEvent");
                                 }
                             } // scan results were sent
 

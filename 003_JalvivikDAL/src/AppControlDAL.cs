@@ -82,7 +82,7 @@ namespace Jalvivik.DAL
 				SQLiteDatabase db = new SQLiteDatabase(dbFilePath);
 
 				// Any group other than GROUP_ALLOWLIST is read from the denied list.
-				string groupItemSQLClause = (groupID == Group.GROUP_ALLOWLIST ? "Groupid=" + _allowedListID : "Groupid=" + _deniedListID);
+				string groupItemSQLClause = (groupID == Group.AllowList ? "Groupid=" + _allowedListID : "Groupid=" + _deniedListID);
 
 				string itemsSelect = PA_SQL_SELECTAPPS_BYGROUP.Replace("$$group_where$$", groupItemSQLClause);
 
@@ -175,7 +175,7 @@ namespace Jalvivik.DAL
 					int updateTime = Common.CommonHelper.DateTimeToTimeT(DateTime.Now);
 
 					// Any group other than GROUP_ALLOWLIST is saved as the denied list.
-					queryVariables.Add(new KeyValuePair<string, string>("$$groupid$$", item.GroupID == Group.GROUP_ALLOWLIST ? _allowedListID : _deniedListID));
+					queryVariables.Add(new KeyValuePair<string, string>("$$groupid$$", item.GroupID == Group.AllowList ? _allowedListID : _deniedListID));
 
 					queryVariables.Add(new KeyValuePair<string, string>("$$checksum$$", item.ApplicationCheckSum));
 

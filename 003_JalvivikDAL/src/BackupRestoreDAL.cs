@@ -28,7 +28,7 @@ namespace Jalvivik.DAL
 
 		public static string GetSummaryReport(BackupReportFilter filterData)
 		{
-			SummaryReport summaryReport = new SummaryReport { BackupSDKType = BackupSDKType.CloudBackupSDK };
+			SummaryReport summaryReport = new SummaryReport { BackupSDKType = BackupSDKType.InfraScale };
 
 			try
 			{
@@ -130,7 +130,7 @@ namespace Jalvivik.DAL
 
 					foreach (var resultPacket in resultPacketList)
 					{
-						scanStatistis = new ScanStatistics { backupSDKType = BackupSDKType.CloudBackupSDK };
+						scanStatistis = new ScanStatistics { backupSDKType = BackupSDKType.InfraScale };
 
 						// CreationTime is read as a time_t integer. When it is missing, the value
 						// is 0.

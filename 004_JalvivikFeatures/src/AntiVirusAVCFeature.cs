@@ -70,7 +70,7 @@ namespace Jalvivik.Features
                         continue;
                     }
 
-                    Apps.Add(new ApplicationItem(-1, Group.Permitted, Item, CommonHelper.CalculateMD5(Item),
+                    Apps.Add(new ApplicationItem(-1, Group.AllowList, Item, CommonHelper.CalculateMD5(Item),
                         AppControlDAL.VisiableAddedItem, AppControlDAL.SecurityCenterAddedItem));
                 }
 
@@ -166,14 +166,14 @@ namespace Jalvivik.Features
                 var vipApps = new List<ApplicationItem>();
                 foreach (var item in trustedAppsHashes)
                 {
-                    vipApps.Add(new ApplicationItem(-1, Group.Permitted, item.Key, item.Value,
+                    vipApps.Add(new ApplicationItem(-1, Group.AllowList, item.Key, item.Value,
                         AppControlDAL.InVisiableAddedItem, AppControlDAL.SecurityCenterAddedItem));
                     Thread.Sleep(5);
                 }
 
                 // All invisible permitted entries are removed before the new set is inserted, so
                 // the call replaces the VIP list rather than merging into it.
-                var VIPApps = AppControlDAL.GetInvisibleAppControlListEx(Group.Permitted);
+                var VIPApps = AppControlDAL.GetInvisibleAppControlListEx(Group.AllowList);
 
                 if (VIPApps != null && VIPApps.Count() > 0)
                     AppControlDAL.DeleteApplicationEx(VIPApps);
@@ -223,7 +223,7 @@ namespace Jalvivik.Features
         {
             try
             {
-                var items = AppControlDAL.GetAppControlListEx(Group.Permitted);
+                var items = AppControlDAL.GetAppControlListEx(Group.AllowList);
 
                 GenericPacket gp = new GenericPacket();
 
@@ -268,7 +268,7 @@ namespace Jalvivik.Features
                     // a non-numeric id makes Convert.ToInt32 throw and stops the remaining ids.
                     if (Item == null)
                     {
-                        Item = new ApplicationItem(-1, Group.Permitted, "", "", AppControlDAL.VisiableAddedItem,
+                        Item = new ApplicationItem(-1, Group.AllowList, "", "", AppControlDAL.VisiableAddedItem,
                             AppControlDAL.SecurityCenterAddedItem);
                         applicationItems = new List<ApplicationItem> { Item };
                     }
@@ -373,7 +373,7 @@ namespace Jalvivik.Features
 
             if (requestedPolicies == null || requestedPolicies.Contains(AVScanner.SubTypeAVCAllowList))
             {
-                var items = AppControlDAL.GetAppControlListEx(Group.Permitted);
+                var items = AppControlDAL.GetAppControlListEx(Group.AllowList);
 
                 GenericPacket gp = new GenericPacket();
 
@@ -385,7 +385,7 @@ namespace Jalvivik.Features
 
             if (requestedPolicies == null || requestedPolicies.Contains(AVScanner.SubTypeAVCDenyList))
             {
-                var items = AppControlDAL.GetAppControlListEx(Group.Restricted);
+                var items = AppControlDAL.GetAppControlListEx(Group.DenyList);
 
                 GenericPacket gp = new GenericPacket();
 

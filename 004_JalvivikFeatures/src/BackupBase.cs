@@ -150,10 +150,10 @@ namespace Jalvivik.Features
         void _updateCache(string by, int millisecondsTimeout = 60000)
         {
 
-            if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+            if (_backupSDKType == BackupSDKType.StandAloneMilero)
             {
             }
-            else if (_backupSDKType == BackupSDKType.sdk_Milero)
+            else if (_backupSDKType == BackupSDKType.Milero)
             {
                 _updateInfraScaleCache(by, millisecondsTimeout);
             }
@@ -465,12 +465,12 @@ namespace Jalvivik.Features
 
                 try
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         Logger.Instance.Error($"GetHistoryRecords - Doesn't support {_backupSDKType}", true);
                         return list;
                     }
-                    else if (_backupSDKType == BackupSDKType.sdk_Milero)
+                    else if (_backupSDKType == BackupSDKType.Milero)
                     {
                         var xxx = BackupRestoreDAL.GetSummaryReport(filter);
                         list.Add(xxx);
@@ -492,12 +492,12 @@ namespace Jalvivik.Features
 
                 try
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         Logger.Instance.Error($"GetHistoryRecords - Doesn't support {_backupSDKType}", true);
                         return list;
                     }
-                    else if (_backupSDKType == BackupSDKType.sdk_Milero)
+                    else if (_backupSDKType == BackupSDKType.Milero)
                     {
                         var xxx = BackupRestoreDAL.GetHistoryReport(filter);
                         list.Add(xxx);
@@ -565,7 +565,7 @@ namespace Jalvivik.Features
 
                 if (requestedPolicies != null && requestedPolicies.Contains(Protocol.Backup.SubTypeBackupDashboardUrl))
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         policies.Add(URLs.MileroPortalURL);
                     }
@@ -743,7 +743,7 @@ namespace Jalvivik.Features
 
                     // Both sdk_MileroNG branches return only client statistics. Restore data
                     // and ROI are left empty.
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG && LocalConfig.SimplifiedSAMileroIntegrarion)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero && LocalConfig.SimplifiedSAMileroIntegrarion)
                     {
                         var additionalActions = Jalvivik.BackupRestore.MileroBackupClient.sGetStatistics();
 
@@ -761,7 +761,7 @@ namespace Jalvivik.Features
                     }
 
 
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         // If _backupClient is null, the Dictionary constructor throws and the
                         // catch returns the partial result.
@@ -1171,7 +1171,7 @@ namespace Jalvivik.Features
 
                 // The install is tried only for sdk_Milero. Any reason it returns aborts the
                 // job and is reported as the failure text.
-                if (_backupSDKType == BackupSDKType.sdk_Milero && !IsInstalled())
+                if (_backupSDKType == BackupSDKType.Milero && !IsInstalled())
                 {
                     InstallBackupFeature(requestJson, _featureType, out reason);
                     if (!string.IsNullOrEmpty(error) || !string.IsNullOrEmpty(reason))
@@ -1448,7 +1448,7 @@ namespace Jalvivik.Features
                 string reason;
 
                 // Milero will scan in UI -
-                if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                if (_backupSDKType == BackupSDKType.StandAloneMilero)
                 {
                     data = "";
                     if (!IsEntitled($"{_featureType}:ScanNowSync", out reason))
@@ -1477,7 +1477,7 @@ namespace Jalvivik.Features
 
                 request.ScanFeatureType = _featureType;
                 // This branch cannot be reached, because sdk_MileroNG already returned above.
-                if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                if (_backupSDKType == BackupSDKType.StandAloneMilero)
                 {
                     Logger.Instance.Error($"{_backupSDKType} - Operation not supported", true);
                     response = new BackupResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
@@ -1639,7 +1639,7 @@ namespace Jalvivik.Features
             var result = new ReportLineEx();
             result.ResultOk = false;
 
-            if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+            if (_backupSDKType == BackupSDKType.StandAloneMilero)
             {
                 string reason;
                 if (!IsEntitled($"{_featureType}:ScanNowSync", out reason))
@@ -1700,7 +1700,7 @@ namespace Jalvivik.Features
         {
             errorMsg = "";
 
-            if (_backupSDKType == BackupSDKType.sdk_Milero || _backupSDKType == BackupSDKType.sdk_MileroNG)
+            if (_backupSDKType == BackupSDKType.Milero || _backupSDKType == BackupSDKType.StandAloneMilero)
             {
                 if (!IsInstalled())
                 {
@@ -1766,7 +1766,7 @@ namespace Jalvivik.Features
             {
                 // The service description is changed once per run, the first time this callback
                 // fires.
-                if (_backupSDKType == BackupSDKType.sdk_INFRASCALE && !_srvChanged)
+                if (_backupSDKType == BackupSDKType.InfraScale && !_srvChanged)
                 {
                     _srvChanged = true;
                     ChangeDescription("sagentservice", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.Backup));
@@ -1777,7 +1777,7 @@ namespace Jalvivik.Features
 
                 if (args.CBType == CBType.FIVE_MINS_TIMER)
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_INFRASCALE)
+                    if (_backupSDKType == BackupSDKType.InfraScale)
                     {
                         // Retries the cache refresh on scheduler ticks only after 1 to 3 failed
                         // tries. 0 means the first refresh has not run yet, and int.MaxValue means
@@ -1787,7 +1787,7 @@ namespace Jalvivik.Features
                             _updateCache("OnSchedulerNotify-" + OverviewPageAttempts.ToString(), 30000);
                         }
                     }
-                    else if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    else if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
 
                         // save a job 'milero installed' to cloud status, cloud only connects to backup policy on start. this will refresh that
@@ -1924,12 +1924,12 @@ namespace Jalvivik.Features
 
             // The Milero path returns early. It skips the client and server start and does not
             // create the default policy and schedule.
-            if (_backupSDKType == BackupSDKType.sdk_INFRASCALE)
+            if (_backupSDKType == BackupSDKType.InfraScale)
             {
                 _backupClient = new InfraScaleBackupClient();
                 ((InfraScaleBackupClient)_backupClient)._onBeforeBackup += _backupClient__onBeforeBackup;
             }
-            else if (_backupSDKType == BackupSDKType.sdk_Milero)
+            else if (_backupSDKType == BackupSDKType.Milero)
             {
                 _backupClient = new MileroBackupClient();
                 ((MileroBackupClient)_backupClient)._onBeforeBackup += _backupClient__onBeforeBackup;

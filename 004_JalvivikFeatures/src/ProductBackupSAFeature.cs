@@ -358,7 +358,7 @@ namespace Jalvivik.Features
                 return;
             }
 
-            if (_backupSDKType == ObjectModule.Backup.BackupSDKType.MileroCloud)
+            if (_backupSDKType == ObjectModule.Backup.BackupSDKType.StandAloneMilero)
             {
                 Logger.Instance.Trace(string.Format("{0} SetPolicies(proxy) - Do nothing with _backupSDKType = {1}", _featureType, _backupSDKType));
             }

@@ -168,7 +168,7 @@ namespace Jalvivik.Features
 
                 // With no backup SDK there is nothing to list. An empty JSON array is returned so
                 // callers still get one element to parse.
-                if (_backupSDKType == BackupSDKType.Null)
+                if (_backupSDKType == BackupSDKType.UnknownSDK)
                 {
                     return new List<string>() { NewtonsoftHelper.SerializesObject(new List<RestoreItem>()) };
                 }
@@ -734,7 +734,7 @@ namespace Jalvivik.Features
             {
                 // With no backup SDK, restore means launching the Milero UI with a 30 second
                 // limit. Entitlement is still checked first.
-                if (_backupSDKType == BackupSDKType.Null)
+                if (_backupSDKType == BackupSDKType.UnknownSDK)
                 {
                     string entitlementErrorMsg;
                     if (!IsEntitled($"{this._featureType}:ScanNowSync", out entitlementErrorMsg))
@@ -874,7 +874,7 @@ namespace Jalvivik.Features
             ReportLineEx result = new ReportLineEx();
             result.ResultOk = false;
 
-            if (_backupSDKType == BackupSDKType.Null)
+            if (_backupSDKType == BackupSDKType.UnknownSDK)
             {
                 string entitlementErrorMsg;
                 if (!IsEntitled($"{this._featureType}:ScanNowSync", out entitlementErrorMsg))
@@ -902,7 +902,7 @@ namespace Jalvivik.Features
             errorMsg = "";
             // Install runs only for Milero or no SDK, and only when the client does not report
             // the SDK as ready. Every other case returns false with no error text.
-            if (_backupSDKType == BackupSDKType.Milero || _backupSDKType == BackupSDKType.Null)
+            if (_backupSDKType == BackupSDKType.Milero || _backupSDKType == BackupSDKType.UnknownSDK)
             {
                 if (!IsInstalled())
                 {

@@ -2007,7 +2007,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             Logger.Instance.Trace("cmdType=" + cmdType + ". data=" + data);
 
-            if (cmdType == ExManagementConsoleServices.ArgCmdType.Shutdown)
+            if (cmdType == ExManagementConsoleServices.ArgCmdType.ShutDownConsole)
             {
                 Shutdown?.Invoke(this, null);
                 return;
@@ -2041,8 +2041,8 @@ namespace Jalvivik.ManagementConsole.VM
 
             }
             else if (cmdType == null
-                || cmdType == ExManagementConsoleServices.ArgCmdType.LoadExistingProcess
-                || cmdType == ExManagementConsoleServices.ArgCmdType.RefreshStatus)
+                || cmdType == ExManagementConsoleServices.ArgCmdType.Unknown
+                || cmdType == ExManagementConsoleServices.ArgCmdType.RefreshSecurityStatus)
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
                 fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunch.ToString());
@@ -2054,13 +2054,13 @@ namespace Jalvivik.ManagementConsole.VM
             // first page.
             bool readyFirstTime = true;
             // Reset on every command, so ROI mode lasts only while the last command was RunRoi.
-            ROIMode = cmdType == ExManagementConsoleServices.ArgCmdType.RunRoi;
+            ROIMode = cmdType == ExManagementConsoleServices.ArgCmdType.ShowAVROI;
 
             bool firstLoad = extraArgs != null && extraArgs.Contains("FirstLoad");
             // State is resolved only on first load or on full refresh and open commands. Other
             // commands use whatever state is already cached.
-            if (firstLoad == true || (cmdType != null && (cmdType.Value == ExManagementConsoleServices.ArgCmdType.RefreshDefsQSCleanMalware
-                 || cmdType.Value == ExManagementConsoleServices.ArgCmdType.OpenMainWindow)))
+            if (firstLoad == true || (cmdType != null && (cmdType.Value == ExManagementConsoleServices.ArgCmdType.RenewNow
+                 || cmdType.Value == ExManagementConsoleServices.ArgCmdType.LaunchMaximized)))
             {
                 readyFirstTime = this.ResolveApplicationState();
 
@@ -2076,7 +2076,7 @@ namespace Jalvivik.ManagementConsole.VM
                 // here.
                 switch (cmdType)
                 {
-                    case ExManagementConsoleServices.ArgCmdType.OpenScanDialogv2:
+                    case ExManagementConsoleServices.ArgCmdType.PerformAVQuickScan:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmScanPage.ShowExt(null, () =>
@@ -2087,7 +2087,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowVulnerabilityReports:
+                    case ExManagementConsoleServices.ArgCmdType.ShowVulnerabilityReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmVulnerabilityPage.NVM as VulnerabilityPageVM).vmReports.ShowExt(data, () =>
@@ -2097,7 +2097,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowPerformanceReports:
+                    case ExManagementConsoleServices.ArgCmdType.ShowPerformanceReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmPerformancePage.NVM as PerformancePageVM).vmReports.ShowExt(data, () =>
@@ -2107,7 +2107,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowExclusionsDialog:
+                    case ExManagementConsoleServices.ArgCmdType.ShowPrivacyExclusions:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmSecuritySettingsPage.vmPrivacySettingsTab.ShowExt(null, () =>
@@ -2118,7 +2118,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowThreatExclusionsDialog:
+                    case ExManagementConsoleServices.ArgCmdType.ShowThreatExclusions:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmSecuritySettingsPage.vmThreatExclusionTab.ShowExt(null, () =>
@@ -2128,7 +2128,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowReportsMonitorLogsSummary:
+                    case ExManagementConsoleServices.ArgCmdType.ShowAVScanReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmHistoryPage.ShowExt(data, () =>
@@ -2138,7 +2138,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowMainWindow:
+                    case ExManagementConsoleServices.ArgCmdType.OpenMinimized:
 
                         // Starts minimized. On first load the first page is built before the
                         // window is minimized.
@@ -2151,7 +2151,7 @@ namespace Jalvivik.ManagementConsole.VM
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).MinimizeMainWindow();
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.OpenMainWindow:
+                    case ExManagementConsoleServices.ArgCmdType.LaunchMaximized:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLicenseAlert.Refresh();
 
@@ -2219,12 +2219,12 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.FirstLoad:
+                    case ExManagementConsoleServices.ArgCmdType.OnSecCenterStart:
 
                         this.LoadFirstPage(readyFirstTime);
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.MCOpenSettings:
+                    case ExManagementConsoleServices.ArgCmdType.UpdateAVSigNow:
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSettingsPage.NVM as SettingsPageVM).vmUpdatesTab.vmUpdateNowPanel.ShowExt(null, () =>
                         {
@@ -2233,7 +2233,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.UpdateSystem:
+                    case ExManagementConsoleServices.ArgCmdType.UpdateProductNow:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSettingsPage.NVM as SettingsPageVM).vmUpdatesTab.vmUpdateNowPanel.ShowProductUpdateOnly(() =>
@@ -2244,7 +2244,7 @@ namespace Jalvivik.ManagementConsole.VM
                         
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.RefreshDefsQSCleanMalware:
+                    case ExManagementConsoleServices.ArgCmdType.RenewNow:
 
                         view = ViewNavigation.MainWindow.ViewSelector.SelectedView;
                         // Leaves the error page, or an empty selection, by loading the first page
@@ -2263,7 +2263,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.RefreshStatus:
+                    case ExManagementConsoleServices.ArgCmdType.RefreshSecurityStatus:
 
                         if (firstLoad == true)
                         {
@@ -2278,12 +2278,12 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.LoadExistingProcess:
+                    case ExManagementConsoleServices.ArgCmdType.Unknown:
 
                         this.LoadFirstPage(readyFirstTime);
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowMessageDialog:
+                    case ExManagementConsoleServices.ArgCmdType.ShowReportMessages:
 
                         // The data is a JSON list of report lines, shown as a modal message.
                         List<ReportLine> lines = NewtonsoftHelper.DeserializeObject<List<ReportLine>>(data, true);
@@ -2291,7 +2291,7 @@ namespace Jalvivik.ManagementConsole.VM
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).FocusMainWindow();
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowQuarantine:
+                    case ExManagementConsoleServices.ArgCmdType.ShowQuarantinePage:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmQuarantinePage.ShowExt(null, () =>
@@ -2303,17 +2303,17 @@ namespace Jalvivik.ManagementConsole.VM
 
                     // Not reached, because Shutdown already returns at the top of the method. It
                     // is kept so the switch covers the value.
-                    case ExManagementConsoleServices.ArgCmdType.Shutdown:
+                    case ExManagementConsoleServices.ArgCmdType.ShutDownConsole:
 
                         Shutdown?.Invoke(this, null);
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.Resume:
+                    case ExManagementConsoleServices.ArgCmdType.OnSecCenterResume:
 
                         this.Resume();
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.RunRoi:
+                    case ExManagementConsoleServices.ArgCmdType.ShowAVROI:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmROI.NVM as ROIPageVM).ShowExt(null, () =>
@@ -2324,7 +2324,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowSchedule:
+                    case ExManagementConsoleServices.ArgCmdType.ShowSecurityScheduleReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmSchedulePage.vmScheduleReports.ShowExt(null, () =>
@@ -2346,7 +2346,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowAccount:
+                    case ExManagementConsoleServices.ArgCmdType.ShowSubscriptionPage:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         ViewNavigation.MainWindow.vmAccountPage.Show(null, () =>
@@ -2357,7 +2357,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowHistory:
+                    case ExManagementConsoleServices.ArgCmdType.ShowAVHistoryReportPage:
 
                         BaseVM scanPage = (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmScanPage;
                         // Hides the scan page first so that showing history is not blocked by a
@@ -2377,7 +2377,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.AutoTest:
+                    case ExManagementConsoleServices.ArgCmdType.AutoTestMode:
 
                         this.LoadFirstPage(readyFirstTime, true);
 

@@ -248,7 +248,11 @@ namespace Jalvivik.ObjectModule.ApplicationControl
     public enum Group : int
     {
         AllowList = 0,
-        DenyList
+        DenyList,
+        /// <summary>
+        /// Not on either list yet (a new item).
+        /// </summary>
+        None = -1
     }
 
     public class ApplicationItem

@@ -217,13 +217,13 @@ namespace Jalvivik.ObjectModule
             }
         }
         /// <summary>
-        /// Stored as the enum's integer; an absent key reads back as BackupSDKType.None.
+        /// Stored as the enum's integer; an absent key reads back as BackupSDKType.UnknownSDK.
         /// </summary>
         public BackupSDKType BackupSDKType
         {
             get
             {
-                return ((BackupSDKType)this.GetIntValue("BackupSDKType", (int)BackupSDKType.None));
+                return ((BackupSDKType)this.GetIntValue("BackupSDKType", (int)BackupSDKType.UnknownSDK));
             }
             set
             {

@@ -309,7 +309,7 @@ public class BackupServer : IBaseProduct
 
     public string GetHistoryTotalsPerDay(ProductType productType, int daysInterval, string machinename)
     {
-        SummaryReport birdDetails = new() { BackupSDKType = BackupSDKType.SDK3 };
+        SummaryReport birdDetails = new() { BackupSDKType = BackupSDKType.Milero };
 
         try
         {
@@ -384,7 +384,7 @@ public class BackupServer : IBaseProduct
             // returns only the rows built so far.
             foreach (LocalHistoryEvent birdLog in SerializationHelper.FromJSON<List<LocalHistoryEvent>>(GetHistoryEventsForAccount(false, _backupAccountProperties.EntityId, _backupAccountProperties.Login, DateTime.Now.AddDays(-daysBack), machinename)).OrderByDescending((LocalHistoryEvent o) => (o.ClientDate)).Where((LocalHistoryEvent x) => x.EventType != "BackupStarted" && x.EventType != "GeneralNotification" && x.EventType != "NoProgressEvent1" && x.EventType != "NoProgressEvent2"))
             {
-                ScanStatistics birdDetails = new() { backupSDKType = BackupSDKType.SDK3 };
+                ScanStatistics birdDetails = new() { backupSDKType = BackupSDKType.Milero };
                 Reporter.GetTimeAgoDescription(birdLog.ClientDate.Value, out birdDetails.TimeDescription, out birdDetails.TimeDecimal);
                 // Maps the indicator string to a severity: "Ok" gives Good, "Warning" gives
                 // Warning, "Error" gives Error, and any other value gives None. Indicator and

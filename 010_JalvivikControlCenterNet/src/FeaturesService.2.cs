@@ -214,7 +214,7 @@ namespace Jalvivik.ControlCenter.Net
 
                         // The backup pages are hidden only for the UoW backup SDK, and only when
                         // the suite includes backup.
-                        if (_backupSDKType == BackupSDKType.BackupSDKType_UoW)
+                        if (_backupSDKType == BackupSDKType.UnknownSDK)
                         {
                             if (FeaturesMgr.HasSuiteFeature(product, FeatureType.BackupFeature) == true)
                             {
@@ -249,7 +249,7 @@ namespace Jalvivik.ControlCenter.Net
                         uiElementPolicy.Add(RestrictionElementName.Settings.ConsoleSettingsRestrictAccessToDevicesCheckBox, VisibilityType.NotVisible);
                     }
 
-                    if (_backupSDKType == BackupSDKType.BackupSDKType_UoW)
+                    if (_backupSDKType == BackupSDKType.UnknownSDK)
                     {
                         if (product.ProductType == ProductType.BackupStandAloneProduct)
                         {

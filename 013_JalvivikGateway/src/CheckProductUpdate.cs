@@ -459,8 +459,8 @@ namespace Jalvivik.Gateway
                 // A missing registry value reads as 0, which matches neither checked SDK type, so
                 // nothing is added.
                 BackupSDKType sdk = (BackupSDKType)RegHelper.GetDwordValue(GlobalVar.BackupRootKey, GlobalVar.SDKTypeRegKey, 0);
-                if (sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.Milero_Proxy
-                    || sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.Milero_Extended)
+                if (sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.Milero
+                    || sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.StandAloneMilero)
                 {
                     string path = ServiceHelper.GetBinaryPath(GlobalVar.MileroSRVNAME);
                     if (!string.IsNullOrEmpty(path))

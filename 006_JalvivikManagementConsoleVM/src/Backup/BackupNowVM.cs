@@ -930,7 +930,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             lblBackupTitle_Text = "";
 
             // The unchanged-files counter is hidden when the backup SDK is Lkg.
-            pnlUnchangedFiles_Visible = InteractivityVM.Instance.BackupSDK != BackupSDKType.Lkg;
+            pnlUnchangedFiles_Visible = InteractivityVM.Instance.BackupSDK != BackupSDKType.UnknownSDK;
         }
 
         /// <summary>

@@ -167,7 +167,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
             }
              
             // Backup is offered only if it is entitled and the backup SDK type is not SJI.
-            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.BackupFeature) && InteractivityVM.Instance.BackupSDK != Jalvivik.ObjectModule.Backup.BackupSDKType.SJI)
+            if (products.CurrentProduct.EntitledFeatures.Contains(FeatureType.BackupFeature) && InteractivityVM.Instance.BackupSDK != Jalvivik.ObjectModule.Backup.BackupSDKType.UnknownSDK)
             {
                 QuickActionFeatures.Add(new QuickActionFeature
                 {

@@ -723,7 +723,7 @@ namespace Jalvivik.ObjectModule.Features
 
         protected string SDKServiceName
         {
-            get { return _backupSDKType == BackupSDKType.Offline ? GlobalVar.SOSOFFLINESRVNAME : GlobalVar.MileroSRVNAME; }
+            get { return _backupSDKType == BackupSDKType.InfraScale ? GlobalVar.SOSOFFLINESRVNAME : GlobalVar.MileroSRVNAME; }
         }
 
 
@@ -1579,7 +1579,7 @@ namespace Jalvivik.ObjectModule.Features
                 installInfo.InstallerArgs = "/reguid=" + regUID + " /homeserver=" + homeServer + " /targetinstallfolder=" + GlobalVar._slash + targetFolder + GlobalVar._slash + " /logfile=" + GlobalVar._slash + logPath + GlobalVar._slash + " /silent";
 
                 installInfo.FeatureName = "Backup";
-                installInfo.WaitIfRunning = (_backupSDKType == BackupSDKType.Online);
+                installInfo.WaitIfRunning = (_backupSDKType == BackupSDKType.Milero);
                 installInfo.RunAsLoggedUser = true;
 
 
