@@ -151,11 +151,11 @@ namespace Jalvivik.ControlCenterSrv
                         //send cloud events:
                         if(packet.GetBooleanValue("HiddenFile", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenFileDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.HiddenFileMalware.ToString());
                         }
                         else if (packet.GetBooleanValue("HiddenProcess", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenProcessDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.HiddenProcessMalware.ToString());
                         }
                     }
                     else

@@ -241,7 +241,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.TuneUp, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
                                         }
                                     }
                                     else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
@@ -250,7 +250,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.TuneUp, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
                                         }
                                     }
                                 }
@@ -263,7 +263,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.TuneupProcess, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
                                         }
                                     }
                                     else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
@@ -272,7 +272,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.TuneupProcess, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
                                         }
                                     }
                                     

@@ -580,10 +580,10 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             else
                             {
-                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Location_services_required_off.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.AccessToLocationServicesIsRequired.ToString(), saveEvent: false);
                             }
 
-                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_event_received.ToString(), saveEvent: false);
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkDetected.ToString(), saveEvent: false);
 
                             VPNFeature vpnFeature = (VPNFeature)((Controller)_object)._featureWcfService.GetFeature(typeof(VPNFeature));
                             if (vpnFeature == null)
@@ -632,7 +632,7 @@ namespace Jalvivik.ControlCenterSrv
                                 Logger.Instance.Trace(String.Format("VPNConsumer : ssid:{0}, bssid:{1}, netFilterType:{2} is a trusted network, detection event is ignored.", ssid, bssid, netFilterType));
 
 
-                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Trusted_network.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkIsTrusted.ToString(), saveEvent: false);
 
                                 if (vpnFeature != null)
                                 {

@@ -258,8 +258,8 @@ namespace Jalvivik.Features
 
                         ret &= AppControlDAL.DeleteAllVisibleApplication();
 
-                        EventsMgr2.PushProductEvent(_productType, EventComponentID.Scanner,
-                            EventFeatureID.AVScanner, SecurityEvent.ATCRemoveAllItemsFromSecurityCenter.ToString());
+                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner,
+                            EventFeatureID.Security, SecurityEvent.ATCRemoveAllItemsFromSecurityCenter.ToString());
 
                         continue;
                     }

@@ -150,11 +150,11 @@ namespace Jalvivik.Features
                             // raised.
                             if (previousStoredCustomScanTasks.CustomScansSnapshot.Count > _storedCustomScanTasks.CustomScansSnapshot.Count)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.CustomScanTaskWasDeleted.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserDeletedCustomScanTask.ToString());
                             }
                             else if (previousStoredCustomScanTasks.CustomScansSnapshot.Count < _storedCustomScanTasks.CustomScansSnapshot.Count)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.CustomScanTaskWasAdded.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserAddedCustomScanTask.ToString());
                             }
 
                             foreach (var task in _storedCustomScanTasks.CustomScansSnapshot)
@@ -197,12 +197,12 @@ namespace Jalvivik.Features
                                 // value raises nothing but still becomes the new baseline.
                                 if ((_schedularEnabledBefore == Protection.Off) && (schedularEnabledAfter == Protection.On))
                                 {
-                                    EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.FullScanWasEnabled.ToString());
+                                    EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserEnabledSchedular.ToString());
                                 }
 
                                 if ((_schedularEnabledBefore == Protection.On) && (schedularEnabledAfter == Protection.Off))
                                 {
-                                    EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.FullScanWasDisabled.ToString());
+                                    EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserDisabledSchedular.ToString());
                                 }
 
                                 _schedularEnabledBefore = schedularEnabledAfter;
@@ -277,11 +277,11 @@ namespace Jalvivik.Features
                     // whatever it contains.
                     if (tree == GlobalVar.AntiVirusExcludedDirectoryTree)
                     {
-                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.ExcludeAFileOrFolder.ToString());
+                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserChangedMalwareExclusions.ToString());
                     }
                     else if (genericPacket.subtype == AVScanner.SubTypeExcludedCamMicDetector)
                     {
-                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.PrivateCamExludeItem.ToString());
+                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserChangedPrivacyExclusions.ToString());
                     }
 
                     //work around for the file size and line lenght of the cam mic detection file to avoid reg size limitation
@@ -386,13 +386,13 @@ namespace Jalvivik.Features
                                     if (_onAccessEnabledBefore == Protection.Off && realTimeScanEnabled == Protection.On)
                                     {
                                         ProtectionStatusAlerter.SetProtectionEnabled(_featureType);
-                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.RealTimeProtectionWasEnabled.ToString());
+                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserEnabledAutoScan.ToString());
                                     }
 
                                     if (_onAccessEnabledBefore == Protection.On && realTimeScanEnabled == Protection.Off)
                                     {
                                         ProtectionStatusAlerter.SetProtectionDisabled(_featureType);
-                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.RealTimeProtectionWasDisabled.ToString());
+                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserDisabledAutoScan.ToString());
                                     }
 
                                     // The detection-action event is skipped when there is no
@@ -401,13 +401,13 @@ namespace Jalvivik.Features
                                     if (_detectionActionBefore != null && _detectionActionBefore != genericPacketCDLP.scanSettings.DetectAction)
                                     {
                                         isDetectActionChanged = true;
-                                        var eventString = SecurityEvent.DetectActionChanged.ToString();
+                                        var eventString = SecurityEvent.UserChangedDetectionActionFrom_To_.ToString();
                                         // The first "_" in the event name is replaced by the old
                                         // action and the next "_" by the new one, so old and new
                                         // appear in that order.
                                         eventString = CommonHelper.ReplaceFirst(eventString, "_", _detectionActionBefore.ToString());
                                         eventString = CommonHelper.ReplaceFirst(eventString, "_", genericPacketCDLP.scanSettings.DetectAction.ToString());
-                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, eventString);
+                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, eventString);
                                     }
 
                                     var scanSliderVal = genericPacketCDLP.SettingsSliderMode;
@@ -415,20 +415,20 @@ namespace Jalvivik.Features
                                     // replacing the first "_" and the new mode the second.
                                     if (_sliderValBefore != null && _sliderValBefore != scanSliderVal)
                                     {
-                                        var eventString = SecurityEvent.SliderValChanged.ToString();
+                                        var eventString = SecurityEvent.UserChangedSettingsSliderFrom_To_.ToString();
                                         eventString = CommonHelper.ReplaceFirst(eventString, "_", _sliderValBefore.ToString());
                                         eventString = CommonHelper.ReplaceFirst(eventString, "_", scanSliderVal.ToString());
-                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, eventString);
+                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, eventString);
                                     }
 
                                     if (_heuristicsEnabledBefore != null && _heuristicsEnabledBefore == false && genericPacketCDLP.heuristics.Enabled == true)
                                     {
-                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.HeuristicsEnabled.ToString());
+                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserEnabledHeuristicsScan.ToString());
                                     }
 
                                     if (_heuristicsEnabledBefore != null && _heuristicsEnabledBefore == true && genericPacketCDLP.heuristics.Enabled == false)
                                     {
-                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.HeuristicsDisabled.ToString());
+                                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserDisabledHeuristicsScan.ToString());
                                     }
 
                                     if (TODO.EnableCamMicDetector)
@@ -439,12 +439,12 @@ namespace Jalvivik.Features
                                         // event.
                                         if (_privacyEnabledBefore != null && _privacyEnabledBefore == false && genericPacketCDLP.privacy.Enabled == true)
                                         {
-                                            EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.PrivateCamMicEnabled.ToString());
+                                            EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserEnabledPrivacyProtection.ToString());
                                         }
 
                                         if (_privacyEnabledBefore != null && _privacyEnabledBefore == true && genericPacketCDLP.privacy.Enabled == false)
                                         {
-                                            EventsMgr2.PushProductEvent(_productType, EventComponentID.AntivirusAgent, EventFeatureID.Antivirus, SecurityEvent.PrivateCamMicDisabled.ToString());
+                                            EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.UserDisabledPrivacyProtection.ToString());
                                         }
                                     }
 

@@ -396,22 +396,22 @@ namespace Jalvivik.Features
                                     details = SecurityEvent.CommandLineScanRequested.ToString();
                                     break;
                                 case AVUtils.ScanMode.scanModeFullScan:
-                                    details = SecurityEvent.FullScanRequested.ToString();
+                                    details = SecurityEvent.UserInitiatedFullScan.ToString();
                                     break;
                                 case AVUtils.ScanMode.scanModeCustomScan:
-                                    details = SecurityEvent.CustomScanRequested.ToString();
+                                    details = SecurityEvent.UserInitiatedCustomScan.ToString();
                                     break;
                                 case AVUtils.ScanMode.scanModeUserDefined:
                                     details = SecurityEvent.SelectedTargetsScanRequested.ToString();
                                     break;
                                 case AVUtils.ScanMode.scanModeShellScan:
-                                    details = SecurityEvent.ContextMenuScanRequested.ToString();
+                                    details = SecurityEvent.UserInitiatedShellScan.ToString();
                                     break;
                                 case AVUtils.ScanMode.scanModeInline:
                                     details = SecurityEvent.InlineScanRequested.ToString();
                                     break;
                                 case AVUtils.ScanMode.scanModeQuickV2:
-                                    details = SecurityEvent.InstantScanRequested.ToString();
+                                    details = SecurityEvent.UserInitiatedQuickScan.ToString();
                                     break;
                                 // An unlisted mode is logged, leaves details empty, and no event
                                 // is pushed, but the request is still sent to the scanner.
@@ -424,7 +424,7 @@ namespace Jalvivik.Features
                             {
                                 EventsMgr2.PushProductEvent(_productType,
                                     EventComponentID.SM,
-                                    EventFeatureID.Antivirus,
+                                    EventFeatureID.Security,
                                     details);
                             }
                         }

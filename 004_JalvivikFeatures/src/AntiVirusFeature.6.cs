@@ -450,7 +450,7 @@ namespace Jalvivik.Features
             AVQuarantineRequestPacket dataPacket = null;
             List<string> chunck_of_ids = new List<string>();
             AsyncData asyncData = null;
-            SecurityEvent securityEvent = SecurityEvent.Threat_Quarantine_Deleted;
+            SecurityEvent securityEvent = SecurityEvent.UserDeletedFromQuarantine;
             try
             {
                 Logger.Instance.Trace("Requested - DeleteInSecuredItems started.");
@@ -462,7 +462,7 @@ namespace Jalvivik.Features
 
                 ProductType productType = _productType;
                 EventComponentID eventComponentID = EventComponentID.CTComponent;
-                EventFeatureID eventFeatureID = EventFeatureID.FeatAV;
+                EventFeatureID eventFeatureID = EventFeatureID.Security;
                 // The product event is pushed before any removal is attempted, so it fires even
                 // when the deletion later fails.
                 EventsMgr2.PushProductEvent(productType, eventComponentID, eventFeatureID, securityEvent.ToString());

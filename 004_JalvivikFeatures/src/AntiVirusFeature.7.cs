@@ -122,7 +122,7 @@ namespace Jalvivik.Features
                     throw new ArgumentException("AVFeature RestoreInSecuredItems - Null or empty list.");
                 }
 
-                EventsMgr2.PushProductEvent(_productType, EventComponentID.Endpoint, EventFeatureID.AV, Jalvivik.ObjectModule.CloudEvents.Events.SecurityEvent.RestoreInitiated.ToString(), false);
+                EventsMgr2.PushProductEvent(_productType, EventComponentID.Endpoint, EventFeatureID.Security, Jalvivik.ObjectModule.CloudEvents.Events.SecurityEvent.UserRestoredFromQuarantine.ToString(), false);
 
                 // Determine the number of PACKETS to send
                 int numOfPackets = ids.Count()/_maxItemsInQurantinePacket;

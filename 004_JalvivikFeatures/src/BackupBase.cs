@@ -633,11 +633,11 @@ namespace Jalvivik.Features
 
                             if (_schedularEnabledBefore == Protection.Off && currentStatus == Protection.On)
                             {
-                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fBackup, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledBackupSettings_on.ToString());
+                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserEnabledSchedular.ToString());
                             }
                             if (_schedularEnabledBefore == Protection.On && currentStatus == Protection.Off)
                             {
-                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fBackup, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledBackupSettings_off.ToString());
+                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserDisabledSchedular.ToString());
                             }
                             _schedularEnabledBefore = currentStatus;
                         }
@@ -1585,10 +1585,10 @@ namespace Jalvivik.Features
                     _currentScanReqeust.GetPacket(data);
                 }
 
-                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fBackup,
+                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore,
                     request.GetBooleanValue("IsShellScan") ?
-                    Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.BackupShellScanStarted.ToString()
-                    : (request.BackupType == BackupType.scheduled ? Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledBackupStarted : Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ManualBackupStarted).ToString());
+                    Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedShellBackup.ToString()
+                    : (request.BackupType == BackupType.scheduled ? Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledScanInitiated : Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedBackup).ToString());
 
 
                 // Console UI backup

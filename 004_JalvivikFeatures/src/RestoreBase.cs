@@ -830,7 +830,7 @@ namespace Jalvivik.Features
                 }
 
                 //send telemetry...
-                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.FeatureScan, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.RestoreStart.ToString());
+                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.FeatureScan, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedRestore.ToString());
 
                 //warp _scanNow in a task to make sure that ScanNow returned immediately.
                 _scanTask = new Task(() => _scanNow(request.ToJson()));

@@ -1350,10 +1350,10 @@ namespace Jalvivik.Features
                 try
                 {
                     string jid = "";
-                    EventFeatureID feature = EventFeatureID.ID0;
+                    EventFeatureID feature = EventFeatureID.Unknown;
                     if (request.VulnerabilityScan)
                     {
-                        feature = EventFeatureID.VulnerabilityScannerSA;
+                        feature = EventFeatureID.Vulnerability;
                         if (request.ScanType != TuneupScanType.Quick)
                         {
                             jid = request.ScanMode == TuneupScanMode.Scan ? VulnerabilityEvent.VulnerabilityStartedScan.ToString() : VulnerabilityEvent.VulnerabilityStartedClean.ToString();
@@ -1365,7 +1365,7 @@ namespace Jalvivik.Features
                     }
                     else
                     {
-                        feature = EventFeatureID.TuneupSA;
+                        feature = EventFeatureID.Performance;
                         if (request.ScanType != TuneupScanType.Quick)
                         {
                             jid = request.ScanMode == TuneupScanMode.Scan ? PerformanceEvent.PerformanceStartedFullScan.ToString() : PerformanceEvent.PerformanceStartedFullClean.ToString();
@@ -1377,7 +1377,7 @@ namespace Jalvivik.Features
                     }
                     // The event is sent before the scan starts. Any failure while building or
                     // sending it is swallowed so that it cannot stop the scan.
-                    if (!string.IsNullOrEmpty(jid) && feature != EventFeatureID.ID0)
+                    if (!string.IsNullOrEmpty(jid) && feature != EventFeatureID.Unknown)
                     {
                         EventsMgr2.PushProductEvent(_productType, EventComponentID.General, feature, jid);
                     }
@@ -1466,7 +1466,7 @@ namespace Jalvivik.Features
                         ret &= TuneupPolicyPacket.SaveTuneupPolicy(_productType, GenericPacket.GetStored(Tuneup.SubTypeTuneupPolicy, op), out note);
                         if (!string.IsNullOrEmpty(note))
                         {
-                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.TuneupSA, note);
+                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Performance, note);
                         }
                     }
                     else if (GenericPacket.IsSubType(op, Tuneup.SubTypeVulnerabilityPolicy))
@@ -1475,7 +1475,7 @@ namespace Jalvivik.Features
                         ret &= TuneupPolicyPacket.SaveVulnerabilityPolicy(_productType, GenericPacket.GetStored(Tuneup.SubTypeVulnerabilityPolicy, op), out note);
                         if (!string.IsNullOrEmpty(note))
                         {
-                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.VulnerabilityScannerSA, note);
+                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Vulnerability, note);
                         }
                     }
 
@@ -1498,11 +1498,11 @@ namespace Jalvivik.Features
                             string schedularEnabledNow = tts.Enabled;
                             if (_schedularEnabledBefore == Protection.Off && schedularEnabledNow == Protection.On)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.TuneupSA, PerformanceEvent.PerformanceScheduleEnabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Performance, PerformanceEvent.UserEnabledSchedular.ToString());
                             }
                             if (_schedularEnabledBefore == Protection.On && schedularEnabledNow == Protection.Off)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.TuneupSA, PerformanceEvent.PerformanceScheduleDisabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Performance, PerformanceEvent.UserDisabledSchedular.ToString());
                             }
 
                             _schedularEnabledBefore = schedularEnabledNow;
@@ -1525,11 +1525,11 @@ namespace Jalvivik.Features
                             string schedularEnabledNow = tts.Enabled;
                             if (_schedularEnabledBefore == Protection.Off && schedularEnabledNow == Protection.On)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.VulnerabilityScannerSA, VulnerabilityEvent.VulnerabilityScheduleEnabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Vulnerability, VulnerabilityEvent.UserEnabledSchedular.ToString());
                             }
                             if (_schedularEnabledBefore == Protection.On && schedularEnabledNow == Protection.Off)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.VulnerabilityScannerSA, VulnerabilityEvent.VulnerabilityScheduleDisabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Vulnerability, VulnerabilityEvent.UserDisabledSchedular.ToString());
                             }
 
                             _schedularEnabledBefore = schedularEnabledNow;

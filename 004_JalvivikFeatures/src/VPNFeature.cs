@@ -419,7 +419,7 @@ public class VPNFeature : BaseFeature
 		// The forced status makes GetStatistics report Cancelling while Disconnect blocks. The
 		// forced status is reset to Unknown afterwards, which means "no override".
 		VPNManager.ForcedVpnStatus = VPNStatus.Cancelling;
-		EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNScanDisConnect.ToString());
+		EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedDisConnectButton.ToString());
 		bool result = VPNManager.Disconnect();
 		VPNManager.GetCurrentStatus();
 		VPNManager.ForcedVpnStatus = VPNStatus.Unknown;
@@ -1205,7 +1205,7 @@ public class VPNFeature : BaseFeature
 						}
 						else
 						{
-							EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNScanConnect.ToString());
+							EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedConnectButton.ToString());
 						}
 						if (!VPNManager.IsRunning && !VPNManager.Run("noUI", 5))
 						{
@@ -1403,11 +1403,11 @@ public class VPNFeature : BaseFeature
 				if (wifiProtectionEnabledBefore == false && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == true)
 				{
 					flag2 = true;
-					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNFeatureEnable.ToString());
+					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedEnableWifiProtection.ToString());
 				}
 				else if (_wifiProtectionEnabledBefore == true && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == false)
 				{
-					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNFeatureDisable.ToString());
+					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedDisableWifiProtection.ToString());
 				}
 				_wifiProtectionEnabledBefore = _vpnSettingsPolicyPacket.WIFIDetectorEnabled;
 				if (_vpnSettingsPolicyPacket.WIFIDetectorEnabled)

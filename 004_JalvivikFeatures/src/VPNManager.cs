@@ -1521,8 +1521,8 @@ namespace Jalvivik.Features
                         EventsMgr2.PushProductEvent(
                                     Jalvivik.ObjectModule.Net.ProductType.SuiteProduct,
                                     EventComponentID.VPN,
-                                    EventFeatureID.VPNCommunication,
-                                    VPNEvent.AbnormalVPNPipe.ToString()
+                                    EventFeatureID.VPN,
+                                    VPNEvent.IPCInitFailed.ToString()
                                 );
                     }
                     else
@@ -1530,8 +1530,8 @@ namespace Jalvivik.Features
                         EventsMgr2.PushProductEvent(
                                     Jalvivik.ObjectModule.Net.ProductType.SuiteProduct,
                                     EventComponentID.VPN,
-                                    EventFeatureID.VPNCommunication,
-                                    VPNEvent.NormalVPNPipe.ToString()
+                                    EventFeatureID.VPN,
+                                    VPNEvent.IPCInitSuccceeded.ToString()
                                 );
                     }
 

@@ -186,7 +186,7 @@ namespace Jalvivik.Features
                     if (_firewallEnabledBefore == Protection.Off && status == Protection.On)
                     {
                         EventsMgr2.PushProductEvent(_productType, (EventComponentID)EventComponentID.WindowsFirewallComponent,
-                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.FIREWALL_PROTECTION_ON.ToString().Replace("_", statusName), false);
+                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.UserEnabled_FirewallProtection.ToString().Replace("_", statusName), false);
                     }
 
                     // Turning protection off on purpose drops the cached "turn protection on"
@@ -196,7 +196,7 @@ namespace Jalvivik.Features
                         NotificationCenter.Instance.DeleteNotificationFromCache(_productType, ReportLineNotificationCenter.GetNotificationID(_featureType, RemediationCommand.WindowsFirewallProtectionWarning.ToString()));
 
                         EventsMgr2.PushProductEvent(_productType, (EventComponentID)EventComponentID.WindowsFirewallComponent,
-                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.FIREWALL_PROTECTION_OFF.ToString().Replace("_", statusName), false);
+                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.UserDisabled_FirewallProtection.ToString().Replace("_", statusName), false);
                     }
 
                     // The requested status is stored even if applying it below fails, so the next

@@ -64,8 +64,8 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // Records that the About page was opened; this runs on initialization, not on every
             // show.
-            FeaturesServiceExtensions.SendEvent(new FeaturesDataAccess(), ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ManagementConsole,
-                ManagementConsoleEvent.OpenPage_About.ToString());
+            FeaturesServiceExtensions.SendEvent(new FeaturesDataAccess(), ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages,
+                ManagementConsoleEvent.UserVisitedAboutPage.ToString());
         }
 
         public override void PrepareToShow()

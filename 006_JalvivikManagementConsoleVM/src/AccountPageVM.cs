@@ -260,7 +260,7 @@ namespace Jalvivik.ManagementConsole.VM
             {
                 // The underscore in the event name is replaced by the button title, e.g. title
                 // "Renew" gives "ActionClickedRenew".
-                var evNmae = LicenseEvent.ActionClicked_.ToString().Replace("_", actionTitle);
+                var evNmae = LicenseEvent.UserClickedThe_Button.ToString().Replace("_", actionTitle);
                 new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.License, evNmae);
             }
 
@@ -337,8 +337,8 @@ namespace Jalvivik.ManagementConsole.VM
         public override void InitializePage()
         {
             lblCopyPasteSuccessful_Visible = false;
-            FeaturesServiceExtensions.SendEvent(new FeaturesDataAccess(), ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ManagementConsole,
-                ManagementConsoleEvent.OpenPage_License.ToString());
+            FeaturesServiceExtensions.SendEvent(new FeaturesDataAccess(), ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages,
+                ManagementConsoleEvent.UserVisitedAccountPage.ToString());
         }
 
         private void ShowAccountPage()

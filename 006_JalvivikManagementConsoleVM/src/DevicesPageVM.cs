@@ -621,7 +621,7 @@ namespace Jalvivik.ManagementConsole.VM
         public override void InitializePage()
         {
             FeaturesDataAccess _featuresDataAccess = new FeaturesDataAccess();
-            _featuresDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PAGE, DevicesEvent.PAGE.ToString());
+            _featuresDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages, DevicesEvent.UserVisitedDevicesPage.ToString());
             pnlAddDeviceButton_Visible = false;
         }
 

@@ -53,7 +53,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // Send event for sub page visited event
             var featureDataAccess = new FeaturesDataAccess();
-            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.IdentityProtection, IdentityProtectionEvent.ClickVisitMyAccount.ToString());
+            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.IdentityProtection, IdentityProtectionEvent.UserClickedMyAccountButton.ToString());
 
             // If this is an operation to get urls, perform it and navigate to target URL
             if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
@@ -89,7 +89,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // Send event for main page visited event
             var featureDataAccess = new FeaturesDataAccess();
-            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.IdentityProtection, IdentityProtectionEvent.ViewPage.ToString());
+            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.IdentityProtection, IdentityProtectionEvent.UserVisitedOverViewPage.ToString());
         }
 
         public override void PrepareToShow()

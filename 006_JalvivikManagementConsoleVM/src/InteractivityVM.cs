@@ -1958,7 +1958,7 @@ namespace Jalvivik.ManagementConsole.VM
                 if (_LaunchedByUser == true)
                 {
                     FeaturesDataAccess fda = new FeaturesDataAccess();
-                    fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCClosed.ToString());
+                    fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserClosedTheConsole.ToString());
                 }
 
                 return true;
@@ -2016,27 +2016,27 @@ namespace Jalvivik.ManagementConsole.VM
             if (extraArgs != null &&  extraArgs.Contains(ManagementConsoleServices.executedByTray))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchTray.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsoleFromTray.ToString());
                 _LaunchedByUser = true;
             }
             else if (extraArgs != null && extraArgs.Contains(ManagementConsoleServices.executedByShurtcut))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchShortcut.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsoleFromShurtcut.ToString());
                 _LaunchedByUser = true;
 
             }
             else if (extraArgs != null && extraArgs.Contains(ManagementConsoleServices.executedBySetupLauncher))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchSetup.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsoleFromSetupLauncher.ToString());
                 _LaunchedByUser = true;
 
             }
             else if (extraArgs != null && extraArgs.Contains(Common.SetupArgs.executedByRunRegistry))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchRunKey.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.ConsoleOpenedByRunOnceRegistry.ToString());
                 _LaunchedByUser = true;
 
             }
@@ -2045,7 +2045,7 @@ namespace Jalvivik.ManagementConsole.VM
                 || cmdType == ExManagementConsoleServices.ArgCmdType.RefreshSecurityStatus)
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunch.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsole.ToString());
                 _LaunchedByUser = true;
             }
 

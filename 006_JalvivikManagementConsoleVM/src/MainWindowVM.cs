@@ -992,7 +992,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// Ignored while a login is in progress. An authenticated user sees the account panel
         /// instead of the login form.
         /// </summary>
-        public void Login(string message, EventFeatureID eventFeatureID = EventFeatureID.NA )
+        public void Login(string message, EventFeatureID eventFeatureID = EventFeatureID.Unknown )
         {
             if(vmLogin.WaitingForProgress)
             {
@@ -1009,7 +1009,7 @@ namespace Jalvivik.ManagementConsole.VM
             {
                 // The event feature is passed along only when it is not NA; otherwise the plain
                 // message is the parameter.
-                Object additional = (eventFeatureID == EventFeatureID.NA ? (Object)message : new Tuple<string, EventFeatureID>(message, eventFeatureID ));
+                Object additional = (eventFeatureID == EventFeatureID.Unknown ? (Object)message : new Tuple<string, EventFeatureID>(message, eventFeatureID ));
                 this.vmLogin.ShowExt(additional);
                 // When the login form does not allow logging in, the refusal is reported at once.
                 if(!this.vmLogin.AllowLogin)

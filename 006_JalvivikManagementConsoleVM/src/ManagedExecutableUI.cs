@@ -31,7 +31,7 @@ namespace Jalvivik.ManagementConsole.VM
                 _toExecute?.Invoke(parameter);
             else
                 InteractivityVM.Instance.Authorization.Authorize(string.Empty, () => { _toExecute?.Invoke(parameter); },
-                    ObjectModule.CloudEvents.Events.EventFeatureID.None, () => { _whenFailed?.Invoke(parameter); },
+                    ObjectModule.CloudEvents.Events.EventFeatureID.Unknown, () => { _whenFailed?.Invoke(parameter); },
                     BaseVM.Resx("JID_MSG_UNAUTHORIZED_ACTION"));
         }
     }

@@ -121,7 +121,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         private void SignOutExecute()
         {
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_signout.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedSignOut.ToString());
             InteractivityVM.Instance.Login(null, null, false);
             ((MainWindowVM)ViewNavigation.MainWindow.NVM).btnLoginClose.Execute(null);
         }
@@ -138,7 +138,7 @@ namespace Jalvivik.ManagementConsole.VM
                 return;
             }
 
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_myaccount.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedMyAccountPortal.ToString());
             InteractivityVM.Instance.PerformAction(accInfo.MyAccountUrl);
         }
 
@@ -154,7 +154,7 @@ namespace Jalvivik.ManagementConsole.VM
                 return;
             }
 
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_backup.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedMyBackupPortal.ToString());
             InteractivityVM.Instance.PerformAction(sosDashboardURL);
         }
 
@@ -166,7 +166,7 @@ namespace Jalvivik.ManagementConsole.VM
                 return;
             }
 
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_passwordmanager.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedPasswordManager.ToString());
             InteractivityVM.Instance.PerformAction(passwordManagerURL);
         }
 
@@ -176,7 +176,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         public override void PrepareToShow()
         {
-			new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_show.ToString());
+			new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedMyAccount.ToString());
 			
 			var acctInfo = InteractivityVM.Instance.AccountInfo;
 			string imageURL;

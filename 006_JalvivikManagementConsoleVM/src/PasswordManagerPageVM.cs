@@ -53,7 +53,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // Send event for sub page visited event
             var featureDataAccess = new FeaturesDataAccess();
-            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.ClickVisitMyAccount.ToString());
+            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.UserClickedMyAccountButton.ToString());
 
             // If this is an operation to get urls, perform it and navigate to target URL
             if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
@@ -91,7 +91,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // Send event for main page visited event
             var featureDataAccess = new FeaturesDataAccess();
-            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.ViewPage.ToString());
+            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.UserVisitedOverViewPage.ToString());
         }
 
         public override void PrepareToShow()

@@ -115,7 +115,7 @@ namespace Jalvivik.ManagementConsole.VM
             // a copy made in this visit.
             lblCopyPasteSuccessful_Visible = false;
 
-            (new FeaturesDataAccess()).SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.WarrantyButton, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.SupportEvent.ToString());
+            (new FeaturesDataAccess()).SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.WarrantyButton, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserVisitedSupportPage.ToString());
         }
         
         public override void PrepareToShow()

@@ -51,7 +51,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// only when it is in the policy list, and otherwise passes. This call blocks, so keep it
         /// off the UI thread.
         /// </summary>
-        public bool Authorize(string actionName = null, string loginMessage = null, EventFeatureID eventFeatureID = EventFeatureID.None)
+        public bool Authorize(string actionName = null, string loginMessage = null, EventFeatureID eventFeatureID = EventFeatureID.Unknown)
         {
             if (InteractivityVM.Instance.AccountInfo != null && InteractivityVM.Instance.AccountInfo.Authenticated)
             {
@@ -87,7 +87,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// <summary>
         /// Runs the check on a background task, so the callbacks run off the UI thread.
         /// </summary>
-        public void Authorize(string actionName, Action performAction, EventFeatureID eventFeatureID = EventFeatureID.None, Action performFailed = null, string message = null)
+        public void Authorize(string actionName, Action performAction, EventFeatureID eventFeatureID = EventFeatureID.Unknown, Action performFailed = null, string message = null)
         {
             new System.Threading.Tasks.Task(() =>
             {

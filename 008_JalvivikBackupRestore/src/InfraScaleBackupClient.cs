@@ -680,7 +680,7 @@ namespace Jalvivik.BackupRestore
                                         if (completed.FaultReason == BackupFaultReasonResultContract.OutOfQuota)
                                         {
                                             EventsMgr2.PushProductEvent(_productType, EventComponentID.BACKUP,
-                                                EventFeatureID.CC_GENERAL, BackupRestoreEvent.BackupQuotaExceeded.ToString());
+                                                EventFeatureID.CC_GENERAL, BackupRestoreEvent.OutOfQuota.ToString());
                                             // accountOutOfQuota is a field that is never reset in
                                             // the code shown. Once set, every later packet from
                                             // this instance reports out of quota.

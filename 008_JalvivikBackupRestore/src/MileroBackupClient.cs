@@ -489,7 +489,7 @@ namespace Jalvivik.BackupRestore
                         {
                             OnComplete.Service_State = MileroService.Service_State.Service_State_Alert_Account_Over_Quota;
                             EventsMgr2.PushProductEvent(this._productType, EventComponentID.Milero,
-                                EventFeatureID.FailedOutOfQuota, BackupRestoreEvent.BackupFailedOutOfQuota.ToString());
+                                EventFeatureID.BackupRestore, BackupRestoreEvent.OutOfQuota.ToString());
                             accountOutOfQuota = true;
                         }
                         else if (OnComplete.Service_State > MileroService.Service_State.Service_State_Alert_Restore_Paused)
@@ -498,8 +498,8 @@ namespace Jalvivik.BackupRestore
                                 MileroService.Service_State.Service_State_Alert_Account_Over_Quota)
                             {
                                 EventsMgr2.PushProductEvent(this._productType, EventComponentID.Milero,
-                                    EventFeatureID.FailedOutOfQuota,
-                                    BackupRestoreEvent.BackupFailedOutOfQuota.ToString());
+                                    EventFeatureID.BackupRestore,
+                                    BackupRestoreEvent.OutOfQuota.ToString());
                                 this.accountOutOfQuota = true;
                             }
 

@@ -98,9 +98,9 @@ namespace Jalvivik.ControlCenter.Net
             EventsMgr2.PushProductEvent(productType,
              EventComponentID.EventComponentID_Account,
              featureID,
-             featureID == EventFeatureID.EventFeatureID_MyAccount ?
-             (MyAccountEvent.MyAccount_UserTriedToLogin.ToString()) :
-             (BackupRestoreEvent.Backup_UserTriedToLogin.ToString()),
+             featureID == EventFeatureID.MyAccount ?
+             (MyAccountEvent.UserClickedSignIn.ToString()) :
+             (BackupRestoreEvent.UserClickedSignIn.ToString()),
              false);
 
             try
@@ -155,7 +155,7 @@ namespace Jalvivik.ControlCenter.Net
                             EventsMgr2.PushProductEvent(productType,
                            EventComponentID.EventComponentID_Account,
                            featureID,
-                           string.Format("{0}{1}",MyAccountEvent.MyAccount_Login_Failed,ai.EventData),
+                           string.Format("{0}{1}",MyAccountEvent.MyAccountLoginFailed_,ai.EventData),
                            false);
                         }
                         else
@@ -163,7 +163,7 @@ namespace Jalvivik.ControlCenter.Net
                             EventsMgr2.PushProductEvent(productType,
                            EventComponentID.EventComponentID_Account,
                            featureID,
-                           MyAccountEvent.MyAccount_Login_Success.ToString(),
+                           MyAccountEvent.MyAccountLoginSuccess.ToString(),
                            false);
 
                             //CPM flags - check for remote host

@@ -30,7 +30,7 @@ namespace Jalvivik.ControlCenter.Net
         public bool SoftDelete(ProductType productType, string nodeid)
         {
             // The usage event is recorded before the delete and regardless of its outcome.
-            EventsMgr2.PushProductEvent(productType, EventComponentID.UserInterface, EventFeatureID.UserInterfaceDevices, DevicesEvent.SoftDelete.ToString());
+            EventsMgr2.PushProductEvent(productType, EventComponentID.ManagementConsole, EventFeatureID.Devices, DevicesEvent.UserDeletedDevice.ToString());
 
             return Jalvivik.Gateway.DevicesMgr.SoftDelete(nodeid);
         }
@@ -39,7 +39,7 @@ namespace Jalvivik.ControlCenter.Net
         {
             // The usage event name gets each underscore replaced by the device type, so one invite
             // event yields a distinct name per type.
-            EventsMgr2.PushProductEvent(productType, EventComponentID.UserInterface, EventFeatureID.UserInterfaceDevices, DevicesEvent.Invite.ToString().Replace("_", deviceType.ToString()));
+            EventsMgr2.PushProductEvent(productType, EventComponentID.ManagementConsole, EventFeatureID.Devices, DevicesEvent.UserInvitedDevice_.ToString().Replace("_", deviceType.ToString()));
 
             return Jalvivik.Gateway.DevicesMgr.Invite(productType, emailAddress, deviceType);
         }
@@ -102,7 +102,7 @@ namespace Jalvivik.ControlCenter.Net
                 return false;
             }
 
-            EventsMgr2.PushProductEvent(productType, EventComponentID.UserInterface, EventFeatureID.UserInterfaceDevices, DevicesEvent.Post.ToString());
+            EventsMgr2.PushProductEvent(productType, EventComponentID.ManagementConsole, EventFeatureID.Devices, DevicesEvent.UserUpdatedDevice.ToString());
             var result = Jalvivik.Gateway.DevicesMgr.Post(nodeId, deviceId, data);
 
             // Only an update to this machine's own node is synced locally; the node id comparison

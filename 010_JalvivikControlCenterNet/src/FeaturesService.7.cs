@@ -43,7 +43,7 @@ namespace Jalvivik.ControlCenter.Net {
                         }
                         Common.Marshaling.WSACode.WRCreateProcessImpersonateInActiveSession(vpnAppPath);
                         #region Cloud Event VPNEed2LogonUI2
-                        try { Gateway.Events2.EventsMgr2.PushProductEvent(GetFeature(FeatureToType(feature))._productType, ObjectModule.CloudEvents.Events.EventComponentID.VPNUI, ObjectModule.CloudEvents.Events.EventFeatureID.VPNUIErrorsPopup, ObjectModule.CloudEvents.Events.VPNEvent.VPNEed2LogonUI2.ToString()
+                        try { Gateway.Events2.EventsMgr2.PushProductEvent(GetFeature(FeatureToType(feature))._productType, ObjectModule.CloudEvents.Events.EventComponentID.VPNUI, ObjectModule.CloudEvents.Events.EventFeatureID.VPN, ObjectModule.CloudEvents.Events.VPNEvent.VPNEed2LogonUI2.ToString()
                             , false); } catch { }
                         #endregion
                         response.Add(packet.ToJson());
@@ -367,7 +367,7 @@ namespace Jalvivik.ControlCenter.Net {
                         if ((wsaEventDataList != null) && (wsaEventDataList.Count > 0)) {
                             hasEvent = true;
                             foreach (var wsaEventData in wsaEventDataList) {
-                                if ((wsaEventData.location == WSAEventLocation.undefined) ||
+                                if ((wsaEventData.location == WSAEventLocation.Invalid) ||
                                     (wsaEventData.action == EventAction.undefined) ||
                                     (string.IsNullOrEmpty(wsaEventData.campaign_id))) {
                                     Common.Logger.Instance.Error("Feature Service Execute Operation - Invalid WSA Event Data:" + Common.NewtonsoftHelper.SerializesObject(wsaEventData));
@@ -379,7 +379,7 @@ namespace Jalvivik.ControlCenter.Net {
                                     if (LocalConfig.SupportRefreshSubscriptionWTPIPM &&
                                         wsaEventData.isWTPCloudRenewMessage &&
                                         wsaEventData.action == EventAction.wu &&
-                                        wsaEventData.location == WSAEventLocation.ui) {
+                                        wsaEventData.location == WSAEventLocation.UI) {
 
                                         Common.Logger.Instance.Warn(
                                             "Feature Service Execute Operation - Yes, This WTP Renew IPM:" +

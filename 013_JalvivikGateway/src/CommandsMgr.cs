@@ -66,7 +66,7 @@ namespace Jalvivik.Gateway
                                         // is recorded even for a command that later fails or is
                                         // unsupported; event failures are swallowed so they never
                                         // block the command.
-                                        EventsMgr2.PushProductEvent(productType, EventComponentID.Two, EventFeatureID.Seventeen, string.Format("{0}{1}", CommandEvent.Zero, command), false);
+                                        EventsMgr2.PushProductEvent(productType, EventComponentID.ControlCenter, EventFeatureID.Commands, string.Format("{0}{1}", CommandEvent.CommandReceived_, command), false);
                                     }
                                     catch { }
                                 }

@@ -720,7 +720,7 @@ namespace Jalvivik.Gateway
                                             evtName += message.Category;
                                         }
 
-                                        Events2.EventsMgr2.PushProductEvent(message.productType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                                        Events2.EventsMgr2.PushProductEvent(message.productType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                                     }
                                 }
                                 catch { }
@@ -845,7 +845,7 @@ namespace Jalvivik.Gateway
                             evtName += "_NoCategory";
                         }
 
-                        Events2.EventsMgr2.PushProductEvent(msg.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                        Events2.EventsMgr2.PushProductEvent(msg.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                     }
 
                     msg.IPMWasLaunched = true;
@@ -1142,7 +1142,7 @@ namespace Jalvivik.Gateway
                     Logger.Instance.Trace("OnExcludeCamMicHandler: User has selected to continue recieving alerts:" + message.PrivateData);
                     MessagesEvent evt = MessagesEvent.Msg_Security_AlertCamMic_Dismiss;
                     string evtName = CommonHelper.ReplaceFirst(evt.ToString(), "_", "Dismiss");
-                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                     return true;
                 }
@@ -1256,7 +1256,7 @@ namespace Jalvivik.Gateway
 
                             MessagesEvent evt = MessagesEvent.Msg_Security_AlertCamMic_Dismiss;
                             string evtName = CommonHelper.ReplaceFirst(evt.ToString(), "_", desc);
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
 
                         return true;
@@ -1372,7 +1372,7 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
                     else if (item.ID == ActionID.DontShowNextTime)
@@ -1402,7 +1402,7 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
 
 
@@ -1458,7 +1458,7 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
                 }
@@ -1504,7 +1504,7 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
                     else if (item.ID == ActionID.DontShowNextTime)
@@ -1515,7 +1515,7 @@ namespace Jalvivik.Gateway
                         evtName = CommonHelper.ReplaceFirst(evtName, "_", "DontShowNextTime");
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
 
                         // "Don't show next time" is stored per feature type through the protection
@@ -1554,7 +1554,7 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
                 }
@@ -1589,7 +1589,7 @@ namespace Jalvivik.Gateway
 
                         string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_Security_ProtectionOFF.ToString(), "_", message.FeatureType.ToString());
                         evtName = CommonHelper.ReplaceFirst(evtName, "_", "Dismiss");
-                        Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                        Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                     }
                     else if (item.ID == ActionID.EnableProtection)
                     {
@@ -1650,7 +1650,7 @@ namespace Jalvivik.Gateway
 
                             string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_Security_ProtectionOFF.ToString(), "_", message.FeatureType.ToString());
                             evtName = CommonHelper.ReplaceFirst(evtName, "_", "TrustNetwork");
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                             using (ChannelFactory<IFeaturesService> factory = new ChannelFactory<IFeaturesService>(
                                 new NetNamedPipeBinding("NetPipeBindingControlCenter"),
@@ -1759,7 +1759,7 @@ namespace Jalvivik.Gateway
                             Logger.Instance.Trace("OnNetDetectorActionHandler: User has selected to DontShowNextTime:" + networkID);
                             string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_Security_ProtectionOFF.ToString(), "_", message.FeatureType.ToString());
                             evtName = CommonHelper.ReplaceFirst(evtName, "_", "DontShowNextTime");
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                             using (ChannelFactory<IFeaturesService> factory = new ChannelFactory<IFeaturesService>(
                                 new NetNamedPipeBinding("NetPipeBindingControlCenter"),
@@ -1826,7 +1826,7 @@ namespace Jalvivik.Gateway
 
                 // Background notifications are reported with the Notification location. Everything
                 // else is reported as Modal.
-                WSAEventLocation location = message.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Notification : WSAEventLocation.Modal;
+                WSAEventLocation location = message.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Tray : WSAEventLocation.Modal;
                 EventAction action = EventAction.OpenUrlThenAutoDismiss;
                 // Open Page takes precedence over Dismiss. When neither is selected, the action
                 // sent is OpenUrlThenAutoDismiss.
@@ -1849,16 +1849,16 @@ namespace Jalvivik.Gateway
                 //Report
                 if (dismissItemSelected)
                 {
-                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
+                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Tray.ToString());
                     evtName = CommonHelper.ReplaceFirst(evtName, "_", "Dismiss");
 
-                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                 }
                 else if (urlItemSelected)
                 {
-                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
+                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Tray.ToString());
                     evtName = CommonHelper.ReplaceFirst(evtName, "_", "OpenURL");
-                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                     // The renewal follow-up happens only when the URL was opened, the build
                     // supports refreshing the subscription and the message is a cloud renew

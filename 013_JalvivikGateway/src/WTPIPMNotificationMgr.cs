@@ -156,13 +156,13 @@ namespace Jalvivik.Gateway
                             // success, Missed on failure.
                             if (ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(messageCenterNotification))
                             {
-                                Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {WSAEventLocation.IPMNotificationArea} Event:{EventAction.Entered}, Campaign_id:{campaign_id}");
-                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.IPMNotificationArea.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Entered.ToString(), true);
+                                Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Entered}, Campaign_id:{campaign_id}");
+                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Entered.ToString(), true);
                             }
                             else
                             {
-                                Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - Update failed, Sending WSA {WSAEventLocation.IPMNotificationArea} Event:{EventAction.Missed}, Campaign_id:{campaign_id}");
-                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.IPMNotificationArea.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Missed.ToString(), true);
+                                Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - Update failed, Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Missed}, Campaign_id:{campaign_id}");
+                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Missed.ToString(), true);
                             }
                         }
                         // This pause separates the message center update from any tray or modal
@@ -189,7 +189,7 @@ namespace Jalvivik.Gateway
                         {
                             foreach (var wsaIpm_ in trayModalWsaIpms.Take(trayModalWsaIpms.Count - 1))
                             {
-                                string wsaLocation = wsaIpm_.message_platform_name == "tray" ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
+                                string wsaLocation = wsaIpm_.message_platform_name == "tray" ? WSAEventLocation.Tray.ToString() : WSAEventLocation.Modal.ToString();
                                 Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Skipped IPMs, Sending 'Received' WSA Event for:" + NewtonsoftHelper.SerializesObject(wsaIpm_));
                                 WSABridgeAPIs.SendIPMInteractionEvent(wsaIpm_.campaign_id, wsaLocation, CommonHelper.DateTimeToTimeT(arrivedTime), wsaIpm_.transactional != "0" ? true : false, EventAction.Received.ToString(), true);
                             }
@@ -210,7 +210,7 @@ namespace Jalvivik.Gateway
                             if (!fromCache)
                             {
                                 string campaign_id = wsaIpm.campaign_id;
-                                string wsaLocation = wsaIpm.message_platform_name == "tray" ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
+                                string wsaLocation = wsaIpm.message_platform_name == "tray" ? WSAEventLocation.Tray.ToString() : WSAEventLocation.Modal.ToString();
                                 Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Cached IPM, Sending 'Recieved' WSA Event for:" + NewtonsoftHelper.SerializesObject(wsaIpm));
                                 WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, wsaLocation, CommonHelper.DateTimeToTimeT(arrivedTime), wsaIpm.transactional != "0" ? true : false, EventAction.Received.ToString(), true);
                             }
@@ -269,7 +269,7 @@ namespace Jalvivik.Gateway
 
                         // Entered is reported right after the push, before the message is
                         // confirmed as shown.
-                        string wsaLocation_ = inProducgMessage.EventType == EventType.ShowTrayIPM ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
+                        string wsaLocation_ = inProducgMessage.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Tray.ToString() : WSAEventLocation.Modal.ToString();
                         Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {wsaLocation_} Event:{EventAction.Entered}, Campaign_id:{inProducgMessage.ID}");
                         WSABridgeAPIs.SendIPMInteractionEvent(inProducgMessage.ID, wsaLocation_, CommonHelper.DateTimeToTimeT(inProducgMessage.Time), inProducgMessage.Transactional, EventAction.Entered.ToString(), true);
 

@@ -158,7 +158,7 @@ namespace Jalvivik.ManagementConsole.Net
                        .Select(e => new OperationPacket.WSAEventData
                        {
                            campaign_id = e.Item1,
-                           location = WSAEventLocation.ManagementConsole,
+                           location = WSAEventLocation.UI,
                            action = e.Item2,
                            transactional = e.Item3,
                            isWTPCloudRenewMessage = e.Item4

@@ -1352,8 +1352,8 @@ namespace Jalvivik.Setup.VM
         {
             SetupAssests setupAssets = InteractivityVM.Instance.SetupAssets;
 
-            EventsMgr2.SubmitSetupEvent(EventComponentID.SETUP, EventFeatureID.SETUPFEATURE,
-               SetupEvent.UserClickShowEULA.ToString(), setupAssets.ProductName,
+            EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, EventFeatureID.Install,
+               SetupEvent.UserClickedViewEULA.ToString(), setupAssets.ProductName,
                setupAssets.SelectedLang, false, false,
                -1);
             //display license page
@@ -1383,8 +1383,8 @@ namespace Jalvivik.Setup.VM
 
             if (setupAssets.SetupType == SetupType.Uninstall)
             {
-                EventsMgr2.SubmitSetupEvent(EventComponentID.SETUP, EventFeatureID.UNINSTALLFEATURE,
-               SetupEvent.UserClickCustomUninstall.ToString(), setupAssets.ProductName,
+                EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, EventFeatureID.Uninstall,
+               SetupEvent.UserClickedCustomUnInstall.ToString(), setupAssets.ProductName,
                setupAssets.SelectedLang, false, false,
                -1);
                 ResetPanels();
@@ -1392,8 +1392,8 @@ namespace Jalvivik.Setup.VM
             }
             else
             {
-                EventsMgr2.SubmitSetupEvent(EventComponentID.SETUP, EventFeatureID.SETUPFEATURE,
-                    SetupEvent.UserClickCustomInstall.ToString(), setupAssets.ProductName,
+                EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, EventFeatureID.Install,
+                    SetupEvent.UserClickedCustomInstall.ToString(), setupAssets.ProductName,
                     setupAssets.SelectedLang, false, false,
                     -1);
                 ResetPanels();
@@ -1527,8 +1527,8 @@ namespace Jalvivik.Setup.VM
                 // install itself.
                 try
                 {
-                    EventsMgr2.SubmitSetupEvent(EventComponentID.SETUP, EventFeatureID.SETUPFEATURE,
-                                                SetupEvent.UserClickedSeatLimitInstall.ToString(), setupAssets.ProductName,
+                    EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, EventFeatureID.Install,
+                                                SetupEvent.UserClickedSeatCountExceededRetry.ToString(), setupAssets.ProductName,
                                                 setupAssets.SelectedLang,
                                                 false, false, -1);
                 }
@@ -1682,8 +1682,8 @@ namespace Jalvivik.Setup.VM
                     // The display event is sent on every show while the seat panel is visible,
                     // which includes shows after a language change. A reporting failure is
                     // ignored.
-                    EventsMgr2.SubmitSetupEvent(EventComponentID.SETUP, EventFeatureID.SETUPFEATURE,
-                                                SetupEvent.SeatLimitMessageDisplayed.ToString(), setupAssets.ProductName,
+                    EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, EventFeatureID.Install,
+                                                SetupEvent.SeatCountExceededDialogShown.ToString(), setupAssets.ProductName,
                                                 setupAssets.SelectedLang,
                                                 false, false, -1);
                 }
@@ -1867,8 +1867,8 @@ namespace Jalvivik.Setup.VM
             try
             {
                 SetupAssests setupAssets = InteractivityVM.Instance.SetupAssets;
-                EventsMgr2.SubmitSetupEvent(EventComponentID.SETUP, EventFeatureID.SETUPFEATURE,
-                    SetupEvent.UserClickEnterNewCode.ToString(), setupAssets.ProductName,
+                EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, EventFeatureID.Install,
+                    SetupEvent.UserClickedSeatCountExceededEnterNewKeyCode.ToString(), setupAssets.ProductName,
                     setupAssets.SelectedLang, false, false,
                     -1);
             }
@@ -1893,12 +1893,12 @@ namespace Jalvivik.Setup.VM
                 string eventName = null;
                 if (urlType == "Add")
                 {
-                    eventName = SetupEvent.UserClickedSeatLimitURLLink.ToString();
+                    eventName = SetupEvent.UserClickedSeatCountExceededAddDevice.ToString();
                     url = btnOpenUrl_Add;
                 }
                 if (urlType == "Manage")
                 {
-                    eventName = SetupEvent.UserClickedSeatLimitMangeAddInLink.ToString();
+                    eventName = SetupEvent.UserClickedSeatCountExceededManageDevice.ToString();
                     url = btnOpenUrl_Manage;
                 }
 
@@ -1906,7 +1906,7 @@ namespace Jalvivik.Setup.VM
                 if (!String.IsNullOrEmpty(url) && !String.IsNullOrEmpty(eventName))
                 {
                     CommonHelper.OpenURLAsLoggedUser(url);
-                    EventsMgr2.SubmitSetupEvent(EventComponentID.SETUP, EventFeatureID.SETUPFEATURE,
+                    EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, EventFeatureID.Install,
                     eventName, setupAssets.ProductName,
                     setupAssets.SelectedLang, false, false,
                     -1);

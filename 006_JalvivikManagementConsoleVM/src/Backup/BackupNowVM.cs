@@ -482,7 +482,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
         private void AddMoreStorageExecute() {
 
             var evdao = new FeaturesDataAccess();
-            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9, BackupRestoreEvent.BACKUPNOW_CAMPAIGN_CLICK            
+            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.BACKUPNOW_CAMPAIGN_CLICK            
                 .ToString());
 
             var msgsVM = new MessagesDataAccess();
@@ -510,14 +510,14 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
         private void AddMoreStorageTooltipExecute() {
             var featureService = new FeaturesDataAccess();
 
-            featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9,
+            featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore,
                 BackupRestoreEvent.BACKUPNOW_CAMPAIGN_TOOLTIP_DISPLAY
                 .ToString());
         }
 
         private void ManangeYourFilesExecute() {
             var evdao = new FeaturesDataAccess();
-            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9, BackupRestoreEvent.BACKUPNOW_MANAGE_YOUR_FILES_CLICK
+            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.UserClickedManageFiles
                 .ToString());
 
             // The portal opens only when the user is authenticated and the account URL is not
@@ -537,7 +537,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
 
                         InteractivityVM.Instance.PerformAction(backupUrl);
                     }
-                }, EventFeatureID.SC9, () => {
+                }, EventFeatureID.BackupRestore, () => {
                 }, Resx("JID_MSG_UNAUTHORIZED_ACTION"));
         }
 
@@ -751,8 +751,8 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                     if (scanEvent.MessageType == BackupScanClient.MSG_TYPE_BACKUP_OUTOFQUOTA) {
                         var featureService = new FeaturesDataAccess();
 
-                        featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9,
-                                                 BackupRestoreEvent.BACKUPNOW_NEED_MORE_STORGAGE_SHOWN
+                        featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore,
+                                                 BackupRestoreEvent.AddMoreStoragePromotionDisplayed
                                                  .ToString());
 
                         lblOutOfQuotaMessage_Visible = true;

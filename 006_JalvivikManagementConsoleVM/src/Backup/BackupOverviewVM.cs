@@ -79,7 +79,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         /// </summary>
         private void VisitMyAccountExecute(string param)
         {
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.ClickMyAccount.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.UserClickedMyAccountButton.ToString());
             if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
             {
                 ShowProgress(() =>
@@ -99,7 +99,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         public override void InitializePage()
         {
             // send events
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.PageLoadBackupOverview.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.UserVisitedOverViewPage.ToString());
         } 
 
         /// <summary>

@@ -204,14 +204,14 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                 new FeaturesDataAccess().SendEvent(
                            ExManagementConsoleServices.GetProductFeature(),
                            Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore,
-                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.PageLoadBackupReportsSummary.ToString());
+                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserVisitedSummaryReport.ToString());
             }
             if (this.lstContentType_Value == "History")
             {
                 new FeaturesDataAccess().SendEvent(
                            ExManagementConsoleServices.GetProductFeature(),
                            Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore,
-                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.PageLoadBackupReportsHistory.ToString());
+                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserVisitedHistoryReport.ToString());
             }
         }
         /// <summary>

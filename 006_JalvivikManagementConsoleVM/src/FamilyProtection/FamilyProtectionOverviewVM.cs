@@ -369,8 +369,8 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
             btnSecretSettings_visible = false;
 
             var da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.EV_FEATURE_MY_KIDS,
-                ParantelControlEvent.EV_PRM_SETTINGS_ENTERED.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ParantelControl,
+                ParantelControlEvent.UserVisitedOverViewPage.ToString());
         }
         public override void PrepareToShow()
         {
@@ -487,7 +487,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
             AccountInfo ai = InteractivityVM.Instance.AccountInfo;
             if (ai == null || !ai.Authenticated)
             {
-                (ViewNavigation.MainWindow.NVM as MainWindowVM).Login(string.Empty, EventFeatureID.EV_FEATURE_MY_KIDS);
+                (ViewNavigation.MainWindow.NVM as MainWindowVM).Login(string.Empty, EventFeatureID.ParantelControl);
                 return;
             }
 

@@ -191,7 +191,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
 
             new Task(() =>
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Home, NotificationCenterEvent.NOTIFICATION_CENTER_USER_DISMISS_ALL_SELECTED.ToString());
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages, NotificationCenterEvent.UserClickedDismissAll.ToString());
 
                 NotificationCenterSnapshot notificationCenterSnapshot = _daPacket.NotificationCenterSnapshot;
                 
@@ -208,11 +208,11 @@ namespace Jalvivik.ManagementConsole.VM.Home
                 // report dismiss all events            
                 try
                 {
-                    string eventID = NotificationCenterEvent.NOTIFICATION_CENTER_USER_DISMISS_ITEM_DETAILS.ToString();
+                    string eventID = NotificationCenterEvent.UserClickedDismiss_.ToString();
                     // One details event is built per notice, dismissible or not. Each "_" in the
                     // event name has the notice ID placed after it, for example "A_B" with ID 7
                     // becomes "A_7B".
-                    new FeaturesDataAccess().SendEvents(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Home, notificationCenterSnapshot.reportLinesNotifications.Select(notification =>eventID.Replace("_","_"+notification.ID)).ToList());
+                    new FeaturesDataAccess().SendEvents(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages, notificationCenterSnapshot.reportLinesNotifications.Select(notification =>eventID.Replace("_","_"+notification.ID)).ToList());
 
                     //report IPM wssa events for dismissed notifications
                     List<ReportLineNotificationCenter> dismissedWTPIPMNotifications = notificationCenterSnapshot.reportLinesNotifications.Where(n => NotificationBuilder.WTPIPMMessages.isWTPIPMNotification(n) && n.SupportDismiss).ToList();
@@ -254,11 +254,11 @@ namespace Jalvivik.ManagementConsole.VM.Home
             {
                 if (bSendEvnent)
                 {
-                    string s = NotificationCenterEvent.NOTIFICATION_CENTER_USER_DISMISS_ITEM_DETAILS.ToString();
+                    string s = NotificationCenterEvent.UserClickedDismiss_.ToString();
                     // Every "_" in the event name is replaced by the feature name with its spaces
                     // removed, followed by the remediation command.
                     s = s.Replace("_", RemediationUtils.GetFeatureName(notificationToDismiss.Feature).Replace(" ", string.Empty) + notificationToDismiss.RemediationCommand.ToString());
-                    new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Home, s);
+                    new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages, s);
 
 
                     //WTP dismiss event
@@ -319,9 +319,9 @@ namespace Jalvivik.ManagementConsole.VM.Home
             (Model as HomePageMessageModel).EnableDismissAll = false;
             new Task(() =>
             {
-                string s = NotificationCenterEvent.NOTIFICATION_CENTER_ACTION.ToString();
+                string s = NotificationCenterEvent.UserClicked_Button.ToString();
                 s = s.Replace("_", RemediationUtils.GetFeatureName(notification.Feature).Replace(" ", string.Empty) + notification.RemediationCommand.ToString());
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Home, s);
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages, s);
 
                 if (NotificationBuilder.WTPIPMMessages.isWTPIPMNotification(notification.Data))
                 {

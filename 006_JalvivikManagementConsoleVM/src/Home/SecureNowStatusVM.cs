@@ -687,7 +687,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
         /// </summary>
         internal void SecureNow()
         {
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SystemHealth_ItemDetailsPage, ManagementConsoleEvent.item_SecureNowPage.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SystemHealth_ItemDetailsPage, ManagementConsoleEvent.UserClickedFixAll.ToString());
             ViewNavigation.MainWindow.vmSecureNowPage.Show();
         }
 

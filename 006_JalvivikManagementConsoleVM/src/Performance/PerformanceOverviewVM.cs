@@ -35,7 +35,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         public override void InitializePage()
         {
             var da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Tuneup, PerformanceEvent.PerformancePageOpened.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.UserVisitedOverViewPage.ToString());
         }
 
         public override void PrepareToShow()

@@ -401,9 +401,9 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         void SendEvent()
         {
             if (ContentType_Value == Summary)
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.PerformanceSummaryPageLoad.ToString());
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.UserVisitedSummaryReport.ToString());
             if (ContentType_Value == History)
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.PerformanceHistoryPageLoad.ToString());
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.UserVisitedHistoryReport.ToString());
         }
         /// <summary>
         /// Any content type other than History loads the summary. This includes the null value the

@@ -194,7 +194,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         public override void InitializePage()
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MDC, SecurityEvent.OverviewToReporting.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, SecurityEvent.OverviewToReporting.ToString());
         }
 
         public override void PrepareToShow()
@@ -235,7 +235,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         private void HelpExecute(string url)
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MDC, SecurityEvent.OverviewOfflineHelp.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, SecurityEvent.OverviewOfflineHelp.ToString());
            InteractivityVM.Instance.PerformAction(url);
         }
 

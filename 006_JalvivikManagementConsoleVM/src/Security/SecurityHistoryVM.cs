@@ -734,19 +734,19 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             if (lstContentType_Value == "Summary")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsSummary}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedSummaryReport}");
             }
             if (lstContentType_Value == "History")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsHistory}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedHistoryReport}");
             }
             if (lstContentType_Value == "PieSummary")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsPieSummary}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedPIESummaryReport}");
             }
             if (lstContentType_Value == "URLsBreakdown")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsURLsBreakdown}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedURLCategoriesReport}");
             }
         }
 

@@ -59,8 +59,8 @@ namespace Jalvivik.ManagementConsole.VM.Settings
 
         public override void InitializePage()
         {
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole,
-                                             Jalvivik.ObjectModule.CloudEvents.Events.ManagementConsoleEvent.Settings_VIEWED.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.Pages,
+                                             Jalvivik.ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserVisitedSettingsPage.ToString());
         }
         
 

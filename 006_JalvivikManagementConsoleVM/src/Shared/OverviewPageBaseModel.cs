@@ -170,11 +170,11 @@ namespace Jalvivik.ManagementConsole.VM.Shared
                 {
                     // The first underscore in the event name is replaced with the feature name,
                     // spaces removed, followed by the command name.
-                    var action = $"{SecurityEvent.Widget_HomePage__Remediation_HandleAction}";
+                    var action = $"{SecurityEvent.UserClickedOverviewNotification_Button}";
                     // Replace changes every underscore, so an event name holding more than one
                     // would be altered in several places.
                     action = action.Replace("_", $"{RemediationUtils.GetFeatureName(model.Feature).Replace(" ", string.Empty)}{model.RemediationCommand.ToString()}");                  
-                    new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Console, action);
+                    new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages, action);
                     // The event is sent before the remediation runs, so it is logged even if the
                     // action itself fails.
                     RemediationHelper.RemediateAction(model);

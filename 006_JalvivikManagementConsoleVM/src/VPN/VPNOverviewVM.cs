@@ -481,7 +481,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
         private void VisitMyAccountExecute(string param)
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.VpnWindowClick, global::Jalvivik.ObjectModule.CloudEvents.Events.VPNEvent.GraphTrafficButtonPressed.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.VPN, global::Jalvivik.ObjectModule.CloudEvents.Events.VPNEvent.GraphTrafficButtonPressed.ToString());
 
             // Operations that ask for URLs are resolved through the data access layer and opened
             // in the logged-in user's browser. Any other value goes to the interactivity handler.
@@ -517,7 +517,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
             _sampleMiliseconds = Math.Max(_sampleMiliseconds, 1000);
 
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.VpnWindowClick, global::Jalvivik.ObjectModule.CloudEvents.Events.VPNEvent.VPNWindowOpened.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.VPN, global::Jalvivik.ObjectModule.CloudEvents.Events.VPNEvent.UserVisitedOverViewPage.ToString());
 
             pnlInstalled_Visible = false;
             pnlNotInstalled_Visible = false;

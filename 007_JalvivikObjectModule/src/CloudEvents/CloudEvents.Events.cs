@@ -142,6 +142,20 @@ namespace Jalvivik.ObjectModule.CloudEvents
             /// </summary>
             NetworkIntercetorBrowser,
             UserClickedOverviewNotification_Button,
+            // Named by the callers that raise these events.
+            ATCRemoveAllItemsFromSecurityCenter,
+            CommandLineScanRequested,
+            History_View,
+            InlineScanRequested,
+            OverviewOfflineHelp,
+            OverviewToReporting,
+            QLD_VMSharePointNotRepairable,
+            Quarantine_View,
+            Scan_Custom,
+            Scan_QuickAll,
+            Scan_QuickRunning,
+            Scan_SmartScan,
+            SelectedTargetsScanRequested
         }
         #endregion
 
@@ -163,7 +177,16 @@ namespace Jalvivik.ObjectModule.CloudEvents
             UserVisitedSummaryReport,
             UserVisitedHistoryReport,
             UserClickedOverviewNotification_Button,
-            UserChangedScanActionFrom_To_
+            UserChangedScanActionFrom_To_,
+            // Named by the callers that raise these events.
+            CompletedOnDemand,
+            CompletedScheduled,
+            History_View,
+            PerformanceStartedFullClean,
+            PerformanceStartedFullScan,
+            PerformanceStartedQuickClean,
+            PerformanceStartedQuickScan,
+            ScanPerformance_Scan
         }
         #endregion
 
@@ -186,7 +209,16 @@ namespace Jalvivik.ObjectModule.CloudEvents
             UserVisitedSummaryReport,
             UserVisitedHistoryReport,
             UserClickedOverviewNotification_Button,
-            UserChangedScanActionFrom_To_
+            UserChangedScanActionFrom_To_,
+            // Named by the callers that raise these events.
+            CompletedOnDemand,
+            CompletedScheduled,
+            Report_View,
+            Scan,
+            VulnerabilityStartedClean,
+            VulnerabilityStartedQuickClean,
+            VulnerabilityStartedQuickScan,
+            VulnerabilityStartedScan
         }
         #endregion
 
@@ -241,7 +273,9 @@ namespace Jalvivik.ObjectModule.CloudEvents
         /// </summary>
         public enum LicenseEvent
         {
-            UserClickedThe_Button
+            UserClickedThe_Button,
+            // Named by the callers that raise these events.
+            BACKGROUND_BANNER_ACTION
         }
         #endregion
 
@@ -257,7 +291,11 @@ namespace Jalvivik.ObjectModule.CloudEvents
             _UninstallError_,
             _UninstallOverallError_,
             _UninstallCompleted_,
-            _InstallUpgradeCompleted_
+            _InstallUpgradeCompleted_,
+            // Named by the callers that raise these events.
+            ContinuesInstallStatus,
+            uninstallUpdaterEx,
+            uninstallUpdaterMsi
         }
         #endregion
 
@@ -294,7 +332,13 @@ namespace Jalvivik.ObjectModule.CloudEvents
             UserClickedSignIn,
             UserVisitedSummaryReport,
             UserVisitedHistoryReport,
-            UserClickedMyAccountButton
+            UserClickedMyAccountButton,
+            // Named by the callers that raise these events.
+            BACKUPNOW_CAMPAIGN_CLICK,
+            BACKUPNOW_CAMPAIGN_TOOLTIP_DISPLAY,
+            Backup_Start,
+            History_View,
+            Restore_Start
         }
         #endregion
 
@@ -308,7 +352,14 @@ namespace Jalvivik.ObjectModule.CloudEvents
             UserClicked_ScheduledScanDetectonIPM_Button,
             UserClicked_EnableProtectionIPM_Button,
             UserClickedCamMicIPM_Button,
-            UserClickedWTP_IPM_Button
+            UserClickedWTP_IPM_Button,
+            // Named by the callers that raise these events.
+            FeatureEnableProtection,
+            Msg_,
+            Msg_Security_AlertCamMic_Dismiss,
+            Msg_Security_ProtectionOFF,
+            Msg_TrayModal_Dismiss,
+            Msg_Tuneup_ScheduledScanMissed
         }
         #endregion
 
@@ -330,7 +381,9 @@ namespace Jalvivik.ObjectModule.CloudEvents
             UserDisabledProtection,
             UserClickedSignIn,
             UserVisitedReports,
-            UserChangedFilterFrom_To_
+            UserChangedFilterFrom_To_,
+            // Named by the callers that raise these events.
+            filterBetaVersion
         }
         #endregion
 
@@ -361,7 +414,10 @@ namespace Jalvivik.ObjectModule.CloudEvents
             /// </summary>
             IPCInitSuccceeded,
             IPCInitFailed,
-            IPCDisconnected
+            IPCDisconnected,
+            // Named by the callers that raise these events.
+            GraphTrafficButtonPressed,
+            VPNEed2LogonUI2
 
         }
 
@@ -412,7 +468,29 @@ namespace Jalvivik.ObjectModule.CloudEvents
             ControlCenter,
             Tray,
             Setup,
-            MalwareScanner
+            MalwareScanner,
+            // Named by the callers that raise these events.
+            Application,
+            BACKUP,
+            CTComponent,
+            Cloud,
+            Endpoint,
+            EnforcedSystemEvents,
+            EventComponentIDIPM,
+            EventComponentID_Account,
+            FeatureScan,
+            General,
+            MSA,
+            Messages,
+            Milero,
+            Plugin,
+            SM,
+            User,
+            VPN,
+            VPNUI,
+            WRPM,
+            WindowsFirewallComponent,
+            fGatewayService
         }
 
         /// <summary>
@@ -444,7 +522,17 @@ namespace Jalvivik.ObjectModule.CloudEvents
             NotificationCenter,
             PasswordManager,
             IdentityProtection,
-            VPN
+            VPN,
+            // Named by the callers that raise these events.
+            CC_GENERAL,
+            EV_FEATURE_ALERTS_SETTINGS,
+            FID_SAE,
+            LiveActions,
+            Scam,
+            SystemHealth_ItemDetailsPage,
+            TheftProtection,
+            WarrantyButton,
+            WindowsFirewall
         }
 
         #region SetupEvent
@@ -483,7 +571,9 @@ namespace Jalvivik.ObjectModule.CloudEvents
             UserClickedSeatCountExceededAddDevice,
             UserClickedSeatCountExceededManageDevice,
             UserClickedSeatCountExceededEnterNewKeyCode,
-            UserClickedSeatCountExceededRetry
+            UserClickedSeatCountExceededRetry,
+            // Named by the callers that raise these events.
+            ERR_INSTALL_UPGRADE
         }
         #endregion
 

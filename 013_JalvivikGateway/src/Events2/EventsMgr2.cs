@@ -100,16 +100,16 @@ namespace Jalvivik.Gateway.Events2
             case eventType.ProductActivity:
               var activity = json.ToObject<ProductActivity>();
               break;
-            case eventType.MalwareName:
+            case eventType.MalwareNames:
               var malname = json.ToObject<MalwareName>();
               break;
             case eventType.TuneupDetect:
               var tud = json.ToObject<TuneupDetect>();
               break;
-            case eventType.TuneUpDetectName:
+            case eventType.TuneupNames:
               var tumset = json.ToObject<TuneupName>();
               break;
-            case eventType.TuneUpVulnerabilityName:
+            case eventType.VulnerabilityNames:
               var tumset2 = json.ToObject<TuneupName>();
               break;
             case eventType.Stream:
@@ -307,7 +307,7 @@ namespace Jalvivik.Gateway.Events2
                          group m by new { m.DetectionUTCTime.Day, m.DetectionUTCTime.Month, m.DetectionUTCTime.Year, m.Name } into grpReq
                          select new MalwareName()
                          {
-                           type = (int)eventType.MalwareName,
+                           type = (int)eventType.MalwareNames,
                            timeUtc = new DateTime( grpReq.Key.Year, grpReq.Key.Month, grpReq.Key.Day ),
                            expirationTimeUtc = DateTime.MaxValue,
                            platform = Platform.Windows.ToString(),
@@ -393,7 +393,7 @@ namespace Jalvivik.Gateway.Events2
         var detectList = new TuneupDetect();
         // The entry is built with the name event type, but SubmitTuneupEvents still groups on it
         // and then rewrites the type to TuneupDetect.
-        detectList.type = vulnerability ? (int)eventType.TuneUpVulnerabilityName : (int)eventType.TuneUpDetectName;
+        detectList.type = vulnerability ? (int)eventType.VulnerabilityNames : (int)eventType.TuneupNames;
         detectList.count = Convert.ToInt32( val );
         detectList.expirationTimeUtc = DateTime.MaxValue;
         detectList.country = GeoLocationMgr.Country;
@@ -419,7 +419,7 @@ namespace Jalvivik.Gateway.Events2
                        group m by new { m.name } into grpReq
                        select new TuneupName()
                        {
-                         type = vulnerability ? (int)eventType.TuneUpVulnerabilityName : (int)eventType.TuneUpDetectName,
+                         type = vulnerability ? (int)eventType.VulnerabilityNames : (int)eventType.TuneupNames,
                          timeUtc = new DateTime( nowUTC.Year, nowUTC.Month, nowUTC.Day ),
                          expirationTimeUtc = DateTime.MaxValue,
                          platform = Platform.Windows.ToString(),

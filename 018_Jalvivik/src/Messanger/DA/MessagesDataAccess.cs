@@ -34,11 +34,11 @@ namespace Jalvivik.Messanger.DA
             {
                 // Only product-details and full-list messages map to a location; every other event
                 // type is reported with None.
-                WSAEventLocation l = WSAEventLocation.None;
+                WSAEventLocation l = WSAEventLocation.Invalid;
                 if (ipm.EventType == EventType.IPMProductDetails)
-                    l = WSAEventLocation.ProductDetails;
+                    l = WSAEventLocation.UI;
                 else if (ipm.EventType == EventType.IPMFullList)
-                    l = WSAEventLocation.FullList;
+                    l = WSAEventLocation.UI;
 
                 packet.operarionID = OperationPacket.OperationID.SendWSAEvent;
                 packet.FeatureType = ipm.FeatureType;

@@ -130,7 +130,7 @@ namespace Jalvivik.ObjectModule.Setup
                     if (SetupHelper.PendingRebootFlag.IsPending())
                     {
                         Logger.Instance.Fatal("OnStart - OnTop running when during pending reboot situation.");
-                        EventsMgr2.SubmitSetupEvent(EventComponentID.AvInstaller, SetupTypeToEventFeatureID(), SetupEvent.ERR_INSTALL_UPGRADE.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
+                        EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ERR_INSTALL_UPGRADE.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
                     }
                 }
 
@@ -158,19 +158,19 @@ namespace Jalvivik.ObjectModule.Setup
                     List<string> myEvents = new List<string>();
                     if (SetupArgs.CDLP.IsAutoActivate(_args))
                     {
-                        myEvents.Add(SetupEvent.AUTO_ACTIVATE.ToString());
+                        myEvents.Add(SetupEvent.SetupPackageWithEmbeddedKey.ToString());
                     }
 
                     if (SetupArgs.CDLP.IsWRActivationCodeExpired(_args))
                     {
-                        myEvents.Add(SetupEvent.ERR_ACTIVATION_CODE_EXPIRED.ToString());
+                        myEvents.Add(SetupEvent.SetupPackageWithEmbeddedKeyExpired.ToString());
                     }
 
                     // Auto-activate and expired-code events are batched into one submission, and
                     // nothing is sent when neither applies.
                     if (myEvents.Count > 0)
                     {
-                        EventsMgr2.SubmitSetupEvents(EventComponentID.AvInstaller, SetupTypeToEventFeatureID(), myEvents, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
+                        EventsMgr2.SubmitSetupEvents(EventComponentID.Setup, SetupTypeToEventFeatureID(), myEvents, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
                     }
                 }
                 else if (_setupType == SetupType.Uninstall)
@@ -244,7 +244,7 @@ namespace Jalvivik.ObjectModule.Setup
                     if (!string.IsNullOrEmpty(SetupArgs.GetForcedCounter(_args)))
                     {
                         string sUser = System.Environment.UserName.ToLower() == "system" ? "system" : "user";
-                        EventsMgr2.SubmitStreamEvent(EventComponentID.AvInstaller,
+                        EventsMgr2.SubmitStreamEvent(EventComponentID.Setup,
                                                                     SetupTypeToEventFeatureID(),
                                                                     SetupArgs.GetForcedCounter(_args) + "-InstallUpgradeResumed:" + sUser,
                                                                     SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag),

@@ -325,7 +325,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (IsEmulatedOS)
                 {
                     // cannot install ARM compiled software on ARM, due to emulation prevention
-                    Gateway.Events2.EventsMgr2.SubmitSetupEvent(EventComponentID.SFXSetup, SetupTypeToEventFeatureID(), SetupEvent.SetupRunningOnARM.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
+                    Gateway.Events2.EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ARMProcessorNotSupported.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
 
                     foreach (string lang in langCodes)
                     {

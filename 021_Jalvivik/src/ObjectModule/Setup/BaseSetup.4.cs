@@ -91,7 +91,7 @@ namespace Jalvivik.ObjectModule.Setup
                     evnetName = CommonHelper.ReplaceFirst(evnetName, "_", SetupArgs.GetForcedCounter(_args));
                     evnetName = CommonHelper.ReplaceFirst(evnetName, "_", _performActionResult.ResultOk.ToString() + (_rebootRequired ? "RebootRequired" : ""));
 
-                    EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Setup, evnetName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+                    EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, evnetName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
                 }
             
                 if (_setupType == SetupType.Create4TasksForTheUAC)
@@ -484,7 +484,7 @@ namespace Jalvivik.ObjectModule.Setup
             {
                 if (sForcedCounter.Length > 0)
                     sForcedCounter += "_";
-                sForcedCounter += SetupEvent.MicrsoftStoreRefisterSetup.ToString();
+                sForcedCounter += SetupEvent.MicrosotStoreInstall.ToString();
             }
 
 
@@ -522,7 +522,7 @@ namespace Jalvivik.ObjectModule.Setup
                 {
                     if (_performActionResult.ResultOk)
                     {
-                        string rr = _rebootRequired ? SetupEvent.SetupSuccessRebootRequired.ToString() : SetupEvent.SetupSuccessNoRebootRequired.ToString();
+                        string rr = _rebootRequired ? SetupEvent.SetupOkRebootRequired.ToString() : SetupEvent.SetupOk.ToString();
 
                         eventName = $"v{wrtdVersion}_v{consoleVersion}_" + rr;
                     }
@@ -546,7 +546,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
 
 
-                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Setup, eventName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, eventName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
             }
 
             // The generic result event is sent only when neither the on-top/WSA event above nor a
@@ -561,17 +561,17 @@ namespace Jalvivik.ObjectModule.Setup
                 // "SetupFailNoRebootRequired" followed by the code.
                 if (!r.ResultOk)
                 {
-                    event_Name = $"{SetupEvent.SetupFailNoRebootRequired}{r.ErrorCode}";
+                    event_Name = $"{SetupEvent.SetupFailedError_}{r.ErrorCode}";
                 }
                 else if (_performActionResult != null)
                 {
                     if (!_performActionResult.ResultOk)
                     {
-                        event_Name = $"{SetupEvent.SetupFailNoRebootRequired}{_performActionResult.ErrorCode}";
+                        event_Name = $"{SetupEvent.SetupFailedError_}{_performActionResult.ErrorCode}";
                     }
                     else
                     {
-                        event_Name = _rebootRequired ? SetupEvent.SetupSuccessRebootRequired.ToString() : SetupEvent.SetupSuccessNoRebootRequired.ToString();
+                        event_Name = _rebootRequired ? SetupEvent.SetupOkRebootRequired.ToString() : SetupEvent.SetupOk.ToString();
                     }
                 }
 

@@ -514,11 +514,11 @@ namespace Jalvivik.ObjectModule.Setup
         {
             // A WSA update is reported under the same feature id as a fresh install.
             if (_setupType == SetupType.FreshInstall)
-                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fi;
+                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.Install;
             else if (_setupType == SetupType.NewerVersion)
-                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.nv;
+                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.ContentUpdate;
             else if (_setupType == SetupType.WSAUpdate)
-                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fi;
+                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.Install;
             else
                 return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.Unknown;
         }
@@ -769,13 +769,13 @@ namespace Jalvivik.ObjectModule.Setup
                     id = Guid.Parse(sbs[0]);
 
                     Logger.Instance.Trace(String.Format("_getImportedNodeID Imported - {0}", id.ToString()));
-                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.AV_FileImport_NodeIDImport + id.ToString() + "-Success", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
+                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + id.ToString() + "-Success", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
                     return id.ToString();
                 }
                 catch (Exception ex)
                 {
                     // The failure event carries the raw INI value, not just the part before '|'.
-                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.AV_FileImport_NodeIDImport + sb.ToString() + "-Failed", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
+                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + sb.ToString() + "-Failed", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
                     Logger.Instance.Warn(string.Format("_getImportedNodeID - {0} is not a valid GUID, {1}, Error - {2}", sbs[0], sb, ex.Message));
                 }
 

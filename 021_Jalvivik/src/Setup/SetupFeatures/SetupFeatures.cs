@@ -293,7 +293,7 @@ namespace Jalvivik.Setup.SetupFeatures
                         res.ResultOk = false;
                         // Two ReplaceFirst calls fill the counter name's first underscore with the
                         // prefix and the next with the exception message.
-                        counters.Add(ContentUpdateEvent.uninstallUpdaterErr.ToString().ReplaceFirst("_", _counterPreffix).ReplaceFirst("_", ex.Message));
+                        counters.Add(ContentUpdateEvent._UninstallError_.ToString().ReplaceFirst("_", _counterPreffix).ReplaceFirst("_", ex.Message));
                     }
                     finally
                     {
@@ -365,7 +365,7 @@ namespace Jalvivik.Setup.SetupFeatures
                 // An exception in this method itself is recorded as a failure counter, separate
                 // from one raised on the worker.
                 res = SetupResult.GetUnknownError(_setupType, false, ex);
-                counters.Add(ContentUpdateEvent.uninstallUpdaterFail.ToString().ReplaceFirst("_", _counterPreffix).ReplaceFirst("_", ex.Message));
+                counters.Add(ContentUpdateEvent._UninstallOverallError_.ToString().ReplaceFirst("_", _counterPreffix).ReplaceFirst("_", ex.Message));
             }
 
             try
@@ -397,7 +397,7 @@ namespace Jalvivik.Setup.SetupFeatures
             counters.Add(ContentUpdateEvent.uninstallUpdaterEx.ToString().ReplaceFirst("_", _counterPreffix).ReplaceFirst("_", $"{res.ResultOk}"));
 
             // Submitted after the worker has finished, so every counter it added is included.
-            EventsMgr2.SubmitSetupEvents(EventComponentID.MSA, EventFeatureID.Setup, counters, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+            EventsMgr2.SubmitSetupEvents(EventComponentID.MSA, EventFeatureID.Install, counters, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
 
             // A short pause before the result is returned, after the events are submitted.
             Thread.Sleep(1100);
