@@ -2766,7 +2766,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         void SetAuthorizationPolicies(Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight rights)
         {
-            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.Limited)
+            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.AuthenticationRequired)
             {
                 this.Authorization.SetAuthorizationPolicies(new string[]{
                            "View.WebSecuritySettingsVM",
@@ -2781,7 +2781,7 @@ namespace Jalvivik.ManagementConsole.VM
                            "Command.UpdateHistory_UpdateNowCommand",
                            "Command.SecureNowStatusSecureNowCommand"});
             }
-            else if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.None)
+            else if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly)
             {
                 this.Authorization.SetAuthorizationPolicies(new string[]{
                           "Command.WebSecuritySettingsApplyCommand",
@@ -2802,10 +2802,10 @@ namespace Jalvivik.ManagementConsole.VM
                            "Command.SecureNowStatusSecureNowCommand"});
             }
 
-            (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLogin.AllowLogin = (rights != Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.None);
+            (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLogin.AllowLogin = (rights != Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly);
             (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLogin.LoginPortal = true;
 
-            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.None && AccountInfo != null && AccountInfo.Authenticated == true)
+            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly && AccountInfo != null && AccountInfo.Authenticated == true)
             {
                 this.Login(null, null);
                 List<ReportLine> lines = new List<ReportLine>

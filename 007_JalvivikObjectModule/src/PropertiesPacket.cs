@@ -213,7 +213,7 @@ namespace Jalvivik.ObjectModule
             {
                 // With no rights stored, the default is CompleteAccess, so a packet without the
                 // key grants full access.
-                return (RoleBased.RoleBased.AccessRight)this.GetIntValue(Protocol.ControlCenter.RoleBasedAccessRights, (int)RoleBased.RoleBased.AccessRight.CompleteAccess);
+                return (RoleBased.RoleBased.AccessRight)this.GetIntValue(Protocol.ControlCenter.RoleBasedAccessRights, (int)RoleBased.RoleBased.AccessRight.Full);
             }
         }
         /// <summary>

@@ -246,11 +246,11 @@ namespace Jalvivik.ControlCenter.Net
                     {
                         policiesEnabled = _privatePolicy?.PoliciesEnabled;
                     }
-                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)RoleTypes.FullControl : (int)RoleTypes.NoAccessRights);
+                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.Full : (int)Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly);
                 }
                 else
                 {
-                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, (int)RoleTypes.Administrator);
+                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, (int)Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.Full);
                 }
 
                 var result = packet.ToJson();

@@ -1715,7 +1715,7 @@ namespace Jalvivik.Gateway
                                     ssid = vpnIPM.GetValue("AdapaterName", ""),
                                     bssid = vpnIPM.GetValue("AdapaterMacAddress", ""),
                                     profileType = (ObjectModule.VPN.NetworkProfileType)vpnIPM.GetIntValue("AdapaterProfileType", 0),
-                                    networkCategory = ObjectModule.VPN.NetworkCategoryType.Public,
+                                    networkCategory = ObjectModule.VPN.NetworkCategoryType.NetworkCategoryPublic,
                                     passwordStrength = (ObjectModule.VPN.PasswordStrength)vpnIPM.GetIntValue("passwordStrength", 0)
                                 });
 

@@ -661,8 +661,8 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
                     btnDelete_Click = btnDelete_Click,
                     btnMarkForDelete_Click = btnMarkForDelete_Click,
                     btnCancelDelete_Click = btnCancelDelete_Click,
-                    IsDisabled = k.AccountStatus == WindowsMemberStatus.WINDOWS_OFLINE,
-                    IsMissing = k.AccountStatus == WindowsMemberStatus.WINDOWS_MISSING,
+                    IsDisabled = k.AccountStatus == WindowsMemberStatus.Disabled,
+                    IsMissing = k.AccountStatus == WindowsMemberStatus.Missing,
                     SID = k.SID
                 })
                 .ToList();
