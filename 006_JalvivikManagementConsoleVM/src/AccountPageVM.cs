@@ -380,7 +380,7 @@ namespace Jalvivik.ManagementConsole.VM
             if (cleanError)
                 ShowEntitlementError(null);
 
-            var operPack = new OperationPacket() { operarionID = OperationPacket.OperationID.UpdateAccountPage };
+            var operPack = new OperationPacket() { operarionID = OperationPacket.OperationID.Entitlement_RefreshStateNow };
             var da = new FeaturesDataAccess();
             // Asks the service to update the account page data before it is read again.
             var res = da.ExecuteOperation(ExManagementConsoleServices.GetProductFeature(), operPack.ToJson());

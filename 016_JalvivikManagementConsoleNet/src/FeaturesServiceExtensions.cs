@@ -20,7 +20,7 @@ namespace Jalvivik.ManagementConsole.Net
         {
             // The match is a case-insensitive prefix test on the operation name, so a param that
             // only starts with the RenewalUrls name also counts. A null param gives false.
-            return (param != null) && param.ToLower().StartsWith(OperationPacket.OperationID.RenewalUrls.ToString().ToLower());
+            return (param != null) && param.ToLower().StartsWith(OperationPacket.OperationID.GetUrls.ToString().ToLower());
         }
 
         public static bool GetUrls(
@@ -33,7 +33,7 @@ namespace Jalvivik.ManagementConsole.Net
             FeaturesDataAccess dataAccess = new FeaturesDataAccess();
             OperationPacket packet = new OperationPacket()
             {
-                operarionID = OperationPacket.OperationID.RenewalUrls
+                operarionID = OperationPacket.OperationID.GetUrls
             };
 
             var results = dataAccess.ExecuteOperation(
@@ -72,7 +72,7 @@ namespace Jalvivik.ManagementConsole.Net
 
             OperationPacket packet = new OperationPacket()
             {
-                operarionID = OperationPacket.OperationID.SwitchKeyCode,
+                operarionID = OperationPacket.OperationID.EntitlementKey_CheckValidity,
                 Keycode = newKeyCode,
             };
 
@@ -112,7 +112,7 @@ namespace Jalvivik.ManagementConsole.Net
             // event id vary, and the reply is ignored.
             OperationPacket packet = new OperationPacket()
             {
-                operarionID = OperationPacket.OperationID.Events,
+                operarionID = OperationPacket.OperationID.SendEvent,
                 EventsData = eventIDs
                        .Select(id => new OperationPacket.EventData
                        {
@@ -153,7 +153,7 @@ namespace Jalvivik.ManagementConsole.Net
 
             OperationPacket packet = new OperationPacket()
             {
-                operarionID = OperationPacket.OperationID.Events,
+                operarionID = OperationPacket.OperationID.SendEvent,
                 WSAEventsData = events
                        .Select(e => new OperationPacket.WSAEventData
                        {
@@ -180,7 +180,7 @@ namespace Jalvivik.ManagementConsole.Net
 
             OperationPacket packet = new OperationPacket()
             {
-                operarionID = OperationPacket.OperationID.PathsStats,
+                operarionID = OperationPacket.OperationID.GetPathStats,
                 RequestedPathStats = path,
             };
 
@@ -207,7 +207,7 @@ namespace Jalvivik.ManagementConsole.Net
             // paths must not be null, because ToList is called on it directly.
             OperationPacket packet = new OperationPacket()
             {
-                operarionID = OperationPacket.OperationID.ResolvePath,
+                operarionID = OperationPacket.OperationID.GetResolvedLinksApps,
                 RequestedLinksApps = paths.ToList(),
                 ResolveSystemAppsToFamilyID = bResolveSystemAppsToFamilyID
             };

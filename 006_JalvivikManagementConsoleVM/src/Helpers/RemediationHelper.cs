@@ -242,7 +242,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                     if (services != null && services.Count > 0)
                     {
                         FeaturesDataAccess tmpda = new FeaturesDataAccess();
-                        OperationPacket packet = new OperationPacket() { operarionID = OperationPacket.OperationID.StartServiceAndSetToAutomatic, ServiceList = services };
+                        OperationPacket packet = new OperationPacket() { operarionID = OperationPacket.OperationID.LaunchWindowsServices, ServiceList = services };
                         tmpda.ExecuteOperation(notification.Feature, packet.ToJson());
                     }
                     else

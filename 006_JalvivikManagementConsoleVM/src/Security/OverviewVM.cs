@@ -167,7 +167,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     FeaturesDataAccess da = new FeaturesDataAccess();
                     OperationPacket pack = new OperationPacket();
-                    pack.operarionID = OperationPacket.OperationID.ShowScan;
+                    pack.operarionID = OperationPacket.OperationID.ShowWindow;
                     pack.TaskID = model.ID;
                     pack.AVScanMode = (ScanMode)model.ScanMode;
                     var res = da.ExecuteOperation(ExManagementConsoleServices.GetProductFeature(), pack.ToJson());

@@ -474,7 +474,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 			{
 				FeaturesDataAccess da = new FeaturesDataAccess();
 				OperationPacket op = new OperationPacket();
-				op.operarionID = OperationPacket.OperationID.StartVPNServiceAndOpenMCVPNPage;
+				op.operarionID = OperationPacket.OperationID.LaunchVPNMainWindow;
 				da.ExecuteOperation(FeatureType.VPNFeature, op.ToJson());
 			}, Resx("JID_MC_MSG_LOADING_VPN"));
         }
@@ -1155,7 +1155,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
             btnCancelConnection_Enabled = false;
             FeaturesDataAccess da = new FeaturesDataAccess();
             OperationPacket op = new OperationPacket();
-            op.operarionID = OperationPacket.OperationID.CancelVPNConnectionRequest;
+            op.operarionID = OperationPacket.OperationID.CancelVPNConnectAttempt;
             da.ExecuteOperation(FeatureType.VPNFeature, op.ToJson());
         }
         private void DisconnectExecute()

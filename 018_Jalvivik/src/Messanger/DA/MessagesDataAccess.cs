@@ -40,7 +40,7 @@ namespace Jalvivik.Messanger.DA
                 else if (ipm.EventType == EventType.IPMFullList)
                     l = WSAEventLocation.UI;
 
-                packet.operarionID = OperationPacket.OperationID.SendWSAEvent;
+                packet.operarionID = OperationPacket.OperationID.SendEvent;
                 packet.FeatureType = ipm.FeatureType;
                 packet.WSAEventsData = new List<OperationPacket.WSAEventData>
                 {
