@@ -50,6 +50,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using static Jalvivik.ObjectModule.AVUtils;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.ControlCenterSrv
@@ -773,11 +775,11 @@ namespace Jalvivik.ControlCenterSrv
                                 bool refreshIfNotification = false;
                                 // A missing ScanStatus reads as 0.
                                 ScanStatus scanStatus = (ScanStatus)_genericPacket.GetIntValue("ScanStatus", 0);
-                                if (scanStatus == ScanStatus.Paused)
+                                if (scanStatus == ScanStatus.scanStatusPaused)
                                 {
                                     var descPaused = ResourceMgr.Instance.GetStringValue("JID_ScanIsPaused", "");
                                 }
-                                else if (scanStatus == ScanStatus.Suspended)
+                                else if (scanStatus == ScanStatus.scanStatusSnoozed)
                                 {
                                     var descSuspended = ResourceMgr.Instance.GetStringValue("JID_ScanIsSuspended", "");
                                 }

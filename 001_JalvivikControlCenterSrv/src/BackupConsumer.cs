@@ -7,6 +7,7 @@ using System.Threading;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Backup;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using Jalvivik.Features;
 using Jalvivik.ObjectModule.Features;
 

@@ -4,6 +4,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using System.Threading;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using System.ServiceProcess;
 using System.Management;
 using System.Windows.Forms;

@@ -6,6 +6,8 @@ using Jalvivik.ControlCenterSrv;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.Gateway;

@@ -15,6 +15,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Messages;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.Features;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;

@@ -21,6 +21,7 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Packets.AVPackets;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Task = System.Threading.Tasks.Task;
 

@@ -10,6 +10,8 @@ using Jalvivik.ObjectModule.Packets.AppsMgr;
 using Jalvivik.ObjectModule.Packets.Common;
 using Jalvivik.ObjectModule.Privacy;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.TODO;
 using System;

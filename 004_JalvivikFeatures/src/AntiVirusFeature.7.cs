@@ -21,6 +21,8 @@ using Jalvivik.ObjectModule.Packets.AVPackets.History;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using Jalvivik.ObjectModule.Packets.MPTK;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.NotificationCenter.Events;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.Threats;

@@ -3,6 +3,8 @@ using Jalvivik.Gateway;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System;
 using System.Collections.Generic;
 using System.IO;

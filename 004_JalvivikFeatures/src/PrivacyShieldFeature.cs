@@ -5,6 +5,7 @@ using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Protection;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;

@@ -19,6 +19,7 @@ using Jalvivik.Gateway.Events;
 
 using Jalvivik.Common;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Jalvivik.ObjectModule.Packets.Notifications;

@@ -8,6 +8,7 @@ using Jalvivik.ObjectModule.Backup;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Restore;
 using System;
 using System.Collections.Generic;

@@ -5,6 +5,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;
+using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
 using System;
 using System.Collections.Generic;

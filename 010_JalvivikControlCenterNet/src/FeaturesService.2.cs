@@ -24,6 +24,7 @@ using Jalvivik.ObjectModule.Packets.Scan;
 using Jalvivik.ObjectModule.Packets.Service;
 using Jalvivik.ObjectModule.Packets.UserManagement;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ObjectModule.Scan;
 using Jalvivik.ObjectModule.Status;

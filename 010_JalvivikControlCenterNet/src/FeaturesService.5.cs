@@ -25,6 +25,7 @@ using Jalvivik.ObjectModule.PCTuneup;
 using Jalvivik.ObjectModule.PCTuneup.PCHealth;
 using Jalvivik.ObjectModule.PCTuneup.SpeedBooster;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Jalvivik.ObjectModule.Uninstaller;
 using Jalvivik.ObjectModule.Utils;

@@ -7,6 +7,7 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using Jalvivik.ObjectModule.AppsMgr;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.ObjectModule.WSA;
 using Jalvivik.Common.ServiceHeper;

@@ -11,6 +11,8 @@ using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Type = Jalvivik.ObjectModule.Utilities.Type;
 
 namespace Jalvivik.ControlCenter.Net

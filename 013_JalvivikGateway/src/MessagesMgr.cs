@@ -22,6 +22,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse.EntitlementAction;
 
 namespace Jalvivik.Gateway

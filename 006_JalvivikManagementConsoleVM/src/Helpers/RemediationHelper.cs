@@ -9,6 +9,7 @@ using Jalvivik.ManagementConsole.VM.Vulnerability;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using Jalvivik.ObjectModule.Packets.Common;
 using System;
 using System.Collections.Generic;

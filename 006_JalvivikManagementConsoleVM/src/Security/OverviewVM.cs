@@ -11,6 +11,7 @@ using Jalvivik.ObjectModule.GenericNotification;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using static Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.AVUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

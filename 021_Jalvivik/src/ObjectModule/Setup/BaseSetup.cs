@@ -17,6 +17,7 @@ using Jalvivik.ObjectModule.Logging;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.SaaS;
 using System.Text;
 using System.Threading;
