@@ -7,6 +7,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System;
 using System.Collections.Generic;
 using System.IO;

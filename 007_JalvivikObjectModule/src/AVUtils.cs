@@ -185,7 +185,7 @@ namespace Jalvivik.ObjectModule
         /// The same seven modes are listed in HasConcludeScanPacket; changing one list without the
         /// other makes them disagree.
         /// </summary>
-        public static bool IsOnDemandType(ScanMode mode)
+        public static bool IsOnDemandType(this ScanMode mode)
         {
             return (mode == ScanMode.scanModeSystemScan ||
                 mode == ScanMode.scanModeQuickScan ||
@@ -263,11 +263,11 @@ namespace Jalvivik.ObjectModule
             //unknown levels
             return ResourceMgr.Instance.GetStringValue("JID_Unknown");
         }
-        public static String ScanModeAsText(ScanMode scanMode, bool importQurantineScan = false)
+        public static String ScanModeAsText(this ScanMode scanMode, bool importQurantineScan = false)
         {
             return ScanModeAsText(((int)scanMode).ToString(), importQurantineScan);
         }
-        public static String ScanModeAsText(string scanMode, bool importQurantineScan = false)
+        public static String ScanModeAsText(this string scanMode, bool importQurantineScan = false)
         {
             string _scanMode = "JID_Unknown";
             try
