@@ -49,6 +49,9 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using static Jalvivik.ObjectModule.AVUtils;
 using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.ControlCenterSrv
 {
@@ -182,7 +185,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Hidden scans end here, so they do not reach the console, database or
                         // notifications. The one exception is unit-test mode, which still runs the
                         // full conclude handling so its results can be checked.
-                        if (_genericPacket.GetBooleanValue("HiddenScan", false) && _genericPacket.GetIntValue("ScanMode", 0) != (int)ScanMode.UnitTest)
+                        if (_genericPacket.GetBooleanValue("HiddenScan", false) && _genericPacket.GetIntValue("ScanMode", 0) != (int)ScanMode.scanModeUnitTest)
                         {
                             return;
                         }
@@ -339,7 +342,7 @@ namespace Jalvivik.ControlCenterSrv
                             var detectPacket = new AVMalwareDetectPacket(_genericPacket.ToJson());
                             // Only the ransomware store watcher and storage watcher raise a
                             // real-time toast. Other modes are only stored and logged.
-                            if (detectPacket.ScanMode == ScanMode.RansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.StorageWatcher)
+                            if (detectPacket.ScanMode == ScanMode.scanModeRansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.scanModeStorageWatcher)
                             {
                                 string notificationsLevel = CommonHelper.GetNotificationsLevel();
                                 if (notificationsLevel != NotificationsLevel.off)
@@ -355,7 +358,7 @@ namespace Jalvivik.ControlCenterSrv
                                         new Task(() =>
                                         {
                                             var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetRealTimeDetectionWarnNotification(
-                                                ProductType.Installation, FeatureType.Av, detectPacket);
+                                                ProductType.SuiteProduct, FeatureType.AntiVirusFeature, detectPacket);
                                             if (reportLineNotificationCenter != null)
                                             {
                                                 NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -401,7 +404,7 @@ namespace Jalvivik.ControlCenterSrv
                             var newChannelId = Guid.NewGuid().ToString();
                             _genericPacket.type = Protocol.ControlCenter.Type;
                             _genericPacket.channelid = newChannelId;
-                            _object._featureWcfService.ScanNow(FeatureType.Av, newChannelId, _genericPacket.ToJson());
+                            _object._featureWcfService.ScanNow(FeatureType.AntiVirusFeature, newChannelId, _genericPacket.ToJson());
                         }
                         else if (_genericPacket.IsSubTypeOf(AVScanner.SubTypeExcludedDirectories))
                         {
@@ -423,7 +426,7 @@ namespace Jalvivik.ControlCenterSrv
                                     // existing exclusion list is decided by SetPolicies, not shown
                                     // here.
                                     excludePacket.AddBooleanValue(AddOnPolicyPacketFlag, true);
-                                    _object._featureWcfService.SetPolicies(FeatureType.Av, new List<string>(new string[] { excludePacket.ToJson() }));
+                                    _object._featureWcfService.SetPolicies(FeatureType.AntiVirusFeature, new List<string>(new string[] { excludePacket.ToJson() }));
                                     (_object._featureWcfService.GetFeature(typeof(AntiVirusAVCFeature)) as AntiVirusAVCFeature)?.ExcludeFromScan(excludePacket.Items, AVExcludeMask.att_EXCLUDE_ATC_MONITORING);
                                     _object._eventViewer.Push(packetClone);
                                     packetClone.Reset();
@@ -454,7 +457,7 @@ namespace Jalvivik.ControlCenterSrv
                                         packetForDB.AddValue(Protocol.Database.DetectionIDsKey, NewtonsoftHelper.SerializesObject(detectionIDs));
                                         packetForDB.AddValue(Protocol.Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(
                                             new ActionHistoryItem() { Text = ResourceMgr.Instance.GetValue("JID_ExpiredQuarantneFileDeleted"), ActionTaken = RequestedAction.Delete, Time = DateTime.Now.ToUniversalTime() }));
-                                        NetHelper.DatabaseStore(FeatureType.Av, nameof(AVScannerConsumer), packetForDB.ToJson());
+                                        NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, nameof(AVScannerConsumer), packetForDB.ToJson());
                                     }
                                 }
                             }).Start();
@@ -485,7 +488,7 @@ namespace Jalvivik.ControlCenterSrv
                         Logger.Instance.Warn($"AVScanner Consumer: Malware Detect: " + filePath + ", " + malwareName + ", " + objectActionFlags.ObjectActionsAsText(), false);
 
                         var detectPacket = new AVMalwareDetectPacket(_genericPacket.ToJson());
-                        if (detectPacket.ScanMode == ScanMode.RansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.StorageWatcher)
+                        if (detectPacket.ScanMode == ScanMode.scanModeRansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.scanModeStorageWatcher)
                         {
                             string notificationsLevel = CommonHelper.GetNotificationsLevel();
                             if (notificationsLevel != NotificationsLevel.off)
@@ -495,7 +498,7 @@ namespace Jalvivik.ControlCenterSrv
                                     new Task(() =>
                                     {
                                         var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetRealTimeDetectionWarnNotification(
-                                            ProductType.Installation, FeatureType.Av, detectPacket);
+                                            ProductType.SuiteProduct, FeatureType.AntiVirusFeature, detectPacket);
                                         if (reportLineNotificationCenter != null)
                                         {
                                             NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -509,7 +512,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Firewall-mode detections are camera or microphone use events. They leave
                         // this branch early and never reach the event viewer or the console push
                         // below.
-                        if (_genericPacket.GetIntValue("ScanMode", 0) == (int)ScanMode.Firewall)
+                        if (_genericPacket.GetIntValue("ScanMode", 0) == (int)ScanMode.scanModeFirewall)
                         {
                             // When the user's notification level filters this event, it is still
                             // stored, flagged as not notified. Otherwise the database write
@@ -568,8 +571,8 @@ namespace Jalvivik.ControlCenterSrv
                         if (_genericPacket.GetValue("Service", "") == "start")
                         {
                             var avmFeature = _object._featureWcfService.GetFeature(typeof(AntiVirusAVCFeature)) as AntiVirusAVCFeature;
-                            new EntitlmentStatusPacket()?.NotifyAMScanner(!EntitlementMgr.IsExpired(ProductType.Installation, EntitlementComp.Core));
-                            new EntitlmentStatusPacket()?.NotifyProgramAccessScanner(!EntitlementMgr.IsExpired(ProductType.Installation, EntitlementComp.Core));
+                            new EntitlmentStatusPacket()?.NotifyAMScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM));
+                            new EntitlmentStatusPacket()?.NotifyProgramAccessScanner(!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM));
                             avFeature?.SecureNowProperties.Clear();
                         }
                         else if (_genericPacket.GetValue("Service", "") == "stop")
@@ -600,7 +603,7 @@ namespace Jalvivik.ControlCenterSrv
                             // with zero detections or a failed result. Other scans need success
                             // and at least one detection.
                             if ((_genericPacket.Result == Result.Succeeded && concludeScanPacket.MalwaresDetected > 0) ||
-                                concludeScanPacket._ScanMode == ScanMode.LearnExe)
+                                concludeScanPacket._ScanMode == ScanMode.scanModeLearningScan)
                             {
                                 string notificationsLevel = CommonHelper.GetNotificationsLevel();
                                 Logger.Instance.Trace($"AVScanner consumer - [Learnning scan] Learnning scan completed, MalwaresDetected:{concludeScanPacket.MalwaresDetected}, notificationLevel:{notificationsLevel}");
@@ -608,7 +611,7 @@ namespace Jalvivik.ControlCenterSrv
                                 if (notificationsLevel != NotificationsLevel.off)
                                 {
                                     var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetOnDemandScanCompletedWarnNormalNotification(
-                                        ProductType.Installation, FeatureType.Av, concludeScanPacket);
+                                        ProductType.SuiteProduct, FeatureType.AntiVirusFeature, concludeScanPacket);
                                     if (reportLineNotificationCenter != null)
                                     {
                                         NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -618,7 +621,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
                         }
                         bool ignoreNoMalwaresPrompt = false;
-                        if (concludeScanPacket._ScanMode == ScanMode.LearnExe)
+                        if (concludeScanPacket._ScanMode == ScanMode.scanModeLearningScan)
                         {
                             Logger.Instance.Trace("ConcludeScanPacket: This is Learning scan Conclude scan response");
                             if (_genericPacket.Result == Result.Succeeded)
@@ -641,7 +644,7 @@ namespace Jalvivik.ControlCenterSrv
 
                         if (!ignoreNoMalwaresPrompt)
                         {
-                            if (concludeScanPacket._ScanMode == ScanMode.Quick || concludeScanPacket._ScanMode == ScanMode.Full)
+                            if (concludeScanPacket._ScanMode == ScanMode.scanModeQuickScan || concludeScanPacket._ScanMode == ScanMode.scanModeFullScan)
                             {
                                 if (_genericPacket.Result == Result.Succeeded)
                                 {
@@ -661,7 +664,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
 
                             //SecureNow special treatment
-                            if (concludeScanPacket._ScanMode == ScanMode.Optimization || concludeScanPacket._ScanMode == ScanMode.Full || concludeScanPacket._ScanMode == ScanMode.Quick)
+                            if (concludeScanPacket._ScanMode == ScanMode.scanModeOptimization || concludeScanPacket._ScanMode == ScanMode.scanModeFullScan || concludeScanPacket._ScanMode == ScanMode.scanModeQuickScan)
                             {
                                 if (!isIndirectRequest)
                                 {
@@ -690,7 +693,7 @@ namespace Jalvivik.ControlCenterSrv
                             #region SecureNow special treatment
                             // Only a completed direct Full scan ends the SecureNow wait. Other
                             // scan modes leave the session flag set.
-                            if (concludeScanPacket._ScanMode == ScanMode.Full && _genericPacket.Status == Status.Completed)
+                            if (concludeScanPacket._ScanMode == ScanMode.scanModeFullScan && _genericPacket.Status == Status.Completed)
                             {
                                 if (!isIndirectRequest)
                                 {
@@ -774,23 +777,23 @@ namespace Jalvivik.ControlCenterSrv
                                 bool refreshIfNotification = false;
                                 // A missing ScanStatus reads as 0.
                                 ScanStatus scanStatus = (ScanStatus)_genericPacket.GetIntValue("ScanStatus", 0);
-                                if (scanStatus == ScanStatus.Paused)
+                                if (scanStatus == ScanStatus.scanStatusPaused)
                                 {
                                     var descPaused = ResourceMgr.Instance.GetStringValue("JID_ScanIsPaused", "");
                                 }
-                                else if (scanStatus == ScanStatus.Suspended)
+                                else if (scanStatus == ScanStatus.scanStatusSnoozed)
                                 {
                                     var descSuspended = ResourceMgr.Instance.GetStringValue("JID_ScanIsSuspended", "");
                                 }
-                                if (LocalConfig.ConsoleToRunOptimizationScan == false && scanMode == (int)ScanMode.LearnExe &&
-                                    _genericPacket.Result == Result.Succeeded && scanStatus == ScanStatus.Scanning)
+                                if (LocalConfig.ConsoleToRunOptimizationScan == false && scanMode == (int)ScanMode.scanModeLearningScan &&
+                                    _genericPacket.Result == Result.Succeeded && scanStatus == ScanStatus.scanStatusRunning)
                                 {
                                     string notificationsLevel = CommonHelper.GetNotificationsLevel();
                                     Logger.Instance.Trace($"AVScanner consumer - [Learnning scan] Learnning scan started, notificationLevel:{notificationsLevel}");
                                     if (notificationsLevel != NotificationsLevel.off)
                                     {
                                         var reportLineNotificationCenter = NotificationBuilder.ScanCompleted.GetOnDemandScanStarted(
-                                                ProductType.Installation, FeatureType.Av, ScanMode.LearnExe);
+                                                ProductType.SuiteProduct, FeatureType.AntiVirusFeature, ScanMode.scanModeLearningScan);
                                         if (reportLineNotificationCenter != null)
                                         {
                                             refreshIfNotification = NotificationCenter.Instance.Update(reportLineNotificationCenter);
@@ -807,7 +810,7 @@ namespace Jalvivik.ControlCenterSrv
                         if (!disableShellScheduledScanEvents)
                         {
                             Deubg_LogShellScanEvents(_genericPacket, scanMode);
-                            if (scanMode == (int)ScanMode.CommandLine)
+                            if (scanMode == (int)ScanMode.scanModeCommandLine)
                             {
                                 GenericPacket cmdLinePacket = avFeature?.IsCommandLinePacket(_genericPacket.channelid);
                                 if (cmdLinePacket != null)
@@ -827,7 +830,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Command-line scans never update the SecureNow progress. Setting
                         // DisableAVScanProgress in the local config turns progress off for all
                         // scans.
-                        if (LocalConfig.DisableAVScanProgress == false && scanMode != (int)ScanMode.CommandLine)
+                        if (LocalConfig.DisableAVScanProgress == false && scanMode != (int)ScanMode.scanModeCommandLine)
                         {
                             avFeature.SecureNowProperties.Progress = _genericPacket.GetIntValue("Progress", 0);
                         }
@@ -841,9 +844,9 @@ namespace Jalvivik.ControlCenterSrv
                     // before it is pushed.
                     if (srvcPacket)
                     {
-                        _genericPacket.FeatureType = FeatureType.Av;
+                        _genericPacket.FeatureType = FeatureType.AntiVirusFeature;
                         _genericPacket.RemediationCommand = RemediationCommand.GoToAV;
-                        _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.GoToAV, FeatureType.Av);
+                        _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.GoToAV, FeatureType.AntiVirusFeature);
                         // The false argument keeps the shutdown entry, so the conclude handling
                         // can still find it.
                         _genericPacket.IsShutdownWhenComplete = ScanActionMgr.IsShutdownWhenComplete(toChannelID, false);//set with false because we dont want to remove the otherChannelID keypair
@@ -926,19 +929,19 @@ namespace Jalvivik.ControlCenterSrv
                 if (app.Capabilities == AppCapability.Camera)
                 {
                     ipm.DialogTitle = ResourceMgr.Instance.GetStringValue("JID_CAM_DETECT_EVENT", "");
-                    ipm.EventType = EventType.Camera;
+                    ipm.EventType = EventType.CameraDetection;
                     ipm.Category = "CameraDetection";
                 }
                 else
                 {
                     ipm.DialogTitle = ResourceMgr.Instance.GetStringValue("JID_MIC_DETECT_EVENT", "");
-                    ipm.EventType = EventType.Microphone;
+                    ipm.EventType = EventType.MicrophoneDetection;
                     ipm.Category = "MicrophoneDetection";
                 }
 
-                ipm.FeatureType = FeatureType.Av;
-                ipm.ProductType = ProductType.Installation;
-                ipm.Severity = ReportSeverity.Threat;
+                ipm.FeatureType = FeatureType.AntiVirusFeature;
+                ipm.ProductType = ProductType.SuiteProduct;
+                ipm.Severity = ReportSeverity.High;
                 if (!string.IsNullOrEmpty(app.DisplayName))
                 {
                     ipm.HighLightedText.Add(app.DisplayName);
@@ -960,14 +963,14 @@ namespace Jalvivik.ControlCenterSrv
                 if (app.Capabilities == AppCapability.Camera)
                 {
                     ipm.Message = ResourceMgr.Instance.GetTokendStringValue("JID_CAM_USED_BY", highlightedText, "");
-                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.DontAlertMe, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_CAM_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
+                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.Exclude, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_CAM_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
                     msg.VisitMessageAction = "ms-settings:privacy-webcam";
                     msg.VisitMessageText = ResourceMgr.Instance.GetStringValue("JID_VISIT_CAM_MSFT_PRIVACY_POLICY", "");
                 }
                 else
                 {
                     ipm.Message = ResourceMgr.Instance.GetTokendStringValue("JID_MIC_USED_BY", highlightedText, "");
-                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.DontAlertMe, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_MIC_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
+                    msg.UIItems = new List<UIItem>() { new UIItem() { ID = ActionID.Exclude, Selected = true, Text = ResourceMgr.Instance.GetTokendStringValue("JID_MIC_DONT_ALERT_ME2", highlightedText, ""), Data = "-2" } };
                     msg.VisitMessageAction = "ms-settings:privacy-microphone";
                     msg.VisitMessageText = ResourceMgr.Instance.GetStringValue("JID_VISIT_MIC_MSFT_PRIVACY_POLICY", "");
                 }
@@ -1016,17 +1019,17 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             if (aggregatedItems != null && aggregatedItems.Count() > 1)
                             {
-                                var camMicItems = aggregatedItems.FindAll(x => x.IPM.EventType == EventType.Camera || x.IPM.EventType == EventType.Microphone);
+                                var camMicItems = aggregatedItems.FindAll(x => x.IPM.EventType == EventType.CameraDetection || x.IPM.EventType == EventType.MicrophoneDetection);
                                 if (camMicItems != null && camMicItems.Count() > 0)
                                 {
                                     Logger.Instance.Warn($"AVScannerConsumer ConstructCamMicDetectObject - Aggregated {camMicItems.Count()} camera/microphone detections events for App Path:{ipm.GroupID}", false);
-                                    if (camMicItems.Where(x => x.IPM.EventType == EventType.Camera).Count() > 0)
+                                    if (camMicItems.Where(x => x.IPM.EventType == EventType.CameraDetection).Count() > 0)
                                     {
-                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.Camera).IPM);
+                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.CameraDetection).IPM);
                                     }
                                     else
                                     {
-                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.Microphone).IPM);
+                                        MessagesMgr.PushV2(camMicItems.FirstOrDefault(x => x.IPM.EventType == EventType.MicrophoneDetection).IPM);
                                     }
                                     // Each flushing task stores the detection from its own
                                     // eventItem, so only one database record is written per group.
@@ -1075,22 +1078,22 @@ namespace Jalvivik.ControlCenterSrv
         {
             if (Packet.Status == Status.Running)
             {
-                if (scanMode == (int)ScanMode.CommandLine)
+                if (scanMode == (int)ScanMode.scanModeCommandLine)
                 {
                     Logger.Instance.Trace("Scanning now...Buttons : 'PAUSE | CANCEL'");
                 }
-                else if (scanMode == (int)ScanMode.Quick)
+                else if (scanMode == (int)ScanMode.scanModeQuickScan)
                 {
                     Logger.Instance.Trace("Scheduled scan is running now...Buttons : 'PAUSE | CENCEL'");
                 }
             }
             else if (Packet.Status == Status.Pending)
             {
-                if (scanMode == (int)ScanMode.CommandLine)
+                if (scanMode == (int)ScanMode.scanModeCommandLine)
                 {
                     Logger.Instance.Trace("Scan is paused. Buttons : 'RESUME' | 'CANCEL'");
                 }
-                else if (scanMode == (int)ScanMode.Quick)
+                else if (scanMode == (int)ScanMode.scanModeQuickScan)
                 {
                     Logger.Instance.Trace("Scheduled scan is paused : Buttons : 'RESUME' | 'CANCEL'");
                 }

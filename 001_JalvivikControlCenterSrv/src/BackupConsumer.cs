@@ -6,7 +6,8 @@ using System.Threading.Tasks;
 using System.Threading;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using Jalvivik.Features;
 using Jalvivik.ObjectModule.Features;
 
@@ -96,8 +97,8 @@ namespace Jalvivik.ControlCenterSrv
                         Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
                         // A missing feature type defaults to Backup, so untyped requests go to the
                         // standard backup feature.
-                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.None) ? FeatureType.Backup : backupResponsePacket.ScanFeatureType;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.UnknownFeature) ? FeatureType.BackupFeature : backupResponsePacket.ScanFeatureType;
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }
@@ -148,8 +149,8 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         Logger.Instance.Trace("BackupConsumer - Request for backup: " + eventItem._data);
                         feature = null;
-                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.None) ? FeatureType.Backup : backupResponsePacket.ScanFeatureType;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.UnknownFeature) ? FeatureType.BackupFeature : backupResponsePacket.ScanFeatureType;
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             feature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }
@@ -172,7 +173,7 @@ namespace Jalvivik.ControlCenterSrv
                         {
                             BaseFeature backupFeature = null;
                             string lastTimeRegKeyName = "";
-                            if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                            if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                             {
                                 backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                                 lastTimeRegKeyName = ((BackupBase)backupFeature).LastBackTimeRegKeyName;
@@ -208,13 +209,13 @@ namespace Jalvivik.ControlCenterSrv
 
                             if ((!isOtherChannelID) && AutoTestsMgr.Enabled)
                             {
-                                AutoTestsMgr.RecrodScanResult(FeatureType.Backup, NewtonsoftHelper.SerializesObject(backupResponsePacket));
+                                AutoTestsMgr.RecrodScanResult(FeatureType.BackupFeature, NewtonsoftHelper.SerializesObject(backupResponsePacket));
                             }
                         }
                         else if (backupResponsePacket.Status == Protocol.Status.Running)
                         {
                             Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
-                            if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                            if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                             {
                                 backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                             }
@@ -265,7 +266,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         backupResponsePacket.FeatureType = backupResponsePacket.ScanFeatureType;
                         backupResponsePacket.RemediationCommand = RemediationCommand.MakeProtection;
-                        backupResponsePacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.MakeProtection, FeatureType.Backup);
+                        backupResponsePacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.MakeProtection, FeatureType.BackupFeature);
 
                         if (_object._clientCallbacksWcfService.IsSubscribed(GlobalVar.TD_SECURITY_TOKEN, backupResponsePacket.channelid))
                         {
@@ -288,7 +289,7 @@ namespace Jalvivik.ControlCenterSrv
                     if (_shouldRefreshSecureStatus)
                     {
                         Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }

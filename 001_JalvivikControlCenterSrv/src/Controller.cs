@@ -141,7 +141,7 @@ namespace Jalvivik.ControlCenterSrv
                 // accepted, it falls through to the chain below and matches no branch there.
                 if (type.ToLower() == "avfeatureconfig")
                 {
-                    if (!LocalConfig.Instance.IsSMBProduct(ProductType.NA))
+                    if (!LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                     {
                         return;
                     }
@@ -202,17 +202,17 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 else if (type.ToLower() == effectivePolicyType.SuiteSupportPage.ToString().ToLower()) 
                 {
-                    SupportPagePolicy.Save(ProductType.NA, content);
+                    SupportPagePolicy.Save(ProductType.SuiteProduct, content);
                     Logger.Instance.Trace("SupportPage - Suite Policy imported.");
                 }
                 else if (type.ToLower() == effectivePolicyType.SATuneupSupportPage.ToString().ToLower())   
                 {
-                    SupportPagePolicy.Save(ProductType.SATuneup, content);
+                    SupportPagePolicy.Save(ProductType.TuneupStandAloneProduct, content);
                     Logger.Instance.Trace("SupportPage - SA Tuneup Policy imported.");
                 }
                 else if (type.ToLower() == effectivePolicyType.SABKPSupportPage.ToString().ToLower())   
                 {
-                    SupportPagePolicy.Save(ProductType.SABackup, content);
+                    SupportPagePolicy.Save(ProductType.BackupStandAloneProduct, content);
                     Logger.Instance.Trace("SupportPage - SA Backup Policy imported.");
                 }
                 else if (type.ToLower() == effectivePolicyType.SecurityPolicy.ToString().ToLower())    //security params
@@ -228,17 +228,17 @@ namespace Jalvivik.ControlCenterSrv
 
                         // Each result is a nullable bool. It is null when _featureWcfService is
                         // null, and the log shows it as blank.
-                        bool? hasAV = _featureWcfService?.SetPolicies(FeatureType.AV, request);
-                        bool? hasAtc = _featureWcfService?.SetPolicies(FeatureType.ATC, request);
-                        bool? hasMalPlg = _featureWcfService?.SetPolicies(FeatureType.MalwarePlg, request);
+                        bool? hasAV = _featureWcfService?.SetPolicies(FeatureType.AntiVirusFeature, request);
+                        bool? hasAtc = _featureWcfService?.SetPolicies(FeatureType.AVCFeature, request);
+                        bool? hasMalPlg = _featureWcfService?.SetPolicies(FeatureType.MalwarePluginFeature, request);
                         bool? hasPrivFireWall = true;
                         bool? hasPubFireWall = true;
                         bool? hasDomFireWall = true;
                         if (SuiteTypeMgr.Instance.HasFullWebFilteringFeature)
                         {
-                            hasPrivFireWall = _featureWcfService?.SetPolicies(FeatureType.FireWallPrv, request);
-                            hasPubFireWall = _featureWcfService?.SetPolicies(FeatureType.FireWallPub, request);
-                            hasDomFireWall = _featureWcfService?.SetPolicies(FeatureType.FireWallDom, request);
+                            hasPrivFireWall = _featureWcfService?.SetPolicies(FeatureType.PrivateWindowsFirewallFeature, request);
+                            hasPubFireWall = _featureWcfService?.SetPolicies(FeatureType.PublicWindowsFirewallFeature, request);
+                            hasDomFireWall = _featureWcfService?.SetPolicies(FeatureType.DomainWindowsFirewallFeature, request);
                         }
                         Logger.Instance.Trace(string.Format("__onConfigUpdate Security Policy: av:{0}, atc:{1}, malplg:{2}, prvFW:{3}, pubFW:{4}, domFW:{5}", hasAV, hasAtc, hasMalPlg, hasPrivFireWall, hasPubFireWall, hasDomFireWall));
 
@@ -248,11 +248,11 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 else if (type.ToLower() == effectivePolicyType.WebFilteringPolicy.ToString().ToLower() )    //web-filtering params
                 { 
-                    var webFilteringPolicyPackets = _featureWcfService?.GetPolicies(FeatureType.WebFiltering, new List<string> { Protocol.MyKids.SubTypeGlobalSett });
+                    var webFilteringPolicyPackets = _featureWcfService?.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett });
                     // Only the first returned global-settings packet is merged with the cloud
                     // content. The result of that merge replaces the web-filtering policies.
                     var response = WebFilteringPolicy.Import(new myKidsGlobalSettingsPolicyPacket(webFilteringPolicyPackets?.ElementAt(0)), content);
-                    var hasWebFiltering = _featureWcfService?.SetPolicies(FeatureType.WebFiltering, response);
+                    var hasWebFiltering = _featureWcfService?.SetPolicies(FeatureType.myKidsFeature, response);
                     Logger.Instance.Trace(string.Format("__onConfigUpdate WebFiltering Policy: res:{0}", hasWebFiltering));
 
                     WebFilteringPolicy.Save(content);
@@ -280,7 +280,7 @@ namespace Jalvivik.ControlCenterSrv
                 // branches are exclusive, so a packet takes only the first one it matches.
                 if (packet.subtype == Protocol.AVScanner.SubTypeMalwareDetectPacket)
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.UIConsole
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.MalwareDetect
                            , "onDatabaseStore.MalwareDetectBy-" + packet.type);
                 }
                 else if (packet.IsSubTypeOf(Protocol.AVScanner.SubTypeConcludeScanPacket) && packet.Result == Protocol.Result.Succeeded)
@@ -289,35 +289,35 @@ namespace Jalvivik.ControlCenterSrv
                     var aVConcludeScanPacket = AVConcludeScanPacket.GetPacketEx(packet.ToJson());
                     // Only full and scheduled scans refresh status. A quick or custom scan that
                     // completes leaves the console as it is.
-                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.FullScan || aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.ScheduledScan)
+                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeFullScan || aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeScheduledScan)
                     {
-                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.AvScanner
+                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ScanCompleted
                             , "onDatabaseStore.ConcludeScanPacket-" + aVConcludeScanPacket.ScanMode);
                     }
 
                     // A scheduled scan notice is raised only when at least one malware was
                     // detected. The callee checks this rule again.
-                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.ScheduledScan && aVConcludeScanPacket.MalwaresDetected > 0)
+                    if (aVConcludeScanPacket._ScanMode == AVUtils.ScanMode.scanModeScheduledScan && aVConcludeScanPacket.MalwaresDetected > 0)
                     {
                         _generateAVScheduledScanIPM(aVConcludeScanPacket);
                     }
                 }
                 else if (packet.IsSubTypeOf(Protocol.Updater.SubTypeAVSigUpdate) && packet.Status == Protocol.Status.Completed && Protocol.Updater.IsVisiblePacket(packet))
                 {
-                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.AvSigProUpdate
+                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.SigUpdateCompleted
                           , "onDatabaseStore.AVSigUpdate");
                 }
                 else if (packet.IsTypeOf(Protocol.Tuneup.Type) && packet.Status == Protocol.Status.Completed)
                 {
                     //context created by the caller which requested the tuneup scan
-                     _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.AvScanner
+                     _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ScanCompleted
                            , "onDatabaseStore.TuneupComplete");
                      _shouldGenerateTuneupVulnerabilityIPM(packet);
 
                 }
                 else if (packet.IsEventOf(Protocol.Updater.Type, Protocol.Updater.SubTypeProductUpdate) && packet.Status == Protocol.Status.Completed && Protocol.Updater.IsVisiblePacket(packet))
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ProUpdate
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ProductUpdateCompleted
                             , "onDatabaseStore.ProductUpdate");
                 }
             }
@@ -347,7 +347,7 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     throw new ArgumentNullException("aVConcludeScanPacket is null.");
                 }
-                if (aVConcludeScanPacket.MalwaresDetected == 0 || aVConcludeScanPacket._ScanMode != AVUtils.ScanMode.ScheduledScan)
+                if (aVConcludeScanPacket.MalwaresDetected == 0 || aVConcludeScanPacket._ScanMode != AVUtils.ScanMode.scanModeScheduledScan)
                 {
                     throw new ArgumentException(string.Format("Invalid arguments, MalwaresDetected:{0}, _ScanMode:{1}, "
                         , aVConcludeScanPacket.MalwaresDetected, aVConcludeScanPacket._ScanMode));
@@ -371,12 +371,12 @@ namespace Jalvivik.ControlCenterSrv
                     throw new Exception("_featureWcfService == null");
                 }
 
-                var task = _featureWcfService.GetPolicies(FeatureType.AV, new List<string> { Protocol.AVScanner.SubTypeFullScanScheduledTask });
+                var task = _featureWcfService.GetPolicies(FeatureType.AntiVirusFeature, new List<string> { Protocol.AVScanner.SubTypeFullScanScheduledTask });
                 // The null-conditional is redundant after the null test. An empty list is treated
                 // as a failure to load the task policy.
                 if (task == null || task?.Count == 0)
                 {
-                    throw new Exception(String.Format("Failed to get task policy, feature:{0}, subTYpe:{1}", FeatureType.AV, Protocol.AVScanner.SubTypeFullScanScheduledTask));
+                    throw new Exception(String.Format("Failed to get task policy, feature:{0}, subTYpe:{1}", FeatureType.AntiVirusFeature, Protocol.AVScanner.SubTypeFullScanScheduledTask));
                 }
                 var taskppacket = TaskSchedularSetting.GetTaskFromPolicies(task, Protocol.AVScanner.SubTypeFullScanScheduledTask);
 
@@ -427,10 +427,10 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         ID = aVConcludeScanPacket.channelid,
                         GroupID = Protocol.Schedular.AVSFullScanScheduledID,
-                        EventType = EventType.Notification,
+                        EventType = EventType.ShowScanReport,
                         Category = "ScheduledScanDetection",
-                        ProductType = ProductType.NA,
-                        FeatureType = FeatureType.AV,
+                        ProductType = ProductType.SuiteProduct,
+                        FeatureType = FeatureType.AntiVirusFeature,
                         DialogTitle = GlobalVar.PRODUCT_NAME,
                         DialogSubtitle = subTitle,
                         ShowTime = true,
@@ -438,16 +438,16 @@ namespace Jalvivik.ControlCenterSrv
                         ShowCloseButton = true,
                         Message = ResourceMgr.Instance.GetTokendStringValue(digitsResKey, new List<string>() { aVConcludeScanPacket.MalwaresDetected.ToString() }),
                         HighLightedText = new List<string>(),
-                        Severity = aVConcludeScanPacket.TotalStillInfected == 0 ? ReportSeverity.Informational : ReportSeverity.MediumRisk,
+                        Severity = aVConcludeScanPacket.TotalStillInfected == 0 ? ReportSeverity.Normal : ReportSeverity.Medium,
                         SingleInstanceNamedEvent = CommonHelper.GetMessengerSingleInstanceEventName(
-                            string.Format("{0}_SCHEDULED_SCAN_REPORT", FeatureType.AV)),
+                            string.Format("{0}_SCHEDULED_SCAN_REPORT", FeatureType.AntiVirusFeature)),
                         PrivateData = new ShowScanReportIPM
                         {
                             UIItems = new List<UIItem>
                                 {
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_IMP_SCHEDULER_VIEW, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_SCAN_REPORT, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
-                                    new UIItem { ID = ActionID.NA, Text = ResourceMgr.Instance.GetValue("JID_OK")}
+                                    new UIItem { ID = ActionID.DontShowNextTime, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
+                                    new UIItem { ID = ActionID.ViewScanReport, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
+                                    new UIItem { ID = ActionID.Dismiss, Text = ResourceMgr.Instance.GetValue("JID_OK")}
                                 }
                         }.ToJson()
                     });
@@ -478,7 +478,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         NotificationCenter.Instance.Update(notificationCenterPacket);
 
-                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Notifications
+                        _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.SecureStatusChange
                           , "onDatabaseStore.TuneupVulnerabilityScanCompleted");
                     }   
                 }
@@ -512,23 +512,23 @@ namespace Jalvivik.ControlCenterSrv
                         throw new Exception("_featureWcfService == null");
                     }
 
-                    FeatureType featType = FeatureType.NA;
+                    FeatureType featType = FeatureType.UnknownFeature;
                     ProductType productType = default(ProductType);
                     string subType = "";
 
                     if (tuneupScanResponsePacket.VulnerabilityScan)
                     {
                         subType = Protocol.Tuneup.SubTypeVulnerabilityScheduler;
-                        featType = tuneupScanResponsePacket.StandAlone ? FeatureType.VulnerabilitySA : FeatureType.Vulnerability;
+                        featType = tuneupScanResponsePacket.StandAlone ? FeatureType.VulnerabilitySAFeature : FeatureType.VulnerabilityFeature;
                         // Standalone scans are filed under the SA tuneup product. Suite scans use
-                        // ProductType.NA.
-                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.SATuneup : ProductType.NA;
+                        // ProductType.SuiteProduct.
+                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     }
                     else
                     {
                         subType = Protocol.Tuneup.SubTypeTuneupScheduler;
-                        featType = tuneupScanResponsePacket.StandAlone? FeatureType.TuneupSA : FeatureType.Tuneup;
-                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.SATuneup : ProductType.NA;
+                        featType = tuneupScanResponsePacket.StandAlone? FeatureType.TuneupSAFeature : FeatureType.TuneupFeature;
+                        productType = tuneupScanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     }
                 
                     var task = _featureWcfService.GetPolicies(featType, new List<string> { subType });
@@ -552,7 +552,7 @@ namespace Jalvivik.ControlCenterSrv
                         {
                             ID = packet.channelid,
                             GroupID = groupID,
-                            EventType = EventType.Notification,
+                            EventType = EventType.ShowScanReport,
                             Category = "ScheduledScanDetection",
                             FeatureType = featType,
                             ProductType = productType,
@@ -564,16 +564,16 @@ namespace Jalvivik.ControlCenterSrv
                             Message = tuneupScanResponsePacket.VulnerabilityScan ? ResourceMgr.Instance.GetTokendStringValue("JID_VulnerabilityScanIssuesIPM", new List<string>() { tuneupScanResponsePacket.TotalIssues.ToString() }) :
                                     ResourceMgr.Instance.GetTokendStringValue("JID_TuneupScanIssuesIPM", new List<string>() { tuneupScanResponsePacket.TotalIssues.ToString() }),
                             HighLightedText = new List<string>(),
-                            Severity = ReportSeverity.MediumRisk,
+                            Severity = ReportSeverity.Medium,
                             SingleInstanceNamedEvent = CommonHelper.GetMessengerSingleInstanceEventName(
                             string.Format("{0}_SCHEDULED_SCAN_REPORT", featType)),
                             PrivateData = new ShowScanReportIPM
                             {
                                 UIItems = new List<UIItem>
                                 {
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_IMP_SCHEDULER_VIEW, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
-                                    new UIItem { ID = ActionID.GOTO_URL_SHOW_SCAN_REPORT, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
-                                    new UIItem { ID = ActionID.NA, Text = ResourceMgr.Instance.GetValue("JID_OK")}
+                                    new UIItem { ID = ActionID.DontShowNextTime, Text = ResourceMgr.Instance.GetValue("JID_DontShowNextTime")} ,
+                                    new UIItem { ID = ActionID.ViewScanReport, Text = ResourceMgr.Instance.GetValue("JID_ViewReport")} ,
+                                    new UIItem { ID = ActionID.Dismiss, Text = ResourceMgr.Instance.GetValue("JID_OK")}
                                 }
                             }.ToJson()
                         });
@@ -607,7 +607,7 @@ namespace Jalvivik.ControlCenterSrv
         #region FeaturesService event handlers
         private void featureWcfService__onEntitlementChangeEvent(object sender, object data)
         {
-            _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Entitlement, "onEntitlementChangeEvent");
+            _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.EntitlementStatusChanged, "onEntitlementChangeEvent");
         }
         private void MessagesMgr__onMessagesComplete(object sender, InProductMessage message)
         {
@@ -719,11 +719,11 @@ namespace Jalvivik.ControlCenterSrv
                 // changes use the normal refresh request.
                 if (secureArgs.RequestConsoleRefreshNow)
                 {
-                    _statusChangeManager?.onRequestRefreshAssetsNow(SecStatusChangedCallReason.Notifications,string.Format("onSecureStatusChangeEvent(Now)-Sender:{0}", sender));
+                    _statusChangeManager?.onRequestRefreshAssetsNow(SecStatusChangedCallReason.SecureStatusChange,string.Format("onSecureStatusChangeEvent(Now)-Sender:{0}", sender));
                 }
                 else
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Notifications, string.Format("onSecureStatusChangeEvent-Sender:{0}", sender));
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.SecureStatusChange, string.Format("onSecureStatusChangeEvent-Sender:{0}", sender));
                 }
             }
             catch (Exception ex)
@@ -808,7 +808,7 @@ namespace Jalvivik.ControlCenterSrv
                 aVScanRequestPacket.AddValue(Protocol.AVScanner.ScannedFolderLable, driveLabel);
                 aVScanRequestPacket.ScanRequestedBy = Protocol.RequestedByRemovableDriveScanner;
                 aVScanRequestPacket.ScanName = ResourceMgr.Instance.GetValue("JID_RemovableDriveScanDesc") + " " + driveLabel;
-                var result = _featureWcfService?.ScanNow(FeatureType.AV, aVScanRequestPacket.channelid, aVScanRequestPacket.ToJson());
+                var result = _featureWcfService?.ScanNow(FeatureType.AntiVirusFeature, aVScanRequestPacket.channelid, aVScanRequestPacket.ToJson());
                 Logger.Instance.Trace(String.Format("Scan USB request invoked, drive:{0}, channelID:{1},  result:{2}", drive, requestID, result));
                 return;
             }
@@ -853,7 +853,7 @@ namespace Jalvivik.ControlCenterSrv
                 string context = "";
                 if(notificationCenter)
                 {
-                    var lastNotifyResponse = _featureWcfService.GetPolicies(FeatureType.ControlCenter, new List<string> { Protocol.ControlCenter.SubTypeNotificationsSnapshot });
+                    var lastNotifyResponse = _featureWcfService.GetPolicies(FeatureType.ProductSuiteFeature, new List<string> { Protocol.ControlCenter.SubTypeNotificationsSnapshot });
                     if (lastNotifyResponse != null && lastNotifyResponse.Count > 0)
                     {
                         var notificationCenterPacket = new NotificationCenterPacket();
@@ -861,16 +861,16 @@ namespace Jalvivik.ControlCenterSrv
                         var lstSnapShot = notificationCenterPacket.NotificationCenterSnapshot;
                         // CriticalRisk lines count as errors and MediumRisk lines count as
                         // warnings. Other severities do not affect the tray.
-                        errorsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.CriticalRisk)).Count();
-                        warnningsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.MediumRisk)).Count();
+                        errorsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.High)).Count();
+                        warnningsCount = lstSnapShot.reportLinesNotifications.Where(x => (x.Severity == ReportSeverity.Medium)).Count();
                         context = string.Format(", errorsCount:{0}, warnningsCount:{1}, by:'{2}'", errorsCount, warnningsCount, sender);
                     }
                 }
                 else
                 {
-                    bool secured = _featureWcfService.IsProductTypeSecured(true, out warnningsCount, out errorsCount, ProductType.NA);
+                    bool secured = _featureWcfService.IsProductTypeSecured(true, out warnningsCount, out errorsCount, ProductType.SuiteProduct);
                     bool isEntmntCritical, isEntmntWarnning;
-                    isEntmntCritical = !_featureWcfService.IsProductTypeAlertedByEntitlement(out isEntmntWarnning, ProductType.NA);
+                    isEntmntCritical = !_featureWcfService.IsProductTypeAlertedByEntitlement(out isEntmntWarnning, ProductType.SuiteProduct);
 
                     if (!isEntmntCritical && !isEntmntWarnning)
                     {
@@ -905,7 +905,7 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     if(SuiteTypeMgr.Instance.HasAntiVirusFeature)
                     {
-                        var protectionStatus = _featureWcfService.GetProtectionStatus(FeatureType.AV);
+                        var protectionStatus = _featureWcfService.GetProtectionStatus(FeatureType.AntiVirusFeature);
                         // Protection states other than On or Off leave the tray's protection
                         // indicator unchanged.
                         if (protectionStatus == Protection.On)
@@ -1084,16 +1084,16 @@ namespace Jalvivik.ControlCenterSrv
             {
                 // Renewal notices are removed only when the days to expiry exceed the configured
                 // threshold.
-                bool ret = EntitlementMgr.GetDaysToExpiration(ProductType.NA, EntitlementMgr.ProductToKeyFeature(ProductType.NA), out int daysToExpiration, out bool alerted);
+                bool ret = EntitlementMgr.GetDaysToExpiration(ProductType.SuiteProduct, EntitlementMgr.ProductToKeyFeature(ProductType.SuiteProduct), out int daysToExpiration, out bool alerted);
                 bool notificationsChanged = false;
                 bool deleteUIRefresh = false;
                 if (ret && daysToExpiration > LocalConfig.EntitlementDaysToExpirationMatchWtpConditionForRenewalIPM)
                 {
                     if (LocalConfig.SupportRefreshSubscriptionWTPIPM)
                     {
-                        deleteUIRefresh = NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.NA, NotificationBuilder.NotificationID.RefreshSubscription);
+                        deleteUIRefresh = NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.SuiteProduct, NotificationBuilder.NotificationID.RefreshSubscription);
                     }
-                    bool deleteUIRenew = NotificationCenter.Instance.DeleteRenewWTPNotificationsFromCache(ProductType.NA);
+                    bool deleteUIRenew = NotificationCenter.Instance.DeleteRenewWTPNotificationsFromCache(ProductType.SuiteProduct);
                     bool deleteTrayModal = MessagesMgr.DeleteWTPRenewMessageV2(true);
                     // A non-short-circuit OR is used, but each delete has already run above. The
                     // flag only records whether anything changed.
@@ -1111,7 +1111,7 @@ namespace Jalvivik.ControlCenterSrv
                 }
                 if (notificationsChanged)
                 {
-                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Entitlement, "EntitlementMgr__onEntitlementSync Notification Center changed");
+                    _statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.EntitlementStatusChanged, "EntitlementMgr__onEntitlementSync Notification Center changed");
                 }
             }
             catch (Exception ex)
@@ -1698,40 +1698,40 @@ namespace Jalvivik.ControlCenterSrv
 
         public void OnSchedulerNotify(RunTaskArgs args)
         {
-            if (args.CBType == CBType.AuthTokenExpired)
+            if (args.CBType == CBType.ON_START_UP)
             {
                 NotificationCenter.Instance.DeletePendingReboot();
             }
-            if (args.CBType == CBType.OnAllTrayStatusRefreshed)
+            if (args.CBType == CBType.UPDATE_SECURITY_STATUS)
             {
                 SetTrayStatus(ToString());
             }
-            if ((args.CBType == CBType.NotAllProtectionServicesAreOn) || (LocalConfig.EnabelProtctionIPMSchedular && args.CBType == CBType.OnDetectionUpdateFailure))
+            if ((args.CBType == CBType.SIX_HOURS_TIMER) || (LocalConfig.EnabelProtctionIPMSchedular && args.CBType == CBType.TWELVE_HOURS_TIMER))
             {
                 if (_featureWcfService != null)
                 {
                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.NA, FeatureType.AV, EntitlementComp.None);
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.NA, FeatureType.MalwarePlg, EntitlementComp.None);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, EntitlementComp.Unknown);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.Unknown);
                     }
                     if(SuiteTypeMgr.Instance.HasVPNFeature && LocalConfig.Instance.SupportWifiDetectorEnableProtectionIPM)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.NA, FeatureType.VPN, EntitlementComp.WiFiProt);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.VPNFeature, EntitlementComp.VPN);
                     }
                 }
             }
-            if (args.CBType == CBType.OnDeviceStatusDue)
+            if (args.CBType == CBType.ONE_HOUR_TIMER)
             {
                 refreshDeviceStatus(true);
             }
             // SMB products route delivery and sync tasks through syncPolicies. Other products
             // deliver the malware and product queues directly.
-            if (LocalConfig.Instance.IsSMBProduct(ProductType.NA))
+            if (LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
             {
-                if (args.CBType == CBType.onNodeInfoChangeSyncOnce || args.CBType == CBType.onDeliverQueuedEvents ||
-                    args.CBType == CBType.onRedeliverQueuedEvents || args.CBType == CBType.onWebFltEventsReplication ||
-                    args.CBType == CBType.OnConfigSyncOnce)
+                if (args.CBType == CBType.GET_POLICIES || args.CBType == CBType.RAW_SUBMIT_TELEMETRY ||
+                    args.CBType == CBType.SUBMIT_MALWARES || args.CBType == CBType.SUBMIT_WEB_FLT_EVENTS ||
+                    args.CBType == CBType.GET_POLICIES_RTW_ONLY)
                 {
                     EventsMgr.GetPolicyProperties(out bool sendTelemEvents, out bool sendWebFltEvents, out bool sendMalwareInfoEvents, out bool CloudBlockListEnabled);
                     syncPolicies("Controller.OnSchedulerNotify", new List<CBType>() { args.CBType }, sendTelemEvents, sendWebFltEvents, CloudBlockListEnabled, sendMalwareInfoEvents);
@@ -1739,17 +1739,17 @@ namespace Jalvivik.ControlCenterSrv
             }
             else
             {
-                if (args.CBType == CBType.onRedeliverQueuedEvents)
+                if (args.CBType == CBType.SUBMIT_MALWARES)
                 {
                     DeliverMalwareQueuedEvents();
                 }
-                if (args.CBType == CBType.onDeliverQueuedEvents)
+                if (args.CBType == CBType.RAW_SUBMIT_TELEMETRY)
                 {
                     DeliverProductQueuedEvents();
                 }
             }
 
-            if (args.CBType == CBType.onOneDayElapsed)
+            if (args.CBType == CBType.TWENTY_FOUR_HOURS_TIMER)
             {
                 // Old files are removed on a background task, so the scheduler callback returns at
                 // once. Each pattern is handled on its own, and a file that fails to delete is
@@ -1795,7 +1795,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             catch (System.Exception ex)
                             {
-                                Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                                Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                             }
                         }
 
@@ -1829,7 +1829,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                        Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                     }
                     try
                     {
@@ -1866,13 +1866,13 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             catch (System.Exception ex)
                             {
-                                Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                                Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                             }
                         }
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("Controller CBType.OnOneDayElapsed Error - " + ex.Message);
+                        Logger.Instance.Error("Controller CBType.TWENTY_FOUR_HOURS_TIMER Error - " + ex.Message);
                     }
                 }).Start();
             }
@@ -1916,22 +1916,22 @@ namespace Jalvivik.ControlCenterSrv
                     return false;
                 }
 
-                if (telemetry && cbTypes.Contains(CBType.onDeliverQueuedEvents) && !EntitlementMgr.HasAnyComponentNotExpired())
+                if (telemetry && cbTypes.Contains(CBType.RAW_SUBMIT_TELEMETRY) && !EntitlementMgr.HasAnyComponentNotExpired())
                 {
                     EventsMgr.SubmitTelemetryData();
                 }
-                if (telemetry && cbTypes.Contains(CBType.onNodeInfoChangeSyncOnce) && !EntitlementMgr.HasAnyComponentNotExpired())
+                if (telemetry && cbTypes.Contains(CBType.GET_POLICIES) && !EntitlementMgr.HasAnyComponentNotExpired())
                 {
                     EventsMgr.SyncNodeInfoChange();
                 }
 
-                if (malwares && SuiteTypeMgr.Instance.HasAntivirusOrSuite && cbTypes.Contains(CBType.onRedeliverQueuedEvents))
+                if (malwares && SuiteTypeMgr.Instance.HasAntivirusOrSuite && cbTypes.Contains(CBType.SUBMIT_MALWARES))
                 {
                     try
                     {
                         // Redelivery is skipped while the subscription is expired, or while an
                         // earlier redelivery is still running.
-                        if (!EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.None) && !EventsMgr.RedeliverQueuedEventsInProgress)
+                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown) && !EventsMgr.RedeliverQueuedEventsInProgress)
                         {
                             var ret = AntiVirusDAL.GetUndeliveredMalwareEvents();
                             ret.AddRange(AntiVirusDAL.GetUndeliveredMalwareEvents(CommonDAL.MalwarePluginDataBaseFilePath));
@@ -1940,14 +1940,14 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("syncPolicies - Controller CBType.onRedeliverQueuedEvents Error - " + ex.Message);
+                        Logger.Instance.Error("syncPolicies - Controller CBType.SUBMIT_MALWARES Error - " + ex.Message);
                     }
                 }
-                if (events && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && cbTypes.Contains(CBType.onWebFltEventsReplication))
+                if (events && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && cbTypes.Contains(CBType.SUBMIT_WEB_FLT_EVENTS))
                 {
                     try
                     {
-                        if (!EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.ContentWeb)
+                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.PR)
                             && !EventsMgr.WebFltEventsSubmissionInProgress)
                         {
                             var privatPol = EventsMgr.PrivatePolicy;
@@ -1957,15 +1957,15 @@ namespace Jalvivik.ControlCenterSrv
                             var history = MyKidsDAL.GetHistoryRecords("*", privatPol.WebFltEventsMaxItems,
                                 CommonHelper.DateTimeToTimeT(DateTime.Now.AddDays(-privatPol.WebFltEventsReportDurationDays)),
                                 4, "0");
-                            EventsMgr.SubmitWebFltBlockedEvents(ProductType.NA, history);
+                            EventsMgr.SubmitWebFltBlockedEvents(ProductType.SuiteProduct, history);
                         }
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("syncPolicies - Controller CBType.onWebFltEventsReplication Error - " + ex.Message);
+                        Logger.Instance.Error("syncPolicies - Controller CBType.SUBMIT_WEB_FLT_EVENTS Error - " + ex.Message);
                     }
                 }
-                if (cbTypes.Contains(CBType.OnConfigSyncOnce))
+                if (cbTypes.Contains(CBType.GET_POLICIES_RTW_ONLY))
                 {
                     string context = string.Empty;
                     string details = string.Empty;
@@ -1975,7 +1975,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         // Each later warning replaces the one before. Only the last matching
                         // warning reaches the details text.
-                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.None))
+                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown))
                         {
                             details = "\r\nWarnning: Subscription Expired.\r\n";
                         }
@@ -2008,7 +2008,7 @@ namespace Jalvivik.ControlCenterSrv
                                 changedPolicies.Add("CommonPolicy");
                             }
                         }
-                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.None))
+                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown))
                         {
                             isSyncd = _gateway.SyncMalwarePolicies(out context);
                             details += context;
@@ -2018,7 +2018,7 @@ namespace Jalvivik.ControlCenterSrv
                             }
                         }
 
-                        if (policies && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && !EntitlementMgr.IsExpired(ProductType.NA, EntitlementComp.ContentWeb))
+                        if (policies && SuiteTypeMgr.Instance.HasFullWebFilteringFeature && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.PR))
                         {
                             isSyncd = _gateway.SyncWebFilteringPolicies(out context);
                             details += context;
@@ -2034,7 +2034,7 @@ namespace Jalvivik.ControlCenterSrv
                         if (changedPolicies.Count() > 0)
                         {
                             Logger.Instance.Trace("syncPolicies - Some policies have changed:" + Jalvivik.Common.NewtonsoftHelper.SerializesObject(changedPolicies) + ", Refreshing MC security status.");
-                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.NA }, new string[] { ManagementConsoleServices.secureStatusChanged}, null);
+                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SuiteProduct }, new string[] { ManagementConsoleServices.secureStatusChanged}, null);
                         }
                         if (LocalConfig.Instance.PoliciesTrackerDialog)
                         {
@@ -2056,7 +2056,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.Instance.Error("syncPolicies - Controller CBType.onWebFltEventsReplication Error - " + ex.Message);
+                        Logger.Instance.Error("syncPolicies - Controller CBType.SUBMIT_WEB_FLT_EVENTS Error - " + ex.Message);
                     }
                 }
 

@@ -1,6 +1,6 @@
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.CloudEvents;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.NotificationCenter;
@@ -117,7 +117,7 @@ namespace Jalvivik.Features
         /// </summary>
         public override string GetProtectionStatus()
         {
-            if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+            if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
             {
                 if (!WindowsFirewall.IsPrivateNetworkEnabled())
                 {
@@ -126,7 +126,7 @@ namespace Jalvivik.Features
 
                 return Jalvivik.ObjectModule.Protection.On;
             }
-            else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+            else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
             {
                 if (!WindowsFirewall.IsPublicNetworkEnabled())
                 {
@@ -135,7 +135,7 @@ namespace Jalvivik.Features
 
                 return Jalvivik.ObjectModule.Protection.On;
             }
-            else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+            else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
             {
                 if (!WindowsFirewall.IsDomainNetworkEnabled())
                 {
@@ -179,15 +179,15 @@ namespace Jalvivik.Features
                     }
                     
                     var statusName = "Unknown";
-                    if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+                    if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
                     {
                         statusName = "Private";
                     }
-                    else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+                    else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
                     {
                         statusName = "Domain";
                     }
-                    else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+                    else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
                     {
                         statusName = "Public";
                     }
@@ -198,7 +198,7 @@ namespace Jalvivik.Features
                     if (_firewallEnabledBefore == Protection.Off && status == Protection.On)
                     {
                         EventsMgr2.PushProductEvent(_productType, (EventComponentID)EventComponentID.WindowsFirewallComponent,
-                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.FIREWALL_PROTECTION_ON.ToString().Replace("_", statusName), false);
+                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.UserEnabled_FirewallProtection.ToString().Replace("_", statusName), false);
                     }
 
                     // Turning protection off on purpose drops the cached "turn protection on"
@@ -208,7 +208,7 @@ namespace Jalvivik.Features
                         NotificationCenter.Instance.DeleteNotificationFromCache(_productType, ReportLineNotificationCenter.GetNotificationID(_featureType, RemediationCommand.WindowsFirewallProtectionWarning.ToString()));
 
                         EventsMgr2.PushProductEvent(_productType, (EventComponentID)EventComponentID.WindowsFirewallComponent,
-                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.FIREWALL_PROTECTION_OFF.ToString().Replace("_", statusName), false);
+                            (EventFeatureID)EventFeatureID.WindowsFirewall, SecurityEvent.UserDisabled_FirewallProtection.ToString().Replace("_", statusName), false);
                     }
 
                     // The requested status is stored even if applying it below fails, so the next
@@ -220,15 +220,15 @@ namespace Jalvivik.Features
             {
             }
 
-            if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+            if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
             {
                 ret &= WindowsFirewall.SetPrivateNetworkStatus((status == Protection.On) ? true : false);
             }
-            else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+            else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
             {
                 ret &= WindowsFirewall.SetPublicNetworkStatus((status == Protection.On) ? true : false);
             }
-            else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+            else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
             {
                 ret &= WindowsFirewall.SetDomainNetworkStatus((status == Protection.On) ? true : false);
             }
@@ -419,15 +419,15 @@ namespace Jalvivik.Features
                     if(firewallSettingExists)
                     {
                         bool enabled = true;
-                        if (_featureType == FeatureType.WindowsFirewallPrivateNetwork)
+                        if (_featureType == FeatureType.PrivateWindowsFirewallFeature)
                         {
                             enabled = adminPrivateNw;
                         }
-                        else if (_featureType == FeatureType.WindowsFirewallPublicNetwork)
+                        else if (_featureType == FeatureType.PublicWindowsFirewallFeature)
                         {
                             enabled = adminPublicNw;
                         }
-                        else if (_featureType == FeatureType.WindowsFirewallDomainNetwork)
+                        else if (_featureType == FeatureType.DomainWindowsFirewallFeature)
                         {
                             enabled = adminDomainNw;
                         }

@@ -5,7 +5,9 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.ObjectModule.Protocol;
+using Jalvivik.ObjectModule.Net;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -86,9 +88,9 @@ namespace Jalvivik.Features
             {
                 // Protection counts as Off unless every service in this list is running.
                 _hostingServices = new List<string> { "WRSVC" };
-                _productType = ProductType.Solutions;
+                _productType = ProductType.SuiteProduct;
                 _featureType = FeatureType.WscIntegrationSubFeature;
-                _entitlementComp = EntitlementComp.None;
+                _entitlementComp = EntitlementComp.Unknown;
                 _isWin10 = CommonHelper.IsWindows10OrHigher();
                 _toolPath = Path.Combine(Directories.GetAntiVirusFolder(), "cawsc2.exe");
 
@@ -394,7 +396,7 @@ namespace Jalvivik.Features
                     // commands are never in progress together.
                     lock (this)
                     {
-                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.None, "WscSubFeature.NotifyLicenseChange");
+                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.Unknown, "WscSubFeature.NotifyLicenseChange");
                         if (entitlementFeature == null)
                         {
                             Logger.Instance.Error("NotifyWindowsSecurityCenter - NULL feature.");

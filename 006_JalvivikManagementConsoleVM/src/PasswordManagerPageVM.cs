@@ -2,8 +2,8 @@ using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.SupportPageCDLP;
 using System.Windows.Input;
 
@@ -53,7 +53,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // Send event for sub page visited event
             var featureDataAccess = new FeaturesDataAccess();
-            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.ClickVisitMyAccount.ToString());
+            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.UserClickedMyAccountButton.ToString());
 
             // If this is an operation to get urls, perform it and navigate to target URL
             if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
@@ -91,7 +91,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // Send event for main page visited event
             var featureDataAccess = new FeaturesDataAccess();
-            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.ViewPage.ToString());
+            featureDataAccess.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.PasswordManager, PasswordManagerEvent.UserVisitedOverViewPage.ToString());
         }
 
         public override void PrepareToShow()

@@ -694,7 +694,7 @@ namespace Jalvivik.ObjectModule
         {
             get
             {
-                return (Net.RemediationCommand)this.GetIntValue(Protocol.RemediationCommand, (int)Net.RemediationCommand.TRANSMIT_RESULT_ONLY);
+                return (Net.RemediationCommand)this.GetIntValue(Protocol.RemediationCommand, (int)Net.RemediationCommand.Invalid);
             }
             set
             {
@@ -798,7 +798,7 @@ namespace Jalvivik.ObjectModule
         {
             get
             {
-                return (Net.FeatureType)this.GetIntValue("FeatureType", (int)Net.FeatureType.UNDETERMINED);
+                return (Net.FeatureType)this.GetIntValue("FeatureType", (int)Net.FeatureType.UnknownFeature);
             }
             set
             {
@@ -920,7 +920,7 @@ namespace Jalvivik.ObjectModule
         {
             get
             {
-                return (Common.TaskVisibilityType)this.GetIntValue("VisibilityType", (int)Common.TaskVisibilityType.System);
+                return (Common.TaskVisibilityType)this.GetIntValue("VisibilityType", (int)Common.TaskVisibilityType.Unknow);
             }
             set
             {

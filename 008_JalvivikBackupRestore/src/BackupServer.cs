@@ -315,7 +315,7 @@ public class BackupServer : IBaseProduct
 
     public string GetHistoryTotalsPerDay(ProductType productType, int daysInterval, string machinename)
     {
-        SummaryReport birdDetails = new() { BackupSDKType = BackupSDKType.SDK3 };
+        SummaryReport birdDetails = new() { BackupSDKType = BackupSDKType.Milero };
 
         try
         {
@@ -390,13 +390,13 @@ public class BackupServer : IBaseProduct
             // returns only the rows built so far.
             foreach (LocalHistoryEvent birdLog in SerializationHelper.FromJSON<List<LocalHistoryEvent>>(GetHistoryEventsForAccount(false, _backupAccountProperties.EntityId, _backupAccountProperties.Login, DateTime.Now.AddDays(-daysBack), machinename)).OrderByDescending((LocalHistoryEvent o) => (o.ClientDate)).Where((LocalHistoryEvent x) => x.EventType != "BackupStarted" && x.EventType != "GeneralNotification" && x.EventType != "NoProgressEvent1" && x.EventType != "NoProgressEvent2"))
             {
-                ScanStatistics birdDetails = new() { backupSDKType = BackupSDKType.SDK3 };
+                ScanStatistics birdDetails = new() { backupSDKType = BackupSDKType.Milero };
                 Reporter.GetTimeAgoDescription(birdLog.ClientDate.Value, out birdDetails.TimeDescription, out birdDetails.TimeDecimal);
                 // Maps the indicator string to a severity: "Ok" gives Good, "Warning" gives
                 // Warning, "Error" gives Error, and any other value gives None. Indicator and
                 // EventBackupType are produced by Convert.ToString, so a null source value becomes
                 // an empty string and compares as "other" rather than throwing.
-                birdDetails.Severity = birdLog.Indicator.Equals("Ok") ? ReportSeverity.Good : (birdLog.Indicator.Equals("Warning") ? ReportSeverity.Warning : (birdLog.Indicator.Equals("Error") ? ReportSeverity.Error : ReportSeverity.None));
+                birdDetails.Severity = birdLog.Indicator.Equals("Ok") ? ReportSeverity.Normal : (birdLog.Indicator.Equals("Warning") ? ReportSeverity.Medium : (birdLog.Indicator.Equals("Error") ? ReportSeverity.High : ReportSeverity.None));
                 birdDetails.EventDescription = (birdLog.EventBackupType.Equals("Online") ? "Online Backup" : "Other");
                 birdDetails.Time = birdLog.ClientDate.Value;
                 birdDetails.lastNumberOfItems = birdLog.UploadedFilesCount ?? 0;

@@ -17,9 +17,9 @@ using static Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using SOS.SDK;
 using SOS.SDK.Contracts;
 using SOS.SDK.Contracts.DataContracts;
@@ -407,9 +407,9 @@ namespace Jalvivik.BackupRestore
                                     {
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             0,
                                             0,
                                             0,
@@ -587,9 +587,9 @@ namespace Jalvivik.BackupRestore
                                                                 f.TotalSizeBytes * 100);
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             progress.Progress.Uploaded.Count,
                                             progress.Progress.BackupSet.Count,
                                             progress.Progress.BackupSet.SizeBytes,
@@ -642,9 +642,9 @@ namespace Jalvivik.BackupRestore
 
                                         eventsResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             0,
                                             0,
                                             0,
@@ -685,7 +685,7 @@ namespace Jalvivik.BackupRestore
                                         if (completed.FaultReason == BackupFaultReasonResultContract.OutOfQuota)
                                         {
                                             EventsMgr2.PushProductEvent(_productType, EventComponentID.BACKUP,
-                                                EventFeatureID.CC_GENERAL, BackupRestoreEvent.BackupQuotaExceeded.ToString());
+                                                EventFeatureID.CC_GENERAL, BackupRestoreEvent.OutOfQuota.ToString());
                                             // accountOutOfQuota is a field that is never reset in
                                             // the code shown. Once set, every later packet from
                                             // this instance reports out of quota.
@@ -751,9 +751,9 @@ namespace Jalvivik.BackupRestore
                                         );
                                         response.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             completed.Progress.Uploaded.Count,
                                             completed.Progress.BackupSet.Count,
                                             completed.Progress.BackupSet.SizeBytes,

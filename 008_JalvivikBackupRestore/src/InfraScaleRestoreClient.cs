@@ -4,7 +4,7 @@ using Jalvivik.Gateway;
 using static Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Restore;
 using SOS.SDK;
 using SOS.SDK.Contracts.DataContracts;

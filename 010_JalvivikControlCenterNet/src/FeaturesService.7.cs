@@ -6,7 +6,8 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using Jalvivik.ObjectModule.AppsMgr;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.ObjectModule.WSA;
 using Jalvivik.Common.ServiceHeper;
@@ -43,7 +44,7 @@ namespace Jalvivik.ControlCenter.Net {
                         }
                         Common.Marshaling.WSACode.WRCreateProcessImpersonateInActiveSession(vpnAppPath);
                         #region Cloud Event VPNEed2LogonUI2
-                        try { Gateway.Events2.EventsMgr2.PushProductEvent(GetFeature(FeatureToType(feature))._productType, ObjectModule.CloudEvents.Events.EventComponentID.VPNUI, ObjectModule.CloudEvents.Events.EventFeatureID.VPNUIErrorsPopup, ObjectModule.CloudEvents.Events.VPNEvent.VPNEed2LogonUI2.ToString()
+                        try { Gateway.Events2.EventsMgr2.PushProductEvent(GetFeature(FeatureToType(feature))._productType, ObjectModule.CloudEvents.Events.EventComponentID.VPNUI, ObjectModule.CloudEvents.Events.EventFeatureID.VPN, ObjectModule.CloudEvents.Events.VPNEvent.VPNEed2LogonUI2.ToString()
                             , false); } catch { }
                         #endregion
                         response.Add(packet.ToJson());
@@ -367,7 +368,7 @@ namespace Jalvivik.ControlCenter.Net {
                         if ((wsaEventDataList != null) && (wsaEventDataList.Count > 0)) {
                             hasEvent = true;
                             foreach (var wsaEventData in wsaEventDataList) {
-                                if ((wsaEventData.location == WSAEventLocation.undefined) ||
+                                if ((wsaEventData.location == WSAEventLocation.Invalid) ||
                                     (wsaEventData.action == EventAction.undefined) ||
                                     (string.IsNullOrEmpty(wsaEventData.campaign_id))) {
                                     Common.Logger.Instance.Error("Feature Service Execute Operation - Invalid WSA Event Data:" + Common.NewtonsoftHelper.SerializesObject(wsaEventData));
@@ -379,22 +380,22 @@ namespace Jalvivik.ControlCenter.Net {
                                     if (LocalConfig.SupportRefreshSubscriptionWTPIPM &&
                                         wsaEventData.isWTPCloudRenewMessage &&
                                         wsaEventData.action == EventAction.wu &&
-                                        wsaEventData.location == WSAEventLocation.ui) {
+                                        wsaEventData.location == WSAEventLocation.UI) {
 
                                         Common.Logger.Instance.Warn(
                                             "Feature Service Execute Operation - Yes, This WTP Renew IPM:" +
                                             Common.NewtonsoftHelper.SerializesObject(wsaEventData) +
                                             ", adding the refresh subscription notification to the notification center.");
 
-                                        var notification = ObjectModule.NotificationCenter.NotificationCenter.Instance.GetNotification(ProductType.WTP, wsaEventData.campaign_id);
+                                        var notification = ObjectModule.NotificationCenter.NotificationCenter.Instance.GetNotification(ProductType.SuiteProduct, wsaEventData.campaign_id);
                                         var refreshSubscriptionReportLine = Jalvivik.ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(
-                                            ObjectModule.Net.ProductType.WTP,
-                                            ObjectModule.Net.FeatureType.Suite,
+                                            ObjectModule.Net.ProductType.SuiteProduct,
+                                            ObjectModule.Net.FeatureType.ProductSuiteFeature,
                                             false,
-                                            notification != null ? notification.Severity : ReportSeverity.Warning,
+                                            notification != null ? notification.Severity : ReportSeverity.Medium,
                                             EntitlementMgr.GetFeature(
-                                                ObjectModule.Net.ProductType.WTP,
-                                                ObjectModule.Entitlement.EntitlementComp.No_Component,
+                                                ObjectModule.Net.ProductType.SuiteProduct,
+                                                ObjectModule.Entitlement.EntitlementComp.Unknown,
                                                 "OperationPacketWTPIPMRenewButtonClicked",
                                                 false));
 

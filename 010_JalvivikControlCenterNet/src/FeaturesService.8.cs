@@ -21,8 +21,8 @@ namespace Jalvivik.ControlCenter.Net
 {
     public partial class FeaturesService : Jalvivik.ObjectModule.Net.IFeaturesService, Jalvivik.ObjectModule.IBaseProduct
     {
-        private Dictionary<Jalvivik.ObjectModule.Net.ProductType, int> _dicFeaturesCount = new Dictionary<Jalvivik.ObjectModule.Net.ProductType, int>() { { ProductType.StandardSA, 0 },
-            { ProductType.PublicSA, 0 }, { ProductType.EnterpriseSA, 0 } };
+        private Dictionary<Jalvivik.ObjectModule.Net.ProductType, int> _dicFeaturesCount = new Dictionary<Jalvivik.ObjectModule.Net.ProductType, int>() { { ProductType.SuiteProduct, 0 },
+            { ProductType.BackupStandAloneProduct, 0 }, { ProductType.TuneupStandAloneProduct, 0 } };
 
         private readonly double _scanFixIntervalDays = 7;
         private CancellationToken _tokenUserLogon = CancellationToken.None;
@@ -42,14 +42,14 @@ namespace Jalvivik.ControlCenter.Net
             Dictionary<string, string> retVal = null;
             try
             {
-                if (feature == FeatureType.Unknown)
+                if (feature == FeatureType.UnknownFeature)
                 {
                     // This ArgumentException is caught by the general handler below, so callers
                     // get an empty map, not the exception.
                     throw new ArgumentException("Feature cannot be Unknown");
                 }
-                else if (feature == FeatureType.Backup || feature == FeatureType.Restore ||
-                    feature == FeatureType.Tuneup || feature == FeatureType.Vulnerability)
+                else if (feature == FeatureType.BackupFeature || feature == FeatureType.RestoreFeature ||
+                    feature == FeatureType.TuneupFeature || feature == FeatureType.VulnerabilityFeature)
                 {
                     var fs = GetFeature(FeatureToType(feature));
                     // ElementAt(0) throws when OverviewData is empty. That exception is logged and
@@ -92,7 +92,7 @@ namespace Jalvivik.ControlCenter.Net
 
                 // The product type is fixed to StandardSA here, so the dynamic lookup and the
                 // suite-tag switch both work from that value alone.
-                Jalvivik.ObjectModule.Net.ProductType productType = ProductType.StandardSA;
+                Jalvivik.ObjectModule.Net.ProductType productType = ProductType.SuiteProduct;
                   
                 //Call Dynanmic Object or porudct type-specific objects
                 List<IBaseFeature> featureList = null;
@@ -101,7 +101,7 @@ namespace Jalvivik.ControlCenter.Net
                     // In dynamic mode the feature list comes from the applicable-features helper
                     // with Tuneup passed as an argument. Disabled features are left out both in
                     // the count and in the notify loop.
-                    featureList = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() { FeatureType.Tuneup });
+                    featureList = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() { FeatureType.TuneupFeature });
                     if (featureList != null)
                     {
                         var featureAvailCnt = featureList.Where(x => (x != null && !x.IsDisabled())).Count();

@@ -286,9 +286,9 @@ namespace Jalvivik.Gateway
         // Issue print debug log/response for specific product or all of them.
         private static Dictionary<ProductType, bool> _logRequestResponse = new Dictionary<ProductType, bool>()
         {
-            {ProductType.SUITE, true },
-            {ProductType.TUNEUP, true },
-            {ProductType.BACKUP, true }
+            {ProductType.SuiteProduct, true },
+            {ProductType.TuneupStandAloneProduct, true },
+            {ProductType.BackupStandAloneProduct, true }
         };
 
         /// <summary>
@@ -316,13 +316,13 @@ namespace Jalvivik.Gateway
                     ipm2.GroupID = respone.DisplayName;
                     ipm2.DialogTitle = ResourceMgr.Instance.GetValue("JID_NewUpdateIsAvialableBrand");
 
-                    ipm2.EventType = ObjectModule.Messages.EventType.ProductUpdateOKCancel;
+                    ipm2.EventType = ObjectModule.Messages.EventType.AskUpdateTime;
                     ipm2.Category = "ProductUpdate";
 
                     ipm2.FeatureType = featureType;
                     ipm2.ProductType = productType;
 
-                    ipm2.Severity = ObjectModule.ReportSeverity.Critical;
+                    ipm2.Severity = ObjectModule.ReportSeverity.High;
                     ipm2.Message = ResourceMgr.Instance.GetValue("JID_NewUpdateIsAvialableInstrcutions");
 
                     // Set Highlight text.
@@ -347,14 +347,14 @@ namespace Jalvivik.Gateway
                     {
                         new UIItem()
                         {
-                            ID = ActionID.UpdateNow,
+                            ID = ActionID.InstallNow,
                             Selected = true,
                             Text = ResourceMgr.Instance.GetValue("JID_UpdateNow"),
                             Data = null
                         },
                         new UIItem()
                         {
-                            ID = ActionID.PickUpTime,
+                            ID = ActionID.PickATime,
                             Selected = false,
                             Text = ResourceMgr.Instance.GetValue("JID_PickTime"),
                             Data = respone.PickUpdateTimeHours.ToString()
@@ -401,11 +401,11 @@ namespace Jalvivik.Gateway
             files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), GlobalVar.EventViewerName));
             files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), GlobalVar.ToolUtilityName));
             files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), GlobalVar.TrayBinName));
-            // The product enum's ToString() forms the name, e.g. ProductType.AV gives
+            // The product enum's ToString() forms the name, e.g. ProductType.SuiteProduct gives
             // "Jalvivik.AV.exe".
             files.Add(Path.Combine(Common.Directories.GetStoredDataFolder(), String.Format("Jalvivik.{0}.exe", product)));
 
-            if (product == ProductType.AV)
+            if (product == ProductType.SuiteProduct)
             {
                 // Add AV sdk/dlls/binaries.
                 files.Add(Path.Combine(Common.Directories.GetAntiVirusFolder(), "AMSDK.dll"));
@@ -417,7 +417,7 @@ namespace Jalvivik.Gateway
                 files.Add(CommonHelper.GetWebrootServicePath());
             }
 
-            if (product == ProductType.AV)
+            if (product == ProductType.SuiteProduct)
             {
                 // Add privacy binaries.
                 files.Add(Path.Combine(Common.Directories.GetSuiteInstallFolder(), "Privacy", "Jalvivik.Privacy.dll"));
@@ -436,18 +436,18 @@ namespace Jalvivik.Gateway
             }
 
             // Add PitStop files.
-            if (((product == ProductType.AV &&
+            if (((product == ProductType.SuiteProduct &&
                 SuiteTypeMgr.Instance.HasSuiteTuneupFeature) ||
-                product == ProductType.TUNEUP))
+                product == ProductType.TuneupStandAloneProduct))
             {
                 files.Add(Path.Combine(Common.Directories.GetTuneupFolder(), "tuneup.dll"));
                 files.Add(Path.Combine(Common.Directories.GetPitStopSDKFolder(), "pcmatic_api.dll"));
             }
 
             // If current product == AV && has suite backup || current product = backup.
-            if (((product == ProductType.AV &&
+            if (((product == ProductType.SuiteProduct &&
                 SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
-                product == ProductType.BACKUP))
+                product == ProductType.BackupStandAloneProduct))
             {
                 files.Add(Path.Combine(Common.Directories.GetBackupFolder(), "Uninstall.exe"));
                 files.Add(Path.Combine(Common.Directories.GetSOSBackupFolder(), "SOS.SDK.dll"));
@@ -459,8 +459,8 @@ namespace Jalvivik.Gateway
                 // A missing registry value reads as 0, which matches neither checked SDK type, so
                 // nothing is added.
                 BackupSDKType sdk = (BackupSDKType)RegHelper.GetDwordValue(GlobalVar.BackupRootKey, GlobalVar.SDKTypeRegKey, 0);
-                if (sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.Milero_Proxy
-                    || sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.Milero_Extended)
+                if (sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.Milero
+                    || sdk == Jalvivik.ObjectModule.Backup.BackupSDKType.StandAloneMilero)
                 {
                     string path = ServiceHelper.GetBinaryPath(GlobalVar.MileroSRVNAME);
                     if (!string.IsNullOrEmpty(path))
@@ -612,7 +612,7 @@ namespace Jalvivik.Gateway
                 {
                     // BACKUP is always treated as SMB. Other products are treated as SMB only when
                     // entitled to SuiteBackup.
-                    bool csSMB = productType == ProductType.BACKUP;
+                    bool csSMB = productType == ProductType.BackupStandAloneProduct;
 
                     // try advanced checking,
                     try
@@ -620,7 +620,7 @@ namespace Jalvivik.Gateway
                         ObjectModule.Net.Product product = EntitlementMgr.GetProduct(productType, false, true);
                         if (product != null && product.EntitledFeatures != null)
                         {
-                            csSMB |= product.EntitledFeatures.Contains(FeatureType.SuiteBackup);
+                            csSMB |= product.EntitledFeatures.Contains(FeatureType.BackupFeature);
 
                             string entitleFeatures = String.Join<FeatureType>(",", product.EntitledFeatures);
                             req.attributes.Add("entitledFeatures", entitleFeatures);
@@ -785,8 +785,8 @@ namespace Jalvivik.Gateway
                 return null;
             }
 
-            var dic = GetKeyFilesMap(ProductType.BACKUP);
-            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.BACKUP), GlobalVar.LangRegVal);
+            var dic = GetKeyFilesMap(ProductType.BackupStandAloneProduct);
+            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.BackupStandAloneProduct), GlobalVar.LangRegVal);
             // QAAA Debug Fix. Use Backup Tag always explicilty
             var suiteTag = SuiteTypeTag.SABkup;
             return IsUpdateAvailable(Component.PrimaryProduct, false, suiteTag, loc, dic);
@@ -801,8 +801,8 @@ namespace Jalvivik.Gateway
                 return null;
             }
 
-            var dic = GetKeyFilesMap(ProductType.TUNEUP);
-            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.TUNEUP), GlobalVar.LangRegVal);
+            var dic = GetKeyFilesMap(ProductType.TuneupStandAloneProduct);
+            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.TuneupStandAloneProduct), GlobalVar.LangRegVal);
 
             // QAAA Debug Fix. Use TUNO Tag always explicilty
             var suiteTag = SuiteTypeTag.SATuno;
@@ -811,8 +811,8 @@ namespace Jalvivik.Gateway
 
         public static UpdateCheckResponse2 GetProductUpdateResponse2()
         {
-            var dic = GetKeyFilesMap(ProductType.AV);
-            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.AV), GlobalVar.LangRegVal);
+            var dic = GetKeyFilesMap(ProductType.SuiteProduct);
+            string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.SuiteProduct), GlobalVar.LangRegVal);
             // The main product check uses whatever suite tag is installed, so it goes to the suite
             // URL unless that tag is SATuno or SABkup.
             var suiteTag = SuiteTypeMgr.Instance.GetSuiteTag;

@@ -11,8 +11,8 @@ using Newtonsoft.Json.Linq;
 using System.Threading;
 using Jalvivik.ObjectModule.Common.Commands;
 
-using Jalvivik.ObjectModule.Protocol;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Notifications;
 using Newtonsoft.Json;
@@ -66,7 +66,7 @@ namespace Jalvivik.Gateway
                                         // is recorded even for a command that later fails or is
                                         // unsupported; event failures are swallowed so they never
                                         // block the command.
-                                        EventsMgr2.PushProductEvent(productType, EventComponentID.Two, EventFeatureID.Seventeen, string.Format("{0}{1}", CommandEvent.Zero, command), false);
+                                        EventsMgr2.PushProductEvent(productType, EventComponentID.ControlCenter, EventFeatureID.Commands, string.Format("{0}{1}", CommandEvent.CommandReceived_, command), false);
                                     }
                                     catch { }
                                 }
@@ -133,7 +133,7 @@ namespace Jalvivik.Gateway
                                             throw new Exception("Failed creating Features scan channel.");
                                         }
 
-                                        if (!channel.ScanNow(FeatureType.AV, id, pkt.ToJson()))
+                                        if (!channel.ScanNow(FeatureType.AntiVirusFeature, id, pkt.ToJson()))
                                         {
                                             throw new Exception("Failed invoking the 'ScanNow' command.");
                                         }
@@ -150,7 +150,7 @@ namespace Jalvivik.Gateway
                                             throw new Exception("Failed creating Features scan channel.");
                                         }
 
-                                        if (!channel.UpdateNow(FeatureType.AV, id, true))
+                                        if (!channel.UpdateNow(FeatureType.AntiVirusFeature, id, true))
                                         {
                                             throw new Exception("Failed invoking the 'UpdateNow' command.");
                                         }

@@ -3,8 +3,8 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.AVUtils;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.ScamDetector;
 using System;
@@ -708,14 +708,14 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
         return;
       this.ActionResponse = (ReportInfoLine) null;
       List<ResponseActionItem> responce = (List<ResponseActionItem>) null;
-      if (info.item.Action == RequestedAction.Delete && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.DeleteThreat && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.Quarantine && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")) || info.item.Action == RequestedAction.QuarantineThreat && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")))
+      if (info.item.Action == RequestedAction.Delete && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.Delete && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.Quarantine && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")) || info.item.Action == RequestedAction.Quarantine && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")))
         return;
       Action action = (Action) (() =>
       {
         FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
         // Reports from scam scans run against feature value 6; all other scan modes use 2.
         // ScanMode must parse as a ScanMode name, or Enum.Parse throws.
-        int productFeature = !Enum.Parse(typeof (ScanMode), this.modelReport._report.ScanMode).Equals((object) ScanMode.Scam) ? 2 : 6;
+        int productFeature = !Enum.Parse(typeof (ScanMode), this.modelReport._report.ScanMode).Equals((object) ScanMode.scanModeScam) ? 2 : 6;
         RequestActionItem[] actionItemArray = new RequestActionItem[1]
         {
           info.item

@@ -13,9 +13,9 @@ namespace Jalvivik.Gateway.Events2
   using Jalvivik.Common;
   using Jalvivik.ObjectModule;
   using Jalvivik.ObjectModule.AVPacketDefinitions;
-  using Jalvivik.ObjectModule.AVUtils;
+  using static Jalvivik.ObjectModule.AVUtils;
   using Jalvivik.ObjectModule.CloudEvents;
-  using Jalvivik.ObjectModule.CloudEvents.Events;
+  using static Jalvivik.ObjectModule.CloudEvents.Events;
   using Jalvivik.ObjectModule.Comm.LSPService.InteractionDataLib;
   using Jalvivik.ObjectModule.Common;
   using Jalvivik.ObjectModule.Net;
@@ -100,16 +100,16 @@ namespace Jalvivik.Gateway.Events2
             case eventType.ProductActivity:
               var activity = json.ToObject<ProductActivity>();
               break;
-            case eventType.MalwareName:
+            case eventType.MalwareNames:
               var malname = json.ToObject<MalwareName>();
               break;
             case eventType.TuneupDetect:
               var tud = json.ToObject<TuneupDetect>();
               break;
-            case eventType.TuneUpDetectName:
+            case eventType.TuneupNames:
               var tumset = json.ToObject<TuneupName>();
               break;
-            case eventType.TuneUpVulnerabilityName:
+            case eventType.VulnerabilityNames:
               var tumset2 = json.ToObject<TuneupName>();
               break;
             case eventType.Stream:
@@ -231,7 +231,7 @@ namespace Jalvivik.Gateway.Events2
       var evs = new List<AVMalwareDetectPacket>();
       var skipped_events = new List<string>();
 
-      var prodName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" );
+      var prodName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" );
 
       AVMalwareDetectPacket e = null;
       try
@@ -248,12 +248,12 @@ namespace Jalvivik.Gateway.Events2
 
           // Unknown-category hits from an AntiRootkit scan are never uploaded. They are still
           // reported back as handled, so the caller does not keep retrying them.
-          if( ( e.ScanMode == ScanMode.AntiRootkitScan ) && ( e.CategoryID == MalwareCategory.MCT_Unknown ) )// Unknown malware detected in AntiRootkit scan (these must be archives)
+          if( ( e.ScanMode == ScanMode.scanModeAntiRootkit ) && ( e.CategoryID == MalwareCategory.MCT_Unknown ) )// Unknown malware detected in AntiRootkit scan (these must be archives)
           {
             skipped_events.Add( e.DetectionID );
             continue;
           }
-          if( e.ScanMode == ScanMode.ScanModeRemediationFile )
+          if( e.ScanMode == ScanMode.scanModeRemediationFile )
           {
             // Remediation-file detections are relabelled with a fixed plugin category, so they
             // group under one category whatever they carried.
@@ -295,7 +295,7 @@ namespace Jalvivik.Gateway.Events2
                              lang = !string.IsNullOrEmpty( _lang ) ? _lang : "Unknown",
                              country = GeoLocationMgr.Country,
                              state = GeoLocationMgr.State,
-                             productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                             productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                              devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                              category = grpReq.Key.Category,
                              scanMode = grpReq.Key.ScanMode.ToString(),
@@ -307,7 +307,7 @@ namespace Jalvivik.Gateway.Events2
                          group m by new { m.DetectionUTCTime.Day, m.DetectionUTCTime.Month, m.DetectionUTCTime.Year, m.Name } into grpReq
                          select new MalwareName()
                          {
-                           type = (int)eventType.MalwareName,
+                           type = (int)eventType.MalwareNames,
                            timeUtc = new DateTime( grpReq.Key.Year, grpReq.Key.Month, grpReq.Key.Day ),
                            expirationTimeUtc = DateTime.MaxValue,
                            platform = Platform.Windows.ToString(),
@@ -317,7 +317,7 @@ namespace Jalvivik.Gateway.Events2
                            lang = !string.IsNullOrEmpty( _lang ) ? _lang : "Unknown",
                            country = GeoLocationMgr.Country,
                            state = GeoLocationMgr.State,
-                           productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                           productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                            devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                            name = grpReq.Key.Name,
                            count = grpReq.Sum( x => x.MalwaresDetected )
@@ -393,7 +393,7 @@ namespace Jalvivik.Gateway.Events2
         var detectList = new TuneupDetect();
         // The entry is built with the name event type, but SubmitTuneupEvents still groups on it
         // and then rewrites the type to TuneupDetect.
-        detectList.type = vulnerability ? (int)eventType.TuneUpVulnerabilityName : (int)eventType.TuneUpDetectName;
+        detectList.type = vulnerability ? (int)eventType.VulnerabilityNames : (int)eventType.TuneupNames;
         detectList.count = Convert.ToInt32( val );
         detectList.expirationTimeUtc = DateTime.MaxValue;
         detectList.country = GeoLocationMgr.Country;
@@ -419,7 +419,7 @@ namespace Jalvivik.Gateway.Events2
                        group m by new { m.name } into grpReq
                        select new TuneupName()
                        {
-                         type = vulnerability ? (int)eventType.TuneUpVulnerabilityName : (int)eventType.TuneUpDetectName,
+                         type = vulnerability ? (int)eventType.VulnerabilityNames : (int)eventType.TuneupNames,
                          timeUtc = new DateTime( nowUTC.Year, nowUTC.Month, nowUTC.Day ),
                          expirationTimeUtc = DateTime.MaxValue,
                          platform = Platform.Windows.ToString(),
@@ -429,7 +429,7 @@ namespace Jalvivik.Gateway.Events2
                          lang = !string.IsNullOrEmpty( _lang ) ? _lang : "Unknown",
                          country = GeoLocationMgr.Country,
                          state = GeoLocationMgr.State,
-                         productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                         productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                          devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                          name = grpReq.Key.name,
                          count = grpReq.Sum( x => x.count )
@@ -541,7 +541,7 @@ namespace Jalvivik.Gateway.Events2
                            version = _version,
                            country = GeoLocationMgr.Country,
                            state = GeoLocationMgr.State,
-                           productName = OMCommon.ProductTypeToProductName( ProductType.Standalone, "Unknown" ),
+                           productName = OMCommon.ProductTypeToProductName( ProductType.SuiteProduct, "Unknown" ),
                            devEvent = LocalConfig.Instance.DebugEnv || GlobalVar.bDevBuild,
                            name = grpReq.Key.name,
                            count = grpReq.Sum( x => x.count )

@@ -6,7 +6,7 @@ using static Jalvivik.Common.Marshaling;
 using Jalvivik.Common.ServicesManagement;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.ObjectModule.TODO;
 using Jalvivik.Service.Registry.WorkItems;
@@ -324,7 +324,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (IsEmulatedOS)
                 {
                     // cannot install ARM compiled software on ARM, due to emulation prevention
-                    Gateway.Events2.EventsMgr2.SubmitSetupEvent(EventComponentID.SFXSetup, SetupTypeToEventFeatureID(), SetupEvent.SetupRunningOnARM.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
+                    Gateway.Events2.EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ARMProcessorNotSupported.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
 
                     foreach (string lang in langCodes)
                     {

@@ -45,7 +45,7 @@ namespace Jalvivik.ObjectModule.Features
         protected BackupSDKType _backupSDKType = (BackupSDKType)RegHelper.GetDwordValue(GlobalVar.BackupRootKey,
                                                     GlobalVar.SDKTypeRegKey,
                                                     0u);
-        public EntitlementComp _entitlementComp = EntitlementComp.Anonymous;
+        public EntitlementComp _entitlementComp = EntitlementComp.Unknown;
         protected bool _stopped;
         public bool _disabled;
         protected bool _pendingReboot;
@@ -67,7 +67,7 @@ namespace Jalvivik.ObjectModule.Features
         EntitlementFeature _LastEntitlementStat = new EntitlementFeature();
 
 
-        public SecureNowProperties SecureNowProperties = new SecureNowProperties(FeatureType.None);
+        public SecureNowProperties SecureNowProperties = new SecureNowProperties(FeatureType.UnknownFeature);
         protected AutoResetEvent _secureNowEvent = null;
 
         protected Thread _snoozeThread = null;
@@ -147,7 +147,7 @@ namespace Jalvivik.ObjectModule.Features
             {
                 if (fast)
                 {
-                    dbPackets = AntiVirusDAL.GetDetectionPacketsByDetectionIDs<AVMalwareDetectPacket>(actions.Where(x => x.Action != RequestedAction.OpenReports)
+                    dbPackets = AntiVirusDAL.GetDetectionPacketsByDetectionIDs<AVMalwareDetectPacket>(actions.Where(x => x.Action != RequestedAction.HistoryReports)
                         .Select(x => x.DetectionID).ToList());
                     var selectedPacketsActions = actions.Where(x => x.Selected).ToList();
                     var SelectedPacketsNoActions = actions.Where(x => !x.Selected)?.ToList();
@@ -169,7 +169,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     foreach (var action in actions)
                     {
-                        if (action.Action == RequestedAction.OpenReports)
+                        if (action.Action == RequestedAction.HistoryReports)
                             continue;
 
                         var packet = AntiVirusDAL.GetDetectionPacketByDetectionID(action.ScanID, action.DetectionID, "");
@@ -222,8 +222,8 @@ namespace Jalvivik.ObjectModule.Features
 
         public List<ResponseActionItem> ExecuteActions(List<RequestActionItem> actions)
         {
-            if (_featureType != FeatureType.AntiVirus &&
-                _featureType != FeatureType.AntiMalware &&
+            if (_featureType != FeatureType.AntiVirusFeature &&
+                _featureType != FeatureType.AVCFeature &&
                 _featureType != FeatureType.AntiSpywareMalware)
                 throw new NotSupportedException();
 
@@ -232,7 +232,7 @@ namespace Jalvivik.ObjectModule.Features
             if (actions == null || actions.Count == 0)
             {
                 Logger.Instance.Error("AntivirusFeature ExecuteActions - actions is null or empty");
-                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_InternalError"), Severity = ReportSeverity.Error } });
+                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_InternalError"), Severity = ReportSeverity.High } });
                 return response;
             }
 
@@ -247,7 +247,7 @@ namespace Jalvivik.ObjectModule.Features
             try
             {
                 #region OpenQuarantine
-                if (action.Action == RequestedAction.OpenQuarantine)
+                if (action.Action == RequestedAction.QuarantineManager)
                 {
                     ManagementConsoleServices.ShowQuarantinePage();
                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OpeningTheQuarantine"), Severity = ReportSeverity.Normal } });
@@ -258,15 +258,15 @@ namespace Jalvivik.ObjectModule.Features
                 #region Quarantine
                 else if (action.Action == RequestedAction.Quarantine)
                 {
-                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OperationNotSuiteTypeSupported"), Severity = ReportSeverity.Critical } });
+                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OperationNotSuiteTypeSupported"), Severity = ReportSeverity.High } });
                 }
                 #endregion Quarantine
 
                 #region DeleteQuarantineItem
-                else if (action.Action == RequestedAction.DeleteQuarantineItem)
+                else if (action.Action == RequestedAction.DeleteFromQuarantine)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         List<string> notDeletedItems = new List<string>();
@@ -288,7 +288,7 @@ namespace Jalvivik.ObjectModule.Features
                         if (notDeletedItems.Count > 0)
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Delete file from Quarantine operations failed", notDeletedItems.Count));
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notDeletedItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedDeleteFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedDeleteSomwFilesFromQuarantine"), ToolTip = string.Join("\r\n", notDeletedItems), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notDeletedItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedDeleteFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedDeleteSomwFilesFromQuarantine"), ToolTip = string.Join("\r\n", notDeletedItems), Severity = ReportSeverity.High } });
                         }
                         else
                         {
@@ -298,14 +298,14 @@ namespace Jalvivik.ObjectModule.Features
                         if (succeeded.Count > 0)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Delete file from Quarantine operations succeeded", succeeded.Count));
-                            _addUserHistoryDBRecords(succeeded, dtNow, "JID_DeleteFromQuarantine", RequestedAction.DeleteQuarantineItem);
+                            _addUserHistoryDBRecords(succeeded, dtNow, "JID_DeleteFromQuarantine", RequestedAction.DeleteFromQuarantine);
                         }
                     }
                 }
                 #endregion DeleteQuarantineItem
 
                 #region RestoreQuarantineItem
-                else if (action.Action == RequestedAction.RestoreQuarantineItem)
+                else if (action.Action == RequestedAction.Restore)
                 {
                     List<string> notRestoredItems = new List<string>();
                     List<AVMalwareDetectPacket> succeeded = new List<AVMalwareDetectPacket>();
@@ -326,7 +326,7 @@ namespace Jalvivik.ObjectModule.Features
                     if (notRestoredItems.Count > 0)
                     {
                         Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Restore From Quarantine operations failed", notRestoredItems.Count));
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notRestoredItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedRestoreSomeFilesFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.Error } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = notRestoredItems.Count == 1 ? ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine") : ResourceMgr.Instance.GetValue("JID_FailedRestoreSomeFilesFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.High } });
                     }
                     else
                     {
@@ -336,16 +336,16 @@ namespace Jalvivik.ObjectModule.Features
                     if (succeeded.Count > 0)
                     {
                         Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Restore From Quarantine operations succeeded", succeeded.Count));
-                        _addUserHistoryDBRecords(succeeded, dtNow, "JID_RestoreFromQuarantine", RequestedAction.RestoreQuarantineItem);
+                        _addUserHistoryDBRecords(succeeded, dtNow, "JID_RestoreFromQuarantine", RequestedAction.Restore);
                     }
                 }
                 #endregion RestoreQuarantineItem
 
                 #region RestoreAndExcludeQuarantineItem
-                else if (action.Action == RequestedAction.RestoreAndExcludeQuarantineItem)
+                else if (action.Action == RequestedAction.RestoreAndExclude)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         List<string> notExcludedItems = new List<string>();
@@ -392,17 +392,17 @@ namespace Jalvivik.ObjectModule.Features
                             var item = new List<string>();
                             item.AddRange(notExcludedItems);
                             item.AddRange(notRestoredItems);
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToExcludeAndRestoreFromQuarantine"), ToolTip = string.Join("\r\n", item), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToExcludeAndRestoreFromQuarantine"), ToolTip = string.Join("\r\n", item), Severity = ReportSeverity.High } });
                         }
                         else if (notExcludedItems.Count > 0)
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Exclude operations failed", excludedAndRestoredSuccPackets.Count));
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed") + ":" + string.Join("\r\n", notExcludedItems), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed") + ":" + string.Join("\r\n", notExcludedItems), Severity = ReportSeverity.High } });
                         }
                         else if (notRestoredItems.Count > 0)
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Restore from Quarantine operations failed", excludedAndRestoredSuccPackets.Count));
-                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.Error } });
+                            response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedRestoreFromQuarantine"), ToolTip = string.Join("\r\n", notRestoredItems), Severity = ReportSeverity.High } });
                         }
                         else
                         {
@@ -418,17 +418,17 @@ namespace Jalvivik.ObjectModule.Features
                         if (restoredSuccPackets.Count > 0)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Restore from Quarantine operations succeeded", excludedAndRestoredSuccPackets.Count));
-                            _addUserHistoryDBRecords(restoredSuccPackets, dtNow, "JID_RestoreFromQuarantine", RequestedAction.RestoreQuarantineItem);
+                            _addUserHistoryDBRecords(restoredSuccPackets, dtNow, "JID_RestoreFromQuarantine", RequestedAction.Restore);
                         }
                     }
                 }
                 #endregion RestoreAndExcludeQuarantineItem
 
                 #region DeleteFile
-                else if (action.Action == RequestedAction.DeleteFile)
+                else if (action.Action == RequestedAction.Delete)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         List<KeyValuePair<string, string>> notDeletedItems = new List<KeyValuePair<string, string>>();
@@ -453,7 +453,7 @@ namespace Jalvivik.ObjectModule.Features
                                     packet.Quarantined = false; // was deleted
                                     packet.ObjectActions = AVUtils.ObjectActionFlags.Deleted;
                                     deletedSucceeded.Add(packet);
-                                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RebootToDeleteFile"), Severity = ReportSeverity.Error } });
+                                    response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RebootToDeleteFile"), Severity = ReportSeverity.High } });
                                 }
                                 else if (retVal == ErrorCodes._generalError)
                                 {
@@ -490,7 +490,7 @@ namespace Jalvivik.ObjectModule.Features
                         {
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Delete file operations failed", notDeletedItems.Count));
                             foreach (var item in notDeletedItems)
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = item.Key + "-" + item.Value, Severity = ReportSeverity.Error } }); // already provides info here
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = item.Key + "-" + item.Value, Severity = ReportSeverity.High } }); // already provides info here
                         }
                         else
                             response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = packets.Count == 1 ? ResourceMgr.Instance.GetValue("JID_ActionPerformedSuccessfully") : ResourceMgr.Instance.GetValue("JID_ActionsPerformedSuccessfully"), Severity = ReportSeverity.Normal } });
@@ -498,18 +498,18 @@ namespace Jalvivik.ObjectModule.Features
                         if (deletedSucceeded.Count > 0)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} Delete file operations succeeded", deletedSucceeded.Count));
-                            _addUserHistoryDBRecords(deletedSucceeded, dtNow, "JID_DeleteTheFile", RequestedAction.DeleteFile);
+                            _addUserHistoryDBRecords(deletedSucceeded, dtNow, "JID_DeleteTheFile", RequestedAction.Delete);
                         }
                     }
                 }
                 #endregion DeleteFile
 
                 #region Rescan
-                else if (action.Action == RequestedAction.Rescan)
+                else if (action.Action == RequestedAction.ReScan)
                 {
                     bool fastReSan = true;
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToScan"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToScan"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         Guid guidScanReq = Guid.NewGuid();
@@ -530,7 +530,7 @@ namespace Jalvivik.ObjectModule.Features
                         if (fastReSan)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with Rescan action requested to be executed by the console", packets.Count));
-                            _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.Rescan);
+                            _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.ReScan);
                             response.Add(new ResponseActionItem() { RequestExecutePacket = scanjobPacket.ToJson() });
                         }
                         else
@@ -538,13 +538,13 @@ namespace Jalvivik.ObjectModule.Features
                             if (ScanNow(scanjobPacket.channelid, scanjobPacket.ToJson()))
                             {
                                 Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with ScanNow request succeeded", packets.Count));
-                                _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.Rescan);
+                                _addUserHistoryDBRecords(packets, dtNow, "JID_RescanTheFile", RequestedAction.ReScan);
                                 response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RescanIsRunning"), Severity = ReportSeverity.Normal } });
                             }
                             else
                             {
                                 Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} with ScanNow request failed", packets.Count));
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToRescan"), Severity = ReportSeverity.Critical } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedToRescan"), Severity = ReportSeverity.High } });
                             }
 
                         }
@@ -553,7 +553,7 @@ namespace Jalvivik.ObjectModule.Features
                 #endregion Rescan
 
                 #region OpenExcludeList
-                else if (action.Action == RequestedAction.OpenExcludeList)
+                else if (action.Action == RequestedAction.ExclusionManager)
                 {
                     ManagementConsoleServices.ShowThreatExclusion();
                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OpenningExclusion"), Severity = ReportSeverity.Normal } });
@@ -561,11 +561,11 @@ namespace Jalvivik.ObjectModule.Features
                 #endregion OpenExclusions
 
                 #region CleanInfection
-                else if (action.Action == RequestedAction.CleanInfection)
+                else if (action.Action == RequestedAction.Remediate)
                 {
                     bool fastReSan = true;
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreThreatsToRemediate"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreThreatsToRemediate"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         Guid guidScanReq = Guid.NewGuid();
@@ -586,7 +586,7 @@ namespace Jalvivik.ObjectModule.Features
                         if (fastReSan)
                         {
                             Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with REMEDIATE action requested to be executed by the console", packets.Count));
-                            _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.CleanInfection);
+                            _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.Remediate);
                             response.Add(new ResponseActionItem() { RequestExecutePacket = scanjobPacket.ToJson() });
                         }
                         else
@@ -594,13 +594,13 @@ namespace Jalvivik.ObjectModule.Features
                             if (ScanNow(scanjobPacket.channelid, scanjobPacket.ToJson()))
                             {
                                 Logger.Instance.Trace(String.Format("AntivirusFeature ExecuteActions - {0} packet(s) with REMEDIATE ScanNow request succeeded", packets.Count));
-                                _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.CleanInfection);
+                                _addUserHistoryDBRecords(packets, dtNow, "JID_RemediateThreat", RequestedAction.Remediate);
                                 response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RemediationScanIsRunning"), Severity = ReportSeverity.Normal } });
                             }
                             else
                             {
                                 Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} with REMEDIATE ScanNow request failed", packets.Count));
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RemediationScanFailed"), Severity = ReportSeverity.Critical } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RemediationScanFailed"), Severity = ReportSeverity.High } });
                             }
                         }
                     }
@@ -611,23 +611,23 @@ namespace Jalvivik.ObjectModule.Features
                 else if (action.Action == RequestedAction.Exclude)
                 {
                     if (packets.Count == 0)
-                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Warning } });
+                        response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_NoMoreItemsToExclude"), Severity = ReportSeverity.Medium } });
                     else
                     {
                         bool ret = false;
                         uint exclusionsFailedCount = 0;
-                        if (packets.ElementAt(0).ScanMode == AVUtils.ScanMode.AppScanMode)
+                        if (packets.ElementAt(0).ScanMode == AVUtils.ScanMode.scanModeApplicationControl)
                         {
                             var appItem = NewtonsoftHelper.DeserializeObject<AppItem>(packets.ElementAt(0).GetValue("AppItem", ""), true, false);
                             if (appItem != null)
                             {
-                                var item = new UIItem() { Text = "", Data = "-1", Selected = true, ID = ActionID.ExcludeCam };
+                                var item = new UIItem() { Text = "", Data = "-1", Selected = true, ID = ActionID.Exclude };
                                 var camMicMsg = new Messages.Types.CamMicIPM(packets.ElementAt(0).ToJson());
                                 camMicMsg.UIItems = new List<UIItem>() { item };
                                 ret = MessagesMgr.ReportUserActionsV2(new InProductMessageV2()
                                 {
-                                    EventType = (appItem.Capabilities == AppCapability.Camera) ? (EventType.CameraAccessRequest) : (EventType.MicrophoneAccessRequest),
-                                    FeatureType = FeatureType.AntiVirus,
+                                    EventType = (appItem.Capabilities == AppCapability.Camera) ? (EventType.CameraDetection) : (EventType.MicrophoneDetection),
+                                    FeatureType = FeatureType.AntiVirusFeature,
                                     PrivateData = camMicMsg.ToJson()
                                 });
                             }
@@ -652,11 +652,11 @@ namespace Jalvivik.ObjectModule.Features
                             Logger.Instance.Error(String.Format("AntivirusFeature ExecuteActions - {0} Exclude operations failed, exclusionsFailedCount:{1}", packets.Count, exclusionsFailedCount));
                             if (packets.Count == 1)
                             {
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed"), Severity = ReportSeverity.Error } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileExcludedFailed"), Severity = ReportSeverity.High } });
                             }
                             else
                             {
-                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedExcludeSelectedItems"), Severity = ReportSeverity.Error } });
+                                response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FailedExcludeSelectedItems"), Severity = ReportSeverity.High } });
                             }
                             _addUserHistoryDBRecords(packets, dtNow, "JID_FileExcludedFailed", RequestedAction.Exclude);
                         }
@@ -677,7 +677,7 @@ namespace Jalvivik.ObjectModule.Features
                 #endregion Reboot
 
                 #region OpenReports
-                else if (action.Action == RequestedAction.OpenReports)
+                else if (action.Action == RequestedAction.HistoryReports)
                 {
                     ManagementConsoleServices.ShowAVHistoryReportPage();
                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_OpeningReports"), Severity = ReportSeverity.Normal } });
@@ -723,7 +723,7 @@ namespace Jalvivik.ObjectModule.Features
 
         protected string SDKServiceName
         {
-            get { return _backupSDKType == BackupSDKType.Offline ? GlobalVar.SOSOFFLINESRVNAME : GlobalVar.MileroSRVNAME; }
+            get { return _backupSDKType == BackupSDKType.InfraScale ? GlobalVar.SOSOFFLINESRVNAME : GlobalVar.MileroSRVNAME; }
         }
 
 
@@ -784,7 +784,7 @@ namespace Jalvivik.ObjectModule.Features
             try
             {
                 //MSP tenant
-                if (comp == EntitlementComp.Anonymous)
+                if (comp == EntitlementComp.Unknown)
                     return false;
 
                 var entitlementStat = EntitlementMgr.GetFeature(_productType, comp, "_onEntitlementStatusChange");
@@ -988,7 +988,7 @@ namespace Jalvivik.ObjectModule.Features
                     lResult = Math.Max(RegHelper.GetLongValue(featureRegKey, GlobalVar.LastScanTimeRegVal, 0),
                                    RegHelper.GetLongValue(featureRegKey, GlobalVar.LastCleanTimeRegVal, 0));
                 }
-                else if (_productType == ProductType.BACKUP)
+                else if (_productType == ProductType.BackupStandAloneProduct)
                 {
                     lResult = RegHelper.GetLongValue(featureRegKey, GlobalVar.LastSAScanTimeRegVal, 0);
                 }
@@ -1014,7 +1014,7 @@ namespace Jalvivik.ObjectModule.Features
                 if (!CommonHelper.IsUpTimeSatisfies(featureRegKey))
                     return true;
 
-                if (_featureType == FeatureType.Scan || _featureType == FeatureType.ScheduledScan || _featureType == FeatureType.AntiVirus || _featureType == FeatureType.AntiMalware)
+                if (_featureType == FeatureType.Scan || _featureType == FeatureType.ScheduledScan || _featureType == FeatureType.AntiVirusFeature || _featureType == FeatureType.AVCFeature)
                 {
                     if (SecureNowProperties.Running)
                         return true;
@@ -1120,11 +1120,11 @@ namespace Jalvivik.ObjectModule.Features
 
                 System.Threading.Thread.Sleep(1500);
 
-                if (_productType == ProductType.AV)
+                if (_productType == ProductType.SuiteProduct)
                     response2 = CheckProductUpdate.GetProductUpdateResponse2();
-                else if (_productType == ProductType.TUNEUP)
+                else if (_productType == ProductType.TuneupStandAloneProduct)
                     response2 = CheckProductUpdate.GetSATuneProductUpdateResponse2();
-                else if (_productType == ProductType.BACKUP)
+                else if (_productType == ProductType.BackupStandAloneProduct)
                     response2 = CheckProductUpdate.GetSABackupProductUpdateResponse2();
                 else
                 {
@@ -1167,7 +1167,7 @@ namespace Jalvivik.ObjectModule.Features
                     // don't change UI if its's a background task (schedulerID) !!!
                     if (ChannelID != Protocol.Schedular.SchedularChannelID)
                     {
-                        if (_featureType == FeatureType.AntiVirus || _featureType == FeatureType.TuneUp)
+                        if (_featureType == FeatureType.AntiVirusFeature || _featureType == FeatureType.TuneupFeature)
                             updaterPacket.SendProgressPacket(Protocol.Updater.SubTypeProductUpdate, channelid, ResourceMgr.Instance.GetStringValue("JID_Initializing", ""), "0");
                     }
 
@@ -1221,7 +1221,7 @@ namespace Jalvivik.ObjectModule.Features
                     {
                         if (bIgnoreHistory)
                         {
-                            var list = MessagesMgr.GetMessagesByEventTypeV2(EventType.ProductUpdate);
+                            var list = MessagesMgr.GetMessagesByEventTypeV2(EventType.AskUpdateTime);
                             foreach (var item in list) // close date pick messages if exist...
                             {
                                 try
@@ -1258,7 +1258,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     if (ChannelID != Protocol.Schedular.SchedularChannelID)
                     {
-                        if (_featureType == FeatureType.AntiVirus || _featureType == FeatureType.TuneUp)
+                        if (_featureType == FeatureType.AntiVirusFeature || _featureType == FeatureType.TuneupFeature)
                             updaterPacket.SendErrorPacket(Protocol.Updater.SubTypeProductUpdate, ChannelID, ResourceMgr.Instance.GetStringValue("JID_UpdateFailedCheckConnection", ""));
                     }
                 }
@@ -1281,7 +1281,7 @@ namespace Jalvivik.ObjectModule.Features
         {
             reason = string.Empty;
             string EntitlementMgrReason = string.Empty;
-            if (_entitlementComp == EntitlementComp.Anonymous) // true for trial && Tuneup , others with no Subscription Dependency
+            if (_entitlementComp == EntitlementComp.Unknown) // true for trial && Tuneup , others with no Subscription Dependency
                 return true;
 
             var ret = EntitlementMgr.IsEntitled(_productType, _entitlementComp, data ?? "Anonymous", false, out EntitlementMgrReason);
@@ -1308,7 +1308,7 @@ namespace Jalvivik.ObjectModule.Features
                 {
                     foreach (var item1111 in featureStat.Status.RemediationList)
                     {
-                        if (item1111.Key == RemediationCommand.ShowSubscriptionPage)
+                        if (item1111.Key == RemediationCommand.Renew)
                         {
                             if(featureStat.Status.DaysToExpiration <= 0)
                                 results.Add(NotificationBuilder.Subscription.GetExpiredNotification(_productType,_featureType, featureStat.Status.DaysToExpiration));
@@ -1579,12 +1579,12 @@ namespace Jalvivik.ObjectModule.Features
                 installInfo.InstallerArgs = "/reguid=" + regUID + " /homeserver=" + homeServer + " /targetinstallfolder=" + GlobalVar._slash + targetFolder + GlobalVar._slash + " /logfile=" + GlobalVar._slash + logPath + GlobalVar._slash + " /silent";
 
                 installInfo.FeatureName = "Backup";
-                installInfo.WaitIfRunning = (_backupSDKType == BackupSDKType.Online);
+                installInfo.WaitIfRunning = (_backupSDKType == BackupSDKType.Milero);
                 installInfo.RunAsLoggedUser = true;
 
 
                 GenericPacket response = null;
-                if (featureType == FeatureType.Backup || featureType == FeatureType.BackupAndRestore)
+                if (featureType == FeatureType.BackupFeature || featureType == FeatureType.BackupSAFeature)
                 {
                     BackupRequestPacket backupReq = new BackupRequestPacket();
                     backupReq.GetPacket(requestPacket);
