@@ -95,9 +95,9 @@ namespace Jalvivik.ControlCenterSrv
                                     {
                                         bf.SecureNowProperties.SetRunning(_scanResponsePacket.channelid, true);
                                         
-                                        if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
+                                        if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
                                         {
-                                            if (_scanResponsePacket.ScanType == TuneupScanType.Manual)
+                                            if (_scanResponsePacket.ScanType == TuneupScanType.OnDemandTuneupScan)
                                             {
                                                 bf.SecureNowProperties.Msg = ResourceMgr.Instance.GetStringValue("JID_ScanIsRunningNow");
                                             }
@@ -106,7 +106,7 @@ namespace Jalvivik.ControlCenterSrv
                                                 bf.SecureNowProperties.Msg = ResourceMgr.Instance.GetStringValue("JID_ScheduledScanIsRunningNow");
                                             }
                                         }
-                                        else if (_scanResponsePacket.ScanType == TuneupScanType.Manual)
+                                        else if (_scanResponsePacket.ScanType == TuneupScanType.OnDemandTuneupScan)
                                         {
                                             if (_scanResponsePacket.VulnerabilityScan)
                                             {
@@ -234,7 +234,7 @@ namespace Jalvivik.ControlCenterSrv
                                 var unixTime = DateTime.Now.ToLocalTime().Ticks;
                                 if (_scanResponsePacket.VulnerabilityScan)
                                 {
-                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.ScheduledScan)
+                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.Clean)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
@@ -244,7 +244,7 @@ namespace Jalvivik.ControlCenterSrv
                                             EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneUp, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
                                         }
                                     }
-                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
+                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
@@ -256,7 +256,7 @@ namespace Jalvivik.ControlCenterSrv
                                 }
                                 else
                                 {
-                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.ScheduledScan)
+                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.Clean)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
@@ -266,7 +266,7 @@ namespace Jalvivik.ControlCenterSrv
                                             EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneupProcess, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
                                         }
                                     }
-                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
+                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastScanTimeRegVal, unixTime);

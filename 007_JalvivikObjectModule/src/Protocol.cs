@@ -258,6 +258,8 @@ namespace Jalvivik.ObjectModule
 
             public static string AVPoliciesChannelID = "C5E658D8-6595-4E09-9D21-F382D7725E8A";
             public static string SubTypeScannerPolicy = "ScannerPolicy";
+            public static string SettingsDump = "SettingsDump";
+            public static string ExcludeDump = "ExcludeDump";
             public static string SubTypeAVCPolicy = "SubTypeAVCPolicy";
             public static string SubTypeAVCAllowList = "SubTypeAVCAllowList";
             public static string SubTypeAVCDenyList = "SubTypeAVCDenyList";
@@ -510,6 +512,7 @@ namespace Jalvivik.ObjectModule
             public static string SubTypeProperties = "Properties";
             public static string SubTypeValue = "Value";
             public static string SubTypeImportCloudPolicy = "ImportCloudPolicy";
+            public static string ScamScanRequest = "ScamScanRequest";
 
             public static string IsEntitledValue = "IsEntitled";
             public static string SubTypeKeepAlive = "KeepAlive";
@@ -657,6 +660,15 @@ namespace Jalvivik.ObjectModule
         public static class UserInterface
         {
             public static string Type = "UserInterface";
+        }
+
+        public static class Scam
+        {
+            public static string Type = "Scam";
+            public static string SubTypeSafeScanResponse = "SafeScanResponse";
+            public static string SubTypePotentialScamScanResponse = "PotentialScamScanResponse";
+            public static string SubTypeScamScanResponse = "ScamScanResponse";
+            public static string SubTypeUnknownScanResponse = "UnknownScanResponse";
         }
 
         public static class VPN

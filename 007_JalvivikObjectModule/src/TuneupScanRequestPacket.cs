@@ -10,7 +10,7 @@ namespace Jalvivik.ObjectModule
     {
         public Tuneup.TuneupScanMode ScanMode
         {
-            get { return (Tuneup.TuneupScanMode)GetIntValue("ScanMode", (int)Tuneup.TuneupScanMode.modePerformance); }
+            get { return (Tuneup.TuneupScanMode)GetIntValue("ScanMode", (int)Tuneup.TuneupScanMode.Scan); }
             set { AddIntValue("ScanMode", (int)value); }
         }
 

@@ -34,7 +34,7 @@ namespace Jalvivik.ObjectModule
         public Tuneup.ScanStatus ScanStatus { get { return Common.NewtonsoftHelper.DeserializeObject<Tuneup.ScanStatus>(GetValue("ScanStatus", "")); } }
         public Tuneup.ScanCategory ScanCategory { get { return (Tuneup.ScanCategory)GetIntValue("ScanCategory", (int)(Tuneup.ScanCategory.UnknownCategories)); } set { AddIntValue("ScanCategory", (int)value); } }
         public string OverAllProgress { get { return GetValue("OverAllProgress", ""); } set { AddValue("OverAllProgress", value); } }
-        public Tuneup.TuneupScanMode ScanMode { get { return (Tuneup.TuneupScanMode)GetIntValue("ScanMode", (int)Tuneup.TuneupScanMode.Quick); } set { AddIntValue("ScanMode", (int)value); } }
+        public Tuneup.TuneupScanMode ScanMode { get { return (Tuneup.TuneupScanMode)GetIntValue("ScanMode", (int)Tuneup.TuneupScanMode.Scan); } set { AddIntValue("ScanMode", (int)value); } }
         public Tuneup.TuneupScanType ScanType { get { return (Tuneup.TuneupScanType)GetIntValue("ScanType", (int)Tuneup.TuneupScanType.Unknown); } set { AddIntValue("ScanType", (int)value); } }
         /// <summary>
         /// The issue count travels in Val as text; a value that does not convert reads as 0.
@@ -50,7 +50,7 @@ namespace Jalvivik.ObjectModule
         /// <summary>
         /// Read from "runningScanMode", a different key from ScanMode; missing reads as Quick.
         /// </summary>
-        public Tuneup.TuneupScanMode RunningScanMode { get { return (Tuneup.TuneupScanMode)GetIntValue("runningScanMode", (int)Tuneup.TuneupScanMode.Quick); } }
+        public Tuneup.TuneupScanMode RunningScanMode { get { return (Tuneup.TuneupScanMode)GetIntValue("runningScanMode", (int)Tuneup.TuneupScanMode.Scan); } }
 
         public string ScanOwnerFeature { get { return GetValue("ScanOwnerFeature", ""); } set { AddValue("ScanOwnerFeature", value.ToString()); } }
 

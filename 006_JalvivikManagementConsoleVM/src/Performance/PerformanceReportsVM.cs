@@ -439,7 +439,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                     var tuneupScanReport = NewtonsoftHelper.DeserializeObject<TuneupScanReport>(report.ElementAt(0), true, false);
 
                     var stats = tuneupScanReport.Stats;
-                    IsCleanMode = tuneupScanReport.Mode == TuneupScanMode.CleaningType;
+                    IsCleanMode = tuneupScanReport.Mode == TuneupScanMode.Clean;
                     // The casts from the statistics fields to int are unchecked, so counts beyond
                     // int range would wrap.
                     SpeedItemsDetected = (int)stats.statistics.speed.itemsDetected;

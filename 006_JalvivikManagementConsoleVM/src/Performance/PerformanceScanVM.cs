@@ -147,10 +147,10 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         {
             if (_requestPacket != null)
             {
-                _requestPacket.ScanMode = TuneupScanMode.PerformCleaning;
+                _requestPacket.ScanMode = TuneupScanMode.Clean;
             }
             RequestScan = TuneUpRequestScan;
-            StartScan(ObjectModule.Protocol.Tuneup.ScanNowChannelID, TuneupScanMode.PerformCleaning);
+            StartScan(ObjectModule.Protocol.Tuneup.ScanNowChannelID, TuneupScanMode.Clean);
         }
 
 
@@ -337,7 +337,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             
                 if (status == "Hooking")
                 {
-                    IsCleanMode = response.RunningScanMode == TuneupScanMode.PerformCleaning;
+                    IsCleanMode = response.RunningScanMode == TuneupScanMode.Clean;
                     InitializeUI();
                     LblExtraErrorMessage_Visible = true;
                     LblExtraErrorMessage_Text = response.ErrorMessage;
@@ -445,7 +445,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
 
                             // The tune-up button is only offered after a plain scan, not after a
                             // cleanup.
-                            if (ScanMode == TuneupScanMode.PerformScan)
+                            if (ScanMode == TuneupScanMode.Scan)
                             {
                                 BtnTuneup_Visible = true;
                             }

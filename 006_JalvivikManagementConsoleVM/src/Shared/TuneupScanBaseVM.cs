@@ -752,14 +752,14 @@ namespace Jalvivik.ManagementConsole.VM.Shared
         {
             switch (scanCategory)
             {
-                case ScanCategory.Speed:
+                case ScanCategory.SPEED:
                     if (IsSpeedOn != StatusIndicator.Completed)
                     {
                         IsSpeedOn = StatusIndicator.Running;
                     }
 
                     break;
-                case ScanCategory.Stability:
+                case ScanCategory.STABILITY:
                     if (IsStabilityOn != StatusIndicator.Completed)
                     {
                         IsStabilityOn = StatusIndicator.Running;
@@ -767,7 +767,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
 
                     IsSpeedOn = StatusIndicator.Completed;
                     break;
-                case ScanCategory.Performance:
+                case ScanCategory.PERFORMANCE:
                     if (IsPerformanceOn != StatusIndicator.Completed)
                     {
                         IsPerformanceOn = StatusIndicator.Running;
@@ -776,7 +776,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
                     IsSpeedOn = StatusIndicator.Completed;
                     IsStabilityOn = StatusIndicator.Completed;
                     break;
-                case ScanCategory.Clean:
+                case ScanCategory.CLEAN:
                     if (IsCleanOn != StatusIndicator.Completed)
                     {
                         IsCleanOn = StatusIndicator.Running;

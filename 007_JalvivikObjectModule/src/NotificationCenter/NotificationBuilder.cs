@@ -704,7 +704,7 @@ namespace Jalvivik.ObjectModule.NotificationCenter
                     var severity = ReportSeverity.None;
                     // Clean mode reports issues as resolved; every other mode reports them as
                     // detected.
-                    if (scanResponsePacket.ScanMode == TuneupScanMode.TuneupClean)
+                    if (scanResponsePacket.ScanMode == TuneupScanMode.Clean)
                     {
                         severity = ReportSeverity.Normal;
                         if (scanResponsePacket.VulnerabilityScan)

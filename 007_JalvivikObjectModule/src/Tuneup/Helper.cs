@@ -14,7 +14,7 @@ namespace Jalvivik.ObjectModule.Tuneup
 
             if (vulnerability)
             {
-                if (scanType == Jalvivik.ObjectModule.Common.TuneupScanType.OnDemandTuneupScan)
+                if (scanType == TuneupScanType.OnDemandTuneupScan)
                 {
                     scanName = ResourceMgr.Instance.GetStringValue("JID_RunningVulnerabilityScan", "");
                 }
@@ -25,7 +25,7 @@ namespace Jalvivik.ObjectModule.Tuneup
             }
             else
             {
-                if (scanType == Jalvivik.ObjectModule.Common.TuneupScanType.OnDemandTuneupScan)
+                if (scanType == TuneupScanType.OnDemandTuneupScan)
                 {
                     scanName = ResourceMgr.Instance.GetStringValue("JID_RunningPerformanceScan", "");
                 }

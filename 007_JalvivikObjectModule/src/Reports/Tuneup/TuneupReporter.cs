@@ -1193,10 +1193,10 @@ namespace Jalvivik.ObjectModule.Reports.Tuneup
                 // An empty report list throws here and is caught. The unfilled template is then
                 // returned.
                 TuneupScanReport TuneupReporter = NewtonsoftHelper.DeserializeObject<TuneupScanReport>(report.ElementAt(0), true, false);
-                string prefix = TuneupScanMode.TuneupScan == TuneupReporter.Mode ? ResourceMgr.Instance.GetStringValue( "JID_TuneupScanPrefixReport") : ResourceMgr.Instance.GetStringValue("JID_TuneupCleanPrefixReport");
+                string prefix = TuneupScanMode.Scan == TuneupReporter.Mode ? ResourceMgr.Instance.GetStringValue( "JID_TuneupScanPrefixReport") : ResourceMgr.Instance.GetStringValue("JID_TuneupCleanPrefixReport");
                 string _subject = SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(suiteTag);
-                subject = TuneupReporter.Mode == TuneupScanMode.TuneupScan ? ResourceMgr.Instance.GetStringValue("JID_TuneupScanEmailReportSubject") : ResourceMgr.Instance.GetStringValue("JID_TuneupCleanEmailReportSubject");
-                string mode = TuneupReporter.Mode == TuneupScanMode.TuneupScan ? ResourceMgr.Instance.GetStringValue("JID_TuneupScanMode") : ResourceMgr.Instance.GetStringValue("JID_TuneupCleanMode");
+                subject = TuneupReporter.Mode == TuneupScanMode.Scan ? ResourceMgr.Instance.GetStringValue("JID_TuneupScanEmailReportSubject") : ResourceMgr.Instance.GetStringValue("JID_TuneupCleanEmailReportSubject");
+                string mode = TuneupReporter.Mode == TuneupScanMode.Scan ? ResourceMgr.Instance.GetStringValue("JID_TuneupScanMode") : ResourceMgr.Instance.GetStringValue("JID_TuneupCleanMode");
                 string suite = _subject;
                 // Replace changes every occurrence of a placeholder. A placeholder missing from
                 // the template is simply left out.
