@@ -112,7 +112,7 @@ namespace Jalvivik.ObjectModule.Setup
         /// <summary>
         /// Stays Invalid until a caller assigns a real setup type.
         /// </summary>
-        private SetupType _setupType = SetupType.Invalid;
+        private SetupType _setupType = SetupType.None;
         private bool _showCreateDeskstopShurtcut = false;
         private bool _showProxyConfig = false;
         private bool _showActivationCode = false;

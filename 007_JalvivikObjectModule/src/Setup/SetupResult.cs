@@ -168,7 +168,7 @@ namespace Jalvivik.ObjectModule.Setup
                     {
                         return ResourceMgr.Instance.GetValue(lang, "JID_UpgradeCantContinue");
                     }
-                case SetupType.Invalid:
+                case SetupType.None:
                 default:
                     {
                         return ResourceMgr.Instance.GetValue(lang, "JID_SetupCantContinue");

@@ -1,5 +1,5 @@
 using Jalvivik.Common.Net35;
-using Jalvivik.PreSetup.WPF.Net;
+using SetupHelper = Jalvivik.ObjectModule.SetupHelper;
 using System;
 using System.Configuration;
 using System.Diagnostics;

@@ -199,8 +199,8 @@ namespace Jalvivik.Setup
                 else
                     uninsItem.Installtype |= InstalledType.NewerVersion;
                 // Unknown is the initial value, so it is cleared once a version comparison has
-                // succeeded.
-                uninsItem.Installtype &= ~InstalledType.Unknown;
+                // succeeded, and Installed is set (IsAnyInstalled reads it).
+                uninsItem.Installtype = (uninsItem.Installtype & ~InstalledType.Unknown) | InstalledType.Installed;
 
                 Logger.Instance.Trace($"_getUninstallPkgItem - SrcVer:{newVer.ToString()}, TrgFile:{uninsItem.KeyFilePath}, TrgVer:{curVer.ToString()}, InstallType:{uninsItem.Installtype.ToString()}");
                 return uninsItem;

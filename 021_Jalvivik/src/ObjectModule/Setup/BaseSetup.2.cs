@@ -228,7 +228,7 @@ namespace Jalvivik.ObjectModule.Setup
                     // An on-top setup needs at least one installed package whose install type is
                     // not Normal. Otherwise it aborts, and the catch below turns that into an
                     // unknown-error result.
-                    if (!installedPackages.Any(x => x.Installtype != InstalledType.Normal))
+                    if (!installedPackages.Any(x => x.Installtype != InstalledType.Unknown))
                     {
                         throw new Exception(ResourceMgr.Instance.GetStringValue("JID_NoProductFeaturesInstalled"));
                     }

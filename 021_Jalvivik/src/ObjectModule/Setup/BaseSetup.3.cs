@@ -130,7 +130,7 @@ namespace Jalvivik.ObjectModule.Setup
                         {
                             // The write probe runs only for a fresh installation. Upgrade and
                             // other setup types skip it.
-                            if (_setupType == SetupType.Installation)
+                            if (_setupType == SetupType.Install)
                             {
                                 bool flag2 = false;
                                 // A file name made from a new GUID is used so the probe cannot
@@ -387,11 +387,11 @@ namespace Jalvivik.ObjectModule.Setup
                     foreach (string lang in langCodes)
                     {
                         retDict[lang].ErrorTitle = ResourceMgr.Instance.GetValue(lang, "JID_InsufficientPrivileges");
-                        if (this._setupType == SetupType.Installation)
+                        if (this._setupType == SetupType.Install)
                         {
                             retDict[lang].AddDescription(ResourceMgr.Instance.GetValue(lang, "JID_NoPrivilegesInstall"), true);
                         }
-                        else if (this._setupType == SetupType.UnInstallation)
+                        else if (this._setupType == SetupType.Uninstall)
                         {
                             retDict[lang].AddDescription(ResourceMgr.Instance.GetValue(lang, "JID_NoPrivilegesUnInstall"), true);
                         }
@@ -434,7 +434,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (!checkFailed && (!SetupArgs.NoAlreadyInstalledCheck<string[]>(_args)) && (_setupProperties.SuiteTag == SuiteTypeTag.UpRiseRTPlusTune))
                 {
                     UninstallPkgItem coreUninstallPkgItem = UninstallMgr.GetCorePkgUninstallPkgItem();
-                    if (coreUninstallPkgItem.Installtype != InstalledType.Install)
+                    if (coreUninstallPkgItem.Installtype != InstalledType.Unknown)
                     {
                         Version currVer = new Version(CommonHelper.GetFileVersion(CommonHelper.GetSelfName()));
                         // Both versions are compared against the same threshold. For example, with
@@ -448,7 +448,7 @@ namespace Jalvivik.ObjectModule.Setup
 
                             List<string> productNamesToUninstall = new List<string>();
                             UninstallPkgItem avUninstallPkgItem = UninstallMgr.GetAntiVirusUninstallPkgItem();
-                            if (avUninstallPkgItem.Installtype != InstalledType.Install)
+                            if (avUninstallPkgItem.Installtype != InstalledType.Unknown)
                             {
                                 if (!string.IsNullOrEmpty(avUninstallPkgItem.ProductName))
                                 {
@@ -465,7 +465,7 @@ namespace Jalvivik.ObjectModule.Setup
                             }
 
                             UninstallPkgItem tsaUninstallPkgItem = UninstallMgr.GetTuneupSAUninstallPkgItem();
-                            if (tsaUninstallPkgItem.Installtype != InstalledType.Install)
+                            if (tsaUninstallPkgItem.Installtype != InstalledType.Unknown)
                             {
                                 if (!string.IsNullOrEmpty(tsaUninstallPkgItem.ProductName))
                                 {

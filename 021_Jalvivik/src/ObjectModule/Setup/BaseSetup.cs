@@ -513,9 +513,9 @@ namespace Jalvivik.ObjectModule.Setup
         protected Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID SetupTypeToEventFeatureID()
         {
             // A WSA update is reported under the same feature id as a fresh install.
-            if (_setupType == SetupType.FreshInstall)
+            if (_setupType == SetupType.Install)
                 return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fi;
-            else if (_setupType == SetupType.NewerVersion)
+            else if (_setupType == SetupType.Upgrade)
                 return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.nv;
             else if (_setupType == SetupType.WSAUpdate)
                 return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fi;

@@ -85,7 +85,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
 #endregion
 
-                SetupType setupType = SetupType.Unknown;
+                SetupType setupType = SetupType.None;
                 // Upgrade is tested first, so arguments that mark both an upgrade and an uninstall
                 // are treated as an upgrade.
                 if (SetupArgs.IsUpgradeSetup<string[]>(args))
@@ -139,7 +139,7 @@ namespace Jalvivik.ObjectModule.Setup
                     suiteTag = setupProperties.SuiteTag;
                 }
 
-                if (setupType == SetupType.Unknown)
+                if (setupType == SetupType.None)
                 {
                     throw new System.InvalidOperationException(ResourceMgr.Instance.GetStringValue("JID_InvalidSetupType") + ": " + setupType.ToString());
                 }

@@ -90,7 +90,7 @@ namespace Jalvivik.Setup.SetupFeatures
         {
             Logger.Instance.Trace("OnCheckCompetitors - Invoked.");
             data = null;
-            installedType = InstalledType.NoInstall;
+            installedType = InstalledType.None;
 
             // Competitor detection is not part of uninstall, so a result with ResultOk false is
             // returned and no data is collected.
@@ -200,7 +200,7 @@ namespace Jalvivik.Setup.SetupFeatures
                         // For the standalone backup tag an installed antivirus alone is enough to
                         // switch all packages to /Repair.
                         bHaveOtherProductInstalled =
-                            UninstallMgr.GetAntiVirusUninstallPkgItem().Installtype != InstalledType.NoInstall;
+                            UninstallMgr.GetAntiVirusUninstallPkgItem().Installtype != InstalledType.Unknown;
                         _progressUninstallDelay = 1000;
                         break;
                 }
@@ -229,7 +229,7 @@ namespace Jalvivik.Setup.SetupFeatures
 
                 foreach (var item in tuneupLast)
                 {
-                    if (item.Installtype != InstalledType.NoInstall)
+                    if (item.Installtype != InstalledType.Unknown)
                     {
                         bHaveOtherProductInstalled = true;
                         Logger.Instance.Warn(String.Format("OnPerformAction - other product '{0}'is also installed, deactivate should not be called",

@@ -64,7 +64,7 @@ namespace Jalvivik.Setup.SetupFeatures
         public override SetupResult OnCheckCompetitors(Action<SetupCallBackItem> CallBack, out List<object> data, out InstalledType installedType)
         {
             data = null;
-            installedType = InstalledType.NoInstall;
+            installedType = InstalledType.None;
             // The out values set above are overwritten by the base call; they are assigned first
             // only to meet the out parameter rule.
             var setupResult = _onCheckCompetitors(CallBack, out data, out installedType);
