@@ -1,6 +1,7 @@
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Net;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Jalvivik.ObjectModule.Tuneup
 {
@@ -11,6 +12,7 @@ namespace Jalvivik.ObjectModule.Tuneup
     public class TuneupPolicy
     {
         public const string UpdateVulnerableAppsName = "updateVulnerableApps";
+        public const string EmailReportName = "EmailReport";
 
         public TuneupScanMode ScanMode = TuneupScanMode.Scan;
         public SettingsSliderMode SliderMode = SettingsSliderMode.Recommended;
@@ -46,20 +48,30 @@ namespace Jalvivik.ObjectModule.Tuneup
             }
         }
 
+        /// <summary>
+        /// The e-mail report setting; off when the policy has none.
+        /// </summary>
+        public TuneupCategoryObject ShouldGenerateEmailReport()
+        {
+            return Properties?.FirstOrDefault(x => x != null && x.Name == EmailReportName)
+                ?? new TuneupCategoryObject { Name = EmailReportName, Value = false };
+        }
+
         private static List<TuneupCategoryObject> DefaultCategories(bool vulnerability)
         {
             if (vulnerability)
             {
                 return new List<TuneupCategoryObject>
                 {
-                    new TuneupCategoryObject { Name = UpdateVulnerableAppsName, Category = ScanCategory.UnknownCategories, Enabled = true, Visible = true }
+                    new TuneupCategoryObject { Name = UpdateVulnerableAppsName, Category = ScanCategory.UnknownCategories, Value = true, SDKValue = true, Visible = true }
                 };
             }
             return new List<TuneupCategoryObject>
             {
-                new TuneupCategoryObject { Name = ScanCategory.PERFORMANCE.ToString(), Category = ScanCategory.PERFORMANCE, Enabled = true, Visible = true },
-                new TuneupCategoryObject { Name = ScanCategory.SPEED.ToString(), Category = ScanCategory.SPEED, Enabled = true, Visible = true },
-                new TuneupCategoryObject { Name = ScanCategory.STABILITY.ToString(), Category = ScanCategory.STABILITY, Enabled = true, Visible = true }
+                new TuneupCategoryObject { Name = EmailReportName, Category = ScanCategory.UnknownCategories, Value = false, SDKValue = false, Visible = true },
+                new TuneupCategoryObject { Name = ScanCategory.PERFORMANCE.ToString(), Category = ScanCategory.PERFORMANCE, Value = true, SDKValue = true, Visible = true },
+                new TuneupCategoryObject { Name = ScanCategory.SPEED.ToString(), Category = ScanCategory.SPEED, Value = true, SDKValue = true, Visible = true },
+                new TuneupCategoryObject { Name = ScanCategory.STABILITY.ToString(), Category = ScanCategory.STABILITY, Value = true, SDKValue = true, Visible = true }
             };
         }
     }

@@ -16,7 +16,7 @@ namespace Jalvivik.ObjectModule.Tuneup
         [MarshalAs(UnmanagedType.Bool)] public bool updateVulnerableApps;
 
         /// <summary>
-        /// Takes the switches from the enabled categories of the policy.
+        /// Takes the switches from the engine categories (SDKValue) that are on in the policy.
         /// </summary>
         public void GetScanProperties(TuneupPolicy policy)
         {
@@ -25,7 +25,7 @@ namespace Jalvivik.ObjectModule.Tuneup
             {
                 return;
             }
-            foreach (TuneupCategoryObject item in policy.Properties.Where(x => x != null && x.Enabled))
+            foreach (TuneupCategoryObject item in policy.Properties.Where(x => x != null && x.SDKValue && x.Value))
             {
                 switch (item.Category)
                 {
