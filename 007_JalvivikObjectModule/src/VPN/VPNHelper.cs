@@ -133,7 +133,7 @@ namespace Jalvivik.ObjectModule.VPN
         /// </summary>
         public static bool IsBadVPNStatus(VPNStatus vpnStatus)
         {
-            if (vpnStatus == VPNStatus.VPNUnknown || vpnStatus == VPNStatus.NotInstalled || vpnStatus == VPNStatus.InternalError)    
+            if (vpnStatus == VPNStatus.Unknown || vpnStatus == VPNStatus.NotInstalled || vpnStatus == VPNStatus.InternalError)    
             {
                 return true;
             }
@@ -151,7 +151,7 @@ namespace Jalvivik.ObjectModule.VPN
                 return false;
             }
             
-            if (vpnStatus == VPNStatus.Connecting || vpnStatus == VPNStatus.Connected || vpnStatus == VPNStatus.DisConnecting || vpnStatus == VPNStatus.DisConnected)
+            if (vpnStatus == VPNStatus.Connecting || vpnStatus == VPNStatus.Connected || vpnStatus == VPNStatus.Disconnecting || vpnStatus == VPNStatus.Disconnected)
             {
                 return true;
             }

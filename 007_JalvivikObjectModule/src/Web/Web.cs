@@ -225,7 +225,7 @@ namespace Jalvivik.ObjectModule.Web
                 {
                     IsSuccess = IsSuccess && (bool)json["IsSuccess"];
                 }
-                ErrorMsg = (string)(json["ErrorMsg"] ?? json["Message"] ?? json["error"]) ?? string.Empty;
+                ErrorMsg = (json["ErrorMsg"] ?? json["Message"] ?? json["error"])?.ToString() ?? string.Empty;
             }
             if (!IsSuccess && string.IsNullOrEmpty(ErrorMsg))
             {
