@@ -1287,7 +1287,7 @@ namespace Jalvivik.DAL
                                 );
 
                         // If more ScanMode should be excluded from grouping, include here.
-                        if (mcSettings.QurantineViewMode == QurantineViewMode.IndividualItems || data_ == null ||
+                        if (mcSettings.QurantineViewMode == QurantineViewMode.ListView || data_ == null ||
                             (data_ != null && data_.Count() == 1 &&
                              report_.lines.ElementAt(0).ScanMode == ((int)AVUtils.ScanMode.None).ToString()))
                         {

@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using ResCenter;
 using Jalvivik.ObjectModule.ScamDetector;
 
 namespace Jalvivik.ObjectModule

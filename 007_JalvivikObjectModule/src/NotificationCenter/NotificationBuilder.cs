@@ -6,6 +6,7 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.SupportPageCDLP;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.ObjectModule.WSAIPMs;
+using Jalvivik.ObjectModule.WTPIPMs;
 using System;
 using System.Collections.Generic;
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using Jalvivik.Common;
-using ResCenter;
 using static Jalvivik.ObjectModule.NewFeatureUIIndicator.NewFeatureUIIndicator;
 
 namespace Jalvivik.ObjectModule.ScamDetector

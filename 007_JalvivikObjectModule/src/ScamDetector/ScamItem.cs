@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using ResCenter;
 using static Jalvivik.ObjectModule.NewFeatureUIIndicator.NewFeatureUIIndicator;
 
 namespace Jalvivik.ObjectModule.ScamDetector

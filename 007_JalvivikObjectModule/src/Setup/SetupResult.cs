@@ -1,5 +1,6 @@
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.SupportPageCDLP;
+using Jalvivik.ObjectModule.SeatCount;
 using System;
 using System.Collections.Generic;
 using System.Linq;
