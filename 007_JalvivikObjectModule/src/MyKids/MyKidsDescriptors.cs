@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Jalvivik.Common;
 using Jalvivik.Common.XmlParser;
-using Jalvivik.ObjectModule.MyKids.Identities;
 using System.Collections.Generic;
 
 namespace Jalvivik.ObjectModule.MyKids

@@ -10,7 +10,6 @@ using Jalvivik.ObjectModule.Mailer;
 using Jalvivik.ObjectModule.Frontend;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System.Security.AccessControl;
-using Jalvivik.ObjectModule.MyKids.Identities;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 

@@ -37,7 +37,7 @@ namespace Jalvivik.ObjectModule.Web
         public static Web GetEx(string url, string data = "", string token = "", List<KeyValuePair<string, string>> headerValues = null, bool publicKeyCheck = false)
         {
             Web web = new Web();
-            web._send("GET", _appendQuery(url, data), null, token, false, headerValues, publicKeyCheck, JsonContentType, false);
+            web.Get(url, data, token, headerValues, publicKeyCheck);
             return web;
         }
 
@@ -95,6 +95,14 @@ namespace Jalvivik.ObjectModule.Web
             return headers;
         }
         #endregion
+
+        /// <summary>
+        /// GET on this object, so its settings (ValidateIsSuccessField) apply; data is the query.
+        /// </summary>
+        public bool Get(string url, string data = "", string token = "", List<KeyValuePair<string, string>> headerValues = null, bool publicKeyCheck = false)
+        {
+            return _send("GET", _appendQuery(url, data), null, token, false, headerValues, publicKeyCheck, JsonContentType, false);
+        }
 
         /// <summary>
         /// Posts form data (key=value&amp;...) to the url.
