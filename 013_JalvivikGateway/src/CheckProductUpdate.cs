@@ -9,7 +9,7 @@ using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.ObjectModule.Web;
 using Jalvivik.ObjectModule.Messages.Types;
 using Jalvivik.ObjectModule;

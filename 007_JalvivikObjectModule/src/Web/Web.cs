@@ -23,6 +23,17 @@ namespace Jalvivik.ObjectModule.Web
         public const string JsonContentType = "application/json";
         public static int TimeoutMilliseconds = 60000;
 
+        /// <summary>
+        /// The bearer token of the signed-in product, sent with every call that names no token of
+        /// its own.
+        /// </summary>
+        public static string AuthBearerToken { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The product's activation code, sent among the client headers once known.
+        /// </summary>
+        public static string ActivationCode { get; set; } = string.Empty;
+
         public bool ValidateIsSuccessField { get; set; } = true;
         public bool IsSuccess { get; private set; }
         /// <summary>
@@ -87,6 +98,10 @@ namespace Jalvivik.ObjectModule.Web
                 headers.Add(new KeyValuePair<string, string>("ProductId", EntitlementHelper.GetProductIdentifier(productType)));
                 headers.Add(new KeyValuePair<string, string>("ClientVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString()));
                 headers.Add(new KeyValuePair<string, string>("MachineName", Environment.MachineName));
+                if (!string.IsNullOrEmpty(ActivationCode))
+                {
+                    headers.Add(new KeyValuePair<string, string>("ActivationCode", ActivationCode));
+                }
             }
             catch (Exception ex)
             {
@@ -147,6 +162,10 @@ namespace Jalvivik.ObjectModule.Web
                 {
                     // The server must show a certificate that the machine trusts for its name.
                     request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => errors == SslPolicyErrors.None;
+                }
+                if (string.IsNullOrEmpty(token))
+                {
+                    token = AuthBearerToken;
                 }
                 if (!string.IsNullOrEmpty(token))
                 {

@@ -6,7 +6,7 @@ using System.Management;
 using System.Security.AccessControl;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.Setup;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.SetupHelper;
 
 namespace Jalvivik.Setup
 {

@@ -8,7 +8,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Services;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.ObjectModule.TODO;
 using Jalvivik.Service.Registry.WorkItems;
 using Jalvivik.Setup;

@@ -8,7 +8,7 @@ using Jalvivik.ObjectModule.CloudEvents.Events.APP;
 using Jalvivik.ObjectModule.Fingerprint;
 using Jalvivik.ObjectModule.ModuleControllers;
 using Jalvivik.ObjectModule.Packets.Common.ToolTipPacket;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Setup;
 using Jalvivik.Setup.Common;
 using Jalvivik.Setup.ContentPackages.Installers;

@@ -4,7 +4,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Gateway;
 using System;
 using System.Collections.Generic;

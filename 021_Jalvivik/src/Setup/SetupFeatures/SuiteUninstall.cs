@@ -12,7 +12,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Ipc;
 using Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Setup.SetupHelper;
 
 namespace Jalvivik.Setup.SetupFeatures
