@@ -7,7 +7,7 @@ using Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.CloudEvents.Events.APP;
 using Jalvivik.ObjectModule.Fingerprint;
 using Jalvivik.ObjectModule.ModuleControllers;
-using Jalvivik.ObjectModule.Packets.Common.ToolTipPacket;
+using static Jalvivik.ObjectModule.Packets.Common.ToolTipPacket;
 using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Setup;
 using Jalvivik.Setup.Common;
