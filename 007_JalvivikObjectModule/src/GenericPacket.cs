@@ -327,7 +327,7 @@ namespace Jalvivik.ObjectModule
             return defaultVal;
         }
 
-        public bool GetBooleanValue(String key, bool defaultVal)
+        public bool GetBooleanValue(String key, bool defaultVal = false)
         {
             string sVal = string.Empty;
             try

@@ -317,7 +317,7 @@ namespace Jalvivik.ObjectModule
                         _proxySettingWSA = Load();
                     }
 
-                    if (_proxySettingWSA == null || _proxySettingWSA.Type == ProxySettingsWSA.USEPROXY.NONE)
+                    if (_proxySettingWSA == null || _proxySettingWSA.Type == ProxySettingsWSA.ProxyType.None)
                     {
                         return proxy;
                     }

@@ -513,12 +513,12 @@ namespace Jalvivik.ObjectModule.BrightCloud
         public static JObject GetDefaultCategories_Consumer(eMyKidsUserCategory userCategory, string type)
         {
             List<JObject> catGroups = new List<JObject>();
-            // Visible groups are emitted with IsChecked set to true.
-            catGroups.AddRange(ConsumerGroups.Select(g => g.ToJObject(userCategory: userCategory, IsChecked: true))); //Include only the visible groups- Visible=true
-            // Invisible groups are emitted with IsChecked set to false. ConsumerGroups_Invisible
+            // Visible groups are emitted with their description.
+            catGroups.AddRange(ConsumerGroups.Select(g => g.ToJObject(userCategory: userCategory, addDescription: true))); //Include only the visible groups- Visible=true
+            // Invisible groups are emitted without a description. ConsumerGroups_Invisible
             // is declared further down, but it is read at call time, so by then its static
             // initialiser has already run.
-            catGroups.AddRange(ConsumerGroups_Invisible.Select(g => g.ToJObject(userCategory: userCategory, IsChecked: false))); // Add invisible groups - Visible=false
+            catGroups.AddRange(ConsumerGroups_Invisible.Select(g => g.ToJObject(userCategory: userCategory, addDescription: false))); // Add invisible groups - Visible=false
 
             // userType carries the enum as its integer value, so renumbering eMyKidsUserCategory
             // changes the stored JSON.

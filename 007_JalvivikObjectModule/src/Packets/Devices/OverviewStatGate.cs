@@ -92,7 +92,7 @@ namespace Jalvivik.ObjectModule.Packets.Devices
                                 lastSyncTimeAgo = OMCommon.TimeAgoEx(CommonHelper.ConvertToLocalTime(devicePacket.Device.LastSyncDate));
                                 text = string.Format(ResourceMgr.Instance.GetStringValue("JID_UnknownDeviceStatus", string.Empty), lastSyncTimeAgo);
                             }
-                            deviceReport.ReportLines.Add(new ReportLine(text, lastSyncTimeAgo, ReportSeverity.Low, false, "", "", locked: false));
+                            deviceReport.ReportLines.Add(new ReportLine(text, lastSyncTimeAgo, ReportSeverity.Low, false, "", ""));
                             deviceReport.ReportLines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_UnknownDeviceRecommendation"), string.Empty, ReportSeverity.None, true, ResourceMgr.Instance.GetStringValue("JID_DeleteDeviceButton", string.Empty), DeviceAction.SoftDelete.ToString(), false));
                             // Unresponsive reports add their Protected flag to the overall tally,
                             // but the final stat is UnResponsive regardless.
@@ -120,9 +120,9 @@ namespace Jalvivik.ObjectModule.Packets.Devices
                                     {
                                         boolListOfFeaturesPerSuteTypes.Add(isSecured.Value);
                                         if ((bool)isSecured)
-                                            deviceReport.ReportLines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_Protected", string.Empty), string.Empty, ReportSeverity.Normal, false, "", "", locked: false));
+                                            deviceReport.ReportLines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_Protected", string.Empty), string.Empty, ReportSeverity.Normal, false, "", ""));
                                         else
-                                            deviceReport.ReportLines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_NotProtected", string.Empty), string.Empty, ReportSeverity.High, false, "", "", locked: false));
+                                            deviceReport.ReportLines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_NotProtected", string.Empty), string.Empty, ReportSeverity.High, false, "", ""));
                                     }
                                     deviceReport.ReportLines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_UnknownDeviceFeature"), string.Empty, ReportSeverity.None, true, ResourceMgr.Instance.GetStringValue("JID_DeleteDeviceButton", string.Empty), DeviceAction.SoftDelete.ToString(), false));
                                     featureOverviewStatsPair.Add(type, new OverviewItem() { deviceReport = deviceReport, status = Status.UnResponsive });
