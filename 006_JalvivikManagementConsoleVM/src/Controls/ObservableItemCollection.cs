@@ -7,9 +7,10 @@ namespace Jalvivik.ManagementConsole.VM.Controls
 {
     /// <summary>
     /// An observable collection that also tells when a property of one of its items changes
-    /// (ItemChanged, with the item as sender), so a page can react to a check box in a row.
+    /// (ItemChanged, with the item as sender), so a page can react to a check box in a row. Items
+    /// that do not notify are held like in any observable collection.
     /// </summary>
-    public class ObservableItemCollection<T> : ObservableCollection<T> where T : INotifyPropertyChanged
+    public class ObservableItemCollection<T> : ObservableCollection<T>
     {
         public event PropertyChangedEventHandler ItemChanged;
 
@@ -55,17 +56,19 @@ namespace Jalvivik.ManagementConsole.VM.Controls
 
         private void _hook(T item)
         {
-            if (item != null)
+            INotifyPropertyChanged notifier = item as INotifyPropertyChanged;
+            if (notifier != null)
             {
-                item.PropertyChanged += _onItemPropertyChanged;
+                notifier.PropertyChanged += _onItemPropertyChanged;
             }
         }
 
         private void _unhook(T item)
         {
-            if (item != null)
+            INotifyPropertyChanged notifier = item as INotifyPropertyChanged;
+            if (notifier != null)
             {
-                item.PropertyChanged -= _onItemPropertyChanged;
+                notifier.PropertyChanged -= _onItemPropertyChanged;
             }
         }
 

@@ -13,7 +13,6 @@ using Jalvivik.ObjectModule.Ipc;
 using Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using static Jalvivik.ObjectModule.SetupHelper;
-using Jalvivik.Setup.SetupHelper;
 
 namespace Jalvivik.Setup.SetupFeatures
 {

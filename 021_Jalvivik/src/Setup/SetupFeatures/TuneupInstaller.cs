@@ -5,7 +5,6 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.Setup.Ui.MainWindowHelper;
-using Jalvivik.Setup.SetupHelper;
 using Jalvivik.ObjectModule.Ipc;
 
 namespace Jalvivik.Setup.SetupFeatures
