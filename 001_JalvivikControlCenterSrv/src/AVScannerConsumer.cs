@@ -431,7 +431,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     else if (_genericPacket.IsSubTypeOf(AVScanner.SubTypeQuarantineResponse))
                     {
-                        if (_genericPacket.GetIntValue("RequestType", 0) == (int)AVQuarantineRequestType.DeleteExpired)
+                        if (_genericPacket.GetIntValue("RequestType", 0) == (int)AVQuarantineRequestPacket.QMRequestType.DeleteExpired)
                         {
                             // This task reads _genericPacket after the lock is released. By then
                             // the shared packet may already hold a later event.
