@@ -64,6 +64,15 @@ namespace IPC.Core.Models
     }
 
     /// <summary>
+    /// A VPN protocol the app offers (answer to GetProtocols).
+    /// </summary>
+    public class ProtocolModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>
     /// A place to connect to: a country, optionally narrowed to a city.
     /// </summary>
     public class LocationModel

@@ -261,11 +261,12 @@ namespace Jalvivik.ObjectModule.VPN
             }
 
             /// <summary>
-            /// Shows msg at once; ok picks Normal or Critical severity.
+            /// Shows msg at once; ok picks Normal or Critical severity. Shown in development builds,
+            /// or in any build with forceShow.
             /// </summary>
-            public static void ShowNow(string msg, bool ok)
+            public static void ShowNow(string msg, bool ok = false, bool forceShow = false)
             {
-                if (GlobalVar.bDevBuild)
+                if (GlobalVar.bDevBuild || forceShow)
                 {
                     try
                     {
