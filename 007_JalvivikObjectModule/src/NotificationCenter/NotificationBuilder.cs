@@ -6,6 +6,7 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.SupportPageCDLP;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.ObjectModule.WSAIPMs;
+using Jalvivik.ObjectModule.WTPIPMs;
 using System;
 using System.Collections.Generic;
 
@@ -704,7 +705,7 @@ namespace Jalvivik.ObjectModule.NotificationCenter
                     var severity = ReportSeverity.None;
                     // Clean mode reports issues as resolved; every other mode reports them as
                     // detected.
-                    if (scanResponsePacket.ScanMode == TuneupScanMode.TuneupClean)
+                    if (scanResponsePacket.ScanMode == TuneupScanMode.Clean)
                     {
                         severity = ReportSeverity.Normal;
                         if (scanResponsePacket.VulnerabilityScan)

@@ -133,7 +133,7 @@ namespace Jalvivik.ObjectModule.VPN
         /// </summary>
         public static bool IsBadVPNStatus(VPNStatus vpnStatus)
         {
-            if (vpnStatus == VPNStatus.VPNUnknown || vpnStatus == VPNStatus.NotInstalled || vpnStatus == VPNStatus.InternalError)    
+            if (vpnStatus == VPNStatus.Unknown || vpnStatus == VPNStatus.NotInstalled || vpnStatus == VPNStatus.InternalError)    
             {
                 return true;
             }
@@ -151,7 +151,7 @@ namespace Jalvivik.ObjectModule.VPN
                 return false;
             }
             
-            if (vpnStatus == VPNStatus.Connecting || vpnStatus == VPNStatus.Connected || vpnStatus == VPNStatus.DisConnecting || vpnStatus == VPNStatus.DisConnected)
+            if (vpnStatus == VPNStatus.Connecting || vpnStatus == VPNStatus.Connected || vpnStatus == VPNStatus.Disconnecting || vpnStatus == VPNStatus.Disconnected)
             {
                 return true;
             }
@@ -261,11 +261,12 @@ namespace Jalvivik.ObjectModule.VPN
             }
 
             /// <summary>
-            /// Shows msg at once; ok picks Normal or Critical severity.
+            /// Shows msg at once; ok picks Normal or Critical severity. Shown in development builds,
+            /// or in any build with forceShow.
             /// </summary>
-            public static void ShowNow(string msg, bool ok)
+            public static void ShowNow(string msg, bool ok = false, bool forceShow = false)
             {
-                if (GlobalVar.bDevBuild)
+                if (GlobalVar.bDevBuild || forceShow)
                 {
                     try
                     {

@@ -7,7 +7,7 @@ using Jalvivik.Common.ServicesManagement;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.ObjectModule.TODO;
 using Jalvivik.Service.Registry.WorkItems;
 using Jalvivik.Setup;
@@ -129,7 +129,7 @@ namespace Jalvivik.ObjectModule.Setup
                         {
                             // The write probe runs only for a fresh installation. Upgrade and
                             // other setup types skip it.
-                            if (_setupType == SetupType.Installation)
+                            if (_setupType == SetupType.Install)
                             {
                                 bool flag2 = false;
                                 // A file name made from a new GUID is used so the probe cannot
@@ -386,11 +386,11 @@ namespace Jalvivik.ObjectModule.Setup
                     foreach (string lang in langCodes)
                     {
                         retDict[lang].ErrorTitle = ResourceMgr.Instance.GetValue(lang, "JID_InsufficientPrivileges");
-                        if (this._setupType == SetupType.Installation)
+                        if (this._setupType == SetupType.Install)
                         {
                             retDict[lang].AddDescription(ResourceMgr.Instance.GetValue(lang, "JID_NoPrivilegesInstall"), true);
                         }
-                        else if (this._setupType == SetupType.UnInstallation)
+                        else if (this._setupType == SetupType.Uninstall)
                         {
                             retDict[lang].AddDescription(ResourceMgr.Instance.GetValue(lang, "JID_NoPrivilegesUnInstall"), true);
                         }
@@ -433,7 +433,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (!checkFailed && (!SetupArgs.NoAlreadyInstalledCheck<string[]>(_args)) && (_setupProperties.SuiteTag == SuiteTypeTag.UpRiseRTPlusTune))
                 {
                     UninstallPkgItem coreUninstallPkgItem = UninstallMgr.GetCorePkgUninstallPkgItem();
-                    if (coreUninstallPkgItem.Installtype != InstalledType.Install)
+                    if (coreUninstallPkgItem.Installtype != InstalledType.Unknown)
                     {
                         Version currVer = new Version(CommonHelper.GetFileVersion(CommonHelper.GetSelfName()));
                         // Both versions are compared against the same threshold. For example, with
@@ -447,7 +447,7 @@ namespace Jalvivik.ObjectModule.Setup
 
                             List<string> productNamesToUninstall = new List<string>();
                             UninstallPkgItem avUninstallPkgItem = UninstallMgr.GetAntiVirusUninstallPkgItem();
-                            if (avUninstallPkgItem.Installtype != InstalledType.Install)
+                            if (avUninstallPkgItem.Installtype != InstalledType.Unknown)
                             {
                                 if (!string.IsNullOrEmpty(avUninstallPkgItem.ProductName))
                                 {
@@ -464,7 +464,7 @@ namespace Jalvivik.ObjectModule.Setup
                             }
 
                             UninstallPkgItem tsaUninstallPkgItem = UninstallMgr.GetTuneupSAUninstallPkgItem();
-                            if (tsaUninstallPkgItem.Installtype != InstalledType.Install)
+                            if (tsaUninstallPkgItem.Installtype != InstalledType.Unknown)
                             {
                                 if (!string.IsNullOrEmpty(tsaUninstallPkgItem.ProductName))
                                 {
