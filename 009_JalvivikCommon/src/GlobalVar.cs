@@ -83,7 +83,7 @@ namespace Jalvivik.Common
         public const string MessengerName = "Jalvivik.Messanger.exe";
         public const string TrayBinName = "Jalvivik.Tray.exe";
         public const string JalvivikUtilityName = UtilityAppName;
-        public const string JalvivikUtilityExName = "Jalvivik.UtilityEx.exe";
+        public const string JalvivikUtilityExName = "JalvivikUtilityEx.exe";
         public const string ToolUtilityName = JalvivikUtilityExName;
         public const string UninstallExeName = "Uninstall.exe";
         public const string WRTDBridgeDllName = "WRTDBridge.dll";

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 
 namespace Jalvivik.ObjectModule.AppsMgr
@@ -103,7 +104,7 @@ namespace Jalvivik.ObjectModule.AppsMgr
                 // The callback passes the log level as an int; it is cast straight to LogTag, so
                 // both sides must use the same numbering.
                 void log(int level, string msg) => Logger.Instance.Write((LogTag)level, msg, false);
-                object[] methodParams = new object[] { userSecurityId, capabilities, (Action<int, string>)log };
+                object[] methodParams = _asParameters(getSnapshotMethod, userSecurityId, capabilities, (Action<int, string>)log);
 
                 // Invoke Privacy.DLL GetSystemAppsSnapshot method
                 var iApps = (IEnumerable<object>)getSnapshotMethod.Invoke(null, methodParams);
@@ -123,7 +124,7 @@ namespace Jalvivik.ObjectModule.AppsMgr
                     {
                         FieldInfo field = app.GetType().GetField(flag.Name);
                         if (field != null)
-                            flag.SetValue(resultAppItem, field.GetValue(app));
+                            flag.SetValue(resultAppItem, _asType(field.GetValue(app), flag.FieldType));
                     }
                     resultApps.Add(resultAppItem);
                 }
@@ -148,7 +149,7 @@ namespace Jalvivik.ObjectModule.AppsMgr
             {
                 MethodInfo getSnapshotMethod = Assembly.LoadFile(assembly).GetType("Jalvivik.Privacy.AppsMgrImp").GetMethod("GetSystemAppFolder");
                 void log(int level, string msg) => Logger.Instance.Write((LogTag)level, msg, false);
-                object[] methodParams = new object[] { sid, idFamilyName, (Action<int, string>)log };
+                object[] methodParams = _asParameters(getSnapshotMethod, sid, idFamilyName, (Action<int, string>)log);
 
                 // Invoke Privacy.DLL GetSystemAppFolder method
                 string iApps = (string)getSnapshotMethod.Invoke(null, methodParams);
@@ -159,6 +160,36 @@ namespace Jalvivik.ObjectModule.AppsMgr
                 Logger.Instance.Warn(e, false);
             }
             return null;
+        }
+
+        /// <summary>
+        /// The Privacy library holds its own copies of the enums (AppCapability, AppType, its
+        /// LogTag), so each value is handed over as the parameter's or field's own type, keeping
+        /// the number: an enum as that enum, the int logger as a logger of the library's LogTag.
+        /// </summary>
+        private static object[] _asParameters(MethodInfo method, params object[] values)
+        {
+            ParameterInfo[] parameters = method.GetParameters();
+            for (int i = 0; i < values.Length && i < parameters.Length; i++)
+            {
+                values[i] = _asType(values[i], parameters[i].ParameterType);
+            }
+            return values;
+        }
+
+        private static object _asType(object value, Type type)
+        {
+            if (value == null || type.IsInstanceOfType(value))
+                return value;
+            if (type.IsEnum)
+                return Enum.ToObject(type, value);
+            if (value is Action<int, string> log && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Action<,>))
+            {
+                ParameterExpression tag = Expression.Parameter(type.GetGenericArguments()[0]);
+                ParameterExpression msg = Expression.Parameter(typeof(string));
+                return Expression.Lambda(type, Expression.Invoke(Expression.Constant(log), Expression.Convert(tag, typeof(int)), msg), tag, msg).Compile();
+            }
+            return value;
         }
 
         /// <summary>

@@ -1,0 +1,16 @@
+// Stands in for System.WindowsRuntimeSystemExtensions (System.Runtime.WindowsRuntime), the member
+// 020 Privacy calls: the Task of a WinRT operation.
+using System.Threading.Tasks;
+using Windows.Foundation;
+
+namespace System
+{
+    public static class WindowsRuntimeSystemExtensions
+    {
+        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source)
+        {
+            var operation = source as AsyncOperation<TResult>;
+            return operation != null ? operation.Task : Task.Run(() => source.GetResults());
+        }
+    }
+}
