@@ -60,17 +60,12 @@ namespace Jalvivik.Utility.WPF
             int processId;
             if (int.TryParse(pid, out processId))
             {
-                try
+                // The caller may still run from the folder: its end frees the files. It is not
+                // this process's child, so its end is polled for.
+                Stopwatch sw = Stopwatch.StartNew();
+                while (!HasExited(processId) && sw.ElapsedMilliseconds < _waitForCallerMs)
                 {
-                    // The caller may still run from the folder: its end frees the files.
-                    using (Process caller = Process.GetProcessById(processId))
-                    {
-                        caller.WaitForExit(_waitForCallerMs);
-                    }
-                }
-                catch (ArgumentException)
-                {
-                    // already ended
+                    Thread.Sleep(200);
                 }
             }
 
@@ -86,6 +81,21 @@ namespace Jalvivik.Utility.WPF
             }
 
             return 1;
+        }
+
+        private static bool HasExited(int processId)
+        {
+            try
+            {
+                using (Process process = Process.GetProcessById(processId))
+                {
+                    return process.HasExited;
+                }
+            }
+            catch (ArgumentException)
+            {
+                return true;
+            }
         }
 
         private static int BackupPolicy(string regKey)
