@@ -11,7 +11,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -486,20 +485,29 @@ namespace Jalvivik.LogCollection
             // arguments are quoted to allow spaces.
             string args = string.Format(@"export ""{0}"" ""{1}""", rootKey.TrimEnd(new[] { '\\' }), filePath);
             Logger.Instance.Trace(string.Format("Invoking reg.exe {0}", args));
-            using (Process process = new Process())
+            // Where reg.exe cannot run (no Windows), this key is skipped like the other failed
+            // steps, and the collection goes on.
+            try
             {
-                process.StartInfo = new ProcessStartInfo("reg.exe", args)
+                using (Process process = new Process())
                 {
-                    WindowStyle = ProcessWindowStyle.Hidden,
-                    CreateNoWindow = true,
-                };
-                process.Start();
-                // Waits at most 30 seconds; on timeout reg.exe is left running and collection
-                // continues without its output.
-                if (!process.WaitForExit(1000 * 30))
-                {
-                    Logger.Instance.Warn("reg.exe timed out. args = " + args);
+                    process.StartInfo = new ProcessStartInfo("reg.exe", args)
+                    {
+                        WindowStyle = ProcessWindowStyle.Hidden,
+                        CreateNoWindow = true,
+                    };
+                    process.Start();
+                    // Waits at most 30 seconds; on timeout reg.exe is left running and collection
+                    // continues without its output.
+                    if (!process.WaitForExit(1000 * 30))
+                    {
+                        Logger.Instance.Warn("reg.exe timed out. args = " + args);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("Error - reg.exe " + args + ": " + ex.Message);
             }
             OnEndExportingRegistryEntries?.Invoke(this, rootKey);
         }
