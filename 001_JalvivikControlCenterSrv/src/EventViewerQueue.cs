@@ -5,18 +5,14 @@ using System.Text;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.Common.Handlers;
-using Jalvivik.Data;
-using Jalvivik.Common.Threads;
 using System.IO;
 
 using Jalvivik.DAL;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Packets.NetFilterPackets;
 using System.Threading;
 using Jalvivik.Gateway.Events2;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Net;
-using Jalvivik.Gateway.APIs2;
 using Jalvivik.ObjectModule.Packets;
 using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 

@@ -8,7 +8,6 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.Gateway.Events;
 using System.Threading.Tasks;
 using Jalvivik.Gateway.Entitlement;
-using Jalvivik.ObjectModule.Attributes;
 
 namespace Jalvivik.ControlCenterSrv
 {

@@ -15,8 +15,6 @@ using Jalvivik.ObjectModule.ApplicationControl;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
-using Jalvivik.ObjectModule.IpcClient;
-using Jalvivik.ObjectModule.IpcService;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Packets.AVPackets;

@@ -1,4 +1,3 @@
-using Jalvivik.DeviceFoundation;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.AppsMgr;

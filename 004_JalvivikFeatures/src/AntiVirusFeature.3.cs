@@ -9,7 +9,6 @@ using Jalvivik.Common;
 using IPC;
 using IPC.Core.Queues;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Repository;
 using Jalvivik.ObjectModule.AVUtils.ProcessWhiteListReader;
 using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.DAL;
@@ -23,7 +22,6 @@ using Jalvivik.Gateway;
 using System.ServiceProcess;
 #endif
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.FeatureAPI;
 using Jalvivik.Features.Common.AVFeature;
 using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 

@@ -9,9 +9,7 @@ using Jalvivik.DAL;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.DAL.SQLite.LocalCommon;
 using Jalvivik.Gateway.Common;
-using Jalvivik.Gateway.Common.Scheduler;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;
 

@@ -12,9 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceProcess;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.Common.Controller.Core;
 using Jalvivik.DAL;
-using Jalvivik.ObjectModule.PolicyObjects;
 
 namespace Jalvivik.Features
 {

@@ -22,7 +22,6 @@ using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.SMB.Policies;
-using Jalvivik.ObjectModule.Packets.Notifications;
 using Jalvivik.ObjectModule.Dashboards;
 
 namespace Jalvivik.Features

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Collections;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.ScamDetector;

@@ -1,6 +1,5 @@
 using Jalvivik.Common;
 using Jalvivik.DAL;
-using Jalvivik.DAL.AVDBDal;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;

@@ -1,4 +1,3 @@
-using Jalvivik.CommonUtils;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;

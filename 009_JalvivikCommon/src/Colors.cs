@@ -1,4 +1,3 @@
-using Jalvivik.Common.Extends;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -7,7 +7,6 @@ using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Common;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.Database.Tables;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.SMB.Policies;

@@ -1,17 +1,12 @@
 using Jalvivik.Common;
 using Jalvivik.Gateway;
-using Jalvivik.Gateway.Devices.UW;
 using Jalvivik.Gateway.Events;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.Gateway.Presences;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Devices;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.NodeApi;
-using Jalvivik.ObjectModule.Rings;
-using Jalvivik.ObjectModule.Streams;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;

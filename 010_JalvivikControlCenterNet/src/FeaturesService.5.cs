@@ -12,23 +12,15 @@ using Jalvivik.Common;
 using Jalvivik.Features;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Adware;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.Contexts;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.NotificationCenter;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.OnDemand;
 using Jalvivik.ObjectModule.Packets.NotificationCenter;
 using Jalvivik.ObjectModule.Packets.Policies;
-using Jalvivik.ObjectModule.PCTuneup;
-using Jalvivik.ObjectModule.PCTuneup.PCHealth;
-using Jalvivik.ObjectModule.PCTuneup.SpeedBooster;
 using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.SMB.Policies;
-using Jalvivik.ObjectModule.Uninstaller;
-using Jalvivik.ObjectModule.Utils;
 using Jalvivik.ObjectModule.Features;
 
 namespace Jalvivik.ControlCenter.Net

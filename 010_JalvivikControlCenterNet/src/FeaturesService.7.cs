@@ -10,12 +10,10 @@ using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.ObjectModule.WSA;
-using Jalvivik.Common.ServiceHeper;
 using System.ServiceModel;
 using Jalvivik.Features;
 using Jalvivik.ObjectModule.NotificationCenter;
 using Jalvivik.Gateway.Entitlement;
-using Jalvivik.ObjectModule.Packets.Common.AV;
 using Jalvivik.Common.Marshaling;
 
 namespace Jalvivik.ControlCenter.Net {

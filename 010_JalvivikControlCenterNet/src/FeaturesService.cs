@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using Jalvivik.Common;
-using Jalvivik.Common.Win32;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Net;

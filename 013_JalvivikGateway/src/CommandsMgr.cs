@@ -14,7 +14,6 @@ using Jalvivik.ObjectModule.Common.Commands;
 using static Jalvivik.ObjectModule.Protocol;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.ObjectModule.Notifications;
 using Newtonsoft.Json;
 
 namespace Jalvivik.Gateway

@@ -1,4 +1,3 @@
-using Jalvivik.Common.Naming;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using System;

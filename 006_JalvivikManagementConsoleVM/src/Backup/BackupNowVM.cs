@@ -2,7 +2,6 @@ using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.Net.Scanners;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.Support;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
 using static Jalvivik.ObjectModule.CloudEvents.Events;

@@ -1,7 +1,4 @@
 using Jalvivik.common;
-using Jalvivik.ManagementConsole.Net.COM;
-using Jalvivik.ManagementConsole.VM.Receipt;
-using Jalvivik.ManagementConsole.VM.Report;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule.Entity.Messages;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Windows.Input;
-using Jalvivik.ManagementConsole.Classes;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
 namespace Jalvivik.ManagementConsole.VM.Backup

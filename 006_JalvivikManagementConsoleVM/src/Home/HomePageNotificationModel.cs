@@ -1,7 +1,6 @@
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Invarients;
 using Jalvivik.ObjectModule.Net;
 using System;
 using System.Collections.Generic;

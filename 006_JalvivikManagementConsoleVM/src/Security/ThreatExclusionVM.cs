@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
-using Jalvivik.ManagementConsole.VM.Comms;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Controls.Sidebar;
 using Jalvivik.ManagementConsole.VM.Helpers;

@@ -8,7 +8,6 @@ using System.Security.Principal;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ManagementConsole.VM;
-using Jalvivik.ManagementConsole.VM.Adapters;
 using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ManagementConsole.Net;
 using static Jalvivik.ObjectModule.CloudEvents.Events;

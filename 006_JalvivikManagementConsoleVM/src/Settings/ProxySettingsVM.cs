@@ -6,7 +6,6 @@ using System.ComponentModel;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ManagementConsole.VM;
-using Jalvivik.ManagementConsole.VM.Adapters;
 using Jalvivik.ObjectModule.Reports;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Packets.Policies;

@@ -1,7 +1,6 @@
 using Jalvivik.BackupRestore.AccountManagementService;
 using Jalvivik.BackupRestore.BackupRestoreService;
 using Jalvivik.Common;
-using Jalvivik.Gateway.PaymentGatewayServiceDefinition;
 using SOS.SDK.Classes;
 using System;
 using System.Linq;

@@ -12,11 +12,9 @@ namespace Jalvivik.Gateway.Events2
   using Jalvivik.Gateway.GeoLocation;
   using Jalvivik.Common;
   using Jalvivik.ObjectModule;
-  using Jalvivik.ObjectModule.AVPacketDefinitions;
   using static Jalvivik.ObjectModule.AVUtils;
   using Jalvivik.ObjectModule.CloudEvents;
   using static Jalvivik.ObjectModule.CloudEvents.Events;
-  using Jalvivik.ObjectModule.Comm.LSPService.InteractionDataLib;
   using Jalvivik.ObjectModule.Common;
   using Jalvivik.ObjectModule.Net;
   using Jalvivik.ObjectModule.Packets.AVPackets;

@@ -5,7 +5,6 @@ using System;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.Messanger.DA;
 using Jalvivik.Common;
-using Jalvivik.Common.CustomControls.WPF.Base;
 using System.Collections.Specialized;
 using System.Windows.Controls;
 using System.Diagnostics.Eventing.Reader;

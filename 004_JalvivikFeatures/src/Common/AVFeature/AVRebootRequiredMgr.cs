@@ -3,7 +3,6 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Packets.AVPackets;
 using static Jalvivik.ObjectModule.Protocol;
-using Jalvivik.ObjectModule.ReportLines;
 using Jalvivik.Common;
 using System;
 using System.Threading.Tasks;

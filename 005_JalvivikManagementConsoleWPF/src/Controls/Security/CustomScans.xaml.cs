@@ -7,7 +7,6 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.Security
     using Jalvivik.common.BL;
     using Jalvivik.ManagementConsole.net.InputModels.App.Security;
     using Jalvivik.ManagementConsole.Net;
-    using Jalvivik.ManagementConsole.Net.AppAPIMethods;
 
     /// <summary>
     /// Interaction logic for CustomScans.xaml

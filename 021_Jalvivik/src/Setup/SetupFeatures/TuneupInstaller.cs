@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Setup;
-using Jalvivik.Setup.Ui.MainWindowHelper;
-using Jalvivik.Setup.SetupHelper;
-using Jalvivik.ObjectModule.Ipc;
 
 namespace Jalvivik.Setup.SetupFeatures
 {

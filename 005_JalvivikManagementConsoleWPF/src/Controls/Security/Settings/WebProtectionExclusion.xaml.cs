@@ -6,7 +6,6 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.Security.Settings
     using Jalvivik.common.BL;
     using Jalvivik.ManagementConsole.net.InputModels.App.Security;
     using Jalvivik.ManagementConsole.Net;
-    using Jalvivik.ManagementConsole.Net.AppAPIMethods;
 
     /// <summary>
     /// Interaction logic for WebProtectionExclusion.xaml
