@@ -333,7 +333,7 @@ namespace Jalvivik.ControlCenterSrv
                             var filePath = _genericPacket.GetValue("ItemPath", "");
                             // When the packet carries no action flags, they default to Forensics,
                             // so the log line always has a value.
-                            var objectActionFlags = (ObjectActionFlags)_genericPacket.GetIntValue("ObjectActionFlags", (int)ObjectActionFlags.Forensics);
+                            var objectActionFlags = (ObjectActionFlags)_genericPacket.GetIntValue("ObjectActionFlags", (int)ObjectActionFlags.objectActionUnknown);
 
                             Logger.Instance.Warn($"AVScanner Consumer: ATC Malware Detect: " + filePath + ", " + malwareName + ", " + objectActionFlags.ObjectActionsAsText(), false);
 
@@ -481,7 +481,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         var malwareName = _genericPacket.GetValue("MalwareName", "");
                         var filePath = _genericPacket.GetValue("ItemPath", "");
-                        ObjectActionFlags objectActionFlags = (ObjectActionFlags)_genericPacket.GetIntValue("ObjectActionFlags", (int)ObjectActionFlags.Forensics);
+                        ObjectActionFlags objectActionFlags = (ObjectActionFlags)_genericPacket.GetIntValue("ObjectActionFlags", (int)ObjectActionFlags.objectActionUnknown);
 
                         Logger.Instance.Warn($"AVScanner Consumer: Malware Detect: " + filePath + ", " + malwareName + ", " + objectActionFlags.ObjectActionsAsText(), false);
 

@@ -95,7 +95,7 @@ namespace Jalvivik.DAL
             String strDetectionTimeAgo = "";
             AVUtils.ScanMode _scanMode = AVUtils.ScanMode.scanModeUnknown;
             String strChannelIdForGetOurRules = String.Empty;
-            AVUtils.ScanDetectionAction detection_action = AVUtils.ScanDetectionAction.undefined;
+            AVUtils.ScanDetectionAction detection_action = AVUtils.ScanDetectionAction.DetectionActionUnknown;
             List<RequestActionItem> _globalActions = new List<RequestActionItem>();
             bool blReportHasItems = false;
             int iItmemsCountInReport = 0;
@@ -220,7 +220,7 @@ namespace Jalvivik.DAL
                                     lineItem.PrimaryReportLine = new ReportLine((packet.ItemPath ?? ""), "", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                 else 
                                 {
-                                    if (packet.CategoryID == AVUtils.MalwareCategory.Malware_Helper_App)
+                                    if (packet.CategoryID == AVUtils.MalwareCategory.MalwareHelperProcess)
                                         lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_MalwareHelperApp") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_MalwareHelperApp") + ":", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
                                     else
                                         lineItem.PrimaryReportLine = new ReportLine(ResourceMgr.Instance.GetValue("JID_MaliciousApps") + ":" + packet.ItemPathAndInnerObjectPath, ResourceMgr.Instance.GetValue("JID_MaliciousApps") + ":", AVUtils.ThreatLevelToReportSeverity(packet.ThreatLevel), true);
@@ -332,7 +332,7 @@ namespace Jalvivik.DAL
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl)
                             {
-                                if (packet.CategoryID == AVUtils.MalwareCategory.Malware_Helper_App)
+                                if (packet.CategoryID == AVUtils.MalwareCategory.MalwareHelperProcess)
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMalHelperApp") + ":", "", ReportSeverity.Low, true));
                                 else
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AutoScanScanBlockedMaliciousApp") + ":", "", ReportSeverity.Low, true));
@@ -401,7 +401,7 @@ namespace Jalvivik.DAL
                             }
                             else if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl)
                             {
-                                if (packet.CategoryID != AVUtils.MalwareCategory.Malware_Helper_App)
+                                if (packet.CategoryID != AVUtils.MalwareCategory.MalwareHelperProcess)
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppStillInfectedFile") + ":", ResourceMgr.Instance.GetStringValue("JID_StillInfected", ""), ReportSeverity.Medium, true));
                                 else
                                     lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_AppControlMalwareHelperProcess") + ":", ResourceMgr.Instance.GetValue("JID_MalwareHelperProcess"), ReportSeverity.Medium, true));
@@ -460,12 +460,12 @@ namespace Jalvivik.DAL
                             lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_DownloadedBy") + ": " + packet.AccessingAssest, ResourceMgr.Instance.GetValue("JID_DownloadedBy") + ":", ReportSeverity.Normal, true));
                         }                            
 
-                        if (packet.CategoryID != AVUtils.MalwareCategory.Malware_Helper_App
-                            && packet.CategoryID != AVUtils.MalwareCategory.Enforcement_List
-                            && packet.CategoryID != AVUtils.MalwareCategory.Vendor_Blacklist)
+                        if (packet.CategoryID != AVUtils.MalwareCategory.MalwareHelperProcess
+                            && packet.CategoryID != AVUtils.MalwareCategory.Camera
+                            && packet.CategoryID != AVUtils.MalwareCategory.Microphone)
                             lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ThreatName") + ": " + packet.Name, ResourceMgr.Instance.GetValue("JID_ThreatName") + ":", ReportSeverity.Normal, true));
 
-                        if (packet.CategoryID != AVUtils.MalwareCategory.Enforcement_List && packet.CategoryID != AVUtils.MalwareCategory.Vendor_Blacklist)
+                        if (packet.CategoryID != AVUtils.MalwareCategory.Camera && packet.CategoryID != AVUtils.MalwareCategory.Microphone)
                         {
                             // A comma in Category is taken to mean several categories, which
                             // selects the plural label.
@@ -481,9 +481,9 @@ namespace Jalvivik.DAL
 
                         // Helper apps and enforcement or vendor lists show a generic alert line
                         // unless UserWasNotNotified is set.
-                        if (packet.CategoryID != AVUtils.MalwareCategory.Malware_Helper_App
-                             && packet.CategoryID != AVUtils.MalwareCategory.Enforcement_List
-                             && packet.CategoryID != AVUtils.MalwareCategory.Vendor_Blacklist)
+                        if (packet.CategoryID != AVUtils.MalwareCategory.MalwareHelperProcess
+                             && packet.CategoryID != AVUtils.MalwareCategory.Camera
+                             && packet.CategoryID != AVUtils.MalwareCategory.Microphone)
                         {
                             strShowDetailsText = AVUtils.ObjectActionsAsText(packet.OrigMalwareStatus);
                             lineItem.Lines.Add(new ReportLine(ResourceMgr.Instance.GetValue("JID_ScannerAction") + ": " + strShowDetailsText + ", " + strDetectionTimeAgo, ResourceMgr.Instance.GetValue("JID_ScannerAction") + ":", ReportSeverity.Normal, true));
@@ -614,7 +614,7 @@ namespace Jalvivik.DAL
                                     
                                     
                                     }
-                                    else if ((packet.ObjectActions & AVUtils.ObjectActionFlags.Active) == AVUtils.ObjectActionFlags.Active
+                                    else if ((packet.ObjectActions & AVUtils.ObjectActionFlags.objectActionStillInfected) == AVUtils.ObjectActionFlags.objectActionStillInfected
                                         && packet.ItemStillValid == true)
                                     {
                                         if (packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.Delete)?.Count == 0)
@@ -646,7 +646,7 @@ namespace Jalvivik.DAL
                                         // The ReScan action is offered only if the user has taken
                                         // none of these actions. Duplicate entries are removed by
                                         // the GroupBy below.
-                                        if (packet.OrigMalwareStatus != AVUtils.ObjectActionFlags.Deny 
+                                        if (packet.OrigMalwareStatus != AVUtils.ObjectActionFlags.objectActionBlocked 
                                             && !packet.Quarantined)
                                         {
                                                 if (packet.UserActionsHistory.FindAll(x => x.ActionTaken == Net.RequestedAction.Delete)?.Count == 0)
@@ -696,7 +696,7 @@ namespace Jalvivik.DAL
                                 _actions.Insert(0, obj);
                             }
 
-                        if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl && packet.CategoryID == AVUtils.MalwareCategory.Malware_Helper_App)
+                        if (packet.ScanMode == AVUtils.ScanMode.scanModeApplicationControl && packet.CategoryID == AVUtils.MalwareCategory.MalwareHelperProcess)
                         {
                             _actions.RemoveAll(x => x.Action == Net.RequestedAction.Delete
                                                     || x.Action == Net.RequestedAction.Quarantine);
@@ -760,11 +760,11 @@ namespace Jalvivik.DAL
                         {
                             // Once any item was blocked, the report title keeps the blocked
                             // wording.
-                            if (detection_action != AVUtils.ScanDetectionAction.Block)
+                            if (detection_action != AVUtils.ScanDetectionAction.DetectionActionRemediate)
                             {
                                 detection_action = AVUtils.IsMalwareReportedOnly(packet.ObjectActions)
-                                    ? AVUtils.ScanDetectionAction.Detect
-                                    : AVUtils.ScanDetectionAction.Block;
+                                    ? AVUtils.ScanDetectionAction.DetectionActionAskUser
+                                    : AVUtils.ScanDetectionAction.DetectionActionRemediate;
                             }
 
                             iItmemsCountInReport++;
@@ -879,7 +879,7 @@ namespace Jalvivik.DAL
                 atcReport.Header.itemsCount = iItmemsCountInReport;
                 atcReport.Header.ScanMode = _scanMode;
 
-                if (detection_action == AVUtils.ScanDetectionAction.Detect)
+                if (detection_action == AVUtils.ScanDetectionAction.DetectionActionAskUser)
                     atcReport.Header.Title = ResourceMgr.Instance.GetValue(atcReport.Header.itemsCount == 1 ? "JID_AppControlThreatDetect2" : "JID_AppControlThreatsDetect2");
                 else
                     atcReport.Header.Title = ResourceMgr.Instance.GetValue(atcReport.Header.itemsCount == 1 ? "JID_OneAppBlocked" : "JID_SomeAppBlocked");

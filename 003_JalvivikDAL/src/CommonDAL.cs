@@ -549,13 +549,13 @@ namespace Jalvivik.DAL
                                 atcItems.Add(tempPacket.channelid, new ATCItem()
                                 {
                                     count = 0,
-                                    objectAction = AVUtils.ObjectActionFlags.Blocked,
+                                    objectAction = AVUtils.ObjectActionFlags.objectActionBlocked,
                                     userChnagedAction = false
                                 });
                             }
                             atcItems[tempPacket.channelid].count++; // increment PGRAMAX detection
                             atcItems[tempPacket.channelid].userChnagedAction |= (kvp.Value & DBAttribute.UserAppliedActions) == DBAttribute.UserAppliedActions;
-                            atcItems[tempPacket.channelid].objectAction = (AVUtils.ObjectActionFlags)tempPacket.GetIntValue("ObjectActionFlags", (int)AVUtils.ObjectActionFlags.Blocked);
+                            atcItems[tempPacket.channelid].objectAction = (AVUtils.ObjectActionFlags)tempPacket.GetIntValue("ObjectActionFlags", (int)AVUtils.ObjectActionFlags.objectActionBlocked);
                             // Every packet after the first on a channel is dropped here, before
                             // any field of h is filled.
                             if (atcItems[tempPacket.channelid].count > 1)
@@ -773,7 +773,7 @@ namespace Jalvivik.DAL
                         item.DetectedCount = atcItems[item.ChannelID].count;
                         // The wording follows the last action seen on the channel: "blocked"
                         // unless the Allowed flag is set.
-                        if ((atcItems[item.ChannelID].objectAction & AVUtils.ObjectActionFlags.Allowed) != AVUtils.ObjectActionFlags.Allowed)
+                        if ((atcItems[item.ChannelID].objectAction & AVUtils.ObjectActionFlags.objectActionNoActionTaken) != AVUtils.ObjectActionFlags.objectActionNoActionTaken)
                         {
                             item.ActivityDescription = ResourceMgr.Instance.GetValue(atcItems[item.ChannelID].count == 1 ? "JID_OneAppBlocked" : "JID_SomeAppBlocked"); ;
                         }

@@ -290,7 +290,7 @@ namespace Jalvivik.Features
                     // value, Quarantine is reported as the default.
                     lock(this)
                     {
-                        OverviewDataPacket[GlobalVar.OverviewPagesAttributes.Security.detectionAction] = this._detectionActionBefore.HasValue ? ((int)_detectionActionBefore.Value).ToString() : ((int)ScanDetectionAction.Quarantine).ToString();
+                        OverviewDataPacket[GlobalVar.OverviewPagesAttributes.Security.detectionAction] = this._detectionActionBefore.HasValue ? ((int)_detectionActionBefore.Value).ToString() : ((int)ScanDetectionAction.DetectionActionRemediate).ToString();
                     }
 
                     var reportLines = _getStatsCommon(featureStatistics);

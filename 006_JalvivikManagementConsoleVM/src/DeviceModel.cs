@@ -107,11 +107,11 @@ namespace Jalvivik.ManagementConsole.VM
         {
             switch (stat)
             {
-                case ObjectModule.Devices.Status.SECURED:
+                case ObjectModule.Devices.Status.Protected:
                     return DeviceSecuredStatus.Secured;
-                case ObjectModule.Devices.Status.UNSECURED:
+                case ObjectModule.Devices.Status.NotProtected:
                     return DeviceSecuredStatus.Unsecured;
-                case ObjectModule.Devices.Status.UNKNOWN:
+                case ObjectModule.Devices.Status.NotSet:
                     return DeviceSecuredStatus.Unknown;
                 default:
                     return DeviceSecuredStatus.Unknown;

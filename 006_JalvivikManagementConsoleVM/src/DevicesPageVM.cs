@@ -708,7 +708,7 @@ namespace Jalvivik.ManagementConsole.VM
                 int pageNumber = pagerDevices_CurrentPage - 1;
                 int recordsPerPage = DevicesPageVM.PAGE_SIZE;
                 int totalDevices = 0;
-                string response = _da.List(GlobalVar.ProductID, DeviceType.RemoteDevice, true, recordsPerPage, pageNumber + 1);
+                string response = _da.List(GlobalVar.ProductID, DeviceType.All, true, recordsPerPage, pageNumber + 1);
 
                 // An empty response shows a full page of placeholders plus the failure banner,
                 // instead of leaving the old list on screen.
@@ -1222,7 +1222,7 @@ namespace Jalvivik.ManagementConsole.VM
 
         internal void DevicesReportLineClick(string param)
         {
-            if (param == DeviceAction.Delete.ToString())
+            if (param == DeviceAction.SoftDelete.ToString())
             {
                 DevicesDataAccess _da = new DevicesDataAccess();
                 try

@@ -1012,13 +1012,13 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // DetectAndContinue and any other index writes DetectAndStop.
             switch (policies.scanSettings.DetectAction)
             {
-                case ScanDetectionAction.None:
+                case ScanDetectionAction.DetectionActionUnknown:
                     comboDetectionAction_Value = 0;
                     break;
-                case ScanDetectionAction.DetectAndContinue:
+                case ScanDetectionAction.DetectionActionRemediate:
                     comboDetectionAction_Value = 0;
                     break;
-                case ScanDetectionAction.DetectAndStop:
+                case ScanDetectionAction.DetectionActionAskUser:
                     comboDetectionAction_Value = 2;
                     break;
                 default:
@@ -1069,7 +1069,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // custom values stay as fetched, and are not replaced by what the hidden panel shows.
             if (radSettingsCustom_Checked)
             {
-                policies.scanSettings.DetectAction = comboDetectionAction_Value == 0 ? ScanDetectionAction.DetectAndContinue : ScanDetectionAction.DetectAndStop;
+                policies.scanSettings.DetectAction = comboDetectionAction_Value == 0 ? ScanDetectionAction.DetectionActionRemediate : ScanDetectionAction.DetectionActionAskUser;
                 policies.scanSettings.QuarantineExpirationWeeks = comboDeleteQuarantineItemsOlderThan_Value;
                 policies.scanSettings.ScanArchivedFiles = chkArchived_Checked;
                 policies.scanSettings.EnableRemovableDriveScan = chkRemovable_Checked;

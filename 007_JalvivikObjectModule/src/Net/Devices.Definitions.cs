@@ -23,7 +23,12 @@ namespace Jalvivik.ObjectModule.Net
         /// All is an ordinary member, not a flag combination; it is sent as its own value.
         /// </summary>
         [EnumMember]
-        All
+        All,
+        // Device kinds the cloud names for the stand-alone products and thin clients.
+        [EnumMember] WinOptimize,
+        [EnumMember] SuperProtect,
+        [EnumMember] Thin,
+        [EnumMember] ThinPlus
     }
 
     /// <summary>

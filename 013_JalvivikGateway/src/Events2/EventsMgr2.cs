@@ -246,7 +246,7 @@ namespace Jalvivik.Gateway.Events2
 
           // Unknown-category hits from an AntiRootkit scan are never uploaded. They are still
           // reported back as handled, so the caller does not keep retrying them.
-          if( ( e.ScanMode == ScanMode.scanModeAntiRootkit ) && ( e.CategoryID == MalwareCategory.MCT_Unknown ) )// Unknown malware detected in AntiRootkit scan (these must be archives)
+          if( ( e.ScanMode == ScanMode.scanModeAntiRootkit ) && ( e.CategoryID == MalwareCategory.CategoryUnknown ) )// Unknown malware detected in AntiRootkit scan (these must be archives)
           {
             skipped_events.Add( e.DetectionID );
             continue;

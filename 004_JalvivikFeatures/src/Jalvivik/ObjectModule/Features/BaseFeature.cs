@@ -443,7 +443,7 @@ namespace Jalvivik.ObjectModule.Features
                                 {
                                     packet.RebootRequired = false;
                                     packet.Quarantined = false; // was deleted
-                                    packet.ObjectActions = AVUtils.ObjectActionFlags.Deleted;
+                                    packet.ObjectActions = AVUtils.ObjectActionFlags.objectActionDeleted;
                                     deletedSucceeded.Add(packet);
                                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_FileDeletedSuccessfully"), Severity = ReportSeverity.Normal } });
                                 }
@@ -451,7 +451,7 @@ namespace Jalvivik.ObjectModule.Features
                                 {
                                     packet.RebootRequired = false;
                                     packet.Quarantined = false; // was deleted
-                                    packet.ObjectActions = AVUtils.ObjectActionFlags.Deleted;
+                                    packet.ObjectActions = AVUtils.ObjectActionFlags.objectActionDeleted;
                                     deletedSucceeded.Add(packet);
                                     response.Add(new ResponseActionItem() { ReportLine = new ReportLine() { Text = ResourceMgr.Instance.GetValue("JID_RebootToDeleteFile"), Severity = ReportSeverity.High } });
                                 }
