@@ -141,7 +141,7 @@ namespace Jalvivik.Features
 
                 if (weeksToKeep > 0)
                 {
-                    AVQuarantineRequestPacket packet = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.DELETE_EXPIRED_QUARANTINE, Guid.NewGuid().ToString());
+                    AVQuarantineRequestPacket packet = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.DeleteExpired, Guid.NewGuid().ToString());
                     packet.AddIntValue("QuarantineExpirationWeeks", weeksToKeep);
                     packet.WriteOnceW(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, packet.channelid);
                 }

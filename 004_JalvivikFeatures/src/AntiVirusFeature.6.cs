@@ -86,7 +86,7 @@ namespace Jalvivik.Features
                 _asyncManager.Create(asyncData);
 
                 avQmRequestPacket = new AVQuarantineRequestPacket(
-                    AVQuarantineRequestPacket.QMRequestType.GET_ITEMS,
+                    AVQuarantineRequestPacket.QMRequestType.SnapShot,
                     channelId);
 
                 for (int i = 0; i < num_of_packets; i++)
@@ -100,7 +100,7 @@ namespace Jalvivik.Features
                     // batch 2 covers 100..119, so GetRange gets 20.
                     end = Math.Min(qurantineIDs.Count() - 1, (i + 1) * _maxItemsInQurantinePacket - 1);
                     q_items.AddRange(qurantineIDs.GetRange(start, end - start + 1));
-                    avQmRequestPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.GET_ITEMS, q_items);
+                    avQmRequestPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.SnapShot, q_items);
                     avQmRequestPacket.CheckExistsOnly = true;
                     //submit quarantine items for chunk of 50 items or less
                     ok &= avQmRequestPacket.WriteOnceW(SMQueues.ODListenerQueueName, SMQueues.ODListenerQueueSizeBytes, channelId);
@@ -367,7 +367,7 @@ namespace Jalvivik.Features
                 }
 
                 AVQuarantineRequestPacket quarantineRequestPacket = new AVQuarantineRequestPacket(
-                    AVQuarantineRequestPacket.QMRequestType.GET_ITEMS,
+                    AVQuarantineRequestPacket.QMRequestType.SnapShot,
                     channelId);
 
                 // Registered before writing so the reply for this channel is captured; it is
@@ -470,7 +470,7 @@ namespace Jalvivik.Features
                 //Note! - data packet parameter might be null!
                 asyncData = new AsyncData(channelId);
                 _asyncManager.Create(asyncData);
-                dataPacket = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.REMOVE_ITEMS, channelId);
+                dataPacket = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.Delete, channelId);
 
                 //start handle chunked packet requests w possible timeout
                 int wait_time_minutes = 15;
@@ -525,7 +525,7 @@ namespace Jalvivik.Features
                     start = i * _maxItemsInQurantinePacket;
                     end = Math.Min(ids.Count() - 1, (i + 1) * _maxItemsInQurantinePacket - 1);
                     chunck_of_ids.AddRange(ids.GetRange(start, end - start + 1));
-                    dataPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.REMOVE_ITEMS, chunck_of_ids);
+                    dataPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.Delete, chunck_of_ids);
                     //submit quarantine items for chunk of 50 items or less
                     result &= dataPacket.WriteOnceW(SMQueues.ODListenerQueueName, SMQueues.ODListenerQueueSizeBytes, channelId);
                     if (!result)

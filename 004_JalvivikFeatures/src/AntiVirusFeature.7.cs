@@ -110,7 +110,7 @@ namespace Jalvivik.Features
                 _asyncManager.Create(asyncData);
 
                 // Prep our packet for the requests
-                qmReqPacket = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.RestoreFile, asyncChannelId); // If IDs are too many, send them in smaller chunks.
+                qmReqPacket = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.Restore, asyncChannelId); // If IDs are too many, send them in smaller chunks.
                 var onRestoreExcludeTemporary = false;
                 // Each wait defaults to 15 minutes and can be overridden by "WaitMinutes" in data.
                 // In the chunked path the wait applies per chunk, so the total time can reach
@@ -169,7 +169,7 @@ namespace Jalvivik.Features
                         end = Math.Min(ids.Count() - 1, ((ii+1)*_maxItemsInQurantinePacket) - 1);
                         chunkedIds.AddRange(ids.GetRange(start, (end - start) + 1));
 
-                        qmReqPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.RestoreFile, chunkedIds);
+                        qmReqPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.Restore, chunkedIds);
 
                         // We will not do verifications, the CC will send standalone response for each and every item in the request.
                         ret &= qmReqPacket.WriteOnceW(SMQueues.ODListenerQueueName, SMQueues.ODListenerQueueSizeBytes, asyncChannelId);

@@ -1499,7 +1499,7 @@ namespace Jalvivik.Features
                     // We dont want to run backup on top of another running backup
                     if (SecureNowProperties.Running)
                     {
-                        GenericNotification.BuildControlCenterRequest(ResourceMgr.Instance.GetStringValue("JID_AnotherShellBackupInstanceRunning"), EventViewerIconType.Information).WriteOnceW(Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, channelid);
+                        GenericNotification.BuildControlCenterRequest(ResourceMgr.Instance.GetStringValue("JID_AnotherShellBackupInstanceRunning"), EventViewerIconType.Ok).WriteOnceW(Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, channelid);
                     }
                     else
                     {

@@ -140,7 +140,7 @@ namespace Jalvivik.ObjectModule
             // Defaults to Recommended when the packet carries no value.
             get
             {
-                return (ProtectionStatus)this.GetIntValue("AVCEnable", ProtectionStatus.Recommended.GetHashCode());
+                return (ProtectionStatus)this.GetIntValue("AVCEnable", ProtectionStatus.On.GetHashCode());
             }
             set
             {

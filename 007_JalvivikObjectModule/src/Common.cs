@@ -208,13 +208,17 @@ namespace Jalvivik.ObjectModule
     {
         Unknown = 0,
         IconTextHighLightedTextButton,
-        TextIconHighLightedTextButton
+        TextIconHighLightedTextButton,
+        TwoColumns,
+        TextBold,
+        LinkSubTextLink
     };
 
     public enum ButtonAction
     {
         Unknown = 0,
-        Refresh
+        Refresh,
+        RenewNow
     }
 
     public enum EventPriority
@@ -240,6 +244,8 @@ namespace Jalvivik.ObjectModule
         AutoScan = 1 << 0,
         OnDemand = 1 << 1,
         Invisible = 1 << 2,
+        AtpInjectionExclusion = 1 << 3,
+        att_EXCLUDE_ATC_MONITORING = 1 << 4
     }
 }
 

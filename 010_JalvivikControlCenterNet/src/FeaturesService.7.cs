@@ -367,7 +367,7 @@ namespace Jalvivik.ControlCenter.Net {
                             hasEvent = true;
                             foreach (var wsaEventData in wsaEventDataList) {
                                 if ((wsaEventData.location == WSAEventLocation.Invalid) ||
-                                    (wsaEventData.action == EventAction.undefined) ||
+                                    (wsaEventData.action == EventAction.Invalid) ||
                                     (string.IsNullOrEmpty(wsaEventData.campaign_id))) {
                                     Common.Logger.Instance.Error("Feature Service Execute Operation - Invalid WSA Event Data:" + Common.NewtonsoftHelper.SerializesObject(wsaEventData));
                                 } else {
@@ -377,7 +377,7 @@ namespace Jalvivik.ControlCenter.Net {
 
                                     if (LocalConfig.SupportRefreshSubscriptionWTPIPM &&
                                         wsaEventData.isWTPCloudRenewMessage &&
-                                        wsaEventData.action == EventAction.wu &&
+                                        wsaEventData.action == EventAction.Clicked &&
                                         wsaEventData.location == WSAEventLocation.UI) {
 
                                         Common.Logger.Instance.Warn(

@@ -177,12 +177,12 @@ namespace Jalvivik.EventViewer
                 }
                 else if (packet.IsTypeOf(GenericNotification.Type))
                 {
-                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(GenericNotification.IconType, (int)EventViewerIconType.NONE);
+                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(GenericNotification.IconType, (int)EventViewerIconType.Ok);
                     return HandlersCommon.BuildGenericNotification(packet, GlobalVar.BRAND_NAME, packet.DisplayMessage, iconType, out notification, toastType);
                 }
                 else if (packet.IsSubTypeOf(Updater.SubTypeAVSigUpdate) || packet.IsSubTypeOf(Updater.SubTypeProductUpdate))
                 {
-                    return HandlersCommon.BuildGenericNotification(packet, ResourceMgr.Instance.GetStringValue("JID_UpdateCompleted", ""), packet.DisplayMessage, EventViewerIconType.Informative, out notification, toastType);
+                    return HandlersCommon.BuildGenericNotification(packet, ResourceMgr.Instance.GetStringValue("JID_UpdateCompleted", ""), packet.DisplayMessage, EventViewerIconType.Ok, out notification, toastType);
                 }
                 else
                 {

@@ -1828,20 +1828,20 @@ namespace Jalvivik.Gateway
                 // Background notifications are reported with the Notification location. Everything
                 // else is reported as Modal.
                 WSAEventLocation location = message.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Tray : WSAEventLocation.Modal;
-                EventAction action = EventAction.OpenUrlThenAutoDismiss;
+                EventAction action = EventAction.Clicked;
                 // Open Page takes precedence over Dismiss. When neither is selected, the action
                 // sent is OpenUrlThenAutoDismiss.
                 if(urlItemSelected)
                 {
-                    action = EventAction.OpenUrl;
+                    action = EventAction.Clicked;
                 }
                 else if(dismissItemSelected)
                 {
-                    action = EventAction.Dismiss;
+                    action = EventAction.Dismissed;
                 }
                 else
                 {
-                    action = EventAction.OpenUrlThenAutoDismiss;
+                    action = EventAction.Clicked;
                 }
 
                 Logger.Instance.Trace(string.Format("MessagesMgr OnShowTrayModalNotificationHandler - Sending WSA {0} Event:{1}, Campaign_id:{2}, Transactional:{3}", location, action, message.ID, message.Transactional));

@@ -156,13 +156,13 @@ namespace Jalvivik.Gateway
                             // success, Missed on failure.
                             if (ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(messageCenterNotification))
                             {
-                                Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Entered}, Campaign_id:{campaign_id}");
-                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Entered.ToString(), true);
+                                Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Received}, Campaign_id:{campaign_id}");
+                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Received.ToString(), true);
                             }
                             else
                             {
-                                Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - Update failed, Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Missed}, Campaign_id:{campaign_id}");
-                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Missed.ToString(), true);
+                                Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - Update failed, Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Failed}, Campaign_id:{campaign_id}");
+                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Failed.ToString(), true);
                             }
                         }
                         // This pause separates the message center update from any tray or modal
@@ -270,8 +270,8 @@ namespace Jalvivik.Gateway
                         // Entered is reported right after the push, before the message is
                         // confirmed as shown.
                         string wsaLocation_ = inProducgMessage.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Tray.ToString() : WSAEventLocation.Modal.ToString();
-                        Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {wsaLocation_} Event:{EventAction.Entered}, Campaign_id:{inProducgMessage.ID}");
-                        WSABridgeAPIs.SendIPMInteractionEvent(inProducgMessage.ID, wsaLocation_, CommonHelper.DateTimeToTimeT(inProducgMessage.Time), inProducgMessage.Transactional, EventAction.Entered.ToString(), true);
+                        Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {wsaLocation_} Event:{EventAction.Received}, Campaign_id:{inProducgMessage.ID}");
+                        WSABridgeAPIs.SendIPMInteractionEvent(inProducgMessage.ID, wsaLocation_, CommonHelper.DateTimeToTimeT(inProducgMessage.Time), inProducgMessage.Transactional, EventAction.Received.ToString(), true);
 
                         Common.Logger.Instance.Trace($"VWTPIPMNotificationMgr Show - Waiting for IPM to be shown...");
                         DateTime s = DateTime.Now;

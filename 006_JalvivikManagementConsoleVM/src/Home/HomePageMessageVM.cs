@@ -221,7 +221,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
 
                         // WSA events go only to IPM notices that were really dismissed, that is,
                         // those with SupportDismiss set.
-                        new FeaturesDataAccess().SendWSAEvents(ExManagementConsoleServices.GetProductFeature(),dismissedWTPIPMNotifications.Select(n => new Tuple<string, Jalvivik.ObjectModule.CloudEvents.EventAction, bool, bool>(ReportLineNotificationCenter.GetIDFromNotificationID(n.ID), Jalvivik.ObjectModule.CloudEvents.EventAction.DISMISS, n.Transactional, n.IsCloudRenewMessage)).ToList());
+                        new FeaturesDataAccess().SendWSAEvents(ExManagementConsoleServices.GetProductFeature(),dismissedWTPIPMNotifications.Select(n => new Tuple<string, Jalvivik.ObjectModule.CloudEvents.EventAction, bool, bool>(ReportLineNotificationCenter.GetIDFromNotificationID(n.ID), Jalvivik.ObjectModule.CloudEvents.EventAction.Dismissed, n.Transactional, n.IsCloudRenewMessage)).ToList());
                     }
 
                 }
@@ -264,7 +264,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
                     //WTP dismiss event
                     if (NotificationBuilder.WTPIPMMessages.isWTPIPMNotification(notificationToDismiss.Data))
                     {
-                        new FeaturesDataAccess().SendWSAEvent(ExManagementConsoleServices.GetProductFeature(), ReportLineNotificationCenter.GetIDFromNotificationID(notificationToDismiss.Data.ID), Jalvivik.ObjectModule.CloudEvents.EventAction.DISMISS,notificationToDismiss.Data.Transactional, notificationToDismiss.Data.IsCloudRenewMessage);
+                        new FeaturesDataAccess().SendWSAEvent(ExManagementConsoleServices.GetProductFeature(), ReportLineNotificationCenter.GetIDFromNotificationID(notificationToDismiss.Data.ID), Jalvivik.ObjectModule.CloudEvents.EventAction.Dismissed,notificationToDismiss.Data.Transactional, notificationToDismiss.Data.IsCloudRenewMessage);
                     }
                 }
                 
@@ -325,7 +325,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
 
                 if (NotificationBuilder.WTPIPMMessages.isWTPIPMNotification(notification.Data))
                 {
-                    new FeaturesDataAccess().SendWSAEvent(ExManagementConsoleServices.GetProductFeature(), ReportLineNotificationCenter.GetIDFromNotificationID(notification.Data.ID), Jalvivik.ObjectModule.CloudEvents.EventAction.ACTION_SELECTED , notification.Data.Transactional, notification.Data.IsCloudRenewMessage);
+                    new FeaturesDataAccess().SendWSAEvent(ExManagementConsoleServices.GetProductFeature(), ReportLineNotificationCenter.GetIDFromNotificationID(notification.Data.ID), Jalvivik.ObjectModule.CloudEvents.EventAction.Clicked , notification.Data.Transactional, notification.Data.IsCloudRenewMessage);
                 }
 
                 if (notification.DismissOnAction)

@@ -187,7 +187,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
             {
                 case ReportTimeFormat.DateOnly:
                     return Jalvivik.Common.CommonHelper.DateTimeToDateOnlyDisplayFormat(time);
-                case ReportTimeFormat.DateAndTime:
+                case ReportTimeFormat.DateTime:
                     return Jalvivik.Common.CommonHelper.DateTimeToDisplayFormat(time);
                 case ReportTimeFormat.None:
                 default:

@@ -121,7 +121,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                 }
                 // The custom-settings button shows only at the Advanced position. Any slider move
                 // hides the "changes saved" label.
-                BtnCustomSettings_Visible = _sliderPerformanceLevel_Value == ((int)SettingsSliderMode.Advanced);
+                BtnCustomSettings_Visible = _sliderPerformanceLevel_Value == ((int)SettingsSliderMode.Custom);
                 LblChangesSaved_Show = false;
                 NotifyPropertyChanged("SliderPerformanceLevel_Value");
             }
@@ -306,7 +306,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         // The bool value controls whether the "simple" (recommended) or "advanced" (custom) screen is shown.
         private bool SliderToIsCustom(SettingsSliderMode mode)
         {
-            return mode == SettingsSliderMode.Advanced;
+            return mode == SettingsSliderMode.Custom;
         }
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         /// </summary>
         private SettingsSliderMode IsCustomToSliderMode(bool isCustom)
         {
-            return isCustom ? SettingsSliderMode.Advanced : SettingsSliderMode.Recommended;
+            return isCustom ? SettingsSliderMode.Custom : SettingsSliderMode.Recommended;
         }
 
         public override void PrepareToShow()

@@ -413,10 +413,10 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     Path = e.Key,
                     DisplayPath = CommonHelper.GetTruncatedPathString(e.Key, 65),
-                    Allow = e.Value.HasFlag(WSAExcludeItemType.Allow),
-                    Block = e.Value.HasFlag(WSAExcludeItemType.Block),
+                    Allow = e.Value.HasFlag(WSAExcludeItemType.excludeTypeAllow),
+                    Block = e.Value.HasFlag(WSAExcludeItemType.excludeTypeBlock),
                     WSAMask = (int)e.Value,
-                    IsVisible = !e.Value.HasFlag(WSAExcludeItemType.Admin)
+                    IsVisible = !e.Value.HasFlag(WSAExcludeItemType.excludeTypeHidden)
                 }
                     ).ToList();
                 listThreatExclusions = new ObservableItemCollection<ThreatExclusionRecord>(currentThreatExclusions);
@@ -426,7 +426,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 // In the other mode, entries already flagged Delete are left out, so saving writes
                 // them back without it.
                 var currentThreatExclusions = packet.GetExcluded()
-                    .Where(e => !e.Value.HasFlag(AVExcludeMask.Delete))
+                    .Where(e => !e.Value.HasFlag(AVExcludeMask.Invisible))
                     .Select(e => new ThreatExclusionRecord
                     {
                         Path = e.Key,
@@ -574,7 +574,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                             }
                         }
 
-                        AddRecord(new ThreatExclusionRecord { WSAMask = (int)WSAExcludeItemType.Allow, Path = dir, Allow = true, Block = false });
+                        AddRecord(new ThreatExclusionRecord { WSAMask = (int)WSAExcludeItemType.excludeTypeAllow, Path = dir, Allow = true, Block = false });
                     }
                 }
                 else

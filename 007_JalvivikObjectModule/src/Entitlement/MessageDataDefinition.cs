@@ -42,6 +42,7 @@ namespace Jalvivik.ObjectModule.Entitlement
     public enum EntitlementTypeCodes
     {
         IP = 0,
-        TR = 1
+        TR = 1,
+        None
     }
 }

@@ -259,7 +259,7 @@ namespace Jalvivik.Gateway.Entitlement {
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtV)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
-                            new JProperty(EntitlementDef.NameVal, FeatureNames.Antivirus.ToString()),
+                            new JProperty(EntitlementDef.NameVal, FeatureNames.AntiVirus.ToString()),
                             new JProperty(EntitlementDef.CDLP_IsActivatedVal, false),
                             new JProperty(EntitlementDef.TypeCodeVal, "Trial")
                         ),
@@ -291,7 +291,7 @@ namespace Jalvivik.Gateway.Entitlement {
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtBvFS)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
-                            new JProperty(EntitlementDef.NameVal, FeatureNames.OnlineBackup.ToString()),
+                            new JProperty(EntitlementDef.NameVal, FeatureNames.Backup.ToString()),
                             new JProperty(EntitlementDef.CDLP_IsActivatedVal, false),
                             new JProperty(EntitlementDef.TypeCodeVal, "Trial")
                         ),
@@ -311,7 +311,7 @@ namespace Jalvivik.Gateway.Entitlement {
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtPwdMngr)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
-                            new JProperty(EntitlementDef.NameVal, FeatureNames.PasswordManager.ToString()),
+                            new JProperty(EntitlementDef.NameVal, FeatureNames.LastPassPasswordManager.ToString()),
                             new JProperty(EntitlementDef.CDLP_IsActivatedVal, false),
                             new JProperty(EntitlementDef.TypeCodeVal, "Trial")
                         ),
@@ -321,7 +321,7 @@ namespace Jalvivik.Gateway.Entitlement {
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtIdentityMngr)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
-                            new JProperty(EntitlementDef.NameVal, FeatureNames.IdentityManager.ToString()),
+                            new JProperty(EntitlementDef.NameVal, FeatureNames.IdentityProtection.ToString()),
                             new JProperty(EntitlementDef.CDLP_IsActivatedVal, false),
                             new JProperty(EntitlementDef.TypeCodeVal, "Trial")
                         )
@@ -421,19 +421,19 @@ namespace Jalvivik.Gateway.Entitlement {
                 foreach (JToken j in allFeatures) {
                     try {
                         String featureName = ((string)j[EntitlementDef.CDLP_NameVal]).ToLower();
-                        if (featureName == FeatureNames.Antivirus.ToString().ToLower()) {
+                        if (featureName == FeatureNames.AntiVirus.ToString().ToLower()) {
                             feature_code = EntitlementComp.AM;
                         } else if (featureName == FeatureNames.Backup.ToString().ToLower()) {
                             feature_code = EntitlementComp.CO;
                         } else if (featureName == FeatureNames.Tuneup.ToString().ToLower()) {
                             feature_code = EntitlementComp.PT;
-                        } else if (featureName == FeatureNames.OnlineBackup.ToString().ToLower()) {
+                        } else if (featureName == FeatureNames.Backup.ToString().ToLower()) {
                             feature_code = EntitlementComp.CO;
                         } else if (featureName == FeatureNames.VPN.ToString().ToLower()) {
                             feature_code = EntitlementComp.VPN;
-                        } else if (featureName == FeatureNames.PasswordManager.ToString().ToLower()) {
+                        } else if (featureName == FeatureNames.LastPassPasswordManager.ToString().ToLower()) {
                             feature_code = EntitlementComp.PWDMGR;
-                        } else if (featureName == FeatureNames.IdentityManager.ToString().ToLower()) {
+                        } else if (featureName == FeatureNames.IdentityProtection.ToString().ToLower()) {
                             feature_code = EntitlementComp.IDNMGR;
                         } else {
                             Logger.Instance.Fatal("EntitlementMgr ParseCDLPEntitlementResponse : Unsupported feature name:" + featureName, true);
@@ -462,10 +462,10 @@ namespace Jalvivik.Gateway.Entitlement {
                     feature.GracePeriod = (int)j[EntitlementDef.CDLP_GracePeriodVal];
                     feature.WarningPeriod = (int)j[EntitlementDef.CDLP_WarningPeriod];
                     string typeCode = (string)j[EntitlementDef.CDLP_TypeCodeVal];
-                    if (typeCode.ToLower() == EntitlementTypeCodes.Full.ToString().ToLower()) {
-                        feature.TypeCode = EntitlementTypeCodes.Full;
-                    } else if (typeCode.ToLower() == EntitlementTypeCodes.Trial.ToString().ToLower()) {
-                        feature.TypeCode = EntitlementTypeCodes.Trial;
+                    if (typeCode.ToLower() == EntitlementTypeCodes.IP.ToString().ToLower()) {
+                        feature.TypeCode = EntitlementTypeCodes.IP;
+                    } else if (typeCode.ToLower() == EntitlementTypeCodes.TR.ToString().ToLower()) {
+                        feature.TypeCode = EntitlementTypeCodes.TR;
                     } else {
                         throw new System.Exception("Invalid typeCode");
                     }
@@ -667,7 +667,7 @@ namespace Jalvivik.Gateway.Entitlement {
                     if (feature == null) {
                         return false;
                     }
-                    return feature.TypeCode == EntitlementTypeCodes.Full && !feature.isExpired;
+                    return feature.TypeCode == EntitlementTypeCodes.IP && !feature.isExpired;
                 }
             } catch (Exception ex) {
                 Logger.Instance.Error("IsActivated Error - " + ex.Message);
@@ -786,7 +786,7 @@ namespace Jalvivik.Gateway.Entitlement {
                     if (feature == null) {
                         return false;
                     }
-                    return feature.TypeCode == EntitlementTypeCodes.Full && !string.IsNullOrEmpty(feature.ActivationCode);
+                    return feature.TypeCode == EntitlementTypeCodes.IP && !string.IsNullOrEmpty(feature.ActivationCode);
                 }
             } catch (Exception ex) {
                 Logger.Instance.Error("IsActivated Error - " + ex.Message);
@@ -829,7 +829,7 @@ namespace Jalvivik.Gateway.Entitlement {
                 if (feature == null) {
                     jidError = "JID_UnableDetermineEntitlement";
                 } else if (feature.isExpired) {
-                    if (feature.TypeCode == EntitlementTypeCodes.Trial) {
+                    if (feature.TypeCode == EntitlementTypeCodes.TR) {
                         jidError = "JID_FreeTrialExpired";
                     } else {
                         jidError = "JID_SubscriptionExpired";
@@ -860,7 +860,7 @@ namespace Jalvivik.Gateway.Entitlement {
             bool bRet = false;
             try {
                 EntitlementFeature feature = GetFeature(productType, component, by, forceSync);
-                bRet = feature == null ? false : feature.TypeCode == EntitlementTypeCodes.Trial;
+                bRet = feature == null ? false : feature.TypeCode == EntitlementTypeCodes.TR;
                 return bRet;
             } catch (Exception ex) {
                 Logger.Instance.Error("IsEntitled Error - " + ex.Message);
@@ -975,9 +975,9 @@ namespace Jalvivik.Gateway.Entitlement {
                         if (feature == null || feature.ComponentType != keyFeature) {
                             continue;
                         }
-                        if (expType == EntitlementTypeCodes.Full && feature.TypeCode == EntitlementTypeCodes.Trial) {
+                        if (expType == EntitlementTypeCodes.IP && feature.TypeCode == EntitlementTypeCodes.TR) {
                             continue;
-                        } else if (expType == EntitlementTypeCodes.Trial && feature.TypeCode != EntitlementTypeCodes.Trial) {
+                        } else if (expType == EntitlementTypeCodes.TR && feature.TypeCode != EntitlementTypeCodes.TR) {
                             continue;
                         }
                         if (!EntitlementHelper.IsComponentIncludedInProduct(feature.ComponentType, productType)) {
@@ -1036,7 +1036,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                         CommonHelper.DateTimeToDateOnlyDisplayFormat(_products_deep[productType].EntResponse.ServerTime.AddDays(feature.daysToExpiration))));
                                 }
                             } else {
-                                if (feature.TypeCode == EntitlementTypeCodes.Trial) {
+                                if (feature.TypeCode == EntitlementTypeCodes.TR) {
                                     ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_Trial"), ReportSeverity.Medium));
                                 } else {
                                     ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Normal));
@@ -1093,7 +1093,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         }
                         // This leaves only the inner loop, so the Trial pass still runs
                         // afterwards.
-                        if (expType == EntitlementTypeCodes.Full) {
+                        if (expType == EntitlementTypeCodes.IP) {
                             break;
                         }
                     }
@@ -1111,7 +1111,7 @@ namespace Jalvivik.Gateway.Entitlement {
 
                 // add the sync row
                 ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_LastSynchronized"), lastSync,
-                    lastSyncRS, true, ButtonAction.Sync.ToString(), ButtonAction.Sync.ToString()));
+                    lastSyncRS, true, ButtonAction.Refresh.ToString(), ButtonAction.Refresh.ToString()));
 
             } catch (Exception ex) {
                 Logger.Instance.Error("GetLicenseInfoReport - Error:" + ex.Message, true);

@@ -83,7 +83,7 @@ namespace Jalvivik.MessangerTng.VM
                 // which is the path that sets _messageV2.
                 if (_messageV2.EventType == EventType.IPMProductDetails || _messageV2.EventType == EventType.IPMFullList)
                     if (!vmMessageV2.MessageIsShown)
-                        MessagesDataAccess.SendWSAEventFromIPM(ObjectModule.CloudEvents.EventAction.IPM_Exited, _messageV2);
+                        MessagesDataAccess.SendWSAEventFromIPM(ObjectModule.CloudEvents.EventAction.Dismissed, _messageV2);
             }
             
             // close named event

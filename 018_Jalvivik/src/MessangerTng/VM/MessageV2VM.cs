@@ -912,7 +912,7 @@ namespace Jalvivik.MessangerTng.VM
                     // Only the two notification types send the UI_SHOWN event. MessageIsShown
                     // becomes true only if that send does not throw. Other types set it with no
                     // send.
-                    MessagesDataAccess.SendWSAEventFromIPM(EventAction.UI_SHOWN, _ipm);
+                    MessagesDataAccess.SendWSAEventFromIPM(EventAction.Presented, _ipm);
                 }
 
                 MessageIsShown = true;

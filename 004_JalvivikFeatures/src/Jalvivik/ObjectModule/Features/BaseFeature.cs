@@ -637,7 +637,7 @@ namespace Jalvivik.ObjectModule.Features
                             var exclusionItems = new List<CDLPExcludeItem>();
                             foreach (var item in packets)
                             {
-                                exclusionItems.Add(new CDLPExcludeItem() { path = item.ItemPath, itemType = WSAExcludeItemType.PATH });
+                                exclusionItems.Add(new CDLPExcludeItem() { path = item.ItemPath, itemType = WSAExcludeItemType.excludeTypeFilePath });
                             }
                             ret = _addExcludedItems("'ExecuteActions'", exclusionItems, true, new TimeSpan(0, 2, 0), out exclusionsFailedCount);
                         }
