@@ -231,7 +231,7 @@ namespace Jalvivik.ControlCenterSrv
                                 {
                                     // User-started and scheduled backups get different running
                                     // messages; an existing message is kept.
-                                    if (backupResponsePacket.BackupType == BackupType.User)
+                                    if (backupResponsePacket.BackupType == BackupType.ON_DEMAND)
                                     {
                                         backupFeature.SecureNowProperties.Msg =
                                             ResourceMgr.Instance.GetStringValue("JID_BackupIsRunningNow", "");

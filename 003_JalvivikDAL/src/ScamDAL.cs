@@ -364,11 +364,11 @@ namespace Jalvivik.DAL
 
                 // Copied text and copied images have no file path, so a fixed description replaces
                 // the path line.
-                if (scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.Text)
+                if (scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.CopiedText)
                 {
                     scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedTextWithDesc", ""), "", ReportSeverity.Low, true));
                 }
-                else if(scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.Image)
+                else if(scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.CopiedImage)
                 {
                     scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedImageWithDesc", ""), "", ReportSeverity.Low, true));
                 }

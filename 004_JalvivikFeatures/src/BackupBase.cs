@@ -460,7 +460,7 @@ namespace Jalvivik.Features
             var list = new List<string>();
 
             var filter = NewtonsoftHelper.DeserializeObject<BackupReportFilter>(data, true);
-            if (filter.DesiredReport == BackupReportType.totalsperday)
+            if (filter.DesiredReport == BackupReportType.Summary)
             {
 
                 try
@@ -487,7 +487,7 @@ namespace Jalvivik.Features
                     Logger.Instance.Error("GetHistoryRecords Error - " + e.Message, false);
                 }
             }
-            else if (filter.DesiredReport == BackupReportType.historylog)
+            else if (filter.DesiredReport == BackupReportType.History)
             {
 
                 try
@@ -1003,7 +1003,7 @@ namespace Jalvivik.Features
 
                         var request = new BackupRequestPacket(channelid);
                         request.SetBackupPolicies(policy);
-                        request.BackupType = BackupType.on_demand;
+                        request.BackupType = BackupType.ON_DEMAND;
 
                         // The wait happens only when ScanNow returned true. Every failure inside
                         // _scanNow sets the event, which ends the wait.
@@ -1566,7 +1566,7 @@ namespace Jalvivik.Features
 
                             if (_currentScanReqeust != null)
                             {
-                                var type = (_currentScanReqeust.BackupType == BackupType.on_demand ? "JID_AnotherOnDemandBackupSessionRunning" : "JID_AnotherScheduledBackupSessionRunning");
+                                var type = (_currentScanReqeust.BackupType == BackupType.ON_DEMAND ? "JID_AnotherOnDemandBackupSessionRunning" : "JID_AnotherScheduledBackupSessionRunning");
                                 response.ErrorMessage = ResourceMgr.Instance.GetStringValue(type);
                             }
                         }
@@ -1588,7 +1588,7 @@ namespace Jalvivik.Features
                 EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore,
                     request.GetBooleanValue("IsShellScan") ?
                     Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedShellBackup.ToString()
-                    : (request.BackupType == BackupType.scheduled ? Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledScanInitiated : Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedBackup).ToString());
+                    : (request.BackupType == BackupType.SCHEDULED ? Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledScanInitiated : Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedBackup).ToString());
 
 
                 // Console UI backup
@@ -1849,7 +1849,7 @@ namespace Jalvivik.Features
 
                             var request = new BackupRequestPacket(Protocol.Backup.BackupRequestChannelID);
 
-                            request.BackupType = BackupType.scheduled;
+                            request.BackupType = BackupType.SCHEDULED;
                             request.TaskID = args.Id;
 
                             request.SetBackupPolicies(policy);

@@ -407,7 +407,7 @@ namespace Jalvivik.Features
                                     var scanResponse = new ScamScanResponsePacket();
                                     scanResponse.GetPacket(asyncData.ListData[0]);
 
-                                    Common.Logger.Instance.Write(scanResponse.ScamScanRetCode == ScamRetCode.eOK ? LogTag.TRACE : LogTag.WARNING, string.Format("{0} ScanNowSync - Scan response data:{1}," +
+                                    Common.Logger.Instance.Write(scanResponse.ScamScanRetCode == ScamRetCode.ScamSuccess ? LogTag.TRACE : LogTag.WARNING, string.Format("{0} ScanNowSync - Scan response data:{1}," +
                                                "\r\nScan output json:{2}", _featureType, asyncData.ListData[0], scanResponse.ScanOutputJson), false);
 
                                     // result json packet text
@@ -476,12 +476,12 @@ namespace Jalvivik.Features
                                         eventTags.Add($"{ScamEvent.ScanFile_Size}BiggerThan_{MBStaticEndStart} MB");
                                     }
 
-                                    if (scanResponse.ScamScanRetCode == ScamRetCode.eOK && !string.IsNullOrEmpty(scanResponse.ObjectPathExtension))
+                                    if (scanResponse.ScamScanRetCode == ScamRetCode.ScamSuccess && !string.IsNullOrEmpty(scanResponse.ObjectPathExtension))
                                     {
                                         eventTags.Add($"{ScamEvent.ScanObjectPathExtension}{scanResponse.ObjectPathExtension}");
                                     }
 
-                                    if (scanResponse.ScamScanRetCode == ScamRetCode.eOK && scanResponse.Result == Protocol.Result.Succeeded)
+                                    if (scanResponse.ScamScanRetCode == ScamRetCode.ScamSuccess && scanResponse.Result == Protocol.Result.Succeeded)
                                     {
                                         Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Scan was successful, channelid:{1}", _featureType, channelid));
 
@@ -532,12 +532,12 @@ namespace Jalvivik.Features
 
                                         switch (scanResponse.ScamScanRetCode)
                                         {
-                                            case ScamRetCode.eError:
+                                            case ScamRetCode.ScamFailed:
                                                 result.Severity = ReportSeverity.Medium;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
-                                            case ScamRetCode.eNotImplemented:
+                                            case ScamRetCode.ScamNotImplemented:
                                                 result.Severity = ReportSeverity.High;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_NotImplementedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_NotImplementedMsg");
@@ -552,7 +552,7 @@ namespace Jalvivik.Features
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
-                                            case ScamRetCode.eFileSizeTooBig:
+                                            case ScamRetCode.ScamFileSizeTooBig:
                                                 result.Severity = ReportSeverity.Medium;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_FileSizweTooBigTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_FileSizweTooBigMsg");
@@ -578,10 +578,10 @@ namespace Jalvivik.Features
                                                     }
                                                 }
                                                 break;
-                                            case ScamRetCode.eTextSizeTooBig:
+                                            case ScamRetCode.ScamTextSizeTooBig:
                                                 result.Severity = ReportSeverity.Medium;
                                                 {
-                                                    if (scanResponse.UIFileType == UIFileType.BufferData)
+                                                    if (scanResponse.UIFileType == UIFileType.CopiedText)
                                                     {
                                                         result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedTextSizeTooBigTitle");
                                                         result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedTextSizeTooBigMsg");
@@ -601,7 +601,7 @@ namespace Jalvivik.Features
                                                             maxTextSizeConfig = NewtonsoftHelper.DeserializeObject<MaxTextSizeConfig>(json);
                                                             if (maxTextSizeConfig != null && maxTextSizeConfig.MaxAllowedSizeKB > 0)
                                                             {
-                                                                if(scanResponse.UIFileType == UIFileType.BufferData)
+                                                                if(scanResponse.UIFileType == UIFileType.CopiedText)
                                                                 {
                                                                     result.Message.Text = ResourceMgr.Instance.GetTokendStringValue("JID_SCAM_CopiedTextSizeTooBigWithValueMsg", new List<string>() { maxTextSizeConfig.MaxAllowedSizeKB.ToString() });
                                                                 }
@@ -622,12 +622,12 @@ namespace Jalvivik.Features
                                                     }
                                                 }
                                                 break;
-                                            case ScamRetCode.eScanTimeOut:
+                                            case ScamRetCode.ScamTimeOut:
                                                 result.Severity = ReportSeverity.Medium;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanTimeOutTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanTimeOutMsg");
                                                 break;
-                                            case ScamRetCode.eDontSupportedFileType:
+                                            case ScamRetCode.ScamFileTypeNotSupported:
                                                 result.Severity = ReportSeverity.Medium;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_FileTypeNotSupportedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_FileTypeNotSupportedMsg");
@@ -670,7 +670,7 @@ namespace Jalvivik.Features
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanFailedMsg");
                                                 break;
-                                            case ScamRetCode.eScanCanceled:
+                                            case ScamRetCode.ScamCancelled:
                                                 result.Severity = ReportSeverity.Medium;
                                                 result.Message.Title = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanCancledTitle");
                                                 result.Message.Text = ResourceMgr.Instance.GetStringValue("JID_SCAM_ScanCancledMsg");

@@ -1900,7 +1900,7 @@ namespace Jalvivik.ManagementConsole.VM
             BackupRequestPacket backupRequestPacket = BackupRequestPacket.GetRequestPacket(commandData, Protocol.RequestedByManagementConsole);
 
             bool needToMinimize = false;
-            if (backupRequestPacket.BackupType == ObjectModule.Backup.BackupType.OnDemand)
+            if (backupRequestPacket.BackupType == ObjectModule.Backup.BackupType.ON_DEMAND)
             {
 
                 if (backupRequestPacket.VisibilityType == ObjectModule.Common.TaskVisibilityType.Background)

@@ -181,7 +181,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         internal void Action(string param)
         {
-            if (param == EntitlementAction.Action.EDIT_SUBSCRIPTION.ToString())
+            if (param == EntitlementAction.Action.NavigateToSubscriptionPage.ToString())
             {
                 ViewNavigation.MainWindow.vmSubscriptionPage.Show(null);
             }

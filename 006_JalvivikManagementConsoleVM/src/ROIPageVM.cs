@@ -441,7 +441,7 @@ namespace Jalvivik.ManagementConsole.VM
                     TopX = 500,
                     SID = "*",
                     LastDays = days == 0 ? ((int)Jalvivik.Common.GlobalVar.ROIPeriod) : days,
-                    DesiredReport = MyKidsReportType.OverallCategoriesBreakdown,
+                    DesiredReport = MyKidsReportType.CategoriesBreakdown,
                     ForCloud = false
                 };
 

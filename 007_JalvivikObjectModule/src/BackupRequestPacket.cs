@@ -27,7 +27,7 @@ namespace Jalvivik.ObjectModule
         public Backup.BackupType BackupType
         {
             // A packet with no stored BackupType reads as Custom.
-            get { return (Backup.BackupType)GetIntValue("BackupType", (int)Backup.BackupType.Custom); }
+            get { return (Backup.BackupType)GetIntValue("BackupType", (int)Backup.BackupType.Invalid); }
             set { AddIntValue("BackupType", (int)value); }
         }
         public BackupRequestPacket(string channelid)

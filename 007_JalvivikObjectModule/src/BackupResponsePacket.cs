@@ -148,7 +148,7 @@ namespace Jalvivik.ObjectModule
         }
         public Backup.BackupType BackupType
         {
-            get { return (Backup.BackupType)GetIntValue("BackupType", (int)Backup.BackupType.Custom); }
+            get { return (Backup.BackupType)GetIntValue("BackupType", (int)Backup.BackupType.Invalid); }
             set { AddIntValue("BackupType", (int)value); }
         }
         public bool Aborted

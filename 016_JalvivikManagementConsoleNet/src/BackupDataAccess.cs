@@ -25,7 +25,7 @@ namespace Jalvivik.ManagementConsole.Net
                 FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
                 // The status comes back as a list of JSON strings, and only the first one is
                 // deserialized.
-                var jsonStatus = featuresDataAccess.GetQuickReport(FeatureType.BackupFeature, QuickReportFilter.QUICK_REPORT_ACCOUNT_STATUS.ToString());
+                var jsonStatus = featuresDataAccess.GetQuickReport(FeatureType.BackupFeature, QuickReportFilter.AccountStats.ToString());
 
                 // If the list is empty, First throws, and the catch turns that into a null result.
                 return NewtonsoftHelper.DeserializeObject<AccountStatus>(jsonStatus.First(), true);
@@ -171,7 +171,7 @@ namespace Jalvivik.ManagementConsole.Net
                 var filter = new BackupReportFilter
                 {
                     LastDays = lastDays,
-                    DesiredReport = BackupReportType.BACKUP_REPORT_DETAILS
+                    DesiredReport = BackupReportType.History
                 };
 
                 var service = new FeaturesDataAccess();
@@ -202,7 +202,7 @@ namespace Jalvivik.ManagementConsole.Net
                 var filter = new BackupReportFilter
                 {
                     LastDays = lastDays,
-                    DesiredReport = BackupReportType.BACKUP_REPORT_SUMMARY
+                    DesiredReport = BackupReportType.Summary
                 };
 
                 var service = new FeaturesDataAccess();

@@ -223,7 +223,7 @@ namespace Jalvivik.ManagementConsole.Net
                 // TopX differs per report: 10 here, 0 for domain statistics, 500 for history lists
                 // and 15 for top sites. Each report uses its own limit.
                 myKidsReportFilter topXFilter = new myKidsReportFilter
-                    {TopX = 10, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.WEBStatistics};
+                    {TopX = 10, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.DomainByCount};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 // `?.` only guards a null list. An empty list still makes First() throw, which the
@@ -244,7 +244,7 @@ namespace Jalvivik.ManagementConsole.Net
             try
             {
                 myKidsReportFilter topXFilter = new myKidsReportFilter
-                    {TopX = 0, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.UserDomainStatistics};
+                    {TopX = 0, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.DomainByCount};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 // Null and empty results both return null, so callers cannot tell "no data" from a
@@ -277,7 +277,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                
                 myKidsReportFilter topXFilter = new myKidsReportFilter
-                    {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.RecentHistory};
+                    {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.History};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
@@ -309,7 +309,7 @@ namespace Jalvivik.ManagementConsole.Net
 
               
                 myKidsReportFilter topXFilter = new myKidsReportFilter
-                    {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopAllowedSitesHistory};
+                    {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.AllowedDomains};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
@@ -341,7 +341,7 @@ namespace Jalvivik.ManagementConsole.Net
 
               
                 myKidsReportFilter topXFilter = new myKidsReportFilter
-                    {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopBlockedSitesHistory};
+                    {TopX = 500, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.BlockedDomains};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
@@ -372,7 +372,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                
                 myKidsReportFilter topXFilter = new myKidsReportFilter
-                    {TopX = 15, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopAllowedSites};
+                    {TopX = 15, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.AllowedDomainByCount};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)
@@ -403,7 +403,7 @@ namespace Jalvivik.ManagementConsole.Net
             {
                
                 myKidsReportFilter topXFilter = new myKidsReportFilter
-                    {TopX = 15, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.TopBlockedSites};
+                    {TopX = 15, SID = userID, LastDays = lastDays, DesiredReport = MyKidsReportType.DeniedDomainsByCount};
                 FeaturesDataAccess featuresService = new FeaturesDataAccess();
                 List<string> result = featuresService.GetHistoryRecords(FeatureType.myKidsFeature,topXFilter.SerializesObject());
                 if (result == null)

@@ -573,7 +573,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
 
                 BackupRequestPacket req = new BackupRequestPacket(Jalvivik.ObjectModule.Protocol.Backup.BackupRequestChannelID);
 
-                req.BackupType = BackupType.Manual;
+                req.BackupType = BackupType.ON_DEMAND;
                 req.SetBackupPolicies(policy);
 
                 req.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature);
@@ -605,7 +605,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             if (!String.IsNullOrEmpty(scanName))
                 lblBackupTitle_Text = scanName;
             else
-                lblBackupTitle_Text = RequestPacket.BackupType == BackupType.Scheduled ? Resx("JID_MC_PAGETITLE_SCHEDBACKINGUP") : Resx("JID_MC_PAGETITLE_BACKINGUP");
+                lblBackupTitle_Text = RequestPacket.BackupType == BackupType.SCHEDULED ? Resx("JID_MC_PAGETITLE_SCHEDBACKINGUP") : Resx("JID_MC_PAGETITLE_BACKINGUP");
 
             // With no paths, only the title is set, and the item panel stays as InitializeUI left
             // it, hidden.

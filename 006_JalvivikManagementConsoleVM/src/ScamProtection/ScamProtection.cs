@@ -64,7 +64,7 @@ public class ScamHistoryRecord
   {
     string path = (string) null;
     string str = (string) null;
-    if (line.UIFileType == ScamDetector.UIFileType.File)
+    if (line.UIFileType == ScamDetector.UIFileType.FilePath)
     {
       // Path.GetFileName throws on paths with invalid characters; the exception is swallowed so
       // the raw path is shown instead.
@@ -90,7 +90,7 @@ public class ScamHistoryRecord
     return new ScamHistoryRecord()
     {
       Severity = line.Severity.ToString(),
-      IconPath = line.UIFileType == ScamDetector.UIFileType.File ? line.ItemPath : (string) null,
+      IconPath = line.UIFileType == ScamDetector.UIFileType.FilePath ? line.ItemPath : (string) null,
       Description = path,
       DescriptionTooltip = str,
       Result = line.Text,
@@ -102,9 +102,9 @@ public class ScamHistoryRecord
       bntDelete_Click = bntDelete_Click,
       ShowDetails = line.ShowButton,
       DetailsId = line.channelID,
-      pnlInputType_File_Visible = line.UIFileType == ScamDetector.UIFileType.File,
-      pnlInputType_Image_Visible = line.UIFileType == ScamDetector.UIFileType.ImageClipboard || line.UIFileType == ScamDetector.UIFileType.ImageFile,
-      pnlInputType_Text_Visible = line.UIFileType == ScamDetector.UIFileType.Text || line.UIFileType == ScamDetector.UIFileType.URL
+      pnlInputType_File_Visible = line.UIFileType == ScamDetector.UIFileType.FilePath,
+      pnlInputType_Image_Visible = line.UIFileType == ScamDetector.UIFileType.CopiedImage || line.UIFileType == ScamDetector.UIFileType.DraggedImage,
+      pnlInputType_Text_Visible = line.UIFileType == ScamDetector.UIFileType.CopiedText || line.UIFileType == ScamDetector.UIFileType.DraggedText
     };
   }
 }

@@ -506,16 +506,16 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
             switch (CurrentScanInput.Kind)
             {
                 case ScanInputKind.Text:
-                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.MemoryText : UIFileType.LocalText;
+                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.DraggedText : UIFileType.CopiedText;
                 case ScanInputKind.File:
-                    return UIFileType.File;
+                    return UIFileType.FilePath;
                 case ScanInputKind.Image:
-                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.MemoryImage : UIFileType.LocalImage;
+                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.DraggedImage : UIFileType.CopiedImage;
                 case ScanInputKind.Url:
-                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.MemoryText : UIFileType.LocalText;
+                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.DraggedText : UIFileType.CopiedText;
             }
 
-            return UIFileType.Undefined;
+            return UIFileType.Unknown;
         }
 
         public override void PrepareToHide()
@@ -590,10 +590,10 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                     case ScamStatus.Safe:
                         pnlScanResult_Safe_Visible = true;
                         break;
-                    case ScamStatus.Caution:
+                    case ScamStatus.PotentialScam:
                         pnlScanResult_Caution_Visible = true;
                         break;
-                    case ScamStatus.Unsafe:
+                    case ScamStatus.Scam:
                         pnlScanResult_Unsafe_Visible = true;
                         break;
                 }

@@ -1126,7 +1126,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     TopX = 500,
                     SID = "*",
                     LastDays = lastDays == 0 ? (int)GlobalVar.ROIPeriod : lastDays,
-                    DesiredReport = MyKidsReportType.URLCategories,
+                    DesiredReport = MyKidsReportType.CategoriesBreakdown,
                     ForCloud = false
                 };
 

@@ -121,7 +121,8 @@ namespace Jalvivik.ObjectModule.Backup
     {
         ON_DEMAND,
         SCHEDULED,
-        Invalid
+        Invalid,
+        Silent
     };
 
     public class ScanStatistics
@@ -162,7 +163,8 @@ namespace Jalvivik.ObjectModule.Backup
 
     public enum QuickReportFilter
     {
-        AccountStats
+        AccountStats,
+        millennialdays
     }
 
     public class BackupRequest

@@ -15,7 +15,8 @@ namespace Jalvivik.ObjectModule.MyKids
         AllowedDomainByCount = 3,
         BlockedDomains = 4,
         AllowedDomains = 5,
-        History = 6
+        History = 6,
+        UserLastVisitedSchedualDeny
     }
 
     /// <summary>
@@ -183,7 +184,9 @@ namespace Jalvivik.ObjectModule.MyKids
         eMyKidsUserCategory_Unkown  = 0,
         eMyKidsUserCategory_Kid     = 1,
         eMyKidsUserCategory_Teen    = 2,
-        eMyKidsUserCategory_Adult   = 3
+        eMyKidsUserCategory_Adult   = 3,
+        MYKIDS_OVERALL,
+        MYKIDS_USER_MEMBER
     }
 
     /// <summary>
@@ -194,7 +197,8 @@ namespace Jalvivik.ObjectModule.MyKids
         /// <summary>
         /// Only the value 2 is named; values the code does not name pass through as plain integers.
         /// </summary>
-        eMyKidsUserType_Other = 2
+        eMyKidsUserType_Other = 2,
+        MYKIDS_GROUP
     }
 
     /// <summary>

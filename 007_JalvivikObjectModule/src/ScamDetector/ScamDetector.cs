@@ -22,6 +22,9 @@ namespace Jalvivik.ObjectModule.ScamDetector
         ScamIDNotFound = 7,
         ScamCancelled = 8,
         ScamTextSizeTooBig = 9,
+        eInternalDllErr,
+        eInternalDllNoDef,
+        eEngineNotReady
     }
     public enum ScamScanType
     {
