@@ -968,8 +968,8 @@ namespace Jalvivik.BackupRestore
                         internetSettings = new InternetSettingsContract
                         {
                             ProxyEnable =
-                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.NoProxy ||
-                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.ProxyDetection),
+                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.None ||
+                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.Auto),
                             Address = proxySettings.GetServer(),
                             Port = ushort.Parse(proxySettings.GetPort().ToString()),
                             User = !string.IsNullOrEmpty(proxySettings.GetUserName())
@@ -985,8 +985,8 @@ namespace Jalvivik.BackupRestore
                         internetSettings = new InternetSettingsContract
                         {
                             ProxyEnable =
-                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.NoProxy ||
-                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.ProxyDetection),
+                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.None ||
+                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.Auto),
                             Address = proxySettings.GetServer(),
                             Port = ushort.Parse(proxySettings.GetPort().ToString())
                         };

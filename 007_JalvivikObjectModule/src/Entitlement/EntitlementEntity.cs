@@ -12,7 +12,7 @@ namespace Jalvivik.ObjectModule.Entitlement
     public class EntitlementEntity
     {
         public ProductType      ProductType     = ProductType.UnknownProduct;
-        public BuildType        BuildType       = BuildType.Unknown;
+        public BuildType        BuildType       = BuildType.Invalid;
         public EntitlementResponse EntResponse  = new EntitlementResponse();
         public string CachedFilePath            = string.Empty;
 

@@ -990,7 +990,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         // In Standard builds a healthy trial shows a Trial warning row, while
                         // other builds show it as Active. In both, a near-expiration feature that
                         // will auto-renew adds no rows.
-                        if (_products_deep[productType].BuildType == BuildType.Standard) {
+                        if (_products_deep[productType].BuildType == BuildType.Full) {
                             if (feature.isExpired || feature.isNearExpiration) {
                                 if (feature.isExpired) {
                                     var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
