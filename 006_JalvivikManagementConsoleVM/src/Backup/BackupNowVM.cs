@@ -664,7 +664,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             // formatting the log line cannot stop the UI updates below.
             try {
                 if (scanEvent.EventType == ScanEventType.Completed) {
-                    if (scanEvent.Result == ScanResult.Failed || scanEvent.Result == ScanResult.Aborted) {
+                    if (scanEvent.Result == ScanResult.Failure || scanEvent.Result == ScanResult.Aborted) {
                         Logger.Instance.Error(String.Format("Backup.Backup_ProgressHandler - status:{0}, message:{1}, progress:{2}",
                             scanEvent.Result, scanEvent.Message, _backupClient.CurrentPercentage));
                     }
@@ -741,7 +741,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                     pnlBackFromScanControls_Visible = false;
                 }
 
-                if (scanEvent.Result == ScanResult.Failed || scanEvent.Result == ScanResult.Aborted) {
+                if (scanEvent.Result == ScanResult.Failure || scanEvent.Result == ScanResult.Aborted) {
                     //  IF THERE IS ANY ERROR MESSAGE
                     lblPath_Text = scanEvent.Message;
                     pnlErrorMessage_Visible = true;
@@ -788,7 +788,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 case ScanStatus.Pending:
                     return "Pending";
 
-                case ScanStatus.Initializing:
+                case ScanStatus.Unknown:
                     return "Pending";
 
                 case ScanStatus.Running:
@@ -830,7 +830,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 case ScanStatus.Pending:
                     return Resx("JID_MCD_LABEL_BACKUP_STATUS_INITIALIZING");
 
-                case ScanStatus.Initializing:
+                case ScanStatus.Unknown:
                     return Resx("JID_MCD_LABEL_BACKUP_STATUS_INITIALIZING");
 
                 case ScanStatus.Running:

@@ -553,7 +553,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
             {
                 if (scanEvent.EventType == ScanEventType.Status)
                 {
-                    if (scanEvent.Result == ScanResult.Failed || scanEvent.Result == ScanResult.Aborted)
+                    if (scanEvent.Result == ScanResult.Failure || scanEvent.Result == ScanResult.Aborted)
                     {
                         Common.Logger.Instance.Error($"Restore.Backup_ProgressHandler - status:{scanEvent.Result}, message:{scanEvent.Message}, progress:{_backupClient.CurrentPercentage}", false);
                     }
@@ -604,7 +604,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                 }
                 // Failed and Aborted reuse the path label to show the client's message, together
                 // with the error panel.
-                if (scanEvent.Result == ScanResult.Failed || scanEvent.Result == ScanResult.Aborted)
+                if (scanEvent.Result == ScanResult.Failure || scanEvent.Result == ScanResult.Aborted)
                 {
                     lblPath_Text = scanEvent.Message;
                     pnlErrorMessage_Visible = true;
@@ -618,7 +618,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                 }
                 // Complete covers every result, so the back button is offered after success,
                 // failure or abort alike.
-                if (scanEvent.Status == ScanStatus.Complete)
+                if (scanEvent.Status == ScanStatus.Completed)
                 {
 
                     lblExtraErrorMessage_Visible = false;
@@ -660,20 +660,20 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         {
             switch (status)
             {
-                case ScanStatus.Initializing:
+                case ScanStatus.Unknown:
                     return "Pending";
-                case ScanStatus.Preparing:
+                case ScanStatus.Pending:
                     return "Pending";
                 case ScanStatus.Running:
                     if (percentage <= 0) return "WorkingNoProgress";
                     else return "Working";
-                case ScanStatus.Queued:
+                case ScanStatus.Paused:
                     return "Pending";
                 case ScanStatus.Aborting:
                     return progress_status;
                 // After completion, Aborted is shown as a warning, and any result other than
                 // Success or Aborted, including Unknown, is shown as a failure.
-                case ScanStatus.Complete:
+                case ScanStatus.Completed:
                     if (result == ScanResult.Success) return "Success";
                     if (result == ScanResult.Aborted) return "Warning";
                     return "Failure";
@@ -690,17 +690,17 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         {
             switch (status)
             {
-                case ScanStatus.Initializing:
+                case ScanStatus.Unknown:
                     return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_INITIALIZING");
-                case ScanStatus.Preparing:
+                case ScanStatus.Pending:
                     return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_INITIALIZING");
                 case ScanStatus.Running:
                     return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_RUNNING");
-                case ScanStatus.Queued:
+                case ScanStatus.Paused:
                     return string.Empty;
                 case ScanStatus.Aborting:
                     return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_ABORTING");
-                case ScanStatus.Complete:
+                case ScanStatus.Completed:
                     switch (result)
                     {
                         // An Unknown result at completion is reported with the same text as a
@@ -709,7 +709,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                             return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_FAILED");
                         case ScanResult.Success:
                             return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_COMPLETE");
-                        case ScanResult.Failed:
+                        case ScanResult.Failure:
                             return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_FAILED");
                         case ScanResult.Aborted:
                             return BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_ABORTED");

@@ -225,7 +225,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         {
             if (scanEvent.Data == null || !scanEvent.Data.ContainsKey(TuneupScanClient.DATAKEY_TUNEUP_RESPONSE_OBJECT))
             {
-                if (scanEvent.EventType == ScanEventType.ScanStatus && scanEvent.Status == ScanStatus.Completed && scanEvent.Result == ScanResult.Failed)
+                if (scanEvent.EventType == ScanEventType.ScanStatus && scanEvent.Status == ScanStatus.Completed && scanEvent.Result == ScanResult.Failure)
                 {
                     Logger.Instance.Error("Missing DATAKEY_TUNEUP_RESPONSE_OBJECT - scan failed somehow");
                     Scan_ProgressHandler(ExManagementConsoleServices.GetFeatureType(ObjectModule.Net.FeatureType.TuneupFeature), Status.Completed, Result.Failed, null, false);
@@ -254,7 +254,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                 if (scanEvent.Status == ScanStatus.Completed)
                 {
                     result = scanEvent.Result == ScanResult.Success ? Result.Succeeded : Result.Failed;
-                    if (scanEvent.Result == ScanResult.Canceled)
+                    if (scanEvent.Result == ScanResult.Aborted)
                     {
                         ScanCanceled = true;
                     }

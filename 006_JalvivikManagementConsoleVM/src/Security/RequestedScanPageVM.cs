@@ -145,7 +145,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             {
                 return false; //do not close
             }
-            if (!this._disinfectLater && this._scanclient != null && this._scanclient.CurrentScanStatus == ScanStatus.COMPLETED)
+            if (!this._disinfectLater && this._scanclient != null && this._scanclient.CurrentScanStatus == ScanStatus.Completed)
             {
                 return true; // good to close 
             }

@@ -319,7 +319,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     {
                         return Resx("JID_MC_LABEL_SCAN_TITLE_ABORTED_F", lblPageTitle_Text_t);
                     }
-                    if (_scanclient.CurrentScanResult == ScanResult.Error)
+                    if (_scanclient.CurrentScanResult == ScanResult.Failure)
                     {
                         return Resx("JID_MC_LABEL_SCAN_TITLE_FAILED_F", lblPageTitle_Text_t);
                     }
@@ -1594,7 +1594,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
             try
             {
-                if (scanEvent.Result == ScanResult.Error)
+                if (scanEvent.Result == ScanResult.Failure)
                 {
                     Logger.Instance.Error($"Scan_ProgressHandler - status:{scanEvent.Status}, message:{scanEvent.Message}, progress:{_scanclient.CurrentPercentage}");
                 }
@@ -1776,7 +1776,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
                 // Reseeking means the scan is actively running. The controls come back and the
                 // shutdown option is offered only for Quick, Full, Custom and Shell scans.
-                if (scanEvent.Status == ScanStatus.Reseeking)
+                if (scanEvent.Status == ScanStatus.Running)
                 {
                     pnlScanControls_Visible = true;
                     pnlBackFromScanControls_Visible = false;
@@ -1803,7 +1803,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     // A non-clean result puts the client's message in the path area. Only a result
                     // that is neither Clean nor Aborted also becomes the result text and shows the
                     // failed panel.
-                    if (scanEvent.Result != ScanResult.Clean)
+                    if (scanEvent.Result != ScanResult.Success)
                     {
                         lblPath_Text = scanEvent.Message;
                         pnlErrorMessage_Visible = true;
@@ -1821,7 +1821,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     // clean. When every detection needs manual cleanup (the manual count equals
                     // the detected count), the result is detected and unresolved. Otherwise the
                     // still-infected count decides between resolved and unresolved.
-                    if (scanEvent.Result == ScanResult.Clean || scanEvent.Result == ScanResult.Aborted)
+                    if (scanEvent.Result == ScanResult.Success || scanEvent.Result == ScanResult.Aborted)
                     {
                         if (scanEvent.ItemsDetected != null)
                         {
@@ -2223,11 +2223,11 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             switch (status)
             {
-                case ScanStatus.PendingInitialization:
+                case ScanStatus.Unknown:
                     return "Pending";
-                case ScanStatus.Awaiting:
+                case ScanStatus.Pending:
                     return "Pending";
-                case ScanStatus.Reseeking:
+                case ScanStatus.Running:
                     if (percentage <= 0)
                         return "WorkingNoProgress";
                     return "Working";
@@ -2238,7 +2238,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 case ScanStatus.Completed:
                     switch (result)
                     {
-                        case ScanResult.Clean:
+                        case ScanResult.Success:
                             if (isInfected)
                                 return "Failure";
                             return "Success";
@@ -2246,7 +2246,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                             if (isInfected)
                                 return "Failure";
                             return "Warning";
-                        case ScanResult.Error:
+                        case ScanResult.Failure:
                         default:
                             return "Failure";
                     }
@@ -2259,11 +2259,11 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             switch (status)
             {
-                case ScanStatus.PendingInitialization:
+                case ScanStatus.Unknown:
                     return Resx("JID_MCD_LABEL_SCAN_STATUS_INITIALIZING");
-                case ScanStatus.Awaiting:
+                case ScanStatus.Pending:
                     return Resx("JID_MCD_LABEL_SCAN_STATUS_INITIALIZING");
-                case ScanStatus.Reseeking:
+                case ScanStatus.Running:
                     return Resx("JID_MCD_LABEL_SCAN_STATUS_SCANNING");
                 case ScanStatus.Paused:
                     if (suspended)
@@ -2275,10 +2275,10 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 case ScanStatus.Completed:
                     switch (result)
                     {
-                        case ScanResult.Clean:
+                        case ScanResult.Success:
                             return Resx("JID_MCD_LABEL_SCAN_STATUS_COMPLETE");
                         case ScanResult.Aborted:
-                        case ScanResult.Error:
+                        case ScanResult.Failure:
                         default:
                             return Resx("JID_MCD_LABEL_SCAN_STATUS_ABORTED");
                     }

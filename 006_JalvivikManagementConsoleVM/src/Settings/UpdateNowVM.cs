@@ -755,7 +755,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
         {
             try
             {
-                if (scanEvent.Result == ScanResult.FAILURE)
+                if (scanEvent.Result == ScanResult.Failure)
                     Jalvivik.Common.Logger.Instance.Error($"_avQuickScanClient_ScanEventReported - status:{scanEvent.Status}, message:{scanEvent.Message}, progress:{_avQuickScanClient.CurrentPercentage}");
             }
             catch { }
@@ -792,10 +792,10 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                 if (scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT)
                 {
                     // A completion event that still reports RUNNING shows the quick-scan tooltip.
-                    tooltipQuickScan_Visible = scanEvent.Status == ScanStatus.RUNNING;
+                    tooltipQuickScan_Visible = scanEvent.Status == ScanStatus.Running;
                 }
 
-                if (scanEvent.Status == ScanStatus.PAUSED)
+                if (scanEvent.Status == ScanStatus.Paused)
                 {
                     var suspended = scanEvent.Data != null && scanEvent.Data.ContainsKey(BaseScanClient.DATAKEY_ANOTHER_SCAN_PAUSED_SUSPENDED) && (bool)scanEvent.Data[BaseScanClient.DATAKEY_ANOTHER_SCAN_PAUSED_SUSPENDED];
 
@@ -846,11 +846,11 @@ namespace Jalvivik.ManagementConsole.VM.Settings
 
 
             // status text
-            if (_avQuickScanClient.CurrentScanStatus == ScanStatus.RUNNING)
+            if (_avQuickScanClient.CurrentScanStatus == ScanStatus.Running)
             {
                 pnlQuickScanRunning_Visible = true;
             }
-            else if (_avQuickScanClient.CurrentScanResult == ScanResult.SUCCESS && (scanEvent.ItemsDetected ?? 0) > 0)
+            else if (_avQuickScanClient.CurrentScanResult == ScanResult.Success && (scanEvent.ItemsDetected ?? 0) > 0)
             {
                 pnlQuickScanCompletedDetected_Visible = true;
                 lblDetectedCount_Text = scanEvent.ItemsDetected?.ToString() ?? "0";
@@ -864,7 +864,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
 
             // Only a completed, successful scan sets this flag, which turns off the quick scan on
             // later runs.
-            if (scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && _avQuickScanClient.CurrentScanResult == ScanResult.SUCCESS)
+            if (scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && _avQuickScanClient.CurrentScanResult == ScanResult.Success)
                 _quickScanComplete = true;
         }
 
@@ -881,7 +881,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
 
             try
             {
-                if ((scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.Result == ScanResult.FAILURE) || scanEvent.Result == ScanResult.ABORTED)
+                if ((scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.Result == ScanResult.Failure) || scanEvent.Result == ScanResult.Aborted)
                     Jalvivik.Common.Logger.Instance.Error($"AVUpdate_ProgressHandler - status:{scanEvent.Result}, message:{scanEvent.Message}, progress:{scanEvent.ScanPercentage}");
             }
             catch { }
@@ -891,7 +891,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
             progressAVUpdate_Status = GetMyStatusFrom(scanEvent.Status, scanEvent.Result);
             txtAVUpdate_Text = scanEvent.Message;
 
-            if (scanEvent.Status == ScanStatus.RUNNING && scanEvent.ScanPercentage.HasValue)
+            if (scanEvent.Status == ScanStatus.Running && scanEvent.ScanPercentage.HasValue)
             {
 
                 // At 0% the bar shows a seeking state, sized to match the panel in use.
@@ -906,7 +906,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                 progressAVUpdate_Text = $" {scanEvent.ScanPercentage}%";
             }
 
-            if (scanEvent.Status == ScanStatus.DONE && scanEvent.Result == ScanResult.FAILURE)
+            if (scanEvent.Status == ScanStatus.Completed && scanEvent.Result == ScanResult.Failure)
             {
                 // A failed update with no message from the client falls back to the generic
                 // failure text.
@@ -927,7 +927,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
 
             try
             {
-                if ((scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.Result == ScanResult.FAILURE) || scanEvent.Result == ScanResult.ABORTED)
+                if ((scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.Result == ScanResult.Failure) || scanEvent.Result == ScanResult.Aborted)
                     Jalvivik.Common.Logger.Instance.Error($"ProductUpdate_ProgressHandler - status:{scanEvent.Result}, message:{scanEvent.Message}, progress:{scanEvent.ScanPercentage}");
             }
             catch { }
@@ -935,7 +935,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
             progressProductUpdate_Status = GetMyStatusFrom(scanEvent.Status, scanEvent.Result);
             txtProductUpdate_Text = scanEvent.Message;
 
-            if (scanEvent.Status == ScanStatus.RUNNING && scanEvent.ScanPercentage.HasValue)
+            if (scanEvent.Status == ScanStatus.Running && scanEvent.ScanPercentage.HasValue)
             {
 
                 if (scanEvent.ScanPercentage == 0)
@@ -948,14 +948,14 @@ namespace Jalvivik.ManagementConsole.VM.Settings
             }
 
             // reopen main window after completed update (which will take longer than the sig updates)
-            if (scanEvent.Status == ScanStatus.DONE)
+            if (scanEvent.Status == ScanStatus.Completed)
             {
                 (ViewNavigation.MainWindow.NVM as MainWindowVM).FocusMainWindow();
             }
 
             // The info label is set only from a non-empty tooltip string in a DONE event.
             // StartUpdate clears it to null.
-            if (scanEvent.Status == ScanStatus.DONE && scanEvent.Data != null && scanEvent.Data.ContainsKey(UpdateScanClient.DATAKEY_TOOLTIP) && !string.IsNullOrEmpty((string)scanEvent.Data[UpdateScanClient.DATAKEY_TOOLTIP]))
+            if (scanEvent.Status == ScanStatus.Completed && scanEvent.Data != null && scanEvent.Data.ContainsKey(UpdateScanClient.DATAKEY_TOOLTIP) && !string.IsNullOrEmpty((string)scanEvent.Data[UpdateScanClient.DATAKEY_TOOLTIP]))
             {
                 lblProductUpdate_Info = (string)scanEvent.Data[UpdateScanClient.DATAKEY_TOOLTIP];
             }
@@ -976,22 +976,22 @@ namespace Jalvivik.ManagementConsole.VM.Settings
 
             switch (status)
             {
-                case ScanStatus.UNKNOWN:
+                case ScanStatus.Unknown:
                     return "Pending";
-                case ScanStatus.NO_CONNECTION:
+                case ScanStatus.Pending:
                     return "Pending";
-                case ScanStatus.RUNNING:
+                case ScanStatus.Running:
                     if (percentage != null && percentage.Value == 0)
                         return "Pending";
                     // The "Small" variants are used while the combined update-and-scan panel is
                     // shown.
                     return pnlUpdateWithScan_Visible ? "WorkingSmall" : "Working";
-                case ScanStatus.CANCELLED:
+                case ScanStatus.Aborting:
                     return "Pending";
-                case ScanStatus.PAUSED:
+                case ScanStatus.Paused:
                     return "Pending";
-                case ScanStatus.DONE:
-                    if (result == ScanResult.SUCCESS)
+                case ScanStatus.Completed:
+                    if (result == ScanResult.Success)
                         return "Success";
                     else
                         return "Failure";

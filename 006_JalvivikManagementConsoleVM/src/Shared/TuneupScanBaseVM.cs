@@ -386,13 +386,13 @@ namespace Jalvivik.ManagementConsole.VM.Shared
                     return _lblPageTitle_Text;
                 // Canceled and Failed are checked only once the client reports RanToCompletion.
                 // Any other status shows the in-progress title.
-                if (TuneupClient.CurrentScanStatus == ScanStatus.RanToCompletion)
+                if (TuneupClient.CurrentScanStatus == ScanStatus.Completed)
                 {
-                    if (TuneupClient.CurrentScanResult == ScanResult.Canceled)
+                    if (TuneupClient.CurrentScanResult == ScanResult.Aborted)
 
                         return Resx("JID_MC_LABEL_SCAN_TITLE_ABORTED");
 
-                    if (TuneupClient.CurrentScanResult == ScanResult.Failed)
+                    if (TuneupClient.CurrentScanResult == ScanResult.Failure)
 
                         return Resx("JID_MC_LABEL_SCAN_TITLE_FAILED");
 
@@ -876,7 +876,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
                 }
                 else
                 {
-                    if (TuneupClient.CurrentScanResult == ScanResult.Canceled)
+                    if (TuneupClient.CurrentScanResult == ScanResult.Aborted)
                     {
                         return "Warning";
                     }
