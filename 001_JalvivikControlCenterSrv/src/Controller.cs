@@ -1640,7 +1640,7 @@ namespace Jalvivik.ControlCenterSrv
                             // 500 ms pause after each of the first two.
                             for (var dbItem = 0; dbItem < 3; dbItem++)
                             {
-                                var undeliveredMalwareEvents = AntiVirusDAL.GetPacketsByNotAttributeLimitCount(DBAttribute.eventDelivered
+                                var undeliveredMalwareEvents = AntiVirusDAL.GetPacketsByNotAttributeLimitCount(DBAttribute.MalwareReported
                                     , 50, true, dbFilePath: db);
                                 // An empty query ends the loop for that database early.
                                 if (undeliveredMalwareEvents.Count <= 0)
@@ -1656,7 +1656,7 @@ namespace Jalvivik.ControlCenterSrv
                                 var MalwareDetectionIDs = Jalvivik.Gateway.Events2.EventsMgr2.SubmitMalwareEvents(undeliveredMalwareEvents.Select(x => x.Key).ToList());
 
                                 var dbMalwareDetectionIDs = new List<KeyValuePair<string, DBAttribute>>();
-                                MalwareDetectionIDs.ForEach(x => dbMalwareDetectionIDs.Add(new KeyValuePair<string, DBAttribute>(x, DBAttribute.eventDelivered)));
+                                MalwareDetectionIDs.ForEach(x => dbMalwareDetectionIDs.Add(new KeyValuePair<string, DBAttribute>(x, DBAttribute.MalwareReported)));
                                 // Only the ids returned by the submit are marked as delivered. The
                                 // rest stay queued for the next run.
                                 var res = AntiVirusDAL.UpdateAttribute(dbMalwareDetectionIDs, false, dbFilePath: db);

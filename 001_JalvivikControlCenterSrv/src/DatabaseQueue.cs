@@ -71,7 +71,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Plugin-scan detections live in the separate malware plugin database; an
                         // empty path selects the default antivirus database. The user-action flag
                         // picks Deleted or NotDeleted.
-                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.scanModeURLScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.Deleted : DBAttribute.NotDeleted, detectPacket.ScanMode);
+                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.scanModeURLScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.UserAppliedActions : DBAttribute.ScannerAppliedActions, detectPacket.ScanMode);
                     }
                     else if (packet.IsSubTypeOf(Protocol.Database.SubTypeUpdatePacketsWithUserAction))
                     {
@@ -108,9 +108,9 @@ namespace Jalvivik.ControlCenterSrv
                 {
                      string detectionID = packet.GetValue(Protocol.GenericNotification.MalwareDetectIDReported, "");
                     if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.scanModeURLScan)
-                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, CommonDAL.MalwarePluginDataBaseFilePath);
+                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, CommonDAL.MalwarePluginDataBaseFilePath);
                     else
-                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, null);
+                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, null);
                     // These returns still pass through the finally block, so subscribers are
                     // notified of reported-ID packets too.
                     return;
@@ -121,7 +121,7 @@ namespace Jalvivik.ControlCenterSrv
                     string eventIDsStr = packet.GetValue(Protocol.GenericNotification.WebFltEventIDsReported, "");
                     List<string> eventIDs = NewtonsoftHelper.DeserializeObject<List<string>>(eventIDsStr);
                     // A failed update is not logged; only a successful one reports the count.
-                    if (MyKidsDAL.UpdateAttributeValue(eventIDs, (int)DBAttribute.Reported, null))
+                    if (MyKidsDAL.UpdateAttributeValue(eventIDs, (int)DBAttribute.MalwareReported, null))
                     {
                         Logger.Instance.Trace(string.Format("DatabaseQueue - {0} EventIDsReported records updated.", eventIDs.Count));
                     }

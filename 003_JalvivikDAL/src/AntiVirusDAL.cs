@@ -2581,7 +2581,7 @@ namespace Jalvivik.DAL
             {
                 var parameters = new List<KeyValuePair<string, string>>();
                 // An event counts as undelivered while its Delivered bit is clear.
-                parameters.Add(new KeyValuePair<string, string>("@mask", ((int)DBAttribute.Delivered).ToString()));
+                parameters.Add(new KeyValuePair<string, string>("@mask", ((int)DBAttribute.MalwareReported).ToString()));
                 DataTable dbData = CommonDAL.GetDataBaseTable(string.IsNullOrEmpty(dbPath) ? CommonDAL.AntiVirusDataBaseFilePath : dbPath, AV_SQL_GET_MALWARE_RETRY_EVENTS, parameters);
                 if (dbData == null)
                     return packets;

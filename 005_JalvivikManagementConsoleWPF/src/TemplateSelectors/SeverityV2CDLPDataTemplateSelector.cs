@@ -37,36 +37,36 @@ namespace Jalvivik.ManagementConsole.WPF.TemplateSelectors
 
                     switch (severity)
                     {
-                        case SeverityEnum.Default:
+                        case SeverityEnum.Unknown:
                             // FindResource throws when the key is not found up the container's
                             // resource chain, so these keys must be reachable from it.
                             return element.FindResource("IconTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.Done:
+                        case SeverityEnum.Normal:
                             return element.FindResource("IconTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.Fail:
+                        case SeverityEnum.High:
                             return element.FindResource("IconTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.Pass:
+                        case SeverityEnum.Low:
                             return element.FindResource("IconTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.Warning:
+                        case SeverityEnum.Medium:
                             return element.FindResource("IconTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.Blocked:
+                        case SeverityEnum.Bullet:
                             return element.FindResource("BulletTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.Denied:
+                        case SeverityEnum.BulletIdented:
                             return element.FindResource("BulletTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.Err:
+                        case SeverityEnum.MediumPaused:
                             return element.FindResource("IconTemplateV2CDLP") as DataTemplate;
 
                         case SeverityEnum.None:
                             return element.FindResource("IconTemplateV2CDLP") as DataTemplate;
 
-                        case SeverityEnum.PolicyDescript:
+                        case SeverityEnum.Tooltip:
                             return element.FindResource("DefaultLineTemplateV2CDLP") as DataTemplate;
 
                         default:

@@ -33,25 +33,25 @@ namespace Jalvivik.ManagementConsole.WPF.TemplateSelectors
 
                     switch (severity)
                     {
-                        case SeverityEnum.Default:
+                        case SeverityEnum.Unknown:
                             return element.FindResource("IconTemplateV2CDLPHeader") as DataTemplate;
 
-                        case SeverityEnum.Done:
+                        case SeverityEnum.Normal:
                             return element.FindResource("IconTemplateV2CDLPHeader") as DataTemplate;
 
-                        case SeverityEnum.Fail:
+                        case SeverityEnum.High:
                             return element.FindResource("IconTemplateV2CDLPHeader") as DataTemplate;
 
-                        case SeverityEnum.Pass:
+                        case SeverityEnum.Low:
                             return element.FindResource("IconTemplateV2CDLPHeader") as DataTemplate;
 
-                        case SeverityEnum.Warning:
+                        case SeverityEnum.Medium:
                             return element.FindResource("IconTemplateV2CDLPHeader") as DataTemplate;
 
                         case SeverityEnum.None:
                             return element.FindResource("IconTemplateV2CDLPHeader") as DataTemplate;
 
-                        case SeverityEnum.PolicyDescript:
+                        case SeverityEnum.Tooltip:
                             return element.FindResource("DefaultLineTemplateV2CDLPHeader") as DataTemplate;
 
                         default:

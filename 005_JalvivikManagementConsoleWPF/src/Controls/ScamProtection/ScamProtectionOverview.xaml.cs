@@ -139,9 +139,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             } catch (System.Runtime.InteropServices.ExternalException) {
                 var vm = DataContext as ScamProtectionOverviewVM;
                 vm.SetScanInput(new ScanInput() {
-                    Kind = ScanInputKind.None,
-                    Source = ScanInputSource.ClipboardPaste,
-                    FailedReason = ScanInputFailedReason.EmptyPasteElseAll
+                    Kind = ScanInputKind.Unknown,
+                    Source = ScanInputSource.Clipboard,
+                    FailedReason = ScanInputFailedReason.ClipboardError
                 });
             }
         }
@@ -203,9 +203,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 // drop or paste, not left without feedback.
                 Logger.Instance.Error("HandleIncomingData Failed: " + ex, false);
                 vm.SetScanInput(new ScanInput() {
-                    Kind = ScanInputKind.None,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                    Kind = ScanInputKind.Unknown,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 });
             }
 
@@ -230,9 +230,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // An empty file list therefore falls through to the text and image checks.
             if (paths == null || paths.Count() == 0) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                    Kind = ScanInputKind.File,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 };
                 return false;
             }
@@ -241,9 +241,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // one.
             if (paths.Count() > 1) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.TooManyElseAll
+                    Kind = ScanInputKind.File,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.MultipleFiles
                 };
                 return true;
             }
@@ -254,18 +254,18 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // without this a folder would be reported as FileDoesNotExist.
             if (Directory.Exists(path) == true) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.FolderNotSupportedForScan
+                    Kind = ScanInputKind.File,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.FolderNotSupported
                 };
                 return true;
             }
 
             if (File.Exists(path) == false) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.FileDoesNotExist
+                    Kind = ScanInputKind.File,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.FileNotFound
                 };
                 return true;
             }
@@ -288,8 +288,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             } catch { }
 
             input = new ScanInput() {
-                Kind = ScanInputKind.Files,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Kind = ScanInputKind.File,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 IsTemp = false,
                 FilePath = path,
                 FailedReason = ScanInputFailedReason.None,
@@ -309,9 +309,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // FileDoesNotExist. A null or empty path is treated as a cancelled dialog.
             if (Directory.Exists(path) == true || File.Exists(path) == false) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
+                    Kind = ScanInputKind.File,
                     Source = ScanInputSource.Browse,
-                    FailedReason = ScanInputFailedReason.FileDoesNotExist
+                    FailedReason = ScanInputFailedReason.FileNotFound
                 };
                 return true;
             }
@@ -331,7 +331,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             } catch { }
 
             input = new ScanInput() {
-                Kind = ScanInputKind.Files,
+                Kind = ScanInputKind.File,
                 Source = ScanInputSource.Browse,
                 IsTemp = false,
                 FilePath = path,
@@ -392,15 +392,15 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 if (mem == true) {
                     input = new ScanInput() {
                         Kind = ScanInputKind.Text,
-                        Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                        FailedReason = ScanInputFailedReason.TooLargeLocalStorageFull
+                        Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                        FailedReason = ScanInputFailedReason.MemoryError
                     };
                     return true;
                 } else {
                     input = new ScanInput() {
                         Kind = ScanInputKind.Text,
-                        Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                        FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                        Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                        FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                     };
                     return true;
                 }
@@ -413,8 +413,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (filePath == null) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Text,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.LocalStorageFull
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.TempFileError
                 };
                 return true;
             }
@@ -428,7 +428,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             input = new ScanInput() {
                 Kind = ScanInputKind.Text,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 FilePath = filePath,
                 IsTemp = true,
                 FailedReason = ScanInputFailedReason.None,
@@ -483,8 +483,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (image == null) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Image,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.BadFormat
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.UnsupportedFormat
                 };
 
                 return true;
@@ -495,8 +495,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (filePath == null) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Image,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.LocalStorageFull
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.TempFileError
                 };
 
                 return true;
@@ -506,7 +506,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // rather than content.
             input = new ScanInput() {
                 Kind = ScanInputKind.Image,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 FilePath = filePath,
                 IsTemp = true,
                 FailedReason = ScanInputFailedReason.None,
@@ -535,9 +535,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             if (string.IsNullOrWhiteSpace(text)) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Link,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                    Kind = ScanInputKind.Url,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 };
                 return true;
             }
@@ -548,9 +548,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             if (index < 0) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Link,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.BadFormat
+                    Kind = ScanInputKind.Url,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.UnsupportedFormat
                 };
                 return true;
             }
@@ -559,9 +559,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             if (IsHttpUrl(url) == false) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Link,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.BadFormat
+                    Kind = ScanInputKind.Url,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.UnsupportedFormat
                 };
                 return true;
             }
@@ -577,8 +577,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             BitmapSource image = HttpImageHelper.GetBitmapSourceFromImageUrl(url);
 
             input = new ScanInput() {
-                Kind = ScanInputKind.Link,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Kind = ScanInputKind.Url,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 FilePath = url,
                 IsTemp = false,
                 FailedReason = ScanInputFailedReason.None,
