@@ -77,7 +77,7 @@ namespace Jalvivik.EventViewer
 
                     // The XML arguments fill placeholders {0} to {7} of the template in order, so
                     // adding or reordering one here shifts every later slot.
-                    if (toastType == ToastNotificationType.Wpf)
+                    if (toastType == ToastNotificationType.ToastWindows10)
                     {
                         string notificationTemplate = String.Format(HandlersCommon.GetAMNotificationTemplate(NotificationType.InformationSimple),
                             heading,

@@ -154,7 +154,7 @@ namespace Jalvivik.EventViewer
             {
                 string notificationTemplate = string.Empty;
 
-                if (toastType == ToastNotificationType.Wpf)
+                if (toastType == ToastNotificationType.ToastWindows10)
                 {
                     notificationTemplate = string.Format(GetGenericScanNotificationTemplate(NotificationType.InformationSimple),
                         header,
@@ -225,7 +225,7 @@ namespace Jalvivik.EventViewer
             {
                 string notificationTemplate = string.Empty;
 
-                if (toastType == ToastNotificationType.Wpf)
+                if (toastType == ToastNotificationType.ToastWindows10)
                 {
                     Logger.Instance.Trace("Build a Windows 10 toast notification (generic notification)");
 
@@ -292,7 +292,7 @@ namespace Jalvivik.EventViewer
             {
                 string notificationTemplate = string.Empty;
 
-                if (toastType == ToastNotificationType.Wpf)
+                if (toastType == ToastNotificationType.ToastWindows10)
                 {
                     Logger.Instance.Trace("Build a Windows 10 toast notification");
 
