@@ -90,9 +90,9 @@ namespace Jalvivik.ManagementConsole.VM
 				UsedValue = data.Slice.Value,
 				AvailableName = data.Remainder.Name,
 				AvailableValue = data.Remainder.Value,
-				AvailableLow = (data.Remainder.Severity == SingleSlicePieData.Severity.Critical),
+				AvailableLow = (data.Remainder.Severity == SingleSlicePieData.Severity.High),
 				chartStats_Percentage = data.Slice.Percentage / 100,
-				WarningQuota = (data.Remainder.Severity == SingleSlicePieData.Severity.Critical)
+				WarningQuota = (data.Remainder.Severity == SingleSlicePieData.Severity.High)
 			};
 		}
 	}
