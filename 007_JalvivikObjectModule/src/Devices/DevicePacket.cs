@@ -709,7 +709,7 @@ namespace Jalvivik.ObjectModule.Devices
                                         Name = ResourceMgr.Instance.GetStringValue("JID_Available", ""),
                                         Percentage = 100 - percentage,
                                         Value = DirectoryHelper.BytesToUnitDescription(availableBytes <= 0 ? 0 : availableBytes, true),
-                                        Severity = UsedIsHigh ? SingleSlicePieData.Severity.Normal : SingleSlicePieData.Severity.Normal
+                                        Severity = UsedIsHigh ? SingleSlicePieData.Severity.High : SingleSlicePieData.Severity.Normal
                                     },
                                 };
                             }
@@ -805,7 +805,7 @@ namespace Jalvivik.ObjectModule.Devices
                         Name = ResourceMgr.Instance.GetStringValue("JID_Available", ""),
                         Percentage = 100 - percentage2,
                         Value = DirectoryHelper.BytesToUnitDescription(availableBytes2 <= 0 ? 0 : availableBytes2, true),
-                        Severity = UsedIsHigh2 ? SingleSlicePieData.Severity.Normal : SingleSlicePieData.Severity.Normal
+                        Severity = UsedIsHigh2 ? SingleSlicePieData.Severity.High : SingleSlicePieData.Severity.Normal
                     },
                 };
                 // ROI layout for backup: [0] files uploaded, [1] space saved. A missing element
