@@ -708,7 +708,7 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
         return;
       this.ActionResponse = (ReportInfoLine) null;
       List<ResponseActionItem> responce = (List<ResponseActionItem>) null;
-      if (info.item.Action == RequestedAction.Delete && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.Delete && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.Quarantine && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")) || info.item.Action == RequestedAction.Quarantine && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")))
+      if (info.item.Action == RequestedAction.Delete && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.DeleteFromQuarantine && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.Restore && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")) || info.item.Action == RequestedAction.RestoreAndExclude && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")))
         return;
       Action action = (Action) (() =>
       {

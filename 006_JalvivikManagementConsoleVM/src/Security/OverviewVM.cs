@@ -154,7 +154,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             return model.ScanMode == (int)ScanMode.scanModeShellScan ||
                 model.ScanMode == (int)ScanMode.scanModeCustomScan ||
-                (model.ScanMode == (int)ScanMode.scanModeScheduledScan && (model.Visibility == TaskVisibilityType.LaunchedMaximized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
+                (model.ScanMode == (int)ScanMode.scanModeScheduledScan && (model.Visibility == TaskVisibilityType.LaunchedMinimized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
         }
 
         private void ViewScanExecute(RunningScanModel model)
