@@ -3,5 +3,5 @@ namespace Jalvivik.ManagementConsole.VM.Home
     /// <summary>
     /// Overall Secure Now result.
     /// </summary>
-    public enum SecureNowStatus {  Secured, Alerted, SecuredExt,NotSecured};
+    public enum SecureNowStatus {  Secured, Alerted, SecuredExt,NotSecured, None};
 }
