@@ -5,84 +5,49 @@ using Jalvivik.Common.Features.AVFeature;
 using Jalvivik.DAL;
 using Jalvivik.Features.Common;
 using Jalvivik.Gateway;
-using Jalvivik.Gateway.Config;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.AppsMgr;
-using Jalvivik.ObjectModule.ASWC.Connection;
-using Jalvivik.ObjectModule.Cleaner;
 using Jalvivik.ObjectModule.Events;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.NotificationCenter;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Packets.AVPackets.History;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
-using Jalvivik.ObjectModule.Packets.MPTK;
 using static Jalvivik.ObjectModule.Protocol;
 using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.NotificationCenter.Events;
 using Jalvivik.ObjectModule.TaskSchedular;
-using Jalvivik.ObjectModule.Threats;
 using Jalvivik.ObjectModule.TODO;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
-using Jalvivik.ObjectModule.Marshaling;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.CloudEvents;
-using Jalvivik.ObjectModule.ChannelMgmt;
 using static Jalvivik.ObjectModule.AVUtils;
-using Jalvivik.ObjectModule.Cleaner.CryptoMgr;
-using Jalvivik.ObjectModule.CloudFileScanMgr;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.PNInfo;
-using Jalvivik.DAL.AntiVirusDALMgr;
-using Jalvivik.ObjectModule.Notifications;
-using Jalvivik.Features.Contracts;
-using Jalvivik.ObjectModule.AVICAR;
 using static Jalvivik.Common.RegHelper;
-using Jalvivik.ObjectModule.Services;
-using Jalvivik.Features.AVScannerMgr;
-using static Jalvivik.ObjectModule.Lists.ListMgr;
-using Jalvivik.ObjectModule.Status;
 using System.Diagnostics;
 using Task = System.Threading.Tasks.Task;
 using System.Threading.Tasks;
-using Jalvivik.ObjectModule.Pg;
 using Jalvivik.Features.Common.AVFeature;
-using Jalvivik.ObjectModule.MessagingUserWindow;
-using Jalvivik.ObjectModule.NotificationCenter.Tags;
-using Jalvivik.ObjectModule.Marshaling.EpTaskBridge;
-using Jalvivik.ObjectModule.SettingMgr;
 using static Jalvivik.Common.Marshaling;
 using Jalvivik.ObjectModule.TaskSchedular.Settings;
 using static Jalvivik.ObjectModule.TaskSchedular.TaskSchedularUtils;
 using System.Security.Cryptography;
-using Jalvivik.ObjectModule.TaskSchedular.Scan;
 using System.Diagnostics.Eventing.Reader;
 using System.IO.Compression;
-using Jalvivik.ObjectModule.RemoteDiagnostics;
 using Jalvivik.ObjectModule.Marshaling.WSA;
 using Jalvivik.ObjectModule.WSA;
-using Jalvivik.ObjectModule.Marshaling.WUSA;
-using Jalvivik.ObjectModule.Marshaling.Notifications;
 using System.Threading.Tasks.Schedulers;
-using Jalvivik.ObjectModule.Communication;
-using Jalvivik.ObjectModule.Pipes;
-using Jalvivik.ObjectModule.Packets.Reports.Logs;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Jalvivik.ObjectModule.Marshaling.SftpLoaderNamedPipe;
-using static Jalvivik.Common.Marshaling;
-using Jalvivik.ObjectModule.Toast;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Performance;
-using Jalvivik.ObjectModule.Utils.Globals;
 using Clean = Jalvivik.ObjectModule.Cleaner.CleanManager;
 
 namespace Jalvivik.Features
@@ -144,7 +109,7 @@ namespace Jalvivik.Features
                 _asyncManager.Create(asyncData);
 
                 // Prep our packet for the requests
-                qmReqPacket = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.RestoreFile, asyncChannelId); // If IDs are too many, send them in smaller chunks.
+                qmReqPacket = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.Restore, asyncChannelId); // If IDs are too many, send them in smaller chunks.
                 var onRestoreExcludeTemporary = false;
                 // Each wait defaults to 15 minutes and can be overridden by "WaitMinutes" in data.
                 // In the chunked path the wait applies per chunk, so the total time can reach
@@ -203,7 +168,7 @@ namespace Jalvivik.Features
                         end = Math.Min(ids.Count() - 1, ((ii+1)*_maxItemsInQurantinePacket) - 1);
                         chunkedIds.AddRange(ids.GetRange(start, (end - start) + 1));
 
-                        qmReqPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.RestoreFile, chunkedIds);
+                        qmReqPacket.SetIDsToManage(AVQuarantineRequestPacket.QMRequestType.Restore, chunkedIds);
 
                         // We will not do verifications, the CC will send standalone response for each and every item in the request.
                         ret &= qmReqPacket.WriteOnceW(SMQueues.ODListenerQueueName, SMQueues.ODListenerQueueSizeBytes, asyncChannelId);
