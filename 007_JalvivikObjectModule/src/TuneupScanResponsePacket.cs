@@ -31,7 +31,7 @@ namespace Jalvivik.ObjectModule
         /// <summary>
         /// Deserialised from JSON on every read, so each read returns a new object.
         /// </summary>
-        public Tuneup.ScanStatus ScanStatus { get { return Common.NewtonsoftHelper.DeserializeObject<Tuneup.ScanStatus>(GetValue("ScanStatus", "")); } }
+        public Tuneup.TuneupScanStatus ScanStatus { get { return Common.NewtonsoftHelper.DeserializeObject<Tuneup.TuneupScanStatus>(GetValue("ScanStatus", "")); } }
         public Tuneup.ScanCategory ScanCategory { get { return (Tuneup.ScanCategory)GetIntValue("ScanCategory", (int)(Tuneup.ScanCategory.UnknownCategories)); } set { AddIntValue("ScanCategory", (int)value); } }
         public string OverAllProgress { get { return GetValue("OverAllProgress", ""); } set { AddValue("OverAllProgress", value); } }
         public Tuneup.TuneupScanMode ScanMode { get { return (Tuneup.TuneupScanMode)GetIntValue("ScanMode", (int)Tuneup.TuneupScanMode.Scan); } set { AddIntValue("ScanMode", (int)value); } }

@@ -2,9 +2,10 @@ namespace Jalvivik.ObjectModule.Tuneup
 {
     /// <summary>
     /// Progress of a running tune-up scan as the engine reports it ("ScanStatus" of the response
-    /// packet, JSON).
+    /// packet, JSON). Named apart from the console's ScanStatus, which files use beside this
+    /// namespace.
     /// </summary>
-    public class ScanStatus
+    public class TuneupScanStatus
     {
         public ScanCategory category = ScanCategory.UnknownCategories;
         public int progress;
