@@ -6,7 +6,8 @@ using System.Threading.Tasks;
 using System.Threading;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using Jalvivik.Features;
 using Jalvivik.ObjectModule.Features;
 
@@ -18,6 +19,9 @@ namespace Jalvivik.ControlCenterSrv
     /// </summary>
     public class BackupConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         #region Fields
         bool _deliverToConsumers = true;
         BackupResponsePacket backupResponsePacket = new BackupResponsePacket();
@@ -59,7 +63,7 @@ namespace Jalvivik.ControlCenterSrv
                     if (backupResponsePacket.IsSavedPacket)
                     {
                         Logger.Instance.Trace("BackupConsumer - This is saved packet:" + backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath));
-                        GenericPacket packet = GenericPacket.Load(backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath), backupResponsePacket.GetBooleanValue(Protocol.ReservedContentEncrypted), true);
+                        GenericPacket packet = GenericPacket.Load(backupResponsePacket.GetValue(Protocol.ReservedSavedPacketFilePath), backupResponsePacket.GetBooleanValue(Protocol.ReservedContentEncrypted, false), true);
                         if (packet != null)
                         {
                             eventItem._data = packet.ToJson();
@@ -93,8 +97,8 @@ namespace Jalvivik.ControlCenterSrv
                         Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
                         // A missing feature type defaults to Backup, so untyped requests go to the
                         // standard backup feature.
-                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.None) ? FeatureType.Backup : backupResponsePacket.ScanFeatureType;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.UnknownFeature) ? FeatureType.BackupFeature : backupResponsePacket.ScanFeatureType;
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }
@@ -128,10 +132,10 @@ namespace Jalvivik.ControlCenterSrv
                                 {
                                     // The notification text depends on whether any file or folder
                                     // was actually added.
-                                    var closeTaskManagerPacket = GenericNotification.BuildControlCenterRequest(
+                                    var closeTaskManagerPacket = ObjectModule.GenericNotification.BuildControlCenterRequest(
                                         filesMerged | foldersMerged ?
                                         ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicy", "") :
-                                        ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicyExists", ""));
+                                        ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicyExists", ""), EventViewerIconType.Ok);
                                     // A new GUID per write gives each notification its own id.
                                     closeTaskManagerPacket.WriteOnceW(Protocol.SMQueues.ControlCenterHighQueueName,
                                         Protocol.SMQueues.ControlCenterHighQueueSizeBytes
@@ -145,8 +149,8 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         Logger.Instance.Trace("BackupConsumer - Request for backup: " + eventItem._data);
                         feature = null;
-                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.None) ? FeatureType.Backup : backupResponsePacket.ScanFeatureType;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        backupResponsePacket.ScanFeatureType = (backupResponsePacket.ScanFeatureType == FeatureType.UnknownFeature) ? FeatureType.BackupFeature : backupResponsePacket.ScanFeatureType;
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             feature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }
@@ -169,7 +173,7 @@ namespace Jalvivik.ControlCenterSrv
                         {
                             BaseFeature backupFeature = null;
                             string lastTimeRegKeyName = "";
-                            if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                            if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                             {
                                 backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                                 lastTimeRegKeyName = ((BackupBase)backupFeature).LastBackTimeRegKeyName;
@@ -205,13 +209,13 @@ namespace Jalvivik.ControlCenterSrv
 
                             if ((!isOtherChannelID) && AutoTestsMgr.Enabled)
                             {
-                                AutoTestsMgr.RecrodScanResult(FeatureType.Backup, NewtonsoftHelper.SerializesObject(backupResponsePacket));
+                                AutoTestsMgr.RecrodScanResult(FeatureType.BackupFeature, NewtonsoftHelper.SerializesObject(backupResponsePacket));
                             }
                         }
                         else if (backupResponsePacket.Status == Protocol.Status.Running)
                         {
                             Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
-                            if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                            if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                             {
                                 backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                             }
@@ -262,7 +266,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         backupResponsePacket.FeatureType = backupResponsePacket.ScanFeatureType;
                         backupResponsePacket.RemediationCommand = RemediationCommand.MakeProtection;
-                        backupResponsePacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.MakeProtection, FeatureType.Backup);
+                        backupResponsePacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.MakeProtection, FeatureType.BackupFeature);
 
                         if (_object._clientCallbacksWcfService.IsSubscribed(GlobalVar.TD_SECURITY_TOKEN, backupResponsePacket.channelid))
                         {
@@ -285,7 +289,7 @@ namespace Jalvivik.ControlCenterSrv
                     if (_shouldRefreshSecureStatus)
                     {
                         Jalvivik.ObjectModule.Features.BaseFeature backupFeature = null;
-                        if (backupResponsePacket.ScanFeatureType == FeatureType.Backup)
+                        if (backupResponsePacket.ScanFeatureType == FeatureType.BackupFeature)
                         {
                             backupFeature = (BackupFeature)_object._featureWcfService.GetFeature(typeof(BackupFeature));
                         }

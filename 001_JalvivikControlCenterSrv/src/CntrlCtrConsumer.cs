@@ -13,6 +13,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class CntrlCtrConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         public override void OnNewEvent(EventItem eventItem)
         {
             try
@@ -80,7 +83,7 @@ namespace Jalvivik.ControlCenterSrv
                                 if (!string.IsNullOrEmpty(entitlementResponse))
                                 {
                                     Task tsk = new Task(() => {
-                                        Jalvivik.Gateway.Entitlement.EntitlementMgr.ParseCDLPEntitlementResponse(ProductType.WSA, entitlementResponse, true, false);
+                                        Jalvivik.Gateway.Entitlement.EntitlementMgr.ParseCDLPEntitlementResponse(ProductType.SuiteProduct, entitlementResponse, true, false);
                                         entitlementResponse = null;
                                     });
 

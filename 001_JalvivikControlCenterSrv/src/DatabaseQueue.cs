@@ -7,7 +7,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using System.IO;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using System.ServiceProcess;
 using System.Threading;
@@ -34,7 +34,6 @@ using Jalvivik.Common.Threads;
 using Jalvivik.Gateway.EventServices;
 using System.Runtime.Serialization.Json;
 using Jalvivik.ObjectModule.Packets.LiveSafePackets;
-using Jalvivik.EventManager.EventProviders;
 
 namespace Jalvivik.ControlCenterSrv
 {
@@ -70,8 +69,8 @@ namespace Jalvivik.ControlCenterSrv
                         AVMalwareDetectPacket detectPacket = AVMalwareDetectPacket.GetPacketEx(avPacket);
                         // Plugin-scan detections live in the separate malware plugin database; an
                         // empty path selects the default antivirus database. The user-action flag
-                        // picks Deleted or NotDeleted.
-                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.RTPluginScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.Deleted : DBAttribute.NotDeleted, detectPacket.ScanMode);
+                        // picks UserAppliedActions or ScannerAppliedActions.
+                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.scanModeURLScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.UserAppliedActions : DBAttribute.ScannerAppliedActions, detectPacket.ScanMode);
                     }
                     else if (packet.IsSubTypeOf(Protocol.Database.SubTypeUpdatePacketsWithUserAction))
                     {
@@ -107,10 +106,10 @@ namespace Jalvivik.ControlCenterSrv
                 else if (packet.IsSubTypeOf(Protocol.GenericNotification.MalwareDetectIDReported))
                 {
                      string detectionID = packet.GetValue(Protocol.GenericNotification.MalwareDetectIDReported, "");
-                    if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.RTPluginScan)
-                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, CommonDAL.MalwarePluginDataBaseFilePath);
+                    if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.scanModeURLScan)
+                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, CommonDAL.MalwarePluginDataBaseFilePath);
                     else
-                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.Reported, null);
+                        AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, null);
                     // These returns still pass through the finally block, so subscribers are
                     // notified of reported-ID packets too.
                     return;
@@ -121,7 +120,7 @@ namespace Jalvivik.ControlCenterSrv
                     string eventIDsStr = packet.GetValue(Protocol.GenericNotification.WebFltEventIDsReported, "");
                     List<string> eventIDs = NewtonsoftHelper.DeserializeObject<List<string>>(eventIDsStr);
                     // A failed update is not logged; only a successful one reports the count.
-                    if (MyKidsDAL.UpdateAttributeValue(eventIDs, (int)DBAttribute.Reported, null))
+                    if (MyKidsDAL.UpdateAttributeValue(eventIDs, (int)DBAttribute.MalwareReported, null))
                     {
                         Logger.Instance.Trace(string.Format("DatabaseQueue - {0} EventIDsReported records updated.", eventIDs.Count));
                     }
@@ -151,11 +150,11 @@ namespace Jalvivik.ControlCenterSrv
                         //send cloud events:
                         if(packet.GetBooleanValue("HiddenFile", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.AntiVirus, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenFileDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.HiddenFileMalware.ToString());
                         }
                         else if (packet.GetBooleanValue("HiddenProcess", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.AntiVirus, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenProcessDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.HiddenProcessMalware.ToString());
                         }
                     }
                     else
@@ -163,13 +162,13 @@ namespace Jalvivik.ControlCenterSrv
                         AntiVirusDAL.StorePacket(packet);
                     }
 
-                    if(LocalConfig.Instance.IsSMBProduct(ProductType.AntiVirus))
+                    if(LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                     {
                         bool enabled, postObjectData, onMalwareDetect, onMalwareRemoved;
-                        EventsMgr.GetPolicyProperties(out enabled, out postObjectData, out onMalwareDetect, out onMalwareRemoved, ProductType.AntiVirus);
+                        EventsMgr.GetPolicyProperties(out enabled, out postObjectData, out onMalwareDetect, out onMalwareRemoved, ProductType.SuiteProduct);
                         // The SMB detection event is sent only when the policy asks for it and the
                         // antivirus entitlement has not expired.
-                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.AntiVirus, EntitlementComp.AV))
+                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM))
                         {
                             // The task runs after this method returns, so it works on a clone
                             // rather than on the packet the queue may reuse.
@@ -234,6 +233,12 @@ namespace Jalvivik.ControlCenterSrv
                     packet.IsEventOf(Protocol.VPN.Type, Protocol.VPN.SubTypeRemovedFromTrustedNetworks))
                 {
                     ProductDAL.StorePacket(packet, CommonDAL.VPNDataBaseFilePath);
+                }
+                else if (packet.IsSubTypesOf(new List<string>() { Protocol.Scam.SubTypeSafeScanResponse, Protocol.Scam.SubTypePotentialScamScanResponse, Protocol.Scam.SubTypeScamScanResponse, Protocol.Scam.SubTypeUnknownScanResponse }))
+                {
+                    // Scam check results that ScamConsumer pushes here go to the scam database
+                    // that ScamDAL reports from.
+                    ProductDAL.StorePacket(packet, CommonDAL.ScamDataBaseFilePath);
                 }
 
                 return;

@@ -5,7 +5,9 @@ using Jalvivik.Features;
 using Jalvivik.ControlCenterSrv;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.Gateway;
@@ -16,7 +18,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using Jalvivik.EventManager;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
 
@@ -24,6 +26,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class TuneupConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _shouldRefreshSecureStatus;
         private bool _secureNowWaiting;
         private bool _deliverToConsumers = true;
@@ -52,7 +57,7 @@ namespace Jalvivik.ControlCenterSrv
                             "TuneupConsumer - Received SubTypeGetWelsaRelToken packet, ChannelID:" +
                             eventItem._data);
                         var type = _object._featureWcfService?.FeatureToType(_scanResponsePacket.GetFeatureType());
-                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data);
+                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data, true);
                         return;
                     }
 
@@ -241,7 +246,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneUp, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
                                         }
                                     }
                                     else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
@@ -250,7 +255,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneUp, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
                                         }
                                     }
                                 }
@@ -263,7 +268,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneupProcess, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
                                         }
                                     }
                                     else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
@@ -272,7 +277,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneupProcess, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
                                         }
                                     }
                                     
@@ -318,7 +323,7 @@ namespace Jalvivik.ControlCenterSrv
                                                             var report = baseFeature.GetScanReport(_scanResponsePacket.ScanID);
                                                             _generateScanReport(
                                                                 _scanResponsePacket.GetFeatureType() ==
-                                                                FeatureType.TuneUp
+                                                                FeatureType.TuneupFeature
                                                                     ? SuiteTypeMgr.Instance.GetSuiteTag
                                                                     : SuiteTypeTag.Tuneup, report,
                                                                 CommonHelper.TimeTToDateTime(_scanStats.stLastScanTime, false),
@@ -337,7 +342,7 @@ namespace Jalvivik.ControlCenterSrv
                                 }
                                 else
                                 {
-                                    _object._statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Events, "TuneupConsumer.OnNewEvent");
+                                    _object._statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ScanCompleted, "TuneupConsumer.OnNewEvent");
                                 }
                             } // scan results were sent
 
@@ -354,7 +359,7 @@ namespace Jalvivik.ControlCenterSrv
 
                             if (!standAlone && AutoTestsMgr.Enabled)
                             {
-                                AutoTestsMgr.RecrodScanResult(_scanResponsePacket.VulnerabilityScan ? FeatureType.VulnerabilityScan : FeatureType.TuneUp, eventItem._data);
+                                AutoTestsMgr.RecrodScanResult(_scanResponsePacket.VulnerabilityScan ? FeatureType.VulnerabilityFeature : FeatureType.TuneupFeature, eventItem._data);
                             }
                         }
                     }
@@ -365,7 +370,7 @@ namespace Jalvivik.ControlCenterSrv
                         _scanResponsePacket.RemediationCommand = RemediationCommand.TuneupNow;
                         _scanResponsePacket.RemediationTitle =
                             RemediationUtils.GetRemediationTitle(RemediationCommand.TuneupNow,
-                                                                 FeatureType.TuneUp);  // both of them are the same
+                                                                 FeatureType.TuneupFeature);  // both of them are the same
                         if (_object._clientCallbacksWcfService.IsSubscribed(
                             GlobalVar.TD_SECURITY_TOKEN, _scanResponsePacket.channelid))
                         {
@@ -373,12 +378,12 @@ namespace Jalvivik.ControlCenterSrv
                                                                 _scanResponsePacket.Priority);
                         }
 
-                        if (!standAlone && _scanResponsePacket.channelid != ControlCenter.SecureNowChannelID
+                        if (!standAlone && _scanResponsePacket.channelid != Protocol.ControlCenter.SecureNowChannelID
                                         && _object._clientCallbacksWcfService.IsSubscribed(
                                                 GlobalVar.TD_SECURITY_TOKEN,
-                                                    ControlCenter.SecureNowChannelID))
+                                                    Protocol.ControlCenter.SecureNowChannelID))
                         {
-                            _scanResponsePacket.channelid = ControlCenter.SecureNowChannelID;
+                            _scanResponsePacket.channelid = Protocol.ControlCenter.SecureNowChannelID;
                             _object._clientCallbacksWcfService.Push(_scanResponsePacket.ToJson(), _scanResponsePacket.Priority);
                         }
                     }

@@ -18,6 +18,9 @@ namespace Jalvivik.ControlCenterSrv
     /// </summary>
     public class UpdaterConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _initialQuickScanKicked;
         private bool _secureNowWaiting;
 
@@ -62,9 +65,9 @@ namespace Jalvivik.ControlCenterSrv
 
                 if (_genericPacket.subtype == Protocol.Updater.SubTypeKeepAlive)
                 {
-                    _genericPacket.FeatureType = FeatureType.AntiMalware;
+                    _genericPacket.FeatureType = FeatureType.AntiVirusFeature;
                     _genericPacket.RemediationCommand = RemediationCommand.Scan;
-                    _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.Scan, FeatureType.AntiMalware);
+                    _genericPacket.RemediationTitle = RemediationUtils.GetRemediationTitle(RemediationCommand.Scan, FeatureType.AntiVirusFeature);
 
                     // Keep-alives go to the packet's own channel only if a console subscribed to
                     // it, and a SecureNow channel is skipped when the packet carries another
@@ -231,7 +234,7 @@ namespace Jalvivik.ControlCenterSrv
                     // The response always goes back on the requester's channel. "1" means updating
                     // is allowed. On "0", the error text is looked up as a resource key built from
                     // the entitlement message.
-                    if (!EntitlementMgr.IsEntitled(ProductType.AntiMalware, EntitlementComp.Scan, "UpdaterConsumer.UpdateSignatures", false, out erroMsg))
+                    if (!EntitlementMgr.IsEntitled(ProductType.SuiteProduct, EntitlementComp.AM, "UpdaterConsumer.UpdateSignatures", false, out erroMsg))
                     {
                         isEntitledResponse.AddValue(Protocol.ControlCenter.IsEntitledValue, "0");
                         isEntitledResponse.AddValue(Protocol.Result.ErrorMsg, ResourceMgr.Instance.GetStringValue(erroMsg, ""));  

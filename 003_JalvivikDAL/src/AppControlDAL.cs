@@ -59,7 +59,7 @@ namespace Jalvivik.DAL
 
 
 		/// <summary>
-		/// Returns rules for one group with one UI value. When the file is missing or any step
+		/// Returns rules for one group with one UI value. When the file is missing and cannot be created, or any step
 		/// throws, the error is logged and an empty or partly filled list comes back, so callers
 		/// cannot tell a failure from no rules.
 		/// </summary>
@@ -72,7 +72,7 @@ namespace Jalvivik.DAL
 
 				string dbFilePath = Path.Combine(Common.Directories.GetAntiVirusFolder(), @"Databases\pgm_access.db");
 
-				if (!File.Exists(dbFilePath))
+				if (!SQLiteDatabase.CreateIfMissing(dbFilePath))
 				{
 					Logger.Instance.Error("DB is missing: " + dbFilePath, false);
 
@@ -82,7 +82,7 @@ namespace Jalvivik.DAL
 				SQLiteDatabase db = new SQLiteDatabase(dbFilePath);
 
 				// Any group other than GROUP_ALLOWLIST is read from the denied list.
-				string groupItemSQLClause = (groupID == Group.GROUP_ALLOWLIST ? "Groupid=" + _allowedListID : "Groupid=" + _deniedListID);
+				string groupItemSQLClause = (groupID == Group.AllowList ? "Groupid=" + _allowedListID : "Groupid=" + _deniedListID);
 
 				string itemsSelect = PA_SQL_SELECTAPPS_BYGROUP.Replace("$$group_where$$", groupItemSQLClause);
 
@@ -146,7 +146,7 @@ namespace Jalvivik.DAL
 
 				string dbFilePath = GetDataBaseFilePath();
 
-				if (!File.Exists(dbFilePath))
+				if (!SQLiteDatabase.CreateIfMissing(dbFilePath))
 				{
 					Logger.Instance.Error("DB is missing: " + dbFilePath, false);
 
@@ -175,7 +175,7 @@ namespace Jalvivik.DAL
 					int updateTime = Common.CommonHelper.DateTimeToTimeT(DateTime.Now);
 
 					// Any group other than GROUP_ALLOWLIST is saved as the denied list.
-					queryVariables.Add(new KeyValuePair<string, string>("$$groupid$$", item.GroupID == Group.GROUP_ALLOWLIST ? _allowedListID : _deniedListID));
+					queryVariables.Add(new KeyValuePair<string, string>("$$groupid$$", item.GroupID == Group.AllowList ? _allowedListID : _deniedListID));
 
 					queryVariables.Add(new KeyValuePair<string, string>("$$checksum$$", item.ApplicationCheckSum));
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Reports;
 using System.Linq;
 
@@ -28,7 +28,7 @@ namespace Jalvivik.DAL
 
 		public static string GetSummaryReport(BackupReportFilter filterData)
 		{
-			SummaryReport summaryReport = new SummaryReport { BackupSDKType = BackupSDKType.CloudBackupSDK };
+			SummaryReport summaryReport = new SummaryReport { BackupSDKType = BackupSDKType.InfraScale };
 
 			try
 			{
@@ -130,7 +130,7 @@ namespace Jalvivik.DAL
 
 					foreach (var resultPacket in resultPacketList)
 					{
-						scanStatistis = new ScanStatistics { backupSDKType = BackupSDKType.CloudBackupSDK };
+						scanStatistis = new ScanStatistics { backupSDKType = BackupSDKType.InfraScale };
 
 						// CreationTime is read as a time_t integer. When it is missing, the value
 						// is 0.
@@ -140,7 +140,7 @@ namespace Jalvivik.DAL
 
 						// Any result other than Succeeded is shown as Suspicious, and its hover
 						// text uses the packet's error message.
-						scanStatistis.Severity = resultPacket.Result == Result.Succeeded ? ReportSeverity.Benign : ReportSeverity.Suspicious;
+						scanStatistis.Severity = resultPacket.Result == Result.Succeeded ? ReportSeverity.Normal : ReportSeverity.Medium;
 
 						scanStatistis.lastNumberOfItems = resultPacket.GetLongValue("CompletedFiles", 0L);
 
@@ -148,7 +148,7 @@ namespace Jalvivik.DAL
 
 						scanStatistis.lastOverallSize = resultPacket.GetLongValue("CompletedSize", 0L);
 
-						if (scanStatistis.Severity != ReportSeverity.Benign)
+						if (scanStatistis.Severity != ReportSeverity.Normal)
 						{
 							scanStatistis.HoverDescription = resultPacket.ErrorMessage;
 						}

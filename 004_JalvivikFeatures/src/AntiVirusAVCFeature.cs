@@ -12,7 +12,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.ApplicationControl;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.IpcClient;
@@ -20,7 +20,8 @@ using Jalvivik.ObjectModule.IpcService;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Task = System.Threading.Tasks.Task;
 
@@ -70,7 +71,7 @@ namespace Jalvivik.Features
                         continue;
                     }
 
-                    Apps.Add(new ApplicationItem(-1, Group.Permitted, Item, CommonHelper.CalculateMD5(Item),
+                    Apps.Add(new ApplicationItem(-1, Group.AllowList, Item, CommonHelper.CalculateMD5(Item),
                         AppControlDAL.VisiableAddedItem, AppControlDAL.SecurityCenterAddedItem));
                 }
 
@@ -166,14 +167,14 @@ namespace Jalvivik.Features
                 var vipApps = new List<ApplicationItem>();
                 foreach (var item in trustedAppsHashes)
                 {
-                    vipApps.Add(new ApplicationItem(-1, Group.Permitted, item.Key, item.Value,
+                    vipApps.Add(new ApplicationItem(-1, Group.AllowList, item.Key, item.Value,
                         AppControlDAL.InVisiableAddedItem, AppControlDAL.SecurityCenterAddedItem));
                     Thread.Sleep(5);
                 }
 
                 // All invisible permitted entries are removed before the new set is inserted, so
                 // the call replaces the VIP list rather than merging into it.
-                var VIPApps = AppControlDAL.GetInvisibleAppControlListEx(Group.Permitted);
+                var VIPApps = AppControlDAL.GetInvisibleAppControlListEx(Group.AllowList);
 
                 if (VIPApps != null && VIPApps.Count() > 0)
                     AppControlDAL.DeleteApplicationEx(VIPApps);
@@ -223,7 +224,7 @@ namespace Jalvivik.Features
         {
             try
             {
-                var items = AppControlDAL.GetAppControlListEx(Group.Permitted);
+                var items = AppControlDAL.GetAppControlListEx(Group.AllowList);
 
                 GenericPacket gp = new GenericPacket();
 
@@ -258,8 +259,8 @@ namespace Jalvivik.Features
 
                         ret &= AppControlDAL.DeleteAllVisibleApplication();
 
-                        EventsMgr2.PushProductEvent(_productType, EventComponentID.Scanner,
-                            EventFeatureID.AVScanner, SecurityEvent.ATCRemoveAllItemsFromSecurityCenter.ToString());
+                        EventsMgr2.PushProductEvent(_productType, EventComponentID.MalwareScanner,
+                            EventFeatureID.Security, SecurityEvent.ATCRemoveAllItemsFromSecurityCenter.ToString());
 
                         continue;
                     }
@@ -268,7 +269,7 @@ namespace Jalvivik.Features
                     // a non-numeric id makes Convert.ToInt32 throw and stops the remaining ids.
                     if (Item == null)
                     {
-                        Item = new ApplicationItem(-1, Group.Permitted, "", "", AppControlDAL.VisiableAddedItem,
+                        Item = new ApplicationItem(-1, Group.AllowList, "", "", AppControlDAL.VisiableAddedItem,
                             AppControlDAL.SecurityCenterAddedItem);
                         applicationItems = new List<ApplicationItem> { Item };
                     }
@@ -373,7 +374,7 @@ namespace Jalvivik.Features
 
             if (requestedPolicies == null || requestedPolicies.Contains(AVScanner.SubTypeAVCAllowList))
             {
-                var items = AppControlDAL.GetAppControlListEx(Group.Permitted);
+                var items = AppControlDAL.GetAppControlListEx(Group.AllowList);
 
                 GenericPacket gp = new GenericPacket();
 
@@ -385,7 +386,7 @@ namespace Jalvivik.Features
 
             if (requestedPolicies == null || requestedPolicies.Contains(AVScanner.SubTypeAVCDenyList))
             {
-                var items = AppControlDAL.GetAppControlListEx(Group.Restricted);
+                var items = AppControlDAL.GetAppControlListEx(Group.DenyList);
 
                 GenericPacket gp = new GenericPacket();
 
@@ -485,9 +486,9 @@ namespace Jalvivik.Features
             
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.AntiVirusJALVIVIK;
-            _entitlementComp = EntitlementComp.Engine;
-            _featureType = FeatureType.AntiVirusAVCFeature;
+            _productType = ProductType.SuiteProduct;
+            _entitlementComp = EntitlementComp.AM;
+            _featureType = FeatureType.AVCFeature;
             
             return true;
         }
@@ -634,6 +635,31 @@ namespace Jalvivik.Features
         public override List<ReportLineNotificationCenter> GetTips()
         {
             return null;
+        }
+
+        /// <summary>
+        /// The ATC engine comes with the antivirus engine: it has no install, synchronous scan or
+        /// detection report of its own; as for ScanNow, scan actions are accepted and do nothing.
+        /// </summary>
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            return true;
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            return new List<string>();
         }
 
         public override void OnSessionChange(SessionChangeDescription changeDescription)

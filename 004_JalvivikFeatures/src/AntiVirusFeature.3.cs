@@ -11,7 +11,7 @@ using IPC.Core.Queues;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Repository;
 using Jalvivik.ObjectModule.AVUtils.ProcessWhiteListReader;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.DAL;
 using System.Linq;
 using System.Security.Principal;
@@ -25,6 +25,7 @@ using System.ServiceProcess;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.FeatureAPI;
 using Jalvivik.Features.Common.AVFeature;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.Features
 {
@@ -32,7 +33,7 @@ namespace Jalvivik.Features
     {
         public override void OnSchedulerNotify(RunTaskArgs args)
         {
-            if (args.CBType == TaskSchedular.CBType.RELAUNCH)
+            if (args.CBType == TaskSchedular.CBType.ON_START_UP)
             {
                 if (AVRebootRequiredMgr != null)
                 {
@@ -51,32 +52,32 @@ namespace Jalvivik.Features
                     AVScanRequestPacket kickLearnningScanPacket = new AVScanRequestPacket(Guid.NewGuid().ToString());
                     kickLearnningScanPacket.SetLearningScanMode();
                     kickLearnningScanPacket.ScanRequestedBy = Protocol.RequestedByAutoQuickScan;
-                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY;
+                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized;
 
                     _b5MinInitialLearnningScanKicked = ScanNow(kickLearnningScanPacket.channelid, kickLearnningScanPacket.ToJson());
                     Logger.Instance.Trace(string.Format("{0} OnSchedulerNotify {1} - [Learnning scan] ScanNow retured:{2}", _featureType, args.CBType, _b5MinInitialLearnningScanKicked));
                 }
             }
-            if (args.CBType == TaskSchedular.CBType.DISABLE_PROTECION)
+            if (args.CBType == TaskSchedular.CBType.DISABLE_PROTECTION_TASK_EVENT)
             {
                 Logger.Instance.Warn(string.Format("{0} OnSchedulerNotify - Request to disable protection.", _featureType));
                 SetProtectionStatus(Protection.Off);
                 _wscSubFeature.NotifyStatusChange("AntiVirusFeature.OnDisableProtection");
                 _onSecureStatusChange(ToString(), false, true, true);
             }
-            else if (args.CBType == TaskSchedular.CBType.ENABLE_PROTECION)
+            else if (args.CBType == TaskSchedular.CBType.ENABLE_PROTECTION_TASK_EVENT)
             {
                 Logger.Instance.Warn(string.Format("{0} OnSchedulerNotify - Request to enable protection.", _featureType));
                 SetProtectionStatus(Protection.On);
                 _wscSubFeature.NotifyStatusChange("AntiVirusFeature.OnEnableProtection");
                 _onSecureStatusChange(ToString(), false, true, true);
             }
-            if (args.CBType == TaskSchedular.CBType.UPDATE_SECURESTATUS_TIME)
+            if (args.CBType == TaskSchedular.CBType.UPDATE_SECURITY_STATUS)
             {
                 // This notification is just to update secure status time, nothing else to do.
                 _wscSubFeature.NotifyStatusChange("AntiVirusFeature.OnUpdateSecStatusTime");
             }
-            if (args.CBType == TaskSchedular.CBType.PERIODIC)
+            if (args.CBType == TaskSchedular.CBType.ON_START_UP_5_MIN)
             {
                 AVRebootRequiredMgr.SupressPendingRebootDBEvents();
 
@@ -89,7 +90,7 @@ namespace Jalvivik.Features
                     AVScanRequestPacket kickLearnningScanPacket = new AVScanRequestPacket(Guid.NewGuid().ToString());
                     kickLearnningScanPacket.SetLearningScanMode();
                     kickLearnningScanPacket.ScanRequestedBy = Protocol.RequestedByAutoQuickScan;
-                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY;
+                    kickLearnningScanPacket.VisibilityType = Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized;
 
                     bool b = ScanNow(kickLearnningScanPacket.channelid, kickLearnningScanPacket.ToJson());
                     Logger.Instance.Trace(string.Format("{0} OnSchedulerNotify {1} - [Learnning scan] ScanNow retured:{2}", _featureType, args.CBType, b));
@@ -104,7 +105,7 @@ namespace Jalvivik.Features
                     kickImportQuarantinePacket.SetImportQuarantineScan();
                     kickImportQuarantinePacket.ScanName = ResourceMgr.Instance.GetValue("JID_CC_ImportQurantineScanName");
                     bool b = kickImportQuarantinePacket.WriteOnceW(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, kickImportQuarantinePacket.channelid);
-                    Logger.Instance.Write(b ? LogTag.TRACE : LogTag.WARN, $"{_featureType} OnSchedulerNotify {args.CBType} - [ImportQuarantineScan] WriteOnceW send res:{b}");
+                    Logger.Instance.Write(b ? LogTag.Trace : LogTag.Warning, $"{_featureType} OnSchedulerNotify {args.CBType} - [ImportQuarantineScan] WriteOnceW send res:{b}");
                     
                     if (b)
                     {
@@ -112,7 +113,7 @@ namespace Jalvivik.Features
                     }
                 }
             }
-            if (args.CBType == TaskSchedular.CBType.KICK && args.Id == Protocol.Schedular.AVROIReportScheduledID)
+            if (args.CBType == TaskSchedular.CBType.SendTaskScheduler && args.Id == Protocol.Schedular.AVROIReportScheduledID)
             {
                 if (_roiReport != null)
                 {
@@ -120,7 +121,7 @@ namespace Jalvivik.Features
                 }
             }
 
-            if (args.CBType == CBType.QT_COA_CHANGE || (args.CBType == CBType.DAILY && !_oneHourDeletedExpiredQuarnatineDone))
+            if (args.CBType == CBType.TWENTY_FOUR_HOURS_TIMER || (args.CBType == CBType.ONE_HOUR_TIMER && !_oneHourDeletedExpiredQuarnatineDone))
             {
                 _oneHourDeletedExpiredQuarnatineDone = true;
 
@@ -150,7 +151,7 @@ namespace Jalvivik.Features
                 return;
             }
 
-            if (args.CBType == TaskSchedular.CBType.KICK)
+            if (args.CBType == TaskSchedular.CBType.SendTaskScheduler)
             {
                 if (args.Id == Protocol.Schedular.AVSFullScanScheduledID ||
                     (args.PrivateData != null && ((TaskSchedular.TaskSchedularSetting)args.PrivateData).subtype == Protocol.AVScanner.SubTypeCustomScanScheduledTask))
@@ -158,9 +159,9 @@ namespace Jalvivik.Features
                     TaskSchedular.AVTaskSchedularSetting task = TaskSchedular.AVTaskSchedularSetting.GetTaskByID(args.Id);
                     if (SecureNowProperties.Running && !task.IsCustomScanTask)
                     {
-                        if (SecureNowProperties.ScanMode == AVUtils.ScanMode.CUSTOM_SCAN ||
-                            SecureNowProperties.ScanMode == AVUtils.ScanMode.QUICK_SCAN ||
-                            SecureNowProperties.ScanMode == AVUtils.ScanMode.FULL_SCAN)
+                        if (SecureNowProperties.ScanMode == AVUtils.ScanMode.scanModeCustomScan ||
+                            SecureNowProperties.ScanMode == AVUtils.ScanMode.scanModeQuickScan ||
+                            SecureNowProperties.ScanMode == AVUtils.ScanMode.scanModeFullScan)
                         {
                             Logger.Instance.Warn(string.Format("AntiVirusFeature.OnSchedulerNotify - Other scan already running:{0}", SecureNowProperties.ScanMode));
                             return;
@@ -176,7 +177,7 @@ namespace Jalvivik.Features
                             packet.TaskID = task.TaskID;
                             packet.AddBooleanValue("IsShellSchedular", true);
                             packet.VisibilityType = task.VisibilityType;
-                            if (task.VisibilityType != Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY || task.IsCustomScanTask)
+                            if (task.VisibilityType != Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized || task.IsCustomScanTask)
                             {
                                 if (task.IsCustomScanTask)
                                 {
@@ -191,7 +192,7 @@ namespace Jalvivik.Features
                                     packet.SetScheduledScanMode();
                                 }
                             }
-                            else if (task.VisibilityType == Jalvivik.ObjectModule.Common.TaskVisibilityType.SHOW_PROGRESS_ONLY)
+                            else if (task.VisibilityType == Jalvivik.ObjectModule.Common.TaskVisibilityType.LaunchedMinimized)
                             {
                                 packet.SetScheduledScanMode();
                             }
@@ -452,14 +453,14 @@ namespace Jalvivik.Features
                     if (daysToExp == true && alerted == true && daysToExpiration <= LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity)
                     {
                         Logger.Instance.Warn(string.Format("{0}.IsSecured - Will set remediation with 'renew' since license has expired or near expiration, days to expiration:{1}, alerted:{2}", _featureType, daysToExpiration, alerted));
-                        status.Add(RemediationCommand.RenewLicense);
+                        status.Add(RemediationCommand.Renew);
                         status.DaysToExpiration = daysToExpiration;
                     }
 
                     string pro_st = GetProtectionStatus();
                     if (Protection.IsOff(pro_st))
                     {
-                        status.Add(RemediationCommand.TurnProtectionOn);
+                        status.Add(RemediationCommand.Enable);
                     }
                     else if (Protection.IsSnooze(pro_st))
                     {
@@ -474,7 +475,7 @@ namespace Jalvivik.Features
                     status.RemediationList = status.RemediationList.Distinct().ToList<KeyValuePair<RemediationCommand, ReportLine>>();
                     if (status.RemediationList.Count() == 1)
                     {
-                        if (status.RemediationList.ElementAt(0).Key == RemediationCommand.TurnProtectionOn && GetProtectionStatus() == Protection.Snooze)
+                        if (status.RemediationList.ElementAt(0).Key == RemediationCommand.Enable && GetProtectionStatus() == Protection.Snooze)
                         {
                             status.IsWarnedOnly = true;
                         }
@@ -495,7 +496,7 @@ namespace Jalvivik.Features
                         status.RemediationList.Where(x => x.Key == RemediationCommand.Install).Any()
                     )
                 {
-                    status.RemediationList.RemoveAll(x => x.Key != RemediationCommand.Install && x.Key != RemediationCommand.RenewLicense);
+                    status.RemediationList.RemoveAll(x => x.Key != RemediationCommand.Install && x.Key != RemediationCommand.Renew);
                 }
             }
             catch
@@ -508,7 +509,7 @@ namespace Jalvivik.Features
 
             if (AVRebootRequiredMgr.IsPendingReboot() || status.IsSecured == false)
             {
-                _wscSubFeature.NotifySettingsSubstatus("AntiVirusFeature.IsSecured", status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.TurnProtectionOn) || status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.DisableSnooze) ? Protocol.WSCSubStatus.SubStatusActionNeeded : Protocol.WSCSubStatus.SubStatusNoAction);
+                _wscSubFeature.NotifySettingsSubstatus("AntiVirusFeature.IsSecured", status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.Enable) || status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.DisableSnooze) ? Protocol.WSCSubStatus.SubStatusActionNeeded : Protocol.WSCSubStatus.SubStatusNoAction);
                 _wscSubFeature.NotifyUpdateSubstatus("AntiVirusFeature.IsSecured", status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.Upgrade) ? Protocol.WSCSubStatus.SubStatusActionNeeded : Protocol.WSCSubStatus.SubStatusNoAction);
 
                 if (AVRebootRequiredMgr.IsPendingReboot() || status.RemediationList.Any(kvp => kvp.Key == RemediationCommand.AvScanOutdated))

@@ -20,7 +20,9 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Packets.AVPackets.History;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using Jalvivik.ObjectModule.Packets.MPTK;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.NotificationCenter.Events;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.Threats;
@@ -31,7 +33,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using Jalvivik.ObjectModule.Marshaling;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.CloudEvents;
 using Jalvivik.ObjectModule.ChannelMgmt;
 using static Jalvivik.ObjectModule.AVUtils;
@@ -57,7 +59,7 @@ using Jalvivik.ObjectModule.MessagingUserWindow;
 using Jalvivik.ObjectModule.NotificationCenter.Tags;
 using Jalvivik.ObjectModule.Marshaling.EpTaskBridge;
 using Jalvivik.ObjectModule.SettingMgr;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using Jalvivik.ObjectModule.TaskSchedular.Settings;
 using static Jalvivik.ObjectModule.TaskSchedular.TaskSchedularUtils;
 using System.Security.Cryptography;
@@ -76,7 +78,7 @@ using Jalvivik.ObjectModule.Packets.Reports.Logs;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Jalvivik.ObjectModule.Marshaling.SftpLoaderNamedPipe;
-using Jalvivik.Common.Marshaling;
+using static Jalvivik.Common.Marshaling;
 using Jalvivik.ObjectModule.Toast;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Performance;
@@ -122,7 +124,7 @@ namespace Jalvivik.Features
                     throw new ArgumentException("AVFeature RestoreInSecuredItems - Null or empty list.");
                 }
 
-                EventsMgr2.PushProductEvent(_productType, EventComponentID.Endpoint, EventFeatureID.AV, Jalvivik.ObjectModule.CloudEvents.Events.SecurityEvent.RestoreInitiated.ToString(), false);
+                EventsMgr2.PushProductEvent(_productType, EventComponentID.Endpoint, EventFeatureID.Security, Jalvivik.ObjectModule.CloudEvents.Events.SecurityEvent.UserRestoredFromQuarantine.ToString(), false);
 
                 // Determine the number of PACKETS to send
                 int numOfPackets = ids.Count()/_maxItemsInQurantinePacket;
@@ -151,7 +153,7 @@ namespace Jalvivik.Features
                 if (data != null)
                 {
                     var packet = new GenericPacket(data);
-                    onRestoreExcludeTemporary = packet.GetBooleanValue(Protocol.AVScanner.OnRestoreExcludeTemporary);
+                    onRestoreExcludeTemporary = packet.GetBooleanValue(Protocol.AVScanner.OnRestoreExcludeTemporary, false);
                     waitMinutes = packet.GetIntValue("WaitMinutes", 15);
                 }
 
@@ -309,13 +311,13 @@ namespace Jalvivik.Features
             {
                 switch (command)
                 {
-                    case RemediationCommand.TurnAVOff:
+                    case RemediationCommand.Disable:
                         SetProtectionStatus(Protection.Off);
                         // The registry value follows the protection state, 1 when off and 0 when
                         // on. Both are set on every off or on command.
                         RegHelper.SetDwordValue(GlobalVar.AntiVirusRootKey, GlobalVar.WSC_REM_DISABLE_VAL, 1);
                         return true;
-                    case RemediationCommand.TurnAVOn:
+                    case RemediationCommand.Enable:
                         SetProtectionStatus(Protection.On);
                         RegHelper.SetDwordValue(GlobalVar.AntiVirusRootKey, GlobalVar.WSC_REM_DISABLE_VAL, 0);
 
@@ -329,11 +331,11 @@ namespace Jalvivik.Features
                         }
 
                         return true;
-                    case RemediationCommand.UpdateNow:
+                    case RemediationCommand.Update:
                         // Since the tray cannot make sure it is running in the main (admin) session and as a result
                         // the admin only option of updating would not be available (we might have had a customer
                         // refusing using the UAC shield IPC to the EP to do the update.. .Run for all users.
-                        bRet = ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SMB }, new[] { ManagementConsoleServices.updateAvSigNow });
+                        bRet = ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SuiteProduct }, new[] { ManagementConsoleServices.updateAvSigNow });
                         if(!bRet)
                         { 
                             bRet = UpdateNow(channelid, false);
@@ -374,15 +376,15 @@ namespace Jalvivik.Features
 
                              return true;
                         }
-                        else if (LocalConfig.Instance.IsSMBProduct(ProductType.SMB))
+                        else if (LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                         {
                             var r = new ObjectModule.ReportLine(
                                             ResourceMgr.Instance.GetStringValue("JID_BuisnessSecurityCenterRenew"),
                                             string.Empty, 
-                                            ReportSeverity.Information,
+                                            ReportSeverity.Low,
                                             false);
                             var list = new List<ReportLine>{r};
-                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SMB }, new[] { ManagementConsoleServices.showReportMessages }, NewtonsoftHelper.SerializesObject(list));
+                            ExManagementConsoleServices.NotifyConsole(new List<ProductType> { ProductType.SuiteProduct }, new[] { ManagementConsoleServices.showReportMessages }, NewtonsoftHelper.SerializesObject(list));
                         }
                         else
                         {

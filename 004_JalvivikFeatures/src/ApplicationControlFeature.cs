@@ -2,7 +2,9 @@ using Jalvivik.Common;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,9 +92,9 @@ namespace Jalvivik.Features
         /// </summary>
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.Solutions;
-            _featureType = FeatureType.ApplicationControl;
-            _entitlementComp = EntitlementComp.None;
+            _productType = ProductType.SuiteProduct;
+            _featureType = FeatureType.ApplicationControlFeature;
+            _entitlementComp = EntitlementComp.Unknown;
             return true;
         }
 
@@ -114,12 +116,12 @@ namespace Jalvivik.Features
         {
             // Resume and suspend are only requested through global named events; the return value
             // says whether the event was signalled, not whether the hosting side acted on it.
-            return Common.Events.SignalNamedEvent("Global\\PGA_REQ_RESUME");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PGA_REQ_RESUME");
         }
 
         public override bool OnSuspend()
         {
-            return Common.Events.SignalNamedEvent("Global\\PGA_REQ_SUSPEND");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PGA_REQ_SUSPEND");
         }
 
         public override void OnSchedulerNotify(RunTaskArgs args)
@@ -154,7 +156,7 @@ namespace Jalvivik.Features
 
         public override bool OnSettingsChange()
         {
-            return Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
+            return Jalvivik.Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
         }
 
         public override string GetDescription()
@@ -214,7 +216,7 @@ namespace Jalvivik.Features
                 // Listeners are told of the new status first; the change event is signalled only
                 // after the store accepted the value.
                 _onSecureStatusChange(ToString(), false, false, false);
-                return Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
+                return Jalvivik.Common.Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
             }
 
             return false;
@@ -449,6 +451,46 @@ namespace Jalvivik.Features
         }
 
         public override bool RestoreInSecuredItems(List<string> IDs, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Application control is part of the engine (installed with it) and reports only through
+        /// GetQuickReport; its scan is the quick scan that ScanNow starts.
+        /// </summary>
+        public override bool Install(string channelid, out string errorMsg)
+        {
+            errorMsg = string.Empty;
+            throw new NotSupportedException();
+        }
+
+        public override ReportLineEx ScanNowSync(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetHistoryRecords(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetFullReport(string data)
         {
             throw new NotSupportedException();
         }

@@ -44,6 +44,32 @@ namespace Jalvivik.ObjectModule
             scanModeApplicationControl = 10,
             scanModeOnAccess = 11,
             scanModeLearningScan = 12,
+            // The modes below are named by the scanners, screens and reports that use them.
+            scanModeQuickV2 = 13,
+            scanModeQuickV2Plus = 14,
+            scanModeOptimization = 15,
+            scanModeCommandLine = 16,
+            scanModeUserDefined = 17,
+            scanModeInline = 18,
+            scanModeRansomwareStoreWatcher = 19,
+            scanModeStorageWatcher = 20,
+            scanModeVMOnAccess = 21,
+            scanModeScam = 22,
+            scanModeRequestQuarantine = 23,
+            scanModeAntiRootkit = 24,
+            scanModeRemediationFile = 25,
+            scanModeAntiRansomware = 26,
+            scanModeAppActivity = 27,
+            scanModeCleanScan = 28,
+            scanModeCloudAssistedScan = 29,
+            scanModeFastOneScan = 30,
+            scanModeFirewall = 31,
+            scanModeGardenWall = 32,
+            scanModeLowDisk = 33,
+            scanModeSmartFullScan = 34,
+            scanModeSmartQuickScan = 35,
+            scanModeUnitTest = 36,
+            scanModeProgramUpdate = 37,
         };
 
         public enum ScanStatus
@@ -159,7 +185,7 @@ namespace Jalvivik.ObjectModule
         /// The same seven modes are listed in HasConcludeScanPacket; changing one list without the
         /// other makes them disagree.
         /// </summary>
-        public static bool IsOnDemandType(ScanMode mode)
+        public static bool IsOnDemandType(this ScanMode mode)
         {
             return (mode == ScanMode.scanModeSystemScan ||
                 mode == ScanMode.scanModeQuickScan ||
@@ -237,11 +263,11 @@ namespace Jalvivik.ObjectModule
             //unknown levels
             return ResourceMgr.Instance.GetStringValue("JID_Unknown");
         }
-        public static String ScanModeAsText(ScanMode scanMode, bool importQurantineScan = false)
+        public static String ScanModeAsText(this ScanMode scanMode, bool importQurantineScan = false)
         {
             return ScanModeAsText(((int)scanMode).ToString(), importQurantineScan);
         }
-        public static String ScanModeAsText(string scanMode, bool importQurantineScan = false)
+        public static String ScanModeAsText(this string scanMode, bool importQurantineScan = false)
         {
             string _scanMode = "JID_Unknown";
             try

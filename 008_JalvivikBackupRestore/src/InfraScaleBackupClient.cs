@@ -12,13 +12,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
-using Jalvivik.Gateway.BackupRestoreMgr;
+using Jalvivik.Gateway;
+using static Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using SOS.SDK;
 using SOS.SDK.Contracts;
 using SOS.SDK.Contracts.DataContracts;
@@ -30,6 +31,8 @@ using SOS.SDK.Contracts.DataContracts.Responses;
 using SOS.SDK.Contracts.Exceptions;
 using SOS.SDK.Tools.Creators;
 using SOS.SDK.Tools.Runners;
+// Protocol (imported static above) also has a ProductType (its key name); the enum is meant here.
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 
 #endregion
 
@@ -47,7 +50,7 @@ namespace Jalvivik.BackupRestore
         private bool _isPaused;
         private SMIPC _ipcLowClient;
         private SMIPC _ipcHighClient;
-        public AccountStatus _accountStatus;
+        public BackupRestoreMgr.AccountStatus _accountStatus;
         private bool accountOutOfQuota;
         private ProductType _productType;
 
@@ -404,9 +407,9 @@ namespace Jalvivik.BackupRestore
                                     {
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             0,
                                             0,
                                             0,
@@ -421,7 +424,8 @@ namespace Jalvivik.BackupRestore
                                             started.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         _ipcLowClient.WriteW(request.channelid, progressResponse.ToJson());
                                     }
@@ -583,9 +587,9 @@ namespace Jalvivik.BackupRestore
                                                                 f.TotalSizeBytes * 100);
                                         progressResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             progress.Progress.Uploaded.Count,
                                             progress.Progress.BackupSet.Count,
                                             progress.Progress.BackupSet.SizeBytes,
@@ -597,7 +601,8 @@ namespace Jalvivik.BackupRestore
                                             progress.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         // lastProgressPacket is also written from the completed
                                         // callback and read by the state packets. The lock keeps
@@ -637,9 +642,9 @@ namespace Jalvivik.BackupRestore
 
                                         eventsResponse.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             0,
                                             0,
                                             0,
@@ -680,7 +685,7 @@ namespace Jalvivik.BackupRestore
                                         if (completed.FaultReason == BackupFaultReasonResultContract.OutOfQuota)
                                         {
                                             EventsMgr2.PushProductEvent(_productType, EventComponentID.BACKUP,
-                                                EventFeatureID.CC_GENERAL, BackupRestoreEvent.BackupQuotaExceeded.ToString());
+                                                EventFeatureID.CC_GENERAL, BackupRestoreEvent.OutOfQuota.ToString());
                                             // accountOutOfQuota is a field that is never reset in
                                             // the code shown. Once set, every later packet from
                                             // this instance reports out of quota.
@@ -746,9 +751,9 @@ namespace Jalvivik.BackupRestore
                                         );
                                         response.SetRunning(
                                             Backup.SubTypeBackupResponse,
-                                            _productType == ProductType.INFRA_SCALE
-                                                ? FeatureType.IT_BAK
-                                                : FeatureType.CLOUD_BAK,
+                                            _productType == ProductType.SuiteProduct
+                                                ? FeatureType.BackupFeature
+                                                : FeatureType.BackupSAFeature,
                                             completed.Progress.Uploaded.Count,
                                             completed.Progress.BackupSet.Count,
                                             completed.Progress.BackupSet.SizeBytes,
@@ -766,7 +771,8 @@ namespace Jalvivik.BackupRestore
                                             completed.Progress.Failed.Count,
                                             request.channelid,
                                             request.BackupType,
-                                            (int)stopwatch.Elapsed.TotalSeconds
+                                            (int)stopwatch.Elapsed.TotalSeconds,
+                                            false
                                         );
                                         lock (this)
                                         {

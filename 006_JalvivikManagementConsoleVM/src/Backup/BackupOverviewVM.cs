@@ -1,9 +1,9 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.SupportPageCDLP;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using System;
 using System.Windows;
 using System.Windows.Input;
@@ -79,7 +79,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         /// </summary>
         private void VisitMyAccountExecute(string param)
         {
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.ClickMyAccount.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.UserClickedMyAccountButton.ToString());
             if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
             {
                 ShowProgress(() =>
@@ -99,7 +99,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         public override void InitializePage()
         {
             // send events
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.PageLoadBackupOverview.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.UserVisitedOverViewPage.ToString());
         } 
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
 
             DevicesDataAccess da = new DevicesDataAccess();
             DeviceReport localdevice = da.GetLocalDevicePacket(false, false);
-            DeviceReport bodr = localdevice.GetBackupOverviewData(ExManagementConsoleServices.GetFeatureType(FeatureType.BackupRestore), false);
+            DeviceReport bodr = localdevice.GetBackupOverviewData(ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature), false);
 
             // Defaults to not installed when the report has no additional actions, no "installed"
             // key, or an empty value.

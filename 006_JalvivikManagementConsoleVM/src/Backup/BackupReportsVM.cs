@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 
 namespace Jalvivik.ManagementConsole.VM.Backup
 {
@@ -204,14 +204,14 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                 new FeaturesDataAccess().SendEvent(
                            ExManagementConsoleServices.GetProductFeature(),
                            Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore,
-                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.PageLoadBackupReportsSummary.ToString());
+                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserVisitedSummaryReport.ToString());
             }
             if (this.lstContentType_Value == "History")
             {
                 new FeaturesDataAccess().SendEvent(
                            ExManagementConsoleServices.GetProductFeature(),
                            Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore,
-                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.PageLoadBackupReportsHistory.ToString());
+                           Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserVisitedHistoryReport.ToString());
             }
         }
         /// <summary>

@@ -687,15 +687,15 @@ namespace Jalvivik.ObjectModule.NotificationCenter
             {
                 try
                 {
-                    var productType = scanResponsePacket.StandAlone ? ProductType.TuneUpUtilities : ProductType.ESET;
+                    var productType = scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     var featureType = FeatureType.UnknownFeature;
                     if (scanResponsePacket.VulnerabilityScan)
                     {
-                        featureType = scanResponsePacket.StandAlone ? FeatureType.VulnerabilityScanStandalone : FeatureType.VulnerabilityScan;
+                        featureType = scanResponsePacket.StandAlone ? FeatureType.VulnerabilitySAFeature : FeatureType.VulnerabilityFeature;
                     }
                     else
                     {
-                        featureType = scanResponsePacket.StandAlone ? FeatureType.PerformanceScanStandalone : FeatureType.PerformanceScan;
+                        featureType = scanResponsePacket.StandAlone ? FeatureType.TuneupSAFeature : FeatureType.TuneupFeature;
                     }
 
                     var titleText = scanResponsePacket.VulnerabilityScan ? ResourceMgr.Instance.GetStringValue("JID_VulnerabilityScanCompleted") : ResourceMgr.Instance.GetStringValue("JID_PerformanceScanCompleted");

@@ -2,7 +2,7 @@ using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.ReportLines;
 using Jalvivik.Common;
 using System;
@@ -124,7 +124,7 @@ namespace Jalvivik.Features.Common.AVFeature
                 {
                     var packet = new GenericPacket(Database.Type, Database.SubTypeSupressRebootRequired, Guid.NewGuid().ToString());
 
-                    NetHelper.DatabaseStore(FeatureType.AntiVirusFileScanner, "AVRebootRequiredMgr", packet.ToJson());
+                    NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, "AVRebootRequiredMgr", packet.ToJson());
                 }
             }
 

@@ -10,7 +10,7 @@ using System.ServiceProcess;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Ipc;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using static Jalvivik.ObjectModule.SetupHelper;
 
@@ -483,7 +483,7 @@ namespace Jalvivik.Setup.SetupFeatures
             catch (Exception ex)
             {
                 Logger.Instance.Error("OnPerformAction Error - " + ex.Message);
-                setupResult = SetupResult.GetUnknownError(_setupType, rebootRequired: false, exp: ex);
+                setupResult = SetupResult.GetUnknownError(_setupType, false, ex);
             }
 
             try
