@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
 using System.Reflection.Emit;
-using Jalvivik.Utilities;
 using Jalvivik.ObjectModule;
 using System.CodeDom;
 

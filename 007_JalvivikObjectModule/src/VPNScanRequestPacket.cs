@@ -1,5 +1,4 @@
 using System;
-using Jalvivik.Common.KernelModuleComm;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.Common;
 

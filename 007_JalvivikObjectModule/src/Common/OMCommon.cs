@@ -864,10 +864,10 @@ namespace Jalvivik.ObjectModule.Common
         public static bool SimulateProductUpdateToast(string id, string msg)
         {
             // create and send packet
-            Jalvivik.Protocol.UpdaterPacket updatePacket = new Jalvivik.Protocol.UpdaterPacket();
+            UpdaterPacket updatePacket = new UpdaterPacket();
             updatePacket.Priority = Protocol.Priority.High;
             updatePacket.Status = Protocol.Status.Completed;
-            updatePacket.Set(Jalvivik.Protocol.Updater.Type, Jalvivik.Protocol.Updater.SubTypeProductUpdate, System.Guid.NewGuid().ToString());
+            updatePacket.Set(Protocol.Updater.Type, Protocol.Updater.SubTypeProductUpdate, System.Guid.NewGuid().ToString());
             updatePacket.AddValue(Protocol.Result.DisplayMsg, !string.IsNullOrEmpty(msg) ? msg : "Product update 'Toast Test' installed successfully.");
             updatePacket.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
 

@@ -574,7 +574,7 @@ namespace Jalvivik.ObjectModule.Devices
                                     // A schedule counts as usable only if it is a real schedule
                                     // (not RunNoSchedule) and has both a finish hour and a finish
                                     // minute.
-                                    if (scheduleObj != null && scheduleObj.ScheduleType != Backup.BackupScheduleType.RunNoSchedule
+                                    if (scheduleObj != null && scheduleObj.ScheduleType != (int)Backup.BackupScheduleType.RunNoSchedule
                                         && !string.IsNullOrEmpty(scheduleObj.FinishHour) && !string.IsNullOrEmpty(scheduleObj.FinishMinute))
                                     {
                                         sheduleInfoFound = true;

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.Common.DynamicFeatures;
 using Jalvivik.ObjectModule.DynamicFeatures;
 
 namespace Jalvivik.ObjectModule.Devices

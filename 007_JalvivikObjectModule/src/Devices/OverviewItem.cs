@@ -1,4 +1,3 @@
-using Jalvivik.Common.KeyMap;
 
 namespace Jalvivik.ObjectModule.Devices
 {

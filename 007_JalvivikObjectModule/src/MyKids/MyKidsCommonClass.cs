@@ -9,7 +9,6 @@ using Jalvivik.ObjectModule.WebFiltering;
 using System.Security.AccessControl;
 using Jalvivik.ObjectModule.WindowsAccounts;
 using Jalvivik.ObjectModule.TaskSchedular;
-using Jalvivik.ObjectModule.AccessControl;
 
 namespace Jalvivik.ObjectModule.MyKids
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Jalvivik.Services;
 
 namespace Jalvivik.ObjectModule.MyKids
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Jalvivik.Common;
-using Jalvivik.Common.XmlParser;
 using System.Collections.Generic;
 
 namespace Jalvivik.ObjectModule.MyKids

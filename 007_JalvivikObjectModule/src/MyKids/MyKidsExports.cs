@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Jalvivik.Common.XmlParser;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.WebFiltering;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.History;
 using Jalvivik.ObjectModule.WindowsAccounts;
-using Jalvivik.ObjectModule.ReportPlus;
 using Jalvivik.ObjectModule.TaskSchedular;
-using Jalvivik.ObjectModule.Frontend;
 
 namespace Jalvivik.ObjectModule.MyKids
 {

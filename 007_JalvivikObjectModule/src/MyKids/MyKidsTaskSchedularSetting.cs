@@ -1,13 +1,8 @@
 using Jalvivik.Common;
-using Jalvivik.Common.XmlParser;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.Storage;
 using Jalvivik.ObjectModule.WebFiltering;
-using Jalvivik.ObjectModule.History;
 using Jalvivik.ObjectModule.WindowsAccounts;
-using Jalvivik.ObjectModule.ReportPlus;
 using Jalvivik.ObjectModule.Mailer;
-using Jalvivik.ObjectModule.Frontend;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System.Security.AccessControl;
 using Newtonsoft.Json;

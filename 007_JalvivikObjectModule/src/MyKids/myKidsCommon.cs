@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
 using Jalvivik.Common;
-using Jalvivik.Common.XmlParser;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.WebFiltering;
 

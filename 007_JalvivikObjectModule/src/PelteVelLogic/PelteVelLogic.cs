@@ -1,10 +1,4 @@
-using static Jalvivik.Common.RegistryUtils;
-using static Jalvivik.Common.AccountUtils;
 using Jalvivik.Common;
-using Jalvivik.Common.Utils.DateTimeUtils;
-using Jalvivik.Common.Utils.ConsoleTweaksUtils;
-using static Jalvivik.Common.SystemUtils;
-using static Jalvivik.ObjectModule.Common.StatusCodes;
 using static Jalvivik.Common.Logger;
 
 namespace Jalvivik.ObjectModule.PelteVelLogic

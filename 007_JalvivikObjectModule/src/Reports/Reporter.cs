@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jalvivik.ObjectModule.ObjectModel.Logging;
-using Jalvivik.ObjectModule.Utils.Statistics;
 using Jalvivik.ObjectModule.Common;
 
 using static Jalvivik.ObjectModule.AVUtils;

@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
 using System.Runtime.Serialization.Json;
 using Jalvivik.ObjectModule.MyKids;
-using Jalvivik.ObjectModule.SMB.DAO;
 using Jalvivik.ObjectModule.Net;
 
 namespace Jalvivik.ObjectModule.SMBEvents

@@ -1,12 +1,8 @@
-using Jalvivik.ObjectModule.ObjectModel.Logging;
 using Jalvivik.ObjectModule.Common;
 using System.Xml.Serialization;
 using System.ServiceModel;
-using Jalvivik.ObjectModule.Utils.Statistics;
 using System.Net.Mail;
-using Jalvivik.ObjectModule.ObjectModel;
 using static Jalvivik.ObjectModule.AVUtils;
-using Jalvivik.ObjectModule.TuneUp.Statistics;
 using Jalvivik.Common;
 
 

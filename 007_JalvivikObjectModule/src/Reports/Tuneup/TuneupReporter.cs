@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
-using Jalvivik.Common.Network.Update;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.ObjectModule.Web;

@@ -61,7 +61,7 @@ namespace Jalvivik.ObjectModule.SMB.Policies
             PoliciesEnabled = !consumer;
             PoliciesRequestIntervalMin = Jalvivik.Common.GlobalVar.Minutes.OneHour * 7;
 
-            CommandsEnabled = !Jalvivik.ObjectModule.SMB.LocalConfig.wsaMode; //Default from API.
+            CommandsEnabled = !Jalvivik.ObjectModule.LocalConfig.wsaMode; //Default from API.
 
             TODO_NetworkActivitiesSnoozed = false; //Default from API.
 

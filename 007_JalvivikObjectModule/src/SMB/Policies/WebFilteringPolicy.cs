@@ -9,11 +9,9 @@ using Jalvivik.Common;
 using System.Runtime.Serialization.Json;
 using System.ComponentModel;
 using Jalvivik.ObjectModule.MyKids;
-using Jalvivik.ObjectModule.SMB.DAO;
 using Newtonsoft.Json.Converters;
 using Jalvivik.ObjectModule.WebFiltering;
 using Jalvivik.ObjectModule.SMBPolicies;
-using Jalvivik.Common.JValue;
 
 namespace Jalvivik.ObjectModule.SMB.Policies
 {

@@ -1,0 +1,11 @@
+namespace Jalvivik.ObjectModule.Backup
+{
+    /// <summary>
+    /// Schedule kinds of a backup schedule (ScheduleInfo.ScheduleType holds the number). 0 means
+    /// the backup has no schedule.
+    /// </summary>
+    public enum BackupScheduleType
+    {
+        RunNoSchedule = 0
+    }
+}
