@@ -16,7 +16,7 @@ namespace Jalvivik.ObjectModule
             // an int value below.
             switch (iconType)
             {
-                case EventViewerIconType.Information:
+                case EventViewerIconType.Ok:
                 case EventViewerIconType.Attention:
                 default:
                     _notification.DisplayMessage = message;

@@ -47,7 +47,7 @@ namespace Jalvivik.ObjectModule.MyKids
 
         public int GetAgeFromCategory()
         {
-            if(Category == eMyKidsUserCategory.eMyKidsUserCategory_Child)
+            if(Category == eMyKidsUserCategory.eMyKidsUserCategory_Kid)
                 return 8;
             if (Category == eMyKidsUserCategory.eMyKidsUserCategory_Kid)
                 return 8;            

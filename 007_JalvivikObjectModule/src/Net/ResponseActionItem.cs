@@ -2,7 +2,7 @@ namespace Jalvivik.ObjectModule.Net
 {
     public class ResponseActionItem
     {
-        public Jalvivik.ObjectModule.Net.ReportLine ReportLine;
+        public Jalvivik.ObjectModule.ReportLine ReportLine;
         public string RequestExecutePacket;
 
         /// <summary>

@@ -166,7 +166,7 @@ namespace Jalvivik.ObjectModule.Packets.Devices
                             {
                                 bool? isSecured = devicePacket.IsFeatureSecured(item.Key);
                                 if (isSecured != null)
-                                    item.Value.status = isSecured.Value ? Status.Protected : Status.UnProtected;
+                                    item.Value.status = isSecured.Value ? Status.Protected : Status.NotProtected;
                             }
                         }
                         // The round trip through JSON copies the dictionary, so clearing the
@@ -180,7 +180,7 @@ namespace Jalvivik.ObjectModule.Packets.Devices
                 if (diff >= unresponsiveDeviceIntervalDays)
                     stat = Status.UnResponsive;
                 else
-                    stat = (boolListOfFeaturesPerSuteTypes.Count == 0) ? Status.Protected : boolListOfFeaturesPerSuteTypes.Where(x => !x).Any() ? Status.UnProtected : Status.Protected;
+                    stat = (boolListOfFeaturesPerSuteTypes.Count == 0) ? Status.Protected : boolListOfFeaturesPerSuteTypes.Where(x => !x).Any() ? Status.NotProtected : Status.Protected;
 
             }
             catch (Exception e)
