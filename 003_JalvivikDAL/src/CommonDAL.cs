@@ -742,7 +742,7 @@ namespace Jalvivik.DAL
                         {
                             // Camera and microphone packets are left out entirely while
                             // EnableCamMicDetector is off, and they are not counted anywhere.
-                            if (!TODO.TODO.EnableCamMicDetector)
+                            if (!ObjectModule.TODO.TODO.EnableCamMicDetector)
                             {
                                 continue;
                             }

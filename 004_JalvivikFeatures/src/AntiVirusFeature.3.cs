@@ -379,7 +379,7 @@ namespace Jalvivik.Features
         {
             FeatureStatus status = new FeatureStatus(_featureType);
 
-            if (!ServiceHelper.AreInstalled(_hostingServices) && TODO.TODO.DisableAVFeatureErrors)
+            if (!ServiceHelper.AreInstalled(_hostingServices) && ObjectModule.TODO.TODO.DisableAVFeatureErrors)
             {
                 return status;
             }

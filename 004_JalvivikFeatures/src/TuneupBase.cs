@@ -614,7 +614,7 @@ namespace Jalvivik.Features
                     }
                     else
                     {
-                        TuneupProperties properties = null;
+                        TuneupProperties properties = default(TuneupProperties);
                         TuneupScanRequestPacket op = new TuneupScanRequestPacket(channelid);
                         if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
                         {

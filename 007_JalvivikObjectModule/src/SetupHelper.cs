@@ -161,11 +161,17 @@ public class SetupHelper
 		}
 	}
 
+	/// <summary>
+	/// Prefix of a command that ContinuesInstall.Create plants under CompanyRunRootKey; the install
+	/// service (014 Executer) runs the commands named Setup and Setup_Norestart.
+	/// </summary>
 	public enum RunSetupType
 	{
 		RunOnce,
 		Run,
-		Invalid
+		Invalid,
+		Setup,
+		Setup_Norestart
 	}
 
 	public class ContinuesInstall

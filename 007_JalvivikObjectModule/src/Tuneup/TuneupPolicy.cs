@@ -13,6 +13,7 @@ namespace Jalvivik.ObjectModule.Tuneup
     {
         public const string UpdateVulnerableAppsName = "updateVulnerableApps";
         public const string EmailReportName = "EmailReport";
+        public const string AlertName = "Alert";
 
         public TuneupScanMode ScanMode = TuneupScanMode.Scan;
         public SettingsSliderMode SliderMode = SettingsSliderMode.Recommended;
@@ -57,18 +58,30 @@ namespace Jalvivik.ObjectModule.Tuneup
                 ?? new TuneupCategoryObject { Name = EmailReportName, Value = false };
         }
 
+        /// <summary>
+        /// Whether the product alerts the user (opens the console) when the area is not secured;
+        /// off when the policy has no such setting.
+        /// </summary>
+        public bool IsAlertOn()
+        {
+            TuneupCategoryObject alert = Properties?.FirstOrDefault(x => x != null && x.Name == AlertName);
+            return alert != null && alert.Value;
+        }
+
         private static List<TuneupCategoryObject> DefaultCategories(bool vulnerability)
         {
             if (vulnerability)
             {
                 return new List<TuneupCategoryObject>
                 {
-                    new TuneupCategoryObject { Name = UpdateVulnerableAppsName, Category = ScanCategory.UnknownCategories, Value = true, SDKValue = true, Visible = true }
+                    new TuneupCategoryObject { Name = UpdateVulnerableAppsName, Category = ScanCategory.UnknownCategories, Value = true, SDKValue = true, Visible = true },
+                    new TuneupCategoryObject { Name = AlertName, Category = ScanCategory.UnknownCategories, Value = true, SDKValue = false, Visible = true }
                 };
             }
             return new List<TuneupCategoryObject>
             {
                 new TuneupCategoryObject { Name = EmailReportName, Category = ScanCategory.UnknownCategories, Value = false, SDKValue = false, Visible = true },
+                new TuneupCategoryObject { Name = AlertName, Category = ScanCategory.UnknownCategories, Value = true, SDKValue = false, Visible = true },
                 new TuneupCategoryObject { Name = ScanCategory.PERFORMANCE.ToString(), Category = ScanCategory.PERFORMANCE, Value = true, SDKValue = true, Visible = true },
                 new TuneupCategoryObject { Name = ScanCategory.SPEED.ToString(), Category = ScanCategory.SPEED, Value = true, SDKValue = true, Visible = true },
                 new TuneupCategoryObject { Name = ScanCategory.STABILITY.ToString(), Category = ScanCategory.STABILITY, Value = true, SDKValue = true, Visible = true }

@@ -993,7 +993,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         if (_products_deep[productType].BuildType == BuildType.Standard) {
                             if (feature.isExpired || feature.isNearExpiration) {
                                 if (feature.isExpired) {
-                                    var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
+                                    var fsp = ObjectModule.SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                                     ret.Add(new ReportLine(
                                             ReportLineFormat.TwoColumns,
                                             ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"),
@@ -1019,7 +1019,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                     } else {
                                         lcRS = ReportSeverity.High;
                                     }
-                                    var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
+                                    var fsp = ObjectModule.SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                                     strLC = (feature.daysToExpiration == 1)
                                         ? ResourceMgr.Instance.GetStringValue("JID_SubscriptionExpiresInOneDay")
                                         : ResourceMgr.Instance.GetTokendStringValue(
@@ -1047,7 +1047,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                         CommonHelper.DateTimeToDateOnlyDisplayFormat(_products_deep[productType].EntResponse.ServerTime.AddDays(feature.daysToExpiration))));
                             }
                         } else if (feature.isExpired) {
-                            var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
+                            var fsp = ObjectModule.SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                             ret.Add(new ReportLine(
                                                 ReportLineFormat.TwoColumns,
                                                 ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"),
@@ -1068,7 +1068,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                 } else {
                                     lcRS = ReportSeverity.High;
                                 }
-                                var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
+                                var fsp = ObjectModule.SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                                 strLC = (feature.daysToExpiration == 1)
                                     ? ResourceMgr.Instance.GetStringValue("JID_SubscriptionExpiresInOneDay")
                                     : ResourceMgr.Instance.GetTokendStringValue(

@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using Jalvivik.Common;
 using Jalvivik.Common.Brands;
+using RunSetupType = Jalvivik.ObjectModule.SetupHelper.RunSetupType;
 using System;
 using System.Collections.Generic;
 using System.Linq;
