@@ -470,7 +470,7 @@ namespace Jalvivik.ControlCenterSrv
                 var tuneupScanResponsePacket = new TuneupScanResponsePacket();
                 tuneupScanResponsePacket.GetPacket(packet.ToJson());
                 // The notification-center entry is raised for any successful tuneup scan with
-                // issues. The pop-up below also needs a full scan that the scheduler started.
+                // issues. The pop-up below also needs a full scan run in scan (not clean) mode.
                 if(packet.Result == Protocol.Result.Succeeded && packet.Status == Protocol.Status.Completed && tuneupScanResponsePacket.TotalIssues > 0)
                 {
                     var notificationCenterPacket = NotificationBuilder.ScanCompleted.GetTuneupVulnerabilityScanNotification(tuneupScanResponsePacket);
@@ -482,7 +482,7 @@ namespace Jalvivik.ControlCenterSrv
                           , "onDatabaseStore.TuneupVulnerabilityScanCompleted");
                     }   
                 }
-                if (packet.Result == Protocol.Result.Succeeded && packet.Status == Protocol.Status.Completed  && tuneupScanResponsePacket.ScanType == TuneupScanType.Full && tuneupScanResponsePacket.ScanMode == TuneupScanMode.Scheduler 
+                if (packet.Result == Protocol.Result.Succeeded && packet.Status == Protocol.Status.Completed  && tuneupScanResponsePacket.ScanType == TuneupScanType.Full && tuneupScanResponsePacket.ScanMode == TuneupScanMode.Scan 
                     && tuneupScanResponsePacket.TotalIssues > 0)
                 {
                     if (!CommonHelper.IsNotificationLevelMatch(packet.subtype, packet.Priority))
