@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using Jalvivik.Common.Extensions;
 using System.Linq;
 using System.Windows.Input;
-using Jalvivik.Common.Web.Helper;
 
 namespace Jalvivik.ManagementConsole.VM.Performance
 {

@@ -9,7 +9,6 @@ using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System.Windows.Input;
 using Jalvivik.ObjectModule.Local.Tuneup;
-using Jalvivik.Common.Web.Helper;
 
 namespace Jalvivik.ManagementConsole.VM.Performance
 {
