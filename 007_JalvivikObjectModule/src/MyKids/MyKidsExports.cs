@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jalvivik.Common.XmlParser;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.WebFiltering;
 using Jalvivik.ObjectModule.Common;

@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.Common.XmlParser;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.WebFiltering;
 using Jalvivik.ObjectModule.WindowsAccounts;
