@@ -9,12 +9,11 @@ namespace Jalvivik.ObjectModule.SupportPageCDLP
 {
     /// <summary>
     /// Builds the support and account pages and the links they show. The links rest on the brand
-    /// site address; BrandSiteUrl holds the brand token that the brand compiler (027) fills in when
-    /// a brand is built.
+    /// site address, SupportPageCDLP.BrandSiteUrl.
     /// </summary>
     public static class ProductSupportHelper
     {
-        public static string BrandSiteUrl = "https://{BRAND_SITE_URL}";
+        private static string BrandSiteUrl { get { return SupportPageCDLP.BrandSiteUrl; } }
 
         public static string FallbackManageSubscriptionOnlineUrl { get { return BrandSiteUrl + "/account"; } }
 

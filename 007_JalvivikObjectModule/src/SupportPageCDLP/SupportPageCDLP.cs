@@ -4,10 +4,13 @@ namespace Jalvivik.ObjectModule.SupportPageCDLP
 {
     /// <summary>
     /// What the support page shows: product name and version, the help links per entitled feature
-    /// and the general links (help, terms, privacy).
+    /// and the general links (help, terms, privacy). The brand compiler (027 BrandCompiler) fills
+    /// the brand tokens of this file, so the brand site address is kept here.
     /// </summary>
     public class SupportPageCDLP
     {
+        public static string BrandSiteUrl = "https://{BRAND_SITE_URL}";
+
         public string AboutProductName { get; set; } = string.Empty;
         public string ProductVersion { get; set; } = string.Empty;
         public string CopyRightText { get; set; } = string.Empty;
