@@ -3,7 +3,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protection;
+using static Jalvivik.ObjectModule.Protection;
 using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System.Collections.Generic;

@@ -12,7 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
-using Jalvivik.Gateway.BackupRestoreMgr;
+using static Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;

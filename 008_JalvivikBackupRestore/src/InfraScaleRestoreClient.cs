@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Jalvivik.Common;
-using Jalvivik.Gateway.BackupRestoreMgr;
+using static Jalvivik.Gateway.BackupRestoreMgr;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;

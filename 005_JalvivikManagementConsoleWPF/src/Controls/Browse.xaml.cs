@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using Jalvivik.ManagementConsole.VM.Tabs;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.Common;
-using Jalvivik.ManagementConsole.VM.Utils;
+using static Jalvivik.ManagementConsole.VM.Utils;
 using Jalvivik.CustomControls.WPF;
 
 namespace Jalvivik.ManagementConsole.WPF.Controls

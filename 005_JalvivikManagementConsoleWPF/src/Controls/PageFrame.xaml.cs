@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Navigation;
-using Jalvivik.ManagementConsole.VM.Utils;
+using static Jalvivik.ManagementConsole.VM.Utils;
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM.Tabs;
 using Jalvivik.ManagementConsole.VM.Controls;

@@ -15,7 +15,7 @@ using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.AppsMgr;
 using Jalvivik.ObjectModule.Entitlement;
 using System.ServiceProcess;
-using Jalvivik.Gateway.CheckProductUpdate;
+using static Jalvivik.Gateway.CheckProductUpdate;
 using Jalvivik.ObjectModule.Backup;
 using Jalvivik.ObjectModule.Packets.AVPackets;
 using System.Text;
