@@ -129,7 +129,7 @@ namespace Jalvivik.ControlCenterSrv
                                 {
                                     // The notification text depends on whether any file or folder
                                     // was actually added.
-                                    var closeTaskManagerPacket = GenericNotification.BuildControlCenterRequest(
+                                    var closeTaskManagerPacket = Jalvivik.ObjectModule.GenericNotification.BuildControlCenterRequest(
                                         filesMerged | foldersMerged ?
                                         ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicy", "") :
                                         ResourceMgr.Instance.GetStringValue("JID_ShellItemsAddedToBackupPolicyExists", ""));

@@ -411,7 +411,7 @@ namespace Jalvivik.Features
                 foreach (string packet_string in asyncData.ListData)
                 {
                     avQuarantineResponsePacket = new AVQuarantineResponsePacket(packet_string);
-                    if (avQuarantineResponsePacket.Status == Status.Pending)
+                    if (avQuarantineResponsePacket.Status == Protocol.Status.Pending)
                     {
                         quarantineIDs = avQuarantineResponsePacket.GetQurantineIDs();
                         detectionIDs.AddRange(AntiVirusDAL.GetDetectionPacketsByQurantineIDs<string>(quarantineIDs));

@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
 using static Jalvivik.Gateway.BackupRestoreMgr;
+using AccountStatus = Jalvivik.Gateway.BackupRestoreMgr.AccountStatus;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;

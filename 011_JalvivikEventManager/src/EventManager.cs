@@ -659,7 +659,7 @@ namespace Jalvivik.EventManager
                     }
 
                     // Updater events with no consumer are not warned about.
-                    if (!wasDistributed && item._type != Updater.Type)
+                    if (!wasDistributed && item._type != Protocol.Updater.Type)
                     {
                         Jalvivik.Common.Logger.Instance.Warn("EventLayer DistributeToConsumers - There is no consumer for event: " + item._data, true);
                     }

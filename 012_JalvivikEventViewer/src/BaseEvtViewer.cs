@@ -175,12 +175,12 @@ namespace Jalvivik.EventViewer
                 {
                     return AntiVirusHandler.BuildShellExcludeNotification(packet, out notification, toastType);
                 }
-                else if (packet.IsTypeOf(GenericNotification.Type))
+                else if (packet.IsTypeOf(Protocol.GenericNotification.Type))
                 {
-                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(GenericNotification.IconType, (int)EventViewerIconType.Ok);
+                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(Protocol.GenericNotification.IconType, (int)EventViewerIconType.Ok);
                     return HandlersCommon.BuildGenericNotification(packet, GlobalVar.BRAND_NAME, packet.DisplayMessage, iconType, out notification, toastType);
                 }
-                else if (packet.IsSubTypeOf(Updater.SubTypeAVSigUpdate) || packet.IsSubTypeOf(Updater.SubTypeProductUpdate))
+                else if (packet.IsSubTypeOf(Protocol.Updater.SubTypeAVSigUpdate) || packet.IsSubTypeOf(Protocol.Updater.SubTypeProductUpdate))
                 {
                     return HandlersCommon.BuildGenericNotification(packet, ResourceMgr.Instance.GetStringValue("JID_UpdateCompleted", ""), packet.DisplayMessage, EventViewerIconType.Ok, out notification, toastType);
                 }

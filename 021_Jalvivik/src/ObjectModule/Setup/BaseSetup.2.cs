@@ -466,7 +466,7 @@ namespace Jalvivik.ObjectModule.Setup
                     {
                         // A failure to clean up leftover updater files must not block
                         // installation.
-                        Updater.Cleanup();
+                        Jalvivik.Common.Updater.Cleanup();
                     }
                     catch { }
 

@@ -384,7 +384,7 @@ namespace Jalvivik.Setup.SetupFeatures
 
             try
             {
-                Updater.Cleanup();
+                Jalvivik.Common.Updater.Cleanup();
             }
             catch { }
 
