@@ -14,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
 using Jalvivik.Gateway;
 using static Jalvivik.Gateway.BackupRestoreMgr;
+using AccountStatus = Jalvivik.Gateway.BackupRestoreMgr.AccountStatus;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
