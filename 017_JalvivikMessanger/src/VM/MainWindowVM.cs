@@ -5,10 +5,9 @@ using System;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.Messanger.DA;
 using Jalvivik.Common;
-using Jalvivik.Common.CustomControls.WPF.Base;
 using System.Windows.Input;
 
-namespace Jalvivik.Messanger.VM
+namespace Jalvivik.MessangerTng.VM
 {
     /// <summary>
     /// One view model drives every dialog kind. Each Show method switches panel visibility, text
@@ -293,7 +292,64 @@ namespace Jalvivik.Messanger.VM
             }
         }
 
+        private string _lblSubtitle_Text;
+        public string LblSubtitle_Text
+        {
+            get { return _lblSubtitle_Text; }
+            set
+            {
+                if (value != _lblSubtitle_Text)
+                {
+                    _lblSubtitle_Text = value;
+                    NotifyPropertyChanged("LblSubtitle_Text");
+                }
+            }
+        }
+
+        private MessageSeverity _imgSeverity_Type;
+        public MessageSeverity imgSeverity_Type
+        {
+            get { return _imgSeverity_Type; }
+            set
+            {
+                if (value != _imgSeverity_Type)
+                {
+                    _imgSeverity_Type = value;
+                    NotifyPropertyChanged("imgSeverity_Type");
+                }
+            }
+        }
+
+        private bool _pnlSupportContact_Visible;
+        public bool pnlSupportContact_Visible
+        {
+            get { return _pnlSupportContact_Visible; }
+            set
+            {
+                if (value != _pnlSupportContact_Visible)
+                {
+                    _pnlSupportContact_Visible = value;
+                    NotifyPropertyChanged("pnlSupportContact_Visible");
+                }
+            }
+        }
+
+        private bool _lnkVisitLocationPrivacy_Visible;
+        public bool lnkVisitLocationPrivacy_Visible
+        {
+            get { return _lnkVisitLocationPrivacy_Visible; }
+            set
+            {
+                if (value != _lnkVisitLocationPrivacy_Visible)
+                {
+                    _lnkVisitLocationPrivacy_Visible = value;
+                    NotifyPropertyChanged("lnkVisitLocationPrivacy_Visible");
+                }
+            }
+        }
+
         public ICommand btnReboot_Click { get; set; }
+        public ICommand lnkVisitLocationPrivacy_Click { get; set; }
         public ICommand btnCountdownOK_Click { get; set; }
         public ICommand btnCountdownCancel_Click { get; set; }
 
@@ -305,6 +361,7 @@ namespace Jalvivik.Messanger.VM
             btnReboot_Click = new RebootNowCommand(this);
             btnCountdownOK_Click = new CountdownOKCommand(this);
             btnCountdownCancel_Click = new CountdownCancelCommand(this);
+            lnkVisitLocationPrivacy_Click = new VisitLocationPrivacyCommand(this);
         }
 
         public event EventHandler CloseWindowRequest;
@@ -318,13 +375,14 @@ namespace Jalvivik.Messanger.VM
             CloseWindowRequest?.Invoke(null, null);
         }
 
-        public void Show(string messageID)
+        /// <summary>
+        /// The message is the one InteractivityVM resolved from the service.
+        /// </summary>
+        public void Show(InProductMessage msg)
         {
             pnlBrowser_Visible = true;
             pnlNavigationFailed_Visible = false;
 
-            MessagesDataAccess db = new MessagesDataAccess();
-            InProductMessage msg = db.GetMessage(messageID);
             // A missing message or empty content throws, and the browser panel has already been
             // made visible by then.
             if( msg == null)
@@ -372,8 +430,9 @@ namespace Jalvivik.Messanger.VM
             
         }
 
-        public void ShowRebootMessage( string message, bool disableAnimation)
+        public void ShowRebootMessage(string subTitle, string message, bool disableAnimation, string severity)
         {
+            ShowHeader(subTitle, severity);
             pnlBrowser_Visible = false;
             pnlNavigationFailed_Visible = false;
 
@@ -387,8 +446,11 @@ namespace Jalvivik.Messanger.VM
             DisableAnimation = disableAnimation;
         }
 
-        public void ShowMessage(string message, bool disableAnimation)
+        public void ShowMessage(string subTitle, string message, bool disableAnimation, string severity, bool appendSupportContact, bool appendVisitLocationPrivacySettings)
         {
+            ShowHeader(subTitle, severity);
+            pnlSupportContact_Visible = appendSupportContact;
+            lnkVisitLocationPrivacy_Visible = appendVisitLocationPrivacySettings;
             pnlBrowser_Visible = false;
             pnlNavigationFailed_Visible = false;
             pnlRebootMessage_Visible = false;
@@ -402,8 +464,9 @@ namespace Jalvivik.Messanger.VM
             DisableAnimation = disableAnimation;
         }
 
-        public void ShowCountdownMessage(string message, bool restart, int seconds, bool allowUserToCancel, bool disableAnimation)
+        public void ShowCountdownMessage(string subTitle, string message, bool restart, int seconds, bool allowUserToCancel, bool disableAnimation, string severity)
         {
+            ShowHeader(subTitle, severity);
             pnlBrowser_Visible = false;
             pnlNavigationFailed_Visible = false;
             pnlRebootMessage_Visible = false;
@@ -478,6 +541,41 @@ namespace Jalvivik.Messanger.VM
         internal void CountdownCancel()
         {
             _countdownUserCancel = true;
+        }
+
+        /// <summary>
+        /// The subtitle and severity given on the command line; the severity is a ReportSeverity
+        /// name (e.g. "Normal", "Critical"), and an unknown or missing name shows no icon.
+        /// </summary>
+        private void ShowHeader(string subTitle, string severity)
+        {
+            LblSubtitle_Text = subTitle;
+            switch (severity ?? "")
+            {
+                case "OK":
+                case "Normal":
+                    imgSeverity_Type = MessageSeverity.OK;
+                    break;
+                case "Info":
+                case "Attention":
+                case "Low":
+                case "Medium":
+                    imgSeverity_Type = MessageSeverity.Attention;
+                    break;
+                case "Problem":
+                case "High":
+                case "Critical":
+                    imgSeverity_Type = MessageSeverity.Problem;
+                    break;
+                default:
+                    imgSeverity_Type = MessageSeverity.None;
+                    break;
+            }
+        }
+
+        internal void VisitLocationPrivacy()
+        {
+            CommonHelper.VisitMSPrivacyLocation();
         }
 
         public void NavigationFailed()

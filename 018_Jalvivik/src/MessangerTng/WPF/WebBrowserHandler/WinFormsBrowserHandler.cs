@@ -5,6 +5,9 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Jalvivik.Common;
+using Jalvivik.Messanger.WPF.WebBrowserHandler;
+// The COM IServiceProvider the browser asks for IAuthenticate, not System.IServiceProvider.
+using IServiceProvider = Jalvivik.Messanger.WPF.WebBrowserHandler.IServiceProvider;
 
 namespace Jalvivik.MessangerTng.WPF.WebBrowserHandler
 {
@@ -21,6 +24,26 @@ namespace Jalvivik.MessangerTng.WPF.WebBrowserHandler
         /// </summary>
         [DllImport("wininet.dll", EntryPoint = "DeleteUrlCacheEntryA", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern bool DeleteUrlCacheEntry(IntPtr lpszUrlName);
+
+        public WinFormsBrowserHandler(System.Windows.Forms.WebBrowser browser)
+        {
+            _browser = browser;
+            _browser.IsWebBrowserContextMenuEnabled = false;
+            _browser.ScriptErrorsSuppressed = true;
+            _browser.Navigating += _browser_Navigating;
+            _browser.Navigated += _browser_Navigated;
+            _browser.DocumentCompleted += _browser_DocumentCompleted;
+            try
+            {
+                // This handler becomes the control's client site, so the browser asks it
+                // (QueryService) for IAuthenticate when a proxy wants credentials.
+                (_browser.ActiveXInstance as IOleObject)?.SetClientSite(this);
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("Error - " + ex.Message);
+            }
+        }
 
         public override void Navigate(string url, string additionalHeaders)
         {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Jalvivik.Common;
+using Jalvivik.Messanger.WPF.WebBrowserHandler;
 
 namespace Jalvivik.MessangerTng.WPF.WebBrowserHandler
 {
