@@ -7,6 +7,7 @@ using System.Windows;
 using Jalvivik.ObjectModule;
 using Jalvivik.Common;
 using Jalvivik.MessangerTng.VM;
+using Jalvivik.MessangerTng.WPF.Views;
 using System.IO;
 
 namespace Jalvivik.MessangerTng.WPF

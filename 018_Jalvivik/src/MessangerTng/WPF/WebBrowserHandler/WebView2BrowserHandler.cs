@@ -170,7 +170,7 @@ namespace Jalvivik.MessangerTng.WPF.WebBrowserHandler
             }
             // A proxy credential error is reported only when no credentials were given. Otherwise
             // this completion is ignored.
-            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.ValidProxyAuthenticationCredentialsRequired)
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.ValidProxyAuthenticationRequired)
             {
                 if(reachedAuthLimit)
                 {
