@@ -14,9 +14,9 @@ namespace Jalvivik.Features
         {
             // Identifiers must be set before calling the base start, because the base may rely on
             // them.
-            _featureType = ObjectModule.Net.FeatureType.RESTORE;
-            _productType = ObjectModule.Net.ProductType.SAFE_BACKUP;
-            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
+            _featureType = ObjectModule.Net.FeatureType.RestoreSAFeature;
+            _productType = ObjectModule.Net.ProductType.BackupStandAloneProduct;
+            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.CO;
 
             return base.OnStart(privateData);
         }

@@ -10,7 +10,7 @@ using Jalvivik.Common;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
@@ -419,7 +419,7 @@ public class VPNFeature : BaseFeature
 		// The forced status makes GetStatistics report Cancelling while Disconnect blocks. The
 		// forced status is reset to Unknown afterwards, which means "no override".
 		VPNManager.ForcedVpnStatus = VPNStatus.Cancelling;
-		EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNScanDisConnect.ToString());
+		EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedDisConnectButton.ToString());
 		bool result = VPNManager.Disconnect();
 		VPNManager.GetCurrentStatus();
 		VPNManager.ForcedVpnStatus = VPNStatus.Unknown;
@@ -463,14 +463,14 @@ public class VPNFeature : BaseFeature
 		{
 			if (type == GlobalVar.Device)
 			{
-				featureStatistics.Type = FeatureType.VPN;
+				featureStatistics.Type = FeatureType.VPNFeature;
 				featureStatistics.LastUpdateTime = DateTime.MinValue;
 				featureStatistics.LastSecureTime = DateTime.MinValue;
 				featureStatistics.Status = IsSecured();
 				featureStatistics.OverviewData = new List<string>();
 				if (IsDisabled())
 				{
-					featureStatistics.Status = new FeatureStatus(isSecure: true, FeatureType.FTUndefined);
+					featureStatistics.Status = new FeatureStatus(isSecure: true, FeatureType.UnknownFeature);
 					return featureStatistics;
 				}
 				bool showCancelButton = false;
@@ -565,7 +565,7 @@ public class VPNFeature : BaseFeature
 						ReportLineNotificationCenter reportLineNotificationCenter = null;
 						if (days <= 0)
 						{
-							reportLineEx.Severity = ReportSeverity.Critical;
+							reportLineEx.Severity = ReportSeverity.High;
 							reportLineNotificationCenter = NotificationBuilder.Subscription.GetExpiredNotification(_productType, _featureType, days);
 						}
 						else
@@ -787,7 +787,7 @@ public class VPNFeature : BaseFeature
 				return;
 			}
 			bool flag = false;
-			if (args.CBType == CBType.StartTickCapi && VPNManager.IsRunning)
+			if (args.CBType == CBType.ONE_MIN_TIMER && VPNManager.IsRunning)
 			{
 				// Retries the location fetch on at most 5 ticks (count 0 to 4) while the models
 				// have not been refreshed. After that, ticks stop requesting locations.
@@ -802,7 +802,7 @@ public class VPNFeature : BaseFeature
 				}
 				// The expiry handling runs once per service lifetime: log out, then cancel a
 				// connect in progress or disconnect an active connection.
-				if (Jalvivik.Gateway.Entitlement.EntitlementMgr.IsExpired(ProductType.PROTECTREMOTE, _entitlementComp) && !_onExpiredDisconnctedDone)
+				if (Jalvivik.Gateway.Entitlement.EntitlementMgr.IsExpired(ProductType.SuiteProduct, _entitlementComp) && !_onExpiredDisconnctedDone)
 				{
 					_onExpiredDisconnctedDone = true;
 					Task task = new Task(delegate
@@ -828,7 +828,7 @@ public class VPNFeature : BaseFeature
 					VPNManager.AddIPCTask(task);
 				}
 			}
-			else if (args.CBType == CBType.LanConditionChange && VPNManager.IsRunning && !VPNManager.LocationModelsReady && VPNManager.VpnStatus == VPNStatus.Initializing)
+			else if (args.CBType == CBType.FIVE_MINS_TIMER && VPNManager.IsRunning && !VPNManager.LocationModelsReady && VPNManager.VpnStatus == VPNStatus.Initializing)
 			{
 				Logger.Instance.Fatal($"{_featureType} OnSchedulerNotify - {args.CBType} and Locations are not ready and VPN Status is Initializing, setting VPN Status to NotReady", true);
 				VPNManager.VpnStatus = VPNStatus.NotReady;
@@ -881,7 +881,7 @@ public class VPNFeature : BaseFeature
 					VPNManager.AddIPCTask(task2);
 				}
 			}
-			if (!_stopped && args.CBType == CBType.StartTickCapi)
+			if (!_stopped && args.CBType == CBType.ONE_MIN_TIMER)
 			{
 				VPNManager.CleanHouse();
 			}
@@ -910,8 +910,8 @@ public class VPNFeature : BaseFeature
 	{
 		try
 		{
-			_featureType = FeatureType.VPN;
-			_productType = ProductType.PROTECTREMOTE;
+			_featureType = FeatureType.VPNFeature;
+			_productType = ProductType.SuiteProduct;
 			_entitlementComp = EntitlementComp.VPN;
 			_win24H2OrAbove = OperatingSystemBuilds.Is24H2OrHigher();
 			if (_win24H2OrAbove)
@@ -1205,7 +1205,7 @@ public class VPNFeature : BaseFeature
 						}
 						else
 						{
-							EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNScanConnect.ToString());
+							EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedConnectButton.ToString());
 						}
 						if (!VPNManager.IsRunning && !VPNManager.Run("noUI", 5))
 						{
@@ -1264,7 +1264,7 @@ public class VPNFeature : BaseFeature
 			ShowCancelConnectionButton = false;
 			VPNManager.ConnectingToLocation = null;
 			reportLineEx.ResultOk = true;
-			reportLineEx.Severity = ReportSeverity.CleanWithNoAction;
+			reportLineEx.Severity = ReportSeverity.Normal;
 			try
 			{
 				// vPNScanRequestPacket is null when validation failed before it was parsed. The
@@ -1298,7 +1298,7 @@ public class VPNFeature : BaseFeature
 				VPNManager.ConnectingToLocation = null;
 			}
 			reportLineEx.ResultOk = false;
-			reportLineEx.Severity = ReportSeverity.Critical;
+			reportLineEx.Severity = ReportSeverity.High;
 			if (vPNScanResponsePacket != null && !string.IsNullOrEmpty(((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage))
 			{
 				reportLineEx.Text = ((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage;
@@ -1403,11 +1403,11 @@ public class VPNFeature : BaseFeature
 				if (wifiProtectionEnabledBefore == false && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == true)
 				{
 					flag2 = true;
-					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNFeatureEnable.ToString());
+					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedEnableWifiProtection.ToString());
 				}
 				else if (_wifiProtectionEnabledBefore == true && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == false)
 				{
-					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNFeatureDisable.ToString());
+					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedDisableWifiProtection.ToString());
 				}
 				_wifiProtectionEnabledBefore = _vpnSettingsPolicyPacket.WIFIDetectorEnabled;
 				if (_vpnSettingsPolicyPacket.WIFIDetectorEnabled)

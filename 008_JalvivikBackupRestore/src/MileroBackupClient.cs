@@ -21,7 +21,7 @@ using Jalvivik.Common;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 
 namespace Jalvivik.BackupRestore
@@ -428,7 +428,7 @@ namespace Jalvivik.BackupRestore
                             progressResponse = new BackupResponsePacket();
 
                         progressResponse.SetRunning(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
-                            (_productType == ProductType.PC ? FeatureType.BackupPC : FeatureType.BackupRestoreServer),
+                            (_productType == ProductType.SuiteProduct ? FeatureType.BackupFeature : FeatureType.BackupSAFeature),
                             0,
                             0,
                             0,
@@ -440,7 +440,7 @@ namespace Jalvivik.BackupRestore
                             0,
                             request.channelid,
                             request.BackupType,
-                            (int)stopwatch.Elapsed.TotalSeconds);
+                            (int)stopwatch.Elapsed.TotalSeconds, false);
 
                         // The start packet reports all counts as zero, with the "checking for
                         // modified files" message.
@@ -454,7 +454,7 @@ namespace Jalvivik.BackupRestore
                         Logger.Instance.Debug("Backup ScanNow: BackupState: " + OnProgress.BackupState.ToString());
 
                         progressResponse.SetRunning(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
-                            (_productType == ProductType.PC ? FeatureType.BackupPC : FeatureType.BackupRestoreServer),
+                            (_productType == ProductType.SuiteProduct ? FeatureType.BackupFeature : FeatureType.BackupSAFeature),
                             OnProgress.Uploaded.Count,
                             OnProgress.BackupSet.Count,
                             OnProgress.BackupSet.SizeBytes,
@@ -466,7 +466,7 @@ namespace Jalvivik.BackupRestore
                             OnProgress.Failed.Count,
                             request.channelid,
                             request.BackupType,
-                            (int)stopwatch.Elapsed.TotalSeconds);
+                            (int)stopwatch.Elapsed.TotalSeconds, false);
 
                         // lastProgressPacket is written from the feed task and read on this thread
                         // after _backupNow returns. Writes to it take this lock.
@@ -489,7 +489,7 @@ namespace Jalvivik.BackupRestore
                         {
                             OnComplete.Service_State = MileroService.Service_State.Service_State_Alert_Account_Over_Quota;
                             EventsMgr2.PushProductEvent(this._productType, EventComponentID.Milero,
-                                EventFeatureID.FailedOutOfQuota, BackupRestoreEvent.BackupFailedOutOfQuota.ToString());
+                                EventFeatureID.BackupRestore, BackupRestoreEvent.OutOfQuota.ToString());
                             accountOutOfQuota = true;
                         }
                         else if (OnComplete.Service_State > MileroService.Service_State.Service_State_Alert_Restore_Paused)
@@ -498,8 +498,8 @@ namespace Jalvivik.BackupRestore
                                 MileroService.Service_State.Service_State_Alert_Account_Over_Quota)
                             {
                                 EventsMgr2.PushProductEvent(this._productType, EventComponentID.Milero,
-                                    EventFeatureID.FailedOutOfQuota,
-                                    BackupRestoreEvent.BackupFailedOutOfQuota.ToString());
+                                    EventFeatureID.BackupRestore,
+                                    BackupRestoreEvent.OutOfQuota.ToString());
                                 this.accountOutOfQuota = true;
                             }
 
@@ -510,7 +510,7 @@ namespace Jalvivik.BackupRestore
                             response.SetCompleted(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
                                 request.channelid,
                                 request.ScanFeatureType,
-                                request.BackupType, false, false, "Account Out of quota.", accountOutOfQuota);
+                                request.BackupType, false, false, "Account Out of quota.", accountOutOfQuota, string.Empty);
 
                             this._ipcHighClient.WriteW(request.channelid, response.ToJson());
                             bRes = false;
@@ -535,7 +535,7 @@ namespace Jalvivik.BackupRestore
                             // then embedded in the completed packet as lastProgressPacket, so the
                             // receiver gets both.
                             response.SetRunning(Jalvivik.ObjectModule.Protocol.Backup.SubTypeBackupResponse,
-                                (_productType == ProductType.PC ? FeatureType.BackupPC : FeatureType.BackupRestoreServer),
+                                (_productType == ProductType.SuiteProduct ? FeatureType.BackupFeature : FeatureType.BackupSAFeature),
                                 OnComplete.Uploaded.Count,
                                 OnComplete.BackupSet.Count,
                                 OnComplete.BackupSet.SizeBytes,
@@ -547,7 +547,7 @@ namespace Jalvivik.BackupRestore
                                     OnComplete.Uploaded.Count), OnComplete.Failed.Count,
                                 request.channelid,
                                 request.BackupType,
-                                (int)stopwatch.Elapsed.TotalSeconds);
+                                (int)stopwatch.Elapsed.TotalSeconds, false);
 
                             lock (this)
                             {
@@ -631,6 +631,24 @@ namespace Jalvivik.BackupRestore
         }
 
         public delegate void onBeforeBackup(object sender, out bool cancel);
+
+        /// <summary>
+        /// The agent backs the marked items up on its own schedule and its COM object offers no way to
+        /// stop a running backup, so a cancel cannot be passed on.
+        /// </summary>
+        public bool CancelScanNow(string channelid)
+        {
+            Logger.Instance.Warn("Milero CancelScanNow - the agent offers no cancel; its backup goes on. channel: " + channelid);
+            return false;
+        }
+
+        /// <summary>
+        /// The agent takes the machine's proxy settings itself; its COM object has none to set.
+        /// </summary>
+        public void SetProxySettings()
+        {
+            Logger.Instance.Trace("Milero SetProxySettings - the agent uses the system proxy settings, nothing to set.");
+        }
 
 
         /// <summary>

@@ -24,7 +24,8 @@ using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.PCTuneup;
 using Jalvivik.ObjectModule.PCTuneup.PCHealth;
 using Jalvivik.ObjectModule.PCTuneup.SpeedBooster;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Jalvivik.ObjectModule.Uninstaller;
 using Jalvivik.ObjectModule.Utils;
@@ -56,18 +57,18 @@ namespace Jalvivik.ControlCenter.Net
 
                 Logger.Instance.Trace($"GetProperties - FeatureService.GetProperties Invoked, product{productType}, refresh:{refresh}, callerPID:{callerPID}, scanViewerInstance:{IsScanViewer}");
 
-                if (productType == ProductType.Unknown)
+                if (productType == ProductType.UnknownProduct)
                 {
                     throw new ArgumentException("GetProperties - Product cannot be Unknown");
                 }
 
-                FeatureType feature = FeatureType.Unknown;
-                if (productType == ProductType.Endpoint)
-                    feature = FeatureType.AntiVirus;
-                else if (productType == ProductType.PCTuneUp)
-                    feature = FeatureType.AVCSpeedBooster;
-                else if (productType == ProductType.AttackScope)
-                    feature = FeatureType.AttackScope;
+                FeatureType feature = FeatureType.UnknownFeature;
+                if (productType == ProductType.SuiteProduct)
+                    feature = FeatureType.AntiVirusFeature;
+                else if (productType == ProductType.TuneupStandAloneProduct)
+                    feature = FeatureType.ProductTuneupFeature;
+                else if (productType == ProductType.BackupStandAloneProduct)
+                    feature = FeatureType.ProductBackupFeature;
                 else
                 {
                     Logger.Instance.Error($"GetProperties - Unsupported product: {productType}");
@@ -89,9 +90,9 @@ namespace Jalvivik.ControlCenter.Net
                     throw new ArgumentException(String.Format("feature '{0}' is not supported", feature));
                 }
 
-                if (feature != FeatureType.AntiVirus 
-                    && feature != FeatureType.AVCSpeedBooster
-                    && feature != FeatureType.AttackScope)
+                if (feature != FeatureType.AntiVirusFeature 
+                    && feature != FeatureType.ProductTuneupFeature
+                    && feature != FeatureType.ProductBackupFeature)
                 {
                     return report;
                 }
@@ -134,7 +135,7 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     if (LocalConfig.Connectivity.DevicesOn)
                     {
-                        packet.LeftMenuBarDisplayFeatures = new List<FeatureType>(current.EntitledFeatures) { FeatureType.Devices };
+                        packet.LeftMenuBarDisplayFeatures = new List<FeatureType>(current.EntitledFeatures) { FeatureType.DeviceFeature };
                     }
                     else
                     {
@@ -176,7 +177,7 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     path = "logo-install-secureanywhere.png";
                 }
-                else if (productType == ProductType.Endpoint)
+                else if (productType == ProductType.SuiteProduct)
                 {
                     if (FeaturesMgr.IsAMProduct(current))
                     {
@@ -204,11 +205,11 @@ namespace Jalvivik.ControlCenter.Net
                         path = "logo-install-ultimate.png";
                     }
                 }
-                else if (productType == ProductType.AttackScope)
+                else if (productType == ProductType.BackupStandAloneProduct)
                 {
                     path = "logo-install-backup.png";
                 }
-                else if (productType == ProductType.PCTuneUp)
+                else if (productType == ProductType.TuneupStandAloneProduct)
                 {
                     path = "logo-install-pctuneup.png";
                 }
@@ -246,11 +247,11 @@ namespace Jalvivik.ControlCenter.Net
                     {
                         policiesEnabled = _privatePolicy?.PoliciesEnabled;
                     }
-                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)RoleTypes.FullControl : (int)RoleTypes.NoAccessRights);
+                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, policiesEnabled != true ? (int)Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.Full : (int)Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly);
                 }
                 else
                 {
-                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, (int)RoleTypes.Administrator);
+                    packet.AddIntValue(ControlCenter.RoleBasedAccessRights, (int)Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.Full);
                 }
 
                 var result = packet.ToJson();
@@ -284,7 +285,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public string GetProtectionStatus(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -294,7 +295,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool ExecuteRemediationCommand(FeatureType feature, string channelid, RemediationCommand command)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -304,7 +305,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool Snooze(FeatureType feature, int millsecondsTimeout)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -314,7 +315,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool SetProtectionStatus(FeatureType feature, string status)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -329,7 +330,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool IsUpToDate(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -339,7 +340,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public FeatureStatus IsSecured(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -361,7 +362,7 @@ namespace Jalvivik.ControlCenter.Net
                 var packet = new SecureNowPacket(protocalType: ControlCenter.Type, 
                                                     subType: ControlCenter.SubTypeFixNowResponse, 
                                                     receiver: channelID.ToString(), 
-                                                    feature: FeatureType.Unknown);
+                                                    feature: FeatureType.UnknownFeature);
 
                 var unSecured = this._getUnsecuredFeatures(productType);
                 packet.NotifySecureNowStarted(unSecured.Features);
@@ -385,7 +386,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public DateTime GetLastSecureTime(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -395,7 +396,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public DateTime GetLastUpdateTime(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -405,7 +406,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public List<string> GetPolicies(FeatureType feature, List<string> requestedPolicies)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -417,25 +418,25 @@ namespace Jalvivik.ControlCenter.Net
             {
                 var startTime = DateTime.Now;
                 Logger.Instance.Trace("FeatureService GetPolicies[SubTypeNotificationsSnapshot]: Request for SubTypeNotificationsSnapshot...");
-                if (feature == FeatureType.AntiVirus ||
-                    feature == FeatureType.AttackScope ||
-                    feature == FeatureType.AVCSpeedBooster)
+                if (feature == FeatureType.AntiVirusFeature ||
+                    feature == FeatureType.ProductBackupFeature ||
+                    feature == FeatureType.ProductTuneupFeature)
                 {
-                    var productType = ProductType.Unknown;
-                    if (feature == FeatureType.AntiVirus)
+                    var productType = ProductType.UnknownProduct;
+                    if (feature == FeatureType.AntiVirusFeature)
                     {
-                        productType = ProductType.Endpoint;
+                        productType = ProductType.SuiteProduct;
                     }
-                    else if (feature == FeatureType.AttackScope)
+                    else if (feature == FeatureType.ProductBackupFeature)
                     {
-                        productType = ProductType.AttackScope;
+                        productType = ProductType.BackupStandAloneProduct;
                     }
-                    else if (feature == FeatureType.AVCSpeedBooster)
+                    else if (feature == FeatureType.ProductTuneupFeature)
                     {
-                        productType = ProductType.PCTuneUp;
+                        productType = ProductType.TuneupStandAloneProduct;
                     }
 
-                    if (productType != ProductType.Unknown)
+                    if (productType != ProductType.UnknownProduct)
                     {
                         var packet = new NotificationCenterPacket();
                         var notificationCenterSnapshot = new NotificationCenterSnapshot();
@@ -444,41 +445,41 @@ namespace Jalvivik.ControlCenter.Net
                         var notificationsLevelOff = false;
 
                         var current = _getFeaturesErrors(productType);
-                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Error] = NotificationCenter.Instance.GetErrorsSnapshot(productType, current);//errors
+                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.High] = NotificationCenter.Instance.GetErrorsSnapshot(productType, current);//errors
                         
-                        if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Error].reportLinesNotifications.Count > 0)
+                        if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.High].reportLinesNotifications.Count > 0)
                         {
-                            notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Error];
+                            notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.High];
                         }
                         else
                         {
                             var warnings = _getFeaturesWarnings(productType);
-                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning] = NotificationCenter.Instance.GetWarnningsSnapshot(productType, warnings);//warnings
-                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning].reportLinesNotifications.Count > 0)
+                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium] = NotificationCenter.Instance.GetWarnningsSnapshot(productType, warnings);//warnings
+                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium].reportLinesNotifications.Count > 0)
                             {
-                                notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning];
+                                notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium];
                             }
 
                             var tips = _getFeaturesTips(productType);
-                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips] = NotificationCenter.Instance.GetTipsSnapshot(productType, tips);//tips
-                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips].reportLinesNotifications.Count > 0)
+                            notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip] = NotificationCenter.Instance.GetTipsSnapshot(productType, tips);//tips
+                            if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip].reportLinesNotifications.Count > 0)
                             {
-                                if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Warning].reportLinesNotifications.Count > 0)
+                                if (notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Medium].reportLinesNotifications.Count > 0)
                                 {
                                     notificationCenterSnapshot.reportLinesNotifications.AddRange(
-                                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips].reportLinesNotifications);
+                                        notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip].reportLinesNotifications);
                                 }
                                 else
                                 {
-                                    notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tips];
+                                    notificationCenterSnapshot = notificationCenterSnapshotBySeverity.notifications[ReportSeverity.Tooltip];
                                 }
                             }
                         }
 
                         if (userNotificationLevel == "high")
                         {
-                            notificationCenterSnapshot.reportLinesNotifications.RemoveAll(x => x.Severity != ReportSeverity.Error &&
-                                                                                               x.Severity != ReportSeverity.Warning);
+                            notificationCenterSnapshot.reportLinesNotifications.RemoveAll(x => x.Severity != ReportSeverity.High &&
+                                                                                               x.Severity != ReportSeverity.Medium);
                         }
 
                         NotificationCenter.Instance.AssignNotificationsTime(notificationCenterSnapshot);
@@ -498,7 +499,7 @@ namespace Jalvivik.ControlCenter.Net
                         {
                             notificationCenterSnapshot = NotificationCenter.Instance.GetYouAreSecuredSnapshot(productType);
                         }
-                        else if (notificationCenterSnapshot.reportLinesNotifications.Where(x=>x.Severity == ReportSeverity.Error || x.Severity == ReportSeverity.Warning).Any() == false)
+                        else if (notificationCenterSnapshot.reportLinesNotifications.Where(x=>x.Severity == ReportSeverity.High || x.Severity == ReportSeverity.Medium).Any() == false)
                         {
                             var youAreSecured = NotificationCenter.Instance.GetYouAreSecuredSnapshot(productType);
                             notificationCenterSnapshot.title = youAreSecured.title;
@@ -507,7 +508,7 @@ namespace Jalvivik.ControlCenter.Net
                         
                         if (userNotificationLevel == "off")
                         {
-                            var nonNotify = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Warning || x.Severity == ReportSeverity.Error).Count();
+                            var nonNotify = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Medium || x.Severity == ReportSeverity.High).Count();
                             notificationCenterSnapshot.reportLinesNotifications.Clear();
                             //the following will add tip: Notifications are disabled
                             var notiDisabledTipID = ReportLineNotificationCenter.GetNotificationID(feature, NotificationBuilder.NotificationID.NotificationsDisabledTip);
@@ -530,8 +531,8 @@ namespace Jalvivik.ControlCenter.Net
                             }
                         }
 
-                        var totalNotificationErrros = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Error).Count();
-                        var toalNotificationWarnings = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Warning).Count();
+                        var totalNotificationErrros = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.High).Count();
+                        var toalNotificationWarnings = notificationCenterSnapshot.reportLinesNotifications.Where(x => x.Severity == ReportSeverity.Medium).Count();
 
                         var _iscoreInterface = false;
                         lock (this)
@@ -572,13 +573,13 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool SetPolicies(FeatureType feature, List<string> policies)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Invalid Unknown feature.");
             }
 
             var result = this.GetFeature(FeatureToType(feature)).SetPolicies(policies);
-            if (feature == FeatureType.AntiVirus)
+            if (feature == FeatureType.AntiVirusFeature)
             {
                 ProxyHelper.OnSettingsChange();
             }
@@ -588,7 +589,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool ScanNow(FeatureType feature, string channelid, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -598,7 +599,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public ReportLineEx ScanNowSync(FeatureType feature, string channelid, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -608,7 +609,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool SetScanActions(FeatureType feature, string channelid, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }
@@ -618,7 +619,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public SecureNowProperties GetSecureNowProperties(FeatureType feature)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("GetSecureNowProperties - Feature cannot be Unknown");
             }
@@ -628,7 +629,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool CancelScanNow(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException("Feature cannot be Unknown");
             }

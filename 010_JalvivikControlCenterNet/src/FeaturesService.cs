@@ -10,7 +10,9 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Type = Jalvivik.ObjectModule.Utilities.Type;
 
 namespace Jalvivik.ControlCenter.Net
@@ -61,7 +63,7 @@ namespace Jalvivik.ControlCenter.Net
         {
             try
             {
-                if( featureType == FeatureType.FEATURE_TYPE_UNKNOWN)
+                if( featureType == FeatureType.UnknownFeature)
                 {
                     throw new ArgumentNullException("Invalid Feature type.");
                 }
@@ -69,7 +71,7 @@ namespace Jalvivik.ControlCenter.Net
                 //
                 //By VPN feature logic, if this is an enable login level VPN we do NOT want to show enable protection IPM but if Feature level is full VPN it should be displayed
                 //(BIGFIX-61663).
-                if (featureType == FeatureType.FEATURE_TYPE_VPN)
+                if (featureType == FeatureType.VPNFeature)
                 {                    
                    // The comparison is to false, not a negation, so a null _vpnFeature (null
                    // result) does not return early and the IPM check goes on.
@@ -106,15 +108,15 @@ namespace Jalvivik.ControlCenter.Net
                 string id = "";
                 var cat = "";
 
-                if (featureType == FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE)
+                if (featureType == FeatureType.MalwarePluginFeature)
                 {
                     id = ObjectModule.Protocol.Schedular.AVEnableProtectionIPMScheduledID;
                 }
-                else if (featureType == FeatureType.FEATURE_TYPE_MALWARE_PLUGIN)
+                else if (featureType == FeatureType.MalwarePluginFeature)
                 {
                     id = ObjectModule.Protocol.Schedular.MalPlgEnableProtectionIPMScheduledID;
                 }
-                else if (featureType == FeatureType.FEATURE_TYPE_VPN)
+                else if (featureType == FeatureType.VPNFeature)
                 {
                     id = ObjectModule.Protocol.Schedular.VPNEnableProtectionIPMScheduledID;
                 }
@@ -136,16 +138,16 @@ namespace Jalvivik.ControlCenter.Net
                 }
 
                 ObjectModule.ReportLineNotificationCenter line = null;
-                if (featureType == FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE)
+                if (featureType == FeatureType.MalwarePluginFeature)
                 {
                     line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureError.GetErrorNotification(
-                            productType: ProductType.PRODUCT_TYPE_BAV
+                            productType: ProductType.SuiteProduct
                             , featureType: featureType
                             , command: RemediationCommand.WEBSHIELD_NEEDS_ENABLING);
                 }
-                else if (featureType == FeatureType.FEATURE_TYPE_MALWARE_PLUGIN || featureType == FeatureType.FEATURE_TYPE_VPN)
+                else if (featureType == FeatureType.MalwarePluginFeature || featureType == FeatureType.VPNFeature)
                 {
-                    line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(ProductType.PRODUCT_TYPE_BAV, featureType);
+                    line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(ProductType.SuiteProduct, featureType);
                     // Only the warning-type notifications are checked for dismissal; the antivirus
                     // error notification is pushed even if dismissed.
                     if (ObjectModule.NotificationCenter.NotificationCenter.Instance.IsDismissed(productType, line.ID, true))
@@ -183,9 +185,9 @@ namespace Jalvivik.ControlCenter.Net
                     PrivateData = new ObjectModule.Messages.Types.ShowEnableProtectionIPM()
                     {
                         UIItems = new List<ObjectModule.Messages.UIItem>() {
-                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.ACTION_ID_INVOKE_DONT_SHOW_MESSAGE_BOX, Text = result},
-                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.ACTION_ID_ACTIVATE, Text = line.ButtonName },
-                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.ACTION_ID_OK, Text = ResourceMgr.Instance.GetValue("JID_OK") }
+                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.DontShowNextTime, Text = result},
+                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.InstallNow, Text = line.ButtonName },
+                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.Dismiss, Text = ResourceMgr.Instance.GetValue("JID_OK") }
                             }
                     }.ToJson()
                 });
@@ -320,17 +322,17 @@ namespace Jalvivik.ControlCenter.Net
                     // The antivirus-suite product contributes features only when a suite or an
                     // antivirus is present; otherwise its features fall out of the expected list
                     // and get disabled below.
-                    if (prodType == ProductType.PRODUCT_TYPE_BAV && !SuiteTypeMgr.Instance.HasSuite && !SuiteTypeMgr.Instance.HasAntivirus)
+                    if (prodType == ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuite && !SuiteTypeMgr.Instance.HasAntivirus)
                     {
                         continue;
                     }
 
-                    if (prodType == ProductType.PRODUCT_TYPE_SAB && !SuiteTypeMgr.Instance.HasStandAloneBackup)
+                    if (prodType == ProductType.BackupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup)
                     {
                         continue;
                     }
 
-                    if (prodType == ProductType.PRODUCT_TYPE_STUNEUP && !SuiteTypeMgr.Instance.HasStandAloneTuneup)
+                    if (prodType == ProductType.TuneupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneTuneup)
                     {
                         continue;
                     }
@@ -392,22 +394,22 @@ namespace Jalvivik.ControlCenter.Net
                 if (product.EntitledFeatures?.Count == 0)
                     return ret;
 
-                var avExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE) ?? false;
-                var mkExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_MY_KIDS) ?? false;
-                var bkpExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_BACKUP) ?? false;
-                var tnExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_TUNEUP) ?? false;
-                var vnExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_VULNERABILITY_SCAN) ?? false;
-                var vpnExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_VPN) ?? false;
-                var pwdManagerExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_PASSWORD_MANAGER) ?? false;
-                var idManagerExcluded = excludedFeatures?.Contains(FeatureType.FEATURE_TYPE_IDENTITY_MANAGER) ?? false;
+                var avExcluded = excludedFeatures?.Contains(FeatureType.MalwarePluginFeature) ?? false;
+                var mkExcluded = excludedFeatures?.Contains(FeatureType.myKidsFeature) ?? false;
+                var bkpExcluded = excludedFeatures?.Contains(FeatureType.BackupFeature) ?? false;
+                var tnExcluded = excludedFeatures?.Contains(FeatureType.TuneupFeature) ?? false;
+                var vnExcluded = excludedFeatures?.Contains(FeatureType.VulnerabilityFeature) ?? false;
+                var vpnExcluded = excludedFeatures?.Contains(FeatureType.VPNFeature) ?? false;
+                var pwdManagerExcluded = excludedFeatures?.Contains(FeatureType.PasswordManagerFeature) ?? false;
+                var idManagerExcluded = excludedFeatures?.Contains(FeatureType.IdentityManagerFeature) ?? false;
 
-                if (productType == ProductType.PRODUCT_TYPE_BAV)
+                if (productType == ProductType.SuiteProduct)
                 {
                     // For the antivirus-suite product the malware plugin and three firewall
                     // features join only when the product is not AM; the plugin can be added
                     // twice, since the non-key branch below adds it again.
                     if (!avExcluded &&
-                        product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE) &&
+                        product.EntitledFeatures.Contains(FeatureType.MalwarePluginFeature) &&
                         !FeaturesMgr.IsAMProduct(product))
                     {
                         ret.Add(_malwarePlgFeature);
@@ -417,7 +419,7 @@ namespace Jalvivik.ControlCenter.Net
                     }
                 }
                 if (!avExcluded &&
-                    product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_MALICIOUS_SOFTWARE))
+                    product.EntitledFeatures.Contains(FeatureType.MalwarePluginFeature))
                 {
                     ret.Add(_avFeature);
                     // With keyFeaturesOnly the AVC and plugin features are left out, and so is the
@@ -429,66 +431,66 @@ namespace Jalvivik.ControlCenter.Net
                     }
                 }
                 if (!mkExcluded &&
-                    product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_MY_KIDS))
+                    product.EntitledFeatures.Contains(FeatureType.myKidsFeature))
                 {
                     ret.Add(_myKidsFeature);
                 }
-                if (!bkpExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_BACKUP))
+                if (!bkpExcluded && product.EntitledFeatures.Contains(FeatureType.BackupFeature))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_backupFeature);
                         ret.Add(_restoreFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_SAB)
+                    else if (productType == ProductType.BackupStandAloneProduct)
                     {
                         ret.Add(_backupSAFeature);
                         ret.Add(_restoreSAFeature);
                     }
                 }
-                if (!tnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_TUNEUP))
+                if (!tnExcluded && product.EntitledFeatures.Contains(FeatureType.TuneupFeature))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_tuneupFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_STUNEUP)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         ret.Add(_tuneupSAFeature);
                     }
                 }
-                if (!vnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_VULNERABILITY_SCAN))
+                if (!vnExcluded && product.EntitledFeatures.Contains(FeatureType.VulnerabilityFeature))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_vulnerabilityFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_STUNEUP)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         ret.Add(_vulnerabilitySAFeature);
                     }
                 }
-                if (!vpnExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_VPN))
+                if (!vpnExcluded && product.EntitledFeatures.Contains(FeatureType.VPNFeature))
                 {
                     //
                     // VPN not a stand alone product for now.
                     // VPN is hidden for "Backup", "Antivirus" and "Tuneup" (DEHEALER-96 / BIGFIX-47124 / BIGFIX-142253)
                     //
-                    if (productType == ProductType.PRODUCT_TYPE_BAV && SuiteTypeMgr.Instance.HasVPNFeature)
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasVPNFeature)
                     {
                         ret.Add(_vpnFeature);
                     }
                 }
-                if (!pwdManagerExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_PASSWORD_MANAGER))
+                if (!pwdManagerExcluded && product.EntitledFeatures.Contains(FeatureType.PasswordManagerFeature))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV && SuiteTypeMgr.Instance.HasPasswordManagerFeature)
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature)
                     {
                         ret.Add(_passwordManagerFeature);
                     }
                 }
-                if (!idManagerExcluded && product.EntitledFeatures.Contains(FeatureType.FEATURE_TYPE_IDENTITY_MANAGER))
+                if (!idManagerExcluded && product.EntitledFeatures.Contains(FeatureType.IdentityManagerFeature))
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV && SuiteTypeMgr.Instance.HasIdentityManagerFeature)
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature)
                     {
                         ret.Add(_identityManagerFeature);
                     }
@@ -496,15 +498,15 @@ namespace Jalvivik.ControlCenter.Net
 
                 if (!keyFeaturesOnly)
                 {
-                    if (productType == ProductType.PRODUCT_TYPE_BAV)
+                    if (productType == ProductType.SuiteProduct)
                     {
                         ret.Add(_productSuiteFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_SAB)
+                    else if (productType == ProductType.BackupStandAloneProduct)
                     {
                         ret.Add(_productBackupSAFeature);
                     }
-                    else if (productType == ProductType.PRODUCT_TYPE_STUNEUP)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         ret.Add(_productTuneupSAFeature);
                     }
@@ -626,13 +628,13 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     if (SuiteTypeMgr.Instance.HasSuiteBackupFeature)
                     {
-                        var feature = GetFeature(FeatureToType(FeatureType.FEATURE_TYPE_BACKUP));
+                        var feature = GetFeature(FeatureToType(FeatureType.BackupFeature));
                         feature?.OnSettingsChange();
                     }
 
                     if (SuiteTypeMgr.Instance.HasStandAloneBackup)
                     {
-                        var feature = GetFeature(FeatureToType(FeatureType.FEATURE_TYPE_SAB));
+                        var feature = GetFeature(FeatureToType(FeatureType.BackupSAFeature));
                         feature?.OnSettingsChange();
                     }
                 }

@@ -11,7 +11,7 @@ using System.IO;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.WindowsAccounts;
 using Jalvivik.ManagementConsole.Net.DataModels;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule;
 using System.Collections.Generic;
 
@@ -369,8 +369,8 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
             btnSecretSettings_visible = false;
 
             var da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.EV_FEATURE_MY_KIDS,
-                ParantelControlEvent.EV_PRM_SETTINGS_ENTERED.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ParantelControl,
+                ParantelControlEvent.UserVisitedOverViewPage.ToString());
         }
         public override void PrepareToShow()
         {
@@ -487,7 +487,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
             AccountInfo ai = InteractivityVM.Instance.AccountInfo;
             if (ai == null || !ai.Authenticated)
             {
-                (ViewNavigation.MainWindow.NVM as MainWindowVM).Login(string.Empty, EventFeatureID.EV_FEATURE_MY_KIDS);
+                (ViewNavigation.MainWindow.NVM as MainWindowVM).Login(string.Empty, EventFeatureID.ParantelControl);
                 return;
             }
 
@@ -661,8 +661,8 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
                     btnDelete_Click = btnDelete_Click,
                     btnMarkForDelete_Click = btnMarkForDelete_Click,
                     btnCancelDelete_Click = btnCancelDelete_Click,
-                    IsDisabled = k.AccountStatus == WindowsMemberStatus.WINDOWS_OFLINE,
-                    IsMissing = k.AccountStatus == WindowsMemberStatus.WINDOWS_MISSING,
+                    IsDisabled = k.AccountStatus == WindowsMemberStatus.Disabled,
+                    IsMissing = k.AccountStatus == WindowsMemberStatus.Missing,
                     SID = k.SID
                 })
                 .ToList();

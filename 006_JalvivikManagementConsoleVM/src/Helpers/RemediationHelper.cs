@@ -8,7 +8,8 @@ using Jalvivik.ManagementConsole.VM.VPN;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using Jalvivik.ObjectModule.Packets.Common;
 using System;
 using System.Collections.Generic;
@@ -80,29 +81,29 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                         }
                     }
                     break;
-                case RemediationCommand.RescanFeature:
+                case RemediationCommand.Scan:
                     switch (notification.Feature)
                     {
                         // The scan is started through the ShowExt callback rather than directly,
                         // so it runs after the scan page has been shown.
-                        case FeatureType.Anti_Malware:
+                        case FeatureType.AntiVirusFeature:
                             {
                                 ((SecurityPageVM)ViewNavigation.MainWindow.vmSecurityPage.NVM).vmScanPage.ShowExt(null, () => ((SecurityPageVM)ViewNavigation.MainWindow.vmSecurityPage.NVM).vmScanPage.StartScan("Full"));
                             }
                             break;
-                        case FeatureType.PerfOpt:
+                        case FeatureType.TuneupFeature:
                             {
                                 ((PerformancePageVM)ViewNavigation.MainWindow.vmPerformancePage.NVM).vmScan.Show(true);
                                 ((PerformancePageVM)ViewNavigation.MainWindow.vmPerformancePage.NVM).vmScan.Scan();
                             }
                             break;
-                        case FeatureType.Vuln_Scanner:
+                        case FeatureType.VulnerabilityFeature:
                             {
                                 ((VulnerabilityPageVM)ViewNavigation.MainWindow.vmVulnerabilityPage.NVM).vmScan.Show(true);
                                 ((VulnerabilityPageVM)ViewNavigation.MainWindow.vmVulnerabilityPage.NVM).vmScan.Scan();
                             }
                             break;
-                        case FeatureType.Backup_360:
+                        case FeatureType.BackupFeature:
                             {
                                 ((BackupPageVM)ViewNavigation.MainWindow.vmBackupPage.NVM).vmBackupNow.Show(true);
                                 ((BackupPageVM)ViewNavigation.MainWindow.vmBackupPage.NVM).vmBackupNow.StartBackup();
@@ -134,7 +135,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                 case RemediationCommand.OpenStandaloneUI:
                     switch (notification.Feature)
                     {
-                        case FeatureType.Anti_Malware:
+                        case FeatureType.AntiVirusFeature:
                         case FeatureType.Anti_Ransomware:
                             {
                                 // Only the security history page gets the feature name as a third
@@ -143,14 +144,14 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                                 ((SecurityPageVM)ViewNavigation.MainWindow.vmSecurityPage.NVM).vmHistoryPage.ShowExt(parameter);
                             }
                             break;
-                        case FeatureType.PerfOpt:
+                        case FeatureType.TuneupFeature:
                         case FeatureType.DataMngmt360:
                             {
                                 var parameter = new string[] { "viewReport dummy", notification.PrivateData }.SerializesObject();
                                 ((PerformancePageVM)ViewNavigation.MainWindow.vmPerformancePage.NVM).vmReports.ShowExt(parameter);
                             }
                             break;
-                        case FeatureType.Vuln_Scanner:
+                        case FeatureType.VulnerabilityFeature:
                         case FeatureType.Patch_Management:
                             {
                                 var parameter = new string[] { "viewReport dummy", notification.PrivateData }.SerializesObject();
@@ -159,16 +160,16 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                             break;
                     }
                     break;
-                case RemediationCommand.FixError:
+                case RemediationCommand.StartService:
                     // Starting services can block, so it runs on a pool task; any error is caught
                     // and logged inside StartServie and never reaches the caller.
                     Task task = new Task(() => { StartServie(notification); });
                     task.Start();
                     break;
-                case RemediationCommand.FixToggleNotificationCenter:
+                case RemediationCommand.EnableNotifications:
                     // Setting the slider to "all" re-enables every notification level;
-                    // FeatureType.None sends the policy without tying it to one feature.
-                    new FeaturesDataAccess().SetPolicies(FeatureType.None, new GenericPacket[] { new NotificationsLevelPacket() { SliderMode = "all" } });
+                    // FeatureType.UnknownFeature sends the policy without tying it to one feature.
+                    new FeaturesDataAccess().SetPolicies(FeatureType.UnknownFeature, new GenericPacket[] { new NotificationsLevelPacket() { SliderMode = "all" } });
                     break;
                 case RemediationCommand.FixToggleFeature:
                     // Only atp_inspections has a handler; other features with this command do
@@ -178,7 +179,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                         ((VPNPageVM)ViewNavigation.MainWindow.vmVpnPage.NVM).vmOverviewPage.Show(true);
                     }
                     break;
-                case RemediationCommand.FixReboot:
+                case RemediationCommand.RebootNow:
                     // The reboot is requested with 60 as its delay argument and a localized
                     // message.
                     CommonHelper.Restart(60, BaseVM.Resx("JID_MC_MSG_REBOOT"));
@@ -242,7 +243,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                     if (services != null && services.Count > 0)
                     {
                         FeaturesDataAccess tmpda = new FeaturesDataAccess();
-                        OperationPacket packet = new OperationPacket() { operarionID = OperationPacket.OperationID.StartServiceAndSetToAutomatic, ServiceList = services };
+                        OperationPacket packet = new OperationPacket() { operarionID = OperationPacket.OperationID.LaunchWindowsServices, ServiceList = services };
                         tmpda.ExecuteOperation(notification.Feature, packet.ToJson());
                     }
                     else

@@ -6,7 +6,7 @@ using Jalvivik.ManagementConsole.VM.Security;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Devices;
 using Jalvivik.ObjectModule.Net;
 using System;
@@ -378,7 +378,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
             {
                 // The renew button shows only when at least one remediation of any unsecured
                 // feature is a subscription renewal.
-                btnRenewSub_Visible = unsecured.Values.Any(s => s.RemediationList.Any(r => r.Key == RemediationCommand.RenewSubscription));
+                btnRenewSub_Visible = unsecured.Values.Any(s => s.RemediationList.Any(r => r.Key == RemediationCommand.Renew));
                 Status = SecureNowStatus.NotSecured;
                 // Each unsecured feature can hold several remediations. Every remediation becomes
                 // one issue line, so the line count can be larger than the feature count.
@@ -687,7 +687,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
         /// </summary>
         internal void SecureNow()
         {
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SystemHealth_ItemDetailsPage, ManagementConsoleEvent.item_SecureNowPage.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SystemHealth_ItemDetailsPage, ManagementConsoleEvent.UserClickedFixAll.ToString());
             ViewNavigation.MainWindow.vmSecureNowPage.Show();
         }
 

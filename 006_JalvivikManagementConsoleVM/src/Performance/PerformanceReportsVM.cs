@@ -3,8 +3,8 @@ using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Windows;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.Reports.Reporter;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.Reports.Reporter;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Tuneup;
 using System;
@@ -401,9 +401,9 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         void SendEvent()
         {
             if (ContentType_Value == Summary)
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.PerformanceSummaryPageLoad.ToString());
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.UserVisitedSummaryReport.ToString());
             if (ContentType_Value == History)
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.PerformanceHistoryPageLoad.ToString());
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.UserVisitedHistoryReport.ToString());
         }
         /// <summary>
         /// Any content type other than History loads the summary. This includes the null value the
@@ -439,7 +439,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                     var tuneupScanReport = NewtonsoftHelper.DeserializeObject<TuneupScanReport>(report.ElementAt(0), true, false);
 
                     var stats = tuneupScanReport.Stats;
-                    IsCleanMode = tuneupScanReport.Mode == TuneupScanMode.CleaningType;
+                    IsCleanMode = tuneupScanReport.Mode == TuneupScanMode.Clean;
                     // The casts from the statistics fields to int are unchecked, so counts beyond
                     // int range would wrap.
                     SpeedItemsDetected = (int)stats.statistics.speed.itemsDetected;

@@ -4,13 +4,14 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Devices;
 using Jalvivik.ObjectModule.GenericNotification;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.AVUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -153,9 +154,9 @@ namespace Jalvivik.ManagementConsole.VM.Security
         /// </summary>
         bool ScanIsExternal(RunningScanModel model)
         {
-            return model.ScanMode == (int)ScanMode.Shell ||
-                model.ScanMode == (int)ScanMode.CustomScan ||
-                (model.ScanMode == (int)ScanMode.Scheduled && (model.Visibility == TaskVisibilityType.Visible || model.Visibility == TaskVisibilityType.TakeOver));
+            return model.ScanMode == (int)ScanMode.scanModeShellScan ||
+                model.ScanMode == (int)ScanMode.scanModeCustomScan ||
+                (model.ScanMode == (int)ScanMode.scanModeScheduledScan && (model.Visibility == TaskVisibilityType.LaunchedMaximized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
         }
 
         private void ViewScanExecute(RunningScanModel model)
@@ -167,7 +168,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     FeaturesDataAccess da = new FeaturesDataAccess();
                     OperationPacket pack = new OperationPacket();
-                    pack.operarionID = OperationPacket.OperationID.ShowScan;
+                    pack.operarionID = OperationPacket.OperationID.ShowWindow;
                     pack.TaskID = model.ID;
                     pack.AVScanMode = (ScanMode)model.ScanMode;
                     var res = da.ExecuteOperation(ExManagementConsoleServices.GetProductFeature(), pack.ToJson());
@@ -194,7 +195,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         public override void InitializePage()
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MDC, SecurityEvent.OverviewToReporting.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, SecurityEvent.OverviewToReporting.ToString());
         }
 
         public override void PrepareToShow()
@@ -235,7 +236,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         private void HelpExecute(string url)
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MDC, SecurityEvent.OverviewOfflineHelp.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, SecurityEvent.OverviewOfflineHelp.ToString());
            InteractivityVM.Instance.PerformAction(url);
         }
 
@@ -271,7 +272,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             FeaturesDataAccess da = new FeaturesDataAccess();
 
-            var report_cdlp = da.GetOverviewData(FeatureType.Security);
+            var report_cdlp = da.GetOverviewData(FeatureType.AntiVirusFeature);
             Model = SecurityOverviewPageModel.From(report_cdlp);
         }
 
@@ -281,7 +282,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // ScanReportChanged.
             _scanMonitor?.StopLiscening();
             _scanMonitor = new ReportLinesWithScanProvider(lstSecurityInfoLines, 
-                (FeatureType.Security).GetFeatureType());
+                (FeatureType.AntiVirusFeature).GetFeatureType());
             _scanMonitor.ScanReportChanged += _scanMonitor_ScanReportChanged;
             _scanMonitor.StartLiscening();
         }

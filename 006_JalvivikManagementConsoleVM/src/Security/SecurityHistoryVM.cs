@@ -11,9 +11,9 @@ using Jalvivik.ManagementConsole.VM.Security.SecurityHistory;
 using Jalvivik.Common;
 using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.Reports;
-using Jalvivik.ObjectModule.Reports.Reporter;
+using static Jalvivik.ObjectModule.Reports.Reporter;
 using Jalvivik.ObjectModule.Cfg;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.ConsoleDisplaySettings;
 using Jalvivik.ObjectModule.MyKids;
@@ -522,7 +522,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         public SecurityHistoryVM(BaseVM parent) : base(parent, ViewMode.View)
         {
             // The program-update scan mode is left out of the history filter choices.
-            lstHistoryScanModeFilter_Items = typeof(ScanMode).GetEnumValues().Cast<ScanMode>().Where(x => x != ScanMode.ScanProgramUpdate).Select(x => new ScanModeModel { ScanMode = x, Description = AVUtils.ScanModeAsText(((int)x).ToString(), false) }).ToList();
+            lstHistoryScanModeFilter_Items = typeof(ScanMode).GetEnumValues().Cast<ScanMode>().Where(x => x != ScanMode.scanModeProgramUpdate).Select(x => new ScanModeModel { ScanMode = x, Description = AVUtils.ScanModeAsText(((int)x).ToString(), false) }).ToList();
             InitializeComponents();
         }
         #endregion
@@ -637,7 +637,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             pnlSummaryDetails_Show = false;
             // The history filter starts at real-time protection. UpdateHistoryFromDA reads
             // .ScanMode from this value, so it must not be null when the history view loads.
-            lstHistoryScanModeFilter_Value = lstHistoryScanModeFilter_Items.FirstOrDefault(i => i.ScanMode == ScanMode.RealtimeProtection);
+            lstHistoryScanModeFilter_Value = lstHistoryScanModeFilter_Items.FirstOrDefault(i => i.ScanMode == ScanMode.scanModeOnAccess);
             _lstDays_PieSummary = "0";
             _lstDays_Summary = "0";
             _lstDays_History = "0";
@@ -734,19 +734,19 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             if (lstContentType_Value == "Summary")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsSummary}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedSummaryReport}");
             }
             if (lstContentType_Value == "History")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsHistory}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedHistoryReport}");
             }
             if (lstContentType_Value == "PieSummary")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsPieSummary}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedPIESummaryReport}");
             }
             if (lstContentType_Value == "URLsBreakdown")
             {
-                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ConsoleSecurity, $"{SecurityEvent.ViewingReportsURLsBreakdown}");
+                new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Security, $"{SecurityEvent.UserVisitedURLCategoriesReport}");
             }
         }
 
@@ -1179,7 +1179,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             {
                 FeatureType t = FeatureType.USG;
                 if (feature == null)
-                    t = showingList.First(r => r.RecordID == id).ScanMode == ScanMode.AppActivity ? FeatureType.WPL : FeatureType.USG;
+                    t = showingList.First(r => r.RecordID == id).ScanMode == ScanMode.scanModeAppActivity ? FeatureType.WPL : FeatureType.USG;
                 else
                     t = (FeatureType)Enum.Parse(typeof(FeatureType), feature);
 

@@ -4,7 +4,7 @@ using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Tuneup;
 using System;
 using System.Collections.Generic;
@@ -752,14 +752,14 @@ namespace Jalvivik.ManagementConsole.VM.Shared
         {
             switch (scanCategory)
             {
-                case ScanCategory.Speed:
+                case ScanCategory.SPEED:
                     if (IsSpeedOn != StatusIndicator.Completed)
                     {
                         IsSpeedOn = StatusIndicator.Running;
                     }
 
                     break;
-                case ScanCategory.Stability:
+                case ScanCategory.STABILITY:
                     if (IsStabilityOn != StatusIndicator.Completed)
                     {
                         IsStabilityOn = StatusIndicator.Running;
@@ -767,7 +767,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
 
                     IsSpeedOn = StatusIndicator.Completed;
                     break;
-                case ScanCategory.Performance:
+                case ScanCategory.PERFORMANCE:
                     if (IsPerformanceOn != StatusIndicator.Completed)
                     {
                         IsPerformanceOn = StatusIndicator.Running;
@@ -776,7 +776,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
                     IsSpeedOn = StatusIndicator.Completed;
                     IsStabilityOn = StatusIndicator.Completed;
                     break;
-                case ScanCategory.Clean:
+                case ScanCategory.CLEAN:
                     if (IsCleanOn != StatusIndicator.Completed)
                     {
                         IsCleanOn = StatusIndicator.Running;
@@ -1051,13 +1051,13 @@ namespace Jalvivik.ManagementConsole.VM.Shared
         public TuneupScanMode GetScanMode(FeatureType featureType)
         {
             TuneupPolicy pyty = null;
-            if (featureType == FeatureType.FEATURE_TUNEUP || featureType == FeatureType.FEATURE_TUNEUP_STAGING)
+            if (featureType == FeatureType.TuneupFeature || featureType == FeatureType.FEATURE_TUNEUP_STAGING)
             {
                 // Only the policy subtype that matches the feature is requested, so that each
                 // feature's parser gets the records it expects.
                 pyty = TuneupPolicyPacket.GetTuneupPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeTuneupPolicy}));
             }
-            else if (featureType == FeatureType.FEATURE_VULNERABILITY || featureType == FeatureType.FEATURE_VULNERABILITY_STAGING)
+            else if (featureType == FeatureType.VulnerabilityFeature || featureType == FeatureType.FEATURE_VULNERABILITY_STAGING)
             {
                 pyty =  TuneupPolicyPacket.GetVulnerabilityPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeVulnerabilityPolicy}));
             }

@@ -91,20 +91,20 @@ namespace Jalvivik.Gateway.Entitlement {
         /// Components with no feature type give an empty list, which callers skip.
         /// </summary>
         private static List<FeatureType> EntitlementCompToFeatureType(EntitlementComp entitlementComp) {
-            if (entitlementComp == EntitlementComp.AV_CDLP) {
-                return new List<FeatureType>() { FeatureType.AV_CDLP };
-            } else if (entitlementComp == EntitlementComp.Tuneup) {
-                return new List<FeatureType>() { FeatureType.Tuneup };
-            } else if (entitlementComp == EntitlementComp.Backup) {
-                return new List<FeatureType>() { FeatureType.Backup };
-            } else if (entitlementComp == EntitlementComp.OnlineBackup_and_FileSync) {
-                return new List<FeatureType>() { FeatureType.OnlineBackup, FeatureType.FileSync };
+            if (entitlementComp == EntitlementComp.AM) {
+                return new List<FeatureType>() { FeatureType.AntiVirusFeature };
+            } else if (entitlementComp == EntitlementComp.PT) {
+                return new List<FeatureType>() { FeatureType.TuneupFeature };
+            } else if (entitlementComp == EntitlementComp.CO) {
+                return new List<FeatureType>() { FeatureType.BackupFeature };
+            } else if (entitlementComp == EntitlementComp.CO) {
+                return new List<FeatureType>() { FeatureType.BackupFeature, FeatureType.FileSync };
             } else if (entitlementComp == EntitlementComp.VPN) {
-                return new List<FeatureType>() { FeatureType.VPN };
-            } else if (entitlementComp == EntitlementComp.PasswordManager) {
-                return new List<FeatureType>() { FeatureType.PasswordManager };
-            } else if (entitlementComp == EntitlementComp.IdentityManager) {
-                return new List<FeatureType>() { FeatureType.IdentityManager };
+                return new List<FeatureType>() { FeatureType.VPNFeature };
+            } else if (entitlementComp == EntitlementComp.PWDMGR) {
+                return new List<FeatureType>() { FeatureType.PasswordManagerFeature };
+            } else if (entitlementComp == EntitlementComp.IDNMGR) {
+                return new List<FeatureType>() { FeatureType.IdentityManagerFeature };
             } else {
                 return new List<FeatureType>();
             }
@@ -115,9 +115,9 @@ namespace Jalvivik.Gateway.Entitlement {
         /// is empty.
         /// </summary>
         public EntitlementMgr() {
-            _products.Add(ProductType.Antivirus, new EntitlementEntity(ProductType.Antivirus));
-            _products.Add(ProductType.OnlineBackup, new EntitlementEntity(ProductType.OnlineBackup));
-            _products.Add(ProductType.Tuneup, new EntitlementEntity(ProductType.Tuneup));
+            _products.Add(ProductType.SuiteProduct, new EntitlementEntity(ProductType.SuiteProduct));
+            _products.Add(ProductType.BackupStandAloneProduct, new EntitlementEntity(ProductType.BackupStandAloneProduct));
+            _products.Add(ProductType.TuneupStandAloneProduct, new EntitlementEntity(ProductType.TuneupStandAloneProduct));
         }
         /// <summary>
         /// Any step that throws leaves the rest of the product unset, and it is still returned.
@@ -176,25 +176,25 @@ namespace Jalvivik.Gateway.Entitlement {
 
                     // These suite flags add antivirus features even when filterActivatedOnly is
                     // set and the product is not activated.
-                    if (productType == ProductType.Antivirus && SuiteTypeMgr.Instance.HasVPNFeature && !feature_types.Contains(FeatureType.VPN)) {
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasVPNFeature && !feature_types.Contains(FeatureType.VPNFeature)) {
                         feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.VPN));
                     }
-                    if (productType == ProductType.Antivirus && SuiteTypeMgr.Instance.HasPasswordManagerFeature && !feature_types.Contains(FeatureType.PasswordManager)) {
-                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.PasswordManager));
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPasswordManagerFeature && !feature_types.Contains(FeatureType.PasswordManagerFeature)) {
+                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.PWDMGR));
                     }
-                    if (productType == ProductType.Antivirus && SuiteTypeMgr.Instance.HasIdentityManagerFeature && !feature_types.Contains(FeatureType.IdentityManager)) {
-                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.IdentityManager));
+                    if (productType == ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasIdentityManagerFeature && !feature_types.Contains(FeatureType.IdentityManagerFeature)) {
+                        feature_types.AddRange(EntitlementCompToFeatureType(EntitlementComp.IDNMGR));
                     }
 
                     if (shouldSortFeatures && feature_types.Count > 0) {
                         List<FeatureType> priorityFeatures = new List<FeatureType>() {
-                            FeatureType.AV_CDLP
-                            ,FeatureType.Tuneup
-                            ,FeatureType.VPN
-                            ,FeatureType.IdentityManager
-                            ,FeatureType.Backup
-                            ,FeatureType.PasswordManager
-                            ,FeatureType.OnlineBackup
+                            FeatureType.AntiVirusFeature
+                            ,FeatureType.TuneupFeature
+                            ,FeatureType.VPNFeature
+                            ,FeatureType.IdentityManagerFeature
+                            ,FeatureType.BackupFeature
+                            ,FeatureType.PasswordManagerFeature
+                            ,FeatureType.BackupFeature
                             ,FeatureType.FileSync
                         };
                         // Each priority feature that is present is moved to its own index in the
@@ -255,7 +255,7 @@ namespace Jalvivik.Gateway.Entitlement {
                     (
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.AV_CDLP.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.AM.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtV)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -266,7 +266,7 @@ namespace Jalvivik.Gateway.Entitlement {
 
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.Tuneup.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.PT.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtB)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -277,7 +277,7 @@ namespace Jalvivik.Gateway.Entitlement {
 
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.Backup.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.CO.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtS)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -287,7 +287,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         ),
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.OnlineBackup_and_FileSync.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.CO.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtBvFS)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -307,7 +307,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         ),
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.PasswordManager.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.PWDMGR.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtPwdMngr)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -317,7 +317,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         ),
                         new JObject
                         (
-                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.IdentityManager.ToString()),
+                            new JProperty(EntitlementDef.ComponentTypeVal, EntitlementComp.IDNMGR.ToString()),
                             new JProperty(EntitlementDef.CDLP_ExpirationDateVal, GetTimeString(dtIdentityMngr)),
                             new JProperty(EntitlementDef.CDLP_GracePeriodVal, 0),
                             new JProperty(EntitlementDef.CDLP_WarningPeriod, EntitlementDef.WarningPeriodDefaultVal),
@@ -422,19 +422,19 @@ namespace Jalvivik.Gateway.Entitlement {
                     try {
                         String featureName = ((string)j[EntitlementDef.CDLP_NameVal]).ToLower();
                         if (featureName == FeatureNames.Antivirus.ToString().ToLower()) {
-                            feature_code = EntitlementComp.AV_CDLP;
+                            feature_code = EntitlementComp.AM;
                         } else if (featureName == FeatureNames.Backup.ToString().ToLower()) {
-                            feature_code = EntitlementComp.Backup;
+                            feature_code = EntitlementComp.CO;
                         } else if (featureName == FeatureNames.Tuneup.ToString().ToLower()) {
-                            feature_code = EntitlementComp.Tuneup;
+                            feature_code = EntitlementComp.PT;
                         } else if (featureName == FeatureNames.OnlineBackup.ToString().ToLower()) {
-                            feature_code = EntitlementComp.OnlineBackup_and_FileSync;
+                            feature_code = EntitlementComp.CO;
                         } else if (featureName == FeatureNames.VPN.ToString().ToLower()) {
                             feature_code = EntitlementComp.VPN;
                         } else if (featureName == FeatureNames.PasswordManager.ToString().ToLower()) {
-                            feature_code = EntitlementComp.PasswordManager;
+                            feature_code = EntitlementComp.PWDMGR;
                         } else if (featureName == FeatureNames.IdentityManager.ToString().ToLower()) {
-                            feature_code = EntitlementComp.IdentityManager;
+                            feature_code = EntitlementComp.IDNMGR;
                         } else {
                             Logger.Instance.Fatal("EntitlementMgr ParseCDLPEntitlementResponse : Unsupported feature name:" + featureName, true);
                             continue;
@@ -602,9 +602,9 @@ namespace Jalvivik.Gateway.Entitlement {
                         return true;
                     }
 
-                    _products.Add(ProductType.Antivirus, new EntitlementEntity(ProductType.Antivirus));
-                    _products.Add(ProductType.OnlineBackup, new EntitlementEntity(ProductType.OnlineBackup));
-                    _products.Add(ProductType.Tuneup, new EntitlementEntity(ProductType.Tuneup));
+                    _products.Add(ProductType.SuiteProduct, new EntitlementEntity(ProductType.SuiteProduct));
+                    _products.Add(ProductType.BackupStandAloneProduct, new EntitlementEntity(ProductType.BackupStandAloneProduct));
+                    _products.Add(ProductType.TuneupStandAloneProduct, new EntitlementEntity(ProductType.TuneupStandAloneProduct));
 
                     // Defaults are written before the read loop so that a product with no cached
                     // file is parsed from the new trial file in the same call. If the default is
@@ -680,19 +680,19 @@ namespace Jalvivik.Gateway.Entitlement {
             bool isTuneupFeatureExpired = false;
 
             if (SuiteTypeMgr.Instance.HasAntivirusOrSuite) {
-                isAVFeatureExpired = IsExpired(ProductType.Antivirus, EntitlementComp.AV_CDLP);
+                isAVFeatureExpired = IsExpired(ProductType.SuiteProduct, EntitlementComp.AM);
                 if (!isAVFeatureExpired) {
                     return false;
                 }
             }
             if (SuiteTypeMgr.Instance.HasStandAloneBackup) {
-                isBackupFeatureExpired = IsExpired(ProductType.OnlineBackup, EntitlementComp.OnlineBackup_and_FileSync);
+                isBackupFeatureExpired = IsExpired(ProductType.BackupStandAloneProduct, EntitlementComp.CO);
                 if (!isBackupFeatureExpired) {
                     return false;
                 }
             }
             if (SuiteTypeMgr.Instance.HasStandAloneTuneup) {
-                isTuneupFeatureExpired = IsExpired(ProductType.Tuneup, EntitlementComp.Tuneup);
+                isTuneupFeatureExpired = IsExpired(ProductType.TuneupStandAloneProduct, EntitlementComp.PT);
                 if (!isTuneupFeatureExpired) {
                     return false;
                 }
@@ -819,7 +819,7 @@ namespace Jalvivik.Gateway.Entitlement {
             try {
                 // AV test builds report antivirus as entitled without consulting the cached
                 // response. The finally block still logs "Yes".
-                if (LocalConfig.Instance.IsAVTestsBuild() && component == EntitlementComp.AV_CDLP) {
+                if (LocalConfig.Instance.IsAVTestsBuild() && component == EntitlementComp.AM) {
                     return true;
                 }
                 // A missing feature means entitlement cannot be determined. An expired feature
@@ -888,7 +888,7 @@ namespace Jalvivik.Gateway.Entitlement {
                 string msg = string.IsNullOrEmpty(externalError) ?
                     ResourceMgr.Instance.GetStringValue("JID_EntSyncFailed") :
                     string.Format(ResourceMgr.Instance.GetStringValue("JID_EntSyncFailedWithSrvError"), externalError);
-                lst.Add(new ReportLine(msg, "", ReportSeverity.Error, false, "", "", false, false, true));
+                lst.Add(new ReportLine(msg, "", ReportSeverity.High, false, "", "", false, false, true));
             } catch (Exception ex) {
                 Logger.Instance.Error("GetSyncErrorReport Error - " + ex.Message + ", externalError:" + externalError);
             }
@@ -901,12 +901,12 @@ namespace Jalvivik.Gateway.Entitlement {
         /// </summary>
         public static EntitlementComp ProductToKeyFeature(ProductType productType) {
             EntitlementComp keyFeature = EntitlementComp.Unknown;
-            if (productType == ProductType.Antivirus) {
-                keyFeature = EntitlementComp.AV_CDLP;
-            } else if (productType == ProductType.OnlineBackup) {
-                keyFeature = EntitlementComp.OnlineBackup_and_FileSync;
-            } else if (productType == ProductType.Tuneup) {
-                keyFeature = EntitlementComp.Tuneup;
+            if (productType == ProductType.SuiteProduct) {
+                keyFeature = EntitlementComp.AM;
+            } else if (productType == ProductType.BackupStandAloneProduct) {
+                keyFeature = EntitlementComp.CO;
+            } else if (productType == ProductType.TuneupStandAloneProduct) {
+                keyFeature = EntitlementComp.PT;
             } else {
                 Logger.Instance.Error("Invalid product feature.");
             }
@@ -964,7 +964,7 @@ namespace Jalvivik.Gateway.Entitlement {
                     Logger.Instance.Error("GetLicenseInfoReport - EntitlementComp.Unknown");
                     return GetSyncErrorReport();
                 }
-                ReportSeverity lcRS = ReportSeverity.Information;
+                ReportSeverity lcRS = ReportSeverity.Low;
                 string strLC;
                 // Each type code gets its own pass, and only the product's key feature is
                 // considered. The Full pass takes every non-Trial feature and the Trial pass only
@@ -1000,7 +1000,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                             feature.daysToExpiration == 0 ?
                                             ResourceMgr.Instance.GetStringValue("JID_SubscriptionExpiresInZeroDay")
                                             : ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatusExpired"),
-                                            ReportSeverity.Error,
+                                            ReportSeverity.High,
                                             true,
                                             ResourceMgr.Instance.GetStringValue("JID_Renew"), fsp.URL));
                                     // Valid-through is ServerTime plus the rounded-up days, not
@@ -1015,9 +1015,9 @@ namespace Jalvivik.Gateway.Entitlement {
                                     // More days than the configured threshold gives a Warning, and
                                     // the threshold or fewer gives an Error.
                                     if (feature.daysToExpiration > LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity) {
-                                        lcRS = ReportSeverity.Warning;
+                                        lcRS = ReportSeverity.Medium;
                                     } else {
-                                        lcRS = ReportSeverity.Error;
+                                        lcRS = ReportSeverity.High;
                                     }
                                     var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                                     strLC = (feature.daysToExpiration == 1)
@@ -1037,9 +1037,9 @@ namespace Jalvivik.Gateway.Entitlement {
                                 }
                             } else {
                                 if (feature.TypeCode == EntitlementTypeCodes.Trial) {
-                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_Trial"), ReportSeverity.Warning));
+                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_Trial"), ReportSeverity.Medium));
                                 } else {
-                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Default));
+                                    ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Normal));
                                 }
                                 ret.Add(new ReportLine(
                                         ReportLineFormat.TwoColumns,
@@ -1054,7 +1054,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                                 feature.daysToExpiration == 0 ?
                                                 ResourceMgr.Instance.GetStringValue("JID_SubscriptionExpiresInZeroDay")
                                                 : ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatusExpired"),
-                                                ReportSeverity.Error,
+                                                ReportSeverity.High,
                                                 true,
                                                 ResourceMgr.Instance.GetStringValue("JID_Renew"), fsp.URL));
                             ret.Add(new ReportLine(
@@ -1064,9 +1064,9 @@ namespace Jalvivik.Gateway.Entitlement {
                         } else if (feature.isNearExpiration) {
                             if (!feature.WillAutoRenew) {
                                 if (feature.daysToExpiration > LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity) {
-                                    lcRS = ReportSeverity.Warning;
+                                    lcRS = ReportSeverity.Medium;
                                 } else {
-                                    lcRS = ReportSeverity.Error;
+                                    lcRS = ReportSeverity.High;
                                 }
                                 var fsp = SupportPageCDLP.ProductSupportHelper.UIRenewSubscription;
                                 strLC = (feature.daysToExpiration == 1)
@@ -1085,7 +1085,7 @@ namespace Jalvivik.Gateway.Entitlement {
                                         CommonHelper.DateTimeToDateOnlyDisplayFormat(_products_deep[productType].EntResponse.ServerTime.AddDays(feature.daysToExpiration))));
                             }
                         } else {
-                            ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Default));
+                            ret.Add(new ReportLine(ReportLineFormat.TwoColumns, ResourceMgr.Instance.GetStringValue("JID_SubscriptionStatus"), ResourceMgr.Instance.GetStringValue("JID_SubscriptionActive"), ReportSeverity.Normal));
                             ret.Add(new ReportLine(
                                     ReportLineFormat.TwoColumns,
                                     ResourceMgr.Instance.GetStringValue("JID_SubscriptionValidThrough"),
@@ -1098,12 +1098,12 @@ namespace Jalvivik.Gateway.Entitlement {
                         }
                     }
                 }
-                ReportSeverity lastSyncRS = ReportSeverity.Information;
+                ReportSeverity lastSyncRS = ReportSeverity.Low;
                 // Days since the last sync are truncated, so 6.9 days counts as 6. ServerTime was
                 // converted to local time when parsed, which is why it is compared with
                 // DateTime.Now.
                 if ((int)(DateTime.Now - _products_deep[productType].EntResponse.ServerTime).TotalDays >= EntitlementDef.LastSyncAlertIntervalDays) {
-                    lastSyncRS = ReportSeverity.Error;
+                    lastSyncRS = ReportSeverity.High;
                 }
                 string lastSync = OMCommon.TimeAgoEx(_products_deep[productType].EntResponse.ServerTime);
                 string.Format(ResourceMgr.Instance.GetValue("JID_LastSynchronization"),

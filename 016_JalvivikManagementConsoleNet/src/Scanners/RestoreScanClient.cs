@@ -6,7 +6,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Restore;
 using Feature = Jalvivik.ObjectModule.Net.FeatureType;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 
 namespace Jalvivik.ManagementConsole.Net.Scanners
 {
@@ -48,7 +48,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 			policy.RestoreDestination = outputPath;
 			packet.SetRestorePolicies(policy);
 			packet.RestoreType = RestoreType.PostInfection;
-			packet.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.Restore);
+			packet.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.RestoreFeature);
             
 			this._request = packet;
 			this._featureType = this._request.ScanFeatureType;

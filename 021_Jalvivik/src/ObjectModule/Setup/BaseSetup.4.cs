@@ -3,12 +3,12 @@ using Microsoft.Win32;
 using Jalvivik.Common;
 using Jalvivik.Common.Entities;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.CloudEvents.Events.APP;
 using Jalvivik.ObjectModule.Fingerprint;
 using Jalvivik.ObjectModule.ModuleControllers;
-using Jalvivik.ObjectModule.Packets.Common.ToolTipPacket;
-using Jalvivik.ObjectModule.SetupHelper;
+using static Jalvivik.ObjectModule.Packets.Common.ToolTipPacket;
+using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Setup;
 using Jalvivik.Setup.Common;
 using Jalvivik.Setup.ContentPackages.Installers;
@@ -91,7 +91,7 @@ namespace Jalvivik.ObjectModule.Setup
                     evnetName = CommonHelper.ReplaceFirst(evnetName, "_", SetupArgs.GetForcedCounter(_args));
                     evnetName = CommonHelper.ReplaceFirst(evnetName, "_", _performActionResult.ResultOk.ToString() + (_rebootRequired ? "RebootRequired" : ""));
 
-                    EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Setup, evnetName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+                    EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, evnetName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
                 }
             
                 if (_setupType == SetupType.Create4TasksForTheUAC)
@@ -252,7 +252,7 @@ namespace Jalvivik.ObjectModule.Setup
                     string progPath = "";
                     bool bToolTipAdded = false;
                     string titleExtra = "";
-                    ReportSeverity severity = ReportSeverity.Info;
+                    ReportSeverity severity = ReportSeverity.Low;
                     bool isError = false;
 
                     // Outcome table: success without a reboot gives the success text, a title and
@@ -267,7 +267,7 @@ namespace Jalvivik.ObjectModule.Setup
                             // Null switches fall back to "", so the interpolated command line
                             // never contains the word "null".
                             progPath = SetupArgs.showUpdateRebootDialog ?? "";
-                            severity = ReportSeverity.Standby;                      // to show RR action
+                            severity = ReportSeverity.Low;                      // to show RR action
                         }
                         else
                         {
@@ -289,7 +289,7 @@ namespace Jalvivik.ObjectModule.Setup
                         progPath = SetupArgs.showMessageDialog ?? "";
 
 
-                        severity = ReportSeverity.Error;
+                        severity = ReportSeverity.High;
                         isError = true;
                     }
 
@@ -484,7 +484,7 @@ namespace Jalvivik.ObjectModule.Setup
             {
                 if (sForcedCounter.Length > 0)
                     sForcedCounter += "_";
-                sForcedCounter += SetupEvent.MicrsoftStoreRefisterSetup.ToString();
+                sForcedCounter += SetupEvent.MicrosotStoreInstall.ToString();
             }
 
 
@@ -522,7 +522,7 @@ namespace Jalvivik.ObjectModule.Setup
                 {
                     if (_performActionResult.ResultOk)
                     {
-                        string rr = _rebootRequired ? SetupEvent.SetupSuccessRebootRequired.ToString() : SetupEvent.SetupSuccessNoRebootRequired.ToString();
+                        string rr = _rebootRequired ? SetupEvent.SetupOkRebootRequired.ToString() : SetupEvent.SetupOk.ToString();
 
                         eventName = $"v{wrtdVersion}_v{consoleVersion}_" + rr;
                     }
@@ -546,7 +546,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
 
 
-                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Setup, eventName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, eventName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
             }
 
             // The generic result event is sent only when neither the on-top/WSA event above nor a
@@ -561,17 +561,17 @@ namespace Jalvivik.ObjectModule.Setup
                 // "SetupFailNoRebootRequired" followed by the code.
                 if (!r.ResultOk)
                 {
-                    event_Name = $"{SetupEvent.SetupFailNoRebootRequired}{r.ErrorCode}";
+                    event_Name = $"{SetupEvent.SetupFailedError_}{r.ErrorCode}";
                 }
                 else if (_performActionResult != null)
                 {
                     if (!_performActionResult.ResultOk)
                     {
-                        event_Name = $"{SetupEvent.SetupFailNoRebootRequired}{_performActionResult.ErrorCode}";
+                        event_Name = $"{SetupEvent.SetupFailedError_}{_performActionResult.ErrorCode}";
                     }
                     else
                     {
-                        event_Name = _rebootRequired ? SetupEvent.SetupSuccessRebootRequired.ToString() : SetupEvent.SetupSuccessNoRebootRequired.ToString();
+                        event_Name = _rebootRequired ? SetupEvent.SetupOkRebootRequired.ToString() : SetupEvent.SetupOk.ToString();
                     }
                 }
 

@@ -10,13 +10,14 @@ using System.Management;
 using System.ServiceModel;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Enums.NodeCredentials;
 using Jalvivik.ObjectModule.Logging;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.SaaS;
 using System.Text;
 using System.Threading;
@@ -32,7 +33,7 @@ namespace Jalvivik.ObjectModule.Setup
         protected bool _rebootRequired = false;
         protected bool _continuesSetupDone = false;
 
-        protected ProductType _productType = ProductType.Unknown;
+        protected ProductType _productType = ProductType.UnknownProduct;
         protected SetupProperties _setupProperties;
 
         protected bool _isContinuesUpgradeSetup = false;
@@ -187,22 +188,22 @@ namespace Jalvivik.ObjectModule.Setup
 
                 if (bCheckCCReady)
                 {
-                    FeatureType featuretype = FeatureType.NONE;
+                    FeatureType featuretype = FeatureType.UnknownFeature;
 
                     // The first match wins, so this order decides the feature when one console
                     // name is contained in another.
                     if (console.Contains(Jalvivik.Common.GlobalVar.MangementConsoleName))
-                        featuretype = FeatureType.CONTROL_CENTER;
+                        featuretype = FeatureType.ProductSuiteFeature;
                     else if (console.Contains(Jalvivik.Common.GlobalVar.MangementConsoleExeTuneupName))
-                        featuretype = FeatureType.TUNEUP;
+                        featuretype = FeatureType.TuneupFeature;
                     else if (console.Contains(Jalvivik.Common.GlobalVar.MangementConsoleExeBackupName))
-                        featuretype = FeatureType.BACKUP;
+                        featuretype = FeatureType.ProductBackupFeature;
 
                     Logger.Instance.Error(string.Format("{0} - Checking if the Control Center is ready, featureType:{1}", by, featuretype));
 
                     // A console matching none of the names is never pinged. With bCheckCCReady
                     // set, it is therefore never launched.
-                    if (featuretype != FeatureType.NONE)
+                    if (featuretype != FeatureType.UnknownFeature)
                     {
                         for (int i = 0; i < 10; i++)
                         {
@@ -513,12 +514,12 @@ namespace Jalvivik.ObjectModule.Setup
         protected Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID SetupTypeToEventFeatureID()
         {
             // A WSA update is reported under the same feature id as a fresh install.
-            if (_setupType == SetupType.FreshInstall)
-                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fi;
-            else if (_setupType == SetupType.NewerVersion)
-                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.nv;
+            if (_setupType == SetupType.Install)
+                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.Install;
+            else if (_setupType == SetupType.Upgrade)
+                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.ContentUpdate;
             else if (_setupType == SetupType.WSAUpdate)
-                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fi;
+                return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.Install;
             else
                 return Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.Unknown;
         }
@@ -769,13 +770,13 @@ namespace Jalvivik.ObjectModule.Setup
                     id = Guid.Parse(sbs[0]);
 
                     Logger.Instance.Trace(String.Format("_getImportedNodeID Imported - {0}", id.ToString()));
-                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.AV_FileImport_NodeIDImport + id.ToString() + "-Success", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
+                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + id.ToString() + "-Success", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
                     return id.ToString();
                 }
                 catch (Exception ex)
                 {
                     // The failure event carries the raw INI value, not just the part before '|'.
-                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.AV_FileImport_NodeIDImport + sb.ToString() + "-Failed", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
+                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + sb.ToString() + "-Failed", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
                     Logger.Instance.Warn(string.Format("_getImportedNodeID - {0} is not a valid GUID, {1}, Error - {2}", sbs[0], sb, ex.Message));
                 }
 
