@@ -909,10 +909,10 @@ namespace Jalvivik.MessangerTng.VM
             {
                 if (_ipm.EventType == EventType.ShowTrayIPM || _ipm.EventType == EventType.ShowModalIPM)
                 {
-                    // Only the two notification types send the UI_SHOWN event. MessageIsShown
+                    // Only the two notification types send the shown (Presented) event. MessageIsShown
                     // becomes true only if that send does not throw. Other types set it with no
                     // send.
-                    MessagesDataAccess.SendWSAEventFromIPM(EventAction.UI_SHOWN, _ipm);
+                    MessagesDataAccess.SendWSAEventFromIPM(EventAction.Presented, _ipm);
                 }
 
                 MessageIsShown = true;
