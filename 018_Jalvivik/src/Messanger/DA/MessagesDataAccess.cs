@@ -7,7 +7,9 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -20,6 +22,28 @@ namespace Jalvivik.Messanger.DA
     /// </summary>
     public class MessagesDataAccess : IMessagesService, IBaseProduct
     {
+        /// <summary>
+        /// The service's endpoints: net.pipe with the NetPipeBindingControlCenter binding. The
+        /// setting ControlCenterBaseAddress (e.g. http://127.0.0.1:8733/Jalvivik.ControlCenter.Net/)
+        /// points the calls at http endpoints of the same contracts instead, for a run under Mono,
+        /// whose net.pipe client does not work.
+        /// </summary>
+        internal static Binding ControlCenterBinding()
+        {
+            string baseAddress = ConfigurationManager.AppSettings["ControlCenterBaseAddress"];
+            return string.IsNullOrEmpty(baseAddress)
+                ? (Binding)new NetNamedPipeBinding("NetPipeBindingControlCenter")
+                : new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue };
+        }
+
+        internal static EndpointAddress ControlCenterAddress(string service)
+        {
+            string baseAddress = ConfigurationManager.AppSettings["ControlCenterBaseAddress"];
+            return new EndpointAddress(string.IsNullOrEmpty(baseAddress)
+                ? "net.pipe://localhost/Jalvivik.ControlCenter.Net/" + service
+                : baseAddress.TrimEnd('/') + "/" + service);
+        }
+
         /// <summary>
         /// SendWSAEventFromIPM
         /// </summary>
@@ -64,8 +88,8 @@ namespace Jalvivik.Messanger.DA
             try
             {
                 using (ChannelFactory<IFeaturesService> foo = new ChannelFactory<IFeaturesService>(
-                    new NetNamedPipeBinding("NetPipeBindingControlCenter"),
-                    new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/FeaturesService")))
+                    ControlCenterBinding(),
+                    ControlCenterAddress("FeaturesService")))
                 {
                     // The authentication behavior must be added before CreateChannel, since
                     // endpoint behaviors are applied when the channel is built.
@@ -92,8 +116,8 @@ namespace Jalvivik.Messanger.DA
             // The binding is built from the configuration name, so a binding with that name must
             // exist in the application configuration or construction throws.
             using (ChannelFactory<IMessagesService> foo = new ChannelFactory<IMessagesService>(
-                new NetNamedPipeBinding("NetPipeBindingControlCenter"),
-                new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/MessagesService")))
+                ControlCenterBinding(),
+                ControlCenterAddress("MessagesService")))
             {
                 foo.Endpoint.Behaviors.Add(new CProcessAuthenticationBehavior());
                 var channel = foo.CreateChannel();
@@ -196,8 +220,8 @@ namespace Jalvivik.Messanger.DA
         public bool ShowMessage(string messageID)
         {
             using (ChannelFactory<IMessagesService> foo = new ChannelFactory<IMessagesService>(
-                new NetNamedPipeBinding("NetPipeBindingControlCenter"),
-                new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/MessagesService")))
+                ControlCenterBinding(),
+                ControlCenterAddress("MessagesService")))
             {
                 foo.Endpoint.Behaviors.Add(new CProcessAuthenticationBehavior());
                 var channel = foo.CreateChannel();
@@ -208,8 +232,8 @@ namespace Jalvivik.Messanger.DA
         public bool SetMessageResult(string messageID, MessageResult messageResult)
         {
             using (ChannelFactory<IMessagesService> foo = new ChannelFactory<IMessagesService>(
-                new NetNamedPipeBinding("NetPipeBindingControlCenter"),
-                new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/MessagesService")))
+                ControlCenterBinding(),
+                ControlCenterAddress("MessagesService")))
             {
                 foo.Endpoint.Behaviors.Add(new CProcessAuthenticationBehavior());
                 var channel = foo.CreateChannel();
@@ -228,8 +252,8 @@ namespace Jalvivik.Messanger.DA
         public InProductMessageV2 GetMessageV2(string messageID, int callerProcessID)
         {
             using (ChannelFactory<IMessagesService> foo = new ChannelFactory<IMessagesService>(
-                new NetNamedPipeBinding("NetPipeBindingControlCenter"),
-                new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/MessagesService")))
+                ControlCenterBinding(),
+                ControlCenterAddress("MessagesService")))
             {
                 foo.Endpoint.Behaviors.Add(new CProcessAuthenticationBehavior());
                 var channel = foo.CreateChannel();
@@ -240,8 +264,8 @@ namespace Jalvivik.Messanger.DA
         public bool ReportUserActionsV2(InProductMessageV2 message)
         {
             using (ChannelFactory<IMessagesService> foo = new ChannelFactory<IMessagesService>(
-                new NetNamedPipeBinding("NetPipeBindingControlCenter"),
-                new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/MessagesService")))
+                ControlCenterBinding(),
+                ControlCenterAddress("MessagesService")))
             {
                 foo.Endpoint.Behaviors.Add(new CProcessAuthenticationBehavior());
                 var channel = foo.CreateChannel();
@@ -252,8 +276,8 @@ namespace Jalvivik.Messanger.DA
         public bool DeleteMessageV2(string messageID)
         {
             using (ChannelFactory<IMessagesService> foo = new ChannelFactory<IMessagesService>(
-                new NetNamedPipeBinding("NetPipeBindingControlCenter"),
-                new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/MessagesService")))
+                ControlCenterBinding(),
+                ControlCenterAddress("MessagesService")))
             {
                 foo.Endpoint.Behaviors.Add(new CProcessAuthenticationBehavior());
                 var channel = foo.CreateChannel();
