@@ -415,8 +415,8 @@ namespace Jalvivik.MessangerTng.VM
             // Append screen dimensions to URL to let UI adapt to actual window size
             if ( msg.DialogHeight == -1 && msg.DialogWidth == -1)
             {
-                string screenHeight = SystemParameters.PrimaryScreenHeight.ToString();
-                string screenWidth = SystemParameters.PrimaryScreenWidth.ToString();
+                string screenHeight = PrimaryScreenSize(true);
+                string screenWidth = PrimaryScreenSize(false);
                 // Uses "&" when the URL already has a query. For example, "page?a=1" becomes
                 // "page?a=1&screenHeight=1080&screenWidth=1920". The values are WPF
                 // device-independent units of the primary screen.
@@ -428,6 +428,16 @@ namespace Jalvivik.MessangerTng.VM
 
             browserMessage_Source = url;                        
             
+        }
+
+        /// <summary>
+        /// The primary screen's height or width, read in a method of its own so that Show runs
+        /// where WPF's PresentationFramework is missing (tests under Mono) when no size is asked.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static string PrimaryScreenSize(bool height)
+        {
+            return (height ? SystemParameters.PrimaryScreenHeight : SystemParameters.PrimaryScreenWidth).ToString();
         }
 
         public void ShowRebootMessage(string subTitle, string message, bool disableAnimation, string severity)

@@ -21,15 +21,16 @@ namespace Jalvivik.MessangerTng.WPF.WebBrowserHandler
         private readonly WebBrowser _browser;
 
         public HostUIFlags Flags { get; set; }
-        public bool IsWebBrowserContextMenuEnabled { get; set; }
+        public bool IsWebBrowserContextMenuEnabled { get; set; } = true;
         public bool ScriptErrorsSuppressed { get; set; }
 
         public WebBrowserHostUIHandler(WebBrowser browser)
         {
             _browser = browser ?? throw new ArgumentNullException(nameof(browser));
             _browser.LoadCompleted += (s, e) => Attach();
-            // The page may have loaded already (a Frame hands its browser over after load).
-            Attach();
+            // The page may have loaded already (a Frame hands its browser over after load); this
+            // waits until the caller has set the options.
+            _browser.Dispatcher.BeginInvoke(new Action(Attach));
         }
 
         private void Attach()
