@@ -554,27 +554,29 @@ namespace Jalvivik.MessangerTng.VM
         }
 
         /// <summary>
-        /// The subtitle and severity given on the command line; the severity is a ReportSeverity
-        /// name (e.g. "Normal", "Critical"), and an unknown or missing name shows no icon.
+        /// The subtitle and severity given on the command line. The severity is a ReportSeverity
+        /// name, shown as MessageV2VM shows it: Normal as OK, Low and Medium as Attention, High as
+        /// Problem; any other or a missing name shows no icon.
         /// </summary>
         private void ShowHeader(string subTitle, string severity)
         {
             LblSubtitle_Text = subTitle;
-            switch (severity ?? "")
+            ObjectModule.ReportSeverity rs;
+            if (!Enum.TryParse(severity, true, out rs))
             {
-                case "OK":
-                case "Normal":
+                rs = ObjectModule.ReportSeverity.None;
+            }
+
+            switch (rs)
+            {
+                case ObjectModule.ReportSeverity.Normal:
                     imgSeverity_Type = MessageSeverity.OK;
                     break;
-                case "Info":
-                case "Attention":
-                case "Low":
-                case "Medium":
+                case ObjectModule.ReportSeverity.Low:
+                case ObjectModule.ReportSeverity.Medium:
                     imgSeverity_Type = MessageSeverity.Attention;
                     break;
-                case "Problem":
-                case "High":
-                case "Critical":
+                case ObjectModule.ReportSeverity.High:
                     imgSeverity_Type = MessageSeverity.Problem;
                     break;
                 default:
