@@ -9,7 +9,6 @@ using Jalvivik.Common;
 using IPC;
 using IPC.Core.Queues;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Repository;
 using Jalvivik.ObjectModule.AVUtils.ProcessWhiteListReader;
 using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.DAL;
@@ -23,7 +22,6 @@ using Jalvivik.Gateway;
 using System.ServiceProcess;
 #endif
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.FeatureAPI;
 using Jalvivik.Features.Common.AVFeature;
 using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
@@ -143,7 +141,7 @@ namespace Jalvivik.Features
 
                 if (weeksToKeep > 0)
                 {
-                    AVQuarantineRequestPacket packet = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.DELETE_EXPIRED_QUARANTINE, Guid.NewGuid().ToString());
+                    AVQuarantineRequestPacket packet = new AVQuarantineRequestPacket(AVQuarantineRequestPacket.QMRequestType.DeleteExpired, Guid.NewGuid().ToString());
                     packet.AddIntValue("QuarantineExpirationWeeks", weeksToKeep);
                     packet.WriteOnceW(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, packet.channelid);
                 }
@@ -379,7 +377,7 @@ namespace Jalvivik.Features
         {
             FeatureStatus status = new FeatureStatus(_featureType);
 
-            if (!ServiceHelper.AreInstalled(_hostingServices) && TODO.TODO.DisableAVFeatureErrors)
+            if (!ServiceHelper.AreInstalled(_hostingServices) && ObjectModule.TODO.TODO.DisableAVFeatureErrors)
             {
                 return status;
             }

@@ -1,4 +1,3 @@
-using Jalvivik.CommonUtils;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
@@ -182,7 +181,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         internal void Action(string param)
         {
-            if (param == EntitlementAction.Action.EDIT_SUBSCRIPTION.ToString())
+            if (param == EntitlementAction.Action.NavigateToSubscriptionPage.ToString())
             {
                 ViewNavigation.MainWindow.vmSubscriptionPage.Show(null);
             }

@@ -2,7 +2,6 @@ using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.Net.Scanners;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.Support;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
@@ -574,7 +573,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
 
                 BackupRequestPacket req = new BackupRequestPacket(Jalvivik.ObjectModule.Protocol.Backup.BackupRequestChannelID);
 
-                req.BackupType = BackupType.Manual;
+                req.BackupType = BackupType.ON_DEMAND;
                 req.SetBackupPolicies(policy);
 
                 req.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature);
@@ -606,7 +605,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             if (!String.IsNullOrEmpty(scanName))
                 lblBackupTitle_Text = scanName;
             else
-                lblBackupTitle_Text = RequestPacket.BackupType == BackupType.Scheduled ? Resx("JID_MC_PAGETITLE_SCHEDBACKINGUP") : Resx("JID_MC_PAGETITLE_BACKINGUP");
+                lblBackupTitle_Text = RequestPacket.BackupType == BackupType.SCHEDULED ? Resx("JID_MC_PAGETITLE_SCHEDBACKINGUP") : Resx("JID_MC_PAGETITLE_BACKINGUP");
 
             // With no paths, only the title is set, and the item panel stays as InitializeUI left
             // it, hidden.
@@ -665,7 +664,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             // formatting the log line cannot stop the UI updates below.
             try {
                 if (scanEvent.EventType == ScanEventType.Completed) {
-                    if (scanEvent.Result == ScanResult.Failed || scanEvent.Result == ScanResult.Aborted) {
+                    if (scanEvent.Result == ScanResult.Failure || scanEvent.Result == ScanResult.Aborted) {
                         Logger.Instance.Error(String.Format("Backup.Backup_ProgressHandler - status:{0}, message:{1}, progress:{2}",
                             scanEvent.Result, scanEvent.Message, _backupClient.CurrentPercentage));
                     }
@@ -742,7 +741,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                     pnlBackFromScanControls_Visible = false;
                 }
 
-                if (scanEvent.Result == ScanResult.Failed || scanEvent.Result == ScanResult.Aborted) {
+                if (scanEvent.Result == ScanResult.Failure || scanEvent.Result == ScanResult.Aborted) {
                     //  IF THERE IS ANY ERROR MESSAGE
                     lblPath_Text = scanEvent.Message;
                     pnlErrorMessage_Visible = true;
@@ -789,7 +788,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 case ScanStatus.Pending:
                     return "Pending";
 
-                case ScanStatus.Initializing:
+                case ScanStatus.Unknown:
                     return "Pending";
 
                 case ScanStatus.Running:
@@ -831,7 +830,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 case ScanStatus.Pending:
                     return Resx("JID_MCD_LABEL_BACKUP_STATUS_INITIALIZING");
 
-                case ScanStatus.Initializing:
+                case ScanStatus.Unknown:
                     return Resx("JID_MCD_LABEL_BACKUP_STATUS_INITIALIZING");
 
                 case ScanStatus.Running:

@@ -12,11 +12,9 @@ namespace Jalvivik.Gateway.Events2
   using Jalvivik.Gateway.GeoLocation;
   using Jalvivik.Common;
   using Jalvivik.ObjectModule;
-  using Jalvivik.ObjectModule.AVPacketDefinitions;
   using static Jalvivik.ObjectModule.AVUtils;
   using Jalvivik.ObjectModule.CloudEvents;
   using static Jalvivik.ObjectModule.CloudEvents.Events;
-  using Jalvivik.ObjectModule.Comm.LSPService.InteractionDataLib;
   using Jalvivik.ObjectModule.Common;
   using Jalvivik.ObjectModule.Net;
   using Jalvivik.ObjectModule.Packets.AVPackets;
@@ -248,7 +246,7 @@ namespace Jalvivik.Gateway.Events2
 
           // Unknown-category hits from an AntiRootkit scan are never uploaded. They are still
           // reported back as handled, so the caller does not keep retrying them.
-          if( ( e.ScanMode == ScanMode.scanModeAntiRootkit ) && ( e.CategoryID == MalwareCategory.MCT_Unknown ) )// Unknown malware detected in AntiRootkit scan (these must be archives)
+          if( ( e.ScanMode == ScanMode.scanModeAntiRootkit ) && ( e.CategoryID == MalwareCategory.CategoryUnknown ) )// Unknown malware detected in AntiRootkit scan (these must be archives)
           {
             skipped_events.Add( e.DetectionID );
             continue;
