@@ -14,6 +14,10 @@ namespace Jalvivik.MessangerTng.WPF.Views
         {
             Rect area = SystemParameters.WorkArea;
             window.WindowStartupLocation = WindowStartupLocation.Manual;
+            // Placed below the corner before it is shown, so it does not show elsewhere first; its
+            // size is known once it is shown (SizeToContent).
+            window.Left = area.Right - (double.IsNaN(window.Width) ? 0 : window.Width);
+            window.Top = area.Bottom;
             window.Show();
             window.Left = area.Right - window.ActualWidth;
             double top = area.Bottom - window.ActualHeight;
