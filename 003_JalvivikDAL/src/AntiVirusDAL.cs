@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Jalvivik.ObjectModule;
+using AppsMgr = Jalvivik.ObjectModule.AppsMgr;
 using Jalvivik.Common;
 using Jalvivik.Common.Brands;
 using Jalvivik.ObjectModule.Common;
@@ -434,7 +435,7 @@ namespace Jalvivik.DAL
                         {
                             if (availableApps != null)
                             {
-                                if (availableApps.Type == AppsMgr.AppType.Desktop)
+                                if (availableApps.Type == AppsMgr.AppType.DesktopApp)
                                     strShowDetailsText = ResourceMgr.Instance.GetValue("JID_DeskstopAppPath") + ":";
                                 else
                                     strShowDetailsText = ResourceMgr.Instance.GetValue("JID_SystemAppPath") + ":";

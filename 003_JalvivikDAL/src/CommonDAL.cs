@@ -6,6 +6,7 @@ using System.IO;
 
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
+using AppsMgr = Jalvivik.ObjectModule.AppsMgr;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Reports;

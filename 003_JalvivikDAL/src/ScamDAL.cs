@@ -330,8 +330,8 @@ namespace Jalvivik.DAL
                 scanReportLines.UserHasTakenActions = false;
                 scanReportLines.ScannerHasTakenActions = false;
 
-                var _ = OMCommon.TimeAgoEx(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime"), false));
-                var timeStr = CommonHelper.DateTimeToDisplayFormat(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime"), false));
+                var _ = OMCommon.TimeAgoEx(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime", 0), false));
+                var timeStr = CommonHelper.DateTimeToDisplayFormat(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime", 0), false));
                 // The verdict flags are checked in a fixed order. Every branch, including the
                 // fallback, sets PrimaryReportLine, so the Add below always has a value.
                 if (scanResponse.IsSafe)

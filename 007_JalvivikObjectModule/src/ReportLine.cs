@@ -72,7 +72,7 @@ namespace Jalvivik.ObjectModule
         /// Lines in this format are never global and never blink, and the highlighted text is
         /// stored as given.
         /// </summary>
-        public ReportLine(ReportLineFormat reportLineFormat, string text, string highlightedText, ReportSeverity severity, bool showButton = false,
+        public ReportLine(ReportLineFormat reportLineFormat, string text, string highlightedText, ReportSeverity severity = ReportSeverity.Normal, bool showButton = false,
                           string buttonName = "", string buttonAction = "")
         {
             Text = text;

@@ -180,7 +180,7 @@ namespace Jalvivik.BackupRestore
                                                 // The schedule is reported only when it is not daily
                                                 // and both finish hour and minute are set. In every
                                                 // other case the "scheduleInfo" key is left out.
-                                                if (scheduleInfo == null || scheduleInfo.ScheduleType == ScheduleType.DAILY || string.IsNullOrEmpty(scheduleInfo.FinishHour) || string.IsNullOrEmpty(scheduleInfo.FinishMinute))
+                                                if (scheduleInfo == null || scheduleInfo.ScheduleType == (int)BackupScheduleType.Daily || string.IsNullOrEmpty(scheduleInfo.FinishHour) || string.IsNullOrEmpty(scheduleInfo.FinishMinute))
                                                     break;
                                                 dictionary["scheduleInfo"] = property.Value.ToString();
                                                 break;

@@ -22,9 +22,13 @@ namespace Jalvivik.Common
 
         private WebClient _client;
 
-        public void Cancel()
+        /// <summary>Cancels the download in progress; false when none is running.</summary>
+        public bool Cancel()
         {
-            _client?.CancelAsync();
+            if (_client == null || !_client.IsBusy)
+                return false;
+            _client.CancelAsync();
+            return true;
         }
 
         /// <summary>Downloads url to path; false on failure (logged as an error when lastAttempt, else as a warning).</summary>

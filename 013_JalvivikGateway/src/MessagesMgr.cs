@@ -24,7 +24,6 @@ using System.Windows;
 using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse.EntitlementAction;
-using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using AppsMgr = Jalvivik.ObjectModule.AppsMgr;
 
 namespace Jalvivik.Gateway
@@ -1873,7 +1872,7 @@ namespace Jalvivik.Gateway
                         {
                             Logger.Instance.Warn("MessagesMgr OnShowTrayModalNotificationHandler - Yes, This WTP Renew IPM, adding the refresh subscription notification to the notification center.");
 
-                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.AM, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
+                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.AM, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked", false));
                             if (notification != null)
                             {
                                 ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(notification, true);

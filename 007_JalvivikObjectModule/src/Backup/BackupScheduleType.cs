@@ -6,6 +6,7 @@ namespace Jalvivik.ObjectModule.Backup
     /// </summary>
     public enum BackupScheduleType
     {
-        RunNoSchedule = 0
+        RunNoSchedule = 0,
+        Daily = 1
     }
 }

@@ -147,7 +147,7 @@ namespace Jalvivik.ObjectModule.DynamicFeatures
                     _products.Clear();
                     foreach (var product in products)
                     {
-                        if(product.IsInstalled)
+                        if(product.IsInstalled == true)
                             _products[product.ProductType] = OMCommon.Clone<Product>(product);
                     }
                 }

@@ -8,6 +8,8 @@ namespace Jalvivik.ObjectModule.SMBEvents
         products,
         features,
         entitlements,
-        webFilteringEvents
+        webFilteringEvents,
+        machines,
+        malwareDetections
     }
 }
