@@ -930,6 +930,14 @@ namespace Jalvivik.ManagementConsole.VM.Security
         }
 
         /// <summary>
+        /// Drops the unsaved custom settings by reloading them, as Cancel does for the page.
+        /// </summary>
+        internal void CustomSettingsCancel()
+        {
+            Cancel();
+        }
+
+        /// <summary>
         /// Only the "AV" parameter is acted on, and any other value does nothing. A snooze length
         /// of 0 is passed for the scanner feature.
         /// </summary>

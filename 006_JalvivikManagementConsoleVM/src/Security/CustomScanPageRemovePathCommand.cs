@@ -1,0 +1,34 @@
+using System;
+using System.Windows.Input;
+
+namespace Jalvivik.ManagementConsole.VM.Security
+{
+    /// <summary>
+    /// Removes the path row given as the parameter. Always executable.
+    /// </summary>
+    public class CustomScanPageRemovePathCommand : ICommand
+    {
+        private readonly CustomScanPageVM vm;
+
+        public CustomScanPageRemovePathCommand(CustomScanPageVM _obj)
+        {
+            vm = _obj;
+        }
+
+        event EventHandler ICommand.CanExecuteChanged
+        {
+            add { }
+            remove { }
+        }
+
+        bool ICommand.CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        void ICommand.Execute(object parameter)
+        {
+            vm.RemovePath(parameter);
+        }
+    }
+}

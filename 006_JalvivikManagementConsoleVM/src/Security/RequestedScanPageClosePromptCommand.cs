@@ -1,0 +1,35 @@
+using System;
+using System.Windows.Input;
+
+namespace Jalvivik.ManagementConsole.VM.Security
+{
+    /// <summary>
+    /// Answers the close prompt of the requested-scan window. Always executable.
+    /// </summary>
+    public class RequestedScanPageClosePromptCommand : ICommand
+    {
+        private readonly RequestedScanPageVM vm;
+
+        public RequestedScanPageClosePromptCommand(RequestedScanPageVM _obj)
+        {
+            vm = _obj;
+        }
+
+        event EventHandler ICommand.CanExecuteChanged
+        {
+            add { }
+            remove { }
+        }
+
+        bool ICommand.CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        void ICommand.Execute(object parameter)
+        {
+            // The parameter must convert to the text "True" or "False", or bool.Parse throws.
+            vm.ClosePrompt(bool.Parse(parameter.ToString()));
+        }
+    }
+}
