@@ -72,6 +72,7 @@ namespace Jalvivik.ManagementConsole.VM
         public VulnerabilityPageVM vmVulnerabilityPage { get; set; }
         public BackupPageVM vmBackupPage { get; set; }
         public WebSecurityPageVM vmWebSecurityPage { get; set; }
+        public ScamProtection.ScamProtectionPageVM vmScanProtectionPage { get; set; }
         public RequestedScanPageVM vmHookScanPage { get; set; }
         public RequestedBackupVM vmHookBackup { get; set; }
         public ROIPageVM vmROI { get; set; }
@@ -560,6 +561,7 @@ namespace Jalvivik.ManagementConsole.VM
             vmVulnerabilityPage = new VulnerabilityPageVM(this);
             vmBackupPage = new BackupPageVM(this);
             vmWebSecurityPage = new WebSecurityPageVM(this);
+            vmScanProtectionPage = new ScamProtection.ScamProtectionPageVM(this);
             vmROI = new ROIPageVM(this);
             vmToolTip = new ToolTipVM(this);
             vmToolTip.CloseToolTip += (sender, e) => { pnlToolTip_Visible = false; };
@@ -694,8 +696,8 @@ namespace Jalvivik.ManagementConsole.VM
         }
 
         /// <summary>
-        /// Several features share one page: WebSecurity, PerformanceService and SecureWebBrowser
-        /// map to the performance page; VCP and VTSService to the vulnerability page;
+        /// Several features share one page: PerformanceService and SecureWebBrowser map to the
+        /// performance page; VCP and VTSService to the vulnerability page;
         /// NetworkBackup, BackupService and Infrastructure to the backup page. Unlisted features
         /// yield null.
         /// </summary>
@@ -727,7 +729,10 @@ namespace Jalvivik.ManagementConsole.VM
                 case FeatureType.IMPS:
                     break;
                 case FeatureType.WebSecurity:
-                    returnValue = vmPerformancePage;
+                    returnValue = vmWebSecurityPage;
+                    break;
+                case FeatureType.FT_ScamDetector:
+                    returnValue = vmScanProtectionPage;
                     break;
                 case FeatureType.VCP:
                     returnValue = vmVulnerabilityPage;

@@ -272,6 +272,7 @@ namespace Jalvivik.ManagementConsole.VM
     public VulnerabilityPageView vmVulnerabilityPage { get; set; }
     public BackupPageView vmBackupPage { get; set; }
     public WebSecurityPageView vmWebSecurityPage { get; set; }
+    public ScamProtectionPageView vmScanProtectionPage { get; set; }
     public RequestedScanPageView vmHookScanPage { get; set; }
     public RequestedBackupView vmHookBackup { get; set; }
     public ROIPageView vmROI { get; set; }
@@ -334,6 +335,7 @@ namespace Jalvivik.ManagementConsole.VM
       vmVulnerabilityPage = new VulnerabilityPageView(this, ViewMode.View);
       vmBackupPage = new BackupPageView(this, ViewMode.View);
       vmWebSecurityPage = new WebSecurityPageView(this, ViewMode.View);
+      vmScanProtectionPage = new ScamProtectionPageView(this, ViewMode.View);
       vmROI = new ROIPageView(this, ViewMode.View);
       vmSubscriptionPage = new SubscriptionPageView(this, ViewMode.View);
       vmSupportPage = new SupportPageCDLPView(this, ViewMode.View);
@@ -474,6 +476,10 @@ namespace Jalvivik.ManagementConsole.VM
           return vmPasswordManagerPage;
         case FeatureType.FT_IDENTITY_PROTECTION:
           return vmIdentityProtectionPage;
+        case FeatureType.WebSecurity:
+          return vmWebSecurityPage;
+        case FeatureType.FT_ScamDetector:
+          return vmScanProtectionPage;
         default:
           break;
       }
