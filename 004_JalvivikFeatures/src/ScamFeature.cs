@@ -875,9 +875,21 @@ namespace Jalvivik.Features
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// The scam feature keeps no quarantine; its deletable items are the stored scan reports,
+        /// which the console asks for with the "ScanReport" data tag.
+        /// </summary>
         public override bool DeleteInSecuredItems(List<string> ids, string data)
         {
-            throw new NotSupportedException();
+            if (data != "ScanReport" || ids == null)
+                throw new NotSupportedException();
+
+            bool deleted = true;
+            foreach (var id in ids)
+            {
+                deleted &= ScamDAL.DeleteScanReport(id);
+            }
+            return deleted;
         }
 
         public override bool RestoreInSecuredItems(List<string> ids, string data)

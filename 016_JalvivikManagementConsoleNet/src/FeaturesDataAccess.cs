@@ -700,6 +700,15 @@ namespace Jalvivik.ManagementConsole.Net
         }
 
         /// <summary>
+        /// Deletes one stored scan report of the feature. The service has no call of its own for
+        /// it, so the report ID goes through DeleteInSecuredItems with the "ScanReport" data tag.
+        /// </summary>
+        public bool DeleteScanReport(FeatureType feature, string reportId)
+        {
+            return DeleteInSecuredItems(feature, new List<string>() { reportId }, "ScanReport");
+        }
+
+        /// <summary>
         /// Same contract as DeleteInSecuredItems: true only when the service confirms the restore.
         /// </summary>
         public bool RestoreInSecuredItems(FeatureType feature, List<string> ids, string data)

@@ -479,9 +479,17 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
 
             packet.UIFileType = GetUIFileType();
 
-            var str = data.ScanNowSync(FeatureType.FT_ScamDetector, lastChannlId, packet.ToJson());
+            var reply = data.ScanNowSync(FeatureType.FT_ScamDetector, lastChannlId, packet.ToJson());
 
-            var res = NewtonsoftHelper.DeserializeObject<ScamScanResult>(str);
+            // The feature answers with the result as JSON in Text; the client's own failures
+            // carry only the text "Internal Error", which becomes a failed result here.
+            var str = reply?.Text;
+            var res = !string.IsNullOrEmpty(str) && str.TrimStart().StartsWith("{") ? NewtonsoftHelper.DeserializeObject<ScamScanResult>(str) : null;
+            if (res == null)
+            {
+                res = new ScamScanResult { Success = false };
+                res.Message.Text = string.IsNullOrEmpty(str) ? "Internal Error" : str;
+            }
 
             if (!res.Success)
             {
