@@ -23,8 +23,20 @@ namespace Jalvivik.ManagementConsole.VM.Performance
 
         readonly FeaturesDataAccess _da;
         private ScheduelModel _performanceScheduelModel;
-        public PerformanceScheduleVM(BaseVM parent) : base(parent, ViewMode.View)
+        private readonly FeatureType _featureType;
+        private readonly string _schedulerSubType;
+
+        public PerformanceScheduleVM(BaseVM parent) : this(parent, FeatureType.PerformanceControl, ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler)
         {
+        }
+
+        /// <summary>
+        /// The vulnerability page keeps its schedule in its own feature and scheduler subtype.
+        /// </summary>
+        public PerformanceScheduleVM(BaseVM parent, FeatureType featureType, string schedulerSubType) : base(parent, ViewMode.View)
+        {
+            _featureType = featureType;
+            _schedulerSubType = schedulerSubType;
             _da = new FeaturesDataAccess();
 
             _performanceScheduelModel = new ScheduelModel();
@@ -60,8 +72,8 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             var model = Model as ScheduelModel;
 
             var scheduleSetting = ObjectModule.TaskSchedular.TaskSchedularSetting.GetTaskFromPolicies(
-                _da.GetPolicies(FeatureType.PerformanceControl, new System.Collections.Generic.List<string>() { ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler }),
-                ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler);
+                _da.GetPolicies(_featureType, new System.Collections.Generic.List<string>() { _schedulerSubType }),
+                _schedulerSubType);
 
             if (scheduleSetting != null)
             {
@@ -92,7 +104,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                 scheduleSetting.NotifyUserIfIssuesFound = _performanceScheduelModel.chkNotifyIfDetected_Checked;
 
                 string serializedSchedule = scheduleSetting.ToJson();
-                _da.SetPolicies(FeatureType.PerformanceControl, new System.Collections.Generic.List<string>() { serializedSchedule });
+                _da.SetPolicies(_featureType, new System.Collections.Generic.List<string>() { serializedSchedule });
             }
 
         }
@@ -102,8 +114,8 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             _performanceScheduelModel = new ScheduelModel();
 
             var scheduleSetting = ObjectModule.TaskSchedular.TaskSchedularSetting.GetTaskFromPolicies(
-                                    _da.GetPolicies(FeatureType.PerformanceControl, new System.Collections.Generic.List<string>() { ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler }),
-                                    ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler);
+                                    _da.GetPolicies(_featureType, new System.Collections.Generic.List<string>() { _schedulerSubType }),
+                                    _schedulerSubType);
             if (scheduleSetting != null)
             {
                 // Converts the stored 24-hour time back to the picker; Hour 0 shows as 12 AM.

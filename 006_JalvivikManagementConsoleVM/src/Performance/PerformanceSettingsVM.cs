@@ -43,9 +43,21 @@ namespace Jalvivik.ManagementConsole.VM.Performance
 
         private readonly FeaturesDataAccess _da;
         private SettingsSliderMode _sliderMode;
+        private readonly FeatureType _featureType;
+        private readonly string _policySubType;
 
-        public PerformanceSettingsVM(BaseVM parent) : base(parent, ViewMode.View)
+        public PerformanceSettingsVM(BaseVM parent) : this(parent, FeatureType.Tuneup, Protocol.Tuneup.SubTypeTuneupPolicy)
         {
+        }
+
+        /// <summary>
+        /// The vulnerability page shows the same settings for its own policy (feature and policy
+        /// subtype).
+        /// </summary>
+        public PerformanceSettingsVM(BaseVM parent, FeatureType featureType, string policySubType) : base(parent, ViewMode.View)
+        {
+            _featureType = featureType;
+            _policySubType = policySubType;
             this.BtnCustomSettings_Click = new RelayCommand(this.CustomSettingsExecute);
             this.BtnCancel_Click = new RelayCommand(this.CancelExecute);
             // SaveCanExecute gates Save, and each time it runs it also sets the error caption and
@@ -283,10 +295,10 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         /// </summary>
         private void RetrieveSettingsList()
         {
-            var policies = new List<string> { Protocol.Tuneup.SubTypeTuneupPolicy };
+            var policies = new List<string> { _policySubType };
 
-            var properties = _da.GetPolicies(FeatureType.Tuneup, policies);
-            var oTuneupPolicy = TuneupPolicyPacket.GetTuneupPolicy(properties);
+            var properties = _da.GetPolicies(_featureType, policies);
+            var oTuneupPolicy = GetPolicy(properties);
 
             if (oTuneupPolicy == null)
             {
@@ -334,10 +346,10 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         /// </summary>
         public override void PrepareToSave()
         {
-            var policies = new List<string> { Protocol.Tuneup.SubTypeTuneupPolicy };
+            var policies = new List<string> { _policySubType };
 
-            var properties = _da.GetPolicies(FeatureType.Tuneup, policies);
-            var oTuneupPolicy = TuneupPolicyPacket.GetVulnerabilityPolicy(properties);
+            var properties = _da.GetPolicies(_featureType, policies);
+            var oTuneupPolicy = GetPolicy(properties);
 
             if (oTuneupPolicy == null)
             {
@@ -349,8 +361,8 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             oTuneupPolicy.Properties = LstPerformanceSettings.Union(_invisibleCategoryList).ToList();
             oTuneupPolicy.SetSliderVal(ExManagementConsoleServices.ProductType, IsCustomToSliderMode(radSettingsCustom_Checked));
 
-            string jsonTuneup = TuneupPolicyPacket.ToJson(oTuneupPolicy, Protocol.Tuneup.SubTypeTuneupPolicy);
-            _da.SetPolicies(FeatureType.Tuneup, new List<string> { jsonTuneup });
+            string jsonTuneup = TuneupPolicyPacket.ToJson(oTuneupPolicy, _policySubType);
+            _da.SetPolicies(_featureType, new List<string> { jsonTuneup });
 
             // Rebuilt from the saved properties so the page shows exactly what was written.
             LstPerformanceSettings = new ObservableCollection<TuneupCategoryObject>(oTuneupPolicy.Properties.Where(item => item.Visible == true));
@@ -359,6 +371,15 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         public override void PrepareToHide()
         {
             LblChangesSaved_Show = false;
+        }
+
+        /// <summary>
+        /// Each policy subtype has its own reader; the save reads the policy the same way as the
+        /// load (it read the tune-up policy with the vulnerability reader, which finds nothing).
+        /// </summary>
+        private TuneupPolicy GetPolicy(List<string> properties)
+        {
+            return _policySubType == Protocol.Tuneup.SubTypeVulnerabilityPolicy ? TuneupPolicyPacket.GetVulnerabilityPolicy(properties) : TuneupPolicyPacket.GetTuneupPolicy(properties);
         }
 
     }

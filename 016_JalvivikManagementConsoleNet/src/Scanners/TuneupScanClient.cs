@@ -69,6 +69,46 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 
         #endregion Members
 
+        #region Constructors
+
+        /// <summary>
+        /// A new scan of the given feature on the given channel; the request is built from the
+        /// feature's policies when the scan starts.
+        /// </summary>
+        public TuneupScanClient(FeatureType featureType, string channelID, TuneupScanMode mode)
+        {
+            _featureType = featureType;
+            OriginalChannelID = channelID;
+            _mode = mode;
+        }
+
+        /// <summary>
+        /// A scan whose request was made ahead of time; it is sent unchanged.
+        /// </summary>
+        public TuneupScanClient(TuneupScanRequestPacket requestPacket)
+        {
+            _requestPacket = requestPacket;
+            _featureType = requestPacket.FeatureType;
+            OriginalChannelID = requestPacket.channelid;
+            _mode = requestPacket.ScanMode;
+            _type = requestPacket.ScanType;
+        }
+
+        /// <summary>
+        /// Follows a scan that is already running: the request only asks the service to attach to
+        /// it, on the running scan's channel.
+        /// </summary>
+        public TuneupScanClient(RunningScanData runningScan)
+        {
+            _featureType = runningScan.FeatureType;
+            OriginalChannelID = runningScan.ScanID;
+            _mode = runningScan.ScanMode;
+            _type = runningScan.ScanType;
+            _isHookOnly = true;
+        }
+
+        #endregion Constructors
+
         #region Overrides
 
         /// <summary>
