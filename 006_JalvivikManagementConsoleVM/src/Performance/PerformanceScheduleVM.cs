@@ -26,7 +26,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         private readonly FeatureType _featureType;
         private readonly string _schedulerSubType;
 
-        public PerformanceScheduleVM(BaseVM parent) : this(parent, FeatureType.PerformanceControl, ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler)
+        public PerformanceScheduleVM(BaseVM parent) : this(parent, FeatureType.TuneupFeature, ObjectModule.Protocol.Tuneup.SubTypeTuneupScheduler)
         {
         }
 

@@ -46,7 +46,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         private readonly FeatureType _featureType;
         private readonly string _policySubType;
 
-        public PerformanceSettingsVM(BaseVM parent) : this(parent, FeatureType.Tuneup, Protocol.Tuneup.SubTypeTuneupPolicy)
+        public PerformanceSettingsVM(BaseVM parent) : this(parent, FeatureType.TuneupFeature, Protocol.Tuneup.SubTypeTuneupPolicy)
         {
         }
 
