@@ -19,6 +19,15 @@ namespace Jalvivik.Common
         }
 
         /// <summary>
+        /// True for an absolute http or https address, so a report button's action can be told
+        /// from a JSON action list.
+        /// </summary>
+        public static bool IsURLValid(this string value)
+        {
+            return Uri.TryCreate(value, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+        }
+
+        /// <summary>
         /// Two-digit year and calendar quarter, so 2024-05-10 gives "24.2".
         /// </summary>
         public static String GetYearQuarter(this DateTime date)

@@ -54,7 +54,7 @@ namespace Jalvivik.ManagementConsole.VM.Helpers
                     {
                         // ExtraData is dereferenced here before any null check, so the later
                         // IsNullOrEmpty test guards only the URL branch.
-                        if (notification.ExtraData.IsGetUrlsOperation())
+                        if (FeaturesServiceExtensions.IsGetUrlsOperation(notification.ExtraData))
                         {
                             string WebUr, WebApp;
                             // The URL is opened only when GetUrls reports success; on failure

@@ -120,7 +120,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
 
         private void BackExecute()
         {
-            if (ViewMode == ViewMode.Feature)
+            if (ViewMode == ViewMode.View)
             {
                 ((ViewNavigation.MainWindow.vmPerformancePage.NVM as PerformancePageVM).vmOverview).Show(true, null);
             }

@@ -738,7 +738,7 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
           return;
         this.ActionResponse = ReportInfoLine.ReportInfoFrom(responce[0].ReportLine, (ICommand) null, false, true);
       });
-      this.Perform(action, (ReportLineItem) this.modelReport._report, ScamProtectionReportsVM.Resx("JID_MC_MSG_EXECUTING"), onAfterExecution);
+      this.Perform(action, this.modelReport._report, ScamProtectionReportsVM.Resx("JID_MC_MSG_EXECUTING"), onAfterExecution);
     }));
   }
 

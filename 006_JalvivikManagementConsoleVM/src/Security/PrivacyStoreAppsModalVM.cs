@@ -156,7 +156,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
                     // Each app starts with both camera and microphone flags set to true and is
                     // sorted by display name.
-                    var newList = response.SystemApps.Select(app => new CamMicExclusionRecord(new AppExcludeItem(app, true, true))).OrderBy(a=>a.DisplayName).ToList();
+                    var newList = response.SystemApps.Select(app => new CamMicExclusionRecord(new AppExcludeItem(app, true, true, -1))).OrderBy(a=>a.DisplayName).ToList();
 
                     listStoreApps = new ObservableItemCollection<CamMicExclusionRecord>(newList);
                     // An empty result shows the same failure panel as an exception.

@@ -561,7 +561,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 // with the request.
                 targetScanPage.ShowExt(req, () =>
                 {
-                    targetScanPage.StartScan();
+                    targetScanPage.StartScan(String.Empty);
                     Hide();
                 });
 

@@ -2362,7 +2362,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     _closeRequestEvent.WaitOne();
                     if (_allowClose)
                     {
-                        if (ViewMode == ViewMode.Integrated)
+                        if (ViewMode == ViewMode.View)
                         {
                             (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmOverviewPage.Show();
                         }
@@ -2379,7 +2379,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             }
             else
             {
-                if (ViewMode == ViewMode.Integrated)
+                if (ViewMode == ViewMode.View)
                 {
                     (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmOverviewPage.Show();
                 }

@@ -405,12 +405,12 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 return false;
             }
 
-            var bp = GenericPacket.GetPacketEx(res[0].RequestExecutePacket.ElementAt(0), false);
+            var bp = GenericPacket.GetPacketEx(res[0].RequestExecutePacket, false);
 
             // Check if that is packet for scanning requested by agent
             if (bp.IsEventOf(Protocol.ControlCenter.Type, Protocol.ControlCenter.AVScanRequest))
             {
-                AVScanRequestPacket packet = AVScanRequestPacket.GetRequestPacket(res[0].RequestExecutePacket.ElementAt(0), Protocol.RequestedByManagementConsole);
+                AVScanRequestPacket packet = AVScanRequestPacket.GetRequestPacket(res[0].RequestExecutePacket, Protocol.RequestedByManagementConsole);
 
                 //This is what should happen, the cleaning should start
                 ScanPageVM targetScanPage = null;

@@ -544,7 +544,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             try
             {
-                var resolved = PathsHelper.ResolvePaths(paths, resolvePaths: true);
+                var resolved = PathsHelper.ResolvePaths(paths, filesOnly: true);
                 var resolvedDirs = resolved.Item1.Select(kv => kv.Value).ToArray();
                 var failedPathsCount = resolved.Item2.Count;
 

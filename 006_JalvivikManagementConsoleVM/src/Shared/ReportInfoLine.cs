@@ -74,7 +74,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
         public string ToolTip { get; set; }
         public bool ToolTip_Visible { get; set; }
 
-        public static ReportInfoLine ReportInfoFrom(ReportLine line, ICommand actionHandler, bool indented = false, bool enableActions = true)
+        public static ReportInfoLine ReportInfoFrom(ReportLine line, ICommand actionHandler = null, bool indented = false, bool enableActions = true)
         {
             ReportInfoLine uiLine;
             try
@@ -114,7 +114,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
                     List<RequestActionItem> requestActionItems = null;
 
 
-                    if (!line.ButtonAction.StartsWith(EntitlementAction.EntActionMark) && !line.ButtonAction.IsURLValid() && line.ButtonAction.IsJson())
+                    if (!line.ButtonAction.StartsWith(EntitlementAction.EntActionMark) && !line.ButtonAction.IsURLValid() && NewtonsoftHelper.IsJson(line.ButtonAction))
                     {
                         try
                         {
@@ -127,7 +127,7 @@ namespace Jalvivik.ManagementConsole.VM.Shared
 
                     // Any JSON action string is parsed here as well, so the result of this parse
                     // is the one kept.
-                    if (line.ButtonAction.IsJson())
+                    if (NewtonsoftHelper.IsJson(line.ButtonAction))
                     {
                         try
                         {
