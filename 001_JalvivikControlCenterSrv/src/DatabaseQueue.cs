@@ -7,7 +7,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using System.IO;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using System.ServiceProcess;
 using System.Threading;
@@ -70,7 +70,7 @@ namespace Jalvivik.ControlCenterSrv
                         // Plugin-scan detections live in the separate malware plugin database; an
                         // empty path selects the default antivirus database. The user-action flag
                         // picks UserAppliedActions or ScannerAppliedActions.
-                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.RTPluginScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.UserAppliedActions : DBAttribute.ScannerAppliedActions, detectPacket.ScanMode);
+                        AntiVirusDAL.UpdatePacket(detectPacket.ScanID, detectPacket.DetectionID, detectPacket.QuarantineID, avPacket, detectPacket.ScanMode == AVUtils.ScanMode.scanModeURLScan ? CommonDAL.MalwarePluginDataBaseFilePath : "", packet.GetBooleanValue(Protocol.Database.UserAppliedActionKey, false) ? DBAttribute.UserAppliedActions : DBAttribute.ScannerAppliedActions, detectPacket.ScanMode);
                     }
                     else if (packet.IsSubTypeOf(Protocol.Database.SubTypeUpdatePacketsWithUserAction))
                     {
@@ -106,7 +106,7 @@ namespace Jalvivik.ControlCenterSrv
                 else if (packet.IsSubTypeOf(Protocol.GenericNotification.MalwareDetectIDReported))
                 {
                      string detectionID = packet.GetValue(Protocol.GenericNotification.MalwareDetectIDReported, "");
-                    if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.RTPluginScan)
+                    if (packet.GetIntValue("ScanMode", 0) == (int)AVUtils.ScanMode.scanModeURLScan)
                         AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, CommonDAL.MalwarePluginDataBaseFilePath);
                     else
                         AntiVirusDAL.UpdateAttributeValue(detectionID.ToString(), DBAttribute.MalwareReported, null);
@@ -150,11 +150,11 @@ namespace Jalvivik.ControlCenterSrv
                         //send cloud events:
                         if(packet.GetBooleanValue("HiddenFile", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.AntiVirus, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenFileDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.HiddenFileMalware.ToString());
                         }
                         else if (packet.GetBooleanValue("HiddenProcess", false))
                         {
-                            EventsMgr2.PushProductEvent(ProductType.AntiVirus, EventComponentID.Antivirus, EventFeatureID.Internal, SecurityEvent.HiddenProcessDetected.ToString());
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.MalwareScanner, EventFeatureID.Security, SecurityEvent.HiddenProcessMalware.ToString());
                         }
                     }
                     else
@@ -162,13 +162,13 @@ namespace Jalvivik.ControlCenterSrv
                         AntiVirusDAL.StorePacket(packet);
                     }
 
-                    if(LocalConfig.Instance.IsSMBProduct(ProductType.AntiVirus))
+                    if(LocalConfig.Instance.IsSMBProduct(ProductType.SuiteProduct))
                     {
                         bool enabled, postObjectData, onMalwareDetect, onMalwareRemoved;
-                        EventsMgr.GetPolicyProperties(out enabled, out postObjectData, out onMalwareDetect, out onMalwareRemoved, ProductType.AntiVirus);
+                        EventsMgr.GetPolicyProperties(out enabled, out postObjectData, out onMalwareDetect, out onMalwareRemoved, ProductType.SuiteProduct);
                         // The SMB detection event is sent only when the policy asks for it and the
                         // antivirus entitlement has not expired.
-                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.AntiVirus, EntitlementComp.AV))
+                        if(onMalwareDetect && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM))
                         {
                             // The task runs after this method returns, so it works on a clone
                             // rather than on the packet the queue may reuse.

@@ -9,7 +9,9 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.AppsMgr;
 using Jalvivik.ObjectModule.Packets.Common;
 using Jalvivik.ObjectModule.Privacy;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.TODO;
 using System;
@@ -37,7 +39,7 @@ namespace Jalvivik.Features
                     var name = "ROI" + ResourceMgr.Instance.GetValue("JID_ScheduledScan");
                     // IgnoreOnEmptyData is passed as the string "True", because the extra settings
                     // dictionary holds only strings.
-                    _aVTaskSchedularSetting.CreateTask(true, name, Schedular.AVROIReportScheduledID, Protection.On, TaskScheduleType.Daily, TaskVisibilityType.Locked, 1, 9, 0,false,false,false, new Dictionary<string, string>() { { "IgnoreOnEmptyData",true.ToString()} });
+                    _aVTaskSchedularSetting.CreateTask(true, name, Schedular.AVROIReportScheduledID, Protection.On, TaskScheduleType.Daily, TaskVisibilityType.LaunchedMinimized, 1, 9, 0,false,false,false, new Dictionary<string, string>() { { "IgnoreOnEmptyData",true.ToString()} });
                 }
 
                 return TaskSchedularSetting.GetTaskJsonByID(Schedular.AVROIReportScheduledID);
@@ -150,10 +152,10 @@ namespace Jalvivik.Features
 
                 // RenewSubscription excludes every other remediation. Only a failure notice is
                 // sent, and no local repair is attempted.
-                if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.RenewSubscription).Any())
+                if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Renew).Any())
                 {
                     Logger.Instance.Warn($"{_featureType} SecureNow - Renew Remediation Command");
-                    snp.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.RenewSubscription, false);
+                    snp.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.Renew, false);
                 }
                 else
                 {
@@ -200,17 +202,17 @@ namespace Jalvivik.Features
                         return true;
                     }
 
-                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Restart).Any())
+                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.RebootNow).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Starting the service...");
-                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowStartScanner", percentage: "0", command: RemediationCommand.Restart);
+                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowStartScanner", percentage: "0", command: RemediationCommand.RebootNow);
                         if (ServiceHelper.StartServices(_hostingServices) && ServiceHelper.AreRunning(_hostingServices))
                         {
-                            snp.NotifyRemediationCompleted(resourceID: "JID_FixNowAvSrvRunningNow", command: RemediationCommand.Restart);
+                            snp.NotifyRemediationCompleted(resourceID: "JID_FixNowAvSrvRunningNow", command: RemediationCommand.RebootNow);
                         }
                         else
                         {
-                            snp.NotifyRemediationFailed(resourceID: "JID_FixNowFaildStartAvSrv", RemediationCommand.Restart);
+                            snp.NotifyRemediationFailed(resourceID: "JID_FixNowFaildStartAvSrv", RemediationCommand.RebootNow);
                         }
                     }
 
@@ -232,7 +234,7 @@ namespace Jalvivik.Features
                         if (!activateAVComp)
                         {
                             AntiVirusAVCFeature avcFeature = new AntiVirusAVCFeature();
-                            avcFeature._featureType = FeatureType.AVC;
+                            avcFeature._featureType = FeatureType.AVCFeature;
                             if (Protection.IsSnooze(avcFeature.GetProtectionStatus()))
                             {
                                 Logger.Instance.Trace("AntiVirus SecureNow - Will Turn AVC since its only under snooze.");
@@ -294,7 +296,7 @@ namespace Jalvivik.Features
                         return true;
                     }
 
-                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.UpdateNow).Any())
+                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Update).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Updating signatures now...");
                         _secureNowEvent.Reset();
@@ -313,7 +315,7 @@ namespace Jalvivik.Features
                         return true;
                     }
 
-                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.ScanNow).Any())
+                    if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Scan).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Attempting to run Full Scan ...");
                         // Polls once a second while the named initializing event is active,
@@ -324,7 +326,7 @@ namespace Jalvivik.Features
                             if (!Events.IsActive("Global\\AMRT_INITILIAZING_EVENT"))
                                 break;
                             Thread.Sleep(1000);
-                            snp.NotifyRemediationRunning(resourceID: "JID_Engineinitializing", percentage: "1", command: RemediationCommand.ScanNow);
+                            snp.NotifyRemediationRunning(resourceID: "JID_Engineinitializing", percentage: "1", command: RemediationCommand.Scan);
                         }
                         Logger.Instance.Trace("AntiVirus SecureNow - Full Scan : Waiting for AMRT_INITILIAZING_EVENT completd.");
                         var avScanRequestPacket = new AVScanRequestPacket(channelID);
@@ -392,9 +394,9 @@ namespace Jalvivik.Features
             //New class default constructor, internally sets up the environment as well.
             AVRebootRequiredMgr = new Common.AVFeature.AVRebootRequiredMgr(this);
 
-            _productType = ProductType.ProductTypeEndpoint;
-            _featureType = FeatureType.AntiVirus;
-            _entitlementComp = EntitlementComp.APP;
+            _productType = ProductType.SuiteProduct;
+            _featureType = FeatureType.AntiVirusFeature;
+            _entitlementComp = EntitlementComp.AM;
 
             _isWin10 = CommonHelper.IsWindows10OrHigher();
             _roiReport = new ROIReport(_productType, _featureType);

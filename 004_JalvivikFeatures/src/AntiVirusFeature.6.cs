@@ -5,11 +5,11 @@ using System.Linq;
 using Jalvivik.Common;
 using Jalvivik.DAL;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Devices;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Packets.AVPackets;
@@ -17,7 +17,7 @@ using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using Jalvivik.Common.Commands80;
 using Jalvivik.ObjectModule.Packets.Reports80;
 using Jalvivik.ObjectModule.Features;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.Features.Common.AVFeature;
 using System.Diagnostics;
@@ -243,16 +243,16 @@ namespace Jalvivik.Features
             {
                 if (type == GlobalVar.Device)
                 {
-                    featureStatistics.Type = FeatureType.Av;
+                    featureStatistics.Type = FeatureType.AntiVirusFeature;
                     featureStatistics.LastUpdateTime = CommonHelper.GetFeatureActionTimeInUTC(GetLastUpdateTime());
                     featureStatistics.LastSecureTime = CommonHelper.GetFeatureActionTimeInUTC(GetLastSecureTime());
                     featureStatistics.Status = IsSecured();
 
-                    // A disabled feature reports a fixed status with FeatureType.None and skips
+                    // A disabled feature reports a fixed status with FeatureType.UnknownFeature and skips
                     // the overview data entirely.
                     if (IsDisabled())
                     {
-                        featureStatistics.Status = new FeatureStatus(true, FeatureType.None);
+                        featureStatistics.Status = new FeatureStatus(true, FeatureType.UnknownFeature);
                         return featureStatistics;
                     }
 
@@ -450,7 +450,7 @@ namespace Jalvivik.Features
             AVQuarantineRequestPacket dataPacket = null;
             List<string> chunck_of_ids = new List<string>();
             AsyncData asyncData = null;
-            SecurityEvent securityEvent = SecurityEvent.Threat_Quarantine_Deleted;
+            SecurityEvent securityEvent = SecurityEvent.UserDeletedFromQuarantine;
             try
             {
                 Logger.Instance.Trace("Requested - DeleteInSecuredItems started.");
@@ -462,7 +462,7 @@ namespace Jalvivik.Features
 
                 ProductType productType = _productType;
                 EventComponentID eventComponentID = EventComponentID.CTComponent;
-                EventFeatureID eventFeatureID = EventFeatureID.FeatAV;
+                EventFeatureID eventFeatureID = EventFeatureID.Security;
                 // The product event is pushed before any removal is attempted, so it fires even
                 // when the deletion later fails.
                 EventsMgr2.PushProductEvent(productType, eventComponentID, eventFeatureID, securityEvent.ToString());

@@ -2,7 +2,9 @@ using Jalvivik.Common;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,9 +92,9 @@ namespace Jalvivik.Features
         /// </summary>
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.Solutions;
-            _featureType = FeatureType.ApplicationControl;
-            _entitlementComp = EntitlementComp.None;
+            _productType = ProductType.SuiteProduct;
+            _featureType = FeatureType.ApplicationControlFeature;
+            _entitlementComp = EntitlementComp.Unknown;
             return true;
         }
 

@@ -150,10 +150,10 @@ namespace Jalvivik.Features
         void _updateCache(string by, int millisecondsTimeout = 60000)
         {
 
-            if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+            if (_backupSDKType == BackupSDKType.StandAloneMilero)
             {
             }
-            else if (_backupSDKType == BackupSDKType.sdk_Milero)
+            else if (_backupSDKType == BackupSDKType.Milero)
             {
                 _updateInfraScaleCache(by, millisecondsTimeout);
             }
@@ -465,12 +465,12 @@ namespace Jalvivik.Features
 
                 try
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         Logger.Instance.Error($"GetHistoryRecords - Doesn't support {_backupSDKType}", true);
                         return list;
                     }
-                    else if (_backupSDKType == BackupSDKType.sdk_Milero)
+                    else if (_backupSDKType == BackupSDKType.Milero)
                     {
                         var xxx = BackupRestoreDAL.GetSummaryReport(filter);
                         list.Add(xxx);
@@ -492,12 +492,12 @@ namespace Jalvivik.Features
 
                 try
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         Logger.Instance.Error($"GetHistoryRecords - Doesn't support {_backupSDKType}", true);
                         return list;
                     }
-                    else if (_backupSDKType == BackupSDKType.sdk_Milero)
+                    else if (_backupSDKType == BackupSDKType.Milero)
                     {
                         var xxx = BackupRestoreDAL.GetHistoryReport(filter);
                         list.Add(xxx);
@@ -565,7 +565,7 @@ namespace Jalvivik.Features
 
                 if (requestedPolicies != null && requestedPolicies.Contains(Protocol.Backup.SubTypeBackupDashboardUrl))
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         policies.Add(URLs.MileroPortalURL);
                     }
@@ -633,11 +633,11 @@ namespace Jalvivik.Features
 
                             if (_schedularEnabledBefore == Protection.Off && currentStatus == Protection.On)
                             {
-                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fBackup, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledBackupSettings_on.ToString());
+                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserEnabledSchedular.ToString());
                             }
                             if (_schedularEnabledBefore == Protection.On && currentStatus == Protection.Off)
                             {
-                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fBackup, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledBackupSettings_off.ToString());
+                                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserDisabledSchedular.ToString());
                             }
                             _schedularEnabledBefore = currentStatus;
                         }
@@ -737,13 +737,13 @@ namespace Jalvivik.Features
 
                     if (IsDisabled())
                     {
-                        result.Status = new FeatureStatus(true, FeatureType.Unknown);
+                        result.Status = new FeatureStatus(true, FeatureType.UnknownFeature);
                         return result;
                     }
 
                     // Both sdk_MileroNG branches return only client statistics. Restore data
                     // and ROI are left empty.
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG && LocalConfig.SimplifiedSAMileroIntegrarion)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero && LocalConfig.SimplifiedSAMileroIntegrarion)
                     {
                         var additionalActions = Jalvivik.BackupRestore.MileroBackupClient.sGetStatistics();
 
@@ -761,7 +761,7 @@ namespace Jalvivik.Features
                     }
 
 
-                    if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
                         // If _backupClient is null, the Dictionary constructor throws and the
                         // catch returns the partial result.
@@ -837,8 +837,8 @@ namespace Jalvivik.Features
             {
                 // check suite supports backup
 
-                if ((_productType == ProductType.DefaultProduct && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
-                    (_productType == ProductType.StandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup)
+                if ((_productType == ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
+                    (_productType == ProductType.BackupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup)
                     )
                 {
                     Logger.Instance.Error("Backup Not Entitled : Suite type not supported.", false);
@@ -908,7 +908,7 @@ namespace Jalvivik.Features
                     alerted && daysToExpiration <= LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity)
                 {
                     Logger.Instance.Warn($"{_featureType}.IsSecured - Will set remediation with 'renew' since license has expired or near expiration, days to expiration:{daysToExpiration}, alerted:{alerted}", false);
-                    status.Add(RemediationCommand.renew);
+                    status.Add(RemediationCommand.Renew);
                     status.DaysToExpiration = daysToExpiration;
                 }
 
@@ -981,10 +981,10 @@ namespace Jalvivik.Features
 
                 // A renew remediation takes priority over needbackup. If the licence needs
                 // renewal, no backup is started.
-                if (secureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.renew).Any())
+                if (secureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Renew).Any())
                 {
                     Logger.Instance.Warn($"{_featureType} SecureNow - Renew Remediation Command", false);
-                    response.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.renew, false);
+                    response.NotifyRemediationFailed("JID_FixNowRenewSubscription", RemediationCommand.Renew, false);
                 }
                 else if (secureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.needbackup).Any())
                 {
@@ -1056,7 +1056,7 @@ namespace Jalvivik.Features
                         _schedularTaskID,
                         Protection.Off,
                         TaskScheduleType.Weekly,
-                        TaskVisibilityType.Normal,
+                        TaskVisibilityType.LaunchedMaximized,
                         2, 6,
                         0, true, true
                         );
@@ -1171,7 +1171,7 @@ namespace Jalvivik.Features
 
                 // The install is tried only for sdk_Milero. Any reason it returns aborts the
                 // job and is reported as the failure text.
-                if (_backupSDKType == BackupSDKType.sdk_Milero && !IsInstalled())
+                if (_backupSDKType == BackupSDKType.Milero && !IsInstalled())
                 {
                     InstallBackupFeature(requestJson, _featureType, out reason);
                     if (!string.IsNullOrEmpty(error) || !string.IsNullOrEmpty(reason))
@@ -1448,7 +1448,7 @@ namespace Jalvivik.Features
                 string reason;
 
                 // Milero will scan in UI -
-                if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                if (_backupSDKType == BackupSDKType.StandAloneMilero)
                 {
                     data = "";
                     if (!IsEntitled($"{_featureType}:ScanNowSync", out reason))
@@ -1477,7 +1477,7 @@ namespace Jalvivik.Features
 
                 request.ScanFeatureType = _featureType;
                 // This branch cannot be reached, because sdk_MileroNG already returned above.
-                if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                if (_backupSDKType == BackupSDKType.StandAloneMilero)
                 {
                     Logger.Instance.Error($"{_backupSDKType} - Operation not supported", true);
                     response = new BackupResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
@@ -1585,10 +1585,10 @@ namespace Jalvivik.Features
                     _currentScanReqeust.GetPacket(data);
                 }
 
-                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.fBackup,
+                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.fGatewayService, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore,
                     request.GetBooleanValue("IsShellScan", false) ?
-                    Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.BackupShellScanStarted.ToString()
-                    : (request.BackupType == BackupType.scheduled ? Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledBackupStarted : Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ManualBackupStarted).ToString());
+                    Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedShellBackup.ToString()
+                    : (request.BackupType == BackupType.scheduled ? Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.ScheduledScanInitiated : Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedBackup).ToString());
 
 
                 // Console UI backup
@@ -1639,13 +1639,13 @@ namespace Jalvivik.Features
             var result = new ReportLineEx();
             result.ResultOk = false;
 
-            if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+            if (_backupSDKType == BackupSDKType.StandAloneMilero)
             {
                 string reason;
                 if (!IsEntitled($"{_featureType}:ScanNowSync", out reason))
                 {
                     result.Text = reason;
-                    result.Severity = ReportSeverity.Critical;
+                    result.Severity = ReportSeverity.High;
                 }
                 else
                 {
@@ -1653,7 +1653,7 @@ namespace Jalvivik.Features
                     if (!result.ResultOk)
                     {
                         result.Text = ResourceMgr.Instance.GetStringValue("JID_FailedLaunchMilero");
-                        result.Severity = ReportSeverity.Error;
+                        result.Severity = ReportSeverity.High;
                     }
 
                 }
@@ -1661,7 +1661,7 @@ namespace Jalvivik.Features
             else
             {
                 result.Text = ResourceMgr.Instance.GetStringValue("JID_OperationNotSuiteTypeSupported");
-                result.Severity = ReportSeverity.Critical;
+                result.Severity = ReportSeverity.High;
             }
 
             return result;
@@ -1700,7 +1700,7 @@ namespace Jalvivik.Features
         {
             errorMsg = "";
 
-            if (_backupSDKType == BackupSDKType.sdk_Milero || _backupSDKType == BackupSDKType.sdk_MileroNG)
+            if (_backupSDKType == BackupSDKType.Milero || _backupSDKType == BackupSDKType.StandAloneMilero)
             {
                 if (!IsInstalled())
                 {
@@ -1762,11 +1762,11 @@ namespace Jalvivik.Features
         public override void OnSchedulerNotify(RunTaskArgs args)
         {
 
-            if (args.CBType == CBType.fOnMultipleMethods_Notify_TaskArgs)
+            if (args.CBType == CBType.FIVE_MINS_TIMER)
             {
                 // The service description is changed once per run, the first time this callback
                 // fires.
-                if (_backupSDKType == BackupSDKType.sdk_INFRASCALE && !_srvChanged)
+                if (_backupSDKType == BackupSDKType.InfraScale && !_srvChanged)
                 {
                     _srvChanged = true;
                     ChangeDescription("sagentservice", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.Backup));
@@ -1775,9 +1775,9 @@ namespace Jalvivik.Features
                 // ANCHOR - ON SCHEDULER NOTIFY - ON MULTIPLE METHODS
 
 
-                if (args.CBType == CBType.fOnMultipleMethods_Notify_TaskArgs)
+                if (args.CBType == CBType.FIVE_MINS_TIMER)
                 {
-                    if (_backupSDKType == BackupSDKType.sdk_INFRASCALE)
+                    if (_backupSDKType == BackupSDKType.InfraScale)
                     {
                         // Retries the cache refresh on scheduler ticks only after 1 to 3 failed
                         // tries. 0 means the first refresh has not run yet, and int.MaxValue means
@@ -1787,11 +1787,11 @@ namespace Jalvivik.Features
                             _updateCache("OnSchedulerNotify-" + OverviewPageAttempts.ToString(), 30000);
                         }
                     }
-                    else if (_backupSDKType == BackupSDKType.sdk_MileroNG)
+                    else if (_backupSDKType == BackupSDKType.StandAloneMilero)
                     {
 
                         // save a job 'milero installed' to cloud status, cloud only connects to backup policy on start. this will refresh that
-                        _updateCache($"{CBType.fOnMultipleMethods_Notify_TaskArgs}", 0);
+                        _updateCache($"{CBType.FIVE_MINS_TIMER}", 0);
 
                         if (LocalConfig.SimplifiedSAMileroIntegrarion)
                         {
@@ -1820,11 +1820,11 @@ namespace Jalvivik.Features
 
                 }
             }
-            else if (args.CBType == CBType.Notify_TaskArgs)
+            else if (args.CBType == CBType.SendTaskScheduler)
             {
                 // Each feature reacts only to its own scheduled task ID.
-                if ((args.Id == Protocol.Schedular.BackupScheduledID && _featureType == FeatureType.Backup) ||
-                    (args.Id == Protocol.Schedular.BackupSAScheduledID && _featureType == FeatureType.SABackup))
+                if ((args.Id == Protocol.Schedular.BackupScheduledID && _featureType == FeatureType.BackupFeature) ||
+                    (args.Id == Protocol.Schedular.BackupSAScheduledID && _featureType == FeatureType.BackupSAFeature))
                 {
                     try
                     {
@@ -1858,7 +1858,7 @@ namespace Jalvivik.Features
 
                             // Tasks that are not Normal visibility go through the shell path in
                             // ScanNow, which launches the viewer process.
-                            if(sched.VisibilityType!=TaskVisibilityType.Normal)
+                            if(sched.VisibilityType!=TaskVisibilityType.LaunchedMaximized)
                             {
                                 request.ScanRequestedBy = Protocol.RequestedByShellSchedular;
                                 request.AddBooleanValue("IsShellSchedular", true);
@@ -1915,8 +1915,8 @@ namespace Jalvivik.Features
             _restoreFeature = (BaseFeature)privateData;
 
 
-            _schedularTaskID = _productType == ProductType.DefaultProduct ? Protocol.Schedular.BackupScheduledID : Protocol.Schedular.BackupSAScheduledID;
-            LastBackTimeRegKeyName = _featureType == FeatureType.Backup ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
+            _schedularTaskID = _productType == ProductType.SuiteProduct ? Protocol.Schedular.BackupScheduledID : Protocol.Schedular.BackupSAScheduledID;
+            LastBackTimeRegKeyName = _featureType == FeatureType.BackupFeature ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
 
 
             _scanFixIntervalDays = Protocol.Backup.ScanFixIntervalDays;
@@ -1924,12 +1924,12 @@ namespace Jalvivik.Features
 
             // The Milero path returns early. It skips the client and server start and does not
             // create the default policy and schedule.
-            if (_backupSDKType == BackupSDKType.sdk_INFRASCALE)
+            if (_backupSDKType == BackupSDKType.InfraScale)
             {
                 _backupClient = new InfraScaleBackupClient();
                 ((InfraScaleBackupClient)_backupClient)._onBeforeBackup += _backupClient__onBeforeBackup;
             }
-            else if (_backupSDKType == BackupSDKType.sdk_Milero)
+            else if (_backupSDKType == BackupSDKType.Milero)
             {
                 _backupClient = new MileroBackupClient();
                 ((MileroBackupClient)_backupClient)._onBeforeBackup += _backupClient__onBeforeBackup;

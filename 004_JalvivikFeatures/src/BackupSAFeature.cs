@@ -13,9 +13,9 @@ namespace Jalvivik.Features
     {
         public override bool OnStart(object privateData = null)
         {
-            _productType = ProductType.BackupSA;
-            _featureType = FeatureType.Backup;
-            _entitlementComp = EntitlementComp.Backup;
+            _productType = ProductType.BackupStandAloneProduct;
+            _featureType = FeatureType.BackupFeature;
+            _entitlementComp = EntitlementComp.CO;
             return base.OnStart(privateData);
         }
     }

@@ -4,7 +4,8 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Protection;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -22,8 +23,8 @@ namespace Jalvivik.Features
         public PrivacyShieldFeature() : base()
         {
             _featureType = FeatureType.PrivacyShield;
-            _productType = ProductType.Monitor;
-            _entitlementComp = EntitlementComp.Any;
+            _productType = ProductType.SuiteProduct;
+            _entitlementComp = EntitlementComp.Unknown;
         }
 
         public override string GetDescription()
@@ -130,8 +131,8 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             _featureType = FeatureType.PrivacyShield;
-            _productType = ProductType.Monitor;
-            _entitlementComp = EntitlementComp.Any;
+            _productType = ProductType.SuiteProduct;
+            _entitlementComp = EntitlementComp.Unknown;
 
             return true;
         }

@@ -18,7 +18,8 @@ using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events;
 
 using Jalvivik.Common;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Jalvivik.ObjectModule.Packets.Notifications;
@@ -139,7 +140,7 @@ namespace Jalvivik.Features
                                 tmp.Add(new Jalvivik.ObjectModule.Dashboards.DashboardItem
                                 {
                                     Action = -1,
-                                    FeatureType = FeatureType.UNKNOWN,
+                                    FeatureType = FeatureType.UnknownFeature,
                                     Name = ResourceMgr.Instance.GetValue("JID_UserDashboardSelectYourAction"),
                                     Description = ResourceMgr.Instance.GetValue("JID_UserDashboardDesc"),
                                 });
@@ -288,9 +289,9 @@ namespace Jalvivik.Features
         public override bool OnStart(object privateData = null)
         {
             // SMB 
-            _productType = ProductType.SAFE_BACKUP;
-            _featureType = FeatureType.BACKUP;
-            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
+            _productType = ProductType.BackupStandAloneProduct;
+            _featureType = FeatureType.ProductBackupFeature;
+            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.CO;
 
             // Default support-page policy is generated at start, so later support-page requests
             // have data to build from.
@@ -536,7 +537,7 @@ namespace Jalvivik.Features
                 return;
             }
 
-            if (_backupSDKType == ObjectModule.Backup.BackupSDKType.MileroCloud)
+            if (_backupSDKType == ObjectModule.Backup.BackupSDKType.StandAloneMilero)
             {
                 Logger.Instance.Trace(string.Format("{0} SetPolicies(proxy) - Do nothing with _backupSDKType = {1}", _featureType, _backupSDKType));
             }

@@ -6,7 +6,7 @@ using Jalvivik.DAL;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
@@ -14,7 +14,7 @@ using Jalvivik.ObjectModule.NotificationCenter;
 using Jalvivik.ObjectModule.Packets.Notification;
 using Jalvivik.ObjectModule.Packets.NotificationCenter;
 using Jalvivik.ObjectModule.Packets.Tuneup;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.ObjectModule.TaskSchedular;
@@ -106,7 +106,7 @@ namespace Jalvivik.Features
         {
             try
             {
-                string id = _productType == Net.ProductType.Suite ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
+                string id = _productType == Net.ProductType.SuiteProduct ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
                 
                 // tuneup scheduled task exists already
                 if (TaskSchedularSetting.IsTaskExists(id))
@@ -120,8 +120,8 @@ namespace Jalvivik.Features
                         ResourceMgr.Instance.GetValue("JID_ScheduledScan"),
                         id,
                         Protection.On,
-                        TaskScheduleType.DAILY, 
-                        TaskVisibilityType.NeverVisible,      // always hidden since this is the default tuneup scan schedule
+                        TaskScheduleType.Daily, 
+                        TaskVisibilityType.Background,      // always hidden since this is the default tuneup scan schedule
                         1,  // duration
                         6,  // 6AM
                         0   // 0 minute
@@ -319,7 +319,7 @@ namespace Jalvivik.Features
                 t.Start();
 
                 // Notify CC that we are about to begin the scan/clean now 
-                bool standAlone = (_featureType == Net.FeatureType.TuneupSA || _featureType == Net.FeatureType.VulnerabilityScannerSA);
+                bool standAlone = (_featureType == Net.FeatureType.TuneupSAFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature);
                 new TuneupScanResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_ValidatingAccount"))
                 {
                     Status = Status.Running,
@@ -412,7 +412,7 @@ namespace Jalvivik.Features
                         ScanMode = request.ScanMode,
                         ScanType = request.ScanType,
                         IsVulnerabilityScan = request.VulnerabilityScan,
-                        VisibilityType =  TaskVisibilityType.NeverVisible,
+                        VisibilityType =  TaskVisibilityType.Background,
                         ScanProgress = 0,
                         ScanStartTime = CommonHelper.DateTimeToTimeT(DateTime.Now.ToLocalTime())
                     }
@@ -515,7 +515,7 @@ namespace Jalvivik.Features
                 // send an error packet
                 new TuneupScanResponsePacket(request, string.IsNullOrEmpty(jidErrMessage) ? ResourceMgr.Instance.GetStringValue("JID_InternalError") : ResourceMgr.Instance.GetStringValue(jidErrMessage, jidErrMsgParam))
                 {
-                    StandAlone = (_featureType == Net.FeatureType.TuneupSA || _featureType == Net.FeatureType.VulnerabilityScannerSA),
+                    StandAlone = (_featureType == Net.FeatureType.TuneupSAFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature),
                     VulnerabilityScan = request.VulnerabilityScan,
                     Aborted = SecureNowProperties.Cancled
                 }.WriteOnceW(SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, request.channelid);
@@ -587,20 +587,20 @@ namespace Jalvivik.Features
 
                 // Renewal takes priority: when a renew remediation is pending, no scan is started
                 // and a failure is reported instead.
-                if (status.RemediationList.Where(kvp => kvp.Key == Net.RemediationCommand.RenewSubscription).Any())
+                if (status.RemediationList.Where(kvp => kvp.Key == Net.RemediationCommand.Renew).Any())
                 {
                     Logger.Instance.Warn($"{_featureType} SecureNow - Renew Remediation Command");
-                    secureNowPacket.NotifyRemediationFailed("JID_FixNowRenewSubscription", Net.RemediationCommand.RenewSubscription, false);
+                    secureNowPacket.NotifyRemediationFailed("JID_FixNowRenewSubscription", Net.RemediationCommand.Renew, false);
                 }
                 else if (status.RemediationList.Where(kvp => kvp.Key == Net.RemediationCommand.FullScan).Any())
                 {
                     Logger.Instance.Trace("Tuneup SecureNow - Attempting to run Scan ...");
                     List<string> policies = null;
-                    if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+                    if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                     {
                         policies = GetPolicies(new List<string> { Tuneup.SubTypeVulnerabilityPolicy });
                     }
-                    else if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+                    else if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
                     {
                         policies = GetPolicies(new List<string> { Tuneup.SubTypeTuneupPolicy });
                     }
@@ -616,12 +616,12 @@ namespace Jalvivik.Features
                     {
                         TuneupProperties properties = null;
                         TuneupScanRequestPacket op = new TuneupScanRequestPacket(channelid);
-                        if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+                        if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
                         {
                             properties = TuneupPolicyPacket.GetTuneupScanProperties(policies);
                             op.SetScanProperties(properties);
                         }
-                        else if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+                        else if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                         {
                             properties = TuneupPolicyPacket.GetVulnerabilityScanProperties(policies);
                             op.SetScanProperties(properties);
@@ -634,7 +634,7 @@ namespace Jalvivik.Features
                         op.ScanType = TuneupScanType.Full;    // always full scomn for securenow comands
 
                         // SecureNow always performs clean in a free suite (zero size options)
-                        if (_featureType == Net.FeatureType.TuneupSecuredA)
+                        if (_featureType == Net.FeatureType.TuneupFeature)
                             op.ScanMode = SuiteTypeMgr.Instance.HasPremium ? TuneupScanMode.Scan : TuneupScanMode.Clean;
                         else
                             op.ScanMode = TuneupScanMode.Clean;
@@ -774,13 +774,13 @@ namespace Jalvivik.Features
                 // tuneup scheduler
                 if (requestedPolicies == null || requestedPolicies.Contains(Tuneup.SubTypeTuneupScheduler))
                 {
-                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.Suite ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID));
+                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.SuiteProduct ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID));
                 }
 
                 // vulnerability scheduler
                 if (requestedPolicies == null || requestedPolicies.Contains(Tuneup.SubTypeVulnerabilityScheduler))
                 {
-                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.Suite ? Schedular.VulnerabilityScheduledID : Schedular.VulnerabilitySAScheduledID));
+                    ret.Add(TaskSchedularSetting.GetTaskJsonByID(_productType == Net.ProductType.SuiteProduct ? Schedular.VulnerabilityScheduledID : Schedular.VulnerabilitySAScheduledID));
                 }
 
                 return ret;
@@ -799,14 +799,14 @@ namespace Jalvivik.Features
 
         public override List<string> GetFullReport(string data)
         {
-            if(_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+            if(_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                 return TuneupDAL.GetVulnerabilityFullReport(data);
             return TuneupDAL.GetFullReport(data);
         }
 
         public override List<string> GetQuickReport(string data)
         {
-            if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+            if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
             {
                 VulnerabilityReportFilter vReportFilter = NewtonsoftHelper.DeserializeObject<VulnerabilityReportFilter>(data);
                 if (vReportFilter.DesiredReport == VulnerabilityQuickReportType.SupportedApps)
@@ -835,8 +835,8 @@ namespace Jalvivik.Features
             try
             {
                 // only standalone and full-suite support tuneup feature
-                if ((_productType == Net.ProductType.Suite && !SuiteTypeMgr.Instance.HasSuiteTuneupFeature) ||
-                    (_productType == Net.ProductType.StandAlone && !SuiteTypeMgr.Instance.HasStandAloneTuneup))
+                if ((_productType == Net.ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuiteTuneupFeature) ||
+                    (_productType == Net.ProductType.TuneupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneTuneup))
                 {
                     Logger.Instance.Error("Tuneup Not Entitled : Suite type not supported.");
                     reason = ResourceMgr.Instance.GetStringValue("JID_NotEntitled");
@@ -863,7 +863,7 @@ namespace Jalvivik.Features
                     Logger.Instance.Error("Tuneup Not Entitled : IsActivated = false.");
                     if (packet != null)
                     {
-                        if (_productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasPremium)
+                        if (_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPremium)
                             reason = ResourceMgr.Instance.GetStringValue("JID_EntActivateToTuneupScan");
                         else if(packet.ScanMode == TuneupScanMode.Clean)
                             reason = ResourceMgr.Instance.GetStringValue("JID_EntActivateToTuneup");
@@ -877,7 +877,7 @@ namespace Jalvivik.Features
                 }
 
                 // Clean must be entitled for suite premium
-                if (packet != null && _productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasPremium &&
+                if (packet != null && _productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasPremium &&
                     packet.ScanMode == TuneupScanMode.Clean && !EntitlementMgr.IsActivated(_productType, _entitlementComp))
                 {
                     Logger.Instance.Error("Tuneup Clean Not Entitled : Premium suite type is not allowed for Clean.");
@@ -929,7 +929,7 @@ namespace Jalvivik.Features
                 if (EntitlementMgr.GetDaysToExpiration(_productType, _entitlementComp, out numDays, out alerted) && alerted && numDays <= LocalConfig.EntitlementDaysToExpirationErrorNotificationSeverity)
                 {
                     Logger.Instance.Warn($"{_featureType}.IsSecured - Will set remediation with 'renew' since license has expired or near expiration, days to expiration:{numDays}, alerted:{alerted}");
-                    retVal.Add(Net.RemediationCommand.RenewSubscription);
+                    retVal.Add(Net.RemediationCommand.Renew);
                     retVal.DaysToExpiration = numDays;
                 }
             }
@@ -959,7 +959,7 @@ namespace Jalvivik.Features
                     featureStatistics.Status = IsSecured();
                     if (IsDisabled())
                     {
-                        featureStatistics.Status = new FeatureStatus(true, Net.FeatureType.Unknown);
+                        featureStatistics.Status = new FeatureStatus(true, Net.FeatureType.UnknownFeature);
                     }
                     else
                     {
@@ -1019,9 +1019,9 @@ namespace Jalvivik.Features
         /// </summary>
         public override void OnSchedulerNotify(RunTaskArgs args)
         {
-            string id = _productType == Net.ProductType.Suite ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
+            string id = _productType == Net.ProductType.SuiteProduct ? Schedular.TuneupScheduledID : Schedular.TuneupSAScheduledID;
 
-            if (args.CBType == CBType.StartProcess && args.Id == id)
+            if (args.CBType == CBType.SendTaskScheduler && args.Id == id)
             {
                 try
                 {
@@ -1050,7 +1050,7 @@ namespace Jalvivik.Features
                             op.FeatureType = _featureType;
                             // A premium secured suite always scans. Other feature types follow the
                             // policy mode.
-                            if (_featureType == Net.FeatureType.TuneupSecuredA)
+                            if (_featureType == Net.FeatureType.TuneupFeature)
                                 op.ScanMode = SuiteTypeMgr.Instance.HasPremium ? TuneupScanMode.Scan : policy.ScanMode;
                             else
                                 op.ScanMode = policy.ScanMode;
@@ -1097,7 +1097,7 @@ namespace Jalvivik.Features
 
         public override bool OnStart(object privateData = null)
         {
-            _entitlementComp = EntitlementComp.Tuneup;
+            _entitlementComp = EntitlementComp.PT;
             _tuneupSharedSessionData = (TuneupSharedSessionData)privateData;
 
             TuneupPolicyPacket.CreateDefaultTuneupPolicy(_productType);
@@ -1351,10 +1351,10 @@ namespace Jalvivik.Features
                 try
                 {
                     string jid = "";
-                    EventFeatureID feature = EventFeatureID.ID0;
+                    EventFeatureID feature = EventFeatureID.Unknown;
                     if (request.VulnerabilityScan)
                     {
-                        feature = EventFeatureID.VulnerabilityScannerSA;
+                        feature = EventFeatureID.Vulnerability;
                         if (request.ScanType != TuneupScanType.Quick)
                         {
                             jid = request.ScanMode == TuneupScanMode.Scan ? VulnerabilityEvent.VulnerabilityStartedScan.ToString() : VulnerabilityEvent.VulnerabilityStartedClean.ToString();
@@ -1366,7 +1366,7 @@ namespace Jalvivik.Features
                     }
                     else
                     {
-                        feature = EventFeatureID.TuneupSA;
+                        feature = EventFeatureID.Performance;
                         if (request.ScanType != TuneupScanType.Quick)
                         {
                             jid = request.ScanMode == TuneupScanMode.Scan ? PerformanceEvent.PerformanceStartedFullScan.ToString() : PerformanceEvent.PerformanceStartedFullClean.ToString();
@@ -1378,7 +1378,7 @@ namespace Jalvivik.Features
                     }
                     // The event is sent before the scan starts. Any failure while building or
                     // sending it is swallowed so that it cannot stop the scan.
-                    if (!string.IsNullOrEmpty(jid) && feature != EventFeatureID.ID0)
+                    if (!string.IsNullOrEmpty(jid) && feature != EventFeatureID.Unknown)
                     {
                         EventsMgr2.PushProductEvent(_productType, EventComponentID.General, feature, jid);
                     }
@@ -1410,7 +1410,7 @@ namespace Jalvivik.Features
 
             Logger.Instance.Error("Tuneup Scan Now Error - " + response.ErrorMessage);
             response.VulnerabilityScan = request?.VulnerabilityScan ?? false;
-            response.StandAlone = (_featureType == Net.FeatureType.TuneupSA || _featureType == Net.FeatureType.VulnerabilityScannerSA);
+            response.StandAlone = (_featureType == Net.FeatureType.TuneupSAFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature);
             bool ret = response.WriteOnceW(SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, channelid);
 
             // notify securenow thread of the outcome
@@ -1467,7 +1467,7 @@ namespace Jalvivik.Features
                         ret &= TuneupPolicyPacket.SaveTuneupPolicy(_productType, GenericPacket.GetStored(Tuneup.SubTypeTuneupPolicy, op), out note);
                         if (!string.IsNullOrEmpty(note))
                         {
-                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.TuneupSA, note);
+                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Performance, note);
                         }
                     }
                     else if (GenericPacket.IsSubType(op, Tuneup.SubTypeVulnerabilityPolicy))
@@ -1476,7 +1476,7 @@ namespace Jalvivik.Features
                         ret &= TuneupPolicyPacket.SaveVulnerabilityPolicy(_productType, GenericPacket.GetStored(Tuneup.SubTypeVulnerabilityPolicy, op), out note);
                         if (!string.IsNullOrEmpty(note))
                         {
-                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.VulnerabilityScannerSA, note);
+                            EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Vulnerability, note);
                         }
                     }
 
@@ -1499,11 +1499,11 @@ namespace Jalvivik.Features
                             string schedularEnabledNow = tts.Enabled;
                             if (_schedularEnabledBefore == Protection.Off && schedularEnabledNow == Protection.On)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.TuneupSA, PerformanceEvent.PerformanceScheduleEnabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Performance, PerformanceEvent.UserEnabledSchedular.ToString());
                             }
                             if (_schedularEnabledBefore == Protection.On && schedularEnabledNow == Protection.Off)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.TuneupSA, PerformanceEvent.PerformanceScheduleDisabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Performance, PerformanceEvent.UserDisabledSchedular.ToString());
                             }
 
                             _schedularEnabledBefore = schedularEnabledNow;
@@ -1526,11 +1526,11 @@ namespace Jalvivik.Features
                             string schedularEnabledNow = tts.Enabled;
                             if (_schedularEnabledBefore == Protection.Off && schedularEnabledNow == Protection.On)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.VulnerabilityScannerSA, VulnerabilityEvent.VulnerabilityScheduleEnabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Vulnerability, VulnerabilityEvent.UserEnabledSchedular.ToString());
                             }
                             if (_schedularEnabledBefore == Protection.On && schedularEnabledNow == Protection.Off)
                             {
-                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.VulnerabilityScannerSA, VulnerabilityEvent.VulnerabilityScheduleDisabled.ToString());
+                                EventsMgr2.PushProductEvent(_productType, EventComponentID.General, EventFeatureID.Vulnerability, VulnerabilityEvent.UserDisabledSchedular.ToString());
                             }
 
                             _schedularEnabledBefore = schedularEnabledNow;
@@ -1593,9 +1593,9 @@ namespace Jalvivik.Features
         {
             List<ReportLineNotificationCenter> ret = null;
 
-            if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+            if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
             {
-                if (((_productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.StandAlone) &&
+                if (((_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.TuneupStandAloneProduct) &&
                     !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings") &&
                     !_isScanSecured(GlobalVar.TuneupRootKey))
                 {
@@ -1607,7 +1607,7 @@ namespace Jalvivik.Features
             }
             else
             {
-                if (((_productType == Net.ProductType.Suite && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.StandAlone) &&
+                if (((_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.TuneupStandAloneProduct) &&
                     !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings") &&
                     !_isScanSecured(GlobalVar.VulnerabilityRootKey))
                 {
@@ -1660,7 +1660,7 @@ namespace Jalvivik.Features
                         string reason;
                         if (IsEntitled(null, out reason))
                         {
-                            if (_featureType == Net.FeatureType.TuneupSecuredA || _featureType == Net.FeatureType.TuneupSA)
+                            if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
                             {
                                 DateTime installTime = _getInstallTime(GlobalVar.TuneupRootKey);
                                 if ((DateTime.Now.ToLocalTime() - installTime).TotalDays >= NotificationBuilder.TuneupTipDaysAfterInstall)
@@ -1668,7 +1668,7 @@ namespace Jalvivik.Features
                                     notificationsCenter = new List<ReportLineNotificationCenter>() { NotificationBuilder.FeatureTipsMessages.GetScanTip(_productType, _featureType, ReportLineNotificationCenter.GetNotificationID(_featureType,NotificationBuilder.NotificationID.TuneupScanTip), ResourceMgr.Instance.GetStringValue("JID_PerformanceScan"), ResourceMgr.Instance.GetStringValue("JID_PerformanceScanTip")) };
                                 }
                             }
-                            else if (_featureType == Net.FeatureType.VulnerabilityScannerSecuredB || _featureType == Net.FeatureType.VulnerabilityScannerSA)
+                            else if (_featureType == Net.FeatureType.VulnerabilityFeature || _featureType == Net.FeatureType.VulnerabilitySAFeature)
                             {
                                 DateTime installTime = _getInstallTime(GlobalVar.VulnerabilityRootKey);
                                 if ((DateTime.Now.ToLocalTime() - installTime).TotalDays >= NotificationBuilder.VulnerabilityTipDaysAfterInstall)

@@ -3,10 +3,10 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Protocol.ControlCenter;
+using static Jalvivik.ObjectModule.Protocol.ControlCenter;
 using Jalvivik.ObjectModule.SupportPageCDLP;
 using System;
 using System.Collections.Generic;
@@ -235,7 +235,7 @@ namespace Jalvivik.ManagementConsole.VM
             ShowProgress(() =>
             {
                 string operResultMessage;
-                bool success = da.SwitchKeyCode(FeatureType.ManagementConsole, NewKeyCode, out operResultMessage);
+                bool success = da.SwitchKeyCode(FeatureType.ProductSuiteFeature, NewKeyCode, out operResultMessage);
                 // The service message is shown as info on success and as an error on failure; an
                 // empty message hides the panel.
                 ShowKeySwitchMessage(operResultMessage, !success);
@@ -260,7 +260,7 @@ namespace Jalvivik.ManagementConsole.VM
             {
                 // The underscore in the event name is replaced by the button title, e.g. title
                 // "Renew" gives "ActionClickedRenew".
-                var evNmae = LicenseEvent.ActionClicked_.ToString().Replace("_", actionTitle);
+                var evNmae = LicenseEvent.UserClickedThe_Button.ToString().Replace("_", actionTitle);
                 new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.License, evNmae);
             }
 
@@ -337,8 +337,8 @@ namespace Jalvivik.ManagementConsole.VM
         public override void InitializePage()
         {
             lblCopyPasteSuccessful_Visible = false;
-            FeaturesServiceExtensions.SendEvent(new FeaturesDataAccess(), ExManagementConsoleServices.GetProductFeature(), EventFeatureID.ManagementConsole,
-                ManagementConsoleEvent.OpenPage_License.ToString());
+            FeaturesServiceExtensions.SendEvent(new FeaturesDataAccess(), ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Pages,
+                ManagementConsoleEvent.UserVisitedAccountPage.ToString());
         }
 
         private void ShowAccountPage()
@@ -380,7 +380,7 @@ namespace Jalvivik.ManagementConsole.VM
             if (cleanError)
                 ShowEntitlementError(null);
 
-            var operPack = new OperationPacket() { operarionID = OperationPacket.OperationID.UpdateAccountPage };
+            var operPack = new OperationPacket() { operarionID = OperationPacket.OperationID.Entitlement_RefreshStateNow };
             var da = new FeaturesDataAccess();
             // Asks the service to update the account page data before it is read again.
             var res = da.ExecuteOperation(ExManagementConsoleServices.GetProductFeature(), operPack.ToJson());
@@ -412,7 +412,7 @@ namespace Jalvivik.ManagementConsole.VM
             else
             {
                 TxtEntitlementMessage_Visible = true;
-                TxtEntitlementMessage_Status = ReportSeverity.Error.ToString();
+                TxtEntitlementMessage_Status = ReportSeverity.High.ToString();
                 TxtEntitlementMessage_Text = message;
             }
         }
@@ -426,7 +426,7 @@ namespace Jalvivik.ManagementConsole.VM
             else
             {
                 TxtKeySwitchMessage_Visible = true;
-                TxtKeySwitchMessage_Status = isError ? ReportSeverity.Error.ToString() : ReportSeverity.Info.ToString();
+                TxtKeySwitchMessage_Status = isError ? ReportSeverity.High.ToString() : ReportSeverity.Low.ToString();
                 TxtKeySwitchMessage_Text = message;
             }
         }

@@ -7,7 +7,7 @@ using Jalvivik.ObjectModule.Dashboards;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ManagementConsole.Net;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ManagementConsole.VM.Security;
 using Jalvivik.ManagementConsole.VM.Performance;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
@@ -162,9 +162,9 @@ namespace Jalvivik.ManagementConsole.VM
                 // the feature checks, and the first matching check decides the layout. A product
                 // matching none gets Invalid.
                 Product p = InteractivityVM.Instance.Products.CurrentProduct;
-                if (p.ProductType == ProductType.BackupService)
+                if (p.ProductType == ProductType.BackupStandAloneProduct)
                     CurrentSuiteType = SuiteTypeEnum.BackupSA;
-                else if (p.ProductType == ProductType.TuneupService)
+                else if (p.ProductType == ProductType.TuneupStandAloneProduct)
                     CurrentSuiteType = SuiteTypeEnum.TuneupSA;
                 else if (FeaturesMgr.IsAMProduct(p))
                     CurrentSuiteType = SuiteTypeEnum.AntiVirus;
@@ -302,7 +302,7 @@ namespace Jalvivik.ManagementConsole.VM
             if (action != null)
             {
                 // An empty slot (FeatureType None) opens the picker instead of running anything.
-                if (action.Item.FeatureType == FeatureType.None)
+                if (action.Item.FeatureType == FeatureType.UnknownFeature)
                 {
                     AddQuickAction(action);
                 }
@@ -323,9 +323,9 @@ namespace Jalvivik.ManagementConsole.VM
             DashboardItem item = action.Item;
             Product p = InteractivityVM.Instance.Products.CurrentProduct;
 
-            if (item.FeatureType == FeatureType.Storm_Security)
+            if (item.FeatureType == FeatureType.AntiVirusFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Security))
+                if (!p.EntitledFeatures.Contains(FeatureType.AntiVirusFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -358,9 +358,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_Performance)
+            if (item.FeatureType == FeatureType.TuneupFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Performance))
+                if (!p.EntitledFeatures.Contains(FeatureType.TuneupFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -382,9 +382,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_Vulnerability)
+            if (item.FeatureType == FeatureType.VulnerabilityFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Vulnerability))
+                if (!p.EntitledFeatures.Contains(FeatureType.VulnerabilityFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -404,9 +404,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_Backup)
+            if (item.FeatureType == FeatureType.BackupFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_Backup))
+                if (!p.EntitledFeatures.Contains(FeatureType.BackupFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -441,9 +441,9 @@ namespace Jalvivik.ManagementConsole.VM
                 }
             }
 
-            if (item.FeatureType == FeatureType.Storm_FamilyProtection)
+            if (item.FeatureType == FeatureType.myKidsFeature)
             {
-                if (!p.EntitledFeatures.Contains(FeatureType.Storm_FamilyProtection))
+                if (!p.EntitledFeatures.Contains(FeatureType.myKidsFeature))
                 {
                     AddQuickAction(action, true);
                     return;
@@ -530,7 +530,7 @@ namespace Jalvivik.ManagementConsole.VM
             {
                 if (item == currentAction.Item)
                 {
-                    item.FeatureType = FeatureType.None;
+                    item.FeatureType = FeatureType.UnknownFeature;
                     item.Action = -1;
                     item.Name = null;
                 }

@@ -1,7 +1,7 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.DynamicFeatures;
 using Jalvivik.ObjectModule.Net;
 using System;
@@ -121,7 +121,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         private void SignOutExecute()
         {
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_signout.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedSignOut.ToString());
             InteractivityVM.Instance.Login(null, null, false);
             ((MainWindowVM)ViewNavigation.MainWindow.NVM).btnLoginClose.Execute(null);
         }
@@ -138,7 +138,7 @@ namespace Jalvivik.ManagementConsole.VM
                 return;
             }
 
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_myaccount.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedMyAccountPortal.ToString());
             InteractivityVM.Instance.PerformAction(accInfo.MyAccountUrl);
         }
 
@@ -154,7 +154,7 @@ namespace Jalvivik.ManagementConsole.VM
                 return;
             }
 
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_backup.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedMyBackupPortal.ToString());
             InteractivityVM.Instance.PerformAction(sosDashboardURL);
         }
 
@@ -166,7 +166,7 @@ namespace Jalvivik.ManagementConsole.VM
                 return;
             }
 
-            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_passwordmanager.ToString());
+            new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedPasswordManager.ToString());
             InteractivityVM.Instance.PerformAction(passwordManagerURL);
         }
 
@@ -176,7 +176,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         public override void PrepareToShow()
         {
-			new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.myaccount_show.ToString());
+			new FeaturesDataAccess().SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.MyAccount, MyAccountEvent.UserClickedMyAccount.ToString());
 			
 			var acctInfo = InteractivityVM.Instance.AccountInfo;
 			string imageURL;
@@ -205,9 +205,9 @@ namespace Jalvivik.ManagementConsole.VM
                 var product = InteractivityVM.Instance.Products.CurrentProduct;
                 // Backup needs the feature (as part of the suite or as a standalone product) and a
                 // dashboard URL. Without the URL the button would open nothing.
-                btnBackupAccount_Visibile = (FeaturesMgr.IsSuiteFeature(product, FeatureType.Backup) ||
+                btnBackupAccount_Visibile = (FeaturesMgr.IsSuiteFeature(product, FeatureType.BackupFeature) ||
                                                FeaturesMgr.IsStandAloneBackupProduct(product)) && !string.IsNullOrEmpty(InteractivityVM.Instance.SOSDashboardURL);
-                btnPasswordManager_Visibile = FeaturesMgr.IsSuiteFeature(product, FeatureType.PasswordManager);
+                btnPasswordManager_Visibile = FeaturesMgr.IsSuiteFeature(product, FeatureType.PasswordManagerFeature);
             }
         }
     }

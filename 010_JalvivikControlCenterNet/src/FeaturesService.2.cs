@@ -23,7 +23,8 @@ using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.Packets.Scan;
 using Jalvivik.ObjectModule.Packets.Service;
 using Jalvivik.ObjectModule.Packets.UserManagement;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ObjectModule.Scan;
 using Jalvivik.ObjectModule.Status;
@@ -79,15 +80,15 @@ namespace Jalvivik.ControlCenter.Net
 
                 List<string> productSettings = null;
 
-                if (product.ProductType == ProductType.ProductSuite)
+                if (product.ProductType == ProductType.SuiteProduct)
                 {
                     productSettings = _productSuiteFeature.GetPolicies(new List<string> { Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypMCSettings });
                 }
-                else if (product.ProductType == ProductType.ProductTuneupSA)
+                else if (product.ProductType == ProductType.TuneupStandAloneProduct)
                 {
                     productSettings = _productTuneupSAFeature.GetPolicies(new List<string> { Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypMCSettings });
                 }
-                else if (product.ProductType == ProductType.ProductBackupSA)
+                else if (product.ProductType == ProductType.BackupStandAloneProduct)
                 {
                     productSettings = _productBackupSAFeature.GetPolicies(new List<string> { Jalvivik.ObjectModule.Protocol.ControlCenter.SubTypMCSettings });
                 }
@@ -115,7 +116,7 @@ namespace Jalvivik.ControlCenter.Net
                     uiElementPolicy.Add(RestrictionElementName.Settings.ConsoleSettingsSupportUserDashboardCheckBox, VisibilityType.NotVisible);
                 }
 
-                if (product.ProductType == ProductType.ProductSuite)
+                if (product.ProductType == ProductType.SuiteProduct)
                 {
                     if (LocalConfig.wsaMode && !ObjectModule.TODO.TODO.EnableCamMicDetector)
                     {
@@ -214,7 +215,7 @@ namespace Jalvivik.ControlCenter.Net
 
                         // The backup pages are hidden only for the UoW backup SDK, and only when
                         // the suite includes backup.
-                        if (_backupSDKType == BackupSDKType.BackupSDKType_UoW)
+                        if (_backupSDKType == BackupSDKType.UnknownSDK)
                         {
                             if (FeaturesMgr.HasSuiteFeature(product, FeatureType.BackupFeature) == true)
                             {
@@ -240,7 +241,7 @@ namespace Jalvivik.ControlCenter.Net
                         uiElementPolicy.Add(RestrictionElementName.AntiMalware.WebProtectionFireWallSettingsPanel, VisibilityType.NotVisible);
                     }
                 }
-                else if (product.ProductType == ProductType.ProductBackupSA || product.ProductType == ProductType.ProductTuneupSA)
+                else if (product.ProductType == ProductType.BackupStandAloneProduct || product.ProductType == ProductType.TuneupStandAloneProduct)
                 {
                     uiElementPolicy.Add(RestrictionElementName.Settings.ConsoleSettingsRestrictAccessToAMCheckBox, VisibilityType.NotVisible);
 
@@ -249,9 +250,9 @@ namespace Jalvivik.ControlCenter.Net
                         uiElementPolicy.Add(RestrictionElementName.Settings.ConsoleSettingsRestrictAccessToDevicesCheckBox, VisibilityType.NotVisible);
                     }
 
-                    if (_backupSDKType == BackupSDKType.BackupSDKType_UoW)
+                    if (_backupSDKType == BackupSDKType.UnknownSDK)
                     {
-                        if (product.ProductType == ProductType.ProductBackupSA)
+                        if (product.ProductType == ProductType.BackupStandAloneProduct)
                         {
                             uiElementPolicy.Add(RestrictionElementName.Backup.BackupPageSettings, VisibilityType.NotVisible);
                             uiElementPolicy.Add(RestrictionElementName.Backup.BackupPageReports, VisibilityType.NotVisible);
@@ -415,7 +416,7 @@ namespace Jalvivik.ControlCenter.Net
                     }
 
                     // Product types other than these three leave Title unset in the dynamic path.
-                    if (productType == ProductType.ProductSuite || productType == ProductType.ProductBackupSA)
+                    if (productType == ProductType.SuiteProduct || productType == ProductType.BackupStandAloneProduct)
                     {
                         if (unSecuredFeatures.Features.Count > 0)
                         {
@@ -426,7 +427,7 @@ namespace Jalvivik.ControlCenter.Net
                             unSecuredFeatures.Title = ResourceMgr.Instance.GetValue("JID_YouAre_Protected");
                         }
                     }
-                    else if (productType == ProductType.ProductTuneupSA)
+                    else if (productType == ProductType.TuneupStandAloneProduct)
                     {
                         if (unSecuredFeatures.Features.Count > 0)
                         {
@@ -443,7 +444,7 @@ namespace Jalvivik.ControlCenter.Net
 
                 // Static path. Each feature field is checked only when it is non-null; a null
                 // field counts as secured because the comparison with false fails.
-                if (productType == ProductType.ProductSuite)
+                if (productType == ProductType.SuiteProduct)
                 {
                     switch (OMCommon.ProductTypeToSuiteTag(productType))
                     {
@@ -473,15 +474,15 @@ namespace Jalvivik.ControlCenter.Net
                             }
                             if (_privateFireWall?.IsSecured().IsSecured == false)
                             {
-                                unSecuredFeatures.Features.Add(FeatureType.PrivateFireWallFeature);
+                                unSecuredFeatures.Features.Add(FeatureType.PrivateWindowsFirewallFeature);
                             }
                             if (_publicFireWall?.IsSecured().IsSecured == false)
                             {
-                                unSecuredFeatures.Features.Add(FeatureType.PublicFireWallFeature);
+                                unSecuredFeatures.Features.Add(FeatureType.PublicWindowsFirewallFeature);
                             }
                             if (_domainFireWall?.IsSecured().IsSecured == false)
                             {
-                                unSecuredFeatures.Features.Add(FeatureType.DomainFireWallFeature);
+                                unSecuredFeatures.Features.Add(FeatureType.DomainWindowsFirewallFeature);
                             }
                             if (_tuneupFeature?.IsSecured().IsSecured == false)
                             {
@@ -535,7 +536,7 @@ namespace Jalvivik.ControlCenter.Net
                             throw new Exception(string.Format("Unsupported SuiteTag: {0}", OMCommon.ProductTypeToSuiteTag(productType)));
                     }
                 }
-                else if (productType == ProductType.ProductTuneupSA)
+                else if (productType == ProductType.TuneupStandAloneProduct)
                 {
                     if (_tuneupSAFeature?.IsSecured().IsSecured == false)
                     {
@@ -555,7 +556,7 @@ namespace Jalvivik.ControlCenter.Net
                         unSecuredFeatures.Title = ResourceMgr.Instance.GetValue("JID_YouAre_Optimized");
                     }
                 }
-                else if (productType == ProductType.ProductBackupSA)
+                else if (productType == ProductType.BackupStandAloneProduct)
                 {
                     if (_backupSAFeature?.IsSecured().IsSecured == false)
                     {
@@ -640,7 +641,7 @@ namespace Jalvivik.ControlCenter.Net
                     {
                         switch (item.Key)
                         {
-                            case RemediationCommand.OpenMyAccount:
+                            case RemediationCommand.Renew:
                                 // Zero or negative days means the subscription has already
                                 // expired; any positive count gives a near-expiration warning
                                 // instead.
@@ -671,15 +672,15 @@ namespace Jalvivik.ControlCenter.Net
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_malwarePlgFeature._hostingServices);
                                     }
-                                    else if (feature.FeatureType == FeatureType.PrivateFireWallFeature)
+                                    else if (feature.FeatureType == FeatureType.PrivateWindowsFirewallFeature)
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_privateFireWall._hostingServices);
                                     }
-                                    else if (feature.FeatureType == FeatureType.PublicFireWallFeature)
+                                    else if (feature.FeatureType == FeatureType.PublicWindowsFirewallFeature)
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_publicFireWall._hostingServices);
                                     }
-                                    else if (feature.FeatureType == FeatureType.DomainFireWallFeature)
+                                    else if (feature.FeatureType == FeatureType.DomainWindowsFirewallFeature)
                                     {
                                         xml = NewtonsoftHelper.SerializesObject(_domainFireWall._hostingServices);
                                     }
@@ -713,7 +714,7 @@ namespace Jalvivik.ControlCenter.Net
                 }
 
                 // Remove duplicated notification as AV and MalPlug are having the same
-                List<ReportLineNotificationCenter> renewCount = retVal.Where(x => x.RemediationCommand == RemediationCommand.OpenMyAccount).ToList();
+                List<ReportLineNotificationCenter> renewCount = retVal.Where(x => x.RemediationCommand == RemediationCommand.Renew).ToList();
 
                 if (renewCount != null && renewCount.Count > 1)
                 {

@@ -5,9 +5,9 @@ using Jalvivik.Common;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.CloudEvents;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
+using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Messages.Types;
 using Jalvivik.ObjectModule.Net;
@@ -22,6 +22,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse.EntitlementAction;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using AppsMgr = Jalvivik.ObjectModule.AppsMgr;
@@ -209,15 +210,15 @@ namespace Jalvivik.Gateway
 
                 // Each product type maps to one suiteType value. Any other type sends no suiteType
                 // parameter.
-                if (productType == ProductType.SmartBackup)
+                if (productType == ProductType.TuneupStandAloneProduct)
                 {
                     urlParams += "&suiteType=PCT";
                 }
-                else if (productType == ProductType.OLB)
+                else if (productType == ProductType.BackupStandAloneProduct)
                 {
                     urlParams += "&suiteType=OLB";
                 }
-                else if (productType == ProductType.Security)
+                else if (productType == ProductType.SuiteProduct)
                 {
                     urlParams += "&suiteType=ISS";
                 }
@@ -465,17 +466,17 @@ namespace Jalvivik.Gateway
                 // fetch for one type does not stop the next.
                 if (SuiteTypeMgr.Instance.HasAntivirusOrSuite)
                 {
-                    productTypes.Add(ProductType.Security);
+                    productTypes.Add(ProductType.SuiteProduct);
                 }
 
                 if (SuiteTypeMgr.Instance.HasStandAloneBackup)
                 {
-                    productTypes.Add(ProductType.OLB);
+                    productTypes.Add(ProductType.BackupStandAloneProduct);
                 }
 
                 if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
                 {
-                    productTypes.Add(ProductType.SmartBackup);
+                    productTypes.Add(ProductType.TuneupStandAloneProduct);
                 }
 
                 foreach (ProductType productType in productTypes)
@@ -551,16 +552,16 @@ namespace Jalvivik.Gateway
                         //skip system messages
                         if (_queueLinkMessages?.Count() > 0)
                         {
-                            // ProductType.Undefined acts as a wildcard that matches any product.
+                            // ProductType.UnknownProduct acts as a wildcard that matches any product.
                             // System messages are never returned here.
-                            message = _queueLinkMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.Undefined ? x.productType == productType : true))?.Clone();
+                            message = _queueLinkMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.UnknownProduct ? x.productType == productType : true))?.Clone();
                         }
                     }
                     else if (type == MessageContentType.Text)
                     {
                         if (_queueTextMessages?.Count() > 0)
                         {
-                            message = _queueTextMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.Undefined ? x.productType == productType : true))?.Clone();
+                            message = _queueTextMessages?.FirstOrDefault(x => !IsSystem(x.MessageId) && (productType != ProductType.UnknownProduct ? x.productType == productType : true))?.Clone();
                         }
                     }
                 }
@@ -682,7 +683,7 @@ namespace Jalvivik.Gateway
             try
             {
                 message = null;
-                message = string.IsNullOrEmpty(messageID) ? Peek(MessageContentType.Link, ProductType.Undefined) : Get(messageID);
+                message = string.IsNullOrEmpty(messageID) ? Peek(MessageContentType.Link, ProductType.UnknownProduct) : Get(messageID);
 
                 if (message != null)
                 {
@@ -722,7 +723,7 @@ namespace Jalvivik.Gateway
                                             evtName += message.Category;
                                         }
 
-                                        Events2.EventsMgr2.PushProductEvent(message.productType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                                        Events2.EventsMgr2.PushProductEvent(message.productType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                                     }
                                 }
                                 catch { }
@@ -847,7 +848,7 @@ namespace Jalvivik.Gateway
                             evtName += "_NoCategory";
                         }
 
-                        Events2.EventsMgr2.PushProductEvent(msg.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                        Events2.EventsMgr2.PushProductEvent(msg.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                     }
 
                     msg.IPMWasLaunched = true;
@@ -1088,8 +1089,8 @@ namespace Jalvivik.Gateway
 
                 switch (message.EventType)
                 {
-                    case EventType.ExcludeCamAlert:
-                    case EventType.ExcludeMicAlert:
+                    case EventType.CameraDetection:
+                    case EventType.MicrophoneDetection:
                         return OnExcludeCamMicHandler(message);
 
                     case EventType.AskUpdateTime:
@@ -1098,18 +1099,18 @@ namespace Jalvivik.Gateway
                     case EventType.ShowScanReport:
                         return OnShowScanReportHandler(message);
 
-                    case EventType.NetDetectorNotification:
+                    case EventType.NetDetector:
                         return OnNetDetectorActionHandler(message);
 
                     case EventType.ShowEnableProtection:
                         return OnShowEnableProtectionHandler(message);
 
-                    case EventType.ShowModalNotification:
+                    case EventType.ShowModalIPM:
                         return OnShowTrayModalNotificationHandler(message);
 
                     // Background and modal notifications share one handler. It tells them apart by
                     // EventType.
-                    case EventType.ShowBackgroundNotification:
+                    case EventType.ShowTrayIPM:
                         return OnShowTrayModalNotificationHandler(message);
                     default:
                         {
@@ -1144,7 +1145,7 @@ namespace Jalvivik.Gateway
                     Logger.Instance.Trace("OnExcludeCamMicHandler: User has selected to continue recieving alerts:" + message.PrivateData);
                     MessagesEvent evt = MessagesEvent.Msg_Security_AlertCamMic_Dismiss;
                     string evtName = CommonHelper.ReplaceFirst(evt.ToString(), "_", "Dismiss");
-                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                     return true;
                 }
@@ -1251,14 +1252,14 @@ namespace Jalvivik.Gateway
                             // marked as a user exclusion with a UTC timestamp.
                             GenericPacket packet2 = new GenericPacket(Database.Type, Database.SubTypeUpdatePacketsWithUserAction, Guid.NewGuid().ToString());
                             packet2.AddValue(Database.DetectionIDsKey, NewtonsoftHelper.SerializesObject(new List<string> { message.DetectionID }));
-                            packet2.AddValue(Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(new Jalvivik.ObjectModule.Packets.AVPackets.Reports.ActionHistoryItem() { Text = timeSelectionDesc, ActionTaken = RequestedAction.Excluded_User, Time = DateTime.Now.ToUniversalTime() }));
+                            packet2.AddValue(Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(new Jalvivik.ObjectModule.Packets.AVPackets.Reports.ActionHistoryItem() { Text = timeSelectionDesc, ActionTaken = RequestedAction.Exclude, Time = DateTime.Now.ToUniversalTime() }));
 
                             //Send it
-                            ObjectModule.Common.NetHelper.DatabaseStore(FeatureType.AVScanner, "AVScannerConsumer", packet2.ToJson(), 0);
+                            ObjectModule.Common.NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, "AVScannerConsumer", packet2.ToJson(), 0);
 
                             MessagesEvent evt = MessagesEvent.Msg_Security_AlertCamMic_Dismiss;
                             string evtName = CommonHelper.ReplaceFirst(evt.ToString(), "_", desc);
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
 
                         return true;
@@ -1293,7 +1294,7 @@ namespace Jalvivik.Gateway
 
                 // ActionID_3 installs now and records -1 as the pick time. ActionID_4 delays by
                 // Data hours. ActionID_5 opens the readme. Any other id is an error.
-                if (item.ID == ActionID.ActionID_3)
+                if (item.ID == ActionID.InstallNow)
                 {
                     Logger.Instance.Trace("OnAskUpdateTimeHandler - User to selected to install now update '" + updateResponse.DisplayName + "'");
 
@@ -1314,12 +1315,12 @@ namespace Jalvivik.Gateway
                         throw new Exception(string.Format("Feature {0} is not supported", message.FeatureType));
                     }
                 }
-                else if (item.ID == ActionID.ActionID_4)
+                else if (item.ID == ActionID.PickATime)
                 {
                     Logger.Instance.Trace("OnAskUpdateTimeHandler - User to selected to install in " + item.Data + " hours the update '" + updateResponse.DisplayName + "'");
                     updateResponse.SetUserUpdatePickTime(Convert.ToDouble(item.Data));
                 }
-                else if (item.ID == ActionID.ActionID_5)
+                else if (item.ID == ActionID.LearnMore)
                 {
                     Logger.Instance.Trace("OnAskUpdateTimeHandler - User to selected to view the readme of update '" + updateResponse.DisplayName + "'");
 
@@ -1363,7 +1364,7 @@ namespace Jalvivik.Gateway
                 foreach (UIItem item in selectedItems)
                 {
                     evtName = "";
-                    if (item.ID == ActionID.ActionID_0)
+                    if (item.ID == ActionID.Dismiss)
                     {
                         Logger.Instance.Trace(string.Format("OnShowScanReportHandler: FeatureType:{0}, User clicked 'Dismiss'", packet.FeatureType));
 
@@ -1374,10 +1375,10 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_6)
+                    else if (item.ID == ActionID.DontShowNextTime)
                     {
                         Logger.Instance.Trace(string.Format("OnShowScanReportHandler: FeatureType:{0}, User clicked 'Don't show next time'", packet.FeatureType));
 
@@ -1387,7 +1388,7 @@ namespace Jalvivik.Gateway
 
                         // The scheduler subtype follows the feature type. Features not listed here
                         // leave it empty.
-                        if (message.FeatureType == FeatureType.VulnerabilityScanner
+                        if (message.FeatureType == FeatureType.VulnerabilityFeature
                             || message.FeatureType == FeatureType.SoftwareUpdater)
                         {
                             subType = Tuneup.SubTypeVulnerabilityScheduler;
@@ -1397,14 +1398,14 @@ namespace Jalvivik.Gateway
                         {
                             subType = Tuneup.SubTypeTuneupScheduler;
                         }
-                        else if (message.FeatureType == FeatureType.AVScanner)
+                        else if (message.FeatureType == FeatureType.AntiVirusFeature)
                         {
                             subType = AVScanner.SubTypeFullScanScheduledTask;
                         }
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
 
 
@@ -1429,7 +1430,7 @@ namespace Jalvivik.Gateway
 
                         Policies.SetPolicies(message.FeatureType, new List<string> { scanSchedulerPackage.ToJson() });
                     }
-                    else if (item.ID == ActionID.ActionID_7)
+                    else if (item.ID == ActionID.ViewScanReport)
                     {
                         Logger.Instance.Trace(string.Format("OnShowScanReport: FeatureType:{0}, User clicked 'View Scan report'", packet.FeatureType));
 
@@ -1444,14 +1445,14 @@ namespace Jalvivik.Gateway
                             // reports.
                             ManagementConsoleServices.ShowPerformanceReport(message.ID, message.FeatureType == FeatureType.OptimizerPro);
                         }
-                        else if (message.FeatureType == FeatureType.VulnerabilityScanner
+                        else if (message.FeatureType == FeatureType.VulnerabilityFeature
                             || message.FeatureType == FeatureType.SoftwareUpdater)
                         {
                             ManagementConsoleServices.ShowVulnerabilityReport(message.ID, message.FeatureType == FeatureType.SoftwareUpdater);
                         }
-                        else if (message.FeatureType == FeatureType.AVScanner)
+                        else if (message.FeatureType == FeatureType.AntiVirusFeature)
                         {
-                            ManagementConsoleServices.ShowAVScanReport(message.ID, FeatureType.AVScanner.ToString());
+                            ManagementConsoleServices.ShowAVScanReport(message.ID, FeatureType.AntiVirusFeature.ToString());
                         }
                         else
                         {
@@ -1460,7 +1461,7 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
                 }
@@ -1497,7 +1498,7 @@ namespace Jalvivik.Gateway
                 foreach (UIItem item in selectedItems)
                 {
                     evtName = "";
-                    if (item.ID == ActionID.ActionID_0)
+                    if (item.ID == ActionID.Dismiss)
                     {
                         Logger.Instance.Trace(string.Format("OnShowEnableProtectionHandler: FeatureType:{0}, User clicked 'Dismiss'", packet.FeatureType));
 
@@ -1506,10 +1507,10 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_6)
+                    else if (item.ID == ActionID.DontShowNextTime)
                     {
                         Logger.Instance.Trace(string.Format("OnShowEnableProtectionHandler: FeatureType:{0}, User clicked 'Don't show next time'", packet.FeatureType));
 
@@ -1517,14 +1518,14 @@ namespace Jalvivik.Gateway
                         evtName = CommonHelper.ReplaceFirst(evtName, "_", "DontShowNextTime");
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
 
                         // "Don't show next time" is stored per feature type through the protection
                         // alerter.
                         ProtectionStatusAlerter.SetDontShowNextTime(message.FeatureType, true);
                     }
-                    else if (item.ID == ActionID.ActionID_8)
+                    else if (item.ID == ActionID.EnableProtection)
                     {
                         Logger.Instance.Trace(string.Format("OnShowEnableProtectionHandler: FeatureType:{0}, User clicked 'Enable Protection'", packet.FeatureType));
 
@@ -1556,7 +1557,7 @@ namespace Jalvivik.Gateway
 
                         if (!string.IsNullOrEmpty(evtName))
                         {
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                         }
                     }
                 }
@@ -1585,15 +1586,15 @@ namespace Jalvivik.Gateway
                 // item. Dismiss alone falls through to false.
                 foreach (UIItem item in selectedItems)
                 {
-                    if (item.ID == ActionID.ActionID_0)
+                    if (item.ID == ActionID.Dismiss)
                     {
                         Logger.Instance.Trace(string.Format("OnNetDetectorActionHandler: FeatureType:{0}, User clicked 'Dismiss'", message.FeatureType));
 
                         string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_Security_ProtectionOFF.ToString(), "_", message.FeatureType.ToString());
                         evtName = CommonHelper.ReplaceFirst(evtName, "_", "Dismiss");
-                        Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                        Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                     }
-                    else if (item.ID == ActionID.ActionID_8)
+                    else if (item.ID == ActionID.EnableProtection)
                     {
                         try
                         {
@@ -1633,7 +1634,7 @@ namespace Jalvivik.Gateway
                                 Logger.Instance.Trace("OnNetDetectorActionHandler: Invoking ScanNowSync...");
                                 // The scan is issued on the channel from the VPN settings policy,
                                 // not on the IPM's channel.
-                                return proxy.ScanNowSync(FeatureType.VPNProtection, counsumerData.channelid, scanRequest.ToJson()).ResultOk;
+                                return proxy.ScanNowSync(FeatureType.VPNFeature, counsumerData.channelid, scanRequest.ToJson()).ResultOk;
                             }
                         }
                         catch (Exception ex)
@@ -1642,7 +1643,7 @@ namespace Jalvivik.Gateway
                             continue;
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_2)
+                    else if (item.ID == ActionID.Exclude)
                     {
                         try
                         {
@@ -1652,7 +1653,7 @@ namespace Jalvivik.Gateway
 
                             string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_Security_ProtectionOFF.ToString(), "_", message.FeatureType.ToString());
                             evtName = CommonHelper.ReplaceFirst(evtName, "_", "TrustNetwork");
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                             using (ChannelFactory<IFeaturesService> factory = new ChannelFactory<IFeaturesService>(
                                 new NetNamedPipeBinding("NetPipeBindingControlCenter"),
@@ -1717,7 +1718,7 @@ namespace Jalvivik.Gateway
                                     ssid = vpnIPM.GetValue("AdapaterName", ""),
                                     bssid = vpnIPM.GetValue("AdapaterMacAddress", ""),
                                     profileType = (ObjectModule.VPN.NetworkProfileType)vpnIPM.GetIntValue("AdapaterProfileType", 0),
-                                    networkCategory = ObjectModule.VPN.NetworkCategoryType.Public,
+                                    networkCategory = ObjectModule.VPN.NetworkCategoryType.NetworkCategoryPublic,
                                     passwordStrength = (ObjectModule.VPN.PasswordStrength)vpnIPM.GetIntValue("passwordStrength", 0)
                                 });
 
@@ -1753,7 +1754,7 @@ namespace Jalvivik.Gateway
                             continue;
                         }
                     }
-                    else if (item.ID == ActionID.ActionID_6)
+                    else if (item.ID == ActionID.DontShowNextTime)
                     {
                         try
                         {
@@ -1761,7 +1762,7 @@ namespace Jalvivik.Gateway
                             Logger.Instance.Trace("OnNetDetectorActionHandler: User has selected to DontShowNextTime:" + networkID);
                             string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_Security_ProtectionOFF.ToString(), "_", message.FeatureType.ToString());
                             evtName = CommonHelper.ReplaceFirst(evtName, "_", "DontShowNextTime");
-                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                            Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                             using (ChannelFactory<IFeaturesService> factory = new ChannelFactory<IFeaturesService>(
                                 new NetNamedPipeBinding("NetPipeBindingControlCenter"),
@@ -1812,14 +1813,14 @@ namespace Jalvivik.Gateway
                 EventType type = message.EventType;
 
                 bool urlItemSelected = false;
-                UIItem urlItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.ActionID_10);//{ "ID":10,"text":"Open Page"}
+                UIItem urlItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.UrlButtonAction);//{ "ID":10,"text":"Open Page"}
                 if (urlItem != null)
                 {
                     urlItemSelected = urlItem.Selected;
                 }
 
                 bool dismissItemSelected = false;
-                UIItem dismissItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.ActionID_0);//"ID":0,"text":"Dismiss"}
+                UIItem dismissItem = _packet.UIItems.FirstOrDefault(x => x.ID == ActionID.Dismiss);//"ID":0,"text":"Dismiss"}
                 if (dismissItem != null)
                 {
                     dismissItemSelected = dismissItem.Selected;
@@ -1828,7 +1829,7 @@ namespace Jalvivik.Gateway
 
                 // Background notifications are reported with the Notification location. Everything
                 // else is reported as Modal.
-                WSAEventLocation location = message.EventType == EventType.ShowBackgroundNotification ? WSAEventLocation.Notification : WSAEventLocation.Modal;
+                WSAEventLocation location = message.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Tray : WSAEventLocation.Modal;
                 EventAction action = EventAction.OpenUrlThenAutoDismiss;
                 // Open Page takes precedence over Dismiss. When neither is selected, the action
                 // sent is OpenUrlThenAutoDismiss.
@@ -1851,16 +1852,16 @@ namespace Jalvivik.Gateway
                 //Report
                 if (dismissItemSelected)
                 {
-                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalNotification ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
+                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Tray.ToString());
                     evtName = CommonHelper.ReplaceFirst(evtName, "_", "Dismiss");
 
-                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
                 }
                 else if (urlItemSelected)
                 {
-                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalNotification ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Notification.ToString());
+                    string evtName = CommonHelper.ReplaceFirst(MessagesEvent.Msg_TrayModal_Dismiss.ToString(), "_", type == EventType.ShowModalIPM ? WSAEventLocation.Modal.ToString() : WSAEventLocation.Tray.ToString());
                     evtName = CommonHelper.ReplaceFirst(evtName, "_", "OpenURL");
-                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.NoFeature, evtName);
+                    Events2.EventsMgr2.PushProductEvent(message.ProductType, EventComponentID.Messages, EventFeatureID.Unknown, evtName);
 
                     // The renewal follow-up happens only when the URL was opened, the build
                     // supports refreshing the subscription and the message is a cloud renew
@@ -1872,7 +1873,7 @@ namespace Jalvivik.Gateway
                         {
                             Logger.Instance.Warn("MessagesMgr OnShowTrayModalNotificationHandler - Yes, This WTP Renew IPM, adding the refresh subscription notification to the notification center.");
 
-                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.Security, EntitlementComp.Primary, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
+                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.AM, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
                             if (notification != null)
                             {
                                 ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(notification, true);

@@ -129,7 +129,7 @@ namespace Jalvivik.Gateway
                     // When the entitlement lookup fails, daysToExpiration is set to int.MaxValue,
                     // so the message cannot qualify as a renew message and the cached-renew check
                     // below always drops it.
-                    bool entRet = EntitlementMgr.GetDaysToExpiration(ProductType.WTP, EntitlementMgr.ProductToKeyFeature(ProductType.WTP), out int daysToExpiration, out bool alerted);
+                    bool entRet = EntitlementMgr.GetDaysToExpiration(ProductType.SuiteProduct, EntitlementMgr.ProductToKeyFeature(ProductType.SuiteProduct), out int daysToExpiration, out bool alerted);
                     if (!entRet)
                     {
                         Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - entRet:{entRet}, alerted:{alerted} -> Setting dayToExpiration from {daysToExpiration} to int.MaxValue to ensure message is not configured as renew IPM");
@@ -148,7 +148,7 @@ namespace Jalvivik.Gateway
                     {
                         Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Found {uiWsaIpms.Count} UI IPMs to show immediately, will show only the last one");
                         var wsaIpm = uiWsaIpms.Last();
-                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.WTP, FeatureType.WTP, wsaIpm, daysToExpiration);
+                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.SuiteProduct, FeatureType.WTP, wsaIpm, daysToExpiration);
                         if (messageCenterNotification != null)
                         {
                             string campaign_id = ReportLineNotificationCenter.GetIDFromNotificationID(messageCenterNotification.ID);
@@ -156,13 +156,13 @@ namespace Jalvivik.Gateway
                             // success, Missed on failure.
                             if (ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(messageCenterNotification))
                             {
-                                Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {WSAEventLocation.IPMNotificationArea} Event:{EventAction.Entered}, Campaign_id:{campaign_id}");
-                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.IPMNotificationArea.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Entered.ToString(), true);
+                                Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Entered}, Campaign_id:{campaign_id}");
+                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Entered.ToString(), true);
                             }
                             else
                             {
-                                Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - Update failed, Sending WSA {WSAEventLocation.IPMNotificationArea} Event:{EventAction.Missed}, Campaign_id:{campaign_id}");
-                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.IPMNotificationArea.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Missed.ToString(), true);
+                                Common.Logger.Instance.Error($"WTPIPMNotificationMgr Show - Update failed, Sending WSA {WSAEventLocation.Tray} Event:{EventAction.Missed}, Campaign_id:{campaign_id}");
+                                WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, WSAEventLocation.Tray.ToString(), CommonHelper.DateTimeToTimeT(arrivedTime), messageCenterNotification.Transactional, EventAction.Missed.ToString(), true);
                             }
                         }
                         // This pause separates the message center update from any tray or modal
@@ -189,12 +189,12 @@ namespace Jalvivik.Gateway
                         {
                             foreach (var wsaIpm_ in trayModalWsaIpms.Take(trayModalWsaIpms.Count - 1))
                             {
-                                string wsaLocation = wsaIpm_.message_platform_name == "tray" ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
+                                string wsaLocation = wsaIpm_.message_platform_name == "tray" ? WSAEventLocation.Tray.ToString() : WSAEventLocation.Modal.ToString();
                                 Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Skipped IPMs, Sending 'Received' WSA Event for:" + NewtonsoftHelper.SerializesObject(wsaIpm_));
                                 WSABridgeAPIs.SendIPMInteractionEvent(wsaIpm_.campaign_id, wsaLocation, CommonHelper.DateTimeToTimeT(arrivedTime), wsaIpm_.transactional != "0" ? true : false, EventAction.Received.ToString(), true);
                             }
                         }
-                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.WTP, FeatureType.WTP, wsaIpm, daysToExpiration);
+                        ReportLineNotificationCenter messageCenterNotification = NotificationBuilder.WTPIPMMessages.GetNotification(ProductType.SuiteProduct, FeatureType.WTP, wsaIpm, daysToExpiration);
                         string messageCategoryType = wsaIpm.message_platform_name == "modal" ? Common.GlobalVar.ShowModalIPM : Common.GlobalVar.ShowTrayIPM;
                         // With no session, only the last message is stored. It overwrites any
                         // earlier stored message, so at most one is kept. The renew flag is copied
@@ -210,7 +210,7 @@ namespace Jalvivik.Gateway
                             if (!fromCache)
                             {
                                 string campaign_id = wsaIpm.campaign_id;
-                                string wsaLocation = wsaIpm.message_platform_name == "tray" ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
+                                string wsaLocation = wsaIpm.message_platform_name == "tray" ? WSAEventLocation.Tray.ToString() : WSAEventLocation.Modal.ToString();
                                 Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Cached IPM, Sending 'Recieved' WSA Event for:" + NewtonsoftHelper.SerializesObject(wsaIpm));
                                 WSABridgeAPIs.SendIPMInteractionEvent(campaign_id, wsaLocation, CommonHelper.DateTimeToTimeT(arrivedTime), wsaIpm.transactional != "0" ? true : false, EventAction.Received.ToString(), true);
                             }
@@ -242,9 +242,9 @@ namespace Jalvivik.Gateway
                         {
                             ID = wsaIpm.campaign_id,
                             GroupID = messageCategoryType,
-                            EventType = wsaIpm.message_platform_name == "modal" ? EventType.IPMModal : EventType.IPMTrayIcon,
+                            EventType = wsaIpm.message_platform_name == "modal" ? EventType.ShowModalIPM : EventType.ShowTrayIPM,
                             Category = messageCategoryType,
-                            ProductType = ProductType.WTP,
+                            ProductType = ProductType.SuiteProduct,
                             FeatureType = FeatureType.WTP,
                             DialogTitle = Common.GlobalVar.PRODUCT_NAME,
                             DialogSubtitle = messageCenterNotification.Title,
@@ -261,7 +261,7 @@ namespace Jalvivik.Gateway
                         // A button is added only when both its name and its action are present. An
                         // exit item is always included, so the dialog can close itself.
                         if (!string.IsNullOrEmpty(messageCenterNotification.ButtonName) && !string.IsNullOrEmpty(messageCenterNotification.ButtonAction))
-                            inProducgMessage.PrivateData = new Jalvivik.ObjectModule.Messages.Types.NotificationIPM { UIItems = new List<Jalvivik.ObjectModule.Messages.UIItem> { new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ChangePassword, Text = messageCenterNotification.ButtonName, Data = messageCenterNotification.ButtonAction }, new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ExitSamePID, Text = "" } } }.ToJson();
+                            inProducgMessage.PrivateData = new Jalvivik.ObjectModule.Messages.Types.NotificationIPM { UIItems = new List<Jalvivik.ObjectModule.Messages.UIItem> { new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.UrlButtonAction, Text = messageCenterNotification.ButtonName, Data = messageCenterNotification.ButtonAction }, new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ExitSamePID, Text = "" } } }.ToJson();
                         else
                             inProducgMessage.PrivateData = new NotificationIPM { UIItems = new List<Jalvivik.ObjectModule.Messages.UIItem> { new Jalvivik.ObjectModule.Messages.UIItem { ID = ActionID.ExitSamePID, Text = "" } } }.ToJson();
 
@@ -269,7 +269,7 @@ namespace Jalvivik.Gateway
 
                         // Entered is reported right after the push, before the message is
                         // confirmed as shown.
-                        string wsaLocation_ = inProducgMessage.EventType == EventType.IPMTrayIcon ? WSAEventLocation.IPMTrayIcon.ToString() : WSAEventLocation.IPMModalDialog.ToString();
+                        string wsaLocation_ = inProducgMessage.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Tray.ToString() : WSAEventLocation.Modal.ToString();
                         Common.Logger.Instance.Trace($"WTPIPMNotificationMgr Show - Sending WSA {wsaLocation_} Event:{EventAction.Entered}, Campaign_id:{inProducgMessage.ID}");
                         WSABridgeAPIs.SendIPMInteractionEvent(inProducgMessage.ID, wsaLocation_, CommonHelper.DateTimeToTimeT(inProducgMessage.Time), inProducgMessage.Transactional, EventAction.Entered.ToString(), true);
 
@@ -308,7 +308,7 @@ namespace Jalvivik.Gateway
                 // The local cache entry is removed by the same notification ID that was built from
                 // the campaign ID when it was shown.
                 Common.Logger.Instance.Trace("WTPIPMNotificationMgr Show - Request to delete notification with campaign_id:" + campaign_id);
-                ObjectModule.NotificationCenter.NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.WTP, ReportLineNotificationCenter.GetNotificationID(FeatureType.WTP, campaign_id));
+                ObjectModule.NotificationCenter.NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.SuiteProduct, ReportLineNotificationCenter.GetNotificationID(FeatureType.WTP, campaign_id));
             }
             catch (Exception err)
             {

@@ -5,9 +5,9 @@ using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Support;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -482,7 +482,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
         private void AddMoreStorageExecute() {
 
             var evdao = new FeaturesDataAccess();
-            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9, BackupRestoreEvent.BACKUPNOW_CAMPAIGN_CLICK            
+            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.BACKUPNOW_CAMPAIGN_CLICK            
                 .ToString());
 
             var msgsVM = new MessagesDataAccess();
@@ -510,14 +510,14 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
         private void AddMoreStorageTooltipExecute() {
             var featureService = new FeaturesDataAccess();
 
-            featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9,
+            featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore,
                 BackupRestoreEvent.BACKUPNOW_CAMPAIGN_TOOLTIP_DISPLAY
                 .ToString());
         }
 
         private void ManangeYourFilesExecute() {
             var evdao = new FeaturesDataAccess();
-            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9, BackupRestoreEvent.BACKUPNOW_MANAGE_YOUR_FILES_CLICK
+            evdao.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore, BackupRestoreEvent.UserClickedManageFiles
                 .ToString());
 
             // The portal opens only when the user is authenticated and the account URL is not
@@ -537,7 +537,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
 
                         InteractivityVM.Instance.PerformAction(backupUrl);
                     }
-                }, EventFeatureID.SC9, () => {
+                }, EventFeatureID.BackupRestore, () => {
                 }, Resx("JID_MSG_UNAUTHORIZED_ACTION"));
         }
 
@@ -577,7 +577,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 req.BackupType = BackupType.Manual;
                 req.SetBackupPolicies(policy);
 
-                req.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.Backup);
+                req.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature);
 
                 RequestPacket = req;
             }
@@ -751,8 +751,8 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                     if (scanEvent.MessageType == BackupScanClient.MSG_TYPE_BACKUP_OUTOFQUOTA) {
                         var featureService = new FeaturesDataAccess();
 
-                        featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.SC9,
-                                                 BackupRestoreEvent.BACKUPNOW_NEED_MORE_STORGAGE_SHOWN
+                        featureService.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.BackupRestore,
+                                                 BackupRestoreEvent.AddMoreStoragePromotionDisplayed
                                                  .ToString());
 
                         lblOutOfQuotaMessage_Visible = true;
@@ -930,7 +930,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             lblBackupTitle_Text = "";
 
             // The unchanged-files counter is hidden when the backup SDK is Lkg.
-            pnlUnchangedFiles_Visible = InteractivityVM.Instance.BackupSDK != BackupSDKType.Lkg;
+            pnlUnchangedFiles_Visible = InteractivityVM.Instance.BackupSDK != BackupSDKType.UnknownSDK;
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Tuneup;
 using System;
@@ -34,7 +34,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         {
             vmOverview = new PerformanceOverviewVM(this);
             vmSettings = new PerformanceSettingsVM(this);
-            vmReports = new PerformanceReportsVM(this, FeatureType.Tuneup);
+            vmReports = new PerformanceReportsVM(this, FeatureType.TuneupFeature);
             vmSchedule = new PerformanceScheduleVM(this);
             vmScan = new PerformanceScanVM(this, ViewMode.Modal);
 

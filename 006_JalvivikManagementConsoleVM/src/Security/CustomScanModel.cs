@@ -4,7 +4,7 @@ using System.Linq;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Common;
 using System.Globalization;
 
@@ -79,7 +79,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
                 switch (this.ScheduleType)
                 {
-                    case TaskScheduleType.OnSystemStartup:
+                    case TaskScheduleType.SystemStartup:
                         return BaseVM.Resx("JID_MC_TOOLTIP_CUSTOM_SCANS_SCHEDULED_SYSTEM_STARTUP");
                     case TaskScheduleType.Daily:
                         return BaseVM.Resx("JID_MC_TOOLTIP_CUSTOM_SCANS_DAILY_F", strTime);

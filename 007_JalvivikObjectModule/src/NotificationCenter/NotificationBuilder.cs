@@ -6,6 +6,7 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.SupportPageCDLP;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.ObjectModule.WSAIPMs;
+using Jalvivik.ObjectModule.WTPIPMs;
 using System;
 using System.Collections.Generic;
 
@@ -686,15 +687,15 @@ namespace Jalvivik.ObjectModule.NotificationCenter
             {
                 try
                 {
-                    var productType = scanResponsePacket.StandAlone ? ProductType.TuneUpUtilities : ProductType.ESET;
+                    var productType = scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
                     var featureType = FeatureType.UnknownFeature;
                     if (scanResponsePacket.VulnerabilityScan)
                     {
-                        featureType = scanResponsePacket.StandAlone ? FeatureType.VulnerabilityScanStandalone : FeatureType.VulnerabilityScan;
+                        featureType = scanResponsePacket.StandAlone ? FeatureType.VulnerabilitySAFeature : FeatureType.VulnerabilityFeature;
                     }
                     else
                     {
-                        featureType = scanResponsePacket.StandAlone ? FeatureType.PerformanceScanStandalone : FeatureType.PerformanceScan;
+                        featureType = scanResponsePacket.StandAlone ? FeatureType.TuneupSAFeature : FeatureType.TuneupFeature;
                     }
 
                     var titleText = scanResponsePacket.VulnerabilityScan ? ResourceMgr.Instance.GetStringValue("JID_VulnerabilityScanCompleted") : ResourceMgr.Instance.GetStringValue("JID_PerformanceScanCompleted");
@@ -704,7 +705,7 @@ namespace Jalvivik.ObjectModule.NotificationCenter
                     var severity = ReportSeverity.None;
                     // Clean mode reports issues as resolved; every other mode reports them as
                     // detected.
-                    if (scanResponsePacket.ScanMode == TuneupScanMode.TuneupClean)
+                    if (scanResponsePacket.ScanMode == TuneupScanMode.Clean)
                     {
                         severity = ReportSeverity.Normal;
                         if (scanResponsePacket.VulnerabilityScan)

@@ -85,7 +85,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
 #endregion
 
-                SetupType setupType = SetupType.Unknown;
+                SetupType setupType = SetupType.None;
                 // Upgrade is tested first, so arguments that mark both an upgrade and an uninstall
                 // are treated as an upgrade.
                 if (SetupArgs.IsUpgradeSetup<string[]>(args))
@@ -107,17 +107,17 @@ namespace Jalvivik.ObjectModule.Setup
                     if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.TuneupSignature.ToString(), args))
                     {
                         suiteTag = SuiteTypeMgr.Instance.GetSuiteTag;
-                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.ST);
+                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.SuiteProduct);
                     }
                     else if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.BackupSignature.ToString(), args))
                     {
                         suiteTag = SuiteTypeTag.FileRestore;
-                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.FreeBackup);
+                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.BackupStandAloneProduct);
                     }
                     else if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.BackupAppSignature.ToString(), args))
                     {
                         suiteTag = SuiteTypeTag.GoBack;
-                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.GoBack);
+                        setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.TuneupStandAloneProduct);
                     }
                     else
                     {
@@ -139,7 +139,7 @@ namespace Jalvivik.ObjectModule.Setup
                     suiteTag = setupProperties.SuiteTag;
                 }
 
-                if (setupType == SetupType.Unknown)
+                if (setupType == SetupType.None)
                 {
                     throw new System.InvalidOperationException(ResourceMgr.Instance.GetStringValue("JID_InvalidSetupType") + ": " + setupType.ToString());
                 }

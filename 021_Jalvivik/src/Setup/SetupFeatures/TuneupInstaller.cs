@@ -5,7 +5,6 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.Setup.Ui.MainWindowHelper;
-using Jalvivik.Setup.SetupHelper;
 using Jalvivik.ObjectModule.Ipc;
 
 namespace Jalvivik.Setup.SetupFeatures
@@ -64,7 +63,7 @@ namespace Jalvivik.Setup.SetupFeatures
         public override SetupResult OnCheckCompetitors(Action<SetupCallBackItem> CallBack, out List<object> data, out InstalledType installedType)
         {
             data = null;
-            installedType = InstalledType.NoInstall;
+            installedType = InstalledType.None;
             // The out values set above are overwritten by the base call; they are assigned first
             // only to meet the out parameter rule.
             var setupResult = _onCheckCompetitors(CallBack, out data, out installedType);
