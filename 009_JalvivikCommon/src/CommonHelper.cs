@@ -40,7 +40,7 @@ namespace Jalvivik.Common
             return toLocalTime ? utc.ToLocalTime() : utc;
         }
 
-        public static string DateTimeToDisplayFormat(DateTime time)
+        public static string DateTimeToDisplayFormat(this DateTime time)
         {
             return time.ToString("g");
         }

@@ -363,7 +363,7 @@ namespace Jalvivik.ManagementConsole.Net
         /// <summary>
         /// Returns null on failure, so callers must tell it apart from an empty list of items.
         /// </summary>
-        public List<string> GetInSecuredItems(FeatureType feature, string data)
+        public List<string> GetInSecuredItems(FeatureType feature, string data = null)
         {
             try
             {
@@ -663,7 +663,7 @@ namespace Jalvivik.ManagementConsole.Net
         /// ids and data are forwarded unchanged. A false reply is logged without raising Error;
         /// only exceptions trigger the reachability check.
         /// </summary>
-        public bool DeleteInSecuredItems(FeatureType feature, List<string> ids, string data)
+        public bool DeleteInSecuredItems(FeatureType feature, List<string> ids, string data = null)
         {
             try
             {
@@ -711,7 +711,7 @@ namespace Jalvivik.ManagementConsole.Net
         /// <summary>
         /// Same contract as DeleteInSecuredItems: true only when the service confirms the restore.
         /// </summary>
-        public bool RestoreInSecuredItems(FeatureType feature, List<string> ids, string data)
+        public bool RestoreInSecuredItems(FeatureType feature, List<string> ids, string data = null)
         {
             try
             {

@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.ManagementConsole.VM.Login;
 
 namespace Jalvivik.ManagementConsole.VM.Helpers
 {

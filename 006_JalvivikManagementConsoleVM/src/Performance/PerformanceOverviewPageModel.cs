@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.Common.Controls;
 using static Jalvivik.Common.GlobalVar;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule.Tuneup;

@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.Common.Controls;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;

@@ -1,7 +1,6 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.Windows;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using static Jalvivik.ObjectModule.Reports.Reporter;

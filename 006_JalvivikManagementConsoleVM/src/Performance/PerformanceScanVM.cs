@@ -10,10 +10,8 @@ using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using System;
 using System.Collections.Generic;
-using Jalvivik.Common.Extensions;
 using System.Linq;
 using System.Windows.Input;
-using Jalvivik.Common.Web.Helper;
 
 namespace Jalvivik.ManagementConsole.VM.Performance
 {

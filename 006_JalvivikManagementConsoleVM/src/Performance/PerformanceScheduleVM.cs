@@ -8,8 +8,6 @@ using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System.Windows.Input;
-using Jalvivik.ObjectModule.Local.Tuneup;
-using Jalvivik.Common.Web.Helper;
 
 namespace Jalvivik.ManagementConsole.VM.Performance
 {

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Jalvivik.common.Resources;
 using Jalvivik.ManagementConsole.VM.Shared;
 using System.Windows.Input;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.Net;
-using Jalvivik.ManagementConsole.VM.Messages;
 using Jalvivik.ObjectModule;
 
 namespace Jalvivik.ManagementConsole.VM.Security

@@ -2,7 +2,6 @@ using Jalvivik.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Jalvivik.Common.RiskEvents;
 using Jalvivik.ObjectModule.AppsMgr;
 using System.Windows.Input;
 using Jalvivik.ManagementConsole.VM.Controls;
@@ -10,16 +9,10 @@ using System.ComponentModel;
 using System.IO;
 using System.ServiceProcess;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.AntiVirus;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.ProfilesMgr;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ManagementConsole.Net;
-using AppType = Jalvivik.ObjectModule.ProfilesMgr.AppType;
-using ActionType = Jalvivik.ObjectModule.ProfilesMgr.ActionType;
-using Jalvivik.ObjectModule.Utils;
 using System.Windows;
-using DataAccessNameSpace = Jalvivik.ManagementConsole.Net.DataAccessNameSpace;
 using Jalvivik.ManagementConsole.VM.Shared;
 
 namespace Jalvivik.ManagementConsole.VM.Security
@@ -345,7 +338,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                             else
                             {
 
-                                var record = new CamMicExclusionRecord(appPath);
+                                var record = new CamMicExclusionRecord(appPath, true, true);
                                 // A file app added while the "Store" filter is active stays
                                 // hidden, for the same reason.
                                 record.IsVisible = lstAppTypes_Value != "Store";

@@ -32,7 +32,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         /// </summary>
         public string DisplayName => this.Name.TrimEndWithDots(38);
         public DateTime LastModified { get; set; }
-        public string LastModifiedDisplay => CommonHelper.DateTimeToDisplayFormat(this.LastModified);
+        public string LastModifiedDisplay => this.LastModified.DateTimeToDisplayFormat();
         public List<string> Paths { get; set; }
         /// <summary>
         /// Paths must be non-null; PathsDisplay and PathsTooltip both read its count.

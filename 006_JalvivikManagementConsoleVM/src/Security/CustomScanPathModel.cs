@@ -1,5 +1,4 @@
 using System.Windows;
-using Jalvivik.common.Resources;
 
 
 namespace Jalvivik.ManagementConsole.VM.Security

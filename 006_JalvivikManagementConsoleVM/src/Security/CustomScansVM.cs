@@ -249,7 +249,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     lblError_Text = Resx("JID_MC_ERROR_CUSTOM_SCANS_FAILED");
                 }
-            });
+            }, scan, Resx("JID_MC_MSG_EXECUTING"));
         }
     }
 

@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.Common.Notifications;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
@@ -7,7 +6,7 @@ using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Devices;
-using Jalvivik.ObjectModule.GenericNotification;
+using static Jalvivik.ObjectModule.GenericNotification;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using static Jalvivik.ObjectModule.Protocol;
@@ -282,7 +281,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // ScanReportChanged.
             _scanMonitor?.StopLiscening();
             _scanMonitor = new ReportLinesWithScanProvider(lstSecurityInfoLines, 
-                (FeatureType.AntiVirusFeature).GetFeatureType());
+                ExManagementConsoleServices.GetFeatureType(FeatureType.AntiVirusFeature));
             _scanMonitor.ScanReportChanged += _scanMonitor_ScanReportChanged;
             _scanMonitor.StartLiscening();
         }

@@ -1,10 +1,9 @@
 using Jalvivik.Common;
-using Jalvivik.Common.Notifications;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.AVUtils;
-using Jalvivik.ObjectModule.GenericNotification;
+using static Jalvivik.ObjectModule.GenericNotification;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System;

@@ -1,4 +1,3 @@
-using Jalvivik.Common.Controls;
 using System;
 
 namespace Jalvivik.ManagementConsole.VM.Security

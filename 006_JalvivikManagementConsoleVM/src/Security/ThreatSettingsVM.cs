@@ -1,6 +1,5 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.Office365;
 using Jalvivik.ObjectModule;
 using System;
 using System.Collections.Generic;
@@ -9,11 +8,8 @@ using Jalvivik.Common;
 using System.ComponentModel;
 using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.Office365;
 using Jalvivik.ObjectModule.MalwarePlugin;
 using System.Linq;
-using Jalvivik.ManagementConsole.VM.SettingsX;
-using Jalvivik.ObjectModule.Shield;
 using Jalvivik.ObjectModule.Net;
 
 namespace Jalvivik.ManagementConsole.VM.Security

@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.Common.Controls;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;

@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.ManagementConsole.VM.Help;
 using Jalvivik.ManagementConsole.VM.Home;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;

@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Input;
-using static Jalvivik.common.Resources.UtilszResx;
 using Timer = System.Timers.Timer;
 
 namespace Jalvivik.ManagementConsole.VM.Shared

@@ -1,6 +1,5 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.MyKids;
 using Jalvivik.ManagementConsole.VM.Security;
 using Jalvivik.ObjectModule.MyKids;
 using System;
