@@ -7,6 +7,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Tuneup;
+using ScanStatus = Jalvivik.ManagementConsole.Net.ScanStatus;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using System;
 using System.Collections.Generic;

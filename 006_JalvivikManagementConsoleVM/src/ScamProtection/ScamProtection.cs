@@ -7,6 +7,7 @@ using static Jalvivik.ObjectModule.AVUtils;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.ScamDetector;
+using ScamDetector = Jalvivik.ObjectModule.ScamDetector;
 using System;
 using System.Collections.Generic;
 using System.IO;

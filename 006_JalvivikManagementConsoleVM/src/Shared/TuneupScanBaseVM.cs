@@ -6,6 +6,7 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Tuneup;
+using ScanStatus = Jalvivik.ManagementConsole.Net.ScanStatus;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

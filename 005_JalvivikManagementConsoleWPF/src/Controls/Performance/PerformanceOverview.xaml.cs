@@ -2,7 +2,6 @@ using Jalvivik.ManagementConsole.VM.Performance;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Jalvivik.ManagementConsole.WPF.Base;
 
 namespace Jalvivik.ManagementConsole.WPF.Controls.Performance
 {
