@@ -140,8 +140,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 var vm = DataContext as ScamProtectionOverviewVM;
                 vm.SetScanInput(new ScanInput() {
                     Kind = ScanInputKind.None,
-                    Source = ScanInputSource.ClipboardPaste,
-                    FailedReason = ScanInputFailedReason.EmptyPasteElseAll
+                    Source = ScanInputSource.Clipboard,
+                    FailedReason = ScanInputFailedReason.ClipboardError
                 });
             }
         }
@@ -204,8 +204,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 Logger.Instance.Error("HandleIncomingData Failed: " + ex, false);
                 vm.SetScanInput(new ScanInput() {
                     Kind = ScanInputKind.None,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 });
             }
 
@@ -231,8 +231,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (paths == null || paths.Count() == 0) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 };
                 return false;
             }
@@ -242,7 +242,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (paths.Count() > 1) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                     FailedReason = ScanInputFailedReason.TooManyElseAll
                 };
                 return true;
@@ -255,7 +255,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (Directory.Exists(path) == true) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                     FailedReason = ScanInputFailedReason.FolderNotSupportedForScan
                 };
                 return true;
@@ -264,7 +264,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (File.Exists(path) == false) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Files,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                     FailedReason = ScanInputFailedReason.FileDoesNotExist
                 };
                 return true;
@@ -289,7 +289,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             input = new ScanInput() {
                 Kind = ScanInputKind.Files,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 IsTemp = false,
                 FilePath = path,
                 FailedReason = ScanInputFailedReason.None,
@@ -392,15 +392,15 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 if (mem == true) {
                     input = new ScanInput() {
                         Kind = ScanInputKind.Text,
-                        Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                        Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                         FailedReason = ScanInputFailedReason.TooLargeLocalStorageFull
                     };
                     return true;
                 } else {
                     input = new ScanInput() {
                         Kind = ScanInputKind.Text,
-                        Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                        FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                        Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                        FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                     };
                     return true;
                 }
@@ -413,7 +413,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (filePath == null) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Text,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                     FailedReason = ScanInputFailedReason.LocalStorageFull
                 };
                 return true;
@@ -428,7 +428,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             input = new ScanInput() {
                 Kind = ScanInputKind.Text,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 FilePath = filePath,
                 IsTemp = true,
                 FailedReason = ScanInputFailedReason.None,
@@ -483,8 +483,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (image == null) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Image,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.BadFormat
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.UnsupportedFormat
                 };
 
                 return true;
@@ -495,7 +495,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             if (filePath == null) {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Image,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                     FailedReason = ScanInputFailedReason.LocalStorageFull
                 };
 
@@ -506,7 +506,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // rather than content.
             input = new ScanInput() {
                 Kind = ScanInputKind.Image,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 FilePath = filePath,
                 IsTemp = true,
                 FailedReason = ScanInputFailedReason.None,
@@ -535,9 +535,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             if (string.IsNullOrWhiteSpace(text)) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Link,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = fromClipboard ? ScanInputFailedReason.EmptyPasteElseAll : ScanInputFailedReason.EmptyDropAreaElseAll
+                    Kind = ScanInputKind.Url,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 };
                 return true;
             }
@@ -548,9 +548,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             if (index < 0) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Link,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.BadFormat
+                    Kind = ScanInputKind.Url,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.UnsupportedFormat
                 };
                 return true;
             }
@@ -559,9 +559,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
 
             if (IsHttpUrl(url) == false) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Link,
-                    Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
-                    FailedReason = ScanInputFailedReason.BadFormat
+                    Kind = ScanInputKind.Url,
+                    Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
+                    FailedReason = ScanInputFailedReason.UnsupportedFormat
                 };
                 return true;
             }
@@ -577,8 +577,8 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             BitmapSource image = HttpImageHelper.GetBitmapSourceFromImageUrl(url);
 
             input = new ScanInput() {
-                Kind = ScanInputKind.Link,
-                Source = fromClipboard ? ScanInputSource.ClipboardPaste : ScanInputSource.DropArea,
+                Kind = ScanInputKind.Url,
+                Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 FilePath = url,
                 IsTemp = false,
                 FailedReason = ScanInputFailedReason.None,

@@ -3,11 +3,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.Security
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
-    using Jalvivik.common;
-    using Jalvivik.common.BL;
-    using Jalvivik.ManagementConsole.net.InputModels.App.Security;
     using Jalvivik.ManagementConsole.Net;
-    using Jalvivik.ManagementConsole.Net.AppAPIMethods;
 
     /// <summary>
     /// Interaction logic for CustomScans.xaml

@@ -2,11 +2,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.Security.Settings
 {
     using System.Windows;
     using System.Windows.Controls;
-    using Jalvivik.common;
-    using Jalvivik.common.BL;
-    using Jalvivik.ManagementConsole.net.InputModels.App.Security;
     using Jalvivik.ManagementConsole.Net;
-    using Jalvivik.ManagementConsole.Net.AppAPIMethods;
 
     /// <summary>
     /// Interaction logic for WebProtectionExclusion.xaml
