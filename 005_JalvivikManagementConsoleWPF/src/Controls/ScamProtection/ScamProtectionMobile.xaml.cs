@@ -3,11 +3,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection
     using System.Runtime.Remoting.Contexts;
     using System.Windows;
     using System.Windows.Controls;
-    using Jalvivik.common;
-    using Jalvivik.common.BL;
-    using Jalvivik.ManagementConsole.net.Shared;
     using Jalvivik.ManagementConsole.Net;
-    using Jalvivik.ManagementConsole.Net.AppAPIMethods.ScamProtection;
     using Jalvivik.ManagementConsole.VM.ScamProtection;
 
     /// <summary>

@@ -139,7 +139,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             } catch (System.Runtime.InteropServices.ExternalException) {
                 var vm = DataContext as ScamProtectionOverviewVM;
                 vm.SetScanInput(new ScanInput() {
-                    Kind = ScanInputKind.None,
+                    Kind = ScanInputKind.Unknown,
                     Source = ScanInputSource.Clipboard,
                     FailedReason = ScanInputFailedReason.ClipboardError
                 });
@@ -203,7 +203,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 // drop or paste, not left without feedback.
                 Logger.Instance.Error("HandleIncomingData Failed: " + ex, false);
                 vm.SetScanInput(new ScanInput() {
-                    Kind = ScanInputKind.None,
+                    Kind = ScanInputKind.Unknown,
                     Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                     FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 });
@@ -230,7 +230,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // An empty file list therefore falls through to the text and image checks.
             if (paths == null || paths.Count() == 0) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
+                    Kind = ScanInputKind.File,
                     Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                     FailedReason = fromClipboard ? ScanInputFailedReason.ClipboardError : ScanInputFailedReason.DropError
                 };
@@ -241,9 +241,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // one.
             if (paths.Count() > 1) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
+                    Kind = ScanInputKind.File,
                     Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
-                    FailedReason = ScanInputFailedReason.TooManyElseAll
+                    FailedReason = ScanInputFailedReason.MultipleFiles
                 };
                 return true;
             }
@@ -254,18 +254,18 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // without this a folder would be reported as FileDoesNotExist.
             if (Directory.Exists(path) == true) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
+                    Kind = ScanInputKind.File,
                     Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
-                    FailedReason = ScanInputFailedReason.FolderNotSupportedForScan
+                    FailedReason = ScanInputFailedReason.FolderNotSupported
                 };
                 return true;
             }
 
             if (File.Exists(path) == false) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
+                    Kind = ScanInputKind.File,
                     Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
-                    FailedReason = ScanInputFailedReason.FileDoesNotExist
+                    FailedReason = ScanInputFailedReason.FileNotFound
                 };
                 return true;
             }
@@ -288,7 +288,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             } catch { }
 
             input = new ScanInput() {
-                Kind = ScanInputKind.Files,
+                Kind = ScanInputKind.File,
                 Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
                 IsTemp = false,
                 FilePath = path,
@@ -309,9 +309,9 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             // FileDoesNotExist. A null or empty path is treated as a cancelled dialog.
             if (Directory.Exists(path) == true || File.Exists(path) == false) {
                 input = new ScanInput() {
-                    Kind = ScanInputKind.Files,
+                    Kind = ScanInputKind.File,
                     Source = ScanInputSource.Browse,
-                    FailedReason = ScanInputFailedReason.FileDoesNotExist
+                    FailedReason = ScanInputFailedReason.FileNotFound
                 };
                 return true;
             }
@@ -331,7 +331,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
             } catch { }
 
             input = new ScanInput() {
-                Kind = ScanInputKind.Files,
+                Kind = ScanInputKind.File,
                 Source = ScanInputSource.Browse,
                 IsTemp = false,
                 FilePath = path,
@@ -393,7 +393,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                     input = new ScanInput() {
                         Kind = ScanInputKind.Text,
                         Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
-                        FailedReason = ScanInputFailedReason.TooLargeLocalStorageFull
+                        FailedReason = ScanInputFailedReason.MemoryError
                     };
                     return true;
                 } else {
@@ -414,7 +414,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Text,
                     Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
-                    FailedReason = ScanInputFailedReason.LocalStorageFull
+                    FailedReason = ScanInputFailedReason.TempFileError
                 };
                 return true;
             }
@@ -496,7 +496,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ScamProtection {
                 input = new ScanInput() {
                     Kind = ScanInputKind.Image,
                     Source = fromClipboard ? ScanInputSource.Clipboard : ScanInputSource.Drop,
-                    FailedReason = ScanInputFailedReason.LocalStorageFull
+                    FailedReason = ScanInputFailedReason.TempFileError
                 };
 
                 return true;
