@@ -420,7 +420,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                     }
                     else if (result == Result.Succeeded)
                     { 
-                        IsCleanOn = IsSpeedOn = IsStabilityOn = IsPerformanceOn = StatusIndicator.On;
+                        IsCleanOn = IsSpeedOn = IsStabilityOn = IsPerformanceOn = StatusIndicator.Completed;
 
                         ScanIssuesCountLabel = TotalIssues.ToString();
 
