@@ -3,7 +3,7 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protection;
+using static Jalvivik.ObjectModule.Protection;
 using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using System.Collections.Generic;
@@ -12,9 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceProcess;
 using Jalvivik.ObjectModule.Entitlement;
-using Jalvivik.Common.Controller.Core;
 using Jalvivik.DAL;
-using Jalvivik.ObjectModule.PolicyObjects;
 
 namespace Jalvivik.Features
 {

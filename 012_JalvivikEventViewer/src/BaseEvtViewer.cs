@@ -175,12 +175,12 @@ namespace Jalvivik.EventViewer
                 }
                 else if (packet.IsTypeOf(Protocol.GenericNotification.Type))
                 {
-                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(Protocol.GenericNotification.IconType, (int)EventViewerIconType.NONE);
+                    EventViewerIconType iconType = (EventViewerIconType)packet.GetIntValue(Protocol.GenericNotification.IconType, (int)EventViewerIconType.Ok);
                     return HandlersCommon.BuildGenericNotification(packet, GlobalVar.BRAND_NAME, packet.DisplayMessage, iconType, out notification, toastType);
                 }
                 else if (packet.IsSubTypeOf(Protocol.Updater.SubTypeAVSigUpdate) || packet.IsSubTypeOf(Protocol.Updater.SubTypeProductUpdate))
                 {
-                    return HandlersCommon.BuildGenericNotification(packet, ResourceMgr.Instance.GetStringValue("JID_UpdateCompleted", ""), packet.DisplayMessage, EventViewerIconType.Informative, out notification, toastType);
+                    return HandlersCommon.BuildGenericNotification(packet, ResourceMgr.Instance.GetStringValue("JID_UpdateCompleted", ""), packet.DisplayMessage, EventViewerIconType.Ok, out notification, toastType);
                 }
                 else
                 {

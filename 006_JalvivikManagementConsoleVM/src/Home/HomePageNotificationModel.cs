@@ -1,7 +1,6 @@
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Invarients;
 using Jalvivik.ObjectModule.Net;
 using System;
 using System.Collections.Generic;
@@ -188,7 +187,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
             {
                 case ReportTimeFormat.DateOnly:
                     return Jalvivik.Common.CommonHelper.DateTimeToDateOnlyDisplayFormat(time);
-                case ReportTimeFormat.DateAndTime:
+                case ReportTimeFormat.DateTime:
                     return Jalvivik.Common.CommonHelper.DateTimeToDisplayFormat(time);
                 case ReportTimeFormat.None:
                 default:

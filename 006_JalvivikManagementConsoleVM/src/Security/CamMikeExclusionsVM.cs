@@ -12,6 +12,8 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ManagementConsole.Net;
+using AppType = Jalvivik.ObjectModule.ProfilesMgr.AppType;
+using ActionType = Jalvivik.ObjectModule.ProfilesMgr.ActionType;
 using System.Windows;
 using Jalvivik.ManagementConsole.VM.Shared;
 

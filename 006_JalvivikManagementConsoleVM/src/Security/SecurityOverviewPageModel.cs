@@ -3,7 +3,6 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.AVUtils;
-using static Jalvivik.ObjectModule.GenericNotification;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System;
