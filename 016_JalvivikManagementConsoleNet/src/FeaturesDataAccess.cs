@@ -363,7 +363,7 @@ namespace Jalvivik.ManagementConsole.Net
         /// <summary>
         /// Returns null on failure, so callers must tell it apart from an empty list of items.
         /// </summary>
-        public List<string> GetInSecuredItems(FeatureType feature, string data)
+        public List<string> GetInSecuredItems(FeatureType feature, string data = null)
         {
             try
             {
@@ -663,7 +663,7 @@ namespace Jalvivik.ManagementConsole.Net
         /// ids and data are forwarded unchanged. A false reply is logged without raising Error;
         /// only exceptions trigger the reachability check.
         /// </summary>
-        public bool DeleteInSecuredItems(FeatureType feature, List<string> ids, string data)
+        public bool DeleteInSecuredItems(FeatureType feature, List<string> ids, string data = null)
         {
             try
             {
@@ -700,9 +700,18 @@ namespace Jalvivik.ManagementConsole.Net
         }
 
         /// <summary>
+        /// Deletes one stored scan report of the feature. The service has no call of its own for
+        /// it, so the report ID goes through DeleteInSecuredItems with the "ScanReport" data tag.
+        /// </summary>
+        public bool DeleteScanReport(FeatureType feature, string reportId)
+        {
+            return DeleteInSecuredItems(feature, new List<string>() { reportId }, "ScanReport");
+        }
+
+        /// <summary>
         /// Same contract as DeleteInSecuredItems: true only when the service confirms the restore.
         /// </summary>
-        public bool RestoreInSecuredItems(FeatureType feature, List<string> ids, string data)
+        public bool RestoreInSecuredItems(FeatureType feature, List<string> ids, string data = null)
         {
             try
             {

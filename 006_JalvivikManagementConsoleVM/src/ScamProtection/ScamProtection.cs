@@ -7,6 +7,7 @@ using static Jalvivik.ObjectModule.AVUtils;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.ScamDetector;
+using ScamDetector = Jalvivik.ObjectModule.ScamDetector;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -738,7 +739,7 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
           return;
         this.ActionResponse = ReportInfoLine.ReportInfoFrom(responce[0].ReportLine, (ICommand) null, false, true);
       });
-      this.Perform(action, (ReportLineItem) this.modelReport._report, ScamProtectionReportsVM.Resx("JID_MC_MSG_EXECUTING"), onAfterExecution);
+      this.Perform(action, this.modelReport._report, ScamProtectionReportsVM.Resx("JID_MC_MSG_EXECUTING"), onAfterExecution);
     }));
   }
 

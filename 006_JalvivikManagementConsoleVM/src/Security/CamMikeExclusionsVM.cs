@@ -15,7 +15,6 @@ using Jalvivik.ManagementConsole.Net;
 using AppType = Jalvivik.ObjectModule.ProfilesMgr.AppType;
 using ActionType = Jalvivik.ObjectModule.ProfilesMgr.ActionType;
 using System.Windows;
-using DataAccessNameSpace = Jalvivik.ManagementConsole.Net.DataAccessNameSpace;
 using Jalvivik.ManagementConsole.VM.Shared;
 
 namespace Jalvivik.ManagementConsole.VM.Security
@@ -341,7 +340,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                             else
                             {
 
-                                var record = new CamMicExclusionRecord(appPath);
+                                var record = new CamMicExclusionRecord(appPath, true, true);
                                 // A file app added while the "Store" filter is active stays
                                 // hidden, for the same reason.
                                 record.IsVisible = lstAppTypes_Value != "Store";

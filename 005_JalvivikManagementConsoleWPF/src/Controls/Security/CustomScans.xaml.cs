@@ -3,9 +3,6 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.Security
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
-    using Jalvivik.common;
-    using Jalvivik.common.BL;
-    using Jalvivik.ManagementConsole.net.InputModels.App.Security;
     using Jalvivik.ManagementConsole.Net;
 
     /// <summary>
