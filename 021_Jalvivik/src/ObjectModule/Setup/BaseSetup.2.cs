@@ -19,12 +19,8 @@ using System.ServiceProcess;
 using Wmi = System.Management;
 using Jalvivik.Common.Brands;
 using Jalvivik.Gateway.Events2;
-using Jalvivik.AppManager;
-using Jalvivik.ObjectModule.SetupMessageProcessor;
 using Jalvivik.Setup.SetupFeatures;
-using Jalvivik.SC.Client;
 using System.Linq;
-using Jalvivik.Common.Deployment;
 using Jalvivik.ObjectModule.Common;
 
 namespace Jalvivik.ObjectModule.Setup
@@ -73,7 +69,7 @@ namespace Jalvivik.ObjectModule.Setup
                 // that flow, it is not an on-top setup, and the flow's own setup was not asked to
                 // be skipped. This reads _args, so it depends on the copy made above. When args is
                 // null, _args keeps whatever value the field already had.
-                _bShouldCleanPreInstalledWSA = SetupArgs.CDLP.InstalledByWSA(_args) && !_args.IsOnTopSetup() && !SetupArgs.CDLP.SkipWSASetup(_args);
+                _bShouldCleanPreInstalledWSA = SetupArgs.CDLP.InstalledByWSA(_args) && !SetupArgs.IsOnTopSetup(_args) && !SetupArgs.CDLP.SkipWSASetup(_args);
                 Logger.Instance.Trace(string.Format("OnStart - _bShouldCleanPreInstalledWSA:{0}", _bShouldCleanPreInstalledWSA));
 
                 CommonHelper.SetTLSProperties();
@@ -124,13 +120,13 @@ namespace Jalvivik.ObjectModule.Setup
 
                 // An on-top setup never force-launches the app. If a reboot is still pending, an
                 // upgrade error event is sent, but setup carries on.
-                if (args.IsOnTopSetup())
+                if (SetupArgs.IsOnTopSetup(args))
                 {
                     _wsaForcelaunchApp = false;
                     if (SetupHelper.PendingRebootFlag.IsPending())
                     {
                         Logger.Instance.Fatal("OnStart - OnTop running when during pending reboot situation.");
-                        EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ERR_INSTALL_UPGRADE.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
+                        EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ERR_INSTALL_UPGRADE.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false, -1);
                     }
                 }
 
@@ -170,7 +166,7 @@ namespace Jalvivik.ObjectModule.Setup
                     // nothing is sent when neither applies.
                     if (myEvents.Count > 0)
                     {
-                        EventsMgr2.SubmitSetupEvents(EventComponentID.Setup, SetupTypeToEventFeatureID(), myEvents, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
+                        EventsMgr2.SubmitSetupEvents(EventComponentID.Setup, SetupTypeToEventFeatureID(), myEvents, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false, -1);
                     }
                 }
                 else if (_setupType == SetupType.Uninstall)
@@ -210,9 +206,9 @@ namespace Jalvivik.ObjectModule.Setup
 
                 // This starts from the argument flag. The on-top branch below forces it to true
                 // whatever the arguments say.
-                _isContinuesUpgradeSetup = _args.IsContinuesUpgradeSetup();
+                _isContinuesUpgradeSetup = SetupArgs.IsContinuesUpgradeSetup(_args);
 
-                if (args.IsOnTopSetup())
+                if (SetupArgs.IsOnTopSetup(args))
                 {
                     Logger.Instance.Trace("OnStart - WSAUpgradeMark - This is WSA Upgrade (OnTop) setup, checking if product is installed.");
 
@@ -505,7 +501,7 @@ namespace Jalvivik.ObjectModule.Setup
                     // A forced welcome title from the arguments is looked up as a resource key.
                     // When it is present, it overrides the per-suite default title in every branch
                     // below.
-                    string title = string.IsNullOrEmpty(_args.GetForcedWelcomeTitle()) ? string.Empty : ResourceMgr.Instance.GetValue(_args.GetForcedWelcomeTitle());
+                    string title = string.IsNullOrEmpty(SetupArgs.GetForcedWelcomeTitle(_args)) ? string.Empty : ResourceMgr.Instance.GetValue(SetupArgs.GetForcedWelcomeTitle(_args));
                     setupAssests.SupportPage = new SupportPage(_setupProperties.IsSMB, _setupProperties.Lang);
                     setupAssests.ShowCreateDeskstopShurtcut = true;
                     setupAssests.CreateDeskstopShurtcutSelected = true;
@@ -526,7 +522,7 @@ namespace Jalvivik.ObjectModule.Setup
                     {
                         bool isSuiteProduct = SuiteTypeMgr.Instance.IsSuiteProduct(_setupProperties.SuiteTag);
 
-                        bool isLater = !string.IsNullOrEmpty(_args.GetArgValue(SetupArgs.laterInstall));
+                        bool isLater = !string.IsNullOrEmpty(SetupArgs.GetArgValue(_args, SetupArgs.laterInstall));
 
                         if (isSuiteProduct || isLater)
                         {
@@ -658,7 +654,7 @@ namespace Jalvivik.ObjectModule.Setup
                         // Only a visible run of the upgrade flow that this check detects replaces
                         // the title with fixed upgrade wording. A forced title is overridden here
                         // too.
-                        if (SetupArgs.CDLP.IsWSAUpgradeToWTPSetup(_args) && !_args.IsQuietSetup())
+                        if (SetupArgs.CDLP.IsWSAUpgradeToWTPSetup(_args) && !SetupArgs.IsQuietSetup(_args))
                         {
                             Logger.Instance.Trace("OnStart - WSAToWTPUpgradeMark - Changing title to upgrade message.");
                             setupAssests.Title = "We are upgrading your " + GlobalVar.BRAND_NAME + " SecureAnywhere product...";
@@ -697,7 +693,7 @@ namespace Jalvivik.ObjectModule.Setup
                         // switches the wizard to update wording and clears the title link. Every
                         // remaining progress message keeps its value but takes the update progress
                         // key.
-                        if (string.IsNullOrEmpty(title) && _args.IsOnTopSetup())
+                        if (string.IsNullOrEmpty(title) && SetupArgs.IsOnTopSetup(_args))
                         {
                             List<KeyValuePair<string, string>> obj = new List<KeyValuePair<string, string>>();
                             setupAssests.Title = ResourceMgr.Instance.GetStringValue("JID_UpdateTitleFree");

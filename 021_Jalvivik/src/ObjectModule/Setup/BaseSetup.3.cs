@@ -1,15 +1,12 @@
 using Microsoft.Win32;
 using Jalvivik.Common;
 using Jalvivik.Common.Brands;
-using Jalvivik.Common.Installer;
 using static Jalvivik.Common.Marshaling;
-using Jalvivik.Common.ServicesManagement;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.ObjectModule.TODO;
-using Jalvivik.Service.Registry.WorkItems;
 using Jalvivik.Setup;
 using System;
 using System.Collections.Generic;
@@ -96,7 +93,7 @@ namespace Jalvivik.ObjectModule.Setup
                             // if the typed path does not begin with its own root, such as a path
                             // that is not a drive-letter path, the folder is rejected.
                             bool flag = _targetInstallFolder.ToLower().StartsWith(directoryInfo.Root.ToString().ToLower());
-                            bool isFolderContainsRecycleBin = Common.RecycleBin.isFolderContainsRecycleBin(_targetInstallFolder);
+                            bool isFolderContainsRecycleBin = Jalvivik.Common.RecycleBin.isFolderContainsRecycleBin(_targetInstallFolder);
                             Logger.Instance.Trace(string.Format("_onValidateInstallDirectory: driveType: {0}, recycleBin:{1}, rootDriveSlashed:{2}", driveInfo.DriveType.ToString(), isFolderContainsRecycleBin, flag));
                             if ((driveInfo.DriveType == DriveType.NoRootDirectory) || isFolderContainsRecycleBin || !flag)
                             {
@@ -324,7 +321,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (IsEmulatedOS)
                 {
                     // cannot install ARM compiled software on ARM, due to emulation prevention
-                    Gateway.Events2.EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ARMProcessorNotSupported.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang);
+                    Gateway.Events2.EventsMgr2.SubmitSetupEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ARMProcessorNotSupported.ToString(), SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false, -1);
 
                     foreach (string lang in langCodes)
                     {

@@ -1,19 +1,11 @@
 using Microsoft.Win32;
 
 using Jalvivik.Common;
-using Jalvivik.Common.Entities;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ObjectModule.CloudEvents.Events.APP;
-using Jalvivik.ObjectModule.Fingerprint;
-using Jalvivik.ObjectModule.ModuleControllers;
 using static Jalvivik.ObjectModule.Packets.Common.ToolTipPacket;
 using static Jalvivik.ObjectModule.SetupHelper;
 using Jalvivik.Setup;
-using Jalvivik.Setup.Common;
-using Jalvivik.Setup.ContentPackages.Installers;
-using Jalvivik.Setup.Licensing;
-using Jalvivik.Setup.Mangment.Entities;
 
 
 using System;
@@ -24,7 +16,6 @@ using System.Diagnostics;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using Jalvivik.Common.DriversMgr;
 using Jalvivik.Gateway.Events2;
 
 
@@ -91,7 +82,7 @@ namespace Jalvivik.ObjectModule.Setup
                     evnetName = CommonHelper.ReplaceFirst(evnetName, "_", SetupArgs.GetForcedCounter(_args));
                     evnetName = CommonHelper.ReplaceFirst(evnetName, "_", _performActionResult.ResultOk.ToString() + (_rebootRequired ? "RebootRequired" : ""));
 
-                    EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, evnetName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+                    EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, evnetName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false, -1);
                 }
             
                 if (_setupType == SetupType.Create4TasksForTheUAC)
@@ -546,7 +537,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
 
 
-                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, eventName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, EventFeatureID.Install, eventName, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false, -1);
             }
 
             // The generic result event is sent only when neither the on-top/WSA event above nor a
@@ -582,7 +573,7 @@ namespace Jalvivik.ObjectModule.Setup
 
 
 
-                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, SetupTypeToEventFeatureID(), event_Name, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+                EventsMgr2.SubmitSetupEvent(EventComponentID.WRPM, SetupTypeToEventFeatureID(), event_Name, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false, -1);
             }
 
             if (_laterInstall != null && _laterInstall._result)

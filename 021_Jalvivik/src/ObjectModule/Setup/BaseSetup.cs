@@ -12,13 +12,10 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.Enums.NodeCredentials;
-using Jalvivik.ObjectModule.Logging;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
-using Jalvivik.ObjectModule.SaaS;
 using System.Text;
 using System.Threading;
 
@@ -770,13 +767,13 @@ namespace Jalvivik.ObjectModule.Setup
                     id = Guid.Parse(sbs[0]);
 
                     Logger.Instance.Trace(String.Format("_getImportedNodeID Imported - {0}", id.ToString()));
-                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + id.ToString() + "-Success", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
+                    EventsMgr2.SubmitStreamEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + id.ToString() + "-Success", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth, false);
                     return id.ToString();
                 }
                 catch (Exception ex)
                 {
                     // The failure event carries the raw INI value, not just the part before '|'.
-                    EventsMgr2.SubmitStreamEvent(MetaObject._MyName, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + sb.ToString() + "-Failed", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth);
+                    EventsMgr2.SubmitStreamEvent(EventComponentID.Setup, SetupTypeToEventFeatureID(), SetupEvent.ImportNodeID_ + sb.ToString() + "-Failed", Jalvivik.Common.SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, Jalvivik.Common.GlobalVar.Hours.OneMonth, false);
                     Logger.Instance.Warn(string.Format("_getImportedNodeID - {0} is not a valid GUID, {1}, Error - {2}", sbs[0], sb, ex.Message));
                 }
 

@@ -396,7 +396,7 @@ namespace Jalvivik.Setup.SetupFeatures
             counters.Add(ContentUpdateEvent.uninstallUpdaterEx.ToString().ReplaceFirst("_", _counterPreffix).ReplaceFirst("_", $"{res.ResultOk}"));
 
             // Submitted after the worker has finished, so every counter it added is included.
-            EventsMgr2.SubmitSetupEvents(EventComponentID.MSA, EventFeatureID.Install, counters, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false);
+            EventsMgr2.SubmitSetupEvents(EventComponentID.MSA, EventFeatureID.Install, counters, SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(_setupProperties.SuiteTag), _setupProperties.Lang, false, false, -1);
 
             // A short pause before the result is returned, after the events are submitted.
             Thread.Sleep(1100);

@@ -9,7 +9,6 @@ using System.ServiceProcess;
 
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Ipc;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Setup;
 using static Jalvivik.ObjectModule.SetupHelper;
