@@ -16,7 +16,7 @@ namespace Jalvivik.Common.Net35
         #region Binaries
         public const string ControlCenterName = "Jalvivik.ControlCenterSrv.exe";
         public const string SetupAppName = "Jalvivik.Setup.exe";
-        public const string PreSetupAppName = "Jalvivik.PreSetup.exe";
+        public const string PreSetupAppName = "Jalvivik.PreSetup.App.exe";
         public const string WebInstallerAppName = "Jalvivik.WebInstaller.exe";
         public const string UtilityAppName = "Jalvivik.Utility.exe";
         public const string INSTALLER_BIN_NAME = "Jalvivik.InstallSrv.exe";

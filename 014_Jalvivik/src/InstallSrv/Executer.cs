@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using static Jalvivik.ObjectModule.SetupHelper;
 
 namespace Jalvivik.InstallSrv
 {
@@ -121,8 +122,8 @@ namespace Jalvivik.InstallSrv
                         {
                             Logger.Instance.Trace("Checking the registry value:" + commandName);
                             if (commandName.ToLower().StartsWith(badSign) ||
-                                !(commandName.ToLower().StartsWith(RunSetupType.Setup.ToString().ToLower()) ||
-                                commandName.ToLower().StartsWith(RunSetupType.Setup_Norestart.ToString().ToLower())))
+                                !(commandName.ToLower().StartsWith(RunSetupType.RunOnce.ToString().ToLower()) ||
+                                commandName.ToLower().StartsWith(RunSetupType.Run.ToString().ToLower())))
                             {
                                 continue;
                             }
@@ -152,7 +153,7 @@ namespace Jalvivik.InstallSrv
                             ProcessHelper.ExecutePrivilegedProcess(command.Value, 0, out exitCode, true);
                             // delelte the run key
                             RegHelper.DeleteRegistryValue(GlobalVar.CompanyRunRootKey, command.Key, true);
-                            if (command.Key.ToLower().StartsWith(RunSetupType.Setup.ToString().ToLower()))
+                            if (command.Key.ToLower().StartsWith(RunSetupType.RunOnce.ToString().ToLower()))
                             {
                                 RegHelper.SetValue(GlobalVar.CompanyRunRootKey, exeucted + command.Key,
                                     (DateTime.UtcNow.ToString() + command.Value));

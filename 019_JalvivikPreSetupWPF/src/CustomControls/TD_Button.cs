@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Jalvivik.CustomControls.WPF;
 
 
 namespace Jalvivik.PreSetup.WPF.CustomControls
