@@ -1,10 +1,5 @@
 using Newtonsoft.Json;
 using Jalvivik.Common;
-using Jalvivik.WebInstaller.setup.Net.Installers.AppProfile;
-using Jalvivik.WebInstaller.setup.Net.Installers.OracleClientTemplates;
-using Jalvivik.WebInstaller.setup.Net.Installers.PackageConfig;
-using Jalvivik.WebInstaller.setup.Net.Models;
-using Jalvivik.WebInstaller.setup.Net.Utilities;
 
 namespace Jalvivik.WebInstaller.setup.Net
 {
