@@ -153,7 +153,7 @@ namespace Jalvivik.InstallSrv
                             ProcessHelper.ExecutePrivilegedProcess(command.Value, 0, out exitCode, true);
                             // delelte the run key
                             RegHelper.DeleteRegistryValue(GlobalVar.CompanyRunRootKey, command.Key, true);
-                            if (command.Key.ToLower().StartsWith(RunSetupType.RunOnce.ToString().ToLower()))
+                            if (command.Key.ToLower().StartsWith(RunSetupType.Run.ToString().ToLower()))
                             {
                                 RegHelper.SetValue(GlobalVar.CompanyRunRootKey, exeucted + command.Key,
                                     (DateTime.UtcNow.ToString() + command.Value));
