@@ -1,41 +1,22 @@
 using Jalvivik.Common;
 using Jalvivik.DAL;
-using Jalvivik.DAL.Model;
 using Jalvivik.EventManager;
 using Jalvivik.Features;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
-using Jalvivik.License;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.AppsMgr;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.Common.PolicyHandlers;
-using Jalvivik.ObjectModule.Common.PolicyHandlers.AVSchema;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Messages.Types;
-using Jalvivik.ObjectModule.Multilevel;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.NotificationCenter;
 using Jalvivik.ObjectModule.Packets;
-using Jalvivik.ObjectModule.Packets.AntiVirus;
-using Jalvivik.ObjectModule.Packets.AntiVirus.Firewall;
 using Jalvivik.ObjectModule.Packets.AVPackets;
-using Jalvivik.ObjectModule.Packets.AVPackets.FirewallPackets;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Packets.ConfigTemplate;
-using Jalvivik.ObjectModule.Packets.Device;
-using Jalvivik.ObjectModule.Packets.SDK;
-using Jalvivik.ObjectModule.Packets.Serializable;
-using Jalvivik.ObjectModule.Packets.ServerAuthentication;
-using Jalvivik.ObjectModule.Packets.SocialEngineering;
-using Jalvivik.ObjectModule.Prodcuts;
-using Jalvivik.ObjectModule.Reporting;
-using Jalvivik.ObjectModule.RepPolicy;
-using Jalvivik.SDK;
-using Jalvivik.SDK.Internals;
 using Jalvivik.TaskScheduler;
 using System;
 using System.Collections.Generic;
@@ -337,7 +318,7 @@ namespace Jalvivik.ControlCenterSrv
                             // so the log line always has a value.
                             var objectActionFlags = (ObjectActionFlags)_genericPacket.GetIntValue("ObjectActionFlags", (int)ObjectActionFlags.objectActionUnknown);
 
-                            Logger.Instance.Warn($"AVScanner Consumer: ATC Malware Detect: " + filePath + ", " + malwareName + ", " + objectActionFlags.ObjectActionsAsText(), false);
+                            Logger.Instance.Warn($"AVScanner Consumer: ATC Malware Detect: " + filePath + ", " + malwareName + ", " + AVUtils.ObjectActionsAsText(objectActionFlags), false);
 
                             var detectPacket = new AVMalwareDetectPacket(_genericPacket.ToJson());
                             // Only the ransomware store watcher and storage watcher raise a
@@ -457,7 +438,7 @@ namespace Jalvivik.ControlCenterSrv
                                         packetForDB.AddValue(Protocol.Database.DetectionIDsKey, NewtonsoftHelper.SerializesObject(detectionIDs));
                                         packetForDB.AddValue(Protocol.Database.ActionHistoryItemKey, NewtonsoftHelper.SerializesObject(
                                             new ActionHistoryItem() { Text = ResourceMgr.Instance.GetValue("JID_ExpiredQuarantneFileDeleted"), ActionTaken = RequestedAction.Delete, Time = DateTime.Now.ToUniversalTime() }));
-                                        NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, nameof(AVScannerConsumer), packetForDB.ToJson());
+                                        NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, nameof(AVScannerConsumer), packetForDB.ToJson(), 0);
                                     }
                                 }
                             }).Start();
@@ -485,7 +466,7 @@ namespace Jalvivik.ControlCenterSrv
                         var filePath = _genericPacket.GetValue("ItemPath", "");
                         ObjectActionFlags objectActionFlags = (ObjectActionFlags)_genericPacket.GetIntValue("ObjectActionFlags", (int)ObjectActionFlags.objectActionUnknown);
 
-                        Logger.Instance.Warn($"AVScanner Consumer: Malware Detect: " + filePath + ", " + malwareName + ", " + objectActionFlags.ObjectActionsAsText(), false);
+                        Logger.Instance.Warn($"AVScanner Consumer: Malware Detect: " + filePath + ", " + malwareName + ", " + AVUtils.ObjectActionsAsText(objectActionFlags), false);
 
                         var detectPacket = new AVMalwareDetectPacket(_genericPacket.ToJson());
                         if (detectPacket.ScanMode == ScanMode.scanModeRansomwareStoreWatcher || detectPacket.ScanMode == ScanMode.scanModeStorageWatcher)

@@ -222,7 +222,7 @@ namespace Jalvivik.ControlCenterSrv
                         // A single ImportCloudPolicy packet with the raw content is sent to AV,
                         // ATC and the malware plug-in. The three firewall profiles get it only
                         // with full web filtering, and otherwise log as true.
-                        GenericPacket packet = new GenericPacket(Protocol.ControlCenter.Type, Protocol.ControlCenter.SubTypeImportCloudPolicy, PolicyIDs.securityPolicyID);
+                        GenericPacket packet = new GenericPacket(Protocol.ControlCenter.Type, Protocol.ControlCenter.SubTypeImportCloudPolicy, Protocol.AVScanner.AVPoliciesChannelID);
                         packet.AddValue(Protocol.ControlCenter.SubTypeValue, content);
                         var request = new List<string> { packet.ToJson() };
 

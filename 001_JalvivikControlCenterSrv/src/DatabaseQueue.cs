@@ -15,25 +15,15 @@ using System.Diagnostics;
 
 using System.Management;
 using Jalvivik.DAL;
-using Jalvivik.Common.Providers;
 using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using System.ServiceModel;
-using Jalvivik.ObjectModule.Packets.ATPPackets;
 using Jalvivik.ControlCenter.Net;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.Gateway.Events;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule.Packets;
-using Jalvivik.Common.Handlers;
-using Jalvivik.Common.Commands;
-using Jalvivik.ObjectModule.Packets.EDRPackets;
-using EDR;
-using Jalvivik.EDRAlerts;
-using Jalvivik.Common.Threads;
-using Jalvivik.Gateway.EventServices;
 using System.Runtime.Serialization.Json;
-using Jalvivik.ObjectModule.Packets.LiveSafePackets;
 
 namespace Jalvivik.ControlCenterSrv
 {

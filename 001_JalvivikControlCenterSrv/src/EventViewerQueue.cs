@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.Common.Handlers;
 using System.IO;
 
 using Jalvivik.DAL;
@@ -12,7 +11,6 @@ using Jalvivik.ObjectModule.Packets.AVPackets;
 using System.Threading;
 using Jalvivik.Gateway.Events2;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.Gateway.Net;
 using Jalvivik.ObjectModule.Packets;
 using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 

@@ -51,7 +51,7 @@ namespace Jalvivik.ControlCenterSrv
                     }
 
                     // Get the token
-                    if (_scanResponsePacket.IsSubTypeOf(Tuneup.SubTypeGetWelsaRelToken))
+                    if (_scanResponsePacket.IsSubTypeOf(Tuneup.SubTypeGetPCMaticToken))
                     {
                         Logger.Instance.Trace(
                             "TuneupConsumer - Received SubTypeGetWelsaRelToken packet, ChannelID:" +

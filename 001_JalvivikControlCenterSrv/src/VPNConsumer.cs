@@ -7,10 +7,6 @@ using System.Management;
 using System.Diagnostics;
 
 using Jalvivik.Common;
-using Jalvivik.Common.WinAPI;
-using Jalvivik.Common.CommonTypes;
-using Jalvivik.DAL.Context;
-using Jalvivik.DAL.Repository;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Messages;
@@ -21,8 +17,6 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
-using Jalvivik.ControlCenterSrv.Net;
-using Jalvivik.ObjectModule.SecurityTask;
 using System.Configuration;
 using Jalvivik.ObjectModule.VPN;
 
@@ -585,10 +579,10 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             else
                             {
-                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.AccessToLocationServicesIsRequired.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.AccessToLocationServicesIsRequired.ToString(), flush: false);
                             }
 
-                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkDetected.ToString(), saveEvent: false);
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkDetected.ToString(), flush: false);
 
                             VPNFeature vpnFeature = (VPNFeature)((Controller)_object)._featureWcfService.GetFeature(typeof(VPNFeature));
                             if (vpnFeature == null)
@@ -637,7 +631,7 @@ namespace Jalvivik.ControlCenterSrv
                                 Logger.Instance.Trace(String.Format("VPNConsumer : ssid:{0}, bssid:{1}, netFilterType:{2} is a trusted network, detection event is ignored.", ssid, bssid, netFilterType));
 
 
-                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkIsTrusted.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkIsTrusted.ToString(), flush: false);
 
                                 if (vpnFeature != null)
                                 {

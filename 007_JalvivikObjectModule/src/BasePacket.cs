@@ -69,6 +69,14 @@ namespace Jalvivik.ObjectModule
             }
         }
 
+        public bool IsSubTypesOf(System.Collections.Generic.IEnumerable<string> subTypes)
+        {
+            lock (this)
+            {
+                return subTypes.Any(s => subtype.ToLower() == s.ToLower());
+            }
+        }
+
         public bool IsChannelOf(string ChannelID)
         {
             lock (this)

@@ -351,10 +351,10 @@ namespace Jalvivik.ControlCenter.Net
             _secureAllTask = Task.Factory.StartNew(() =>
             {
                 var result = true;
-                var packet = new SecureNowPacket(protocalType: ControlCenter.Type, 
-                                                    subType: ControlCenter.SubTypeFixNowResponse, 
-                                                    receiver: channelID.ToString(), 
-                                                    feature: FeatureType.UnknownFeature);
+                var packet = new SecureNowPacket(Type: ControlCenter.Type, 
+                                                    Subtype: ControlCenter.SubTypeFixNowResponse, 
+                                                    ChannelID: channelID.ToString(), 
+                                                    featureType: FeatureType.UnknownFeature);
 
                 var unSecured = this._getUnsecuredFeatures(productType);
                 packet.NotifySecureNowStarted(unSecured.Features);

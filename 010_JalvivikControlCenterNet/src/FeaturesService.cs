@@ -12,7 +12,6 @@ using Jalvivik.ObjectModule.Packets.Common;
 using static Jalvivik.ObjectModule.Protocol;
 using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
-using Type = Jalvivik.ObjectModule.Utilities.Type;
 
 namespace Jalvivik.ControlCenter.Net
 {
@@ -142,7 +141,7 @@ namespace Jalvivik.ControlCenter.Net
                     line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureError.GetErrorNotification(
                             productType: ProductType.SuiteProduct
                             , featureType: featureType
-                            , command: RemediationCommand.WEBSHIELD_NEEDS_ENABLING);
+                            , remediationCommand: RemediationCommand.WEBSHIELD_NEEDS_ENABLING);
                 }
                 else if (featureType == FeatureType.MalwarePluginFeature || featureType == FeatureType.VPNFeature)
                 {
