@@ -280,7 +280,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // ScanReportChanged.
             _scanMonitor?.StopLiscening();
             _scanMonitor = new ReportLinesWithScanProvider(lstSecurityInfoLines, 
-                (FeatureType.AntiVirusFeature).GetFeatureType());
+                ExManagementConsoleServices.GetFeatureType(FeatureType.AntiVirusFeature));
             _scanMonitor.ScanReportChanged += _scanMonitor_ScanReportChanged;
             _scanMonitor.StartLiscening();
         }

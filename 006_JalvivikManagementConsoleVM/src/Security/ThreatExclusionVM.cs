@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.Controls.Sidebar;
 using Jalvivik.ManagementConsole.VM.Helpers;
 using Jalvivik.ManagementConsole.VM.Settings;
 using Jalvivik.ManagementConsole.VM.Shared;
@@ -543,7 +542,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             try
             {
-                var resolved = PathsHelper.ResolvePaths(paths, resolvePaths: true);
+                var resolved = PathsHelper.ResolvePaths(paths, filesOnly: true);
                 var resolvedDirs = resolved.Item1.Select(kv => kv.Value).ToArray();
                 var failedPathsCount = resolved.Item2.Count;
 

@@ -6,6 +6,7 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.Tuneup;
+using ScanStatus = Jalvivik.ManagementConsole.Net.ScanStatus;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -13,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Input;
-using static Jalvivik.common.Resources.UtilszResx;
 using Timer = System.Timers.Timer;
 
 namespace Jalvivik.ManagementConsole.VM.Shared

@@ -2,9 +2,6 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.Security.Settings
 {
     using System.Windows;
     using System.Windows.Controls;
-    using Jalvivik.common;
-    using Jalvivik.common.BL;
-    using Jalvivik.ManagementConsole.net.InputModels.App.Security;
     using Jalvivik.ManagementConsole.Net;
 
     /// <summary>
