@@ -5,9 +5,7 @@ using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Packets.AppsMgr;
 using Jalvivik.ObjectModule.Packets.Common;
-using Jalvivik.ObjectModule.Privacy;
 using static Jalvivik.ObjectModule.Protocol;
 using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
@@ -74,14 +72,14 @@ namespace Jalvivik.Features
                         {
                             Path = svchostPath.ToLower(),
                             LogoPath = svchostPath.ToLower(),
-                            Type = AppType.AppTypeKnown,
+                            Type = AppType.DesktopApp,
                             PublisherdID = "",
                             PublisherdName = "",
                             CamSelected = true,
                             MicSelected = true,
                             Hidden = true,
                             ExpirationTime = -1,
-                            Capabilities = AppCapability.MICEnabled | AppCapability.CAMEnabled,
+                            Capabilities = AppCapability.Mic | AppCapability.Camera,
                             DisplayName = "Host Process for Windows Services",
                         });
                         var json = NewtonsoftHelper.SerializesObject(applist);
@@ -170,24 +168,24 @@ namespace Jalvivik.Features
                     // for its timeout.
                     if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Install).Any())
                     {
-                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowInstallScanner", percentage: "0", command: RemediationCommand.Install);
+                        snp.NotifyRemediationRunning(jidMsg: "JID_FixNowInstallScanner", progress: "0", command: RemediationCommand.Install);
                         //Reregistre 
                         ProcessHelper.ExecuteProcess(Path.Combine(Directories.GetAntiVirusFolder(), "AMRT.EXE"), "/Unregserver", 20000);
                         //Reregistre 
-                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowInstallScanner", percentage: "50", command: RemediationCommand.Install);
+                        snp.NotifyRemediationRunning(jidMsg: "JID_FixNowInstallScanner", progress: "50", command: RemediationCommand.Install);
                         ProcessHelper.ExecuteProcess(Path.Combine(Directories.GetAntiVirusFolder(), "AMRT.EXE"), "/Regserver", 20000);
                         //Installed it okay
                         ServiceHelper.StartServices(_hostingServices);
-                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowInstallScanner", percentage: "75", command: RemediationCommand.Install);
+                        snp.NotifyRemediationRunning(jidMsg: "JID_FixNowInstallScanner", progress: "75", command: RemediationCommand.Install);
                         // If the services are still not installed or not running after
                         // re-registration, the later steps (restart, activate, update, scan) are
                         // skipped and the method returns true.
                         if (ServiceHelper.AreInstalled(_hostingServices) && ServiceHelper.AreRunning(_hostingServices))
-                            snp.NotifyRemediationCompleted(resourceID: "JID_FixNowScannerServiceFixed", command: RemediationCommand.Install);
+                            snp.NotifyRemediationCompleted(jidMsg: "JID_FixNowScannerServiceFixed", command: RemediationCommand.Install);
                         else
                         {
                             Logger.Instance.Error($"Cannot fix since service is not installed");
-                            snp.NotifyRemediationFailed(resourceID: "JID_FixNowScannerInstallServiceFailed", command: RemediationCommand.Install, isRollback: true);
+                            snp.NotifyRemediationFailed(jidMsg: "JID_FixNowScannerInstallServiceFailed", command: RemediationCommand.Install, fatalError: true);
                             _onSecureStatusChange("_secureNowThreadFunc", false, false, false);
                             Logger.Instance.Warn("AntiVirus SecureNow - FixNow task completed.");
                             return true;
@@ -204,14 +202,14 @@ namespace Jalvivik.Features
                     if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.RebootNow).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Starting the service...");
-                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowStartScanner", percentage: "0", command: RemediationCommand.RebootNow);
+                        snp.NotifyRemediationRunning(jidMsg: "JID_FixNowStartScanner", progress: "0", command: RemediationCommand.RebootNow);
                         if (ServiceHelper.StartServices(_hostingServices) && ServiceHelper.AreRunning(_hostingServices))
                         {
-                            snp.NotifyRemediationCompleted(resourceID: "JID_FixNowAvSrvRunningNow", command: RemediationCommand.RebootNow);
+                            snp.NotifyRemediationCompleted(jidMsg: "JID_FixNowAvSrvRunningNow", command: RemediationCommand.RebootNow);
                         }
                         else
                         {
-                            snp.NotifyRemediationFailed(resourceID: "JID_FixNowFaildStartAvSrv", RemediationCommand.RebootNow);
+                            snp.NotifyRemediationFailed(jidMsg: "JID_FixNowFaildStartAvSrv", RemediationCommand.RebootNow);
                         }
                     }
 
@@ -246,18 +244,18 @@ namespace Jalvivik.Features
                         // always goes on to turn protection on.
                         if ( (activateAVComp && !IsEntitled($"{_productType}:{_featureType}_SecureNow", out resourceIDForEntitlement)))
                         {
-                            snp.NotifyRemediationFailed(resourceID: resourceIDForEntitlement,command: activateAVComp ? RemediationCommand.ActivateAVComponent : RemediationCommand.Activate, isRollback: false);
+                            snp.NotifyRemediationFailed(jidMsg: resourceIDForEntitlement,command: activateAVComp ? RemediationCommand.ActivateAVComponent : RemediationCommand.Activate, fatalError: false);
                         }
                         else
                         {
                             Logger.Instance.Trace("AntiVirus SecureNow - Turnning protection ON.");
-                            snp.NotifyRemediationRunning(resourceID: "JID_FixNowTurnProtIsOn", percentage: "0", command: activateAVComp ? RemediationCommand.ActivateAVComponent : RemediationCommand.Activate);
+                            snp.NotifyRemediationRunning(jidMsg: "JID_FixNowTurnProtIsOn", progress: "0", command: activateAVComp ? RemediationCommand.ActivateAVComponent : RemediationCommand.Activate);
                             SetProtectionStatus(Protection.On);
                             // The status is read back, not taken from the setter, to decide
                             // whether to report completed or failed.
                             if (GetProtectionStatus() == Protection.On)
                             {
-                                snp.NotifyRemediationCompleted(resourceID: "JID_FixNowTurnProtIsOn", command: activateAVComp ? RemediationCommand.ActivateAVComponent : RemediationCommand.Activate);
+                                snp.NotifyRemediationCompleted(jidMsg: "JID_FixNowTurnProtIsOn", command: activateAVComp ? RemediationCommand.ActivateAVComponent : RemediationCommand.Activate);
                             }
                             else
                             {
@@ -276,15 +274,15 @@ namespace Jalvivik.Features
                     if (featureStatus.RemediationList.Where(kvp => kvp.Key == RemediationCommand.Deactivate).Any())
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Turnning protection OFF.");
-                        snp.NotifyRemediationRunning(resourceID: "JID_FixNowProtIsOff", percentage: "50", command: RemediationCommand.Deactivate);
+                        snp.NotifyRemediationRunning(jidMsg: "JID_FixNowProtIsOff", progress: "50", command: RemediationCommand.Deactivate);
                         SetProtectionStatus(Protection.Off);
                         if (GetProtectionStatus() == Protection.Off)
                         {
-                            snp.NotifyRemediationCompleted(resourceID: "JID_FixNowProtIsOff", command: RemediationCommand.Deactivate);
+                            snp.NotifyRemediationCompleted(jidMsg: "JID_FixNowProtIsOff", command: RemediationCommand.Deactivate);
                         }
                         else
                         {
-                            snp.NotifyRemediationFailed(resourceID: "JID_FixNowProtOffFail", command: RemediationCommand.Deactivate);
+                            snp.NotifyRemediationFailed(jidMsg: "JID_FixNowProtOffFail", command: RemediationCommand.Deactivate);
                         }
                     }
 
@@ -325,7 +323,7 @@ namespace Jalvivik.Features
                             if (!Events.IsActive("Global\\AMRT_INITILIAZING_EVENT"))
                                 break;
                             Thread.Sleep(1000);
-                            snp.NotifyRemediationRunning(resourceID: "JID_Engineinitializing", percentage: "1", command: RemediationCommand.Scan);
+                            snp.NotifyRemediationRunning(jidMsg: "JID_Engineinitializing", progress: "1", command: RemediationCommand.Scan);
                         }
                         Logger.Instance.Trace("AntiVirus SecureNow - Full Scan : Waiting for AMRT_INITILIAZING_EVENT completd.");
                         var avScanRequestPacket = new AVScanRequestPacket(channelID);

@@ -4,13 +4,10 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.AppsMgr;
 using static Jalvivik.ObjectModule.AVUtils;
-using Jalvivik.ObjectModule.BackupRestore;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.ConsoleDisplaySettings;
-using Jalvivik.ObjectModule.Detections;
 using Jalvivik.ObjectModule.Features;
 using static Jalvivik.ObjectModule.Protocol;
-using Jalvivik.ObjectModule.Quarantine;
 using Jalvivik.ObjectModule.SMB.Policies;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.TODO;
@@ -20,11 +17,9 @@ using System.Collections.Generic;
 using System.IO;
 using Jalvivik.ObjectModule.Common;
 using System.Linq;
-using Jalvivik.ObjectModule.RemoteAVScan;
 using Jalvivik.Gateway.Events2;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using IPCCnc;
 
 namespace Jalvivik.Features
 {
@@ -220,14 +215,14 @@ namespace Jalvivik.Features
                         continue;
                     }
 
-                    if (genericPacket.subtype == ControlCenter.SubTypeImportCloudPolicy)
+                    if (genericPacket.subtype == Protocol.ControlCenter.SubTypeImportCloudPolicy)
                     {
 
                         Dictionary<string, int> rvalues, avpTask;
                         AVTaskSchedularSetting schedular;
                         // A cloud policy import can write scanner values, directory exclusions and
                         // the full-scan task in one packet. Any of its three outputs may be null.
-                        SecurityPolicy.ImportAMSettings(genericPacket.GetValue(ControlCenter.SubTypeValue, ""), out rvalues, out avpTask, out schedular);
+                        SecurityPolicy.ImportAMSettings(genericPacket.GetValue(Protocol.ControlCenter.SubTypeValue, ""), out rvalues, out avpTask, out schedular);
                         if (rvalues != null)
                             foreach (var r in rvalues)
                                 RegHelper.SetDwordValue(GlobalVar.AntiVirusScannerRootKey, r.Key, r.Value);

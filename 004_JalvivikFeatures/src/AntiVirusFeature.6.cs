@@ -14,15 +14,11 @@ using Jalvivik.ObjectModule.Reports;
 using Jalvivik.ObjectModule.Packets;
 using Jalvivik.ObjectModule.Packets.AVPackets;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
-using Jalvivik.Common.Commands80;
-using Jalvivik.ObjectModule.Packets.Reports80;
 using Jalvivik.ObjectModule.Features;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.Features.Common.AVFeature;
 using System.Diagnostics;
-using Jalvivik.ObjectModule.Packets.BasePackets;
-using AV;
 using OM = Jalvivik.ObjectModule;
 
 namespace Jalvivik.Features
@@ -279,7 +275,7 @@ namespace Jalvivik.Features
                     // instead of a relative time.
                     if (!CommonHelper.HasNeverHappened(BecauseOfOnDemandScanSnapshot))
                     {
-                        OverviewDataPacket[GlobalVar.OverviewPagesAttributes.lastOnDemandScan] = BecauseOfOnDemandScanSnapshot.TimeAgoEx();
+                        OverviewDataPacket[GlobalVar.OverviewPagesAttributes.lastOnDemandScan] = OMCommon.TimeAgoEx(BecauseOfOnDemandScanSnapshot);
                     }
                     else
                     {
@@ -420,7 +416,7 @@ namespace Jalvivik.Features
 
                 if (detectionIDs.Count > 0)
                 {
-                    result = AntiVirusDAL.GetScanReport(detectionIDs, isGet: true);
+                    result = AntiVirusDAL.GetScanReport(detectionIDs, forQuarantine: true);
                 }
 
                 Logger.Instance.Trace(string.Format("Requested - GetInSecuredItems completed, number of items retrived:{0}", detectionIDs.Count));

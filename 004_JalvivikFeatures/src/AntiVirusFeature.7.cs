@@ -1,7 +1,6 @@
 using IPC;
 using IPC.Client.Lib;
 using Jalvivik.Common;
-using Jalvivik.Common.Features.AVFeature;
 using Jalvivik.DAL;
 using Jalvivik.Features.Common;
 using Jalvivik.Gateway;
@@ -9,7 +8,6 @@ using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.AppsMgr;
-using Jalvivik.ObjectModule.Events;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.NotificationCenter;
@@ -18,7 +16,6 @@ using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
 using static Jalvivik.ObjectModule.Protocol;
 using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
-using Jalvivik.ObjectModule.NotificationCenter.Events;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.TODO;
 using System;
@@ -36,19 +33,14 @@ using Task = System.Threading.Tasks.Task;
 using System.Threading.Tasks;
 using Jalvivik.Features.Common.AVFeature;
 using static Jalvivik.Common.Marshaling;
-using Jalvivik.ObjectModule.TaskSchedular.Settings;
 using static Jalvivik.ObjectModule.TaskSchedular.TaskSchedularUtils;
 using System.Security.Cryptography;
 using System.Diagnostics.Eventing.Reader;
 using System.IO.Compression;
-using Jalvivik.ObjectModule.Marshaling.WSA;
 using Jalvivik.ObjectModule.WSA;
-using System.Threading.Tasks.Schedulers;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Jalvivik.ObjectModule.Packets;
-using Jalvivik.ObjectModule.Performance;
-using Clean = Jalvivik.ObjectModule.Cleaner.CleanManager;
 
 namespace Jalvivik.Features
 {
@@ -322,7 +314,7 @@ namespace Jalvivik.Features
                              if (brc == WSABridgeAPIs.WSABridgeRetCode.ResourcesTransferredOk && !string.IsNullOrEmpty(getURLsData))
                              {
                                  var devUrls = NewtonsoftHelper.DeserializeObject<GetURLs>(getURLsData);
-                                 var url = GetURLsHelper.UIGetRenewURL(devUrls);
+                                 var url = GetURLsHelper.UIGetRenewURL(devUrls, string.Empty);
 
                                  if (!string.IsNullOrEmpty(url))
                                  {

@@ -423,7 +423,7 @@ namespace Jalvivik.Features
                 // Remove Expired items
                 int removedExpired = items.RemoveAll(x => (x.ExpirationTime != -1) && !(DateTime.Compare(DateTime.Now, CommonHelper.TimeTToDateTime(x.ExpirationTime, false)) < 0));
                 // Remove non-existing binaries
-                int removedNonExisting = items.RemoveAll(x => x.Type == AppType.Path && !File.Exists(x.Path));
+                int removedNonExisting = items.RemoveAll(x => x.Type == AppType.DesktopApp && !File.Exists(x.Path));
                 // Refresh the data if items were removed
                 if (removedExpired > 0 || removedNonExisting > 0)
                 {
@@ -487,7 +487,7 @@ namespace Jalvivik.Features
                 // With readOnly a clone is returned, so the caller cannot change the stored
                 // snapshot. Otherwise the live stored object is returned.
                 if (foundedSchedule != null && readOnly)
-                    return foundedSchedule.Clone();
+                    return new AVTaskSchedularSetting(foundedSchedule.ToJson());
 
                 return foundedSchedule;
 

@@ -13,7 +13,7 @@ namespace Jalvivik.Features
         {
             _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.BackupFeature;
-            _entitlementComp = EntitlementComp.Backup;
+            _entitlementComp = EntitlementComp.CO;
             return base.OnStart(privateData);
         }
     }

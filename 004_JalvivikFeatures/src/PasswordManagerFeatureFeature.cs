@@ -9,7 +9,6 @@ using Jalvivik.DAL;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.Gateway;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.Gateway.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;
 

@@ -16,7 +16,7 @@ namespace Jalvivik.Features
             _hostingServices = new List<string> { "MpsSvc" };
             _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.PrivateWindowsFirewallFeature;
-            _entitlementComp = EntitlementComp.None;
+            _entitlementComp = EntitlementComp.Unknown;
 
             return true;
         }

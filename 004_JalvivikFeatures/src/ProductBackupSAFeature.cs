@@ -68,7 +68,7 @@ namespace Jalvivik.Features
                     // A null request list means "all policies", so each block also runs when
                     // nothing specific was asked for.
                     if (requestedPolicies == null ||
-                        requestedPolicies.Contains(ControlCenter.SubTypeSupportPagePolicy))
+                        requestedPolicies.Contains(Protocol.ControlCenter.SubTypeSupportPagePolicy))
                     {
                         Product product = EntitlementMgr.GetProduct(_productType, false, true);
 
@@ -77,7 +77,7 @@ namespace Jalvivik.Features
                     }
 
                     if (requestedPolicies == null ||
-                        requestedPolicies.Contains(ControlCenter.SubTypeAccountPagePolicy))
+                        requestedPolicies.Contains(Protocol.ControlCenter.SubTypeAccountPagePolicy))
                     {
                         List<Jalvivik.ObjectModule.ReportLine> licenseInfo = EntitlementMgr.GetLicenseInfoReport(_productType);
                         Product product = EntitlementMgr.GetProduct(_productType, false, true);
@@ -86,7 +86,7 @@ namespace Jalvivik.Features
                     }
 
                     if (requestedPolicies == null ||
-                        requestedPolicies.Contains(ControlCenter.SubTypeProxySetting))
+                        requestedPolicies.Contains(Protocol.ControlCenter.SubTypeProxySetting))
                     {
                         // The proxy policy is only emitted when a proxy file exists. Otherwise the
                         // returned list simply omits it.
@@ -99,7 +99,7 @@ namespace Jalvivik.Features
                     }
 
                     if (requestedPolicies == null ||
-                        requestedPolicies.Contains(ControlCenter.SubTypMCSettings))
+                        requestedPolicies.Contains(Protocol.ControlCenter.SubTypMCSettings))
                     {
                         // Set whenever the packet was defaulted or repaired, so the settings file
                         // is rewritten only when its content changed.
@@ -362,14 +362,14 @@ namespace Jalvivik.Features
                 {
                     foreach (var policy in policies)
                     {
-                        if (GenericPacket.IsSubType(policy, ControlCenter.SubTypeProxySetting))
+                        if (GenericPacket.IsSubType(policy, Protocol.ControlCenter.SubTypeProxySetting))
                         {
                             WSAProxySettingsPacket pPacket = new WSAProxySettingsPacket(policy);
                             ret &= ProxyHelper.Save(pPacket.GetStored("proxySettings"));
                             ProxyHelper.OnSettingsChange();
                             _setProxySettings();
                         }
-                        else if (GenericPacket.IsSubType(policy, ControlCenter.SubTypMCSettings))
+                        else if (GenericPacket.IsSubType(policy, Protocol.ControlCenter.SubTypMCSettings))
                         {
                             MCSettingsPacket p = new MCSettingsPacket(policy);
                             lock (CommonHelper._globalPoliciesLocker)

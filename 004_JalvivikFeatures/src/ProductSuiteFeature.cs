@@ -15,7 +15,7 @@ namespace Jalvivik.Features
         {
             _productType = ProductType.SuiteProduct;
             _featureType = FeatureType.ProductSuiteFeature;
-            _entitlementComp = EntitlementComp.APP;
+            _entitlementComp = EntitlementComp.AM;
 
             // Default support-page policy is generated at start, so later support-page requests
             // have data to build from.

@@ -15,7 +15,7 @@ namespace Jalvivik.Features
         {
             _productType = ProductType.TuneupStandAloneProduct;
             _featureType = FeatureType.ProductTuneupFeature;
-            _entitlementComp = EntitlementComp.Tuneup;
+            _entitlementComp = EntitlementComp.PT;
 
             // Default support-page policy is generated at start, so later support-page requests
             // have data to build from.

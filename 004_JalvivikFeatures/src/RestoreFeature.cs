@@ -11,7 +11,7 @@ namespace Jalvivik.Features
             // Identifiers must be set before calling the base start, because the base relies on them.
             _featureType = ObjectModule.Net.FeatureType.RestoreFeature;
             _productType = ObjectModule.Net.ProductType.SuiteProduct;
-            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.Backup;
+            _entitlementComp = ObjectModule.Entitlement.EntitlementComp.CO;
 
             return base.OnStart(privateData);
         }

@@ -314,7 +314,7 @@ namespace Jalvivik.Features
                         bool zeroSizeFile = false;
                         try
                         {
-                            Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Getting file size for file:{1}, IsNetwork:{2}, channelid:{3}", _featureType, filePath, DirectoryHelper.IsNetworkPath2(filePath), channelid));
+                            Jalvivik.Common.Logger.Instance.Trace(string.Format("{0} ScanNowSync - Getting file size for file:{1}, IsNetwork:{2}, channelid:{3}", _featureType, filePath, DirectoryHelper.IsNetworkPath(filePath), channelid));
                             var fileSize = new FileInfo(filePath).Length;
                             if (fileSize == 0)
                             {

@@ -1,5 +1,4 @@
 using Jalvivik.BackupRestore;
-using Jalvivik.BackupRestore.Provider;
 using Jalvivik.Common;
 using static Jalvivik.Common.Marshaling;
 using Jalvivik.DAL;
@@ -11,7 +10,6 @@ using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.NotificationCenter;
-using Jalvivik.ObjectModule.Packets.Notification;
 using Jalvivik.ObjectModule.Packets.NotificationCenter;
 using Jalvivik.ObjectModule.Packets.Tuneup;
 using static Jalvivik.ObjectModule.Protocol;
@@ -19,7 +17,6 @@ using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Setup;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.Tuneup;
-using Jalvivik.Utils.Wsc.Av.Query;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -178,7 +175,7 @@ namespace Jalvivik.Features
 
             GenericPacket op = new GenericPacket(
                 Tuneup.Type,
-                Tuneup.SubTypeGetWelsaRelToken,
+                Tuneup.SubTypeGetPCMaticToken,
                 Guid.NewGuid().ToString());
             op.Priority = Priority.High;
 
@@ -541,7 +538,7 @@ namespace Jalvivik.Features
                 Logger.Instance.Trace("Tuneup ScanNow: Requesting AMRT to release the token now..");
                 GenericPacket op = new GenericPacket(
                     Tuneup.Type,
-                    Tuneup.SubTypeReleaseWelsaRelToken,
+                    Tuneup.SubTypeReleasePCMaticToken,
                     Guid.NewGuid().ToString());
                 op.Priority = Priority.High;
                 op.AddValue("token", sessionToken);
@@ -1454,7 +1451,7 @@ namespace Jalvivik.Features
             {
                 foreach (string op in policies)
                 {
-                    if (GenericPacket.IsSubType(op, ControlCenter.SubTypeNotificationsSnapshot))
+                    if (GenericPacket.IsSubType(op, Protocol.ControlCenter.SubTypeNotificationsSnapshot))
                     {
                         NotificationCenterPacket packet = new NotificationCenterPacket(op);
                         NotificationCenter.Instance.Save(_productType, packet.NotificationCenterSnapshot, false);
@@ -1596,7 +1593,7 @@ namespace Jalvivik.Features
             if (_featureType == Net.FeatureType.TuneupFeature || _featureType == Net.FeatureType.TuneupSAFeature)
             {
                 if (((_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.TuneupStandAloneProduct) &&
-                    !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings") &&
+                    !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings", false) &&
                     !_isScanSecured(GlobalVar.TuneupRootKey))
                 {
                     // Tuneup - do not perform a scan within 30 days
@@ -1608,7 +1605,7 @@ namespace Jalvivik.Features
             else
             {
                 if (((_productType == Net.ProductType.SuiteProduct && SuiteTypeMgr.Instance.HasSuiteTuneupCleanFeature) || _productType == Net.ProductType.TuneupStandAloneProduct) &&
-                    !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings") &&
+                    !EntitlementMgr.IsTrial(_productType, _entitlementComp, $"{_featureType}.GetWarnings", false) &&
                     !_isScanSecured(GlobalVar.VulnerabilityRootKey))
                 {
                     // Vulnerability - do not perform a scan within 30 days

@@ -245,7 +245,7 @@ public class VPNFeature : BaseFeature
 							{
 								// Works on a clone taken from the JSON, so the live packet is
 								// replaced only through SetPolicies and never mutated in place.
-								vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone().ToJson());
+								vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
 								vPNSettingsPolicyPacket.RecommendedLocation = location;
 							}
 							Logger.Instance.Trace($"{_featureType} OnNewConnectionRefreshRecommendedLocation - Calling SetPolicies with new recommendedLocation:{Jalvivik.Common.NewtonsoftHelper.SerializesObject(location)}");
@@ -470,7 +470,7 @@ public class VPNFeature : BaseFeature
 				featureStatistics.OverviewData = new List<string>();
 				if (IsDisabled())
 				{
-					featureStatistics.Status = new FeatureStatus(isSecure: true, FeatureType.UnknownFeature);
+					featureStatistics.Status = new FeatureStatus(secured: true, FeatureType.UnknownFeature);
 					return featureStatistics;
 				}
 				bool showCancelButton = false;
@@ -1049,7 +1049,7 @@ public class VPNFeature : BaseFeature
 			Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket();
 			lock (this)
 			{
-				vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone().ToJson());
+				vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
 				vPNSettingsPolicyPacket.CountriesCities = items;
 				vPNSettingsPolicyPacket.RecommendedLocation = recommendedLocation;
 				Logger.Instance.Trace($"{_featureType} SDKTypes__LocationModelsRetrieved - VPN status before calling SetPolicies:{VPNManager.VpnStatus}");

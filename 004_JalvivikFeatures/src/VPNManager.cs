@@ -20,7 +20,6 @@ using IPC.Core.Enums;
 using NewtonsoftHelper = Jalvivik.Common.NewtonsoftHelper;
 using Status = IPC.Client.Lib.Models.AppStatus;
 using VPNStatus = Jalvivik.ObjectModule.VPN.VPNStatus;
-using Jalvivik.Common.RACENonCore;
 
 namespace Jalvivik.Features
 {
@@ -119,7 +118,7 @@ namespace Jalvivik.Features
                     {
                         // Every reply is an IpcStatusLogger envelope. DataType selects the branch,
                         // and SessionID links the reply back to the waiting SessionContextObject.
-                        var result = DeserializeObject<IpcStatusLogger>(e.Message);
+                        var result = NewtonsoftHelper.DeserializeObject<IpcStatusLogger>(e.Message);
                         if (result != null)
                         {
                             Logger.Instance.Debug($"VPNManager IPC Callback ClientPipe_MessageReceived:" + result.DataType?.ToLower());
@@ -1822,7 +1821,7 @@ namespace Jalvivik.Features
                     {
                         // A serialize/deserialize round trip gives a separate copy, so later
                         // changes to the caller's object do not reach the stored value.
-                        SDKTypes._connectingToLocation = SerializesObject(value).DeserializeObject<Location>();
+                        SDKTypes._connectingToLocation = NewtonsoftHelper.SerializesObject(value).DeserializeObject<Location>();
                     }
                 }
             }
@@ -2438,7 +2437,7 @@ namespace Jalvivik.Features
                     // The bridge returns Base64 text that decodes to a JSON object with "username"
                     // and "password" keys. If a key is missing, the indexer throws and the catch
                     // reports an internal error.
-                    var vpnCredentialsSerialized = vpnCredentialsEncoded.FromBase64String();
+                    var vpnCredentialsSerialized = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(vpnCredentialsEncoded));
 
                     Logger.Instance.Trace($"VPNManager Login - Decoding data completed, DeserializeObject now...");
                     var vpnCredentialsDictionary = vpnCredentialsSerialized.DeserializeObject<Dictionary<string, string>>();

@@ -395,7 +395,7 @@ namespace Jalvivik.Features
                     // commands are never in progress together.
                     lock (this)
                     {
-                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.Unknown, "WscSubFeature.NotifyLicenseChange");
+                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.Unknown, "WscSubFeature.NotifyLicenseChange", false);
                         if (entitlementFeature == null)
                         {
                             Logger.Instance.Error("NotifyWindowsSecurityCenter - NULL feature.");

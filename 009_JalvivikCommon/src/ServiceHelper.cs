@@ -118,6 +118,12 @@ namespace Jalvivik.Common
             return RegHelper.SetDwordValue(GlobalVar.ServicesRootKey + @"\" + serviceName, "Start", start);
         }
 
+        /// <summary>Sets the description the service manager shows for the service.</summary>
+        public static bool ChangeDescription(string serviceName, string description)
+        {
+            return RegHelper.SetValue(GlobalVar.ServicesRootKey + @"\" + serviceName, "Description", description ?? string.Empty);
+        }
+
         public static void GetServiceDetailes(string serviceName, out bool isInstalled, out string startMode, out string serviceType, out string status)
         {
             isInstalled = IsInstalled(serviceName);

@@ -577,5 +577,25 @@ namespace Jalvivik.ObjectModule.CloudEvents
         }
         #endregion
 
+        #region ScamEvent
+        /// <summary>
+        /// Scam protection telemetry tags; the Scan* names are prefixes that the scan appends its
+        /// value to.
+        /// </summary>
+        public enum ScamEvent
+        {
+            ScamProtectionAppVisited,
+            ScamProtectionMobileApp,
+            ScamProtectionMobileAppGooglePlayNowClicked,
+            ScamProtectionMobileAppAppStoreNowClicked,
+            Cache,
+            ScanRetCode,
+            ScanActualScanTime,
+            ScanFile_Size,
+            ScanObjectPathExtension,
+            ScanScore
+        }
+        #endregion
+
     }
 }

@@ -123,7 +123,7 @@ namespace Jalvivik.Features.Common.AVFeature
                 {
                     var packet = new GenericPacket(Database.Type, Database.SubTypeSupressRebootRequired, Guid.NewGuid().ToString());
 
-                    NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, "AVRebootRequiredMgr", packet.ToJson());
+                    NetHelper.DatabaseStore(FeatureType.AntiVirusFeature, "AVRebootRequiredMgr", packet.ToJson(), 0);
                 }
             }
 

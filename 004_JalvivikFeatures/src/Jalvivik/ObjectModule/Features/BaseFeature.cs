@@ -23,19 +23,9 @@ using System.Net;
 using System.Diagnostics;
 using System.IO;
 using Jalvivik.ObjectModule.WSA;
-using Jalvivik.ObjectModule.Packets.AntivirusPackets;
-using Jalvivik.ObjectModule.Packets.Updater2.Packets;
-using Jalvivik.ObjectModule.Packets.Vulnerability;
 using Jalvivik.ObjectModule.Packets.AVPackets.Reports;
-using Jalvivik.ObjectModule.Packets.AVPackets.HistoryRecords;
-using Jalvivik.ObjectModule.Packets.Bits;
-using Jalvivik.ObjectModule.Features.Settings.AntiVirus;
-using Jalvivik.ObjectModule.Telemetry;
 using static Jalvivik.Common.GlobalVar;
-using Jalvivik.ObjectModule.Packets.Backup;
-using Jalvivik.Gateway.DevicePowerStatus;
-using Jalvivik.ObjectModule.Packets.Scheduler;
-using Jalvivik.ObjectModule.Packets.CDLP;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.NotificationCenter;
 
 namespace Jalvivik.ObjectModule.Features
@@ -787,7 +777,7 @@ namespace Jalvivik.ObjectModule.Features
                 if (comp == EntitlementComp.Unknown)
                     return false;
 
-                var entitlementStat = EntitlementMgr.GetFeature(_productType, comp, "_onEntitlementStatusChange");
+                var entitlementStat = EntitlementMgr.GetFeature(_productType, comp, "_onEntitlementStatusChange", false);
                 if (entitlementStat == null)
                     return false;
 
