@@ -98,7 +98,7 @@ namespace Jalvivik.Gateway
                                     // control-center queue under a fresh channel id, so other
                                     // processes learn the value actually used after the 30/300
                                     // rule.
-                                    GenericPacket pkt = new GenericPacket(ControlCenter.Type, ControlCenter.SubTypeCommandsCurrentInterval, System.Guid.NewGuid().ToString());
+                                    GenericPacket pkt = new GenericPacket(Protocol.ControlCenter.Type, Protocol.ControlCenter.SubTypeCommandsCurrentInterval, System.Guid.NewGuid().ToString());
                                     pkt.AddLongValue("currentInterval", interval);
                                     pkt.WriteOnceW(SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, pkt.channelid);
                                 }

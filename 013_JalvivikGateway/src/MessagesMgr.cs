@@ -1879,7 +1879,7 @@ namespace Jalvivik.Gateway
 
                                 // A security status change request is queued once the notification
                                 // centre entry is updated, so consoles pick up the new entry.
-                                GenericPacket packet = new GenericPacket(ControlCenter.Type, Generic.SubTypeRequestSecurityStatusChange, Guid.NewGuid().ToString());
+                                GenericPacket packet = new GenericPacket(Protocol.ControlCenter.Type, Generic.SubTypeRequestSecurityStatusChange, Guid.NewGuid().ToString());
                                 packet.WriteOnceW(SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, packet.channelid);
                             }
 
