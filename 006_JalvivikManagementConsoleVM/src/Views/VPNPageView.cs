@@ -1,0 +1,18 @@
+using Jalvivik.ManagementConsole.VM.VPN;
+
+namespace Jalvivik.ManagementConsole.VM
+{
+    /// <summary>
+    /// Navigation entry of the page; its view model is created on demand, or taken from the main
+    /// window view model when dynamic views are off.
+    /// </summary>
+    public class VPNPageView : BaseView
+    {
+        protected override BaseVM NavigationVM => ViewNavigation.MainWindowVM.vmVpnPage;
+
+        public VPNPageView(BaseView parent, ViewMode viewMode = ViewMode.View) : base(parent, viewMode)
+        {
+            CreateFunc = parentVM => new VPNPageVM(parentVM);
+        }
+    }
+}
