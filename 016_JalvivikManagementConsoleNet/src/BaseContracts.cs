@@ -1,4 +1,3 @@
-using Jalvivik.Common.Naming;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using System;
@@ -7,38 +6,50 @@ using System.ServiceModel;
 
 namespace Jalvivik.ManagementConsole.Net
 {
+    /// <summary>
+    /// Kind of a ScanEvent; the members of both former halves (here and BaseScanClient.2.cs), joined.
+    /// </summary>
     public enum ScanEventType
     {
-        Result,
+        Unknown,
+        Ignore,
+        KeepAlive,
+        Timer,
         Status,
+        Data,
+        Message,
+        Result,
         Infected,
         Progress,
-        Log,
-        Timer,
-        KeepAlive,
-        Ignore
+        Log
     }
 
     /// <summary>
     /// Message passed from InterpretData to the UI. The nullable fields are set only when the
-    /// packet carries them.
+    /// packet carries them. (Joined with the half that stood in BaseScanClient.2.cs.)
     /// </summary>
-    public class ScanEvent
+    public class ScanEvent : EventArgs
     {
-        public ScanEventType EventType;
-        public ScanStatus Status;           // relevant to status event only
-        public ScanResult Result;           // complete
+        public ScanEventType EventType { get; set; }
+        public ScanStatus Status { get; set; }           // relevant to status event only
+        public ScanResult Result { get; set; }           // complete
         /// <summary>
         /// When set, onNewQueueObject releases the wait and stops handling the rest of the batch.
         /// </summary>
-        public bool TryToRecoverFromFailure;
-        public string Message;              // relevant to failure only
-        public int? ScanPercentage;
-        public string MessageType;
-        public int? ItemsScanned;
-        public int? ItemsDetected;
-        public int? ItemsStillInfected;
-        public Dictionary<string, object> Data;
-        public long? TimeElapsedInSeconds;
+        public bool TryToRecoverFromFailure { get; set; }
+        public string Message { get; set; }              // relevant to failure only
+        public int? ScanPercentage { get; set; }
+        public string MessageType { get; set; }
+        public int? ItemsScanned { get; set; }
+        public int? ItemsDetected { get; set; }
+        public int? ItemsStillInfected { get; set; }
+
+        /// <summary>
+        /// True only when Data holds a dictionary, for example the tooltip entry on a successful
+        /// update.
+        /// </summary>
+        public bool HasData => Data != null;
+        public Dictionary<string, object> Data { get; set; }
+        public long? TimeElapsedInSeconds { get; set; }
     }
 }

@@ -1,6 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.Common.Naming;
-using Jalvivik.Common.NetworkOptimization;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using System;
@@ -8,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
-using Jalvivik.ObjectModule.NamingConstants;
 using SystemTimer = System.Timers.Timer;
 
 namespace Jalvivik.ManagementConsole.Net

@@ -22,7 +22,11 @@ namespace Jalvivik.ManagementConsole.Net
         protected abstract FeatureType ScanFeatureType { get; }
         public abstract string ScanChannelId { get; }
         public abstract string OriginalScanChannelId { get; }
-        protected abstract string ScanRequestData { get; }
+        /// <summary>
+        /// Request data for the default StartWcfScan; clients that start their own way (update,
+        /// fix-all) send none.
+        /// </summary>
+        protected virtual string ScanRequestData => null;
 
         #region IClientCallback implementation
         /// <summary>
