@@ -8,7 +8,6 @@ using System.Windows.Media;
 using LiveCharts;
 using LiveCharts.Configurations;
 using LiveCharts.Wpf;
-using LiveCharts.Defaults;
 using Jalvivik.ManagementConsole.VM;
 
 namespace Jalvivik.ManagementConsole.WPF.Controls.ROI
