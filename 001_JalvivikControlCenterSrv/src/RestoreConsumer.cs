@@ -3,7 +3,8 @@ using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using System.Threading;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
 using System.ServiceProcess;
 using System.Management;
 using System.Windows.Forms;
@@ -17,6 +18,9 @@ namespace Jalvivik.ControlCenterSrv
     /// </summary>
     public class RestoreConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         #region Fields
         bool _deliverToConsumers = true;
         RestoreResponsePacket restoreResponsePacket = new RestoreResponsePacket();

@@ -5,7 +5,9 @@ using Jalvivik.Features;
 using Jalvivik.ControlCenterSrv;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using RemediationCommand = Jalvivik.ObjectModule.Net.RemediationCommand;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Tuneup;
 using Jalvivik.Gateway;
@@ -16,7 +18,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using Jalvivik.EventManager;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
 
@@ -24,6 +26,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class TuneupConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _shouldRefreshSecureStatus;
         private bool _secureNowWaiting;
         private bool _deliverToConsumers = true;
@@ -52,7 +57,7 @@ namespace Jalvivik.ControlCenterSrv
                             "TuneupConsumer - Received SubTypeGetWelsaRelToken packet, ChannelID:" +
                             eventItem._data);
                         var type = _object._featureWcfService?.FeatureToType(_scanResponsePacket.GetFeatureType());
-                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data);
+                        ((BaseFeature)_object._featureWcfService?.GetFeature(type)).AsyncMgrAdd(eventItem._channelid, eventItem._data, true);
                         return;
                     }
 
@@ -95,9 +100,9 @@ namespace Jalvivik.ControlCenterSrv
                                     {
                                         bf.SecureNowProperties.SetRunning(_scanResponsePacket.channelid, true);
                                         
-                                        if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
+                                        if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
                                         {
-                                            if (_scanResponsePacket.ScanType == TuneupScanType.Manual)
+                                            if (_scanResponsePacket.ScanType == TuneupScanType.OnDemandTuneupScan)
                                             {
                                                 bf.SecureNowProperties.Msg = ResourceMgr.Instance.GetStringValue("JID_ScanIsRunningNow");
                                             }
@@ -106,7 +111,7 @@ namespace Jalvivik.ControlCenterSrv
                                                 bf.SecureNowProperties.Msg = ResourceMgr.Instance.GetStringValue("JID_ScheduledScanIsRunningNow");
                                             }
                                         }
-                                        else if (_scanResponsePacket.ScanType == TuneupScanType.Manual)
+                                        else if (_scanResponsePacket.ScanType == TuneupScanType.OnDemandTuneupScan)
                                         {
                                             if (_scanResponsePacket.VulnerabilityScan)
                                             {
@@ -234,45 +239,45 @@ namespace Jalvivik.ControlCenterSrv
                                 var unixTime = DateTime.Now.ToLocalTime().Ticks;
                                 if (_scanResponsePacket.VulnerabilityScan)
                                 {
-                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.ScheduledScan)
+                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.Clean)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneUp, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
                                         }
                                     }
-                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
+                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneUp, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.ScheduledScan)
+                                    if (_scanResponsePacket.ScanMode == TuneupScanMode.Clean)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneupProcess, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
                                         }
                                     }
-                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scheduled)
+                                    else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
                                     {
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastOnDemandScanTimeRegVal, unixTime);
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.CC : ProductType.DD, EventComponentID.User, EventFeatureID.TuneupProcess, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
                                         }
                                     }
                                     
@@ -318,7 +323,7 @@ namespace Jalvivik.ControlCenterSrv
                                                             var report = baseFeature.GetScanReport(_scanResponsePacket.ScanID);
                                                             _generateScanReport(
                                                                 _scanResponsePacket.GetFeatureType() ==
-                                                                FeatureType.TuneUp
+                                                                FeatureType.TuneupFeature
                                                                     ? SuiteTypeMgr.Instance.GetSuiteTag
                                                                     : SuiteTypeTag.Tuneup, report,
                                                                 CommonHelper.TimeTToDateTime(_scanStats.stLastScanTime, false),
@@ -337,7 +342,7 @@ namespace Jalvivik.ControlCenterSrv
                                 }
                                 else
                                 {
-                                    _object._statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.Events, "TuneupConsumer.OnNewEvent");
+                                    _object._statusChangeManager?.onRequestRefreshAssets(SecStatusChangedCallReason.ScanCompleted, "TuneupConsumer.OnNewEvent");
                                 }
                             } // scan results were sent
 
@@ -354,7 +359,7 @@ namespace Jalvivik.ControlCenterSrv
 
                             if (!standAlone && AutoTestsMgr.Enabled)
                             {
-                                AutoTestsMgr.RecrodScanResult(_scanResponsePacket.VulnerabilityScan ? FeatureType.VulnerabilityScan : FeatureType.TuneUp, eventItem._data);
+                                AutoTestsMgr.RecrodScanResult(_scanResponsePacket.VulnerabilityScan ? FeatureType.VulnerabilityFeature : FeatureType.TuneupFeature, eventItem._data);
                             }
                         }
                     }
@@ -365,7 +370,7 @@ namespace Jalvivik.ControlCenterSrv
                         _scanResponsePacket.RemediationCommand = RemediationCommand.TuneupNow;
                         _scanResponsePacket.RemediationTitle =
                             RemediationUtils.GetRemediationTitle(RemediationCommand.TuneupNow,
-                                                                 FeatureType.TuneUp);  // both of them are the same
+                                                                 FeatureType.TuneupFeature);  // both of them are the same
                         if (_object._clientCallbacksWcfService.IsSubscribed(
                             GlobalVar.TD_SECURITY_TOKEN, _scanResponsePacket.channelid))
                         {
@@ -373,12 +378,12 @@ namespace Jalvivik.ControlCenterSrv
                                                                 _scanResponsePacket.Priority);
                         }
 
-                        if (!standAlone && _scanResponsePacket.channelid != ControlCenter.SecureNowChannelID
+                        if (!standAlone && _scanResponsePacket.channelid != Protocol.ControlCenter.SecureNowChannelID
                                         && _object._clientCallbacksWcfService.IsSubscribed(
                                                 GlobalVar.TD_SECURITY_TOKEN,
-                                                    ControlCenter.SecureNowChannelID))
+                                                    Protocol.ControlCenter.SecureNowChannelID))
                         {
-                            _scanResponsePacket.channelid = ControlCenter.SecureNowChannelID;
+                            _scanResponsePacket.channelid = Protocol.ControlCenter.SecureNowChannelID;
                             _object._clientCallbacksWcfService.Push(_scanResponsePacket.ToJson(), _scanResponsePacket.Priority);
                         }
                     }

@@ -14,11 +14,13 @@ using Jalvivik.DAL.Repository;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Messages;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.Features;
+using Jalvivik.Gateway;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ControlCenterSrv.Net;
 using Jalvivik.ObjectModule.SecurityTask;
 using System.Configuration;
@@ -28,6 +30,9 @@ namespace Jalvivik.ControlCenterSrv
 {
     public class VPNConsumer : EventConsumerBase
     {
+        // Set() stores the Controller; the consumers use it as such.
+        protected new Controller _object => (Controller)base._object;
+
         private bool _firstDetection = true;
         private List<TrustedNetworkItem> _trustedNetworks = new List<TrustedNetworkItem>();
         private string _ipmMessengerShutdownEventID = CommonHelper.GetMessengerSingleInstanceEventName(Guid.NewGuid().ToString());
@@ -68,18 +73,18 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.GroupID = vpnStatus;
 
                 inProductMessage.DialogTitle = ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_EVENT", "");
-                inProductMessage.EventType = EventType.Action;
+                inProductMessage.EventType = EventType.NetDetector;
                 inProductMessage.Category = EventCategoryEnum.WIFIConnectionDetection.ToString();
 
-                inProductMessage.FeatureType = FeatureType.VirtualPrivateNetwork;
-                inProductMessage.ProductType = ProductType.Client;
+                inProductMessage.FeatureType = FeatureType.VPNFeature;
+                inProductMessage.ProductType = ProductType.SuiteProduct;
 
                 
                 // Severity is Critical only when the network has no password; any other strength
                 // gives High.
                 if (passwordStrength == PasswordStrength.None) 
                 {
-                    inProductMessage.Severity = ReportSeverity.Critical;
+                    inProductMessage.Severity = ReportSeverity.High;
                 }
                 else
                 {
@@ -88,7 +93,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.ShowTime = true;
                 inProductMessage.ShowCloseButton = true;
 
-                Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new Messages.Types.VPNNetDetectIPM(eventItem._data);
+                ObjectModule.Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new ObjectModule.Messages.Types.VPNNetDetectIPM(eventItem._data);
                 List<string> tokens = new List<string>() { ssid };
 
                 // The message text depends on two flags, existing connection and password, which
@@ -125,10 +130,10 @@ namespace Jalvivik.ControlCenterSrv
 
                 vpnNetDetectIPM.UIItems = new List<UIItem>()
 				{
-					new UIItem { ID = ActionID.ActionEnable, Selected = true, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ENABLE", "")},
-					new UIItem { ID = ActionID.ActionExclude, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_EXCLUDE", "")},
-					new UIItem { ID = ActionID.ActionDismiss, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_DISMISS", "")},
-					new UIItem { ID = ActionID.ActionDontAskAgain, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ALWAYS_DISMISS", "")},
+					new UIItem { ID = ActionID.EnableProtection, Selected = true, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ENABLE", "")},
+					new UIItem { ID = ActionID.Exclude, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_EXCLUDE", "")},
+					new UIItem { ID = ActionID.Dismiss, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_DISMISS", "")},
+					new UIItem { ID = ActionID.DontShowNextTime, Selected = false, Text =  ResourceMgr.Instance.GetStringValue("JID_NET_DETECT_ACTION_ALWAYS_DISMISS", "")},
 				};
 
                 vpnNetDetectIPM.LeftButtonName = ResourceMgr.Instance.GetStringValue("JID_OK", "");
@@ -201,7 +206,7 @@ namespace Jalvivik.ControlCenterSrv
                                 // Only Action items are eligible; if none are found the loop
                                 // breaks and the code after the loop pushes this task's own prompt
                                 // instead.
-                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.Action);
+                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.NetDetector);
 
                                 if (detectIPMs != null && detectIPMs.Count > 0)
                                 {
@@ -271,16 +276,16 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.GroupID = vpnStatus;
 
                 inProductMessage.DialogTitle = GlobalVar.PRODUCT_NAME;
-                inProductMessage.EventType = EventType.Action;
+                inProductMessage.EventType = EventType.NetDetector;
                 inProductMessage.Category = EventCategoryEnum.LocationServicesRequired.ToString();
 
-                inProductMessage.FeatureType = FeatureType.VirtualPrivateNetwork;
-                inProductMessage.ProductType = ProductType.Client;
+                inProductMessage.FeatureType = FeatureType.VPNFeature;
+                inProductMessage.ProductType = ProductType.SuiteProduct;
 
                 PasswordStrength passwordStrength = (PasswordStrength)_genericPacket.GetIntValue("passwordStrength", 0);
                 if (passwordStrength == PasswordStrength.None)
                 {
-                    inProductMessage.Severity = ReportSeverity.Critical;
+                    inProductMessage.Severity = ReportSeverity.High;
                 }
                 else
                 {
@@ -289,7 +294,7 @@ namespace Jalvivik.ControlCenterSrv
                 inProductMessage.ShowTime = true;
                 inProductMessage.ShowCloseButton = true;
 
-                Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new Messages.Types.VPNNetDetectIPM(eventItem._data);
+                ObjectModule.Messages.Types.VPNNetDetectIPM vpnNetDetectIPM = new ObjectModule.Messages.Types.VPNNetDetectIPM(eventItem._data);
                 
                 //message content
                 if (!_genericPacket.GetBooleanValue("existingConnection", false))
@@ -371,7 +376,7 @@ namespace Jalvivik.ControlCenterSrv
                             {
                                 Logger.Instance.Warn(string.Format("AVScannerConsumer ConstructNetDetectObject: there are already {0} IPMs in queue, will use the latest one...", newIPMs?.Count()));
 
-                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.Action);
+                                List<VPNNetDetectItem> detectIPMs = newIPMs.FindAll(x => x.IPM.EventType == EventType.NetDetector);
 
                                 if (detectIPMs != null && detectIPMs.Count > 0)
                                 {
@@ -580,10 +585,10 @@ namespace Jalvivik.ControlCenterSrv
                             }
                             else
                             {
-                                EventsMgr2.PushProductEvent(ProductType.Client, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Location_services_required_off.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.AccessToLocationServicesIsRequired.ToString(), saveEvent: false);
                             }
 
-                            EventsMgr2.PushProductEvent(ProductType.Client, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_event_received.ToString(), saveEvent: false);
+                            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkDetected.ToString(), saveEvent: false);
 
                             VPNFeature vpnFeature = (VPNFeature)((Controller)_object)._featureWcfService.GetFeature(typeof(VPNFeature));
                             if (vpnFeature == null)
@@ -632,7 +637,7 @@ namespace Jalvivik.ControlCenterSrv
                                 Logger.Instance.Trace(String.Format("VPNConsumer : ssid:{0}, bssid:{1}, netFilterType:{2} is a trusted network, detection event is ignored.", ssid, bssid, netFilterType));
 
 
-                                EventsMgr2.PushProductEvent(ProductType.Client, EventComponentID.Plugin, EventFeatureID.VirtualPrivateNetwork, VPNEvent.Detector_ignored_Trusted_network.ToString(), saveEvent: false);
+                                EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.Plugin, EventFeatureID.VPN, VPNEvent.WiFiNetworkIsTrusted.ToString(), saveEvent: false);
 
                                 if (vpnFeature != null)
                                 {

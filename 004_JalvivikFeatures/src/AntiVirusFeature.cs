@@ -4,7 +4,7 @@ using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.AppsMgr;
-using Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
@@ -39,7 +39,7 @@ namespace Jalvivik.Features
             {
                 // The check runs on a background task so the caller is not blocked. Both scanners
                 // get the same not-expired flag.
-                bool isExpired = EntitlementMgr.IsExpired(_productType, EntitlementComp.Scan);
+                bool isExpired = EntitlementMgr.IsExpired(_productType, EntitlementComp.AM);
                 new EntitlmentStatusPacket().NotifyAMScanner(!isExpired);
                 new EntitlmentStatusPacket().NotifyProgramAccessScanner(!isExpired);
             }).Start();
@@ -84,7 +84,7 @@ namespace Jalvivik.Features
                     // The first run is set one recommended interval from now, and only its day and
                     // hour are passed, with minutes at 0.
                     DateTime fulLScanTriggered = DateTime.Now.ToLocalTime().AddDays(_recommendedscheduledScanIntervalDays);
-                    task.CreateTask(true, ResourceMgr.Instance.GetValue("JID_ScheduledScan"), Jalvivik.ObjectModule.Protocol.Schedular.AVSFullScanScheduledID, Jalvivik.ObjectModule.Protection.On, TaskScheduleType.WEEKLY, TaskVisibilityType.visible, fulLScanTriggered.Day, fulLScanTriggered.Hour, 0, true, true, true);
+                    task.CreateTask(true, ResourceMgr.Instance.GetValue("JID_ScheduledScan"), Jalvivik.ObjectModule.Protocol.Schedular.AVSFullScanScheduledID, Jalvivik.ObjectModule.Protection.On, TaskScheduleType.Weekly, TaskVisibilityType.LaunchedMaximized, fulLScanTriggered.Day, fulLScanTriggered.Hour, 0, true, true, true);
                 }
                 return true;
             }
@@ -115,7 +115,7 @@ namespace Jalvivik.Features
 
             }).Start();
         }
-        public AVRebootRequiredMgr AVRebootRequiredMgr = new AVRebootRequiredMgr();
+        public AVRebootRequiredMgr AVRebootRequiredMgr;
 
         // the instance of the report (it collects the data)
         private ROIReport _roiReport = null;

@@ -7,7 +7,8 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
-using Jalvivik.ObjectModule.Protocol;
+using static Jalvivik.ObjectModule.Protocol;
+using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using Jalvivik.ObjectModule.Restore;
 using System;
 using System.Collections.Generic;
@@ -59,7 +60,7 @@ namespace Jalvivik.Features
         /// </summary>
         public static string GetRestorePolicyFilePath(Jalvivik.ObjectModule.Net.ProductType productType)
         {
-            return productType == Jalvivik.ObjectModule.Net.ProductType.CSBackup ? _restorePolicyFilePath : _saRestorePolicyFilePath;
+            return productType == Jalvivik.ObjectModule.Net.ProductType.SuiteProduct ? _restorePolicyFilePath : _saRestorePolicyFilePath;
         }
 
         private void _demo()
@@ -168,7 +169,7 @@ namespace Jalvivik.Features
 
                 // With no backup SDK there is nothing to list. An empty JSON array is returned so
                 // callers still get one element to parse.
-                if (_backupSDKType == BackupSDKType.Null)
+                if (_backupSDKType == BackupSDKType.UnknownSDK)
                 {
                     return new List<string>() { NewtonsoftHelper.SerializesObject(new List<RestoreItem>()) };
                 }
@@ -298,8 +299,8 @@ namespace Jalvivik.Features
             {
                 // The suite check comes first. Entitlement and then activation are checked only
                 // after it passes. Each failure sets a localized reason and returns false.
-                if ((_productType == ProductType.CSBackup && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
-                    (_productType == ProductType.BaaS && !SuiteTypeMgr.Instance.HasStandAloneBackup))
+                if ((_productType == ProductType.SuiteProduct && !SuiteTypeMgr.Instance.HasSuiteBackupFeature) ||
+                    (_productType == ProductType.BackupStandAloneProduct && !SuiteTypeMgr.Instance.HasStandAloneBackup))
                 {
                     Logger.Instance.Error("Restore Not Entitled : Suite type not supported.");
                     reason = ResourceMgr.Instance.GetStringValue("JID_NotEntitled");
@@ -404,9 +405,9 @@ namespace Jalvivik.Features
             //start the restore client
             _restoreClient.OnStart(_productType);
 
-            // FeatureType.Restore uses the regular last-scan value. Every other feature type uses
+            // FeatureType.RestoreFeature uses the regular last-scan value. Every other feature type uses
             // the SA value.
-            this.LastRestoreTimeRegKeyName = _featureType == FeatureType.Restore ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
+            this.LastRestoreTimeRegKeyName = _featureType == FeatureType.RestoreFeature ? GlobalVar.LastScanTimeRegVal : GlobalVar.LastSAScanTimeRegVal;
 
             //generate the default policy file.
             _generateDefaultRestorePolicy();
@@ -734,7 +735,7 @@ namespace Jalvivik.Features
             {
                 // With no backup SDK, restore means launching the Milero UI with a 30 second
                 // limit. Entitlement is still checked first.
-                if (_backupSDKType == BackupSDKType.Null)
+                if (_backupSDKType == BackupSDKType.UnknownSDK)
                 {
                     string entitlementErrorMsg;
                     if (!IsEntitled($"{this._featureType}:ScanNowSync", out entitlementErrorMsg))
@@ -830,7 +831,7 @@ namespace Jalvivik.Features
                 }
 
                 //send telemetry...
-                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.FeatureScan, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.RestoreStart.ToString());
+                EventsMgr2.PushProductEvent(_productType, Jalvivik.ObjectModule.CloudEvents.Events.EventComponentID.FeatureScan, Jalvivik.ObjectModule.CloudEvents.Events.EventFeatureID.BackupRestore, Jalvivik.ObjectModule.CloudEvents.Events.BackupRestoreEvent.UserInitiatedRestore.ToString());
 
                 //warp _scanNow in a task to make sure that ScanNow returned immediately.
                 _scanTask = new Task(() => _scanNow(request.ToJson()));
@@ -874,13 +875,13 @@ namespace Jalvivik.Features
             ReportLineEx result = new ReportLineEx();
             result.ResultOk = false;
 
-            if (_backupSDKType == BackupSDKType.Null)
+            if (_backupSDKType == BackupSDKType.UnknownSDK)
             {
                 string entitlementErrorMsg;
                 if (!IsEntitled($"{this._featureType}:ScanNowSync", out entitlementErrorMsg))
                 {
                     result.Text = entitlementErrorMsg;
-                    result.Severity = ReportSeverity.Critical;
+                    result.Severity = ReportSeverity.High;
                     return result;
                 }
 
@@ -888,12 +889,12 @@ namespace Jalvivik.Features
                 if (!result.ResultOk)
                 {
                     result.Text = ResourceMgr.Instance.GetStringValue("JID_FailedLaunchMilero");
-                    result.Severity = ReportSeverity.Error;
+                    result.Severity = ReportSeverity.High;
                 }
                 return result;
             }
             result.Text = ResourceMgr.Instance.GetStringValue("JID_OperationNotSuiteTypeSupported");
-            result.Severity = ReportSeverity.Critical;
+            result.Severity = ReportSeverity.High;
             return result;
         }
 
@@ -902,7 +903,7 @@ namespace Jalvivik.Features
             errorMsg = "";
             // Install runs only for Milero or no SDK, and only when the client does not report
             // the SDK as ready. Every other case returns false with no error text.
-            if (_backupSDKType == BackupSDKType.Milero || _backupSDKType == BackupSDKType.Null)
+            if (_backupSDKType == BackupSDKType.Milero || _backupSDKType == BackupSDKType.UnknownSDK)
             {
                 if (!IsInstalled())
                 {
@@ -930,6 +931,103 @@ namespace Jalvivik.Features
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// The restore feature has no protection switch, update, reports or schedule of its own:
+        /// those are the backup feature's, so as there these requests are not served here.
+        /// </summary>
+        public override string GetProperties(bool refresh)
+        {
+            return string.Empty;
+        }
+
+        public override string GetProtectionStatus()
+        {
+            return Protection.Off;
+        }
+
+        public override bool SetProtectionStatus(string status)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool Snooze(int millsecondsTimeout)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool IsUpToDate()
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// IsSecured never lists an item for restore, so there is nothing to fix.
+        /// </summary>
+        public override bool SecureNow()
+        {
+            return true;
+        }
+
+        public override bool Configure(string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool UnInstall()
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool UpdateNow(string channelid, bool manualUpdate)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CancelUpdateNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SetScanActions(string channelid, string data)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool SuspendScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ResumeScanNow(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetHistoryRecords(string data)
+        {
+            return new List<string>();
+        }
+
+        public override List<string> GetScanReport(string channelid)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetScanDetectionReport(string detectionID, string caller)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override List<string> GetQuickReport(string data)
+        {
+            return new List<string>();
+        }
+
+        public override List<string> GetFullReport(string data)
+        {
+            return new List<string>();
         }
 
         public override bool ExecuteRemediationCommand(string channelid, RemediationCommand command)

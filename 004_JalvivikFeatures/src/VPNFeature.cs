@@ -10,7 +10,7 @@ using Jalvivik.Common;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
@@ -260,7 +260,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error($"{_featureType} OnNewConnectionRefreshRecommendedLocation Error:{ex.Message}", notify: true);
+			Logger.Instance.Error($"{_featureType} OnNewConnectionRefreshRecommendedLocation Error:{ex.Message}", true);
 			return false;
 		}
 		return true;
@@ -352,7 +352,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error("_getTrustedNetworks Error:" + ex.Message, notify: true);
+			Logger.Instance.Error("_getTrustedNetworks Error:" + ex.Message, true);
 		}
 		return genericPacket.ToJson();
 	}
@@ -366,7 +366,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error("_setTrustedNetworks Error:" + ex.Message, notify: true);
+			Logger.Instance.Error("_setTrustedNetworks Error:" + ex.Message, true);
 		}
 		return false;
 	}
@@ -384,7 +384,7 @@ public class VPNFeature : BaseFeature
 		}
 		// flag3 is always true, so the result depends only on flag2.
 		bool flag3 = true;
-		LogTag tag = (LogResult ? ((flag2 & flag3) ? LogTag._TRACE : LogTag._WARNING) : LogTag._NULL);
+		LogTag tag = (LogResult ? ((flag2 & flag3) ? LogTag.Trace : LogTag.Warning) : LogTag._NULL);
 		Logger.Instance.Write(tag, $"VPNFeature WifiDetectorFeatureConditionsMet {by} , Final Result: {((flag2 & flag3) ? "Yes" : "No")}, Conditions: isEntitled:{flag}, VPNManager.Installed:{VPNManager.Installed}, VPNManager.VpnStatus:{VPNManager.VpnStatus}, _vpnSettingsPolicyPacket.WIFIDetectorEnabled:{_vpnSettingsPolicyPacket.WIFIDetectorEnabled}, _WlanSvcInstalled:{_WlanSvcInstalled}, c1:{flag2}, c2:{flag3}");
 		return flag2 & flag3;
 	}
@@ -419,7 +419,7 @@ public class VPNFeature : BaseFeature
 		// The forced status makes GetStatistics report Cancelling while Disconnect blocks. The
 		// forced status is reset to Unknown afterwards, which means "no override".
 		VPNManager.ForcedVpnStatus = VPNStatus.Cancelling;
-		EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNScanDisConnect.ToString());
+		EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedDisConnectButton.ToString());
 		bool result = VPNManager.Disconnect();
 		VPNManager.GetCurrentStatus();
 		VPNManager.ForcedVpnStatus = VPNStatus.Unknown;
@@ -463,14 +463,14 @@ public class VPNFeature : BaseFeature
 		{
 			if (type == GlobalVar.Device)
 			{
-				featureStatistics.Type = FeatureType.VPN;
+				featureStatistics.Type = FeatureType.VPNFeature;
 				featureStatistics.LastUpdateTime = DateTime.MinValue;
 				featureStatistics.LastSecureTime = DateTime.MinValue;
 				featureStatistics.Status = IsSecured();
 				featureStatistics.OverviewData = new List<string>();
 				if (IsDisabled())
 				{
-					featureStatistics.Status = new FeatureStatus(isSecure: true, FeatureType.FTUndefined);
+					featureStatistics.Status = new FeatureStatus(isSecure: true, FeatureType.UnknownFeature);
 					return featureStatistics;
 				}
 				bool showCancelButton = false;
@@ -521,7 +521,7 @@ public class VPNFeature : BaseFeature
 									}
 									catch (Exception ex2)
 									{
-										Logger.Instance.Error($"{_featureType} GetStatistics - VPNManager.Start Error:{ex2.Message}", ex2, notify: true);
+										Logger.Instance.Error($"{_featureType} GetStatistics - VPNManager.Start Error:{ex2.Message}", ex2, true);
 									}
 								}).Start();
 								Thread.Sleep(100);
@@ -565,7 +565,7 @@ public class VPNFeature : BaseFeature
 						ReportLineNotificationCenter reportLineNotificationCenter = null;
 						if (days <= 0)
 						{
-							reportLineEx.Severity = ReportSeverity.Critical;
+							reportLineEx.Severity = ReportSeverity.High;
 							reportLineNotificationCenter = NotificationBuilder.Subscription.GetExpiredNotification(_productType, _featureType, days);
 						}
 						else
@@ -665,7 +665,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error("Error - " + ex.Message, ex, notify: true);
+			Logger.Instance.Error("Error - " + ex.Message, ex, true);
 		}
 		return featureStatistics;
 	}
@@ -787,7 +787,7 @@ public class VPNFeature : BaseFeature
 				return;
 			}
 			bool flag = false;
-			if (args.CBType == CBType.StartTickCapi && VPNManager.IsRunning)
+			if (args.CBType == CBType.ONE_MIN_TIMER && VPNManager.IsRunning)
 			{
 				// Retries the location fetch on at most 5 ticks (count 0 to 4) while the models
 				// have not been refreshed. After that, ticks stop requesting locations.
@@ -802,7 +802,7 @@ public class VPNFeature : BaseFeature
 				}
 				// The expiry handling runs once per service lifetime: log out, then cancel a
 				// connect in progress or disconnect an active connection.
-				if (Jalvivik.Gateway.Entitlement.EntitlementMgr.IsExpired(ProductType.PROTECTREMOTE, _entitlementComp) && !_onExpiredDisconnctedDone)
+				if (Jalvivik.Gateway.Entitlement.EntitlementMgr.IsExpired(ProductType.SuiteProduct, _entitlementComp) && !_onExpiredDisconnctedDone)
 				{
 					_onExpiredDisconnctedDone = true;
 					Task task = new Task(delegate
@@ -828,9 +828,9 @@ public class VPNFeature : BaseFeature
 					VPNManager.AddIPCTask(task);
 				}
 			}
-			else if (args.CBType == CBType.LanConditionChange && VPNManager.IsRunning && !VPNManager.LocationModelsReady && VPNManager.VpnStatus == VPNStatus.Initializing)
+			else if (args.CBType == CBType.FIVE_MINS_TIMER && VPNManager.IsRunning && !VPNManager.LocationModelsReady && VPNManager.VpnStatus == VPNStatus.Initializing)
 			{
-				Logger.Instance.Fatal($"{_featureType} OnSchedulerNotify - {args.CBType} and Locations are not ready and VPN Status is Initializing, setting VPN Status to NotReady", notify: true);
+				Logger.Instance.Fatal($"{_featureType} OnSchedulerNotify - {args.CBType} and Locations are not ready and VPN Status is Initializing, setting VPN Status to NotReady", true);
 				VPNManager.VpnStatus = VPNStatus.NotReady;
 			}
 			if (!_stopped && flag)
@@ -881,7 +881,7 @@ public class VPNFeature : BaseFeature
 					VPNManager.AddIPCTask(task2);
 				}
 			}
-			if (!_stopped && args.CBType == CBType.StartTickCapi)
+			if (!_stopped && args.CBType == CBType.ONE_MIN_TIMER)
 			{
 				VPNManager.CleanHouse();
 			}
@@ -910,8 +910,8 @@ public class VPNFeature : BaseFeature
 	{
 		try
 		{
-			_featureType = FeatureType.VPN;
-			_productType = ProductType.PROTECTREMOTE;
+			_featureType = FeatureType.VPNFeature;
+			_productType = ProductType.SuiteProduct;
 			_entitlementComp = EntitlementComp.VPN;
 			_win24H2OrAbove = OperatingSystemBuilds.Is24H2OrHigher();
 			if (_win24H2OrAbove)
@@ -958,12 +958,12 @@ public class VPNFeature : BaseFeature
 				catch (FileNotFoundException ex)
 				{
 					flag = true;
-					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start File Not Found Error:" + ex.Message, ex, notify: true);
+					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start File Not Found Error:" + ex.Message, ex, true);
 				}
 				catch (DllNotFoundException ex2)
 				{
 					flag = true;
-					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start Dll Not Found Error:" + ex2.Message, ex2, notify: true);
+					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start Dll Not Found Error:" + ex2.Message, ex2, true);
 				}
 				// Retries once after 5 s when assemblies or DLLs are missing. A second failure
 				// throws into the outer catch, which marks the status NotReady and returns false.
@@ -998,7 +998,7 @@ public class VPNFeature : BaseFeature
 		catch (Exception ex3)
 		{
 			VPNManager.VpnStatus = VPNStatus.NotReady;
-			Logger.Instance.Fatal("VPNFeature OnStart - Error:" + ex3.Message, ex3, notify: true);
+			Logger.Instance.Fatal("VPNFeature OnStart - Error:" + ex3.Message, ex3, true);
 			VPNHelper.VPNPipeTracker.ShowNow("VPNFeature OnStart - Error:" + ex3.Message);
 		}
 		return false;
@@ -1071,7 +1071,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error($"{_featureType} SDKTypes__LocationModelsRetrieved - Error:{ex.Message}", notify: true);
+			Logger.Instance.Error($"{_featureType} SDKTypes__LocationModelsRetrieved - Error:{ex.Message}", true);
 		}
 	}
 
@@ -1205,7 +1205,7 @@ public class VPNFeature : BaseFeature
 						}
 						else
 						{
-							EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNScanConnect.ToString());
+							EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedConnectButton.ToString());
 						}
 						if (!VPNManager.IsRunning && !VPNManager.Run("noUI", 5))
 						{
@@ -1226,7 +1226,7 @@ public class VPNFeature : BaseFeature
 								// still proceeds.
 								if (!VPNManager.IsIPCVPNStatus(VPNStatus.Disconnected, out var criticalReason))
 								{
-									Logger.Instance.Warn($"{_featureType} ScanNowSync - VPN status is:{criticalReason}, expected to be Disconnected, assuming the VPN is connecting/connected now, IsUserLogged:{VPNManager.IsUserLogged}", notify: true);
+									Logger.Instance.Warn($"{_featureType} ScanNowSync - VPN status is:{criticalReason}, expected to be Disconnected, assuming the VPN is connecting/connected now, IsUserLogged:{VPNManager.IsUserLogged}", true);
 								}
 								if (!VPNManager.IsUserLogged && !VPNManager.Login(out reason))
 								{
@@ -1252,7 +1252,7 @@ public class VPNFeature : BaseFeature
 		}
 		catch (Exception ex)
 		{
-			Logger.Instance.Error($"{_featureType} ScanNowSync - Exception, Error:{ex.Message}", notify: true);
+			Logger.Instance.Error($"{_featureType} ScanNowSync - Exception, Error:{ex.Message}", true);
 			vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
 		}
 		// The outcome is judged from the status after the attempt, not from the response packet. A
@@ -1264,7 +1264,7 @@ public class VPNFeature : BaseFeature
 			ShowCancelConnectionButton = false;
 			VPNManager.ConnectingToLocation = null;
 			reportLineEx.ResultOk = true;
-			reportLineEx.Severity = ReportSeverity.CleanWithNoAction;
+			reportLineEx.Severity = ReportSeverity.Normal;
 			try
 			{
 				// vPNScanRequestPacket is null when validation failed before it was parsed. The
@@ -1298,7 +1298,7 @@ public class VPNFeature : BaseFeature
 				VPNManager.ConnectingToLocation = null;
 			}
 			reportLineEx.ResultOk = false;
-			reportLineEx.Severity = ReportSeverity.Critical;
+			reportLineEx.Severity = ReportSeverity.High;
 			if (vPNScanResponsePacket != null && !string.IsNullOrEmpty(((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage))
 			{
 				reportLineEx.Text = ((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage;
@@ -1403,11 +1403,11 @@ public class VPNFeature : BaseFeature
 				if (wifiProtectionEnabledBefore == false && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == true)
 				{
 					flag2 = true;
-					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNFeatureEnable.ToString());
+					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedEnableWifiProtection.ToString());
 				}
 				else if (_wifiProtectionEnabledBefore == true && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == false)
 				{
-					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.VPNFeatureDisable.ToString());
+					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedDisableWifiProtection.ToString());
 				}
 				_wifiProtectionEnabledBefore = _vpnSettingsPolicyPacket.WIFIDetectorEnabled;
 				if (_vpnSettingsPolicyPacket.WIFIDetectorEnabled)
@@ -1466,6 +1466,132 @@ public class VPNFeature : BaseFeature
 			Logger.Instance.Error($"{_featureType}_SetProtectionStatus Error - {ex.Message}");
 		}
 		return false;
+	}
+
+	/// <summary>
+	/// The VPN is the brand's VPN app, installed and updated on its own: the feature connects,
+	/// disconnects and reports through VPNManager and has no install, update, quarantine or
+	/// per-detection report here; its only report is the connections' full report.
+	/// </summary>
+	public override string GetDescription()
+	{
+		return GlobalVar.BRAND_NAME_NO_SPACES + "-VPNFeature";
+	}
+
+	public override string GetProperties(bool refresh)
+	{
+		return string.Empty;
+	}
+
+	public override string GetSecuredProtectionStatus()
+	{
+		return global::Jalvivik.ObjectModule.Protection.Off;
+	}
+
+	public override DateTime GetLastSecureTime()
+	{
+		return DateTime.MinValue;
+	}
+
+	public override DateTime GetLastUpdateTime()
+	{
+		return DateTime.MinValue;
+	}
+
+	public override bool IsUpToDate()
+	{
+		return true;
+	}
+
+	public override object GetTelemetryStatistics(string type, string data)
+	{
+		return null;
+	}
+
+	public override bool Snooze(int millsecondsTimeout)
+	{
+		return false;
+	}
+
+	public override bool Install(string channelid, out string errorMsg)
+	{
+		errorMsg = string.Empty;
+		throw new NotSupportedException();
+	}
+
+	public override bool UnInstall()
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool Configure(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool ExecuteRemediationCommand(string channelid, RemediationCommand command)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool SetScanActions(string channelid, string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool SuspendScanNow(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool ResumeScanNow(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool UpdateNow(string channelid, bool manualUpdate)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool CancelUpdateNow(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetHistoryRecords(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetScanReport(string channelid)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetScanDetectionReport(string detectionID, string caller)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetQuickReport(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override List<string> GetInSecuredItems(string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool DeleteInSecuredItems(List<string> ids, string data)
+	{
+		throw new NotSupportedException();
+	}
+
+	public override bool RestoreInSecuredItems(List<string> ids, string data)
+	{
+		throw new NotSupportedException();
 	}
 
 	public override void OnSessionChange(SessionChangeDescription changeDescription)

@@ -34,7 +34,7 @@ using Jalvivik.ObjectModule.UIPolicy;
 using Jalvivik.ObjectModule.Packets.Common;
 using System.Collections.ObjectModel;
 using Jalvivik.ManagementConsole.VM.Shared;
-using Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
+using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
 
 namespace Jalvivik.ManagementConsole.VM
 {
@@ -684,7 +684,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             #region Home Page
 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.AV))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.AntiVirusFeature))
             {
                 return;
             }
@@ -1181,7 +1181,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
 
             #region Performance
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Performance))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.TuneupFeature))
             {
                 return;
             }
@@ -1309,7 +1309,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
 
             #region Vulnerability 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Vulnerability))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.VulnerabilityFeature))
             {
                 return;
             }
@@ -1418,7 +1418,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
 
             #region Identity Protection 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.IdentityProtection))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.IdentityManagerFeature))
             {
                 return;
             }
@@ -1437,7 +1437,7 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_PasswordManager_Run()
         {
             #region Password Manager 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.PasswordManager))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.PasswordManagerFeature))
             {
                 return;
             }
@@ -1456,7 +1456,7 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_Backup_Run()
         {
             #region Backup 
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Backup))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.BackupFeature))
             {
                 return;
             }
@@ -1476,8 +1476,8 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_Vpn_Run()
         {
             #region Vpn
-            // The VPN scenario is gated on FeatureType.Network.
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.Network))
+            // The VPN scenario is gated on FeatureType.VPNFeature.
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.VPNFeature))
             {
                 return;
             }
@@ -1501,7 +1501,7 @@ namespace Jalvivik.ManagementConsole.VM
         void DoScenario_MyKids_Run()
         {
             #region MyKids
-            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.FamilyProtection))
+            if (!this.Products.CurrentProduct.EntitledFeatures.Contains(FeatureType.myKidsFeature))
             {
                 return;
             }
@@ -1832,7 +1832,7 @@ namespace Jalvivik.ManagementConsole.VM
             AVScanRequestPacket scanRequestPacket = AVScanRequestPacket.GetRequestPacket(commandData, Protocol.RequestedByManagementConsole);
 
             bool needToMinimize = false;
-            if (scanRequestPacket.ScanMode == AVUtils.ScanMode.QuickV2 || scanRequestPacket.ScanMode == AVUtils.ScanMode.QuickV2Plus)
+            if (scanRequestPacket.ScanMode == AVUtils.ScanMode.scanModeQuickV2 || scanRequestPacket.ScanMode == AVUtils.ScanMode.scanModeQuickV2Plus)
             {
                 // Background cannot be honoured here, so the request is treated as minimized,
                 // which the check below does.
@@ -1841,7 +1841,7 @@ namespace Jalvivik.ManagementConsole.VM
                     Logger.Instance.Warn("AVScanReqPacket.VisibilityType = Background. Reverting to Minimized");
                 }
 
-                if (scanRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.Maximized)
+                if (scanRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.LaunchedMaximized)
                 {
                     needToMinimize = true;
                 }
@@ -1908,7 +1908,7 @@ namespace Jalvivik.ManagementConsole.VM
                     Logger.Instance.Warn("BackupRequestPacket.VisibilityType = Background. Reverting to Minimized");
                 }
 
-                if (backupRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.Maximized)
+                if (backupRequestPacket.VisibilityType != ObjectModule.Common.TaskVisibilityType.LaunchedMaximized)
                 {
                     needToMinimize = true;
                 }
@@ -1958,7 +1958,7 @@ namespace Jalvivik.ManagementConsole.VM
                 if (_LaunchedByUser == true)
                 {
                     FeaturesDataAccess fda = new FeaturesDataAccess();
-                    fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCClosed.ToString());
+                    fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserClosedTheConsole.ToString());
                 }
 
                 return true;
@@ -2007,7 +2007,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             Logger.Instance.Trace("cmdType=" + cmdType + ". data=" + data);
 
-            if (cmdType == ExManagementConsoleServices.ArgCmdType.Shutdown)
+            if (cmdType == ExManagementConsoleServices.ArgCmdType.ShutDownConsole)
             {
                 Shutdown?.Invoke(this, null);
                 return;
@@ -2016,36 +2016,36 @@ namespace Jalvivik.ManagementConsole.VM
             if (extraArgs != null &&  extraArgs.Contains(ManagementConsoleServices.executedByTray))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchTray.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsoleFromTray.ToString());
                 _LaunchedByUser = true;
             }
             else if (extraArgs != null && extraArgs.Contains(ManagementConsoleServices.executedByShurtcut))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchShortcut.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsoleFromShurtcut.ToString());
                 _LaunchedByUser = true;
 
             }
             else if (extraArgs != null && extraArgs.Contains(ManagementConsoleServices.executedBySetupLauncher))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchSetup.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsoleFromSetupLauncher.ToString());
                 _LaunchedByUser = true;
 
             }
             else if (extraArgs != null && extraArgs.Contains(Common.SetupArgs.executedByRunRegistry))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunchRunKey.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.ConsoleOpenedByRunOnceRegistry.ToString());
                 _LaunchedByUser = true;
 
             }
             else if (cmdType == null
-                || cmdType == ExManagementConsoleServices.ArgCmdType.LoadExistingProcess
-                || cmdType == ExManagementConsoleServices.ArgCmdType.RefreshStatus)
+                || cmdType == ExManagementConsoleServices.ArgCmdType.Unknown
+                || cmdType == ExManagementConsoleServices.ArgCmdType.RefreshSecurityStatus)
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();
-                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.ManagementConsole, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.MCLaunch.ToString());
+                fda.SendEvent(ExManagementConsoleServices.GetProductFeature(), ObjectModule.CloudEvents.Events.EventFeatureID.Pages, ObjectModule.CloudEvents.Events.ManagementConsoleEvent.UserOpendedTheConsole.ToString());
                 _LaunchedByUser = true;
             }
 
@@ -2054,13 +2054,13 @@ namespace Jalvivik.ManagementConsole.VM
             // first page.
             bool readyFirstTime = true;
             // Reset on every command, so ROI mode lasts only while the last command was RunRoi.
-            ROIMode = cmdType == ExManagementConsoleServices.ArgCmdType.RunRoi;
+            ROIMode = cmdType == ExManagementConsoleServices.ArgCmdType.ShowAVROI;
 
             bool firstLoad = extraArgs != null && extraArgs.Contains("FirstLoad");
             // State is resolved only on first load or on full refresh and open commands. Other
             // commands use whatever state is already cached.
-            if (firstLoad == true || (cmdType != null && (cmdType.Value == ExManagementConsoleServices.ArgCmdType.RefreshDefsQSCleanMalware
-                 || cmdType.Value == ExManagementConsoleServices.ArgCmdType.OpenMainWindow)))
+            if (firstLoad == true || (cmdType != null && (cmdType.Value == ExManagementConsoleServices.ArgCmdType.RenewNow
+                 || cmdType.Value == ExManagementConsoleServices.ArgCmdType.LaunchMaximized)))
             {
                 readyFirstTime = this.ResolveApplicationState();
 
@@ -2076,7 +2076,7 @@ namespace Jalvivik.ManagementConsole.VM
                 // here.
                 switch (cmdType)
                 {
-                    case ExManagementConsoleServices.ArgCmdType.OpenScanDialogv2:
+                    case ExManagementConsoleServices.ArgCmdType.PerformAVQuickScan:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmScanPage.ShowExt(null, () =>
@@ -2087,7 +2087,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowVulnerabilityReports:
+                    case ExManagementConsoleServices.ArgCmdType.ShowVulnerabilityReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmVulnerabilityPage.NVM as VulnerabilityPageVM).vmReports.ShowExt(data, () =>
@@ -2097,7 +2097,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowPerformanceReports:
+                    case ExManagementConsoleServices.ArgCmdType.ShowPerformanceReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmPerformancePage.NVM as PerformancePageVM).vmReports.ShowExt(data, () =>
@@ -2107,7 +2107,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowExclusionsDialog:
+                    case ExManagementConsoleServices.ArgCmdType.ShowPrivacyExclusions:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmSecuritySettingsPage.vmPrivacySettingsTab.ShowExt(null, () =>
@@ -2118,7 +2118,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowThreatExclusionsDialog:
+                    case ExManagementConsoleServices.ArgCmdType.ShowThreatExclusions:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmSecuritySettingsPage.vmThreatExclusionTab.ShowExt(null, () =>
@@ -2128,7 +2128,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowReportsMonitorLogsSummary:
+                    case ExManagementConsoleServices.ArgCmdType.ShowAVScanReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmHistoryPage.ShowExt(data, () =>
@@ -2138,7 +2138,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowMainWindow:
+                    case ExManagementConsoleServices.ArgCmdType.OpenMinimized:
 
                         // Starts minimized. On first load the first page is built before the
                         // window is minimized.
@@ -2151,7 +2151,7 @@ namespace Jalvivik.ManagementConsole.VM
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).MinimizeMainWindow();
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.OpenMainWindow:
+                    case ExManagementConsoleServices.ArgCmdType.LaunchMaximized:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLicenseAlert.Refresh();
 
@@ -2219,12 +2219,12 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.FirstLoad:
+                    case ExManagementConsoleServices.ArgCmdType.OnSecCenterStart:
 
                         this.LoadFirstPage(readyFirstTime);
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.MCOpenSettings:
+                    case ExManagementConsoleServices.ArgCmdType.UpdateAVSigNow:
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSettingsPage.NVM as SettingsPageVM).vmUpdatesTab.vmUpdateNowPanel.ShowExt(null, () =>
                         {
@@ -2233,7 +2233,7 @@ namespace Jalvivik.ManagementConsole.VM
                         });
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.UpdateSystem:
+                    case ExManagementConsoleServices.ArgCmdType.UpdateProductNow:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSettingsPage.NVM as SettingsPageVM).vmUpdatesTab.vmUpdateNowPanel.ShowProductUpdateOnly(() =>
@@ -2244,7 +2244,7 @@ namespace Jalvivik.ManagementConsole.VM
                         
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.RefreshDefsQSCleanMalware:
+                    case ExManagementConsoleServices.ArgCmdType.RenewNow:
 
                         view = ViewNavigation.MainWindow.ViewSelector.SelectedView;
                         // Leaves the error page, or an empty selection, by loading the first page
@@ -2263,7 +2263,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.RefreshStatus:
+                    case ExManagementConsoleServices.ArgCmdType.RefreshSecurityStatus:
 
                         if (firstLoad == true)
                         {
@@ -2278,12 +2278,12 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.LoadExistingProcess:
+                    case ExManagementConsoleServices.ArgCmdType.Unknown:
 
                         this.LoadFirstPage(readyFirstTime);
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowMessageDialog:
+                    case ExManagementConsoleServices.ArgCmdType.ShowReportMessages:
 
                         // The data is a JSON list of report lines, shown as a modal message.
                         List<ReportLine> lines = NewtonsoftHelper.DeserializeObject<List<ReportLine>>(data, true);
@@ -2291,7 +2291,7 @@ namespace Jalvivik.ManagementConsole.VM
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).FocusMainWindow();
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowQuarantine:
+                    case ExManagementConsoleServices.ArgCmdType.ShowQuarantinePage:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmQuarantinePage.ShowExt(null, () =>
@@ -2303,17 +2303,17 @@ namespace Jalvivik.ManagementConsole.VM
 
                     // Not reached, because Shutdown already returns at the top of the method. It
                     // is kept so the switch covers the value.
-                    case ExManagementConsoleServices.ArgCmdType.Shutdown:
+                    case ExManagementConsoleServices.ArgCmdType.ShutDownConsole:
 
                         Shutdown?.Invoke(this, null);
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.Resume:
+                    case ExManagementConsoleServices.ArgCmdType.OnSecCenterResume:
 
                         this.Resume();
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.RunRoi:
+                    case ExManagementConsoleServices.ArgCmdType.ShowAVROI:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmROI.NVM as ROIPageVM).ShowExt(null, () =>
@@ -2324,7 +2324,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowSchedule:
+                    case ExManagementConsoleServices.ArgCmdType.ShowSecurityScheduleReport:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmSchedulePage.vmScheduleReports.ShowExt(null, () =>
@@ -2346,7 +2346,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowAccount:
+                    case ExManagementConsoleServices.ArgCmdType.ShowSubscriptionPage:
 
                         (ViewNavigation.MainWindow.NVM as MainWindowVM).IsTopMost = true;
                         ViewNavigation.MainWindow.vmAccountPage.Show(null, () =>
@@ -2357,7 +2357,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.ShowHistory:
+                    case ExManagementConsoleServices.ArgCmdType.ShowAVHistoryReportPage:
 
                         BaseVM scanPage = (ViewNavigation.MainWindow.vmSecurityPage.NVM as SecurityPageVM).vmScanPage;
                         // Hides the scan page first so that showing history is not blocked by a
@@ -2377,7 +2377,7 @@ namespace Jalvivik.ManagementConsole.VM
 
                         return;
 
-                    case ExManagementConsoleServices.ArgCmdType.AutoTest:
+                    case ExManagementConsoleServices.ArgCmdType.AutoTestMode:
 
                         this.LoadFirstPage(readyFirstTime, true);
 
@@ -2471,7 +2471,7 @@ namespace Jalvivik.ManagementConsole.VM
 
             List<ReportLine> lines = new List<ReportLine>
                 {
-                     new ReportLine(BaseVM.Resx("JID_MC_MSG_SIGNED_OUT_INACTIVITY"), "", ReportSeverity.ReportInfo, false, "", "", false, false, true, "")
+                     new ReportLine(BaseVM.Resx("JID_MC_MSG_SIGNED_OUT_INACTIVITY"), "", ReportSeverity.Low, false, "", "", false, false, true, "")
                 };
             (ViewNavigation.MainWindow.NVM as MainWindowVM).ShowModal(lines);
         }
@@ -2705,10 +2705,10 @@ namespace Jalvivik.ManagementConsole.VM
                     this.StartLoggedInTimer();
                 }
 
-                HasStandAloneBackup = Products.IsInstalled(ProductType.BackupNew);
-                HasStandAloneTuneup = Products.IsInstalled(ProductType.Tuneup);
-                HasSuiteBackupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.Backup);
-                HasSuiteTuneupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.Performance);
+                HasStandAloneBackup = Products.IsInstalled(ProductType.BackupStandAloneProduct);
+                HasStandAloneTuneup = Products.IsInstalled(ProductType.TuneupStandAloneProduct);
+                HasSuiteBackupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.BackupFeature);
+                HasSuiteTuneupFeature = FeaturesMgr.HasSuiteFeature(Products, FeatureType.TuneupFeature);
 
                 DashboardItems = settingsPacket?.SupportUserDashboards == true ? settingsPacket.DashboardItems : null;
 
@@ -2766,7 +2766,7 @@ namespace Jalvivik.ManagementConsole.VM
         /// </summary>
         void SetAuthorizationPolicies(Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight rights)
         {
-            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.Limited)
+            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.AuthenticationRequired)
             {
                 this.Authorization.SetAuthorizationPolicies(new string[]{
                            "View.WebSecuritySettingsVM",
@@ -2781,7 +2781,7 @@ namespace Jalvivik.ManagementConsole.VM
                            "Command.UpdateHistory_UpdateNowCommand",
                            "Command.SecureNowStatusSecureNowCommand"});
             }
-            else if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.None)
+            else if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly)
             {
                 this.Authorization.SetAuthorizationPolicies(new string[]{
                           "Command.WebSecuritySettingsApplyCommand",
@@ -2802,15 +2802,15 @@ namespace Jalvivik.ManagementConsole.VM
                            "Command.SecureNowStatusSecureNowCommand"});
             }
 
-            (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLogin.AllowLogin = (rights != Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.None);
+            (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLogin.AllowLogin = (rights != Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly);
             (ViewNavigation.MainWindow.NVM as MainWindowVM).vmLogin.LoginPortal = true;
 
-            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.None && AccountInfo != null && AccountInfo.Authenticated == true)
+            if (rights == Jalvivik.ObjectModule.RoleBased.RoleBased.AccessRight.ViewOnly && AccountInfo != null && AccountInfo.Authenticated == true)
             {
                 this.Login(null, null);
                 List<ReportLine> lines = new List<ReportLine>
                     {
-                         new ReportLine(BaseVM.Resx("JID_MC_MSG_LOGOUT_REMOTE"), "", ReportSeverity.ReportInfo, false, "", "", false, false, true, "")
+                         new ReportLine(BaseVM.Resx("JID_MC_MSG_LOGOUT_REMOTE"), "", ReportSeverity.Low, false, "", "", false, false, true, "")
                     };
                 (ViewNavigation.MainWindow.NVM as MainWindowVM).ShowModal(lines);
             }

@@ -213,17 +213,17 @@ namespace Jalvivik.ObjectModule
             {
                 // With no rights stored, the default is CompleteAccess, so a packet without the
                 // key grants full access.
-                return (RoleBased.RoleBased.AccessRight)this.GetIntValue(Protocol.ControlCenter.RoleBasedAccessRights, (int)RoleBased.RoleBased.AccessRight.CompleteAccess);
+                return (RoleBased.RoleBased.AccessRight)this.GetIntValue(Protocol.ControlCenter.RoleBasedAccessRights, (int)RoleBased.RoleBased.AccessRight.Full);
             }
         }
         /// <summary>
-        /// Stored as the enum's integer; an absent key reads back as BackupSDKType.None.
+        /// Stored as the enum's integer; an absent key reads back as BackupSDKType.UnknownSDK.
         /// </summary>
         public BackupSDKType BackupSDKType
         {
             get
             {
-                return ((BackupSDKType)this.GetIntValue("BackupSDKType", (int)BackupSDKType.None));
+                return ((BackupSDKType)this.GetIntValue("BackupSDKType", (int)BackupSDKType.UnknownSDK));
             }
             set
             {

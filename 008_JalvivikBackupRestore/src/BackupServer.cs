@@ -21,6 +21,12 @@ using System.Security;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
+// The account and monitoring services both define these names; the agent SDK and the monitoring service are the ones used here.
+using EventBackupType = Jalvivik.BackupRestore.EntityMonitoringService.EventBackupType;
+using EventFilter = Jalvivik.BackupRestore.EntityMonitoringService.EventFilter;
+using GetAccountInfoRequest = SOS.SDK.Contracts.DataContracts.Requests.GetAccountInfoRequest;
+using GetAccountInfoResponse = SOS.SDK.Contracts.DataContracts.Responses.GetAccountInfoResponse;
+using GetHistoryEventsRequest = Jalvivik.BackupRestore.EntityMonitoringService.GetHistoryEventsRequest;
 
 namespace Jalvivik.BackupRestore;
 public class BackupServer : IBaseProduct
@@ -309,7 +315,7 @@ public class BackupServer : IBaseProduct
 
     public string GetHistoryTotalsPerDay(ProductType productType, int daysInterval, string machinename)
     {
-        SummaryReport birdDetails = new() { BackupSDKType = BackupSDKType.SDK3 };
+        SummaryReport birdDetails = new() { BackupSDKType = BackupSDKType.Milero };
 
         try
         {
@@ -384,13 +390,13 @@ public class BackupServer : IBaseProduct
             // returns only the rows built so far.
             foreach (LocalHistoryEvent birdLog in SerializationHelper.FromJSON<List<LocalHistoryEvent>>(GetHistoryEventsForAccount(false, _backupAccountProperties.EntityId, _backupAccountProperties.Login, DateTime.Now.AddDays(-daysBack), machinename)).OrderByDescending((LocalHistoryEvent o) => (o.ClientDate)).Where((LocalHistoryEvent x) => x.EventType != "BackupStarted" && x.EventType != "GeneralNotification" && x.EventType != "NoProgressEvent1" && x.EventType != "NoProgressEvent2"))
             {
-                ScanStatistics birdDetails = new() { backupSDKType = BackupSDKType.SDK3 };
+                ScanStatistics birdDetails = new() { backupSDKType = BackupSDKType.Milero };
                 Reporter.GetTimeAgoDescription(birdLog.ClientDate.Value, out birdDetails.TimeDescription, out birdDetails.TimeDecimal);
                 // Maps the indicator string to a severity: "Ok" gives Good, "Warning" gives
                 // Warning, "Error" gives Error, and any other value gives None. Indicator and
                 // EventBackupType are produced by Convert.ToString, so a null source value becomes
                 // an empty string and compares as "other" rather than throwing.
-                birdDetails.Severity = birdLog.Indicator.Equals("Ok") ? ReportSeverity.Good : (birdLog.Indicator.Equals("Warning") ? ReportSeverity.Warning : (birdLog.Indicator.Equals("Error") ? ReportSeverity.Error : ReportSeverity.None));
+                birdDetails.Severity = birdLog.Indicator.Equals("Ok") ? ReportSeverity.Normal : (birdLog.Indicator.Equals("Warning") ? ReportSeverity.Medium : (birdLog.Indicator.Equals("Error") ? ReportSeverity.High : ReportSeverity.None));
                 birdDetails.EventDescription = (birdLog.EventBackupType.Equals("Online") ? "Online Backup" : "Other");
                 birdDetails.Time = birdLog.ClientDate.Value;
                 birdDetails.lastNumberOfItems = birdLog.UploadedFilesCount ?? 0;

@@ -35,7 +35,7 @@ namespace Jalvivik.ControlCenter.Net
                     // Dynamic path: applicable features are fetched without the cache, skipping
                     // hidden ones and MacUninstall. Disabled features are still returned, then
                     // filtered by IsDisabled below.
-                    features = _getApplicableBaseFeatures(productType, includeDisaled: true, includeHiddenFeatures: false, useCachedValue: false, new List<FeatureType>() {FeatureType.MacUninstall});
+                    features = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() {FeatureType.MacUninstall});
                     if (features != null)
                     {
                         foreach (var item in features)
@@ -160,7 +160,7 @@ namespace Jalvivik.ControlCenter.Net
                                         // The cast assumes every feature derives from BaseFeature.
                                         // Any other implementation throws, and the outer catch
                                         // then returns only the entries collected so far.
-                                        reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.Critical });
+                                        reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.High });
                                     }                                    
                                 }
                                 // Features returning null or no messages are left out entirely, so
@@ -215,7 +215,7 @@ namespace Jalvivik.ControlCenter.Net
                                 reportLines = new List<ReportLine>();
                                 foreach (var msg in alertedMsgs)
                                 {
-                                    reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.Critical });
+                                    reportLines.Add(new ReportLine() { Text = (RemediationUtils.GetFeatureName(((BaseFeature)item)._featureType)+ ": " + msg), Severity=ReportSeverity.High });
                                 }
                             }
                             if (alertedMsgs?.Count > 0)
@@ -246,7 +246,7 @@ namespace Jalvivik.ControlCenter.Net
 
                     // Same feature selection as the warnings path. Tips are not reduced by ID,
                     // only stripped of nulls.
-                    features = _getApplicableBaseFeatures(productType, includeDisaled: true, includeHiddenFeatures: false, useCachedValue: false, new List<FeatureType>() { FeatureType.MacUninstall});
+                    features = _getApplicableBaseFeatures(productType, true, false, false, new List<FeatureType>() { FeatureType.MacUninstall});
                     if (features != null)
                     {
                         foreach (var item in features)
@@ -365,7 +365,7 @@ namespace Jalvivik.ControlCenter.Net
                             // alert message adds one to the warning count, on top of the count
                             // from IsSecured below. An exception here is swallowed so the
                             // IsSecured check still runs.
-                            if ((product == ProductType.Mac) && SuiteTypeMgr.Instance.HasAntiVirusFeature && (item.Key == typeof(AntiVirusFeature)))
+                            if ((product == ProductType.SuiteProduct) && SuiteTypeMgr.Instance.HasAntiVirusFeature && (item.Key == typeof(AntiVirusFeature)))
                             {
                                 var avAlerts = ((AntiVirusFeature)item.Value).IsAlerted();
                                 warnningsCount += avAlerts.Count;
@@ -429,7 +429,7 @@ namespace Jalvivik.ControlCenter.Net
                     if (!item.Value.IsDisabled())
                     {
                         EntitlementComp ec = ((BaseFeature)item.Value)._entitlementComp;
-                        if (ec != EntitlementComp.NONE)
+                        if (ec != EntitlementComp.Unknown)
                         {
                             // Components not included in this product are skipped, so features
                             // without an entitlement component never alert here.
@@ -551,9 +551,9 @@ namespace Jalvivik.ControlCenter.Net
         #endregion
 
         #region IBaseProdcut Methods
-        public IBaseFeature GetFeature(Type type)
+        public BaseFeature GetFeature(Type type)
         {
-            IBaseFeature f = null;
+            BaseFeature f = null;
             try
             {
                 // TryGetValue leaves f null for a type that is not registered. The miss is logged

@@ -25,7 +25,7 @@ namespace Jalvivik.ControlCenter.Net
         {
             // Unknown is rejected before lookup so no feature is resolved for it. The same guard
             // opens each command below except ExecuteActions.
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -42,7 +42,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool ResumeScanNow(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -60,7 +60,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool UpdateNow(FeatureType feature, string channelid, bool manualUpdate)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -79,7 +79,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool CancelUpdateNow(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -98,7 +98,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>history records</returns>
         public List<string> GetHistoryRecords(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -115,7 +115,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>records</returns>
         public List<string> GetScanReport(FeatureType feature, string channelid)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -133,7 +133,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>detection records</returns>
         public List<string> GetScanDetectionReport(FeatureType feature, string detectionID, string caller)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -150,7 +150,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>quick report records</returns>
         public List<string> GetQuickReport(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -167,7 +167,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>full report records</returns>
         public List<string> GetFullReport(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -185,7 +185,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>statistics records</returns>
         public FeatureStatistics GetStatistics(FeatureType feature, string type, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -202,7 +202,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>insecured items</returns>
         public List<string> GetInSecuredItems(FeatureType feature, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -220,7 +220,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool DeleteInSecuredItems(FeatureType feature, List<string> ids, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -238,7 +238,7 @@ namespace Jalvivik.ControlCenter.Net
         /// <returns>true if success</returns>
         public bool RestoreInSecuredItems(FeatureType feature, List<string> ids, string data)
         {
-            if (feature == FeatureType.Unknown)
+            if (feature == FeatureType.UnknownFeature)
             {
                 throw new ArgumentException(@"Feature cannot be Unknown");
             }
@@ -295,10 +295,10 @@ namespace Jalvivik.ControlCenter.Net
                             pInfo.Add("removed", false);
                             // "Unknown" is the fallback passed to GetProductBuildNumber for this
                             // product type.
-                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.AntiVirusOrSuite, "Unknown"));
+                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.SuiteProduct, "Unknown"));
                             // The out values issue and total are overwritten by each product
                             // block; only the returned secured flag is stored.
-                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.AntiVirusOrSuite));
+                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.SuiteProduct));
                             pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescription());
                             // fixesCount is a null boxed value, not 0, when no feature supplied
                             // history records.
@@ -308,8 +308,8 @@ namespace Jalvivik.ControlCenter.Net
                             // cleared and refilled for the next product. Passing pInfo itself
                             // would leave every ProductInfo sharing one dictionary holding the
                             // last product's values.
-                            var ss = new ProductInfo(ProductType.AntiVirusOrSuite, new Dictionary<string, object>(pInfo));
-                            epis.Add(ProductType.AntiVirusOrSuite, ss);
+                            var ss = new ProductInfo(ProductType.SuiteProduct, new Dictionary<string, object>(pInfo));
+                            epis.Add(ProductType.SuiteProduct, ss);
                         }
 
                         if (SuiteTypeMgr.Instance.HasStandAloneBackup)
@@ -317,13 +317,13 @@ namespace Jalvivik.ControlCenter.Net
                             pRef.Clear();
                             pInfo.Clear();
                             pInfo.Add("removed", false);
-                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.Backup, "Unknown"));
-                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.Backup));
+                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.BackupStandAloneProduct, "Unknown"));
+                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.BackupStandAloneProduct));
                             pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.eProduct_Backup_SA));
                             pInfo.Add("fixesCount", fixes?.Count);
                             pInfo.Add("fixes", fixes);
-                            var backup = new ProductInfo(ProductType.Backup, new Dictionary<string, object>(pInfo));
-                            epis.Add(ProductType.Backup, backup);
+                            var backup = new ProductInfo(ProductType.BackupStandAloneProduct, new Dictionary<string, object>(pInfo));
+                            epis.Add(ProductType.BackupStandAloneProduct, backup);
                         }
 
                         if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
@@ -331,13 +331,13 @@ namespace Jalvivik.ControlCenter.Net
                             pRef.Clear();
                             pInfo.Clear();
                             pInfo.Add("removed", false);
-                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.Tuneup, "Unknown"));
-                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.Tuneup));
+                            pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.TuneupStandAloneProduct, "Unknown"));
+                            pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.TuneupStandAloneProduct));
                             pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.eProduct_Tuneup_SA));
                             pInfo.Add("fixesCount", fixes?.Count);
                             pInfo.Add("fixes", fixes);
-                            var tuneup = new ProductInfo(ProductType.Tuneup, new Dictionary<string, object>(pInfo));
-                            epis.Add(ProductType.Tuneup, tuneup);
+                            var tuneup = new ProductInfo(ProductType.TuneupStandAloneProduct, new Dictionary<string, object>(pInfo));
+                            epis.Add(ProductType.TuneupStandAloneProduct, tuneup);
                         }
                     }
 
@@ -347,14 +347,14 @@ namespace Jalvivik.ControlCenter.Net
                     if (avFeature && SuiteTypeMgr.Instance.HasAntivirusOrSuite)
                     {
                         //sav
-                        feature_av = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.AntiVirus)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
+                        feature_av = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.AntiVirusFeature)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
                     }
                     // MyKids telemetry needs the full web filtering feature, not just the caller's
                     // flag.
                     if (myKidsFeature && SuiteTypeMgr.Instance.HasFullWebFilteringFeature)
                     {
                         //mykids
-                        feature_mykids = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.MyKids)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
+                        feature_mykids = (Dictionary<string, object>)GetFeature(FeatureToType(FeatureType.myKidsFeature)).GetTelemetryStatistics(GlobalVar.Device.ToString(), GlobalVar.ROIPeriod.ToString());
                     }
 
 
@@ -372,9 +372,9 @@ namespace Jalvivik.ControlCenter.Net
                         // while the MyKids event below is raised for any non-null dictionary, even
                         // an empty one.
                         if (feature_av?.Count > 0)
-                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.AntiVirusOrSuite, FeatureType.AntiVirus, feature_av);//update to avm directly
+                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, feature_av);//update to avm directly
                         if (feature_mykids != null)
-                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.AntiVirusOrSuite, FeatureType.MyKids, feature_mykids);//update to avm directly
+                            EventsMgr.OnFeatureSecurityStatusChange(ProductType.SuiteProduct, FeatureType.myKidsFeature, feature_mykids);//update to avm directly
                     }
                 }
                 catch (Exception e)

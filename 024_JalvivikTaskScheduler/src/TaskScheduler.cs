@@ -7,6 +7,7 @@ using Jalvivik.Common;
 using System.Threading.Tasks;
 using System.Linq;
 using Jalvivik.ObjectModule.SMB.Policies;
+using TaskSchedular = Jalvivik.ObjectModule.TaskSchedular;
 
 namespace Jalvivik.TaskScheduler
 {
@@ -246,7 +247,7 @@ namespace Jalvivik.TaskScheduler
                                 {
                                     if (_privatePolicy != null)
                                     {
-                                        if (LocalConfig.Instance.IsSMBProduct())
+                                        if (LocalConfig.Instance.IsSMBProduct(ObjectModule.Net.ProductType.SuiteProduct))
                                         {
                                             if (_privatePolicy.TelemetryEnabled == true && _privatePolicy.TelemetrySubmitIntervalMin != 0)
                                             {

@@ -6,10 +6,11 @@ using System.ComponentModel;
 namespace Jalvivik.ManagementConsole.VM.Controls
 {
     /// <summary>
-    /// ObservableCollection that also reports, through ItemChanged, a property change of any item
-    /// it holds.
+    /// An observable collection that also tells when a property of one of its items changes
+    /// (ItemChanged, with the item as sender), so a page can react to a check box in a row. Items
+    /// that do not notify are held like in any observable collection.
     /// </summary>
-    public class ObservableItemCollection<T> : ObservableCollection<T> where T : INotifyPropertyChanged
+    public class ObservableItemCollection<T> : ObservableCollection<T>
     {
         public event PropertyChangedEventHandler ItemChanged;
 
@@ -21,7 +22,7 @@ namespace Jalvivik.ManagementConsole.VM.Controls
         {
             foreach (T item in this)
             {
-                item.PropertyChanged += Item_PropertyChanged;
+                _hook(item);
             }
         }
 
@@ -31,14 +32,14 @@ namespace Jalvivik.ManagementConsole.VM.Controls
             {
                 foreach (T item in e.OldItems)
                 {
-                    item.PropertyChanged -= Item_PropertyChanged;
+                    _unhook(item);
                 }
             }
             if (e.NewItems != null)
             {
                 foreach (T item in e.NewItems)
                 {
-                    item.PropertyChanged += Item_PropertyChanged;
+                    _hook(item);
                 }
             }
             base.OnCollectionChanged(e);
@@ -48,12 +49,30 @@ namespace Jalvivik.ManagementConsole.VM.Controls
         {
             foreach (T item in this)
             {
-                item.PropertyChanged -= Item_PropertyChanged;
+                _unhook(item);
             }
             base.ClearItems();
         }
 
-        private void Item_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void _hook(T item)
+        {
+            INotifyPropertyChanged notifier = item as INotifyPropertyChanged;
+            if (notifier != null)
+            {
+                notifier.PropertyChanged += _onItemPropertyChanged;
+            }
+        }
+
+        private void _unhook(T item)
+        {
+            INotifyPropertyChanged notifier = item as INotifyPropertyChanged;
+            if (notifier != null)
+            {
+                notifier.PropertyChanged -= _onItemPropertyChanged;
+            }
+        }
+
+        private void _onItemPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             ItemChanged?.Invoke(sender, e);
         }

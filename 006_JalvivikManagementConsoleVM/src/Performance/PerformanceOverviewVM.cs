@@ -3,7 +3,7 @@ using Jalvivik.Common.Controls;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Tuneup;
 using System.Collections.Generic;
@@ -35,7 +35,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         public override void InitializePage()
         {
             var da = new FeaturesDataAccess();
-            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Tuneup, PerformanceEvent.PerformancePageOpened.ToString());
+            da.SendEvent(ExManagementConsoleServices.GetProductFeature(), EventFeatureID.Performance, PerformanceEvent.UserVisitedOverViewPage.ToString());
         }
 
         public override void PrepareToShow()
@@ -61,7 +61,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         private void GetPerformanceOverviewFromDA_CDLP()
         {
             var featDAO = new FeaturesDataAccess();
-            var attrs = featDAO.GetOverviewData(FeatureType.Tuneup);
+            var attrs = featDAO.GetOverviewData(FeatureType.TuneupFeature);
             Model = PerformanceOverviewPageModel.From(attrs);
         }
 
@@ -72,7 +72,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         private void StartMonitoringScan()
         {
             _scanMonitor?.StopLiscening();
-            _scanMonitor = new ReportLinesWithScanProvider(ReportInfoLines, new FeatureType[] { ExManagementConsoleServices.GetFeatureType(FeatureType.Tuneup) });
+            _scanMonitor = new ReportLinesWithScanProvider(ReportInfoLines, new FeatureType[] { ExManagementConsoleServices.GetFeatureType(FeatureType.TuneupFeature) });
             _scanMonitor.ScanReportChanged += _scanMonitor_ScanReportChanged;
             _scanMonitor.StartLiscening();
         }

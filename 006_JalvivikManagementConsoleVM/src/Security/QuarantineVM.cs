@@ -9,8 +9,8 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.AVUtils;
-using Jalvivik.ObjectModule.CloudEvents.Events;
+using static Jalvivik.ObjectModule.AVUtils;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 
 namespace Jalvivik.ManagementConsole.VM.Security
@@ -461,7 +461,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             {
                 var featurePM = new FeaturesDataAccess();
                 // Determine which DA to use
-                    var scanFeature = (ScanMode)Enum.Parse(typeof(ScanMode), report.ScanMode) == ScanMode.VMOnAccess
+                    var scanFeature = (ScanMode)Enum.Parse(typeof(ScanMode), report.ScanMode) == ScanMode.scanModeVMOnAccess
                         ? FeatureType.VM
                         : FeatureType.AFD;
                 

@@ -1,5 +1,6 @@
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.SupportPageCDLP;
+using Jalvivik.ObjectModule.SeatCount;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -168,7 +169,7 @@ namespace Jalvivik.ObjectModule.Setup
                     {
                         return ResourceMgr.Instance.GetValue(lang, "JID_UpgradeCantContinue");
                     }
-                case SetupType.Invalid:
+                case SetupType.None:
                 default:
                     {
                         return ResourceMgr.Instance.GetValue(lang, "JID_SetupCantContinue");
