@@ -1132,7 +1132,7 @@ namespace Jalvivik.ManagementConsole.VM
         void ICommand.Execute(object parameter)
         {
             ((ViewNavigation.MainWindow.NVM) as MainWindowVM)
-                .Login();
+                .Login(String.Empty);
         }
         #endregion
     }

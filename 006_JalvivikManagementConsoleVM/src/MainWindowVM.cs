@@ -899,7 +899,7 @@ namespace Jalvivik.ManagementConsole.VM
             this.imgBrand_Source = InteractivityVM.Instance.BrandImage;
             // Help and login buttons appear only in the normal application state and outside scan
             // and ROI modes.
-            this.btnHelp_Visible = this.btnLogine_Visible = ((InteractivityVM.Instance.ApplicationState == Jalvivik.ManagementConsole.VM.ApplicationState.Normal) && (!InteractivityVM.Instance.RequestedScanMode) && (!InteractivityVM.Instance.ROIMode));
+            this.btnHelp_Visible = this.btnLogine_Visible = ((InteractivityVM.Instance.ApplicationState == Jalvivik.ManagementConsole.VM.ApplicationState.OK) && (!InteractivityVM.Instance.RequestedScanMode) && (!InteractivityVM.Instance.ROIMode));
 
             this.SideMenu_Visible = ((!InteractivityVM.Instance.RequestedScanMode) && (!InteractivityVM.Instance.ROIMode));
 

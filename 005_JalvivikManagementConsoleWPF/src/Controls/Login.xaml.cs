@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Jalvivik.ManagementConsole.VM.Tabs;
 using Jalvivik.ManagementConsole.VM.Controls;
 using System.Runtime.InteropServices;
 

@@ -1,9 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using Jalvivik.ManagementConsole.VM.Tabs;
 using Jalvivik.ManagementConsole.VM.Controls;
 using System.Windows.Threading;
-using Jalvivik.ManagementConsole.WPF.Utils;
 
 namespace Jalvivik.ManagementConsole.WPF.Controls
 {

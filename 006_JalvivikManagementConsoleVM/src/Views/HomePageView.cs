@@ -15,12 +15,27 @@ namespace Jalvivik.ManagementConsole.VM
             CreateFunc = parentVM => new HomePageVM(parentVM);
         }
 
+        private List<object> _menu;
         /// <summary>
-        /// Hands the home page its menu: the feature pages followed by the quick-action buttons.
+        /// The home page menu: the feature pages followed by the quick-action buttons. The home
+        /// page view model reads it from here while this view is attached.
         /// </summary>
+        public List<object> Menu
+        {
+            get { return _menu; }
+            set
+            {
+                if (value != _menu)
+                {
+                    _menu = value;
+                    NotifyPropertyChanged("Menu");
+                }
+            }
+        }
+
         public void BuildHomePageMenu(List<object> views)
         {
-            (NVM as HomePageVM)?.BuildHomePageMenu(views);
+            Menu = views;
         }
     }
 }

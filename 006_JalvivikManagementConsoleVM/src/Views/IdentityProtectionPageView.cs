@@ -6,7 +6,11 @@ namespace Jalvivik.ManagementConsole.VM
     /// </summary>
     public class IdentityProtectionPageView : BaseView
     {
-        protected override BaseVM NavigationVM => ViewNavigation.MainWindowVM.vmIdentityProtectionPage;
+        /// <summary>
+        /// The page exists only with dynamic views: the main window view model of the old
+        /// navigation holds no such page.
+        /// </summary>
+        protected override BaseVM NavigationVM => null;
 
         public IdentityProtectionPageView(BaseView parent, ViewMode viewMode = ViewMode.View) : base(parent, viewMode)
         {

@@ -6,7 +6,11 @@ namespace Jalvivik.ManagementConsole.VM
     /// </summary>
     public class PasswordManagerPageView : BaseView
     {
-        protected override BaseVM NavigationVM => ViewNavigation.MainWindowVM.vmPasswordManagerPage;
+        /// <summary>
+        /// The page exists only with dynamic views: the main window view model of the old
+        /// navigation holds no such page.
+        /// </summary>
+        protected override BaseVM NavigationVM => null;
 
         public PasswordManagerPageView(BaseView parent, ViewMode viewMode = ViewMode.View) : base(parent, viewMode)
         {
