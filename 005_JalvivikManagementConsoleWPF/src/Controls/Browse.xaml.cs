@@ -1,10 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using Jalvivik.ManagementConsole.VM.Tabs;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.WPF.Utils;
 using Jalvivik.Common;
-using Jalvivik.ManagementConsole.VM.Utils;
 using Jalvivik.CustomControls.WPF;
 
 namespace Jalvivik.ManagementConsole.WPF.Controls
