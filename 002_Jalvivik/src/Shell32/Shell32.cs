@@ -70,4 +70,45 @@ namespace Shell32
             get;
         }
     }
+
+    /// <summary>
+    /// The Shell application object (IShellDispatch); only NameSpace is declared. Created through
+    /// its coclass, the Shell.Application class.
+    /// </summary>
+    [ComImport()]
+    [Guid("D8F015C0-C278-11CE-A49E-444553540000")]
+    [CoClass(typeof(ShellClass))]
+    public interface Shell
+    {
+        /// <summary>
+        /// The folder object for a path; null when the path is no folder.
+        /// </summary>
+        [DispId(0x60020002)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        Folder NameSpace([In(), MarshalAs(UnmanagedType.Struct)] object vDir);
+    }
+
+    [ComImport()]
+    [Guid("13709620-C279-11CE-A49E-444553540000")]
+    [ClassInterface(ClassInterfaceType.None)]
+    public class ShellClass
+    {
+    }
+
+    /// <summary>
+    /// The link object a shortcut's FolderItem.GetLink returns; only its target path is declared.
+    /// </summary>
+    [ComImport()]
+    [Guid("88A05C00-F000-11CE-8350-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface ShellLinkObject
+    {
+        [DispId(0x60020000)]
+        string Path
+        {
+            [DispId(0x60020000)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+    }
 }

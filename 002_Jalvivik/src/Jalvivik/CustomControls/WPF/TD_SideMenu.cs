@@ -1,4 +1,3 @@
-using Jalvivik.common;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
