@@ -231,7 +231,7 @@ namespace Jalvivik.ManagementConsole.Net
                 }
                 catch (Exception ex)
                 {
-                    Common.Logger.Instance.Warn("ScanEventReported handler threw an exception: " + ex);
+                    Jalvivik.Common.Logger.Instance.Warn("ScanEventReported handler threw an exception: " + ex);
                 }
 
                 if (CurrentScanStatus == ScanStatus.Completed)
@@ -521,7 +521,7 @@ namespace Jalvivik.ManagementConsole.Net
                 {
                     cont = true;
 
-                    Logger.Instance.Trace(string.Format("{{{0}}} Starting to wait for events, IsScanViewerInstance:{1}", GetType().Name, Common.CommonHelper.IsScanViewerInstance));
+                    Logger.Instance.Trace(string.Format("{{{0}}} Starting to wait for events, IsScanViewerInstance:{1}", GetType().Name, Jalvivik.Common.CommonHelper.IsScanViewerInstance));
 
                     // Index 0 is completion or a recovery request, index 1 is a power resume. Each
                     // wait lasts at most 300 s.

@@ -159,7 +159,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
             {
                 var threads = new List<Thread>();
                 // OnStop fills the list with the queue's worker threads that must finish first.
-                OnStop(threads);
+                OnStop(threads, new List<Task>());
 
                 foreach (var thread in threads)
                 {
