@@ -7,12 +7,8 @@ using Jalvivik.ManagementConsole.Net;
 using System.Drawing.Printing;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Reports;
-using Jalvivik.ObjectModule.AgentKeys;
-using Jalvivik.ObjectModule.PolicyPackets.UserInterface;
 using static Jalvivik.ObjectModule.Protocol;
-using Jalvivik.ObjectModule.MessageExchange.Messages;
 using Jalvivik.Common;
-using Jalvivik.ObjectModule.ComponentProtocolInterface.Base;
 
 namespace Jalvivik.ManagementConsole.VM
 {
