@@ -5,8 +5,6 @@ using Jalvivik.ObjectModule.Net;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
 using Jalvivik.ManagementConsole.VM.Settings;
-using Jalvivik.ObjectModule.Logging;
-using CommonUtils;
 using Jalvivik.ManagementConsole.VM;
 
 namespace Jalvivik.ManagementConsole.VM

@@ -1,6 +1,5 @@
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.VMHelpers;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.SupportPageCDLP;
 using System;
