@@ -7,5 +7,8 @@ namespace Jalvivik.ManagementConsole.Net
 
     public enum ScanStatus { Unknown, Pending, Running, Paused, Aborting, Completed }
 
-    public enum ScanResult { Unknown, Success, Failure, Aborted }
+    /// <summary>
+    /// ScanTerminated: the engine ended the scan (AVScanClient), told apart from other failures.
+    /// </summary>
+    public enum ScanResult { Unknown, Success, Failure, Aborted, ScanTerminated }
 }
