@@ -330,8 +330,8 @@ namespace Jalvivik.DAL
                 scanReportLines.UserHasTakenActions = false;
                 scanReportLines.ScannerHasTakenActions = false;
 
-                var _ = OMCommon.TimeAgoEx(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime"), false));
-                var timeStr = CommonHelper.DateTimeToDisplayFormat(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime"), false));
+                var _ = OMCommon.TimeAgoEx(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime", 0), false));
+                var timeStr = CommonHelper.DateTimeToDisplayFormat(CommonHelper.TimeTToDateTime(scanResponse.GetIntValue("CreationTime", 0), false));
                 // The verdict flags are checked in a fixed order. Every branch, including the
                 // fallback, sets PrimaryReportLine, so the Add below always has a value.
                 if (scanResponse.IsSafe)
@@ -364,11 +364,11 @@ namespace Jalvivik.DAL
 
                 // Copied text and copied images have no file path, so a fixed description replaces
                 // the path line.
-                if (scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.Text)
+                if (scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.CopiedText)
                 {
                     scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedTextWithDesc", ""), "", ReportSeverity.Low, true));
                 }
-                else if(scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.Image)
+                else if(scanResponse.UIFileType == ObjectModule.ScamDetector.UIFileType.CopiedImage)
                 {
                     scanReportLines.Lines.Add(new ReportLine(ResourceMgr.Instance.GetStringValue("JID_SCAM_CopiedImageWithDesc", ""), "", ReportSeverity.Low, true));
                 }

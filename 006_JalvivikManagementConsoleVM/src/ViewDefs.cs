@@ -269,6 +269,7 @@ namespace Jalvivik.ManagementConsole.VM
     public VulnerabilityPageView vmVulnerabilityPage { get; set; }
     public BackupPageView vmBackupPage { get; set; }
     public WebSecurityPageView vmWebSecurityPage { get; set; }
+    public ScamProtectionPageView vmScanProtectionPage { get; set; }
     public RequestedScanPageView vmHookScanPage { get; set; }
     public RequestedBackupView vmHookBackup { get; set; }
     public ROIPageView vmROI { get; set; }
@@ -331,6 +332,7 @@ namespace Jalvivik.ManagementConsole.VM
       vmVulnerabilityPage = new VulnerabilityPageView(this, ViewMode.View);
       vmBackupPage = new BackupPageView(this, ViewMode.View);
       vmWebSecurityPage = new WebSecurityPageView(this, ViewMode.View);
+      vmScanProtectionPage = new ScamProtectionPageView(this, ViewMode.View);
       vmROI = new ROIPageView(this, ViewMode.View);
       vmSubscriptionPage = new SubscriptionPageView(this, ViewMode.View);
       vmSupportPage = new SupportPageCDLPView(this, ViewMode.View);
@@ -471,6 +473,10 @@ namespace Jalvivik.ManagementConsole.VM
           return vmPasswordManagerPage;
         case FeatureType.IdentityManagerFeature:
           return vmIdentityProtectionPage;
+        case FeatureType.WebSecurity:
+          return vmWebSecurityPage;
+        case FeatureType.FT_ScamDetector:
+          return vmScanProtectionPage;
         default:
           break;
       }

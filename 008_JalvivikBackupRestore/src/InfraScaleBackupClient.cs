@@ -14,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using Jalvivik.Common;
 using Jalvivik.Gateway;
 using static Jalvivik.Gateway.BackupRestoreMgr;
+using AccountStatus = Jalvivik.Gateway.BackupRestoreMgr.AccountStatus;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
@@ -974,8 +975,8 @@ namespace Jalvivik.BackupRestore
                         internetSettings = new InternetSettingsContract
                         {
                             ProxyEnable =
-                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.NoProxy ||
-                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.ProxyDetection),
+                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.None ||
+                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.Auto),
                             Address = proxySettings.GetServer(),
                             Port = ushort.Parse(proxySettings.GetPort().ToString()),
                             User = !string.IsNullOrEmpty(proxySettings.GetUserName())
@@ -991,8 +992,8 @@ namespace Jalvivik.BackupRestore
                         internetSettings = new InternetSettingsContract
                         {
                             ProxyEnable =
-                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.NoProxy ||
-                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.ProxyDetection),
+                                !(proxySettings.GetProxyType() == ProxySettings.ProxyType.None ||
+                                  proxySettings.GetProxyType() == ProxySettings.ProxyType.Auto),
                             Address = proxySettings.GetServer(),
                             Port = ushort.Parse(proxySettings.GetPort().ToString())
                         };

@@ -24,7 +24,6 @@ using System.Windows;
 using static Jalvivik.ObjectModule.Protocol;
 using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse.EntitlementAction;
-using ProductType = Jalvivik.ObjectModule.Net.ProductType;
 using AppsMgr = Jalvivik.ObjectModule.AppsMgr;
 
 namespace Jalvivik.Gateway
@@ -1830,20 +1829,20 @@ namespace Jalvivik.Gateway
                 // Background notifications are reported with the Notification location. Everything
                 // else is reported as Modal.
                 WSAEventLocation location = message.EventType == EventType.ShowTrayIPM ? WSAEventLocation.Tray : WSAEventLocation.Modal;
-                EventAction action = EventAction.OpenUrlThenAutoDismiss;
+                EventAction action = EventAction.Clicked;
                 // Open Page takes precedence over Dismiss. When neither is selected, the action
                 // sent is OpenUrlThenAutoDismiss.
                 if(urlItemSelected)
                 {
-                    action = EventAction.OpenUrl;
+                    action = EventAction.Clicked;
                 }
                 else if(dismissItemSelected)
                 {
-                    action = EventAction.Dismiss;
+                    action = EventAction.Dismissed;
                 }
                 else
                 {
-                    action = EventAction.OpenUrlThenAutoDismiss;
+                    action = EventAction.Clicked;
                 }
 
                 Logger.Instance.Trace(string.Format("MessagesMgr OnShowTrayModalNotificationHandler - Sending WSA {0} Event:{1}, Campaign_id:{2}, Transactional:{3}", location, action, message.ID, message.Transactional));
@@ -1873,7 +1872,7 @@ namespace Jalvivik.Gateway
                         {
                             Logger.Instance.Warn("MessagesMgr OnShowTrayModalNotificationHandler - Yes, This WTP Renew IPM, adding the refresh subscription notification to the notification center.");
 
-                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.AM, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked"));
+                            ReportLineNotificationCenter notification = ObjectModule.NotificationCenter.NotificationBuilder.WTPIPMMessages.GetRefreshSubscriptionNotification(message.ProductType, message.FeatureType, false, message.Severity, EntitlementMgr.GetFeature(ProductType.SuiteProduct, EntitlementComp.AM, "MessagesMgrV2OnShowTrayModalNotificationButtonClicked", false));
                             if (notification != null)
                             {
                                 ObjectModule.NotificationCenter.NotificationCenter.Instance.Update(notification, true);

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.Common;
+using static Jalvivik.ManagementConsole.VM.Utils;
 using Jalvivik.CustomControls.WPF;
 
 namespace Jalvivik.ManagementConsole.WPF.Controls

@@ -479,9 +479,17 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
 
             packet.UIFileType = GetUIFileType();
 
-            var str = data.ScanNowSync(FeatureType.FT_ScamDetector, lastChannlId, packet.ToJson());
+            var reply = data.ScanNowSync(FeatureType.FT_ScamDetector, lastChannlId, packet.ToJson());
 
-            var res = NewtonsoftHelper.DeserializeObject<ScamScanResult>(str);
+            // The feature answers with the result as JSON in Text; the client's own failures
+            // carry only the text "Internal Error", which becomes a failed result here.
+            var str = reply?.Text;
+            var res = !string.IsNullOrEmpty(str) && str.TrimStart().StartsWith("{") ? NewtonsoftHelper.DeserializeObject<ScamScanResult>(str) : null;
+            if (res == null)
+            {
+                res = new ScamScanResult { Success = false };
+                res.Message.Text = string.IsNullOrEmpty(str) ? "Internal Error" : str;
+            }
 
             if (!res.Success)
             {
@@ -506,16 +514,16 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
             switch (CurrentScanInput.Kind)
             {
                 case ScanInputKind.Text:
-                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.MemoryText : UIFileType.LocalText;
+                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.DraggedText : UIFileType.CopiedText;
                 case ScanInputKind.File:
-                    return UIFileType.File;
+                    return UIFileType.FilePath;
                 case ScanInputKind.Image:
-                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.MemoryImage : UIFileType.LocalImage;
+                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.DraggedImage : UIFileType.CopiedImage;
                 case ScanInputKind.Url:
-                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.MemoryText : UIFileType.LocalText;
+                    return CurrentScanInput.Source == ScanInputSource.Drop ? UIFileType.DraggedText : UIFileType.CopiedText;
             }
 
-            return UIFileType.Undefined;
+            return UIFileType.Unknown;
         }
 
         public override void PrepareToHide()
@@ -590,10 +598,10 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                     case ScamStatus.Safe:
                         pnlScanResult_Safe_Visible = true;
                         break;
-                    case ScamStatus.Caution:
+                    case ScamStatus.PotentialScam:
                         pnlScanResult_Caution_Visible = true;
                         break;
-                    case ScamStatus.Unsafe:
+                    case ScamStatus.Scam:
                         pnlScanResult_Unsafe_Visible = true;
                         break;
                 }

@@ -1,5 +1,4 @@
 using Jalvivik.Common;
-using Jalvivik.Common.Notifications;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
@@ -7,7 +6,6 @@ using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Common;
 using Jalvivik.ObjectModule.Devices;
-using Jalvivik.ObjectModule.GenericNotification;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Common;
 using static Jalvivik.ObjectModule.Protocol;
@@ -156,7 +154,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             return model.ScanMode == (int)ScanMode.scanModeShellScan ||
                 model.ScanMode == (int)ScanMode.scanModeCustomScan ||
-                (model.ScanMode == (int)ScanMode.scanModeScheduledScan && (model.Visibility == TaskVisibilityType.LaunchedMaximized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
+                (model.ScanMode == (int)ScanMode.scanModeScheduledScan && (model.Visibility == TaskVisibilityType.LaunchedMinimized || model.Visibility == TaskVisibilityType.LaunchedMaximized));
         }
 
         private void ViewScanExecute(RunningScanModel model)
@@ -282,7 +280,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // ScanReportChanged.
             _scanMonitor?.StopLiscening();
             _scanMonitor = new ReportLinesWithScanProvider(lstSecurityInfoLines, 
-                (FeatureType.AntiVirusFeature).GetFeatureType());
+                ExManagementConsoleServices.GetFeatureType(FeatureType.AntiVirusFeature));
             _scanMonitor.ScanReportChanged += _scanMonitor_ScanReportChanged;
             _scanMonitor.StartLiscening();
         }

@@ -6,13 +6,10 @@ using System.Windows.Input;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
-using Jalvivik.ManagementConsole.VM.Dialogs;
-using Jalvivik.ManagementConsole.VM.Security.SecurityHistory;
 using Jalvivik.Common;
 using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.Reports;
 using static Jalvivik.ObjectModule.Reports.Reporter;
-using Jalvivik.ObjectModule.Cfg;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.ConsoleDisplaySettings;
@@ -1126,7 +1123,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     TopX = 500,
                     SID = "*",
                     LastDays = lastDays == 0 ? (int)GlobalVar.ROIPeriod : lastDays,
-                    DesiredReport = MyKidsReportType.URLCategories,
+                    DesiredReport = MyKidsReportType.CategoriesBreakdown,
                     ForCloud = false
                 };
 

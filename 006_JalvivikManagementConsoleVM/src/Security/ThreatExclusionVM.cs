@@ -10,9 +10,7 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
-using Jalvivik.ManagementConsole.VM.Comms;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.Controls.Sidebar;
 using Jalvivik.ManagementConsole.VM.Helpers;
 using Jalvivik.ManagementConsole.VM.Settings;
 using Jalvivik.ManagementConsole.VM.Shared;
@@ -414,10 +412,10 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 {
                     Path = e.Key,
                     DisplayPath = CommonHelper.GetTruncatedPathString(e.Key, 65),
-                    Allow = e.Value.HasFlag(WSAExcludeItemType.Allow),
-                    Block = e.Value.HasFlag(WSAExcludeItemType.Block),
+                    Allow = e.Value.HasFlag(WSAExcludeItemType.excludeTypeAllow),
+                    Block = e.Value.HasFlag(WSAExcludeItemType.excludeTypeBlock),
                     WSAMask = (int)e.Value,
-                    IsVisible = !e.Value.HasFlag(WSAExcludeItemType.Admin)
+                    IsVisible = !e.Value.HasFlag(WSAExcludeItemType.excludeTypeHidden)
                 }
                     ).ToList();
                 listThreatExclusions = new ObservableItemCollection<ThreatExclusionRecord>(currentThreatExclusions);
@@ -427,7 +425,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 // In the other mode, entries already flagged Delete are left out, so saving writes
                 // them back without it.
                 var currentThreatExclusions = packet.GetExcluded()
-                    .Where(e => !e.Value.HasFlag(AVExcludeMask.Delete))
+                    .Where(e => !e.Value.HasFlag(AVExcludeMask.Invisible))
                     .Select(e => new ThreatExclusionRecord
                     {
                         Path = e.Key,
@@ -544,7 +542,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             try
             {
-                var resolved = PathsHelper.ResolvePaths(paths, resolvePaths: true);
+                var resolved = PathsHelper.ResolvePaths(paths, filesOnly: true);
                 var resolvedDirs = resolved.Item1.Select(kv => kv.Value).ToArray();
                 var failedPathsCount = resolved.Item2.Count;
 
@@ -575,7 +573,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                             }
                         }
 
-                        AddRecord(new ThreatExclusionRecord { WSAMask = (int)WSAExcludeItemType.Allow, Path = dir, Allow = true, Block = false });
+                        AddRecord(new ThreatExclusionRecord { WSAMask = (int)WSAExcludeItemType.excludeTypeAllow, Path = dir, Allow = true, Block = false });
                     }
                 }
                 else

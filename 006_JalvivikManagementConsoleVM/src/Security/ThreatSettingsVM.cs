@@ -1,6 +1,5 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.ManagementConsole.VM.Office365;
 using Jalvivik.ObjectModule;
 using System;
 using System.Collections.Generic;
@@ -9,11 +8,8 @@ using Jalvivik.Common;
 using System.ComponentModel;
 using static Jalvivik.ObjectModule.AVUtils;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.ObjectModule.Office365;
 using Jalvivik.ObjectModule.MalwarePlugin;
 using System.Linq;
-using Jalvivik.ManagementConsole.VM.SettingsX;
-using Jalvivik.ObjectModule.Shield;
 using Jalvivik.ObjectModule.Net;
 
 namespace Jalvivik.ManagementConsole.VM.Security
@@ -930,6 +926,14 @@ namespace Jalvivik.ManagementConsole.VM.Security
         }
 
         /// <summary>
+        /// Drops the unsaved custom settings by reloading them, as Cancel does for the page.
+        /// </summary>
+        internal void CustomSettingsCancel()
+        {
+            Cancel();
+        }
+
+        /// <summary>
         /// Only the "AV" parameter is acted on, and any other value does nothing. A snooze length
         /// of 0 is passed for the scanner feature.
         /// </summary>
@@ -1012,13 +1016,13 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // DetectAndContinue and any other index writes DetectAndStop.
             switch (policies.scanSettings.DetectAction)
             {
-                case ScanDetectionAction.None:
+                case ScanDetectionAction.DetectionActionUnknown:
                     comboDetectionAction_Value = 0;
                     break;
-                case ScanDetectionAction.DetectAndContinue:
+                case ScanDetectionAction.DetectionActionRemediate:
                     comboDetectionAction_Value = 0;
                     break;
-                case ScanDetectionAction.DetectAndStop:
+                case ScanDetectionAction.DetectionActionAskUser:
                     comboDetectionAction_Value = 2;
                     break;
                 default:
@@ -1069,7 +1073,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             // custom values stay as fetched, and are not replaced by what the hidden panel shows.
             if (radSettingsCustom_Checked)
             {
-                policies.scanSettings.DetectAction = comboDetectionAction_Value == 0 ? ScanDetectionAction.DetectAndContinue : ScanDetectionAction.DetectAndStop;
+                policies.scanSettings.DetectAction = comboDetectionAction_Value == 0 ? ScanDetectionAction.DetectionActionRemediate : ScanDetectionAction.DetectionActionAskUser;
                 policies.scanSettings.QuarantineExpirationWeeks = comboDeleteQuarantineItemsOlderThan_Value;
                 policies.scanSettings.ScanArchivedFiles = chkArchived_Checked;
                 policies.scanSettings.EnableRemovableDriveScan = chkRemovable_Checked;
