@@ -23,7 +23,6 @@ using Jalvivik.ManagementConsole.VM.Performance;
 using Jalvivik.ManagementConsole.VM.Vulnerability;
 using System.IO.Pipes;
 using System.Security.Principal;
-using Jalvivik.ManagementConsole.VM.Notification;
 using Jalvivik.ObjectModule.Dashboards;
 using Jalvivik.ObjectModule.UIPolicy;
 using Jalvivik.ObjectModule.Packets.Common;
