@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.ConsoleDisplaySettings;
+using ConsoleDisplaySettings = Jalvivik.ObjectModule.ConsoleDisplaySettings;
 using System.IO;
 using System.Reflection;
 using System.Windows.Media.Imaging;
