@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Windows.Navigation;
 using static Jalvivik.ManagementConsole.VM.Utils;
 using Jalvivik.Common;
-using Jalvivik.ManagementConsole.VM.Tabs;
 using Jalvivik.ManagementConsole.VM.Controls;
 using System.ComponentModel;
 using Jalvivik.ManagementConsole.WPF.Converters;
