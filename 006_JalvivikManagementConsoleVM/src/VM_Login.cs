@@ -485,7 +485,7 @@ namespace Jalvivik.ManagementConsole.VM
             {
                 WaitingForProgress = true;
                 var accountDataAccess = new Net.AccountDataAccess();
-                AccountInfo accInfo = null;
+                AccountInfo accInfo = accountDataAccess.VerifyCode(txtVerificationCode_Text, _privateData);
                 if (accInfo == null)
                 {
                     pnlLoginError_Visible = true;

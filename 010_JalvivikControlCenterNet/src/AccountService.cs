@@ -255,6 +255,19 @@ namespace Jalvivik.ControlCenter.Net
         public bool ForgotMyPassword(string nodeID)
         {            return true;        }
 
+        public AccountInfo VerifyCode(string verificationCode, string privateData)
+        {
+            try
+            {
+                return AccountMgr.VerifyARCode(verificationCode, privateData);
+            }
+            catch (Exception ex)
+            {
+                Common.Logger.Instance.Error("AccountService VerifyCode - Error:" + ex.Message, false);
+                return new AccountInfo() { Authenticated = false, Error = ResourceMgr.Instance.GetStringValue("JID_InternalError") };
+            }
+        }
+
         public event onAuthenticationSuccess _onAutheticationSuccess;
 
         private static PrivatePolicy _privatePolicy;

@@ -83,6 +83,30 @@ namespace Jalvivik.ManagementConsole.Net
         /// </summary>
         public void RaiseError() => Error?.Invoke(this, null);
 
+        /// <summary>
+        /// Returns null on any failure, like Login.
+        /// </summary>
+        public AccountInfo VerifyCode(string verificationCode, string privateData)
+        {
+            try
+            {
+                using (var factory = new ChannelFactory<IAccountService>(new NetNamedPipeBinding("NetPipeBindingControlCenter"),
+                new EndpointAddress("net.pipe://localhost/Jalvivik.ControlCenter.Net/AccountService")))
+                {
+                    factory.Endpoint.Behaviors.Add(new CProcessAuthenticationBehavior());
+
+                    var channel = factory.CreateChannel();
+                    return channel.VerifyCode(verificationCode, privateData);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("Error – " + ex.ToString());
+                RaiseError();
+                return null;
+            }
+        }
+
 
         #endregion IAccountService
 

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Jalvivik.Common;
 using Jalvivik.ManagementConsole.Net;
+using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Shared;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
@@ -466,6 +467,19 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 
         private DateTime _dtStart;
 
+        public VPNOverviewVM(BaseVM parent) : base(parent, ViewMode.View)
+        {
+            btnLaunchVPN_Click = new RelayCommand(LaunchVPNExecute);
+            btnMyAccount_Click = new RelayCommand<string>(VisitMyAccountExecute);
+            btnConnect_Click = new RelayCommand(() => ConnectExecute(RecommendedLocation), () => RecommendedLocation != null);
+            btnConnectOther_Click = new RelayCommand<VPNLocationModel>(ConnectOtherExecute, (location) => location != null);
+            btnDisconnect_Click = new RelayCommand(DisconnectExecute);
+            btnCancelConnection_Click = new RelayCommand(CancelConnectionExecute);
+            btnSelectCountry_Click = new RelayCommand<VPNLocationModel>(SelectCountryExecute, (country) => country != null);
+            btnBackToCountries_Click = new RelayCommand(BackToCountriesExecute);
+            btnHowToUse_Click = new RelayCommand(HowToUseExecute);
+        }
+
         #region commands execution
 
 		private void LaunchVPNExecute()
@@ -485,7 +499,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 
             // Operations that ask for URLs are resolved through the data access layer and opened
             // in the logged-in user's browser. Any other value goes to the interactivity handler.
-            if (param.IsGetUrlsOperation())
+            if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
             {
                 ShowProgress(() =>
                 {

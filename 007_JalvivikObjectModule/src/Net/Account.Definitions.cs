@@ -21,5 +21,12 @@ namespace Jalvivik.ObjectModule.Net
 
         [OperationContract]
         bool ForgotMyPassword(string nodeID);
+
+        /// <summary>
+        /// Second sign-in step: the code the user received, with the PrivateData that Login
+        /// returned when it asked for one.
+        /// </summary>
+        [OperationContract]
+        AccountInfo VerifyCode(string verificationCode, string privateData);
     }
 }
