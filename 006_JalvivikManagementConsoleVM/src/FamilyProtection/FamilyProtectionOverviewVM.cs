@@ -10,7 +10,6 @@ using System.Linq;
 using System.IO;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.WindowsAccounts;
-using Jalvivik.ManagementConsole.Net.DataModels;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule;
 using System.Collections.Generic;
@@ -396,7 +395,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
                 // Clears the inactivity flag so a later sign-out from this state does not show the
                 // inactivity panel.
                 _inactive = false;
-                ((ViewNavigation.MainWindow.vmFamilyProtectionPage.NVM as FamilyProtectionPageVM).LoggedIn());
+                (ViewNavigation.MainWindow.vmFamilyProtectionPage.NVM as FamilyProtectionPageVM).LoggedIn();
                 this.GetProfilesDA();
                 pnlSignedOut_Visible = false;
                 pnlSignedIn_Visible = true;
@@ -404,7 +403,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
             }
             else  //otherwise hide things and do not load data
             {
-                ((ViewNavigation.MainWindow.vmFamilyProtectionPage.NVM as FamilyProtectionPageVM).LoggedOut());
+                (ViewNavigation.MainWindow.vmFamilyProtectionPage.NVM as FamilyProtectionPageVM).LoggedOut();
                 pnlSignedOut_Visible = true;
                 pnlSignedIn_Visible = false;
                 if (_inactive)
@@ -459,7 +458,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
                         Type = eMyKidsUserType.MYKIDS_GROUP,
                         WindowsUsername = "*",
                         UserImage = userBlueImage
-                    }))
+                    }, -1)) // -1: the new profile takes its age group's default rules
                     {
                         da.SetUsers(upolicy, rpolicy); //save DB changes during CreateUser
                         Refresh();
@@ -559,7 +558,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
                 myKidsRulesCollectionPolicyPacket rulesPacket = da.GetUserRules();
                 if (rulesPacket == null) throw new Exception("FamilyProtectionDataAccess.GetUserRules returned null");
 
-                MyKidsManager manager = new MyKidsManager(usersPacket, rulesPacket);
+                MyKidsManager manager = new MyKidsManager(usersPacket, rulesPacket, da.GetDefaults());
                 manager.DeleteUser(param);
                 // The deletion is saved before Purge releases the manager. The list is refreshed
                 // only in the completion callback, after the data is written.
