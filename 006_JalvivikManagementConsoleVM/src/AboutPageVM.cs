@@ -126,6 +126,22 @@ namespace Jalvivik.ManagementConsole.VM
         {
             ViewNavigation.MainWindow.vmSubscriptionPage.Show();
         }
+
+        /// <summary>
+        /// Runs the action of a licence information line (a page name or a link).
+        /// </summary>
+        internal void Action(string action)
+        {
+            InteractivityVM.Instance.PerformAction(action);
+        }
+
+        /// <summary>
+        /// Shows the page again, so the licence lines are read anew.
+        /// </summary>
+        internal void RefreshLicenseInfo()
+        {
+            Refresh();
+        }
     }
 
     #region Support

@@ -211,7 +211,7 @@ namespace Jalvivik.ManagementConsole.VM
         {
             // A get-URLs parameter opens the portal address; any other value is passed to the
             // shared interactivity handler.
-            if (param.IsGetUrlsOperation())
+            if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
             {
                 ShowProgress(() =>
                 {
@@ -285,7 +285,7 @@ namespace Jalvivik.ManagementConsole.VM
             {
                 // Unlike the My Account button, this path opens the sign-in address rather than
                 // the portal address.
-                if (param.IsGetUrlsOperation())
+                if (FeaturesServiceExtensions.IsGetUrlsOperation(param))
                 {
                     ShowProgress(() =>
                     {

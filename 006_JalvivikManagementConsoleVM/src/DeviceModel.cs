@@ -6,7 +6,6 @@ using System.Windows.Markup;
 using System.Windows.Input;
 using System.Resources;
 using System.Windows.Resources;
-using Jalvivik.ObjectModule.Settings;
 
 namespace Jalvivik.ManagementConsole.VM
 {

@@ -1162,7 +1162,7 @@ namespace Jalvivik.ManagementConsole.VM
                 // The local device is re-read from the data access layer. Remote devices come from
                 // the copy stored at the last list load.
                 if (deviceSelected.ID == LocalDevice.ID)
-                    deviceModel = new DevicePacket(da.GetLocalDevice()).Device;
+                    deviceModel = new DevicePacket(da.GetLocalDevice(false)).Device;
                 else
                     deviceModel = lstDADevices.DevicesList.FirstOrDefault(d => d.DeviceID == deviceSelected.ID);
 

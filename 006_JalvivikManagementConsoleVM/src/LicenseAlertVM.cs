@@ -2,7 +2,6 @@ using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ObjectModule;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using static Jalvivik.ObjectModule.Entitlement.EntitlementResponse;
-using Jalvivik.ObjectModule.Logging;
 using Jalvivik.ObjectModule.Net;
 using System;
 using System.Windows.Input;

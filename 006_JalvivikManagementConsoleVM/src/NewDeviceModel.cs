@@ -1,4 +1,9 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
+using System.Linq;
 using Jalvivik.ManagementConsole.VM.Controls;
 
 namespace Jalvivik.ManagementConsole.VM
@@ -7,7 +12,7 @@ namespace Jalvivik.ManagementConsole.VM
     /// Holds the new-device form fields; each setter raises a change notice so bound controls
     /// refresh.
     /// </summary>
-    public class NewDeviceModel : NotifyPropertyChangedImp
+    public class NewDeviceModel : NotifyPropertyChangedImp, INotifyDataErrorInfo
     {
         private string _txtName_Text;
         public string txtName_Text
@@ -55,5 +60,45 @@ namespace Jalvivik.ManagementConsole.VM
                 NotifyPropertyChanged("lstDeviceType_Value");
             }
         }
+
+        #region validation
+        private readonly Dictionary<string, List<string>> _errors = new Dictionary<string, List<string>>();
+
+        public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
+
+        public bool HasErrors
+        {
+            get { return _errors.Count > 0; }
+        }
+
+        public IEnumerable GetErrors(string propertyName)
+        {
+            List<string> errors;
+            if (propertyName != null && _errors.TryGetValue(propertyName, out errors))
+            {
+                return errors;
+            }
+            return Enumerable.Empty<string>();
+        }
+
+        /// <summary>
+        /// Checks the value against the property's validation attributes; displayName names the
+        /// field in the messages.
+        /// </summary>
+        private void ValidateProperty(object value, string displayName, string propertyName)
+        {
+            var results = new List<ValidationResult>();
+            var context = new ValidationContext(this) { MemberName = propertyName, DisplayName = displayName };
+            if (Validator.TryValidateProperty(value, context, results))
+            {
+                _errors.Remove(propertyName);
+            }
+            else
+            {
+                _errors[propertyName] = results.Select(r => r.ErrorMessage).ToList();
+            }
+            ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
+        }
+        #endregion
     }
 }

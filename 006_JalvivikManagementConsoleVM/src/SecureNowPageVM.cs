@@ -169,7 +169,7 @@ namespace Jalvivik.ManagementConsole.VM
             }
 
             // Monitor all the events and update GUI.
-            if (scanEvent.EventType == ScanEventType.ScanCompleted)
+            if (scanEvent.EventType == ScanEventType.Status)
             {
                 if (scanEvent.Result == ScanResult.Success)
                 {
@@ -194,7 +194,7 @@ namespace Jalvivik.ManagementConsole.VM
 
             // The issue, feature and remediation-display keys are cast without a presence check,
             // so every update event must contain them.
-            if (scanEvent.EventType == ScanEventType.ScanUpdate)
+            if (scanEvent.EventType == ScanEventType.Data)
             {
                 var issue = (string)scanEvent.Data[FixAllScanClient.DATAKEY_FIXALL_CURRENT_ISSUE];
                 var featureType = (FeatureType)scanEvent.Data[FixAllScanClient.DATAKEY_FIXALL_CURRENT_FEATURE];                

@@ -89,6 +89,21 @@ namespace Jalvivik.ManagementConsole.Net
             return packet.Result == Protocol.Result.Succeeded;
         }
 
+        /// <summary>
+        /// The form the seat-count page calls. The service's answer to a key switch carries no
+        /// seat count, so seatCountInfo is null: the page then shows the plain error.
+        /// </summary>
+        public static bool SwitchKeyCode(
+            this FeaturesDataAccess service,
+            FeatureType feature,
+            string newKeyCode,
+            out string message,
+            out Jalvivik.ObjectModule.SeatCount.SeatCountProperties seatCountInfo)
+        {
+            seatCountInfo = null;
+            return SwitchKeyCode(service, feature, newKeyCode, out message);
+        }
+
         public static void SendEvent(
             this FeaturesDataAccess service,
             FeatureType feature,

@@ -663,7 +663,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             // Logging of failed or aborted runs sits in its own try, so an exception while
             // formatting the log line cannot stop the UI updates below.
             try {
-                if (scanEvent.EventType == ScanEventType.Completed) {
+                if (scanEvent.EventType == ScanEventType.Status) {
                     if (scanEvent.Result == ScanResult.Failure || scanEvent.Result == ScanResult.Aborted) {
                         Logger.Instance.Error(String.Format("Backup.Backup_ProgressHandler - status:{0}, message:{1}, progress:{2}",
                             scanEvent.Result, scanEvent.Message, _backupClient.CurrentPercentage));
@@ -671,7 +671,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 }
             } catch { }
             
-            if (scanEvent.EventType == ScanEventType.Alert) {
+            if (scanEvent.EventType == ScanEventType.Message) {
                 // A backup text alert replaces the path line and shows the error panel. A later
                 // work event that carries a message hides the panel again.
                 if (scanEvent.MessageType == BackupScanClient.MSG_TYPE_BACKUP_TEXT) {
@@ -693,7 +693,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                 }
             }
 
-            if (scanEvent.EventType == ScanEventType.Work) {
+            if (scanEvent.EventType == ScanEventType.Data) {
                 //  FILLING IN the CONTROLS
                 progress_status = GetMyStatusFrom(scanEvent.Status, scanEvent.Result, _backupClient.CurrentPercentage);
 
@@ -717,7 +717,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
                         progress_text = scanEvent.ScanPercentage.ToString() + "%";
                 }
 
-            } else if (scanEvent.EventType == ScanEventType.Completed) {
+            } else if (scanEvent.EventType == ScanEventType.Status) {
                 //  FILLING IN the CONTROLS
 
                 try {

@@ -1,6 +1,4 @@
-using Jalvivik.common;
 using Jalvivik.ManagementConsole.VM.Shared;
-using Jalvivik.ObjectModule.Entity.Messages;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;

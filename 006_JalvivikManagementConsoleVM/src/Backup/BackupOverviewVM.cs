@@ -114,7 +114,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
             this.BtnMyAccount_Param = accCDLITSPolicy.AccountPage.ManageSubscriptionOnline.URL;
 
             DevicesDataAccess da = new DevicesDataAccess();
-            DeviceReport localdevice = da.GetLocalDevicePacket(false, false);
+            DevicePacket localdevice = da.GetLocalDevicePacket(false, false);
             DeviceReport bodr = localdevice.GetBackupOverviewData(ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature), false);
 
             // Defaults to not installed when the report has no additional actions, no "installed"

@@ -566,7 +566,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
 
             // Background messages can arrive while no restore of this screen is in progress, so
             // they only touch the message labels or the window itself.
-            if (scanEvent.EventType == ScanEventType.BackgroundMessage)
+            if (scanEvent.EventType == ScanEventType.Message)
             {
                 // this "backup" message type can be sent while the system is already running a backup. we show the message on status text.
                 if (scanEvent.MessageType == BackupScanClient.MSG_TYPE_BACKUP_TEXT)
@@ -629,7 +629,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
             // Progress events carry a dictionary in Data. It must hold the completed file count
             // and a completed size boxed as long, because the cast below fails on any other
             // numeric type.
-            if (scanEvent.EventType == ScanEventType.BytesRead)
+            if (scanEvent.EventType == ScanEventType.Data)
             {
                 progress_status = GetMyStatusFrom(scanEvent.Status, scanEvent.Result, _backupClient.CurrentPercentage);
                 lblFilesScanned_Text = ((Dictionary<string, Object>)scanEvent.Data)[RestoreScanClient.DATAKEY_RESTORE_COMPLETED_FILES].ToString();
@@ -645,7 +645,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
             }
             // The client's own elapsed value overwrites the label, so whichever source writes last
             // wins.
-            if (scanEvent.EventType == ScanEventType.Elapsed)
+            if (scanEvent.EventType == ScanEventType.Timer)
             {
                 lblTimeElapsed_Text = GetTimeDisplay(scanEvent.TimeElapsedInSeconds.Value);
             }

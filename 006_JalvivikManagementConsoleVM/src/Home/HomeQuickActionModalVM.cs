@@ -2,7 +2,7 @@ using Jalvivik.ManagementConsole.VM.Controls;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Jalvivik.ManagementConsole.VM.Utils;
+using static Jalvivik.ManagementConsole.VM.Utils;
 using System.Windows.Input;
 using Jalvivik.ObjectModule.Net;
 

@@ -1,7 +1,6 @@
 using Jalvivik.ManagementConsole.Net;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ObjectModule;
-using Jalvivik.ObjectModule.Events;
 using Jalvivik.ObjectModule.Packets.Policies;
 using Jalvivik.ObjectModule.Reports;
 using System;

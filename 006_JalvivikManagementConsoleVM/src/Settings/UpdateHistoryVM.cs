@@ -9,13 +9,8 @@ using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ManagementConsole.Net;
 using System.Windows;
 using Jalvivik.ObjectModule.Common;
-using Jalvivik.Common.Interfaces;
 using System.ServiceProcess;
-using Jalvivik.ManagementConsole.Interfaces;
 using System.Windows.Threading;
-using Jalvivik.ManagementConsole.VM.ServicesProtocol;
-using Jalvivik.ManagementConsole.VM.RemoteSupport;
-using Jalvivik.ManagementConsole.VM.Tray;
 
 
 namespace Jalvivik.ManagementConsole.VM.Settings
@@ -85,7 +80,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
         #endregion
 
         public UpdateHistoryVM(
-            BaseVM parent) : base (parent, ViewMode.View,  null) 
+            BaseVM parent) : base (parent, ViewMode.View) 
         {
             _btnRefreshHistory_Click    = new UpdateHistory_RefreshHistoryCommand(this);
             _btnUpdateNow_Click         = new UpdateHistory_UpdateNowCommand(this);

@@ -787,9 +787,9 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                 return;
             }
 
-            if (scanEvent.EventType == ScanEventType.SCAN_PROCESS_EVENT || scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT)
+            if (scanEvent.EventType == ScanEventType.Data || scanEvent.EventType == ScanEventType.Status)
             {
-                if (scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT)
+                if (scanEvent.EventType == ScanEventType.Status)
                 {
                     // A completion event that still reports RUNNING shows the quick-scan tooltip.
                     tooltipQuickScan_Visible = scanEvent.Status == ScanStatus.Running;
@@ -834,7 +834,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
             pnlQuickScanCompletedDetected_Visible = false;
             pnlQuickScanPaused_Visible = false;
 
-            if (scanEvent.EventType == ScanEventType.SCAN_PROCESS_EVENT)
+            if (scanEvent.EventType == ScanEventType.Data)
             {
                 // scan stats
                 if (scanEvent.ItemsScanned != null)
@@ -864,7 +864,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
 
             // Only a completed, successful scan sets this flag, which turns off the quick scan on
             // later runs.
-            if (scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && _avQuickScanClient.CurrentScanResult == ScanResult.Success)
+            if (scanEvent.EventType == ScanEventType.Status && _avQuickScanClient.CurrentScanResult == ScanResult.Success)
                 _quickScanComplete = true;
         }
 
@@ -876,12 +876,12 @@ namespace Jalvivik.ManagementConsole.VM.Settings
         {
             //"AVUpdate_ProgressHandler"
 
-            if (scanEvent.EventType != ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.EventType != ScanEventType.SCAN_PROCESS_EVENT)
+            if (scanEvent.EventType != ScanEventType.Status && scanEvent.EventType != ScanEventType.Data)
                 return; // not update events
 
             try
             {
-                if ((scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.Result == ScanResult.Failure) || scanEvent.Result == ScanResult.Aborted)
+                if ((scanEvent.EventType == ScanEventType.Status && scanEvent.Result == ScanResult.Failure) || scanEvent.Result == ScanResult.Aborted)
                     Jalvivik.Common.Logger.Instance.Error($"AVUpdate_ProgressHandler - status:{scanEvent.Result}, message:{scanEvent.Message}, progress:{scanEvent.ScanPercentage}");
             }
             catch { }
@@ -922,12 +922,12 @@ namespace Jalvivik.ManagementConsole.VM.Settings
         {
             // "ProductUpdate_ProgressHandler"
 
-            if (scanEvent.EventType != ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.EventType != ScanEventType.SCAN_PROCESS_EVENT)
+            if (scanEvent.EventType != ScanEventType.Status && scanEvent.EventType != ScanEventType.Data)
                 return; // not update events
 
             try
             {
-                if ((scanEvent.EventType == ScanEventType.SCAN_COMPLETE_EVENT && scanEvent.Result == ScanResult.Failure) || scanEvent.Result == ScanResult.Aborted)
+                if ((scanEvent.EventType == ScanEventType.Status && scanEvent.Result == ScanResult.Failure) || scanEvent.Result == ScanResult.Aborted)
                     Jalvivik.Common.Logger.Instance.Error($"ProductUpdate_ProgressHandler - status:{scanEvent.Result}, message:{scanEvent.Message}, progress:{scanEvent.ScanPercentage}");
             }
             catch { }

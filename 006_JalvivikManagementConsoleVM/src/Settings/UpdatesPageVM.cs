@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Jalvivik.ManagementConsole.VM.Helpers;
 using Jalvivik.ManagementConsole.VM.Controls;
-using Jalvivik.common.Resources;
 using Jalvivik.ManagementConsole.VM.Shared;
 
 namespace Jalvivik.ManagementConsole.VM.Settings

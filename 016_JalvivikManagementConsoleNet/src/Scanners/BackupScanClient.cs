@@ -4,7 +4,6 @@ using Jalvivik.ObjectModule;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Backup;
-using Jalvivik.ManagementConsole.Net.Common;
 
 
 namespace Jalvivik.ManagementConsole.Net.Scanners
@@ -106,7 +105,7 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
 
                 _request.SetBackupPolicies(policy);
 
-                _request.ScanFeatureType = FeatureType.BackupFeature.GetFeatureType();
+                _request.ScanFeatureType = ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature);
             }
             else
             {
