@@ -643,8 +643,8 @@ namespace Jalvivik.ManagementConsole.VM
             // Add test proxy setting
             WSAProxyModel testProxyWithAuth = new WSAProxyModel()
             {
-                lstProxtAuthentication_Value = ((int)AuthenticationType.PasswordRequired).ToString(),
-                lstProxtType_Value = ((int)WSAProxyModel.ProxyType.Custom).ToString(),
+                lstProxtAuthentication_Value = ((int)ProxySettingsWSA.AuthenticationType.PasswordRequired).ToString(),
+                lstProxtType_Value = ((int)ProxySettingsWSA.ProxyType.Http).ToString(),
                 txtProxyHost_Text = "MyHost",
                 txtProxyPort_Text = "123456789",
                 txtProxyUsername_Text = AutoTestsMgr.proxyUser,
@@ -662,7 +662,7 @@ namespace Jalvivik.ManagementConsole.VM
             // Remove  test proxy
             WSAProxyModel testProxy = new WSAProxyModel()
             {
-                lstProxtType_Value = ((int)WSAProxyModel.ProxyType.None).ToString()
+                lstProxtType_Value = ((int)ProxySettingsWSA.ProxyType.None).ToString()
             };
             vmProxy.Model = testProxy;
             vmProxy.btnApply_Click.Execute(null);

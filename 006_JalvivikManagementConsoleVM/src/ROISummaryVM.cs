@@ -8,6 +8,7 @@ using System.Drawing.Printing;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 using Jalvivik.ObjectModule.Reports;
 using static Jalvivik.ObjectModule.Protocol;
+using Jalvivik.ObjectModule.MessageExchange.Messages;
 using Jalvivik.Common;
 
 namespace Jalvivik.ManagementConsole.VM
