@@ -114,6 +114,8 @@ namespace Jalvivik.ManagementConsole.VM
         {
             _btnNavigate_Click = new HomePageNavigateCommand(this);
             vmHomePageMessage = new HomePageMessageVM(this);
+            // The secure-now status panel (issues, Secure Now and the scan buttons) of the home.
+            vmSecureNowStatus = new SecureNowStatusVM(this);
         }
 
         public override void InitializePage()

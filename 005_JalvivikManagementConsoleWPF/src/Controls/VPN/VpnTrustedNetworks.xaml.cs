@@ -18,11 +18,24 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.VPN
             this.DataContextChanged += VpnTrustedNetworks_DataContextChanged;
         }
 
+        private void VpnTrustedNetworks_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            // The prompt follows the view model shown; one that is replaced stops reporting here.
+            if (e.OldValue is VPNTrustedNetworksVM oldVm)
+            {
+                oldVm.PropertyChanged -= Vm_PropertyChanged;
+            }
+            if (e.NewValue is VPNTrustedNetworksVM newVm)
+            {
+                newVm.PropertyChanged += Vm_PropertyChanged;
+            }
+        }
+
         private void Vm_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Replacing Model hides any open prompt. The hide is queued on the dispatcher so it
             // runs after the change is handled.
-            if (e.PropertyName == nameof(SettingTrustedNetworksVM.Model))
+            if (e.PropertyName == nameof(VPNTrustedNetworksVM.Model))
             {
                 this.Dispatcher.BeginInvoke(new Action(() =>
                     promptRemoveDismiss(null, null)));

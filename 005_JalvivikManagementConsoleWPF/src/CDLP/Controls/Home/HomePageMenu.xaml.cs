@@ -1,6 +1,7 @@
 using Jalvivik.ManagementConsole.VM;
 using Jalvivik.ManagementConsole.VM.Controls;
 using Jalvivik.ManagementConsole.VM.Home;
+using Jalvivik.ManagementConsole.WPF.Controls.Home;
 using System;
 using System.Collections.Generic;
 using System.Linq;
