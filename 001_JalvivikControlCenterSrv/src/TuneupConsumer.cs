@@ -325,7 +325,7 @@ namespace Jalvivik.ControlCenterSrv
                                                                 _scanResponsePacket.GetFeatureType() ==
                                                                 FeatureType.TuneupFeature
                                                                     ? SuiteTypeMgr.Instance.GetSuiteTag
-                                                                    : SuiteTypeTag.Tuneup, report,
+                                                                    : SuiteTypeTag.TuneupSA, report,
                                                                 CommonHelper.TimeTToDateTime(_scanStats.stLastScanTime, false),
                                                                 CommonHelper.TimeTToDateTime(_scanStats.stLastScanEndTime, false));
                                                         }).Start();

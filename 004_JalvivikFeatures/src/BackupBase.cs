@@ -1769,7 +1769,7 @@ namespace Jalvivik.Features
                 if (_backupSDKType == BackupSDKType.InfraScale && !_srvChanged)
                 {
                     _srvChanged = true;
-                    ChangeDescription("sagentservice", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.Backup));
+                    ChangeDescription("sagentservice", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.BackupSA));
                 }
 
                 // ANCHOR - ON SCHEDULER NOTIFY - ON MULTIPLE METHODS

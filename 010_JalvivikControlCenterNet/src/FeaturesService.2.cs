@@ -285,20 +285,20 @@ namespace Jalvivik.ControlCenter.Net
 
                 switch (OMCommon.ProductTypeToSuiteTag(productType))
                 {
-                    case SuiteTypeTag.SuiteBasic:
+                    case SuiteTypeTag.AntiVirus:
                         // Anti Malware
                         entitledFeatures.Add(FeatureType.AntiVirusFeature);
                         break;
-                    case SuiteTypeTag.SuiteStandard:
+                    case SuiteTypeTag.ISS:
                     // An invalid tag gets the Standard set, anti-malware and firewall, and not an
                     // empty list.
-                    case SuiteTypeTag.SuiteTypeInvalid:
+                    case SuiteTypeTag.Invalid:
                         // Anti Malware
                         entitledFeatures.Add(FeatureType.AntiVirusFeature);
                         // Fire Wall
                         entitledFeatures.Add(FeatureType.FireWallFeature);
                         break;
-                    case SuiteTypeTag.SuitePrivacyPlus:
+                    case SuiteTypeTag.ISP:
                         // Anti Malware
                         entitledFeatures.Add(FeatureType.AntiVirusFeature);
                         // Fire Wall
@@ -306,8 +306,8 @@ namespace Jalvivik.ControlCenter.Net
                         // Backup
                         entitledFeatures.Add(FeatureType.BackupFeature);
                         break;
-                    case SuiteTypeTag.SuitePremium:
-                    case SuiteTypeTag.SuiteMax:
+                    case SuiteTypeTag.Premium:
+                    case SuiteTypeTag.Ultimate:
                         // Anti Malware
                         entitledFeatures.Add(FeatureType.AntiVirusFeature);
                         // Fire Wall
@@ -325,11 +325,11 @@ namespace Jalvivik.ControlCenter.Net
                         // Identity Manager
                         entitledFeatures.Add(FeatureType.IdentityManagerFeature);
                         break;
-                    case SuiteTypeTag.SuiteBackup:
+                    case SuiteTypeTag.BackupSA:
                         // Backup SA
                         entitledFeatures.Add(FeatureType.BackupFeature);
                         break;
-                    case SuiteTypeTag.SuiteTuneUp:
+                    case SuiteTypeTag.TuneupSA:
                         // Tune Up SA
                         entitledFeatures.Add(FeatureType.TuneupFeature);
                         // Vulnerability
@@ -423,7 +423,7 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     switch (OMCommon.ProductTypeToSuiteTag(productType))
                     {
-                        case SuiteTypeTag.SuiteBasic:
+                        case SuiteTypeTag.AntiVirus:
                             if (_avFeature?.IsSecured().IsSecured == false)
                             {
                                 unSecuredFeatures.Features.Add(FeatureType.AntiVirusFeature);
@@ -434,15 +434,15 @@ namespace Jalvivik.ControlCenter.Net
                                 unSecuredFeatures.Title = ResourceMgr.Instance.GetValue("JID_YouAre_Protected");
                             }
                             break;
-                        case SuiteTypeTag.SuiteStandard:
-                        case SuiteTypeTag.SuitePrivacyPlus:
-                        case SuiteTypeTag.SuitePremium:
-                        case SuiteTypeTag.SuiteMax:
-                        case SuiteTypeTag.SuiteTypeInvalid:
+                        case SuiteTypeTag.ISS:
+                        case SuiteTypeTag.ISP:
+                        case SuiteTypeTag.Premium:
+                        case SuiteTypeTag.Ultimate:
+                        case SuiteTypeTag.Invalid:
                         // This guard takes any tag strictly between SuiteStandard and SuitePremium
                         // that has no case of its own, so those editions get the full check list
                         // rather than reaching the default throw.
-                        case SuiteTypeTag tag when tag > SuiteTypeTag.SuiteStandard && tag < SuiteTypeTag.SuitePremium:
+                        case SuiteTypeTag tag when tag > SuiteTypeTag.ISS && tag < SuiteTypeTag.Premium:
                             if (_avFeature?.IsSecured().IsSecured == false)
                             {
                                 unSecuredFeatures.Features.Add(FeatureType.AntiVirusFeature);
@@ -479,8 +479,8 @@ namespace Jalvivik.ControlCenter.Net
                             // VPN, Password Manager and Identity Manager count toward the
                             // unprotected list only for Max and Premium, matching the entitlement
                             // list built in _getEntitledFeatures.
-                            if (OMCommon.ProductTypeToSuiteTag(productType) == SuiteTypeTag.SuiteMax ||
-                                OMCommon.ProductTypeToSuiteTag(productType) == SuiteTypeTag.SuitePremium)
+                            if (OMCommon.ProductTypeToSuiteTag(productType) == SuiteTypeTag.Ultimate ||
+                                OMCommon.ProductTypeToSuiteTag(productType) == SuiteTypeTag.Premium)
                             {
                                 if (_vpnFeature?.IsSecured().IsSecured == false)
                                 {

@@ -91,10 +91,10 @@ namespace Jalvivik.ControlCenter.Net
                             features.Add(_identityManagerFeature);
                         }
                         break;
-                    case SuiteTypeTag.ZenleRenSATuneup:
+                    case SuiteTypeTag.TuneupSA:
                         features = new List<IBaseFeature> { _tuneupSAFeature, _vulnerabilitySAFeature };
                         break;
-                    case SuiteTypeTag.ZenleRenSABackupRestore:
+                    case SuiteTypeTag.BackupSA:
                         features = new List<IBaseFeature> { _backupSAFeature, _restoreSAFeature };
                         break;
                 }
@@ -194,10 +194,10 @@ namespace Jalvivik.ControlCenter.Net
                             features.Add(_identityManagerFeature);
                         }
                         break;
-                    case SuiteTypeTag.ZenleRenSATuneup:
+                    case SuiteTypeTag.TuneupSA:
                         features = new List<IBaseFeature> { _tuneupSAFeature, _vulnerabilitySAFeature };
                         break;
-                    case SuiteTypeTag.ZenleRenSABackupRestore:
+                    case SuiteTypeTag.BackupSA:
                         features = new List<IBaseFeature> { _backupSAFeature, _restoreSAFeature };
                         break;
                 }
@@ -287,10 +287,10 @@ namespace Jalvivik.ControlCenter.Net
                             features.Add(_identityManagerFeature);
                         }
                         break;
-                    case SuiteTypeTag.ZenleRenSATuneup:
+                    case SuiteTypeTag.TuneupSA:
                         features = new List<IBaseFeature> { _tuneupSAFeature, _vulnerabilitySAFeature };
                         break;
-                    case SuiteTypeTag.ZenleRenSABackupRestore:
+                    case SuiteTypeTag.BackupSA:
                         features = new List<IBaseFeature> { _backupSAFeature, _restoreSAFeature };
                         break;
                 }

@@ -319,7 +319,7 @@ namespace Jalvivik.ControlCenter.Net
                             pInfo.Add("removed", false);
                             pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.BackupStandAloneProduct, "Unknown"));
                             pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.BackupStandAloneProduct));
-                            pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.eProduct_Backup_SA));
+                            pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.BackupSA));
                             pInfo.Add("fixesCount", fixes?.Count);
                             pInfo.Add("fixes", fixes);
                             var backup = new ProductInfo(ProductType.BackupStandAloneProduct, new Dictionary<string, object>(pInfo));
@@ -333,7 +333,7 @@ namespace Jalvivik.ControlCenter.Net
                             pInfo.Add("removed", false);
                             pInfo.Add("buildNumber", OMCommon.GetProductBuildNumber(ProductType.TuneupStandAloneProduct, "Unknown"));
                             pInfo.Add("isSecured", IsProductTypeSecured(true, out issue, out total, ProductType.TuneupStandAloneProduct));
-                            pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.eProduct_Tuneup_SA));
+                            pInfo.Add("name", SuiteTypeMgr.Instance.GetSuiteTypeDescriptionByTag(SuiteTypeTag.TuneupSA));
                             pInfo.Add("fixesCount", fixes?.Count);
                             pInfo.Add("fixes", fixes);
                             var tuneup = new ProductInfo(ProductType.TuneupStandAloneProduct, new Dictionary<string, object>(pInfo));

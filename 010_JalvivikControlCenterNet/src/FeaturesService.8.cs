@@ -121,20 +121,20 @@ namespace Jalvivik.ControlCenter.Net
 
                     switch (suiteTypeTag)
                     {
-                        case SuiteTypeTag.Antivirus:
+                        case SuiteTypeTag.AntiVirus:
                             featureList = new List<IBaseFeature>() { _avFeature, _malwarePlgFeature };
                             break;
                         case SuiteTypeTag.Basic:
                         case SuiteTypeTag.Essential:
                         case SuiteTypeTag.Malware:
-                        case SuiteTypeTag.Standard:
-                        case SuiteTypeTag.Premier:
-                        case SuiteTypeTag.Complete:
+                        case SuiteTypeTag.ISS:
+                        case SuiteTypeTag.Premium:
+                        case SuiteTypeTag.Ultimate:
                             featureList = new List<IBaseFeature>() { _avFeature, _malwarePlgFeature, _privateFireWall, _publicFireWall, _domainFireWall, _tuneupFeature, _vulnerabilityFeature, _backupFeature,
                                 _restoreFeature };
                             // Premier and Complete suites also notify the VPN, password manager
                             // and identity manager features in addition to the common set.
-                            if (suiteTypeTag == SuiteTypeTag.Complete || suiteTypeTag == SuiteTypeTag.Premier)
+                            if (suiteTypeTag == SuiteTypeTag.Ultimate || suiteTypeTag == SuiteTypeTag.Premium)
                             {
                                 featureList.Add(_vpnFeature);
                                 featureList.Add(_passwordManagerFeature);

@@ -652,11 +652,11 @@ namespace Jalvivik.Gateway
                 string url;
                 // The endpoint is picked by suite tag. Standalone tuneup and backup have their own
                 // URLs; everything else uses the suite URL.
-                if (suiteTag == SuiteTypeTag.SATuno)
+                if (suiteTag == SuiteTypeTag.TuneupSA)
                 {
                     url = URLs.SATuneupUpdateCheckUrl;
                 }
-                else if (suiteTag == SuiteTypeTag.SABkup)
+                else if (suiteTag == SuiteTypeTag.BackupSA)
                 {
                     url = URLs.SABackupUpdateCheckUrl;
                 }
@@ -788,7 +788,7 @@ namespace Jalvivik.Gateway
             var dic = GetKeyFilesMap(ProductType.BackupStandAloneProduct);
             string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.BackupStandAloneProduct), GlobalVar.LangRegVal);
             // QAAA Debug Fix. Use Backup Tag always explicilty
-            var suiteTag = SuiteTypeTag.SABkup;
+            var suiteTag = SuiteTypeTag.BackupSA;
             return IsUpdateAvailable(Component.PrimaryProduct, false, suiteTag, loc, dic);
         }
 
@@ -805,7 +805,7 @@ namespace Jalvivik.Gateway
             string loc = RegHelper.GetValue(OMCommon.ProductTypeToUninstallKey(ProductType.TuneupStandAloneProduct), GlobalVar.LangRegVal);
 
             // QAAA Debug Fix. Use TUNO Tag always explicilty
-            var suiteTag = SuiteTypeTag.SATuno;
+            var suiteTag = SuiteTypeTag.TuneupSA;
             return IsUpdateAvailable(Component.PrimaryProduct, false, suiteTag, loc, dic);
         }
 

@@ -280,7 +280,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (_setupType == SetupType.None)
                     throw new ArgumentException(ResourceMgr.Instance.GetStringValue("JID_InvalidSetupType"));
 
-                if (_setupProperties.SuiteTag == SuiteTypeTag.NONE)
+                if (_setupProperties.SuiteTag == SuiteTypeTag.Invalid)
                     throw new ArgumentException(ResourceMgr.Instance.GetStringValue("JID_InvalidPropertiesSuiteType"));
 
                 if (string.IsNullOrEmpty(_setupProperties.Lang))
@@ -352,7 +352,7 @@ namespace Jalvivik.ObjectModule.Setup
                     // In update, every suite branch sets the product type, the logos by brand, and
                     // a completion message. Tuneup and Backup use their own product types. An
                     // unknown tag only logs, which leaves _productType as it was.
-                    if (_setupProperties.SuiteTag == SuiteTypeTag.Antivirus)
+                    if (_setupProperties.SuiteTag == SuiteTypeTag.AntiVirus)
                     {
                         _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
@@ -368,7 +368,7 @@ namespace Jalvivik.ObjectModule.Setup
                         }
                         setupAssests.OnCompleteMessage = ResourceMgr.Instance.GetValue("JID_UnInstallNoLongerAV");
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.ISS || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
                     {
                         _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
@@ -432,7 +432,7 @@ namespace Jalvivik.ObjectModule.Setup
                         }
                         setupAssests.OnCompleteMessage = ResourceMgr.Instance.GetValue("JID_UnInstallNoLongerAV");
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneTuneup)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.TuneupSA)
                     {
                         _productType = ProductType.TuneupStandAloneProduct;
                         _targetInstallFolder = string.Empty;
@@ -440,7 +440,7 @@ namespace Jalvivik.ObjectModule.Setup
                         setupAssests.ProductLogoFooterPath = Path.Combine(_currLocation, "Assets", "logo-install-footer-pctuneup.png");
                         setupAssests.OnCompleteMessage = ResourceMgr.Instance.GetValue("JID_UnInstallNoLongerTuneup");
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneBackup)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.BackupSA)
                     {
                         _productType = ProductType.BackupStandAloneProduct;
                         _targetInstallFolder = string.Empty;
@@ -536,7 +536,7 @@ namespace Jalvivik.ObjectModule.Setup
                         }
                     }
 
-                    if (_setupProperties.SuiteTag == SuiteTypeTag.Antivirus)
+                    if (_setupProperties.SuiteTag == SuiteTypeTag.AntiVirus)
                     {
                         _productType = ProductType.SuiteProduct;
                         // Install is the only setup type that resolves a real default install
@@ -561,7 +561,7 @@ namespace Jalvivik.ObjectModule.Setup
                         setupAssests.Title = !string.IsNullOrEmpty(title) ? title : ResourceMgr.Instance.GetValue("JID_AVInstallerTitle");
                         setupAssests.WelcomeMsgValue = ResourceMgr.Instance.GetValue("JID_AVWelcomeInstallMsgValue");
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.ISS || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
                     {
                         _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = _getDefaultInstallDirectory();
@@ -712,7 +712,7 @@ namespace Jalvivik.ObjectModule.Setup
                         }
 
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneTuneup)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.TuneupSA)
                     {
                         // The stand-alone products pre-select launching the app, even when it was
                         // not made visible above.
@@ -728,7 +728,7 @@ namespace Jalvivik.ObjectModule.Setup
                         setupAssests.ProgressMsgs.Add(new KeyValuePair<string, string>(ResourceMgr.Instance.GetValue("JID_InstallProgressKeyTuneup3"), ResourceMgr.Instance.GetValue("JID_InstallProgressValueTuneup3")));
                         setupAssests.ProgressMsgs.Add(new KeyValuePair<string, string>(ResourceMgr.Instance.GetValue("JID_InstallProgressKeySupport"), ResourceMgr.Instance.GetValue("JID_InstallProgressValueSupport")));
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneBackup)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.BackupSA)
                     {
                         setupAssests.SetLaunchAppProperties.selected = true;
                         _productType = ProductType.BackupStandAloneProduct;
@@ -765,7 +765,7 @@ namespace Jalvivik.ObjectModule.Setup
                         {
                             if (SuiteTypeMgr.Instance.IsSuiteProduct(_setupProperties.SuiteTag))
                             {
-                                if (SuiteTypeMgr.Instance.GetSuiteTag != SuiteTypeTag.NONE)
+                                if (SuiteTypeMgr.Instance.GetSuiteTag != SuiteTypeTag.Invalid)
                                 {
                                     Logger.Instance.Trace($"OnStart - Suite already installed:{ SuiteTypeMgr.Instance.GetSuiteTag}");
                                     if (string.Compare(OMCommon.GetBrandName(SuiteTypeMgr.Instance.GetSuiteTag), _setupProperties.Brand, true) != 0)
@@ -782,9 +782,9 @@ namespace Jalvivik.ObjectModule.Setup
                             else if (SuiteTypeMgr.Instance.HasStandAloneTuneup)
                             {
                                 Logger.Instance.Trace($"OnStart - StandAlone Tuneup already installed:{ SuiteTypeMgr.Instance.GetSuiteTag}");
-                                if (_setupProperties.SuiteTag != SuiteTypeTag.StandAloneTuneup)
+                                if (_setupProperties.SuiteTag != SuiteTypeTag.TuneupSA)
                                 {
-                                    Logger.Instance.Warn($"OnStart - Will not support restore product data, mixed suites, installed:{SuiteTypeTag.StandAloneTuneup}, install:{_setupProperties.SuiteTag}");
+                                    Logger.Instance.Warn($"OnStart - Will not support restore product data, mixed suites, installed:{SuiteTypeTag.TuneupSA}, install:{_setupProperties.SuiteTag}");
                                 }
                                 else
                                 {
@@ -845,7 +845,7 @@ namespace Jalvivik.ObjectModule.Setup
 
                     // In uninstall, the suite branches set only the logos, titles and texts. The
                     // target folder stays empty because nothing is installed.
-                    if (_setupProperties.SuiteTag == SuiteTypeTag.Antivirus)
+                    if (_setupProperties.SuiteTag == SuiteTypeTag.AntiVirus)
                     {
                         _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
@@ -865,7 +865,7 @@ namespace Jalvivik.ObjectModule.Setup
                         setupAssests.WelcomeMsgValue = ResourceMgr.Instance.GetValue("JID_AVWelcomeUnInstallMsgValue");
 
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.ISS || _setupProperties.SuiteTag == SuiteTypeTag.InternetSecurity_SA)
                     {
                         _productType = ProductType.SuiteProduct;
                         _targetInstallFolder = string.Empty;
@@ -940,7 +940,7 @@ namespace Jalvivik.ObjectModule.Setup
                         setupAssests.WelcomeMsgValue = ResourceMgr.Instance.GetValue("JID_UltimateWelcomeUnInstallMsgValue2");
                         setupAssests.ProgressMsgs.Clear();
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneTuneup)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.TuneupSA)
                     {
                         _productType = ProductType.TuneupStandAloneProduct;
                         _targetInstallFolder = string.Empty;
@@ -950,7 +950,7 @@ namespace Jalvivik.ObjectModule.Setup
                         setupAssests.Title = ResourceMgr.Instance.GetValue("JID_TuneupUnInstallerTitle");
                         setupAssests.WelcomeMsgValue = ResourceMgr.Instance.GetValue("JID_TuneupSAWelcomeUnInstallMsgValue");
                     }
-                    else if (_setupProperties.SuiteTag == SuiteTypeTag.StandAloneBackup)
+                    else if (_setupProperties.SuiteTag == SuiteTypeTag.BackupSA)
                     {
                         _productType = ProductType.BackupStandAloneProduct;
                         _targetInstallFolder = string.Empty;

@@ -138,7 +138,7 @@ namespace Jalvivik.ObjectModule.Setup
                 // A 30-day upgrade tooltip is shown on continuous upgrades only. It is not shown
                 // for on-top setups or Tunup360. A failure is only logged and does not fail
                 // completion.
-                if (!SetupArgs.IsOnTopSetup(_args) && _isContinuesUpgradeSetup && (_setupProperties.SuiteTag != SuiteTypeTag.Tunup360))
+                if (!SetupArgs.IsOnTopSetup(_args) && _isContinuesUpgradeSetup && (_setupProperties.SuiteTag != SuiteTypeTag.TuneupSA))
                 {
                     try
                     {
@@ -391,11 +391,11 @@ namespace Jalvivik.ObjectModule.Setup
                     {
                         string managementConsoleLocation = string.Empty;
 
-                        if (_setupProperties.SuiteTag == SuiteTypeTag.Tunup360)
+                        if (_setupProperties.SuiteTag == SuiteTypeTag.TuneupSA)
                         {
                             managementConsoleLocation = Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.MangementConsoleExeTuneupName);
                         }
-                        else if (_setupProperties.SuiteTag == SuiteTypeTag.Backup360)
+                        else if (_setupProperties.SuiteTag == SuiteTypeTag.BackupSA)
                         {
                             managementConsoleLocation = Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.MangementConsoleExeBackupName);
                         }

@@ -535,7 +535,7 @@ namespace Jalvivik.ObjectModule.Setup
                     return 629145600;
                 else if (_setupProperties.Brand == Brands.NordeVik || _setupProperties.Brand == Brands.BraviFen)
                 {
-                    if (_setupProperties.SuiteTag == SuiteTypeTag.Internetsecurity || _setupProperties.SuiteTag == SuiteTypeTag.OnlineBackup || _setupProperties.SuiteTag == SuiteTypeTag.WARP || _setupProperties.SuiteTag == SuiteTypeTag.MacSpecific)
+                    if (_setupProperties.SuiteTag == SuiteTypeTag.ISS || _setupProperties.SuiteTag == SuiteTypeTag.OnlineBackup || _setupProperties.SuiteTag == SuiteTypeTag.WARP || _setupProperties.SuiteTag == SuiteTypeTag.MacSpecific)
                         return 209715200;
                     else
                         return 314572800;

@@ -43,7 +43,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
                 SetupProperties setupProperties = new SetupProperties();
 
-                SuiteTypeTag suiteTag = SuiteTypeTag.None;
+                SuiteTypeTag suiteTag = SuiteTypeTag.Invalid;
                 string lang = string.Empty;
 
                 //Sett the setup resources locations
@@ -111,12 +111,12 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.BackupSignature.ToString(), args))
                     {
-                        suiteTag = SuiteTypeTag.FileRestore;
+                        suiteTag = SuiteTypeTag.BackupSA;
                         setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.BackupStandAloneProduct);
                     }
                     else if (SetupArgs.Contains<string[]>("/" + SetupHelper.PkgName.BackupAppSignature.ToString(), args))
                     {
-                        suiteTag = SuiteTypeTag.GoBack;
+                        suiteTag = SuiteTypeTag.TuneupSA;
                         setupProperties.LoadInstalled(SetupType.Uninstall, ProductType.TuneupStandAloneProduct);
                     }
                     else
@@ -168,7 +168,7 @@ namespace Jalvivik.ObjectModule.Setup
                     }
                     else
                     {
-                        if (suiteTag == SuiteTypeTag.GoBack)
+                        if (suiteTag == SuiteTypeTag.TuneupSA)
                         {
                             if (setupType == SetupType.Install)
                             {
@@ -181,7 +181,7 @@ namespace Jalvivik.ObjectModule.Setup
                                 return new SuiteUninstall(setupProperties);
                             }
                         }
-                        else if (suiteTag == SuiteTypeTag.FileRestore)
+                        else if (suiteTag == SuiteTypeTag.BackupSA)
                         {
                             if (setupType == SetupType.Install)
                             {

@@ -185,7 +185,7 @@ namespace Jalvivik.Setup.SetupFeatures
                         _progressUninstallDelay = 1000;
                         break;
 
-                    case SuiteTypeTag.TUSA:
+                    case SuiteTypeTag.TuneupSA:
                         installedComp.Add(UninstallMgr.GetTuneupSAUninstallPkgItem());
                         // For the standalone tune-up tag the antivirus item is only checked for
                         // presence, not removed.
@@ -193,7 +193,7 @@ namespace Jalvivik.Setup.SetupFeatures
                         _progressUninstallDelay = 500;
                         break;
 
-                    case SuiteTypeTag.BUSA:
+                    case SuiteTypeTag.BackupSA:
                         installedComp.Add(UninstallMgr.GetBackupSAUninstallPkgItem());
                         // For the standalone backup tag an installed antivirus alone is enough to
                         // switch all packages to /Repair.
@@ -281,11 +281,11 @@ namespace Jalvivik.Setup.SetupFeatures
 
                         // The backup argument depends on the suite: standalone tune-up and
                         // standalone backup have their own data switches.
-                        if (_setupProperties.SuiteTag == SuiteTypeTag.TUSA)
+                        if (_setupProperties.SuiteTag == SuiteTypeTag.TuneupSA)
                         {
                             bkArg = "/BackupSATuneupData";
                         }
-                        else if (_setupProperties.SuiteTag == SuiteTypeTag.BUSA)
+                        else if (_setupProperties.SuiteTag == SuiteTypeTag.BackupSA)
                         {
                             bkArg = "/BackupSABackupData";
                         }
