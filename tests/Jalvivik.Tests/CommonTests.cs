@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using Jalvivik.Common;
+using Jalvivik.ObjectModule;
+using Xunit;
+
+namespace Jalvivik.Tests
+{
+    // The queues that carry packets between the service and the engines, and the packets the features save to disk.
+    public class CommonTests
+    {
+        public CommonTests()
+        {
+            TestEnv.Init();
+        }
+
+        [Fact]
+        public void WriteOnceW_FromAnotherProcess_ReachesTheReaderUntilItCloses()
+        {
+            string queue = "TestQueue" + Guid.NewGuid().ToString("N");
+            var received = new BlockingCollection<Tuple<string, string>>();
+            var reader = new SMIPC();
+            Assert.True(reader.Create2(SMIPC.Endpoint.Server, queue, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, (ch, data) => received.Add(Tuple.Create(ch, data))));
+            try
+            {
+                Assert.Equal(0, RunWriter(queue, "channel42", "ScanID", "1234"));
+                Assert.True(received.TryTake(out Tuple<string, string> got, 10000));
+                Assert.Equal("channel42", got.Item1);
+                var packet = new GenericPacket(got.Item2);
+                Assert.Equal(Protocol.ControlCenter.SubTypeOperation, packet.subtype);
+                Assert.Equal("1234", packet.GetValue("ScanID"));
+            }
+            finally
+            {
+                reader.Close();
+            }
+
+            // Once no live process holds the queue, a write fails as on a missing shared-memory queue.
+            Assert.Equal(1, RunWriter(queue, "channel43", "ScanID", "5678"));
+            Assert.False(new GenericPacket("T", "S", "C").WriteOnceW("NoSuchQueue" + Guid.NewGuid().ToString("N"), 1024, "C"));
+        }
+
+        private static int RunWriter(params string[] args)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QueueWriter.exe") + "\" " + string.Join(" ", args))
+            {
+                UseShellExecute = false
+            };
+            foreach (string name in new[] { "JALVIVIK_InstallFolder", "JALVIVIK_DataFolder", "JALVIVIK_SMIPCFolder", "MONO_IOMAP" })
+            {
+                psi.EnvironmentVariables[name] = Environment.GetEnvironmentVariable(name);
+            }
+
+            using (Process p = Process.Start(psi))
+            {
+                if (!p.WaitForExit(20000))
+                {
+                    p.Kill();
+                    return -1;
+                }
+
+                return p.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void Save_Encrypted_ReadsBackThroughLoadAndIsNotPlainText()
+        {
+            string path = Path.Combine(TestEnv.Root, Guid.NewGuid().ToString("N") + ".pkt");
+            var packet = new GenericPacket(Protocol.ControlCenter.Type, Protocol.ControlCenter.SubTypeOperation, "ch1");
+            packet.AddValue("ItemPath", @"C:\Users\me\secret-file.txt");
+            Assert.True(packet.Save(path, true));
+
+            string onDisk = File.ReadAllText(path);
+            Assert.DoesNotContain("secret-file", onDisk);
+            Assert.DoesNotContain("ItemPath", onDisk);
+
+            GenericPacket loaded = GenericPacket.Load(path, true);
+            Assert.Equal(@"C:\Users\me\secret-file.txt", loaded.GetValue("ItemPath"));
+            Assert.Equal("ch1", loaded.channelid);
+            Assert.False(File.Exists(path));
+
+            // A plain packet is not taken for an encrypted one.
+            Assert.True(packet.Save(path, false));
+            Assert.Null(GenericPacket.Load(path, true));
+        }
+
+        [Fact]
+        public void ProxySettings_SavedEncryptedIntoTheConfigFolderThatInitMakes_LoadBack()
+        {
+            Directories.Init();
+            var proxy = new ProxySettingsWSA { Type = ProxySettingsWSA.ProxyType.Http, Server = "127.0.0.1", Port = 3128 };
+            Assert.True(CryptoHelperOnce.EncryptW(proxy.SerializesObject(), out string encrypted));
+            Assert.True(ProxyHelper.Save(encrypted));
+
+            ProxySettingsWSA back = ProxyHelper.Load();
+            Assert.Equal(ProxySettingsWSA.ProxyType.Http, back.Type);
+            Assert.Equal("127.0.0.1", back.Server);
+            Assert.Equal(3128, back.Port);
+        }
+    }
+}
