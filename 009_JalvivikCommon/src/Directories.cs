@@ -81,7 +81,7 @@ namespace Jalvivik.Common
                 foreach (var folder in new[]
                 {
                     GetProductDataRootFolder(), GetStoredDataFolder(), GetStoredDataTempFolder(), GetSavedPacketsFolder(),
-                    GetLoggerRootFolder(), GetStoredDataLogFolder(), GetConfigFolder(), GetAssetsFolder(), GetDatabasesFolder(),
+                    GetLoggerRootFolder(), GetStoredDataLogFolder(), GetConfigFolder(), Path.Combine(GetConfigFolder(), "Common"), GetAssetsFolder(), GetDatabasesFolder(),
                     GetAntiVirusDataBaseFolder(), GetAntiVirusQuarantineFolder(), GetBackupDatabaseFolder(),
                     GetTuneupDatabaseFolder(), GetMyKidsPluginDatabaseFolder(), GetEventViewerQueueFolder(),
                     GetServerWatcherQueueFolder(), GetProductTemptFolder()

@@ -1,0 +1,200 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Jalvivik.Common;
+using Jalvivik.Gateway;
+using Jalvivik.Gateway.Entitlement;
+using Jalvivik.Gateway.Events2;
+using Jalvivik.ObjectModule;
+using Jalvivik.ObjectModule.Devices;
+using Jalvivik.ObjectModule.Net;
+using Jalvivik.ObjectModule.SMB.Policies;
+using Jalvivik.ObjectModule.Web;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static Jalvivik.ObjectModule.CloudEvents.Events;
+
+namespace Jalvivik.Tests
+{
+    /// <summary>
+    /// Runs the cloud stand-in (CloudStub.exe) on a free 127.0.0.1 port for the gateway tests and
+    /// points the gateway's base address at it.
+    /// </summary>
+    public class CloudStubFixture : IDisposable
+    {
+        private readonly Process _stub;
+        public readonly string BaseUrl;
+
+        public CloudStubFixture()
+        {
+            TestEnv.Init();
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = string.Format("http://127.0.0.1:{0}/", port);
+            Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", BaseUrl);
+
+            _stub = Process.Start(new ProcessStartInfo("mono", "CloudStub.exe " + port)
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            string line;
+            while ((line = _stub.StandardOutput.ReadLine()) != null && !line.StartsWith("CloudStub listening"))
+            {
+            }
+            Assert.NotNull(line);
+
+            Directories.Init(false);
+            LocalConfig.Connectivity.DevicesOn = true;
+            LocalConfig.Connectivity.EntitlementOn = true;
+            LocalConfig.Connectivity.RequestConfigUpdateOn = true;
+        }
+
+        public string Call(string method, string path, string body = null)
+        {
+            using (WebClient client = new WebClient())
+            {
+                return method == "GET" ? client.DownloadString(BaseUrl + path) : client.UploadString(BaseUrl + path, method, body);
+            }
+        }
+
+        public JArray Received(string what)
+        {
+            return (JArray)JObject.Parse(Call("GET", "_stub/" + what))["Results"];
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Call("GET", "_stub/shutdown");
+            }
+            catch (Exception) { }
+            if (!_stub.WaitForExit(5000))
+            {
+                _stub.Kill();
+            }
+            _stub.Dispose();
+        }
+    }
+
+    public class GatewayTests : IClassFixture<CloudStubFixture>
+    {
+        private readonly CloudStubFixture _cloud;
+
+        public GatewayTests(CloudStubFixture cloud)
+        {
+            TestEnv.Init();
+            _cloud = cloud;
+        }
+
+        [Fact]
+        public void Devices_RecordIsSentAndReadBack()
+        {
+            Assert.True(DevicesMgr.Load());
+            Device local = NewtonsoftHelper.DeserializeObject<Device>(DevicesMgr.GetLocalDevice(false));
+            local.AddDetail("OSName", "TestOS");
+
+            Assert.True(DevicesMgr.Post(GlobalVar.ProductID, GlobalVar.ProductID, local.ToJson()).IsSuccess);
+
+            Web web = DevicesMgr.Get(GlobalVar.ProductID, GlobalVar.ProductID);
+            Device back = DevicesMgr.ParseSingleDevice(web.Response);
+            Assert.NotNull(back);
+            Assert.Equal(GlobalVar.ProductID, back.DeviceID);
+            Assert.Equal(Environment.MachineName, back.Name);
+            Assert.Equal("TestOS", back.GetDetail("OSName"));
+        }
+
+        [Fact]
+        public void Events_QueuedAreDeliveredOnceAndRequeuedWhenTheUploadFails()
+        {
+            EventsMgr2.OnStart();
+            int before = _cloud.Received("events").Count;
+            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.ControlCenter, EventFeatureID.Devices, "gw-test");
+            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.ControlCenter, EventFeatureID.Devices, "gw-test");
+
+            // Cloud unreachable: nothing is lost, the batch goes back to the queue.
+            Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", "http://127.0.0.1:1/");
+            try
+            {
+                Assert.False(EventsMgr2.SubmitProductEvents());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", _cloud.BaseUrl);
+            }
+
+            Assert.True(EventsMgr2.SubmitProductEvents());
+            JArray events = _cloud.Received("events");
+            Assert.Equal(before + 1, events.Count);
+            JToken sent = events[events.Count - 1]["event"];
+            Assert.Equal("gw-test", (string)sent["activityId"]);
+            Assert.Equal(2, (int)sent["count"]);
+
+            // Delivered events left the queue: a second submit sends nothing.
+            Assert.True(EventsMgr2.SubmitProductEvents());
+            Assert.Equal(before + 1, _cloud.Received("events").Count);
+        }
+
+        [Fact]
+        public void PolicySync_StoresWhatTheServerHoldsAndSkipsWhenUpToDate()
+        {
+            string policy = new JObject
+            {
+                { "id", "pp-42" },
+                { "type", "PrivatePolicy" },
+                { "attributes", new JObject
+                    {
+                        { "version", "7" },
+                        { "telemetry", new JObject { { "enabled", true }, { "submitIntervalMin", 123 } } },
+                        { "malwareEvents", new JObject { { "enabled", true }, { "resubmitIntervalMin", 60 } } },
+                        { "webFilteringEvents", new JObject { { "enabled", false }, { "submitIntervalMin", 60 }, { "reportDurationDays", 14 }, { "maxItems", 180 }, { "chunkSize", 20 } } },
+                        { "webFilteringScanner", new JObject { { "eventsAggregationIntervalSec", 30 } } },
+                        { "policies", new JObject { { "enabled", true }, { "requestIntervalMin", 420 } } }
+                    }
+                }
+            }.ToString();
+            _cloud.Call("PUT", "_stub/policies/" + GlobalVar.ProductID + "/PrivatePolicy", policy);
+
+            // What the service's Controller does with a private policy update.
+            RequestConfigClientMgr.onConfigUpdate onUpdate = (type, content) =>
+            {
+                if (type == "PrivatePolicy" && PrivatePolicy.Import(content) != null)
+                {
+                    PrivatePolicy.Save(content);
+                }
+            };
+            RequestConfigClientMgr._onConfigUpdate += onUpdate;
+            try
+            {
+                string msg;
+                Assert.True(RequestConfigClientMgr.SyncPrivatePolicies(out msg), msg);
+                string version, id;
+                Assert.True(PrivatePolicy.GetVersionID(out version, out id));
+                Assert.Equal("pp-42", id);
+                Assert.Equal("7", version);
+                Assert.Equal(123, PrivatePolicy.Load().TelemetrySubmitIntervalMin);
+
+                Assert.False(RequestConfigClientMgr.SyncPrivatePolicies(out msg));
+            }
+            finally
+            {
+                RequestConfigClientMgr._onConfigUpdate -= onUpdate;
+            }
+        }
+
+        [Fact]
+        public void Entitlement_IsRefused()
+        {
+            string err;
+            Assert.False(EntitlementMgr.Sync(true, out err));
+            Assert.False(EntitlementMgr.Deactivate(ProductType.SuiteProduct));
+            Assert.Contains(_cloud.Received("refused"), r => ((string)r["path"]).StartsWith("/deactivate/" + GlobalVar.ProductID));
+        }
+    }
+}
