@@ -27,7 +27,7 @@ namespace Jalvivik.DAL
         public SQLiteDatabase(string dbFilePath)
         {
             InitProvider();
-            _dbFilePath = dbFilePath;
+            _dbFilePath = dbFilePath = LocalPath(dbFilePath);
             // No pooling: a pooled connection would keep a deleted file open and go on writing
             // into it, while CreateIfMissing makes a new one.
             _connectionString = new SqliteConnectionStringBuilder { DataSource = dbFilePath, Pooling = false }.ToString();
@@ -45,6 +45,7 @@ namespace Jalvivik.DAL
             {
                 return false;
             }
+            dbFilePath = LocalPath(dbFilePath);
             if (File.Exists(dbFilePath))
             {
                 return true;
@@ -169,6 +170,16 @@ namespace Jalvivik.DAL
         #endregion
 
         #region Private functions
+        /// <summary>
+        /// The DAL's paths are written with '\' ("Databases\AmReports.db"). Off Windows the native
+        /// library would take it as part of a file name while Mono's own file calls (MONO_IOMAP)
+        /// map it to a folder, so both sides are given the path with the local separator.
+        /// </summary>
+        private static string LocalPath(string dbFilePath)
+        {
+            return Path.DirectorySeparatorChar == '\\' ? dbFilePath : dbFilePath.Replace('\\', Path.DirectorySeparatorChar);
+        }
+
         /// <summary>
         /// The bundle picks the SQLite library of the machine; it is set up once per process.
         /// </summary>

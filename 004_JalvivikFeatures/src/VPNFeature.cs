@@ -929,6 +929,7 @@ public class VPNFeature : BaseFeature
 			}
 			else
 			{
+				Directory.CreateDirectory(Path.GetDirectoryName(_vpnSettingsPath));
 				File.WriteAllText(_vpnSettingsPath, _vpnSettingsPolicyPacket.ToJson());
 			}
 			// Start is attempted only if both the VPN and its IPC libraries are present. Otherwise
