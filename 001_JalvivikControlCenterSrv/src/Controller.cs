@@ -1044,6 +1044,14 @@ namespace Jalvivik.ControlCenterSrv
                 _removedWatcher?.Stop();
             }
             catch (Exception ) { }
+            try
+            {
+                // Released as well: a watcher left to its finalizer throws there under Mono,
+                // which ends the process (or holds its exit) after the stop.
+                _insertWatcher?.Dispose();
+                _removedWatcher?.Dispose();
+            }
+            catch (Exception ) { }
             _insertWatcher = _removedWatcher = null;
         }
 
