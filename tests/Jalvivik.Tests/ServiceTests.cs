@@ -29,10 +29,12 @@ namespace Jalvivik.Tests
                 Assert.True(eventManager.OnStart());
                 eventManager.RegisterEventStreamByType(Protocol.ControlCenter.Type, e => { lock (received) { received.Add(e); } arrived.Set(); });
                 Assert.True(ipcManager.OnStart());
-                ipcManager.Set(eventManager);
 
+                // Written before the event manager is set (the controller starts it later): kept, then handed over.
                 var packet = new GenericPacket(Protocol.ControlCenter.Type, "TestEvent", "ch-ipc");
                 Assert.True(new SMIPC().WriteOnceW(Protocol.SMQueues.ControlCenterLowQueueName, Protocol.SMQueues.ControlCenterLowQueueSizeBytes, "ch-ipc", packet.ToJson()));
+                Thread.Sleep(1000);
+                ipcManager.Set(eventManager);
                 Assert.True(arrived.WaitOne(10000));
                 lock (received)
                 {
@@ -48,16 +50,24 @@ namespace Jalvivik.Tests
         }
 
         [Fact]
-        public void SchedulerRefreshRequest_RaisesUpdateSecurityStatus()
+        public void Scheduler_RefreshRequestAndFirstTick_RaiseControllerCallbacks()
         {
             var scheduler = new Jalvivik.TaskScheduler.TaskScheduler();
-            var raised = new ManualResetEvent(false);
-            scheduler.runTaskEvent += (sender, args) => { if (args.CBType == CBType.UPDATE_SECURITY_STATUS) raised.Set(); };
+            var refresh = new ManualResetEvent(false);
+            var startUp = new ManualResetEvent(false);
+            scheduler.runTaskEvent += (sender, args) =>
+            {
+                if (args.CBType == CBType.UPDATE_SECURITY_STATUS) refresh.Set();
+                if (args.CBType == CBType.ON_START_UP) startUp.Set();
+            };
             try
             {
                 Assert.True(scheduler.OnStart());
                 Assert.True(scheduler.RequestSecurityStatusRefresh("ServiceTests"));
-                Assert.True(raised.WaitOne(10000));
+                Assert.True(refresh.WaitOne(5000));
+                // ON_START_UP comes with the first 10 s tick once the controller is ready.
+                Assert.True(scheduler.SetControllerIsReady());
+                Assert.True(startUp.WaitOne(15000));
             }
             finally
             {
@@ -78,6 +88,32 @@ namespace Jalvivik.Tests
                 Assert.True(queue.Push(DalTests.Detection("scan-q", "det-q")));
                 Assert.True(stored.WaitOne(10000));
                 Assert.Equal("det-q", AntiVirusDAL.GetDetectionPacketAndAttribute("det-q", out DBAttribute attribute).DetectionID);
+            }
+            finally
+            {
+                queue.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            }
+        }
+
+        [Fact]
+        public void UpdateResultPushedToDatabaseQueue_IsStoredUnlessItFailed()
+        {
+            DalTests.DeleteDb(CommonDAL.ProductDataBaseFilePath);
+            var queue = new DatabaseQueue();
+            var stored = new CountdownEvent(2);
+            queue._onDatabaseStore += (sender, packet) => stored.Signal();
+            try
+            {
+                Assert.True(queue.OnStart());
+                foreach (var ok in new[] { false, true })
+                {
+                    var update = new UpdaterPacket();
+                    update.SetHeader(Protocol.Updater.Type, Protocol.Updater.SubTypeAVSigUpdate, "upd-" + ok);
+                    update.AddBooleanValue(Protocol.Val, ok);
+                    Assert.True(queue.Push(update));
+                }
+                Assert.True(stored.Wait(10000));
+                Assert.Equal("upd-True", new GenericPacket(Assert.Single(ProductDAL.GetAVUpdateHistoryEvents(""))).channelid);
             }
             finally
             {
