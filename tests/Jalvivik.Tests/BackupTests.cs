@@ -3,7 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Collections.Concurrent;
 using Jalvivik.BackupRestore;
+using Jalvivik.Common;
+using Jalvivik.Features;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
 using Jalvivik.ObjectModule.Restore;
@@ -19,6 +22,32 @@ namespace Jalvivik.Tests
         static BackupTests()
         {
             TestEnv.Init();
+        }
+
+        // "Back up now" from the console (FeaturesService.ScanNow -> BackupBase.ScanNow) is refused by the licence check.
+        [Fact]
+        public void BackupNow_WithoutLicence_AnswersNotEntitled()
+        {
+            var feature = new BackupFeature();
+            feature.OnStart(new RestoreFeature());
+            var console = new BlockingCollection<string>();
+            using (var queue = new SMIPC())
+            {
+                Assert.True(queue.Create2(SMIPC.Endpoint.Server, Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, (c, data) => console.Add(data)));
+                var policy = new BackupPolicy();
+                policy.Folders.Add(new BackupPolicy.FolderItem { Path = TestEnv.Root, Selected = true });
+                var channel = Guid.NewGuid().ToString();
+                var request = new BackupRequestPacket(channel);
+                request.SetBackupPolicies(policy);
+
+                Assert.True(feature.ScanNow(channel, request.ToJson()));
+
+                string answer;
+                Assert.True(console.TryTake(out answer, 5000));
+                var response = GenericPacket.GetPacketEx(answer);
+                Assert.Equal(channel, response.channelid);
+                Assert.True(response.NotEntitled);
+            }
         }
 
         [Fact]
