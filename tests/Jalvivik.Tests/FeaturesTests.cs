@@ -14,16 +14,32 @@ using Protocol = Jalvivik.ObjectModule.Protocol;
 namespace Jalvivik.Tests
 {
     // Feature jobs driven through the service's FeaturesService, as the console's WCF calls reach it.
-    public class FeaturesTests
+    public class FeaturesTests : IClassFixture<FeaturesTests.Started>
     {
-        static readonly FeaturesService _service;
-
-        static FeaturesTests()
+        // One service for the class, started as the service program starts it and stopped at the end.
+        public class Started : IDisposable
         {
-            TestEnv.Init();
-            Environment.SetEnvironmentVariable("FIREWALL_STATE_FILE", Path.Combine(TestEnv.Root, "firewall-profiles.txt"));
-            _service = new FeaturesService();
-            _service.OnStart();
+            public readonly FeaturesService Service;
+
+            public Started()
+            {
+                TestEnv.Init();
+                Environment.SetEnvironmentVariable("FIREWALL_STATE_FILE", Path.Combine(TestEnv.Root, "firewall-profiles.txt"));
+                Service = new FeaturesService();
+                Service.OnStart();
+            }
+
+            public void Dispose()
+            {
+                Service.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            }
+        }
+
+        readonly FeaturesService _service;
+
+        public FeaturesTests(Started started)
+        {
+            _service = started.Service;
         }
 
         // Opens a queue as its reader (the engine for ODListener, the service's IpcManager for ControlCenterHigh).
