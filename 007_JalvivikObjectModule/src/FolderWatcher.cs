@@ -376,6 +376,8 @@ namespace Jalvivik.ObjectModule
                     _watcher.NotifyFilter = NotifyFilters.FileName;
                     _watcher.Filter = "*" + _readyExt; // File Mask
                     _watcher.Renamed += _watcher_Renamed;
+                    // Mono reports the rename into "*.ready" as Created, not Renamed: both drain the folder.
+                    _watcher.Created += (s, e) => _watcher_Renamed(s, null);
                     _watcher.EnableRaisingEvents = true;
                     _watcher.IncludeSubdirectories = false;
                    
