@@ -453,7 +453,7 @@ namespace Jalvivik.ManagementConsole.VM
                 else
                 {
                     // Compared as ints because only this one family-protection event is handled.
-                    if ((int)item.Action == (int)FamilyProtectionEvent.Report_View)
+                    if ((int)item.Action == (int)ParantelControlEvent.UserVisitedReports)
                         (ViewNavigation.MainWindow.vmFamilyProtectionPage.NVM as FamilyProtectionPageVM).vmOverview.ShowExt("Reports", null);
                 }
             }

@@ -637,7 +637,7 @@ namespace Jalvivik.ManagementConsole.VM
             // Add test proxy setting
             WSAProxyModel testProxyWithAuth = new WSAProxyModel()
             {
-                lstProxtAuthentication_Value = ((int)ProxySettingsWSA.AuthenticationType.PasswordRequired).ToString(),
+                lstProxtAuthentication_Value = ((int)ProxySettingsWSA.AuthenticationType.Basic).ToString(),
                 lstProxtType_Value = ((int)ProxySettingsWSA.ProxyType.Http).ToString(),
                 txtProxyHost_Text = "MyHost",
                 txtProxyPort_Text = "123456789",
@@ -2739,6 +2739,17 @@ namespace Jalvivik.ManagementConsole.VM
             }
 
             return prerequesitesReady;
+        }
+
+        /// <summary>
+        /// Feature whose landing page the user opened last (the scam protection page reports it).
+        /// </summary>
+        public FeatureType LandingPageFeature { get; private set; }
+
+        public void NotifyLandingPage(FeatureType feature)
+        {
+            Logger.Instance.Trace("Landing page: " + feature);
+            LandingPageFeature = feature;
         }
 
         /// <summary>

@@ -189,7 +189,7 @@ namespace Jalvivik.ManagementConsole.Net
 
         private bool PostSupportRequestWebClient()
         {
-            var uploader = new Uploader(null);
+            var uploader = new Jalvivik.Common.Uploader(null);
             var form = new NameValueCollection
             {
                 { "From", _email },

@@ -226,7 +226,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         {
             if (scanEvent.Data == null || !scanEvent.Data.ContainsKey(TuneupScanClient.DATAKEY_TUNEUP_RESPONSE_OBJECT))
             {
-                if (scanEvent.EventType == ScanEventType.ScanStatus && scanEvent.Status == ScanStatus.Completed && scanEvent.Result == ScanResult.Failure)
+                if (scanEvent.EventType == ScanEventType.Status && scanEvent.Status == ScanStatus.Completed && scanEvent.Result == ScanResult.Failure)
                 {
                     Logger.Instance.Error("Missing DATAKEY_TUNEUP_RESPONSE_OBJECT - scan failed somehow");
                     Scan_ProgressHandler(ExManagementConsoleServices.GetFeatureType(ObjectModule.Net.FeatureType.TuneupFeature), Status.Completed, Result.Failed, null, false);
@@ -246,7 +246,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             // Both data events and the final completed status carry a response packet; a completed
             // result other than Success is reported as Failed, with Canceled also setting
             // ScanCanceled.
-            if (scanEvent.EventType == ScanEventType.Data || (scanEvent.EventType == ScanEventType.ScanStatus && scanEvent.Status == ScanStatus.Completed))
+            if (scanEvent.EventType == ScanEventType.Data || (scanEvent.EventType == ScanEventType.Status && scanEvent.Status == ScanStatus.Completed))
             {
                 
                 TuneupScanResponsePacket response = scanEvent.Data[TuneupScanClient.DATAKEY_TUNEUP_RESPONSE_OBJECT] as TuneupScanResponsePacket;
@@ -280,7 +280,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
                     (ViewNavigation.MainWindow.NVM as MainWindowVM).Activate();
                 }
             }
-            if (scanEvent.EventType == ScanEventType.Elapsed)
+            if (scanEvent.EventType == ScanEventType.Timer)
             {
                 SetTime(scanEvent.TimeElapsedInSeconds.Value);
             }

@@ -8,7 +8,6 @@ using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ObjectModule.TaskSchedular;
 using System.Windows.Input;
-using Jalvivik.ObjectModule.Local.Tuneup;
 
 namespace Jalvivik.ManagementConsole.VM.Performance
 {

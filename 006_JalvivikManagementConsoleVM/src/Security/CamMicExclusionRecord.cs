@@ -54,7 +54,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
         public bool IsStoreApp
         {
-            get { return (_app.Type == AppType.AppStore); }
+            get { return (_app.Type == AppType.SystemApp); }
         }
 
         public bool IsMicCapable
@@ -64,7 +64,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
         public bool IsCamCapable
         {
-            get { return _app.Capabilities.HasFlag(AppCapability.Cam); }
+            get { return _app.Capabilities.HasFlag(AppCapability.Camera); }
         }
 
         public string PublisherName
@@ -231,7 +231,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
              // The capabilities of a bare file are unknown, so both camera and microphone are
              // offered. The logo is taken from the file itself.
-             _app = new AppExcludeItem(new AppItem { Type = AppType.Win32App, DisplayName = fileName, Path = path, LogoPath=path, Capabilities=AppCapability.Cam|AppCapability.Mic}, 
+             _app = new AppExcludeItem(new AppItem { Type = AppType.DesktopApp, DisplayName = fileName, Path = path, LogoPath=path, Capabilities=AppCapability.Camera|AppCapability.Mic}, 
                 mic, cam,
                 -1); // do not expire
         }
@@ -270,7 +270,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 // A store app's logo path is loaded as an image file. For a desktop app, the icon
                 // is taken from the file with ExtractAssociatedIcon. Either failure falls through
                 // to the default logo.
-                if (_app.Type == AppType.AppStore)
+                if (_app.Type == AppType.SystemApp)
                 {
                     try
                     {

@@ -12,8 +12,6 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using static Jalvivik.ObjectModule.Protocol;
 using Jalvivik.ManagementConsole.Net;
-using AppType = Jalvivik.ObjectModule.ProfilesMgr.AppType;
-using ActionType = Jalvivik.ObjectModule.ProfilesMgr.ActionType;
 using System.Windows;
 using Jalvivik.ManagementConsole.VM.Shared;
 
@@ -246,7 +244,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
             var packet = new SystemAppsSnapshotPacket();
             var authorizedSID = InteractivityVM.Instance.SID;
-            packet.SetRequest(authorizedSID, AppCapability.Scan);
+            packet.SetRequest(authorizedSID, AppCapability.Camera | AppCapability.Mic);
 
             // One request packet is sent, and only the first reply string is read.
             string json = featDA.GetPolicies(FeatureType.AppsMgr, new List<string> { packet.ToJson() })[0];

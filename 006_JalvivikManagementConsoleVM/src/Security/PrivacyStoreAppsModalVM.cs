@@ -147,7 +147,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     // The snapshot is asked for the interactive user's SID and both capabilities.
                     // It travels as a request through GetPolicies on ObjectAccess, and the first
                     // result holds the response.
-                    request.SetRequest(sid, AppCapability.CamMic);
+                    request.SetRequest(sid, AppCapability.Camera | AppCapability.Mic);
 
                     var result = dataAccess.GetPolicies(FeatureType.ObjectAccess, new System.Collections.Generic.List<string>() { request.ToJson() });
 

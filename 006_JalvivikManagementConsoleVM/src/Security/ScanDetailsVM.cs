@@ -319,8 +319,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 // ReportItems throws here and is logged and rethrown by the catch below.
                 switch (view.ReportItems[0].Producer)
                 {
-                    case NetFilter.MalPlgType:
-                    case AVScanner.PGAType:
+                    case var producer when producer == NetFilter.MalPlgType || producer == AVScanner.PGAType:
                         AllowQuarantine = false;
                         break;
 

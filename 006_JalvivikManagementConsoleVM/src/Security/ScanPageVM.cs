@@ -1602,7 +1602,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             catch { }
 
             #region time elapsed
-            if ((scanEvent.EventType == ScanEventType.ElapsedTime))
+            if ((scanEvent.EventType == ScanEventType.Timer))
             {
                 if (scanEvent.TimeElapsedInSeconds != null)
                 {
@@ -1742,7 +1742,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             #endregion
 
             #region Status progress - puase, cannot pause, paused, remediationin progress, completed
-            if (scanEvent.EventType == ScanEventType.StatusProgress)
+            if (scanEvent.EventType == ScanEventType.Status)
             {
 
                 // Cancel stays disabled while an abort is under way, so the abort is not requested

@@ -617,7 +617,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             var consoleSetings = new FeaturesDataAccess().GetDisplaySettings2(FeatureType.USG).ConsoleSettings;
 
             // These defaults apply when the feature has no stored console settings.
-            ReportChartType2 chartType = ReportChartType2.PieSummary;
+            ReportChartType2 chartType = ReportChartType2.PIE;
             bool showBars = false;
             string duration = "0";
 
@@ -643,16 +643,16 @@ namespace Jalvivik.ManagementConsole.VM.Security
             switch (chartType)
             {
                 // Off has no page of its own, so the pie summary is shown with the default period.
-                case ReportChartType2.Off:
+                case ReportChartType2.Invalid:
                     lstDays_Value = _lstDays_PieSummary;
                     lstContentType_Value = "PieSummary";
                     break;
-                case ReportChartType2.PieSummary:
+                case ReportChartType2.PIE:
                     _lstDays_PieSummary = duration;
                     lstDays_Value = _lstDays_PieSummary;
                     lstContentType_Value = "PieSummary";
                     break;
-                case ReportChartType2.PieSummary_BarBreakdown:
+                case ReportChartType2.Summary:
                     _lstDays_Summary = duration;
                     lstDays_Value = _lstDays_Summary;
                     lstContentType_Value = "Summary";
@@ -664,7 +664,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     break;
                 // optionUrlsBreakdown_Visible must already be set for this check, as PrepareToShow
                 // does before calling here.
-                case ReportChartType2.URLsBreakdown:
+                case ReportChartType2.URLBreakdown:
                     //in management console, if URLsBreakdown is disabled, a pie chart will be shown instead.
 
                     if (!optionUrlsBreakdown_Visible)
@@ -694,22 +694,22 @@ namespace Jalvivik.ManagementConsole.VM.Security
         private void SetDisplaySettings()
         {
             //map UI selections to policy values
-            ReportChartType2 selectedChartType = ReportChartType2.Off;
+            ReportChartType2 selectedChartType = ReportChartType2.Invalid;
             if (lstContentType_Value == "History")
             {
                 selectedChartType = ReportChartType2.History;
             }
             if (lstContentType_Value == "Summary")
             {
-                selectedChartType = ReportChartType2.PieSummary_BarBreakdown;
+                selectedChartType = ReportChartType2.Summary;
             }
             if (lstContentType_Value == "PieSummary")
             {
-                selectedChartType = ReportChartType2.PieSummary;
+                selectedChartType = ReportChartType2.PIE;
             }
             if (lstContentType_Value == "URLsBreakdown")
             {
-                selectedChartType = ReportChartType2.URLsBreakdown;
+                selectedChartType = ReportChartType2.URLBreakdown;
             }
 
             var conn = new FeaturesDataAccess();

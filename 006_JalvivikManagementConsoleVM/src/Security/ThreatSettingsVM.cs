@@ -874,7 +874,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             if (e.PropertyName != nameof(lblChangesSaved_Show) &&
                 e.PropertyName != nameof(Refreshing) &&
                 e.PropertyName != nameof(WaitingForAvailability) &&
-                e.PropertyName != nameof(NotWaitingForAvailability) &&
+                e.PropertyName != "NotWaitingForAvailability" &&
                 e.PropertyName != nameof(pnlRegularSettings_Visible) &&
                 e.PropertyName != nameof(pnlCustomSettings_Visible))
             {
