@@ -1,7 +1,15 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Jalvivik.Common;
 using Jalvivik.ManagementConsole.VM;
+using Jalvivik.ManagementConsole.VM.FamilyProtection;
+using Jalvivik.ManagementConsole.VM.Security;
+using Jalvivik.ManagementConsole.VM.Shared;
+using Jalvivik.ManagementConsole.VM.VPN;
+using Jalvivik.ObjectModule.MyKids;
+using Jalvivik.ObjectModule.WebFiltering;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Xunit;
@@ -50,6 +58,73 @@ namespace Jalvivik.Tests
 
             Resolve(Packet(false));
             Assert.Equal(ApplicationState.MissingProduct, InteractivityVM.Instance.ApplicationState);
+        }
+        // Scan report page: the report the service returns becomes a header split at its
+        // highlight, threat lines with their action lists, and a single global action button.
+        [Fact]
+        public void ScanReportFrom_SplitsHighlightAndOffersTheLinesActions()
+        {
+            var two = new List<RequestActionItem> { new RequestActionItem { Text = "Quarantine" }, new RequestActionItem { Text = "Ignore" } }.SerializesObject();
+            var one = new List<RequestActionItem> { new RequestActionItem { Text = "Fix all" } }.SerializesObject();
+            var report = new ReportLineItemV2();
+            report.Lines.Add(new ReportLine("Scan found 3 threats", "3", ReportSeverity.High, true));
+            report.Lines.Add(new ReportLine("Trojan in c:\\a.exe", "", ReportSeverity.High, true, "Act", two));
+            report.Actions = new ReportLine("All threats", "", ReportSeverity.High, true, "Fix", one);
+
+            var model = ScanReportV2Model.From(report, null);
+
+            Assert.Equal(new[] { "Scan found ", "3", " threats" }, new[] { model.Header.lblPreHighlighted_Text, model.Header.lblHighlighted_Text, model.Header.lblPostHighlighted_Text });
+            var threat = Assert.Single(model.Lines);
+            Assert.True(threat.lstActions_Visible);
+            Assert.False(threat.btnAction_Visible);
+            Assert.Equal(new[] { "Quarantine", "Ignore" }, threat.lstActions.Select(a => a.Text).ToArray());
+            Assert.True(model.Actions.btnAction_Visible);
+            Assert.Equal("Fix all", Assert.IsType<ReportLineActionInfo>(model.Actions.btnAction_Parameter).Text);
+        }
+
+        // VPN Wi-Fi reports: the service's JSON lines, newest first, with the network name and
+        // link tokens highlighted; no answer gives an empty list.
+        [Fact]
+        public void WifiRecordsFrom_OrdersNewestFirstAndHighlightsNetwork()
+        {
+            var old = new ReportLineEx2 { Text = "Joined HomeNet", HighlightedText = "HomeNet", Time = new DateTime(2024, 1, 1) };
+            var last = new ReportLineEx2 { Text = "Unsafe CafeWifi, {fix}", HighlightedText = "CafeWifi", Severity = ReportSeverity.High, Time = new DateTime(2024, 2, 1) };
+            last.TokensProperties.Add(Tuple.Create("{fix}", "link", "Protect"));
+
+            var records = VPNWifiReportsVM.RecordsFrom(new List<string> { new List<ReportLineEx2> { old, last }.SerializesObject() });
+
+            Assert.Equal(new[] { last.Time, old.Time }, records.Select(r => r.Time).ToArray());
+            Assert.Equal(new[] { "CafeWifi", "{fix}" }, records[0].Message.Runs.Where(r => r.IsHighlighted).Select(r => r.Text).ToArray());
+            Assert.True(records[0].Message.Runs.All(r => r.IsSevere));
+            Assert.Empty(VPNWifiReportsVM.RecordsFrom(new List<string>()));
+        }
+
+        // Family site filters: a rule loads into the page (hidden categories not listed), sites
+        // are added once, and storing keeps hidden categories and old sites' stored values.
+        [Fact]
+        public void SiteFilters_LoadAndStoreKeepHiddenCategoriesAndStoredSites()
+        {
+            var rule = new MyKidsRule();
+            rule.SiteFilters.CategoriesGroups.Add(new URLCategoryGroupItem { name = "Games", visible = true });
+            rule.SiteFilters.CategoriesGroups.Add(new URLCategoryGroupItem { name = "Hidden", visible = false, enabled = true });
+            rule.SiteFilters.CustomSitesAllowed = new Dictionary<string, int> { { "kept.com", 500 } };
+            rule.SiteFilters.CustomSitesBlocked = new Dictionary<string, int> { { "bad.com", 7 } };
+            var vm = new FamilyProtectionSiteFiltersVM(ViewNavigation.MainWindowVM);
+
+            vm.Load(rule);
+            Assert.Equal("Games", Assert.Single(vm.LstWebsiteCategories).Name);
+            Assert.Equal(new[] { "bad.com", "kept.com" }, vm.LstSpecificWebsites.Select(w => w.URL).ToArray());
+            vm.LstWebsiteCategories[0].IsEnabled = true;
+            vm.chkBlockAllSites_Checked = true;
+            Assert.True(vm.AddWebsite(" New.com ", false));
+            Assert.False(vm.AddWebsite("kept.com", false));
+            vm.Store(rule);
+
+            Assert.True(rule.SiteFilters.BlockAllSites);
+            Assert.Equal(new Dictionary<string, int> { { "kept.com", 500 } }, rule.SiteFilters.CustomSitesAllowed);
+            Assert.Equal(new Dictionary<string, int> { { "bad.com", 7 }, { "new.com", 0 } }, rule.SiteFilters.CustomSitesBlocked);
+            var mask = rule.SiteFilters.FilterCategoriesMask.DeserializeObject<List<URLCategoryGroupItem>>();
+            Assert.Equal(new[] { true, true }, mask.Select(c => c.enabled).ToArray());
         }
     }
 }
