@@ -142,7 +142,7 @@ namespace Jalvivik.ObjectModule.Setup
                 // branches below set SupportPage again.
                 if (_setupType == SetupType.Update)
                 {
-                    setupAssests.SupportPage = SupportPagePolicy.Load(_setupProperties.SuiteTag.SuiteTagToProductType());
+                    setupAssests.SupportPage = SupportPagePolicy.Load(OMCommon.SuiteTagToProductType(_setupProperties.SuiteTag));
                     _runningConsoles = ShutdownConsoles(SetupType.Update.ToString());
 
                 }
@@ -171,7 +171,7 @@ namespace Jalvivik.ObjectModule.Setup
                 }
                 else if (_setupType == SetupType.Uninstall)
                 {
-                    setupAssests.SupportPage = SupportPagePolicy.Load(_setupProperties.SuiteTag.SuiteTagToProductType());
+                    setupAssests.SupportPage = SupportPagePolicy.Load(OMCommon.SuiteTagToProductType(_setupProperties.SuiteTag));
                 }
                 else
                 {
@@ -317,7 +317,7 @@ namespace Jalvivik.ObjectModule.Setup
                 if (_setupType == SetupType.Update)
                 {
                     setupAssests.SetLaunchAppProperties.show = false;
-                    setupAssests.SupportPage = SupportPagePolicy.Load(_setupProperties.SuiteTag.SuiteTagToProductType());
+                    setupAssests.SupportPage = SupportPagePolicy.Load(OMCommon.SuiteTagToProductType(_setupProperties.SuiteTag));
                     setupAssests.ShowCreateDeskstopShurtcut = false;
                     setupAssests.CreateDeskstopShurtcutSelected = false;
                     setupAssests.RestoreProductData = false;
@@ -826,7 +826,7 @@ namespace Jalvivik.ObjectModule.Setup
                     setupAssests.SetupVerification.Title = ResourceMgr.Instance.GetStringValue("JID_UninstallVerificationTitle");
                     setupAssests.SetupVerification.Message = ResourceMgr.Instance.GetStringValue("JID_JID_UninstallVerificationMsg");
                     setupAssests.SetLaunchAppProperties.show = false;
-                    setupAssests.SupportPage = SupportPagePolicy.Load(_setupProperties.SuiteTag.SuiteTagToProductType());
+                    setupAssests.SupportPage = SupportPagePolicy.Load(OMCommon.SuiteTagToProductType(_setupProperties.SuiteTag));
                     setupAssests.ShowCreateDeskstopShurtcut = false;
                     setupAssests.CreateDeskstopShurtcutSelected = false;
                     setupAssests.RestoreProductData = false;
