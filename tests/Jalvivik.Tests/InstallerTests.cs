@@ -47,7 +47,8 @@ namespace Jalvivik.Tests
         {
             var doc = new XmlDocument();
             doc.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            XmlNode appSettings = doc.DocumentElement.AppendChild(doc.CreateElement("appSettings"));
+            // the test config may already hold an appSettings section (a second one would break the whole config)
+            XmlNode appSettings = doc.DocumentElement.SelectSingleNode("appSettings") ?? doc.DocumentElement.AppendChild(doc.CreateElement("appSettings"));
             foreach (var pair in settings)
             {
                 XmlElement add = doc.CreateElement("add");
