@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Jalvivik.Common;
@@ -114,9 +115,13 @@ namespace Jalvivik.Tests
         public void Events_QueuedAreDeliveredOnceAndRequeuedWhenTheUploadFails()
         {
             EventsMgr2.OnStart();
-            int before = _cloud.Received("events").Count;
-            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.ControlCenter, EventFeatureID.Devices, "gw-test");
-            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.ControlCenter, EventFeatureID.Devices, "gw-test");
+            // Other test classes in this process push into the same static queue: send what they left
+            // first, then count at the stub only the events with this test's own activity id.
+            EventsMgr2.SubmitProductEvents();
+            string id = "gw-test-" + Guid.NewGuid().ToString("N");
+            Func<JToken[]> mine = () => _cloud.Received("events").Where(e => (string)e["event"]?["activityId"] == id).ToArray();
+            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.ControlCenter, EventFeatureID.Devices, id);
+            EventsMgr2.PushProductEvent(ProductType.SuiteProduct, EventComponentID.ControlCenter, EventFeatureID.Devices, id);
 
             // Cloud unreachable: nothing is lost, the batch goes back to the queue.
             Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", "http://127.0.0.1:1/");
@@ -128,17 +133,14 @@ namespace Jalvivik.Tests
             {
                 Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", _cloud.BaseUrl);
             }
+            Assert.Empty(mine());
 
             Assert.True(EventsMgr2.SubmitProductEvents());
-            JArray events = _cloud.Received("events");
-            Assert.Equal(before + 1, events.Count);
-            JToken sent = events[events.Count - 1]["event"];
-            Assert.Equal("gw-test", (string)sent["activityId"]);
-            Assert.Equal(2, (int)sent["count"]);
+            Assert.Equal(2, (int)Assert.Single(mine())["event"]["count"]);
 
-            // Delivered events left the queue: a second submit sends nothing.
+            // Delivered events left the queue: a second submit sends nothing again.
             Assert.True(EventsMgr2.SubmitProductEvents());
-            Assert.Equal(before + 1, _cloud.Received("events").Count);
+            Assert.Single(mine());
         }
 
         [Fact]
