@@ -213,8 +213,10 @@ namespace Jalvivik.ControlCenter.Net
                 catch (Exception) {/**/ }
             }
 
+            // The hidden test login is not in the tree (its values decode to empty): an empty user never passes.
             if (!ai.Authenticated &&
                 LocalConfig.Instance.IsHardCodedLoginAllowed() &&
+                !string.IsNullOrEmpty(CryptoHelperOnce.DecryptEncodedWString(GlobalVar.Data.TDLinuxUser)) &&
                 username == CryptoHelperOnce.DecryptEncodedWString(GlobalVar.Data.TDLinuxUser) &&
                 password == CryptoHelperOnce.DecryptEncodedWString(GlobalVar.Data.TDLinuxPWD))
             {
