@@ -462,9 +462,9 @@ namespace Jalvivik.Gateway.Entitlement {
                     feature.GracePeriod = (int)j[EntitlementDef.CDLP_GracePeriodVal];
                     feature.WarningPeriod = (int)j[EntitlementDef.CDLP_WarningPeriod];
                     string typeCode = (string)j[EntitlementDef.CDLP_TypeCodeVal];
-                    if (typeCode.ToLower() == EntitlementTypeCodes.IP.ToString().ToLower()) {
+                    if (typeCode.ToLower() == EntitlementTypeCodes.IP.ToString().ToLower() || typeCode.ToLower() == "full") {
                         feature.TypeCode = EntitlementTypeCodes.IP;
-                    } else if (typeCode.ToLower() == EntitlementTypeCodes.TR.ToString().ToLower()) {
+                    } else if (typeCode.ToLower() == EntitlementTypeCodes.TR.ToString().ToLower() || typeCode.ToLower() == "trial") {
                         feature.TypeCode = EntitlementTypeCodes.TR;
                     } else {
                         throw new System.Exception("Invalid typeCode");
@@ -511,7 +511,7 @@ namespace Jalvivik.Gateway.Entitlement {
                         feature.isAlerted = false;
                     }
 
-                    entResponse.Features.Add(feature_code, feature);
+                    entResponse.Features[feature_code] = feature;
                 }
                 // Shared state is replaced only after every feature parsed, so any exception above
                 // leaves the previous response in place.
