@@ -139,9 +139,65 @@ namespace Jalvivik.Common
             args = end < 0 || end >= line.Length ? string.Empty : line.Substring(end).Trim();
         }
 
+        /// <summary>
+        /// The processes of a program, named with or without ".exe" (only that extension is
+        /// dropped: "Jalvivik.ManagementConsole" stays whole). Under Mono a program's process is
+        /// named after the runtime, so there it is also found by the exe on its command line.
+        /// </summary>
         private static Process[] ByName(string appName)
         {
-            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(appName ?? string.Empty));
+            string name = appName ?? string.Empty;
+            if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            {
+                name = name.Substring(0, name.Length - 4);
+            }
+
+            Process[] found = Process.GetProcessesByName(name);
+            if (found.Length > 0 || Environment.OSVersion.Platform == PlatformID.Win32NT || !Directory.Exists("/proc"))
+            {
+                return found;
+            }
+
+            var running = new List<Process>();
+            foreach (string folder in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (int.TryParse(Path.GetFileName(folder), out pid) && IsExeOnCommandLine(folder, name))
+                {
+                    try
+                    {
+                        running.Add(Process.GetProcessById(pid));
+                    }
+                    catch (ArgumentException)
+                    {
+                        // ended meanwhile
+                    }
+                }
+            }
+
+            return running.ToArray();
+        }
+
+        /// <summary>True when the process is the Mono runtime and its first argument after its options is the exe named name.</summary>
+        private static bool IsExeOnCommandLine(string procFolder, string name)
+        {
+            try
+            {
+                string[] args = File.ReadAllText(Path.Combine(procFolder, "cmdline")).Split('\0');
+                string exe = args.Skip(1).FirstOrDefault(a => !a.StartsWith("-"));
+                if (!Path.GetFileName(args[0]).StartsWith("mono") || exe == null || !exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                {
+                    return false;
+                }
+
+                exe = exe.Substring(exe.LastIndexOfAny(new[] { '/', '\\' }) + 1);
+                return exe.Substring(0, exe.Length - 4).Equals(name, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                // no access to that process, or it ended
+                return false;
+            }
         }
 
         public static int GetNumberOfRunningInstances(string appName)

@@ -8,26 +8,24 @@ namespace Jalvivik.Common.Net35
     /// The suite's folders. The install folder is where the running exe lies unless the setting
     /// "InstallFolder" names another; the data folder (logs, stored data, databases) is
     /// ProgramData\Jalvivik on Windows and &lt;install folder&gt;\ProgramData elsewhere unless the
-    /// setting "DataFolder" names another. A setting is read from the exe's appSettings, else from
-    /// the environment variable JALVIVIK_&lt;name&gt;. Jalvivik.Common.Directories derives from this class.
+    /// setting "DataFolder" names another. A setting is read from the environment variable
+    /// JALVIVIK_&lt;name&gt;, else from the exe's appSettings. Jalvivik.Common.Directories derives from this class.
     /// </summary>
     public class Directories
     {
         public static string GetSetting(string name)
         {
-            string value = null;
-            try
-            {
-                value = ConfigurationManager.AppSettings[name];
-            }
-            catch (Exception)
-            {
-                // no config file
-            }
-
+            string value = Environment.GetEnvironmentVariable("JALVIVIK_" + name);
             if (string.IsNullOrEmpty(value))
             {
-                value = Environment.GetEnvironmentVariable("JALVIVIK_" + name);
+                try
+                {
+                    value = ConfigurationManager.AppSettings[name];
+                }
+                catch (Exception)
+                {
+                    // no config file
+                }
             }
 
             return string.IsNullOrEmpty(value) ? null : Environment.ExpandEnvironmentVariables(value);

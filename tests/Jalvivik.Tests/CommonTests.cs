@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Xunit;
@@ -99,6 +100,45 @@ namespace Jalvivik.Tests
             Assert.Equal(ProxySettingsWSA.ProxyType.Http, back.Type);
             Assert.Equal("127.0.0.1", back.Server);
             Assert.Equal(3128, back.Port);
+        }
+
+        // A run's own setting, the JALVIVIK_<name> variable, wins over the exe's config (which names a cloud port).
+        [Fact]
+        public void Setting_FromTheRunsVariable_WinsOverTheConfig()
+        {
+            string old = Environment.GetEnvironmentVariable("JALVIVIK_CloudBaseUrl");
+            try
+            {
+                Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", "http://127.0.0.1:12345");
+                Assert.Equal("http://127.0.0.1:12345/", URLs.CloudBaseUrl);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", old);
+            }
+        }
+
+        // The service writes a session's queue (the event viewer's, the console's) only where the named program
+        // runs. This test run is a program under Mono (e.g. xunit.console.exe): found by the exe on its command
+        // line, named without ".exe" as the service names the console.
+        [Fact]
+        public void SessionQueue_ReachesAProgramRunUnderMono_FoundByItsExeName()
+        {
+            string app = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
+            string baseFolder = Path.Combine(TestEnv.Root, "Queues", "Session" + Guid.NewGuid().ToString("N"));
+            var received = new BlockingCollection<string>();
+            FolderWatcher server = FoldersWatcherMgr.CreateServer(baseFolder, (priority, data) => received.Add(data));
+            Assert.NotNull(server);
+            try
+            {
+                Assert.True(new FoldersWatcherMgr(app, baseFolder).Write("notice", Protocol.Priority.High, Encoding.UTF8));
+                Assert.True(received.TryTake(out string data, 10000));
+                Assert.Equal("notice", data);
+            }
+            finally
+            {
+                server.OnStop(null, null);
+            }
         }
     }
 }
