@@ -1009,6 +1009,11 @@ namespace Jalvivik.ControlCenterSrv
         {
             try
             {
+                // A run that ends without a stop (/COMMAND returns once started) releases them at
+                // its exit, as the stop does.
+                AppDomain.CurrentDomain.ProcessExit -= Controller_ProcessExit;
+                AppDomain.CurrentDomain.ProcessExit += Controller_ProcessExit;
+
                 _insertWatcher = new ManagementEventWatcher();
                 // Win32_VolumeChangeEvent with EventType 2 is a device arrival, and EventType 3 is
                 // a device removal. Any volume triggers it, so the plug handler filters for
@@ -1028,6 +1033,11 @@ namespace Jalvivik.ControlCenterSrv
             {
                 Logger.Instance.Error("RegisterUSBDetector Error - " + ex.Message);
             }
+        }
+
+        void Controller_ProcessExit(object sender, EventArgs e)
+        {
+            UnRegisterUSBDetector();
         }
 
         void UnRegisterUSBDetector()

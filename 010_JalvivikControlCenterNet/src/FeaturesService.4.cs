@@ -27,7 +27,15 @@ namespace Jalvivik.ControlCenter.Net
                 else if (feature == FeatureType.ProductSuiteFeature)
                     return typeof(ProductSuiteFeature);
 
+                // /deactivate of the firewall or prevention: both are parts of the suite product.
+                else if (feature == FeatureType.DeactivateFireWall || feature == FeatureType.DeactivatePrevention)
+                    return typeof(ProductSuiteFeature);
+
                 else if (feature == FeatureType.AntiVirusFeature)
+                    return typeof(AntiVirusFeature);
+
+                // The console's scan schedule is the AV feature's full-scan task policy.
+                else if (feature == FeatureType.ManualScanScheduler)
                     return typeof(AntiVirusFeature);
 
                 else if (feature == FeatureType.AVCFeature)

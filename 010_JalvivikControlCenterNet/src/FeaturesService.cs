@@ -392,7 +392,7 @@ namespace Jalvivik.ControlCenter.Net
                 if (product.EntitledFeatures?.Count == 0)
                     return ret;
 
-                var avExcluded = excludedFeatures?.Contains(FeatureType.MalwarePluginFeature) ?? false;
+                var avExcluded = excludedFeatures?.Contains(FeatureType.AntiVirusFeature) ?? false;
                 var mkExcluded = excludedFeatures?.Contains(FeatureType.myKidsFeature) ?? false;
                 var bkpExcluded = excludedFeatures?.Contains(FeatureType.BackupFeature) ?? false;
                 var tnExcluded = excludedFeatures?.Contains(FeatureType.TuneupFeature) ?? false;
@@ -407,7 +407,7 @@ namespace Jalvivik.ControlCenter.Net
                     // features join only when the product is not AM; the plugin can be added
                     // twice, since the non-key branch below adds it again.
                     if (!avExcluded &&
-                        product.EntitledFeatures.Contains(FeatureType.MalwarePluginFeature) &&
+                        product.EntitledFeatures.Contains(FeatureType.AntiVirusFeature) &&
                         !FeaturesMgr.IsAMProduct(product))
                     {
                         ret.Add(_malwarePlgFeature);
@@ -417,7 +417,7 @@ namespace Jalvivik.ControlCenter.Net
                     }
                 }
                 if (!avExcluded &&
-                    product.EntitledFeatures.Contains(FeatureType.MalwarePluginFeature))
+                    product.EntitledFeatures.Contains(FeatureType.AntiVirusFeature))
                 {
                     ret.Add(_avFeature);
                     // With keyFeaturesOnly the AVC and plugin features are left out, and so is the

@@ -5,7 +5,9 @@ using System.IO;
 using System.Threading;
 using Jalvivik.Common;
 using Jalvivik.ControlCenter.Net;
+using Jalvivik.Gateway.Entitlement;
 using Jalvivik.ObjectModule;
+using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Xunit;
@@ -16,7 +18,8 @@ namespace Jalvivik.Tests
     // Feature jobs driven through the service's FeaturesService, as the console's WCF calls reach it.
     public class FeaturesTests : IClassFixture<FeaturesTests.Started>
     {
-        // One service for the class, started as the service program starts it and stopped at the end.
+        // One service for the class, started as the service program starts it (the entitlement, here the
+        // product's default trial, is loaded before the features) and stopped at the end.
         public class Started : IDisposable
         {
             public readonly FeaturesService Service;
@@ -25,6 +28,8 @@ namespace Jalvivik.Tests
             {
                 TestEnv.Init();
                 Environment.SetEnvironmentVariable("FIREWALL_STATE_FILE", Path.Combine(TestEnv.Root, "firewall-profiles.txt"));
+                Directories.Init(false);
+                EntitlementMgr.Load(true);
                 Service = new FeaturesService();
                 Service.OnStart();
             }
@@ -93,29 +98,58 @@ namespace Jalvivik.Tests
             }
         }
 
-        // The scan request reaches the engine only past the licence check; the licence stand-in refuses,
-        // so the console is answered "not entitled" and the engine queue stays empty.
+        // The product's own trial, as the service loads it at start: AV, tune-up and VPN are entitled for its
+        // days (trial and grace), and nothing is activated, so backup still asks for activation.
         [Fact]
-        public void AntiVirusScanNow_WithoutLicenceAnswersNotEntitledAndSendsNothingToTheEngine()
+        public void DefaultTrial_EntitlesItsFeaturesForItsDaysWithoutActivation()
         {
+            string reason;
+            Assert.True(_service.IsEntitled(FeatureType.AntiVirusFeature, null, out reason));
+            foreach (var comp in new[] { EntitlementComp.AM, EntitlementComp.PT, EntitlementComp.VPN })
+            {
+                Assert.True(EntitlementMgr.IsEntitled(ProductType.SuiteProduct, comp, "test", false, out reason));
+                Assert.True(EntitlementMgr.GetDaysToExpiration(ProductType.SuiteProduct, comp, out int days, out bool alerted));
+                Assert.Equal(EntitlementDef.TrialPriodDaysDefaultVal + EntitlementDef.GraceExpirationDays, days);
+            }
+            Assert.False(EntitlementMgr.IsActivated(ProductType.SuiteProduct, EntitlementComp.CO));
+        }
+
+        // The console's schedule page names its policy ManualScanScheduler: it is the AV feature's full-scan
+        // task. When the scheduler hands the task back, the scan passes the licence check on the trial and is
+        // answered from there (the engine's services are not running here), not "not entitled".
+        [Fact]
+        public void ScanSchedule_SetFromTheConsole_FiresAScanPastTheTrialLicence()
+        {
+            var request = new List<string> { Protocol.AVScanner.SubTypeFullScanScheduledTask };
+            var task = new TaskSchedularSetting(_service.GetPolicies(FeatureType.ManualScanScheduler, request)[0]);
+            task.Type = TaskScheduleType.Daily;
+            task.Enabled = Protection.On;
+            _service.SetPolicies(FeatureType.ManualScanScheduler, new List<string> { task.ToJson() });
+            var stored = new TaskSchedularSetting(_service.GetPolicies(FeatureType.AntiVirusFeature, request)[0]);
+            Assert.Equal(TaskScheduleType.Daily, stored.Type);
+
             var engine = new BlockingCollection<string>();
             var console = new BlockingCollection<string>();
             using (OpenQueue(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, engine))
             using (OpenQueue(Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, console))
             {
-                var channel = Guid.NewGuid().ToString();
-                var scan = new AVScanRequestPacket(channel);
-                scan.SetQuickScanV2Mode();
-
-                _service.ScanNow(FeatureType.AntiVirusFeature, channel, scan.ToJson());
+                _service.GetFeature(_service.FeatureToType(FeatureType.ManualScanScheduler))
+                    .OnSchedulerNotify(new RunTaskArgs(stored.TaskID, CBType.SendTaskScheduler, stored));
 
                 string answer;
                 Assert.True(console.TryTake(out answer, 5000));
-                var response = GenericPacket.GetPacketEx(answer);
-                Assert.Equal(channel, response.channelid);
-                Assert.True(response.NotEntitled);
+                Assert.False(GenericPacket.GetPacketEx(answer).NotEntitled);
                 Assert.Equal(0, engine.Count);
             }
+        }
+
+        // /deactivate /Firewall and /Prevention reach the suite's deactivation, which is refused (the licence
+        // server refuses it; here no cloud runs).
+        [Fact]
+        public void Deactivate_FirewallAndPrevention_ReachTheSuiteDeactivation()
+        {
+            Assert.False(_service.UnInstall(FeatureType.DeactivateFireWall));
+            Assert.False(_service.UnInstall(FeatureType.DeactivatePrevention));
         }
     }
 }

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Jalvivik.Common;
 using Jalvivik.ControlCenterSrv;
@@ -119,6 +122,46 @@ namespace Jalvivik.Tests
             {
                 queue.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
             }
+        }
+
+        // "/COMMAND" runs the service's start without the command loop, and the run ends once the start
+        // returns: the USB watchers are released at that exit as at a stop (left to their finalizer they
+        // throw under Mono and break or hold the exit).
+        [Fact]
+        public void CommandSwitch_StartsTheServiceAndExitsCleanly()
+        {
+            string root = Path.Combine(TestEnv.Root, "Command." + Guid.NewGuid().ToString("N"));
+            var psi = new ProcessStartInfo("mono", "Jalvivik.ControlCenterSrv.exe /COMMAND")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            foreach (string name in new[] { "DataFolder", "SMIPCFolder" })
+            {
+                psi.EnvironmentVariables["JALVIVIK_" + name] = Path.Combine(root, name);
+            }
+            psi.EnvironmentVariables["JALVIVIK_CloudBaseUrl"] = "http://127.0.0.1:1/";
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "Registry");
+            psi.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(root, "Temp")).FullName;
+
+            using (Process p = Process.Start(psi))
+            {
+                p.OutputDataReceived += (sender, e) => { };
+                p.ErrorDataReceived += (sender, e) => { };
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                if (!p.WaitForExit(90000))
+                {
+                    p.Kill();
+                    Assert.True(false, "the service did not exit");
+                }
+            }
+
+            string log = File.ReadAllText(Path.Combine(root, "DataFolder", "Logs", "Jalvivik.ControlCenterSrv", "Jalvivik.ControlCenterSrv.log"));
+            Assert.Contains("Controller:OnStart : Completed.", log);
+            Assert.DoesNotContain("UnhandledException", log);
         }
     }
 }
