@@ -118,7 +118,7 @@ namespace Jalvivik.Gateway
                     device.LastSyncDate = DateTime.MinValue.ToString();
                 }
                 device.Deletable = !localDevice;
-                if (device.DeviceType == DeviceType.PC || device.DeviceType == DeviceType.SuperProtect)
+                if (device.DeviceType == DeviceType.PCSecure || device.DeviceType == DeviceType.SuperProtect)
                 {
                     if (!string.IsNullOrEmpty(device.GetDetail("Statistics")))
                     {
@@ -256,7 +256,7 @@ namespace Jalvivik.Gateway
                 string productId = string.Empty;
                 // Only PCSecure uses the caller's product type. The other device types always map
                 // to their fixed cloud product.
-                if (deviceType == DeviceType.PC)
+                if (deviceType == DeviceType.PCSecure)
                 {
                     productId = EntitlementHelper.GetProductIdentifier(productType);
 
@@ -347,7 +347,7 @@ namespace Jalvivik.Gateway
                         //set defaults
                         _localDevice.Name = Environment.MachineName;
                         _localDevice.DeviceID = GlobalVar.ProductID;
-                        _localDevice.DeviceType = DeviceType.PC;
+                        _localDevice.DeviceType = DeviceType.PCSecure;
                         _localDevice.ImageURL = Path.Combine(Directories.GetAssetsFolder(), "avatar-notfound.png");
                         _localDevice.CreatedDate = DateTime.Now.ToUniversalTime().ToString();
                         _localDevice.Status = "Active";
@@ -655,7 +655,7 @@ namespace Jalvivik.Gateway
                 StringBuilder inParams = new StringBuilder();
                 if (deviceType != DeviceType.All)
                 {
-                    inParams.Append("&deviceType=" + DeviceType.PC.ToString());
+                    inParams.Append("&deviceType=" + DeviceType.PCSecure.ToString());
                 }
                 inParams.Append("&includeDetails=" + includeDetails.ToString());
                 inParams.Append("&pageSize=" + pageSize.ToString());

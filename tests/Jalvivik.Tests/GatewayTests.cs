@@ -111,6 +111,17 @@ namespace Jalvivik.Tests
             Assert.Equal("TestOS", back.GetDetail("OSName"));
         }
 
+        // The cloud names a PC "PCSecure": the list of PCs holds the other machines it knows, with their type.
+        [Fact]
+        public void Devices_ListOfPCsHoldsTheCloudsOtherDevices()
+        {
+            string other = "OtherPC-" + Guid.NewGuid().ToString("N");
+            _cloud.Call("POST", "devices", new JObject { { "DeviceId", other }, { "Name", "Kitchen laptop" } }.ToString());
+
+            Devices list = DevicesMgr.Parse(DevicesMgr.List(GlobalVar.ProductID, DeviceType.PCSecure, true, 50, 1), false);
+            Assert.Equal(DeviceType.PCSecure, list.DevicesList.Single(d => d.DeviceID == other).DeviceType);
+        }
+
         [Fact]
         public void Events_QueuedAreDeliveredOnceAndRequeuedWhenTheUploadFails()
         {

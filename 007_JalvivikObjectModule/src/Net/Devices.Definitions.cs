@@ -16,7 +16,7 @@ namespace Jalvivik.ObjectModule.Net
         /// </summary>
         [EnumMember]
         Unknown,
-        [EnumMember] PC,
+        [EnumMember] PCSecure,
         [EnumMember] Mac,
         [EnumMember] Android,
         /// <summary>

@@ -88,12 +88,19 @@ namespace Jalvivik.ObjectModule.Web
 
         /// <summary>
         /// The headers that name this client to the cloud: device, product, version and machine.
+        /// Without a product the installed one is named (suite first, as the gateway picks it).
         /// </summary>
         public static List<KeyValuePair<string, string>> GetClientHeaderValues(ProductType productType = default(ProductType))
         {
             List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>();
             try
             {
+                if (productType == ProductType.UnknownProduct)
+                {
+                    productType = SuiteTypeMgr.Instance.HasAntivirusOrSuite ? ProductType.SuiteProduct
+                        : SuiteTypeMgr.Instance.HasStandAloneBackup ? ProductType.BackupStandAloneProduct
+                        : SuiteTypeMgr.Instance.HasStandAloneTuneup ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct;
+                }
                 headers.Add(new KeyValuePair<string, string>("DeviceId", GlobalVar.ProductID));
                 headers.Add(new KeyValuePair<string, string>("ProductId", EntitlementHelper.GetProductIdentifier(productType)));
                 headers.Add(new KeyValuePair<string, string>("ClientVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString()));
