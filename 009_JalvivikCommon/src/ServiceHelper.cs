@@ -1,12 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using Jalvivik.Common.Net35;
 
 namespace Jalvivik.Common
 {
-    /// <summary>Windows services over System.ServiceProcess; every failure is logged and answered false / empty.</summary>
+    /// <summary>
+    /// Windows services over System.ServiceProcess; every failure is logged and answered false / empty.
+    /// A program that plays a Windows service where there is none (the stand-ins in stubs/) announces it
+    /// while it runs: a file named after the service in GetPlayedServicesFolder(), holding the program's
+    /// process id. Such a service counts as installed and running for as long as that process lives.
+    /// </summary>
     public class ServiceHelper
     {
         private static readonly Dictionary<string, int> StartModes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
@@ -16,7 +23,7 @@ namespace Jalvivik.Common
 
         public static bool IsInstalled(string serviceName)
         {
-            return Exports.IsInstalled(serviceName);
+            return IsPlayed(serviceName) || Exports.IsInstalled(serviceName);
         }
 
         public static bool AreInstalled(IEnumerable<string> serviceNames)
@@ -26,6 +33,11 @@ namespace Jalvivik.Common
 
         public static string GetStatus(string serviceName)
         {
+            if (IsPlayed(serviceName))
+            {
+                return ServiceControllerStatus.Running.ToString();
+            }
+
             try
             {
                 using (var service = new ServiceController(serviceName))
@@ -36,6 +48,34 @@ namespace Jalvivik.Common
             catch (Exception ex)
             {
                 return "Error - " + ex.Message;
+            }
+        }
+
+        public static string GetPlayedServicesFolder()
+        {
+            return Path.Combine(Directories.GetProductDataRootFolder(), "PlayedServices");
+        }
+
+        /// <summary>True while the program whose id the service's file in GetPlayedServicesFolder() holds runs.</summary>
+        private static bool IsPlayed(string serviceName)
+        {
+            try
+            {
+                string file = Path.Combine(GetPlayedServicesFolder(), serviceName);
+                int processId;
+                if (!File.Exists(file) || !int.TryParse(File.ReadAllText(file).Trim(), out processId))
+                {
+                    return false;
+                }
+
+                using (Process process = Process.GetProcessById(processId))
+                {
+                    return !process.HasExited;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 

@@ -16,6 +16,24 @@ namespace Jalvivik.Tests
             TestEnv.Init();
         }
 
+        // A stand-in that plays a Windows service announces it with its process id; it counts as running while that process lives.
+        [Fact]
+        public void ServiceHelper_APlayedServiceRunsWhileItsProcessLives()
+        {
+            string name = "Played" + Guid.NewGuid().ToString("N");
+            string file = Path.Combine(ServiceHelper.GetPlayedServicesFolder(), name);
+            Directory.CreateDirectory(ServiceHelper.GetPlayedServicesFolder());
+            Assert.False(ServiceHelper.IsRunning(name));
+
+            File.WriteAllText(file, Process.GetCurrentProcess().Id.ToString());
+            Assert.True(ServiceHelper.AreRunning(new[] { name }));
+            Assert.True(ServiceHelper.IsInstalled(name));
+
+            File.WriteAllText(file, int.MaxValue.ToString());
+            Assert.False(ServiceHelper.IsRunning(name));
+            File.Delete(file);
+        }
+
         [Fact]
         public void WriteOnceW_FromAnotherProcess_ReachesTheReaderUntilItCloses()
         {
