@@ -79,7 +79,7 @@ namespace Jalvivik.Features
                 Logger.Instance.Error(
                     $"AntiVirusFeature ScanNow - IsNullOrEmpty data, channelid:{channelid}");
                 requestResponse =
-                    new AVScanReqResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
+                    new AVScanReqResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
             }
             else
             {
@@ -571,8 +571,14 @@ namespace Jalvivik.Features
 
         public override bool UpdateNow(string channelid, bool manualUpdate)
         {
-            // Returns true without sending anything.
-            return true;
+            GenericPacket gp = new GenericPacket(Protocol.ControlCenter.Type,
+              Protocol.Updater.SubTypeAVSigUpdateRequest,
+              channelid);
+
+            return gp.WriteOnceW(
+                Protocol.SMQueues.UpdaterHighQueueName,
+                Protocol.SMQueues.UpdaterQueueSizeBytes,
+                channelid);
         }
 
         public override bool CancelUpdateNow(string channelid)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Jalvivik.DAL;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Features;
 
@@ -8,12 +9,12 @@ namespace Jalvivik.Features
     public partial class AntiVirusFeature : BaseFeature
     {
         /// <summary>
-        /// The antivirus history is the product update history (definitions and engine), the same
-        /// records the telemetry and the update-history page read.
+        /// The antivirus history is the update history (definitions and product): the stored updater
+        /// packets the update-history page reads, newest first; data is the number of records.
         /// </summary>
         public override List<string> GetHistoryRecords(string data)
         {
-            return _getProductUpdateHistoryRecords(_productType, data);
+            return ProductDAL.GetAVUpdateHistoryEvents(data);
         }
 
         /// <summary>

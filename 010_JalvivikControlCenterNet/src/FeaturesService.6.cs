@@ -72,7 +72,7 @@ namespace Jalvivik.ControlCenter.Net
         }
 
         /// <summary>
-        /// Cancel Scan/Update
+        /// Cancel Update
         /// </summary>
         /// <param name="feature">feature for the cmd</param>
         /// <param name="channelid">the id for the cmd</param>
@@ -85,9 +85,9 @@ namespace Jalvivik.ControlCenter.Net
             }
 
             var f = GetFeature(FeatureToType(feature));
-            // The cancel request is routed to the feature's CancelScanNow, so this call cancels
-            // whatever scan or update the feature runs on that channel.
-            return f.CancelScanNow(channelid);
+            // The cancel goes to the feature's CancelUpdateNow, which stops the update running on
+            // that channel.
+            return f.CancelUpdateNow(channelid);
         }
 
         /// <summary>

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Jalvivik.Common;
 using Jalvivik.ControlCenter.Net;
+using Jalvivik.DAL;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.TaskSchedular;
@@ -50,12 +52,16 @@ namespace Jalvivik.Tests
             return queue;
         }
 
-        static List<string> Subtypes(BlockingCollection<string> received)
+        static List<string> Subtypes(BlockingCollection<string> received, string channel = null)
         {
             var subtypes = new List<string>();
             string packet;
             while (received.TryTake(out packet, 1000))
-                subtypes.Add(GenericPacket.GetPacketEx(packet).subtype);
+            {
+                var got = GenericPacket.GetPacketEx(packet);
+                if (channel == null || got.channelid == channel)
+                    subtypes.Add(got.subtype);
+            }
             return subtypes;
         }
 
@@ -116,6 +122,118 @@ namespace Jalvivik.Tests
                 Assert.True(response.NotEntitled);
                 Assert.Equal(0, engine.Count);
             }
+        }
+
+        [Fact]
+        public void AntiVirusScanNow_WithoutDataAnswersAnErrorOnItsChannel()
+        {
+            var console = new BlockingCollection<string>();
+            using (OpenQueue(Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, console))
+            {
+                var channel = Guid.NewGuid().ToString();
+
+                _service.ScanNow(FeatureType.AntiVirusFeature, channel, "");
+
+                string answer;
+                Assert.True(console.TryTake(out answer, 5000));
+                var response = GenericPacket.GetPacketEx(answer);
+                Assert.Equal(channel, response.channelid);
+                Assert.Equal(Protocol.AVScanner.SubTypeScannerResponse, response.subtype);
+                Assert.Equal(Protocol.Result.Failed, response.Result);
+            }
+        }
+
+        [Fact]
+        public void AntiVirusScanControls_ReachTheEngineOnTheScansChannel()
+        {
+            var engine = new BlockingCollection<string>();
+            using (OpenQueue(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, engine))
+            {
+                var channel = Guid.NewGuid().ToString();
+
+                Assert.True(_service.SuspendScanNow(FeatureType.AntiVirusFeature, channel));
+                Assert.True(_service.ResumeScanNow(FeatureType.AntiVirusFeature, channel));
+                Assert.True(_service.CancelScanNow(FeatureType.AntiVirusFeature, channel));
+
+                Assert.Equal(new List<string> { Protocol.ControlCenter.SuspendScanRequest, Protocol.ControlCenter.ResumeScanRequest, Protocol.ControlCenter.StopScanRequest },
+                    Subtypes(engine, channel));
+            }
+        }
+
+        // The definition update and its cancel go to the updater, not to the scanner.
+        [Fact]
+        public void AntiVirusUpdateNow_AndItsCancelReachTheUpdater()
+        {
+            var updater = new BlockingCollection<string>();
+            var engine = new BlockingCollection<string>();
+            using (OpenQueue(Protocol.SMQueues.UpdaterHighQueueName, Protocol.SMQueues.UpdaterQueueSizeBytes, updater))
+            using (OpenQueue(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, engine))
+            {
+                var channel = Guid.NewGuid().ToString();
+
+                Assert.True(_service.UpdateNow(FeatureType.AntiVirusFeature, channel, true));
+                Assert.True(_service.CancelUpdateNow(FeatureType.AntiVirusFeature, channel));
+
+                Assert.Equal(new List<string> { Protocol.Updater.SubTypeAVSigUpdateRequest, Protocol.Updater.SubTypeAVSigUpdateCancelRequest }, Subtypes(updater, channel));
+                Assert.Empty(Subtypes(engine, channel));
+            }
+        }
+
+        // A completed definition update, as the service stores the updater's answer, is in the AV update history.
+        [Fact]
+        public void AntiVirusHistory_ListsACompletedDefinitionUpdate()
+        {
+            var update = new UpdaterPacket();
+            update.SetHeader(Protocol.Updater.Type, Protocol.Updater.SubTypeAVSigUpdate, Guid.NewGuid().ToString());
+            update.Status = Protocol.Status.Completed;
+            update.Result = Protocol.Result.Succeeded;
+            update.AddBooleanValue(Protocol.Val, true);
+            update.AddValue("SigVersion", "7");
+            Assert.True(ProductDAL.StorePacket(update, CommonDAL.ProductDataBaseFilePath));
+
+            var history = _service.GetHistoryRecords(FeatureType.AntiVirusFeature, "100").Select(r => new GenericPacket(r)).ToList();
+            Assert.Contains(history, r => r.channelid == update.channelid && r.GetValue("SigVersion", "") == "7");
+        }
+
+        static GenericPacket Detection(string scanId, string detectionId, bool stillValid)
+        {
+            var p = new GenericPacket(Protocol.AVScanner.ODType, Protocol.AVScanner.SubTypeMalwareDetectPacket, scanId);
+            p.AddValue("DetectionID", detectionId);
+            p.AddValue("ItemPath", "/tmp/eicar.com");
+            p.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
+            p.AddIntValue("ScanMode", (int)AVUtils.ScanMode.scanModeShellScan);
+            p.AddBooleanValue("ItemStillValid", stillValid);
+            p.AddIntValue("ObjectActionFlags", (int)AVUtils.ObjectActionFlags.objectActionAskUserRemediation);
+            return p;
+        }
+
+        // Remediate works only on detections whose file the engine reported as still there (ItemStillValid);
+        // the engine's answer to the remediation scan files the quarantine id under the detection, where the
+        // quarantine list finds it. (The valid case then stores the user's action through the net.pipe client,
+        // which Mono lacks.)
+        [Fact]
+        public void AntiVirusRemediate_NeedsAValidDetectionAndItsAnswerFilesTheQuarantineId()
+        {
+            string scanId = Guid.NewGuid().ToString(), detectionId = Guid.NewGuid().ToString();
+            Assert.True(AntiVirusDAL.StorePacket(Detection(scanId, detectionId, false)));
+            var conclude = new GenericPacket(Protocol.AVScanner.ODType, Protocol.AVScanner.SubTypeConcludeScanPacket, scanId);
+            conclude.AddIntValue("MalwaresDetected", 1);
+            Assert.True(AntiVirusDAL.StorePacket(conclude));
+
+            var answer = _service.ExecuteActions(FeatureType.AntiVirusFeature, new List<RequestActionItem> { new RequestActionItem("", scanId, detectionId, "", RequestedAction.Remediate) });
+            Assert.Null(answer.Single().RequestExecutePacket);
+            Assert.Equal(ReportSeverity.Medium, answer.Single().ReportLine.Severity);
+
+            var quarantined = Detection(Guid.NewGuid().ToString(), detectionId, false);
+            quarantined.AddBooleanValue("RemediateScan", true);
+            quarantined.AddBooleanValue("ScanInvokedByRemediationScanAPI", true);
+            quarantined.AddValue("SourceScanID", scanId);
+            quarantined.AddBooleanValue("Quarantined", true);
+            quarantined.AddValue("QuarantineID", "q-" + detectionId);
+            quarantined.AddIntValue("ObjectActionFlags", (int)AVUtils.ObjectActionFlags.objectActionQuarantined);
+            Assert.True(AntiVirusDAL.StorePacket(quarantined));
+            Assert.Equal("q-" + detectionId, AntiVirusDAL.DetectionIDToQurantineID(detectionId));
+            Assert.Equal(AVUtils.ObjectActionFlags.objectActionQuarantined, AntiVirusDAL.GetDetectionPacketAndAttribute(detectionId, out DBAttribute attribute).ObjectActions);
         }
     }
 }
