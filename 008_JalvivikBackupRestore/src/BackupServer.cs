@@ -114,10 +114,11 @@ public class BackupServer : IBaseProduct
             // The assembly resolver is registered before the service proxies are created, and it
             // is added again each time OnStart runs.
             AppDomain.CurrentDomain.AssemblyResolve += BackupRestoreCommon.MyResolveEventHandler;
-            // Transport security requires the service URLs to be HTTPS. Both channels share the
-            // same binding, which allows messages up to 2097152000 bytes (about 2 GB), so large
-            // history pages fit.
-            var basicHttpBinding = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
+            // The security mode follows the service URLs' scheme (Transport for https, None for
+            // http). Both channels share the same binding, which allows messages up to 2097152000
+            // bytes (about 2 GB), so large history pages fit.
+            var securityMode = new Uri(URLs.AccountManagementServiceUrl).Scheme == Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None;
+            var basicHttpBinding = new BasicHttpBinding(securityMode)
             {
                 MaxReceivedMessageSize = 2097152000L,
                 MaxBufferSize = 2097152000
