@@ -1,11 +1,12 @@
 // Stand-in for the vendor cloud that 013_JalvivikGateway talks to (devices, in-product messages,
 // commands, consumer and SMB events, telemetry, request-config policies, geo location, product
-// update check, account login, mail, backup tokens, entitlement/activation).
+// update check, account login, mail, the backup provider's sign-in, entitlement/activation).
 // A small local HTTP server (System.Net.HttpListener) that answers from what it is sent: devices it
 // is told of, messages, commands and policies a test hands it, events it receives. Items it hands
 // out are marked delivered and not handed out again.
 // Entitlement, activation and deactivation are a licence server: this stand-in always refuses them.
-// Backup accounts come with a paid licence: it holds none, so backup token calls are refused too.
+// The backup provider's sign-in (token, account status) is reached only behind the product's licence
+// checks and is answered plainly; the backup account's validation and dashboard token stay refused.
 //
 // Run: mono CloudStub.exe <port>     (listens on http://127.0.0.1:<port>/ only; prints one
 // "CloudStub listening on ..." line when ready; GET /_stub/shutdown stops it).
@@ -360,7 +361,7 @@ namespace Jalvivik.Stubs.Cloud
                     }
 
                 case "backup":                                      // Backup/<id>[/OneTimeToken|/AuthToken|/Validate], backup services
-                    return Fail(404, "No backup account for " + At(seg, 1));
+                    return _backupRoute(method, seg);
 
                 case "entitlement":                                 // licence server: refuses
                 case "activation":
@@ -373,6 +374,39 @@ namespace Jalvivik.Stubs.Cloud
             }
 
             return Fail(404, "Unknown path /" + string.Join("/", seg));
+        }
+
+        // The backup provider's sign-in: Backup/<productId>/AuthToken gives a token, Backup/<productId> the
+        // account, named after the product id, with the space the SDK replacement (stubs/sosdk) holds for it
+        // in its store (SOSSDK_STORE_FOLDER, default <temp>/SosSdkStore: <store>/<login>/index.txt, the size
+        // is the 4th column) and, as total, that plus the free space of the store's drive.
+        private static Reply _backupRoute(string method, string[] seg)
+        {
+            string productId = At(seg, 1);
+            if (method == "GET" && seg.Length == 3 && At(seg, 2).Equals("AuthToken", StringComparison.OrdinalIgnoreCase))
+            {
+                return Ok(new JObject { { "Token", Guid.NewGuid().ToString("N") } });
+            }
+            if (method != "GET" || seg.Length != 2)
+            {
+                return Fail(404, "No backup account service at /" + string.Join("/", seg));
+            }
+
+            string store = Environment.GetEnvironmentVariable("SOSSDK_STORE_FOLDER");
+            store = Path.GetFullPath(string.IsNullOrEmpty(store) ? Path.Combine(Path.GetTempPath(), "SosSdkStore") : store);
+            string folder = new string(productId.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+            string index = Path.Combine(store, folder, "index.txt");
+            long used = 0;
+            if (File.Exists(index))
+            {
+                used = File.ReadAllLines(index).Select(l => l.Split('\t')).Where(p => p.Length == 6).Sum(p => long.Parse(p[3]));
+            }
+            long free = new DriveInfo(Path.GetPathRoot(store)).AvailableFreeSpace;
+            return Ok(new JObject
+            {
+                { "Username", productId }, { "IsSuspended", false }, { "Status", "Active" },
+                { "UsedSpaceBytes", used }, { "TotalSpaceBytes", used + free }
+            });
         }
 
         private static JObject _accountOfNode(string nodeId)
