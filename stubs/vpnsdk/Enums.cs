@@ -52,17 +52,18 @@ namespace IPC.Core.Enums
     }
 
     /// <summary>
-    /// The commands the VPN app takes, by the names sent on the pipe.
+    /// The commands the VPN app takes, by the values sent on the pipe. The three location requests
+    /// carry the values that 004 VPNFeature also sends as literals when it asks for them again.
     /// </summary>
     public static class IPCCommands
     {
         public const string Connect = "Connect";
         public const string Disconnect = "Disconnect";
         public const string CancelConnectionAttempt = "CancelConnectionAttempt";
-        public const string GetCountries = "GetCountries";
-        public const string GetCities = "GetCities";
+        public const string GetCountries = "fdaf2c24-fcfb-49a1-8f56-ab78247845f6";
+        public const string GetCities = "a3154fa6-3f98-4ccb-b0e7-bed98c6e31e3";
         public const string GetProtocols = "GetProtocols";
-        public const string GetRecommendedLocation = "GetRecommendedLocation";
+        public const string GetRecommendedLocation = "0f9c0b3d-4e31-409b-a3cc-e669d8a10810";
         public const string GetFavoriteLocation = "GetFavoriteLocation";
         public const string MarkAndRemoveAsFavorite = "MarkAndRemoveAsFavorite";
         public const string ShutDownApplication = "ShutDownApplication";
