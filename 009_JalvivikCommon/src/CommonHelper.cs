@@ -582,14 +582,22 @@ namespace Jalvivik.Common
         #endregion
 
         #region Other brands' apps
+        /// <summary>The VPN app's launcher under Program Files (Mono has no such folder: there the environment variable ProgramFiles names it).</summary>
         public static string GetBrandPureVPNAppLauchPath()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "PureVPN", GlobalVar.PureVPNAppName);
+            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            if (string.IsNullOrEmpty(programFiles))
+            {
+                programFiles = Environment.GetEnvironmentVariable("ProgramFiles") ?? string.Empty;
+            }
+
+            return Path.Combine(programFiles, "PureVPN", GlobalVar.PureVPNAppName);
         }
 
+        /// <summary>VPNManager's name for the same VPN app install that the VPN feature checks.</summary>
         public static string GetBrandPelvaTecAppLauchPath()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "PelvaTec", GlobalVar.PelvaTecAppName);
+            return GetBrandPureVPNAppLauchPath();
         }
 
         public static bool IsBrandPureVPNInstalled()

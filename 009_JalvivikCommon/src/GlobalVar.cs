@@ -88,7 +88,7 @@ namespace Jalvivik.Common
         public const string UninstallExeName = "Uninstall.exe";
         public const string WRTDBridgeDllName = "WRTDBridge.dll";
         public const string PureVPNAppName = "PureVPN.exe";
-        public const string PelvaTecAppName = "PelvaTec.exe";
+        public const string PelvaTecAppName = PureVPNAppName;
         public const string ExternalPropFile = "ExternalPropFile";
         #endregion
 

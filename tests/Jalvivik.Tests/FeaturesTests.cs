@@ -3,8 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using IPC.Client.Lib;
+using IPC.Client.Lib.Models;
+using IPC.Core.Enums;
+using IPC.Core.Models;
 using Jalvivik.Common;
 using Jalvivik.ControlCenter.Net;
+using Jalvivik.Features;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.TaskSchedular;
@@ -115,6 +120,43 @@ namespace Jalvivik.Tests
                 Assert.Equal(channel, response.channelid);
                 Assert.True(response.NotEntitled);
                 Assert.Equal(0, engine.Count);
+            }
+        }
+
+        // The VPN app installed where the VPN feature looks for it (Program Files; under Mono the
+        // environment names it) is the one VPNManager starts: it comes up hidden and answers its pipe.
+        [Fact]
+        public void VPNApp_InstalledWhereTheFeatureLooksIsStartedByTheManager()
+        {
+            string folder = Path.Combine(TestEnv.Root, "ProgramFiles", "PureVPN");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VpnAppStub.exe"), Path.Combine(folder, GlobalVar.PureVPNAppName), true);
+            File.WriteAllText(Path.Combine(folder, "IPC.Client.Lib.dll"), "");
+            File.WriteAllText(Path.Combine(folder, "IPC.Core.dll"), "");
+            Environment.SetEnvironmentVariable("ProgramFiles", Path.GetDirectoryName(folder));
+            Environment.SetEnvironmentVariable("VPNAPP_LOCATIONS", "de:Germany:Berlin");
+            var pipe = new ClientPipe();
+            try
+            {
+                Assert.True(CommonHelper.IsBrandPureVPNInstalled() && CommonHelper.IsBrandPureVPNIPCLibrariesAvailable());
+                Assert.True(VPNManager.LaunchVPNApp("noUI"));
+
+                var answers = new BlockingCollection<string>();
+                pipe.MessageReceived += (s, e) => answers.Add(e.Message);
+                pipe.ConnectAsync(false).Wait();
+                Assert.True(pipe.IsConnected, "the VPN app did not open its pipe");
+                Assert.True(pipe.SendEncryptedMessage(IPCCommands.GetCurrentStatus, "status", null));
+                string answer;
+                Assert.True(answers.TryTake(out answer, 5000));
+                var status = answer.DeserializeObject<IpcStatusLogger>().Data.DeserializeObject<AppStatus>();
+                Assert.Equal(IPC.Client.Lib.Enums.AppState.Minimized, status.AppState);
+            }
+            finally
+            {
+                pipe.SendEncryptedMessage(IPCCommands.ShutDownApplication, "end", null);
+                pipe.ClosePipe();
+                Environment.SetEnvironmentVariable("ProgramFiles", null);
+                Directory.Delete(folder, true);
             }
         }
     }
