@@ -49,7 +49,8 @@ namespace Jalvivik.ControlCenter.Net
                     throw new ArgumentException("Feature cannot be Unknown");
                 }
                 else if (feature == FeatureType.BackupFeature || feature == FeatureType.RestoreFeature ||
-                    feature == FeatureType.TuneupFeature || feature == FeatureType.VulnerabilityFeature)
+                    feature == FeatureType.TuneupFeature || feature == FeatureType.VulnerabilityFeature ||
+                    feature == FeatureType.VPNFeature)
                 {
                     var fs = GetFeature(FeatureToType(feature));
                     // ElementAt(0) throws when OverviewData is empty. That exception is logged and

@@ -123,6 +123,26 @@ namespace Jalvivik.Tests
             }
         }
 
+        // The console's VPN page polls the VPN overview; it answers with the VPN's status (the
+        // feature enabled, as a suite with the VPN has it).
+        [Fact]
+        public void VPNOverview_AnswersTheVPNStatus()
+        {
+            var vpn = _service.GetFeature(typeof(VPNFeature));
+            bool disabled = vpn._disabled;
+            vpn._disabled = false;
+            try
+            {
+                var overview = _service.GetOverviewData(FeatureType.VPNFeature);
+
+                Assert.Equal(VPNManager.VpnStatus.ToString(), overview[GlobalVar.OverviewPagesAttributes.VPN.vpnStatus]);
+            }
+            finally
+            {
+                vpn._disabled = disabled;
+            }
+        }
+
         // The VPN app installed where the VPN feature looks for it (Program Files; under Mono the
         // environment names it) is the one VPNManager starts: it comes up hidden and answers its pipe.
         [Fact]
