@@ -36,8 +36,9 @@ namespace Jalvivik.Stubs.VpnApp
 {
     public static class VpnAppStub
     {
-        // The pipe the SDK's ClientPipe opens (IPC.Client.Lib.ClientPipe.PipeName).
-        private const string PipeName = "IPC.Core.VPNAppPipe";
+        // The pipe the SDK's ClientPipe opens (IPC.Client.Lib.ClientPipe.PipeName), unless VPNAPP_PIPE
+        // names another (a test's own, beside other runs on the machine).
+        private static readonly string PipeName = Environment.GetEnvironmentVariable("VPNAPP_PIPE") ?? "IPC.Core.VPNAppPipe";
 
         public class Request
         {

@@ -155,6 +155,10 @@ namespace Jalvivik.Tests
             File.WriteAllText(Path.Combine(folder, "IPC.Core.dll"), "");
             Environment.SetEnvironmentVariable("ProgramFiles", Path.GetDirectoryName(folder));
             Environment.SetEnvironmentVariable("VPNAPP_LOCATIONS", "de:Germany:Berlin");
+            // A pipe of this test's own, apart from other runs on the machine.
+            string sdkPipe = ClientPipe.PipeName;
+            ClientPipe.PipeName = "VPNAppPipe." + System.Diagnostics.Process.GetCurrentProcess().Id;
+            Environment.SetEnvironmentVariable("VPNAPP_PIPE", ClientPipe.PipeName);
             var pipe = new ClientPipe();
             try
             {
@@ -163,7 +167,10 @@ namespace Jalvivik.Tests
 
                 var answers = new BlockingCollection<string>();
                 pipe.MessageReceived += (s, e) => answers.Add(e.Message);
-                pipe.ConnectAsync(false).Wait();
+                for (int i = 0; i < 3 && !pipe.IsConnected; i++)
+                {
+                    pipe.ConnectAsync(false).Wait();
+                }
                 Assert.True(pipe.IsConnected, "the VPN app did not open its pipe");
                 Assert.True(pipe.SendEncryptedMessage(IPCCommands.GetCurrentStatus, "status", null));
                 string answer;
@@ -176,6 +183,9 @@ namespace Jalvivik.Tests
                 pipe.SendEncryptedMessage(IPCCommands.ShutDownApplication, "end", null);
                 pipe.ClosePipe();
                 Environment.SetEnvironmentVariable("ProgramFiles", null);
+                Environment.SetEnvironmentVariable("VPNAPP_LOCATIONS", null);
+                Environment.SetEnvironmentVariable("VPNAPP_PIPE", null);
+                ClientPipe.PipeName = sdkPipe;
                 Directory.Delete(folder, true);
             }
         }
