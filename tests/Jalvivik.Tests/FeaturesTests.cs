@@ -4,10 +4,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using IPC.Client.Lib;
+using IPC.Client.Lib.Models;
+using IPC.Core.Enums;
+using IPC.Core.Models;
 using Jalvivik.Common;
 using Jalvivik.ControlCenter.Net;
 using Jalvivik.DAL;
 using Jalvivik.Gateway.Entitlement;
+using Jalvivik.Features;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Net;
@@ -268,6 +273,73 @@ namespace Jalvivik.Tests
             Assert.True(AntiVirusDAL.StorePacket(quarantined));
             Assert.Equal("q-" + detectionId, AntiVirusDAL.DetectionIDToQurantineID(detectionId));
             Assert.Equal(AVUtils.ObjectActionFlags.objectActionQuarantined, AntiVirusDAL.GetDetectionPacketAndAttribute(detectionId, out DBAttribute attribute).ObjectActions);
+        }
+
+        // The console's VPN page polls the VPN overview; it answers with the VPN's status (the
+        // feature enabled, as a suite with the VPN has it).
+        [Fact]
+        public void VPNOverview_AnswersTheVPNStatus()
+        {
+            var vpn = _service.GetFeature(typeof(VPNFeature));
+            bool disabled = vpn._disabled;
+            vpn._disabled = false;
+            try
+            {
+                var overview = _service.GetOverviewData(FeatureType.VPNFeature);
+
+                Assert.Equal(VPNManager.VpnStatus.ToString(), overview[GlobalVar.OverviewPagesAttributes.VPN.vpnStatus]);
+            }
+            finally
+            {
+                vpn._disabled = disabled;
+            }
+        }
+
+        // The VPN app installed where the VPN feature looks for it (Program Files; under Mono the
+        // environment names it) is the one VPNManager starts: it comes up hidden and answers its pipe.
+        [Fact]
+        public void VPNApp_InstalledWhereTheFeatureLooksIsStartedByTheManager()
+        {
+            string folder = Path.Combine(TestEnv.Root, "ProgramFiles", "PureVPN");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VpnAppStub.exe"), Path.Combine(folder, GlobalVar.PureVPNAppName), true);
+            File.WriteAllText(Path.Combine(folder, "IPC.Client.Lib.dll"), "");
+            File.WriteAllText(Path.Combine(folder, "IPC.Core.dll"), "");
+            Environment.SetEnvironmentVariable("ProgramFiles", Path.GetDirectoryName(folder));
+            Environment.SetEnvironmentVariable("VPNAPP_LOCATIONS", "de:Germany:Berlin");
+            // A pipe of this test's own, apart from other runs on the machine.
+            string sdkPipe = ClientPipe.PipeName;
+            ClientPipe.PipeName = "VPNAppPipe." + System.Diagnostics.Process.GetCurrentProcess().Id;
+            Environment.SetEnvironmentVariable("VPNAPP_PIPE", ClientPipe.PipeName);
+            var pipe = new ClientPipe();
+            try
+            {
+                Assert.True(CommonHelper.IsBrandPureVPNInstalled() && CommonHelper.IsBrandPureVPNIPCLibrariesAvailable());
+                Assert.True(VPNManager.LaunchVPNApp("noUI"));
+
+                var answers = new BlockingCollection<string>();
+                pipe.MessageReceived += (s, e) => answers.Add(e.Message);
+                for (int i = 0; i < 3 && !pipe.IsConnected; i++)
+                {
+                    pipe.ConnectAsync(false).Wait();
+                }
+                Assert.True(pipe.IsConnected, "the VPN app did not open its pipe");
+                Assert.True(pipe.SendEncryptedMessage(IPCCommands.GetCurrentStatus, "status", null));
+                string answer;
+                Assert.True(answers.TryTake(out answer, 5000));
+                var status = answer.DeserializeObject<IpcStatusLogger>().Data.DeserializeObject<AppStatus>();
+                Assert.Equal(IPC.Client.Lib.Enums.AppState.Minimized, status.AppState);
+            }
+            finally
+            {
+                pipe.SendEncryptedMessage(IPCCommands.ShutDownApplication, "end", null);
+                pipe.ClosePipe();
+                Environment.SetEnvironmentVariable("ProgramFiles", null);
+                Environment.SetEnvironmentVariable("VPNAPP_LOCATIONS", null);
+                Environment.SetEnvironmentVariable("VPNAPP_PIPE", null);
+                ClientPipe.PipeName = sdkPipe;
+                Directory.Delete(folder, true);
+            }
         }
     }
 }
