@@ -10,9 +10,10 @@ namespace Jalvivik.Common
     public class Directories : Net35.Directories
     {
         #region Install folder
+        /// <summary>The installed product's folder, as its installer records it; empty when nothing is installed.</summary>
         public static string GetRootInstallFolder()
         {
-            return GetSuiteInstallFolder();
+            return RegHelper.GetValue(GlobalVar.PRODUCT_UNINSTALL_ROOT_KEY, GlobalVar.InstallLocationRegKey, string.Empty);
         }
 
         public static string GetAntiVirusFolder() => Path.Combine(GetSuiteInstallFolder(), "AntiVirus");

@@ -23,7 +23,7 @@ namespace Jalvivik.Common
             return Exports.ExecuteProcess(path, args, timeout, windowStyle);
         }
 
-        public static bool ExecuteProcess(string path, string args, out int exitCode, int timeout = 0, ProcessWindowStyle windowStyle = ProcessWindowStyle.Hidden)
+        public static bool ExecuteProcess(string path, string args, out int exitCode, int timeout = -1, ProcessWindowStyle windowStyle = ProcessWindowStyle.Hidden)
         {
             return Exports.ExecuteProcess(path, args, out exitCode, timeout, windowStyle);
         }

@@ -23,7 +23,7 @@ namespace Jalvivik.Tests
     public class InstallerTests
     {
         private static readonly string Dir = Path.Combine(TestEnv.Root, "Installers");
-        private static readonly string Helper = Path.Combine(Dir, "helper.exe");
+        internal static readonly string Helper = Path.Combine(Dir, "helper.exe");
 
         static InstallerTests()
         {

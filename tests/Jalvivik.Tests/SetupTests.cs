@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Jalvivik.Common;
+using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Setup;
+using Jalvivik.Setup;
+using Jalvivik.Setup.SetupFeatures;
 using Jalvivik.Setup.VM;
 using Xunit;
 
@@ -11,6 +16,8 @@ namespace Jalvivik.Tests
 {
     /// <summary>
     /// Issue 16: the setup engine's choice of setup type and the welcome page's verification question.
+    /// Issue 31: install, upgrade and competitor removal steps. The
+    /// packages and uninstallers they run are InstallerTests' helper.exe ("helper.exe FILE CODE").
     /// </summary>
     public class SetupTests
     {
@@ -110,6 +117,55 @@ namespace Jalvivik.Tests
             }
             Assert.True(finished.WaitOne(0));
             Assert.False((bool)verified.GetValue(setup));
+        }
+
+        private static SetupProperties Props()
+        {
+            return new SetupProperties { SuiteTag = SuiteTypeTag.Premium, Lang = "en", Brand = "NordeVik" };
+        }
+
+        [Fact]
+        public void PackageExtractionWaitsForThePackageAndTakesItsExitCode()
+        {
+            string marker = Path.Combine(TestEnv.Root, "extracted");
+            var package = new InstallMgr(Path.Combine(TestEnv.Root, "Packages"), InstallerTests.Helper, "en", SuiteTypeTag.Premium);
+            // the package gets the extraction's arguments, here "FILE CODE"; no newer package is looked for
+            Assert.True(package.ExtractIT("\"" + marker + "\" 0 " + SetupArgs.noPkgUpgradeCheck));
+            Assert.True(File.Exists(marker));
+            Assert.False(package.ExtractIT("\"" + marker + "\" 2 " + SetupArgs.noPkgUpgradeCheck));
+        }
+
+        [Fact]
+        public void UpgradeEndsOnTheRebootPromptWhateverHappened()
+        {
+            var upgrade = new MajorUpgradeCU(SuiteTypeTag.Premium, "en", Props());
+            // the progress display fails at its first call (the old version stays): the user is still asked to reboot
+            int calls = 0;
+            SetupResult result = upgrade.OnPerformAction(progress =>
+            {
+                if (calls++ == 0)
+                {
+                    throw new InvalidOperationException("progress");
+                }
+            });
+            Assert.True(result.ResultOk);
+            Assert.True(result.ShowRebootButton);
+        }
+
+        [Fact]
+        public void RemovingAnOlderVersionEndsOnTheRebootPage()
+        {
+            string marker = Path.Combine(TestEnv.Root, "uninstalled");
+            var older = new UninstallPkgItem(SetupHelper.PkgName.Root, GlobalVar.PRODUCT_UNINSTALL_ROOT_KEY, GlobalVar.ControlCenterName)
+            {
+                PrimaryPkg = true,
+                UninstallCmd = InstallerTests.Helper,
+                UninstallArgs = "\"" + marker + "\" 0"
+            };
+            SetupResult result = new SuiteInstall(SuiteTypeTag.Premium, "en", Props()).OnUninstallCompetitors(new List<object> { older }, null);
+            Assert.True(File.Exists(marker));
+            Assert.True(result.ResultOk);
+            Assert.True(result.ShowRebootButton);
         }
     }
 }

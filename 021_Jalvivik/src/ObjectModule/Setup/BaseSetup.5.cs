@@ -334,7 +334,7 @@ namespace Jalvivik.ObjectModule.Setup
 
         /// <summary>
         /// Removes the items _onCheckCompetitors found, with their own uninstallers. ResultOk false
-        /// when one of them could not be removed.
+        /// when one of them could not be removed; after a removal the result asks for the reboot.
         /// </summary>
         protected SetupResult _onUninstallCompetitors(List<object> data, Action<SetupCallBackItem> CallBack)
         {
@@ -355,6 +355,15 @@ namespace Jalvivik.ObjectModule.Setup
                     res.AppendAddRemoveLink = true;
                     res.PrimaryButtonName = ResourceMgr.Instance.GetValue("JID_ButtonClose");
                     res.ErrorCode = GlobalVar.ErrorCodes._error_ERROR_INSTALL_FAILED;
+                }
+                else if (items.Count > 0)
+                {
+                    // The install goes on after the reboot, in the continued setup.
+                    res.ShowRebootButton = true;
+                    res.ErrorTitle = ResourceMgr.Instance.GetValue("JID_RebootToComplete");
+                    res.AddDescription(ResourceMgr.Instance.GetValue("JID_SetupAutoResume"), true);
+                    res.PrimaryButtonName = ResourceMgr.Instance.GetValue("JID_Reboot");
+                    res.RebootIgnoredPrimaryButtonName = ResourceMgr.Instance.GetValue("JID_ButtonClose");
                 }
 
                 progress.Progress = "100";

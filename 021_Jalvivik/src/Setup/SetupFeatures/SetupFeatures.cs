@@ -405,6 +405,7 @@ namespace Jalvivik.Setup.SetupFeatures
 
             // The result is forced to success whatever happened; failures reach only the counters
             // and the log, and the user still gets the reboot prompt.
+            _performActionResult = res;
             _performActionResult.ResultOk = res.ResultOk = true;
 
             // Reboot is not automatic; the user gets a reboot button, cannot cancel the prompt,
