@@ -177,8 +177,8 @@ public class SetupHelper
 	public class ContinuesInstall
 	{
 		/// <summary>
-		/// Copies the installer binary and Jalvivik.Common.dll into a new folder under the install
-		/// service folder and runs the copy with /I. It then stores an optional command under
+		/// Copies the installer binary and the assemblies it loads into a new folder under the
+		/// install service folder and runs the copy with /I. It then stores an optional command under
 		/// CompanyRunRootKey. Any exception gives false.
 		/// </summary>
 		public static bool Create(string command, string args = "", RunSetupType runType = RunSetupType.RunOnce)
@@ -204,10 +204,11 @@ public class SetupHelper
 					throw new InvalidOperationException("ContinuousInstall -Source file is missing: " + directoryName);
 				}
 				Directory.CreateDirectory(text2);
-				File.Copy(sourceFileName, path, overwrite: true);
-				string sourceFileName2 = Path.Combine(directoryName, "Jalvivik.Common.dll");
-				path = Path.Combine(text2, "Jalvivik.Common.dll");
-				File.Copy(sourceFileName2, path, overwrite: true);
+				// The copied service starts from its folder: the assemblies it loads go along.
+				if (!Exports.CopyProgram(sourceFileName, path))
+				{
+					throw new InvalidOperationException("ContinuousInstall -Copy failed: " + text2);
+				}
 				Logger.Instance.Trace("ContinuousInstall -Creating install service now...command: " + Path.Combine(text2, GlobalVar.INSTALLER_BIN_NAME));
 				// This waits up to 600000 ms. Only IsInstalled is logged; the exit code is not
 				// checked.

@@ -84,8 +84,9 @@ namespace Jalvivik.Common
 
         /// <summary>
         /// Prepares a command line that deletes a folder through the helper utility. The utility is
-        /// first copied to a uniquely named file in the temp data folder, so it can run while the
-        /// application folder, its own source included, is being removed.
+        /// first copied, with the assemblies it loads, to a uniquely named file in the temp data
+        /// folder, so it can run while the application folder, its own source included, is being
+        /// removed.
         /// </summary>
         public static bool GetDeleteFolderCommand(string folderToDelete, out string command, out string arg)
         {
@@ -106,7 +107,10 @@ namespace Jalvivik.Common
                 } 
                 catch (Exception){}
 
-                File.Copy(jalvivikUtilityFullPath, destPath, true);
+                if (!Net35.Exports.CopyProgram(jalvivikUtilityFullPath, destPath))
+                {
+                    return false;
+                }
                 command = destPath;
                 // An empty folder argument means the application's own folder. The folder is
                 // wrapped in GlobalVar._slash and followed by the current process id, so the

@@ -82,14 +82,72 @@ namespace Jalvivik.Common.Net35
             return false;
         }
 
+        /// <summary>
+        /// Copies a program to targetFile with the build's assemblies it loads: those its
+        /// references name (and theirs) that lie beside the program. The .config files go along.
+        /// An assembly already copied there, or held open by a running copy, is left as it is.
+        /// False when the program could not be copied.
+        /// </summary>
+        public static bool CopyProgram(string sourceFile, string targetFile)
+        {
+            try
+            {
+                string sourceFolder = Path.GetDirectoryName(sourceFile);
+                string targetFolder = Path.GetDirectoryName(targetFile);
+                Directory.CreateDirectory(targetFolder);
+                File.Copy(sourceFile, targetFile, true);
+                if (File.Exists(sourceFile + ".config"))
+                {
+                    File.Copy(sourceFile + ".config", targetFile + ".config", true);
+                }
+                var pending = new System.Collections.Generic.Queue<string>(new[] { sourceFile });
+                var seen = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase) { sourceFile };
+                while (pending.Count > 0)
+                {
+                    foreach (AssemblyName reference in Assembly.ReflectionOnlyLoadFrom(pending.Dequeue()).GetReferencedAssemblies())
+                    {
+                        string file = Path.Combine(sourceFolder, reference.Name + ".dll");
+                        if (!File.Exists(file) || !seen.Add(file))
+                        {
+                            continue;
+                        }
+                        pending.Enqueue(file);
+                        foreach (string part in new[] { file, file + ".config" })
+                        {
+                            string target = Path.Combine(targetFolder, Path.GetFileName(part));
+                            try
+                            {
+                                // A copy that is already there (same size and time) may be in use by
+                                // an earlier program copy: it is not written again.
+                                if (File.Exists(part) && !(File.Exists(target) && new FileInfo(target).Length == new FileInfo(part).Length
+                                    && File.GetLastWriteTimeUtc(target) == File.GetLastWriteTimeUtc(part)))
+                                {
+                                    File.Copy(part, target, true);
+                                }
+                            }
+                            catch (IOException e)
+                            {
+                                Logger.Instance.Warn($"CopyProgram - {target} kept as it is: {e.Message}");
+                            }
+                        }
+                    }
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Instance.Error($"CopyProgram Error - {sourceFile}: {e.Message}");
+            }
+            return false;
+        }
+
         public static string GetInstallServiceFolder()
         {
             try
             {
-                // Builds a path under CommonApplicationData, the ProgramDataFolder subfolder, then
-                // StoredData\InstSrv.
-                return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), GlobalVar.ProgramDataFolder),
-                                    @"StoredData\InstSrv");
+                // StoredData\InstSrv under the product's data folder (ProgramData\<ProgramDataFolder>
+                // unless the DataFolder setting names another).
+                return Path.Combine(Directories.GetStoredDataFolder(), "InstSrv");
             }
             catch (Exception e)
             {

@@ -40,10 +40,10 @@ namespace Jalvivik.Tests
 
         /// <summary>
         /// Runs job in a new AppDomain as the program would run: its entry assembly is an exe (helper.exe,
-        /// which the programs take for their own file) and its appSettings hold the given values.
-        /// Data goes in and out through the domain's GetData/SetData.
+        /// or a copy of it given as entry, which the programs take for their own file) and its appSettings
+        /// hold the given values. Data goes in and out through the domain's GetData/SetData.
         /// </summary>
-        internal static AppDomain InDomain(Dictionary<string, string> settings, Dictionary<string, object> data, CrossAppDomainDelegate job)
+        internal static AppDomain InDomain(Dictionary<string, string> settings, Dictionary<string, object> data, CrossAppDomainDelegate job, string entry = null)
         {
             var doc = new XmlDocument();
             doc.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
@@ -64,7 +64,7 @@ namespace Jalvivik.Tests
             {
                 domain.SetData(pair.Key, pair.Value);
             }
-            domain.ExecuteAssembly(Helper, new[] { Path.Combine(Dir, "entry"), "0" });
+            domain.ExecuteAssembly(entry ?? Helper, new[] { Path.Combine(Dir, "entry"), "0" });
             domain.DoCallBack(job);
             return domain;
         }

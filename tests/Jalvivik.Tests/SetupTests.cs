@@ -10,13 +10,14 @@ using Jalvivik.ObjectModule.Setup;
 using Jalvivik.Setup;
 using Jalvivik.Setup.SetupFeatures;
 using Jalvivik.Setup.VM;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Jalvivik.Tests
 {
     /// <summary>
     /// Issue 16: the setup engine's choice of setup type and the welcome page's verification question.
-    /// Issue 31: install, upgrade and competitor removal steps. The
+    /// Issue 31: install, upgrade and competitor removal steps, and the continued setup's queue. The
     /// packages and uninstallers they run are InstallerTests' helper.exe ("helper.exe FILE CODE").
     /// </summary>
     public class SetupTests
@@ -166,6 +167,52 @@ namespace Jalvivik.Tests
             Assert.True(File.Exists(marker));
             Assert.True(result.ResultOk);
             Assert.True(result.ShowRebootButton);
+        }
+
+        private static void QueueContinuedSetup()
+        {
+            AppDomain.CurrentDomain.SetData("created", SetupHelper.ContinuesInstall.Create(CommonHelper.GetSelfName(), "argsFilePath args.txt"));
+        }
+
+        [Fact]
+        public void ContinuedSetupIsQueuedForTheCopiedInstallerService()
+        {
+            // the setup's folder: the setup (a copy of helper.exe), the installer service and the assemblies it loads
+            string setupDir = Path.Combine(TestEnv.Root, "SetupFolder");
+            Directory.CreateDirectory(setupDir);
+            string[] loaded = { GlobalVar.INSTALLER_BIN_NAME, "Jalvivik.Core.dll", "Jalvivik.Common.Net35.dll", "Newtonsoft.Json.dll" };
+            foreach (string file in loaded)
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(setupDir, file), true);
+            }
+            string setup = Path.Combine(setupDir, "setup.exe");
+            File.Copy(InstallerTests.Helper, setup, true);
+            string[] before;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(GlobalVar.CompanyRunRootKey))
+            {
+                before = key.GetValueNames();
+            }
+            AppDomain domain = InstallerTests.InDomain(new Dictionary<string, string>(), new Dictionary<string, object>(), QueueContinuedSetup, setup);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(GlobalVar.CompanyRunRootKey))
+            {
+                string name = key.GetValueNames().Except(before).SingleOrDefault();
+                try
+                {
+                    Assert.True((bool)domain.GetData("created"));
+                    Assert.StartsWith("RunOnce_", name);
+                    Assert.Equal("\"" + setup + "\" argsFilePath args.txt", (string)key.GetValue(name));
+                    string copy = Path.Combine(Directories.GetStoredDataFolder(), "InstSrv", GlobalVar.BRAND_NAME_NO_SPACES + "_" + name.Substring("RunOnce_".Length));
+                    Assert.All(loaded, file => Assert.True(File.Exists(Path.Combine(copy, file)), file));
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                    if (name != null)
+                    {
+                        key.DeleteValue(name, false);
+                    }
+                }
+            }
         }
     }
 }

@@ -70,6 +70,43 @@ namespace Jalvivik.Tests
             Assert.False(Directory.Exists(dir));
         }
 
+        private static void DeleteFolderCommand()
+        {
+            AppDomain domain = AppDomain.CurrentDomain;
+            domain.SetData("made", DirectoryHelper.GetDeleteFolderCommand((string)domain.GetData("dir"), out string command, out string arg));
+            domain.SetData("command", command);
+            domain.SetData("arg", arg);
+        }
+
+        [Fact]
+        public void DelayedDelete_TheCopiedUtilityDeletesTheFolder()
+        {
+            string dir = NewDir("delayed");
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "x");
+            if (Directory.Exists(Directories.GetStoredDataTempFolder()))
+            {
+                Directory.Delete(Directories.GetStoredDataTempFolder(), true);
+            }
+            // built where the product's assemblies lie (the test domain runs shadow copies of them)
+            AppDomain domain = InstallerTests.InDomain(new Dictionary<string, string>(), new Dictionary<string, object> { { "dir", dir } }, DeleteFolderCommand);
+            try
+            {
+                Assert.True((bool)domain.GetData("made"));
+                string command = (string)domain.GetData("command"), arg = (string)domain.GetData("arg");
+                Assert.Equal(Directories.GetStoredDataTempFolder(), Path.GetDirectoryName(command));
+                using (Process caller = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false }))
+                {
+                    // the command as the setup hands it on, waiting for a caller that ends instead of this process
+                    Assert.Equal(0, RunMono(command, arg.Substring(0, arg.LastIndexOf(' ') + 1) + caller.Id));
+                }
+                Assert.False(Directory.Exists(dir));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
         [Fact]
         public void ResolvePaths_WritesPairsBackTheWayFeaturesServiceReadsThem()
         {
