@@ -23,13 +23,14 @@ namespace Jalvivik.ObjectModule.Tuneup
 
     /// <summary>
     /// The statistics the engine reports with a finished tune-up run ("ScanStats" of the response
-    /// packet): the category counts and when and how the last run went.
+    /// packet): the category counts and when and how the last run went. A value type, as its
+    /// callers take it (default, Equals(default)); statistics is null in the default value.
     /// </summary>
-    public class ScanStatistics
+    public struct ScanStatistics
     {
-        public Statistics statistics = new Statistics();
+        public Statistics statistics;
         public bool lastScanFinished;
-        public TuneupScanType lastScanType = TuneupScanType.Unknown;
+        public TuneupScanType lastScanType;
         public int stLastScanTime;
         public int stLastScanEndTime;
     }

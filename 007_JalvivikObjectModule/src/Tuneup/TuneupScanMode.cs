@@ -2,11 +2,12 @@ namespace Jalvivik.ObjectModule.Tuneup
 {
     /// <summary>
     /// What a tune-up run does: only look for issues, or fix them. The value is sent as an integer
-    /// in the scan packets ("ScanMode") and stored in the reports.
+    /// in the scan packets ("ScanMode", "runningScanMode": 1 scan, 2 clean, as TuneupBase writes and
+    /// TuneupReporter reads it) and stored in the reports.
     /// </summary>
     public enum TuneupScanMode
     {
-        Scan = 0,
-        Clean = 1
+        Scan = 1,
+        Clean = 2
     }
 }
