@@ -192,9 +192,9 @@ namespace Jalvivik.ControlCenterSrv
                     if(tuneupEvent.VulnerabilityScan)
                     {
                         if (tuneupEvent.ScanMode == ObjectModule.Tuneup.TuneupScanMode.Clean)
-                            packet.subtype = Protocol.Tuneup.subTypeVulnerabilityScan;
-                        else
                             packet.subtype = Protocol.Tuneup.subTypeVulnerabilityClean;
+                        else
+                            packet.subtype = Protocol.Tuneup.subTypeVulnerabilityScan;
                     }
                     else
                     {

@@ -1098,6 +1098,7 @@ namespace Jalvivik.Features
             _tuneupSharedSessionData = (TuneupSharedSessionData)privateData;
 
             TuneupPolicyPacket.CreateDefaultTuneupPolicy(_productType);
+            TuneupPolicyPacket.CreateDefaultVulnerabilityPolicy(_productType);
             _createDefaultScheduledTask();
             _scanFixIntervalDays = Tuneup.ScanFixIntervalDays;
             return true;
