@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using Jalvivik.Common;
@@ -88,6 +89,34 @@ namespace Jalvivik.Tests
                 Assert.True(queue.Push(DalTests.Detection("scan-q", "det-q")));
                 Assert.True(stored.WaitOne(10000));
                 Assert.Equal("det-q", AntiVirusDAL.GetDetectionPacketAndAttribute("det-q", out DBAttribute attribute).DetectionID);
+            }
+            finally
+            {
+                queue.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            }
+        }
+
+        // A vulnerability scan counts as issues reported, a vulnerability clean as issues fixed.
+        [Fact]
+        public void VulnerabilityScanAndCleanResults_AreStoredAsReportedAndFixed()
+        {
+            DalTests.DeleteDb(CommonDAL.TuneupDataBaseFilePath);
+            var queue = new DatabaseQueue();
+            var stored = new CountdownEvent(2);
+            queue._onDatabaseStore += (sender, packet) => stored.Signal();
+            try
+            {
+                Assert.True(queue.OnStart());
+                foreach (var mode in new[] { ObjectModule.Tuneup.TuneupScanMode.Scan, ObjectModule.Tuneup.TuneupScanMode.Clean })
+                {
+                    var result = new TuneupScanResponsePacket(Guid.NewGuid().ToString(), "") { Result = Protocol.Result.Succeeded, VulnerabilityScan = true, ScanMode = mode };
+                    result.Val = mode == ObjectModule.Tuneup.TuneupScanMode.Scan ? "3" : "2";
+                    result.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
+                    Assert.True(queue.Push(result));
+                }
+                Assert.True(stored.Wait(10000));
+                Assert.Equal(3, TuneupDAL.GetVulnerabilityROIReported(7));
+                Assert.Equal(2, TuneupDAL.GetVulnerabilityROIFixed(7));
             }
             finally
             {
