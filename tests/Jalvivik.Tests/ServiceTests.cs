@@ -98,6 +98,34 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A vulnerability scan counts as issues reported, a vulnerability clean as issues fixed.
+        [Fact]
+        public void VulnerabilityScanAndCleanResults_AreStoredAsReportedAndFixed()
+        {
+            DalTests.DeleteDb(CommonDAL.TuneupDataBaseFilePath);
+            var queue = new DatabaseQueue();
+            var stored = new CountdownEvent(2);
+            queue._onDatabaseStore += (sender, packet) => stored.Signal();
+            try
+            {
+                Assert.True(queue.OnStart());
+                foreach (var mode in new[] { ObjectModule.Tuneup.TuneupScanMode.Scan, ObjectModule.Tuneup.TuneupScanMode.Clean })
+                {
+                    var result = new TuneupScanResponsePacket(Guid.NewGuid().ToString(), "") { Result = Protocol.Result.Succeeded, VulnerabilityScan = true, ScanMode = mode };
+                    result.Val = mode == ObjectModule.Tuneup.TuneupScanMode.Scan ? "3" : "2";
+                    result.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
+                    Assert.True(queue.Push(result));
+                }
+                Assert.True(stored.Wait(10000));
+                Assert.Equal(3, TuneupDAL.GetVulnerabilityROIReported(7));
+                Assert.Equal(2, TuneupDAL.GetVulnerabilityROIFixed(7));
+            }
+            finally
+            {
+                queue.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            }
+        }
+
         [Fact]
         public void UpdateResultPushedToDatabaseQueue_IsStoredUnlessItFailed()
         {
