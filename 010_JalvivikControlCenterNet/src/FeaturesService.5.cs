@@ -56,7 +56,7 @@ namespace Jalvivik.ControlCenter.Net
 
                 FeatureType feature = FeatureType.UnknownFeature;
                 if (productType == ProductType.SuiteProduct)
-                    feature = FeatureType.AntiVirusFeature;
+                    feature = FeatureType.ProductSuiteFeature;
                 else if (productType == ProductType.TuneupStandAloneProduct)
                     feature = FeatureType.ProductTuneupFeature;
                 else if (productType == ProductType.BackupStandAloneProduct)
@@ -82,7 +82,7 @@ namespace Jalvivik.ControlCenter.Net
                     throw new ArgumentException(String.Format("feature '{0}' is not supported", feature));
                 }
 
-                if (feature != FeatureType.AntiVirusFeature 
+                if (feature != FeatureType.ProductSuiteFeature 
                     && feature != FeatureType.ProductTuneupFeature
                     && feature != FeatureType.ProductBackupFeature)
                 {
@@ -410,12 +410,12 @@ namespace Jalvivik.ControlCenter.Net
             {
                 var startTime = DateTime.Now;
                 Logger.Instance.Trace("FeatureService GetPolicies[SubTypeNotificationsSnapshot]: Request for SubTypeNotificationsSnapshot...");
-                if (feature == FeatureType.AntiVirusFeature ||
+                if (feature == FeatureType.ProductSuiteFeature ||
                     feature == FeatureType.ProductBackupFeature ||
                     feature == FeatureType.ProductTuneupFeature)
                 {
                     var productType = ProductType.UnknownProduct;
-                    if (feature == FeatureType.AntiVirusFeature)
+                    if (feature == FeatureType.ProductSuiteFeature)
                     {
                         productType = ProductType.SuiteProduct;
                     }
@@ -571,7 +571,7 @@ namespace Jalvivik.ControlCenter.Net
             }
 
             var result = this.GetFeature(FeatureToType(feature)).SetPolicies(policies);
-            if (feature == FeatureType.AntiVirusFeature)
+            if (feature == FeatureType.ProductSuiteFeature)
             {
                 ProxyHelper.OnSettingsChange();
             }

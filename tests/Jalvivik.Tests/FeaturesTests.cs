@@ -117,5 +117,19 @@ namespace Jalvivik.Tests
                 Assert.Equal(0, engine.Count);
             }
         }
+
+        // The console's first load asks the suite's properties and home notices of the suite's product
+        // feature (the AV feature has no properties): both answer.
+        [Fact]
+        public void SuiteProperties_AndHomeNotices_ComeFromTheProductSuiteFeature()
+        {
+            var packet = new PropertiesPacket();
+            Assert.True(packet.GetPacket(_service.GetProperties(ProductType.SuiteProduct, false, System.Diagnostics.Process.GetCurrentProcess().Id)));
+            Assert.True(packet.PrerequisitesReady);
+            Assert.Equal(ProductType.SuiteProduct, packet.Products.CurrentProductType);
+
+            var notices = _service.GetPolicies(FeatureType.ProductSuiteFeature, new List<string> { Protocol.ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole });
+            Assert.Contains(notices, n => GenericPacket.GetPacketEx(n).subtype == Protocol.ControlCenter.SubTypeNotificationsSnapshot);
+        }
     }
 }
