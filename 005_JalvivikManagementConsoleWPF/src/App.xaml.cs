@@ -36,8 +36,9 @@ namespace Jalvivik.ManagementConsole.WPF
                 MainWindow = new MainWindow();
                 MainWindow.Show();
 
-                // "FirstLoad" makes the command resolve the application state and build the menu.
-                InteractivityVM.Instance.ExecuteCommand(null, null, e.Args.Concat(new[] { "FirstLoad" }).ToArray());
+                // The arguments go through the same parse as a second instance's; "FirstLoad" makes
+                // the command resolve the application state and build the menu.
+                ExManagementConsoleServices.ExecuteArgs(e.Args, e.Args.Concat(new[] { "FirstLoad" }).ToArray());
             }
             catch (Exception ex)
             {

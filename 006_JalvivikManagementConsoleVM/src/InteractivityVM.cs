@@ -2007,6 +2007,19 @@ namespace Jalvivik.ManagementConsole.VM
                 return;
             }
 
+            // A scan viewer's request resolves the state itself, in requested-scan mode.
+            if (cmdType == ExManagementConsoleServices.ArgCmdType.RequestPerformScan)
+            {
+                RequestPerformScan(data);
+                return;
+            }
+
+            if (cmdType == ExManagementConsoleServices.ArgCmdType.RequestPerformBackup)
+            {
+                RequestPerformBackup(data);
+                return;
+            }
+
             if (extraArgs != null &&  extraArgs.Contains(ManagementConsoleServices.executedByTray))
             {
                 FeaturesDataAccess fda = new FeaturesDataAccess();

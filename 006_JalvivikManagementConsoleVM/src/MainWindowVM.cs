@@ -698,7 +698,8 @@ namespace Jalvivik.ManagementConsole.VM
         /// <summary>
         /// Several features share one page: PerformanceService and SecureWebBrowser map to the
         /// performance page; VCP and VTSService to the vulnerability page;
-        /// NetworkBackup, BackupService and Infrastructure to the backup page. Unlisted features
+        /// NetworkBackup, BackupService and Infrastructure to the backup page. The product's feature
+        /// types, which the service's properties list, map as in MainWindowView. Unlisted features
         /// yield null.
         /// </summary>
         private BaseVM ViewModelFromFeatureImp(FeatureType feature )
@@ -711,6 +712,7 @@ namespace Jalvivik.ManagementConsole.VM
                 case FeatureType.ReportManager:
                     break;
                 case FeatureType.SelfDefense:
+                case FeatureType.AntiVirusFeature:
                     returnValue = vmSecurityPage;
                     break;
                 case FeatureType.SecureNow:
@@ -722,6 +724,7 @@ namespace Jalvivik.ManagementConsole.VM
                 case FeatureType.LockDownUtil:
                     break;
                 case FeatureType.DataGuard:
+                case FeatureType.myKidsFeature:
                     returnValue = vmFamilyProtectionPage;
                     break;
                 case FeatureType.FileFolderAccessControl:
@@ -741,12 +744,20 @@ namespace Jalvivik.ManagementConsole.VM
                     returnValue = vmBackupPage;
                     break;
                 case FeatureType.VTSService:
+                case FeatureType.VulnerabilityFeature:
+                case FeatureType.VulnerabilitySAFeature:
                     returnValue = vmVulnerabilityPage;
                     break;
                 case FeatureType.PerformanceService:
+                case FeatureType.TuneupFeature:
+                case FeatureType.TuneupSAFeature:
+                case FeatureType.ProductTuneupFeature:
                     returnValue = vmPerformancePage;
                     break;
                 case FeatureType.BackupService:
+                case FeatureType.BackupFeature:
+                case FeatureType.BackupSAFeature:
+                case FeatureType.ProductBackupFeature:
                     returnValue = vmBackupPage;
                     break;
                 case FeatureType.PasswordPro:

@@ -364,6 +364,8 @@ namespace Jalvivik.ObjectModule
             ShowAVHistoryReportPage,
             AutoTestMode,
             ShowVPNSettings,
+            RequestPerformScan,
+            RequestPerformBackup,
             Unknown
         }
 
@@ -518,6 +520,12 @@ namespace Jalvivik.ObjectModule
                         {
                             cmdType = ArgCmdType.ShowVPNSettings;
                         }
+                        else if (RequestedScan(args, out subTypeMessage))
+                        {
+                            // The scan viewers' arguments: the feature and the request file the service wrote.
+                            cmdType = args[0] == FeatureType.BackupFeature.ToString() || args[0] == FeatureType.BackupSAFeature.ToString()
+                                ? ArgCmdType.RequestPerformBackup : ArgCmdType.RequestPerformScan;
+                        }
 
                         else
                         {
@@ -535,6 +543,36 @@ namespace Jalvivik.ObjectModule
             {
                 Logger.Instance.Error("Error - " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Runs this instance's own arguments through the same parse as those a second instance
+        /// forwards through the queue.
+        /// </summary>
+        public static void ExecuteArgs(string[] args, string[] extraArgs)
+        {
+            GenericPacket packet = new GenericPacket(Protocol.Generic.Type, Protocol.Generic.SubTypeArgs, Guid.NewGuid().ToString());
+            packet.AddValue(Protocol.Generic.SubTypeArgs, string.Join(" ", args));
+            packet.AddValue(Protocol.Generic.SubTypeExtraArgs, string.Join(" ", extraArgs));
+            _watcher__folderWatchHandler(Protocol.Priority.High, packet.ToJson());
+        }
+
+        /// <summary>
+        /// "&lt;feature&gt; &lt;file&gt;": the request a feature's ScanNow saved encrypted for the scan
+        /// viewer (the rest of the arguments is the path, which may hold spaces). data is the
+        /// request packet; the file is deleted once read.
+        /// </summary>
+        private static bool RequestedScan(string[] args, out string data)
+        {
+            data = string.Empty;
+            string path = string.Join(" ", args.Skip(1));
+            if (args.Length < 2 || !Enum.TryParse(args[0], out FeatureType feature) || !File.Exists(path))
+            {
+                return false;
+            }
+
+            data = GenericPacket.Load(path, true)?.ToJson() ?? string.Empty;
+            return true;
         }
 
         private static FolderWatcher _watcher = null;

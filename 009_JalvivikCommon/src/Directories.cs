@@ -43,7 +43,8 @@ namespace Jalvivik.Common
         public static string GetStoredDataTempFolder() => Path.Combine(GetStoredDataFolder(), "Temp");
         public static string GetSavedPacketsFolder() => Path.Combine(GetStoredDataFolder(), "SavedPackets");
         public static string GetEventViewerQueueFolder() => Path.Combine(GetProductDataRootFolder(), "Queues", "EventViewer");
-        public static string GetServerWatcherQueueFolder() => Path.Combine(GetProductDataRootFolder(), "Queues", "ServerWatcher");
+        /// <summary>The queue a console watches: named after its exe, as the service's clients write to it (ExManagementConsoleServices.StartClients).</summary>
+        public static string GetServerWatcherQueueFolder() => Path.Combine(GetProductDataRootFolder(), "Queues", Path.GetFileNameWithoutExtension(CommonHelper.GetSelfName()));
 
         /// <summary>The folder of a suite's product data (e.g. the info.json of its kept data).</summary>
         public static string GetProductDataFolder(string suiteText)

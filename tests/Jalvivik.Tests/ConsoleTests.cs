@@ -30,12 +30,12 @@ namespace Jalvivik.Tests
             var products = new Products { CurrentProductType = ProductType.SuiteProduct };
             if (withProduct)
             {
-                products.EntitledProducts.Add(new Product { ProductType = ProductType.SuiteProduct, EntitledFeatures = { FeatureType.SelfDefense, FeatureType.BackupService } });
+                products.EntitledProducts.Add(new Product { ProductType = ProductType.SuiteProduct, EntitledFeatures = { FeatureType.AntiVirusFeature, FeatureType.BackupFeature } });
             }
             return new PropertiesPacket
             {
                 Products = products,
-                LeftMenuBarDisplayFeatures = new List<FeatureType> { FeatureType.SelfDefense, FeatureType.BackupService },
+                LeftMenuBarDisplayFeatures = new List<FeatureType> { FeatureType.AntiVirusFeature, FeatureType.BackupFeature },
                 HomePageDisplayFeatures = new List<FeatureType>(),
                 UnSecuredFeatures = new UnSecuredFeatures(),
             };
@@ -45,6 +45,80 @@ namespace Jalvivik.Tests
         {
             typeof(InteractivityVM).GetMethod("ResolveApplicationState", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(InteractivityVM.Instance, new object[] { packet });
+        }
+
+        // Runs command lines through ExManagementConsoleServices.ExecuteArgs and collects what reaches the handler.
+        private static List<Tuple<ExManagementConsoleServices.ArgCmdType, string, string[]>> Parse(params string[][] commandLines)
+        {
+            var got = new List<Tuple<ExManagementConsoleServices.ArgCmdType, string, string[]>>();
+            ExManagementConsoleServices.ExManagementConsoleServicesHandler handler = (cmdType, data, extraArgs) => got.Add(Tuple.Create(cmdType, data, extraArgs));
+            ExManagementConsoleServices._exManagementConsoleServicesHandler += handler;
+            try
+            {
+                foreach (var args in commandLines)
+                {
+                    ExManagementConsoleServices.ExecuteArgs(args, args.Concat(new[] { "FirstLoad" }).ToArray());
+                }
+            }
+            finally
+            {
+                ExManagementConsoleServices._exManagementConsoleServicesHandler -= handler;
+            }
+            return got;
+        }
+
+        // The first instance's own arguments take the parse a second instance's forwarded ones take: the
+        // event viewer's scan report and the scan viewers' request files become their commands.
+        [Fact]
+        public void ExecuteArgs_GivesTheCommandOfEachCommandLine()
+        {
+            var scan = new AVScanRequestPacket("channel");
+            scan.SetQuickScanV2Mode();
+            string scanFile = CommonHelper.SaveEncryptedFile(scan.ToJson(), "RequestPerformScan");
+            string backupFile = CommonHelper.SaveEncryptedFile(new BackupRequestPacket("channel").ToJson(), "RequestPerformScan");
+
+            var got = Parse(new[] { "show_av_scan_report", "id7", "AntiVirusFeature" },
+                            new[] { "AntiVirusFeature", scanFile },
+                            new[] { "BackupFeature", backupFile },
+                            new string[0]);
+
+            Assert.Equal(new[] { ExManagementConsoleServices.ArgCmdType.ShowAVScanReport, ExManagementConsoleServices.ArgCmdType.RequestPerformScan,
+                                 ExManagementConsoleServices.ArgCmdType.RequestPerformBackup, ExManagementConsoleServices.ArgCmdType.Unknown }, got.Select(g => g.Item1).ToArray());
+            Assert.Contains("id7", got[0].Item2);
+            Assert.Contains("FirstLoad", got[0].Item3);
+            Assert.Equal(AVUtils.ScanMode.scanModeQuickV2, AVScanRequestPacket.GetRequestPacket(got[1].Item2, Protocol.RequestedByManagementConsole).ScanMode);
+            Assert.Equal(Protocol.Backup.SubTypeBackupRequest, BackupRequestPacket.GetRequestPacket(got[2].Item2, Protocol.RequestedByManagementConsole).subtype);
+            Assert.False(System.IO.File.Exists(scanFile));
+        }
+
+        // The console's watcher reads the queue named after its exe, where the service's client for a
+        // console of that name writes (ExManagementConsoleServices.StartClients).
+        [Fact]
+        public void ServerWatcher_ReceivesWhatTheClientForItsExeWrites()
+        {
+            var got = new System.Collections.Concurrent.BlockingCollection<ExManagementConsoleServices.ArgCmdType>();
+            ExManagementConsoleServices.ExManagementConsoleServicesHandler handler = (cmdType, data, extraArgs) => got.Add(cmdType);
+            ExManagementConsoleServices._exManagementConsoleServicesHandler += handler;
+            var client = new FolderWatcher(WatcherType.WatcherTypeClient, System.IO.Path.Combine(Directories.GetProductCommonRootFolder(), "Queues",
+                System.IO.Path.GetFileNameWithoutExtension(CommonHelper.GetSelfName())));
+            try
+            {
+                Assert.True(ExManagementConsoleServices.StartServerWatcher());
+                Assert.True(client.OnStart(null));
+                var packet = new GenericPacket(Protocol.Generic.Type, Protocol.Generic.SubTypeArgs, Guid.NewGuid().ToString());
+                packet.AddValue(Protocol.Generic.SubTypeArgs, ManagementConsoleServices.showSubscription);
+                Assert.True(client.Write(packet.ToJson(), Protocol.Priority.High, System.Text.Encoding.UTF8, true));
+
+                ExManagementConsoleServices.ArgCmdType cmdType;
+                Assert.True(got.TryTake(out cmdType, 10000));
+                Assert.Equal(ExManagementConsoleServices.ArgCmdType.ShowSubscriptionPage, cmdType);
+            }
+            finally
+            {
+                client.OnStop(null, null);
+                ExManagementConsoleServices.StopServerWatcher();
+                ExManagementConsoleServices._exManagementConsoleServicesHandler -= handler;
+            }
         }
 
         [Fact]

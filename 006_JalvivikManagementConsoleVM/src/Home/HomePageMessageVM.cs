@@ -89,10 +89,12 @@ namespace Jalvivik.ManagementConsole.VM.Home
                 string policies = null;
                 try
                 {
-                    // Only the first returned policy string is used. A null result is turned into
-                    // an exception so that it is logged and rethrown like any other load failure.
-                    policies = fda.GetPolicies(ExManagementConsoleServices.GetProductFeature(), new List<string>{Protocol.ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole}).FirstOrDefault();
-                    if (policies == null) throw new Exception("GetPolicies returns null");
+                    // Only the first returned policy string is used. A failed call (null) is turned
+                    // into an exception so that it is logged and rethrown like any other load
+                    // failure; an empty answer means there are no messages.
+                    List<string> answer = fda.GetPolicies(ExManagementConsoleServices.GetProductFeature(), new List<string>{Protocol.ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole});
+                    if (answer == null) throw new Exception("GetPolicies returns null");
+                    policies = answer.FirstOrDefault();
                 }
                 catch (Exception ex)
                 {
@@ -108,7 +110,9 @@ namespace Jalvivik.ManagementConsole.VM.Home
                 // create packet from data
                 try
                 {
-                    _daPacket = new NotificationCenterPacket(policies);
+                    _daPacket = policies == null
+                        ? new NotificationCenterPacket { NotificationCenterSnapshot = new NotificationCenterSnapshot() }
+                        : new NotificationCenterPacket(policies);
                     Model = (HomePageMessageModel.FromDA(_daPacket.NotificationCenterSnapshot, btnExpandMessages_Click, this.cmdDismissAll, this.cmdDismissOne, this.cmdAction));
 
                     var model = Model as HomePageMessageModel;
