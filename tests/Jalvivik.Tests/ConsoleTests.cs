@@ -59,6 +59,37 @@ namespace Jalvivik.Tests
             Resolve(Packet(false));
             Assert.Equal(ApplicationState.MissingProduct, InteractivityVM.Instance.ApplicationState);
         }
+        // Every page the menus open has its built view (/<Page>.xaml, as the frame's PageURIConverter
+        // names it), and every view a page's selector switches to is named by a built template.
+        [Fact]
+        public void MenuPages_AndTheViewsTheySelect_HaveBuiltViews()
+        {
+            var packet = Packet(true);
+            packet.LeftMenuBarDisplayFeatures = new List<FeatureType> { FeatureType.SelfDefense, FeatureType.WebSecurity, FeatureType.FT_ScamDetector,
+                FeatureType.VCP, FeatureType.PerformanceService, FeatureType.BackupService, FeatureType.DataGuard, FeatureType.VPNFeature, FeatureType.DeviceFeature };
+            Resolve(packet);
+            var main = ViewNavigation.MainWindowVM;
+            var baml = new Dictionary<string, string>();
+            using (var reader = new System.Resources.ResourceReader(typeof(BaseVM).Assembly.GetManifestResourceStream("Jalvivik.ManagementConsole.g.resources")))
+            {
+                foreach (System.Collections.DictionaryEntry e in reader)
+                {
+                    baml[(string)e.Key] = System.Text.Encoding.UTF8.GetString(new System.IO.BinaryReader((System.IO.Stream)e.Value).ReadBytes(1 << 24));
+                }
+            }
+            var pages = main.TopMenu.Views.Concat(main.BottomMenu.Views).Concat(main.ViewSelector.Views).Distinct().ToList();
+            Assert.Equal(10, main.TopMenu.Views.Count);
+            foreach (var page in pages)
+            {
+                Assert.True(baml.ContainsKey(page.GetType().Name.Replace("VM", "").ToLowerInvariant() + ".baml"), page.GetType().Name);
+                var selector = page.GetType().GetProperty("ViewSelector")?.GetValue(page) as Jalvivik.ManagementConsole.VM.Controls.ViewSelectorVM;
+                foreach (var view in selector?.Views ?? Enumerable.Empty<BaseVM>())
+                {
+                    Assert.True(baml["datatemplates/pagetemplates.baml"].Contains(view.GetType().FullName), page.GetType().Name + " > " + view.GetType().Name);
+                }
+            }
+        }
+
         // Scan report page: the report the service returns becomes a header split at its
         // highlight, threat lines with their action lists, and a single global action button.
         [Fact]
