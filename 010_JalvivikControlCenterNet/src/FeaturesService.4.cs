@@ -30,6 +30,12 @@ namespace Jalvivik.ControlCenter.Net
                 else if (feature == FeatureType.AntiVirusFeature)
                     return typeof(AntiVirusFeature);
 
+                // The console's quarantine list (AFD), update history (WindowsUpdate100) and scan
+                // history (USG), and a scan's pause, resume and cancel from a toast (AntiSpam), are
+                // the antivirus'.
+                else if (feature == FeatureType.AFD || feature == FeatureType.WindowsUpdate100 || feature == FeatureType.USG || feature == FeatureType.AntiSpam)
+                    return typeof(AntiVirusFeature);
+
                 else if (feature == FeatureType.AVCFeature)
                     return typeof(AntiVirusAVCFeature);
 

@@ -49,13 +49,17 @@ namespace Jalvivik.ControlCenter.Net
                     throw new ArgumentException("Feature cannot be Unknown");
                 }
                 else if (feature == FeatureType.BackupFeature || feature == FeatureType.RestoreFeature ||
-                    feature == FeatureType.TuneupFeature || feature == FeatureType.VulnerabilityFeature)
+                    feature == FeatureType.TuneupFeature || feature == FeatureType.VulnerabilityFeature ||
+                    feature == FeatureType.AntiVirusFeature)
                 {
                     var fs = GetFeature(FeatureToType(feature));
-                    // ElementAt(0) throws when OverviewData is empty. That exception is logged and
-                    // the empty map is returned.
-                    String overviewData = fs.GetStatistics(GlobalVar.Device.ToString(), "").OverviewData.ElementAt(0);
-                    retVal = NewtonsoftHelper.DeserializeObject<Dictionary<string, string>>(overviewData, true);
+                    // A disabled feature (as every one is on a new install until it is entitled)
+                    // reports no overview data: the answer is then the empty map.
+                    String overviewData = fs.GetStatistics(GlobalVar.Device.ToString(), "").OverviewData?.FirstOrDefault();
+                    if (overviewData != null)
+                    {
+                        retVal = NewtonsoftHelper.DeserializeObject<Dictionary<string, string>>(overviewData, true);
+                    }
                 }
                 else
                 {

@@ -117,5 +117,40 @@ namespace Jalvivik.Tests
                 Assert.Equal(0, engine.Count);
             }
         }
+
+        // The names the console's pages and the toasts send reach the antivirus feature: the
+        // quarantine list (AFD), the update history (WindowsUpdate100), the scan history's display
+        // settings (USG), and a scan's pause from a toast (AntiSpam), which reaches the engine.
+        [Fact]
+        public void ConsoleAndToastFeatureNames_ReachTheAntivirus()
+        {
+            Assert.NotNull(_service.GetInSecuredItems(FeatureType.AFD, null));
+            Assert.NotNull(_service.GetHistoryRecords(FeatureType.WindowsUpdate100, "100"));
+            Assert.NotEmpty(_service.GetPolicies(FeatureType.USG, new List<string> { Protocol.SubTypeDisplaySettingPolicy }));
+
+            var engine = new BlockingCollection<string>();
+            using (OpenQueue(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, engine))
+            {
+                Assert.True(_service.SuspendScanNow(FeatureType.AntiSpam, "toast-scan"));
+                Assert.Contains(Protocol.ControlCenter.SuspendScanRequest, Subtypes(engine));
+            }
+        }
+
+        // The security overview page's first call is served from the antivirus' statistics.
+        [Fact]
+        public void OverviewData_ServesTheAntivirusOverview()
+        {
+            var av = _service.GetFeature(typeof(Jalvivik.Features.AntiVirusFeature));
+            var wasDisabled = av._disabled;
+            av._disabled = false;
+            try
+            {
+                Assert.Contains(GlobalVar.OverviewPagesAttributes.Security.threatsHandledSoFar, _service.GetOverviewData(FeatureType.AntiVirusFeature).Keys);
+            }
+            finally
+            {
+                av._disabled = wasDisabled;
+            }
+        }
     }
 }
