@@ -168,7 +168,7 @@ namespace Jalvivik.ControlCenter.Net
                 {
                     ID = id,
                     GroupID = id,
-                    EventType = ObjectModule.Messages.EventType.IPM_FEATURE_MESSAGES,
+                    EventType = ObjectModule.Messages.EventType.ShowEnableProtection,
                     Category = cat,
                     ProductType = productType,
                     FeatureType = featureType,
@@ -184,7 +184,7 @@ namespace Jalvivik.ControlCenter.Net
                     {
                         UIItems = new List<ObjectModule.Messages.UIItem>() {
                                 new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.DontShowNextTime, Text = result},
-                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.InstallNow, Text = line.ButtonName },
+                                new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.EnableProtection, Text = line.ButtonName },
                                 new ObjectModule.Messages.UIItem(){ ID = Jalvivik.ObjectModule.Messages.ActionID.Dismiss, Text = ResourceMgr.Instance.GetValue("JID_OK") }
                             }
                     }.ToJson()

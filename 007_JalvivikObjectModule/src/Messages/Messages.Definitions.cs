@@ -36,8 +36,7 @@ namespace Jalvivik.ObjectModule.Messages
         ShowTrayIPM,
         ShowModalIPM,
         IPMFullList,
-        IPMProductDetails,
-        IPM_FEATURE_MESSAGES
+        IPMProductDetails
     }
 
     /// <summary>
