@@ -106,7 +106,7 @@ namespace Jalvivik.ControlCenter.Net
                 string id = "";
                 var cat = "";
 
-                if (featureType == FeatureType.MalwarePluginFeature)
+                if (featureType == FeatureType.AntiVirusFeature)
                 {
                     id = ObjectModule.Protocol.Schedular.AVEnableProtectionIPMScheduledID;
                 }
@@ -136,7 +136,7 @@ namespace Jalvivik.ControlCenter.Net
                 }
 
                 ObjectModule.ReportLineNotificationCenter line = null;
-                if (featureType == FeatureType.MalwarePluginFeature)
+                if (featureType == FeatureType.AntiVirusFeature)
                 {
                     line = ObjectModule.NotificationCenter.NotificationBuilder.FeatureError.GetErrorNotification(
                             productType: ProductType.SuiteProduct
