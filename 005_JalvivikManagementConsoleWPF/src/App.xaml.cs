@@ -28,6 +28,9 @@ namespace Jalvivik.ManagementConsole.WPF
                     return;
                 }
 
+                ResourceMgr.Instance.Init();
+                ResourceMgr.Instance.AddManagementConsoleResource();
+
                 ExManagementConsoleServices.StartServerWatcher();
                 ExManagementConsoleServices._exManagementConsoleServicesHandler +=
                     (cmdType, data, extraArgs) => InteractivityVM.Instance.ExecuteCommand(cmdType, data, extraArgs);
