@@ -55,6 +55,9 @@ namespace Jalvivik.Tests
 
                 string xml = ToastNotificationManager.LastShownXml ?? "";
                 Assert.Contains("EICAR_DROPPER.COM", xml);
+                // the heading is the English text of its resource, not an empty label
+                Assert.DoesNotContain("<text id=\"1\">:</text>", xml);
+                Assert.Contains("<text id=\"1\">" + ResourceMgr.Instance.GetStringValue("JID_MalwareDetected") + ":</text>", xml);
                 Assert.Contains("arguments=\"view-details\"", xml);
             }
             finally

@@ -117,5 +117,21 @@ namespace Jalvivik.Tests
                 Assert.Equal(0, engine.Count);
             }
         }
+
+        // A feature's answer is the text of its resource key, from the English resources the service loads at its start.
+        [Fact]
+        public void ExecuteActions_NothingToDelete_AnswersInEnglish()
+        {
+            Assert.True(ResourceMgr.Instance.Init());
+
+            var answer = _service.ExecuteActions(FeatureType.AntiVirusFeature, new List<RequestActionItem>
+            {
+                new RequestActionItem("1", "no-scan", "no-detection", "Delete it", RequestedAction.Delete)
+            });
+
+            string text = Assert.Single(answer).ReportLine.Text;
+            Assert.False(string.IsNullOrEmpty(text));
+            Assert.Equal(ResourceMgr.Instance.GetValue("JID_NoMoreItemsToDelete"), text);
+        }
     }
 }

@@ -4,8 +4,13 @@ using System.Configuration;
 using System.Linq;
 using System.ServiceModel;
 using System.Windows.Input;
+using Jalvivik.Common;
+using Jalvivik.ControlCenter.Net;
+using Jalvivik.Gateway;
+using Jalvivik.Gateway.Entitlement;
 using Jalvivik.MessangerTng.VM;
 using Jalvivik.ObjectModule;
+using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Messages.Types;
 using Jalvivik.ObjectModule.Net;
@@ -120,6 +125,52 @@ namespace Jalvivik.Tests
             Assert.True(items.Single(i => i.ID == ActionID.ViewScanReport).Selected);
             Assert.False(items.Single(i => i.ID == ActionID.Dismiss).Selected);
             Assert.True(closed);
+        }
+
+        /// <summary>
+        /// The service's side in a domain of its own (its entitlement and message queue are static): web threat
+        /// protection was turned off six days ago; the service's resources and trial are loaded and the six-hour check runs.
+        /// The timer's call names a component no entitlement has, so the try begins behind that check with AM.
+        /// </summary>
+        private static void PushEnableProtectionCard()
+        {
+            long then = DateTime.Now.AddDays(-6).Ticks;
+            RegHelper.SetValue(GlobalVar.MalwarePluginRootKey, "ProtectionStatusAlerter", NewtonsoftHelper.SerializesObject(
+                new ProtectionStatusAlerter(FeatureType.MalwarePluginFeature) { LastDisableTime = then, LastAlertTime = then }));
+            try
+            {
+                ResourceMgr.Instance.Init();
+                EntitlementMgr.Load(true);
+                new FeaturesService().ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.AM);
+                InProductMessageV2 card = MessagesMgr.GetMessagesByEventTypeV2(EventType.ShowEnableProtection).FirstOrDefault(m => m.FeatureType == FeatureType.MalwarePluginFeature);
+                AppDomain.CurrentDomain.SetData("card", card == null ? null : NewtonsoftHelper.SerializesObject(card));
+            }
+            finally
+            {
+                ProtectionStatusAlerter.SetProtectionEnabled(FeatureType.MalwarePluginFeature);
+            }
+        }
+
+        [Fact]
+        public void EnableProtectionCardFromTheService_IsShownAndItsEnableIsReported()
+        {
+            AppDomain domain = InstallerTests.InDomain(new Dictionary<string, string>(), new Dictionary<string, object>(), PushEnableProtectionCard);
+            string json = (string)domain.GetData("card");
+            AppDomain.Unload(domain);
+            Assert.NotNull(json);
+            var card = NewtonsoftHelper.DeserializeObject<InProductMessageV2>(json);
+            _service.MessagesV2[card.ID] = card;
+
+            var vm = Assert.IsType<MessageV2VM>(Load(card.ID, "noSIcheck").v2);
+            Assert.True(vm.pnlEnableProtection_Visible);
+            Assert.Equal(new ShowEnableProtectionIPM(card.PrivateData).UIItems.Single(i => i.ID == ActionID.EnableProtection).Text, vm.btnEnableProtection_Text);
+            Assert.False(string.IsNullOrEmpty(vm.btnEnableProtection_Text));
+
+            _service.Reported.Clear();
+            vm.btnEnableProtection_Click.Execute("EnableProtection");
+            InProductMessageV2 sent = Assert.Single(_service.Reported);
+            Assert.Equal(EventType.ShowEnableProtection, sent.EventType);
+            Assert.True(new ShowEnableProtectionIPM(sent.PrivateData).UIItems.Single(i => i.ID == ActionID.EnableProtection).Selected);
         }
     }
 }

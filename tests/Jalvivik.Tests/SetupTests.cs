@@ -51,11 +51,8 @@ namespace Jalvivik.Tests
         [Fact]
         public void SetupArgsAndPropFilePickTheSetupType()
         {
-            // the language needs a folder of its name beside the setup's assemblies
+            // the language needs a folder of its name beside the setup's assemblies: the build ships "en"
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            string langDir = Path.Combine(dir, "en");
-            bool madeLangDir = !Directory.Exists(langDir);
-            Directory.CreateDirectory(langDir);
             string[] cases =
             {
                 Prop("TuneupSA", "en"), "", Prop("TuneupSA", "en"), "upgrade", Prop("BackupSA", "en"), "",
@@ -72,10 +69,6 @@ namespace Jalvivik.Tests
             {
                 AppDomain.Unload(domain);
                 File.Delete(Path.Combine(dir, "prop.json"));
-                if (madeLangDir)
-                {
-                    Directory.Delete(langDir);
-                }
             }
         }
 
