@@ -140,6 +140,7 @@ namespace Jalvivik.Tests
             try
             {
                 ResourceMgr.Instance.Init();
+                Directories.Init(false);
                 EntitlementMgr.Load(true);
                 new FeaturesService().ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.AM);
                 InProductMessageV2 card = MessagesMgr.GetMessagesByEventTypeV2(EventType.ShowEnableProtection).FirstOrDefault(m => m.FeatureType == FeatureType.MalwarePluginFeature);
