@@ -93,7 +93,7 @@ namespace Jalvivik.ControlCenter.Net
                 else if (feature == FeatureType.IdentityManagerFeature)
                     return typeof(IdentityManagerFeature);
 
-                else if (feature == FeatureType.Scam)
+                else if (feature == FeatureType.Scam || feature == FeatureType.FT_ScamDetector || feature == FeatureType.ETSScam)
                     return typeof(ScamFeature);
 
                 else
@@ -139,6 +139,8 @@ namespace Jalvivik.ControlCenter.Net
                         _featureDic.Add(_avcFeature.GetType(), _avcFeature);
                         // Scam checks run in the AV engine (AMRT); ScamConsumer hands their results to this feature.
                         _featureDic.Add(typeof(ScamFeature), new ScamFeature());
+                        // Application control is part of the AV engine (AMRT) too.
+                        _featureDic.Add(typeof(ApplicationControlFeature), new ApplicationControlFeature());
                     }
 
                     if (SuiteTypeMgr.Instance.HasPartialWebFilteringFeature)
@@ -165,6 +167,8 @@ namespace Jalvivik.ControlCenter.Net
                         _featureDic.Add(_privateFireWall.GetType(), _privateFireWall);
                         _featureDic.Add(_publicFireWall.GetType(), _publicFireWall);
                         _featureDic.Add(_domainFireWall.GetType(), _domainFireWall);
+                        // ID theft is hosted by the web filter service (NetFilterSrv), as parental control is.
+                        _featureDic.Add(typeof(IDTheftFeature), new IDTheftFeature());
                     }
 
                     if (SuiteTypeMgr.Instance.HasVPNFeature)
@@ -284,6 +288,8 @@ namespace Jalvivik.ControlCenter.Net
                     _featureDic.Add(_passwordManagerFeature.GetType(), _passwordManagerFeature);
                     _featureDic.Add(_identityManagerFeature.GetType(), _identityManagerFeature);
                     _featureDic.Add(typeof(ScamFeature), new ScamFeature());
+                    _featureDic.Add(typeof(IDTheftFeature), new IDTheftFeature());
+                    _featureDic.Add(typeof(ApplicationControlFeature), new ApplicationControlFeature());
 
                     _enableDisableFeatures();
                 }
