@@ -49,13 +49,16 @@ namespace Jalvivik.ControlCenterSrv
 				{
 					// Storing and notifying run on a separate task so this handler does not wait
 					// up to the 10000 database timeout; exceptions there are not caught by the
-					// surrounding try.
+					// surrounding try. The task gets its own copy of the packet, since the next
+					// event resets and refills _genericPacket.
+					GenericPacket packet = GenericPacket.GetPacketEx(eventItem._data);
+
 					new Task(() => {
 
 						Logger.Instance.Trace("ScamConsumer : Scam response event received:" + eventItem._data);
 
 						((Controller)_object)._databaseQueue.
-							PushSync(_genericPacket, 10000, "");
+							PushSync(packet, 10000, "");
 
 						Logger.Instance.Trace("ScamConsumer : Scam response stored in database.");
 
@@ -72,7 +75,7 @@ namespace Jalvivik.ControlCenterSrv
 						}
 
 						sf.
-							AsyncMgrAdd(eventItem._channelid, _genericPacket.ToJson(), true);
+							AsyncMgrAdd(eventItem._channelid, packet.ToJson(), true);
 
 					}).Start();
 				}
