@@ -2,11 +2,14 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Jalvivik.Common;
 using Jalvivik.ControlCenter.Net;
 using Jalvivik.ObjectModule;
+using Jalvivik.ObjectModule.MyKids;
 using Jalvivik.ObjectModule.Net;
+using Jalvivik.ObjectModule.ScamDetector;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Xunit;
 using Protocol = Jalvivik.ObjectModule.Protocol;
@@ -116,6 +119,58 @@ namespace Jalvivik.Tests
                 Assert.True(response.NotEntitled);
                 Assert.Equal(0, engine.Count);
             }
+        }
+
+        // Parental control on a new install: the feature's start makes its config folders and the web
+        // category defaults, so a profile the console adds from those defaults is saved and read back.
+        [Fact]
+        public void ParentalControl_ProfileAddedOnANewInstallIsReadBack()
+        {
+            Func<string, string> get = sub => _service.GetPolicies(FeatureType.myKidsFeature, new List<string> { sub }).First(p => GenericPacket.IsSubType(p, sub));
+            var users = new myKidsUserCollectionPolicyPacket(get(Protocol.MyKids.SubTypeUsers));
+            var rules = new myKidsRulesCollectionPolicyPacket(get(Protocol.MyKids.SubTypeUserRules));
+            var kid = new MyKidsUserInfo { UserID = -1, Name = "Kid", Category = eMyKidsUserCategory.eMyKidsUserCategory_Kid, IsWindowsUser = true, WindowsUsername = "S-1-5-21-" + Guid.NewGuid().ToString("N") };
+            Assert.True(new MyKidsManager(users, rules, new myKidsCategoriesMapPacket(get(Protocol.MyKids.SubTypeCategoriesMap))).CreateUser(kid, -1));
+            MyKidsRule rule = rules.GetRulesCollection()[kid.UserID];
+            rule.SiteFilters.CustomSitesBlocked["games.example"] = 0;
+            rule.TimeLimits.WeeklyAllowedTime = 600;
+            rules.UpdateRule(rule);
+
+            // Without the web filter service running the settings change is not sent, but the data is saved.
+            _service.SetPolicies(FeatureType.myKidsFeature, new List<string> { users.ToJson(), rules.ToJson() });
+
+            Assert.Contains(new myKidsUserCollectionPolicyPacket(get(Protocol.MyKids.SubTypeUsers)).GetKidsListCollection(), u => u.WindowsUsername == kid.WindowsUsername);
+            MyKidsRule back = new myKidsRulesCollectionPolicyPacket(get(Protocol.MyKids.SubTypeUserRules)).GetRulesCollection()[kid.UserID];
+            Assert.Contains("games.example", back.SiteFilters.CustomSitesBlocked.Keys);
+            Assert.Equal(600, back.TimeLimits.WeeklyAllowedTime);
+            Assert.Contains(back.SiteFilters.CategoriesGroups, g => g.enabled);
+        }
+
+        // The console names the scam feature FT_ScamDetector (check) and ETSScam (history): both reach
+        // ScamFeature, which refuses the check without a licence and answers the history.
+        [Fact]
+        public void ScamConsoleCalls_ReachTheScamFeature()
+        {
+            string channel = Guid.NewGuid().ToString();
+            var request = new ScamScanRequestPacket(channel, Protocol.RequestedByManagementConsole);
+            request.ScamItems = new List<ScamItem> { new ScamItem { path = Path.Combine(TestEnv.Root, "scam.txt"), deleteAfterScan = false } };
+
+            ReportLineEx answer = _service.ScanNowSync(FeatureType.FT_ScamDetector, channel, request.ToJson());
+
+            Assert.False(answer.ResultOk);
+            Assert.False(NewtonsoftHelper.DeserializeObject<ScamScanResult>(answer.Text).Success);
+            var filter = new ScamReportFilter { scanResultFilter = new ScanResultFilter { Safe = true, PotentialScam = true, Scam = true, Unknown = true } };
+            Assert.Contains("scamQuickReport", Assert.Single(_service.GetFullReport(FeatureType.ETSScam, NewtonsoftHelper.SerializesObject(filter))));
+        }
+
+        // ID theft (hosted by the web filter service) and application control (part of the AV engine)
+        // answer the console; neither is installed here, so each asks to be.
+        [Fact]
+        public void IdTheftAndApplicationControl_Answer()
+        {
+            Assert.NotNull(_service.GetProtectionStatus(FeatureType.IDTheftFeature));
+            Assert.Contains(_service.IsSecured(FeatureType.IDTheftFeature).RemediationList, r => r.Key == RemediationCommand.Install);
+            Assert.Contains(_service.IsSecured(FeatureType.ApplicationControlFeature).RemediationList, r => r.Key == RemediationCommand.SecureNowAndReinstall);
         }
     }
 }

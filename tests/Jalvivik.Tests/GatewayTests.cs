@@ -4,14 +4,20 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Collections.Generic;
+using System.Threading;
 using Jalvivik.Common;
+using Jalvivik.DAL;
+using Jalvivik.Features;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Devices;
+using Jalvivik.ObjectModule.MyKids;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.SMB.Policies;
+using Jalvivik.ObjectModule.TaskSchedular;
 using Jalvivik.ObjectModule.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -188,6 +194,40 @@ namespace Jalvivik.Tests
             {
                 RequestConfigClientMgr._onConfigUpdate -= onUpdate;
             }
+        }
+
+        // Parental control's summary report, handed the scheduler's callback as FeaturesService does for
+        // an entitled feature: built from the history rows with the shipped templates, one mail per kid.
+        [Fact]
+        public void ParentalControlReport_FromHistoryRows_ReachesTheMailEndpoint()
+        {
+            var feature = new MyKidsFeature();
+            Assert.True(feature.OnStart());
+            List<string> policies = feature.GetPolicies(new List<string> { Protocol.MyKids.SubTypeUsers, Protocol.MyKids.SubTypeUserRules });
+            var users = new myKidsUserCollectionPolicyPacket(policies[0]);
+            string sid = "S-1-5-21-" + Guid.NewGuid().ToString("N"), site = Guid.NewGuid().ToString("N") + ".example";
+            int id = 900 + users.GetKidsListCollection().Count;
+            users.UpdateKid(new MyKidsUserInfo { UserID = id, Name = "Reported kid", IsWindowsUser = true, WindowsUsername = sid });
+            feature.SetPolicies(new List<string> { users.ToJson(), new myKidsRulesCollectionPolicyPacket(policies[1]).ToJson() });
+            feature.SetProtectionStatus(Protection.On);
+
+            // A row as the web filter writes it: the kid visited the site 4 times.
+            int now = CommonHelper.DateTimeToTimeT(DateTime.Now);
+            CommonDAL.ExecuteNonQueryWithParams(Path.Combine(Directories.GetMyKidsPluginFolder(), @"Databases\MyKids.db"),
+                "INSERT INTO HttpFltHistory (From_time, To_time, UserID, SID, Domain, Occurrences_Count, CategoryGroups, Action, Reason) VALUES (@time, @time, @id, @sid, @domain, 4, 'Education', 2, 8)",
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("@time", now.ToString()), new KeyValuePair<string, string>("@id", id.ToString()), new KeyValuePair<string, string>("@sid", sid), new KeyValuePair<string, string>("@domain", site) });
+
+            feature.OnSchedulerNotify(new RunTaskArgs(Protocol.Schedular.MyKidsScheduledID, CBType.SendTaskScheduler, null));
+
+            JToken mail = null;
+            for (int i = 0; i < 40 && mail == null; i++, Thread.Sleep(250))
+            {
+                mail = _cloud.Received("mails").FirstOrDefault(m => ((string)m["mail"]["body"]).Contains(site));
+            }
+            Assert.NotNull(mail);
+            string body = (string)mail["mail"]["body"];
+            Assert.Contains("Reported kid", body);
+            Assert.DoesNotContain("$$", body);
         }
 
         [Fact]

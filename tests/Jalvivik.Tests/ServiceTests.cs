@@ -1,9 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Jalvivik.Common;
 using Jalvivik.ControlCenterSrv;
 using Jalvivik.DAL;
 using Jalvivik.ObjectModule;
+using Jalvivik.ObjectModule.ScamDetector;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Xunit;
 
@@ -92,6 +95,39 @@ namespace Jalvivik.Tests
             finally
             {
                 queue.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            }
+        }
+
+        // Scam answers the engine sends close together: each is stored once, under its own channel.
+        [Fact]
+        public void ScamAnswersArrivingTogether_AreEachStoredOnce()
+        {
+            DalTests.DeleteDb(CommonDAL.ScamDataBaseFilePath);
+            var controller = new Controller();
+            var consumer = new ScamConsumer();
+            consumer.Set(controller);
+            List<string> channels = Enumerable.Range(0, 3).Select(i => Guid.NewGuid().ToString()).ToList();
+            var filter = NewtonsoftHelper.SerializesObject(new ScamReportFilter { scanResultFilter = new ScanResultFilter { Safe = true, PotentialScam = true, Scam = true, Unknown = true } });
+            try
+            {
+                Assert.True(controller._databaseQueue.OnStart());
+                foreach (string channel in channels)
+                {
+                    var answer = new GenericPacket(Protocol.Scam.Type, Protocol.Scam.SubTypeScamScanResponse, channel);
+                    answer.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
+                    consumer.OnNewEvent(new EventItem(Protocol.Scam.Type, channel, EventPriority.High, answer.ToJson()));
+                }
+
+                List<string> stored = new List<string>();
+                for (int i = 0; i < 40 && stored.Count < channels.Count; i++, Thread.Sleep(250))
+                {
+                    stored = NewtonsoftHelper.DeserializeObject<ScamFullReport>(ScamDAL.GetFullReport(filter)[0]).reportLines.Select(l => l.channelID).ToList();
+                }
+                Assert.Equal(channels.OrderBy(c => c), stored.OrderBy(c => c));
+            }
+            finally
+            {
+                controller._databaseQueue.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
             }
         }
 
