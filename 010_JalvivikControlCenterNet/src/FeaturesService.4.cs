@@ -59,6 +59,11 @@ namespace Jalvivik.ControlCenter.Net
                 else if (feature == FeatureType.MalwarePluginFeature)
                     return typeof(MalwarePluginFeature);
 
+                // The security history's site breakdown and app-activity details (WPL) are the
+                // web protection plugin's.
+                else if (feature == FeatureType.WPL)
+                    return typeof(MalwarePluginFeature);
+
                 else if (feature == FeatureType.myKidsFeature)
                     return typeof(MyKidsFeature);
 

@@ -360,13 +360,16 @@ namespace Jalvivik.Tests
 
         // The names the console's pages and the toasts send reach the antivirus feature: the
         // quarantine list (AFD), the update history (WindowsUpdate100), the scan history's display
-        // settings (USG), and a scan's pause from a toast (AntiSpam), which reaches the engine.
+        // settings (USG), and a scan's pause from a toast (AntiSpam), which reaches the engine; the
+        // history's site breakdown (WPL) reaches the web protection plugin.
         [Fact]
         public void ConsoleAndToastFeatureNames_ReachTheAntivirus()
         {
             Assert.NotNull(_service.GetInSecuredItems(FeatureType.AFD, null));
             Assert.NotNull(_service.GetHistoryRecords(FeatureType.WindowsUpdate100, "100"));
             Assert.NotEmpty(_service.GetPolicies(FeatureType.USG, new List<string> { Protocol.SubTypeDisplaySettingPolicy }));
+            var sites = _service.GetHistoryRecords(FeatureType.WPL, NewtonsoftHelper.SerializesObject(new myKidsReportFilter { TopX = 500, SID = "*", LastDays = 30, DesiredReport = MyKidsReportType.CategoriesBreakdown }));
+            Assert.Equal(0, NewtonsoftHelper.DeserializeObject<OverAllURLCategoryBreakDown>(sites.Single()).TotalScanned);
 
             var engine = new BlockingCollection<string>();
             using (OpenQueue(Protocol.SMQueues.ODListenerQueueName, Protocol.SMQueues.ODListenerQueueSizeBytes, engine))
