@@ -2,9 +2,10 @@
 // the scanner queue, and the scan controls.
 //  - AVScanRequestPacket (ControlCenter/ScanRequestPacket): walks the request's ScanPaths, or, for a
 //    scan without paths (quick, full...), the folders of AVENGINE_SCAN_FOLDERS (separated by the path
-//    separator). It answers an ODAVScanner/ScannerResponse (running), ScannedItemPackets with the
-//    progress (low queue), one MalwareDetectPacket per file that holds the EICAR test string and one
-//    ConcludeScanPacket at the end, all on the request's channel.
+//    separator), leaving out what is excluded (AvEngineStub.Settings.cs). It answers an
+//    ODAVScanner/ScannerResponse (running), ScannedItemPackets with the progress (low queue), one
+//    MalwareDetectPacket per file that holds the EICAR test string and one ConcludeScanPacket at the
+//    end, all on the request's channel.
 //  - A request with RemediateDetectionIDs (a remediation scan) moves the files of those detections
 //    into the quarantine and reports each back with its QuarantineID, for the request's SourceScanID.
 //  - Suspend / Resume / StopScanRequest act on the scan running on their channel: a suspended scan
@@ -100,7 +101,7 @@ namespace Jalvivik.Stubs.AvEngine
             {
                 _send(_scanStatus(request, AVUtils.ScanStatus.scanStatusRunning), true);
                 List<string> remediate = request.RemediateScan ? request.GetRemediateIDs() ?? new List<string>() : new List<string>();
-                List<string> files = request.RemediateScan ? new List<string>() : _scanTargets(request).SelectMany(_files).ToList();
+                List<string> files = request.RemediateScan ? new List<string>() : _scanTargets(request).SelectMany(_files).Where(file => !_isExcluded(file)).ToList();
                 DateTime lastProgress = DateTime.MinValue;
                 foreach (string file in files)
                 {

@@ -8,6 +8,7 @@
 //  - AvEngineStub.Updater.cs: the definition update and its cancel (updater queue).
 //  - AvEngineStub.Session.cs: the session token features ask for before they use the engine.
 //  - AvEngineStub.Scam.cs: scam checks.
+//  - AvEngineStub.Settings.cs: the scanner settings and the exclusions a scan skips.
 // Only the EICAR test string is detected; there are no signatures.
 //
 // While it runs it plays the Windows services AMRT and WRSVC: a file per service, holding its process
@@ -25,6 +26,7 @@ using System.IO;
 using System.Text;
 using Jalvivik.Common;
 using Jalvivik.ObjectModule;
+using AVScanner = Jalvivik.ObjectModule.Protocol.AVScanner;
 
 namespace Jalvivik.Stubs.AvEngine
 {
@@ -48,6 +50,11 @@ namespace Jalvivik.Stubs.AvEngine
             { Protocol.Tuneup.SubTypeGetPCMaticToken, _onGetSessionToken },
             { Protocol.Tuneup.SubTypeReleasePCMaticToken, _onReleaseSessionToken },
             { Protocol.ControlCenter.ScamScanRequest, _onScamScan },
+            { AVScanner.SubTypeGetSettingsRequest, _onGetSettings },
+            { AVScanner.SubTypeSetSettingsRequest, _onSetSettings },
+            { AVScanner.SubTypeAddExcludeRequest, _onAddExclude },
+            { AVScanner.SubTypeGetExcludeRequest, _onGetExclude },
+            { Protocol.Generic.OnSettingsChangeRequest, _onSettingsChange },
         };
 
         // Requests on the updater queue, by subtype.
@@ -69,6 +76,7 @@ namespace Jalvivik.Stubs.AvEngine
                 return 1;
             }
 
+            _onSettingsChange(null);
             _announce(true);
             Console.WriteLine("AvEngineStub listening on " + Protocol.SMQueues.ODListenerQueueName + " and " + Protocol.SMQueues.UpdaterHighQueueName);
             Console.Out.Flush();
