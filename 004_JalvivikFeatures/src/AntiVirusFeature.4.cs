@@ -313,6 +313,20 @@ namespace Jalvivik.Features
                     }
                     var allValues = genericPacket.GetAllValues();
 
+                    // excluded files and extensions: the packet holds the whole visible list, so a
+                    // visible value it no longer names is removed; hidden ones stay.
+                    if (tree == GlobalVar.AntiVirusExcludedFilesTree || tree == GlobalVar.AntiVirusExcludedExtensionTree)
+                    {
+                        foreach (var stored in RegHelper.GetKeyIntValues(tree))
+                        {
+                            if (!allValues.ContainsKey(stored.Key) && !((AVExcludeMask)Convert.ToInt32(stored.Value)).HasFlag(AVExcludeMask.Invisible))
+                                res &= RegHelper.DeleteRegistryValue(tree, stored.Key);
+                        }
+                        res &= RegHelper.SetKeyIntValues(allValues, tree);
+                        genericPacket.Reset();
+                        continue;
+                    }
+
                     if (genericPacket.subtype == AVScanner.SubTypeScannerPolicy)
                     {
                         WSASettings newSettings = null;
@@ -370,6 +384,7 @@ namespace Jalvivik.Features
                                     newSettings.shields = genericPacketCDLP.WSASettings.shields;
                                     newSettings.heuristics = genericPacketCDLP.WSASettings.heuristics;
                                     newSettings.uiSettings = genericPacketCDLP.WSASettings.uiSettings;
+                                    newSettings.privacy = genericPacketCDLP.WSASettings.privacy;
                                     realTimeScanEnabled = (genericPacketCDLP.scanSettings.RealTimeShieldsEnabled) ? Protection.On : Protection.Off;
                                     // The removable-drive setting is also mirrored into the
                                     // scanner registry key, on its own, before the engine settings

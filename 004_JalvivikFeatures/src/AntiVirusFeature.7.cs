@@ -468,7 +468,7 @@ namespace Jalvivik.Features
                         {
                             warnings = new List<ReportLineNotificationCenter>();
                         }
-                        warnings.Add(NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(_productType, FeatureType.PrivacyProtection));
+                        warnings.Add(NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(_productType, FeatureType.PrivacyShield));
                     }
                 }
             }

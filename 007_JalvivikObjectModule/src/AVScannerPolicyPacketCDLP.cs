@@ -218,9 +218,7 @@ namespace Jalvivik.ObjectModule
         }
         
         /// <summary>
-        /// Keys of the "privacy" section are not looked up, so val stays null. Convert then yields
-        /// false, 0 or null rather than defaultVal, which means Privacy.Enabled reads false. Any
-        /// unsupported type or section is logged and returns defaultVal.
+        /// Any unsupported type or section is logged and returns defaultVal.
         /// </summary>
         static T _getVal<T>(string key, string section, T defaultVal = default(T))
         {
@@ -249,6 +247,11 @@ namespace Jalvivik.ObjectModule
                 }//shields
                 else if (section == "privacy")
                 {
+                    if (!_wsaSettings.privacy.ContainsKey(key))
+                    {
+                        return defaultVal;
+                    }
+                    val = ((Dictionary<string, object>)_wsaSettings.privacy)[key];
                 }//privacy
                 else if (section == "uiSettings")
                 {
@@ -300,8 +303,7 @@ namespace Jalvivik.ObjectModule
             return defaultVal;
         }
         /// <summary>
-        /// Writes to the "privacy" section are silently ignored. Failures are only logged and never
-        /// thrown.
+        /// Failures are only logged and never thrown.
         /// </summary>
         static void _setVal<T>(string key, string section, T value)
         {
@@ -325,6 +327,11 @@ namespace Jalvivik.ObjectModule
                 }//shields
                 else if (section == "privacy")
                 {
+                    if (_wsaSettings.privacy.ContainsKey(key))
+                    {
+                        _wsaSettings.privacy.Remove(key);
+                    }
+                    ((Dictionary<string, object>)_wsaSettings.privacy)[key] = value;
                 }//privacy
                 else if (section == "uiSettings")
                 {

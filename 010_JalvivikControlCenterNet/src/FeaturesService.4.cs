@@ -30,6 +30,10 @@ namespace Jalvivik.ControlCenter.Net
                 else if (feature == FeatureType.AntiVirusFeature)
                     return typeof(AntiVirusFeature);
 
+                // The privacy shield's camera/microphone settings are the privacy section of the AV scanner policy.
+                else if (feature == FeatureType.PrivacyShield)
+                    return typeof(AntiVirusFeature);
+
                 else if (feature == FeatureType.AVCFeature)
                     return typeof(AntiVirusAVCFeature);
 

@@ -405,8 +405,8 @@ namespace Jalvivik.ControlCenter.Net
 
             var policies = this.GetFeature(FeatureToType(feature)).GetPolicies(requestedPolicies);
 
-            if (requestedPolicies.Contains(Protocol.ControlCenter.SubTypeNotificationsSnapshot) ||
-                requestedPolicies.Contains(Protocol.ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole))
+            if (requestedPolicies != null && (requestedPolicies.Contains(Protocol.ControlCenter.SubTypeNotificationsSnapshot) ||
+                requestedPolicies.Contains(Protocol.ControlCenter.SubTypeNotificationsSnapshotRequestedByMangementConsole)))
             {
                 var startTime = DateTime.Now;
                 Logger.Instance.Trace("FeatureService GetPolicies[SubTypeNotificationsSnapshot]: Request for SubTypeNotificationsSnapshot...");

@@ -23,6 +23,8 @@ namespace Jalvivik.ObjectModule.WSA
 
         public Dictionary<string, object> heuristics = new Dictionary<string, object>();
 
+        public Dictionary<string, object> privacy = new Dictionary<string, object>();
+
         public ProxySettingsWSA proxy = new ProxySettingsWSA();
     }
 }
