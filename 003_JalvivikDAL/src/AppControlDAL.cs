@@ -99,8 +99,8 @@ namespace Jalvivik.DAL
 				foreach (DataRow itemRow in result.Rows)
 				{
 					// The column order differs from the constructor's argument order: path (column
-					// 3) is passed before checksum (column 2).
-					appsItems.Add(new ApplicationItem(Convert.ToInt32(itemRow[0]), (Group)Convert.ToInt32(itemRow[1]), (string)itemRow[3], (string)itemRow[2], Convert.ToInt32(itemRow[4]), Convert.ToInt32(itemRow[5])));
+					// 3) is passed before checksum (column 2). Groupid holds the list ids, not the Group values.
+					appsItems.Add(new ApplicationItem(Convert.ToInt32(itemRow[0]), Convert.ToString(itemRow[1]) == _allowedListID ? Group.AllowList : Group.DenyList, (string)itemRow[3], (string)itemRow[2], Convert.ToInt32(itemRow[4]), Convert.ToInt32(itemRow[5])));
 				}
 
 			}

@@ -530,6 +530,54 @@ namespace Jalvivik.Features
 
             var retVal = true;
 
+            try
+            {
+                foreach (var policy in policies)
+                {
+                    var packet = new GenericPacket(policy);
+
+                    if (packet.subtype == AVScanner.SubTypeAVCPolicy)
+                    {
+                        // AVCEnable is the protection status; the other settings are kept as DWORDs
+                        // under the same key, where GetPolicies reads them.
+                        foreach (var value in packet.GetAllValues())
+                        {
+                            if (value.Key == GlobalVar.AVCEnableRegVal)
+                                retVal &= SetProtectionStatus(value.Value);
+                            else
+                                retVal &= RegHelper.SetDwordValue(GlobalVar.AntiVirusAVCRootKey, value.Key, bool.TryParse(value.Value, out bool flag) ? Convert.ToInt32(flag) : (object)value.Value);
+                        }
+                    }
+                    else if (packet.subtype == AVScanner.SubTypeAVCUpdatedItems)
+                    {
+                        // As ExcludeFromScan: an application's earlier row goes before it is stored again.
+                        var apps = NewtonsoftHelper.DeserializeObject<List<ApplicationItem>>(packet.GetStored(packet.subtype), true, false) ?? new List<ApplicationItem>();
+                        foreach (ApplicationItem app in apps)
+                        {
+                            if (string.IsNullOrEmpty(app.ApplicationCheckSum))
+                                app.ApplicationCheckSum = CommonHelper.CalculateMD5(app.ApplicationPath);
+                            AppControlDAL.DeleteAppByPath(app.ApplicationPath);
+                        }
+
+                        retVal &= AppControlDAL.UpdateApplicationsEx(apps);
+                    }
+                    else if (packet.subtype == AVScanner.SubTypeAVCDeletedItems)
+                    {
+                        var apps = NewtonsoftHelper.DeserializeObject<List<ApplicationItem>>(packet.GetStored(packet.subtype), true, false) ?? new List<ApplicationItem>();
+                        retVal &= AppControlDAL.DeleteApplicationEx(apps);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("SetPolicies Error - " + ex.Message, false);
+                retVal = false;
+            }
+            finally
+            {
+                OnSettingsChange();
+            }
+
             return retVal;
         }
 
@@ -567,7 +615,7 @@ namespace Jalvivik.Features
 
                     _onSecureStatusChange(ToString(), false, false, false);
 
-                    return Events.SignalNamedEvent("Global\\PROGRAM_ACCESS_ONCHNAGE_EVENT");
+                    return OnSettingsChange();
 
                 }
 
