@@ -107,7 +107,7 @@ namespace Jalvivik.Tests
             }
         }
 
-        private static Process StartEngine()
+        internal static Process StartEngine()
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AvEngineStub.exe") + "\"")
             {

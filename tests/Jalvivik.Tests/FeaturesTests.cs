@@ -8,6 +8,7 @@ using Jalvivik.Common;
 using Jalvivik.ControlCenter.Net;
 using Jalvivik.DAL;
 using Jalvivik.ObjectModule;
+using Jalvivik.ObjectModule.ApplicationControl;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.TaskSchedular;
 using Xunit;
@@ -234,6 +235,145 @@ namespace Jalvivik.Tests
             Assert.True(AntiVirusDAL.StorePacket(quarantined));
             Assert.Equal("q-" + detectionId, AntiVirusDAL.DetectionIDToQurantineID(detectionId));
             Assert.Equal(AVUtils.ObjectActionFlags.objectActionQuarantined, AntiVirusDAL.GetDetectionPacketAndAttribute(detectionId, out DBAttribute attribute).ObjectActions);
+        }
+
+        // The engine stand-in with the service's side joined as the Controller joins it: queues -> IpcManager ->
+        // EventManager -> AVScannerConsumer, which hands the engine's answers to the features.
+        sealed class JoinedEngine : IDisposable
+        {
+            readonly System.Diagnostics.Process _engine = AvEngineTests.StartEngine();
+            readonly ControlCenterSrv.IpcManager _ipc = new ControlCenterSrv.IpcManager();
+            readonly EventManager.EventManager _events = new EventManager.EventManager();
+
+            public JoinedEngine(FeaturesService service)
+            {
+                Directories.Init();
+                var consumer = new ControlCenterSrv.AVScannerConsumer();
+                consumer.Set(new ControlCenterSrv.Controller { _featureWcfService = service });
+                Assert.True(_events.OnStart());
+                Assert.True(_events.RegisterEventStreamByType(Protocol.AVScanner.ODType, consumer.OnNewEvent));
+                Assert.True(_ipc.OnStart());
+                _ipc.Set(_events);
+            }
+
+            public void Dispose()
+            {
+                _engine.StandardInput.Close();
+                if (!_engine.WaitForExit(5000))
+                    _engine.Kill();
+                _engine.Dispose();
+                _ipc.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+                _events.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            }
+        }
+
+        AVScannerPolicyPacketCDLP ScannerPolicy(FeatureType feature)
+        {
+            var policy = new AVScannerPolicyPacketCDLP();
+            policy.GetPacket(_service.GetPolicies(feature, new List<string> { Protocol.AVScanner.SubTypeScannerPolicy })[0]);
+            Assert.Equal(Protocol.Result.Succeeded, policy.Result);
+            return policy;
+        }
+
+        // Protection off and on is a scanner setting the engine keeps: it is read back from the engine.
+        [Fact]
+        public void AntiVirusProtection_OffAndOnAreKeptByTheEngineAndReadBack()
+        {
+            using (new JoinedEngine(_service))
+            {
+                foreach (var status in new[] { Protection.Off, Protection.On })
+                {
+                    Assert.True(_service.SetProtectionStatus(FeatureType.AntiVirusFeature, status));
+                    Assert.Equal(status == Protection.On, ScannerPolicy(FeatureType.AntiVirusFeature).scanSettings.RealTimeShieldsEnabled);
+                    Assert.Equal(status, _service.GetProtectionStatus(FeatureType.AntiVirusFeature));
+                }
+
+                Assert.False(_service.SetProtectionStatus(FeatureType.AntiVirusFeature, "7"));
+            }
+        }
+
+        // The privacy shield (camera/microphone detection) is the privacy section of the AV scanner policy.
+        [Fact]
+        public void PrivacyShield_SettingReachesTheScannerPolicyAndReadsBack()
+        {
+            using (new JoinedEngine(_service))
+            {
+                foreach (var status in new[] { Protection.Off, Protection.On })
+                {
+                    Assert.True(_service.SetProtectionStatus(FeatureType.PrivacyShield, status));
+                    Assert.Equal(status == Protection.On, ScannerPolicy(FeatureType.PrivacyShield).privacy.Enabled);
+                }
+            }
+        }
+
+        // Files and extensions are kept in the registry, folders by the engine; each reads back.
+        [Fact]
+        public void AntiVirusExclusions_FileExtensionAndFolderReadBack()
+        {
+            string file = Path.Combine(TestEnv.Root, Guid.NewGuid() + ".com"), folder = Path.Combine(TestEnv.Root, Guid.NewGuid().ToString());
+            var excluded = new Dictionary<string, KeyValuePair<string, int>>
+            {
+                { Protocol.AVScanner.SubTypeExcludedFiles, new KeyValuePair<string, int>(file, (int)(AVExcludeMask.AutoScan | AVExcludeMask.OnDemand)) },
+                { Protocol.AVScanner.SubTypeExcludedExtensions, new KeyValuePair<string, int>(".xyz", (int)AVExcludeMask.OnDemand) },
+                { Protocol.AVScanner.SubTypeExcludedDirectories, new KeyValuePair<string, int>(folder, (int)WSAExcludeItemType.excludeTypeAllow) },
+            };
+            using (new JoinedEngine(_service))
+            {
+                foreach (var exclusion in excluded)
+                {
+                    var packet = new AVExcludeScanPacket { subtype = exclusion.Key };
+                    packet.AddIntValue(exclusion.Value.Key, exclusion.Value.Value);
+                    Assert.True(_service.SetPolicies(FeatureType.AntiVirusFeature, new List<string> { packet.ToJson() }));
+
+                    var readBack = new GenericPacket(_service.GetPolicies(FeatureType.AntiVirusFeature, new List<string> { exclusion.Key })[0]);
+                    Assert.Equal(exclusion.Value.Value.ToString(), readBack.GetValue(exclusion.Value.Key, ""));
+                }
+            }
+        }
+
+        [Fact]
+        public void AtcProtection_FollowsThePolicyAndRefusesAWrongValue()
+        {
+            foreach (var status in new[] { Protection.Off, Protection.On })
+            {
+                var policy = new AVCScannerPolicyPacket();
+                policy.AddValue(GlobalVar.AVCEnableRegVal, status);
+                Assert.True(_service.SetPolicies(FeatureType.AVCFeature, new List<string> { policy.ToJson() }));
+                Assert.Equal(status, _service.GetProtectionStatus(FeatureType.AVCFeature));
+            }
+
+            Assert.True(_service.SetProtectionStatus(FeatureType.AVCFeature, Protection.On));
+            Assert.False(_service.SetProtectionStatus(FeatureType.AVCFeature, "7"));
+            Assert.Equal(Protection.On, _service.GetProtectionStatus(FeatureType.AVCFeature));
+        }
+
+        List<ApplicationItem> AllowList()
+        {
+            var policy = _service.GetPolicies(FeatureType.AVCFeature, new List<string> { Protocol.AVScanner.SubTypeAVCAllowList }).Single();
+            return AVCScannerApplicationsPacket.GetApplications(policy);
+        }
+
+        // As the console's application allow list saves: added items in one packet, deleted ones in another.
+        [Fact]
+        public void AtcAllowList_AddedApplicationsReadBackAndADeletedOneGoes()
+        {
+            string one = Path.Combine(TestEnv.Root, Guid.NewGuid() + ".exe"), two = Path.Combine(TestEnv.Root, Guid.NewGuid() + ".exe");
+            var added = new AVCScannerApplicationsPacket(Protocol.AVScanner.SubTypeAVCUpdatedItems, new List<ApplicationItem> { ApplicationItem.GeteAllowedItem(one), ApplicationItem.GeteAllowedItem(two) });
+            Assert.True(_service.SetPolicies(FeatureType.AVCFeature, new List<string> { added.ToJson() }));
+            var stored = AllowList().Where(x => x.ApplicationPath == one || x.ApplicationPath == two).ToList();
+            Assert.Equal(2, stored.Count);
+            Assert.All(stored, x => Assert.Equal(Group.AllowList, x.GroupID));
+
+            var deleted = new AVCScannerApplicationsPacket(Protocol.AVScanner.SubTypeAVCDeletedItems, stored.Where(x => x.ApplicationPath == one).ToList());
+            Assert.True(_service.SetPolicies(FeatureType.AVCFeature, new List<string> { deleted.ToJson() }));
+            Assert.Equal(new[] { two }, AllowList().Where(x => x.ApplicationPath == one || x.ApplicationPath == two).Select(x => x.ApplicationPath));
+        }
+
+        // The console asks with no list on the first load of some pages: every policy of the feature.
+        [Fact]
+        public void GetPolicies_WithoutAListAnswersEveryPolicy()
+        {
+            Assert.Equal(3, _service.GetPolicies(FeatureType.AVCFeature, null).Count);
         }
     }
 }
