@@ -44,6 +44,10 @@ namespace Jalvivik.ControlCenter.Net
                 else if (feature == FeatureType.AFD || feature == FeatureType.WindowsUpdate100 || feature == FeatureType.USG || feature == FeatureType.AntiSpam)
                     return typeof(AntiVirusFeature);
 
+                // The privacy shield's camera/microphone settings are the privacy section of the AV scanner policy.
+                else if (feature == FeatureType.PrivacyShield)
+                    return typeof(AntiVirusFeature);
+
                 else if (feature == FeatureType.AVCFeature)
                     return typeof(AntiVirusAVCFeature);
 
