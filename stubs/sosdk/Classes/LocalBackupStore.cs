@@ -1,6 +1,7 @@
 // Stand-in for the Infrascale agent SDK (SOS.SDK.dll, not served by any registry): the agent's side.
 // The real SDK talks over a named pipe to the local backup agent, which uploads to the vendor's servers.
-// This stand-in does the agent's work in the calling process and keeps every account's files in a local
+// This stand-in does the agent's work in the calling process (which, once it connects, plays the agent's
+// Windows service SOSOfflineBackupSrv, see Open) and keeps every account's files in a local
 // folder, the store, named by the environment variable SOSSDK_STORE_FOLDER (default: <temp>/SosSdkStore).
 // Layout: <store>/<login>/index.txt holds one line per stored version (FileId, DeltaId, stored-at ticks,
 // size, source last-write ticks, original path, tab separated); <store>/<login>/data/<FileId>/<DeltaId>
@@ -12,6 +13,7 @@ using SOS.SDK.Contracts.Exceptions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -23,6 +25,11 @@ namespace SOS.SDK.Classes
     internal static class LocalBackupStore
     {
         public const string StoreFolderVariable = "SOSSDK_STORE_FOLDER";
+
+        /// <summary>
+        /// The Windows service of the agent this library reaches.
+        /// </summary>
+        public const string AgentServiceName = "SOSOfflineBackupSrv";
 
         private const int DiskFullHResult = unchecked((int)0x80070070);
 
@@ -72,7 +79,9 @@ namespace SOS.SDK.Classes
         }
 
         /// <summary>
-        /// The agent is reachable when its store folder exists or can be made.
+        /// The agent is reachable when its store folder exists or can be made. The process that opens it does the
+        /// agent's work, so it plays the agent's Windows service from then on (its id in the service's file in
+        /// Jalvivik.Common.ServiceHelper.GetPlayedServicesFolder(), which counts while the process lives).
         /// </summary>
         public static void Open()
         {
@@ -83,6 +92,16 @@ namespace SOS.SDK.Classes
             catch (Exception ex)
             {
                 throw new EndpointNotFoundException("The backup store " + StoreFolder + " cannot be opened: " + ex.Message, ex);
+            }
+            try
+            {
+                var played = Path.Combine(Jalvivik.Common.ServiceHelper.GetPlayedServicesFolder(), AgentServiceName);
+                Directory.CreateDirectory(Path.GetDirectoryName(played));
+                File.WriteAllText(played, Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture));
+            }
+            catch (Exception ex)
+            {
+                Jalvivik.Common.Logger.Instance.Warn("SOS.SDK - cannot announce the agent's service: " + ex.Message);
             }
         }
 
