@@ -84,7 +84,7 @@ namespace Jalvivik.Common
                 {
                     GetProductDataRootFolder(), GetStoredDataFolder(), GetStoredDataTempFolder(), GetSavedPacketsFolder(),
                     GetLoggerRootFolder(), GetStoredDataLogFolder(), GetConfigFolder(), Path.Combine(GetConfigFolder(), "Common"), GetAssetsFolder(), GetDatabasesFolder(),
-                    GetAntiVirusDataBaseFolder(), GetAntiVirusQuarantineFolder(), GetBackupDatabaseFolder(),
+                    GetAntiVirusDataBaseFolder(), GetAntiVirusQuarantineFolder(), GetBackupDatabaseFolder(), Path.Combine(GetBackupFolder(), "Databases"),
                     GetTuneupDatabaseFolder(), GetMyKidsPluginDatabaseFolder(), GetEventViewerQueueFolder(),
                     GetServerWatcherQueueFolder(), GetProductTemptFolder()
                 })

@@ -53,6 +53,22 @@ namespace Jalvivik.Tests
             }
         }
 
+        // The console's backup selection is kept in the install folder's Backup\Databases, which the service's start makes
+        // (Directories.Init): the backup feature reads back what it saved.
+        [Fact]
+        public void BackupSelection_SavedFromTheConsole_IsReadBack()
+        {
+            Directories.Init();
+            var feature = new BackupFeature();
+            var policy = new BackupPolicy();
+            policy.Folders.Add(new BackupPolicy.FolderItem { Path = Path.Combine(TestEnv.Root, "Selected"), Selected = true });
+
+            Assert.True(feature.SetPolicies(new List<string> { BackupPolicyPacket.ToJson(policy) }));
+
+            var back = BackupPolicyPacket.GetBackupProperties(feature.GetPolicies(new List<string> { Protocol.Backup.SubTypeBackupPolicy }));
+            Assert.Equal(Path.Combine(TestEnv.Root, "Selected"), back.Folders.Single().Path);
+        }
+
         // Behind the licence check: the clients BackupBase and RestoreBase hand their jobs to, signed in at the
         // backup provider (the cloud stand-in) with the SDK replacement's store. A folder is backed up (a missing
         // file is reported), listed, and restored into another folder as it was.
