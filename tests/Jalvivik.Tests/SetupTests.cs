@@ -162,6 +162,49 @@ namespace Jalvivik.Tests
             Assert.True(result.ShowRebootButton);
         }
 
+        private static void RunQuietSetup()
+        {
+            var ended = new ManualResetEvent(false);
+            string[] args = { SetupArgs.quiet, SetupArgs.noPreRequisitesCheck, SetupArgs.noInstallUpgradeCheck };
+            InteractivityVM.Instance.FirstLoad(args, null, null, code => ended.Set());
+            AppDomain.CurrentDomain.SetData("ended", ended.WaitOne(60000));
+        }
+
+        [Fact]
+        public void QuietSetupOverAnInstalledVersionRemovesItWithoutAWindow()
+        {
+            // the setup (a copy of helper.exe) with its packaged uninstaller, and the same version installed;
+            // the uninstall string's arguments go to the uninstaller ("FILE CODE")
+            string dir = Path.Combine(TestEnv.Root, "QuietSetup");
+            string installed = Path.Combine(dir, "Installed");
+            string externals = Path.Combine(dir, "Externals", Environment.Is64BitOperatingSystem ? "x64" : "x86");
+            string marker = Path.Combine(dir, "uninstalled");
+            Directory.CreateDirectory(installed);
+            Directory.CreateDirectory(externals);
+            File.Copy(InstallerTests.Helper, Path.Combine(installed, GlobalVar.ControlCenterName), true);
+            File.Copy(InstallerTests.Helper, Path.Combine(dir, "setup.exe"), true);
+            File.Copy(InstallerTests.Helper, Path.Combine(externals, "uninstall.exe"), true);
+            string prop = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prop.json");
+            File.WriteAllText(prop, Prop("Premium", "en"));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(GlobalVar.PRODUCT_UNINSTALL_ROOT_KEY))
+            {
+                key.SetValue(GlobalVar.InstallLocationRegKey, installed);
+                key.SetValue(GlobalVar.UninstallStringRegKey, "uninstall " + marker + " 0");
+            }
+            AppDomain domain = InstallerTests.InDomain(new Dictionary<string, string>(), new Dictionary<string, object>(), RunQuietSetup, Path.Combine(dir, "setup.exe"));
+            try
+            {
+                Assert.True((bool)domain.GetData("ended"));
+                Assert.True(File.Exists(marker));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Registry.LocalMachine.DeleteSubKeyTree(GlobalVar.PRODUCT_UNINSTALL_ROOT_KEY, false);
+                File.Delete(prop);
+            }
+        }
+
         private static void QueueContinuedSetup()
         {
             AppDomain.CurrentDomain.SetData("created", SetupHelper.ContinuesInstall.Create(CommonHelper.GetSelfName(), "argsFilePath args.txt"));
