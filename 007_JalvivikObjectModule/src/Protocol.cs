@@ -399,8 +399,9 @@ namespace Jalvivik.ObjectModule
         public static class Tuneup
         {
             public static string Type = "Tuneup";
-            public static string TuneupScan = "TuneupScan";
-            public static string TuneupClean = "TuneupClean";
+            // A tune-up result is stored under its scan mode's name (DatabaseQueue), which the reports read.
+            public static string TuneupScan = nameof(ObjectModule.Tuneup.TuneupScanMode.Scan);
+            public static string TuneupClean = nameof(ObjectModule.Tuneup.TuneupScanMode.Clean);
             public static string subTypeVulnerabilityScan = "VulnerabilityScan";
             public static string subTypeVulnerabilityClean = "VulnerabilityClean";
 

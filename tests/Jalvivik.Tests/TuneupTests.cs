@@ -13,6 +13,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Packets.Tuneup;
 using Jalvivik.ObjectModule.Reports;
+using Jalvivik.ObjectModule.Reports.Tuneup;
 using Jalvivik.ObjectModule.Tuneup;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -163,6 +164,21 @@ namespace Jalvivik.Tests
             Assert.Empty((JArray)result.Item2.SelectToken("scan.recommendations.softwareUpdates"));
             Assert.Equal(0, History(FeatureType.VulnerabilityFeature, result.Item1.ScanID).DetectedCount);
             Assert.True(File.Exists(Path.Combine(_junk, "e.tmp")));
+        }
+
+        // The console's tune-up summary counts the files the stored scan results found and the cleans freed.
+        [Fact]
+        public void ScanAndClean_AreCountedInTheTuneupSummary()
+        {
+            Func<int, long> total = i => NewtonsoftHelper.DeserializeObject<TuneupQuickReportItem>(_service.GetQuickReport(FeatureType.TuneupFeature, "0")[i]).TotalItems;
+            long reported = total(0), cleaned = total(1);
+            File.WriteAllBytes(Path.Combine(_junk, "f.tmp"), new byte[20]);
+
+            Run(FeatureType.TuneupFeature, TuneupScanMode.Scan);
+            Run(FeatureType.TuneupFeature, TuneupScanMode.Clean);
+
+            Assert.Equal(reported + 1, total(0));
+            Assert.Equal(cleaned + 1, total(1));
         }
 
         [Fact]
