@@ -127,6 +127,17 @@ namespace Jalvivik.Tests
             Assert.False(EntitlementMgr.IsActivated(ProductType.SuiteProduct, EntitlementComp.CO));
         }
 
+        // The tune-up component licenses both tune-up features: the trial's PT entitles the vulnerability scan
+        // too, so the service does not disable it at start.
+        [Fact]
+        public void DefaultTrial_TuneupComponentEntitlesTheVulnerabilityFeature()
+        {
+            var features = EntitlementMgr.GetFeatureTypes(ProductType.SuiteProduct, false, false);
+
+            Assert.Contains(FeatureType.TuneupFeature, features);
+            Assert.Contains(FeatureType.VulnerabilityFeature, features);
+        }
+
         // The console's schedule page names its policy ManualScanScheduler: it is the AV feature's full-scan
         // task. When the scheduler hands the task back, the scan passes the licence check on the trial and is
         // answered from there (the engine's services are not running here), not "not entitled".

@@ -88,13 +88,14 @@ namespace Jalvivik.Gateway.Entitlement {
 
         /// <summary>
         /// Online backup and file sync share one entitlement and map to two feature types.
+        /// So do tune-up and the vulnerability scan (both tune-up features, licensed by PT).
         /// Components with no feature type give an empty list, which callers skip.
         /// </summary>
         private static List<FeatureType> EntitlementCompToFeatureType(EntitlementComp entitlementComp) {
             if (entitlementComp == EntitlementComp.AM) {
                 return new List<FeatureType>() { FeatureType.AntiVirusFeature };
             } else if (entitlementComp == EntitlementComp.PT) {
-                return new List<FeatureType>() { FeatureType.TuneupFeature };
+                return new List<FeatureType>() { FeatureType.TuneupFeature, FeatureType.VulnerabilityFeature };
             } else if (entitlementComp == EntitlementComp.CO) {
                 return new List<FeatureType>() { FeatureType.BackupFeature };
             } else if (entitlementComp == EntitlementComp.CO) {
