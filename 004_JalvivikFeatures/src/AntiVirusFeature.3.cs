@@ -353,7 +353,17 @@ namespace Jalvivik.Features
                 AVScannerPolicyPacketCDLP apkt = new AVScannerPolicyPacketCDLP();
                 apkt.GetPacket(policies[0]);
                 apkt.scanSettings.RealTimeShieldsEnabled = b;
-                return SetPolicies(new List<string> { apkt.ToJson() });
+                // A snooze is real-time off at the engine and reads "2" until the snooze thread or
+                // the user changes it.
+                bool res = SetPolicies(new List<string> { apkt.ToJson() });
+                if (res && status == Protection.Snooze)
+                {
+                    lock (_realTimeLocker)
+                    {
+                        _realTimeScanEnabled = status;
+                    }
+                }
+                return res;
             }
             catch (Exception ex)
             {

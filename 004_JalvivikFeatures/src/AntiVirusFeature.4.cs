@@ -505,8 +505,8 @@ namespace Jalvivik.Features
                     genericPacket.Reset();
                 }
                 // This check runs once, after every policy has been applied, so it sees the final
-                // protection state.
-                if (GetProtectionStatus() == Protection.Off)
+                // protection state. The snooze thread's own real-time off is no user's.
+                if (GetProtectionStatus() == Protection.Off && System.Threading.Thread.CurrentThread != _snoozeThread)
                 {
                     StopSnooze(5);
                 }

@@ -319,10 +319,10 @@ namespace Jalvivik.Features
                 bool enableRealTime = Convert.ToBoolean(wsaScanSettings.scanSettings["enableRealTime"]);
 
                 // The real-time flag and the returned settings are set under the same lock that
-                // other readers of the flag use.
+                // other readers of the flag use. Real-time off keeps a snooze.
                 lock (_realTimeLocker)
                 {
-                    _realTimeScanEnabled = enableRealTime ? Jalvivik.ObjectModule.Protection.On : Jalvivik.ObjectModule.Protection.Off;
+                    _realTimeScanEnabled = enableRealTime ? Jalvivik.ObjectModule.Protection.On : Jalvivik.ObjectModule.Protection.IsSnooze(_realTimeScanEnabled) ? Jalvivik.ObjectModule.Protection.Snooze : Jalvivik.ObjectModule.Protection.Off;
                     scannerPolicies.WSASettings = wsaScanSettings;
                     scannerPolicies.Result = Result.Succeeded;
                 }

@@ -520,6 +520,24 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A snooze turns real-time off at the engine and reads "2" while it lasts (a read of the scanner
+        // settings keeps it); when it ends, protection is on again.
+        [Fact]
+        public void AntiVirusSnooze_ReadsSnoozedWhileItLastsThenProtectionReturns()
+        {
+            using (new JoinedEngine(_service))
+            {
+                Assert.True(_service.SetProtectionStatus(FeatureType.AntiVirusFeature, Protection.On));
+                Assert.True(_service.Snooze(FeatureType.AntiVirusFeature, 4000));
+                Assert.True(SpinWait.SpinUntil(() => _service.GetProtectionStatus(FeatureType.AntiVirusFeature) == Protection.Snooze, 3000));
+                Assert.False(ScannerPolicy(FeatureType.AntiVirusFeature).scanSettings.RealTimeShieldsEnabled);
+                Assert.Equal(Protection.Snooze, _service.GetProtectionStatus(FeatureType.AntiVirusFeature));
+
+                Assert.True(SpinWait.SpinUntil(() => _service.GetProtectionStatus(FeatureType.AntiVirusFeature) == Protection.On, 10000));
+                Assert.True(ScannerPolicy(FeatureType.AntiVirusFeature).scanSettings.RealTimeShieldsEnabled);
+            }
+        }
+
         // The privacy shield (camera/microphone detection) is the privacy section of the AV scanner policy.
         [Fact]
         public void PrivacyShield_SettingReachesTheScannerPolicyAndReadsBack()
