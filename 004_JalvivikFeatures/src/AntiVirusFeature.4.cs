@@ -297,7 +297,8 @@ namespace Jalvivik.Features
                     if (genericPacket.subtype == AVScanner.SubTypeExcludedDirectories)
                     {
                         var items = new List<CDLPExcludeItem>();
-                        foreach (var itm in genericPacket.GetAllValues())
+                        // The add-on flag (ExcludeFromScan, shell exclusions) is no path.
+                        foreach (var itm in genericPacket.GetAllValues().Where(x => x.Key != AddOnPolicyPacketFlag))
                         {
 
                             items.Add(new CDLPExcludeItem
@@ -307,8 +308,9 @@ namespace Jalvivik.Features
                             });
                         }
                         // The result of adding the exclusions is discarded, so a failure here does
-                        // not change res.
-                        _addExcludedItems("'AVFeature-SetPolicies'", items, false, TimeSpan.FromMinutes(2), out var _);
+                        // not change res. An add-on packet adds to the engine's list, as a report's
+                        // exclusion does; the settings' list replaces it.
+                        _addExcludedItems("'AVFeature-SetPolicies'", items, genericPacket.GetBooleanValue(AddOnPolicyPacketFlag, false), TimeSpan.FromMinutes(2), out var _);
                         continue;
                     }
                     var allValues = genericPacket.GetAllValues();

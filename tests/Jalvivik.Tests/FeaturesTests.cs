@@ -577,6 +577,27 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A shell exclusion (AVScannerConsumer) comes as an add-on folder packet: it is added to the folders set before.
+        [Fact]
+        public void AntiVirusAddOnFolderExclusion_IsAddedToTheFolderList()
+        {
+            string set = Path.Combine(TestEnv.Root, Guid.NewGuid().ToString()), added = Path.Combine(TestEnv.Root, Guid.NewGuid().ToString());
+            using (new JoinedEngine(_service))
+            {
+                var folders = new AVExcludeScanPacket();
+                folders.AddIntValue(set, (int)WSAExcludeItemType.excludeTypeAllow);
+                Assert.True(_service.SetPolicies(FeatureType.AntiVirusFeature, new List<string> { folders.ToJson() }));
+
+                var addOn = new AVExcludeScanPacket();
+                addOn.AddShellExtPacketListValues(new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Item_" + added, "1") });
+                addOn.AddBooleanValue(Protocol.AddOnPolicyPacketFlag, true);
+                Assert.True(_service.SetPolicies(FeatureType.AntiVirusFeature, new List<string> { addOn.ToJson() }));
+
+                var readBack = new GenericPacket(_service.GetPolicies(FeatureType.AntiVirusFeature, new List<string> { Protocol.AVScanner.SubTypeExcludedDirectories })[0]);
+                Assert.Equal(new[] { added, set }.OrderBy(x => x), readBack.GetAllValues().Keys.OrderBy(x => x));
+            }
+        }
+
         [Fact]
         public void AtcProtection_FollowsThePolicyAndRefusesAWrongValue()
         {
