@@ -11,7 +11,8 @@
 //  - OnSettingsChangeRequest: re-reads the excluded files and extensions the control center keeps in
 //    the registry (AntiVirusExcludedFilesTree / AntiVirusExcludedExtensionTree).
 // A scan skips what is excluded: items of the list marked excludeTypeAllow (a folder with what it
-// holds, or a file), and the files and extensions whose mask has OnDemand.
+// holds, or a file) or given as a bare file path (a scan report's exclusion), and the files and
+// extensions whose mask has OnDemand.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -119,7 +120,7 @@ namespace Jalvivik.Stubs.AvEngine
         {
             lock (_settingsLock)
             {
-                return _excluded.Any(x => x.itemType.HasFlag(WSAExcludeItemType.excludeTypeAllow) && _within(file, x.path)) ||
+                return _excluded.Any(x => (x.itemType.HasFlag(WSAExcludeItemType.excludeTypeAllow) || x.itemType == WSAExcludeItemType.excludeTypeFilePath) && _within(file, x.path)) ||
                     _excludedFiles.Any(x => string.Equals(x, file, StringComparison.OrdinalIgnoreCase)) ||
                     _excludedExtensions.Any(x => string.Equals("." + x, Path.GetExtension(file), StringComparison.OrdinalIgnoreCase));
             }
