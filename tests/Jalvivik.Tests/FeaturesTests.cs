@@ -531,6 +531,24 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A snooze turns real-time off at the engine and reads "2" while it lasts (a read of the scanner
+        // settings keeps it); when it ends, protection is on again.
+        [Fact]
+        public void AntiVirusSnooze_ReadsSnoozedWhileItLastsThenProtectionReturns()
+        {
+            using (new JoinedEngine(_service))
+            {
+                Assert.True(_service.SetProtectionStatus(FeatureType.AntiVirusFeature, Protection.On));
+                Assert.True(_service.Snooze(FeatureType.AntiVirusFeature, 4000));
+                Assert.True(SpinWait.SpinUntil(() => _service.GetProtectionStatus(FeatureType.AntiVirusFeature) == Protection.Snooze, 3000));
+                Assert.False(ScannerPolicy(FeatureType.AntiVirusFeature).scanSettings.RealTimeShieldsEnabled);
+                Assert.Equal(Protection.Snooze, _service.GetProtectionStatus(FeatureType.AntiVirusFeature));
+
+                Assert.True(SpinWait.SpinUntil(() => _service.GetProtectionStatus(FeatureType.AntiVirusFeature) == Protection.On, 10000));
+                Assert.True(ScannerPolicy(FeatureType.AntiVirusFeature).scanSettings.RealTimeShieldsEnabled);
+            }
+        }
+
         // The privacy shield (camera/microphone detection) is the privacy section of the AV scanner policy.
         [Fact]
         public void PrivacyShield_SettingReachesTheScannerPolicyAndReadsBack()
@@ -567,6 +585,27 @@ namespace Jalvivik.Tests
                     var readBack = new GenericPacket(_service.GetPolicies(FeatureType.AntiVirusFeature, new List<string> { exclusion.Key })[0]);
                     Assert.Equal(exclusion.Value.Value.ToString(), readBack.GetValue(exclusion.Value.Key, ""));
                 }
+            }
+        }
+
+        // A shell exclusion (AVScannerConsumer) comes as an add-on folder packet: it is added to the folders set before.
+        [Fact]
+        public void AntiVirusAddOnFolderExclusion_IsAddedToTheFolderList()
+        {
+            string set = Path.Combine(TestEnv.Root, Guid.NewGuid().ToString()), added = Path.Combine(TestEnv.Root, Guid.NewGuid().ToString());
+            using (new JoinedEngine(_service))
+            {
+                var folders = new AVExcludeScanPacket();
+                folders.AddIntValue(set, (int)WSAExcludeItemType.excludeTypeAllow);
+                Assert.True(_service.SetPolicies(FeatureType.AntiVirusFeature, new List<string> { folders.ToJson() }));
+
+                var addOn = new AVExcludeScanPacket();
+                addOn.AddShellExtPacketListValues(new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("Item_" + added, "1") });
+                addOn.AddBooleanValue(Protocol.AddOnPolicyPacketFlag, true);
+                Assert.True(_service.SetPolicies(FeatureType.AntiVirusFeature, new List<string> { addOn.ToJson() }));
+
+                var readBack = new GenericPacket(_service.GetPolicies(FeatureType.AntiVirusFeature, new List<string> { Protocol.AVScanner.SubTypeExcludedDirectories })[0]);
+                Assert.Equal(new[] { added, set }.OrderBy(x => x), readBack.GetAllValues().Keys.OrderBy(x => x));
             }
         }
 
