@@ -1730,8 +1730,8 @@ namespace Jalvivik.ControlCenterSrv
                 {
                     if (SuiteTypeMgr.Instance.HasAntiVirusFeature)
                     {
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, EntitlementComp.Unknown);
-                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.Unknown);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, EntitlementComp.AM);
+                        _featureWcfService.ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.AM);
                     }
                     if(SuiteTypeMgr.Instance.HasVPNFeature && LocalConfig.Instance.SupportWifiDetectorEnableProtectionIPM)
                     {
@@ -1949,7 +1949,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         // Redelivery is skipped while the subscription is expired, or while an
                         // earlier redelivery is still running.
-                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown) && !EventsMgr.RedeliverQueuedEventsInProgress)
+                        if (!EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM) && !EventsMgr.RedeliverQueuedEventsInProgress)
                         {
                             var ret = AntiVirusDAL.GetUndeliveredMalwareEvents();
                             ret.AddRange(AntiVirusDAL.GetUndeliveredMalwareEvents(CommonDAL.MalwarePluginDataBaseFilePath));
@@ -1993,7 +1993,7 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         // Each later warning replaces the one before. Only the last matching
                         // warning reaches the details text.
-                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown))
+                        if (SuiteTypeMgr.Instance.HasAntivirusOrSuite && EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM))
                         {
                             details = "\r\nWarnning: Subscription Expired.\r\n";
                         }
@@ -2026,7 +2026,7 @@ namespace Jalvivik.ControlCenterSrv
                                 changedPolicies.Add("CommonPolicy");
                             }
                         }
-                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.Unknown))
+                        if (policies && SuiteTypeMgr.Instance.HasAntivirusOrSuite && !EntitlementMgr.IsExpired(ProductType.SuiteProduct, EntitlementComp.AM))
                         {
                             isSyncd = _gateway.SyncMalwarePolicies(out context);
                             details += context;

@@ -89,7 +89,7 @@ namespace Jalvivik.Features
                 _hostingServices = new List<string> { "WRSVC" };
                 _productType = ProductType.SuiteProduct;
                 _featureType = FeatureType.WscIntegrationSubFeature;
-                _entitlementComp = EntitlementComp.Unknown;
+                _entitlementComp = EntitlementComp.AM;
                 _isWin10 = CommonHelper.IsWindows10OrHigher();
                 _toolPath = Path.Combine(Directories.GetAntiVirusFolder(), "cawsc2.exe");
 
@@ -395,7 +395,7 @@ namespace Jalvivik.Features
                     // commands are never in progress together.
                     lock (this)
                     {
-                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.Unknown, "WscSubFeature.NotifyLicenseChange", false);
+                        EntitlementFeature entitlementFeature = EntitlementMgr.GetFeature(_productType, EntitlementComp.AM, "WscSubFeature.NotifyLicenseChange", false);
                         if (entitlementFeature == null)
                         {
                             Logger.Instance.Error("NotifyWindowsSecurityCenter - NULL feature.");

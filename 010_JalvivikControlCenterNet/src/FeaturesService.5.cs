@@ -366,7 +366,15 @@ namespace Jalvivik.ControlCenter.Net
                         break;
                     }
 
-                    result &= this.GetFeature(FeatureToType(f)).SecureNow();
+                    try
+                    {
+                        result &= this.GetFeature(FeatureToType(f)).SecureNow();
+                    }
+                    catch (Exception ex)
+                    {
+                        result = false;
+                        Logger.Instance.Error($"SecureProductNow Error - {ex.Message}, FeatureType:{f}");
+                    }
                 }
 
                 packet.NotifySecureNowCompleted("JID_FixNowCompleted", "100", false);

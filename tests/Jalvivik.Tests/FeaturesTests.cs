@@ -309,6 +309,91 @@ namespace Jalvivik.Tests
             }
         }
 
+        // "Fix now" as the console sends it, in a domain of its own on the suite with every feature (its SuiteTypes)
+        // while the VPN is not connected: the VPN's SecureNow throws, the fix still ends with its completion on the
+        // console's channel, and the next "Fix now" is taken.
+        private static void SecureNowTwice()
+        {
+            RegHelper.SetValue(GlobalVar.ProductRootKey, "SuiteTypes", "tdults");
+            Directories.Init(false);
+            EntitlementMgr.Load(true);
+            var service = new FeaturesService();
+            var console = new BlockingCollection<string>();
+            var completions = new List<string>();
+            try
+            {
+                service.OnStart();
+                using (OpenQueue(Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, console))
+                {
+                    for (int i = 0; i < 2; i++)
+                    {
+                        service.SecureProductNow(ProductType.SuiteProduct, Protocol.ControlCenter.SecureNowChannelID);
+                        var packet = new SecureNowPacket();
+                        string data;
+                        while (!packet.IsRemediationCompleted && console.TryTake(out data, 30000))
+                        {
+                            packet.Reset();
+                            packet.GetPacket(data);
+                            if (packet.subtype == Protocol.ControlCenter.SubTypeFixNowResponse && packet.FeatureType == FeatureType.UnknownFeature && !packet.IsRemediationCompleted)
+                                AppDomain.CurrentDomain.SetData("unsecured", string.Join(",", packet.UnSecuredFeatures));
+                        }
+                        if (packet.IsRemediationCompleted)
+                            completions.Add(packet.Status);
+                        Thread.Sleep(500);
+                    }
+                }
+            }
+            finally
+            {
+                service.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+                RegHelper.DeleteRegistryValue(GlobalVar.ProductRootKey, "SuiteTypes");
+                AppDomain.CurrentDomain.SetData("completions", string.Join(",", completions));
+            }
+        }
+
+        [Fact]
+        public void SecureProductNow_WithTheVPNUnsecured_CompletesAndTakesTheNextRequest()
+        {
+            AppDomain domain = InstallerTests.InDomain(new Dictionary<string, string>(), new Dictionary<string, object>(), SecureNowTwice);
+            string unsecured = (string)domain.GetData("unsecured"), completions = (string)domain.GetData("completions");
+            AppDomain.Unload(domain);
+            Assert.Contains(FeatureType.VPNFeature.ToString(), unsecured.Split(','));
+            Assert.Equal(Protocol.Status.Completed + "," + Protocol.Status.Completed, completions);
+        }
+
+        // The antivirus' Security Center reporter started in a domain of its own with the integration on (this
+        // build's LocalConfig has it off): it tells the reporter (cawsc2) the state under the trial's AM licence.
+        private static void StartWscReporter()
+        {
+            LocalConfig.DisableWSCIntegration = false;
+            Directories.Init(false);
+            EntitlementMgr.Load(true);
+            new WscSubFeature().OnStart();
+        }
+
+        [Fact]
+        public void WscReporter_IsToldTheLicenceStateAtStart()
+        {
+            string state = Path.Combine(TestEnv.Root, "wsc-state.txt");
+            Environment.SetEnvironmentVariable("WSC_STATE_FILE", state);
+            AppDomain domain = InstallerTests.InDomain(new Dictionary<string, string>(), new Dictionary<string, object>(), StartWscReporter);
+            try
+            {
+                for (int i = 0; i < 150 && !File.Exists(state); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                string told = File.ReadAllText(state);
+                Assert.StartsWith("updatestatus=AVPlus ", told);
+                Assert.DoesNotContain("Expired", told);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("WSC_STATE_FILE", null);
+            }
+        }
+
         // The VPN app installed where the VPN feature looks for it (Program Files; under Mono the
         // environment names it) is the one VPNManager starts: it comes up hidden and answers its pipe.
         [Fact]

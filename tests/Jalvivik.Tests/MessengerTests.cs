@@ -5,7 +5,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Windows.Input;
 using Jalvivik.Common;
-using Jalvivik.ControlCenter.Net;
+using Jalvivik.ControlCenterSrv;
 using Jalvivik.Gateway;
 using Jalvivik.Gateway.Entitlement;
 using Jalvivik.MessangerTng.VM;
@@ -14,6 +14,7 @@ using Jalvivik.ObjectModule.Entitlement;
 using Jalvivik.ObjectModule.Messages;
 using Jalvivik.ObjectModule.Messages.Types;
 using Jalvivik.ObjectModule.Net;
+using Jalvivik.ObjectModule.TaskSchedular;
 using Xunit;
 
 namespace Jalvivik.Tests
@@ -128,26 +129,29 @@ namespace Jalvivik.Tests
         }
 
         /// <summary>
-        /// The service's side in a domain of its own (its entitlement and message queue are static): web threat
-        /// protection was turned off six days ago; the service's resources and trial are loaded and the six-hour check runs.
-        /// The timer's call names a component no entitlement has, so the try begins behind that check with AM.
+        /// The service's side in a domain of its own (its entitlement and message queue are static), on the suite with
+        /// every feature (its SuiteTypes): web threat protection was turned off six days ago; the service's resources
+        /// and trial are loaded and the scheduler's six-hour tick reaches the controller, whose check asks the
+        /// antivirus subscription (AM) of the trial.
         /// </summary>
         private static void PushEnableProtectionCard()
         {
             long then = DateTime.Now.AddDays(-6).Ticks;
             RegHelper.SetValue(GlobalVar.MalwarePluginRootKey, "ProtectionStatusAlerter", NewtonsoftHelper.SerializesObject(
                 new ProtectionStatusAlerter(FeatureType.MalwarePluginFeature) { LastDisableTime = then, LastAlertTime = then }));
+            RegHelper.SetValue(GlobalVar.ProductRootKey, "SuiteTypes", "tdults");
             try
             {
                 ResourceMgr.Instance.Init();
                 Directories.Init(false);
                 EntitlementMgr.Load(true);
-                new FeaturesService().ShouldGenerateEnableProtectionIPM(ProductType.SuiteProduct, FeatureType.MalwarePluginFeature, EntitlementComp.AM);
+                new Controller().OnSchedulerNotify(new RunTaskArgs(Protocol.Schedular.SchedularChannelID, CBType.SIX_HOURS_TIMER, null));
                 InProductMessageV2 card = MessagesMgr.GetMessagesByEventTypeV2(EventType.ShowEnableProtection).FirstOrDefault(m => m.FeatureType == FeatureType.MalwarePluginFeature);
                 AppDomain.CurrentDomain.SetData("card", card == null ? null : NewtonsoftHelper.SerializesObject(card));
             }
             finally
             {
+                RegHelper.DeleteRegistryValue(GlobalVar.ProductRootKey, "SuiteTypes");
                 ProtectionStatusAlerter.SetProtectionEnabled(FeatureType.MalwarePluginFeature);
             }
         }
