@@ -41,7 +41,7 @@ namespace Jalvivik.Common
         public const string ShowTrayIPM = "ShowTrayIPM";
         public const string ShowSingleInstanceTrayModalIPM = "ShowSingleInstanceTrayModalIPM";
         public const string TD_SECURITY_TOKEN = "JalvivikCallbacksSubscriber";
-        public const string SchedulerJobExt = ".job";
+        public const string SchedulerJobExt = ".taskdb";
 
         /// <summary>Key material of CryptoHelper for the folder watcher's packet files (mixed with the machine key).</summary>
         public const string _pwd = "Jalvivik.FolderWatcher";

@@ -196,6 +196,47 @@ namespace Jalvivik.Tests
             }
         }
 
+        // The console's custom scan page saves its tasks as one snapshot (CustomScanModel.ToDA, CustomScansVM.SaveScan).
+        static string SaveCustomScan(FeaturesService service, params string[] paths)
+        {
+            var task = new AVTaskSchedularSetting(Protocol.AVScanner.ODType, Protocol.AVScanner.SubTypeCustomScanScheduledTask, Protocol.AVScanner.AVPoliciesChannelID);
+            task.CreateTask(false, "Folders", Guid.NewGuid().ToString(), Protection.Off, TaskScheduleType.Daily, ObjectModule.Common.TaskVisibilityType.LaunchedMaximized, 0, 15, 0);
+            task.ScanPaths = paths.ToList();
+            var snapshot = new TaskSchedularCustomScanSettings<AVTaskSchedularSetting>(Protocol.AVScanner.ODType, Protocol.AVScanner.SubTypeCustomScanSnapshot, Protocol.Schedular.AVSCustomScanScheduledID);
+            snapshot.CustomScansSnapshot = new List<AVTaskSchedularSetting> { task };
+            // SetPolicies answers with the engine's answer to the settings change; no engine runs here.
+            service.SetPolicies(FeatureType.AntiVirusFeature, new List<string> { snapshot.ToJson() });
+            return task.TaskID;
+        }
+
+        // ScanNow(custom, TaskID) finds the saved task and hands its folders to the scan viewer in a request file.
+        [Fact]
+        public void AntiVirusCustomScan_SavedTaskIsFoundAndItsFoldersGoToTheViewer()
+        {
+            string[] folders = { Path.Combine(TestEnv.Root, "CustomA"), Path.Combine(TestEnv.Root, "CustomB") };
+            string taskID = SaveCustomScan(_service, folders);
+            string[] before = Directory.GetFiles(Directories.GetStoredDataTempFolder(), "*_RequestPerformScan.dat");
+
+            var request = new AVScanRequestPacket(Guid.NewGuid().ToString()) { TaskID = taskID };
+            request.SetCustomScanMode();
+            _service.ScanNow(FeatureType.AntiVirusFeature, taskID, request.ToJson());
+
+            string file = Directory.GetFiles(Directories.GetStoredDataTempFolder(), "*_RequestPerformScan.dat").Except(before).Single();
+            Assert.Equal(folders, AVScanRequestPacket.GetRequestPacket(GenericPacket.Load(file, true).ToJson(), Protocol.RequestedByManagementConsole).GetScanPaths());
+        }
+
+        // A saved snapshot replaces the tasks stored before it: their files are deleted.
+        [Fact]
+        public void AntiVirusCustomScans_AReplacedTaskIsDeleted()
+        {
+            string replaced = SaveCustomScan(_service, TestEnv.Root);
+            Assert.True(File.Exists(TaskSchedularSetting.GetTaskFilePath(replaced)));
+
+            SaveCustomScan(_service, TestEnv.Root);
+
+            Assert.False(File.Exists(TaskSchedularSetting.GetTaskFilePath(replaced)));
+        }
+
         [Fact]
         public void AntiVirusScanControls_ReachTheEngineOnTheScansChannel()
         {
