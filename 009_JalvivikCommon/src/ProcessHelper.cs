@@ -141,21 +141,20 @@ namespace Jalvivik.Common
 
         /// <summary>
         /// The processes of a program, named with or without ".exe" (only that extension is
-        /// dropped: "Jalvivik.ManagementConsole" stays whole). Under Mono a program's process is
-        /// named after the runtime, so there it is also found by the exe on its command line.
+        /// dropped: "Jalvivik.ManagementConsole" stays whole), or by its path. Off Windows a program
+        /// run under Mono is named after the runtime, so there it is found by the exe on its command line.
         /// </summary>
         private static Process[] ByName(string appName)
         {
-            string name = appName ?? string.Empty;
+            string name = Path.GetFileName(appName ?? string.Empty);
             if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
                 name = name.Substring(0, name.Length - 4);
             }
 
-            Process[] found = Process.GetProcessesByName(name);
-            if (found.Length > 0 || Environment.OSVersion.Platform == PlatformID.Win32NT || !Directory.Exists("/proc"))
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT || !Directory.Exists("/proc"))
             {
-                return found;
+                return Process.GetProcessesByName(name);
             }
 
             var running = new List<Process>();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -133,6 +134,32 @@ namespace Jalvivik.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("JALVIVIK_CloudBaseUrl", old);
+            }
+        }
+
+        // Under Mono every program's process is named "mono": the second instance of a program, named by its path as
+        // the programs name themselves, counts itself and the first once each, so the console's second instance
+        // hands its arguments to the first.
+        [Fact]
+        public void RunningInstances_TheSecondInstanceCountsTwo()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program" + Guid.NewGuid().ToString("N") + ".exe");
+            var options = new CompilerParameters(new[] { typeof(ProcessHelper).Assembly.Location }) { GenerateExecutable = true, OutputAssembly = exe };
+            Assert.False(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, "class P { static void Main() { System.Console.WriteLine(" +
+                "Jalvivik.Common.ProcessHelper.GetNumberOfRunningInstances(Jalvivik.Common.CommonHelper.GetSelfName())); System.Console.ReadLine(); } }").Errors.HasErrors);
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            Process first = Process.Start(psi), second = null;
+            try
+            {
+                Assert.Equal("1", first.StandardOutput.ReadLine());
+                second = Process.Start(psi);
+                Assert.Equal("2", second.StandardOutput.ReadLine());
+            }
+            finally
+            {
+                first.Kill();
+                second?.Kill();
+                File.Delete(exe);
             }
         }
 
