@@ -47,7 +47,6 @@ typedef struct
     long long files;
     long long bytes;
     long long deleted;
-    long long deletedBytes;
 } tuneup_client;
 
 /* TuneupProperties */
@@ -243,7 +242,6 @@ static int walk(tuneup_client *client, const char *dir, int clean, text *found)
             if (clean && unlink(path) == 0)
             {
                 client->deleted++;
-                client->deletedBytes += (long long)st.st_size;
             }
             if (found != NULL)
             {
@@ -323,12 +321,13 @@ static void build_report(text *r, tuneup_client *client, int mode, int vulnerabi
                "\"startups\":[],\"networkingFixes\":[],\"performanceFixes\":[%s]}}}", vulnerability ? "" : found);
         return;
     }
-    add(r, "},\"clean\":{\"performanceFixes\":{},\"drives\":{},\"registryFixes\":{},\"tasks\":{},\"browserAddons\":{},\"services\":{},\"startups\":{}");
+    /* a clean applies the scan's recommendations: each file it removed counts as one applied performance fix */
+    add(r, "},\"clean\":{\"performanceFixes\":{\"applied\":%lld},\"drives\":{},\"registryFixes\":{},\"tasks\":{},\"browserAddons\":{},\"services\":{},\"startups\":{},\"junkFiles\":{}",
+        vulnerability ? 0LL : client->deleted);
     if (vulnerability)
-        add(r, ",\"junkFiles\":{},\"softwareUpdates\":{\"applied\":[]}}}");
+        add(r, ",\"softwareUpdates\":{\"applied\":[]}}}");
     else
-        add(r, ",\"softwareUpdates\":{},\"junkFiles\":{\"summary\":{\"numberDeleted\":%lld,\"mbDeleted\":%lld,\"bytesDeleted\":%lld}}}}",
-            client->deleted, (client->deletedBytes + 512 * 1024) / (1024 * 1024), client->deletedBytes);
+        add(r, ",\"softwareUpdates\":{}}}");
 }
 
 /* Sends the completed scanner response for the channel; the report goes to a file it names. */
@@ -402,7 +401,7 @@ static int run(void *handle, void *sessionToken, void *channelID, int scanType, 
         return 0;
 
     client->cancelled = 0;
-    client->files = client->bytes = client->deleted = client->deletedBytes = 0;
+    client->files = client->bytes = client->deleted = 0;
     vulnerability = scanType == SCAN_TYPE_INSTALLED_APPS || (properties != NULL && properties->updateVulnerableApps);
     if (!vulnerability && (properties == NULL || properties->scanPerformance))
     {

@@ -141,12 +141,10 @@ namespace Jalvivik.Tests
             var result = Run(FeatureType.TuneupFeature, TuneupScanMode.Clean);
 
             Assert.Empty(Directory.GetFiles(_junk, "*", SearchOption.AllDirectories));
-            Assert.Equal(2, (int)result.Item2.SelectToken("clean.junkFiles.summary.numberDeleted"));
-            Assert.Equal(1000, (int)result.Item2.SelectToken("clean.junkFiles.summary.bytesDeleted"));
             TuneupScanReport stored = ScanReport(FeatureType.TuneupFeature, result.Item1.ScanID);
             Assert.Equal(TuneupScanMode.Clean, stored.Mode);
             Assert.Equal(2, stored.Stats.statistics.performance.itemsFixed);
-            Assert.NotNull(History(FeatureType.TuneupFeature, result.Item1.ScanID));
+            Assert.Equal(2, History(FeatureType.TuneupFeature, result.Item1.ScanID).DetectedCount);
         }
 
         // The vulnerability page builds its request from the vulnerability policy the feature creates; the
@@ -166,19 +164,23 @@ namespace Jalvivik.Tests
             Assert.True(File.Exists(Path.Combine(_junk, "e.tmp")));
         }
 
-        // The console's tune-up summary counts the files the stored scan results found and the cleans freed.
+        // The console's tune-up summary counts the files the stored scans found and the cleans removed in one
+        // unit: a scan and a clean of the same 5 files give 5 found and 5 fixed.
         [Fact]
         public void ScanAndClean_AreCountedInTheTuneupSummary()
         {
             Func<int, long> total = i => NewtonsoftHelper.DeserializeObject<TuneupQuickReportItem>(_service.GetQuickReport(FeatureType.TuneupFeature, "0")[i]).TotalItems;
             long reported = total(0), cleaned = total(1);
-            File.WriteAllBytes(Path.Combine(_junk, "f.tmp"), new byte[20]);
+            for (int i = 0; i < 5; i++)
+            {
+                File.WriteAllBytes(Path.Combine(_junk, "f" + i + ".tmp"), new byte[20]);
+            }
 
             Run(FeatureType.TuneupFeature, TuneupScanMode.Scan);
             Run(FeatureType.TuneupFeature, TuneupScanMode.Clean);
 
-            Assert.Equal(reported + 1, total(0));
-            Assert.Equal(cleaned + 1, total(1));
+            Assert.Equal(reported + 5, total(0));
+            Assert.Equal(cleaned + 5, total(1));
         }
 
         [Fact]
