@@ -419,13 +419,14 @@ namespace Jalvivik.ControlCenterSrv
                     {
                         if (_genericPacket.GetIntValue("RequestType", 0) == (int)AVQuarantineRequestPacket.QMRequestType.DeleteExpired)
                         {
-                            // This task reads _genericPacket after the lock is released. By then
-                            // the shared packet may already hold a later event.
+                            // The quarantine ids are read before the task starts, so the task does
+                            // not touch the shared _genericPacket after the lock is released.
+                            var quarantineIDsJson = _genericPacket.GetValue("QuarantineIDs", "");
                             new Task(() =>
                             {
                                 // Bad or empty JSON gives null or an empty list, and nothing is
                                 // written.
-                                var expiredQuarantineIDs = NewtonsoftHelper.DeserializeObject<List<string>>(_genericPacket.GetValue("QuarantineIDs", ""), true, false);
+                                var expiredQuarantineIDs = NewtonsoftHelper.DeserializeObject<List<string>>(quarantineIDsJson, true, false);
                                 if (expiredQuarantineIDs?.Count > 0)
                                 {
                                     // Expired quarantine ids are mapped to detection ids, so the
@@ -850,7 +851,7 @@ namespace Jalvivik.ControlCenterSrv
                             if (_object._clientCallbacksWcfService.IsSubscribed(GlobalVar.TD_SECURITY_TOKEN, Protocol.ControlCenter.SecureNowChannelID))
                             {
                                 //we do not want to forward Scanitem packets because it overloads the network, only the 'Scaning' packets will do.
-                                if (!_genericPacket.IsEventOf(AVScanner.ODType, AVScanner.SubTypeScannerResponse))
+                                if (!_genericPacket.IsEventOf(AVScanner.ODType, AVScanner.SubTypeScanedItemPacket))
                                 {
                                     _genericPacket.channelid = Protocol.ControlCenter.SecureNowChannelID;
                                     _object._clientCallbacksWcfService.Push(_genericPacket.ToJson(), _genericPacket.Priority);
