@@ -1752,7 +1752,7 @@ namespace Jalvivik.ControlCenterSrv
                     args.CBType == CBType.GET_POLICIES_RTW_ONLY)
                 {
                     EventsMgr.GetPolicyProperties(out bool sendTelemEvents, out bool sendWebFltEvents, out bool sendMalwareInfoEvents, out bool CloudBlockListEnabled);
-                    syncPolicies("Controller.OnSchedulerNotify", new List<CBType>() { args.CBType }, sendTelemEvents, sendWebFltEvents, CloudBlockListEnabled, sendMalwareInfoEvents);
+                    syncPolicies("Controller.OnSchedulerNotify", new List<CBType>() { args.CBType }, sendTelemEvents, sendWebFltEvents, sendMalwareInfoEvents, CloudBlockListEnabled);
                 }
             }
             else
