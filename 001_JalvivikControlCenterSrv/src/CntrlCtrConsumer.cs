@@ -108,15 +108,16 @@ namespace Jalvivik.ControlCenterSrv
                     }
                     else if (_genericPacket.IsSubTypeOf(Protocol.ControlCenter.SubTypeDeliverQueuedEvents))
                     {
+                        string namedEvent = _genericPacket.GetValue("NamedEvent", "");
                         Task tsk = new Task(() => {
-                            Logger.Instance.Warn("CntrlCtrConsumer - Received request to deliver queued events, named events:" + _genericPacket.GetValue("NamedEvent", ""));
+                            Logger.Instance.Warn("CntrlCtrConsumer - Received request to deliver queued events, named events:" + namedEvent);
                             _object.DeliverMalwareQueuedEvents();
                             _object.DeliverProductQueuedEvents();
 
-                            if (!string.IsNullOrEmpty(_genericPacket.GetValue("NamedEvent", "")))
+                            if (!string.IsNullOrEmpty(namedEvent))
                             {
-                                Logger.Instance.Warn("CntrlCtrConsumer : Notifying " + _genericPacket.GetValue("NamedEvent", "") + " event that operation completed.");
-                                Events.SignalNamedEvent(_genericPacket.GetValue("NamedEvent", ""));
+                                Logger.Instance.Warn("CntrlCtrConsumer : Notifying " + namedEvent + " event that operation completed.");
+                                Events.SignalNamedEvent(namedEvent);
                             }
                         });
 

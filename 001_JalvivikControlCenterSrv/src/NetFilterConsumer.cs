@@ -30,15 +30,16 @@ namespace Jalvivik.ControlCenterSrv
                     if (_genericPacket.IsEventOf(Protocol.NetFilter.MalPlgType, Protocol.NetFilter.AddExcludedDomain))
                     {
                         string domain = _genericPacket.GetValue("domain", "");
+                        string namedEvent = _genericPacket.GetValue("NamedEvent", "");
                         Task tsk = new Task(() => {
                             Logger.Instance.Warn("NetFilter Malware Plugin : Request to add :" + domain + " domain");
                             MalwarePluginFeature feature = (MalwarePluginFeature)_object._featureWcfService.GetFeature(typeof(MalwarePluginFeature));
                             feature.AddExcludedDomain(domain);
 
-                            if (!string.IsNullOrEmpty(_genericPacket.GetValue("NamedEvent", "")))
+                            if (!string.IsNullOrEmpty(namedEvent))
                             {
-                                Logger.Instance.Warn("NetFilter Malware Plugin : Notifying " + _genericPacket.GetValue("NamedEvent", "") + " event that operation completed.");
-                                Events.SignalNamedEvent(_genericPacket.GetValue("NamedEvent", ""));
+                                Logger.Instance.Warn("NetFilter Malware Plugin : Notifying " + namedEvent + " event that operation completed.");
+                                Events.SignalNamedEvent(namedEvent);
                             }
                         });
 
@@ -48,15 +49,16 @@ namespace Jalvivik.ControlCenterSrv
                     else if (_genericPacket.IsEventOf(Protocol.NetFilter.MalPlgType, Protocol.NetFilter.ExportExcludedDomainsTable))
                     {
                         string exportedFilePath = _genericPacket.GetValue("exportedFilePath", "");
+                        string namedEvent = _genericPacket.GetValue("NamedEvent", "");
                         Task tsk = new Task(() => {
                             Logger.Instance.Warn("NetFilter Malware Plugin : Request to exportedFilePath :" + exportedFilePath);
                             ((MalwarePluginFeature)_object._featureWcfService.GetFeature(typeof(MalwarePluginFeature))).ExportExcludedDomainFile(exportedFilePath);
 
-                            if (!string.IsNullOrEmpty(_genericPacket.GetValue("NamedEvent", "")))
+                            if (!string.IsNullOrEmpty(namedEvent))
                             {
                                 Thread.Sleep(1000);
-                                Logger.Instance.Warn("NetFilter Malware Plugin : Notifying " + _genericPacket.GetValue("NamedEvent", "") + " event that operation completed.");
-                                Events.SignalNamedEvent(_genericPacket.GetValue("NamedEvent", ""));
+                                Logger.Instance.Warn("NetFilter Malware Plugin : Notifying " + namedEvent + " event that operation completed.");
+                                Events.SignalNamedEvent(namedEvent);
                             }
                         });
 
