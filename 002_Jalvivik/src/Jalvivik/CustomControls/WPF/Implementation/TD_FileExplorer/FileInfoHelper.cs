@@ -190,7 +190,7 @@ namespace Jalvivik.CustomControls.WPF.Implementation.TD_FileExplorer {
                 // GetImage then returns null.
                 var result = GetImage(shinfoSmall.hIcon);
                 result.Freeze();
-                Win32.DestroyIcon(hImgSmall);
+                Win32.DestroyIcon(shinfoSmall.hIcon);
                 if (useCache)
                 {
                     // Lookups check the path before the extension, so per-file entries take
@@ -242,7 +242,7 @@ namespace Jalvivik.CustomControls.WPF.Implementation.TD_FileExplorer {
                 Win32.SHGFI_ICON | Win32.SHGFI_LARGEICON | Win32.SHGFI_USEFILEATTRIBUTES
             ); //get large icon
             var resultOut = GetImage(shinfo.hIcon);
-            Win32.DestroyIcon(hImg);
+            Win32.DestroyIcon(shinfo.hIcon);
             if (useCache)
             {
                 if (ext == ".exe" || ext == ".ico" || ext == string.Empty || ShortcutHelper.IsShortcut(filename))
