@@ -123,7 +123,7 @@ namespace Jalvivik.CustomControls.WPF
             if (_ceyqPath.ToLower().StartsWith("pack"))
             {
                 var uriLogo = new Uri(_ceyqPath);
-                var logoResourceStream = Application.GetRemoteStream(uriLogo);
+                var logoResourceStream = _ceyqPath.ToLower().Contains("siteoforigin") ? Application.GetRemoteStream(uriLogo) : Application.GetResourceStream(uriLogo);
                 using (var reader = new StreamReader(logoResourceStream.Stream))
                 {
                     jsonStr = reader.ReadToEnd();
