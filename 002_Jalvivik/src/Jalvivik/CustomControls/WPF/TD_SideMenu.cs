@@ -40,14 +40,13 @@ namespace Jalvivik.CustomControls.WPF
                 control.TopMenuItemsImp = null;
                 return;
             }
-            // Every reassignment builds a fresh wrapper set with IsSelected false; the current
-            // SelectedItem is not reapplied here, so no wrapper shows selected until SelectedItem
-            // changes again.
+            // Every reassignment builds a fresh wrapper set; each wrapper's IsSelected is taken
+            // from the current SelectedItem by reference, so an existing selection is shown at once.
             control.TopMenuItemsImp = new ObservableCollection<MenuItem>((e.NewValue as IEnumerable).Cast<object>().Select((o) =>
             {
                 var menuItem = new MenuItem();
                 menuItem.Item = o;
-                menuItem.IsSelected = false;
+                menuItem.IsSelected = o == control.SelectedItem;
                 // The command is copied when the wrappers are built; setting ShowLandingPage
                 // afterwards does not reach existing wrappers unless the item list is reassigned.
                 menuItem.ShowLandingPage = control.ShowLandingPage;
@@ -90,7 +89,7 @@ namespace Jalvivik.CustomControls.WPF
             {
                 var menuItem = new MenuItem();
                 menuItem.Item = o;
-                menuItem.IsSelected = false;
+                menuItem.IsSelected = o == control.SelectedItem;
                 menuItem.ShowLandingPage = control.ShowLandingPage;
                 return menuItem;
             }));
