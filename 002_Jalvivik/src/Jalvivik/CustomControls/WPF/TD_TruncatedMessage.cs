@@ -155,7 +155,7 @@ DependencyProperty.Register("TruncationStyle", typeof(TruncationStyle), typeof(T
             FormattedText formattedText = new FormattedText(Text,
                                                             CultureInfo.CurrentCulture,
                                                             FlowDirection.LeftToRight,
-                                                            FontFamily.GetTypefaces().First(f => f.Style == FontStyle && f.Weight == FontWeight && f.Stretch == FontStretch),
+                                                            new Typeface(FontFamily, FontStyle, FontWeight, FontStretch),
                                                             FontSize,
                                                             Foreground, VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
@@ -203,7 +203,7 @@ DependencyProperty.Register("TruncationStyle", typeof(TruncationStyle), typeof(T
                 formattedText = new FormattedText(result,
                                                 CultureInfo.CurrentCulture,
                                                 FlowDirection.LeftToRight,
-                                                FontFamily.GetTypefaces().First(f => f.Style == FontStyle && f.Weight == FontWeight && f.Stretch == FontStretch),
+                                                new Typeface(FontFamily, FontStyle, FontWeight, FontStretch),
                                                 FontSize,
                                                 Foreground, VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
