@@ -9,6 +9,7 @@ namespace Shell32
     /// </summary>
     [ComImport()]
     [Guid("BBCBDE60-C3FF-11CE-8350-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier()]
     [DefaultMember("Title")]
     public interface Folder
@@ -35,6 +36,7 @@ namespace Shell32
     /// </summary>
     [ComImport()]
     [Guid("FAC32C80-CBE4-11CE-8350-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier()]
     [DefaultMember("Name")]
     public interface FolderItem
@@ -77,6 +79,7 @@ namespace Shell32
     /// </summary>
     [ComImport()]
     [Guid("D8F015C0-C278-11CE-A49E-444553540000")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [CoClass(typeof(ShellClass))]
     public interface Shell
     {
