@@ -46,7 +46,7 @@ namespace Jalvivik.DAL
         static String AV_SQL_GET_CONCLUDESCAN_BY_SCANID = "SELECT RowJsonData from Events where [ID] = @id AND Subtype = 'ConcludeScanPacket'";
         static String AV_SQL_UPDATE_CONCLUDESCAN_BY_SCANID = "UPDATE [Events] SET RowJsonData = @RowJsonData where [ID] = @id AND Subtype = 'ConcludeScanPacket'";
         static String AV_GET_DETECTION_PACKETS_FROM_CONCLUDE_SCAN = "SELECT RowJsonData from Events where ID = @id AND Type = '" + Protocol.AVScanner.ODType + "' And SubType = '" + Protocol.AVScanner.SubTypeMalwareDetectPacket + "'";
-        static String AV_SQL_UPDATE_MALWDETECT_ATTR_BY_SCANID = "UPDATE [Events] SET [Attributes]=@Attributes WHERE [ID] = @id AND Subtype = 'MalwareDetectPacket'";
+        static String AV_SQL_UPDATE_MALWDETECT_ATTR_BY_SCANID = "UPDATE [Events] SET [Attributes]=[Attributes] | @Attributes WHERE [ID] = @id AND Subtype = 'MalwareDetectPacket'";
 
         static String AV_SQL_GET_MALWARE_RETRY_EVENTS = "SELECT RowJsonData from Events where Subtype = 'MalwareDetectPacket' AND Attributes & @mask = 0";
         static String AV_SQL_GET_PACKET_AND_ATTRIBUTES_BY_NOT_ATTRIBUTES_LIMITCOUNT = @"SELECT RowJsonData, Attributes from Events where Subtype = 'MalwareDetectPacket' AND Attributes & @mask = 0
@@ -77,7 +77,7 @@ namespace Jalvivik.DAL
         static String AV_SQL_DownloadQuickReport = "SELECT SUM(MalwaresDetected) as Total from Events where [Time] >= @time AND (type = '" + Protocol.AVScanner.DSType + "' AND subtype = 'MalwareDetectPacket')";
         static String AV_SQL_PrivacyQuickReport = "SELECT SUM(MalwaresDetected) as Total from Events where [Time] >= @time AND (type = '" + Protocol.AVScanner.PrivacyType + "' AND subtype = 'MalwareDetectPacket')";
 
-        static String AV_GET_ROI_REPORT = "SELECT sum(Total) from\r\n(\r\nSELECT SUM(MalwaresDetected) as Total from Events where[Time] >= @time\r\nAnd\r\n(type= 'ODAVScanner' AND subtype = 'ConcludeScanPacket' And MalwaresDetected != '0')\r\nor\r\n(type = 'RealTimeAVScanner' AND subtype = 'MalwareDetectPacket' And MalwaresDetected != '0')\r\nor\r\n(type = '" + Protocol.AVScanner.DSType + "' AND subtype = 'MalwareDetectPacket' And MalwaresDetected != '0')\r\nUNION ALL\r\nSELECT COUNT(DISTINCT ID) as Total from Events where[Time] >= @time And(type = 'ProgramAccessScanner' AND subtype = 'MalwareDetectPacket')\r\n) as temp_table_name";
+        static String AV_GET_ROI_REPORT = "SELECT sum(Total) from\r\n(\r\nSELECT SUM(MalwaresDetected) as Total from Events where[Time] >= @time\r\nAnd\r\n((type= 'ODAVScanner' AND subtype = 'ConcludeScanPacket' And MalwaresDetected != '0')\r\nor\r\n(type = 'RealTimeAVScanner' AND subtype = 'MalwareDetectPacket' And MalwaresDetected != '0')\r\nor\r\n(type = '" + Protocol.AVScanner.DSType + "' AND subtype = 'MalwareDetectPacket' And MalwaresDetected != '0'))\r\nUNION ALL\r\nSELECT COUNT(DISTINCT ID) as Total from Events where[Time] >= @time And(type = 'ProgramAccessScanner' AND subtype = 'MalwareDetectPacket')\r\n) as temp_table_name";
         static String MALPLG_GET_ROI_REPORT = string.Concat("SELECT SUM(MalwaresDetected) as Total from Events where[Time] >= @time And MalwaresDetected != '0' \r\n" +
                                                         "And type= '" + Protocol.NetFilter.MalPlgType + "' AND subtype = '" + Protocol.NetFilter.SubTypeMalwareDetectPacket + "'");
 
@@ -1622,9 +1622,8 @@ namespace Jalvivik.DAL
                     Logger.Instance.Fatal($"AntivirusDal GetDetectionPacketsByQurantineIDs,  dbPath:{databasePath}, qurantineIDs count:{qurantineIDs.Count()}, QuarantineID Duplications exist !!!");
                 }
 
-                // The database path is not passed on here, so the lookup always uses the antivirus
-                // database.
-                return GetDetectionPacketsByDetectionIDs<T>(QurantineIDsToDetectionIDs(qurantineIDs));
+                // The database path is passed on to both lookups.
+                return GetDetectionPacketsByDetectionIDs<T>(QurantineIDsToDetectionIDs(qurantineIDs, "", databasePath), databasePath);
             }
             catch (Exception ex)
             {
@@ -1852,10 +1851,8 @@ namespace Jalvivik.DAL
                     }
                     catch { }
                     // Attributes are only ever ORed in here, never cleared, so this path cannot
-                    // drop a flag. UpdatePacketsWithRemediationScanResults clears flags before it
-                    // calls this, but the stored value is re-read and ORed again. For example,
-                    // stored StillInfected plus a passed ScannerAppliedActions still keeps
-                    // StillInfected.
+                    // drop a flag. UpdatePacketsWithRemediationScanResults writes the flags it
+                    // clears again after this call.
                     current |= attributes;
                     parameters.Add(new KeyValuePair<string, string>("@RowJsonData", packet));
                     parameters.Add(new KeyValuePair<string, string>("@Attributes", ((long)current).ToString()));
@@ -2110,7 +2107,8 @@ namespace Jalvivik.DAL
 
                 DBAttribute attribute = (DBAttribute)Convert.ToInt32(data.Rows[0][1]);
                 // StillInfected and RebootRequired are set or cleared to mirror the latest scan
-                // result. UpdatePacket ORs them with the stored value, though.
+                // result. UpdatePacket ORs them with the stored value, so they are written again
+                // after it.
                 attribute |= DBAttribute.ScannerAppliedActions;
                 if (Packet.ItemStillInfected)
                 {
@@ -2149,8 +2147,16 @@ namespace Jalvivik.DAL
 
                 // SourceScanID is the original scan's channel, so the conclude-scan attributes
                 // that get updated belong to that scan.
-                return UpdatePacket(Packet.SourceScanID,
+                bool updated = UpdatePacket(Packet.SourceScanID,
                                     malwareDetectPacket.DetectionID, malwareDetectPacket.QuarantineID, malwareDetectPacket.ToJson(), "", attribute);
+                if (updated)
+                {
+                    parameters.Clear();
+                    parameters.Add(new KeyValuePair<string, string>("@detectid", malwareDetectPacket.DetectionID));
+                    parameters.Add(new KeyValuePair<string, string>("@Attributes", ((long)attribute).ToString()));
+                    CommonDAL.ExecuteNonQueryWithParams(CommonDAL.AntiVirusDataBaseFilePath, AV_SQL_UPDATE_ATTRIBUTE, parameters);
+                }
+                return updated;
             }
             catch (Exception e)
             {
@@ -2331,10 +2337,8 @@ namespace Jalvivik.DAL
                     }
                     else
                     {
-                        // attribute is declared outside the loop, so without refreshAttribute each
-                        // row receives the OR of every pair.Value seen so far. For example, pairs
-                        // A=1 and B=2 store 1 for A and 3 for B.
-                        attribute |= pair.Value;
+                        // Without refreshAttribute each row receives its own pair.Value.
+                        attribute = pair.Value;
                     }
 
                     //// Update Attribute
@@ -2550,9 +2554,9 @@ namespace Jalvivik.DAL
                 catch { }
                 currentAttribute |= attribute;
 
-                parameters.Add(new KeyValuePair<string, string>("@Attributes", ((long)currentAttribute).ToString()));
-                // The flags are ORed into every MalwareDetectPacket row of the scan, using the
-                // attribute from that scan's first row as the base.
+                parameters.Add(new KeyValuePair<string, string>("@Attributes", ((long)attribute).ToString()));
+                // The flags are ORed into every MalwareDetectPacket row of the scan, keeping each
+                // row's own flags.
                 int? changes = CommonDAL.ExecuteNonQueryWithParams(string.IsNullOrEmpty(databasePath) ? CommonDAL.AntiVirusDataBaseFilePath : databasePath, AV_SQL_UPDATE_MALWDETECT_ATTR_BY_SCANID, parameters);
 
                 if (changes == null || changes == 0)

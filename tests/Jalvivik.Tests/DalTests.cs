@@ -73,6 +73,24 @@ namespace Jalvivik.Tests
             Assert.Empty(AntiVirusDAL.GetUndeliveredMalwareEvents());
         }
 
+        // A remediation scan that cleans an item which needed a reboot ends the pending reboot.
+        [Fact]
+        public void RemediationScanResult_ClearsThePendingReboot()
+        {
+            var detection = Detection("scan-3", "det-3");
+            detection.RebootRequired = true;
+            Assert.True(AntiVirusDAL.StorePacket(detection));
+            Assert.True(AntiVirusDAL.StorePacket(new GenericPacket(Protocol.AVScanner.RTType, Protocol.AVScanner.SubTypeConcludeScanPacket, "scan-3")));
+            Assert.Contains("det-3", AntiVirusDAL.GetPendingRebootDetections());
+
+            var remediated = Detection("scan-4", "det-3");
+            remediated.AddBooleanValue("RemediateScan", true);
+            remediated.AddBooleanValue("ScanInvokedByRemediationScanAPI", true);
+            remediated.AddValue("SourceScanID", "scan-3");
+            Assert.True(AntiVirusDAL.StorePacket(remediated));
+            Assert.DoesNotContain("det-3", AntiVirusDAL.GetPendingRebootDetections());
+        }
+
         [Fact]
         public void ProductEvent_ShowsInUpdateHistory_OnlyUnderItsSubtype()
         {
