@@ -225,12 +225,21 @@ namespace Jalvivik.DAL
 
 					queryVariables.Add(new KeyValuePair<string, string>("@id", item.ID.ToString()));
 
-					result &= (CommonDAL.ExecuteNonQueryWithParams(GetDataBaseFilePath(), PA_SQL_DELETE_ITEMS, queryVariables) != null ? true : false);
+					try
+					{
+						result &= (CommonDAL.ExecuteNonQueryWithParams(GetDataBaseFilePath(), PA_SQL_DELETE_ITEMS, queryVariables) != null ? true : false);
+					}
+					catch (Exception itemException)
+					{
+						result = false;
+						Logger.Instance.Error("CleanKidsLogsOlderThan Error - " + itemException.Message, false);
+					}
 
 				}
 			}
 			catch (Exception e)
 			{
+				result = false;
 				Logger.Instance.Error("CleanKidsLogsOlderThan Error - " + e.Message, false);
 			}
 
@@ -254,6 +263,7 @@ namespace Jalvivik.DAL
 			}
 			catch (Exception e)
 			{
+				result = false;
 				Logger.Instance.Error("CleanKidsLogsOlderThan Error - " + e.Message, false);
 			}
 
@@ -424,7 +434,7 @@ namespace Jalvivik.DAL
 			return false;
 		}
 
-		private static string PA_SQL_GetLastProgramAccess = "SELECT Type, Subtype, ID, MAX(time) AS Time, MalwaresDetected, RowJsonData from Events where type = 'ProgramAccessScanner'";
+		private static string PA_SQL_GetLastProgramAccess = "SELECT Type, Subtype, ID, MAX(time) AS Time, MalwaresDetected, RowJsonData from Events where type = 'ProgramAccessScanner' and time >= @time";
 
 		/// <summary>
 		/// The 5 passed to GetDataBaseTables is used as given. The report reads AmReports.db, not
