@@ -147,10 +147,10 @@ namespace Jalvivik.DAL
                 //Blocked
                 action = 4;
                 queryStats = MYKIDS_DASHBOARD_STATS;
-                masksql = CommonDAL.MaskToSQLOR("[Action]", action, types);
-                queryStats = queryStats.Replace("@action_mask", masksql);
                 types.Clear();
                 types = new List<int>() { 4 };
+                masksql = CommonDAL.MaskToSQLOR("[Action]", action, types);
+                queryStats = queryStats.Replace("@action_mask", masksql);
                 //
                 var queryResult2 = CommonDAL.ExecuteScalar(GetDataBaseFilePath(), queryStats, param, "0");
                 //
@@ -300,10 +300,10 @@ namespace Jalvivik.DAL
                 }
                 //order processDic2
                 var ordered = processDic2.OrderByDescending(x => x.Value);
-                // TotalScanned is rebuilt over the split groups. Values ranked within topX are
-                // added and every group past topX is subtracted, so the total used for the
-                // percentages below can be smaller than the sum of the listed groups, and it can
-                // reach zero or go below it. The zero check below only guards the exact-zero case.
+                // TotalScanned is rebuilt over the split groups. Values ranked within topX and
+                // every group past topX are all added, so the total used for the percentages
+                // below is never smaller than the sum of the listed groups. The zero check below
+                // guards the case where there are no counts.
                 ret.TotalScanned = 0;
                 int cnt = 0;
                 //recompute TotalScanned
@@ -315,7 +315,7 @@ namespace Jalvivik.DAL
                     }
                     else
                     {
-                        ret.TotalScanned -= kp.Value;
+                        ret.TotalScanned += kp.Value;
                     }
                     cnt++;
                 }
@@ -500,7 +500,7 @@ namespace Jalvivik.DAL
                 id_list = "(" + id_list + ")";
                 //
                 string query = MYKIDS_SQL_UPDATE_ATTR.Replace(" @id_list", id_list);
-                Int32? res = CommonDAL.ExecuteNonQueryWithParams(GetDataBaseFilePath(), query, parameters);
+                Int32? res = CommonDAL.ExecuteNonQueryWithParams(string.IsNullOrEmpty(databasePath) ? GetDataBaseFilePath() : databasePath, query, parameters);
                 // Both a failed statement (no value) and zero rows changed are reported as false,
                 // so ids that are not in the table make the call fail.
                 if(!res.HasValue || res.Value ==0)
