@@ -496,7 +496,8 @@ namespace Jalvivik.Features
                         catch (Exception e)
                         {
                             // An exception here is logged together with the settings and the loop
-                            // goes on. Note that res is not cleared in this case.
+                            // goes on. Note that res is cleared in this case.
+                            res = false;
                             Logger.Instance.Error($"{_featureType}.SetPolicies() - WSA Get/Set policies error:{e.Message}, settings:{(newSettings == null ? "NULL" : NewtonsoftHelper.SerializesObject(newSettings))}", true);
                         }
 
