@@ -240,7 +240,7 @@ namespace Jalvivik.Features
                         {
                             Logger.Instance.Trace($"AntiVirusFeature ScanNow - No user is logged");
                             result = ProcessHelper.ExecutePrivilegedProcess(
-                                $"{Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.ScanViewerName)} {arguments}",
+                                $"\"{Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.ScanViewerName)}\" {arguments}",
                                 0,
                                 out processId
                             );
@@ -298,8 +298,8 @@ namespace Jalvivik.Features
                                $"AntiVirusFeature ScanNow - channelid:{channelid}, StartServices:{_hostingServices} result:{serviceRes}");
                         }
 
-                        // Even when the services come up after the pause, no response packet is
-                        // built and the request is not sent to the scanner; result stays true.
+                        // Even when the services come up after the pause, the request is not sent
+                        // to the scanner; the caller gets a response asking to try later.
                         if (serviceRes)
                         {
                             // 1200 ms gives the started services time to report running before
@@ -308,6 +308,8 @@ namespace Jalvivik.Features
                             serviceRes = ServiceHelper.AreRunning(_hostingServices);
                             Logger.Instance.Warn(
                                $"AntiVirusFeature ScanNow - channelid:{channelid}, AreRunning:{_hostingServices} result:{serviceRes}");
+                            requestResponse = new AVScanReqResponsePacket(request,
+                                ResourceMgr.Instance.GetStringValue(serviceRes ? "JID_InternalErrorTryLater" : "JID_FeatureSrvNotRunning"));
                         }
                         else
                         {

@@ -1515,7 +1515,7 @@ namespace Jalvivik.Features
                             else
                             {
                                 Logger.Instance.Trace("BackupFeature ScanNow - No user is logged");
-                                ProcessHelper.ExecutePrivilegedProcess(Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.BackupScanViewerName) + " " + param, 0, out exitCode);
+                                ProcessHelper.ExecutePrivilegedProcess("\"" + Path.Combine(Directories.GetSuiteInstallFolder(), GlobalVar.BackupScanViewerName) + "\" " + param, 0, out exitCode);
                             }
 
                             Logger.Instance.Trace($"BackupFeature ScanNow - Processes:" + CommonHelper.GetProcessesInfo(false));
