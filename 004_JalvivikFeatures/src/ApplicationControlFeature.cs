@@ -37,10 +37,10 @@ namespace Jalvivik.Features
         private bool _quickScan(string channelid, string data)
         {
             Dictionary<string, string> directories = new Dictionary<string, string>();
-            // Dictionary.Add throws on a duplicate key, so two of these paths resolving to the
-            // same string would throw here.
+            // Dictionary.Add throws on a duplicate key, so the x86 system folder, which can equal
+            // the system directory, is set by index instead.
             directories.Add(Environment.SystemDirectory, "");
-            directories.Add(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), "");
+            directories[Environment.GetFolderPath(Environment.SpecialFolder.SystemX86)] = "";
             directories.Add(RuntimeEnvironment.GetRuntimeDirectory(), "");
             directories.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SystemApps"), "");
             return true;
