@@ -439,7 +439,7 @@ namespace Jalvivik.ObjectModule.Features
                                 }
                                 else if (retVal == ErrorCodes._errorSuccessRebootRequired)
                                 {
-                                    packet.RebootRequired = false;
+                                    packet.RebootRequired = true;
                                     packet.Quarantined = false; // was deleted
                                     packet.ObjectActions = AVUtils.ObjectActionFlags.objectActionDeleted;
                                     deletedSucceeded.Add(packet);
@@ -688,9 +688,9 @@ namespace Jalvivik.ObjectModule.Features
             }
 
 
-            CommonDAL.RebootInProgress = true;
             if (rebootRequired)
             {
+                CommonDAL.RebootInProgress = true;
                 CommonHelper.Restart(60);
             }
 
