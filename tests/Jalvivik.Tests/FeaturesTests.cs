@@ -575,6 +575,21 @@ namespace Jalvivik.Tests
             Assert.Contains(back.SiteFilters.CategoriesGroups, g => g.enabled);
         }
 
+        // Parental control's settings sent back with its report schedule, as GetPolicies gives both, keep the change.
+        [Fact]
+        public void ParentalControl_SettingsSentWithTheScheduleAreKept()
+        {
+            List<string> policies = _service.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett, Protocol.MyKids.SubTypeScheduledTask });
+            var settings = new myKidsGlobalSettingsPolicyPacket(policies[0]);
+            string email = Guid.NewGuid().ToString("N") + "@example.com";
+            settings.ParentEmailAccount = email;
+            policies[0] = settings.ToJson();
+
+            _service.SetPolicies(FeatureType.myKidsFeature, policies);
+
+            Assert.Equal(email, new myKidsGlobalSettingsPolicyPacket(_service.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett })[0]).ParentEmailAccount);
+        }
+
         // The console names the scam feature FT_ScamDetector (check) and ETSScam (history): both reach
         // ScamFeature, which refuses the check without a licence and answers the history.
         [Fact]
