@@ -813,11 +813,15 @@ namespace Jalvivik.Features
                     _currentChannelID = channelid;
                 }
 
-                // Any failure after this point returns without clearing _currentChannelID. Only
-                // _scanNow's ERR1 block clears it.
+                // An invalid restore type releases the session here. After that, only _scanNow's
+                // ERR1 block clears _currentChannelID.
                 if (request.RestoreType == RestoreType.Invalid)
                 {
                     Logger.Instance.Error("_scanNowFailed RestoreType.Invalid is not allowed.");
+                    lock (this)
+                    {
+                        _currentChannelID = string.Empty;
+                    }
                     response = new RestoreResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
                     goto ERR2;
                 }
