@@ -468,6 +468,7 @@ namespace Jalvivik.Features
             }
             catch (Exception e)
             {
+                success = false;
                 Logger.Instance.Error(@"Tuneup ScanNow Error - " + e.Message);
             }
 
