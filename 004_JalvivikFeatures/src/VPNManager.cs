@@ -410,7 +410,7 @@ namespace Jalvivik.Features
                                             // ExecuteCommand, so it returns now instead of waiting
                                             // out its 60 second timeout after the client reported
                                             // Disconnected while still Connecting.
-                                            CallBackToInvoke.Value.succeeeded = true; CallBackToInvoke.Value.autoResetEvent.Set();
+                                            CallBackToInvoke.Value.succeeeded = false; CallBackToInvoke.Value.autoResetEvent.Set();
                                         }
                                     }
                                 }
@@ -3037,7 +3037,7 @@ namespace Jalvivik.Features
                     if (_stop) { goto Done; }
                 }
 
-                sessionContextObject = new SessionContextObject(IPCCommands.GetConnectedLocation, timeOut: 30000);
+                sessionContextObject = new SessionContextObject(IPCCommands.GetConnectedIP, timeOut: 30000);
                 ret = ExecuteCommand(sessionContextObject);
             }
             catch (Exception ex)
