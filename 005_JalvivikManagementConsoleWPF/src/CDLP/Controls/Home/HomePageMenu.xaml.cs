@@ -106,6 +106,8 @@ namespace Jalvivik.ManagementConsole.WPF.CDLP.Controls.Home
                         {
                             // Reads the current DataContext rather than the sender.
                             HomePageVM vm = this.DataContext as HomePageVM;
+                            if (vm == null)
+                                return;
                             DrawButtons((vm.View as HomePageView).Menu);
                         })); 
             }
@@ -119,6 +121,8 @@ namespace Jalvivik.ManagementConsole.WPF.CDLP.Controls.Home
                         new System.Threading.ThreadStart(() =>
                         {
                             HomePageVM vm = this.DataContext as HomePageVM;
+                            if (vm == null)
+                                return;
                             DrawButtons(vm.Menu);
                         }));
             }
