@@ -42,7 +42,7 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ROI
         private static void RecordsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             ROIPieChart obj = (ROIPieChart)d;
-            var items = e.NewValue as List<ROISummaryRecord>;
+            var items = e.NewValue as List<ROISummaryRecord> ?? new List<ROISummaryRecord>();
             var chartValues = new ChartValues<ROISummaryRecord>(items);
 
             //map a ChartPoint with the Value property of each ROISummaryRecord entry.
