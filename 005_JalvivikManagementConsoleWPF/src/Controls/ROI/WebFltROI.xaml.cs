@@ -54,11 +54,15 @@ namespace Jalvivik.ManagementConsole.WPF.Controls.ROI
             ctrl.pnlBarsNoRecords.Visibility = ctrl.pnlNoRecords.Visibility = noRecords ? Visibility.Visible : Visibility.Collapsed;
             ctrl.pnlBarsRecords.Visibility = ctrl.pnlRecords.Visibility = noRecords ? Visibility.Collapsed : Visibility.Visible;
 
-            // The checkboxes are only ever collapsed here. A later non-empty list does not make
-            // them visible again.
+            // The checkboxes are collapsed while there are no records and follow ShowBarsCheckBox
+            // again once there are.
             if (noRecords)
             {
                 ctrl.chkPieShowBars.Visibility = ctrl.chkBarsShowBars.Visibility = Visibility.Collapsed;
+            }
+            else
+            {
+                ctrl.chkPieShowBars.Visibility = ctrl.chkBarsShowBars.Visibility = ctrl.ShowBarsCheckBox ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
