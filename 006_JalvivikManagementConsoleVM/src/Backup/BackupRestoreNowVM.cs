@@ -523,6 +523,24 @@ namespace Jalvivik.ManagementConsole.VM.Backup
                 BackupWorker.RunWorkerAsync();
                 _retry = false;
             }
+            else if (e.Error != null)
+            {
+                try
+                {
+                    Common.Logger.Instance.Error($"Restore.BackupWorker_RunWorkerCompleted - error:{e.Error}", false);
+                }
+                catch
+                {
+
+                }
+                progress_status = "Failure";
+                lblStatus_Text = BaseVM.Resx("JID_MCD_LABEL_RESTORE_STATUS_FAILED");
+                lblPath_Text = e.Error.Message;
+                pnlErrorMessage_Visible = true;
+                panelScanningItem_Visisble = false;
+                pnlScanControls_Visible = false;
+                pnlBackFromScanControls_Visible = true;
+            }
         }
 
         /// <summary>
