@@ -639,7 +639,8 @@ namespace Jalvivik.ManagementConsole.VM
         public void Show(bool bInitialize = true, object param = null)
         {
             if (!bInitialize) ShowImp(false, param);
-            else IsSelected = true;
+            else if (param == null && !IsSelected) IsSelected = true;
+            else ShowExt(param);
         }
 
         public void ChildShowing(bool bInitialize = true)
@@ -758,8 +759,11 @@ namespace Jalvivik.ManagementConsole.VM
             showSavingMessage.Start();
 
             Task.Factory.StartNew((callingThread) => {
-                savePage.Wait();
-                showSavingMessage.Wait();
+                try
+                {
+                    savePage.Wait();
+                    showSavingMessage.Wait();
+                } catch { }
                 // The minimum display time is enforced only when the saving message was actually
                 // shown.
                 if (WaitingForSave)
@@ -978,7 +982,7 @@ namespace Jalvivik.ManagementConsole.VM
             ShowProgress(
                 perform: () =>
                 {
-                    if (!Parent.Performing(this, thisAction, thisParam)) thisAction?.Invoke(); // Couldn't or didn't get an external parent to handle child Performing
+                    if (!(Parent?.Performing(this, thisAction, thisParam) ?? false)) thisAction?.Invoke(); // Couldn't or didn't get an external parent to handle child Performing
                     whenComplete?.Invoke();
                 },
                 message: Resx("JID_MC_MSG_LOADING"),

@@ -204,6 +204,21 @@ namespace Jalvivik.Tests
             Assert.Empty(VPNWifiReportsVM.RecordsFrom(new List<string>()));
         }
 
+        // A save that fails (the service does not answer the profile page's Apply) ends the page's
+        // saving state, so a later Apply can save again.
+        [Fact]
+        public void Apply_WhoseSaveFails_EndsSaving()
+        {
+            var vm = new FamilyProtectionProfileSettingsVM(ViewNavigation.MainWindowVM);
+            var ended = new System.Threading.ManualResetEventSlim();
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == "Saving" && !vm.Saving) ended.Set(); };
+
+            vm.btnApply_Click.Execute(null);
+
+            Assert.True(ended.Wait(10000));
+            Assert.False(vm.WaitingForSave);
+        }
+
         // Family site filters: a rule loads into the page (hidden categories not listed), sites
         // are added once, and storing keeps hidden categories and old sites' stored values.
         [Fact]
