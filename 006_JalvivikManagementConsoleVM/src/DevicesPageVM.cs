@@ -1065,10 +1065,10 @@ namespace Jalvivik.ManagementConsole.VM
                 var featureToSelect = DeviceFeatureMenu.Views.FirstOrDefault(f => f.GetType() == _lastFeatureType) as FeatureTypeBaseClass;
                 if (featureToSelect != null)
                     featureToSelect.IsSelected = true;
-                else
+                else if (views.Length > 0)
                     DeviceFeatureMenu.Views.First().IsSelected = true;
             }
-            else
+            else if (views.Length > 0)
             {
                 DeviceFeatureMenu.Views.First().IsSelected = true;
             }
@@ -1198,6 +1198,7 @@ namespace Jalvivik.ManagementConsole.VM
 
         internal void ExtGoBack()
         {
+            pnlEditDeviceProperties_Visible = false;
             // The list is refreshed only if something was saved while editing.
             if (_appliedChanges)
                 Refresh();
@@ -1349,10 +1350,12 @@ namespace Jalvivik.ManagementConsole.VM
                     btnDeleteCancel_Click = btnDeleteCancel_Click
                 };
 
-                // This is a reference comparison, true only when deviceSelected is the LocalDevice
-                // instance itself.
-                if (LocalDevice == deviceSelected)
+                // The selection is a clone, so the local device is matched by its ID.
+                if (LocalDevice.ID == deviceSelected.ID)
+                {
+                    vm.Editable = true;
                     LocalDevice = vm;
+                }
                 else
                 {
                     // The list is rebuilt so the fetched device replaces its entry in place and
@@ -1380,7 +1383,7 @@ namespace Jalvivik.ManagementConsole.VM
                 // The editor is reopened in refresh mode so the previously selected suite and
                 // feature tabs are restored. If the device is not in lstDevices, First throws and
                 // the reopen is skipped.
-                Edit(lstDevices.First(d => d.ID == deviceSelected.ID), true);
+                Edit(LocalDevice.ID == deviceSelected.ID ? LocalDevice : lstDevices.First(d => d.ID == deviceSelected.ID), true);
             }
             catch { }
         }
