@@ -422,13 +422,13 @@ namespace Jalvivik.ManagementConsole.VM
         }
 
         /// <summary>
-        /// Clears the reboot and missing-feature flags when the page is hidden; _missingProduct is
-        /// not reset, so it persists into later showings.
+        /// Clears the reboot, missing-feature and missing-product flags when the page is hidden.
         /// </summary>
         public override void PrepareToHide()
         {
             _pendingRebootMode = false;
             _missingFeatures = false;
+            _missingProduct = false;
         }
 
         private Boolean _pendingRebootMode;
