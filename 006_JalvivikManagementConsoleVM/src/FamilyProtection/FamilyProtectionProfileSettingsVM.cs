@@ -97,6 +97,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
 
         private int _userToEdit;
         private MyKidsUserInfo _originalUserInfo = null;
+        private WindowsMember _missingAccount = null;
 
         public ICommand btnSelectProfile_Click { get { return _btnSelectProfile_Click; } }
         public ICommand btnApply_Click { get { return _btnApply_Click; } }
@@ -126,6 +127,7 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
         public override void PrepareToShow()
         {
             _originalUserInfo = null;
+            _missingAccount = null;
 
             pnlWindowsUserNotFound_Value = false;
             pnlAlreadyExists_Value = false;
@@ -187,6 +189,9 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
                     found.DisplayName = "* " + Resx("JID_MCD_LABEL_FAMILY_PROTECTION_ALL_PROFILES") + " *";
                 }
                 lstOS.Insert(0, found);
+                // Domain accounts are never among the local accounts listed here.
+                if (!user.IsDomainAccount)
+                    _missingAccount = found;
             }
 
             Model = new FamilyProtectionProfileSettingsModel
@@ -241,6 +246,8 @@ namespace Jalvivik.ManagementConsole.VM.FamilyProtection
             }
 
             pnlProfileDisabled_Value = fpm.comboWindowsAccount_SelectedValue.Disabled;
+
+            this.pnlWindowsUserNotFound_Value = _missingAccount != null && fpm.comboWindowsAccount_SelectedValue == _missingAccount;
         }
 
         internal void SelectProfile(string source)

@@ -39,6 +39,7 @@ namespace Jalvivik.ManagementConsole.VM.WebSecurity
 
         private int _userToEdit;
         private MyKidsUserInfo _originalUserInfo;
+        private WindowsMember _missingAccount;
 
         #endregion
 
@@ -287,6 +288,7 @@ namespace Jalvivik.ManagementConsole.VM.WebSecurity
             // Cleared first because the panel setters below can raise model refreshes before the
             // new user is loaded.
             _originalUserInfo = null;
+            _missingAccount = null;
             pnlWindowsUserNotFound_Value = false;
             pnlAlreadyExists_Value = false;
             pnlTemplateChanges_Visible = false;
@@ -368,6 +370,7 @@ namespace Jalvivik.ManagementConsole.VM.WebSecurity
                         matchingWindowsMember.DisplayName = "* " + Resx("JID_MCD_LABEL_FAMILY_PROTECTION_ALL_PROFILES") + " *";
                     }
                     windowsAccounts.Insert(0, matchingWindowsMember);
+                    _missingAccount = matchingWindowsMember;
                 }
             }
 
@@ -433,6 +436,8 @@ namespace Jalvivik.ManagementConsole.VM.WebSecurity
 
             // If profile is disabled
             pnlProfileDisabled_Value = model.comboWindowsAccount_SelectedValue.Disabled;
+
+            pnlWindowsUserNotFound_Value = _missingAccount != null && model.comboWindowsAccount_SelectedValue == _missingAccount;
         }
 
         internal void SelectProfile(string source)
