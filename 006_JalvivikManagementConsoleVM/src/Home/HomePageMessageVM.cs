@@ -131,7 +131,7 @@ namespace Jalvivik.ManagementConsole.VM.Home
                     // it.
                     if (MainWindowVM.pnlHomePageNotifications_Visible)//if the notification modal is open, update it according to the policy loaded
                     {
-                        if (model.Notifications.Count > 1)
+                        if (model.Notifications?.Count > 1)
                         {
                             MainWindowVM.ShowHomePageNotifications(model);
                         }
@@ -236,6 +236,9 @@ namespace Jalvivik.ManagementConsole.VM.Home
                 // An exception here is thrown inside the unobserved task. The UI stays disabled
                 // and does not reload.
                 SaveDA();
+
+                // refresh
+                Refresh();
             }).Start();
         }
 
