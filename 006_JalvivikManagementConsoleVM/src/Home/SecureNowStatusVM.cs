@@ -518,8 +518,8 @@ namespace Jalvivik.ManagementConsole.VM.Home
                 lstSecureExtraInfoCommands.Add(new KeyValuePair<string, ICommand>(Resx("JID_MCD_BUTTON_AV_REBOOT_NOW"), new RelayCommand(RebootNow)));
             }
 
-            // Here dr is used without a null check, unlike the flag reads above.
-            lstSecuredExtraInfo = dr.ReportLines.Select(i => ReportInfoLine.ReportInfoFrom(i)).ToList();
+            // When dr is null the list is left null, like the flag reads above.
+            lstSecuredExtraInfo = dr?.ReportLines.Select(i => ReportInfoLine.ReportInfoFrom(i)).ToList();
 
             // Null lists count as empty. This result decides between Secured and None.
             return (lstSecureExtraInfoCommands?.Count() ?? 0) > 0 || (lstSecuredExtraInfo?.Count() ?? 0) > 0;
