@@ -133,8 +133,8 @@ namespace Jalvivik.ManagementConsole.VM
         private double _timoutInMins = 20;
         private System.Timers.Timer _timerLoggedIn = null; 
         /// <summary>
-        /// Restarts the idle sign-out countdown. A zero timeout creates no new timer, but an
-        /// earlier timer object, if there is one, is still reused and started.
+        /// Restarts the idle sign-out countdown. A zero timeout creates no new timer and drops
+        /// any earlier timer, so no countdown runs.
         /// </summary>
         private void StartLoggedInTimer()
         {
@@ -158,12 +158,15 @@ namespace Jalvivik.ManagementConsole.VM
                     // 35,791 minutes), and that is caught below.
                     _timerLoggedIn = new System.Timers.Timer(timoutInSecondsFinal);
                 }
+                else
+                {
+                    _timerLoggedIn = null;
+                }
 
                 if (_timerLoggedIn != null)
                 {
-                    // This adds the handler each time the method runs. When the zero-timeout path
-                    // reuses an existing timer, that timer gets a second subscription, and one
-                    // expiry then signs out twice.
+                    // This adds the handler each time the method runs. Each run that reaches this
+                    // point has just built a fresh timer, so it holds one subscription.
                     _timerLoggedIn.Elapsed += LoggedInTimer_Elapsed;
                     _timerLoggedIn.Start();
                 }
@@ -2705,9 +2708,9 @@ namespace Jalvivik.ManagementConsole.VM
                 // no new timer for it.
                 _timoutInMins = settingsPacket?.MCLoggedTimeoutIntevalMinutes ?? 0;
                 // Restarts the countdown only when the value changed and a session timer is
-                // running. With a new value of 0, the running timer is reused and also gets a
-                // second Elapsed handler.
-                if (timoutInMinsPrev != _timoutInMins && _timerLoggedIn != null && _timerLoggedIn.Enabled)
+                // running, or none runs for an earlier value of 0 while the user is signed in.
+                // With a new value of 0, the running timer is stopped and dropped.
+                if (timoutInMinsPrev != _timoutInMins && (_timerLoggedIn?.Enabled ?? AccountInfo?.Authenticated == true))
                 {
                     this.StartLoggedInTimer();
                 }
