@@ -357,7 +357,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
             var summaryOrHistory = param as string;
             if (summaryOrHistory != null && summaryOrHistory == History)
             {
-                Show(History, defaultTimePeriod_Summary);
+                Show(History, defaultTimePeriod_History);
             }
             else
             {
