@@ -144,6 +144,7 @@ namespace Jalvivik.ManagementConsole.VM.Performance
         /// </summary>
         private void TuneupCleanExecute()
         {
+            _runningScan = null;
             if (_requestPacket != null)
             {
                 _requestPacket.ScanMode = TuneupScanMode.Clean;
