@@ -319,10 +319,9 @@ namespace Jalvivik.ManagementConsole.VM
             // the page opens.
             ShowMalwareData(timePeriod);
 
-            // The web-filter data is preloaded only when the breakdown option is hidden. When it
-            // is visible, the list still holds whatever it had before, which can be null, and that
+            // The web-filter data is preloaded only when the breakdown option is visible, since it
             // feeds the auto-switch test below.
-            if (!optionUrlsBreakdown_Visible)
+            if (optionUrlsBreakdown_Visible)
             {
                 ShowWebFltData(timePeriod == TIME_PERIOD_SINCE_INSTALLATION ? "0" : timePeriod);
             }
