@@ -557,7 +557,25 @@ namespace Jalvivik.ManagementConsole.VM.ScamProtection
                 // runs, the result belongs to an earlier showing and is discarded.
                 var copyViewId = _viewId;
 
-                var res = Scan(CurrentScanInput.FilePath, CurrentScanInput.IsTemp);
+                ScamScanResult res;
+                try
+                {
+                    res = Scan(CurrentScanInput.FilePath, CurrentScanInput.IsTemp);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.Error($"ScamProtectionOverviewVM: SubmitExecute: scan failed: {ex.Message}");
+                    if (copyViewId == _viewId)
+                    {
+                        CurrentState = ScanState.Results;
+                        SetResult(false, ScamStatus.Unknown);
+                        CurrentScanResult_Severity = ReportSeverity.High.ToString();
+                        CurrentScanResult_Message = Resx("JID_MC_ERROR_SCAM_FAILED_DESC");
+                        CurrentScanResult_Title = Resx("JID_MC_ERROR_SCAM_FAILED_TITLE");
+                        btnViewDetails_Visible = false;
+                    }
+                    return;
+                }
 
                 if (copyViewId != _viewId)
                 {
