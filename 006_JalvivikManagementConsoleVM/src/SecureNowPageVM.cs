@@ -84,7 +84,7 @@ namespace Jalvivik.ManagementConsole.VM
             txtRemediationTitle_Text = "";
             txtDisplayMessage_Text = "";
 
-            if (_bSecureResult == true)
+            if (_bSecureResult == true && !_retry)
             {
                 progress_status = "Success";
                 progress_text = "";
@@ -115,7 +115,7 @@ namespace Jalvivik.ManagementConsole.VM
                     txtRemediationDisplay_Text = Resx("JID_MCD_LABEL_SECURE_NOW_REMEDIATION_ISSUES_FIXED");
                 }
             }
-            else
+            else if (!_retry)
             {
                 progress_status = "Failure";
                 progress_text = "";
