@@ -121,12 +121,12 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 if (listStoreApps == null) return;
                 foreach (var item in listStoreApps)
                 {
-                    // "CamMic" shows every app. "Cam" shows only apps that use the camera but not
-                    // the microphone, and "Mic" is the reverse, so apps with both show only under
-                    // "CamMic". Any other value hides all apps.
+                    // "CamMic" shows every app. "Cam" shows apps that can use the camera, and
+                    // "Mic" shows apps that can use the microphone, so apps with both show under
+                    // each. Any other value hides all apps.
                     item.IsVisible = (this.lstCapabilites_Value == "CamMic" ||
-                                      (this.lstCapabilites_Value == "Cam" && item.IsCamCapable && !item.IsMicCapable) ||
-                                      (this.lstCapabilites_Value == "Mic" && item.IsMicCapable && !item.IsCamCapable)
+                                      (this.lstCapabilites_Value == "Cam" && item.IsCamCapable) ||
+                                      (this.lstCapabilites_Value == "Mic" && item.IsMicCapable)
                                       );
                 }
             }
