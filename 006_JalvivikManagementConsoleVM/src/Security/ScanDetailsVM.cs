@@ -526,9 +526,9 @@ namespace Jalvivik.ManagementConsole.VM.Security
         {
             ScanPageVM targetScanPage;
 
-            // Expects a non-empty list; only a response carrying an execute packet can start a
-            // rescan.
-            if (res[0].RequestExecutePacket == null)
+            // A null or empty list cannot start a rescan; only a response carrying an execute
+            // packet can.
+            if (res == null || res.Count == 0 || res[0].RequestExecutePacket == null)
                 return false;
 
             var executedPacket = GenericPacket.GetPacketEx(res.ElementAt(0).RequestExecutePacket);

@@ -361,7 +361,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
 
                         // Results that carry an execute packet are kept so the next ShowReport can
                         // pass them to RescanResponse as a rescan.
-                        if (res[0].RequestExecutePacket != null)
+                        if (res != null && res.Count > 0 && res[0].RequestExecutePacket != null)
                         {
                             _res = res;
                         }
@@ -370,7 +370,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                     Action afterPerformingAction = () =>
                     {
                         // A rescan result gets no response line; ShowReport deals with it later.
-                        if (res[0].RequestExecutePacket != null)
+                        if (res != null && res.Count > 0 && res[0].RequestExecutePacket != null)
                         {
                             return;
                         }
