@@ -1249,7 +1249,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
             if (IsScanInProgress)
             {
                 _retry = true;
-                _scanclient.StopListening();
+                _scanclient?.StopListening();
             }
             else
             {
