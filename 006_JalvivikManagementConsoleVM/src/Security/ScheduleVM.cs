@@ -424,6 +424,7 @@ namespace Jalvivik.ManagementConsole.VM.Security
                 DateTime dt = DateTime.ParseExact(spnHour_Value.ToString("00") + ":" + spnMinute_Value.ToString("00") + " " + lstPeriod_Value, "hh:mm tt", CultureInfo.InvariantCulture);
                 ts.Hour = int.Parse(dt.ToString("HH"));
                 ts.Minute = dt.Minute;
+                ts.RunOnNextDayIfSkipped = chkRunOnNextDay_Checked;
                 ts.DoNotRunOnBatteryPower = chkDoNotRunOnBattery_Checked;
                 ts.NotifyUserIfIssuesFound = chkNotifyIfDetected_Checked;
                 ((GenericPacket)ts).VisibilityType = ScanVisibilityTypeToDA(lstRunScanVisibility_Value);
