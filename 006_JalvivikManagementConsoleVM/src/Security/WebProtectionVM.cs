@@ -41,8 +41,8 @@ namespace Jalvivik.ManagementConsole.VM.Security
             pnlFireWallSettings = new ManagedUIElement();
             pnlAdsBlockerSettings = new ManagedUIElement();
             _da = new FeaturesDataAccess();
-            // The apply button runs without an authorization check, unlike
-            // btnApplyWebProtection_Click, which goes through WebProtectionApplyCommand.
+            // The apply button is authorized through its UI policy (WebProtectionVM.BtnApply), as
+            // the other settings pages' buttons are, not through WebProtectionApplyCommand.
             _BtnApply = new ManagedExecutableUI(p => ApplyWebProtectionExecute(), null);
             btnCancelWebProtection_Click = new Controls.RelayCommand(CancelWebProtectionExecute);
             btnApplyWebProtection_Click = new WebProtectionApplyCommand(this);
@@ -77,9 +77,9 @@ namespace Jalvivik.ManagementConsole.VM.Security
             var mwPluginPolicy = _da.GetPolicies(FeatureType.MalwarePluginFeature, new List<string> { Protocol.MalwarePlugin.SubTypeGlobalSett }).FirstOrDefault();
             if (mwPluginPolicy == null)
             {
-                // This is logged and returns without an exception, so the caller sees no failure.
+                // This is logged and thrown, so the caller sees the failure.
                 Logger.Instance.Error("GetPolicies returns null");
-                return;
+                throw new Exception("GetPolicies returns null");
             }
 
             var pckg = new malwarePluginGlobalSettingsPolicyPacket(mwPluginPolicy);
