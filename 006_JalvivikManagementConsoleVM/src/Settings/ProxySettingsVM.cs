@@ -212,13 +212,15 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                 lblChangesSaved_Show = false;
         }
 
+        private bool _settingsSaved;
+
         /// <summary>
-        /// The label is set after the save, so it is shown even when SetSettingsDA logged an error.
+        /// The label is set after the save and is shown only when SetSettingsDA completed the save.
         /// </summary>
         internal void Apply()
         {
             SetSettingsDA();
-            lblChangesSaved_Show = true;
+            lblChangesSaved_Show = _settingsSaved;
         }
 
         internal void Cancel()
@@ -241,6 +243,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
         }
         internal void SetSettingsDA()
         {
+            _settingsSaved = false;
             try
             {
                 var featuresDataAccess = new FeaturesDataAccess();
@@ -252,11 +255,11 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                     Proxy = mdl.ToDA()
                 };
 
-                featuresDataAccess.SetPolicies(ExManagementConsoleServices.GetProductFeature(), packet);
+                _settingsSaved = featuresDataAccess.SetPolicies(ExManagementConsoleServices.GetProductFeature(), packet);
             }
             catch (Exception e)
             {
-                // Errors are logged, not rethrown, so callers cannot tell that the save failed.
+                // Errors are logged, not rethrown; the saved flag stays false so Apply can tell.
                 Logger.Instance.Error("Error – " + e, false);
             }
 
