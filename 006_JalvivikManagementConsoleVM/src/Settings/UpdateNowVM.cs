@@ -742,7 +742,7 @@ namespace Jalvivik.ManagementConsole.VM.Settings
                 }
 
                 _updateComplete.Set();
-            }, token);
+            });
         }
 
 
