@@ -79,11 +79,11 @@ namespace Jalvivik.ManagementConsole.VM.Shared
 
             // A line counts as this task's line if it belongs to either the suite or the
             // standalone variant, so one line stands for both products.
-            ReportInfoLine secureNowReportLine = _lstReportLines.FirstOrDefault(r => r.ScanInfoByFeatureType == fixedFeatureType || r.ScanInfoByFeatureType == relatedFeatureType);
+            ReportInfoLine secureNowReportLine = tmp.FirstOrDefault(r => r.ScanInfoByFeatureType == fixedFeatureType || r.ScanInfoByFeatureType == relatedFeatureType);
 
             if (secureNowReportLine != null)
             {
-                currentIndex = _lstReportLines.IndexOf(secureNowReportLine);
+                currentIndex = tmp.IndexOf(secureNowReportLine);
                 found = true;
             }
 
