@@ -795,7 +795,7 @@ namespace Jalvivik.ManagementConsole.VM.VPN
 
                         if (_dtStart != GlobalVar.VPNTimeNotReady)
                         {
-                            ShowConnectionPanel();
+                            ShowConnectedPanel();
                         }
                     }
 
