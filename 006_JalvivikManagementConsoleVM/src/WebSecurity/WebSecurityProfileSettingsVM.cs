@@ -324,7 +324,7 @@ namespace Jalvivik.ManagementConsole.VM.WebSecurity
             // Prepare combobox to assign Other user
             var otherUsers = _usersPacket
                 .GetKidsListCollection().Where(k => k.UserID != _userToEdit)
-                .Select(k => new WindowsMember { DisplayName = k.Name, SID = k.WindowsUsername })
+                .Select(k => new WindowsMember { DisplayName = k.Name, SID = k.UserID.ToString() })
                 .ToList();
             // The "none" entry has a null SID; the rest of the page treats a null SID as "no other
             // user selected", so no real kid may map to null.
@@ -530,7 +530,7 @@ namespace Jalvivik.ManagementConsole.VM.WebSecurity
             {
                 // First throws when no kid has the chosen SID; the combo is built only from kids
                 // in this packet, so a match is expected.
-                MyKidsUserInfo otherUser = _usersPacket.GetKidsListCollection().First(k => k.WindowsUsername == model.comboApplyOtherUser_SelectedValue.SID);
+                MyKidsUserInfo otherUser = _usersPacket.GetKidsListCollection().First(k => k.UserID.ToString() == model.comboApplyOtherUser_SelectedValue.SID);
                 // The rule is cloned so the source kid's rule is not modified when its UserID is
                 // reassigned below.
                 rule = _rulesPacket.GetRulesCollection()[otherUser.UserID]?.Clone();
@@ -561,7 +561,7 @@ namespace Jalvivik.ManagementConsole.VM.WebSecurity
             user.Name = pnlDomainUser_IsVisible ? model.txtDomainUser_Text :
                                 (model.comboWindowsAccount_SelectedValue.SID == "*" ? Resx("JID_MCD_LABEL_FAMILY_PROTECTION_ALL_PROFILES") :
                                     model.comboWindowsAccount_SelectedValue.DisplayName);
-            user.Category = (eMyKidsUserCategory)3;
+            user.Category = (eMyKidsUserCategory)model.comboAgeGroup_SelectedValue;
             user.UserImage = model.imgProfileImage_Source;
 
             // Modify the user and save if needed
