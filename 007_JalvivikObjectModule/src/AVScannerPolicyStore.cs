@@ -31,8 +31,8 @@ namespace Jalvivik.ObjectModule
                 int sliderval1 = RegHelper.GetIntValue(GlobalVar.AntiVirusAVCRootKey, "SliderMode", AVScannerPolicyPacket.SliderVal.Default.GetHashCode());
 
                 Dictionary<string, object> settings = null;
-                // For Customize, Default or Off, settings stays null, the loop below throws, and
-                // Export logs an error and returns false.
+                // For Customize, Default or Off, settings stays null and no scanner values are
+                // collected.
                 if (sliderval == AVScannerPolicyPacket.SliderVal.Low.GetHashCode())
                 {
                     settings = low;
@@ -45,6 +45,7 @@ namespace Jalvivik.ObjectModule
                 {
                     settings = high;
                 }
+                Dictionary<string, object> settings1 = sliderval1 == AVScannerPolicyPacket.SliderVal.Low.GetHashCode() ? low : sliderval1 == AVScannerPolicyPacket.SliderVal.Recommended.GetHashCode() ? recommended : sliderval1 == AVScannerPolicyPacket.SliderVal.High.GetHashCode() ? high : null;
 
                 string regkey = GlobalVar.AntiVirusScannerRootKey;
                 _AVCPolicyDict = new Dictionary<string, string>();
@@ -52,8 +53,8 @@ namespace Jalvivik.ObjectModule
                 string regkey1 = GlobalVar.AntiVirusAVCRootKey;
                 _AVCPolicyDict1 = new Dictionary<string, string>();
 
-                // The preset for the scanner slider supplies both the scanner and AVC values.
-                foreach (KeyValuePair<string, object> kvp in settings)
+                // The scanner slider's preset supplies the scanner values and the AVC slider's preset supplies the AVC values.
+                foreach (KeyValuePair<string, object> kvp in (settings ?? new Dictionary<string, object>()).Where(p => !p.Key.ToString().ToLower().StartsWith("avc")).Concat((settings1 ?? new Dictionary<string, object>()).Where(p => p.Key.ToString().ToLower().StartsWith("avc"))))
                 {
                     // These two keys are never written to the registry.
                     if (kvp.Key.ToString() != "EnableQuarantine" && kvp.Key.ToString() != "MaxNestedLevel")
