@@ -24,13 +24,13 @@ namespace Jalvivik.ObjectModule
         }
 
         /// <summary>
-        /// Only whole hours, minutes and seconds of the timeout are used. For example, 1.9 s waits
-        /// 1 s, and 500 ms does not block at all. Returns false on timeout.
+        /// Waits up to the whole timeout; an infinite timeout waits until signalled.
+        /// Returns false on timeout.
         /// </summary>
         public bool Wait(TimeSpan timeout)
         {
             Jalvivik.Common.GlobalVar.UNREFERENCED_PARAMETER(timeout);
-            return AutoResetEvent.WaitOne(new TimeSpan(timeout.Hours, timeout.Minutes, timeout.Seconds));
+            return AutoResetEvent.WaitOne(timeout);
         }
 
         public string ChannelID { get => _channelID; set => _channelID = value; }
