@@ -451,8 +451,8 @@ namespace Jalvivik.ObjectModule
             {
                 Logger.Instance.Trace("AutoTestsMgr - AquireLock attempting to lock...");
 
-                // An abandoned mutex, or a null _mutex because Init never ran, ends in a catch
-                // below and returns false, so callers skip ReleaseLock.
+                // A null _mutex because Init never ran ends in a catch below and returns false,
+                // so callers skip ReleaseLock. An abandoned mutex is owned here, so it returns true.
                 if (!_mutex.WaitOne())
                 {
                     Logger.Instance.Trace("AutoTestsMgr - AquireLock failed, will retry with 3 seconds wait time...");
@@ -476,7 +476,7 @@ namespace Jalvivik.ObjectModule
             catch (AbandonedMutexException ex)
             {
                 Logger.Instance.Error("AutoTestsMgr - AquireLock AbandonedMutexException exception:" + ex.Message, true);
-                return false;
+                return true;
             }
             catch (Exception exc)
             {
