@@ -540,8 +540,9 @@ namespace Jalvivik.ObjectModule.Common
                     {
                         if (totalYears == 1)
                         {
-                            // For one year plus months value2 stays -1, so a template using {1}
-                            // would show "-1".
+                            // For one year plus months the month count is the number passed as
+                            // value1.
+                            value1 = years;
                             formatString = "JID_About1YearAgoAndYMonths";
                         }
                         else
