@@ -688,7 +688,7 @@ namespace Jalvivik.ObjectModule.Devices
                                 {
                                     report.ReportLines.Add(new ReportLine($"{ResourceMgr.Instance.GetStringValue("JID_BackupQuotaLimitExceeded", "")}", "", ReportSeverity.High, false));
                                 }
-                                else if (currentOverviewBackupCommon.AdditionalActions.ContainsKey("nearQuota") && Convert.ToBoolean(currentOverviewBackupCommon.AdditionalActions.ContainsKey("nearQuota")))
+                                else if (currentOverviewBackupCommon.AdditionalActions.ContainsKey("nearQuota") && GetStatValue<bool>(currentOverviewBackupCommon.AdditionalActions, "nearQuota"))
                                 {
                                     report.ReportLines.Add(new ReportLine($"{ResourceMgr.Instance.GetStringValue("JID_BackupNearSpaceQuotaLimit", "")}", "", ReportSeverity.High, false));
                                 }
