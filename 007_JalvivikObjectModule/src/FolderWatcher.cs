@@ -282,19 +282,19 @@ namespace Jalvivik.ObjectModule
                     return false;
                 }
                 packet = Path.Combine(_folder, "_" + priority + "_" + Path.GetRandomFileName() + _pendingExt); //Tmp file
-                // UTF8, UTF32 and UTF7 are written through GetBytes so that no byte-order mark is
-                // prepended. The reader decodes the file as UTF8.
+                // UTF8, UTF32 and UTF7 are written as UTF8 bytes through GetBytes so that no
+                // byte-order mark is prepended. The reader decodes the file as UTF8.
                 if (encoding == Encoding.UTF8)
                 {
                     File.WriteAllBytes(packet, Encoding.UTF8.GetBytes(result));
                 }
                 else if (encoding == Encoding.UTF32)
                 {
-                    File.WriteAllBytes(packet, Encoding.UTF32.GetBytes(result));
+                    File.WriteAllBytes(packet, Encoding.UTF8.GetBytes(result));
                 }
                 else if (encoding == Encoding.UTF7)
                 {
-                    File.WriteAllBytes(packet, Encoding.UTF7.GetBytes(result));
+                    File.WriteAllBytes(packet, Encoding.UTF8.GetBytes(result));
                 }
                 else
                 {
@@ -348,10 +348,11 @@ namespace Jalvivik.ObjectModule
                 // client this method just makes sure the folder exists.
                 if (_watcherType == WatcherType.WatcherTypeServer)
                 {
-                    // A second start is a no-op. Without this check the cleanup would delete
-                    // packets that are already queued.
+                    // A second start only turns events back on. Without this check the cleanup
+                    // would delete packets that are already queued.
                     if (_watcher != null)
                     {
+                        _watcher.EnableRaisingEvents = true;
                         return true;
                     }
                     // cleanup
