@@ -632,6 +632,7 @@ namespace Jalvivik.ObjectModule
                 }
                 else
                 {
+                    this.AddBooleanValue(Protocol.ReservedContentEncrypted, false);
                     System.IO.File.WriteAllBytes(packetFilePath, Encoding.UTF8.GetBytes(toJsonStr));
                 }
                 return true;
