@@ -66,6 +66,12 @@ namespace Jalvivik.ObjectModule.Mailer
                 try
                 {
                     String fileText = File.ReadAllText(filePath, xmlFormattingEncoding);
+                    XDocument converted = XDocument.Parse(fileText, LoadOptions.PreserveWhitespace);
+                    if (converted.Declaration != null)
+                    {
+                        converted.Declaration.Encoding = "utf-8";
+                        fileText = converted.Declaration + converted.ToString(SaveOptions.DisableFormatting);
+                    }
                     File.WriteAllText(filePath, fileText);
                     Logger.Instance.Trace("GenericEmail.CreateFromXml - File " + filePath + " converted from encoding:" + xmlFormattingEncoding.EncodingName + " to UTF8.");
                 }

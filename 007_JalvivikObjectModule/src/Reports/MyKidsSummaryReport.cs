@@ -28,7 +28,8 @@ namespace Jalvivik.ObjectModule.Reports
       try
       {
         // The file is rewritten in place before loading. File.WriteAllText with no encoding writes
-        // UTF-8, so a file saved in another encoding becomes readable by XDocument.Load.
+        // UTF-8 and the declaration is made to say utf-8, so a file saved in another encoding
+        // becomes readable by XDocument.Load.
         System.Text.Encoding originalEncoding = CommonHelper.GetFileEncoding(xmlFilePath);
 
         // A failed rewrite is only logged. Loading still goes ahead on the file as it is and may
@@ -36,6 +37,12 @@ namespace Jalvivik.ObjectModule.Reports
         try 
         {          
           string text = File.ReadAllText(xmlFilePath, originalEncoding);
+          XDocument converted = XDocument.Parse(text, LoadOptions.PreserveWhitespace);
+          if (converted.Declaration != null)
+          {
+            converted.Declaration.Encoding = "utf-8";
+            text = converted.Declaration + converted.ToString(SaveOptions.DisableFormatting);
+          }
           File.WriteAllText(xmlFilePath, text);
           Logger.Instance.Trace("MyKidsSummaryReport.CreateFromXml - File " + xmlFilePath + " converted from encoding:" + originalEncoding.EncodingName + " to UTF8.");
         }

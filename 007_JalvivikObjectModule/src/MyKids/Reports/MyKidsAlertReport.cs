@@ -110,8 +110,14 @@ namespace Jalvivik.ObjectModule.MyKids.Reports
                 {
                     var str = System.IO.File.ReadAllText(xmlFilePath, encoding);
                     // File.WriteAllText with no encoding writes UTF-8 and overwrites the source
-                    // file. If the rewrite fails, the error is logged and loading still goes ahead
-                    // with the file unchanged.
+                    // file, so the declaration is made to say utf-8 too. If the rewrite fails, the
+                    // error is logged and loading still goes ahead with the file unchanged.
+                    XDocument converted = XDocument.Parse(str, LoadOptions.PreserveWhitespace);
+                    if (converted.Declaration != null)
+                    {
+                        converted.Declaration.Encoding = "utf-8";
+                        str = converted.Declaration + converted.ToString(SaveOptions.DisableFormatting);
+                    }
                     System.IO.File.WriteAllText(xmlFilePath, str);
                     Logger.Instance.Trace("MyKidsAlertReports.CreateFromXml - File " + xmlFilePath + " converted from encoding:" + encoding.EncodingName + " to UTF8.");
                 }
