@@ -53,8 +53,8 @@ namespace Jalvivik.ObjectModule.MyKids
         }
         public static bool IsBlockReason(int reason)
         {
-            if (reason == (int)eMyKidsReason.eMyKidsReason_AppNotAllowed) return false;
-            if (reason == (int)eMyKidsReason.eMyKidsReason_BlockAll) return false;
+            if (reason == (int)eMyKidsReason.eMyKidsReason_AppNotAllowed) return true;
+            if (reason == (int)eMyKidsReason.eMyKidsReason_BlockAll) return true;
             if (reason == (int)eMyKidsReason.eMyKidsReason_Excluded) return false;
             if (reason == (int)eMyKidsReason.eMyKidsReason_Safe) return false;
             if (reason == (int)eMyKidsReason.eMyKidsReason_ScanDisabled) return false;
