@@ -590,6 +590,24 @@ namespace Jalvivik.Tests
             Assert.Equal(email, new myKidsGlobalSettingsPolicyPacket(_service.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett })[0]).ParentEmailAccount);
         }
 
+        // Parental control's settings as the console's pages save them: with HTTPS scanning turned off,
+        // turning on "scan all traffic" leaves HTTPS scanning off.
+        [Fact]
+        public void ParentalControl_ScanAllTrafficKeepsHttpsScanningOff()
+        {
+            Func<myKidsGlobalSettingsPolicyPacket> get = () => new myKidsGlobalSettingsPolicyPacket(_service.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett }).First(p => GenericPacket.IsSubType(p, Protocol.MyKids.SubTypeGlobalSett)));
+            var settings = get();
+            settings.IsSSLEnabled = false;
+            _service.SetPolicies(FeatureType.myKidsFeature, new List<string> { settings.ToJson() });
+            settings = get();
+            settings.ScanAllTraffic = true;
+            _service.SetPolicies(FeatureType.myKidsFeature, new List<string> { settings.ToJson() });
+
+            settings = get();
+            Assert.True(settings.ScanAllTraffic);
+            Assert.False(settings.IsSSLEnabled);
+        }
+
         // The console names the scam feature FT_ScamDetector (check) and ETSScam (history): both reach
         // ScamFeature, which refuses the check without a licence and answers the history.
         [Fact]

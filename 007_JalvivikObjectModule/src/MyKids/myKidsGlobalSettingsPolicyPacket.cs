@@ -193,10 +193,11 @@ namespace Jalvivik.ObjectModule.MyKids
             {
                 if (LocalConfig.MyKidsJsonDB)
                 {
-                    // Writing overwrites both filter types completely, which also drops the None
-                    // bit that IsSSLEnabled relies on; setting this after IsSSLEnabled resets
-                    // HTTPS scanning to on.
-                    this._myKidsGlobalSettings.httpFilterType = this._myKidsGlobalSettings.httpsFilterType = value?(PluginProtocolFilterType.ProtocolFilterType_AllApplications):(PluginProtocolFilterType.ProtocolFilterType_BrowserProcesses);
+                    // Writing overwrites both filter types, keeping only the None bit of the HTTPS
+                    // filter that IsSSLEnabled relies on.
+                    PluginProtocolFilterType sslNone = this._myKidsGlobalSettings.httpsFilterType & PluginProtocolFilterType.ProtocolFilterType_None;
+                    this._myKidsGlobalSettings.httpFilterType = value?(PluginProtocolFilterType.ProtocolFilterType_AllApplications):(PluginProtocolFilterType.ProtocolFilterType_BrowserProcesses);
+                    this._myKidsGlobalSettings.httpsFilterType = this._myKidsGlobalSettings.httpFilterType | sslNone;
                 }
             }
         }
