@@ -127,6 +127,7 @@ namespace Jalvivik.ObjectModule.MyKids
                 else
                 {
                     _data = string.Empty;
+                    this._myKidsRuleList = null;
                 }
                 result = base.ToJson();
             }
