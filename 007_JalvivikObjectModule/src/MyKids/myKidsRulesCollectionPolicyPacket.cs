@@ -16,14 +16,17 @@ namespace Jalvivik.ObjectModule.MyKids
             try
             {
                 myKidsUserRulePolicyPacket kid = new myKidsUserRulePolicyPacket(_rawUserTemplate);
-                kid.SetUserRule(userRule);
+                if (!kid.SetUserRule(userRule))
+                {
+                    throw new Exception("Failed to fill the rule template");
+                }
                 return kid.GetRawData();
             }
             catch (Exception er)
             {
                 Jalvivik.Common.Logger.Instance.Error("Error - " + er.Message);
+                throw;
             }
-            return string.Empty;
         }
 
         private Dictionary<int, MyKidsRule> _rules = new Dictionary<int, MyKidsRule>();
@@ -60,10 +63,16 @@ namespace Jalvivik.ObjectModule.MyKids
                     }
                     foreach (var str in userRules)
                     {
-                        kid = new myKidsUserRulePolicyPacket(str);
-                        // Adding a duplicate rule id throws, which ends loading and leaves only
-                        // the rules added so far.
-                        _rules.Add(kid.GetRuleID(), kid.GetUserRule());
+                        try
+                        {
+                            kid = new myKidsUserRulePolicyPacket(str);
+                            // Adding a duplicate rule id throws, which skips that rule only.
+                            _rules.Add(kid.GetRuleID(), kid.GetUserRule());
+                        }
+                        catch (Exception er)
+                        {
+                            Jalvivik.Common.Logger.Instance.Error("Error - " + er.Message);
+                        }
                     }
                 }
                 else
@@ -74,8 +83,15 @@ namespace Jalvivik.ObjectModule.MyKids
                     // the collection empty.
                     foreach (var str in userRules)
                     {
-                        kid = new myKidsUserRulePolicyPacket(str);
-                        _rules.Add(kid.GetRuleID(), kid.GetUserRule());
+                        try
+                        {
+                            kid = new myKidsUserRulePolicyPacket(str);
+                            _rules.Add(kid.GetRuleID(), kid.GetUserRule());
+                        }
+                        catch (Exception er)
+                        {
+                            Jalvivik.Common.Logger.Instance.Error("Error - " + er.Message);
+                        }
                     }
                 }
             }

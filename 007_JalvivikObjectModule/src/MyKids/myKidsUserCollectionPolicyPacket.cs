@@ -17,22 +17,25 @@ namespace Jalvivik.ObjectModule.MyKids
     public class myKidsUserCollectionPolicyPacket : xmlBaseCommon
     {
         /// <summary>
-        /// Any failure is logged and yields an empty string, so ToJson can store an empty entry for
-        /// that child instead of stopping.
+        /// Any failure is logged and rethrown, so ToJson stops instead of storing an empty entry for
+        /// that child.
         /// </summary>
         private string _getRawUserInfoFromTemplate(MyKidsUserInfo userInfo)
         {
             try
             {
                 myKidsUserInfoPolicyPacket iPacket = new myKidsUserInfoPolicyPacket(_rawUserTemplate);
-                iPacket.SetUserInfo(userInfo);
+                if (!iPacket.SetUserInfo(userInfo))
+                {
+                    throw new Exception("Failed to fill the user template");
+                }
                 return iPacket.GetRawData();
             }
             catch (Exception e)
             {
                 Logger.Instance.Error("Error - " + e.Message);
+                throw;
             }
-            return string.Empty;
         }
 
         private Dictionary<int, MyKidsUserInfo> _users = new Dictionary<int, MyKidsUserInfo>();
@@ -40,8 +43,8 @@ namespace Jalvivik.ObjectModule.MyKids
         private string _rawUserTemplate = string.Empty;
 
         /// <summary>
-        /// All errors are logged and swallowed, so a bad packet leaves a collection with whichever
-        /// users were loaded before the failure.
+        /// All errors are logged and swallowed; a bad user entry is skipped and the remaining users
+        /// are still loaded.
         /// </summary>
         public myKidsUserCollectionPolicyPacket(string packet)
         {
@@ -64,10 +67,17 @@ namespace Jalvivik.ObjectModule.MyKids
                     }
                     foreach (var item in rawUserInfoList)
                     {
-                        myKidsInfo = new myKidsUserInfoPolicyPacket(item);
-                        // Dictionary.Add throws on a repeated user ID, which aborts the rest of
-                        // the load through the outer catch.
-                        _users.Add(myKidsInfo.GetUserID(), myKidsInfo.GetUserInfo());
+                        try
+                        {
+                            myKidsInfo = new myKidsUserInfoPolicyPacket(item);
+                            // Dictionary.Add throws on a repeated user ID, which skips that
+                            // entry only.
+                            _users.Add(myKidsInfo.GetUserID(), myKidsInfo.GetUserInfo());
+                        }
+                        catch (Exception e)
+                        {
+                            Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
+                        }
                     }
                     // In JSON mode the XML template is never read, so _rawUserTemplate stays
                     // empty.
@@ -92,8 +102,15 @@ namespace Jalvivik.ObjectModule.MyKids
                 // null ends the load in the catch.
                 foreach (string userInfo in ruleList) // here the user already exists in jalvivik and not created by the parent.
                 {
-                    info = new myKidsUserInfoPolicyPacket(userInfo);
-                    _users.Add(info.GetUserID(), info.GetUserInfo());
+                    try
+                    {
+                        info = new myKidsUserInfoPolicyPacket(userInfo);
+                        _users.Add(info.GetUserID(), info.GetUserInfo());
+                    }
+                    catch (Exception e)
+                    {
+                        Jalvivik.Common.Logger.Instance.Error("Error - " + e.Message);
+                    }
                 }
 
                 #endregion
