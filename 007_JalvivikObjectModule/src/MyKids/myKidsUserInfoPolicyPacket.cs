@@ -56,8 +56,11 @@ namespace Jalvivik.ObjectModule.MyKids
             return -1;
         }
 
+        private bool _userInfoReadFailed;
+
         public MyKidsUserInfo GetUserInfo()
         {
+            _userInfoReadFailed = false;
             if (LocalConfig.MyKidsJsonDB)
             {
                 return _myKidsUserInfo;
@@ -89,6 +92,7 @@ namespace Jalvivik.ObjectModule.MyKids
             }
             catch (Exception ex)
             {
+                _userInfoReadFailed = true;
                 Jalvivik.Common.Logger.Instance.Error("Error - " + ex.Message);
             }
             return info;
@@ -100,6 +104,10 @@ namespace Jalvivik.ObjectModule.MyKids
             try
             {
                 MyKidsUserInfo user = this.GetUserInfo();
+                if (_userInfoReadFailed)
+                {
+                    return false;
+                }
                 // The all-profiles entry stands for no single Windows account, so it is never
                 // synced.
                 if(user.IsAllProfilesAccount)
