@@ -294,9 +294,8 @@ namespace Jalvivik.ObjectModule.MyKids
                 {
                     JObject siteItem = root["userRules"]["SiteFilters"]["CustomSitesAllowed"] as JObject;
                     jSiteList = "{" + string.Format("\"first\":\"{0}\",\"second\":\"{1}\"", userRule.SiteFilters.CustomSitesAllowed.ElementAt(0).Key, userRule.SiteFilters.CustomSitesAllowed.ElementAt(0).Value) + "}";
-                    // JObject.Add throws if "item" already exists, so this needs a template where
-                    // "item" is absent.
-                    siteItem.Add("item", JObject.Parse(jSiteList));
+                    // Any existing "item" entry is replaced.
+                    siteItem["item"] = JObject.Parse(jSiteList);
                 }
                 
                 if (userRule.SiteFilters.CustomSitesAllowed.Count() > 1)
@@ -313,7 +312,7 @@ namespace Jalvivik.ObjectModule.MyKids
                 {
                     JObject siteItem = root["userRules"]["SiteFilters"]["CustomSitesBlocked"] as JObject;
                     jSiteList = "{" + string.Format("\"first\":\"{0}\",\"second\":\"{1}\"", userRule.SiteFilters.CustomSitesBlocked.ElementAt(0).Key, userRule.SiteFilters.CustomSitesBlocked.ElementAt(0).Value) + "}";
-                    siteItem.Add("item", JObject.Parse(jSiteList));
+                    siteItem["item"] = JObject.Parse(jSiteList);
                 }
 
                 if (userRule.SiteFilters.CustomSitesBlocked.Count() > 1)
