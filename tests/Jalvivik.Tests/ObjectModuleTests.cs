@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Jalvivik.Common;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
+using Jalvivik.ObjectModule.Net;
+using Jalvivik.ObjectModule.NotificationCenter;
 using Xunit;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 
@@ -77,6 +80,26 @@ namespace Jalvivik.Tests
             Assert.Equal("Scanned 5 of 9", ResourceMgr.Instance.GetTokendStringValue("OMT_SCAN_TITLE", new List<string> { "5", "9" }));
             Assert.Equal("second", ResourceMgr.Instance.GetValue("OMT_Dup"));
             Assert.Equal("fallback", ResourceMgr.Instance.GetStringValue("OMT_None", "fallback"));
+        }
+
+        // A reboot is pending after a disinfection: the antivirus keeps its warning in the notification
+        // center's cache (Update) and lists it among its live warnings, and the console shows it once.
+        [Fact]
+        public void RebootWarning_CachedAndLive_IsShownOnce()
+        {
+            Directories.Init();
+            var cached = NotificationBuilder.FeatureWarning.GetRebootRequiredWarningNotification(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, "Reboot", 1);
+            var live = NotificationBuilder.FeatureWarning.GetRebootRequiredWarningNotification(ProductType.SuiteProduct, FeatureType.AntiVirusFeature, "Reboot", 1);
+            try
+            {
+                Assert.True(NotificationCenter.Instance.Update(cached));
+                var shown = NotificationCenter.Instance.GetWarnningsSnapshot(ProductType.SuiteProduct, new List<ReportLineNotificationCenter> { live });
+                Assert.Equal(live.ID, Assert.Single(shown.reportLinesNotifications).ID);
+            }
+            finally
+            {
+                NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.SuiteProduct, cached.ID);
+            }
         }
     }
 }

@@ -121,9 +121,8 @@ namespace Jalvivik.ObjectModule.NotificationCenter
                     // Get new ones that are not expired -not valid and not dismissed from previous session-, and merge.
                     List<ReportLineNotificationCenter> newReports;
                     // Cached items that are neither dismissed nor expired are appended after the
-                    // live ones. The list can now hold two entries with the same ID, one live and
-                    // one cached; both pass through to the snapshot.
-                    newReports = cachedSnapshot.notifications[severity].reportLinesNotifications.Where(x => !x.Dismissed && !this.Expired(dtNow, x.ExpirationTime)).ToList();
+                    // live ones, unless a live report with the same ID is already present.
+                    newReports = cachedSnapshot.notifications[severity].reportLinesNotifications.Where(x => !x.Dismissed && !this.Expired(dtNow, x.ExpirationTime) && !reports.Any(r => r.ID == x.ID)).ToList();
                     if (newReports != null && newReports.Count > 0)
                         reports.AddRange(newReports);
                 }
@@ -604,9 +603,8 @@ namespace Jalvivik.ObjectModule.NotificationCenter
                 int totalReports = 0;
                 foreach (KeyValuePair<ReportSeverity, NotificationCenterSnapshot> item in cachedNotifications.notifications)
                 {
-                    // Tooltip is read from the Normal bucket, so a Tooltip key adds the Normal
-                    // bucket twice and a Normal bucket that is also keyed Normal is counted twice
-                    // as well.
+                    // Tooltip reports are kept in the Normal bucket, so a Tooltip key, which only
+                    // an older cache file holds, adds the Normal bucket a second time.
                     severity = item.Key == ReportSeverity.Tooltip ? ReportSeverity.Normal : item.Key;
                     if (cachedNotifications.notifications.ContainsKey(severity))
                     {
@@ -746,17 +744,17 @@ namespace Jalvivik.ObjectModule.NotificationCenter
                         }
                     }
 
-                    if (!cachedNotifications.notifications.ContainsKey(report.Severity))
+                    severity = report.Severity == ReportSeverity.Tooltip ? ReportSeverity.Normal : report.Severity;
+                    if (!cachedNotifications.notifications.ContainsKey(severity))
                     {
-                        // The bucket key is report.Severity as given, unlike Save, which maps
-                        // Tooltip to Normal; a Tooltip report therefore gets its own bucket.
-                        cachedNotifications.notifications[report.Severity] = new NotificationCenterSnapshot();
+                        // As in Save, Tooltip reports are kept in the Normal bucket.
+                        cachedNotifications.notifications[severity] = new NotificationCenterSnapshot();
                     }
 
-                    cachedNotifications.notifications[report.Severity].reportLinesNotifications.Add(report);
+                    cachedNotifications.notifications[severity].reportLinesNotifications.Add(report);
 
                     // order by time
-                    cachedNotifications.notifications[report.Severity].reportLinesNotifications.OrderByDescending(x => x.Time).ToList();
+                    cachedNotifications.notifications[severity].reportLinesNotifications.OrderByDescending(x => x.Time).ToList();
                     //
                     // Remove items if there are more than _maxAVNotifications in queue
                     //
