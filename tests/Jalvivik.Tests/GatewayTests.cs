@@ -14,6 +14,7 @@ using Jalvivik.Gateway.Entitlement;
 using Jalvivik.Gateway.Events2;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Devices;
+using Jalvivik.ObjectModule.Packets.Devices;
 using Jalvivik.ObjectModule.MyKids;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.SMB.Policies;
@@ -126,6 +127,22 @@ namespace Jalvivik.Tests
 
             Devices list = DevicesMgr.Parse(DevicesMgr.List(GlobalVar.ProductID, DeviceType.PCSecure, true, 50, 1), false);
             Assert.Equal(DeviceType.PCSecure, list.DevicesList.Single(d => d.DeviceID == other).DeviceType);
+        }
+
+        // Another PC of the tune-up suite reports statistics for its vulnerability scan but none for its
+        // tune-up: the devices page shows the vulnerability scan's own report, which says protected.
+        [Fact]
+        public void Devices_OverviewOfAFeatureWithStatistics_IsItsOwnReport()
+        {
+            var device = new Device { DeviceID = "OtherPC", Name = "Kitchen laptop", LastSyncDate = DateTime.UtcNow.ToString("o") };
+            device.SuiteTypes = SuiteTypeTag.TuneupSA.ToString();
+            device.Statistics = new Dictionary<FeatureType, FeatureStatistics>
+            {
+                { FeatureType.VulnerabilitySAFeature, new FeatureStatistics { Type = FeatureType.VulnerabilitySAFeature, Status = new FeatureStatus(true, FeatureType.VulnerabilitySAFeature) } }
+            }.SerializesObject();
+
+            var overview = OverviewStatGate.GetDeviceOverviewStats(new DevicePacket(device), 90, out _).Single().Value;
+            Assert.True(overview[FeatureType.VulnerabilitySAFeature].deviceReport.Protected);
         }
 
         [Fact]

@@ -103,6 +103,7 @@ namespace Jalvivik.ObjectModule.Packets.Devices
                         {
                             //Device is contacting us. Get the status for each feature
                             featureStatistics = null;
+                            deviceReport = null;
                             // With no statistics for a feature, the report is built from
                             // IsFeatureSecured alone, and that feature is marked UnResponsive even
                             // though the device is in contact.
@@ -129,9 +130,8 @@ namespace Jalvivik.ObjectModule.Packets.Devices
                                 }
                                 else
                                 {
-                                    // deviceReport is only set by the branches above, which reset
-                                    // it per feature path; when it is non-null, it is reused
-                                    // instead of fetching fresh overview data.
+                                    // deviceReport is reset for each feature above, so each
+                                    // feature fetches its own overview data.
                                     if (type == FeatureType.AntiVirusFeature)
                                         info = deviceReport == null ? devicePacket.GetSecurityOverviewData(false, true) : deviceReport;
                                     else if (type == FeatureType.BackupFeature)
