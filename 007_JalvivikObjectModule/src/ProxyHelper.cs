@@ -331,10 +331,11 @@ namespace Jalvivik.ObjectModule
                 // Only the password length is logged, never its value.
                 Logger.Instance.Trace($"Proxy configuration is: type={proxyData.Type}, server={proxyData.Server}, port={proxyData.Port}, Auth={_proxySettingWSA.AuthType}, username={proxyData.UserName}, passwordLength:{proxyData.Password?.Length ?? 0}");
 
-                // Any sets no Address, so the proxy server is not taken from Server and Port here.
+                // Any offers its credential for every authentication scheme.
                 if (proxyData.AuthType == ProxySettingsWSA.AuthenticationType.Any)
                 {
                     proxy = new WebProxy();
+                    proxy.Address = new Uri(String.Format("http://{0}:{1}", proxyData.Server, proxyData.Port));
                     // Either a user name or a password alone is enough to use explicit
                     // credentials.
                     if (!string.IsNullOrEmpty(proxyData.UserName) || !string.IsNullOrEmpty(proxyData.Password))
