@@ -154,10 +154,10 @@ namespace Jalvivik.ObjectModule.Reports
             CategoryBreakdownInfo cbi = new CategoryBreakdownInfo();
             cbi.CategoryName = item.category_;
             cbi.Hits = Int32.Parse(item.count_);
-            // Double.Parse is culture-sensitive. For example "12.5" reads as 125 where the comma
-            // is the decimal separator.
-            cbi.Percentage = Double.Parse(item.percentage_);
-            cbi.FPercentage = Double.Parse(item.fpercentage_);
+            // Percentages are written with a dot as the decimal separator, so they are parsed
+            // with the invariant culture.
+            cbi.Percentage = Double.Parse(item.percentage_, System.Globalization.CultureInfo.InvariantCulture);
+            cbi.FPercentage = Double.Parse(item.fpercentage_, System.Globalization.CultureInfo.InvariantCulture);
             emailInfo.Categories.Add(cbi);
           }
         }
