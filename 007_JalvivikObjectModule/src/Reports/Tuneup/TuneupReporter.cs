@@ -1229,7 +1229,7 @@ namespace Jalvivik.ObjectModule.Reports.Tuneup
                         }
                         else
                         {
-                            performancecategory += _GoodTR(section.Name + " - " + (mode == "scan" ? ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoIssuesDetected").ToString() : ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoActionTaken").ToString())).ToString();
+                            performancecategory += _GoodTR(section.Name + " - " + (TuneupReporter.Mode == TuneupScanMode.Scan ? ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoIssuesDetected").ToString() : ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoActionTaken").ToString())).ToString();
                         }
 
                     }
@@ -1259,7 +1259,7 @@ namespace Jalvivik.ObjectModule.Reports.Tuneup
                         }
                         else
                         {
-                            speedcategory += _GoodTR(section.Name + " - " + (mode == "scan" ? ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoIssuesDetected").ToString() : ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoActionTaken").ToString())).ToString();
+                            speedcategory += _GoodTR(section.Name + " - " + (TuneupReporter.Mode == TuneupScanMode.Scan ? ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoIssuesDetected").ToString() : ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoActionTaken").ToString())).ToString();
                         }
 
                     }
@@ -1287,7 +1287,7 @@ namespace Jalvivik.ObjectModule.Reports.Tuneup
                         }
                         else
                         {
-                            stabilitycategory += _GoodTR(section.Name + " - " + (mode == "scan" ? ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoIssuesDetected").ToString() : ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoActionTaken").ToString())).ToString();
+                            stabilitycategory += _GoodTR(section.Name + " - " + (TuneupReporter.Mode == TuneupScanMode.Scan ? ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoIssuesDetected").ToString() : ResourceMgr.Instance.GetStringValue("JID_TuneupHtmlReporter_NoActionTaken").ToString())).ToString();
                         }
 
                     }
