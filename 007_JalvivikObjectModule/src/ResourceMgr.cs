@@ -495,10 +495,10 @@ namespace Jalvivik.ObjectModule
 
                 lock (this)
                 {
-                    // An already cached path returns true at once and ends the loop, so the
-                    // languages after it in the list are not loaded.
+                    // An already cached path is skipped, and the loop goes on with the
+                    // languages after it in the list.
                     if (_multiLangDicOptimizer.ContainsKey(resourcePath) && _multiLangDicOptimizer[resourcePath] == lang)
-                        return true;
+                        continue;
                 }
 
                 Dictionary<string, string> resourceFiles = new Dictionary<string, string>
@@ -604,10 +604,10 @@ namespace Jalvivik.ObjectModule
 
                 lock (this)
                 {
-                    // As in AddUtilityResources, the first cached entry returns true and skips the
-                    // rest of the list.
+                    // As in AddUtilityResources, a cached entry is skipped and the loop goes on
+                    // with the rest of the list.
                     if (_multiLangDicOptimizer.ContainsKey(resourcePath) && _multiLangDicOptimizer[resourcePath] == lang)
-                        return true;
+                        continue;
                 }
 
                 Dictionary<string, string> resourceFiles = new Dictionary<string, string>
@@ -647,10 +647,10 @@ namespace Jalvivik.ObjectModule
 
                 lock (this)
                 {
-                    // As in AddUtilityResources, the first cached entry returns true and skips the
-                    // rest of the list.
+                    // As in AddUtilityResources, a cached entry is skipped and the loop goes on
+                    // with the rest of the list.
                     if (_multiLangDicOptimizer.ContainsKey(resourcePath) && _multiLangDicOptimizer[resourcePath] == lang)
-                        return true;
+                        continue;
                 }
 
                 Dictionary<string, string> resourceFiles = new Dictionary<string, string>
