@@ -26,12 +26,11 @@ namespace Jalvivik.ObjectModule
             AddBooleanValue(Protocol.Val, false);
         }
         /// <summary>
-        /// Unlike the other failure constructor, this one keeps the request subtype and copies no
-        /// request values.
+        /// Unlike the other failure constructor, this one copies no request values.
         /// </summary>
         public RestoreResponsePacket(string channelid, string error)
         {
-            Set(Protocol.Restore.Type, Protocol.Restore.SubTypeRestoreRequest, channelid);
+            Set(Protocol.Restore.Type, Protocol.Restore.SubTypeRestoreResponse, channelid);
             Priority = Protocol.Priority.High;
             Result = Protocol.Result.Failed;
             ErrorMessage = error;
