@@ -79,9 +79,12 @@ namespace Jalvivik.ObjectModule.SMB.Policies
                 BaseSettings proxySettings = (new BaseSettings(true)).PacketToBase(new GenericPacket(settingsPacket.ToJson()));
                 string location = ProxyHelper.ProxyFilePath();
 
-                // A failed save is logged but still reports true; only parse errors return false.
+                // A failed save is logged and returns false, as do parse errors.
                 if (!proxySettings.Save(location))
+                {
                     Jalvivik.Common.Logger.Instance.Error("Proxy Set - Failed to save proxy settings.");
+                    return false;
+                }
 
 
                 return true;
