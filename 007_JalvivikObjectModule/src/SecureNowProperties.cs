@@ -113,8 +113,11 @@ namespace Jalvivik.ObjectModule
                     {
                         // The handler runs on a separate task so listeners do not run while this
                         // lock is held; the message is copied now so later changes do not reach
-                        // it, and a null _msg throws before the task is created.
-                        var t = new System.Threading.Tasks.Task(() => _onSecureNowChanges(_featureType, String.Copy(_msg)));
+                        // it, and a null _msg is passed as an empty string.
+                        var handler = _onSecureNowChanges;
+                        var featureType = _featureType;
+                        var message = _msg ?? String.Empty;
+                        var t = new System.Threading.Tasks.Task(() => handler(featureType, message));
                         t.Start();
                     }
                 }
