@@ -37,10 +37,9 @@ namespace Jalvivik.ObjectModule.WSA
         public static string eulaURL = "eulaUrl";
         public static string addDeviceUrl = "addDeviceUrl";
         /// <summary>
-        /// The value ends with a trailing space, and lookups with it must match the account key
-        /// exactly.
+        /// Lookups with this value must match the account key exactly.
         /// </summary>
-        public static string manageDevicesUrl = "manageDevicesUrl ";
+        public static string manageDevicesUrl = "manageDevicesUrl";
         /// <summary>
         /// Uses a GetURLs the caller already fetched; a missing or empty entry logs an error and
         /// returns Default.
