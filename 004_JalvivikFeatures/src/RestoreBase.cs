@@ -444,8 +444,8 @@ namespace Jalvivik.Features
         }
 
         /// <summary>
-        /// This runs only after normal binding has failed. If the failing name matches a referenced
-        /// assembly, SOS.SDK.dll is loaded from the SOS backup folder.
+        /// This runs only after normal binding has failed. If the failing name is the referenced
+        /// SOS.SDK assembly, SOS.SDK.dll is loaded from the SOS backup folder.
         /// </summary>
         private System.Reflection.Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
         {
@@ -464,7 +464,8 @@ namespace Jalvivik.Features
                 foreach (AssemblyName strAssmbName in arrReferencedAssmbNames)
                 {
                     //Check for the assembly names that have raised the "AssemblyResolve" event.
-                    if (strAssmbName.FullName.Substring(0, strAssmbName.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
+                    if (strAssmbName.FullName.Substring(0, strAssmbName.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(","))
+                        && String.Equals(strAssmbName.Name, "SOS.SDK", StringComparison.OrdinalIgnoreCase))
                     {
                         //Build the path of the assembly from where it has to be loaded.	
                         strTempAssmbPath = System.IO.Path.Combine(Directories.GetSOSBackupFolder(), "SOS.SDK.dll");

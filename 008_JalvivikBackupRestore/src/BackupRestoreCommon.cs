@@ -95,10 +95,10 @@ namespace Jalvivik.BackupRestore
                     // Assembly names are compared up to the first comma, so version, culture and
                     // key token are ignored. A name with no comma makes IndexOf return -1,
                     // Substring then throws, and the catch returns null.
-                    if (assembly.FullName.Substring(0,  assembly.FullName.IndexOf(",")) == (args.Name.Substring(0, args.Name.IndexOf(","))))
+                    if (assembly.FullName.Substring(0,  assembly.FullName.IndexOf(",")) == (args.Name.Substring(0, args.Name.IndexOf(",")))
+                        && String.Equals(assembly.Name, "SOS.SDK", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Any referenced assembly that matches is loaded from this one file in the
-                        // backup folder, whatever its simple name.
+                        // Only the SDK assembly is loaded from its file in the backup folder.
                         return Assembly.LoadFrom(Path.Combine(Directories.GetSOSBackupFolder(), "SOS.SDK.dll"));                    
                     }
 
