@@ -149,10 +149,10 @@ public class BackupServer : IBaseProduct
                 throw new InvalidOperationException("Object not ready.");
             }
 
-            // The client parameter is replaced with a new named-pipe client to the local backup
-            // agent. The caller's own client object is therefore never the one that signs in here,
-            // and GetBackupAccountProperties calls GetAccountInfo on its own unconnected instance.
-            client = new InfrascaleClient("net.pipe://localhost/SAgentOnlineBackupService/sdk", true);
+            // A new named-pipe client to the local backup agent is created only when no client is
+            // passed, so the caller's own client object is the one that connects and signs in here,
+            // and GetBackupAccountProperties calls GetAccountInfo on that connected instance.
+            client ??= new InfrascaleClient("net.pipe://localhost/SAgentOnlineBackupService/sdk", true);
             client.Connect();
             // The handler captures account and this client and runs on a pool task. It signs in
             // again with a new server token from BackupRestoreMgr.Login, then pushes that token
