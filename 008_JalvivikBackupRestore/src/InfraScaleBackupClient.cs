@@ -264,6 +264,7 @@ namespace Jalvivik.BackupRestore
             jidErr = string.Empty;
             var lastProgressPacket = string.Empty;
             bool operationError = false;
+            var backupFaulted = false;
             try
             {
                 // A null policy is rejected before any login attempt.
@@ -710,6 +711,7 @@ namespace Jalvivik.BackupRestore
                                         );
                                         _ipcHighClient.WriteW(request.channelid, response.ToJson());
                                         bRes = false;
+                                        backupFaulted = true;
                                         stopwatch.Stop();
                                     }
                                     else if (completed.BackupState == BackupStatesContract.Canceled)
@@ -858,7 +860,7 @@ namespace Jalvivik.BackupRestore
                                 lastProgressPacket
                             );
                             _ipcHighClient.WriteW(request.channelid, response.ToJson());
-                            bRes = true;
+                            bRes = !backupFaulted;
                         }
                     }
                 }
