@@ -304,12 +304,15 @@ namespace Jalvivik.BackupRestore
                                                     break;
                                                 Console.WriteLine((object)("usedSpace: " + MileroHelpers.ToBytes(property.Value.ToString())));
                                                 dictionary["usedSpace"] = MileroHelpers.ToBytes(property.Value.ToString()).ToString();
-                                                // This overwrites any accountSize set by the "Quota"
-                                                // case earlier in the same line. If "Quota" comes
-                                                // later in the line, the quota value wins instead,
-                                                // so the result depends on field order in the feed.
-                                                dictionary["accountSize"] = "1099511627776";
-                                                Console.WriteLine((object)("accountSize: " + "1099511627776"));
+                                                // This sets accountSize only when the "Quota" case has
+                                                // not set it earlier in the same line. If "Quota" comes
+                                                // later in the line, the quota value replaces it, so
+                                                // the quota wins whatever the field order.
+                                                if (!dictionary.ContainsKey("accountSize"))
+                                                {
+                                                    dictionary["accountSize"] = "1099511627776";
+                                                    Console.WriteLine((object)("accountSize: " + "1099511627776"));
+                                                }
                                                 break;
                                             case "RestorePendingCount":
                                                 if (property.Value == null)
@@ -671,8 +674,8 @@ namespace Jalvivik.BackupRestore
 
         /// <summary>
         /// Creates the agent's COM object, runs the same SystemProperty step as _backupNow, and
-        /// queries IsBackupNeeded. The result is always true when these calls succeed, whatever the
-        /// query returns, and false only when one of them throws.
+        /// queries IsBackupNeeded. The result is the queried flag when these calls succeed, and
+        /// false when one of them throws.
         /// </summary>
         public bool _isBackupNeeded()
         {
@@ -684,7 +687,7 @@ namespace Jalvivik.BackupRestore
                 objectForIunknown.SystemProperty = (objectForIunknown.SystemProperty * 1067U ^ 4255352636U) & uint.MaxValue;
                 var flag = Convert.ToBoolean(objectForIunknown.IsBackupNeeded);
                 Console.WriteLine("IsBackupNeeded - " + flag.ToString());
-                return true;
+                return flag;
             }
             catch (Exception ex)
             {
@@ -816,10 +819,11 @@ namespace Jalvivik.BackupRestore
                                                         (MileroService.Service_State)(int)property.Value;
                                                     // The mutex must be released before leaving, because
                                                     // it is held at this point. Returning here ends the
-                                                    // feed task without calling OnComplete.
-                                                    if (serviceStateString.Equals("Service_State_Alert_Over_Quota"))
+                                                    // feed task after calling OnComplete.
+                                                    if (serviceStateString.Equals("Service_State_Alert_Account_Over_Quota"))
                                                     {
                                                         state_lock.ReleaseMutex();
+                                                        OnComplete?.Invoke(backupJobProgressContract);
                                                         cancelTokenSource.Cancel();
                                                         cancelTokenSource.Dispose();
                                                         return;
