@@ -17,6 +17,8 @@ namespace Jalvivik.Common
         private bool _succedded;
         private string _errorMsg = "_value_not_set";
         private Dictionary<int, bool> _percentLogged = new Dictionary<int, bool>();
+        private const int RequestTimeoutMs = 600000; // timeout in milliseconds, 10 minutes
+        private long _lastProgressTicks = DateTime.UtcNow.Ticks;
 
         class WebClientWithTimeout : WebClient
         {
@@ -24,7 +26,7 @@ namespace Jalvivik.Common
             {
                 WebRequest wr = base.GetWebRequest(address);
                 // Lengthens the per-request timeout; the WebClient default would otherwise apply.
-                wr.Timeout = 600000; // timeout in milliseconds, 10 minutes
+                wr.Timeout = RequestTimeoutMs;
                 return wr;
             }
         }
@@ -72,6 +74,7 @@ namespace Jalvivik.Common
         {
             try
             {
+                Interlocked.Exchange(ref _lastProgressTicks, DateTime.UtcNow.Ticks);
                 // The progress callback can run on pool threads, so the set of logged percentages
                 // is guarded by a lock.
                 lock (this)
@@ -112,10 +115,19 @@ namespace Jalvivik.Common
                     wc.Proxy = proxy;
                     wc.CachePolicy = new RequestCachePolicy(RequestCacheLevel.BypassCache);
 
+                    Interlocked.Exchange(ref _lastProgressTicks, DateTime.UtcNow.Ticks);
                     wc.DownloadFileAsync(new Uri(url), filePath);
-                    // Waits with no timeout; the release comes only from the completed callback,
-                    // bounded by the request timeout.
-                    _waitEvent.WaitOne();
+                    // Waits for the completed callback; a transfer with no progress for the
+                    // request timeout is cancelled, which also raises the completed callback.
+                    while (!_waitEvent.WaitOne(1000))
+                    {
+                        if (new TimeSpan(DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastProgressTicks)).TotalMilliseconds > RequestTimeoutMs)
+                        {
+                            wc.CancelAsync();
+                            _waitEvent.WaitOne();
+                            break;
+                        }
+                    }
                 }
                 if (_succedded)
                 {

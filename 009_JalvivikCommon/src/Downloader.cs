@@ -37,6 +37,7 @@ namespace Jalvivik.Common
             CancledByCaller = false;
             Exception error = null;
             int lastPercent = -1;
+            DateTime lastProgress = DateTime.Now;
             using (var done = new ManualResetEvent(false))
             using (var client = new WebClient())
             {
@@ -48,6 +49,7 @@ namespace Jalvivik.Common
 
                 client.DownloadProgressChanged += (s, e) =>
                 {
+                    lastProgress = DateTime.Now;
                     if (LogProgress && e.ProgressPercentage / 10 != lastPercent / 10)
                     {
                         Logger.Instance.Trace($"Downloader - {url}: {e.ProgressPercentage}%");
@@ -65,7 +67,19 @@ namespace Jalvivik.Common
                 try
                 {
                     client.DownloadFileAsync(new Uri(url), path);
-                    done.WaitOne();
+                    // The request timeout does not apply to an asynchronous download: a transfer
+                    // with no progress for 10 minutes is cancelled and counted as failed.
+                    while (!done.WaitOne(1000))
+                    {
+                        if ((DateTime.Now - lastProgress).TotalMinutes >= 10)
+                        {
+                            client.CancelAsync();
+                            done.WaitOne();
+                            CancledByCaller = false;
+                            error = new WebException("Downloader - no data received for 10 minutes.", WebExceptionStatus.Timeout);
+                            break;
+                        }
+                    }
                 }
                 catch (Exception ex)
                 {
