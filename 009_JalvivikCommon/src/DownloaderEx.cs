@@ -35,16 +35,19 @@ namespace Jalvivik.Common
             try
             {
                 Logger.Instance.Trace("DownloadIT - Request to download " + url + " to " + path);
+                _downloadExProgressChangedEventArgs = new ProgressChangedEventArgs();
+                lock (this)
+                {
+                    _lastReceivedTime = DateTime.Now;
+                }
                 _request = WebRequest.Create(url);
 
                 // Ensures a timeout of at least 3 minutes while keeping a longer one if it is
                 // already set.
                 _request.Timeout = Math.Max(_request.Timeout, 180000);
 
-                _request.BeginGetResponse(new AsyncCallback(GetData), _request);
-
-                // The event and the local file are created after BeginGetResponse, so a very fast
-                // callback can find them unset. Set is null-guarded in the callback.
+                // The event and the local file are created before BeginGetResponse, so the
+                // callback always finds them set. Set is null-guarded in the callback.
                 _waitEvent = new AutoResetEvent(false);
                 try
                 {
@@ -53,6 +56,8 @@ namespace Jalvivik.Common
                 catch (Exception) { }
 
                 _localStream = File.Create(path);
+
+                _request.BeginGetResponse(new AsyncCallback(GetData), _request);
                 while(!_downloadExProgressChangedEventArgs.Error)
                 {
                     // Polls every 250 ms so that inactivity can be checked between waits.
@@ -61,8 +66,8 @@ namespace Jalvivik.Common
                     //We have to check last time received.
                     lock (this)
                     {
-                        // Fails after 5 minutes with no data. The time counts from object
-                        // construction until the first chunk arrives.
+                        // Fails after 5 minutes with no data. The time counts from
+                        // the start of the call until the first chunk arrives.
                         if ((DateTime.Now - _lastReceivedTime).TotalMinutes >= 5)
                         {
                             Logger.Instance.Error("DownloadIT - timeout.");

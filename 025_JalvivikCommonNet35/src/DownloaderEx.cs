@@ -35,6 +35,11 @@ namespace Jalvivik.Common.Net35
             try
             {
                 Logger.Instance.Trace("DownloadIT - Request to download " + url + " to " + path);
+                _downloadExProgressChangedEventArgs = new ProgressChangedEventArgs();
+                lock (this)
+                {
+                    _lastReceivedTime = DateTime.Now;
+                }
                 _request = WebRequest.Create(url);
                 // Raises the request timeout to at least 180000 ms (three minutes) and keeps any
                 // larger value already set.
@@ -54,8 +59,8 @@ namespace Jalvivik.Common.Net35
                     lock (this)
                     {
                         // The stall limit is five minutes since the last chunk arrived, or since
-                        // construction if none has. It is not counted from the start of the
-                        // request, so a slow but steady download never times out.
+                        // the start of the call if none has, so a slow but steady download never
+                        // times out.
                         if ((DateTime.Now - _lastReceivedTime).TotalMinutes >= 5)
                         {
                             Logger.Instance.Error("DownloadIT - timeout.");
