@@ -93,9 +93,8 @@ namespace Jalvivik.Common
 
                 foreach (int sessionID in sessionsIDs)
                 {
-                    // Add throws on a duplicate session id, which ends the loop and returns only
-                    // the entries gathered so far.
-                    results.Add(sessionID, IsActive($"{name}{sessionID}"));
+                    // A duplicate session id simply sets its entry again with the same value.
+                    results[sessionID] = IsActive($"{name}{sessionID}");
                 }
             }
             catch (Exception e)
