@@ -86,10 +86,13 @@ namespace Jalvivik.ObjectModule.Mailer
                     using (MailMessage mailMsg = new MailMessage())
                     {
                         smtpClient.UseDefaultCredentials = MailServerDefaultCreds;
-                        // Credentials are set even when default credentials are requested; with
-                        // empty user and password this is a credential with empty strings, not
-                        // null.
-                        smtpClient.Credentials = new NetworkCredential(MailServerUser, MailServerPassword);
+                        // Explicit credentials are set only when default credentials are not
+                        // requested; with empty user and password this is a credential with empty
+                        // strings, not null.
+                        if (!MailServerDefaultCreds)
+                        {
+                            smtpClient.Credentials = new NetworkCredential(MailServerUser, MailServerPassword);
+                        }
 
                         smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                         smtpClient.EnableSsl = MailServerUseSSL;
