@@ -93,6 +93,7 @@ namespace Jalvivik.Common {
         }
 
         private void Hook() {
+            _waitEvent = new AutoResetEvent(false);
             _task = new Task(() => {
                 try {
                     using (RegistryKey hklm = RegistryKey.OpenBaseKey(_registryHive, RegistryView.Default)) {
@@ -107,7 +108,6 @@ namespace Jalvivik.Common {
                                                EscapeWql(RegHelper.ToFullHiveName(_registryHive)) +
                                                "' AND KeyPath='" + EscapeWql(_regKey) + @"' AND ValueName='" + EscapeWql(_regValue) + @"'";
 
-                            _waitEvent = new AutoResetEvent(false);
                             _watcher = new ManagementEventWatcher(new WqlEventQuery(strQuery));
 
                             _watcher.EventArrived += new EventArrivedEventHandler((sender, e) => {
@@ -132,7 +132,12 @@ namespace Jalvivik.Common {
                             Logger.Instance.Trace("MonitorRegistry Hook - Started monitoring '" + _regKey + "' - '" + _regValue + "'...");
                             // Blocks this task until Stop sets the event, keeping the key handles
                             // open for as long as the watch runs.
-                            _waitEvent.WaitOne();
+                            try {
+                                _waitEvent.WaitOne();
+                            }
+                            catch (ObjectDisposedException) {
+                            }
+                            _watcher.Stop();
                             Logger.Instance.Trace("MonitorRegistry Hook - Monitoring '" + _regKey + "' - '" + _regValue + "' ended.");
                         }
                     }
