@@ -342,7 +342,7 @@ namespace Jalvivik.ControlCenter.Net
 
         public bool SecureProductNow(ProductType productType, string channelID)
         {
-            if (_secureAllTask?.Wait(0) == false)
+            if (_secureAllTask?.IsCompleted == false)
             {
                 Logger.Instance.Warn($"SecureProductNow - willl ignore request since other task is still running.", false);
                 return true;
