@@ -144,7 +144,7 @@ namespace Jalvivik.EventManager
         AutoResetEvent _onNewLowPriorityEvent = new AutoResetEvent(false);
         /// <summary>
         /// Parks the low-priority worker while high-priority events are pending. It is signalled
-        /// only by the high-priority worker, once the high queue is empty.
+        /// by the high-priority worker once the high queue is empty, and by OnStop.
         /// </summary>
         AutoResetEvent _onLowPriorityQueueHolder = new AutoResetEvent(false);
         private bool _lowPriortyPopSuspended = false;
@@ -556,7 +556,7 @@ namespace Jalvivik.EventManager
                         EventsQueue = new Queue<EventItem>(_highQueueEvents);
                         _highQueueEvents.Clear();
                     }
-                    else if (_lowQueueEvents.Count > 0)
+                    else if (queuePriority == EventPriority.Low && _lowQueueEvents.Count > 0)
                     {
                         EventsQueue = new Queue<EventItem>(_lowQueueEvents);
                         _lowQueueEvents.Clear();
@@ -570,9 +570,8 @@ namespace Jalvivik.EventManager
                     if (queuePriority == EventPriority.Low && this.HighQueueCount > 0)
                     {
                         this.LowPriortyPopSuspended = true;
-                        // Waits with no timeout. OnStop sets the new-event signals but not this
-                        // one, so a parked low-priority worker stays blocked until the
-                        // high-priority worker releases it.
+                        // Waits with no timeout. A parked low-priority worker stays blocked until
+                        // the high-priority worker or OnStop releases it.
                         _onLowPriorityQueueHolder.WaitOne(Timeout.Infinite);
                         // we need to hold until signal recived that high priority queue is empty 
                     }
@@ -713,6 +712,7 @@ namespace Jalvivik.EventManager
                     _run = false;
                     _onNewHighPriorityEvent.Set();
                     _onNewLowPriorityEvent.Set();
+                    _onLowPriorityQueueHolder.Set();
                     _highQueueEvents.Clear();
                     _lowQueueEvents.Clear();
                     threads.Add(_highPriorityEventsThread);

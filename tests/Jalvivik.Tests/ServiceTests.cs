@@ -54,6 +54,38 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A stop while a low-priority event waits behind the high queue: both workers end, as the
+        // controller's stop joins them.
+        [Fact]
+        public void EventManagerStop_EndsALowPriorityWorkerWaitingForTheHighQueue()
+        {
+            var eventManager = new EventManager.EventManager();
+            var busy = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            var threads = new List<Thread>();
+            try
+            {
+                Assert.True(eventManager.OnStart());
+                eventManager.RegisterEventStreamByType("Test", e => { if (e._data == "h1") { busy.Set(); release.WaitOne(10000); } });
+                Assert.True(eventManager.AddEvent(new EventItem("Test", "ch", EventPriority.High, "h1")));
+                Assert.True(busy.WaitOne(5000));
+                Assert.True(eventManager.AddEvent(new EventItem("Test", "ch", EventPriority.High, "h2")));
+                Assert.True(eventManager.AddEvent(new EventItem("Test", "ch", EventPriority.Low, "l1")));
+                Assert.True(SpinWait.SpinUntil(() => eventManager.LowPriortyPopSuspended, 5000));
+
+                var stop = System.Threading.Tasks.Task.Run(() => eventManager.OnStop(threads, new List<System.Threading.Tasks.Task>()));
+                Assert.True(SpinWait.SpinUntil(() => eventManager.Suspended, 5000));
+                release.Set();
+                Assert.True(stop.Wait(10000));
+                Assert.Equal(2, threads.Count);
+                Assert.All(threads, t => Assert.True(t.Join(5000)));
+            }
+            finally
+            {
+                release.Set();
+            }
+        }
+
         [Fact]
         public void Scheduler_RefreshRequestAndFirstTick_RaiseControllerCallbacks()
         {
