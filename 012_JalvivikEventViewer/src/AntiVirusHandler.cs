@@ -82,7 +82,7 @@ namespace Jalvivik.EventViewer
                         string notificationTemplate = String.Format(HandlersCommon.GetAMNotificationTemplate(NotificationType.InformationSimple),
                             heading,
                             bSite ? ResourceMgr.Instance.GetStringValue("JID_Site", "") : ResourceMgr.Instance.GetStringValue("JID_File", ""),
-                            destinationType,
+                            System.Security.SecurityElement.Escape(destinationType),
                             ResourceMgr.Instance.GetStringValue("JID_Action", ""),
                             action,
                             HandlersCommon.AttentionIconPath,

@@ -68,6 +68,13 @@ namespace Jalvivik.Tests
         }
 
         [Fact]
+        public void DetectionOfAFileWithAnAmpersandInItsName_IsShownAsToast()
+        {
+            Assert.True(new Win10Toast().ToastNotification(Detection("rt-scan-2", "/home/user/Downloads/tom&jerry.com")));
+            Assert.Contains("TOM&amp;JERRY.COM", ToastNotificationManager.LastShownXml);
+        }
+
+        [Fact]
         public void PromoteLastNotification_KeepsOnlyTheNewestOfTheFirstChannel()
         {
             var queue = new Queue<GenericPacket>(new[] { Detection("A", "a1"), Detection("B", "b1"), Detection("A", "a2"), Detection("B", "b2") });
