@@ -157,8 +157,8 @@ namespace Jalvivik.EventViewer
                 if (toastType == ToastNotificationType.ToastWindows10)
                 {
                     notificationTemplate = string.Format(GetGenericScanNotificationTemplate(NotificationType.InformationSimple),
-                        header,
-                        displayMessage,
+                        System.Security.SecurityElement.Escape(header),
+                        System.Security.SecurityElement.Escape(displayMessage),
                         OkIconPath,
                         pause ? ResourceMgr.Instance.GetStringValue("JID_Pause", "") : ResourceMgr.Instance.GetStringValue("JID_Resume", ""),
                         pause ? "pause" : "resume",
@@ -230,8 +230,8 @@ namespace Jalvivik.EventViewer
                     Logger.Instance.Trace("Build a Windows 10 toast notification (generic notification)");
 
                     notificationTemplate = string.Format(GetGenericNotificationTemplate(NotificationType.InformationSimple),
-                        header,
-                        displayMessage,
+                        System.Security.SecurityElement.Escape(header),
+                        System.Security.SecurityElement.Escape(displayMessage),
                         iconImageSource,
                         ResourceMgr.Instance.GetStringValue("JID_Dismiss", ""));
 
@@ -299,9 +299,9 @@ namespace Jalvivik.EventViewer
                     // The XML branch always uses the Attention icon whatever iconType is given;
                     // only the model branch carries iconType.
                     notificationTemplate = string.Format(GetConcludeScanNotificationTemplate(NotificationType.InformationSimple),
-                        header,
-                        displayMessage,
-                        displayMessage2,
+                        System.Security.SecurityElement.Escape(header),
+                        System.Security.SecurityElement.Escape(displayMessage),
+                        System.Security.SecurityElement.Escape(displayMessage2),
                         AttentionIconPath,
                         ResourceMgr.Instance.GetStringValue("JID_ConcludeScanDetails", ""),
                         ResourceMgr.Instance.GetStringValue("JID_Dismiss", ""));
