@@ -139,7 +139,7 @@ namespace Jalvivik.EventViewer
 
                 // This only queues display on the UI thread, so true is returned before the
                 // notification is actually shown.
-                HandleNotification(_currentToastNotification);
+                HandleNotification(toastNotification);
                 if (AutoTestsMgr.Enabled && packet.GetBooleanValue(Protocol.DevBuildToastMsg, false))
                 {
                     RegHelper.SetDwordValue(GlobalVar.ProductRootKey, packet.GetValue(Protocol.DevBuildToastID, ""), 1);

@@ -102,9 +102,7 @@ namespace Jalvivik.EventViewer
                     _currentToastNotification = toastNotification;
                 }
 
-                // The field is passed rather than the local, so a concurrent clear from a toast
-                // event can turn it into null before Show runs.
-                _toastNotifier.Show(_currentToastNotification);
+                _toastNotifier.Show(toastNotification);
                 // Automated tests detect that a toast was shown through this registry flag. The
                 // value name comes from the packet.
                 if (AutoTestsMgr.Enabled && packet.GetBooleanValue(Protocol.DevBuildToastMsg, false))
