@@ -326,7 +326,7 @@ namespace Jalvivik.Gateway
                     catch (Exception) { }
                     try
                     {
-                        _unresponsiveDeviceIntervalDays = System.Convert.ToDouble(ConfigurationManager.AppSettings["UnresponsiveDeviceIntervalDays"]);
+                        _unresponsiveDeviceIntervalDays = System.Convert.ToDouble(ConfigurationManager.AppSettings["UnresponsiveDeviceIntervalDays"] ?? (object)_unresponsiveDeviceIntervalDays);
                     }
                     catch { }
                     try
@@ -655,7 +655,7 @@ namespace Jalvivik.Gateway
                 StringBuilder inParams = new StringBuilder();
                 if (deviceType != DeviceType.All)
                 {
-                    inParams.Append("&deviceType=" + DeviceType.PCSecure.ToString());
+                    inParams.Append("&deviceType=" + deviceType.ToString());
                 }
                 inParams.Append("&includeDetails=" + includeDetails.ToString());
                 inParams.Append("&pageSize=" + pageSize.ToString());
