@@ -273,6 +273,28 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A product update asked for while a reboot is pending: the updater answers on the caller's channel.
+        [Fact]
+        public void ProductUpdate_WhileARebootIsPending_IsAnsweredOnItsChannel()
+        {
+            var controlCenter = new BlockingCollection<string>();
+            using (OpenQueue(Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, controlCenter))
+            {
+                var channel = Guid.NewGuid().ToString();
+                Assert.True(SetupHelper.PendingRebootFlag.Set("FeaturesTests"));
+                try
+                {
+                    Assert.False(UpdaterMgr.Instance.UpdateNow2(ProductType.SuiteProduct, channel, new Gateway.CheckProductUpdate.UpdateCheckResponse2()));
+                }
+                finally
+                {
+                    SetupHelper.PendingRebootFlag.Delete();
+                }
+
+                Assert.Contains(Protocol.Updater.SubTypeProductUpdate, Subtypes(controlCenter, channel));
+            }
+        }
+
         // A completed definition update, as the service stores the updater's answer, is in the AV update history.
         [Fact]
         public void AntiVirusHistory_ListsACompletedDefinitionUpdate()

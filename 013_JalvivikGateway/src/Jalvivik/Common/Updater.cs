@@ -128,13 +128,6 @@ namespace Jalvivik.Common
             bool closeUIInternally = true;
             try
             {
-                if (SetupHelper.PendingRebootFlag.IsPending(false))
-                {
-                    Logger.Instance.Warn("Updater: Abort update system is pending reboot.", false);
-                    displayMsg = "JID_RebootRequired";
-                    return false;
-                }
-
                 lock (this)
                 {
                     if (!string.IsNullOrEmpty(_channelid))
@@ -145,6 +138,13 @@ namespace Jalvivik.Common
                     }
 
                     _channelid = channelid;
+                }
+
+                if (SetupHelper.PendingRebootFlag.IsPending(false))
+                {
+                    Logger.Instance.Warn("Updater: Abort update system is pending reboot.", false);
+                    displayMsg = "JID_RebootRequired";
+                    return false;
                 }
 
                 taskKeepAlive = new Task(() =>
@@ -167,7 +167,7 @@ namespace Jalvivik.Common
                 string path = Path.Combine(Directories.GetStoredDataTempFolder(), "ContentUpdate_", string.Format("{0}", DateTime.Now.Ticks));
                 Directory.CreateDirectory(path);
                 tmpFilePath = Path.Combine(path, "ThePackage.exe");
-                tmpExePath = Path.Combine(path, response.AppToExecute);
+                tmpExePath = Path.Combine(path, response.AppToExecute ?? string.Empty);
                 tmpMsiPath = Path.Combine(path, "Root\\Config.ini");
 
                 Logger.Instance.Trace("Updater: Downloading " + response.URL + " to " + tmpFilePath + "...");
