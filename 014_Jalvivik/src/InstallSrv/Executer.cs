@@ -7,12 +7,71 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Runtime.InteropServices;
 using static Jalvivik.ObjectModule.SetupHelper;
 
 namespace Jalvivik.InstallSrv
 {
     public class Executer
     {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public uint StructSize = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string FilePath;
+            public IntPtr hFile = IntPtr.Zero;
+            public IntPtr pgKnownSubject = IntPtr.Zero;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WinTrustData
+        {
+            public uint StructSize = (uint)Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr PolicyCallbackData = IntPtr.Zero;
+            public IntPtr SIPClientData = IntPtr.Zero;
+            public uint UIChoice = 2;
+            public uint RevocationChecks = 0;
+            public uint UnionChoice = 1;
+            public IntPtr FileInfoPtr = IntPtr.Zero;
+            public uint StateAction = 0;
+            public IntPtr StateData = IntPtr.Zero;
+            public IntPtr URLReference = IntPtr.Zero;
+            public uint ProvFlags = 0;
+            public uint UIContext = 0;
+        }
+
+        private const int CERT_E_EXPIRED = unchecked((int)0x800B0101);
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [In] ref Guid pgActionID, [In] WinTrustData pWVTData);
+
+        private static bool HasValidSignature(string fileName)
+        {
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo { FilePath = fileName };
+            IntPtr pFileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFileInfo, false);
+                try
+                {
+                    WinTrustData data = new WinTrustData { FileInfoPtr = pFileInfo };
+                    Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                    // An expired signer certificate is left to HasValidChain, which ignores the
+                    // certificate's time.
+                    int result = WinVerifyTrust(IntPtr.Zero, ref action, data);
+                    return result == 0 || result == CERT_E_EXPIRED;
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(pFileInfo, typeof(WinTrustFileInfo));
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pFileInfo);
+            }
+        }
+
         private static bool HasValidChain(X509Certificate2 cert)
         {
             using (X509Chain chain = new X509Chain())
@@ -58,6 +117,13 @@ namespace Jalvivik.InstallSrv
                     catch (Exception)
                     {
                     }
+                }
+
+                if (!HasValidSignature(fileName))
+                {
+                    Logger.Instance.Warn("Signature of " + fileName + " could not be validated");
+                    Logger.Instance.Fatal("commandLine: " + commandLine + " rejected.");
+                    return false;
                 }
 
                 X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(fileName));
