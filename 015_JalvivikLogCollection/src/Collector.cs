@@ -102,6 +102,7 @@ namespace Jalvivik.LogCollection
         {
             // includeDbs false means ".db" files are left out of file collection.
             ignoreDatabases = !includeDbs;
+            _filename = null;
 
             var destFolder = GetDestinationFolder();
 
