@@ -96,9 +96,14 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
         /// </summary>
         public bool Install(out string errorMessage)
         {
-            Prepare();
-            // The result of Prepare is not checked; when preparation fails, a failure is reported
-            // and the install is still attempted.
+            // When preparation fails, the failure has already been reported and the install is
+            // not attempted.
+            if (!Prepare())
+            {
+                errorMessage = ScanHelper.Resx("JID_MCD_ERROR_CONTROL_CENTER_CONNECTION");
+                Cleanup();
+                return false;
+            }
             var installResult = WaitToFinish(out errorMessage);
             Cleanup();
             return installResult;
@@ -196,8 +201,6 @@ namespace Jalvivik.ManagementConsole.Net.Scanners
             });
             Task stopTask = new Task(() =>
             {
-                // With no stop event, this task finishes at once and can win the race over the
-                // install.
                 _stopListening?.WaitOne();
             });
 
