@@ -126,13 +126,14 @@ namespace Jalvivik.Messanger.VM
                 string authResult = qs["AUTH_PORTAL_LOGIN_RESULT"];
                 Logger.Instance.Trace("Result token found: AUTH_PORTAL_LOGIN_RESULT=" + authResult);
                 MessagesDataAccess db = new MessagesDataAccess();
-                if (!_messageSent)
+                int resultCode;
+                if (!_messageSent && Int32.TryParse(authResult, out resultCode))
                 {
                     Logger.Instance.Trace("Result token will be sent");
                     _messageSent = true;
                     Jalvivik.ObjectModule.Net.MessageResult r = new Jalvivik.ObjectModule.Net.MessageResult()
                     {
-                        result = Int32.Parse(authResult),
+                        result = resultCode,
                         resultStr = url.PathAndQuery
                     };
                     db.SetMessageResult(_msgId, r);

@@ -103,12 +103,13 @@ namespace Jalvivik.MessangerTng.VM {
 
                 // Only the first of UrlResult, UserAborted and NavigationFailed reports a result
                 // for this message; later calls only log.
-                if (!_messageSent) {
+                // A result that is not a number is not reported here, so the abort on closing
+                // still reports one.
+                int resultCode;
+                if (!_messageSent && int.TryParse(result, out resultCode)) {
                     Logger.Instance.Trace($"Result token will be sent");
-                    // The flag is set before the store call, so if parsing or storing throws, no
-                    // other result is reported afterwards.
                     _messageSent = true;
-                    da.SetMessageResult(_msgId, new MessageResult { result = int.Parse(result), resultStr = url.PathAndQuery });
+                    da.SetMessageResult(_msgId, new MessageResult { result = resultCode, resultStr = url.PathAndQuery });
                 }
                 // Returns true whenever the token is present, even if a result was already sent.
                 return true;
