@@ -164,7 +164,7 @@ namespace Jalvivik.MessangerTng.WPF.WebBrowserHandler
             bool ignoreError = false;
             // A cancelled navigation whose last response address contains "auth-portal" counts as
             // success.
-            if(e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && _uri.Contains("auth-portal"))
+            if(e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && _uri != null && _uri.Contains("auth-portal"))
             {
                 ignoreError = true;
             }
