@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using System.Threading;
@@ -135,7 +136,7 @@ namespace Jalvivik.Setup.WPF
                         // The single-instance event was released above, so the elevated copy
                         // passes its own check. That copy keeps the Run-key argument and gets the
                         // re-entry argument, so it takes the branch below.
-                        ProcessHelper.ShellExecute(CommonHelper.GetSelfName(), string.Join(" ", newArgs) + " " + SetupArgs.shellExecuteReEntry, "runas");
+                        ProcessHelper.ShellExecute(CommonHelper.GetSelfName(), string.Join(" ", newArgs.Select(a => a.Contains(" ") ? "\"" + a + (a.EndsWith("\\") ? "\\" : string.Empty) + "\"" : a)) + " " + SetupArgs.shellExecuteReEntry, "runas");
                         // Shutdown and existing.
                         Shutdown(GlobalVar.ErrorCodes._error_ERROR_ELEVATION_REQUIRED);
                         return GlobalVar.ErrorCodes._error_ERROR_FATAL_APP_EXIT;
@@ -279,7 +280,7 @@ namespace Jalvivik.Setup.WPF
 
                 // The flag is removed so the elevated relaunch does not show this dialog again.
                 var newArgs = ArgsHelper.ReplaceArg(args, SetupArgs.showLaterInstallWrnDlg, null);
-                ProcessHelper.ShellExecute(CommonHelper.GetSelfName(), string.Join(" ", newArgs) + " " + SetupArgs.shellExecuteReEntry, "runas");
+                ProcessHelper.ShellExecute(CommonHelper.GetSelfName(), string.Join(" ", newArgs.Select(a => a.Contains(" ") ? "\"" + a + (a.EndsWith("\\") ? "\\" : string.Empty) + "\"" : a)) + " " + SetupArgs.shellExecuteReEntry, "runas");
                 Shutdown(GlobalVar.ErrorCodes._error_ERROR_ELEVATION_REQUIRED);
                 return;
             }

@@ -138,7 +138,7 @@ public sealed class InteractivityVM
 	{
 		try
 		{
-			string text = ((_args == null || _args.Length == 0) ? string.Empty : string.Join(" ", _args));
+			string text = ((_args == null || _args.Length == 0) ? string.Empty : string.Join(" ", _args.Select((string a) => a.Contains(" ") ? ("\"" + a + (a.EndsWith("\\") ? "\\" : string.Empty) + "\"") : a).ToArray()));
 			Logger.Instance.Trace("Invoked with args:" + text);
 			// These are case-insensitive substring matches on the joined arguments.
 			bool num = text.ToLower().Contains("bymsi");

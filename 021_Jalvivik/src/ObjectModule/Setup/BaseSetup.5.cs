@@ -224,7 +224,7 @@ namespace Jalvivik.ObjectModule.Setup
                     if (File.Exists(newSetup))
                     {
                         // The newer setup must not check again, or the two could start each other.
-                        string args = string.Join(" ", _args ?? new string[] { }) + " " + SetupArgs.noInstallUpgradeCheck;
+                        string args = string.Join(" ", (_args ?? new string[] { }).Select(a => a.Contains(" ") ? "\"" + a + (a.EndsWith("\\") ? "\\" : string.Empty) + "\"" : a)) + " " + SetupArgs.noInstallUpgradeCheck;
                         if (ProcessHelper.ExecuteProcess(newSetup, args, 0, ProcessWindowStyle.Normal))
                         {
                             _newerVersionDownloaded = true;
@@ -589,7 +589,7 @@ namespace Jalvivik.ObjectModule.Setup
                 Logger.Instance.Trace(string.Format("_onRequestContinuesSetup - Invoked, install:{0}, done:{1}", install, _continuesSetupDone));
                 if (install)
                 {
-                    string args = string.Join(" ", (_args ?? new string[] { }).Where(a => a != SetupArgs.executedByRunRegistry));
+                    string args = string.Join(" ", (_args ?? new string[] { }).Where(a => a != SetupArgs.executedByRunRegistry).Select(a => a.Contains(" ") ? GlobalVar._slash + a + GlobalVar._slash : a));
                     if (!string.IsNullOrEmpty(_extraArgs))
                     {
                         args += " " + _extraArgs;
