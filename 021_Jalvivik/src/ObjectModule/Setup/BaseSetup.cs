@@ -698,7 +698,7 @@ namespace Jalvivik.ObjectModule.Setup
         {
             SetupResult res = this._getSetupResult();
 
-            if (!_checkFreeDiskSpace(folder, this.SetupTypeToRequiredFreeDiskSpace()))
+            if (!_checkFreeDiskSpace(folder, desiredDiskSpace))
             {
                 res.ErrorTitle = ResourceMgr.Instance.GetStringValue("JID_NotEnoughDiskSpace");
 
