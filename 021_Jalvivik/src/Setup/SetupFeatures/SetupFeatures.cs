@@ -108,8 +108,9 @@ namespace Jalvivik.Setup.SetupFeatures
 
             // Signalled by the worker's finally block, so the wait loop below always ends, whether
             // the upgrade succeeds or throws.
-            EventWaitHandle progressEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+            EventWaitHandle progressEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
             List<string> counters = new List<string>();
+            bool workerQueued = false;
 
             try
             {
@@ -302,6 +303,7 @@ namespace Jalvivik.Setup.SetupFeatures
                         progressEvent?.Set();
                     }
                 });
+                workerQueued = true;
 
                 Logger.Instance.Trace("OnPerformAction - Waiting for upgrade to complete...");
 
@@ -360,6 +362,10 @@ namespace Jalvivik.Setup.SetupFeatures
             }
             catch (Exception ex)
             {
+                if (workerQueued)
+                {
+                    progressEvent.WaitOne();
+                }
                 Logger.Instance.Error("OnPerformAction Error - " + ex.Message);
                 // An exception in this method itself is recorded as a failure counter, separate
                 // from one raised on the worker.
