@@ -521,7 +521,7 @@ namespace Jalvivik.ObjectModule.Setup
                     {
                         try { exitCode = mgr.RunIT(_args, out errMsg, at); }
                         catch (Exception ex) { errMsg = ex.Message; exitCode = -4; }
-                        finally { done.Set(); }
+                        finally { try { done.Set(); } catch (ObjectDisposedException) { } }
                     });
 
                     Random rnd = new Random();

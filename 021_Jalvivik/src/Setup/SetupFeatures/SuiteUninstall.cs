@@ -382,7 +382,13 @@ namespace Jalvivik.Setup.SetupFeatures
 
                     // Wakes the progress loop; without this the loop only ends through the catch
                     // path.
-                    progressEvent?.Set();
+                    try
+                    {
+                        progressEvent?.Set();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                 });
 
                 Logger.Instance.Trace("OnPerformAction - Waiting for uninstall to complete...");
@@ -488,7 +494,7 @@ namespace Jalvivik.Setup.SetupFeatures
             try
             {
                 // Set again in case the loop ended through an exception, then the handle is
-                // closed; a late Set from the worker finds a closed handle.
+                // closed; a late Set from the worker finds a closed handle and is ignored there.
                 progressEvent?.Set();
             }
             catch (Exception)
