@@ -162,6 +162,24 @@ namespace Jalvivik.Tests
             Assert.True(result.ShowRebootButton);
         }
 
+        [Fact]
+        public void RemovingAnOlderVersionRunsTheUninstallerOfEachOfItsPackages()
+        {
+            string antiVirus = Path.Combine(TestEnv.Root, "uninstalledAV"), webFilter = Path.Combine(TestEnv.Root, "uninstalledWF");
+            var packages = new List<object>();
+            foreach (var package in new[] { Tuple.Create(SetupHelper.PkgName.AntiVirus, antiVirus), Tuple.Create(SetupHelper.PkgName.WebFlt, webFilter) })
+            {
+                packages.Add(new UninstallPkgItem(package.Item1, GlobalVar.PRODUCT_UNINSTALL_ROOT_KEY, GlobalVar.ControlCenterName)
+                {
+                    UninstallCmd = InstallerTests.Helper,
+                    UninstallArgs = "\"" + package.Item2 + "\" 0"
+                });
+            }
+            Assert.True(new SuiteInstall(SuiteTypeTag.Premium, "en", Props()).OnUninstallCompetitors(packages, null).ResultOk);
+            Assert.True(File.Exists(antiVirus));
+            Assert.True(File.Exists(webFilter));
+        }
+
         private static void RunQuietSetup()
         {
             var ended = new ManualResetEvent(false);

@@ -322,7 +322,6 @@ namespace Jalvivik.Setup
                 if (!item.PrimaryPkg)
                 {
                     UninstallPkg(item);
-                    break;
                 }
             }
             return true;
