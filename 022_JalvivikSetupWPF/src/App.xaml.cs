@@ -225,12 +225,13 @@ namespace Jalvivik.Setup.WPF
                 Logger.Instance.Trace($"OnStartup, args: {string.Join(" ", e?.Args)}, Environment.UserName:{Environment.UserName}, System:{isSystemAccount}, IsAdministrator():{CommonHelper.IsAdministrator()}, IsOtherInstanceRunningCount:{CommonHelper.IsOtherInstanceRunning()},IsOtherInstanceRunningEvent:{Events.IsActive(SHARED_MUTEX_NAME)}");
 
                 // base.OnStartup raises Startup, so Application_Startup runs inside this try. Its
-                // exceptions end up logged here as warnings.
+                // exceptions end up logged here as warnings, and the application then shuts down.
                 base.OnStartup(e);
             }
             catch (Exception ex)
             {
                 Logger.Instance.Warn($"OnStartup Error - {ex.Message}");
+                Shutdown(GlobalVar.ErrorCodes._error_ERROR_FATAL_APP_EXIT);
             }
         }
 
