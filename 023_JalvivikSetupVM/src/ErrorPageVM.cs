@@ -334,9 +334,12 @@ namespace Jalvivik.Setup.VM
                     // effect when the fields refresh.
                     ResourceMgr.Instance.AddSetupUIResource(value.LanguageCode);
                     InteractivityVM.Instance.ShowErrorPage(false);
-                    // Throws KeyNotFoundException if the chosen code has no entry in the
-                    // multi-language error set.
-                    ShowErrors(InteractivityVM.Instance.SetupAssets, _errorsMultiLang[value.LanguageCode], value.LanguageCode);
+                    // If the chosen code has no entry in the multi-language error set, the first
+                    // entry is shown, as in PrepareToShow.
+                    SetupResult selectedErrors;
+                    if (!_errorsMultiLang.TryGetValue(value.LanguageCode, out selectedErrors))
+                        selectedErrors = _errorsMultiLang.First().Value;
+                    ShowErrors(InteractivityVM.Instance.SetupAssets, selectedErrors, value.LanguageCode);
                 }
             }
         }
@@ -409,7 +412,7 @@ namespace Jalvivik.Setup.VM
             if (_errorsMultiLang != null)
             {
                 // Setup language drop list
-                if (!assets.ShowLangSelectionDropDown || assets.SupportedLanguges == null || assets.SupportedLanguges.Count == 0)
+                if (assets == null || !assets.ShowLangSelectionDropDown || assets.SupportedLanguges == null || assets.SupportedLanguges.Count == 0)
                     pnlChangeLanguage_Visible = false;
                 else
                 {
