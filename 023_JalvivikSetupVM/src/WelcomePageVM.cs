@@ -1652,7 +1652,7 @@ namespace Jalvivik.Setup.VM
                     // Going through the setter would raise _languageChanged and call
                     // WelcomePage_LanguageChanged again, starting a new language switch every time
                     // the assets are applied.
-                    this._selectedLanguage = lstSupportedLanguages.FirstOrDefault();
+                    this._selectedLanguage = lstSupportedLanguages.FirstOrDefault(l => object.Equals(l.LanguageCode, setupAssets.SelectedLang)) ?? lstSupportedLanguages.FirstOrDefault();
                     // Because the setter is bypassed, the view has to be told about the new
                     // selection by hand.
                     NotifyPropertyChanged("SelectedLanguage");
@@ -1802,6 +1802,7 @@ namespace Jalvivik.Setup.VM
             pnlVerificationPage_Visible = false;
             pnlCustomUninstall_Visible = false;
             pnlProxySettings_Visible = false;
+            pnlSeatCount_Visible = false;
         }
         internal void SupportEmail()
         {
