@@ -100,7 +100,7 @@ namespace Jalvivik.TaskScheduler
                 if (index == 2)
                 {
                     Logger.Instance.Trace("TaskScheduler - Request to launch the uninstaller.");
-                    var uninstallerPath = Path.Combine(Directories.GetStoredDataFolder(), "uninst.exe", "-uninstall");
+                    var uninstallerPath = $"\"{Path.Combine(Directories.GetStoredDataFolder(), "uninst.exe")}\" -uninstall";
                     int exitCode = 0;
                     if (ProcessHelper.ExecutePrivilegedProcess(uninstallerPath, 0, out exitCode, true))
                     {

@@ -112,6 +112,32 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A request to launch the uninstaller runs uninst.exe of the stored data with its -uninstall switch.
+        [Fact]
+        public void SchedulerUninstallerRequest_RunsTheStoredUninstaller()
+        {
+            string ran = Path.Combine(TestEnv.Root, "uninst." + Guid.NewGuid().ToString("N"));
+            string uninstaller = Path.Combine(Directory.CreateDirectory(Directories.GetStoredDataFolder()).FullName, "uninst.exe");
+            File.WriteAllText(uninstaller, "#!/bin/sh\necho \"$@\" > \"" + ran + "\"\n");
+            Process.Start("chmod", "+x \"" + uninstaller + "\"").WaitForExit();
+            var scheduler = new Jalvivik.TaskScheduler.TaskScheduler();
+            using (var succeeded = new EventWaitHandle(false, EventResetMode.AutoReset, Protocol.Schedular.LAUNCH_UNINSTALLER_EVENT_SUCCESS_RESPONSE))
+            {
+                try
+                {
+                    Assert.True(scheduler.OnStart());
+                    Assert.True(Events.SignalNamedEvent(Protocol.Schedular.LAUNCH_UNINSTALLER_EVENT));
+                    Assert.True(succeeded.WaitOne(10000));
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(ran) && File.ReadAllText(ran).Trim() == "-uninstall", 5000));
+                }
+                finally
+                {
+                    scheduler.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+                    File.Delete(uninstaller);
+                }
+            }
+        }
+
         [Fact]
         public void DetectionPushedToDatabaseQueue_IsStoredByDal()
         {
