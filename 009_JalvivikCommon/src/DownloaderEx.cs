@@ -138,18 +138,19 @@ namespace Jalvivik.Common
                     if (_downloadProgressChanged != null)
                     {
                         _downloadExProgressChangedEventArgs.BytesReceived += amount;
-                        // A ContentLength of -1 (unknown) gives negative percentages, and 0
-                        // divides by zero, which the catch turns into an error. For example, 2560
-                        // of 10240 bytes gives 25.
-                        _downloadExProgressChangedEventArgs.ProgressPercentage = (int)((Convert.ToInt64(_downloadExProgressChangedEventArgs.BytesReceived * 100)) / _downloadExProgressChangedEventArgs.Downloadsize);
+                        // A ContentLength of -1 (unknown) leaves the percentage unchanged. For
+                        // example, 2560 of 10240 bytes gives 25.
+                        if (_downloadExProgressChangedEventArgs.Downloadsize > 0)
+                            _downloadExProgressChangedEventArgs.ProgressPercentage = (int)((Convert.ToInt64(_downloadExProgressChangedEventArgs.BytesReceived * 100)) / _downloadExProgressChangedEventArgs.Downloadsize);
                         _downloadProgressChanged.Invoke(this, _downloadExProgressChangedEventArgs);
                     }
                     Logger.Instance.Trace($"GetData: Downloadsize:{_downloadExProgressChangedEventArgs.Downloadsize}, BytesReceived:{_downloadExProgressChangedEventArgs.BytesReceived}, ProgressPercentage:{_downloadExProgressChangedEventArgs.ProgressPercentage}");
 
                     _localStream.Write(buffer, 0, amount);
                 }
-                // A length mismatch, including an unknown length, marks the download failed.
-                if (_downloadExProgressChangedEventArgs.Downloadsize == _downloadExProgressChangedEventArgs.BytesReceived)
+                // A length mismatch marks the download failed; an unknown length (-1) is not
+                // compared.
+                if (_downloadExProgressChangedEventArgs.Downloadsize < 0 || _downloadExProgressChangedEventArgs.Downloadsize == _downloadExProgressChangedEventArgs.BytesReceived)
                 {
                     Logger.Instance.Trace("GetData: Download completed.");
                 }

@@ -44,11 +44,11 @@ namespace Jalvivik.Common.Net35
                 // Raises the request timeout to at least 180000 ms (three minutes) and keeps any
                 // larger value already set.
                 _request.Timeout = Math.Max(_request.Timeout, 180000);
-                /* async */_request.BeginGetResponse(new AsyncCallback(GetData), _request);
-
                 _waitEvent = new AutoResetEvent(false);
                 try { File.Delete(path); } /*lgtm [cs/empty-catch-block]*/ catch (Exception) { }
                 _localStream = File.Create(path);
+
+                /* async */_request.BeginGetResponse(new AsyncCallback(GetData), _request);
 
                 // The loop ends when the callback sets the event or flags Error. Waiting 250 ms at
                 // a time lets the stall check run about four times a second.
@@ -117,7 +117,8 @@ namespace Jalvivik.Common.Net35
                     {
                         // For example, 2,560,000 of 5,120,000 bytes gives 256,000,000 / 5,120,000
                         // = 50 percent.
-                        _downloadExProgressChangedEventArgs.ProgressPercentage = (int)((Convert.ToInt64(_downloadExProgressChangedEventArgs.BytesReceived * 100)) / _downloadExProgressChangedEventArgs.Downloadsize);
+                        if (_downloadExProgressChangedEventArgs.Downloadsize > 0)
+                            _downloadExProgressChangedEventArgs.ProgressPercentage = (int)((Convert.ToInt64(_downloadExProgressChangedEventArgs.BytesReceived * 100)) / _downloadExProgressChangedEventArgs.Downloadsize);
                         _downloadProgressChanged(this, _downloadExProgressChangedEventArgs);
                     }
                     Logger.Instance.Trace(string.Format("GetData: Downloadsize:{0}, BytesReceived:{1}, ProgressPercentage:{2}",
@@ -125,9 +126,9 @@ namespace Jalvivik.Common.Net35
                         _downloadExProgressChangedEventArgs.ProgressPercentage));
                     _localStream.Write(buffer, 0, length);
                 }
-                // Success requires the received byte count to equal ContentLength exactly. Any
-                // mismatch sets Error, so DownloadIT returns false.
-                if (_downloadExProgressChangedEventArgs.Downloadsize == _downloadExProgressChangedEventArgs.BytesReceived)
+                // When ContentLength is known, success requires the received byte count to equal
+                // it exactly. Any mismatch sets Error, so DownloadIT returns false.
+                if (_downloadExProgressChangedEventArgs.Downloadsize < 0 || _downloadExProgressChangedEventArgs.Downloadsize == _downloadExProgressChangedEventArgs.BytesReceived)
                 {
                     Logger.Instance.Trace("GetData: Download completed.");
                 }

@@ -231,5 +231,47 @@ namespace Jalvivik.Tests
                 }
             }
         }
+
+        [Fact]
+        public void WebInstallerRunsAPackageServedWithoutItsLength()
+        {
+            var freePort = new TcpListener(IPAddress.Loopback, 0);
+            freePort.Start();
+            int port = ((IPEndPoint)freePort.LocalEndpoint).Port;
+            freePort.Stop();
+            string url = "http://127.0.0.1:" + port + "/pkg/";
+            string marker = Path.Combine(Dir, "web-chunked");
+            using (var server = new HttpListener())
+            {
+                server.Prefixes.Add(url);
+                server.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        HttpListenerContext ctx = server.GetContext();
+                        byte[] package = File.ReadAllBytes(Helper);
+                        ctx.Response.SendChunked = true;
+                        ctx.Response.OutputStream.Write(package, 0, package.Length);
+                        ctx.Response.Close();
+                    }
+                    catch (HttpListenerException)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+
+                AppDomain domain = InDomain(new Dictionary<string, string> { { "PackageUrl", url + "setup.exe" }, { "PackageArgs", "\"" + marker + "\" 0" } },
+                    new Dictionary<string, object>(), WebInstallerJob);
+                try
+                {
+                    Assert.True((bool)domain.GetData("shutdown"));
+                    Assert.True(File.Exists(marker));
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
+            }
+        }
     }
 }
