@@ -66,10 +66,10 @@ namespace Jalvivik.Common.Net35
                 process.Start();
                 // A wait of -1 becomes int.MaxValue milliseconds. A wait of 0 returns right after
                 // the start.
-                process.WaitForExit(waitMilliSeconds == -1 ? int.MaxValue : waitMilliSeconds);
-                // The exit code is read only when a wait was requested. With a wait of 0 it stays
-                // -1.
-                processExitCode = waitMilliSeconds != 0 ? process.ExitCode : processExitCode;
+                bool exited = process.WaitForExit(waitMilliSeconds == -1 ? int.MaxValue : waitMilliSeconds);
+                // The exit code is read only when a wait was requested and the process exited
+                // within it. With a wait of 0 it stays -1.
+                processExitCode = (waitMilliSeconds != 0 && exited) ? process.ExitCode : processExitCode;
 
                 // True means the process started. It says nothing about whether the process exited
                 // or succeeded.

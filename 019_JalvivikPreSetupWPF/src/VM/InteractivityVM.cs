@@ -295,10 +295,10 @@ public sealed class InteractivityVM
 			process.StartInfo.Arguments = args;
 			process.StartInfo.WindowStyle = style;
 			process.Start();
-			process.WaitForExit((waitMilliSeconds == -1) ? int.MaxValue : waitMilliSeconds);
-			// With a wait of 0 the exit code is not read and stays -1. After a timed-out wait,
-			// ExitCode throws for a running process, so the method returns false.
-			processExitCode = ((waitMilliSeconds != 0) ? process.ExitCode : processExitCode);
+			bool exited = process.WaitForExit((waitMilliSeconds == -1) ? int.MaxValue : waitMilliSeconds);
+			// With a wait of 0, or a wait that ends before the process exits, the exit code is not
+			// read and stays -1.
+			processExitCode = ((waitMilliSeconds != 0 && exited) ? process.ExitCode : processExitCode);
 			return true;
 		}
 		catch (Exception ex)
