@@ -444,8 +444,8 @@ namespace Jalvivik.Features
         }
 
         /// <summary>
-        /// This runs only after normal binding has failed. If the failing name matches a referenced
-        /// assembly, SOS.SDK.dll is loaded from the SOS backup folder.
+        /// This runs only after normal binding has failed. If the failing name is the referenced
+        /// SOS.SDK assembly, SOS.SDK.dll is loaded from the SOS backup folder.
         /// </summary>
         private System.Reflection.Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
         {
@@ -464,7 +464,8 @@ namespace Jalvivik.Features
                 foreach (AssemblyName strAssmbName in arrReferencedAssmbNames)
                 {
                     //Check for the assembly names that have raised the "AssemblyResolve" event.
-                    if (strAssmbName.FullName.Substring(0, strAssmbName.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
+                    if (strAssmbName.FullName.Substring(0, strAssmbName.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(","))
+                        && String.Equals(strAssmbName.Name, "SOS.SDK", StringComparison.OrdinalIgnoreCase))
                     {
                         //Build the path of the assembly from where it has to be loaded.	
                         strTempAssmbPath = System.IO.Path.Combine(Directories.GetSOSBackupFolder(), "SOS.SDK.dll");
@@ -813,11 +814,15 @@ namespace Jalvivik.Features
                     _currentChannelID = channelid;
                 }
 
-                // Any failure after this point returns without clearing _currentChannelID. Only
-                // _scanNow's ERR1 block clears it.
+                // An invalid restore type releases the session here. After that, only _scanNow's
+                // ERR1 block clears _currentChannelID.
                 if (request.RestoreType == RestoreType.Invalid)
                 {
                     Logger.Instance.Error("_scanNowFailed RestoreType.Invalid is not allowed.");
+                    lock (this)
+                    {
+                        _currentChannelID = string.Empty;
+                    }
                     response = new RestoreResponsePacket(request, ResourceMgr.Instance.GetStringValue("JID_InternalError"));
                     goto ERR2;
                 }

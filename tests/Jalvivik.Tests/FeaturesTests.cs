@@ -273,6 +273,28 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A product update asked for while a reboot is pending: the updater answers on the caller's channel.
+        [Fact]
+        public void ProductUpdate_WhileARebootIsPending_IsAnsweredOnItsChannel()
+        {
+            var controlCenter = new BlockingCollection<string>();
+            using (OpenQueue(Protocol.SMQueues.ControlCenterHighQueueName, Protocol.SMQueues.ControlCenterHighQueueSizeBytes, controlCenter))
+            {
+                var channel = Guid.NewGuid().ToString();
+                Assert.True(SetupHelper.PendingRebootFlag.Set("FeaturesTests"));
+                try
+                {
+                    Assert.False(UpdaterMgr.Instance.UpdateNow2(ProductType.SuiteProduct, channel, new Gateway.CheckProductUpdate.UpdateCheckResponse2()));
+                }
+                finally
+                {
+                    SetupHelper.PendingRebootFlag.Delete();
+                }
+
+                Assert.Contains(Protocol.Updater.SubTypeProductUpdate, Subtypes(controlCenter, channel));
+            }
+        }
+
         // A completed definition update, as the service stores the updater's answer, is in the AV update history.
         [Fact]
         public void AntiVirusHistory_ListsACompletedDefinitionUpdate()
@@ -573,6 +595,39 @@ namespace Jalvivik.Tests
             Assert.Contains("games.example", back.SiteFilters.CustomSitesBlocked.Keys);
             Assert.Equal(600, back.TimeLimits.WeeklyAllowedTime);
             Assert.Contains(back.SiteFilters.CategoriesGroups, g => g.enabled);
+        }
+
+        // Parental control's settings sent back with its report schedule, as GetPolicies gives both, keep the change.
+        [Fact]
+        public void ParentalControl_SettingsSentWithTheScheduleAreKept()
+        {
+            List<string> policies = _service.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett, Protocol.MyKids.SubTypeScheduledTask });
+            var settings = new myKidsGlobalSettingsPolicyPacket(policies[0]);
+            string email = Guid.NewGuid().ToString("N") + "@example.com";
+            settings.ParentEmailAccount = email;
+            policies[0] = settings.ToJson();
+
+            _service.SetPolicies(FeatureType.myKidsFeature, policies);
+
+            Assert.Equal(email, new myKidsGlobalSettingsPolicyPacket(_service.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett })[0]).ParentEmailAccount);
+        }
+
+        // Parental control's settings as the console's pages save them: with HTTPS scanning turned off,
+        // turning on "scan all traffic" leaves HTTPS scanning off.
+        [Fact]
+        public void ParentalControl_ScanAllTrafficKeepsHttpsScanningOff()
+        {
+            Func<myKidsGlobalSettingsPolicyPacket> get = () => new myKidsGlobalSettingsPolicyPacket(_service.GetPolicies(FeatureType.myKidsFeature, new List<string> { Protocol.MyKids.SubTypeGlobalSett }).First(p => GenericPacket.IsSubType(p, Protocol.MyKids.SubTypeGlobalSett)));
+            var settings = get();
+            settings.IsSSLEnabled = false;
+            _service.SetPolicies(FeatureType.myKidsFeature, new List<string> { settings.ToJson() });
+            settings = get();
+            settings.ScanAllTraffic = true;
+            _service.SetPolicies(FeatureType.myKidsFeature, new List<string> { settings.ToJson() });
+
+            settings = get();
+            Assert.True(settings.ScanAllTraffic);
+            Assert.False(settings.IsSSLEnabled);
         }
 
         // The console names the scam feature FT_ScamDetector (check) and ETSScam (history): both reach

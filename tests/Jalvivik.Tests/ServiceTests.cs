@@ -54,6 +54,38 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A stop while a low-priority event waits behind the high queue: both workers end, as the
+        // controller's stop joins them.
+        [Fact]
+        public void EventManagerStop_EndsALowPriorityWorkerWaitingForTheHighQueue()
+        {
+            var eventManager = new EventManager.EventManager();
+            var busy = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            var threads = new List<Thread>();
+            try
+            {
+                Assert.True(eventManager.OnStart());
+                eventManager.RegisterEventStreamByType("Test", e => { if (e._data == "h1") { busy.Set(); release.WaitOne(10000); } });
+                Assert.True(eventManager.AddEvent(new EventItem("Test", "ch", EventPriority.High, "h1")));
+                Assert.True(busy.WaitOne(5000));
+                Assert.True(eventManager.AddEvent(new EventItem("Test", "ch", EventPriority.High, "h2")));
+                Assert.True(eventManager.AddEvent(new EventItem("Test", "ch", EventPriority.Low, "l1")));
+                Assert.True(SpinWait.SpinUntil(() => eventManager.LowPriortyPopSuspended, 5000));
+
+                var stop = System.Threading.Tasks.Task.Run(() => eventManager.OnStop(threads, new List<System.Threading.Tasks.Task>()));
+                Assert.True(SpinWait.SpinUntil(() => eventManager.Suspended, 5000));
+                release.Set();
+                Assert.True(stop.Wait(10000));
+                Assert.Equal(2, threads.Count);
+                Assert.All(threads, t => Assert.True(t.Join(5000)));
+            }
+            finally
+            {
+                release.Set();
+            }
+        }
+
         [Fact]
         public void Scheduler_RefreshRequestAndFirstTick_RaiseControllerCallbacks()
         {
@@ -77,6 +109,32 @@ namespace Jalvivik.Tests
             finally
             {
                 scheduler.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            }
+        }
+
+        // A request to launch the uninstaller runs uninst.exe of the stored data with its -uninstall switch.
+        [Fact]
+        public void SchedulerUninstallerRequest_RunsTheStoredUninstaller()
+        {
+            string ran = Path.Combine(TestEnv.Root, "uninst." + Guid.NewGuid().ToString("N"));
+            string uninstaller = Path.Combine(Directory.CreateDirectory(Directories.GetStoredDataFolder()).FullName, "uninst.exe");
+            File.WriteAllText(uninstaller, "#!/bin/sh\necho \"$@\" > \"" + ran + "\"\n");
+            Process.Start("chmod", "+x \"" + uninstaller + "\"").WaitForExit();
+            var scheduler = new Jalvivik.TaskScheduler.TaskScheduler();
+            using (var succeeded = new EventWaitHandle(false, EventResetMode.AutoReset, Protocol.Schedular.LAUNCH_UNINSTALLER_EVENT_SUCCESS_RESPONSE))
+            {
+                try
+                {
+                    Assert.True(scheduler.OnStart());
+                    Assert.True(Events.SignalNamedEvent(Protocol.Schedular.LAUNCH_UNINSTALLER_EVENT));
+                    Assert.True(succeeded.WaitOne(10000));
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(ran) && File.ReadAllText(ran).Trim() == "-uninstall", 5000));
+                }
+                finally
+                {
+                    scheduler.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+                    File.Delete(uninstaller);
+                }
             }
         }
 

@@ -138,7 +138,7 @@ public sealed class InteractivityVM
 	{
 		try
 		{
-			string text = ((_args == null || _args.Length == 0) ? string.Empty : string.Join(" ", _args));
+			string text = ((_args == null || _args.Length == 0) ? string.Empty : string.Join(" ", _args.Select((string a) => a.Contains(" ") ? ("\"" + a + (a.EndsWith("\\") ? "\\" : string.Empty) + "\"") : a).ToArray()));
 			Logger.Instance.Trace("Invoked with args:" + text);
 			// These are case-insensitive substring matches on the joined arguments.
 			bool num = text.ToLower().Contains("bymsi");
@@ -295,10 +295,10 @@ public sealed class InteractivityVM
 			process.StartInfo.Arguments = args;
 			process.StartInfo.WindowStyle = style;
 			process.Start();
-			process.WaitForExit((waitMilliSeconds == -1) ? int.MaxValue : waitMilliSeconds);
-			// With a wait of 0 the exit code is not read and stays -1. After a timed-out wait,
-			// ExitCode throws for a running process, so the method returns false.
-			processExitCode = ((waitMilliSeconds != 0) ? process.ExitCode : processExitCode);
+			bool exited = process.WaitForExit((waitMilliSeconds == -1) ? int.MaxValue : waitMilliSeconds);
+			// With a wait of 0, or a wait that ends before the process exits, the exit code is not
+			// read and stays -1.
+			processExitCode = ((waitMilliSeconds != 0 && exited) ? process.ExitCode : processExitCode);
 			return true;
 		}
 		catch (Exception ex)
