@@ -195,24 +195,24 @@ public class SetupHelper
 				// Ticks make both names unique per run: the folder becomes BRAND_NAME_NO_SPACES +
 				// "_" + ticks, and the registry value becomes "RunOnce_" + the same ticks.
 				long num = DateTime.Now.Ticks;
-				string text = num.ToString();
+				string ticks = num.ToString();
 				string sourceFileName = Path.Combine(directoryName, GlobalVar.INSTALLER_BIN_NAME);
-				string text2 = Path.Combine(Exports.GetInstallServiceFolder(), GlobalVar.BRAND_NAME_NO_SPACES + "_" + text);
-				string path = Path.Combine(text2, GlobalVar.INSTALLER_BIN_NAME);
+				string serviceFolder = Path.Combine(Exports.GetInstallServiceFolder(), GlobalVar.BRAND_NAME_NO_SPACES + "_" + ticks);
+				string path = Path.Combine(serviceFolder, GlobalVar.INSTALLER_BIN_NAME);
 				if (!File.Exists(sourceFileName))
 				{
 					throw new InvalidOperationException("ContinuousInstall -Source file is missing: " + directoryName);
 				}
-				Directory.CreateDirectory(text2);
+				Directory.CreateDirectory(serviceFolder);
 				// The copied service starts from its folder: the assemblies it loads go along.
 				if (!Exports.CopyProgram(sourceFileName, path))
 				{
-					throw new InvalidOperationException("ContinuousInstall -Copy failed: " + text2);
+					throw new InvalidOperationException("ContinuousInstall -Copy failed: " + serviceFolder);
 				}
-				Logger.Instance.Trace("ContinuousInstall -Creating install service now...command: " + Path.Combine(text2, GlobalVar.INSTALLER_BIN_NAME));
+				Logger.Instance.Trace("ContinuousInstall -Creating install service now...command: " + Path.Combine(serviceFolder, GlobalVar.INSTALLER_BIN_NAME));
 				// This waits up to 600000 ms. Only IsInstalled is logged; the exit code is not
 				// checked.
-				Exports.ExecuteProcess(Path.Combine(text2, GlobalVar.INSTALLER_BIN_NAME), "/I", 600000, ProcessWindowStyle.Hidden);
+				Exports.ExecuteProcess(Path.Combine(serviceFolder, GlobalVar.INSTALLER_BIN_NAME), "/I", 600000, ProcessWindowStyle.Hidden);
 				Logger instance = Logger.Instance;
 				string[] obj = new string[2] { "ContinuousInstall -Completed, Is Service Installed: ", null };
 				bool flag = Exports.IsInstalled(GlobalVar.INSTALLER_SRV_NAME);
@@ -220,13 +220,13 @@ public class SetupHelper
 				instance.Trace(string.Concat(obj));
 				if (!string.IsNullOrEmpty(command))
 				{
-					string text3 = GlobalVar._slash + command + GlobalVar._slash;
+					string commandLine = GlobalVar._slash + command + GlobalVar._slash;
 					if (!string.IsNullOrEmpty(args))
 					{
-						text3 = text3 + " " + args;
+						commandLine = commandLine + " " + args;
 					}
-					bool flag2 = Exports.SetValue(GlobalVar.CompanyRunRootKey, runType.ToString() + "_" + text, text3);
-					Logger.Instance.Trace($"ContinuousInstall - RegRes = {flag2.ToString()}, Installed at {path} , command to execute: {text3}");
+					bool regResult = Exports.SetValue(GlobalVar.CompanyRunRootKey, runType.ToString() + "_" + ticks, commandLine);
+					Logger.Instance.Trace($"ContinuousInstall - RegRes = {regResult.ToString()}, Installed at {path} , command to execute: {commandLine}");
 				}
 				else
 				{
@@ -272,11 +272,11 @@ public class SetupHelper
 		{
 			try
 			{
-				string text = File.ReadAllText(argsFilePath);
+				string fileText = File.ReadAllText(argsFilePath);
 				System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
 				System.Text.StringBuilder current = new System.Text.StringBuilder();
 				bool quoted = false;
-				foreach (char c in text)
+				foreach (char c in fileText)
 				{
 					if (c == '"')
 					{
@@ -313,27 +313,27 @@ public class SetupHelper
 			try
 			{
 				Logger.Instance.Trace("ContinuousInstall Delete - Started.");
-				string text = Exports.GetBinaryPath(GlobalVar.INSTALLER_SRV_NAME);
-				if (string.IsNullOrEmpty(text))
+				string binaryPath = Exports.GetBinaryPath(GlobalVar.INSTALLER_SRV_NAME);
+				if (string.IsNullOrEmpty(binaryPath))
 				{
 					Logger.Instance.Warn($"Service '{GlobalVar.INSTALLER_SRV_NAME}' is not installed, nothing to do.");
 					return true;
 				}
 				Exports.StopService(GlobalVar.INSTALLER_SRV_NAME, 5);
-				Exports.ExecuteProcess(text, "/U", 600000, ProcessWindowStyle.Hidden);
+				Exports.ExecuteProcess(binaryPath, "/U", 600000, ProcessWindowStyle.Hidden);
 				// GetBinaryPath may return the path wrapped in GlobalVar._slash. Both ends are
 				// stripped so that GetDirectoryName receives a bare path.
-				if (text.StartsWith(GlobalVar._slash))
+				if (binaryPath.StartsWith(GlobalVar._slash))
 				{
-					text = text.Substring(GlobalVar._slash.Length);
+					binaryPath = binaryPath.Substring(GlobalVar._slash.Length);
 				}
-				if (text.EndsWith(GlobalVar._slash))
+				if (binaryPath.EndsWith(GlobalVar._slash))
 				{
-					text = text.Remove(text.Length - GlobalVar._slash.Length, GlobalVar._slash.Length);
+					binaryPath = binaryPath.Remove(binaryPath.Length - GlobalVar._slash.Length, GlobalVar._slash.Length);
 				}
-				Exports.DeleteAll(Path.GetDirectoryName(text), true);
+				Exports.DeleteAll(Path.GetDirectoryName(binaryPath), true);
 				Exports.DeleteSubKey(GlobalVar.CurrVersionRootKey, GlobalVar.CompanyRunRegVal);
-				Logger.Instance.Trace($"ContinuousInstall Deleted from {text}");
+				Logger.Instance.Trace($"ContinuousInstall Deleted from {binaryPath}");
 				return true;
 			}
 			catch (Exception ex)
