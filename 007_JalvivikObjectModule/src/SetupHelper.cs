@@ -183,7 +183,6 @@ public class SetupHelper
 		/// </summary>
 		public static bool Create(string command, string args = "", RunSetupType runType = RunSetupType.RunOnce)
 		{
-			bool result = false;
 			try
 			{
 				string directoryName = Path.GetDirectoryName(Exports.GetSelfName());
@@ -194,8 +193,7 @@ public class SetupHelper
 				Delete();
 				// Ticks make both names unique per run: the folder becomes BRAND_NAME_NO_SPACES +
 				// "_" + ticks, and the registry value becomes "RunOnce_" + the same ticks.
-				long num = DateTime.Now.Ticks;
-				string ticks = num.ToString();
+				string ticks = DateTime.Now.Ticks.ToString();
 				string sourceFileName = Path.Combine(directoryName, GlobalVar.INSTALLER_BIN_NAME);
 				string serviceFolder = Path.Combine(Exports.GetInstallServiceFolder(), GlobalVar.BRAND_NAME_NO_SPACES + "_" + ticks);
 				string path = Path.Combine(serviceFolder, GlobalVar.INSTALLER_BIN_NAME);
@@ -213,11 +211,7 @@ public class SetupHelper
 				// This waits up to 600000 ms. Only IsInstalled is logged; the exit code is not
 				// checked.
 				Exports.ExecuteProcess(Path.Combine(serviceFolder, GlobalVar.INSTALLER_BIN_NAME), "/I", 600000, ProcessWindowStyle.Hidden);
-				Logger instance = Logger.Instance;
-				string[] obj = new string[2] { "ContinuousInstall -Completed, Is Service Installed: ", null };
-				bool flag = Exports.IsInstalled(GlobalVar.INSTALLER_SRV_NAME);
-				obj[1] = flag.ToString();
-				instance.Trace(string.Concat(obj));
+				Logger.Instance.Trace("ContinuousInstall -Completed, Is Service Installed: " + Exports.IsInstalled(GlobalVar.INSTALLER_SRV_NAME));
 				if (!string.IsNullOrEmpty(command))
 				{
 					string commandLine = GlobalVar._slash + command + GlobalVar._slash;
@@ -226,7 +220,7 @@ public class SetupHelper
 						commandLine = commandLine + " " + args;
 					}
 					bool regResult = Exports.SetValue(GlobalVar.CompanyRunRootKey, runType.ToString() + "_" + ticks, commandLine);
-					Logger.Instance.Trace($"ContinuousInstall - RegRes = {regResult.ToString()}, Installed at {path} , command to execute: {commandLine}");
+					Logger.Instance.Trace($"ContinuousInstall - RegRes = {regResult}, Installed at {path} , command to execute: {commandLine}");
 				}
 				else
 				{
@@ -240,7 +234,7 @@ public class SetupHelper
 			{
 				Logger.Instance.Error("ContinuousInstall Error - " + ex.Message);
 			}
-			return result;
+			return false;
 		}
 
 		/// <summary>
