@@ -138,12 +138,12 @@ public sealed class InteractivityVM
 	{
 		try
 		{
-			string text = ((_args == null || _args.Length == 0) ? string.Empty : string.Join(" ", _args.Select((string a) => a.Contains(" ") ? ("\"" + a + (a.EndsWith("\\") ? "\\" : string.Empty) + "\"") : a).ToArray()));
-			Logger.Instance.Trace("Invoked with args:" + text);
+			string joinedArgs = ((_args == null || _args.Length == 0) ? string.Empty : string.Join(" ", _args.Select((string a) => a.Contains(" ") ? ("\"" + a + (a.EndsWith("\\") ? "\\" : string.Empty) + "\"") : a).ToArray()));
+			Logger.Instance.Trace("Invoked with args:" + joinedArgs);
 			// These are case-insensitive substring matches on the joined arguments.
-			bool num = text.ToLower().Contains("bymsi");
-			bool flag = text.ToLower().Contains("installedbywsa");
-			Logger.Instance.Trace($"executedByMSI:{num}, executedByWSA:{flag}");
+			bool executedByMSI = joinedArgs.ToLower().Contains("bymsi");
+			bool executedByWSA = joinedArgs.ToLower().Contains("installedbywsa");
+			Logger.Instance.Trace($"executedByMSI:{executedByMSI}, executedByWSA:{executedByWSA}");
 			_mainWindowLoad(vmMainWindow);
 			if (!string.IsNullOrEmpty(_askUserMessage))
 			{
@@ -162,33 +162,33 @@ public sealed class InteractivityVM
 			Logger.Instance.Trace("executing " + _pathExcecute + " with " + _pathExecuteArgs + "...");
 			// A wait of -1 becomes int.MaxValue ms. If the start fails, the exit code stays -1 and
 			// the error branch is taken.
-			bool flag2 = ExecuteProcess(_pathExcecute, _pathExecuteArgs, out var processExitCode, -1);
+			bool executed = ExecuteProcess(_pathExcecute, _pathExecuteArgs, out var processExitCode, -1);
 			Environment.ExitCode = processExitCode;
 			Logger.Instance.Trace("Process " + _pathExcecute + ", exited with code: " + processExitCode);
-			Logger.Instance.Trace($"execution completed, bExecuted:{flag2}, exitCode:{processExitCode}");
-			if (flag2 && processExitCode == 3010)
+			Logger.Instance.Trace($"execution completed, bExecuted:{executed}, exitCode:{processExitCode}");
+			if (executed && processExitCode == 3010)
 			{
 				Logger.Instance.Warn("Reboot is required.");
 				bRebootOnFinish = true;
 				// Unlike the checks above, "upgrade " is matched case-sensitively and with a
 				// trailing space.
-				if (text.Contains("upgrade ") && Exports.IsInstalled(GlobalVar.TDSupportSrvName))
+				if (joinedArgs.Contains("upgrade ") && Exports.IsInstalled(GlobalVar.TDSupportSrvName))
 				{
 					Logger.Instance.Warn("This is upgrade mode and " + GlobalVar.TDSupportSrvName + " service is installed. will not install C# launch service.");
 				}
-				else if (!num && !flag && !string.IsNullOrEmpty(_pathInstall))
+				else if (!executedByMSI && !executedByWSA && !string.IsNullOrEmpty(_pathInstall))
 				{
-					SetupHelper.ContinuesInstall.Create(_pathInstall, text, SetupHelper.RunSetupType.RunOnce);
+					SetupHelper.ContinuesInstall.Create(_pathInstall, joinedArgs, SetupHelper.RunSetupType.RunOnce);
 				}
 				// When launched by MSI or WSA no continuation is scheduled, so the message that
 				// omits the install path is shown.
-				if (num | flag)
+				if (executedByMSI | executedByWSA)
 				{
 					_msgReboot = _msgRebootNoInstallPath;
 				}
 				vmMainWindow.ShowRebootRequired();
 			}
-			else if (flag2 && processExitCode == 0)
+			else if (executed && processExitCode == 0)
 			{
 				Logger.Instance.Trace("Process execution succeeded.");
 				vmMainWindow.ShowSuccess(false);
@@ -198,7 +198,7 @@ public sealed class InteractivityVM
 					Environment.ExitCode = GlobalVar.ErrorCodes._errorSuccess;
 					// The exit code is set first. The follow-on setup is started with a wait of 0,
 					// and its exit code is not read.
-					ExecuteProcess(_pathInstall, text, out var _, 0, ProcessWindowStyle.Normal);
+					ExecuteProcess(_pathInstall, joinedArgs, out var _, 0, ProcessWindowStyle.Normal);
 				}
 				else
 				{
@@ -257,32 +257,32 @@ public sealed class InteractivityVM
 
 	private static string GetAppSetting(string key, bool bUnescape = false)
 	{
-		string text;
-		string text2 = ConfigurationManager.AppSettings[key];
+		string result;
+		string rawValue = ConfigurationManager.AppSettings[key];
 		// A value written as "$$Key$$" is looked up with every "$$" removed and falls back to the
 		// raw text when empty. Resource values skip unescaping and token replacement. A missing
 		// key gives null here, and StartsWith throws, so every key read in ParseArgs must exist.
-		if (text2.StartsWith("$$") && text2.EndsWith("$$"))
+		if (rawValue.StartsWith("$$") && rawValue.EndsWith("$$"))
 		{
-			text = ResourceMgr.GetValue(text2.Replace("$$", string.Empty));
-			if (string.IsNullOrEmpty(text))
+			result = ResourceMgr.GetValue(rawValue.Replace("$$", string.Empty));
+			if (string.IsNullOrEmpty(result))
 			{
-				text = text2;
+				result = rawValue;
 			}
-			return text;
+			return result;
 		}
-		text = text2;
+		result = rawValue;
 		if (bUnescape)
 		{
-			text = Regex.Unescape(text);
+			result = Regex.Unescape(result);
 		}
 		string selfName = GetSelfName();
 		string value = Path.GetDirectoryName(selfName);
 		// Tokens are resolved against the entry assembly's folder, and {Platform} becomes x64 or
 		// x86 as Is64BitOperatingSystem reports.
-		text = text.Replace(TOKEN_CURRENT_LOCATION, value);
-		text = text.Replace(TOKEN_PLATFORM, Marshaling.Is64BitOperatingSystem() ? "x64" : "x86");
-		return text;
+		result = result.Replace(TOKEN_CURRENT_LOCATION, value);
+		result = result.Replace(TOKEN_PLATFORM, Marshaling.Is64BitOperatingSystem() ? "x64" : "x86");
+		return result;
 	}
 
 	public static bool ExecuteProcess(string processPath, string args, out int processExitCode, int waitMilliSeconds = 0, ProcessWindowStyle style = ProcessWindowStyle.Hidden)
