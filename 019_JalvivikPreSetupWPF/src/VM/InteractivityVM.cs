@@ -166,7 +166,7 @@ public sealed class InteractivityVM
 			Environment.ExitCode = processExitCode;
 			Logger.Instance.Trace("Process " + _pathExcecute + ", exited with code: " + processExitCode);
 			Logger.Instance.Trace($"execution completed, bExecuted:{executed}, exitCode:{processExitCode}");
-			if (executed && processExitCode == 3010)
+			if (executed && processExitCode == GlobalVar.ErrorCodes._errorSuccessRebootRequired)
 			{
 				Logger.Instance.Warn("Reboot is required.");
 				bRebootOnFinish = true;
@@ -188,7 +188,7 @@ public sealed class InteractivityVM
 				}
 				vmMainWindow.ShowRebootRequired();
 			}
-			else if (executed && processExitCode == 0)
+			else if (executed && processExitCode == GlobalVar.ErrorCodes._errorSuccess)
 			{
 				Logger.Instance.Trace("Process execution succeeded.");
 				vmMainWindow.ShowSuccess(false);
