@@ -92,10 +92,10 @@ namespace Jalvivik.ObjectModule.Setup
                             // DirectoryInfo resolves relative and odd forms against the root, so
                             // if the typed path does not begin with its own root, such as a path
                             // that is not a drive-letter path, the folder is rejected.
-                            bool flag = _targetInstallFolder.ToLower().StartsWith(directoryInfo.Root.ToString().ToLower());
+                            bool rootDriveSlashed = _targetInstallFolder.ToLower().StartsWith(directoryInfo.Root.ToString().ToLower());
                             bool isFolderContainsRecycleBin = Jalvivik.Common.RecycleBin.isFolderContainsRecycleBin(_targetInstallFolder);
-                            Logger.Instance.Trace(string.Format("_onValidateInstallDirectory: driveType: {0}, recycleBin:{1}, rootDriveSlashed:{2}", driveInfo.DriveType.ToString(), isFolderContainsRecycleBin, flag));
-                            if ((driveInfo.DriveType == DriveType.NoRootDirectory) || isFolderContainsRecycleBin || !flag)
+                            Logger.Instance.Trace(string.Format("_onValidateInstallDirectory: driveType: {0}, recycleBin:{1}, rootDriveSlashed:{2}", driveInfo.DriveType.ToString(), isFolderContainsRecycleBin, rootDriveSlashed));
+                            if ((driveInfo.DriveType == DriveType.NoRootDirectory) || isFolderContainsRecycleBin || !rootDriveSlashed)
                             {
                                 setupResult.ErrorTitle = ResourceMgr.Instance.GetValue("JID_InvalidInstallDirectory");
                                 setupResult.AddDescription(ResourceMgr.Instance.GetValue("JID_CannotBeInstalledFolder"), true);
@@ -128,11 +128,11 @@ namespace Jalvivik.ObjectModule.Setup
                             // other setup types skip it.
                             if (_setupType == SetupType.Install)
                             {
-                                bool flag2 = false;
+                                bool folderCreated = false;
                                 // A file name made from a new GUID is used so the probe cannot
                                 // overwrite an existing file in the target folder.
                                 string path = Path.Combine(_targetInstallFolder, Guid.NewGuid().ToString());
-                                bool flag3 = false;
+                                bool noWriteAccess = false;
                                 try
                                 {
                                     try
@@ -140,7 +140,7 @@ namespace Jalvivik.ObjectModule.Setup
                                         if (!Directory.Exists(_targetInstallFolder))
                                         {
                                             Directory.CreateDirectory(_targetInstallFolder);
-                                            flag2 = true;
+                                            folderCreated = true;
                                         }
                                         // Only UnauthorizedAccessException counts as no write
                                         // access. Other write errors, such as a path that is too
@@ -149,7 +149,7 @@ namespace Jalvivik.ObjectModule.Setup
                                     }
                                     catch (UnauthorizedAccessException)
                                     {
-                                        flag3 = true;
+                                        noWriteAccess = true;
                                     }
                                     catch (Exception)
                                     {
@@ -168,7 +168,7 @@ namespace Jalvivik.ObjectModule.Setup
                                 catch (Exception)
                                 {
                                 }
-                                if (flag2)
+                                if (folderCreated)
                                 {
                                     try
                                     {
@@ -182,7 +182,7 @@ namespace Jalvivik.ObjectModule.Setup
                                     {
                                     }
                                 }
-                                if (flag3)
+                                if (noWriteAccess)
                                 {
                                     setupResult.ErrorTitle = ResourceMgr.Instance.GetValue("JID_InvalidInstallDirectory");
                                     setupResult.AddDescription(string.Format(ResourceMgr.Instance.GetValue("JID_CannotGainWriteAccessToInstFolder"), _targetInstallFolder), true);
