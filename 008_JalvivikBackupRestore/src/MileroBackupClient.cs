@@ -64,19 +64,19 @@ namespace Jalvivik.BackupRestore
                     _productType = (ProductType)privateData;
                 _ipcLowClient = new SMIPC();
                 _ipcHighClient = new SMIPC();
-                var flag1 = BackupServer.Instance.OnStart();
+                var serverStarted = BackupServer.Instance.OnStart();
                 // Completion packets go to the high queue and progress packets to the low queue,
                 // so both must exist before ScanNow runs.
-                var flag2 = _ipcHighClient.Create2(2,
+                var highQueueCreated = _ipcHighClient.Create2(2,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueName,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueSizeBytes);
-                var flag3 =  _ipcLowClient.Create2(2,
+                var lowQueueCreated =  _ipcLowClient.Create2(2,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueName,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueSizeBytes);
                 // Startup counts as successful only if the server and both queues all started. A
                 // partial failure still leaves whatever was created in the fields, and OnStop
                 // closes it.
-                return flag1 && flag2 && flag3;
+                return serverStarted && highQueueCreated && lowQueueCreated;
             }
             catch (Exception ex)
             {
@@ -135,9 +135,9 @@ namespace Jalvivik.BackupRestore
             {
                 // The check passes false, so an agent that is installed but not running still
                 // counts as installed and the feed is queried.
-                var flag = IsSDKReady(false);
-                dictionary["installed"] = string.Format("{0}", (object)flag);
-                if (flag)
+                var sdkReady = IsSDKReady(false);
+                dictionary["installed"] = string.Format("{0}", (object)sdkReady);
+                if (sdkReady)
                 {
                     var mutex = new Mutex();
                     HttpClient httpClient = new HttpClient();
@@ -685,9 +685,9 @@ namespace Jalvivik.BackupRestore
                 // SystemProperty is read, transformed and written back before any other member is
                 // used. _backupNow does the exact same step, and the two must stay identical.
                 objectForIunknown.SystemProperty = (objectForIunknown.SystemProperty * 1067U ^ 4255352636U) & uint.MaxValue;
-                var flag = Convert.ToBoolean(objectForIunknown.IsBackupNeeded);
-                Console.WriteLine("IsBackupNeeded - " + flag.ToString());
-                return flag;
+                var backupNeeded = Convert.ToBoolean(objectForIunknown.IsBackupNeeded);
+                Console.WriteLine("IsBackupNeeded - " + backupNeeded.ToString());
+                return backupNeeded;
             }
             catch (Exception ex)
             {
