@@ -59,7 +59,6 @@ namespace Jalvivik.BackupRestore
         {
             try
             {
-                var suspend = _suspend;
                 if (!(privateData == null))
                     _productType = (ProductType)privateData;
                 _ipcLowClient = new SMIPC();
@@ -136,7 +135,7 @@ namespace Jalvivik.BackupRestore
                 // The check passes false, so an agent that is installed but not running still
                 // counts as installed and the feed is queried.
                 var sdkReady = IsSDKReady(false);
-                dictionary["installed"] = string.Format("{0}", (object)sdkReady);
+                dictionary["installed"] = string.Format("{0}", sdkReady);
                 if (sdkReady)
                 {
                     var mutex = new Mutex();
