@@ -79,13 +79,13 @@ namespace Jalvivik.BackupRestore
                 _ipcHighClient = new SMIPC();
                 var res = BackupServer.Instance.OnStart(null);
                 var ipcHighRes = _ipcHighClient.Create2(
-                    2,
+                    SMIPC.Endpoint.Server,
                     SMQueues.ControlCenterHighQueueName,
                     SMQueues.ControlCenterHighQueueSizeBytes,
                     null
                 );
                 var ipcLowRes = _ipcLowClient.Create2(
-                    2,
+                    SMIPC.Endpoint.Server,
                     SMQueues.ControlCenterLowQueueName,
                     SMQueues.ControlCenterLowQueueSizeBytes,
                     null
