@@ -66,10 +66,10 @@ namespace Jalvivik.BackupRestore
                 var serverStarted = BackupServer.Instance.OnStart();
                 // Completion packets go to the high queue and progress packets to the low queue,
                 // so both must exist before ScanNow runs.
-                var highQueueCreated = _ipcHighClient.Create2(2,
+                var highQueueCreated = _ipcHighClient.Create2(SMIPC.Endpoint.Server,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueName,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueSizeBytes);
-                var lowQueueCreated =  _ipcLowClient.Create2(2,
+                var lowQueueCreated = _ipcLowClient.Create2(SMIPC.Endpoint.Server,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueName,
                     Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueSizeBytes);
                 // Startup counts as successful only if the server and both queues all started. A
