@@ -49,8 +49,8 @@ namespace Jalvivik.BackupRestore
                 // The backup server is started before the queues are opened, and the result
                 // combines all three outcomes, so one failure makes the start report false.
                 var ok    = BackupServer.Instance.OnStart(null);
-                var okHigh = _ipcHighClient.Create2(2, SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, null);
-                var okLow  = _ipcLowClient.Create2(2, SMQueues.ControlCenterLowQueueName, SMQueues.ControlCenterLowQueueSizeBytes, null);
+                var okHigh = _ipcHighClient.Create2(SMIPC.Endpoint.Server, SMQueues.ControlCenterHighQueueName, SMQueues.ControlCenterHighQueueSizeBytes, null);
+                var okLow  = _ipcLowClient.Create2(SMIPC.Endpoint.Server, SMQueues.ControlCenterLowQueueName, SMQueues.ControlCenterLowQueueSizeBytes, null);
                 return ok && okHigh && okLow;
 
 
