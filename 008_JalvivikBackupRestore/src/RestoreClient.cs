@@ -50,8 +50,8 @@ namespace Jalvivik.BackupRestore
                 _ipcLowClient = new SMIPC();
                 _ipcHighClient = new SMIPC();
                 var brstarted = BackupServer.Instance.OnStart();
-                var ccstarted = _ipcHighClient.Create2(2, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueName, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueSizeBytes);
-                var cclstarted = _ipcLowClient.Create2(2, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueName, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueSizeBytes);
+                var ccstarted = _ipcHighClient.Create2(SMIPC.Endpoint.Server, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueName, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterHighQueueSizeBytes);
+                var cclstarted = _ipcLowClient.Create2(SMIPC.Endpoint.Server, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueName, Jalvivik.ObjectModule.Protocol.SMQueues.ControlCenterLowQueueSizeBytes);
                 // Runs in the background and is not awaited. Its result does not affect the return
                 // value.
                 Task.Factory.StartNew(() =>  _refreshRecoveryItems());
