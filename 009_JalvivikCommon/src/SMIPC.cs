@@ -48,11 +48,6 @@ namespace Jalvivik.Common
             return Path.Combine(QueuesFolder, queueName);
         }
 
-        public bool Create2(int endpoint, string queueName, uint queueSize, Callback2 callback = null)
-        {
-            return Create2((Endpoint)endpoint, queueName, queueSize, callback);
-        }
-
         public bool Create2(Endpoint endpoint, string queueName, uint queueSize, Callback2 callback = null)
         {
             try
