@@ -316,7 +316,7 @@ public class BackupServer : IBaseProduct
 
     public string GetHistoryTotalsPerDay(ProductType productType, int daysInterval, string machinename)
     {
-        SummaryReport birdDetails = new() { BackupSDKType = BackupSDKType.Milero };
+        SummaryReport summary = new() { BackupSDKType = BackupSDKType.Milero };
 
         try
         {
@@ -334,7 +334,7 @@ public class BackupServer : IBaseProduct
             if (_backupAccountProperties is null)
             {
                 Logger.Instance.Warn("GetHistoryTotalsPerDay - Backup account properties is not available, cannot generate this report.");
-                return NewtonsoftHelper.SerializesObject(birdDetails);
+                return NewtonsoftHelper.SerializesObject(summary);
             }
 
             var body = GetHistoryEventsForAccount(false, _backupAccountProperties.EntityId, _backupAccountProperties.Login, DateTime.Now.AddDays(-daysInterval), machinename);
@@ -355,19 +355,19 @@ public class BackupServer : IBaseProduct
                         filesCount += historyEvent.UploadedFilesCount ?? 0;
                         totalBytesSize += historyEvent.UploadedFilesSize ?? 0;
                     }
-                    birdDetails.BackupHistoryTotals = new HistoryTotals() { TotalBytesCount = totalBytesSize, TotalFilesCount = filesCount };
+                    summary.BackupHistoryTotals = new HistoryTotals() { TotalBytesCount = totalBytesSize, TotalFilesCount = filesCount };
                 }
         }
         catch (Exception ex)
         {
             Logger.Instance.Error($"GetHistoryTotalsPerDay Error - {ex.Message}");
         }
-        return NewtonsoftHelper.SerializesObject(birdDetails);
+        return NewtonsoftHelper.SerializesObject(summary);
     }
 
     public string GetHistoryReport(ProductType productType, int daysBack, string machinename)
     {
-        List<ScanStatistics> birdLogsDetailsList = new();
+        List<ScanStatistics> historyRows = new();
 
         try
         {
@@ -383,57 +383,57 @@ public class BackupServer : IBaseProduct
             if (_backupAccountProperties is null)
             {
                 Logger.Instance.Warn("GetHistoryReport - Backup account properties is not available, cannot yet generate this report.");
-                return NewtonsoftHelper.SerializesObject(birdLogsDetailsList);
+                return NewtonsoftHelper.SerializesObject(historyRows);
             }
             // Events come back newest first by ClientDate; BackupStarted, GeneralNotification and
             // the two NoProgress event types are dropped, so only outcome events become report
             // rows. A missing ClientDate makes .Value throw below, which aborts the loop and
             // returns only the rows built so far.
-            foreach (LocalHistoryEvent birdLog in SerializationHelper.FromJSON<List<LocalHistoryEvent>>(GetHistoryEventsForAccount(false, _backupAccountProperties.EntityId, _backupAccountProperties.Login, DateTime.Now.AddDays(-daysBack), machinename)).OrderByDescending((LocalHistoryEvent o) => (o.ClientDate)).Where((LocalHistoryEvent x) => x.EventType != "BackupStarted" && x.EventType != "GeneralNotification" && x.EventType != "NoProgressEvent1" && x.EventType != "NoProgressEvent2"))
+            foreach (LocalHistoryEvent historyEvent in SerializationHelper.FromJSON<List<LocalHistoryEvent>>(GetHistoryEventsForAccount(false, _backupAccountProperties.EntityId, _backupAccountProperties.Login, DateTime.Now.AddDays(-daysBack), machinename)).OrderByDescending((LocalHistoryEvent o) => (o.ClientDate)).Where((LocalHistoryEvent x) => x.EventType != "BackupStarted" && x.EventType != "GeneralNotification" && x.EventType != "NoProgressEvent1" && x.EventType != "NoProgressEvent2"))
             {
-                ScanStatistics birdDetails = new() { backupSDKType = BackupSDKType.Milero };
-                Reporter.GetTimeAgoDescription(birdLog.ClientDate.Value, out birdDetails.TimeDescription, out birdDetails.TimeDecimal);
+                ScanStatistics row = new() { backupSDKType = BackupSDKType.Milero };
+                Reporter.GetTimeAgoDescription(historyEvent.ClientDate.Value, out row.TimeDescription, out row.TimeDecimal);
                 // Maps the indicator string to a severity: "Ok" gives Good, "Warning" gives
                 // Warning, "Error" gives Error, and any other value gives None. Indicator and
                 // EventBackupType are produced by Convert.ToString, so a null source value becomes
                 // an empty string and compares as "other" rather than throwing.
-                birdDetails.Severity = birdLog.Indicator.Equals("Ok") ? ReportSeverity.Normal : (birdLog.Indicator.Equals("Warning") ? ReportSeverity.Medium : (birdLog.Indicator.Equals("Error") ? ReportSeverity.High : ReportSeverity.None));
-                birdDetails.EventDescription = (birdLog.EventBackupType.Equals("Online") ? "Online Backup" : "Other");
-                birdDetails.Time = birdLog.ClientDate.Value;
-                birdDetails.lastNumberOfItems = birdLog.UploadedFilesCount ?? 0;
-                birdDetails.lastOverallSize = birdLog.UploadedFilesSize ?? 0;
-                birdDetails.EventType = birdLog.EventType;
+                row.Severity = historyEvent.Indicator.Equals("Ok") ? ReportSeverity.Normal : (historyEvent.Indicator.Equals("Warning") ? ReportSeverity.Medium : (historyEvent.Indicator.Equals("Error") ? ReportSeverity.High : ReportSeverity.None));
+                row.EventDescription = (historyEvent.EventBackupType.Equals("Online") ? "Online Backup" : "Other");
+                row.Time = historyEvent.ClientDate.Value;
+                row.lastNumberOfItems = historyEvent.UploadedFilesCount ?? 0;
+                row.lastOverallSize = historyEvent.UploadedFilesSize ?? 0;
+                row.EventType = historyEvent.EventType;
                 // Hover text precedence: an error with a summary shows the summary, a bare error
                 // shows only the event type, and a warning names its error-file count only when
                 // that count is above zero. Ok and unknown indicators leave HoverDescription
                 // unset.
-                if (birdLog.Indicator.Equals("Error") && !string.IsNullOrEmpty(birdLog.BackupSummary))
+                if (historyEvent.Indicator.Equals("Error") && !string.IsNullOrEmpty(historyEvent.BackupSummary))
                 {
-                    birdDetails.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverErrorWithSummary"), birdLog.EventType, birdLog.BackupSummary);
+                    row.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverErrorWithSummary"), historyEvent.EventType, historyEvent.BackupSummary);
                 }
-                else if (birdLog.Indicator.Equals("Error"))
+                else if (historyEvent.Indicator.Equals("Error"))
                 {
-                    birdDetails.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverError"), birdLog.EventType);
+                    row.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverError"), historyEvent.EventType);
                 }
                 else
                 {
-                    if (birdLog.Indicator.Equals("Warning") && birdLog.ErrorFilesCount.HasValue && birdLog.ErrorFilesCount.Value > 0)
+                    if (historyEvent.Indicator.Equals("Warning") && historyEvent.ErrorFilesCount.HasValue && historyEvent.ErrorFilesCount.Value > 0)
                     {
-                        birdDetails.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverWarningWithErrorFiles"), birdLog.EventType, birdLog.ErrorFilesCount.Value);
+                        row.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverWarningWithErrorFiles"), historyEvent.EventType, historyEvent.ErrorFilesCount.Value);
                     }
-                    else if (birdLog.Indicator.Equals("Warning"))
+                    else if (historyEvent.Indicator.Equals("Warning"))
                     {
-                        birdDetails.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverWarning"), birdLog.EventType);
+                        row.HoverDescription = string.Format(ResourceMgr.Instance.GetStringValue("JID_BackupHistoryReportHoverWarning"), historyEvent.EventType);
                     }
                 }
-                birdLogsDetailsList.Add(birdDetails);
+                historyRows.Add(row);
             }
         }
         catch (Exception ex)
         {
             Logger.Instance.Error($"GetHistoryReport Error - {ex.Message}");
         }
-        return NewtonsoftHelper.SerializesObject(birdLogsDetailsList);
+        return NewtonsoftHelper.SerializesObject(historyRows);
     }
 
     public DateTime? GetLastBackupTimeFromCloud()
