@@ -237,7 +237,7 @@ public class VPNFeature : BaseFeature
 						// notification on every new connection.
 						if (_vpnSettingsPolicyPacket.RecommendedLocation.Slug != location.Slug || _vpnSettingsPolicyPacket.RecommendedLocation.CountryName != location.CountryName || _vpnSettingsPolicyPacket.RecommendedLocation.CityName != location.CityName || _vpnSettingsPolicyPacket.RecommendedLocation.CityID != location.CityID)
 						{
-							Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket();
+							Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket();
 							// This lock is re-entrant, since the thread already holds lock (this).
 							// SetPolicies is called while the outer lock is held, which is allowed
 							// because Monitor locks are re-entrant on the same thread.
@@ -245,11 +245,11 @@ public class VPNFeature : BaseFeature
 							{
 								// Works on a clone taken from the JSON, so the live packet is
 								// replaced only through SetPolicies and never mutated in place.
-								vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
-								vPNSettingsPolicyPacket.RecommendedLocation = location;
+								settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
+								settingsPacket.RecommendedLocation = location;
 							}
 							Logger.Instance.Trace($"{_featureType} OnNewConnectionRefreshRecommendedLocation - Calling SetPolicies with new recommendedLocation:{Jalvivik.Common.NewtonsoftHelper.SerializesObject(location)}");
-							SetPolicies(new List<string> { vPNSettingsPolicyPacket.ToJson() });
+							SetPolicies(new List<string> { settingsPacket.ToJson() });
 						}
 					}
 				}
@@ -272,76 +272,76 @@ public class VPNFeature : BaseFeature
 		genericPacket.Set(Constants.VPN.Type, Constants.VPN.SubTypeTrustedNetworks, Constants.VPN.VPNPoliciesChannelID);
 		try
 		{
-			string text = string.Empty;
+			string networksJson = string.Empty;
 			if (File.Exists(_vpnDBPath))
 			{
 				try
 				{
-					text = File.ReadAllText(_vpnDBPath);
+					networksJson = File.ReadAllText(_vpnDBPath);
 				}
 				catch
 				{
 				}
 			}
-			if (!string.IsNullOrEmpty(text))
+			if (!string.IsNullOrEmpty(networksJson))
 			{
 				try
 				{
-					List<TrustedNetworkItem> list = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<List<TrustedNetworkItem>>(text);
-					foreach (TrustedNetworkItem item in list)
+					List<TrustedNetworkItem> networks = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<List<TrustedNetworkItem>>(networksJson);
+					foreach (TrustedNetworkItem item in networks)
 					{
 						// Resets the connected flag that was stored in the file. The flag is
 						// recomputed below from the live Wi-Fi connections, and only when
 						// protection is enabled.
 						item.curentllyConnected = false;
 					}
-					bool flag = false;
+					bool protectionEnabled = false;
 					lock (this)
 					{
-						flag = _vpnSettingsPolicyPacket.WIFIDetectorEnabled;
+						protectionEnabled = _vpnSettingsPolicyPacket.WIFIDetectorEnabled;
 					}
 					// With protection on but the detector query failing, the list keeps all flags
-					// false, the same result as the !flag branch.
-					if (flag && NetDetector.GetActiveWifiConnectionsEx(out var connections))
+					// false, the same result as the !protectionEnabled branch.
+					if (protectionEnabled && NetDetector.GetActiveWifiConnectionsEx(out var connections))
 					{
 						if (!string.IsNullOrEmpty(connections))
 						{
 							List<string> ids = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<List<string>>(connections);
 							if (ids?.Count > 0)
 							{
-								List<TrustedNetworkItem> list2 = (from x in list
+								List<TrustedNetworkItem> connectedNetworks = (from x in networks
 									where ids.Where((string y) => y == x.ID).Any()
 									select x).ToList();
-								if (list2?.Count > 0)
+								if (connectedNetworks?.Count > 0)
 								{
-									foreach (TrustedNetworkItem item2 in list2)
+									foreach (TrustedNetworkItem connectedNetwork in connectedNetworks)
 									{
-										Logger.Instance.Trace("_getTrustedNetworks - Network ID:" + item2.ID + " is currentlly connected.");
-										item2.curentllyConnected = true;
+										Logger.Instance.Trace("_getTrustedNetworks - Network ID:" + connectedNetwork.ID + " is currentlly connected.");
+										connectedNetwork.curentllyConnected = true;
 									}
 								}
 							}
 						}
 					}
-					else if (!flag)
+					else if (!protectionEnabled)
 					{
-						list.ForEach(delegate(TrustedNetworkItem x)
+						networks.ForEach(delegate(TrustedNetworkItem x)
 						{
 							x.curentllyConnected = false;
 						});
 					}
 					// Newest stored networks come first.
-					list = (from x in list
+					networks = (from x in networks
 						orderby x.storeTime descending
 						select x).ToList();
-					text = Jalvivik.Common.NewtonsoftHelper.SerializesObject(list);
+					networksJson = Jalvivik.Common.NewtonsoftHelper.SerializesObject(networks);
 				}
 				catch
 				{
 				}
 				// If deserialisation failed, the raw file text is stored unchanged, with no
 				// reordering and no connected flags.
-				genericPacket.Store(Constants.VPN.SubTypeTrustedNetworks, text);
+				genericPacket.Store(Constants.VPN.SubTypeTrustedNetworks, networksJson);
 			}
 			else
 			{
@@ -391,21 +391,21 @@ public class VPNFeature : BaseFeature
 
 	private void ControlWifiDetector(string by)
 	{
-		bool flag = WifiDetectorFeatureConditionsMet("ControlWifiDetector-" + by);
+		bool conditionsMet = WifiDetectorFeatureConditionsMet("ControlWifiDetector-" + by);
 		lock (_wifiObjectLocker)
 		{
 			// The detector runs only while its conditions hold. Once a start returns a zero
 			// handle, _wifiInitFailed blocks every later start attempt until the process restarts.
 			if (_wifiDetector != IntPtr.Zero)
 			{
-				if (!flag)
+				if (!conditionsMet)
 				{
 					Logger.Instance.Warn("VPNFeature " + by + " - Will stop the Wi-Fi Detector.");
 					NetDetector.StopWifiDetector(_wifiDetector);
 					_wifiDetector = IntPtr.Zero;
 				}
 			}
-			else if (!_wifiInitFailed && flag)
+			else if (!_wifiInitFailed && conditionsMet)
 			{
 				Logger.Instance.Warn("VPNFeature " + by + " - Will start the Wi-Fi Detector.");
 				_wifiDetector = NetDetector.StartWifiDetector();
@@ -490,8 +490,8 @@ public class VPNFeature : BaseFeature
 				bool statusResolved = false;
 				if (checkVpn)
 				{
-					bool flag = CommonHelper.IsBrandPureVPNInstalled() && CommonHelper.IsBrandPureVPNIPCLibrariesAvailable(logIt: true);
-					if (!flag)
+					bool vpnAppInstalled = CommonHelper.IsBrandPureVPNInstalled() && CommonHelper.IsBrandPureVPNIPCLibrariesAvailable(logIt: true);
+					if (!vpnAppInstalled)
 					{
 						vPNStatus = (VPNManager.VpnStatus = VPNStatus.NotInstalled);
 						statusResolved = true;
@@ -503,7 +503,7 @@ public class VPNFeature : BaseFeature
 							// Handles a VPN that was installed after the service started. OnStart
 							// then skipped VPNManager.Start, so Start is run once here.
 							// _vpnManageStartFunctionInvoked stops it from running again.
-							if (_lastVpnStatus == VPNStatus.NotInstalled && flag && !_vpnManageStartFunctionInvoked)
+							if (_lastVpnStatus == VPNStatus.NotInstalled && vpnAppInstalled && !_vpnManageStartFunctionInvoked)
 							{
 								Logger.Instance.Warn($"{_featureType} GetStatistics - VpnStatus changed from NotInstalled to installed and VpnManager.Start() was not invoked when service started, will invoke it now (just once)...");
 								_vpnManageStartFunctionInvoked = true;
@@ -519,9 +519,9 @@ public class VPNFeature : BaseFeature
 										Logger.Instance.Warn($"{_featureType} GetStatistics - Invoking VPNManager.Start() now...");
 										VPNManager.Start(SDKTypes__LocationModelsRetrieved, SDKTypes__IPCInitializationCompleted, SDKTypes__OnVPNReadyForFirstTime);
 									}
-									catch (Exception ex2)
+									catch (Exception ex)
 									{
-										Logger.Instance.Error($"{_featureType} GetStatistics - VPNManager.Start Error:{ex2.Message}", ex2, true);
+										Logger.Instance.Error($"{_featureType} GetStatistics - VPNManager.Start Error:{ex.Message}", ex, true);
 									}
 								}).Start();
 								Thread.Sleep(100);
@@ -692,12 +692,12 @@ public class VPNFeature : BaseFeature
 			{
 				return list;
 			}
-			bool? flag = true;
-			// Location services are checked only on Windows 24H2 and later. On older builds flag
-			// stays true, so the location warning never fires.
+			bool? locationServicesEnabled = true;
+			// Location services are checked only on Windows 24H2 and later. On older builds
+			// locationServicesEnabled stays true, so the location warning never fires.
 			if (_win24H2OrAbove)
 			{
-				flag = CommonHelper.IsLocationServicesEnabled(logIt: false);
+				locationServicesEnabled = CommonHelper.IsLocationServicesEnabled(logIt: false);
 			}
 			try
 			{
@@ -715,7 +715,7 @@ public class VPNFeature : BaseFeature
 						list.Add(NotificationBuilder.FeatureWarning.GetEnableProtectionWarningNotification(_productType, _featureType, ""));
 					}
 				}
-				else if (WifiDetectorFeatureConditionsMet($"{_featureType}-GetWarnings For24H2EnableLocationServicesNotitication", LogResult: false) && _win24H2OrAbove && flag.HasValue && !flag.Value)
+				else if (WifiDetectorFeatureConditionsMet($"{_featureType}-GetWarnings For24H2EnableLocationServicesNotitication", LogResult: false) && _win24H2OrAbove && locationServicesEnabled.HasValue && !locationServicesEnabled.Value)
 				{
 					if (list == null)
 					{
@@ -786,7 +786,7 @@ public class VPNFeature : BaseFeature
 			{
 				return;
 			}
-			bool flag = false;
+			bool requestLocations = false;
 			if (args.CBType == CBType.ONE_MIN_TIMER && VPNManager.IsRunning)
 			{
 				// Retries the location fetch on at most 5 ticks (count 0 to 4) while the models
@@ -794,7 +794,7 @@ public class VPNFeature : BaseFeature
 				if (_locationsRetrievedCount <= 4 && !VPNManager.LocationModelsRefreshed)
 				{
 					_locationsRetrievedCount++;
-					flag = true;
+					requestLocations = true;
 				}
 				if (VPNManager.LocationModelsReady)
 				{
@@ -833,7 +833,7 @@ public class VPNFeature : BaseFeature
 				Logger.Instance.Fatal($"{_featureType} OnSchedulerNotify - {args.CBType} and Locations are not ready and VPN Status is Initializing, setting VPN Status to NotReady", true);
 				VPNManager.VpnStatus = VPNStatus.NotReady;
 			}
-			if (!_stopped && flag)
+			if (!_stopped && requestLocations)
 			{
 				bool needCountries;
 				bool needCities;
@@ -869,16 +869,16 @@ public class VPNFeature : BaseFeature
 				}
 				if (list.Count > 0)
 				{
-					Task task2 = new Task(delegate
+					Task commandsTask = new Task(delegate
 					{
 						// The commands are disposed on the same task right after they execute, so
 						// the list must not be used by the caller afterwards.
 						VPNManager.ExecuteCommands(list);
 						VPNManager.Dispose(list);
 					});
-					task2.Start();
+					commandsTask.Start();
 					Thread.Sleep(50);
-					VPNManager.AddIPCTask(task2);
+					VPNManager.AddIPCTask(commandsTask);
 				}
 			}
 			if (!_stopped && args.CBType == CBType.ONE_MIN_TIMER)
@@ -898,12 +898,12 @@ public class VPNFeature : BaseFeature
 		{
 			Priority = Constants.Priority.High
 		};
-		bool num = genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)genericPacket).channelid);
-		if (!num)
+		bool sent = genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)genericPacket).channelid);
+		if (!sent)
 		{
 			Logger.Instance.Error($"{_featureType} OnSettingsChange - Failed to send command to the scanner.");
 		}
-		return num;
+		return sent;
 	}
 
 	public override bool OnStart(object privateData = null)
@@ -951,24 +951,24 @@ public class VPNFeature : BaseFeature
 			{
 				Logger.Instance.Trace("VPNFeature OnStart - Invoking VPNManager.Start now...");
 				_vpnManagerStartInvoked = true;
-				bool flag = false;
+				bool startFailed = false;
 				try
 				{
 					VPNManager.Start(SDKTypes__LocationModelsRetrieved, SDKTypes__IPCInitializationCompleted, SDKTypes__OnVPNReadyForFirstTime);
 				}
 				catch (FileNotFoundException ex)
 				{
-					flag = true;
+					startFailed = true;
 					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start File Not Found Error:" + ex.Message, ex, true);
 				}
-				catch (DllNotFoundException ex2)
+				catch (DllNotFoundException ex)
 				{
-					flag = true;
-					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start Dll Not Found Error:" + ex2.Message, ex2, true);
+					startFailed = true;
+					Logger.Instance.Error("VPNFeature OnStart - VPNManager.Start Dll Not Found Error:" + ex.Message, ex, true);
 				}
 				// Retries once after 5 s when assemblies or DLLs are missing. A second failure
 				// throws into the outer catch, which marks the status NotReady and returns false.
-				if (flag)
+				if (startFailed)
 				{
 					Logger.Instance.Warn("VPNFeature OnStart - Will retry VPNManager.Start after 5 seconds...");
 					Thread.Sleep(5000);
@@ -996,11 +996,11 @@ public class VPNFeature : BaseFeature
 			}
 			return true;
 		}
-		catch (Exception ex3)
+		catch (Exception ex)
 		{
 			VPNManager.VpnStatus = VPNStatus.NotReady;
-			Logger.Instance.Fatal("VPNFeature OnStart - Error:" + ex3.Message, ex3, true);
-			VPNHelper.VPNPipeTracker.ShowNow("VPNFeature OnStart - Error:" + ex3.Message);
+			Logger.Instance.Fatal("VPNFeature OnStart - Error:" + ex.Message, ex, true);
+			VPNHelper.VPNPipeTracker.ShowNow("VPNFeature OnStart - Error:" + ex.Message);
 		}
 		return false;
 	}
@@ -1014,7 +1014,7 @@ public class VPNFeature : BaseFeature
 	private void SDKTypes__OnVPNReadyForFirstTime()
 	{
 		Logger.Instance.Warn("VPNFeature SDKTypes__OnVPNReadyForFirstTime - invoked");
-		bool flag = false;
+		bool requestConnections = false;
 		if (VPNManager.VpnStatus == VPNStatus.Disconnected && WifiDetectorFeatureConditionsMet("SDKTypes__OnVPNReadyForFirstTime"))
 		{
 			lock (this)
@@ -1022,11 +1022,11 @@ public class VPNFeature : BaseFeature
 				// Only the first ready event while Disconnected requests the active Wi-Fi
 				// connections. The flag is set under the lock so that concurrent callbacks cannot
 				// both submit.
-				flag = !_requestWifiConnectinosOnVPNStatusChangeDone;
+				requestConnections = !_requestWifiConnectinosOnVPNStatusChangeDone;
 				_requestWifiConnectinosOnVPNStatusChangeDone = true;
 			}
 		}
-		if (flag)
+		if (requestConnections)
 		{
 			new Task(delegate
 			{
@@ -1047,15 +1047,15 @@ public class VPNFeature : BaseFeature
 			{
 				throw new Exception("countryCitiesItems or recommendedLocation are null");
 			}
-			Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket();
+			Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket();
 			lock (this)
 			{
-				vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
-				vPNSettingsPolicyPacket.CountriesCities = items;
-				vPNSettingsPolicyPacket.RecommendedLocation = recommendedLocation;
+				settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
+				settingsPacket.CountriesCities = items;
+				settingsPacket.RecommendedLocation = recommendedLocation;
 				Logger.Instance.Trace($"{_featureType} SDKTypes__LocationModelsRetrieved - VPN status before calling SetPolicies:{VPNManager.VpnStatus}");
 			}
-			SetPolicies(new List<string> { vPNSettingsPolicyPacket.ToJson() });
+			SetPolicies(new List<string> { settingsPacket.ToJson() });
 			Logger.Instance.Trace($"{_featureType} SDKTypes__LocationModelsRetrieved - VPN status after calling SetPolicies:{VPNManager.VpnStatus}");
 			RegHelper.SetDwordValue(GlobalVar.VPNRootKey, GlobalVar.LocationsStoredInSettingsFileRegVal, 1);
 			VPNManager.LocationServicesStoredInSettingsFile = true;
@@ -1128,25 +1128,25 @@ public class VPNFeature : BaseFeature
 	public override bool ScanNow(string channelid, string data)
 	{
 		ReportLineEx reportLineEx = ScanNowSync(channelid, data);
-		VPNScanResponsePacket vPNScanResponsePacket = null;
-		vPNScanResponsePacket = ((!reportLineEx.ResultOk) ? new VPNScanResponsePacket(channelid, reportLineEx.Text) : new VPNScanResponsePacket(channelid));
-		bool flag = ((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, channelid);
-		if (!flag)
+		VPNScanResponsePacket responsePacket = null;
+		responsePacket = ((!reportLineEx.ResultOk) ? new VPNScanResponsePacket(channelid, reportLineEx.Text) : new VPNScanResponsePacket(channelid));
+		bool sent = ((Jalvivik.ObjectModule.GenericPacket)responsePacket).WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, channelid);
+		if (!sent)
 		{
-			Logger.Instance.Error($"{_featureType} ScanNow - Failed to send response packet:{((Jalvivik.ObjectModule.BasePacket)vPNScanResponsePacket).ToJson()} to the CC, channelid:{channelid}");
+			Logger.Instance.Error($"{_featureType} ScanNow - Failed to send response packet:{((Jalvivik.ObjectModule.BasePacket)responsePacket).ToJson()} to the CC, channelid:{channelid}");
 			// This packet is built but never sent. The method returns false.
-			vPNScanResponsePacket = new VPNScanResponsePacket(ResourceMgr.Instance.GetStringValue("JID_ScannerCommunicationError"));
-			return flag;
+			responsePacket = new VPNScanResponsePacket(ResourceMgr.Instance.GetStringValue("JID_ScannerCommunicationError"));
+			return sent;
 		}
-		Logger.Instance.Trace($"{_featureType} ScanNow - channelid:{channelid}, Response packet:{((Jalvivik.ObjectModule.BasePacket)vPNScanResponsePacket).ToJson()}, was successfully sent to the CC.");
-		return flag;
+		Logger.Instance.Trace($"{_featureType} ScanNow - channelid:{channelid}, Response packet:{((Jalvivik.ObjectModule.BasePacket)responsePacket).ToJson()}, was successfully sent to the CC.");
+		return sent;
 	}
 
 	public override ReportLineEx ScanNowSync(string channelid, string data)
 	{
 		ReportLineEx reportLineEx = new ReportLineEx();
-		VPNScanRequestPacket vPNScanRequestPacket = null;
-		VPNScanResponsePacket vPNScanResponsePacket = null;
+		VPNScanRequestPacket requestPacket = null;
+		VPNScanResponsePacket responsePacket = null;
 		string reason = string.Empty;
 		try
 		{
@@ -1157,48 +1157,48 @@ public class VPNFeature : BaseFeature
 			if (string.IsNullOrEmpty(data))
 			{
 				Logger.Instance.Error($"{_featureType} ScanNowSync - IsNullOrEmpty data, channelid:{channelid}");
-				vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
+				responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
 			}
 			else if (string.IsNullOrEmpty(channelid))
 			{
 				Logger.Instance.Error($"{_featureType} ScanNowSync - IsNullOrEmpty channelid, channelid:{channelid}");
-				vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
+				responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
 			}
 			else
 			{
-				vPNScanRequestPacket = new VPNScanRequestPacket(data);
-				if (string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)vPNScanRequestPacket).channelid) || string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)vPNScanRequestPacket).type) || string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)vPNScanRequestPacket).subtype))
+				requestPacket = new VPNScanRequestPacket(data);
+				if (string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)requestPacket).channelid) || string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)requestPacket).type) || string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)requestPacket).subtype))
 				{
 					Logger.Instance.Error($"{_featureType} ScanNowSync - Invalid arguments, channelid:{channelid}");
-					vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
+					responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
 				}
 				else
 				{
 					// Sets the target location before any check, so the UI can show it while
 					// connecting. It is cleared below unless the VPN ends up Connected or
 					// Connecting.
-					VPNManager.ConnectingToLocation = vPNScanRequestPacket.Location;
+					VPNManager.ConnectingToLocation = requestPacket.Location;
 					if (!VPNManager.Installed)
 					{
 						Logger.Instance.Error($"{_featureType} ScanNowSync - The VPN is not installed, channelid:{channelid}");
-						vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_VPNIsNotInstalled"));
+						responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_VPNIsNotInstalled"));
 					}
 					else if (VPNManager.VpnStatus == VPNStatus.NotReady || VPNManager.VpnStatus == VPNStatus.Initializing)
 					{
 						Logger.Instance.Error($"{_featureType} ScanNowSync - The VPN is not ready, channelid:{channelid}");
-						vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_VPNIsNotReady"));
+						responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_VPNIsNotReady"));
 					}
 					else if (!IsEntitled($"{_productType}:{_featureType}_ScanNowSync", out reason))
 					{
 						Logger.Instance.Error($"{_featureType} ScanNowSync - Not Entitled:{reason}, channelid:{channelid}");
-						vPNScanResponsePacket = new VPNScanResponsePacket(channelid, reason)
+						responsePacket = new VPNScanResponsePacket(channelid, reason)
 						{
 							NotEntitled = true
 						};
 					}
 					else
 					{
-						if (((Jalvivik.ObjectModule.GenericPacket)vPNScanRequestPacket).ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
+						if (((Jalvivik.ObjectModule.GenericPacket)requestPacket).ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
 						{
 							string value = CommonHelper.ReplaceFirst(MessagesEvent.FeatureEnableProtection.ToString(), "_", _featureType.ToString());
 							value = CommonHelper.ReplaceFirst(value, "_", "EnableProtection");
@@ -1211,7 +1211,7 @@ public class VPNFeature : BaseFeature
 						if (!VPNManager.IsRunning && !VPNManager.Run("noUI", 5))
 						{
 							Logger.Instance.Error($"{_featureType} ScanNowSync - Run VPN app failed.");
-							vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_VPNIsNotRunning"));
+							responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_VPNIsNotRunning"));
 						}
 						else
 						{
@@ -1219,7 +1219,7 @@ public class VPNFeature : BaseFeature
 							if (!VPNManager.GetCurrentStatus())
 							{
 								Logger.Instance.Error($"{_featureType} ScanNowSync - VPNManager.GetCurrentStatus failed.");
-								vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
+								responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
 							}
 							else
 							{
@@ -1233,17 +1233,17 @@ public class VPNFeature : BaseFeature
 								{
 									Logger.Instance.Error($"{_featureType} ScanNowSync - Login failed.");
 									reason = (string.IsNullOrEmpty(reason) ? ResourceMgr.Instance.GetStringValue("JID_VPNLoginFailed") : reason);
-									vPNScanResponsePacket = new VPNScanResponsePacket(channelid, reason);
+									responsePacket = new VPNScanResponsePacket(channelid, reason);
 								}
-								else if (!VPNManager.Connect(vPNScanRequestPacket.Location, out reason))
+								else if (!VPNManager.Connect(requestPacket.Location, out reason))
 								{
 									Logger.Instance.Error($"{_featureType} ScanNowSync - Connect failed.");
 									reason = (string.IsNullOrEmpty(reason) ? ResourceMgr.Instance.GetStringValue("JID_VPNConnectionFailed") : reason);
-									vPNScanResponsePacket = new VPNScanResponsePacket(channelid, reason);
+									responsePacket = new VPNScanResponsePacket(channelid, reason);
 								}
 								else
 								{
-									vPNScanResponsePacket = new VPNScanResponsePacket(channelid);
+									responsePacket = new VPNScanResponsePacket(channelid);
 								}
 							}
 						}
@@ -1254,7 +1254,7 @@ public class VPNFeature : BaseFeature
 		catch (Exception ex)
 		{
 			Logger.Instance.Error($"{_featureType} ScanNowSync - Exception, Error:{ex.Message}", true);
-			vPNScanResponsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
+			responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
 		}
 		// The outcome is judged from the status after the attempt, not from the response packet. A
 		// Connected status counts as success even if a step above reported an error.
@@ -1268,17 +1268,17 @@ public class VPNFeature : BaseFeature
 			reportLineEx.Severity = ReportSeverity.Normal;
 			try
 			{
-				// vPNScanRequestPacket is null when validation failed before it was parsed. The
+				// requestPacket is null when validation failed before it was parsed. The
 				// empty catch then swallows the resulting exception.
-				if (((Jalvivik.ObjectModule.GenericPacket)vPNScanRequestPacket).ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
+				if (((Jalvivik.ObjectModule.GenericPacket)requestPacket).ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
 				{
-					GenericPacket genericPacket = new GenericPacket(Constants.VPN.Type, Constants.VPN.SubTypeVPNConnectedFromIPM, ((Jalvivik.ObjectModule.BasePacket)vPNScanRequestPacket).channelid)
+					GenericPacket genericPacket = new GenericPacket(Constants.VPN.Type, Constants.VPN.SubTypeVPNConnectedFromIPM, ((Jalvivik.ObjectModule.BasePacket)requestPacket).channelid)
 					{
 						Priority = Constants.Priority.High
 					};
 					genericPacket.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
 					genericPacket.AddBooleanValue("Val", val: true);
-					genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)vPNScanRequestPacket).channelid);
+					genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)requestPacket).channelid);
 				}
 			}
 			catch
@@ -1300,9 +1300,9 @@ public class VPNFeature : BaseFeature
 			}
 			reportLineEx.ResultOk = false;
 			reportLineEx.Severity = ReportSeverity.High;
-			if (vPNScanResponsePacket != null && !string.IsNullOrEmpty(((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage))
+			if (responsePacket != null && !string.IsNullOrEmpty(((Jalvivik.ObjectModule.GenericPacket)responsePacket).ErrorMessage))
 			{
-				reportLineEx.Text = ((Jalvivik.ObjectModule.GenericPacket)vPNScanResponsePacket).ErrorMessage;
+				reportLineEx.Text = ((Jalvivik.ObjectModule.GenericPacket)responsePacket).ErrorMessage;
 			}
 			else
 			{
@@ -1325,9 +1325,9 @@ public class VPNFeature : BaseFeature
 			return false;
 		}
 		GenericPacket genericPacket = new GenericPacket();
-		bool flag = false;
-		bool flag2 = false;
-		bool flag3 = false;
+		bool trustedNetworksSaved = false;
+		bool protectionTurnedOn = false;
+		bool settingsChanged = false;
 		lock (this)
 		{
 			foreach (string policy in policies)
@@ -1340,33 +1340,33 @@ public class VPNFeature : BaseFeature
 						if (File.Exists(_vpnDBPath))
 						{
 							string stored = genericPacket.GetStored(((Jalvivik.ObjectModule.BasePacket)genericPacket).subtype);
-							string text = File.ReadAllText(_vpnDBPath);
-							if (!string.IsNullOrEmpty(text))
+							string existingJson = File.ReadAllText(_vpnDBPath);
+							if (!string.IsNullOrEmpty(existingJson))
 							{
-								List<TrustedNetworkItem> existItems = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<List<TrustedNetworkItem>>(text);
-								List<TrustedNetworkItem> newtItems = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<List<TrustedNetworkItem>>(stored);
+								List<TrustedNetworkItem> existItems = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<List<TrustedNetworkItem>>(existingJson);
+								List<TrustedNetworkItem> newItems = Jalvivik.Common.NewtonsoftHelper.DeserializeObject<List<TrustedNetworkItem>>(stored);
 								// Items present in the stored file but absent from the incoming
 								// list are the networks the user removed. Each one produces a
 								// RemovedFromTrustedNetworks packet before the file is
 								// overwritten, which is why the comparison has to run before
 								// _setTrustedNetworks.
-								List<TrustedNetworkItem> list = (from x in existItems
-									where !(from y in newtItems
+								List<TrustedNetworkItem> removedNetworks = (from x in existItems
+									where !(from y in newItems
 										where y.ID == x.ID
 										select y).Any()
 									select x).ToList();
-								if (list != null && list.Count > 0)
+								if (removedNetworks != null && removedNetworks.Count > 0)
 								{
-									foreach (TrustedNetworkItem item in list)
+									foreach (TrustedNetworkItem item in removedNetworks)
 									{
-										GenericPacket genericPacket2 = new GenericPacket(Constants.VPN.Type, Constants.VPN.SubTypeRemovedFromTrustedNetworks, Guid.NewGuid().ToString())
+										GenericPacket removedPacket = new GenericPacket(Constants.VPN.Type, Constants.VPN.SubTypeRemovedFromTrustedNetworks, Guid.NewGuid().ToString())
 										{
 											Priority = Constants.Priority.High
 										};
-										genericPacket2.AddValue("AdapaterName", item.ssid);
-										genericPacket2.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
-										genericPacket2.AddBooleanValue("Val", val: true);
-										genericPacket2.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)genericPacket2).channelid);
+										removedPacket.AddValue("AdapaterName", item.ssid);
+										removedPacket.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
+										removedPacket.AddBooleanValue("Val", val: true);
+										removedPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)removedPacket).channelid);
 										// Spaces out successive writes to the shared high-priority
 										// queue when several networks are removed at once.
 										Thread.Sleep(50);
@@ -1381,7 +1381,7 @@ public class VPNFeature : BaseFeature
 					// Runs even when the diff above threw, because that catch is empty. The
 					// incoming list is therefore always written, and only a successful write
 					// triggers OnSettingsChange.
-					flag = _setTrustedNetworks(genericPacket.GetStored(((Jalvivik.ObjectModule.BasePacket)genericPacket).subtype));
+					trustedNetworksSaved = _setTrustedNetworks(genericPacket.GetStored(((Jalvivik.ObjectModule.BasePacket)genericPacket).subtype));
 					continue;
 				}
 				if (((Jalvivik.ObjectModule.GenericPacket)genericPacket).subtype != Constants.VPN.SubTypeVPNSettings)
@@ -1397,13 +1397,13 @@ public class VPNFeature : BaseFeature
 				}
 				_vpnSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(policy);
 				File.WriteAllText(_vpnSettingsPath, policy);
-				flag3 = true;
+				settingsChanged = true;
 				bool? wifiProtectionEnabledBefore = _wifiProtectionEnabledBefore;
-				// Only an explicit false-to-true transition sets flag2, and that is what triggers
-				// the fresh Wi-Fi connection request after the lock is released.
+				// Only an explicit false-to-true transition sets protectionTurnedOn, and that is what
+				// triggers the fresh Wi-Fi connection request after the lock is released.
 				if (wifiProtectionEnabledBefore == false && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == true)
 				{
-					flag2 = true;
+					protectionTurnedOn = true;
 					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedEnableWifiProtection.ToString());
 				}
 				else if (_wifiProtectionEnabledBefore == true && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == false)
@@ -1423,11 +1423,11 @@ public class VPNFeature : BaseFeature
 		}
 		// The detector is started or stopped outside lock (this). WifiDetectorFeatureConditionsMet
 		// takes lock (this) itself, and the detector is guarded by its own locker.
-		if (flag3)
+		if (settingsChanged)
 		{
 			ControlWifiDetector("SetPolicies");
 		}
-		if (flag2 && !VPNHelper.IsBadVPNStatus(VPNManager.VpnStatus) && VPNManager.VpnStatus != VPNStatus.Connected && WifiDetectorFeatureConditionsMet("SetPolicies"))
+		if (protectionTurnedOn && !VPNHelper.IsBadVPNStatus(VPNManager.VpnStatus) && VPNManager.VpnStatus != VPNStatus.Connected && WifiDetectorFeatureConditionsMet("SetPolicies"))
 		{
 			Logger.Instance.Trace($"{_featureType}-SetPolicies : Protection changed from Off to On, will request current active wifi connections...");
 			new Task(delegate
@@ -1435,7 +1435,7 @@ public class VPNFeature : BaseFeature
 				NetDetector.SubmitActiveWifiConnectionsEx("SetPoliciesOffToOn");
 			}).Start();
 		}
-		if (flag)
+		if (trustedNetworksSaved)
 		{
 			OnSettingsChange();
 		}
@@ -1452,15 +1452,15 @@ public class VPNFeature : BaseFeature
 			{
 				throw new Exception("Failed invoke the GetPolicies command.");
 			}
-			Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket vPNSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(list.ElementAt(0));
+			Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(list.ElementAt(0));
 			// Any status other than Protection.On disables protection.
-			vPNSettingsPolicyPacket.WIFIDetectorEnabled = status == global::Jalvivik.ObjectModule.Protection.On;
-			bool flag = SetPolicies(new List<string> { vPNSettingsPolicyPacket.ToJson() });
-			if (!flag)
+			settingsPacket.WIFIDetectorEnabled = status == global::Jalvivik.ObjectModule.Protection.On;
+			bool policiesSet = SetPolicies(new List<string> { settingsPacket.ToJson() });
+			if (!policiesSet)
 			{
 				throw new Exception("Failed to SetPolicies.");
 			}
-			return flag;
+			return policiesSet;
 		}
 		catch (Exception ex)
 		{
