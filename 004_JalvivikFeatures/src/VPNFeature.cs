@@ -72,7 +72,7 @@ public class VPNFeature : BaseFeature
 
 	private nint _wifiDetector = IntPtr.Zero;
 
-	private nint _laniDetector = IntPtr.Zero;
+	private nint _lanDetector = IntPtr.Zero;
 
 	private static VPNStatus _lastVpnStatus = VPNStatus.Unknown;
 
@@ -1107,11 +1107,11 @@ public class VPNFeature : BaseFeature
 				NetDetector.StopWifiDetector(_wifiDetector);
 				_wifiDetector = IntPtr.Zero;
 			}
-			if (_laniDetector != IntPtr.Zero)
+			if (_lanDetector != IntPtr.Zero)
 			{
 				Logger.Instance.Warn("VPNFeature OnStop - Will stop the Lan Detector.");
-				NetDetector.StopLanDetector(_laniDetector);
-				_laniDetector = IntPtr.Zero;
+				NetDetector.StopLanDetector(_lanDetector);
+				_lanDetector = IntPtr.Zero;
 			}
 		}
 		// Adds the IPC tasks that are still pending, so the caller can wait for them together with
