@@ -245,7 +245,7 @@ public class VPNFeature : BaseFeature
 							{
 								// Works on a clone taken from the JSON, so the live packet is
 								// replaced only through SetPolicies and never mutated in place.
-								settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
+								settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket.Clone()).ToJson());
 								settingsPacket.RecommendedLocation = location;
 							}
 							Logger.Instance.Trace($"{_featureType} OnNewConnectionRefreshRecommendedLocation - Calling SetPolicies with new recommendedLocation:{Jalvivik.Common.NewtonsoftHelper.SerializesObject(location)}");
@@ -898,7 +898,7 @@ public class VPNFeature : BaseFeature
 		{
 			Priority = Constants.Priority.High
 		};
-		bool sent = genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)genericPacket).channelid);
+		bool sent = genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, genericPacket.channelid);
 		if (!sent)
 		{
 			Logger.Instance.Error($"{_featureType} OnSettingsChange - Failed to send command to the scanner.");
@@ -1050,7 +1050,7 @@ public class VPNFeature : BaseFeature
 			Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket();
 			lock (this)
 			{
-				settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket).Clone()).ToJson());
+				settingsPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(((Jalvivik.ObjectModule.GenericPacket)_vpnSettingsPolicyPacket.Clone()).ToJson());
 				settingsPacket.CountriesCities = items;
 				settingsPacket.RecommendedLocation = recommendedLocation;
 				Logger.Instance.Trace($"{_featureType} SDKTypes__LocationModelsRetrieved - VPN status before calling SetPolicies:{VPNManager.VpnStatus}");
@@ -1130,15 +1130,15 @@ public class VPNFeature : BaseFeature
 		ReportLineEx reportLineEx = ScanNowSync(channelid, data);
 		VPNScanResponsePacket responsePacket = null;
 		responsePacket = ((!reportLineEx.ResultOk) ? new VPNScanResponsePacket(channelid, reportLineEx.Text) : new VPNScanResponsePacket(channelid));
-		bool sent = ((Jalvivik.ObjectModule.GenericPacket)responsePacket).WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, channelid);
+		bool sent = responsePacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, channelid);
 		if (!sent)
 		{
-			Logger.Instance.Error($"{_featureType} ScanNow - Failed to send response packet:{((Jalvivik.ObjectModule.BasePacket)responsePacket).ToJson()} to the CC, channelid:{channelid}");
+			Logger.Instance.Error($"{_featureType} ScanNow - Failed to send response packet:{responsePacket.ToJson()} to the CC, channelid:{channelid}");
 			// This packet is built but never sent. The method returns false.
 			responsePacket = new VPNScanResponsePacket(ResourceMgr.Instance.GetStringValue("JID_ScannerCommunicationError"));
 			return sent;
 		}
-		Logger.Instance.Trace($"{_featureType} ScanNow - channelid:{channelid}, Response packet:{((Jalvivik.ObjectModule.BasePacket)responsePacket).ToJson()}, was successfully sent to the CC.");
+		Logger.Instance.Trace($"{_featureType} ScanNow - channelid:{channelid}, Response packet:{responsePacket.ToJson()}, was successfully sent to the CC.");
 		return sent;
 	}
 
@@ -1167,7 +1167,7 @@ public class VPNFeature : BaseFeature
 			else
 			{
 				requestPacket = new VPNScanRequestPacket(data);
-				if (string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)requestPacket).channelid) || string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)requestPacket).type) || string.IsNullOrEmpty(((Jalvivik.ObjectModule.BasePacket)requestPacket).subtype))
+				if (string.IsNullOrEmpty(requestPacket.channelid) || string.IsNullOrEmpty(requestPacket.type) || string.IsNullOrEmpty(requestPacket.subtype))
 				{
 					Logger.Instance.Error($"{_featureType} ScanNowSync - Invalid arguments, channelid:{channelid}");
 					responsePacket = new VPNScanResponsePacket(channelid, ResourceMgr.Instance.GetStringValue("JID_InternalErrorContactSupport"));
@@ -1198,7 +1198,7 @@ public class VPNFeature : BaseFeature
 					}
 					else
 					{
-						if (((Jalvivik.ObjectModule.GenericPacket)requestPacket).ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
+						if (requestPacket.ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
 						{
 							string value = CommonHelper.ReplaceFirst(MessagesEvent.FeatureEnableProtection.ToString(), "_", _featureType.ToString());
 							value = CommonHelper.ReplaceFirst(value, "_", "EnableProtection");
@@ -1270,15 +1270,15 @@ public class VPNFeature : BaseFeature
 			{
 				// requestPacket is null when validation failed before it was parsed. The
 				// empty catch then swallows the resulting exception.
-				if (((Jalvivik.ObjectModule.GenericPacket)requestPacket).ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
+				if (requestPacket.ScanRequestedBy == global::Jalvivik.ObjectModule.Protocol.RequestedByIPMAction)
 				{
-					GenericPacket genericPacket = new GenericPacket(Constants.VPN.Type, Constants.VPN.SubTypeVPNConnectedFromIPM, ((Jalvivik.ObjectModule.BasePacket)requestPacket).channelid)
+					GenericPacket genericPacket = new GenericPacket(Constants.VPN.Type, Constants.VPN.SubTypeVPNConnectedFromIPM, requestPacket.channelid)
 					{
 						Priority = Constants.Priority.High
 					};
 					genericPacket.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
 					genericPacket.AddBooleanValue("Val", val: true);
-					genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)requestPacket).channelid);
+					genericPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, requestPacket.channelid);
 				}
 			}
 			catch
@@ -1300,9 +1300,9 @@ public class VPNFeature : BaseFeature
 			}
 			reportLineEx.ResultOk = false;
 			reportLineEx.Severity = ReportSeverity.High;
-			if (responsePacket != null && !string.IsNullOrEmpty(((Jalvivik.ObjectModule.GenericPacket)responsePacket).ErrorMessage))
+			if (responsePacket != null && !string.IsNullOrEmpty(responsePacket.ErrorMessage))
 			{
-				reportLineEx.Text = ((Jalvivik.ObjectModule.GenericPacket)responsePacket).ErrorMessage;
+				reportLineEx.Text = responsePacket.ErrorMessage;
 			}
 			else
 			{
@@ -1333,13 +1333,13 @@ public class VPNFeature : BaseFeature
 			foreach (string policy in policies)
 			{
 				genericPacket.GetPacket(policy);
-				if (((Jalvivik.ObjectModule.GenericPacket)genericPacket).subtype == Constants.VPN.SubTypeTrustedNetworks)
+				if (genericPacket.subtype == Constants.VPN.SubTypeTrustedNetworks)
 				{
 					try
 					{
 						if (File.Exists(_vpnDBPath))
 						{
-							string stored = genericPacket.GetStored(((Jalvivik.ObjectModule.BasePacket)genericPacket).subtype);
+							string stored = genericPacket.GetStored(genericPacket.subtype);
 							string existingJson = File.ReadAllText(_vpnDBPath);
 							if (!string.IsNullOrEmpty(existingJson))
 							{
@@ -1366,7 +1366,7 @@ public class VPNFeature : BaseFeature
 										removedPacket.AddValue("AdapaterName", item.ssid);
 										removedPacket.AddIntValue("CreationTime", CommonHelper.DateTimeToTimeT(DateTime.Now));
 										removedPacket.AddBooleanValue("Val", val: true);
-										removedPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, ((Jalvivik.ObjectModule.BasePacket)removedPacket).channelid);
+										removedPacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, removedPacket.channelid);
 										// Spaces out successive writes to the shared high-priority
 										// queue when several networks are removed at once.
 										Thread.Sleep(50);
@@ -1381,10 +1381,10 @@ public class VPNFeature : BaseFeature
 					// Runs even when the diff above threw, because that catch is empty. The
 					// incoming list is therefore always written, and only a successful write
 					// triggers OnSettingsChange.
-					trustedNetworksSaved = _setTrustedNetworks(genericPacket.GetStored(((Jalvivik.ObjectModule.BasePacket)genericPacket).subtype));
+					trustedNetworksSaved = _setTrustedNetworks(genericPacket.GetStored(genericPacket.subtype));
 					continue;
 				}
-				if (((Jalvivik.ObjectModule.GenericPacket)genericPacket).subtype != Constants.VPN.SubTypeVPNSettings)
+				if (genericPacket.subtype != Constants.VPN.SubTypeVPNSettings)
 				{
 					continue;
 				}
