@@ -1128,8 +1128,7 @@ public class VPNFeature : BaseFeature
 	public override bool ScanNow(string channelid, string data)
 	{
 		ReportLineEx reportLineEx = ScanNowSync(channelid, data);
-		VPNScanResponsePacket responsePacket = null;
-		responsePacket = ((!reportLineEx.ResultOk) ? new VPNScanResponsePacket(channelid, reportLineEx.Text) : new VPNScanResponsePacket(channelid));
+		VPNScanResponsePacket responsePacket = ((!reportLineEx.ResultOk) ? new VPNScanResponsePacket(channelid, reportLineEx.Text) : new VPNScanResponsePacket(channelid));
 		bool sent = responsePacket.WriteOnceW(Constants.SMQueues.ControlCenterHighQueueName, Constants.SMQueues.ControlCenterHighQueueSizeBytes, channelid);
 		if (!sent)
 		{
@@ -1398,10 +1397,9 @@ public class VPNFeature : BaseFeature
 				_vpnSettingsPolicyPacket = new Jalvivik.ObjectModule.VPN.VPNSettingsPolicyPacket(policy);
 				File.WriteAllText(_vpnSettingsPath, policy);
 				settingsChanged = true;
-				bool? wifiProtectionEnabledBefore = _wifiProtectionEnabledBefore;
 				// Only an explicit false-to-true transition sets protectionTurnedOn, and that is what
 				// triggers the fresh Wi-Fi connection request after the lock is released.
-				if (wifiProtectionEnabledBefore == false && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == true)
+				if (_wifiProtectionEnabledBefore == false && _vpnSettingsPolicyPacket.WIFIDetectorEnabled == true)
 				{
 					protectionTurnedOn = true;
 					EventsMgr2.PushProductEvent(_productType, EventComponentID.EventComponentIDIPM, EventFeatureID.VPN, VPNEvent.UserClickedEnableWifiProtection.ToString());
