@@ -54,9 +54,9 @@ public class SeatCountExceededPageVM : BaseVM
   public SeatCountExceededPageVM(BaseVM parent, ViewMode viewMode)
     : base(parent, viewMode)
   {
-    this.btnOpenUrl_Click = (ICommand) new RelayCommand<string>(new Action<string>(this.OpenUrlExecute));
-    this.btnRetry_Click = (ICommand) new RelayCommand((Action) (() => this.RetryExecute()));
-    this.btnCancel_Click = (ICommand) new RelayCommand((Action) (() => this.CancelExecute()));
+    this.btnOpenUrl_Click = new RelayCommand<string>(this.OpenUrlExecute);
+    this.btnRetry_Click = new RelayCommand(() => this.RetryExecute());
+    this.btnCancel_Click = new RelayCommand(() => this.CancelExecute());
   }
 
   private void CancelExecute()
@@ -65,14 +65,14 @@ public class SeatCountExceededPageVM : BaseVM
     // the switch did not happen.
     EventHandler<string> seatCountExceededClosed = this.SeatCountExceededClosed;
     if (seatCountExceededClosed != null)
-      seatCountExceededClosed((object) null, (string) null);
+      seatCountExceededClosed(null, null);
     this.Hide();
   }
 
   private void RetryExecute()
   {
     this.lblError_Text = "";
-    this.ShowProgress((Action) (() =>
+    this.ShowProgress(() =>
     {
       string str;
       SeatCountProperties seatCountInfo;
@@ -82,7 +82,7 @@ public class SeatCountExceededPageVM : BaseVM
       {
         EventHandler<string> seatCountExceededClosed = this.SeatCountExceededClosed;
         if (seatCountExceededClosed != null)
-          seatCountExceededClosed((object) null, str);
+          seatCountExceededClosed(null, str);
         this.Hide();
       }
       else
@@ -94,13 +94,13 @@ public class SeatCountExceededPageVM : BaseVM
           if (seatCountInfo.DevicesAllowed <= 0 || seatCountInfo.DevicesUsed < 0)
             this.lblSeatCountMessage_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED");
           else
-            this.lblSeatCountMessage_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED_F", (object) seatCountInfo.DevicesUsed, (object) seatCountInfo.DevicesAllowed);
+            this.lblSeatCountMessage_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED_F", seatCountInfo.DevicesUsed, seatCountInfo.DevicesAllowed);
           this.lblError_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED_RETRY_FAILED");
         }
         else
           this.lblError_Text = str;
       }
-    }), BaseVM.Resx("JID_MC_MSG_SWITCHING_KEYCODE"), null);
+    }, BaseVM.Resx("JID_MC_MSG_SWITCHING_KEYCODE"), null);
   }
 
   private void OpenUrlExecute(string urlType)
@@ -124,7 +124,7 @@ public class SeatCountExceededPageVM : BaseVM
     if (seatCountProperties.DevicesAllowed <= 0 || seatCountProperties.DevicesUsed < 0)
       this.lblSeatCountMessage_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED");
     else
-      this.lblSeatCountMessage_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED_F", (object) seatCountProperties.DevicesUsed, (object) seatCountProperties.DevicesAllowed);
+      this.lblSeatCountMessage_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED_F", seatCountProperties.DevicesUsed, seatCountProperties.DevicesAllowed);
     // AddDevice and Manage must be non-null, or the page fails before the error text is cleared.
     this._addUrl = seatCountProperties.AddDevice.URL;
     this._manageUrl = seatCountProperties.Manage.URL;
