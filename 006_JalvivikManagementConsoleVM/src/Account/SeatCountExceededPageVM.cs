@@ -74,15 +74,15 @@ public class SeatCountExceededPageVM : BaseVM
     this.lblError_Text = "";
     this.ShowProgress(() =>
     {
-      string str;
+      string message;
       SeatCountProperties seatCountInfo;
       // Retries with the key code received in PrepareToShowExt. Runs under a progress indicator,
       // and the page closes only on success.
-      if (new FeaturesDataAccess().SwitchKeyCode(FeatureType.UnknownFeature, this._newCode, out str, out seatCountInfo))
+      if (new FeaturesDataAccess().SwitchKeyCode(FeatureType.UnknownFeature, this._newCode, out message, out seatCountInfo))
       {
         EventHandler<string> seatCountExceededClosed = this.SeatCountExceededClosed;
         if (seatCountExceededClosed != null)
-          seatCountExceededClosed(null, str);
+          seatCountExceededClosed(null, message);
         this.Hide();
       }
       else
@@ -98,7 +98,7 @@ public class SeatCountExceededPageVM : BaseVM
           this.lblError_Text = SeatCountExceededPageVM.Resx("JID_MC_MSG_ACCOUNT_SEATCOUNT_EXCEEDED_RETRY_FAILED");
         }
         else
-          this.lblError_Text = str;
+          this.lblError_Text = message;
       }
     }, BaseVM.Resx("JID_MC_MSG_SWITCHING_KEYCODE"), null);
   }
