@@ -63,8 +63,8 @@ public class ScamHistoryRecord
     ICommand bntShowDetails_Click,
     ICommand bntDelete_Click)
   {
-    string path = (string) null;
-    string str = (string) null;
+    string path = null;
+    string str = null;
     if (line.UIFileType == ScamDetector.UIFileType.FilePath)
     {
       // Path.GetFileName throws on paths with invalid characters; the exception is swallowed so
@@ -83,7 +83,7 @@ public class ScamHistoryRecord
     else
     {
       path = line.ItemPath;
-      str = (string) null;
+      str = null;
     }
     // TimeDesc is split around the first occurrence of TimeDecimal so the number can be styled
     // apart. With TimeDesc "5 days ago" and TimeDecimal "5", Pre is "" and Post is " days ago". If
@@ -91,7 +91,7 @@ public class ScamHistoryRecord
     return new ScamHistoryRecord()
     {
       Severity = line.Severity.ToString(),
-      IconPath = line.UIFileType == ScamDetector.UIFileType.FilePath ? line.ItemPath : (string) null,
+      IconPath = line.UIFileType == ScamDetector.UIFileType.FilePath ? line.ItemPath : null,
       Description = path,
       DescriptionTooltip = str,
       Result = line.Text,
@@ -328,10 +328,10 @@ public class ScamProtectionReportsVM : BaseVM
     : base(parent, ViewMode.View)
   {
     this.vmScanReportV2 = new ScamScanReportV2VM((BaseVM) this, ViewMode.Modal);
-    this.btnFilter_Click = (ICommand) new RelayCommand<string>(new Action<string>(this.OnFilterButtonClick));
-    this.btnRefresh_Click = (ICommand) new RelayCommand((Action) (() => this.Refresh()));
-    this.bntShowDetails_Click = (ICommand) new RelayCommand<string>(new Action<string>(this.ShowDetailsExecute));
-    this.bntDelete_Click = (ICommand) new RelayCommand<string>(new Action<string>(this.DeleteRecordExecute));
+    this.btnFilter_Click = new RelayCommand<string>(this.OnFilterButtonClick);
+    this.btnRefresh_Click = new RelayCommand(() => this.Refresh());
+    this.bntShowDetails_Click = new RelayCommand<string>(this.ShowDetailsExecute);
+    this.bntDelete_Click = new RelayCommand<string>(this.DeleteRecordExecute);
   }
 
   /// <summary>
@@ -412,14 +412,14 @@ public class ScamProtectionReportsVM : BaseVM
         Unknown = false
       }
     };
-    List<string> fullReport = new FeaturesDataAccess().GetFullReport(FeatureType.ETSScam, NewtonsoftHelper.SerializesObject((object) filterConfig));
+    List<string> fullReport = new FeaturesDataAccess().GetFullReport(FeatureType.ETSScam, NewtonsoftHelper.SerializesObject(filterConfig));
     if (fullReport?.Count > 0)
     {
       ScamDetector.ScamFullReport scamFullReport = NewtonsoftHelper.DeserializeObject<ScamDetector.ScamFullReport>(fullReport[0], true, false);
       // The previous list is kept if the report parses but has no lines; only the filter counts
       // are reset then.
       if (scamFullReport != null && scamFullReport.reportLines != null)
-        this.lstHistoryRecords = scamFullReport.reportLines.Select<ReportLineScam, ScamHistoryRecord>((Func<ReportLineScam, ScamHistoryRecord>) (line => ScamHistoryRecord.From(line, this.bntShowDetails_Click, this.bntDelete_Click))).ToList<ScamHistoryRecord>();
+        this.lstHistoryRecords = scamFullReport.reportLines.Select(line => ScamHistoryRecord.From(line, this.bntShowDetails_Click, this.bntDelete_Click)).ToList<ScamHistoryRecord>();
       if (scamFullReport?.scamQuickReport != null)
         this.BuildFilters(scamFullReport.scamQuickReport.TotalSafe, scamFullReport.scamQuickReport.TotalPotentialScam, scamFullReport.scamQuickReport.TotalScam);
       else
@@ -434,9 +434,9 @@ public class ScamProtectionReportsVM : BaseVM
 
   private void BuildFilters(long totalSafe, long totalPotentialScam, long totalScam)
   {
-    this.btnSafe_Text = Resx("JID_MC_CHK_SCAM_FILTER_SAFE", (object) totalSafe);
-    this.btnCaution_Text = Resx("JID_MC_CHK_SCAM_FILTER_CAUTION", (object) totalPotentialScam);
-    this.btnUnsafe_Text = Resx("JID_MC_CHK_SCAM_FILTER_UNSAFE", (object) totalScam);
+    this.btnSafe_Text = Resx("JID_MC_CHK_SCAM_FILTER_SAFE", totalSafe);
+    this.btnCaution_Text = Resx("JID_MC_CHK_SCAM_FILTER_CAUTION", totalPotentialScam);
+    this.btnUnsafe_Text = Resx("JID_MC_CHK_SCAM_FILTER_UNSAFE", totalScam);
     // The "no records" panel depends on the totals reported by the service, not on the number of
     // rows loaded.
     this.lstHistoryNoRecords_Visible = totalSafe + totalPotentialScam + totalScam == 0L;
@@ -517,7 +517,7 @@ public class ScamScanReportV2Model : BaseModel
     {
       PrintableVersion = report.GetPrintableReportCopy(),
       Header = ReportInfoLine.ReportInfoFrom(report.Lines[0], cmd, false, true),
-      Lines = report.Lines.Skip<ReportLine>(1).Select<ReportLine, ReportInfoLine>((Func<ReportLine, ReportInfoLine>) (line => ReportInfoLine.ReportInfoFrom(line, cmd, false, true))).ToList<ReportInfoLine>(),
+      Lines = report.Lines.Skip<ReportLine>(1).Select(line => ReportInfoLine.ReportInfoFrom(line, cmd, false, true)).ToList<ReportInfoLine>(),
       Actions = ReportInfoLine.ReportInfoFrom(report.Actions, cmd, false, true),
       _report = report
     };
@@ -667,8 +667,8 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
   public ScamScanReportV2VM(BaseVM parent, ViewMode viewMode = ViewMode.View)
     : base(parent, viewMode)
   {
-    this._btnReportAction = (ICommand) new ScamScanReportV2ActionCommand(this);
-    this._bntCopyToClipboard_Click = (ICommand) new ScamScanReportV2CopyToClipboardCommand(this);
+    this._btnReportAction = new ScamScanReportV2ActionCommand(this);
+    this._bntCopyToClipboard_Click = new ScamScanReportV2CopyToClipboardCommand(this);
   }
 
   /// <summary>
@@ -682,14 +682,14 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
     this.lblCopyPasteSuccessful_Visible = false;
     if (this._res != null && this.RescanResponse(this._res))
     {
-      this._res = (List<ResponseActionItem>) null;
+      this._res = null;
     }
     else
     {
       this.modelReport = ScamScanReportV2Model.From(report, this.btnReportAction);
       if (this.IsSelected)
         return;
-      this.ActionResponse = (ReportInfoLine) null;
+      this.ActionResponse = null;
       this.pnlDeleteWarning_Visible = false;
       this.Show(true, null);
     }
@@ -703,15 +703,15 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
   internal void Action(object parameter)
   {
     this.pnlDeleteWarning_Visible = false;
-    Task.Run((Action) (() =>
+    Task.Run(() =>
     {
       if (!(parameter is ReportLineActionInfo info))
         return;
-      this.ActionResponse = (ReportInfoLine) null;
-      List<ResponseActionItem> responce = (List<ResponseActionItem>) null;
+      this.ActionResponse = null;
+      List<ResponseActionItem> responce = null;
       if (info.item.Action == RequestedAction.Delete && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.DeleteFromQuarantine && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_DELTE_PROMPT")) || info.item.Action == RequestedAction.Restore && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")) || info.item.Action == RequestedAction.RestoreAndExclude && !this.AcceptDeleteWarning(ScamProtectionReportsVM.Resx("JID_MC_MSG_REPORTS_RESTORE_PROMPT")))
         return;
-      Action action = (Action) (() =>
+      Action action = () =>
       {
         FeaturesDataAccess featuresDataAccess = new FeaturesDataAccess();
         // Reports from scam scans run against feature value 6; all other scan modes use 2.
@@ -721,14 +721,14 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
         {
           info.item
         };
-        List<RequestActionItem> pItems = new List<RequestActionItem>((IEnumerable<RequestActionItem>) actionItemArray);
+        List<RequestActionItem> pItems = new List<RequestActionItem>(actionItemArray);
         responce = featuresDataAccess.ExecuteActions((FeatureType) productFeature, pItems);
         // A response with an execute packet is kept in _res so the next ShowReport consumes it.
         if (responce[0].RequestExecutePacket == null)
           return;
         this._res = responce;
-      });
-      Action onAfterExecution = (Action) (() =>
+      };
+      Action onAfterExecution = () =>
       {
         // Packet responses are handled through _res, so only direct results are shown as
         // ActionResponse here.
@@ -738,9 +738,9 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
         if (responce == null || responce.Count <= 0)
           return;
         this.ActionResponse = ReportInfoLine.ReportInfoFrom(responce[0].ReportLine, (ICommand) null, false, true);
-      });
+      };
       this.Perform(action, this.modelReport._report, ScamProtectionReportsVM.Resx("JID_MC_MSG_EXECUTING"), onAfterExecution);
-    }));
+    });
   }
 
   public bool RescanResponse(List<ResponseActionItem> res) => true;
@@ -761,11 +761,11 @@ public class ScamScanReportV2VM : BaseVM, IDisposable
     this.pnlDeleteWarning_Visible = true;
     AutoResetEvent warningResponse = new AutoResetEvent(false);
     bool actionResponse = false;
-    this.bntDeleteWarningResponse_Click = (ICommand) new RelayCommand<string>((Action<string>) (res =>
+    this.bntDeleteWarningResponse_Click = new RelayCommand<string>(res =>
     {
       actionResponse = bool.Parse(res);
       warningResponse.Set();
-    }));
+    });
     warningResponse.WaitOne(30000);
     this.pnlDeleteWarning_Visible = false;
     return actionResponse;
