@@ -63,27 +63,27 @@ public class ScamHistoryRecord
     ICommand bntShowDetails_Click,
     ICommand bntDelete_Click)
   {
-    string path = null;
-    string str = null;
+    string description = null;
+    string descriptionTooltip = null;
     if (line.UIFileType == ScamDetector.UIFileType.FilePath)
     {
       // Path.GetFileName throws on paths with invalid characters; the exception is swallowed so
       // the raw path is shown instead.
       try
       {
-        path = Path.GetFileName(line.ItemPath);
+        description = Path.GetFileName(line.ItemPath);
       }
       catch
       {
       }
-      if (path == null)
-        path = line.ItemPath;
-      str = line.ItemPath;
+      if (description == null)
+        description = line.ItemPath;
+      descriptionTooltip = line.ItemPath;
     }
     else
     {
-      path = line.ItemPath;
-      str = null;
+      description = line.ItemPath;
+      descriptionTooltip = null;
     }
     // TimeDesc is split around the first occurrence of TimeDecimal so the number can be styled
     // apart. With TimeDesc "5 days ago" and TimeDecimal "5", Pre is "" and Post is " days ago". If
@@ -92,8 +92,8 @@ public class ScamHistoryRecord
     {
       Severity = line.Severity.ToString(),
       IconPath = line.UIFileType == ScamDetector.UIFileType.FilePath ? line.ItemPath : null,
-      Description = path,
-      DescriptionTooltip = str,
+      Description = description,
+      DescriptionTooltip = descriptionTooltip,
       Result = line.Text,
       TimeDecimal = line.TimeDecimal,
       TimeDescPre = line.TimeDesc.IndexOf(line.TimeDecimal.ToString()) == -1 ? line.TimeDesc : line.TimeDesc.Remove(line.TimeDesc.IndexOf(line.TimeDecimal.ToString())),
