@@ -1296,28 +1296,28 @@ namespace Jalvivik.ObjectModule.Features
             {
                 if (!featureStat.Status.IsSecured)
                 {
-                    foreach (var item1111 in featureStat.Status.RemediationList)
+                    foreach (var remediation in featureStat.Status.RemediationList)
                     {
-                        if (item1111.Key == RemediationCommand.Renew)
+                        if (remediation.Key == RemediationCommand.Renew)
                         {
                             if(featureStat.Status.DaysToExpiration <= 0)
                                 results.Add(NotificationBuilder.Subscription.GetExpiredNotification(_productType,_featureType, featureStat.Status.DaysToExpiration));
                             else
                                 results.Add(NotificationBuilder.Subscription.GetNearExpirationNotification(_productType, _featureType, featureStat.Status.DaysToExpiration));
                         } 
-                        else if(item1111.Key == RemediationCommand.StartService)
+                        else if(remediation.Key == RemediationCommand.StartService)
                         {
-                            results.Add(NotificationBuilder.FeatureError.GetErrorNotification(_productType, _featureType, item1111.Key, -1, _hostingServicesSerialized));
+                            results.Add(NotificationBuilder.FeatureError.GetErrorNotification(_productType, _featureType, remediation.Key, -1, _hostingServicesSerialized));
                             break;
                         }
-                        else if (item1111.Key == RemediationCommand.StatusNotification)
+                        else if (remediation.Key == RemediationCommand.StatusNotification)
                         {
-                            results.Add(NotificationBuilder.FeatureError.GetErrorNotification(_productType, _featureType, item1111.Key, -1, ""));
+                            results.Add(NotificationBuilder.FeatureError.GetErrorNotification(_productType, _featureType, remediation.Key, -1, ""));
                             break;
                         }
-                        else if (item1111.Key != RemediationCommand.Worked)
+                        else if (remediation.Key != RemediationCommand.Worked)
                         {
-                            results.Add(NotificationBuilder.FeatureError.GetErrorNotification(_productType, _featureType, item1111.Key, -1, ""));
+                            results.Add(NotificationBuilder.FeatureError.GetErrorNotification(_productType, _featureType, remediation.Key, -1, ""));
                         }
                     }
                 }
