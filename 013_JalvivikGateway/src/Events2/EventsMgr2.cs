@@ -105,10 +105,10 @@ namespace Jalvivik.Gateway.Events2
               var tud = json.ToObject<TuneupDetect>();
               break;
             case eventType.TuneupNames:
-              var tumset = json.ToObject<TuneupName>();
+              var tuneupNames = json.ToObject<TuneupName>();
               break;
             case eventType.VulnerabilityNames:
-              var tumset2 = json.ToObject<TuneupName>();
+              var vulnerabilityNames = json.ToObject<TuneupName>();
               break;
             case eventType.Stream:
               var str = json.ToObject<Stream>();
