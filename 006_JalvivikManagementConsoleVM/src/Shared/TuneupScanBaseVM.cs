@@ -1050,24 +1050,24 @@ namespace Jalvivik.ManagementConsole.VM.Shared
         /// </summary>
         public TuneupScanMode GetScanMode(FeatureType featureType)
         {
-            TuneupPolicy pyty = null;
+            TuneupPolicy policy = null;
             if (featureType == FeatureType.TuneupFeature || featureType == FeatureType.FEATURE_TUNEUP_STAGING)
             {
                 // Only the policy subtype that matches the feature is requested, so that each
                 // feature's parser gets the records it expects.
-                pyty = TuneupPolicyPacket.GetTuneupPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeTuneupPolicy}));
+                policy = TuneupPolicyPacket.GetTuneupPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeTuneupPolicy}));
             }
             else if (featureType == FeatureType.VulnerabilityFeature || featureType == FeatureType.FEATURE_VULNERABILITY_STAGING)
             {
-                pyty =  TuneupPolicyPacket.GetVulnerabilityPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeVulnerabilityPolicy}));
+                policy =  TuneupPolicyPacket.GetVulnerabilityPolicy(_da.GetPolicies(featureType, new List<string>() { Protocol.Tuneup.SubTypeVulnerabilityPolicy}));
             }
 
             // The exception message names the tune-up method even when the vulnerability parser
             // was used.
-            if (pyty == null)
+            if (policy == null)
                 throw new Exception("TuneupPolicyPacket.GetTuneupProperties returned null");
 
-            return pyty.ScanMode;
+            return policy.ScanMode;
         }
 
         /// <summary>
