@@ -115,15 +115,15 @@ namespace Jalvivik.ManagementConsole.VM.Backup
 
             DevicesDataAccess da = new DevicesDataAccess();
             DevicePacket localdevice = da.GetLocalDevicePacket(false, false);
-            DeviceReport bodr = localdevice.GetBackupOverviewData(ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature), false);
+            DeviceReport backupOverview = localdevice.GetBackupOverviewData(ExManagementConsoleServices.GetFeatureType(FeatureType.BackupFeature), false);
 
             // Defaults to not installed when the report has no additional actions, no "installed"
             // key, or an empty value.
             bool installed = false;
-            if (bodr.AdditionalActions != null)
+            if (backupOverview.AdditionalActions != null)
             {
                 string strInstalled;
-                bodr.AdditionalActions.TryGetValue("installed", out strInstalled);
+                backupOverview.AdditionalActions.TryGetValue("installed", out strInstalled);
                 // A value Convert.ToBoolean cannot parse, such as "yes", is swallowed and leaves
                 // installed false rather than failing the page.
                 try
