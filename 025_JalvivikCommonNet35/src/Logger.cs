@@ -780,18 +780,18 @@ namespace Jalvivik.Common.Net35
                 string operationError = string.Empty;
                 // An empty return means the write failed. The second attempt goes to the same path
                 // with another ".log" appended, for example "app.log.log", before giving up.
-                string nlfp = WriteToFile(sb.ToString(), out operationError);
-                if (string.IsNullOrEmpty(nlfp))
+                string logPath = WriteToFile(sb.ToString(), out operationError);
+                if (string.IsNullOrEmpty(logPath))
                 {
-                    nlfp = WriteToFile(sb.ToString(), out operationError, logFilePath + LogFileExtension );
-                    if (string.IsNullOrEmpty(nlfp))
+                    logPath = WriteToFile(sb.ToString(), out operationError, logFilePath + LogFileExtension );
+                    if (string.IsNullOrEmpty(logPath))
                     {
                         // Thrown only so the catch below sends the formatted entry to the rescue
                         // files; callers receive an empty string, not this exception.
                         throw new InvalidOperationException("Failed '" + operationError + "' writing to: " + logFilePath);
                     }
                 }
-                return nlfp;
+                return logPath;
             }
             catch (Exception ex)
             {
