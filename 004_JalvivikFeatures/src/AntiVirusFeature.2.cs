@@ -54,7 +54,7 @@ namespace Jalvivik.Features
         /// We have to exclude svchost.exe from the camera and microphone detection
         /// to prevent the detector from kicking in every boot
         /// </summary>
-        private void _createCamNicExclusions()
+        private void _createCamMicExclusions()
         {
             try
             {
@@ -426,7 +426,7 @@ namespace Jalvivik.Features
             if (TODO.EnableCamMicDetector)
             {
                 //On Intel Windows platform, to avoid showing the NIC detection every time right after or before the boot
-                _createCamNicExclusions();
+                _createCamMicExclusions();
             }
 
             // The privacy check runs off the start thread, so OnStart returns before
