@@ -743,7 +743,7 @@ namespace Jalvivik.ObjectModule.Devices
                     // Lines are sorted by descending severity only when no line has a severity
                     // value above 4. Otherwise the build order is kept. LINQ's OrderByDescending
                     // is stable, so equal severities keep their order.
-                    if (!report.ReportLines.Any(x => (int)x.Severity > 4))
+                    if (!report.ReportLines.Any(x => x.Severity > ReportSeverity.High))
                     {
                         report.ReportLines = report.ReportLines.OrderByDescending(o => o.Severity).ToList<ReportLine>();
                     }
