@@ -2545,14 +2545,6 @@ namespace Jalvivik.DAL
                 parameters.Add(new KeyValuePair<string, string>("@id", id));
 
                 DataTable dbData = CommonDAL.GetDataBaseTable(string.IsNullOrEmpty(databasePath) ? CommonDAL.AntiVirusDataBaseFilePath : databasePath, AV_SQL_GET_ATTRIBUTE_VAL_BY_SCANID, parameters);
-                DBAttribute currentAttribute = DBAttribute.None;
-
-                try
-                {
-                    currentAttribute = (DBAttribute)Convert.ToInt32(dbData.Rows[0][0]);
-                }
-                catch { }
-                currentAttribute |= attribute;
 
                 parameters.Add(new KeyValuePair<string, string>("@Attributes", ((long)attribute).ToString()));
                 // The flags are ORed into every MalwareDetectPacket row of the scan, keeping each
