@@ -305,19 +305,10 @@ namespace Jalvivik.DAL
                 // below is never smaller than the sum of the listed groups. The zero check below
                 // guards the case where there are no counts.
                 ret.TotalScanned = 0;
-                int cnt = 0;
                 //recompute TotalScanned
                 foreach(var kp in ordered)
                 { 
-                    if(cnt< topX)
-                    {
-                        ret.TotalScanned += kp.Value; 
-                    }
-                    else
-                    {
-                        ret.TotalScanned += kp.Value;
-                    }
-                    cnt++;
+                    ret.TotalScanned += kp.Value;
                 }
                 //
                 URLCategoryBreakDown single = null;
