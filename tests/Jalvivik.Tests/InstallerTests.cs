@@ -16,7 +16,7 @@ using WebInstallerVM = Jalvivik.WebInstaller.VM.InteractivityVM;
 namespace Jalvivik.Tests
 {
     /// <summary>
-    /// Issue 17: the installer service's queued commands, the pre-setup's run of its two programs and
+    /// The installer service's queued commands, the pre-setup's run of its two programs and
     /// the web installer's download. The programs they run are one tiny managed exe built here:
     /// "helper.exe FILE CODE ..." writes its arguments to FILE and exits with CODE.
     /// </summary>

@@ -16,8 +16,8 @@ using Xunit;
 namespace Jalvivik.Tests
 {
     /// <summary>
-    /// Issue 16: the setup engine's choice of setup type and the welcome page's verification question.
-    /// Issue 31: install, upgrade and competitor removal steps, and the continued setup's queue. The
+    /// The setup engine's choice of setup type and the welcome page's verification question.
+    /// Install, upgrade and competitor removal steps, and the continued setup's queue. The
     /// packages and uninstallers they run are InstallerTests' helper.exe ("helper.exe FILE CODE").
     /// </summary>
     public class SetupTests
