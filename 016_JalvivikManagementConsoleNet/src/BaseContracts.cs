@@ -7,7 +7,7 @@ using System.ServiceModel;
 namespace Jalvivik.ManagementConsole.Net
 {
     /// <summary>
-    /// Kind of a ScanEvent; the members of both former halves (here and BaseScanClient.2.cs), joined.
+    /// Kind of a ScanEvent.
     /// </summary>
     public enum ScanEventType
     {
@@ -26,7 +26,7 @@ namespace Jalvivik.ManagementConsole.Net
 
     /// <summary>
     /// Message passed from InterpretData to the UI. The nullable fields are set only when the
-    /// packet carries them. (Joined with the half that stood in BaseScanClient.2.cs.)
+    /// packet carries them.
     /// </summary>
     public class ScanEvent : EventArgs
     {
