@@ -7,10 +7,10 @@ using System.ServiceProcess;
 namespace Jalvivik.ObjectModule;
 
 /// <summary>
-/// The one setup helper shared by the pre-setup (019), the setup engine (021), the setup UI
-/// (022/023), the service and the console: setup settings keys, package names, the continued
-/// install service and the pending-reboot flag. It rests on Jalvivik.Common.Net35 only, so the
-/// pre-setup can use it as well.
+/// The one setup helper shared by the pre-setup (Jalvivik.PreSetup.App), the setup engine (BaseSetup),
+/// the setup UI (Jalvivik.Setup), the service and the console: setup settings keys, package names,
+/// the continued install service and the pending-reboot flag. It rests on Jalvivik.Common.Net35
+/// only, so the pre-setup can use it as well.
 /// </summary>
 public class SetupHelper
 {
@@ -163,7 +163,7 @@ public class SetupHelper
 
 	/// <summary>
 	/// Prefix of a command that ContinuesInstall.Create plants under CompanyRunRootKey; the install
-	/// service (014 Executer) runs the commands named Setup and Setup_Norestart.
+	/// service (Jalvivik.InstallSrv.Executer) runs the commands named Setup and Setup_Norestart.
 	/// </summary>
 	public enum RunSetupType
 	{

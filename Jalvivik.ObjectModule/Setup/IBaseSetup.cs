@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Jalvivik.ObjectModule.Setup
 {
     /// <summary>
-    /// The steps of a setup as the setup UI drives them; BaseSetup (021) implements it.
+    /// The steps of a setup as the setup UI drives them; BaseSetup (the setup engine) implements it.
     /// </summary>
     public interface IBaseSetup : IDisposable
     {

@@ -2,7 +2,7 @@ namespace Jalvivik.ObjectModule.Setup
 {
     /// <summary>
     /// Input of the utility tool's InstallWSA command, written as encrypted JSON by
-    /// BaseSetup.InstallWSA (027 Program reads wrtdDllLocation and abortInstall).
+    /// BaseSetup.InstallWSA (JalvivikUtilityEx.Program reads wrtdDllLocation and abortInstall).
     /// </summary>
     public class TakeInstrallInfoCDLP
     {

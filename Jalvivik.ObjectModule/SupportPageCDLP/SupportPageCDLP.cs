@@ -4,7 +4,7 @@ namespace Jalvivik.ObjectModule.SupportPageCDLP
 {
     /// <summary>
     /// What the support page shows: product name and version, the help links per entitled feature
-    /// and the general links (help, terms, privacy). The brand compiler (027 BrandCompiler) fills
+    /// and the general links (help, terms, privacy). The brand compiler (JalvivikUtilityEx.BrandCompiler) fills
     /// the brand tokens of this file, so the brand site address is kept here.
     /// </summary>
     public class SupportPageCDLP

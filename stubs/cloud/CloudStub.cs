@@ -1,4 +1,4 @@
-// Stand-in for the vendor cloud that 013_JalvivikGateway talks to (devices, in-product messages,
+// Stand-in for the vendor cloud that Jalvivik.Gateway talks to (devices, in-product messages,
 // commands, consumer and SMB events, telemetry, request-config policies, geo location, product
 // update check, account login, mail, the backup provider's sign-in, entitlement/activation).
 // A small local HTTP server (System.Net.HttpListener) that answers from what it is sent: devices it

@@ -1,4 +1,4 @@
-// Stand-in for the VPN app: the host program that 004 VPNManager drives through the VPN SDK's pipe
+// Stand-in for the VPN app: the host program that Jalvivik.Features.VPNManager drives through the VPN SDK's pipe
 // (stubs/vpnsdk, IPC.Client.Lib.ClientPipe). It listens on the SDK's pipe, reads one command a line
 // ({"Command","SessionID","Params"}) and answers each with one IpcStatusLogger line on the same
 // session, computed from its state:

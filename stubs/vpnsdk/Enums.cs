@@ -1,5 +1,5 @@
 // Stand-in for the VPN app SDK (IPC.Client.Lib.Enums, IPC.Core.Enums), which is not served:
-// the enums that 004 VPNManager and 007 VPNHelper use.
+// the enums that Jalvivik.Features.VPNManager and Jalvivik.ObjectModule.VPN.VPNHelper use.
 namespace IPC.Client.Lib.Enums
 {
     /// <summary>
@@ -53,7 +53,7 @@ namespace IPC.Core.Enums
 
     /// <summary>
     /// The commands the VPN app takes, by the values sent on the pipe. The three location requests
-    /// carry the values that 004 VPNFeature also sends as literals when it asks for them again.
+    /// carry the values that Jalvivik.Features.VPNFeature also sends as literals when it asks for them again.
     /// </summary>
     public static class IPCCommands
     {

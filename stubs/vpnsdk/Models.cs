@@ -1,5 +1,5 @@
 // Stand-in for the VPN app SDK (IPC.Client.Lib.Models, IPC.Core.Models), which is not served:
-// the data that the VPN app and 004 VPNManager exchange as JSON.
+// the data that the VPN app and Jalvivik.Features.VPNManager exchange as JSON.
 using System;
 using IPC.Client.Lib.Enums;
 

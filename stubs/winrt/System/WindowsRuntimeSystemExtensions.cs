@@ -1,5 +1,5 @@
 // Stands in for System.WindowsRuntimeSystemExtensions (System.Runtime.WindowsRuntime), the member
-// 020 Privacy calls: the Task of a WinRT operation.
+// Jalvivik.Privacy calls: the Task of a WinRT operation.
 using System.Threading.Tasks;
 using Windows.Foundation;
 

@@ -1,4 +1,4 @@
-// Stands in for Windows.ApplicationModel.Package (WinRT), the members 020 Privacy calls: an
+// Stands in for Windows.ApplicationModel.Package (WinRT), the members Jalvivik.Privacy calls: an
 // installed package read from its folder name and its AppxManifest.xml (see PackageManager).
 using System;
 using System.IO;

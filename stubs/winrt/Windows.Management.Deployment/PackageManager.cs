@@ -1,4 +1,4 @@
-// Stands in for Windows.Management.Deployment.PackageManager (WinRT), the members 020 Privacy calls.
+// Stands in for Windows.Management.Deployment.PackageManager (WinRT), the members Jalvivik.Privacy calls.
 // Lists the packages installed under <ProgramFiles>\WindowsApps, one folder per package named
 // Name_Version_Architecture_ResourceId_PublisherId, each holding its AppxManifest.xml. Every user
 // counts as registered for every installed package.

@@ -1,4 +1,4 @@
-// Stands in for Windows.Storage.FileIO (WinRT), the member 020 Privacy calls: reads a file's text.
+// Stands in for Windows.Storage.FileIO (WinRT), the member Jalvivik.Privacy calls: reads a file's text.
 using System.IO;
 using System.Threading.Tasks;
 using Windows.Foundation;

@@ -1,4 +1,4 @@
-// Stands in for Windows.Storage.StorageFolder (WinRT), the member 020 Privacy calls: a folder on disk.
+// Stands in for Windows.Storage.StorageFolder (WinRT), the member Jalvivik.Privacy calls: a folder on disk.
 using System.IO;
 using System.Threading.Tasks;
 using Windows.Foundation;
