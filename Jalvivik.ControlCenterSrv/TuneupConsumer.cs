@@ -246,7 +246,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, true, detailedReport?.IDs);
                                         }
                                     }
                                     else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
@@ -255,7 +255,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.VulnerabilityRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(VulnerabilityEvent.CompletedScheduled), categories, _scanResponsePacket.Val, true, detailedReport?.IDs);
                                         }
                                     }
                                 }
@@ -268,7 +268,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastCleanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedOnDemand), categories, _scanResponsePacket.Val, false, detailedReport?.IDs);
                                         }
                                     }
                                     else if (_scanResponsePacket.ScanMode == TuneupScanMode.Scan)
@@ -277,7 +277,7 @@ namespace Jalvivik.ControlCenterSrv
                                         RegHelper.SetLongValue(GlobalVar.TuneupRootKey, GlobalVar.LastScanTimeRegVal, unixTime);
                                         if (_scanResponsePacket.ResultSucceeded && _scanResponsePacket.Val != "0")
                                         {
-                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport.IDs);
+                                            EventsMgr2.PushTuneupEvent(_scanResponsePacket.StandAlone ? ProductType.TuneupStandAloneProduct : ProductType.SuiteProduct, EventComponentID.User, EventFeatureID.Performance, nameof(PerformanceEvent.CompletedScheduled), categories, _scanResponsePacket.Val, false, detailedReport?.IDs);
                                         }
                                     }
                                     

@@ -183,6 +183,22 @@ namespace Jalvivik.Tests
             Assert.Equal(cleaned + 5, total(1));
         }
 
+        // A successful SecureNow scan whose answer carries no scan statistics (so no detailed report) still
+        // releases the SecureNow step, which waits for it with the event its start made.
+        [Fact]
+        public void SecureNowScanCompletedWithoutStats_SignalsSecureNow()
+        {
+            var consumer = new TuneupConsumer();
+            consumer.Set(new Controller { _featureWcfService = _service });
+            var feature = _service.GetFeature(typeof(TuneupFeature));
+            feature.SecureNowEvent = new AutoResetEvent(false);
+            var result = new TuneupScanResponsePacket(Protocol.Tuneup.SecureNowChannelID, "") { Result = Protocol.Result.Succeeded, Val = "2" };
+
+            consumer.OnNewEvent(new EventItem(Protocol.Tuneup.Type, result.channelid, EventPriority.High, result.ToJson()));
+
+            Assert.True(feature.SecureNowEvent.WaitOne(0));
+        }
+
         [Fact]
         public void ScanNow_InvalidScanType_IsAnsweredWithAnError()
         {
