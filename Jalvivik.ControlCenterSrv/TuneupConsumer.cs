@@ -318,11 +318,13 @@ namespace Jalvivik.ControlCenterSrv
                                                     if (email.Value)
                                                     {
                                                         Logger.Instance.Warn("TuneupConsumer Generating Email report now...");
+                                                        string scanID = _scanResponsePacket.ScanID;
+                                                        var featureType = _scanResponsePacket.GetFeatureType();
                                                         new Task(() =>
                                                         {
-                                                            var report = baseFeature.GetScanReport(_scanResponsePacket.ScanID);
+                                                            var report = baseFeature.GetScanReport(scanID);
                                                             _generateScanReport(
-                                                                _scanResponsePacket.GetFeatureType() ==
+                                                                featureType ==
                                                                 FeatureType.TuneupFeature
                                                                     ? SuiteTypeMgr.Instance.GetSuiteTag
                                                                     : SuiteTypeTag.TuneupSA, report,
