@@ -541,22 +541,33 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
         }
 
         /// <summary>
-        /// Stops event delivery from the client while the screen is hidden.
+        /// Stops event delivery from the client while the screen is hidden. Before any run has
+        /// created a client there is nothing to stop.
         /// </summary>
         public override void PrepareToHide() {
-            _backupClient.StopListening();
+            _backupClient?.StopListening();
         }
 
         /// <summary>
         /// StartBackup sets _retry when it is called while the worker is still busy. Once the
         /// previous run finishes, the worker starts exactly once more with the RequestPacket
-        /// already stored, and then the flag is cleared.
+        /// already stored, and then the flag is cleared. Otherwise a run whose worker threw is
+        /// shown as failed, with the error's message.
         /// </summary>
         private void BackupWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
             //Incase the Backup Progress Form is Closed when backup is being performed on other thread worker is started twice 
             if (_retry) {
                 BackupWorker.RunWorkerAsync();
                 _retry = false;
+            }
+            else if (e.Error != null) {
+                Logger.Instance.Error("Backup.BackupWorker_RunWorkerCompleted - error:" + e.Error);
+                progress_status = "Failure";
+                lblStatus_Text = Resx("JID_MCD_LABEL_BACKUP_STATUS_FAILED");
+                lblPath_Text = e.Error.Message;
+                pnlErrorMessage_Visible = true;
+                pnlScanControls_Visible = false;
+                pnlBackFromScanControls_Visible = true;
             }
         }
 
@@ -865,9 +876,10 @@ namespace Jalvivik.ManagementConsole.VM.Backup {
             InitializeUI();
 
             // While a run is still active, the old client stops listening so its events no longer
-            // reach this screen, and the new run is deferred to RunWorkerCompleted.
+            // reach this screen, and the new run is deferred to RunWorkerCompleted. A first run
+            // that has not yet created its client has none to stop.
             if (BackupWorker.IsBusy) {
-                _backupClient.StopListening();
+                _backupClient?.StopListening();
                 _retry = true;
             }
             else {

@@ -246,5 +246,23 @@ namespace Jalvivik.Tests
             var mask = rule.SiteFilters.FilterCategoriesMask.DeserializeObject<List<URLCategoryGroupItem>>();
             Assert.Equal(new[] { true, true }, mask.Select(c => c.enabled).ToArray());
         }
+
+        // Back up a request that holds no policy: the screen hides before any run made its client, a
+        // second start while the first run is in its worker is queued, and the worker's failure is
+        // shown as a failed backup.
+        [Fact]
+        public void BackupNow_OfARequestWithoutPolicy_StartedTwice_ShowsTheFailure()
+        {
+            var vm = new Jalvivik.ManagementConsole.VM.Backup.BackupNowVM(ViewNavigation.MainWindowVM);
+            var failed = new System.Threading.ManualResetEventSlim();
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == "pnlBackFromScanControls_Visible") failed.Set(); };
+
+            vm.PrepareToHide();
+            vm.StartBackup(new BackupRequestPacket("channel"));
+            vm.StartBackup(new BackupRequestPacket("channel"));
+
+            Assert.True(failed.Wait(10000));
+            Assert.Equal("Failure", vm.progress_status);
+        }
     }
 }
