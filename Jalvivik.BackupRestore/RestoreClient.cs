@@ -663,8 +663,6 @@ namespace Jalvivik.BackupRestore
                 response.SetCompleted(Jalvivik.ObjectModule.Protocol.Restore.SubTypeRestoreResponse, channelID, bRes,
                     ResourceMgr.Instance.GetStringValue("JID_RestoreSessionCompleted", ""), lastRestorePacket);
                 _ipcHighClient.WriteW(channelID, response.ToJson());
-                // Set only after the closing packet has gone out on the high queue.
-                bRes = true;
 
                 // Every early exit jumps here with jidErr set, skipping the job run. The finally
                 // block still runs and the method returns false.
@@ -683,9 +681,8 @@ namespace Jalvivik.BackupRestore
                 
             }
 
-            // Returns true only when no JID error was set and bRes is true. bRes is forced to true
-            // after a normal run, so once runner.Run returns without throwing, this is true
-            // whatever state the callbacks reported.
+            // Returns true only when no JID error was set and bRes is true, which is the state the
+            // callbacks reported: false after a Faulted or Cancelled completion.
             return bRes && string.IsNullOrEmpty(jidErr);
         }
         
