@@ -627,7 +627,6 @@ namespace Jalvivik.BackupRestore
                 // was built.
                 response.SetCompleted(Protocol.Restore.SubTypeRestoreResponse, request.channelid, request.ScanFeatureType, bRes, Jalvivik.ObjectModule.ResourceMgr.Instance.GetStringValue("JID_RestoreSessionCompleted", ""), lastRestorePacket);
                 _ipcHighClient.WriteW(request.channelid, response.ToJson());
-                bRes = true;
 
 
 
@@ -646,9 +645,9 @@ namespace Jalvivik.BackupRestore
                 lastRestorePacket = String.Empty;
             }
 
-            // The result is true only when a callback or the step after Run set bRes and no jidErr
-            // code was set. An exception sets jidErr to JID_InternalError unless a more specific
-            // code was already there.
+            // The result is true only when the completion callback set bRes (a Failure leaves it
+            // false) and no jidErr code was set. An exception sets jidErr to JID_InternalError
+            // unless a more specific code was already there.
             return (bRes && string.IsNullOrEmpty(jidErr));
         }
 
