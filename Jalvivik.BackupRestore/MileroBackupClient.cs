@@ -380,8 +380,8 @@ namespace Jalvivik.BackupRestore
 
         /// <summary>
         /// Runs one backup through _backupNow and relays its callbacks as response packets on the
-        /// request's channel. Returns true only when no error code was produced. jidErr carries a
-        /// resource key naming the failure.
+        /// request's channel. Returns true only when OnComplete reported a completed backup and no
+        /// error code was produced. jidErr carries a resource key naming the failure.
         /// </summary>
         public bool ScanNow(BackupPolicy policy, BackupRequestPacket request, out string jidErr)
         {
@@ -574,10 +574,9 @@ namespace Jalvivik.BackupRestore
                         stopwatch.Stop();
                     });
 
-                // _backupNow returns after marking items and waiting 5 s, while its feed task
-                // keeps running. Callbacks can therefore still fire after this point. If no
-                // progress has arrived yet, lastProgressPacket is empty and the finalizing loop is
-                // skipped.
+                // _backupNow returns once its feed task has ended, after OnComplete or with
+                // jidErr set when the feed failed. If no progress has arrived, lastProgressPacket
+                // is empty and the finalizing loop is skipped.
                 stopwatch.Stop();
                 Logger.Instance.Trace("RunBackup - will chase progress...");
                 
@@ -611,9 +610,6 @@ namespace Jalvivik.BackupRestore
                     // do nothing
                 }
 
-                // Getting here without an exception sets bRes to true, whatever a callback set.
-                // The result then depends only on jidErr.
-                bRes = true;
             }
             catch (Exception ex)
             {
@@ -628,7 +624,8 @@ namespace Jalvivik.BackupRestore
                 lastProgressPacket = string.Empty;
             }
 
-            // Success needs both a true bRes and an empty error code.
+            // Success needs both a true bRes, which OnComplete sets only for a completed
+            // backup, and an empty error code.
             return bRes && string.IsNullOrEmpty(jidErr);
         }
 
@@ -699,8 +696,8 @@ namespace Jalvivik.BackupRestore
         /// <summary>
         /// Starts a background task that follows the agent's state feed and raises OnStart,
         /// OnProgress and OnComplete. It then marks the policy's selected files and folders as
-        /// checked in the agent and waits 5 s before returning. The task outlives this method, so
-        /// the callbacks run on a thread-pool thread after the method returns.
+        /// checked in the agent and waits for the task to end before returning. The callbacks run
+        /// on the task's thread-pool thread; a failure of the task sets jidErr.
         /// </summary>
         public void _backupNow(BackupPolicy policy, out string jidErr, Action<MileroBackupJobProgressContract> OnStart = null, Action<MileroBackupJobProgressContract> OnProgress = null, Action<MileroBackupJobProgressContract> OnComplete = null)
         {
@@ -752,7 +749,7 @@ namespace Jalvivik.BackupRestore
                     return;
                 }
 
-                Task.Run(() =>
+                var feedTask = Task.Run(() =>
                 {
                     // Each pass opens a fresh request to the feed. When the stream ends without a
                     // completion, the loop reconnects and raises OnStart again.
@@ -1047,9 +1044,9 @@ namespace Jalvivik.BackupRestore
                     }
                 }
 
-                // This wait gives the feed task time to pick up the first states before control
-                // returns to ScanNow.
-                Thread.Sleep(5000);
+                // This wait holds until the feed task has ended, so ScanNow reports the backup's
+                // end. A feed that failed throws here and lands in the catch below.
+                feedTask.Wait();
             }
             catch (Exception ex)
             {
