@@ -490,13 +490,12 @@ namespace Jalvivik.ManagementConsole.VM.Backup
         }
 
         /// <summary>
-        /// Expects a restore to have been started, since it uses the client directly. Stopping
-        /// listening keeps events from a run that continues in the background from updating a
-        /// hidden screen.
+        /// Stopping listening keeps events from a run that continues in the background from
+        /// updating a hidden screen. Before any run has created a client there is nothing to stop.
         /// </summary>
         public override void PrepareToHide()
         {
-            _backupClient.StopListening();
+            _backupClient?.StopListening();
             _timer.Stop();
         }
 
@@ -753,7 +752,7 @@ namespace Jalvivik.ManagementConsole.VM.Backup
 
             if (BackupWorker.IsBusy)
             {
-                _backupClient.StopListening();
+                _backupClient?.StopListening();
                 _retry = true;
             }
             else
