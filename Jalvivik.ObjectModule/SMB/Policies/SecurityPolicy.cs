@@ -172,7 +172,7 @@ namespace Jalvivik.ObjectModule.SMB.Policies
                 // Encoding.GetBytes writes no byte-order mark. The file holds only the UTF-8 bytes
                 // of the JSON text.
                 System.IO.File.WriteAllBytes(_filePath, Encoding.UTF8.GetBytes(jsonStr));
-
+                return true;
             }
             catch (Exception ex)
             {
