@@ -6,6 +6,7 @@ using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.NotificationCenter;
+using Jalvivik.ObjectModule.SMB.Policies;
 using Xunit;
 using static Jalvivik.ObjectModule.CloudEvents.Events;
 
@@ -100,6 +101,21 @@ namespace Jalvivik.Tests
             {
                 NotificationCenter.Instance.DeleteNotificationFromCache(ProductType.SuiteProduct, cached.ID);
             }
+        }
+
+        // The built-in security policy, written where no policy came from the cloud, is read back by the
+        // scanner's and the application control's imports.
+        [Fact]
+        public void SecurityPolicy_DefaultPolicy_IsWrittenAndImports()
+        {
+            Directories.Init();
+            File.Delete(SecurityPolicy._filePath);
+            Assert.True(SecurityPolicy.GenerateDefault());
+            string policy = File.ReadAllText(SecurityPolicy._filePath);
+            Assert.True(SecurityPolicy.ImportAMSettings(policy, out var am, out _, out _));
+            Assert.Equal((int)AVScannerPolicyPacket.SliderVal.Recommended, am["SliderMode"]);
+            Assert.True(SecurityPolicy.ImportATCSettings(policy, out var atc, out _));
+            Assert.Equal((int)AVScannerPolicyPacket.AVCThresholdLevel.Recommended, atc["AVCThreshold"]);
         }
     }
 }

@@ -83,6 +83,7 @@ namespace Jalvivik.ObjectModule.SMB.Policies
                     // common
                     {
                         "common", new JObject  {
+                             { "slider", ((int)AVScannerPolicyPacket.SliderVal.Recommended).ToString() },
                              { "maxArchivesNestedLevel", "10"},
                              { "allowUserShellExclude", "false" }
                         }
@@ -102,7 +103,11 @@ namespace Jalvivik.ObjectModule.SMB.Policies
                              { "scanArchives", "true" },
                              { "scanRootKit", "true" },
                              { "scanOneDriveFiles", "false" },
-                             { "scanUsb", "true" }
+                             { "scanUsb", "true" },
+                             { "onDemandScanCpuSlider", "0" },
+                             { "scheduledScanCpuSlider", "0" },
+                             { "onDemandScanCpuLoad", "0" },
+                             { "scheduledScanCpuLoad", "0" }
                         }
                     },
                     // DownloadScanner
@@ -131,6 +136,8 @@ namespace Jalvivik.ObjectModule.SMB.Policies
                     {
                         "appControl", new JObject            {
                              { "enabled", "true"},
+                             { "slider", ((int)AVScannerPolicyPacket.SliderVal.Recommended).ToString() },
+                             { "threshold", ((int)AVScannerPolicyPacket.AVCThresholdLevel.Recommended).ToString() },
                              { "cleanModifiedTraces", "true"},
                              { "cleanCreatedTraces", "true"},
                              { "performanceMode", "false"},
