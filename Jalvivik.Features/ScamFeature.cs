@@ -263,7 +263,6 @@ namespace Jalvivik.Features
                 if (!requestPacket.GetPacket(data))
                     throw new InvalidOperationException("Failed to GetPacket from:" + data + ", channelid:" + channelid);
 
-                deleteScanedFile = requestPacket.ScamItems.ElementAt(0).deleteAfterScan;
                 filePath = requestPacket.ScamItems.ElementAt(0).path;
 
                 if (requestPacket.ScanRequestedBy != Protocol.RequestedByShellExtension && requestPacket.ScanRequestedBy != Protocol.RequestedByManagementConsole)
@@ -277,6 +276,7 @@ namespace Jalvivik.Features
                 }
                 else
                 {
+                    deleteScanedFile = requestPacket.ScamItems.ElementAt(0).deleteAfterScan;
                     if (!ServiceHelper.AreRunning(_hostingServices))
                     {
                         Jalvivik.Common.Logger.Instance.Error(string.Format("{0} ScanNowSync - Feature service not running, channelid:{1}, trying to start services {2}...", _featureType, channelid, _hostingServices), false);

@@ -647,6 +647,19 @@ namespace Jalvivik.Tests
             Assert.Contains("scamQuickReport", Assert.Single(_service.GetFullReport(FeatureType.ETSScam, NewtonsoftHelper.SerializesObject(filter))));
         }
 
+        // A check the licence refuses leaves the file it names in place, though the request asks to delete it after the scan.
+        [Fact]
+        public void ScamCheck_RefusedWithoutLicence_KeepsTheNamedFile()
+        {
+            string channel = Guid.NewGuid().ToString(), file = Path.Combine(TestEnv.Root, channel + ".txt");
+            File.WriteAllText(file, "pasted text");
+            var request = new ScamScanRequestPacket(channel, Protocol.RequestedByManagementConsole);
+            request.ScamItems = new List<ScamItem> { new ScamItem { path = file, deleteAfterScan = true } };
+
+            Assert.False(_service.ScanNowSync(FeatureType.FT_ScamDetector, channel, request.ToJson()).ResultOk);
+            Assert.True(File.Exists(file));
+        }
+
         // ID theft (hosted by the web filter service) and application control (part of the AV engine)
         // answer the console; neither is installed here, so each asks to be.
         [Fact]
