@@ -493,7 +493,7 @@ namespace Jalvivik.Features
 
         public override bool OnStop(List<Thread> threads, List<Task> tasks)
         {
-            _stopped = false;
+            _stopped = true;
 
             // The snooze thread is added to the caller's list so shutdown can wait for it after
             // StopSnooze.

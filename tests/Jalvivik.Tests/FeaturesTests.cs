@@ -819,6 +819,17 @@ namespace Jalvivik.Tests
             Assert.Equal(Protection.On, _service.GetProtectionStatus(FeatureType.AVCFeature));
         }
 
+        // Once the ATC feature is stopped (the service stops), an update of the VIP applications aborts.
+        [Fact]
+        public void AtcVipUpdate_AfterTheFeatureStopped_Aborts()
+        {
+            var feature = new AntiVirusAVCFeature();
+            feature.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            string app = Path.Combine(TestEnv.Root, Guid.NewGuid() + ".exe");
+            File.WriteAllText(app, "vip");
+            Assert.False(feature.UpdateVIPApps(new List<string> { app }));
+        }
+
         List<ApplicationItem> AllowList()
         {
             var policy = _service.GetPolicies(FeatureType.AVCFeature, new List<string> { Protocol.AVScanner.SubTypeAVCAllowList }).Single();
