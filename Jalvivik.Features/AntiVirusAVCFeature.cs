@@ -113,8 +113,8 @@ namespace Jalvivik.Features
             }
             catch (Exception ex)
             {
-                // On an exception ret keeps its current value, so a failure after the update can
-                // still return true.
+                // Any exception fails the exclusion.
+                ret = false;
                 Logger.Instance.Error("AntiVirusAVCFeature ExcludeFromScan - Error " + ex.Message, false);
             }
             finally

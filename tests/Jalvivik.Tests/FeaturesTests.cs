@@ -819,6 +819,16 @@ namespace Jalvivik.Tests
             Assert.Equal(Protection.On, _service.GetProtectionStatus(FeatureType.AVCFeature));
         }
 
+        // An application in use (held open without sharing) can't be hashed: its exclusion from ATC monitoring is not stored.
+        [Fact]
+        public void AtcExclusion_OfAnApplicationInUse_Fails()
+        {
+            string app = Path.Combine(TestEnv.Root, Guid.NewGuid() + ".exe");
+            File.WriteAllText(app, "in use");
+            using (new FileStream(app, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(new AntiVirusAVCFeature().ExcludeFromScan(new List<string> { app }, AVExcludeMask.att_EXCLUDE_ATC_MONITORING));
+        }
+
         // Once the ATC feature is stopped (the service stops), an update of the VIP applications aborts.
         [Fact]
         public void AtcVipUpdate_AfterTheFeatureStopped_Aborts()
