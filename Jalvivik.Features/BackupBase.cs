@@ -144,8 +144,8 @@ namespace Jalvivik.Features
         BackupRestore.IBaseBackupClient _backupClient;
 
         /// <summary>
-        /// The cache refresh runs only for sdk_Milero. For every other SDK type this does
-        /// nothing.
+        /// The cache refresh runs only for InfraScale and sdk_Milero. For every other SDK type
+        /// this does nothing.
         /// </summary>
         void _updateCache(string by, int millisecondsTimeout = 60000)
         {
@@ -153,7 +153,7 @@ namespace Jalvivik.Features
             if (_backupSDKType == BackupSDKType.StandAloneMilero)
             {
             }
-            else if (_backupSDKType == BackupSDKType.Milero)
+            else if (_backupSDKType == BackupSDKType.Milero || _backupSDKType == BackupSDKType.InfraScale)
             {
                 _updateInfraScaleCache(by, millisecondsTimeout);
             }

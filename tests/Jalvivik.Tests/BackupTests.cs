@@ -6,11 +6,14 @@ using System.Net.Sockets;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Jalvivik.BackupRestore;
 using Jalvivik.Common;
 using Jalvivik.Features;
 using Jalvivik.ObjectModule;
 using Jalvivik.ObjectModule.Backup;
+using Jalvivik.ObjectModule.Features;
 using Jalvivik.ObjectModule.Net;
 using Jalvivik.ObjectModule.Restore;
 using Newtonsoft.Json;
@@ -51,6 +54,17 @@ namespace Jalvivik.Tests
                 Assert.Equal(channel, response.channelid);
                 Assert.True(response.NotEntitled);
             }
+        }
+
+        // On the Infrascale SDK (the install's SDKType 1) the start refreshes the overview and ROI cache: the refresh
+        // is counted, and one that got no figures is retried on the scheduler's ticks.
+        [Fact]
+        public void InfraScaleBackup_Start_RefreshesTheCache()
+        {
+            var feature = new BackupFeature();
+            typeof(BaseFeature).GetField("_backupSDKType", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(feature, BackupSDKType.InfraScale);
+            feature.OnStart(new RestoreFeature());
+            Assert.True(SpinWait.SpinUntil(() => feature.OverviewPageAttempts != 0, 20000));
         }
 
         // The console's backup selection is kept in the install folder's Backup\Databases, which the service's start makes
