@@ -316,8 +316,8 @@ namespace Jalvivik.Features
                     {
                         Logger.Instance.Trace("AntiVirus SecureNow - Attempting to run Full Scan ...");
                         // Polls once a second while the named initializing event is active,
-                        // reporting 1% each time. Stopping the feature ends the loop, and the scan
-                        // request below is still built and sent.
+                        // reporting 1% each time. Stopping the feature ends the loop, and then no
+                        // scan is started or waited on.
                         while (!_stopped)
                         {
                             if (!Events.IsActive("Global\\AMRT_INITILIAZING_EVENT"))
@@ -331,7 +331,7 @@ namespace Jalvivik.Features
                         // Reset before starting the scan so a signal left over from the signature
                         // update cannot release the wait below early.
                         _secureNowEvent.Reset();
-                        if (this.ScanNow(channelID.ToString(),
+                        if (!_stopped && this.ScanNow(channelID.ToString(),
                                     avScanRequestPacket.ToJson()))
                         {
                             Logger.Instance.Trace("AntiVirus SecureNow - Will wait for Full Scan to compelte.");
