@@ -113,8 +113,8 @@ namespace Jalvivik.Features
             }
             catch (Exception ex)
             {
-                // On an exception ret keeps its current value, so a failure after the update can
-                // still return true.
+                // Any exception fails the exclusion.
+                ret = false;
                 Logger.Instance.Error("AntiVirusAVCFeature ExcludeFromScan - Error " + ex.Message, false);
             }
             finally
@@ -493,7 +493,7 @@ namespace Jalvivik.Features
 
         public override bool OnStop(List<Thread> threads, List<Task> tasks)
         {
-            _stopped = false;
+            _stopped = true;
 
             // The snooze thread is added to the caller's list so shutdown can wait for it after
             // StopSnooze.

@@ -647,6 +647,19 @@ namespace Jalvivik.Tests
             Assert.Contains("scamQuickReport", Assert.Single(_service.GetFullReport(FeatureType.ETSScam, NewtonsoftHelper.SerializesObject(filter))));
         }
 
+        // A check the licence refuses leaves the file it names in place, though the request asks to delete it after the scan.
+        [Fact]
+        public void ScamCheck_RefusedWithoutLicence_KeepsTheNamedFile()
+        {
+            string channel = Guid.NewGuid().ToString(), file = Path.Combine(TestEnv.Root, channel + ".txt");
+            File.WriteAllText(file, "pasted text");
+            var request = new ScamScanRequestPacket(channel, Protocol.RequestedByManagementConsole);
+            request.ScamItems = new List<ScamItem> { new ScamItem { path = file, deleteAfterScan = true } };
+
+            Assert.False(_service.ScanNowSync(FeatureType.FT_ScamDetector, channel, request.ToJson()).ResultOk);
+            Assert.True(File.Exists(file));
+        }
+
         // ID theft (hosted by the web filter service) and application control (part of the AV engine)
         // answer the console; neither is installed here, so each asks to be.
         [Fact]
@@ -804,6 +817,27 @@ namespace Jalvivik.Tests
             Assert.True(_service.SetProtectionStatus(FeatureType.AVCFeature, Protection.On));
             Assert.False(_service.SetProtectionStatus(FeatureType.AVCFeature, "7"));
             Assert.Equal(Protection.On, _service.GetProtectionStatus(FeatureType.AVCFeature));
+        }
+
+        // An application in use (held open without sharing) can't be hashed: its exclusion from ATC monitoring is not stored.
+        [Fact]
+        public void AtcExclusion_OfAnApplicationInUse_Fails()
+        {
+            string app = Path.Combine(TestEnv.Root, Guid.NewGuid() + ".exe");
+            File.WriteAllText(app, "in use");
+            using (new FileStream(app, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(new AntiVirusAVCFeature().ExcludeFromScan(new List<string> { app }, AVExcludeMask.att_EXCLUDE_ATC_MONITORING));
+        }
+
+        // Once the ATC feature is stopped (the service stops), an update of the VIP applications aborts.
+        [Fact]
+        public void AtcVipUpdate_AfterTheFeatureStopped_Aborts()
+        {
+            var feature = new AntiVirusAVCFeature();
+            feature.OnStop(new List<Thread>(), new List<System.Threading.Tasks.Task>());
+            string app = Path.Combine(TestEnv.Root, Guid.NewGuid() + ".exe");
+            File.WriteAllText(app, "vip");
+            Assert.False(feature.UpdateVIPApps(new List<string> { app }));
         }
 
         List<ApplicationItem> AllowList()
