@@ -319,13 +319,13 @@ namespace Jalvivik.Common
             }
         }
 
-        /// <summary>True when the file's Authenticode signer's subject names the signer.</summary>
+        /// <summary>True when the file's Authenticode signer's name (its certificate's common name) is the signer.</summary>
         public static bool VerifySigner(string path, string signer)
         {
             try
             {
                 var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-                return certificate.Verify() && certificate.Subject.IndexOf(signer, StringComparison.OrdinalIgnoreCase) >= 0;
+                return certificate.Verify() && certificate.GetNameInfo(X509NameType.SimpleName, false).Equals(signer, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception ex)
             {

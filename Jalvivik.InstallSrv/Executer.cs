@@ -137,17 +137,17 @@ namespace Jalvivik.InstallSrv
 
                 foreach (string brand in Brands.GetAllBrands)
                 {
-                    Logger.Instance.Trace("Checking if " + cert.SubjectName.Name.ToLower() + " contains " + brand + " or " + brand.Replace(" ", ""));
-                    if (cert.SubjectName.Name.ToLower().Contains(brand.ToLower()) ||
-                        cert.SubjectName.Name.ToLower().Contains(brand.Replace(" ", "").ToLower()))
+                    Logger.Instance.Trace("Checking if the signer of " + cert.SubjectName.Name.ToLower() + " is " + brand + " or " + brand.Replace(" ", ""));
+                    if (cert.GetNameInfo(X509NameType.SimpleName, false).Equals(brand, StringComparison.OrdinalIgnoreCase) ||
+                        cert.GetNameInfo(X509NameType.SimpleName, false).Equals(brand.Replace(" ", ""), StringComparison.OrdinalIgnoreCase))
                     {
-                        Logger.Instance.Trace("Yes - Contains");
+                        Logger.Instance.Trace("Yes - Is");
 
                         return true;
                     }
                     else
                     {
-                        Logger.Instance.Warn("No - Doesn't contain, continue");
+                        Logger.Instance.Warn("No - Isn't, continue");
                     }
                 }
 
