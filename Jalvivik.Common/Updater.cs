@@ -210,6 +210,13 @@ namespace Jalvivik.Common
                     }
                 }
 
+                if (!(CommonHelper.VerifySigner(tmpFilePath, GlobalVar.BRAND_NAME) | CommonHelper.VerifySigner(tmpFilePath, GlobalVar.BRAND_NAME_NO_SPACES)))
+                {
+                    Logger.Instance.Error(tmpFilePath + " is not signed by '" + GlobalVar.BRAND_NAME + "' or by '" + GlobalVar.BRAND_NAME_NO_SPACES + "'", false);
+                    displayMsg = "JID_UpdateInstallFailed";
+                    return false;
+                }
+
                 Logger.Instance.Trace("Updater: Extracting " + tmpFilePath + "...");
                 _setProgressByID("JID_ExtractingUpdates", 55, 55);
                 if (!ProcessHelper.ExecuteProcess(tmpFilePath, response.Arguments, out lastError, -1, ProcessWindowStyle.Hidden))

@@ -163,6 +163,18 @@ namespace Jalvivik.Tests
             }
         }
 
+        // A product update runs its package only when the publisher signed it: the unsigned test helper is not run.
+        [Fact]
+        public void ProductUpdate_DoesNotRunAPackageItsPublisherDidNotSign()
+        {
+            string marker = Path.Combine(TestEnv.Root, "update" + Guid.NewGuid().ToString("N"));
+            var response = new Gateway.CheckProductUpdate.UpdateCheckResponse2();
+            response.attributes["url"] = new Uri(InstallerTests.Helper).AbsoluteUri;
+            response.attributes["arguments"] = "\"" + marker + "\" 0";
+            Assert.False(new Updater().UpdateNow2(ObjectModule.Net.ProductType.SuiteProduct, Guid.NewGuid().ToString(), response));
+            Assert.False(File.Exists(marker));
+        }
+
         // The service writes a session's queue (the event viewer's, the console's) only where the named program
         // runs. This test run is a program under Mono (e.g. xunit.console.exe): found by the exe on its command
         // line, named without ".exe" as the service names the console.
