@@ -48,7 +48,7 @@ namespace Jalvivik.Gateway
                         }
 
                         // Any exception from one command aborts the loop, so commands after a
-                        // failing or unsupported one in the same response are not acted on.
+                        // failing one in the same response are not acted on.
                         if (results.Count() != 0)
                         {
                             foreach (JToken j in results)
@@ -157,9 +157,9 @@ namespace Jalvivik.Gateway
                                 }
                                 else
                                 {
-                                    // Unrecognised commands only reach the error log through the
-                                    // outer catch; they are still recorded as events above.
-                                    throw new Exception("Unsupported command:" + command);
+                                    // Unrecognised commands are logged and passed over, so the
+                                    // later commands still run; they are still recorded as events above.
+                                    Logger.Instance.Error("CommandsMgr Parse - Error:Unsupported command:" + command, true);
                                 }
                             }
                         }

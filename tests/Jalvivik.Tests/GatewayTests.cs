@@ -258,6 +258,27 @@ namespace Jalvivik.Tests
             Assert.DoesNotContain("$$", body);
         }
 
+        // An unknown command from the cloud is passed over: the interval update after it in the same response is applied.
+        [Fact]
+        public void Commands_AfterAnUnknownOneStillRun()
+        {
+            _cloud.Call("POST", "_stub/commands/" + GlobalVar.ProductID + "/interval", "{\"CurrentInterval\": 77}");
+            _cloud.Call("POST", "_stub/commands/" + GlobalVar.ProductID, "{\"Command\": \"NoSuchCommand\"}");
+            bool wsaMode = LocalConfig.wsaMode;
+            LocalConfig.wsaMode = false; // the brand whose commands are on, read when CommandsMgr is first used
+            LocalConfig.Connectivity.CommandsOn = true;
+            try
+            {
+                CommandsMgr.RequestIntervalUpdate();
+                CommandsMgr.GetCommands(ProductType.SuiteProduct);
+            }
+            finally
+            {
+                LocalConfig.wsaMode = wsaMode;
+            }
+            Assert.Equal(77, Jalvivik.ObjectModule.Common.Commands.Commands.Load().currentInterval);
+        }
+
         [Fact]
         public void Entitlement_IsRefused()
         {
