@@ -37,8 +37,6 @@ namespace Jalvivik.EventViewer
     public enum ToastNotificationType
     {
         ToastWindows10,
-        Wpf,
-        // The handlers name the Windows 10 toast kind by what they build for it: toast XML text.
-        XML = ToastWindows10
+        Wpf
     }
 }

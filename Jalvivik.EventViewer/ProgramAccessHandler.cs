@@ -33,7 +33,7 @@ namespace Jalvivik.EventViewer
                     string action1 = "view-details";
                     string action1_text = ResourceMgr.Instance.GetStringValue("JID_ViewDetails", "");
 
-                    if (toastType == ToastNotificationType.Wpf)
+                    if (toastType == ToastNotificationType.ToastWindows10)
                     {
                         string notificationTemplate = String.Format(HandlersCommon.GetAVCNotificationTemplate(NotificationType.InformationSimple),
                             avmds.TotalStillInfected > 0 ? ResourceMgr.Instance.GetStringValue("JID_AvcCaptionAppDetected", "") + ":" : ResourceMgr.Instance.GetStringValue("JID_AvcCaption", "") + ":",

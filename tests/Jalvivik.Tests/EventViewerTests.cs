@@ -75,6 +75,17 @@ namespace Jalvivik.Tests
         }
 
         [Fact]
+        public void ApplicationBlockedByTheAvc_IsShownAsToast()
+        {
+            var packet = new GenericPacket(Protocol.AVScanner.PGAType, Protocol.AVScanner.SubTypeMalwareDetectPacket, "avc-1");
+            packet.AddValue("scanner", "avc");
+            packet.AddValue("ItemPath", "/home/user/Downloads/locker.exe");
+
+            Assert.True(new Win10Toast().ToastNotification(packet));
+            Assert.Contains("LOCKER.EXE", ToastNotificationManager.LastShownXml);
+        }
+
+        [Fact]
         public void PromoteLastNotification_KeepsOnlyTheNewestOfTheFirstChannel()
         {
             var queue = new Queue<GenericPacket>(new[] { Detection("A", "a1"), Detection("B", "b1"), Detection("A", "a2"), Detection("B", "b2") });
